@@ -1,0 +1,819 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using LanteZo.App.Services;
+using LanteZo.App.ViewModels;
+using LanteZo.Core.Analysis;
+using LanteZo.Core.Commands;
+using LanteZo.Core.FileSystem;
+using System.Collections.Immutable;
+
+namespace LanteZo.App.Views;
+
+/// <summary>
+/// One disk-space window holding a tab per analysis. Analysing again opens another tab, never
+/// this window; closing asks before discarding a tab, and figures survive switching tabs.
+/// </summary>
+public sealed partial class DiskSpaceWindow : Window
+{
+    private async Task ConfirmCloseAsync()
+    {
+        // Marks the close question as open for the duration of the dialog. The finally block
+        // clears it even if the dialog throws.
+        _askingClose = true;
+        try
+        {
+            if (await _dialogs.ConfirmAsync(
+                    "Close Disk usage?",
+                    "Stop active scans and discard temporary analyses, comparisons and unsaved review references?",
+                    "Stop and close", destructive: true, cancelLabel: "Keep open"))
+            {
+                // Set before Close(), so CloseTabAsync stops removing tabs once the whole window
+                // is going.
+                _forceClose = true;
+                Close();
+            }
+        }
+        finally { _askingClose = false; }
+    }
+
+    private Control TabHeader(string label)
+    {
+        var text = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center };
+        var close = new Button
+        {
+            Content = "\u2715",
+            Padding = new Thickness(0),
+            MinHeight = 24, MinWidth = 24,
+            Margin = new Thickness(6, 0, 0, 0),
+            HorizontalContentAlignment = HorizontalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            Background = Brushes.Transparent,
+            BorderThickness = new(0)
+        };
+        // The label is part of the name, so screen readers can tell one tab's close button from
+        // another's.
+        AutomationProperties.SetName(close, "Close " + label);
+        ToolTip.SetTip(close, new Controls.RichTip("Close " + label, null,
+            "Close this tab. Active work and results ask first; other tabs stay open. Esc closes the tab shown."));
+        close.Click += (_, _) =>
+        {
+            // Each tab's own button, read here rather than at build time: a tab's index
+            // changes as other tabs close.
+            var tab = close.FindAncestorOfType<TabItem>();
+            // _items and _sessions run in parallel, so the tab's position in one indexes the
+            // other.
+            int index = tab is null ? -1 : _items.IndexOf(tab);
+            if (index >= 0 && index < _sessions.Count) _ = CloseTabAsync(_sessions[index]);
+        };
+        return new StackPanel { Orientation = Orientation.Horizontal, Children = { text, close } };
+    }
+    private static Button StripButton(string content, string name, string help, Action action)
+    {
+        var b = ActionButton(content, action, help);
+        b.MinHeight = 32; b.Padding = new(8, 2);
+        b.VerticalAlignment = VerticalAlignment.Top;
+        AutomationProperties.SetName(b, name);
+        return b;
+    }
+    private async Task CloseTabAsync(IAnalysisSessionView? target = null, bool byKey = false)
+    {
+        // Without a target, the shown tab closes.
+        int index = target is null ? _tabs.SelectedIndex : _sessions.IndexOf(target);
+        if (index < 0 || index >= _sessions.Count) return;
+        var view = _sessions[index];
+        // A header that is not text falls back to a generic name.
+        string name = _items[index].Header as string ?? (view.IsComparison ? "comparison" : "analysis");
+        string others = _sessions.Count > 1 ? " Other tabs stay open." : "";
+        string title = "Close " + name + "?";
+        if (view.HasTemporaryWork)
+        {
+            if (!await _dialogs.ConfirmAsync(title,
+                (!view.IsComparison
+                ? "Stop this metadata scan and discard its temporary results and unsaved review references?"
+                : "Discard these temporary comparison observations and display settings? Any independently saved files are unchanged.") + others,
+                view.IsComparison ? "Discard comparison" : "Stop and close", destructive: true, cancelLabel: "Keep open")) return;
+        }
+        // With nothing temporary at stake, a tab closed by key asks only when it shows
+        // results; a form with typed locations or exclusions always asks.
+        else if (byKey && view.HoldsResults && !await _dialogs.ConfirmAsync(title,
+            (view.IsComparison ? "This comparison and its display settings are saved, so closing the tab discards nothing." : "This tab holds no temporary results or unsaved review references, so closing it discards nothing.") + others,
+            "Close tab", destructive: false, cancelLabel: "Keep open")) return;
+        else if (view.HasTypedSetup && !await _dialogs.ConfirmAsync(title,
+            TypedSetupQuestion + others, "Discard and close", destructive: true,
+            cancelLabel: "Keep open")) return;
+        // Look the tab up again after the dialogs: other tabs may have closed while one was open,
+        // which shifts indexes. Once a close of the whole window was forced meanwhile, nothing is
+        // removed here.
+        if (_forceClose || (index = _sessions.IndexOf(view)) < 0) return;
+        // Captured before removal, so the shown tab can be kept when another tab closes.
+        var previous = _tabs.SelectedItem as TabItem;
+        // The view is disposed before it leaves the lists, while its index still pairs _sessions
+        // with _items.
+        view.Dispose();
+        _sessions.RemoveAt(index);
+        _items.RemoveAt(index);
+        // A fresh array is assigned, so the switcher rebinds to the new list.
+        _tabs.ItemsSource = _items.ToArray();
+        RefreshIndexedCloseNotice();
+        if (_items.Count > 0)
+        {
+            // Keep the shown tab when another one closed; otherwise show the neighbour.
+            if (previous is not null && _items.Contains(previous)) _tabs.SelectedItem = previous;
+            else _tabs.SelectedIndex = Math.Min(index, _items.Count - 1);
+            if (byKey) FocusShownTab();
+        }
+        else if (!_closed)
+        {
+            // With a preparation still running, the window stays open. CloseIfLeftEmpty closes it
+            // later, once the count reaches 0.
+            if (_pendingIndexed == 0) Close();
+            else _closeWhenEmpty = true;
+        }
+    }
+    private void CloseIfLeftEmpty()
+    {
+        if (!_closeWhenEmpty || _closed || _pendingIndexed != 0) return;
+        _closeWhenEmpty = false;
+        // The posted callback checks again, since a tab may be added or a preparation started
+        // before it runs.
+        if (_sessions.Count == 0) Dispatcher.UIThread.Post(() =>
+        {
+            if (!_closed && _sessions.Count == 0 && _pendingIndexed == 0) Close();
+        });
+    }
+    public void ForceClose() { _forceClose = true; Close(); }
+    public void ExplainSessionLimit()
+    {
+        // The admission message names the limit of whichever resource is full.
+        _notice.Text = _admissionPool.Refusal;
+        // The notice stays visible until something else hides it.
+        _notice.IsVisible = true;
+    }
+
+    /// <summary>A Button with a help tip that shows also while the button is disabled.</summary>
+    private static Button ActionButton(string text, Action action, string help)
+    {
+        var button = new Button { Content = text };
+        button.Click += (_, _) => action();
+        ToolTip.SetTip(button, new Controls.RichTip(text, null, help));
+        AutomationProperties.SetHelpText(button, help);
+        // The tip also explains why the button is disabled.
+        ToolTip.SetShowOnDisabled(button, true);
+        return button;
+    }
+
+    /// <summary>A tab's name: its scope, followed by its role in parentheses when it has one.</summary>
+    private static string TabName(IAnalysisSessionView view, string? role)
+    {
+        // A role passed by the caller replaces the one the view reports.
+        var (scope, ownerRole) = view.TabScope;
+        role ??= ownerRole;
+        return role is null ? scope : scope + " (" + role + ")";
+    }
+
+    /// <summary>
+    /// Other origins give a tab no role.
+    /// </summary>
+    private static string? OriginRole(AnalysisOrigin origin) => origin switch
+    {
+        AnalysisOrigin.Saved => "saved",
+        AnalysisOrigin.Imported => "imported",
+        _ => null
+    };
+
+    /// <summary>The name a tab wears: its first location, shortened, and how many more
+    /// locations it covers.</summary>
+    internal static string TabScopeName(IReadOnlyList<RootBinding> roots)
+    {
+        // With no locations yet, the tab is "New analysis".
+        if (roots.Count == 0) return "New analysis";
+        string first = AnalysisNames.Display(ViewModels.DiskSpaceViewModel.WithoutLongPathPrefix(roots[0].Label), 40, false);
+        // Example: three roots show as "C:\Data + 2 more", the first label cut to 40 characters.
+        return roots.Count == 1 ? first : first + " + " + (roots.Count - 1).ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " more";
+    }
+
+    /// <summary>Numbers a name another tab already wears, continuing from the last number
+    /// given to that name.</summary>
+    private string UniqueTabName(string name, TabItem? self)
+    {
+        // The tab being renamed is skipped, so its own header never counts as taken.
+        bool taken(string candidate) => _items.Any(t => !ReferenceEquals(t, self) && (t.Header as string) == candidate);
+        if (!taken(name)) return name;
+        // Numbering continues from the last number handed out for this name and starts at 2.
+        // Example: "Docs" and "Docs (2)" are open and the record says 2, so the next tab gets
+        // "Docs (3)". If "Docs (2)" closes, a later tab still gets "Docs (4)" rather than reusing
+        // 2.
+        int n = Math.Max(2, (_tabNumbers.TryGetValue(name, out int seen) ? seen : 1) + 1);
+        while (taken(name + " (" + n + ")")) n++;
+        _tabNumbers[name] = n;
+        return name + " (" + n + ")";
+    }
+
+    /// <summary>Shows the last tab that covers these locations instead of creating a
+    /// duplicate; false when none does.</summary>
+    internal bool SelectSessionOf(IReadOnlyList<string> roots)
+    {
+        // The last match is the most recently added tab for these locations.
+        int match = _sessions.FindLastIndex(view => view.ShowsLocations(roots));
+        if (match < 0) return false;
+        _tabs.SelectedIndex = match;
+        return true;
+    }
+
+    // The tab wears the comparison's own names once the views are back.
+    private void RefreshTabName(IAnalysisSessionView view)
+    {
+        int index = _sessions.IndexOf(view);
+        if (index < 0 || index >= _items.Count || _items[index] is not AnalysisTabItem tab) return;
+        string name = TabName(view, tab.Role);
+        // A header that already starts with this name keeps its suffix.
+        if (tab.Header is string current && (current == name || current.StartsWith(name + " · ", StringComparison.Ordinal)))
+            return;
+        string unique = UniqueTabName(name, tab);
+        tab.Header = unique;
+        AutomationProperties.SetName(tab, unique);
+    }
+    /// <summary>One announcement line for the marked entries and the review basket.</summary>
+    internal static string SelectionCounts(int marked, int basket) =>
+        $"{marked:N0} marked · {basket:N0} in review basket.";
+    /// <summary>One announcement for any copy, so every button words it the same way.</summary>
+    internal static string CopiedMessage(string what) => "Copied " + what + " to the clipboard.";
+    /// <summary>Notes for the row that sums entries too small to draw on their own.</summary>
+    internal static string OtherBucketNotes(int count)
+        => count.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " " + (count == 1 ? "entry" : "entries")
+           + " of this folder, each too small to draw on its own, summed in the chart. This is no file or folder: Enter or a double-click shows the entries in the chart and the table, and Mark current members marks these entries only.";
+
+    private async Task BindCurrentSourceAsync(
+        AppServices services, RecordedSourceChoice recorded, Action<string> status, CancellationToken lifetime)
+    {
+        // _choosingCurrentSource keeps a second pick from starting while one is in progress.
+        if (_closed || _choosingCurrentSource || _dialogs.IsOpen || lifetime.IsCancellationRequested) return;
+        if (!CanAddSession) { ExplainSessionLimit(); return; }
+        // Cancels when either the caller's lifetime or the window's indexed lifetime ends.
+        using var cancel = CancellationTokenSource.CreateLinkedTokenSource(lifetime, _indexedLifetime.Token);
+        AnalysisSessionAdmission.Slot? admission = null;
+        DiskSpaceViewModel? pendingModel = null;
+        bool preparing = false;
+        _choosingCurrentSource = true;
+        try
+        {
+            // Admission is checked again here and after the pick: the pick can take long
+            // enough for another analysis to take the last session slot.
+            string? full = AnalysisAdmission.Refusal();
+            if (full is not null) throw new InvalidOperationException(full);
+            IReadOnlyList<IStorageItem> picked = recorded.Kind == AnalysisKind.Folder
+                ? await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = "Choose the current folder", AllowMultiple = false })
+                : await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = "Choose the current file", AllowMultiple = false });
+            using var _ = new PickedStorageItems(picked);
+            // A cancelled picker returns no items and ends quietly.
+            if (picked.Count != 1) return;
+            cancel.Token.ThrowIfCancellationRequested();
+            // Items without a local path, such as those of a remote provider, are refused.
+            string path = picked[0].TryGetLocalPath() ?? throw new NotSupportedException("Choose a directly accessible local file or folder.");
+            ValidateCurrentSourceChoice(path);
+            // Network locations are refused: only local disks are read here.
+            if (await AnalysisIo.Run(services.Io, (AnalysisIoDevices)PathUtil.GetDeviceKey(path), token => PathUtil.IsOnNetwork(path), cancel.Token))
+                throw new NotSupportedException("Choose a file or folder on a local disk.");
+            cancel.Token.ThrowIfCancellationRequested();
+            // Check again after the picker and the network probe, since both await. Past this
+            // check, _pendingIndexed counts preparations in flight. The first one creates a fresh
+            // _indexedIdle, and the finally block completes it when the count returns to 0.
+            if (!CanAddSession) { ExplainSessionLimit(); return; }
+            // Hold one session slot for preparation and close it as soon as it fails or
+            // the resulting model is disposed; once the tab exists, the tab owns it.
+            admission = _admissionPool.Acquire(); preparing = true; _pendingIndexed++; if (_pendingIndexed == 1) _indexedIdle = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            // The model has no tab yet to show its status in, so the caller's status line says it.
+            status("Checking the current item for review…");
+            var model = pendingModel = DiskSpaceViewModel.ForCurrentSource(services, recorded.Kind);
+            await model.StartReviewedCurrentSourceAsync(path, async (resolved, token) =>
+            {
+                // When the user declines, the model stays pending and is disposed in the finally
+                // block.
+                if (!await ReviewCurrentSourceAsync(_dialogs, recorded.Name, path, token, resolved)) return false;
+                token.ThrowIfCancellationRequested();
+                // From here the new tab owns the slot and the model.
+                var slot = admission;
+                admission = null;
+                AddReservedSession(model, [resolved], slot);
+                pendingModel = null;
+                return true;
+            }, cancel.Token);
+            // The status line is used only when no tab was made, since the tab then shows its own
+            // status.
+            if (pendingModel is not null && !_closed && !cancel.IsCancellationRequested)
+                status(model.Status);
+        }
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+            or NotSupportedException or ArgumentException or InvalidOperationException)
+        {
+            // Messages are shortened to 400 characters for the status line.
+            if (!_closed && !cancel.IsCancellationRequested)
+                status(AnalysisNames.Display(exception.Message, 400, false));
+        }
+        finally
+        {
+            // A model that never became a tab is disposed here, and the slot closes after it.
+            try
+            {
+                pendingModel?.Dispose();
+                var closing = pendingModel?.CloseCompletion ?? Task.CompletedTask;
+                // The slot closes only after the model's own close has finished, so a new session
+                // cannot start while this one is still shutting down.
+                if (admission is not null) await admission.CloseAfterAsync(closing);
+                else await closing;
+            }
+            catch (Exception failure)
+            {
+                RecordIndexedCloseFailure(failure);
+            }
+            finally
+            {
+                _choosingCurrentSource = false;
+                // preparing turns true only once _pendingIndexed was raised, so the count is
+                // lowered exactly once per raise. An early return before acquisition leaves it
+                // untouched.
+                if (preparing)
+                {
+                    _pendingIndexed--;
+                    if (_pendingIndexed == 0)
+                    {
+                        _indexedIdle.TrySetResult();
+                        // When the window closed while this preparation ran, the last preparation
+                        // to finish disposes the indexed lifetime that its linked token still
+                        // used.
+                        if (_closed) _indexedLifetime.Dispose();
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>Refuses relative paths, NULs, replacement characters, malformed text, paths
+    /// over 256 KiB of UTF-8 and '.' or '..' components; on Windows, any root but a drive
+    /// letter.</summary>
+    private static void ValidateCurrentSourceChoice(string path)
+    {
+        // 0x40000 is 262,144 bytes, or 256 KiB of UTF-8. Both separators are split on, so "a/../b"
+        // is refused on Windows as well.
+        if (!Path.IsPathFullyQualified(path) || path.Contains('\0') || path.Contains('\uFFFD') ||
+            !AnalysisPrivateInventoryStore.WellFormedText(path) || System.Text.Encoding.UTF8.GetByteCount(path) > 0x40000 ||
+            path.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(component => component is "." or ".."))
+            throw new NotSupportedException("Choose an absolute local path from the file chooser.");
+        if (OperatingSystem.IsWindows())
+        {
+            // A drive path such as "C:\Data" has the root "C:\". A UNC root such as
+            // "\\server\share" fails the three-character pattern below.
+            string root = Path.GetPathRoot(path) ?? "";
+            // ASCII only, or a lookalike letter slips past while the root stays 'X:'.
+            if (root is not [(>= 'A' and <= 'Z') or (>= 'a' and <= 'z'), ':', '/' or '\\'])
+                throw new NotSupportedException("Choose a file or folder on a local drive.");
+        }
+    }
+
+    internal static async Task<bool> ReviewCurrentSourceAsync(IDialogService dialogs, string recorded, string current,
+        CancellationToken cancellation, string? resolved = null)
+    {
+        // The resolved target is named only when the check found one.
+        string retargeted = resolved is null ? "" : " Its target is " + resolved + ".";
+        return await dialogs.ConfirmAsync("Use the current item for this comparison?",
+            AnalysisNames.Display("\"" + recorded + "\" is recorded, and \"" + current + "\" is what this comparison will read now." + retargeted +
+            " Confirm only if that is still the item to compare; cancelling keeps the analysis and leaves its files unread.", 800, true),
+            "Use current item", true, "Cancel", cancellation);
+    }
+
+    /// <summary>Asks before reading the planned duplicate candidates, then reads them and
+    /// shows the outcome.</summary>
+    private async Task ShowDuplicateReadConsentAsync(AnalysisDuplicateReadPlan plan, int unknownBytePaths,
+        CancellationToken lifetime)
+    {
+        string engine = plan.Engine is { } duplicate
+            ? "Indexed exact report for " + duplicate.SelectedPaths.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " paths."
+            : "No exact duplicate findings for this selected pair";
+        var items = new DuplicateReadDisplay[plan.Items.Length];
+        for (int i = 0; i < items.Length; i++)
+        {
+            var item = plan.Items[i];
+            items[i] = new(ShortDuplicatePath(item), ExactDuplicatePath(item));
+        }
+        var list = DuplicateList("Duplicate candidates in this read");
+        list.ItemsSource = items;
+        var details = DuplicateDetails("Exact duplicate read review");
+        list.SelectionChanged += (_, _) => details.Text = list.SelectedItem is DuplicateReadDisplay item ? item.Path : "Select an exact path.";
+        if (items.Length > 0) list.SelectedIndex = 0; else details.Text = "No exact candidates are designated.";
+        string unknown = unknownBytePaths == 0 ? ""
+            : "\n\n" + unknownBytePaths.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                + " unavailable sizes are excluded from this estimate.";
+        var consent = GlassDialogs.CreateLoadingDialog("Review indexed duplicate candidates",
+            "This action intentionally reads up to " + plan.WorstCaseBytes.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+            + " primary-content bytes from the next " + plan.Items.Length.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+            + " bounded exact candidates. The named metadata boundaries will be checked immediately afterward, and no writes or share-file actions occur.",
+            DuplicateText(engine), list, details, DuplicateText(unknown),
+            "Duplicate review scope: active tab, " + AnalysisNames.Display(plan.ReportName, 800, true) + ", snapshot "
+            + plan.SnapshotFingerprintPrefix + ", " + (plan.Diagnostics.Complete ? "complete" : "bounded without drift") + ", skipped unknown " + plan.Diagnostics.SkippedUnknownDuplicateCandidates.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + ".");
+        var footer = new DialogButtonPanel
+        {
+            CancelLabel = "Cancel", ConfirmLabel = "Read and compare", ConfirmEnabled = items.Length > 0,
+            WrapButtons = { "Cancel" },
+            Status = "Selected: #1 of " + plan.Items.Length.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                + " · Skipped unknown " + plan.Diagnostics.SkippedUnknownDuplicateCandidates.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                + (plan.Diagnostics.Complete ? " · Complete within runtime caps. " : " · Bounded before selected-set drift. ") + AnalysisAdmission.Policy + "."
+        };
+        footer.SetInfoText(DuplicateText("Reads only selected exact candidates and any companion paths. Byte signatures, MIME labels, names, extensions, timestamps, and permissions cannot initiate a read.\n\nQuit and child-process work drains only in coordination with outstanding bounded reads. Force-quit remains an explicit safety escape."));
+        list.KeyDown += (_, e) => { if (e.Key is Key.Enter or Key.Space) { e.Handled = true; footer.ConfirmButton?.Focus(); } };
+        footer.CancelButton!.Click += (_, _) => footer.Dialog!.CancelAndClose();
+        footer.ConfirmButton!.Click += (_, _) => footer.Dialog!.CloseWithResult(true);
+        consent.Footer = footer;
+        // The dialog awaits, so the state is checked again afterwards. The read goes ahead only
+        // while the plan's owner is still the shown tab and its drain has not been cancelled.
+        if (!await _dialogs.ResolveLoadingAsync(consent, lifetime) || _closed || lifetime.IsCancellationRequested || _tabs.SelectedContent != plan.Owner || plan.DrainSource.IsCancellationRequested)
+        {
+            return;
+        }
+        plan.Owner.Status = "Reading " + plan.Items.Length.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+            + " indexed duplicate candidates…";
+        AnalysisDuplicateReadResult result;
+        try
+        {
+            // The result is awaited before the drain, and both must finish before the outcome is
+            // judged.
+            var reading = AnalysisIo.RunWithDrain(plan.Owner.Services.Io, AnalysisIoDevices.None, _ => true, plan.ExecuteAsync);
+            result = await reading.Item1;
+            await reading.Item2;
+        }
+        catch (OperationCanceledException) when (plan.DrainSource.IsCancellationRequested)
+        {
+            plan.Owner.Status = "Duplicate read stopped. No comparison was attached; reopen analysis to resume diagnostics.";
+            return;
+        }
+        if (_closed || lifetime.IsCancellationRequested || plan.Owner.DisposalStarted || _tabs.SelectedContent != plan.Owner)
+        {
+            return;
+        }
+        // The comparison attaches only when the read completed and the owner accepts the result.
+        // Otherwise the owner's status, as it stands, explains the stop.
+        if (result.Completion.Status == AnalysisBoundedCompletionStatus.Completed && plan.Owner.SetDuplicateReadResult(result.Result))
+        {
+            await ShowDuplicateReadResultAsync(result, lifetime);
+            return;
+        }
+        await _dialogs.ResolveLoadingAsync(GlassDialogs.CreateInfoDialog("Duplicate read stopped", plan.Owner.Status), lifetime);
+    }
+
+    private async Task ShowDuplicateReadResultAsync(AnalysisDuplicateReadResult result, CancellationToken lifetime)
+    {
+        var summary = DuplicateText(result.Summary);
+        var list = DuplicateList("Duplicate candidates with unchanged bytes");
+        if (result.Candidates.Length == 0)
+        {
+            // An empty result shows a single line of text instead of rows. Selecting it puts the
+            // summary in the details.
+            list.ItemsSource = new[] { "No exact candidates reported unchanged primary content." };
+            list.SelectedIndex = 0;
+        }
+        else
+        {
+            var rows = new DuplicateReadDisplay[result.Candidates.Length];
+            for (int i = 0; i < rows.Length; i++)
+            {
+                var candidate = result.Candidates[i];
+                rows[i] = new(ShortDuplicatePath(candidate.Primary),
+                    candidate.Kind == AnalysisDuplicateCandidateKind.ConfirmedUnchanged
+                    ? "Same path: " + ExactDuplicatePath(candidate.Primary)
+                    : "Partial reader match. Primary: " + ExactDuplicatePath(candidate.Primary)
+                      + "\nCompanion: " + ExactDuplicatePath(candidate.Companion!));
+            }
+            list.ItemsSource = rows;
+            list.SelectedIndex = 0;
+        }
+        var details = DuplicateDetails("Duplicate review details");
+        list.SelectionChanged += (_, _) => details.Text = list.SelectedItem is DuplicateReadDisplay row ? row.Path : result.Summary;
+        var dialog = GlassDialogs.CreateLoadingDialog("Duplicate review",
+            "The comparison attaches only after a complete bounded read. Review every entry here; files were not moved, linked, or deleted.",
+            summary, list, details);
+        // With no confirm label, Close is the only action.
+        var footer = new DialogButtonPanel { ConfirmLabel = null, CancelLabel = "Close", ConfirmEnabled = false, WrapButtons = { "Close" } };
+        footer.SetInfoText(DuplicateText((result.Semantics.ContentChangeDetectionExcludedByPolicy
+            ? "Metadata (timestamps and permissions) changes are intentionally excluded from this content comparison."
+            : "Metadata (timestamps and permissions) changes are included in this content comparison.") + " Original metadata and permissions are not mutated."));
+        list.KeyDown += (_, e) => { if (e.Key is Key.Enter or Key.Space) { e.Handled = true; footer.CancelButton?.Focus(); } };
+        footer.CancelButton!.Click += (_, _) => footer.Dialog!.CancelAndClose();
+        dialog.Footer = footer;
+        await _dialogs.ResolveLoadingAsync(dialog, lifetime);
+    }
+
+    /// <summary>
+    /// Short labels cap the path at 800 characters and the root at 120. The exact form below allows
+    /// 8,192.
+    /// </summary>
+    private static string ShortDuplicatePath(AnalysisPrimaryReadItem item) =>
+        AnalysisNames.Display(item.RelativePath, 800, true) + " · " + AnalysisNames.Display(item.Root.Label, 120, false);
+
+    private static string ExactDuplicatePath(AnalysisPrimaryReadItem item) =>
+        AnalysisRecipeDialog.LocationLabel(item.Root) + "\n" + AnalysisNames.Display(item.RelativePath, 8192, true);
+
+    private static TextBlock DuplicateText(string text) => new() { Text = text, TextWrapping = TextWrapping.Wrap };
+    /// <summary>
+    /// Horizontal scrolling is off, so long labels wrap inside the list.
+    /// </summary>
+    private static ListBox DuplicateList(string name) => new()
+    {
+        MinHeight = 100, MaxHeight = 260,
+        ItemTemplate = new FuncDataTemplate<DuplicateReadDisplay>((row, _) => DuplicateText(row?.Label ?? ""), false),
+        [ScrollViewer.HorizontalScrollBarVisibilityProperty] = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+        [AutomationProperties.NameProperty] = name
+    };
+    private static TextBox DuplicateDetails(string name) => new()
+    {
+        IsReadOnly = true, AcceptsReturn = true, MaxHeight = 106,
+        TextWrapping = TextWrapping.Wrap, [AutomationProperties.NameProperty] = name,
+        [ScrollViewer.VerticalScrollBarVisibilityProperty] = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto
+    };
+    private static Button DuplicateReviewButton()
+    {
+        var button = new Button { Content = "Review duplicate candidates…" };
+        AutomationProperties.SetHelpText(button, "Estimate primary-content read cost for the marked entries, including marks hidden by filters.");
+        ToolTip.SetTip(button, new Controls.RichTip("Review duplicate candidates", null,
+            "Estimate primary-content read cost for the marked entries, including marks hidden by filters."));
+        return button;
+    }
+    /// <summary>The marks as a selection of the captured session; more than 4,096 marks
+    /// are refused.</summary>
+    private static AnalysisSelection CaptureDuplicateMarks(SessionIdentity identity, ImmutableHashSet<ulong> marks)
+    {
+        // Example: 4,096 marks pass; 4,097 are refused with the message below.
+        if (marks.Count > 4096)
+        {
+            throw new InvalidOperationException($"Narrow the marked selection to at most {4096:N0} entries for duplicate review.");
+        }
+        // The session id, epoch and revision travel with the marks, so a later stage can tell the
+        // selection belongs to this state of the session.
+        return new(identity.SessionId, identity.Epoch, identity.Revision, [.. marks]);
+    }
+    private async Task ShowDuplicateReviewAsync(AnalysisDuplicateEstimate estimate, ImmutableArray<RootBinding> roots,
+        Func<ulong, CancellationToken, Task<AnalysisPathMetadata>> readPath, AnalysisIndexedAcquisition runtime,
+        AnalysisSelection marks, CancellationToken lifetime)
+    {
+        if (_closed || _dialogs.IsOpen || lifetime.IsCancellationRequested || _tabs.SelectedContent != estimate.Owner)
+        {
+            return;
+        }
+        // Entries without a comparable size are left out of the byte estimate and counted for the
+        // note below.
+        int unknownBytePaths = estimate.Items.Count(item => item.ComparableFileBytes is null);
+        string engine;
+        if (estimate.Engine is { } duplicate)
+        {
+            // A bounded or incomplete report gives counts only, never identical-pair decisions.
+            if (duplicate.Diagnostics.Status != AnalysisIndexedReportStatus.Complete || duplicate.Duplicates is null)
+            {
+                engine = "Indexed exact report is bounded: "
+                    + duplicate.Diagnostics.Status
+                    + " · examined " + duplicate.Diagnostics.SelectedPaths.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                    + " of " + duplicate.Diagnostics.AuthoritativeSelectedPaths.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                    + " paths · stale " + duplicate.Diagnostics.StalePaths.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                    + " · invalid " + duplicate.Diagnostics.InvalidPaths.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                    + " · identical-pair decisions unavailable.";
+            }
+            else
+            {
+                string cost = duplicate.Semantics.CostModel switch
+                {
+                    AnalysisDuplicateReportCostModel.ExhaustivePrefiltered =>
+                        "Indexed exact report · prefiltered " + duplicate.Semantics.FingerprintReads.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " fingerprint reads · compared " + duplicate.Semantics.ComparablePairsEvaluated.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                           + " of " + duplicate.Semantics.ComparableCandidatesExamined.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " size-compatible candidates"
+                           + (duplicate.Semantics.SelectedCandidatesBeyondPairCap == 0 ? "" : " · " + duplicate.Semantics.SelectedCandidatesBeyondPairCap.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " omitted as candidate subsets") + ".",
+                    _ => "Indexed exact report · selected " + duplicate.Diagnostics.SelectedPaths.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                         + " of " + duplicate.Diagnostics.AuthoritativeSelectedPaths.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " paths · "
+                         + duplicate.Semantics.SizeCompatibleSelectedPaths.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " size-compatible candidates were not byte-examined under the one-million-read ceiling. Identical pairs are unavailable within this bound."
+                };
+                engine = cost;
+            }
+        }
+        else
+        {
+            bool multiProperty = estimate.Diagnostics.SkippedMultipleMetadataProperty > 0;
+            // The opening phrase is dropped when pairs with multiple property groups were skipped,
+            // and the linked-target count then joins with a space instead of " and ".
+            engine = (multiProperty ? "" : "No exact duplicate findings for this selected pair") +
+                (estimate.Diagnostics.SkippedLinkedTarget == 0 ? "" : (multiProperty ? " " : " and ")
+                + estimate.Diagnostics.SkippedLinkedTarget.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " linked target excluded because its primary leaf is collapsed") +
+                (multiProperty ? ". " : ".") + estimate.Diagnostics.SkippedMultipleMetadataProperty.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                + " pair(s) with multiple property groups were not paired.";
+        }
+        // The policy warning always comes first, ahead of any engine text.
+        if (AnalysisDuplicatePathPolicy.HasWarning(
+            estimate.Owner.Scope.IgnoreHidden, estimate.Owner.Filter ?? "", estimate.Options))
+            engine = "Paths hidden by the active ignore or filter policy are excluded by this report's own Policy." + (engine.Length == 0 ? "" : " " + engine);
+        var items = new DuplicateReadDisplay[estimate.Items.Count];
+        for (int i = 0; i < items.Length; i++)
+        {
+            var item = estimate.Items[i];
+            items[i] = new(ShortDuplicatePath(item), ExactDuplicatePath(item));
+        }
+        var list = DuplicateList("Duplicate candidates in this read");
+        list.ItemsSource = items;
+        var details = DuplicateDetails("Exact duplicate read review");
+        list.SelectionChanged += (_, _) => details.Text = list.SelectedItem is DuplicateReadDisplay item ? item.Path : "Select an exact path.";
+        if (items.Length > 0) list.SelectedIndex = 0; else details.Text = "No exact candidates are designated.";
+        string unknown = unknownBytePaths == 0 ? ""
+            : "\n\n" + unknownBytePaths.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                + " unavailable sizes are excluded from this estimate.";
+        var consent = GlassDialogs.CreateLoadingDialog("Review indexed duplicate candidates",
+            "Primary-content bytes: " + estimate.CappedWorstCaseBytes.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+            + ". Leaves: " + estimate.WorstCaseReadsPerPass.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+            + ". This is " + estimate.ConsecutivePasses.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+            + " bounded pass total. The first pass items follow. The named metadata boundaries will be checked immediately afterward, and no writes or share-file actions occur.",
+            DuplicateText(engine), list, details, DuplicateText(unknown),
+            "Duplicate review scope: " + AnalysisNames.Display(estimate.ReportName, 800, true) + ", snapshot "
+            + estimate.SnapshotFingerprintPrefix + ", " + (estimate.Diagnostics.Complete ? "complete" : "bounded") + ", skipped unknown " + estimate.Diagnostics.SkippedUnknownDuplicateCandidates.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + ".");
+        var footer = new DialogButtonPanel
+        {
+            // Cancel, the safe default, comes first.
+            WrapButtons = { "Cancel" },
+            CancelLabel = "Cancel", ConfirmLabel = "Read and compare", ConfirmEnabled = items.Length > 0,
+            Status = "Selected: #1 of " + items.Length.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                + " · Skipped unknown " + estimate.Diagnostics.SkippedUnknownDuplicateCandidates.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                + (estimate.Diagnostics.Complete ? " · Complete within runtime caps. " : " · Bounded. ")
+                + AnalysisAdmission.Policy + "."
+        };
+        footer.SetInfoText(DuplicateText("Reads only selected exact candidates and any companion paths. Byte signatures, MIME labels, names, extensions, timestamps, and permissions cannot initiate a read.\n\nQuit and child-process work drains only in coordination with outstanding bounded reads. Force-quit remains an explicit safety escape."));
+        list.KeyDown += (_, e) => { if (e.Key is Key.Enter or Key.Space) { e.Handled = true; footer.ConfirmButton?.Focus(); } };
+        footer.CancelButton!.Click += (_, _) => footer.Dialog!.CancelAndClose();
+        footer.ConfirmButton!.Click += (_, _) => footer.Dialog!.CloseWithResult(true);
+        consent.Footer = footer;
+        if (!await _dialogs.ResolveLoadingAsync(consent, lifetime) || _closed || lifetime.IsCancellationRequested)
+        {
+            return;
+        }
+        // Created only after consent and disposed in the finally block, after the read and its
+        // drain wait have both ended.
+        var drainSource = new CancellationTokenSource();
+        try
+        {
+            using var outcomeCancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime, drainSource.Token);
+            // Consent took time. A read starts only if the tab it was estimated for is still the
+            // shown one.
+            if (_tabs.SelectedContent != estimate.Owner)
+            {
+                return;
+            }
+            estimate.Owner.Status = "Reading " + estimate.Items.Count.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)
+                + " indexed duplicate candidates…";
+            var result = await AnalysisIo.Run(estimate.Owner.Services.Io, AnalysisIoDevices.None, _ => true,
+                async ioToken =>
+                {
+                    // The drain wait starts alongside the reads and is awaited on both paths, so
+                    // it never outlives this call. If the reads fail and the drain then fails too,
+                    // both errors surface together in an AggregateException; if only the reads
+                    // fail, their exception is rethrown unchanged.
+                    var pathDrain = Task.Run(() => runtime.WaitForValidationDrainAsync(drainSource.Token));
+                    try
+                    {
+                        // The reads stop when either the window's lifetime or the I/O token is cancelled.
+                        using var work = CancellationTokenSource.CreateLinkedTokenSource(outcomeCancellation.Token, ioToken);
+                        var captured = await AnalysisDuplicateReadWorker.ReadAsync(
+                            roots, estimate, path => readPath(path, work.Token), work.Token);
+                        await pathDrain;
+                        return captured;
+                    }
+                    catch (Exception readerFailure)
+                    {
+                        try { await pathDrain; }
+                        catch (Exception cleanupFailure) { throw new AggregateException(readerFailure, cleanupFailure); }
+                        throw;
+                    }
+                }, outcomeCancellation.Token);
+            if (_closed || lifetime.IsCancellationRequested || _tabs.SelectedContent != estimate.Owner)
+            {
+                return;
+            }
+            // The checks below run in order, and each leaves a status line and attaches nothing.
+            // Configuration, then cancellation, then snapshot, then files, then marks.
+            string? result_configuration_unavailable = estimate.DrainConfigurationUnavailable;
+            if (result_configuration_unavailable is not null)
+            {
+                estimate.Owner.Status = "Duplicate read not saved because " + result_configuration_unavailable.TrimEnd('.') + ".";
+                return;
+            }
+            // A cancelled read attaches no comparison.
+            if (outcomeCancellation.IsCancellationRequested)
+            {
+                estimate.Owner.Status = "Duplicate read stopped before a completed comparison. Processes may have exited, but storage survival was not verified; indexed pair validation remains excluded until automatic recovery or reopening.";
+                return;
+            }
+            var completedResult = result.Completion;
+            // The snapshot must be the one the estimate was made from, or the pairs may refer to
+            // other content.
+            string? result_indexed_snapshot_race = completedResult.Snapshot == estimate.SnapshotFingerprint
+                ? null : "The active index snapshot changed while the bounded reads were running.";
+            if (result_indexed_snapshot_race is not null)
+            {
+                estimate.Owner.Status = result_indexed_snapshot_race + " Review and mark the candidates again.";
+                return;
+            }
+            string? result_indexed_files_changed = estimate.Owner.Scan.CompletedReportMatches(completedResult.IndexedReport)
+                ? null : "The current analysis files changed while the bounded reads were running.";
+            if (result_indexed_files_changed is not null)
+            {
+                estimate.Owner.Status = result_indexed_files_changed + " Review and mark the candidates again.";
+                return;
+            }
+            // An immutable set is replaced on every change, so the owner still holding the same
+            // instance means the marks were not touched during the read. An equal but new set also
+            // counts as changed.
+            string? result_marks_changed = ReferenceEquals(estimate.Owner.TaggedPaths, marks.Set)
+                ? null : "The selection changed while the bounded reads were running.";
+            if (result_marks_changed is not null)
+            {
+                estimate.Owner.Status = result_marks_changed + " " + AnalysisDuplicateReadWorker.Ended;
+                return;
+            }
+            var closed = await estimate.Owner.CompleteDuplicateReadAsync(result);
+            if (closed.Success)
+            {
+                await ShowDuplicateReadResultAsync(closed.Result!, lifetime);
+                return;
+            }
+            await _dialogs.ResolveLoadingAsync(GlassDialogs.CreateInfoDialog("Duplicate read stopped", closed.Status), lifetime);
+        }
+        finally { drainSource.Dispose(); }
+    }
+
+    private bool HandleTabKeys(IAnalysisSessionView view, KeyEventArgs e)
+    {
+        if (e.Handled || _dialogs.IsOpen) return false;
+        var focused = FocusManager?.GetFocusedElement() as TextBox;
+        // In a text box, the first Esc clears a non-empty query and the next moves to the tab's
+        // controls.
+        if (focused is not null && e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None)
+        {
+            if (view.IsQuery(focused) && !focused.IsReadOnly && !string.IsNullOrEmpty(focused.Text)) focused.Text = "";
+            else FocusTab(view);
+            e.Handled = true;
+            return true;
+        }
+        // Inside a text box only function keys reach the window's bindings.
+        if (focused is not null && KeyMapper.ToChord(e.Key, e.KeyModifiers) is not { IsFunctionKey: true })
+            return false;
+        // Only the close command is handled here. Other keys are left to the rest of the window.
+        if (ResolveAnalysisKey(e, CommandContext.DiskSpace) != "diskSpace.close") return false;
+        e.Handled = true;
+        _ = CloseTabAsync(byKey: true);
+        return true;
+    }
+
+    private void HandleEmptyWindowKeys(KeyEventArgs e)
+    {
+        // An empty window closes by key only while no preparation is pending and no text box has
+        // focus.
+        if (e.Handled || _dialogs.IsOpen || _closed || _sessions.Count != 0 || _pendingIndexed != 0
+            || FocusManager?.GetFocusedElement() is TextBox
+            || ResolveAnalysisKey(e, CommandContext.DiskSpace) != "diskSpace.close") return;
+        e.Handled = true;
+        Close();
+    }
+
+    /// <summary>Puts the keyboard on a session's first usable control, or else on its tab.</summary>
+    private bool FocusTab(IAnalysisSessionView view)
+    {
+        foreach (var control in view.EscapeTargets)
+        {
+            // A hidden control still reports focusable and enabled.
+            if (control is not null && control.IsEffectivelyVisible && control.IsEffectivelyEnabled
+                && control.Focusable && ListKeys.Focus(control, NavigationMethod.Tab)) return true;
+        }
+        int index = _sessions.IndexOf(view);
+        // When no escape target can take focus, the tab header gets it.
+        return index >= 0 && index < _items.Count && _items[index].Focus(NavigationMethod.Tab);
+    }
+
+    /// <summary>Moves the keyboard into the tab shown after a tab closed by key, once the
+    /// switcher has laid it out.</summary>
+    private void FocusShownTab()
+    {
+        // Posted at Loaded priority, so the new tab's controls exist before focus moves.
+        Dispatcher.UIThread.Post(() =>
+        {
+            int index = _tabs.SelectedIndex;
+            // The tab shown may have changed, or the window closed, before this runs.
+            if (_closed || _dialogs.IsOpen || index < 0 || index >= _sessions.Count) return;
+            var view = _sessions[index];
+            // Focus already inside the shown tab stays where it is.
+            if (view is Visual v && FocusManager?.GetFocusedElement() is Visual f && v.IsVisualAncestorOf(f)) return;
+            FocusTab(view);
+        }, DispatcherPriority.Loaded);
+    }
+}

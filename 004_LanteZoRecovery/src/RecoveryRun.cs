@@ -1,0 +1,8 @@
+namespace LanteZo.Recovery;
+
+using LanteZo.Core.Assessments.Lost;
+
+/// <summary>
+/// A run held by a recovered row. Null image offset is a gap, preserving the sequence's length and state.
+/// </summary>
+public readonly record struct RecoveryRun(long? ImageOffset, long Length, ExtentState State);

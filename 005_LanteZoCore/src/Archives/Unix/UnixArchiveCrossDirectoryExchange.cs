@@ -1,0 +1,13 @@
+using LanteZo.Core.FileSystem;
+
+namespace LanteZo.Core.Archives.Unix;
+
+/// <summary>
+/// Each leaf is paired with its parent identity; Published and Retired hold both versions.
+/// </summary>
+internal sealed record UnixArchiveCrossDirectoryReceipt(string PublicParentIdentity, string PublicLeaf, string PrivateParentIdentity, string PrivateLeaf, ArchiveObjectVersion Published, ArchiveObjectVersion Retired);
+
+internal sealed class UnixArchiveExchangeNotPerformedException : Exception
+{
+    internal int Errno { get; }
+}

@@ -1,0 +1,5 @@
+namespace LanteZo.Core.FileSystem;
+
+/// Which drives appeared and which left.
+public sealed record DriveChange(
+    IReadOnlyList<string> Added, IReadOnlyList<string> Removed, bool MediaChanged = false);

@@ -1,0 +1,10 @@
+namespace LanteZo.Core.Jobs;
+
+
+/// <summary>
+/// Receipt under review, its pending cleanup state and observed length.
+/// </summary>
+public sealed record PendingDirectCopyCleanupReview(
+    CopyArtifactReceipt Receipt,
+    CopyCleanupPending Pending,
+    long ObservedLength);
