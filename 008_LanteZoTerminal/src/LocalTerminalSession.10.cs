@@ -1,22 +1,5 @@
 using System.Buffers.Binary;
 using System.Collections.Immutable;
-using LanteZo.Application.ArchiveEditing;
-using LanteZo.Application.Browsing;
-using LanteZo.Application.Commands;
-using LanteZo.Application.Diagnostics;
-using LanteZo.Application.DiskUsage;
-using LanteZo.Application.ExtractReview;
-using LanteZo.Application.FileEditing;
-using LanteZo.Application.FileTypes;
-using LanteZo.Application.Hex;
-using LanteZo.Application.Metadata;
-using LanteZo.Application.Operations;
-using LanteZo.Application.Organization;
-using LanteZo.Application.Pagers;
-using LanteZo.Application.Recovery;
-using LanteZo.Application.Search;
-using LanteZo.Application.Viewing;
-using LanteZo.Application.WorkingSets;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Errors;
 using LanteZo.Core.HealthChecks;
@@ -24,21 +7,10 @@ using LanteZo.Core.Permissions;
 using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
 using LanteZo.Core.WorkingSets;
-using LanteZo.DiagnosticsReporting;
-using static LanteZo.DiagnosticsReporting.AccessDiagnosticsFormatter;
-using LanteZo.Deletion;
-using LanteZo.FileSystem;
-using LanteZo.Platform.Linux;
-using LanteZo.Platform.Mac;
-using LanteZo.Platform.MacOS;
 using LanteZo.Platform.Windows;
 using LanteZo.Platform.Windows.Registry;
 using LanteZo.Recovery;
 using LanteZo.Remote;
-using LanteZo.Terminal.Hex;
-using Terminal.Gui;
-using static LanteZo.Terminal.ArchiveHeal;
-using static Terminal.Gui.KeyCode;
 
 namespace LanteZo.Terminal;
 
@@ -232,7 +204,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// KeyCapture, RemotePrompt and ThemePicker are handled in OnKeyCore and never reach this
     /// switch with effect.
     /// </summary>
-    private void DispatchPageKey(KeyChord key, string? text)
+    private void DispatchPageKey(KeyChord key, string? text = null)
     {
         switch (VisiblePage)
         {

@@ -183,7 +183,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             EntryData origin = default;
             // Records the focused name (null for the upward entry) and index as they were when the
             // find began.
-            _panelFindOrigin = (Active.TryGetFocused(ref origin) && origin.Kind != EntryKind.Upward
+            _panelFindOrigin = (Active.TryGetFocused(out origin) && origin.Kind != EntryKind.Upward
                 ? origin.Name : null, Active.FocusedIndex);
             _panelFindProblem = null;
             return;
@@ -506,7 +506,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         EntryData link = default;
         // Links on the file system outside archives are followed before the container check. The
         // container branch below skips links.
-        if (Active.TryGetFocused(ref link) && link.Has(EntryFlags.Link)
+        if (Active.TryGetFocused(out link) && link.Has(EntryFlags.Link)
             && link.Kind is EntryKind.File or EntryKind.Directory
             && Active.Location is { IsFileSystem: true } linkFolder && !InArchive(Active))
         {
@@ -514,7 +514,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             return;
         }
         EntryData focused = default;
-        if (Active.TryGetFocused(ref focused)
+        if (Active.TryGetFocused(out focused)
             && (focused.IsContainer || focused.Has(EntryFlags.Archive))
             && !focused.Has(EntryFlags.Link)
             && Active.Provider is { } provider && Active.Location is { } current)
@@ -536,25 +536,25 @@ internal sealed partial class LocalTerminalSession : IDisposable
             }
         }
         EntryData row = default;
-        if (Active.Location?.Scheme == "recovery" && Active.TryGetFocused(ref row)
+        if (Active.Location?.Scheme == "recovery" && Active.TryGetFocused(out row)
             && row.Kind == EntryKind.File)
         {
             OpenRecoveryEvidence(row);
             return;
         }
-        if (Active.Location?.Scheme == "reg" && Active.TryGetFocused(ref row)
+        if (Active.Location?.Scheme == "reg" && Active.TryGetFocused(out row)
             && row.Tag is LanteZo.Platform.Windows.RegistryRowInfo)
         {
             OpenRegistryEvidence(row);
             return;
         }
-        if (Active.Location?.Scheme == "mtp" && Active.TryGetFocused(ref row)
+        if (Active.Location?.Scheme == "mtp" && Active.TryGetFocused(out row)
             && row.Kind == EntryKind.File)
         {
             _status = "F3 views this device file; F5 reviews a copy to a local TARGET folder.";
             return;
         }
-        if (Active.TryGetFocused(ref row) && row.Kind == EntryKind.File)
+        if (Active.TryGetFocused(out row) && row.Kind == EntryKind.File)
         {
             // Links on an SFTP server are never followed from here. Otherwise the file's type
             // letter picks the message.

@@ -7,10 +7,6 @@ using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Selection;
 using LanteZo.Core.Resources;
-using static LanteZo.Terminal.LocalTerminalSession.Page;
-using static LanteZo.Terminal.TerminalControlKeys;
-using static LanteZo.Terminal.TerminalPanels;
-using static LanteZo.Terminal.TerminalStrings;
 
 namespace LanteZo.Terminal;
 

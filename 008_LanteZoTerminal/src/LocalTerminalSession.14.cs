@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using LanteZo.Application;
 using System.Collections.Immutable;
 using LanteZo.Archives;
 using LanteZo.Core.FileSystem;
@@ -22,7 +21,6 @@ using LanteZo.Remote.Ftp;
 using LanteZo.Remote.Mtp;
 using LanteZo.Remote.Sftp;
 using LanteZo.Remote.UserInteraction;
-using Terminal.Gui;
 
 namespace LanteZo.Terminal;
 

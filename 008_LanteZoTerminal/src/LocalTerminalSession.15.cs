@@ -319,13 +319,13 @@ sealed partial class LocalTerminalSession : IDisposable
             tone: permanent ? FrameTone.Warning : FrameTone.Accent);
         if (draft is null) return;
         frame.Put(1, 0, "From " + TerminalText.ReviewPath(draft.SourceLocation.Path,
-            Math.Max(10, _width - 5)), width: _width, tone: FrameTone.Target);
+            Math.Max(10, _width - 5)), limit: _width, tone: FrameTone.Target);
         // The count follows F4: hidden marks are counted only while included.
         int selected = draft.EffectiveCount(_deleteHidden);
         string helper = draft.HiddenRootCount == 0 ? ""
             : _deleteHidden ? $"   {UiCount(draft.HiddenRootCount)} hidden mark{Plural(draft.HiddenRootCount)} included (F4 leaves them out)"
             : $"   {UiCount(draft.HiddenRootCount)} hidden mark{Plural(draft.HiddenRootCount)} left out (F4 includes them)";
-        frame.Put(2, 0, $"{UiCount(selected)} item{Plural(selected)}" + helper, width: _width, tone:
+        frame.Put(2, 0, $"{UiCount(selected)} item{Plural(selected)}" + helper, limit: _width, tone:
             draft.HiddenRootCount > 0 && _deleteHidden ? FrameTone.Warning : FrameTone.Muted);
         frame.PutRule(3, 0, Math.Max(1, _width - 1));
         int top = 4, listHeight = DeleteListHeight;
@@ -337,12 +337,12 @@ sealed partial class LocalTerminalSession : IDisposable
             if (draft.ScanProgress is var (counted, where) && where is not null && listHeight > 2)
             {
                 frame.Put(top + 1, 0, "Counted " + Many(counted, "item") + " inside so far; reading", tone: FrameTone.Muted);
-                frame.Put(top + 2, 2, TerminalText.ReviewPath(where, Math.Max(10, _width - 3)), tone: FrameTone.Muted, role: TerminalRole.Path, width: _width - 2);
+                frame.Put(top + 2, 2, TerminalText.ReviewPath(where, Math.Max(10, _width - 3)), tone: FrameTone.Muted, role: TerminalRole.Path, limit: _width - 2);
             }
         }
         else if (review.Roots.Count == 0)
         {
-            frame.Put(top, 0, TerminalText.Evidence(review.Problem ?? "Nothing to review."), width: _width, tone: FrameTone.Warning);
+            frame.Put(top, 0, TerminalText.Evidence(review.Problem ?? "Nothing to review."), limit: _width, tone: FrameTone.Warning);
         }
         else
         {
@@ -358,14 +358,14 @@ sealed partial class LocalTerminalSession : IDisposable
                 return rows.Length + (note is null ? 0 : 1) <= count;
             });
             for (int row = 0; row < rows.Length; row++)
-                frame.Put(top + row, 0, rows[row], width: _width, tone: shown[row].TrashProblem is not null || _deleteLookAlikes.ContainsKey(shown[row].Path) ? FrameTone.Warning : FrameTone.Normal);
-            if (note is not null && listHeight > 1) frame.Put(top + listHeight - 1, 0, note, width: _width, tone: FrameTone.Muted);
+                frame.Put(top + row, 0, rows[row], limit: _width, tone: shown[row].TrashProblem is not null || _deleteLookAlikes.ContainsKey(shown[row].Path) ? FrameTone.Warning : FrameTone.Normal);
+            if (note is not null && listHeight > 1) frame.Put(top + listHeight - 1, 0, note, limit: _width, tone: FrameTone.Muted);
         }
         int warning = top + listHeight;
         int warningRows = 1;
         // A problem found while reviewing takes the warning row ahead of the counts.
         if (review is not null && review.Problem is { } shortOfReview && review.Roots.Count > 0)
-            frame.Put(warning, 0, TerminalText.Evidence(shortOfReview), width: _width, tone: FrameTone.Warning);
+            frame.Put(warning, 0, TerminalText.Evidence(shortOfReview), limit: _width, tone: FrameTone.Warning);
         else if (review is not null && permanent)
         {
             const string link = "Only the listed items; ";
@@ -398,7 +398,7 @@ sealed partial class LocalTerminalSession : IDisposable
                         $"All {UiCount(review.RootCount)} go to {TerminalText.TheBin}; nothing is deleted." ])
                 : FitKeys(_width, [ $"{UiCount(review.TrashableCount)} {verb} to {TerminalText.TheBin}; {UiCount(cannot)} cannot and will " + (cannot == 1 ? "stay where it is." : "stay where they are."),
                     $"{UiCount(review.TrashableCount)} {verb} to {TerminalText.TheBin}; {UiCount(cannot)} " + (cannot == 1 ? "stays where it is." : "stay where they are.") ]),
-                width: _width, tone: cannot == 0 ? FrameTone.Target : FrameTone.Warning);
+                limit: _width, tone: cannot == 0 ? FrameTone.Target : FrameTone.Warning);
         }
         const string warn = "cannot be deleted here: they and the folders that hold them stay.";
         // These notes go below the warning rows and are cut to two lines.
@@ -416,15 +416,15 @@ sealed partial class LocalTerminalSession : IDisposable
         {
             // In permanent mode the bottom five rows are fixed: warning, rule, field, status bar
             // and keys.
-            frame.Put(_height - 5, 0, FitKeys(_width, ["Deletes exactly what was reviewed; no copy is kept. Links go as links, never followed.", block]), width: _width, tone: FrameTone.Warning);
-            frame.Put(_height - 4, 0, TypeWordRule(PermanentConfirmation), width: _width, tone: FrameTone.Muted);
+            frame.Put(_height - 5, 0, FitKeys(_width, ["Deletes exactly what was reviewed; no copy is kept. Links go as links, never followed.", block]), limit: _width, tone: FrameTone.Warning);
+            frame.Put(_height - 4, 0, TypeWordRule(PermanentConfirmation), limit: _width, tone: FrameTone.Muted);
             PutField(frame, _height - 3, TypeWordLabel(PermanentConfirmation), PermanentConfirmed ? FrameTone.Warning : FrameTone.Danger);
         }
         else
         {
             string cut = OperatingSystem.IsWindows() ? "The Recycle Bin" : "Trash";
             frame.Put(_height - 3, 0, FitKeys(_width, [$"{cut} keeps items restorable. Items changed since this review stay put.",
-                $"{cut} keeps items restorable; items changed since stay put.", $"Restorable from {TerminalText.TheBin}; changed items stay put."]), width: _width, tone: FrameTone.Muted);
+                $"{cut} keeps items restorable; items changed since stay put.", $"Restorable from {TerminalText.TheBin}; changed items stay put."]), limit: _width, tone: FrameTone.Muted);
         }
         // Checks run in order: terminal size, then preparation, then staleness, then the typed
         // word.
@@ -435,7 +435,7 @@ sealed partial class LocalTerminalSession : IDisposable
                     : "The folder or selection changed since this review: Esc, then " +
                       (permanent ? "Shift+F8" : "F8") + " reviews it again.")
             : "Nothing can be deleted from this review.";
-        frame.Put(_height - 2, 0, bar, width: _width, tone: review is not null && review.IsPrepared ? FrameTone.Finished : FrameTone.Warning);
+        frame.Put(_height - 2, 0, bar, limit: _width, tone: review is not null && review.IsPrepared ? FrameTone.Finished : FrameTone.Warning);
         frame.Put(_height - 1, 0, permanent ? FitKeys(_width,
             [ $"Enter Delete permanently   F4 Hidden marks   Up/Down PgUp/PgDn Scroll   Esc Cancel",
               $"Enter Delete permanently  F4 Hidden marks  Up/Down PgUp/PgDn Scroll  Esc Cancel",
@@ -444,7 +444,7 @@ sealed partial class LocalTerminalSession : IDisposable
             : FitKeys(_width, [ $"Enter Move to {RecycleText.BareDestination}   F4 Hidden marks   Up/Down PgUp/PgDn Scroll   Esc Cancel",
                 $"Enter Move to {RecycleText.BareDestination}  F4 Hidden  Up/Down PgUp/PgDn Scroll  Esc Cancel",
                 $"Enter {RecycleText.BareDestination}  F4 Hidden  Up/Down PgUp/PgDn Scroll  Esc Cancel",
-                $"Enter {RecycleText.BareDestination}  F4 Hidden  Up/Down Scroll  Esc Cancel" ]), width: _width, tone: FrameTone.Accent);
+                $"Enter {RecycleText.BareDestination}  F4 Hidden  Up/Down Scroll  Esc Cancel" ]), limit: _width, tone: FrameTone.Accent);
     }
 
     /// <summary>

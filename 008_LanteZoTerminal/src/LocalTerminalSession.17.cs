@@ -5,7 +5,6 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using LanteZo.Archives;
-using LanteZo.Application;
 using LanteZo.Core;
 using LanteZo.Core.Analysis;
 using LanteZo.Core.Encodings;
@@ -18,7 +17,6 @@ using LanteZo.Core.Progress;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
-using Terminal.Gui;
 using Wcwidth;
 
 namespace LanteZo.Terminal;

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using LanteZo.Application;
 using LanteZo.Archives;
 using LanteZo.Core.Analysis;
 using LanteZo.Core.Comparison;

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using LanteZo.Application;
 using System.Buffers.Binary;
 using LanteZo.Archives;
 using LanteZo.Core.ArchiveMutation;

@@ -28,7 +28,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (viewer is null || !_viewerMinimal)
         {
             frame.Put(0, 0, "=^.^=  READ-ONLY VIEW" + (viewer is null ? "" : viewer.Hex ? "  [HEX]" : "  [TEXT]"),
-                bold: true, tone: FrameTone.Accent);
+                emphasis: true, tone: FrameTone.Accent);
         }
 
         if (viewer is null)
@@ -78,16 +78,16 @@ internal sealed partial class LocalTerminalSession : IDisposable
             var name = Path.GetFileName(viewer.Path.TrimEnd('/', '\\'));
             var target = TerminalText.NameEvidence(name is { Length: > 0 } ? name : viewer.Path);
             var status = notice.Length > 0 ? notice : target + "   " + position + "   -M full view";
-            frame.Put(_height - 1, 0, TerminalText.PadCell(TerminalText.Cell(status, _width), _width), reverse: true,
-                fill: _width, tone: viewerError ? FrameTone.Warning : FrameTone.Active);
+            frame.Put(_height - 1, 0, TerminalText.PadCell(TerminalText.Cell(status, _width), _width), emphasis: true,
+                limit: _width, tone: viewerError ? FrameTone.Warning : FrameTone.Active);
             return;
         }
-        frame.Put(1, 0, TerminalText.TailCell(TerminalText.BarePathEvidence(viewer.Path), _width), width: _width, role: TerminalRole.Path);
-        frame.Put(2, 0, position, width: _width, tone: FrameTone.Muted);
+        frame.Put(1, 0, TerminalText.TailCell(TerminalText.BarePathEvidence(viewer.Path), _width), limit: _width, role: TerminalRole.Path);
+        frame.Put(2, 0, position, limit: _width, tone: FrameTone.Muted);
         if (notice.Length > 0)
-            frame.Put(3, 0, notice, width: _width, tone: viewerError ? FrameTone.Warning : FrameTone.Highlight);
+            frame.Put(3, 0, notice, limit: _width, tone: viewerError ? FrameTone.Warning : FrameTone.Highlight);
         else if (_viewerCaution is { } caution)
-            frame.Put(3, 0, caution, width: _width, tone: FrameTone.Warning);
+            frame.Put(3, 0, caution, limit: _width, tone: FrameTone.Warning);
         else
             frame.PutRule(3, 0, _width - 1);
         var line4 = 4;
@@ -121,7 +121,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             ? "I Static facts" : "I Facts";
         // "C Tabs" is offered only in text mode.
         var parallel = viewer.Hex ? "" : "  C Tabs";
-        frame.Put(_height - 2, 0, keys, width: _width, tone: FrameTone.Accent);
+        frame.Put(_height - 2, 0, keys, limit: _width, tone: FrameTone.Accent);
         frame.Put(_height - 1, 0, FitKeys(_width,
                 encoding + parallel + "  " + facts + "  F8 Encoding  R Reload" + byteJump + "  Esc Back",
                 encoding + parallel + "  I Facts  F8 Encoding  R Reload" + byteJump + "  Esc Back",
@@ -130,21 +130,21 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 encoding + "  I Facts  F8 Encoding" + byteJump + "  Esc Back",
                 encoding + "  I Facts" + byteJump + "  Esc Back",
                 encoding + byteJump + "  Esc Back"),
-            width: _width, tone: FrameTone.Accent);
+            limit: _width, tone: FrameTone.Accent);
     }
 
     /// <summary>Draw one presented content line and its semantic spans.</summary>
     private void PutViewerLine(TerminalFrame frame, int row, TerminalContentViewer.ScreenLine line)
     {
-        frame.Put(row, 0, line.Text, width: _width, tone: line.Tone);
+        frame.Put(row, 0, line.Text, limit: _width, tone: line.Tone);
         // A null escape list draws no escape spans.
         foreach (var escape in line.Escapes ?? [])
-            frame.Put(row, escape.Start, TerminalText.SliceCells(line.Text, escape.Start, escape.Length), width: _width - escape.Start, tone: FrameTone.Escape);
+            frame.Put(row, escape.Offset, TerminalText.SliceCells(line.Text, escape.Offset, escape.Length), limit: _width - escape.Offset, tone: FrameTone.Escape);
         // A mark starting at or past the right edge is skipped, which keeps the computed width
         // positive.
-        if (line.Mark is { } mark && mark.Start < _width)
-            frame.Put(row, mark.Start, TerminalText.SliceCells(line.Text, mark.Start, mark.Length),
-                bold: true, width: _width - mark.Start, tone: FrameTone.Warning, role: TerminalRole.SearchHit);
+        if (line.Mark is { } mark && mark.Offset < _width)
+            frame.Put(row, mark.Offset, TerminalText.SliceCells(line.Text, mark.Offset, mark.Length),
+                emphasis: true, limit: _width - mark.Offset, tone: FrameTone.Warning, role: TerminalRole.SearchHit);
     }
 
     private void DrawPanel(TerminalFrame frame, int panel, int x, int width)
@@ -161,8 +161,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         };
         var active = panel == _active;
         frame.Put(0, x, TerminalText.PadCell(TerminalText.Cell(TabHeader(panel, width), width), width),
-            reverse: active, fill: width, tone: active ? FrameTone.Active : FrameTone.Surface);
-        frame.Put(1, x, TerminalText.TailCell(ShownPath(listing), width), width: width, role: TerminalRole.Path);
+            emphasis: active, limit: width, tone: active ? FrameTone.Active : FrameTone.Surface);
+        frame.Put(1, x, TerminalText.TailCell(ShownPath(listing), width), limit: width, role: TerminalRole.Path);
         var sortName = listing.Sort.Field switch
         {
             SortField.Name => "name",
@@ -209,12 +209,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
         var names = "   " + TerminalText.PadCell(TerminalText.Cell(heading, nameColumnWidth), nameColumnWidth)
             + ColumnsHeader(columns);
-        frame.Put(2, x, names, width: width, tone: FrameTone.Highlight);
+        frame.Put(2, x, names, limit: width, tone: FrameTone.Highlight);
         // The "Name" label is recoloured as a column header only when the heading kept it.
         if (heading.StartsWith("Name", StringComparison.Ordinal))
-            frame.Put(2, x + 3, "Name", width: width - 3, role: TerminalRole.ColumnHeader);
+            frame.Put(2, x + 3, "Name", limit: width - 3, role: TerminalRole.ColumnHeader);
         if (3 + nameColumnWidth < width)
-            frame.Put(2, x + 3 + nameColumnWidth, ColumnsHeader(columns), width: width - 3 - nameColumnWidth, role: TerminalRole.ColumnHeader);
+            frame.Put(2, x + 3 + nameColumnWidth, ColumnsHeader(columns), limit: width - 3 - nameColumnWidth, role: TerminalRole.ColumnHeader);
         var focused = listing.FocusedIndex;
         var visibleRows = EntryRows(listing);
         // Clamping keeps the last page full, and the two checks after it pull focus back into
@@ -265,7 +265,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // The styled name overlay is drawn only on plain rows, so it never hides the cursor,
             // marked or warning tone.
             if (!cursor && !marked && !warning && (style != TerminalRole.Body || emphasis > 0))
-                frame.Put(3 + index - top, x + 3 + glyphWidth, name, width: Math.Max(1, width - 3 - glyphWidth), role: style, emphasis: emphasis);
+                frame.Put(3 + index - top, x + 3 + glyphWidth, name, limit: Math.Max(1, width - 3 - glyphWidth), role: style, emphasis: emphasis);
             // An inactive panel still marks its focused row with a ">" in its own role.
             if (index == focused && !active)
                 frame.Put(3 + index - top, x, ">", role: TerminalRole.InactiveCursor);
@@ -273,7 +273,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // The error or notices start on the row right after the last drawn entry.
         if (listing.State == ListingState.Error)
             frame.Put(3 + last - top, x, "! Cannot list this folder: " + TerminalText.Evidence(ShortListingError(listing.Error)),
-                width: width, tone: FrameTone.Warning, role: TerminalRole.Error);
+                limit: width, tone: FrameTone.Warning, role: TerminalRole.Error);
         else if (listing.Issues.Count > 0)
         {
             var issueRows = NoticeRows(listing);
@@ -288,11 +288,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // "- " marks a finished search, "+ " an offered one, and "! " any other issue.
                 frame.Put(3 + last - top + issue, x, (finished ? "- " : offered ? "+ " : "! ")
                     + TerminalText.Cell(TerminalText.Evidence(rawIssue), Math.Max(4, width - 2 - TerminalText.Width(extra))) + extra,
-                    width: width, tone: finished ? FrameTone.Highlight : offered ? FrameTone.Active : FrameTone.Warning);
+                    limit: width, tone: finished ? FrameTone.Highlight : offered ? FrameTone.Active : FrameTone.Warning);
             }
         }
         else if (listing.State == ListingState.Loading && last == top)
-            frame.Put(3, x, "Loading...", width: width, tone: FrameTone.Highlight);
+            frame.Put(3, x, "Loading...", limit: width, tone: FrameTone.Highlight);
     }
 
     /// <summary>

@@ -296,19 +296,19 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 var counts = $"Committed roots {UiCount(selectedJob.CompletedRootCount)}  Skipped {UiCount(selectedJob.ItemsSkipped)}  " +
                              $"Failed {UiCount(selectedJob.ItemsFailed)}";
                 frame.Put(ch - 5, 0, counts + $"  Bytes {TerminalText.Bytes(selectedJob.BytesDone)}",
-                    width: _width);
+                    limit: _width);
             }
             // Only the first issue is shown.
             var history = selectedJob.ReadIssues(0, 1).FirstOrDefault();
             if (history is not null)
                 frame.Put(ch - 4, 0, TerminalText.Width(TerminalText.Evidence(history.Message)) > _width - 1
-                    ? FitNote(history.Message) : TerminalText.Evidence(history.Message), width: _width, tone: FrameTone.Warning);
+                    ? FitNote(history.Message) : TerminalText.Evidence(history.Message), limit: _width, tone: FrameTone.Warning);
             DrawOperationProgress(frame, selectedJob, ch);
             if (selectedJob.Decision is not null)
                 frame.Put(ch - 2, 0, "Decision pending. Enter opens the review.", tone: FrameTone.Warning);
         }
         if (_status.Length > 0)
-            frame.Put(1, 0, StatusShown, width: _width, tone: FrameTone.Target);
+            frame.Put(1, 0, StatusShown, limit: _width, tone: FrameTone.Target);
         for (var i = 0; i < keyRows.Length; i++) frame.Put(ch + i, 0, i < keyRows.Length - 1 ? HostText(keyRows[i]) : keyRows[i], tone: FrameTone.Accent);
     }
 
@@ -384,7 +384,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             wrapped = [.. wrapped.Take(rows - 1), tail + mark];
         }
         for (var i = 0; i < wrapped.Count; i++)
-            frame.Put(row + i, 0, wrapped[i], width: _width, tone: tone);
+            frame.Put(row + i, 0, wrapped[i], limit: _width, tone: tone);
     }
 
     /// <summary>While details show, Esc returns to the list instead of cancelling.</summary>

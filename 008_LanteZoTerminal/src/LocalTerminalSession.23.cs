@@ -1,4 +1,3 @@
-using LanteZo.Application;
 using LanteZo.Archives;
 using LanteZo.Core.Extensions;
 using LanteZo.Core.IO;

@@ -12,19 +12,6 @@ namespace LanteZo.Terminal;
 /// </summary>
 internal sealed partial class LocalTerminalSession : IDisposable
 {
-    int _width;
-    int _height;
-
-    internal IReadOnlyList<Job> Jobs { get; }
-
-    ListingModel Target { get; }
-
-    bool _applyToAll;
-    PendingDecision? _decision;
-    bool _decisionAsking;
-    string? _decisionProblem;
-    string? _decisionViNote;
-
     void DrawDecision(TerminalFrame frame)
     {
         PendingDecision? pending = _decision;
@@ -32,7 +19,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         {
             return;
         }
-        frame.Put(0, 0, pending.Job.ShortId + "  " + TerminalText.Evidence(pending.Request.Title), bold: true, tone: FrameTone.Warning);
+        frame.Put(0, 0, pending.Job.ShortId + "  " + TerminalText.Evidence(pending.Request.Title), emphasis: true, tone: FrameTone.Warning);
         List<(string, FrameTone)> rows = [.. DecisionMessageLines(pending.Request).Select(line => (line, FrameTone.Default))];
         if (pending.Request is ConflictRequest conflict)
         {
@@ -72,7 +59,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                         + " (restorable), or stays beside it as a hidden .lantezo-replaced-….bak where none can take it. Operations says where.", FrameTone.Muted));
                 }
             }
-            frame.Put(_height - 4, 0, "Default: Skip", bold: true, tone: FrameTone.Target);
+            frame.Put(_height - 4, 0, "Default: Skip", emphasis: true, tone: FrameTone.Target);
             List<(string ShortText, string LongKey)> keys = [("Enter Skip", "Enter Skip")];
             if (conflict.CanReplace && !conflict.TypeMismatch && !conflict.SameItem)
             {
@@ -106,7 +93,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
         else if (pending.Request is ErrorRequest error)
         {
-            frame.Put(_height - 4, 0, "Default: Skip", bold: true, tone: FrameTone.Target);
+            frame.Put(_height - 4, 0, "Default: Skip", emphasis: true, tone: FrameTone.Target);
             frame.Put(_height - 3, 0, "Enter Skip" + (error.CanRetry ? "   R Retry" : "") + "   C Cancel job");
             frame.Put(_height - 2, 0, "A Skip later " + TerminalText.Evidence(error.ErrorClass) + " errors in this job " + (_applyToAll ? "yes" : "no"));
         }
@@ -128,7 +115,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             string initialLabel = confirm.Actions.Contains(confirm.InitialAction)
                 ? choices.FirstOrDefault(choice => choice.Action == confirm.InitialAction).Key is { Length: > 2 } label ? label[^(label.Length - 2)..] : "Cancel job"
                 : "Cancel job";
-            frame.Put(_height - 4, 0, "Enter " + initialLabel, bold: true, tone: FrameTone.Target);
+            frame.Put(_height - 4, 0, "Enter " + initialLabel, emphasis: true, tone: FrameTone.Target);
             frame.Put(_height - 3, 0, TerminalText.Cell(string.Join("   ",
                 choices.Where(c => confirm.Actions.Contains(c.Action)).Select(c => c.Key)), _width));
             if (confirm.OffersApplyToAll)
@@ -145,7 +132,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // keys and footer.
         DrawDetails(frame, rows, 2, _height - 5);
         // A pending vi note replaces the footer hint and is shown as a warning.
-        frame.Put(_height - 1, 0, _decisionViNote ?? "PgUp/PgDn Details   Esc Back to Operations", width: _width, tone: _decisionViNote is null ? FrameTone.Default : FrameTone.Warning);
+        frame.Put(_height - 1, 0, _decisionViNote ?? "PgUp/PgDn Details   Esc Back to Operations", limit: _width, tone: _decisionViNote is null ? FrameTone.Default : FrameTone.Warning);
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var interrupted = _interrupted.ElementAtOrDefault(_interruptedIndex);
         frame.Put(0, 0, interrupted?.IsPermissions == true
             ? "=^.^=  INTERRUPTED JOBS / READ ONLY"
-            : "=^.^=  INTERRUPTED JOBS / RECOVERY", bold: true, tone: FrameTone.Accent);
+            : "=^.^=  INTERRUPTED JOBS / RECOVERY", emphasis: true, tone: FrameTone.Accent);
         // Default footer, used unless a branch below chooses a more specific one.
         var footer = "Unproven artifacts are retained for review.";
         // The empty-list cases are split by scan state. Pending and Failed are checked before the
@@ -47,12 +47,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     _width,
                     "Jobs that ended in the last day (a lost terminal or a signal cancels running jobs cleanly):",
                     "Ended in the last day (a hangup or signal cancels cleanly):"),
-                    tone: FrameTone.Muted, clear: _width);
+                    tone: FrameTone.Muted, limit: _width);
                 // Rows stop before _height - 3 so the footer and hint rows stay free. For example,
                 // height 12 lists at most rows 5 to 8.
                 for (var i = 0; i < _recentlyEnded.Count && 5 + i < _height - 3; i++)
                 {
-                    frame.Put(5 + i, 2, TerminalText.Evidence(_recentlyEnded[i]), clear: _width - 2);
+                    frame.Put(5 + i, 2, TerminalText.Evidence(_recentlyEnded[i]), limit: _width - 2);
                 }
             }
         }
@@ -458,7 +458,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             for (var i = 0; i < lines.Count; i++)
             {
                 frame.Put(_height - 1 - lines.Count + i, 0,
-                    TerminalText.PadCell(lines[i], _width), clear: _width, tone: FrameTone.Warning);
+                    TerminalText.PadCell(lines[i], _width), limit: _width, tone: FrameTone.Warning);
             }
         }
         else
@@ -468,7 +468,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 _interruptedMessage.Length == 0
                     ? footer
                     : TerminalText.Evidence(_interruptedMessage),
-                clear: _width, tone: FrameTone.Warning);
+                limit: _width, tone: FrameTone.Warning);
         }
         // With an empty list, selected is null and the hint falls through to the artifact key set.
         var selected = _interrupted.ElementAtOrDefault(_interruptedIndex);

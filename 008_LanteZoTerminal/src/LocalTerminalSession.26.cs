@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using LanteZo.Application;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
@@ -178,7 +177,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
         if (_cleanupProblem is { } problem)
         {
-            frame.Put(_height - 2, 0, TerminalText.Evidence(problem), width: _width,
+            frame.Put(_height - 2, 0, TerminalText.Evidence(problem), limit: _width,
                 tone: FrameTone.Warning);
         }
         frame.Put(_height - 1, 0, _cleanupBusy

@@ -31,7 +31,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 ? "=^.^=  COPY / WORKING SET  " + Many(selected, "file") +
                     " from " + TerminalText.Evidence(review.ArchiveName)
             : "=^.^=  EXTRACT  " + Many(selected, "member") +
-                " of " + TerminalText.Evidence(review.ArchiveName), bold: true,
+                " of " + TerminalText.Evidence(review.ArchiveName), emphasis: true,
             tone: FrameTone.Accent);
         frame.Put(2, 0, "From  " +
             (review.Recovery && review.Origin.Location is
@@ -72,7 +72,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             : review.Recovery ? RecoveryRootCaution(review.Members)
             : null;
         if (caution is not null)
-            frame.Put(5, 0, caution, tone: FrameTone.Warning, width: _width);
+            frame.Put(5, 0, caution, tone: FrameTone.Warning, limit: _width);
         string message = review.Problem is not null
             ? TerminalText.Evidence(review.Problem)
             : review.Reviewed is null || !review.SourcesReady
@@ -203,7 +203,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             for (int i = 0; i < rows && i + review.DetailOffset < evidence.Count; i++)
             {
                 var line = evidence[i + review.DetailOffset];
-                frame.Put(sourceRow + i, 2, line.Text, width: _width - 2,
+                frame.Put(sourceRow + i, 2, line.Text, limit: _width - 2,
                     tone: line.Tone);
             }
             string detailSummary = $"Root {UiCount(review.InspectIndex + 1)}/" +
@@ -271,10 +271,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 "Existing names: ASK, each decided in Operations.")
             : FitKeys(_width, "Existing names: SKIP. Existing items stay as they are.", "Existing names: SKIP; they stay.");
         frame.Put(statusRow, 0, semantics, tone: FrameTone.Mark);
-        frame.Put(statusRow + 1, 0, status, tone: FrameTone.Muted, width: _width);
+        frame.Put(statusRow + 1, 0, status, tone: FrameTone.Muted, limit: _width);
         for (int i = 0; i < messageRows; i++)
             frame.Put(statusRow + 2 + i, 0, messageLines[i], tone: review.Problem is not null
-                ? FrameTone.Error : FrameTone.Warning, width: _width);
+                ? FrameTone.Error : FrameTone.Warning, limit: _width);
         string choose = review.Recovery ? "Recover"
             : review.Device || review.MixedLocal ? "Copy" : "Extract";
         string escape = review.Details ? "F3/Esc List" : "F3 Details  Esc Cancel";

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text;
-using LanteZo.Application;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Compare;
@@ -61,7 +60,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (!CanHandOff(out refusal)) { _status = refusal; return; }
         EntryData cursor = default;
         Location location;
-        if (!Active.TryGetFocused(ref cursor) || cursor.Kind != EntryKind.File || cursor.Has(EntryFlags.Archive) || (location = Active.Location) is not { IsFileSystem: true }) { _status = "Focus an ordinary file to edit it."; return; }
+        if (!Active.TryGetFocused(out cursor) || cursor.Kind != EntryKind.File || cursor.Has(EntryFlags.Archive) || (location = Active.Location) is not { IsFileSystem: true }) { _status = "Focus an ordinary file to edit it."; return; }
         var path = Path.Join(location.Path, cursor.Name);
         // This check runs again before editing: null means the focused path is still an ordinary
         // file, and any other text becomes the refusal.
@@ -253,13 +252,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
         {
             // A note gets at most two wrapped lines, rows 6 and 7, each at least 20 cells wide.
             foreach (var (line, i) in TerminalText.WordWrap(text, Math.Max(20, _width - 1)).Take(2).Select((l, i) => (l, i)))
-                frame.Put(6 + i, 0, line, width: _width, tone: tone);
+                frame.Put(6 + i, 0, line, limit: _width, tone: tone);
         }
 
         var screen = _fileDiff;
         if (screen is null) return;
         var text = screen.Hex ? "HEX" : "TEXT";
-        frame.Put(0, 0, "=^.^=  FILE DIFF / " + text, bold: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  FILE DIFF / " + text, emphasis: true, tone: FrameTone.Accent);
         if (screen.Paths)
         {
             var evidence = TerminalText.Wrap("LEFT  " + TerminalText.PathEvidence(screen.LeftPath) + "\nRIGHT " + TerminalText.PathEvidence(screen.RightPath), Math.Max(20, _width - 1)).ToArray();
@@ -325,7 +324,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                             FitKeys(_width, "Up/Down/n/N Hunk  PgUp/PgDn Lines  Left/Right Pan", "Up/Down Hunk  PgUp/PgDn Lines  Left/Right Pan", "Up/Down Hunk  PgUp/PgDn  Left/Right"),
                             FitKeys(_width, "Tab Mode  C Tabs  P Paths  Esc Back", "Tab Mode  P Paths  Esc Back", "Tab Mode  P Paths  Esc")
                         };
-            if (screen.Notice is { } notice) frame.Put(1, 0, notice, width: _width, tone: FrameTone.Warning);
+            if (screen.Notice is { } notice) frame.Put(1, 0, notice, limit: _width, tone: FrameTone.Warning);
             var note = data.Binary.Equal ? "Byte-identical"
                 : !data.Binary.RangesTruncated ? "Bytes differ; " + Many(data.Binary.Ranges.Count, "hex run")
                 : FitKeys(_width, "Bytes differ; " + Many(data.Binary.Ranges.Count, "hex run") + " (more runs beyond the 10,000 shown)", "Bytes differ; more than " + UiCount(data.Binary.Ranges.Count) + " hex runs");
@@ -492,7 +491,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             var (hexColumn, asciiColumn) = HexColumns(digits, perRow, i);
             // The printable range 32–126 matches HexSampleLine, so the paint covers the same
             // character.
-            void mark(int y, byte value) { frame.Put(y, hexColumn, value.ToString("X2"), bold: true, tone: FrameTone.Warning); frame.Put(y, asciiColumn, value is >= 32 and <= 126 ? ((char)value).ToString() : ".", bold: true, tone: FrameTone.Warning); }
+            void mark(int y, byte value) { frame.Put(y, hexColumn, value.ToString("X2"), emphasis: true, tone: FrameTone.Warning); frame.Put(y, asciiColumn, value is >= 32 and <= 126 ? ((char)value).ToString() : ".", emphasis: true, tone: FrameTone.Warning); }
             if (hasLeft) mark(row, sample.Left[index]);
             if (hasRight) mark(row + 1, sample.Right[index]);
         }

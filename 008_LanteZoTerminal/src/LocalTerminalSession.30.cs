@@ -1,8 +1,6 @@
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Threading.Channels;
-using LanteZo.Application;
-using LanteZo.Application.ClientSettings;
 using LanteZo.Archives;
 using LanteZo.Core;
 using LanteZo.Core.Commands;
@@ -19,13 +17,7 @@ using LanteZo.Core.Recovery;
 using LanteZo.Recovery;
 using LanteZo.Platform.Windows;
 using LanteZo.Remote;
-using LanteZo.Terminal.ArchiveWorkflows;
-using LanteZo.Terminal.Views;
-using LanteZo.Terminal.Viewers;
-using LanteZo.Terminal.Viewers.Recovery;
-using LanteZo.Terminal.Workflows;
 using LanteZo.Transfers;
-using Terminal.Gui;
 
 namespace LanteZo.Terminal;
 
@@ -336,7 +328,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         _ => "PANELS",
     };
 
-    private void FindInHelp(bool forward, bool inclusive)
+    private void FindInHelp(bool forward, bool inclusive = false)
     {
         var pattern = _helpPattern;
         if (pattern is not { Length: > 0 })

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
 using LanteZo.Archives;
-using LanteZo.Application;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
@@ -14,7 +13,6 @@ using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using LanteZo.Remote;
-using Terminal.Gui;
 
 namespace LanteZo.Terminal;
 
@@ -287,16 +285,16 @@ internal sealed partial class LocalTerminalSession : IDisposable
     private void DrawHotlist(TerminalFrame frame)
     {
         var folders = Bookmarks.Folders;
-        frame.Put(0, 0, "=^.^=  HOTLIST  " + Many(folders.Count, "folder"), bold: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  HOTLIST  " + Many(folders.Count, "folder"), emphasis: true, tone: FrameTone.Accent);
         frame.Put(1, 0, FitKeys(_width,
                 "Bookmarked local folders. Enter or 1-9 goes there in the ACTIVE panel.",
                 "Enter or 1-9 goes there in the ACTIVE panel."),
-            tone: FrameTone.Muted, width: _width);
+            tone: FrameTone.Muted, limit: _width);
         frame.PutRule(2, 0, Math.Max(1, _width - 1));
         var rows = Math.Max(1, _height - 6);
         // Clamped at draw time too, since the bookmark count can change between keys.
         _hotlistIndex = Math.Clamp(_hotlistIndex, 0, Math.Max(0, folders.Count - 1));
-        if (folders.Count == 0) frame.Put(3, 0, "No bookmarks yet. A adds the ACTIVE panel's folder.", width: _width, tone: FrameTone.Muted);
+        if (folders.Count == 0) frame.Put(3, 0, "No bookmarks yet. A adds the ACTIVE panel's folder.", limit: _width, tone: FrameTone.Muted);
         // Centres the selection and stops at the end so the last page fills. With 10 rows and 40
         // folders, index 25 starts at 20, and index 38 starts at 30, not 33.
         var first = Math.Clamp(_hotlistIndex - rows / 2, 0, Math.Max(0, folders.Count - rows));
@@ -310,11 +308,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
             var prefix = (selected ? "> " : "  ") + number + "  ";
             var text = prefix + TerminalText.TailCell(TerminalText.BarePathEvidence(folders[index]), Math.Max(4, _width - prefix.Length));
             if (selected) frame.Focus = (0, 3 + row);
-            frame.Put(3 + row, 0, selected ? TerminalText.PadCell(text, _width) : text, bold: selected, width: _width, role: selected ? null : TerminalRole.Path);
+            frame.Put(3 + row, 0, selected ? TerminalText.PadCell(text, _width) : text, emphasis: selected, limit: _width, role: selected ? null : TerminalRole.Path);
         }
-        if (_hotlistMessage is not null) frame.Put(_height - 2, 0, _hotlistMessage, width: _width, tone: FrameTone.Muted);
+        if (_hotlistMessage is not null) frame.Put(_height - 2, 0, _hotlistMessage, limit: _width, tone: FrameTone.Muted);
         else if (_hotlistChecking is { } checking)
-            frame.Put(_height - 2, 0, $"Checking {TerminalText.PathEvidence(checking)}…", width: _width, tone: FrameTone.Muted);
+            frame.Put(_height - 2, 0, $"Checking {TerminalText.PathEvidence(checking)}…", limit: _width, tone: FrameTone.Muted);
         frame.Put(_height - 1, 0, FitKeys(_width,
             "Enter Go  1-9 Go  A Add this folder  D Remove  Esc Back",
             "Enter Go  A Add  D Remove  Esc Back"), tone: FrameTone.Accent);
@@ -383,16 +381,16 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// </summary>
     private void DrawKeyCapture(TerminalFrame frame)
     {
-        frame.Put(0, 0, "=^.^=  KEY CAPTURE", bold: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  KEY CAPTURE", emphasis: true, tone: FrameTone.Accent);
         frame.Put(1, 0, FitKeys(_width,
                 "Press keys to see what arrives. Nothing runs here. Esc twice returns.",
                 "Press keys to see what arrives; nothing runs here."),
-            tone: FrameTone.Muted, width: _width);
+            tone: FrameTone.Muted, limit: _width);
         var keyProblem = _keyProblem ?? (_keyOverridesLoaded
             ? "Key overrides loaded from terminal-keys.json." + (_viKeys ? " Vi keys are on." : "")
             : FitKeys(_width, "Default keys (terminal-keys.json in the settings folder overrides them).",
                 "Default keys; terminal-keys.json in settings overrides them."));
-        frame.Put(2, 0, keyProblem, width: _width, tone: _keyProblem is null ? FrameTone.Muted : FrameTone.Warning);
+        frame.Put(2, 0, keyProblem, limit: _width, tone: _keyProblem is null ? FrameTone.Muted : FrameTone.Warning);
         frame.PutRule(3, 0, Math.Max(1, _width - 1));
         var claims = "Host: " + Host.Name + (Host.Takes.Count == 0 ? "."
             : ". It keeps " + string.Join(", ", Host.Takes.Order(StringComparer.Ordinal)) + ".");
@@ -413,13 +411,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // the first conflict.
         for (var row = 0; row < _capturedKeys.Count && 4 + row < bottomFirst - 1; row++)
             frame.Put(4 + row, 0, TerminalText.Evidence(_capturedKeys[row]),
-                tone: row == 0 ? FrameTone.Default : FrameTone.Faint, width: _width);
+                tone: row == 0 ? FrameTone.Default : FrameTone.Faint, limit: _width);
         if (KeyConflicts is { Count: > 0 } conflicts)
             frame.Put(bottomFirst - 1, 0, TerminalText.Evidence(conflicts[0]) + (conflicts.Count > 1 ? " (+" + UiCount(conflicts.Count - 1) + " more)" : ""),
-                width: _width, tone: FrameTone.Warning);
+                limit: _width, tone: FrameTone.Warning);
         for (var row = 0; row < bottom.Length; row++)
-            frame.Put(bottomFirst + row, 0, bottom[row], width: _width, tone: FrameTone.Muted);
-        frame.Put(_height - 1, 0, "Any key Inspect   Esc Esc Back to the key atlas", width: _width, tone: FrameTone.Accent);
+            frame.Put(bottomFirst + row, 0, bottom[row], limit: _width, tone: FrameTone.Muted);
+        frame.Put(_height - 1, 0, "Any key Inspect   Esc Esc Back to the key atlas", limit: _width, tone: FrameTone.Accent);
     }
 
     /// <summary>

@@ -31,8 +31,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // Both path rows share this width because "ITEMS IN " and "LINKS IN " are the same length.
         // At 80 columns that leaves 80 - 1 - 9 = 70 cells, and never less than 1.
         const string from = "ITEMS IN "; int width = Math.Max(1, _width - 1 - from.Length);
-        frame.Put(1, 0, from + TerminalText.ReviewCell(TerminalText.PathEvidence(review.Source.Path), width), clear: false, endX: _width, tone: FrameTone.Default);
-        frame.Put(2, 0, "LINKS IN " + TerminalText.ReviewCell(TerminalText.PathEvidence(review.Destination.Path), width), clear: false, endX: _width, tone: FrameTone.Target);
+        frame.Put(1, 0, from + TerminalText.ReviewCell(TerminalText.PathEvidence(review.Source.Path), width), limit: _width, tone: FrameTone.Default);
+        frame.Put(2, 0, "LINKS IN " + TerminalText.ReviewCell(TerminalText.PathEvidence(review.Destination.Path), width), limit: _width, tone: FrameTone.Target);
         var relative = review.Kind == LinkKind.Symbolic ? review.Relative ? "; targets stored relative to the link (F3: absolute)" : "; targets stored absolute (F3: relative)" : "";
         frame.Put(3, 0, "KIND  " + kind + " (F2 changes it)" + relative, clear: false, endX: _width, tone: FrameTone.Accent);
         int rows = 5;
@@ -42,7 +42,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // The list stops at _height - 4 so it never overwrites the message at _height - 3 or the
         // key line at _height - 1.
         int last = _height - 4;
-        if (review.Rows is not { } seen) { if (review.Computing) frame.Put(rows, 0, "Planning the links" + TerminalGlyphs.Ellipsis, clear: false, endX: _width, tone: FrameTone.Muted); }
+        if (review.Rows is not { } seen) { if (review.Computing) frame.Put(rows, 0, "Planning the links" + TerminalGlyphs.Ellipsis, limit: _width, tone: FrameTone.Muted); }
         else review.PageRows = PutRootList(frame, rows, last, seen.Count, ref review.Offset, index => {
             var row = seen[index];
             var text = TerminalText.NameEvidence(Path.GetFileName(row.LinkPath), conflict: false, group: false) + " " + TerminalText.Arrow + " " + TerminalText.PathEvidence(row.TargetText);
@@ -55,7 +55,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (message.Length > 0) PutMessage(frame, _height - 3, 2, message, blocked > 0 || review.Problem != null ? FrameTone.Warning : FrameTone.Completed);
         frame.Put(_height - 1, 0, FitKeys(_width, [
             "Enter Create  F2 Kind  F3 Relative  PgUp/PgDn List  Esc Cancel", "Enter Create  F2 Kind  F3 Relative  Esc Cancel",
-            "Enter Create  F2 Kind  Esc Cancel"]), clear: false, tone: FrameTone.Accent);
+            "Enter Create  F2 Kind  Esc Cancel"]), tone: FrameTone.Accent);
     }
     private void OpenLinuxAcl()
     {

@@ -1,6 +1,4 @@
 using System.Collections.Immutable;
-using Terminal.Gui;
-using LanteZo.Application.FileOperations;
 using LanteZo.Core;
 using LanteZo.Core.Browse;
 using LanteZo.Core.Cache;
@@ -25,7 +23,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     // rights; directories also list their default entries for future children.
     private void DrawLinuxAclInspect(TerminalFrame frame)
     {
-        frame.Put(0, 0, "=^.^=  POSIX ACLs / LINUX", accent: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  POSIX ACLs / LINUX", emphasis: true, tone: FrameTone.Accent);
         // The path keeps its tail, and the width never drops below 10 cells even on narrow
         // terminals.
         frame.Put(1, 0, "ORIGINAL  " + TerminalText.TailCell(TerminalText.PathEvidence(_propertiesPath ?? ""), Math.Max(10, _width - ModeCells)), tone: FrameTone.Target);
@@ -151,7 +149,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
     private void DrawLinuxAclGrantForm(TerminalFrame frame)
     {
-        frame.Put(0, 0, "=^.^=  EXT4 / " + (_linuxAclRemoveNamed ? "REMOVE ACCESS RULE" : _linuxAclDefault ? "ADD DEFAULT RULE" : "ADD ACCESS RULE"), accent: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  EXT4 / " + (_linuxAclRemoveNamed ? "REMOVE ACCESS RULE" : _linuxAclDefault ? "ADD DEFAULT RULE" : "ADD ACCESS RULE"), emphasis: true, tone: FrameTone.Accent);
         frame.Put(1, 0, "ORIGINAL  " + TerminalText.TailCell(TerminalText.PathEvidence(_propertiesPath ?? ""), Math.Max(10, _width - ModeCells)), tone: FrameTone.Target);
         frame.PutRule(2, 0, Math.Max(1, _width - 1));
         if (_linuxAcl != null)
@@ -219,7 +217,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             : review?.IsNamedRemoval == true ? "=^.^=  REVIEW REMOVE ACCESS RULE"
             : review?.IsDefaultRule == true
                 ? "=^.^=  REVIEW EXT4 DEFAULT RULE"
-                : "=^.^=  REVIEW EXT4 ACCESS RULE", accent: true, tone: FrameTone.Accent);
+                : "=^.^=  REVIEW EXT4 ACCESS RULE", emphasis: true, tone: FrameTone.Accent);
         frame.Put(1, 0, "ORIGINAL  " + TerminalText.TailCell(TerminalText.PathEvidence(_propertiesPath ?? ""), Math.Max(10, _width - ModeCells)), tone: FrameTone.Target);
         frame.PutRule(2, 0, Math.Max(1, _width - 1));
         var rows = new List<(string Text, FrameTone Tone)>

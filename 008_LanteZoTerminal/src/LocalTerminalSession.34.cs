@@ -322,7 +322,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // With nothing marked, only the focused folder is counted. A symbolic link is skipped even
         // when it points at a folder.
         if (listing.MarkedCount == 0
-            && listing.TryGetFocused(ref focused)
+            && listing.TryGetFocused(out focused)
             && focused.Kind == EntryKind.Directory && !focused.Has(EntryFlags.SymbolicLink))
         {
             wanted.Add(listing.FocusedStoreIndex);
@@ -589,7 +589,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
 
         int note = top + showCount;
-        frame.Put(note, 0, TerminalText.Cell(TerminalThemes.PickerDescription(ids[_themeIndex], TerminalLookHost.ThemeFile), _width), width: _width, tone: FrameTone.Accent);
+        frame.Put(note, 0, TerminalText.Cell(TerminalThemes.PickerDescription(ids[_themeIndex], TerminalLookHost.ThemeFile), _width), limit: _width, tone: FrameTone.Accent);
         int table = note + 2;
         // The six sample rows appear only if they end above the message and key lines.
         if (table + 6 <= _height - 2)
@@ -609,7 +609,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
         if (_themeMessage is not null)
         {
-            frame.Put(_height - 2, 0, _themeMessage, width: _width, tone: FrameTone.Warning);
+            frame.Put(_height - 2, 0, _themeMessage, limit: _width, tone: FrameTone.Warning);
         }
 
         frame.Put(_height - 1, 0, FitKeys(_width, "Up/Down Preview  Enter Keep and save  Esc Cancel", "Up/Down Preview  Enter Save  Esc"), tone: FrameTone.Dim);

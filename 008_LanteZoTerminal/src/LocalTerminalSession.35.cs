@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Text;
-using LanteZo.Application;
 using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;

@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
-using LanteZo.Application.Ui;
 using LanteZo.Archives;
 using LanteZo.Archives.Mutations;
 using LanteZo.Core.Archives;

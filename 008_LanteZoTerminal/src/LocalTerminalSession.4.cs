@@ -1,4 +1,3 @@
-using LanteZo.Application;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Conflicts;
@@ -10,7 +9,6 @@ using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
 using LanteZo.Archives;
-using LanteZo.Platform;
 using LanteZo.Recovery;
 using System;
 using System.Collections.Concurrent;
@@ -466,13 +464,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
 				"Rename one member or tree; an occupied name is refused.")
 			: FitKeys(_width,
 				"Create one stored folder entry. Use / for nested folders; existing files and folders stay.",
-				"Create one folder entry (a/b nests); existing items stay."), width: _width, tone: FrameTone.Muted);
+				"Create one folder entry (a/b nests); existing items stay."), limit: _width, tone: FrameTone.Muted);
 		if (screen.Stage == ArchiveFolderStage.Password)
 		{
 			frame.Put(7, 0, screen.PasswordRetry
 				? FitKeys(_width, "Wrong password or archive changed. Try again or Esc to leave it unchanged.", "Wrong password or archive changed. Try again or Esc.")
 				: FitKeys(_width, "Existing archive password; held only for this reviewed command.", "Archive password; held only for this reviewed command."),
-				width: _width, tone: screen.PasswordRetry ? FrameTone.Warning : FrameTone.Muted);
+				limit: _width, tone: screen.PasswordRetry ? FrameTone.Warning : FrameTone.Muted);
 			// The prompt is padded to the full width so the row is cleared before the bullets are
 			// drawn over it.
 			frame.Put(9, 0, TerminalText.PadCell("Password > ", _width), emphasis: true, tone: FrameTone.Target);
@@ -502,7 +500,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 			_ => FitKeys(_width,
 				"This archive command was refused; the archive remains available for reading and extraction.",
 				"This command was refused; the archive stays readable."),
-		}, width: _width, tone: screen.Stage == ArchiveFolderStage.Failed ? FrameTone.Warning : FrameTone.Muted);
+		}, limit: _width, tone: screen.Stage == ArchiveFolderStage.Failed ? FrameTone.Warning : FrameTone.Muted);
 		if (!string.IsNullOrEmpty(screen.Problem))
 			PutMessage(frame, _height - 6, 4, TerminalText.Evidence(screen.Problem), screen.Stage == ArchiveFolderStage.Failed ? FrameTone.Warning : FrameTone.Muted);
 		frame.Put(_height - 1, 0, screen.Stage switch

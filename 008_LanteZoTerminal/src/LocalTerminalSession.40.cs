@@ -6,7 +6,6 @@ using System.Text.Json;
 using LanteZo.Archives;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Application;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using LanteZo.Recovery.Unix;

@@ -1,10 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using LanteZo.Application;
-using LanteZo.Application.Clipboard;
-using LanteZo.Application.Extract;
-using LanteZo.Application.Mounting;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Clipboard;
@@ -15,7 +11,6 @@ using LanteZo.Core.Resources;
 using LanteZo.Core.Shell;
 using LanteZo.Core.Theming;
 using LanteZo.Core.Viewer;
-using LanteZo.Platform;
 using LanteZo.Recovery;
 
 namespace LanteZo.Terminal;
@@ -26,7 +21,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     {
         var view = _deviceScanView;
         if (view is null) return;
-        frame.Put(0, 0, "=^.^=  SCAN A LIVE DISK / HELD EXCLUSIVELY", strong: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  SCAN A LIVE DISK / HELD EXCLUSIVELY", emphasis: true, tone: FrameTone.Accent);
         var lines = new List<(string Text, FrameTone Tone)>();
         // The wrap width is at least one column, even on a terminal narrower than two columns.
         void add(string text, FrameTone tone) => TerminalText.Wrap(text, Math.Max(1, _width - 2))
@@ -57,7 +52,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // The last row is kept for keys; lines that do not fit above it are not drawn, because
         // this page does not scroll.
         for (var i = 0; i < lines.Count && 2 + i < _height - 1; i++)
-            frame.Put(2 + i, 0, lines[i].Text, tone: lines[i].Tone, width: _width);
+            frame.Put(2 + i, 0, lines[i].Text, tone: lines[i].Tone, limit: _width);
         // The footer shows Opening before Checking, and Checking before Authorize.
         frame.Put(_height - 1, 0, view.Opening ? "Opening the scan..." :
                                      view.Checking ? "Checking..." :
@@ -105,7 +100,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // Only on Linux: an unpartitioned entry of type 'b' in a file-system folder starts a
         // live-disk scan.
         if (OperatingSystem.IsLinux() && Active.Location is { IsFileSystem: true } disks &&
-            Active.TryGetFocused(ref disk) && disk.Kind == EntryKind.File &&
+            Active.TryGetFocused(out disk) && disk.Kind == EntryKind.File &&
             !disk.Has(EntryFlags.Partition) &&
             FactsFor(Active, disk)?.Type is 'b')
         {
@@ -115,7 +110,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // Anything else must be a plain file with a raw image's extension.
         EntryData entry = default;
         if (Active.Location is not { IsFileSystem: true } location ||
-            !Active.TryGetFocused(ref entry) || entry.Kind != EntryKind.File ||
+            !Active.TryGetFocused(out entry) || entry.Kind != EntryKind.File ||
             entry.Has(EntryFlags.Partition | EntryFlags.Virtual | EntryFlags.Unavailable) ||
             !ImageExtensions.Contains(Path.GetExtension(entry.Name)))
         {
@@ -176,7 +171,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     void OpenRecoveryViewer(bool hex)
     {
         EntryData focused = default;
-        if (Active.Location is { Scheme: "recovery" } && Active.TryGetFocused(ref focused) &&
+        if (Active.Location is { Scheme: "recovery" } && Active.TryGetFocused(out focused) &&
             focused.Kind == EntryKind.Folder)
         {
             OpenRecoveryEvidence(focused);
@@ -184,7 +179,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
         EntryData file = default;
         var location = Active.Location;
-        if (location is not { Scheme: "recovery" } || !Active.TryGetFocused(ref file) ||
+        if (location is not { Scheme: "recovery" } || !Active.TryGetFocused(out file) ||
             file.Kind != EntryKind.File || file.Has(EntryFlags.Unavailable))
         {
             _status = FitKeys(_width,
@@ -354,7 +349,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 "=^.^=  VOLUME EVIDENCE / READ-ONLY IMAGE" :
                 tag is null || !tag.Live || tag.DeletedFolder ? "=^.^=  DELETED-ITEM EVIDENCE / READ-ONLY IMAGE" :
                 _recoveryEvidence.Entry.IsContainer ? "=^.^=  FOLDER EVIDENCE / READ-ONLY IMAGE" :
-                "=^.^=  FILE EVIDENCE / READ-ONLY IMAGE", strong: true, tone: FrameTone.Accent);
+                "=^.^=  FILE EVIDENCE / READ-ONLY IMAGE", emphasis: true, tone: FrameTone.Accent);
         var state = TerminalText.Evidence(RecoveryStateName(evidence));
         // The state is red when the tag warns or the content is unavailable, and amber for a Low
         // state.
@@ -364,10 +359,26 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _recoveryEvidence.Entry.Tag is RecoveryVolumeTag ?
                 TerminalText.Evidence(_recoveryEvidence.Entry.Name) :
                 TerminalText.NameEvidence(_recoveryEvidence.Entry.Name),
-            width: Math.Max(1, _width - TerminalText.Width(state) - 2), tone: FrameTone.Default);
+            limit: Math.Max(1, _width - TerminalText.Width(state) - 2), tone: FrameTone.Default);
 
         var lines = new List<(string Text, FrameTone Tone)>();
         var headings = new HashSet<int>();
+        // The heading that a page starting at scroll runs on under, once it has scrolled above the
+        // top row; -1 when there is none.
+        int RecoverySectionAt(int scroll, HashSet<int> marks)
+        {
+            for (var i = Math.Min(scroll, lines.Count - 1); scroll > 0 && i >= 0 && lines[i].Text.Length > 0; i--)
+                if (marks.Contains(i)) return i < scroll ? i : -1;
+            return -1;
+        }
+        // The lines a page starting at scroll shows: one fewer under a repeated heading, and never
+        // a heading left as the last row.
+        int LinesOf(int scroll, int visible)
+        {
+            var rows = Math.Min(RecoverySectionAt(scroll, headings) >= 0 ? visible - 1 : visible, lines.Count - scroll);
+            if (rows > 1 && scroll + rows < lines.Count && headings.Contains(scroll + rows - 1)) rows--;
+            return Math.Max(1, rows);
+        }
         void add(string text, FrameTone tone = FrameTone.Default)
         {
             var wrapped = TerminalText.Wrap(text, Math.Max(1, _width - 2));
@@ -449,9 +460,9 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var page = Math.Min(LinesOf(_recoveryEvidence.Scroll, visible), lines.Count - _recoveryEvidence.Scroll);
         _recoveryEvidence.Page = page;
         var row = 3;
-        if (continued >= 0) frame.Put(row++, 0, lines[continued].Text + ", continued", tone: FrameTone.Muted, width: _width);
+        if (continued >= 0) frame.Put(row++, 0, lines[continued].Text + ", continued", tone: FrameTone.Muted, limit: _width);
         for (var i = _recoveryEvidence.Scroll; i < _recoveryEvidence.Scroll + page; i++)
-            frame.Put(row++, 0, lines[i].Text, tone: lines[i].Tone, width: _width);
+            frame.Put(row++, 0, lines[i].Text, tone: lines[i].Tone, limit: _width);
         var shown = $"{UiCount(_recoveryEvidence.Scroll + 1)}-{UiCount(_recoveryEvidence.Scroll + page)}/{UiCount(lines.Count)}";
         frame.Put(_height - 2, 0, status.Length == 0 ? "Evidence lines " + shown :
             joined ? status + "  Lines " + shown : status, tone: FrameTone.Muted);
@@ -462,7 +473,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             "Up/Down PgUp/PgDn Scroll  Home/End Jump",
             "Up/Down PgUp/PgDn Home/End",
             "Up/Down PgUp/PgDn");
-        frame.Put(_height - 1, 0, keys + act + "  Esc Back", width: _width, tone: FrameTone.Accent);
+        frame.Put(_height - 1, 0, keys + act + "  Esc Back", limit: _width, tone: FrameTone.Accent);
     }
 
     // Whether this recovery location still offers a deeper search: a volume's free space or a
@@ -621,7 +632,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
              kind == RecoverySearchKind.DiskGaps ? "On a large disk it can take minutes or hours. " : "It can take minutes. ") +
             "Esc in the panel stops the search, and what the scan found before stays listed.", FrameTone.Muted);
         for (var i = 0; i < lines.Count && 2 + i < _height - 1; i++)
-            frame.Put(2 + i, 0, lines[i].Text, tone: lines[i].Tone, width: _width);
+            frame.Put(2 + i, 0, lines[i].Text, tone: lines[i].Tone, limit: _width);
         frame.Put(_height - 1, 0, view.Kinds.Count > 1 ? "Up/Down Choose  Enter Search  Esc Cancel" : "Enter Search  Esc Cancel", tone: FrameTone.Accent);
     }
 

@@ -3,7 +3,6 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Linq;
-using LanteZo.Application;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Inspection;
@@ -18,7 +17,6 @@ using LanteZo.Core.Settings;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using LanteZo.Remote;
-using Terminal.Gui;
 
 namespace LanteZo.Terminal;
 

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Win32.SafeHandles;
-using LanteZo.Application;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.History;
@@ -34,10 +33,10 @@ internal sealed partial class LocalTerminalSession:IDisposable{
   if(_registryEditPrevious is not{} previous){frame.Put(6,0,_registryEditBusy?"Capturing the native type and exact current bytes…":"No complete value snapshot is available.",tone:FrameTone.Muted);}
   else{frame.Put(5,0,"TYPE  "+LanteZo.Platform.Windows.RegistryValueCodec.TypeName(previous.Type)+(_registryEditRaw?"  ·  raw hex bytes":"  ·  typed data"));
    frame.Put(6,0,_registryEditRaw?"Hex byte pairs; spaces allowed. Native type stays the same.":FitKeys(_width,"One line of text or an unsigned number. Native type stays the same.","One line of text or an unsigned number; same native type."),tone:FrameTone.Muted);
-   PutField(frame,8,_registryEditRaw?"Hex bytes > ":"New data > ");frame.Put(10,0,"CURRENT  "+UiCount((long)previous.Data.Length)+" bytes  ·  SHA-256 "+_registryEditOldDigest!,width:_width,tone:FrameTone.Muted);}
+   PutField(frame,8,_registryEditRaw?"Hex bytes > ":"New data > ");frame.Put(10,0,"CURRENT  "+UiCount((long)previous.Data.Length)+" bytes  ·  SHA-256 "+_registryEditOldDigest!,limit:_width,tone:FrameTone.Muted);}
   // A problem message takes precedence over the currency hint, and the tone follows the same
   // choice.
-  frame.Put(_height-3,0,TerminalText.Evidence(_registryEditProblem??(RegistryValueEditCurrent(draft)?"Enter prepares a separate old/new byte review.":FitKeys(_width,"The listing or focus changed; cancel and read the value again.","Listing or focus changed; cancel and read the value again."))),width:_width,tone:_registryEditProblem is null&&RegistryValueEditCurrent(draft)?FrameTone.Success:FrameTone.Warning);
+  frame.Put(_height-3,0,TerminalText.Evidence(_registryEditProblem??(RegistryValueEditCurrent(draft)?"Enter prepares a separate old/new byte review.":FitKeys(_width,"The listing or focus changed; cancel and read the value again.","Listing or focus changed; cancel and read the value again."))),limit:_width,tone:_registryEditProblem is null&&RegistryValueEditCurrent(draft)?FrameTone.Success:FrameTone.Warning);
   frame.Put(_height-1,0,"Enter Review exact change   Esc Keep value",tone:FrameTone.Accent);
  }
  /// <summary>
@@ -56,7 +55,7 @@ internal sealed partial class LocalTerminalSession:IDisposable{
   // The scalar line is inserted after TARGET value, before NATIVE type.
   if(TerminalText.NeedsScalarEvidence(draft.Name))details.Insert(3,("Name scalars  "+TerminalText.ScalarEvidence(draft.Name),FrameTone.Muted));
   DrawDetails(frame,details,3,_height-3);
-  if(_registryEditProblem is not null)frame.Put(_height-3,0,TerminalText.Evidence(_registryEditProblem),width:_width,tone:FrameTone.Warning);
+  if(_registryEditProblem is not null)frame.Put(_height-3,0,TerminalText.Evidence(_registryEditProblem),limit:_width,tone:FrameTone.Warning);
   else if(!RegistryValueEditCurrent(draft))frame.Put(_height-3,0,"Listing or focus changed; cancel and review again.",tone:FrameTone.Warning);
   else frame.Put(_height-3,0,"Y submits this edit; the job rechecks the exact old bytes.",tone:FrameTone.Success);
   frame.Put(_height-2,0,"Up/Down PgUp/PgDn scroll; approval is a separate keypress.",tone:FrameTone.Muted);
@@ -158,8 +157,8 @@ internal sealed partial class LocalTerminalSession:IDisposable{
   frame.Put(2,0,"PARENT  "+TerminalText.TailCell(TerminalText.PathEvidence(draft.Parent.Path),_width-9));
   frame.Put(4,0,FitKeys(_width,"One absent HKCU value. Empty name selects the (Default) value.","One absent HKCU value; an empty name means (Default)."),tone:FrameTone.Muted);
   PutField(frame,6,"Value name > ");
-  frame.Put(8,0,"NAME  "+TerminalText.NameEvidence(FieldText.Length==0?"(Default)":FieldText,false),width:_width);
-  frame.Put(_height-3,0,TerminalText.Evidence(_registryNewProblem??(RegistryNewValueCurrent(draft)?"Enter checks that this value is absent.":"The listing changed; cancel and read the parent again.")),width:_width,tone:_registryNewProblem is null&&RegistryNewValueCurrent(draft)?FrameTone.Success:FrameTone.Warning);
+  frame.Put(8,0,"NAME  "+TerminalText.NameEvidence(FieldText.Length==0?"(Default)":FieldText,false),limit:_width);
+  frame.Put(_height-3,0,TerminalText.Evidence(_registryNewProblem??(RegistryNewValueCurrent(draft)?"Enter checks that this value is absent.":"The listing changed; cancel and read the parent again.")),limit:_width,tone:_registryNewProblem is null&&RegistryNewValueCurrent(draft)?FrameTone.Success:FrameTone.Warning);
   frame.Put(_height-1,0,"Enter Next: data and type   Esc Cancel",tone:FrameTone.Accent);
  }
  void DrawRegistryNewValueData(TerminalFrame frame){if(_registryNewValue is not{} draft)return;var type=RegistryNewTypes[_registryNewTypeIndex];
@@ -172,7 +171,7 @@ internal sealed partial class LocalTerminalSession:IDisposable{
   frame.Put(5,0,type switch{4=>"Unsigned decimal or 0x hexadecimal (32 bits).",1=>"Stored UTF-16 text; no variable expansion.",_=>"Hex byte pairs; spaces allowed."},tone:FrameTone.Muted);
   PutField(frame,7,type switch{4=>"Number > ",3=>"Hex bytes > ",_=>"Text > "});
   frame.Put(9,0,FitKeys(_width,"One line, at most 1,024 characters; the review shows encoded bytes.","One line, at most 1,024 characters; review shows the bytes."),tone:FrameTone.Muted);
-  frame.Put(_height-3,0,TerminalText.Evidence(_registryNewProblem??"Enter encodes exact bytes for the separate approval screen."),width:_width,tone:_registryNewProblem is null?FrameTone.Success:FrameTone.Warning);
+  frame.Put(_height-3,0,TerminalText.Evidence(_registryNewProblem??"Enter encodes exact bytes for the separate approval screen."),limit:_width,tone:_registryNewProblem is null?FrameTone.Success:FrameTone.Warning);
   frame.Put(_height-1,0,"Tab Type   Enter Review bytes   Esc Name",tone:FrameTone.Accent);
  }
  void DrawRegistryNewValueReview(TerminalFrame frame){if(_registryNewValue is not{} draft||_registryNewDesired is not{} desired)return;
@@ -183,7 +182,7 @@ internal sealed partial class LocalTerminalSession:IDisposable{
   // Here the scalar line goes after VALUE name, before TARGET value.
   if(TerminalText.NeedsScalarEvidence(draft.Name))details.Insert(2,("Name scalars  "+TerminalText.ScalarEvidence(draft.Name),FrameTone.Muted));
   DrawDetails(frame,details,3,_height-3);
-  if(_registryNewProblem is not null)frame.Put(_height-3,0,TerminalText.Evidence(_registryNewProblem),width:_width,tone:FrameTone.Warning);
+  if(_registryNewProblem is not null)frame.Put(_height-3,0,TerminalText.Evidence(_registryNewProblem),limit:_width,tone:FrameTone.Warning);
   else if(!RegistryNewValueCurrent(draft))frame.Put(_height-3,0,"Listing changed; cancel and review again.",tone:FrameTone.Warning);
   else frame.Put(_height-3,0,"Y submits exactly these bytes; the job rechecks absence.",tone:FrameTone.Success);
   frame.Put(_height-2,0,"Up/Down PgUp/PgDn scroll; approval is a separate keypress.",tone:FrameTone.Muted);

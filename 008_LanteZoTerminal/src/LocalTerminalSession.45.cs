@@ -292,14 +292,14 @@ internal sealed partial class LocalTerminalSession : IDisposable
     {
         var draft = _registryKeyRename;
         if (draft is null) return;
-        frame.Put(0, 0, "=^.^=  REGISTRY / RENAME KEY", bold: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  REGISTRY / RENAME KEY", emphasis: true, tone: FrameTone.Accent);
         frame.Put(1, 0, "VIEW  " + TerminalText.Evidence(LanteZo.Platform.Windows.WindowsRegistryProvider.ViewLabel(draft.Parent.Session)), tone: FrameTone.Target);
         frame.Put(2, 0, "PARENT  " + TerminalText.TailCell(TerminalText.PathEvidence(draft.Parent.Path), _width - 9), tone: FrameTone.Target);
         frame.Put(4, 0, "FROM  " + TerminalText.TailCell(TerminalText.NameEvidence(draft.SourceName), _width - 7), tone: FrameTone.Warning);
         var evidence = _registryKeyRenameEvidence;
         if (evidence is not null)
         {
-            frame.Put(5, 0, $"TREE  {UiCount(evidence.Keys)} keys  ·  {UiCount(evidence.Values)} values  ·  {UiCount(evidence.Bytes)} bytes", width: _width, tone: FrameTone.Muted);
+            frame.Put(5, 0, $"TREE  {UiCount(evidence.Keys)} keys  ·  {UiCount(evidence.Values)} values  ·  {UiCount(evidence.Bytes)} bytes", limit: _width, tone: FrameTone.Muted);
             PutField(frame, 7, "New key name > ", FrameTone.Target);
             if (FieldText.Length > 0)
                 frame.Put(9, 0, "TO  " + TerminalText.TailCell(TerminalText.PathEvidence(FieldText), _width - 5), tone: FrameTone.Target);
@@ -312,7 +312,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // draft still matches the listing.
         frame.Put(_height - 3, 0, TerminalText.Evidence(_registryKeyRenameProblem
             ?? (RegistryKeyRenameCurrent(draft) ? "Enter checks that the new key name is absent." : "The listing or focus changed; cancel and read the key again.")),
-            width: _width, tone: _registryKeyRenameProblem is null && RegistryKeyRenameCurrent(draft) ? FrameTone.Success : FrameTone.Warning);
+            limit: _width, tone: _registryKeyRenameProblem is null && RegistryKeyRenameCurrent(draft) ? FrameTone.Success : FrameTone.Warning);
         frame.Put(_height - 1, 0, "Enter Review whole key subtree   Esc Keep key", tone: FrameTone.Accent);
     }
 
@@ -321,7 +321,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var draft = _registryKeyRename;
         var evidence = _registryKeyRenameEvidence;
         if (draft is null || evidence is null) return;
-        frame.Put(0, 0, "=^.^=  REGISTRY / REVIEW KEY RENAME", bold: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  REGISTRY / REVIEW KEY RENAME", emphasis: true, tone: FrameTone.Accent);
         frame.Put(1, 0, "VIEW  " + TerminalText.Evidence(LanteZo.Platform.Windows.WindowsRegistryProvider.ViewLabel(draft.Parent.Session)), tone: FrameTone.Target);
         frame.PutRule(2, 0, Math.Max(1, _width - 1));
         var lines = new List<(string Text, FrameTone Tone)>
@@ -343,7 +343,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             lines.Insert(3, ("Target scalars  " + TerminalText.ScalarEvidence(draft.TargetName), FrameTone.Muted));
         DrawDetails(frame, lines, 3, _height - 3);
         if (_registryKeyRenameProblem is { } problem)
-            frame.Put(_height - 3, 0, TerminalText.Evidence(problem), width: _width, tone: FrameTone.Warning);
+            frame.Put(_height - 3, 0, TerminalText.Evidence(problem), limit: _width, tone: FrameTone.Warning);
         else if (!RegistryKeyRenameCurrent(draft))
             frame.Put(_height - 3, 0, "Listing or focus changed; cancel and review again.", tone: FrameTone.Warning);
         else
@@ -482,7 +482,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     {
         var draft = _registryRenameValue;
         if (draft is null) return;
-        frame.Put(0, 0, "=^.^=  REGISTRY / RENAME VALUE", bold: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  REGISTRY / RENAME VALUE", emphasis: true, tone: FrameTone.Accent);
         frame.Put(1, 0, "VIEW  " + TerminalText.Evidence(LanteZo.Platform.Windows.WindowsRegistryProvider.ViewLabel(draft.Parent.Session)), tone: FrameTone.Target);
         frame.Put(2, 0, "PARENT  " + TerminalText.TailCell(TerminalText.PathEvidence(draft.Parent.Path), _width - 9), tone: FrameTone.Target);
         // An empty source name is the key's (Default) value and is displayed under that label.
@@ -501,7 +501,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         frame.Put(_height - 3, 0, TerminalText.Evidence(_registryRenameProblem
             ?? (RegistryValueRenameCurrent(draft) ? "Enter checks that the destination name is absent."
                 : FitKeys(_width, "The listing or focus changed; cancel and read the value again.", "Listing or focus changed; cancel and read the value again."))),
-            width: _width, tone: _registryRenameProblem is null && RegistryValueRenameCurrent(draft) ? FrameTone.Success : FrameTone.Warning);
+            limit: _width, tone: _registryRenameProblem is null && RegistryValueRenameCurrent(draft) ? FrameTone.Success : FrameTone.Warning);
         frame.Put(_height - 1, 0, "Enter Review source and destination   Esc Keep name", tone: FrameTone.Accent);
     }
 }

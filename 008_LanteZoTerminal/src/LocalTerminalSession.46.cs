@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Security.Cryptography;
-using LanteZo.Application;
 using LanteZo.Archives;
 using LanteZo.Core.Bookmarks;
 using LanteZo.Core.Commands;

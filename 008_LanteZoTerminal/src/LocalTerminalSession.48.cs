@@ -9,7 +9,6 @@ using LanteZo.Core.State;
 using LanteZo.Core.Threading;
 using LanteZo.Edits;
 using LanteZo.Remote.Sftp;
-using Terminal.Gui;
 
 namespace LanteZo.Terminal;
 
@@ -395,14 +394,14 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _width,
             "A working copy survives navigation and restart. Enter resumes an archive or connected server edit.",
             "Working copies survive restart; Enter resumes an edit."),
-            fill: _width, tone: FrameTone.Muted);
+            limit: _width, tone: FrameTone.Muted);
         var rows = list.Rows;
         if (rows is null)
         {
             frame.Put(4, 0, list.Problem is null
                 ? "Reading retained edit records…"
                 : TerminalText.Evidence(list.Problem),
-                fill: _width, tone: list.Problem is null
+                limit: _width, tone: list.Problem is null
                     ? FrameTone.Warning : FrameTone.Alert);
         }
         else if (rows.Count == 0)
@@ -463,7 +462,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     "Record supported; the working file is checked before each action.",
                     "Record supported; the working file is rechecked per action.")
                 : "Record needs recovery; its private files are kept.",
-                fill: _width,
+                limit: _width,
                 tone: selected.IsSupported ? FrameTone.Warning : FrameTone.Alert);
         }
         var problem = list.Problem;
@@ -492,7 +491,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _width,
             "Your editor changes a retained private copy. LanteZo writes to the server only after Commit.",
             "You edit a private copy; only Commit writes to the server."),
-            fill: _width, tone: FrameTone.Muted);
+            limit: _width, tone: FrameTone.Muted);
         var session = screen.Session;
         if (session is not null)
         {
@@ -539,7 +538,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     _width,
                     "Save an independent copy to a new local file; the server and edit session stay as they are.",
                     "Save a copy to a new local file; server and edit stay."),
-                    fill: _width, tone: FrameTone.Muted);
+                    limit: _width, tone: FrameTone.Muted);
                 PutField(frame, 10, "New local path > ",
                     FrameTone.Target);
                 break;
@@ -548,7 +547,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     _width,
                     "Discard deletes the private working copy. It does not change the server.",
                     "Discard deletes the private copy; the server is unchanged."),
-                    fill: _width, tone: FrameTone.Warning);
+                    limit: _width, tone: FrameTone.Warning);
                 PutField(frame, 10, TypeWordLabel("discard"), FrameTone.Warning);
                 break;
             default:
@@ -578,7 +577,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                             _width,
                             "Enter opens the editor or reviews a modified copy for commit.",
                             "Enter opens the editor or reviews a changed copy."),
-                    fill: _width,
+                    limit: _width,
                     tone: screen.Stage == RemoteEditStage.Failed
                         ? FrameTone.Alert : FrameTone.Normal);
                 break;
@@ -607,7 +606,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             RemoteEditStage.SavingCopy or RemoteEditStage.Discarding =>
                 "Wait for outcome   F12 Operations",
             _ => "Esc Keep private edit   F12 Operations"
-        }, fill: _width, tone: FrameTone.Accent);
+        }, limit: _width, tone: FrameTone.Accent);
     }
 
     private void CountRemoteDescendants(

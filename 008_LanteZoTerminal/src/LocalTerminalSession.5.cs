@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using LanteZo.Application;
 using LanteZo.Archives;
 using LanteZo.Archives.Progress;
 using LanteZo.Core.Archives;
@@ -287,26 +286,26 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
     private void DrawArchiveOpening(TerminalFrame frame)
     {
-        frame.Put(0, 0, "=^.^=  OPENING ARCHIVE", bold: true, accent: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  OPENING ARCHIVE", emphasis: true, tone: FrameTone.Accent);
         var attempt = _archiveRead;
         if (attempt is not null)
         {
             frame.Put(2, 0, TerminalText.TailCell("\"" + ShownLocationPath(attempt.Location, _archives) + "\"", _width),
                 accent: FrameTone.Target);
         }
-        frame.Put(4, 0, "Checking the archive and its private read view…", accent: FrameTone.Muted);
+        frame.Put(4, 0, "Checking the archive and its private read view…", tone: FrameTone.Muted);
         // The opening status is implied by the page itself, so only other statuses get the warning
         // row.
         if (_status != OpeningArchiveReader)
         {
-            frame.Put(_height - 2, 0, StatusShown, accent: FrameTone.Warning);
+            frame.Put(_height - 2, 0, StatusShown, tone: FrameTone.Warning);
         }
-        frame.Put(_height - 1, 0, "Esc Cancel opening", accent: FrameTone.Accent);
+        frame.Put(_height - 1, 0, "Esc Cancel opening", tone: FrameTone.Accent);
     }
 
     private void DrawArchivePassword(TerminalFrame frame)
     {
-        frame.Put(0, 0, "=^.^=  UNLOCK ARCHIVE", bold: true, accent: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  UNLOCK ARCHIVE", emphasis: true, tone: FrameTone.Accent);
         var attempt = _archiveRead;
         if (attempt is not null)
         {
@@ -316,31 +315,31 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 ? FitKeys(_width, ["That password did not open the archive. Try again or Esc to leave.",
                    "That password did not open the archive. Try again or Esc."])
                 : "This archive needs a password to read its members.",
-                accent: attempt.Retry ? FrameTone.Warning : FrameTone.Default);
+                tone: attempt.Retry ? FrameTone.Warning : FrameTone.Default);
         }
 
         const string prefix = "Password > ";
-        frame.Put(6, 0, TerminalText.PadCell(prefix, _width), bold: true, accent: FrameTone.Target);
+        frame.Put(6, 0, TerminalText.PadCell(prefix, _width), emphasis: true, tone: FrameTone.Target);
         // Bullet count is capped by the space after the prefix, less two, and never goes below
         // zero. At width 40 and prefix 11, at most 27 bullets show.
         var visible = Math.Min(_archiveSecret.Length, Math.Max(0, _width - prefix.Length - 2));
-        frame.Put(6, prefix.Length, new string('•', visible), bold: true, accent: FrameTone.Target);
+        frame.Put(6, prefix.Length, new string('•', visible), emphasis: true, tone: FrameTone.Target);
         // The cursor never goes past the last column.
         frame.Cursor = (Math.Min(_width - 1, prefix.Length + visible), 6);
 
         frame.Put(8, 0, FitKeys(_width, [
             "The password is hidden, held only for this archive view and forgotten when you leave it.",
             "Hidden; held for this view only, forgotten when you leave."]),
-            accent: FrameTone.Muted);
+            tone: FrameTone.Muted);
         // Besides field problems, only a Ctrl+Q prompt status is shown on this page.
         var problem = _archiveSecretProblem ?? (_status.StartsWith("Press Ctrl+Q", StringComparison.Ordinal) ? _status : null);
         if (problem != null)
         {
-            frame.Put(_height - 2, 0, TerminalText.Evidence(problem), accent: FrameTone.Warning);
+            frame.Put(_height - 2, 0, TerminalText.Evidence(problem), tone: FrameTone.Warning);
         }
         frame.Put(_height - 1, 0, FitKeys(_width, ["Enter Unlock   Backspace Erase   Ctrl+U Clear   Esc Cancel",
             "Enter Unlock  Bksp Erase  Ctrl+U Clear  Esc Cancel"]),
-            accent: FrameTone.Accent);
+            tone: FrameTone.Accent);
     }
 
 }

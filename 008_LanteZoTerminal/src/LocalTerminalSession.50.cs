@@ -162,7 +162,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             rowsText.AddRange(TerminalText.Wrap(TerminalText.PathEvidence(target), _width - 2).Select(line => (line, FrameTone.Target)));
             // The clamp lets the last page fill the window instead of scrolling past the end.
             review.DetailOffset = Math.Clamp(review.DetailOffset, 0, Math.Max(0, rowsText.Count - rows));
-            for (int i = 0; i < rows && i + review.DetailOffset < rowsText.Count; i++) frame.Put(8 + i, 2, rowsText[i + review.DetailOffset].Text, width: _width - 2, tone: rowsText[i + review.DetailOffset].Tone);
+            for (int i = 0; i < rows && i + review.DetailOffset < rowsText.Count; i++) frame.Put(8 + i, 2, rowsText[i + review.DetailOffset].Text, limit: _width - 2, tone: rowsText[i + review.DetailOffset].Tone);
             string position = $"Root {UiCount(review.InspectIndex + 1)}/{UiCount(effective)}   Lines {UiCount(review.DetailOffset + 1)}-{UiCount(Math.Min(rowsText.Count, review.DetailOffset + rows))}/{UiCount(rowsText.Count)}";
             keys = FitKeys(_width, [$"{position}   Up/Down PgUp/PgDn Scroll   Left/Right Root   F3 List", $"{position}  Up/Down Scroll  Left/Right Root  F3 List", $"{position}  Up/Down  Left/Right Root  F3 List", $"{position}  Up/Down Left/Right", position]);
         }
@@ -184,7 +184,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // The label's width is subtracted so TailCell keeps the end of the name within the
                 // row.
                 frame.Put(8 + row, 0, label + TerminalText.TailCell(TerminalText.PathEvidence(rootName) + (root.IsContainer ? "/" : ""), _width - TerminalText.Width(label)),
-                    width: _width, tone: index == review.InspectIndex ? FrameTone.Active : FrameTone.Default);
+                    limit: _width, tone: index == review.InspectIndex ? FrameTone.Active : FrameTone.Default);
             }
             string place = $"Roots {UiCount(Math.Min(effective, review.Offset + 1))}-{UiCount(Math.Min(effective, review.Offset + rows))}/{UiCount(effective)}";
             keys = FitKeys(_width,
@@ -201,15 +201,15 @@ internal sealed partial class LocalTerminalSession : IDisposable
             : review.SeveralSourceFolders
                 ? "Checking each original server folder before this review is ready…"
                 : "Checking source and target folders without blocking the terminal…");
-        frame.Put(_height - 3, 0, TerminalText.Evidence(line), width: _width, tone: message is null ? review.Prepared ? FrameTone.Mark : FrameTone.Accent : FrameTone.Warning);
+        frame.Put(_height - 3, 0, TerminalText.Evidence(line), limit: _width, tone: message is null ? review.Prepared ? FrameTone.Mark : FrameTone.Accent : FrameTone.Warning);
         // The word field takes the second-to-last line, so the keys move up one line.
         if (TransferNeedsReplaceWord(review))
         {
-            frame.Put(_height - 4, 0, keys, width: _width, tone: FrameTone.Muted);
+            frame.Put(_height - 4, 0, keys, limit: _width, tone: FrameTone.Muted);
             PutField(frame, _height - 2, TypeWordLabel("replace"), FrameTone.Warning, null);
         }
         else
-            frame.Put(_height - 2, 0, keys, width: _width, tone: FrameTone.Muted);
+            frame.Put(_height - 2, 0, keys, limit: _width, tone: FrameTone.Muted);
         // Start and Queue keys appear only when the review is prepared, shows no message and has
         // at least one effective root.
         frame.Put(_height - 1, 0, DetailsKeys(review.Details && effective > 0, review.Prepared && message == null && effective > 0
@@ -380,7 +380,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             : TerminalText.Wrap(item, Math.Max(1, _width - 1)));
         int rows = Math.Max(1, _height - 4);
         _fullNamesOffset = Math.Clamp(_fullNamesOffset, 0, Math.Max(0, wrapped.Count - rows));
-        for (int row = 0; row < rows && _fullNamesOffset + row < wrapped.Count; row++) frame.Put(2 + row, 0, wrapped[_fullNamesOffset + row], width: _width);
+        for (int row = 0; row < rows && _fullNamesOffset + row < wrapped.Count; row++) frame.Put(2 + row, 0, wrapped[_fullNamesOffset + row], limit: _width);
         frame.Put(_height - 2, 0, $"Lines {UiCount(Math.Min(wrapped.Count, _fullNamesOffset + 1))}-{UiCount(Math.Min(wrapped.Count, _fullNamesOffset + rows))} of {UiCount(wrapped.Count)}", tone: FrameTone.Muted);
         frame.Put(_height - 1, 0, _fullNamesWords ? "Up/Down PgUp/PgDn Scroll   Esc Back" : "Up/Down PgUp/PgDn Scroll   Esc Back to the review", tone: FrameTone.Accent);
     }

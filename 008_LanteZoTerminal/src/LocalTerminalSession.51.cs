@@ -35,22 +35,7 @@ using LanteZo.Core.Selection;
 using LanteZo.Core.Settings;
 using LanteZo.Core.Sizing;
 using LanteZo.Core.Threading;
-using LanteZo.Platform;
 using LanteZo.Remote;
-using LanteZo.Terminal.Rendering;
-using LanteZo.Application;
-using LanteZo.Application.Archives;
-using LanteZo.Application.Commands;
-using LanteZo.Application.Navigation;
-using LanteZo.Application.Operational;
-using LanteZo.Application.Recovery;
-using LanteZo.Application.Schedules;
-using LanteZo.Application.Search;
-using LanteZo.Application.Secrets;
-using LanteZo.Application.Settings;
-using LanteZo.Application.Shell;
-using LanteZo.Application.Transfers;
-using LanteZo.Application.WorkingSets;
 
 namespace LanteZo.Terminal;
 

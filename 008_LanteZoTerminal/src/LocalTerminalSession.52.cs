@@ -2,9 +2,7 @@ using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
-using Terminal.Gui;
 using Wcwidth;
-using LanteZo.Application;
 using LanteZo.Archives;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Commands;
@@ -26,7 +24,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var run=_search;
         if(run is null)return;
         var session=run.Session;
-        frame.Put(0,0,$"=^.^=  FIND  {TerminalText.FieldEvidence(run.Description)}",true,role:FrameTone.Accent);
+        frame.Put(0,0,$"=^.^=  FIND  {TerminalText.FieldEvidence(run.Description)}",true,tone:FrameTone.Accent);
         var elapsed=(run.Done?run.Ended:Environment.TickCount64)-run.Started;
         var read=Interlocked.Read(in session.FilesExamined);
         var stats=$"{UiCount(session.Matches)} found  {UiCount(Interlocked.Read(in session.FoldersVisited))} folders read"
@@ -47,24 +45,24 @@ internal sealed partial class LocalTerminalSession : IDisposable
             var problem=UiCount(missing.Count)+" not searched (unreadable)"+(run.ShowLog?
                 "; L shows the results":"; L lists them")+". First: ";
             frame.Put(2,0,problem+TerminalText.TailCell(TerminalText.PathEvidence(missing[0]),
-                Math.Max(8,_width-1-problem.Length)),maxWidth:_width,role:FrameTone.Warning);
+                Math.Max(8,_width-1-problem.Length)),limit:_width,tone:FrameTone.Warning);
         }
         else if(run.Done&&run.Results.IsComplete)frame.Put(2,0,
-            "Every folder under the root was read.",role:FrameTone.Muted);
+            "Every folder under the root was read.",tone:FrameTone.Muted);
         var top=3;var rows=Math.Max(1,_height-6);
         if(run.ShowLog)
         {
             var log=session.Log;
             if(log.Count==0)frame.Put(top,0,run.Done
                 ?"Every folder under the root was read."
-                :"Nothing skipped so far; the search is still reading.",role:FrameTone.Muted);
+                :"Nothing skipped so far; the search is still reading.",tone:FrameTone.Muted);
             for(var index=run.LogTop;index<Math.Min(log.Count,run.LogTop+rows);index++)
                 frame.Put(top+index-run.LogTop,0,log[index].Describe(TerminalText.PathEvidence,TerminalText.Evidence),
                     maxWidth:_width,role:log[index].Kind==SearchLogKind.Unreadable?FrameTone.Warning:FrameTone.Muted);
-            frame.Put(_height-1,0,"L Results  Up/Down PgUp/PgDn Scroll  Esc Back",role:FrameTone.Accent);
+            frame.Put(_height-1,0,"L Results  Up/Down PgUp/PgDn Scroll  Esc Back",tone:FrameTone.Accent);
             return;
         }
-        if(run.Rows.Count==0)frame.Put(top,0,run.Done?"Nothing matched.":"Nothing yet.",role:FrameTone.Muted);
+        if(run.Rows.Count==0)frame.Put(top,0,run.Done?"Nothing matched.":"Nothing yet.",tone:FrameTone.Muted);
         run.Index=Math.Clamp(run.Index,0,Math.Max(0,run.Rows.Count-1));
         PutListPosition(frame,1,run.Index,run.Rows.Count,rows);
         var first=Math.Clamp(run.Index-rows/2,0,Math.Max(0,run.Rows.Count-rows));
@@ -93,19 +91,19 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var oneLine=TerminalText.Width(actions)<=_width;
         var notice=_height-(oneLine?2:3);
         if(_searchNotice is not null)frame.Put(notice,0,TerminalText.Evidence(_searchNotice),
-            maxWidth:_width,role:FrameTone.Warning);
+            limit:_width,tone:FrameTone.Warning);
         else if(run.Rows.Count>0)frame.Put(notice,0,
             TerminalText.TailCell(TerminalText.PathEvidence(ResultPath(run.Rows[run.Index].Item1)),_width),
-            role:FrameTone.Muted);
-        if(oneLine)frame.Put(_height-1,0,actions,role:FrameTone.Accent);
+            tone:FrameTone.Muted);
+        if(oneLine)frame.Put(_height-1,0,actions,tone:FrameTone.Accent);
         else
         {
             frame.Put(_height-2,0,HostText(FitKeys(_width,"Enter Go  F3 View  F5 Copy one  Ctrl+Shift+W Collect",
                 "Enter Go  F3 View  F5 Copy one","Enter Go  F3 View  F5 Copy")),
-                maxWidth:_width,role:FrameTone.Accent);
+                limit:_width,tone:FrameTone.Accent);
             frame.Put(_height-1,0,run.Done
                 ?FitKeys(_width,"P Panel  L Gaps  F New  Esc Back","P Panel  F New  Esc Back")
-                :FitKeys(_width,"S Skip  C/Ctrl+C Stop  L Gaps  Esc Back","S Skip  C Stop  Esc Back"),role:FrameTone.Accent);
+                :FitKeys(_width,"S Skip  C/Ctrl+C Stop  L Gaps  Esc Back","S Skip  C Stop  Esc Back"),tone:FrameTone.Accent);
         }
     }
 
@@ -152,7 +150,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 {
                     // The page waits on this, so it must still be told when reading or naming broke
                     // (a foreground close is the one exit without one, and needs none).
-                    global::Terminal.Gui.Application.MainLoop?.Invoke(()=>FinishTreeCompare(stop,result,left,right,overlap,
+                    _owner.Post(()=>FinishTreeCompare(stop,result,left,right,overlap,
                         error??(stop.IsCancellationRequested?null
                             :"A folder could not be read; nothing was planned.")));
                 }

@@ -1,6 +1,5 @@
 using System.Buffers;
 using System.Collections.Concurrent;
-using LanteZo.Application;
 using LanteZo.Archives;
 using LanteZo.Core;
 using LanteZo.Core.Commands;
@@ -32,10 +31,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var direction = review.SourceIsLeft ? "left " + TerminalText.Arrow + " right" : "right " + TerminalText.Arrow + " left";
         frame.Put(0, 0, FitKeys(_width,
             $"=^.^=  SYNCHRONIZE  {shape}{(review.Replaces ? "" : " (no replacements)")}  {direction}",
-            "=^.^=  SYNCHRONIZE  " + shape + "  " + direction), focused: true,
-            foreground: permanent ? FrameTone.Warning : FrameTone.Selected);
+            "=^.^=  SYNCHRONIZE  " + shape + "  " + direction), emphasis: true,
+            tone: permanent ? FrameTone.Warning : FrameTone.Selected);
         frame.Put(1, 0, "From  " + TerminalText.TailCell(TerminalText.PathEvidence(source.Path), Math.Max(10, _width - 7)));
-        frame.Put(2, 0, "To    " + TerminalText.TailCell(TerminalText.PathEvidence(target.Path), Math.Max(10, _width - 7)), foreground: FrameTone.Target);
+        frame.Put(2, 0, "To    " + TerminalText.TailCell(TerminalText.PathEvidence(target.Path), Math.Max(10, _width - 7)), tone: FrameTone.Target);
         var comparison = review.Comparison;
         var summary = TerminalText.WordWrap(Many(comparison.Entries.Count(entry => entry.IsDifference),
             "difference") + " in " + Many(comparison.FoldersVisited, "folder") +
@@ -44,7 +43,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 ? "; removals go " + (review.Permanent ? "away PERMANENTLY" : "to " + TerminalText.TheBin)
                 : ""), Math.Max(20, _width - 1)).Take(3).ToArray();
         for (var line = 0; line < summary.Length; line++)
-            frame.Put(3 + line, 0, summary[line], foreground: comparison.Complete && !permanent
+            frame.Put(3 + line, 0, summary[line], tone: comparison.Complete && !permanent
                 ? FrameTone.Muted : FrameTone.Warning);
         // The summary always takes at least one row, even when wrapping yields none.
         var itemRow = 3 + Math.Max(1, summary.Length);
@@ -64,7 +63,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
         for (var line = 0; line < notices.Length; line++)
             frame.Put(itemRow + line, 0, notices[line],
-                foreground: FrameTone.Warning);
+                tone: FrameTone.Warning);
 
         var removing = PermanentRemovals(review);
         // The gap row above the list holds the "Rows a-b/n" counter drawn at itemsRow - 1.
@@ -137,7 +136,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // 25.
         var warningRow = _height - 2 - blockEnd;
         for (var line = 0; line < warning.Count; line++)
-            frame.Put(warningRow + line, 0, warning[line].Item1, foreground: warning[line].Item2);
+            frame.Put(warningRow + line, 0, warning[line].Item1, tone: warning[line].Item2);
         if (review.Confirming)
             PutField(frame, warningRow + warning.Count, TypeWordLabel(review.Word), FrameTone.Warning);
         // At least one list row stays, even when the header crowds the screen.
@@ -149,7 +148,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 comparison.Complete
                     ? "The folders match: nothing to synchronize."
                     : "No difference was found, but the comparison did not finish.",
-                foreground: comparison.Complete
+                tone: comparison.Complete
                     ? FrameTone.Success
                     : FrameTone.Warning
             );
@@ -161,7 +160,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (review.Items.Count > rows)
             frame.Put(itemsRow - 1, 0,
                 $"Rows {UiCount(start + 1)}-{UiCount(Math.Min(review.Items.Count, start + rows))}/{UiCount(review.Items.Count)}",
-                foreground: FrameTone.Muted);
+                tone: FrameTone.Muted);
         for (var row = start; row < Math.Min(review.Items.Count, start + rows); row++)
         {
             var item = review.Items[row];
@@ -183,8 +182,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
             frame.Put(itemsRow + row - start, 0, $"{(focused ? ">" : " ")} {checkbox} {action} " +
                 TerminalText.PadCell(TerminalText.TailCell(TerminalText.BarePathEvidence(
                     path, TerminalText.LocalPathStyle, review.Twins.Contains(item.Entry.RelativePath)), width), width) +
-                " " + TerminalText.Evidence(item.Reason), focused: focused && !review.Confirming,
-                foreground: item.Action == SyncAction.Remove && item.Include ? FrameTone.Warning
+                " " + TerminalText.Evidence(item.Reason), emphasis: focused && !review.Confirming,
+                tone: item.Action == SyncAction.Remove && item.Include ? FrameTone.Warning
                     : item.Include ? FrameTone.Default : FrameTone.Muted);
         }
 
@@ -206,7 +205,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     ? "Synchronize is not offered; the note above says why."
                     : notice
             ),
-            foreground: review.Overlap is not null || refused || removing > 0
+            tone: review.Overlap is not null || refused || removing > 0
                 ? FrameTone.Warning
                 : FrameTone.Info
         );
@@ -223,7 +222,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     "Enter Sync  Space Incl  D Dir  M Mode  P Permanent  Esc Back")
             : FitKeys(_width,
                 "Enter Synchronize  Space Include  D Direction  M Mode  Esc Back",
-                "Enter Sync  Space Incl  D Dir  M Mode  Esc Back"), foreground: FrameTone.Accent);
+                "Enter Sync  Space Incl  D Dir  M Mode  Esc Back"), tone: FrameTone.Accent);
     }
     internal void RefuseSyncForTests(string problem)
     {

@@ -12,11 +12,11 @@ internal sealed partial class LocalTerminalSession
         var reservation = _undoReservation;
         if (reservation is null) return;
         var plan = reservation.Plan;
-        frame.Put(0, 0, "=^.^=  UNDO  " + TerminalText.Evidence(plan.OriginalTitle), accent: true, maxWidth: _width, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  UNDO  " + TerminalText.Evidence(plan.OriginalTitle), emphasis: true, limit: _width, tone: FrameTone.Accent);
         frame.Put(1, 0, (_undoMostRecent ? "Most recent undoable operation. " : "") +
-            (_undoNewer ? "Newer finished operations are not covered." : ""), tone: _undoNewer ? FrameTone.Hint : FrameTone.Muted, maxWidth: _width);
+            (_undoNewer ? "Newer finished operations are not covered." : ""), tone: _undoNewer ? FrameTone.Hint : FrameTone.Muted, limit: _width);
         frame.Put(2, 0, UiCount(plan.Steps.Count) + " step" + (plan.Steps.Count == 1 ? "" : "s") +
-            " to apply, newest first:", tone: FrameTone.Target, maxWidth: _width);
+            " to apply, newest first:", tone: FrameTone.Target, limit: _width);
         // The header promises newest first, so the list shows the plan's steps in the reverse of
         // their stored order.
         var steps = plan.Steps.Reverse().ToArray();
@@ -39,10 +39,10 @@ internal sealed partial class LocalTerminalSession
                 return note != null;
             });
         for (var i = 0; i < visibled.Length; i++)
-            frame.Put(start + i, 0, visibled[i], maxWidth: _width);
+            frame.Put(start + i, 0, visibled[i], limit: _width);
         // With a one-row list the note is dropped, so the single visible step is not covered.
         if (note != null && rows > 1)
-            frame.Put(start + rows - 1, 0, note, tone: FrameTone.Muted, maxWidth: _width);
+            frame.Put(start + rows - 1, 0, note, tone: FrameTone.Muted, limit: _width);
         // Text about effects that cannot be undone starts on the first row below the list.
         var above = start + rows;
         if (plan.RemainderCount > 0)
@@ -63,10 +63,10 @@ internal sealed partial class LocalTerminalSession
             "Each step runs only while the item is still what the operation left; anything changed stays.",
             "A step runs only on items as the operation left them; changed ones stay.",
             "A step runs only on an unchanged item; changed ones stay."),
-            tone: FrameTone.Muted, maxWidth: _width);
+            tone: FrameTone.Muted, limit: _width);
         frame.Put(_height - 2, 0, CanAccept ? "Ready." : "Approval paused until the terminal is at least 60 x 18.",
-            tone: CanAccept ? FrameTone.Muted : FrameTone.Hint, maxWidth: _width);
-        frame.Put(_height - 1, 0, "Enter Undo   Up/Down PgUp/PgDn Scroll   Esc Cancel", tone: FrameTone.Accent, maxWidth: _width);
+            tone: CanAccept ? FrameTone.Muted : FrameTone.Hint, limit: _width);
+        frame.Put(_height - 1, 0, "Enter Undo   Up/Down PgUp/PgDn Scroll   Esc Cancel", tone: FrameTone.Accent, limit: _width);
     }
 
     /// <summary>

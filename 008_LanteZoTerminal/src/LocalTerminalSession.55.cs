@@ -7,7 +7,6 @@ using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using LanteZo.Application;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Config;
@@ -258,8 +257,8 @@ sealed partial class LocalTerminalSession : IDisposable
     void DrawWindowsGrantForm(TerminalFrame frame)
     {
         if(_windowsGrantRemoving) {DrawWindowsRemovalForm(frame);return;}
-        frame.Put(0,0,"=^.^=  NTFS / ADD ACCESS RULE",true,foreground:FrameTone.Accent);
-        frame.Put(1,0,"ORIGINAL  "+TerminalText.TailCell(TerminalText.PathEvidence(_propertiesPath??""),Math.Max(10,_width-ModeCells)),foreground:FrameTone.Target);
+        frame.Put(0,0,"=^.^=  NTFS / ADD ACCESS RULE",true,tone:FrameTone.Accent);
+        frame.Put(1,0,"ORIGINAL  "+TerminalText.TailCell(TerminalText.PathEvidence(_propertiesPath??""),Math.Max(10,_width-ModeCells)),tone:FrameTone.Target);
         frame.PutRule(2,0,Math.Max(1,_width-1));
         var captured=false;
         if(_windowsGrant is {} grant)
@@ -268,9 +267,9 @@ sealed partial class LocalTerminalSession : IDisposable
             frame.Put(4,0,$"Bound NTFS {(captured?"folder":"file")}  ·  {Many(grant.BeforeRuleCount,"existing access rule")}");
             if(grant.Snapshot.Binding?.LinkCount is {} links&&links>1)
                 frame.Put(5,0,FitKeys(_width,$"This file has {UiCount(links)} hard links; the rule affects every name for this object.",
-                    $"This file has {UiCount(links)} hard links; the rule covers every name."),foreground:FrameTone.Warning);
-        } else frame.Put(4,0,"Binding the original file ID and discretionary descriptor…",foreground:FrameTone.Muted);
-        frame.Put(7,0,"RIGHTS  Tab / Shift+Tab chooses one",foreground:FrameTone.Accent);
+                    $"This file has {UiCount(links)} hard links; the rule covers every name."),tone:FrameTone.Warning);
+        } else frame.Put(4,0,"Binding the original file ID and discretionary descriptor…",tone:FrameTone.Muted);
+        frame.Put(7,0,"RIGHTS  Tab / Shift+Tab chooses one",tone:FrameTone.Accent);
         // Four rows, one per preset, the same count the Tab cycle wraps at.
         for(var index=0;index<4;index++) {
             var preset=(WindowsGrantPreset)index;
@@ -279,64 +278,64 @@ sealed partial class LocalTerminalSession : IDisposable
         }
         if(_height>=22)
         {
-            frame.Put(FullTime,0,"   /\\_/\\",foreground:FrameTone.Accent);
-            frame.Put(HashLabelWidth,0,captured?"  ( o.o )  One folder. One rule. No children.":"  ( o.o )  One file. One rule. One review.",foreground:FrameTone.Muted);
-            frame.Put(HelpKeyColumn,0,"   > ^ <   F12 keeps the native outcome.",foreground:FrameTone.Muted);
+            frame.Put(FullTime,0,"   /\\_/\\",tone:FrameTone.Accent);
+            frame.Put(HashLabelWidth,0,captured?"  ( o.o )  One folder. One rule. No children.":"  ( o.o )  One file. One rule. One review.",tone:FrameTone.Muted);
+            frame.Put(HelpKeyColumn,0,"   > ^ <   F12 keeps the native outcome.",tone:FrameTone.Muted);
         }
-        if(_windowsGrantProblem is {} problem) frame.Put(_height-6,0,TerminalText.Evidence(problem),width:_width,foreground:FrameTone.Warning);
+        if(_windowsGrantProblem is {} problem) frame.Put(_height-6,0,TerminalText.Evidence(problem),limit:_width,tone:FrameTone.Warning);
         // The input field appears only for a captured, unrefused, idle binding; otherwise the row
         // explains why editing is off.
         if(_windowsGrantBusy||_windowsGrant is not {Refusal:null,IsCaptured:true}) frame.Put(_height-5,0,
             _windowsGrantBusy?"Checking the original binding…":"Editing unavailable on this object; Esc returns to its ACL.",
-            foreground:_windowsGrantBusy?FrameTone.Muted:FrameTone.Warning);
+            tone:_windowsGrantBusy?FrameTone.Muted:FrameTone.Warning);
         else PutField(frame,_height-5,"Account SID > ",FrameTone.Target);
         frame.Put(_height-3,0,FitKeys(_width,"Default SID is this account; typing or paste replaces the selected SID.",
-            "Default SID: this account; typing or paste replaces it."),width:_width,foreground:FrameTone.Muted);
+            "Default SID: this account; typing or paste replaces it."),limit:_width,tone:FrameTone.Muted);
         frame.Put(_height-2,0,FitKeys(_width,"One explicit non-inheriting ALLOW rule; no write before review and Y.",
-            "One explicit non-inheriting ALLOW rule; only Y writes."),width:_width,foreground:FrameTone.Muted);
+            "One explicit non-inheriting ALLOW rule; only Y writes."),limit:_width,tone:FrameTone.Muted);
         frame.Put(_height-1,0,FitKeys(_width,"Tab Rights   Enter Review exact rule   Esc Back to ACL",
-            "Tab Rights  Enter Review  Esc ACL"),foreground:FrameTone.Accent);
+            "Tab Rights  Enter Review  Esc ACL"),tone:FrameTone.Accent);
     }
 
     // The rules on this object right now, numbered by their place in the ordered descriptor;
     // only removable ones can be chosen.
     void DrawWindowsRemovalForm(TerminalFrame frame)
     {
-        frame.Put(0,0,"=^.^=  NTFS / REMOVE ACCESS RULE",true,foreground:FrameTone.Accent);
-        frame.Put(1,0,"ORIGINAL  "+TerminalText.TailCell(TerminalText.PathEvidence(_propertiesPath??""),Math.Max(10,_width-ModeCells)),foreground:FrameTone.Target);
+        frame.Put(0,0,"=^.^=  NTFS / REMOVE ACCESS RULE",true,tone:FrameTone.Accent);
+        frame.Put(1,0,"ORIGINAL  "+TerminalText.TailCell(TerminalText.PathEvidence(_propertiesPath??""),Math.Max(10,_width-ModeCells)),tone:FrameTone.Target);
         frame.PutRule(2,0,Math.Max(1,_width-1));
         var start=3;
         if(_windowsRemovalList is {} list)
         {
             var folder=list.Folder?"folder":"file";
             var removable=list.Rules.Entries.Count(WindowsAccessGrantReview.IsRemovable);
-            frame.Put(start++,0,$"Bound NTFS {folder}  ·  {Many(list.Rules.Entries.Length,"access rule")}  ·  {UiCount(removable)} removable here",width:_width);
+            frame.Put(start++,0,$"Bound NTFS {folder}  ·  {Many(list.Rules.Entries.Length,"access rule")}  ·  {UiCount(removable)} removable here",limit:_width);
             if(list.Links is {} links&&links>1)
                 frame.Put(start++,0,FitKeys(_width,"This file has "+UiCount(links)+" hard links; the removal affects every name for this object.",
-                    "This file has "+UiCount(links)+" hard links; the removal covers every name."),width:_width,foreground:FrameTone.Warning);
+                    "This file has "+UiCount(links)+" hard links; the removal covers every name."),limit:_width,tone:FrameTone.Warning);
             if(list.Changed)
                 frame.Put(start++,0,FitKeys(_width,"Changed since the permissions page read it ("+Many(_windowsRemovalReadRules,"rule")+" then); this list is current.",
-                    "Changed since the permissions page read it; this list is current.","Changed since it was read; this list is current."),width:_width,foreground:FrameTone.Warning);
+                    "Changed since the permissions page read it; this list is current.","Changed since it was read; this list is current."),limit:_width,tone:FrameTone.Warning);
             // The list stops at the problem row, _height-6.
             DrawWindowsRuleList(frame,list,start,_height-6);
         }
         else if(_windowsGrantBusy)
-            frame.Put(start,0,"Binding the original file ID and discretionary descriptor…",foreground:FrameTone.Muted);
-        if(_windowsGrantProblem is {} problem) frame.Put(_height-6,0,TerminalText.Evidence(problem),width:_width,foreground:FrameTone.Warning);
+            frame.Put(start,0,"Binding the original file ID and discretionary descriptor…",tone:FrameTone.Muted);
+        if(_windowsGrantProblem is {} problem) frame.Put(_height-6,0,TerminalText.Evidence(problem),limit:_width,tone:FrameTone.Warning);
         if(_windowsGrantBusy||_windowsGrant is not {Refusal:null,IsCaptured:true}) frame.Put(_height-5,0,
             _windowsGrantBusy?(_windowsRemovalList==null?"Checking the original binding…":"Binding rule "
                 +RuleNumber(ChosenWindowsRule())+" to the original object for review…"):"Editing unavailable on this object; Esc returns to its ACL.",
-            width:_width,foreground:_windowsGrantBusy?FrameTone.Muted:FrameTone.Warning);
+            limit:_width,tone:_windowsGrantBusy?FrameTone.Muted:FrameTone.Warning);
         else PutField(frame,_height-5,"Rule number > ",FrameTone.Target);
         frame.Put(_height-3,0,FitKeys(_width,
             "Type a rule's number or choose one with Up/Down; its review names it before anything changes.",
             "Type a number or choose with Up/Down; the review names it first.",
-            "Number or Up/Down; the review names it first."),width:_width,foreground:FrameTone.Muted);
+            "Number or Up/Down; the review names it first."),limit:_width,tone:FrameTone.Muted);
         frame.Put(_height-2,0,FitKeys(_width,"Only one explicit non-inheriting ALLOW rule; no write before review and Y.",
-            "One explicit non-inheriting ALLOW rule; only Y removes it."),width:_width,foreground:FrameTone.Muted);
+            "One explicit non-inheriting ALLOW rule; only Y removes it."),limit:_width,tone:FrameTone.Muted);
         frame.Put(_height-1,0,FitKeys(_width,
             "Up/Down Choose   Enter Review   PgUp/PgDn Scroll   Esc Back to ACL",
-            "Up/Down Choose  Enter Review  PgUp/PgDn  Esc ACL","Up/Dn Choose  Enter Review  Esc ACL"),foreground:FrameTone.Accent);
+            "Up/Down Choose  Enter Review  PgUp/PgDn  Esc ACL","Up/Dn Choose  Enter Review  Esc ACL"),tone:FrameTone.Accent);
     }
 
     // One head line and one rights line per rule. While following, the chosen rule stays in

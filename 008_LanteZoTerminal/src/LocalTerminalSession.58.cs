@@ -44,7 +44,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
             }
             // localArchiveReference is set by any reference that is neither in an archive nor on
             // the file system.
-            var localReferences = references.Any(item => item.Parent.IsFileSystem), localArchiveReference = references.Any(item => !InArchiveLocation(item.Parent) && !item.Parent.IsFileSystem);
+            var localReferences = references.Any(item => item.Parent.IsFileSystem);
+            var localArchiveReference = references.Any(item => !InArchiveLocation(item.Parent) && !item.Parent.IsFileSystem);
             if (localArchiveReference) { _status = "Archive batch F5 accepts archive and local originals; review server originals separately."; return true; }
             var localTarget = Target.Location;
             if (localReferences && (localTarget is null || !localTarget.IsFileSystem || !OperatingSystem.IsLinux() || !Directory.Exists(localTarget.Path) || references.Any(item => item.Kind != EntryKind.File || item.Flags.HasFlag(EntryFlags.Link))))

@@ -101,7 +101,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// The path is wrapped to the panel width less two, but never below one column; at width 80
     /// that is 78. A blank line closes the block.
     /// </summary>
-    private void AddPathLines(string label, string value, FrameTone tone, ref cw page)
+    private void AddPathLines(string label, string value, FrameTone tone, ref PathsPageLines page)
     {
         page.lines.Add((label, FrameTone.Accent));
         page.lines.AddRange(TerminalText.WordWrap(
@@ -112,14 +112,14 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// <summary>
     /// The hash wraps at a fixed 32 columns, whatever the panel width.
     /// </summary>
-    private void AddHashLines(string label, string hash, FrameTone tone, ref cw page)
+    private void AddHashLines(string label, string hash, FrameTone tone, ref PathsPageLines page)
     {
         page.lines.Add((label, FrameTone.Accent));
         page.lines.AddRange(TerminalText.Wrap(hash, 32).Select(line => (line, tone)));
         page.lines.Add(("", FrameTone.Default));
     }
     private void ArchiveRenameAction() => OpenArchiveRename(true);
-    private string PathRefusal(string path, ref jf state) =>
+    private string PathRefusal(string path, ref PathRefusalState state) =>
         !state.shown ? _paths.Refusal(path) : _paths.RefusalShown(path);
     /// <summary>
     /// This may run after the session is gone, so the callback checks _disposed before touching
@@ -173,13 +173,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// GetMarkStats is called only when a filter is set and something is marked; otherwise nothing
     /// can be hidden, and the count is 0.
     /// </summary>
-    private int HiddenMarkedCount(int side, ref oj marks) =>
+    private int HiddenMarkedCount(int side, ref PanelMarkCounts marks) =>
         _panels[side].Filter is not null && _panels[side].MarkedCount != 0 ? _panels[side].GetMarkStats().HiddenByFilter : 0;
     /// <summary>
     /// The hidden counts come precomputed in marks. Side 0 is left, and any other value is right.
     /// The result reads like "Left 3 marked… (1 hidden by filter)".
     /// </summary>
-    private string MarkedStatusText(int side, ref oj marks)
+    private string MarkedStatusText(int side, ref PanelMarkCounts marks)
     {
         ListingModel panel = _panels[side];
         int hidden = side == 0 ? marks.leftHidden : marks.rightHidden;
@@ -189,7 +189,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// <summary>
     /// This is the compact form of the same status, such as "L:3…(1h)".
     /// </summary>
-    private string MarkedStatusShortText(int side, ref oj marks)
+    private string MarkedStatusShortText(int side, ref PanelMarkCounts marks)
     {
         ListingModel panel = _panels[side];
         int hidden = side == 0 ? marks.leftHidden : marks.rightHidden;
@@ -221,14 +221,14 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// </summary>
     internal static string? FocusedName(ListingModel listing) =>
         (listing.TryGetFocused(out EntryData focused) ? focused : (EntryData?)null)?.Name;
-    private void AddWrappedLines(string text, FrameTone tone, ref ei page) =>
+    private void AddWrappedLines(string text, FrameTone tone, ref DeviceScanReviewLines page) =>
         page.lines.AddRange(TerminalText.WordWrap(text, Math.Max(1, _width - 2))
             .Select(line => (line, tone)));
-    private void AddWrappedLines(string text, FrameTone tone, ref eo page) =>
+    private void AddWrappedLines(string text, FrameTone tone, ref RecoveryEvidenceLines page) =>
         page.lines.AddRange(TerminalText.WordWrap(text, Math.Max(1, _width - 2))
             .Select(line => (line, tone)));
     // A heading names the group of field lines beneath it.
-    private void AddDetailHeading(string text, ref eo page)
+    private void AddDetailHeading(string text, ref RecoveryEvidenceLines page)
     {
         page.headings.Add(page.lines.Count);
         AddWrappedLines(text, FrameTone.Muted, ref page);
@@ -237,7 +237,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// The label is padded to 10 columns, and continuation lines are indented by 10 spaces. The
     /// value wraps at width less 12, at least 1 column; at width 80 that is 68.
     /// </summary>
-    private void AddDetailField(string label, string value, FrameTone tone, ref eo page)
+    private void AddDetailField(string label, string value, FrameTone tone, ref RecoveryEvidenceLines page)
     {
         bool first = true;
         foreach (string line in TerminalText.WordWrap(value, Math.Max(1, _width - 2 - 10)))
@@ -248,7 +248,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     }
     // The heading of the group one line belongs to, searched for up to the blank
     // line above it; -1 when there is none.
-    private int DetailGroupStart(int at, ref eo page)
+    private int DetailGroupStart(int at, ref RecoveryEvidenceLines page)
     {
         for (int i = at; i >= 0 && page.lines[i].Item1.Length > 0; i--)
         {
@@ -260,12 +260,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// A heading only sticks once it has scrolled above the top row. At scroll 0, or when the top
     /// row is the heading itself, this returns -1.
     /// </summary>
-    private int DetailStickyHeading(int scroll, ref eo page)
+    private int DetailStickyHeading(int scroll, ref RecoveryEvidenceLines page)
     {
         int heading = scroll <= 0 ? -1 : DetailGroupStart(scroll, ref page);
         return heading >= 0 && heading < scroll ? heading : -1;
     }
-    private int DetailPageRows(int scroll, ref eo page)
+    private int DetailPageRows(int scroll, ref RecoveryEvidenceLines page)
     {
         int rows = Math.Min(DetailStickyHeading(scroll, ref page) >= 0 ? page.visible - 1 : page.visible,
             page.lines.Count - scroll);
@@ -274,7 +274,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             rows--;
         return Math.Max(1, rows);
     }
-    private void AddVolumeDetails(RecoveryVolumeTag volume, ref eo page)
+    private void AddVolumeDetails(RecoveryVolumeTag volume, ref RecoveryEvidenceLines page)
     {
         Location? member = _recovery.GetChildLocation(page.location, page.view.Entry);
         AddDetailField("Volume", member?.Session ?? TerminalText.Evidence(page.view.Entry.Name), FrameTone.Default, ref page);
@@ -318,7 +318,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             + (facts.Count == 1 ? "its one item" : "all " + Many(facts.Count, "item"))
             + " to the TARGET folder.", FrameTone.Default, ref page);
     }
-    private void AddItemDetails(ref eo page)
+    private void AddItemDetails(ref RecoveryEvidenceLines page)
     {
         string? volume = page.location.Session;
         if (volume is not null)
@@ -416,14 +416,14 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     FrameTone.Default, ref page);
         }
     }
-    private void AddWrappedLines(string text, FrameTone tone, ref eq page) =>
+    private void AddWrappedLines(string text, FrameTone tone, ref RecoverySearchLines page) =>
         page.lines.AddRange(TerminalText.WordWrap(text, Math.Max(1, _width - 2))
             .Select(line => (line, tone)));
     /// <summary>
     /// Through these attributes the tone defaults to Default, even though it sits before the ref
     /// parameter.
     /// </summary>
-    private void AddEvidenceLines(string value, [Optional, DefaultParameterValue(FrameTone.Default)] FrameTone tone, ref fp page)
+    private void AddEvidenceLines(string value, [Optional, DefaultParameterValue(FrameTone.Default)] FrameTone tone, ref RemotePromptLines page)
     {
         foreach (string row in TerminalText.WordWrap(TerminalText.Evidence(value), _width - 2))
             page.lines.Add((row, tone));

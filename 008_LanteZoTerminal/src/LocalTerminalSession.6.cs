@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Terminal.Gui;
-using LanteZo.Application;
 using LanteZo.Archives.WindowsStructuredStorage;
 using LanteZo.Core;
 using LanteZo.Core.Actions;
@@ -66,7 +64,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var entry = default(EntryData);
         if (Active.Location is not { } location
             || Active.Provider is not { } provider
-            || !Active.TryGetFocused(ref entry)
+            || !Active.TryGetFocused(out entry)
             || entry.Kind != EntryKind.File
             || entry.Has(EntryFlags.Link))
         {

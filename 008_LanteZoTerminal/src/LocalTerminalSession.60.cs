@@ -12,14 +12,6 @@ namespace LanteZo.Terminal;
 
 internal sealed partial class LocalTerminalSession : IDisposable
 {
-    private sealed partial record PanelAction
-    {
-        public string KeyText { get => agt; init => agt = value; }
-        public string Title { get => agu; init => agu = value; }
-        public KeyChord Key { get => agv; init => agv = value; }
-        public Action Run { get => agw; init => agw = value; }
-    }
-
     /// <summary>One action palette: its actions, the view a filter and a
     /// cursor work over, and a lookup for typed text.</summary>
     private sealed class Palette

@@ -16,16 +16,6 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// <summary>What this client is working on; <see cref="Any"/> tells whether anything is.</summary>
     internal readonly partial record struct ActiveWork
     {
-        public bool ArchiveDelete { get => ahs; init => ahs = value; }
-
-        public bool ArchiveAdd { get => aht; init => aht = value; }
-
-        public bool HexSave { get => ahu; init => ahu = value; }
-
-        public bool HexRecovery { get => ahv; init => ahv = value; }
-
-        public bool UsageExport { get => ahw; init => ahw = value; }
-
         /// <summary>
         /// The two counts are summed, so one pending item of either kind is enough. For example,
         /// Working 0 and Deciding 1 gives 1 &gt; 0.

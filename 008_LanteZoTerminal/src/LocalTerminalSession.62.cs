@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using Terminal.Gui;
-using LanteZo.Application;
 using LanteZo.Core;
 using LanteZo.Core.Configuration;
 using LanteZo.Core.FileSystem;
@@ -15,7 +13,14 @@ namespace LanteZo.Terminal;
 
 internal sealed partial class LocalTerminalSession : IDisposable
 {
-    private sealed partial record LinkHop;
+    private sealed partial record LinkHop
+    {
+        /// <summary>The folder Enter goes to: the link's target when it is a folder, else the folder holding it.</summary>
+        internal string? Requested => Next is null ? null : Directory || System.IO.Directory.Exists(Next) ? Next : Path.GetDirectoryName(Next);
+
+        /// <summary>The name focused there: the target's own name when it is not a folder.</summary>
+        internal string? RequestedName => Next is null || Directory || System.IO.Directory.Exists(Next) ? null : Path.GetFileName(Next);
+    }
 
     private sealed record TextHunk(LanteZo.Core.Compare.DiffKind Kind, int LeftStart,
         int LeftCount, int RightStart, int RightCount, bool TerminatorOnly = false);
@@ -155,6 +160,4 @@ internal sealed partial class LocalTerminalSession : IDisposable
         internal readonly CancellationTokenSource Stop;
         internal int Pending, Counted, Partial;
     }
-
-    private sealed partial record MtpCreateDraft(ListingModel Listing, Location Folder, int Generation, long MarkRevision);
 }

@@ -33,11 +33,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
     private sealed record RemoteWait(string ProfileId, PageEntry Entry, Page Page, long InputSerial, Func<bool> Running);
 
-#if WINDOWS
     private sealed record RegistryKeyRenameDraft(ListingModel Listing, Location Parent, int Generation, int FocusedStore, string SourceName, string TargetName);
-    private sealed partial record RegistryValueEditDraft;
     private sealed record RegistryNewValueDraft(ListingModel Listing, Location Parent, int Generation, string Name);
     private sealed record RegistryValueRenameDraft(ListingModel Listing, Location Parent, int Generation, int FocusedStore, string SourceName, string TargetName);
     private sealed record RegistryKeyRenameEvidence(string Digest, int Keys, int Values, long Bytes, int Links);
-#endif
 }

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using LanteZo.Application;
 using LanteZo.Archives;
 using LanteZo.Core.Caching;
 using LanteZo.Core.Commands;

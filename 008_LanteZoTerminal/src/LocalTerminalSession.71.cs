@@ -13,15 +13,15 @@ namespace LanteZo.Terminal;
 
 internal sealed partial class LocalTerminalSession : IDisposable
 {
-    private sealed partial class hu
+    private sealed partial class SearchClick
     {
         internal bool IsCurrent()
         {
-            // True only while asNow holds, ccn.ccc._search is still the same object as ccn.run,
-            // and the run's index still equals index.
+            // True only while asNow holds, search.session._search is still the same object as search.run,
+            // and the run's index still equals clicked.
             return asNow()
-                && (object)ccn.ccc._search == (object)ccn.run
-                && ccn.run.Index == index;
+                && (object)search.session._search == (object)search.run
+                && search.run.Index == clicked;
         }
     }
 
@@ -40,10 +40,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
     }
 
-    private sealed class SearchClick
+    private sealed partial class SearchClick
     {
         public int clicked;
         public LocalTerminalSession.SearchEnter search;
+        public Func<bool> asNow = () => true;
         public SearchClick()
         {
         }
@@ -468,7 +469,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // Only the focused row of a complete, settled listing of the reference's own folder is
             // checked.
             if (session.Active.Location != reference.Parent || session.Active.State != ListingState.Complete
-                || session.Active.IsRefreshing || !session.Active.TryGetFocused(ref entry))
+                || session.Active.IsRefreshing || !session.Active.TryGetFocused(out entry))
             {
                 session._status = "The referenced original is not in a complete listing. Review it in the panel again.";
                 return;

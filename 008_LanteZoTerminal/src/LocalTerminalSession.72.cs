@@ -106,7 +106,33 @@ internal sealed partial class LocalTerminalSession : IDisposable {
         FullNames,
         ThemePicker,
         Hotlist,
-        LinkReview
+        LinkReview,
+        AccessGrant,
+        AccessRevoke,
+        Blocked,
+        BrowserPath,
+        Cleanup,
+        CleanupReview,
+        DiskUsageDetails,
+        DiskUsageNoAccess,
+        Hex,
+        HexDiscard,
+        HexInspect,
+        HexJump,
+        HexReconsider,
+        HexRecovering,
+        HexRecoveryCompare,
+        HexRecoveryDialog,
+        HexRecoveryPick,
+        HexReinterpret,
+        HexSave,
+        ListDetails,
+        MtpWorking,
+        ViewerInspect,
+        ViewerSaveAs,
+        Panel = Panels,
+        Folder = Panels,
+        List = Panels
     }
 
     /// <summary>
@@ -123,11 +149,11 @@ internal sealed partial class LocalTerminalSession : IDisposable {
 
     private enum PromptOutcome { Unhandled, Handled, Changed }
 
-    private enum InterruptedScan { Scanning, Failed, Done }
+    private enum InterruptedScan { Scanning, Failed, Done, Pending, Ready }
 
     private enum HiddenView { List, Scope, Item }
 
-    private enum WorkingSetMode { List, Items, Name, Delete }
+    private enum WorkingSetMode { List, Items, Name, Delete, NameEntry, RenameEntry, Detail, Kept, Quarantined }
 
     /// <summary>
     /// Each act is its own bit so any set of them combines with |, and None is the empty set. A new
@@ -151,7 +177,7 @@ internal sealed partial class LocalTerminalSession : IDisposable {
     /// These stage enums share member names, but each is a distinct type, so a stage of one cannot
     /// be passed where another is expected.
     /// </summary>
-    private enum ArchiveAddStage { Preparing, Password, Ready, Submitting, Failed }
+    private enum ArchiveAddStage { Preparing, Password, Ready, Submitting, Failed, Setup }
 
     private enum ArchiveDeleteStage { Preparing, Password, Ready, Submitting, Failed }
 
@@ -164,7 +190,8 @@ internal sealed partial class LocalTerminalSession : IDisposable {
 
     private enum RemoteEditStage {
         Preparing, Ready, ReadingWorking, ReadingServer, ConfirmCommit, Capturing, Committing,
-        SaveCopy, SavingCopy, ConfirmDiscard, Discarding, Failed
+        SaveCopy, SavingCopy, ConfirmDiscard, Discarding, Failed,
+        ReadingRemote = ReadingServer
     }
 
     private enum RemoteMutationKind { CreateDirectory, Rename, Delete }

@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Buffers.Text;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using LanteZo.Application;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Content;
 using LanteZo.Core.Jobs;
@@ -11,7 +10,6 @@ using LanteZo.Core.Operations;
 using LanteZo.Core.Platform;
 using LanteZo.Core.Resources;
 using LanteZo.Recovery;
-using Terminal.Gui;
 using CoreMarkdown = LanteZo.Core.Content.Markdown;
 using CommandChord = LanteZo.Core.Commands.KeyChord;
 using CommandMods = LanteZo.Core.Commands.KeyMods;
@@ -24,14 +22,12 @@ namespace LanteZo.Terminal;
 /// </summary>
 internal sealed partial class LocalTerminalSession : IDisposable
 {
-    private bool _compareSubfolders;
-
     private void DrawChecksums(TerminalFrame frame)
     {
         LocalTerminalSession.HashRun? hashes = _hashes;
         if (hashes is null) return;
         string kindNames = string.Join(", ", hashes.Kinds.Select(Checksums.Name));
-        frame.Put(0, 0, "=^.^=  CHECKSUMS  " + Many(hashes.Files.Count, "file") + "  " + kindNames, bold: true, tone: FrameTone.Highlight);
+        frame.Put(0, 0, "=^.^=  CHECKSUMS  " + Many(hashes.Files.Count, "file") + "  " + kindNames, emphasis: true, tone: FrameTone.Highlight);
         // Take one lock-consistent snapshot; every length below reads from it, never from the live
         // hash set, so the row count and the drawn rows cannot disagree.
         (IReadOnlyDictionary<ChecksumKind, string>? Results, string? Problem)[] states = new (IReadOnlyDictionary<ChecksumKind, string>?, string?)[hashes.Files.Count];
@@ -165,7 +161,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 : hashes.Kinds.Contains(expectation.Value.Kind) ? Checksums.Name(expectation.Value.Kind) + " expected." : Checksums.Name(expectation.Value.Kind) + " is not computed here; Tab computes every kind.");
         // Danger is shown only when a paste problem is the hint being displayed; a status message
         // takes precedence.
-        frame.Put(_height - 3, 0, hint, maxWidth: _width, tone: _hashMessage is null && _hashPasteProblem is not null ? FrameTone.Danger : FrameTone.Muted);
+        frame.Put(_height - 3, 0, hint, limit: _width, tone: _hashMessage is null && _hashPasteProblem is not null ? FrameTone.Danger : FrameTone.Muted);
         PutField(frame, _height - 2, "Expected > ", FrameTone.Target, _hashField);
         frame.Put(_height - 1, 0, picks > 0 ? FitKeys(_width, "Tab/Alt+A All kinds or SHA-256  Up/Down Pick  F5 Copy hash  Ctrl+U Clear  Esc Back", "Tab/Alt+A Hashes  Up/Down Pick  F5 Copy hash  Ctrl+U Clear  Esc Back", "Tab/Alt+A Hashes  Up/Down Pick  F5 Copy  Esc Back", "Tab Hashes  F5 Copy  Esc Back") : FitKeys(_width, "Tab/Alt+A All kinds or SHA-256  Up/Down Scroll  Ctrl+U Clear  Esc Back", "Tab/Alt+A Hashes  Up/Down Scroll  Ctrl+U Clear  Esc Back", "Tab/Alt+A Hashes  Up/Down Scroll  Esc Back"), tone: FrameTone.Highlight);
     }

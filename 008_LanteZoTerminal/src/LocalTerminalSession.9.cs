@@ -182,7 +182,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     }
     private void DrawCompareForm(TerminalFrame frame)
     {
-        frame.Put(0, 0, "=^.^=  COMPARE DIRECTORIES", active: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  COMPARE DIRECTORIES", emphasis: true, tone: FrameTone.Accent);
         // The width minus 8 leaves room for the 7-cell label and one spare cell, with at least 10
         // cells for the path.
         frame.Put(2, 0, "Left   " + TerminalText.TailCell(TerminalText.PathEvidence(_panels[0].Location?.Path ?? ""), Math.Max(10, _width - 8)), tone: FrameTone.Target);
@@ -210,7 +210,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     }
     private void DrawComparing(TerminalFrame frame)
     {
-        frame.Put(0, 0, "=^.^=  COMPARING", active: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  COMPARING", emphasis: true, tone: FrameTone.Accent);
         var done = _compare is null ? 0 : Volatile.Read(ref _compare.Pairs);
         if (_treeCompareStop is not null)
         {

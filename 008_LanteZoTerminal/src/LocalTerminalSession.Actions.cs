@@ -2,10 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using LanteZo.Application.Transfers;
-using LanteZo.Application.Bookmarks;
-using LanteZo.Application.Layout;
-using LanteZo.Application.Hotlist;
 using LanteZo.Archives;
 using LanteZo.Archives.Core;
 using LanteZo.Archives.Reading;
@@ -360,7 +356,7 @@ internal sealed partial class LocalTerminalSession
         if (_actionView.Count == 0)
             // An empty result still shows the typed text and how to widen it.
             frame.Put(4, 0, $"Nothing here matches {TerminalText.FieldEvidence(_field.Text)}. "
-                + "Backspace widens it; Esc closes.", selected: false, width: _width, tone: FrameTone.Muted);
+                + "Backspace widens it; Esc closes.", emphasis: false, limit: _width, tone: FrameTone.Muted);
         for (int offset = 0; offset < visible; offset++)
         {
             if (offset + first >= _actionView.Count) break;
@@ -383,7 +379,7 @@ internal sealed partial class LocalTerminalSession
             // The focused row is trimmed and padded to the full width so its highlight spans the
             // line.
             frame.Put(4 + offset, 0, focused ? TerminalText.PadCell(TerminalText.Cell(text, _width), _width) : text,
-                selected: focused, width: _width, tone: FrameTone.Default);
+                emphasis: focused, limit: _width, tone: FrameTone.Default);
         }
     }
     private void DrawActionFilter(TerminalFrame frame)
@@ -399,7 +395,7 @@ internal sealed partial class LocalTerminalSession
             // The rule fills width minus prompt width minus 2 cells, and never fewer than one rule
             // glyph.
             frame.Put(3, 0, TerminalGlyphs.Rule + prompt + string.Concat(Enumerable.Repeat(TerminalGlyphs.Rule,
-                Math.Max(1, _width - 2 - TerminalText.Width(prompt)))), selected: false, width: _width,
+                Math.Max(1, _width - 2 - TerminalText.Width(prompt)))), emphasis: false, limit: _width,
                 tone: FrameTone.Muted);
         }
     }
@@ -408,11 +404,11 @@ internal sealed partial class LocalTerminalSession
         if (_actionsForPage)
         {
             // The page's own keys, opened from the Actions panel: it acts, then reports.
-            frame.Put(0, 0, "=^.^=  " + _actionsTitle, selected: true, tone: FrameTone.Accent);
+            frame.Put(0, 0, "=^.^=  " + _actionsTitle, emphasis: true, tone: FrameTone.Accent);
             frame.Put(1, 0, FitKeys(_width, new[] {
                 "This page's keys. Enter sends the chosen one to the page, with its usual checks.",
                 "This page's keys; Enter sends one to it." }),
-                width: _width, tone: FrameTone.Muted);
+                limit: _width, tone: FrameTone.Muted);
             DrawActionFilter(frame);
             DrawActionRows(frame);
             frame.Put(_height - 1, 0, FitKeys(_width, new[] {
@@ -422,7 +418,7 @@ internal sealed partial class LocalTerminalSession
             return;
         }
         frame.Put(0, 0, "=^.^=  LANTEZO / ACTIONS",
-            selected: true, tone: FrameTone.Accent);
+            emphasis: true, tone: FrameTone.Accent);
         frame.Put(1, 0, "ACTIVE  " + TerminalText.PathEvidence(DisplayPath(Active)), tone: FrameTone.Target);
         // Marks take precedence; focus is added after the count, the Up row is never named, and an
         // empty panel reads as folder actions.
@@ -433,7 +429,7 @@ internal sealed partial class LocalTerminalSession
         frame.Put(2, 0, FitKeys(_width, new[] {
             $"On  {subject}   ·   Actions use the usual review and safety checks.",
             $"On  {subject}  ·  Each action keeps its usual review.", $"On  {subject}" }),
-            width: _width, tone: FrameTone.Muted);
+            limit: _width, tone: FrameTone.Muted);
         DrawActionFilter(frame);
         DrawActionRows(frame);
         bool filtered = _field.Text.Length > 0;

@@ -79,7 +79,7 @@ namespace LanteZo.Terminal
                 for (int i = 0; i < rows && i + review.DetailOffset < lines.Count; i++)
                 {
                     (string text, FrameTone tone) = lines[i + review.DetailOffset];
-                    frame.Put(6 + i, 2, text, maxWidth: _width - 2, tone: tone);
+                    frame.Put(6 + i, 2, text, limit: _width - 2, tone: tone);
                 }
                 string item = "Item " + UiCount(review.Index + 1) + "/" + UiCount(count);
                 hint = FitKeys(_width, [

@@ -390,7 +390,7 @@ internal sealed partial class LocalTerminalSession
             for (int row = 0; row < rows && row + draft.DetailOffset < lines.Count; row++)
             {
                 var (text, tone) = lines[row + draft.DetailOffset];
-                frame.Put(8 + row, 2, text, clip: _width - 2, tone: tone);
+                frame.Put(8 + row, 2, text, limit: _width - 2, tone: tone);
             }
         }
         frame.Put(_height - 4, 0, FitKeys(_width, "Typing delete removes this exact file from the device. Esc keeps it.", "Typing delete removes this exact file. Esc keeps it."), tone: FrameTone.Warning);

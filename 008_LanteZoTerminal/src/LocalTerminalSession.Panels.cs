@@ -246,7 +246,7 @@ internal sealed partial class LocalTerminalSession
     private void DrawCreateItem(TerminalFrame frame)
     {
         var typeName = _createKind == Core.Jobs.JobKind.CreateDirectory ? "FOLDER" : "EMPTY FILE";
-        frame.Put(0, 0, "=^.^=  CREATE / EXACT " + typeName, true, FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  CREATE / EXACT " + typeName, true, tone: FrameTone.Accent);
         frame.Put(2, 0, "Parent " + TerminalText.PathEvidence(_createParent?.Path ?? ""), tone: FrameTone.Target);
         frame.Put(3, 0, FitKeys(_width,
             "Name is one literal Unix path component. Spaces and backslashes are kept.",
@@ -302,7 +302,7 @@ internal sealed partial class LocalTerminalSession
         };
         var direction = current.Field == Core.Listing.SortField.Default
             ? "" : current.Descending ? " / descending" : " / ascending";
-        frame.Put(0, 0, "=^.^=  ORDER / ACTIVE PANEL", true, FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  ORDER / ACTIVE PANEL", true, tone: FrameTone.Accent);
         frame.Put(2, 0, side + " panel: " + field + direction, tone: FrameTone.Target);
         frame.Put(4, 0, "N  Name              E  Extension");
         frame.Put(5, 0, "T  Modified time     S  Size");
@@ -326,7 +326,7 @@ internal sealed partial class LocalTerminalSession
 
     private void DrawHelp(TerminalFrame frame)
     {
-        frame.Put(0, 0, "=^.^=  LANTEZO / KEY ATLAS", true, FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  LANTEZO / KEY ATLAS", true, tone: FrameTone.Accent);
         frame.Put(1, 0, "  /\\_/\\    Two panels. One reviewed action at a time.", tone: FrameTone.Target);
         frame.Put(2, 0, " ( o.o )   ACTIVE reads here; TARGET receives the copy.", tone: FrameTone.Muted);
         frame.Put(3, 0, "  > ^ <    Text labels still work without color.", tone: FrameTone.Mark);

@@ -1,4 +1,3 @@
-using LanteZo.Application;
 using LanteZo.Archives.Unix;
 using LanteZo.Core.Archives.Unix;
 using LanteZo.Core.Jobs;
@@ -270,7 +269,7 @@ internal sealed partial class LocalTerminalSession
 
     private void DrawArchiveRecovery(TerminalFrame frame)
     {
-        frame.Put(0, 0, "=^.^=  Exact archive recovery", bold: true, accent: FrameTone.Warning);
+        frame.Put(0, 0, "=^.^=  Exact archive recovery", emphasis: true, tone: FrameTone.Warning);
         if (_archiveRecoveryReview is not { } review)
         {
             return;
@@ -279,7 +278,7 @@ internal sealed partial class LocalTerminalSession
         {
             frame.Put(1, 0, FitKeys(_width,
                 ["CAUTION · B acknowledges, then D removes the retained previous archive version.",
-                 "CAUTION · B acknowledges; D removes previous version"]), accent: FrameTone.Warning);
+                 "CAUTION · B acknowledges; D removes previous version"]), tone: FrameTone.Warning);
         }
         var rows = new List<(string Text, FrameTone Tone)>
         {
@@ -300,13 +299,13 @@ internal sealed partial class LocalTerminalSession
         {
             PutField(frame, _height - 3, TypeWordLabel(PermanentConfirmation), FrameTone.Warning);
         }
-        frame.Put(_height - 2, 0, TerminalText.Evidence(_archiveRecoveryMessage), accent: FrameTone.Warning, limit: _width);
+        frame.Put(_height - 2, 0, TerminalText.Evidence(_archiveRecoveryMessage), tone: FrameTone.Warning, limit: _width);
         frame.Put(_height - 1, 0, _archiveRecoveryBusy
             ? "Native cleanup in progress · wait for its result"
             : confirming
                 ? "Type delete, then Enter   Esc Keep all"
                 : FitKeys(_width, ["D Remove exact private files  PgUp/PgDn Inspect  Esc Keep all",
                     "D Remove reviewed files  PgUp/Dn Inspect  Esc Keep"]),
-            accent: FrameTone.Accent);
+            tone: FrameTone.Accent);
     }
 }

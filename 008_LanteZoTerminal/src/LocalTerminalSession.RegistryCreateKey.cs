@@ -247,7 +247,7 @@ internal sealed partial class LocalTerminalSession
         {
             return;
         }
-        frame.Put(0, 0, "=^.^=  REGISTRY / NEW HKCU KEY", bold: true,
+        frame.Put(0, 0, "=^.^=  REGISTRY / NEW HKCU KEY", emphasis: true,
             tone: FrameTone.Accent);
         frame.Put(1, 0, "VIEW  " + TerminalText.Evidence(
             WindowsRegistryProvider.ViewLabel(draft.Parent.Session)), tone: FrameTone.Target);
@@ -258,21 +258,21 @@ internal sealed partial class LocalTerminalSession
         frame.PutRule(3, 0, Math.Max(1, _width - 1));
         frame.Put(5, 0, FitKeys(_width,
             "One empty subkey will be created. Existing keys and values stay as they are.",
-            "Creates one empty subkey; existing keys and values stay."), width: _width);
+            "Creates one empty subkey; existing keys and values stay."), limit: _width);
         PutField(frame, 7, "New key name > ", FrameTone.Target);
         // The TARGET preview appears only once a name has been typed.
         if (FieldText.Length > 0)
         {
             frame.Put(9, 0, "TARGET  " + TerminalText.TailCell(
                 TerminalText.PathEvidence(draft.Parent.Path + "\\" + FieldText), _width - 9),
-                width: _width, tone: FrameTone.Target);
+                limit: _width, tone: FrameTone.Target);
         }
         // The bottom status row shows a recorded problem first, then a stale listing, and
         // otherwise the hint.
         if (_registryCreateProblem is { } problem)
         {
             frame.Put(_height - 3, 0, TerminalText.Evidence(problem),
-                width: _width, tone: FrameTone.Warning);
+                limit: _width, tone: FrameTone.Warning);
         }
         else if (!RegistryCreateCurrent(draft))
         {
@@ -295,7 +295,7 @@ internal sealed partial class LocalTerminalSession
         {
             return;
         }
-        frame.Put(0, 0, "=^.^=  REGISTRY / REVIEW NEW KEY", bold: true,
+        frame.Put(0, 0, "=^.^=  REGISTRY / REVIEW NEW KEY", emphasis: true,
             tone: FrameTone.Accent);
         frame.Put(1, 0, "VIEW  " + TerminalText.Evidence(
             WindowsRegistryProvider.ViewLabel(draft.Parent.Session)), tone: FrameTone.Target);
@@ -323,7 +323,7 @@ internal sealed partial class LocalTerminalSession
         DrawDetails(frame, lines, 3, _height - 3);
         if (_registryCreateProblem is { } problem)
         {
-            frame.Put(_height - 3, 0, TerminalText.Evidence(problem), width: _width,
+            frame.Put(_height - 3, 0, TerminalText.Evidence(problem), limit: _width,
                 tone: FrameTone.Warning);
         }
         else if (!RegistryCreateCurrent(draft))

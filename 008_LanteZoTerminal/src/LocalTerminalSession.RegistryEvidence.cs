@@ -83,7 +83,7 @@ internal sealed partial class LocalTerminalSession
         {
             return;
         }
-        frame.Put(0, 0, "=^.^=  REGISTRY / READ-ONLY EVIDENCE", bold: true,
+        frame.Put(0, 0, "=^.^=  REGISTRY / READ-ONLY EVIDENCE", emphasis: true,
             tone: FrameTone.Accent);
         frame.Put(1, 0, "VIEW  " + TerminalText.Evidence(
             WindowsRegistryProvider.ViewLabel(location.Session)), tone: FrameTone.Target);

@@ -1,4 +1,3 @@
-using LanteZo.Application;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
@@ -110,7 +109,7 @@ internal sealed partial class LocalTerminalSession
     /// Archive locations show the outer file's path plus the member path. An empty member path
     /// means the archive root, shown as the outer file alone.
     /// </summary>
-    private string ShownLocationPath(Location location, ResourceProvider? provider)
+    private string ShownLocationPath(Location location, ResourceProvider? provider = null)
     {
         if (location.IsFileSystem)
         {

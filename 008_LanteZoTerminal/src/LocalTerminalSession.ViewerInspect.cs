@@ -198,7 +198,7 @@ internal sealed partial class LocalTerminalSession
 
     private void DrawViewerInspect(TerminalFrame frame)
     {
-        frame.Put(0, 0, "=^.^=  HELD FILE / STATIC FACTS", accent: true, tone: FrameTone.Accent);
+        frame.Put(0, 0, "=^.^=  HELD FILE / STATIC FACTS", emphasis: true, tone: FrameTone.Accent);
         frame.Put(1, 0, TerminalText.TailCell(TerminalText.BarePathEvidence(_viewer?.Path ?? ""), _width), false, _width, FrameTone.Target);
         frame.Put(2, 0, "Bounded file facts · no execution or pixel decode", tone: FrameTone.Muted);
         if (_viewerCaution is not { } caution) frame.PutRule(3, 0, Math.Max(1, _width - 1));

@@ -1,8 +1,4 @@
 namespace LanteZo.Terminal;
-using LanteZo.Application.Conversion;
-using LanteZo.Application.Inspect;
-using LanteZo.Application.Jobs;
-using LanteZo.Application.Session;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Entries;
 using LanteZo.Core.Inspect;

@@ -21,7 +21,6 @@ using LanteZo.Platform.Windows.Mtp;
 using LanteZo.Platform.Windows.Permissions;
 using LanteZo.Recovery;
 using LanteZo.Transfers;
-using Terminal.Gui;
 using TerminalGui = Terminal.Gui;
 
 namespace LanteZo.Terminal;

@@ -18,6 +18,4 @@ internal sealed partial class LocalTerminalSession
         int TargetGeneration,
         int FocusedStore,
         string Name);
-
-    private sealed record RegistryKeyCopyEvidence(string Digest, int Keys, int Values, long Bytes);
 }

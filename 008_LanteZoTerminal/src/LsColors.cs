@@ -303,3 +303,25 @@ internal sealed class LsColors {
         return new Rgb(Level(cube / 36), Level(cube / 6 % 6), Level(cube % 6));
     }
 }
+
+/// <summary>The file types LS_COLORS and LSCOLORS colour, one for each two-letter key.</summary>
+internal enum LsTypeKey {
+    File,
+    Directory,
+    Link,
+    Orphan,
+    Missing,
+    Executable,
+    Fifo,
+    Socket,
+    BlockDevice,
+    CharDevice,
+    SetUid,
+    SetGid,
+    StickyOtherWritable,
+    OtherWritable,
+    Sticky,
+
+    /// <summary>A link whose target is gone: the "or" key.</summary>
+    OrphanLink = Orphan,
+}

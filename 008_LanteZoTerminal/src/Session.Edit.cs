@@ -74,7 +74,7 @@ internal sealed partial class LocalTerminalSession
         // junctions, reparse points, encrypted and unreadable entries are refused.
         if (_foregroundLost || Active.Location is not { IsFileSystem: true } d ||
             Active.State != ListingState.Complete || Active.IsRefreshing ||
-            Active.Issues.Count > 0 || !Active.TryGetFocused(ref raw) ||
+            Active.Issues.Count > 0 || !Active.TryGetFocused(out raw) ||
             raw.Kind != EntryKind.File || raw.Has(EntryFlags.Symlink | EntryFlags.Junction |
                 EntryFlags.Reparse | EntryFlags.Encrypted | EntryFlags.Unreadable))
         {
@@ -556,10 +556,10 @@ internal sealed partial class LocalTerminalSession
         // Nothing is read while a save or check is running, and the grid stays empty until it
         // ends.
         bool readable = !_hex.Busy && editor.TryRead(first, bytes, out count);
-        frame.Put(0, 0, "=^.^=  HEX PATCH / LOCAL  " + (_hex.Busy ? "SAVING" : "FIXED LENGTH"), bold: true, tone: FrameTone.Label);
+        frame.Put(0, 0, "=^.^=  HEX PATCH / LOCAL  " + (_hex.Busy ? "SAVING" : "FIXED LENGTH"), emphasis: true, tone: FrameTone.Label);
         frame.Put(1, 0, TerminalText.TailCell(TerminalText.PathEvidence(editor.Path), _width), role: TerminalRole.Path);
-        frame.Put(2, 0, $"Byte 0x{_hex.Cursor:X} / 0x{editor.Length - 1:X}   {UiCount(editor.DirtyBytes)} changed, {UiCount(editor.TouchedBytes)} touched, staging limit 8 MiB", tone: editor.DirtyBytes > 0 ? FrameTone.Selected : FrameTone.Info, width: _width);
-        frame.Put(3, 0, "OFFSET".PadRight(digits + 1) + new string(' ', per * 3 - 1) + "   ASCII" + (editor.DirtyBytes > 0 ? "   * staged" : ""), tone: FrameTone.Info, width: _width);
+        frame.Put(2, 0, $"Byte 0x{_hex.Cursor:X} / 0x{editor.Length - 1:X}   {UiCount(editor.DirtyBytes)} changed, {UiCount(editor.TouchedBytes)} touched, staging limit 8 MiB", tone: editor.DirtyBytes > 0 ? FrameTone.Selected : FrameTone.Info, limit: _width);
+        frame.Put(3, 0, "OFFSET".PadRight(digits + 1) + new string(' ', per * 3 - 1) + "   ASCII" + (editor.DirtyBytes > 0 ? "   * staged" : ""), tone: FrameTone.Info, limit: _width);
         for (int shownRow = 0; shownRow < offsetRows && shownRow * per < count; shownRow++)
         {
             int n = Math.Min(per, count - shownRow * per);
@@ -569,7 +569,7 @@ internal sealed partial class LocalTerminalSession
             long rowStart = first + shownRow * per;
             string separator = TerminalGlyphs.VerticalLine;
             string text = $"{rowStart.ToString("X" + digits, System.Globalization.CultureInfo.InvariantCulture)} {separator} {values.PadRight(per * 3 - 1)} {separator} {ascii}";
-            frame.Put(4 + shownRow, 0, text, width: _width, tone: (shownRow & 1) == 0 ? FrameTone.Default : FrameTone.Info);
+            frame.Put(4 + shownRow, 0, text, limit: _width, tone: (shownRow & 1) == 0 ? FrameTone.Default : FrameTone.Info);
             for (int index = 0; index < n; index++)
             {
                 long position = rowStart + index;
@@ -595,7 +595,7 @@ internal sealed partial class LocalTerminalSession
         if (messageRows.Count > 2)
             messageRows = [messageRows[0], string.Join(" ", messageRows.Skip(1))];
         for (int row = 0; row < messageRows.Count; row++)
-            frame.Put(_height - 4 - messageRows.Count + row, 0, messageRows[row], width: _width,
+            frame.Put(_height - 4 - messageRows.Count + row, 0, messageRows[row], limit: _width,
                 tone: editor.ReadError is not null ? FrameTone.Error : FrameTone.Info);
         switch (_page)
         {
@@ -604,8 +604,8 @@ internal sealed partial class LocalTerminalSession
                 frame.Put(_height - 1, 0, "Enter Review bytes  Esc Back", tone: FrameTone.Label);
                 break;
             case Page.HexValueReview:
-                frame.Put(_height - 4, 0, $"At 0x{_hex.Cursor:X}: {Convert.ToHexString(_hex.Before ?? [])} {TerminalText.Arrow} {Convert.ToHexString(_hex.After ?? [])}", tone: FrameTone.Target, width: _width);
-                frame.Put(_height - 2, 0, FitKeys(_width, "This stages bytes in memory; S separately reviews writing the original file.", "Stages bytes in memory; S reviews the write separately."), tone: FrameTone.Error, width: _width);
+                frame.Put(_height - 4, 0, $"At 0x{_hex.Cursor:X}: {Convert.ToHexString(_hex.Before ?? [])} {TerminalText.Arrow} {Convert.ToHexString(_hex.After ?? [])}", tone: FrameTone.Target, limit: _width);
+                frame.Put(_height - 2, 0, FitKeys(_width, "This stages bytes in memory; S separately reviews writing the original file.", "Stages bytes in memory; S reviews the write separately."), tone: FrameTone.Error, limit: _width);
                 frame.Put(_height - 1, 0, "Enter Stage these exact bytes  Esc Edit input", tone: FrameTone.Label);
                 break;
             case Page.HexGoTo:

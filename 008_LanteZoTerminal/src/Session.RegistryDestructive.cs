@@ -14,7 +14,7 @@ using LanteZo.Platform.Windows;
 using Microsoft.Win32;
 
 /// <summary>Registry deletion stays on the shared journal and Ctrl+Z rules; the terminal contributes only a keyboard surface.</summary>
-internal sealed unsafe partial class LocalTerminalSession
+internal sealed partial class LocalTerminalSession
 {
     /// <summary>
     /// Draws the subtree deletion review. The confirmation field appears only once the scan has

@@ -16,7 +16,7 @@ using LanteZo.Platform.Windows;
 using Microsoft.Win32;
 
 /// <summary>Registry data edits stay exact, typed, reviewed and reversible for the full Ctrl+Z retention.</summary>
-internal sealed unsafe partial class LocalTerminalSession
+internal sealed partial class LocalTerminalSession
 {
     /// <summary>
     /// Same freshness rule as deletion: any listing, focus or mark change since opening invalidates

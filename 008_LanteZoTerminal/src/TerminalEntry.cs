@@ -512,10 +512,10 @@ public static partial class TerminalEntry
                     TerminalMouseAction? action =
                         flags.HasFlag(MouseFlags.WheeledUp) ? TerminalMouseAction.WheelUp
                         : flags.HasFlag(MouseFlags.WheeledDown) ? TerminalMouseAction.WheelDown
-                        : flags.HasFlag(MouseFlags.Button1DoubleClicked) ? TerminalMouseAction.Open
-                        : flags.HasFlag(MouseFlags.Button3Clicked) ? TerminalMouseAction.ToggleMark
-                        : flags.HasFlag(MouseFlags.Button1Clicked)
-                            ? (flags.HasFlag(MouseFlags.ButtonShift) ? TerminalMouseAction.SelectRange : TerminalMouseAction.Select)
+                        : flags.HasFlag(MouseFlags.LeftButtonDoubleClicked) ? TerminalMouseAction.Open
+                        : flags.HasFlag(MouseFlags.RightButtonClicked) ? TerminalMouseAction.ToggleMark
+                        : flags.HasFlag(MouseFlags.LeftButtonClicked)
+                            ? (flags.HasFlag(MouseFlags.Shift) ? TerminalMouseAction.SelectRange : TerminalMouseAction.Select)
                         : (TerminalMouseAction?)null;
                     if (action is TerminalMouseAction value)
                         mouse.Handled = session.OnMouse(mouse.ScreenPosition.X, mouse.ScreenPosition.Y, value);

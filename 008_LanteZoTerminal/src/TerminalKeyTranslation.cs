@@ -53,8 +53,8 @@ internal static class TerminalKeyTranslation
             (uint)KeyCode.PageDown => "PageDown",
             (uint)KeyCode.Home => "Home",
             (uint)KeyCode.End => "End",
-            (uint)KeyCode.InsertChar => "Insert",
-            (uint)KeyCode.DeleteChar => "Delete",
+            (uint)KeyCode.Insert => "Insert",
+            (uint)KeyCode.Delete => "Delete",
             (uint)KeyCode.PrintScreen => "PrintScreen",
             >= (uint)KeyCode.F1 and <= (uint)KeyCode.F24 =>
                 "F" + (code - (uint)KeyCode.F1 + 1).ToString(CultureInfo.InvariantCulture),

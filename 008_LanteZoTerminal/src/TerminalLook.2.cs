@@ -356,7 +356,7 @@ internal static class TerminalLookHost
         var choice = TerminalThemes.Choose(ThemeOption, env, ThemeFile, () => TerminalThemes.DesktopTheme(settingsFolder));
         var charset = TerminalText.CharsetOption;
         // An unrecognized charset is reported and startup goes on without it.
-        if (charset is not null && TerminalText.CharsetOverride(charset) is null)
+        if (charset is not null && TerminalText.CharsetOverride(charset, null) is null)
         {
             // A failing stderr does not stop startup.
             try { Console.Error.WriteLine("lantezo-tui: --charset takes utf-8 or ascii; " + TerminalText.Evidence(charset) + " is ignored."); }

@@ -1,5 +1,4 @@
 using LanteZo.Core.Commands;
-using Terminal.Gui.Input;
 
 namespace LanteZo.Terminal;
 
@@ -32,7 +31,7 @@ internal sealed class TerminalMoves
     private readonly Dictionary<TerminalMove, List<string>> _shown = [];
     private readonly List<string> _conflicts = [];
 
-    internal TerminalMoves(bool vi, IReadOnlyDictionary<string, string[]>? overrides, Keymap? keymap)
+    internal TerminalMoves(bool vi, IReadOnlyDictionary<string, string[]>? overrides = null, Keymap? keymap = null)
     {
         foreach (var (id, move, defaults) in Definitions)
         {

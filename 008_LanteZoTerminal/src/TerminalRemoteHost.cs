@@ -287,3 +287,18 @@ internal sealed class TerminalRemoteInteraction(
         _stopping.Cancel();
     }
 }
+
+/// <summary>What a server question asks the user to decide.</summary>
+internal enum TerminalRemoteQuestionKind
+{
+    /// <summary>Trust a host key the known-hosts store does not hold, or that changed.</summary>
+    HostKey,
+    /// <summary>Trust a server certificate that did not validate.</summary>
+    Certificate,
+    /// <summary>Connect with plain FTP, which sends the password unencrypted.</summary>
+    PlainFtp,
+    /// <summary>Give a password or key passphrase.</summary>
+    Secret,
+    /// <summary>Answer the server's keyboard-interactive prompts.</summary>
+    KeyboardInteractive,
+}

@@ -6,7 +6,6 @@ using System.Text;
 
 using LanteZo.Core.Listing;
 
-using Terminal.Gui;
 
 namespace LanteZo.Terminal;
 

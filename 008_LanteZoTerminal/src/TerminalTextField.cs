@@ -176,7 +176,8 @@ internal sealed class TerminalTextField
         var segments = new List<(string Text, bool Selected)>();
         var rendered = 0;
         var rendered_cursor = -1;
-        var ellipsis = TerminalText.NarrowGlyphs || TerminalGlyphs.LinuxConsole ? "<" : "…", forwardEllipsis = TerminalText.NarrowGlyphs || TerminalGlyphs.LinuxConsole ? ">" : "…";
+        var ellipsis = TerminalText.NarrowGlyphs || TerminalGlyphs.LinuxConsole ? "<" : "…";
+        var forwardEllipsis = TerminalText.NarrowGlyphs || TerminalGlyphs.LinuxConsole ? ">" : "…";
         if (offset > 0) { segments.Add((ellipsis, false)); rendered++; }
         foreach (var element in elements.Where(element => element.StartColumn >= visibleStart))
         {

@@ -117,6 +117,20 @@ public sealed class DiskSpaceWindowManager(AppServices services) : IDisposable
     }
 
     /// <summary>
+    /// Opens a completed analysis from history in a new tab. False when the window has no room,
+    /// in which case the caller still owns the source.
+    /// </summary>
+    internal async Task<bool> TryOpenCompletedAnalysisAsync(AnalysisHistoryOpenSource source,
+        CancellationToken cancellation)
+    {
+        DiskSpaceWindow window = Window ??= Create();
+        if (!window.CanAddSession) return false;
+        await window.AddHistorySessionAsync(services, source, cancellation);
+        BringForward();
+        return true;
+    }
+
+    /// <summary>
     /// Adds an indexed-preview session of the roots without starting it.
     /// </summary>
     internal void OpenIndexedPreview(IReadOnlyList<string> roots)

@@ -74,8 +74,8 @@ internal static class AnalysisSavedRecipeDialog
         string queryText,
         CancellationToken cancellation)
     {
-        var name = new TextBox { MaxLength = 120, PlaceholderText = "Recipe name" };
-        var query = new TextBox { MaxLength = 8192, Text = queryText, PlaceholderText = "Example: ext=zip size>=500MiB" };
+        var name = new TextBox { MaxLength = 120, Watermark = "Recipe name" };
+        var query = new TextBox { MaxLength = 8192, Text = queryText, Watermark = "Example: ext=zip size>=500MiB" };
         var caseSensitive = new CheckBox { Content = "Case sensitive" };
         var locations = new ListBox
         {

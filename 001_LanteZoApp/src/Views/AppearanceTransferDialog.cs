@@ -255,7 +255,7 @@ internal static class AppearanceTransferDialog
     {
         // MaxLength limits typed text. Pasting is intercepted below, so oversized clipboard text
         // is reported instead of being silently cut at the limit.
-        var input = new TextBox { MaxLength = limit, PlaceholderText = $"Paste or enter {kind} text" };
+        var input = new TextBox { MaxLength = limit, Watermark = $"Paste or enter {kind} text" };
         AutomationProperties.SetName(input, char.ToUpperInvariant(kind[0]) + kind[1..] + " text");
         var copyHelp = $"In the {sourceWindow} LanteZo window, choose “{copyAction}”, then paste the text here.";
         var status = Note(copyHelp);

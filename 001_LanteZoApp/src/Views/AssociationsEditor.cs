@@ -46,7 +46,7 @@ internal sealed class AssociationsEditor
     {
         _readOnly = readOnly;
         _savedFilters = savedFilters; _list = new() { Height = 160 };
-        _name = new() { PlaceholderText = "New association" }; _mask = new();
+        _name = new() { Watermark = "New association" }; _mask = new();
         _intent = new ComboBox { ItemsSource = new[] { "view", "edit", "open" }, MinWidth = 140 };
         _program = new(); _arguments = new(); _directory = new(); _hotkey = new();
         _shell = new CheckBox { Content = "Allow shell interpretation for this association" };

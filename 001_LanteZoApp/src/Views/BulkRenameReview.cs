@@ -28,7 +28,7 @@ internal sealed partial class BulkRenameReview : StackPanel
         Spacing = 5;
         _filter = new() { MinWidth = 145, ItemsSource = new[] { "All (0)", "Problems (0)", "Changed (0)" }, SelectedIndex = 0 };
         AutomationProperties.SetName(_filter, "Preview filter");
-        _search = new() { Width = 190, PlaceholderText = "Search names or paths" };
+        _search = new() { Width = 190, Watermark = "Search names or paths" };
         AutomationProperties.SetName(_search, "Search rename preview");
         _problems = new() { Content = "Problems (0)", IsEnabled = false }; AutomationProperties.SetName(_problems, "Show blocking rename problems");
         _nextProblem = new() { Content = "Next problem", IsEnabled = false };

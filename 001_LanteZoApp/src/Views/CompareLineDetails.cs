@@ -181,8 +181,8 @@ internal sealed partial class CompareLineDetails : Grid, IDisposable
         _leftLabel.Text = PartLabel(row.LeftLine, "Left", row.LeftText.Length, _leftStart, LeftText.Text?.Length ?? 0);
         _rightLabel.Text = PartLabel(row.RightLine, "Right", row.RightText.Length, _rightStart, RightText.Text?.Length ?? 0);
         // Tells apart a missing line, an empty line, and a line that ends before the current part.
-        LeftText.PlaceholderText = row.LeftLine is null ? "No corresponding line" : row.LeftText.Length == 0 ? "Empty line" : LeftText.Text?.Length == 0 ? "This line ends before this part" : null;
-        RightText.PlaceholderText = row.RightLine is null ? "No corresponding line" : row.RightText.Length == 0 ? "Empty line" : RightText.Text?.Length == 0 ? "This line ends before this part" : null;
+        LeftText.Watermark = row.LeftLine is null ? "No corresponding line" : row.LeftText.Length == 0 ? "Empty line" : LeftText.Text?.Length == 0 ? "This line ends before this part" : null;
+        RightText.Watermark = row.RightLine is null ? "No corresponding line" : row.RightText.Length == 0 ? "Empty line" : RightText.Text?.Length == 0 ? "This line ends before this part" : null;
         // Part buttons are hidden when both lines fit in a single part.
         _previous.IsVisible = _next.IsVisible = maxPart > 0;
         _previous.IsEnabled = _part > 0;

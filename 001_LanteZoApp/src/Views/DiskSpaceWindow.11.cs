@@ -32,7 +32,7 @@ public sealed partial class DiskSpaceWindow : Window
             {
                 AcceptsReturn = true,
                 MaxHeight = 105,
-                PlaceholderText = "Projects/Cache",
+                Watermark = "Projects/Cache",
                 MaxLength = 32800
             };
             var row = new StackPanel
@@ -389,7 +389,7 @@ public sealed partial class DiskSpaceWindow : Window
                 var name = new TextBox
                 {
                     Text = "Analysis " + DiskSpaceViewModel.FileStamp(DateTime.Now) + ".fcdsa",
-                    PlaceholderText = "Analysis name.fcdsa",
+                    Watermark = "Analysis name.fcdsa",
                     MaxLength = 120
                 };
                 AutomationProperties.SetName(name, "Inventory filename");

@@ -24,6 +24,7 @@ using Avalonia.VisualTree;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
 using LanteZo.Core.Analysis;
+using LanteZo.App.Controls.DiskSpace;
 using WinClipboard = Avalonia.Input.Platform.IClipboard;
 namespace LanteZo.App.Views;
 public sealed partial class DiskSpaceWindow : Window

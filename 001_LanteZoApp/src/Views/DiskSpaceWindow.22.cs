@@ -77,7 +77,7 @@ public sealed partial class DiskSpaceWindow : Window
                         TextBox name = new()
                         {
                             Text = Model.SavedInventoryName ?? "",
-                            PlaceholderText = "Saved analysis.fcdsa",
+                            Watermark = "Saved analysis.fcdsa",
                             MaxLength = 120
                         };
                         var mapStructure = new CheckBox { Content = "Map recorded roots for structural comparison",

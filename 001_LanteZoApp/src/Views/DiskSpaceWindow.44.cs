@@ -101,7 +101,7 @@ namespace LanteZo.App.Views
             using var guard = cancel.Token.Register(() => closer.Close(null));
             try
             {
-                var name = new TextBox { PlaceholderText = "Comparison.fcdsc", MaxLength = 120, MinWidth = 220 };
+                var name = new TextBox { Watermark = "Comparison.fcdsc", MaxLength = 120, MinWidth = 220 };
                 AutomationProperties.SetName(name, "Saved comparison filename");
                 var choices = new ComboBox { IsVisible = false, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left, MaxWidth = 600 };
                 AutomationProperties.SetName(choices, "Saved comparisons");

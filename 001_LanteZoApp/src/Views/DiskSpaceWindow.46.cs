@@ -161,7 +161,7 @@ public sealed partial class DiskSpaceWindow : Window
         var read = new Button { Content = "Read selected contents", IsEnabled = false };
         ToolTip.SetTip(read, new RichTip(
             "Read primary file contents",
-            Description: "Read exactly the listed same-size peers within the displayed byte limit. Close review keeps the scan and selections."));
+            body: "Read exactly the listed same-size peers within the displayed byte limit. Close review keeps the scan and selections."));
 
         var content = new StackPanel { Spacing = 8 };
         content.Children.Add(DuplicateText("LanteZo will read the primary contents of the included same-size files. It compares those bytes using SHA-256."));

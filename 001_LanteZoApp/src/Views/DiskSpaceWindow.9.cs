@@ -70,7 +70,7 @@ public sealed partial class DiskSpaceWindow : Window
             _usePanelFilter = new CheckBox { Content = new TextBlock { Text = UsePanelFilterLabel, TextWrapping = TextWrapping.Wrap } };
             _usePrivateIndex = new CheckBox { Content = new TextBlock { Text = UsePrivateIndexLabel, TextWrapping = TextWrapping.Wrap } };
             _panelFilterStatus = ReadingLabel("Secondary", FontWeight.Normal);
-            _query = new TextBox { PlaceholderText = "Search within observations…", MinWidth = 180, MaxLength = 8192 };
+            _query = new TextBox { Watermark = "Search within observations…", MinWidth = 180, MaxLength = 8192 };
             _case = new CheckBox { Content = "Case sensitive" };
             _metric = new ComboBox
             {

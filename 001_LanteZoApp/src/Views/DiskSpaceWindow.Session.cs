@@ -103,7 +103,7 @@ public sealed partial class DiskSpaceWindow
          var query = new TextBox
          {
             Text = savedView.Query,
-            PlaceholderText = "e.g. delta>1MiB OR change:removed",
+            Watermark = "e.g. delta>1MiB OR change:removed",
             MinWidth = 180, MaxLength = 8192,
             HorizontalAlignment = HorizontalAlignment.Stretch
          };

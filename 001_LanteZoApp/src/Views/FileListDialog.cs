@@ -21,7 +21,7 @@ internal static class FileListDialog {
         var allRules = FileListRule.BuiltIns.Concat(saved.Where(r => r is not null && !string.IsNullOrWhiteSpace(r.Name) && r.Name.Length <= 80 && FileListExport.Validate(r) is null && !FileListRule.BuiltIns.Any(b => b.Name.Equals(r.Name, StringComparison.OrdinalIgnoreCase))))
             .GroupBy(r => r.Name, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).Take(50).ToList();
         var rules = new ComboBox { ItemsSource = allRules.Select(r => r.Name).ToArray(), MinWidth = 230 };
-        var format = new TextBox { Text = allRules[0].Template, MinWidth = 360, PlaceholderText = "For example, {Filename}.{Ext} - to remove" };
+        var format = new TextBox { Text = allRules[0].Template, MinWidth = 360, Watermark = "For example, {Filename}.{Ext} - to remove" };
         Avalonia.Automation.AutomationProperties.SetName(format, "Line format with file-list fields");
         var recursive = new CheckBox { Content = "Include subfolders (do not follow links)" };
         var files = new CheckBox { Content = "Files", IsChecked = true };

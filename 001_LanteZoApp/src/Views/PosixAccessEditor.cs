@@ -38,7 +38,7 @@ internal sealed partial class PosixAccessEditor : StackPanel
 		_rows = new CountedListBox { MinHeight = 85, MaxHeight = 230, ItemsPanel = PermissionInspectorView.AllRows() };
 		_rows.ItemTemplate = new FuncDataTemplate<string>((text, _) => new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap });
 		_kind = new ComboBox { ItemsSource = new[] { "User", "Group" }, SelectedIndex = 0 };
-		_principal = new TextBox { PlaceholderText = "Numeric user or group ID", MinWidth = 160 };
+		_principal = new TextBox { Watermark = "Numeric user or group ID", MinWidth = 160 };
 		_problem = new TextBlock { IsVisible = false, TextWrapping = TextWrapping.Wrap };
 		AutomationProperties.SetName(_rows, isDefault ? "Default ACL entries" : "Access ACL entries");
 		AutomationProperties.SetName(_kind, "New ACL account type");

@@ -109,7 +109,7 @@ internal static class StorageRejectedSelectionDialog
         using (var estimator = new MetadataBound())
             JsonSerializer.Serialize(estimator, captured);
 
-        var search = new TextBox { PlaceholderText = "Find a selected name or original location" };
+        var search = new TextBox { Watermark = "Find a selected name or original location" };
         var items = new TextBox
         {
             IsReadOnly = true,

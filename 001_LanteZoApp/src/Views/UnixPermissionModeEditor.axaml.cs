@@ -38,7 +38,7 @@ internal sealed class UnixPermissionModeEditor : StackPanel {
 		// The None value is skipped because it is zero and is not a permission bit. If any real
 		// bit is mixed, no single octal value describes the selection.
 		if (Enum.GetValues<UnixFileMode>().Any(bit => bit != default(UnixFileMode) && !initial(bit).HasValue))
-			_octal.PlaceholderText = "mixed";
+			_octal.Watermark = "mixed";
 		string[] headings = ["Read", "Write", "Execute"];
 		var grid = new Grid { ColumnDefinitions = new("*,Auto,Auto,Auto"), RowDefinitions = new("Auto,Auto,Auto,Auto"), ColumnSpacing = 12, HorizontalAlignment = HorizontalAlignment.Left };
 		for (int c = 0; c < headings.Length; c++) Add(grid, new TextBlock { Text = headings[c] }, 0, c + 1);

@@ -28,7 +28,7 @@ internal sealed class UserCommandsEditor
     /// </summary>
     private readonly Dictionary<ToolDefinition, string> _argumentText = new(ReferenceEqualityComparer.Instance);
     private readonly ListBox _list = new() { Height = 180 };
-    private readonly TextBox _name = new() { PlaceholderText = "New command" }, _program = new(), _arguments = new(), _directory = new(), _hotkey = new();
+    private readonly TextBox _name = new() { Watermark = "New command" }, _program = new(), _arguments = new(), _directory = new(), _hotkey = new();
     private readonly CheckBox _shell = new() { Content = "Allow shell interpretation for this command" };
     private readonly CheckBox _advanced = new() { Content = "Edit user commands as text" };
     private readonly TextBox _raw = new() { AcceptsReturn = true, MinHeight = 120, FontFamily = new("Cascadia Mono,Consolas,monospace") };
@@ -136,7 +136,7 @@ internal sealed class UserCommandsEditor
     private void ShowSelected()
     {
         _updating = true; var tool = Selected?.Tool; var command = tool is not null && tool.Children is null;
-        _name.Text = tool?.Name ?? string.Empty; _name.PlaceholderText = tool?.Children is null ? "New command" : "New menu";
+        _name.Text = tool?.Name ?? string.Empty; _name.Watermark = tool?.Children is null ? "New command" : "New menu";
         _program.Text = command ? tool!.Executable : string.Empty; _arguments.Text = command ? _argumentText[tool!] : string.Empty;
         _directory.Text = command ? tool!.WorkingDirectory : string.Empty;
         _hotkey.Text = command ? tool!.Hotkey ?? string.Empty : string.Empty;

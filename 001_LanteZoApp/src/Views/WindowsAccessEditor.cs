@@ -75,7 +75,7 @@ internal sealed class WindowsAccessEditor : StackPanel
         _remove = new CheckBox { Content = "Remove selected entry" };
         _inheritFiles = new CheckBox { Content = "Inherit into files" };
         _inheritFolders = new CheckBox { Content = "Inherit into subfolders" };
-        _sid = new TextBox { PlaceholderText = "S-1-…", MinWidth = 175 };
+        _sid = new TextBox { Watermark = "S-1-…", MinWidth = 175 };
         AutomationProperties.SetName(_sid, "New Windows entry SID");
         _kind = new ComboBox { ItemsSource = new[] { "Allow", "Deny" }, SelectedIndex = 0 };
         _preset = new ComboBox

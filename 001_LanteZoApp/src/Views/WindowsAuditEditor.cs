@@ -23,7 +23,7 @@ internal sealed class WindowsAuditEditor : StackPanel {
 	};
 	private readonly CheckBox _add = new() { Content = "Add an explicit audit entry" };
 	private readonly CheckBox _remove = new() { Content = "Remove selected entry" };
-	private readonly TextBox _sid = new() { PlaceholderText = "S-1-…" };
+	private readonly TextBox _sid = new() { Watermark = "S-1-…" };
 	private readonly TextBox _mask = new();
 	private readonly CheckBox _success = new() { Content = "Audit successful access" };
 	private readonly CheckBox _failure = new() { Content = "Audit failed access" };

@@ -131,7 +131,7 @@ public sealed class AnalysisCoordinator
         if (storage.MemoryOnly || scan.RootId == 0 ||
             source.Root.Assurance != IdentityAssurance.Verified ||
             source.Root.NameRules != AnalysisNameRules.Windows ||
-            source.RootEntry.Kind != AnalysisEntryKind.Directory ||
+            source.RootEntry.Kind != AnalysisKind.Directory ||
             source.RootEntry.Cloud == true || source.RootEntry.Identity is null)
         {
             throw new InvalidOperationException(

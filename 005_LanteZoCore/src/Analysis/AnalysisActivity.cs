@@ -33,7 +33,7 @@ internal sealed class AnalysisCleanupTotalsBuilder
         // A hard-link alias is not spent twice when its durable identity is
         // verified. Otherwise it retains its own read-only contribution.
         if (path.ObjectId is not null
-            && path.MetadataState == AnalysisMetadataState.ConsistentVerified) return true;
+            && path.MetadataState == MeasurementState.Complete) return true;
         // A file without a verified object is counted as one path, with its allocation marked
         // incomplete.
         AddFile(default, false, 1);

@@ -29,7 +29,7 @@ internal sealed record AnalysisBranchComponent(string Name, string Identity, Sys
   {
     // Any drift in kind, cloud flag, metadata presence, identity or creation stamp counts as a
     // different folder. A null cloud flag does not fail the check.
-    if (observed.Kind != AnalysisEntryKind.Directory || observed.Cloud == true || observed.MetadataState != AnalysisMetadataState.Present || observed.Identity != Identity || observed.CreatedUtc != CreatedUtc || observed.CreatedPrecisionTicks != CreatedPrecisionTicks)
+    if (observed.Kind != AnalysisKind.Directory || observed.Cloud == true || observed.MetadataState != MeasurementState.Complete || observed.Identity != Identity || observed.CreatedUtc != CreatedUtc || observed.CreatedPrecisionTicks != CreatedPrecisionTicks)
       throw new AnalysisSourceChangedException();
   }
 }

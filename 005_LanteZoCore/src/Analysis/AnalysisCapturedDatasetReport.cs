@@ -133,7 +133,7 @@ public sealed class AnalysisCapturedDatasetReport : AnalysisCapturedReport
                 await hierarchy.ReadAsync(folder, cancellation).ConfigureAwait(false);
             // Only a visible namespace row can serve as the report folder.
             if (parent is not null &&
-                (parent.Path.Kind != AnalysisPathMetadataKind.Namespace || !parent.IsVisible))
+                (parent.Path.Kind != AnalysisKind.Directory || !parent.IsVisible))
             {
                 throw new InvalidOperationException(
                     "Choose a visible captured folder for this report.");

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
-using LanteZo.Core.Storage;
 using LanteZo.Core.Threading;
 
 namespace LanteZo.Core.Analysis;
@@ -87,7 +86,7 @@ public sealed class AnalysisCapturedViewReport : AnalysisCapturedReport
                 var ancestry = await adopted.ReportParentAsync(parent, cancellation).ConfigureAwait(false);
                 // A null ancestry means the top of all captured locations and is accepted.
                 // Otherwise the parent must be a visible directory.
-                if (ancestry is not null && (ancestry.Path.Kind != AnalysisPathKind.Directory || !ancestry.IsVisible))
+                if (ancestry is not null && (ancestry.Path.Kind != AnalysisKind.Directory || !ancestry.IsVisible))
                 {
                     throw new InvalidOperationException("Choose a visible captured folder.");
                 }

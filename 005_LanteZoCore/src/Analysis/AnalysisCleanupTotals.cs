@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using LanteZo.Core;
 using LanteZo.Core.Analysis;
-using LanteZo.Core.Collections;
 
 namespace LanteZo.Core.Analysis;
 /// <summary>

@@ -2,50 +2,6 @@ using System.Globalization;
 
 namespace LanteZo.Core.Analysis;
 
-/// <summary>One historical row in a bounded comparison. Row objects are immutable, but the comparison exposes fixed row vectors.</summary>
-public sealed record AnalysisComparisonEntity(
-    System.Collections.Immutable.ImmutableArray<ulong> NodeIds,
-    System.Collections.Immutable.ImmutableArray<string> Paths,
-    AnalysisMeasurement Value,
-    string? ObservedIdentity,
-    string? VersionEvidence,
-    DateTimeOffset? ModifiedUtc,
-    bool Fresh)
-{
-    /// <summary>Scope-qualified immutable keys used only inside one mapped current scope.</summary>
-    public System.Collections.Immutable.ImmutableArray<string> Keys { get; init; }
-        = System.Collections.Immutable.ImmutableArray<string>.Empty;
-
-    /// <summary>Complete metadata observation for all representatives, order-independent and independent of raw strings.</summary>
-    public string MetadataFingerprint { get; init; } = "";
-
-    /// <summary>Common-parent attribution key for all represented hard-link aliases.</summary>
-    public string? AttributionKey { get; init; }
-
-    /// <summary>Whether this historical representation can compare in the target current scope.</summary>
-    public bool Mapped { get; init; }
-}
-public sealed record AnalysisComparisonRow(
-    AnalysisComparisonEntity? Previous,
-    AnalysisComparisonEntity? Current,
-    AnalysisChange Change,
-    AnalysisComparisonEvidence Evidence,
-    AnalysisDelta? Delta,
-    string Detail);
-/// <summary>
-/// Lease holds the process-wide comparison slot. No other Build can succeed until it is disposed.
-/// </summary>
-public sealed record AnalysisComparisonResult(
-    AnalysisMetric Metric,
-    AnalysisComparisonCompatibility Compatibility,
-    AnalysisTotals Previous,
-    AnalysisTotals Current,
-    System.Collections.Immutable.ImmutableArray<AnalysisComparisonRow> Rows,
-    AnalysisTaint Taint,
-    IDisposable Lease,
-    SessionIdentity PreviousIdentity,
-    SessionIdentity CurrentIdentity,
-    AnalysisComparisonChartContext? ChartContext = null);
 /// <summary>Fail-closed bounded comparison. It never fabricates an object identity or zero baseline.</summary>
 public static class AnalysisComparison
 {

@@ -1,6 +1,5 @@
 namespace LanteZo.Core.Analysis;
 
-using LanteZo.Core.Scan;
 
 internal sealed record AnalysisComparisonAccountingEntity(
     ulong Id,

@@ -134,7 +134,7 @@ public sealed class AnalysisDatasetExplorer : IAsyncDisposable{
    // this request only.
    if(_subset is not null)CurrentSubset(parent);
    AnalysisHierarchyRow? scope=parent==0?null:await ReadRowAsync(parent,token).ConfigureAwait(false);
-   if(scope is not null&&(scope.Path.Kind!=StorageNodeKind.Directory||!scope.IsVisible))
+   if(scope is not null&&(scope.Path.Kind!=AnalysisKind.Directory||!scope.IsVisible))
     throw new InvalidOperationException("Only a visible directory can be an explorer scope.");
    AnalysisDatasetPage<AnalysisHierarchyRow> children=await ReadChildrenAsync(parent,sort,offset,maximum,token,descending).ConfigureAwait(false);
    var buckets=_subset is null?await _hierarchy!.ReadBucketsAsync(parent,token).ConfigureAwait(false):
@@ -180,7 +180,7 @@ public sealed class AnalysisDatasetExplorer : IAsyncDisposable{
    if(rows.Count==256)return(rows.ToImmutable().Reverse().ToImmutableArray(),false);
    AnalysisPathMetadata parent=(await ReadRowAsync(id,cancellation).ConfigureAwait(false)).Path;
    // path is non-null here because id starts non-zero only when path has a parent.
-   if(parent.RootId!=path!.RootId||parent.Kind!=StorageNodeKind.Directory)throw new InvalidDataException("The captured ancestor chain is inconsistent.");
+   if(parent.RootId!=path!.RootId||parent.Kind!=AnalysisKind.Directory)throw new InvalidDataException("The captured ancestor chain is inconsistent.");
    // For example, Name 10, RawName 10 and RootId 4 characters, with no ObjectId or identity, gives
    // 384+20+10+8=422.
    long size=384L+parent.Name.Length*2L+parent.RawName.Length+parent.RootId.Length*2L+(parent.ObjectId?.Length??0)*2L+(parent.ObservedIdentity?.Length??0)*2L;

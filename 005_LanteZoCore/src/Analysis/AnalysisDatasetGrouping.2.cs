@@ -15,7 +15,6 @@ public sealed partial class AnalysisDatasetGrouping:IAsyncDisposable
     /// Encodes without a byte order mark and throws on invalid input, so a malformed group key
     /// fails instead of hashing to replacement characters.
     /// </summary>
-    static readonly UTF8Encoding Utf8=new(false,true);
     private sealed partial class State:IAnalysisScratchOwned,IDisposable
     {
         internal AnalysisReportBases MeasurementBases;
@@ -63,7 +62,7 @@ public sealed partial class AnalysisDatasetGrouping:IAsyncDisposable
         /// <summary>
         /// A null id yields no object. The id must match exactly one object index entry.
         /// </summary>
-        internal AnalysisObject? Object(string? id,CancellationToken token){if(id==null)return null;var range=Graph.Find(IndexFamily.Object,AnalysisGraphKeys.Text(id),false,token);if(range.Count!=1)throw AnalysisDatasetGrouping.Invalid();return Graph.ReadObject(Graph.ReadIndex(IndexFamily.Object,range.First,token).Value,token);}
+        internal AnalysisObject? Object(string? id,CancellationToken token){if(id==null)return null;var range=Graph.Find(AnalysisIndexedGraphRevision.ObjectIds,AnalysisGraphKeys.Text(id),false,token);if(range.Count!=1)throw AnalysisDatasetGrouping.Invalid();return Graph.ReadObject(Graph.ReadIndex(IndexFamily.Object,range.First,token).Value,token);}
         AnalysisGroupDefinition Classify(AnalysisNode node,AnalysisObject? obj)=>AnalysisGroupingRules.Classify(Dimension,node,obj,Graph.Header.Identity,Graph.Header.Roots);
         private static AnalysisScratchVector CreateVector(AnalysisScratchWorkspace workspace,int records=10000000)
         {

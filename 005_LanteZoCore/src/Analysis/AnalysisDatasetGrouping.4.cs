@@ -37,11 +37,11 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable
                     // them from the reference stores.
                     var source = reference ? row | GeometryReference : row;
                     var item = MemberGeometryItem(source, token, out var bytes);
-                    var issues = Graph.Find(AnalysisGraphOrders.IssueOwner, AnalysisGraphKeys.IssueOwner(item.NodeId!.Value, null, Graph.Header.Roots), false, token);
+                    var issues = Graph.Find(AnalysisIndexedGraphRevision.IssueOwners, AnalysisGraphKeys.IssueOwner(item.NodeId!.Value, null, Graph.Header.Roots), false, token);
                     for (ulong issue = 0; issue < issues.Count; issue++)
                     {
                         token.ThrowIfCancellationRequested();
-                        var value = Graph.ReadIssue(Graph.ReadIndex(AnalysisGraphOrders.IssueOwner, issues.First + issue, token)!.Value, token);
+                        var value = Graph.ReadIssue(Graph.ReadIndex(AnalysisIndexedGraphRevision.IssueOwners, issues.First + issue, token)!.Value, token);
                         // Each issue read yields a cost-only input, so the sorter accounts for the
                         // read even though it adds no entry.
                         yield return new AnalysisSortInput(null, 1024 + value.Code.Length * 2);
@@ -229,18 +229,18 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable
                 var children = Graph.Children(_visibilityRoot++, 0, token);
                 // Each root may hold at most one top node under parent 0.
                 if (children.Count > 1) throw Invalid();
-                return children.Count is 0 ? 1 : Push(Graph.ReadIndex(AnalysisGraphOrders.Parent, children.First, token)!.Value);
+                return children.Count is 0 ? 1 : Push(Graph.ReadIndex(AnalysisIndexedGraphRevision.Children, children.First, token)!.Value);
             }
             if (frame.Next < frame.Children.Count)
             {
-                return Push(Graph.ReadIndex(AnalysisGraphOrders.Parent, frame.Children.First + frame.Next++, token)!.Value);
+                return Push(Graph.ReadIndex(AnalysisIndexedGraphRevision.Children, frame.Children.First + frame.Next++, token)!.Value);
             }
             _visibilityFrames.Pop();
             if (frame.Id is 0)
             {
                 // Reached only after every root is walked. Each path must have been written
                 // exactly once, so the written count must equal the parent-order count.
-                if (_visibilitySeen != Graph.Count(AnalysisGraphOrders.Parent)) throw Invalid();
+                if (_visibilitySeen != Graph.Count(AnalysisIndexedGraphRevision.Children)) throw Invalid();
                 VisibilityFinished = true;
                 return 1;
             }

@@ -200,12 +200,12 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
     public Task<AnalysisObjectMetadata?> ReadObjectAsync(string objectId, CancellationToken cancellation = default)
         => _owned.RunAsync((reader, token) =>
         {
-            var find = reader.Find(AnalysisGraphIndex.Object, AnalysisGraphKeys.Text(objectId), false, token);
+            var find = reader.Find(AnalysisIndexedGraphRevision.ObjectIds, AnalysisGraphKeys.Text(objectId), false, token);
             // An absent object gives null. More than one match is corrupt data, not a choice
             // between objects.
             if (find.Count == 0) return null;
             if (find.Count != 1) throw new InvalidDataException("The object index is ambiguous.");
-            return AnalysisObjectMetadata.From(reader.ReadObject(reader.ReadIndex(AnalysisGraphIndex.Object,
+            return AnalysisObjectMetadata.From(reader.ReadObject(reader.ReadIndex(AnalysisIndexedGraphRevision.ObjectIds,
                 find.First, token)!.Value, token));
         }, cancellation);
     public Task<AnalysisDatasetPage<StorageFact>> ReadFactsAsync(ulong offset,
@@ -227,7 +227,7 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
             // Children are read through their positions in the parent-name index. Each page
             // position maps to index entry range.First + n.
             return Page(offset, maximum, range.Count, n => AnalysisPathMetadata.From(reader.ReadPathRow(
-                reader.ReadIndex(AnalysisGraphIndex.ParentName, range.First + n, token)!.Value, token)), PathBytes, token);
+                reader.ReadIndex(AnalysisIndexedGraphRevision.Children, range.First + n, token)!.Value, token)), PathBytes, token);
         }, cancellation);
     public Task<AnalysisDatasetPage<AnalysisPathMetadata>> ReadAliasesAsync(string objectId,
         ulong offset, int maximum = 256, CancellationToken cancellation = default)
@@ -241,8 +241,8 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
         int maximum = 256, CancellationToken cancellation = default)
         => _owned.RunAsync((reader, token) =>
         {
-            var range = reader.Find(AnalysisGraphIndex.FactOwner, AnalysisGraphKeys.FactOwner(objectId, null), false, token);
-            return Page(offset, maximum, range.Count, n => reader.ReadFact(reader.ReadIndex(AnalysisGraphIndex.FactOwner,
+            var range = reader.Find(AnalysisIndexedGraphRevision.FactOwners, AnalysisGraphKeys.FactOwner(objectId, null), false, token);
+            return Page(offset, maximum, range.Count, n => reader.ReadFact(reader.ReadIndex(AnalysisIndexedGraphRevision.FactOwners,
                 range.First + n, token)!.Value, token), FactBytes, token);
         }, cancellation);
     public Task<AnalysisDatasetPage<AnalysisIssue>> ReadPathIssuesAsync(ulong node, ulong offset,
@@ -250,8 +250,8 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
         => _owned.RunAsync((reader, token) =>
         {
             reader.PathRow(node, token);
-            var range = reader.Find(AnalysisGraphIndex.IssueOwner, AnalysisGraphKeys.IssueOwner(node, null, Descriptor.Roots), false, token);
-            return Page(offset, maximum, range.Count, n => reader.ReadIssue(reader.ReadIndex(AnalysisGraphIndex.IssueOwner,
+            var range = reader.Find(AnalysisIndexedGraphRevision.IssueOwners, AnalysisGraphKeys.IssueOwner(node, null, Descriptor.Roots), false, token);
+            return Page(offset, maximum, range.Count, n => reader.ReadIssue(reader.ReadIndex(AnalysisIndexedGraphRevision.IssueOwners,
                 range.First + n, token)!.Value, token), IssueBytes, token);
         }, cancellation);
     public Task<AnalysisDatasetPage<StorageFact>> ReadDirectoryFactsAsync(ulong node, ulong offset,
@@ -259,8 +259,8 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
         => _owned.RunAsync((reader, token) =>
         {
             reader.PathRow(node, token);
-            var range = reader.Find(AnalysisGraphIndex.FactOwner, AnalysisGraphKeys.FactOwner(null, node), false, token);
-            return Page(offset, maximum, range.Count, n => reader.ReadFact(reader.ReadIndex(AnalysisGraphIndex.FactOwner,
+            var range = reader.Find(AnalysisIndexedGraphRevision.FactOwners, AnalysisGraphKeys.FactOwner(null, node), false, token);
+            return Page(offset, maximum, range.Count, n => reader.ReadFact(reader.ReadIndex(AnalysisIndexedGraphRevision.FactOwners,
                 range.First + n, token)!.Value, token), FactBytes, token);
         }, cancellation);
 
@@ -772,7 +772,7 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
                         // The object is read only for observed, policy-included, non-cloud paths
                         // that have an object id. Every other path is previewed with no object.
                         var object_ = node.IncludedByPolicy && node.Cloud != true && node.ObjectId is { } objectId &&
-                            node.MetadataState == MetadataState.Observed ? ReadRequiredObservedObject(reader, objectId, token) : null;
+                            node.MetadataState == MeasurementState.Complete ? ReadRequiredObservedObject(reader, objectId, token) : null;
                         if (object_ is not null) bytes += 1024 + (object_.VerifiedIdentity?.Length ?? 0) * 2 + (object_.VersionEvidence?.Length ?? 0) * 2;
                         if (preview.Recipe == AnalysisMetadataRecipe.LargeExtraData)
                             preview.AddExtraData(node, object_ is null ? null : ReadRecipeComponents(reader, object_.Id, ref bytes, token));
@@ -808,10 +808,10 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
                                     var key = AnalysisGraphKeys.Child(new AnalysisIndexedPathRecord(new AnalysisNode(0, parent.RootId, parent.Id,
                                         name, AnalysisKind.File, null, null, null, null) { NameEncoding = encoding }, rootOrdinal, 0));
                                     bytes += key.Length + 64;
-                                    var matches = reader.Find(AnalysisGraphIndex.ParentName, key, false, token);
+                                    var matches = reader.Find(AnalysisIndexedGraphRevision.Children, key, false, token);
                                     if (matches.Count == 0) continue;
                                     if (matches.Count != 1 || unique is not null) return null;
-                                    unique = reader.ReadPathRow(reader.ReadIndex(AnalysisGraphIndex.ParentName,
+                                    unique = reader.ReadPathRow(reader.ReadIndex(AnalysisIndexedGraphRevision.Children,
                                         matches.First, token)!.Value, token);
                                     bytes += AnalysisIndexedFilter.Cost(unique);
                                 }
@@ -830,11 +830,11 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
     static AnalysisObject ReadRequiredObservedObject(AnalysisIndexedGraphReader reader,
         string id, CancellationToken token)
     {
-        var find = reader.Find(AnalysisGraphIndex.Object, AnalysisGraphKeys.Text(id), false, token);
+        var find = reader.Find(AnalysisIndexedGraphRevision.ObjectIds, AnalysisGraphKeys.Text(id), false, token);
         // An object id that is absent or matched more than once is treated as corrupt data,
         // because the path claims the object was observed.
         if (find.Count != 1) throw new InvalidDataException("The recorded object index is ambiguous.");
-        return reader.ReadObject(reader.ReadIndex(AnalysisGraphIndex.Object, find.First, token)!.Value, token);
+        return reader.ReadObject(reader.ReadIndex(AnalysisIndexedGraphRevision.ObjectIds, find.First, token)!.Value, token);
     }
     static AnalysisMeasurement ReadRecipeAllocation(AnalysisIndexedGraphReader reader, string id,
         ref long bytes, CancellationToken token)
@@ -846,7 +846,7 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
     static List<StorageFact>? ReadRecipeComponents(AnalysisIndexedGraphReader reader, string id,
         ref long bytes, CancellationToken token)
     {
-        var owned = reader.Find(AnalysisGraphIndex.FactOwner, AnalysisGraphKeys.FactOwner(id, null), false, token);
+        var owned = reader.Find(AnalysisIndexedGraphRevision.FactOwners, AnalysisGraphKeys.FactOwner(id, null), false, token);
         // More than 256 facts for one object throws here. The cleanup path instead treats that
         // case as having no allocation.
         ulong count = Math.Min(owned.Count, 256UL);
@@ -856,7 +856,7 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
         for (ulong number = 0; number < count; number++)
         {
             token.ThrowIfCancellationRequested();
-            var fact = reader.ReadFact(reader.ReadIndex(AnalysisGraphIndex.FactOwner,
+            var fact = reader.ReadFact(reader.ReadIndex(AnalysisIndexedGraphRevision.FactOwners,
                 owned.First + number, token)!.Value, token);
             long cost = FactBytes(fact);
             bytes += cost;
@@ -938,7 +938,7 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
                         // Only observed, policy-included, non-cloud directories under an included
                         // root are examined for small files.
                         if (record.Node is { Kind: AnalysisKind.Directory, IncludedByPolicy: true, Cloud: not true,
-                                MetadataState: MetadataState.Observed } && preview.IncludesRoot(record.Node.RootId))
+                                MetadataState: MeasurementState.Complete } && preview.IncludesRoot(record.Node.RootId))
                         {
                             var range = reader.Children(record.RootIndex, record.Node.Id, token);
                             childAt = range.First;
@@ -950,11 +950,11 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
                         continue;
                     }
                     var child = reader.ReadPathRow(reader.ReadIndex(
-                        AnalysisGraphIndex.ParentName, childAt++, token)!.Value, token);
+                        AnalysisIndexedGraphRevision.Children, childAt++, token)!.Value, token);
                     childCount--;
                     bytes += AnalysisIndexedFilter.Cost(child);
                     if (!AnalysisRecipePreviews.CountsSmallPaths(child)) continue;
-                    var object_ = child.ObjectId is { } id && child.MetadataState == MetadataState.Observed
+                    var object_ = child.ObjectId is { } id && child.MetadataState == MeasurementState.Complete
                         ? ReadRequiredObservedObject(reader, id, token) : null;
                     if (object_ is not null) bytes += 1024 + (object_.VerifiedIdentity?.Length ?? 0) * 2 + (object_.VersionEvidence?.Length ?? 0) * 2;
                     // Facts are read only for small files with a single link. Other children are
@@ -980,11 +980,11 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
             // expected name, kind, encoding and raw name.
             var virtualNode = new AnalysisNode(0, Descriptor.Roots[root].Id, parent, expected.Name,
                 expected.Kind, null, null, null, null) { NameEncoding = expected.NameEncoding, RawName = expected.RawName };
-            var find = reader.Find(AnalysisGraphIndex.ParentName,
+            var find = reader.Find(AnalysisIndexedGraphRevision.Children,
                 AnalysisGraphKeys.Child(new AnalysisIndexedPathRecord(virtualNode, root, 0)), false, token);
             // A missing or ambiguous child gives null, not an error.
             if (find.Count != 1) return null;
-            var node = reader.ReadPathRow(reader.ReadIndex(AnalysisGraphIndex.ParentName,
+            var node = reader.ReadPathRow(reader.ReadIndex(AnalysisIndexedGraphRevision.Children,
                 find.First, token)!.Value, token);
             // The found row must match the parent, root, name and encoding. Raw names are compared
             // after encoding any empty raw name from the name, so a stored raw name and a

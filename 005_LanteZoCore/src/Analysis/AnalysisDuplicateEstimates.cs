@@ -69,7 +69,7 @@ internal sealed class AnalysisDuplicateEstimates
                     ? AnalysisDuplicateCandidateState.ExcludedByPolicy
                     : path.Cloud == true
                         ? AnalysisDuplicateCandidateState.Cloud
-                        : bytes is null || path.MetadataState != AnalysisMetadataState.Linked
+                        : bytes is null || path.MetadataState != MeasurementState.Complete
                             ? AnalysisDuplicateCandidateState.UnknownSize
                             : string.IsNullOrEmpty(observed?.VerifiedIdentity) ||
                                 string.IsNullOrEmpty(observed.VersionEvidence) ||

@@ -49,7 +49,7 @@ public static class AnalysisGroupingRules
                 {
                     // Age is "unknown" when metadata is unavailable or the node is excluded by
                     // policy; node times win over object times.
-                    string age = node.MetadataState != AnalysisMetadataState.Available || !node.IncludedByPolicy ? "unknown" :
+                    string age = node.MetadataState != MeasurementState.Complete || !node.IncludedByPolicy ? "unknown" :
                         AnalysisChartColors.Age(node.Times is null ? obj?.ModifiedUtc : node.Times.ModifiedUtc,
                             node.Times?.ModifiedPrecisionTicks ?? obj?.ModifiedPrecisionTicks ?? 0, identity.ObservedUtc);
                     return Create("age:" + age, AnalysisChartColors.Legend(AnalysisColorDimension.ModifiedAge).First(c => c.Key == age).Label, "folder");

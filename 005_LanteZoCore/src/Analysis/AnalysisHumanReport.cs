@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
-using LanteZo.Core.Cataloging;
-using LanteZo.Core.Documents;
 using LanteZo.Core.Threading;
 using System.Collections.Generic;
 using System.Globalization;

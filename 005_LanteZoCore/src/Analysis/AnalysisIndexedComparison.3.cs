@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
-using LanteZo.Core.CatalogStorage;
 using LanteZo.Core.Threading;
 
 namespace LanteZo.Core.Analysis;

@@ -203,10 +203,10 @@ internal sealed partial class AnalysisIndexedComparison : IAsyncDisposable
                     yield return new(null, checked(1024 + obj.Id.Length * 2 + (obj.VerifiedIdentity?.Length ?? 0) * 2 + (obj.VersionEvidence?.Length ?? 0) * 2));
                 }
                 var allocation = AnalysisMeasurement.Missing(MeasurementState.Unsupported);
-                if (filter.NeedsAllocation && (node.Kind == AnalysisNodeKind.Independent || obj is not null))
+                if (filter.NeedsAllocation && (node.Kind == AnalysisKind.Directory || obj is not null))
                 {
                     _facts.Clear(); long factBytes = 0;
-                    var facts = side.Graph.Find(3, AnalysisGraphKeys.FactOwner(node.Kind == AnalysisNodeKind.Independent ? null : obj!.Id, node.Kind == AnalysisNodeKind.Independent ? node.Id : (ulong?)null), false, token);
+                    var facts = side.Graph.Find(3, AnalysisGraphKeys.FactOwner(node.Kind == AnalysisKind.Directory ? null : obj!.Id, node.Kind == AnalysisKind.Directory ? node.Id : (ulong?)null), false, token);
                     for (ulong streamed = 0; streamed < facts.Count; streamed++)
                     {
                         token.ThrowIfCancellationRequested(); var fact = side.Graph.ReadFact(side.Graph.ReadIndex(3, facts.First + streamed, token).Value, token); var cost = FactCost(fact);
@@ -223,7 +223,7 @@ internal sealed partial class AnalysisIndexedComparison : IAsyncDisposable
                 while (filter.Walking) { token.ThrowIfCancellationRequested(); yield return new(null, checked((int)filter.Walk(side.Graph, token))); }
                 // A protected or shared metric with no identity on record is treated as
                 // unsupported, even when the entity value is known.
-                var protectedMissing = view.Metric is AnalysisMetric.Protected or AnalysisMetric.Shared && entity.Value.IsKnown && (node.Kind == AnalysisNodeKind.Independent ? node.ObservedIdentity is null : obj?.VerifiedIdentity is null);
+                var protectedMissing = view.Metric is AnalysisMetric.Protected or AnalysisMetric.Shared && entity.Value.IsKnown && (node.Kind == AnalysisKind.Directory ? node.ObservedIdentity is null : obj?.VerifiedIdentity is null);
                 var state = protectedMissing ? MeasurementState.Unsupported : entity.Value.State;
                 var times = node.Times;
                 // With no object but recorded times, a placeholder object lets time predicates

@@ -52,7 +52,7 @@ partial class AnalysisIndexedComparison
             if (range.Count > 1) throw AnalysisIndexedGraph.Invalid();
             if (range.Count == 0) return null;
             AnalysisNode node = Side.Graph.ReadPathRow(Side.Graph.ReadIndex(0, range.First, token)!.Value, token);
-            return node.Kind != AnalysisNodeKind.Directory
+            return node.Kind != AnalysisKind.Directory
                 ? null
                 : (node.Id, AnalysisNames.DisplayName(node, 128) + " [" + AnalysisNames.Display(node.RootId, 64, false) + "]");
         }
@@ -146,12 +146,12 @@ partial class AnalysisIndexedComparison
             ulong path = node.Id;
             ulong entity = Side.EntityForPathRow(row, token);
             AnalysisIndexRange relations = entity == 0 ? default : Relations.FindRange(AnalysisGraphKeys.PathId(entity), token);
-            AnalysisIndexRange children = node.Kind == AnalysisNodeKind.Directory ? Side.Graph.Children(source.RootIndex, node.Id, token) : default;
+            AnalysisIndexRange children = node.Kind == AnalysisKind.Directory ? Side.Graph.Children(source.RootIndex, node.Id, token) : default;
             Frame frame = new(path, children, relations);
             // Merge never turns Unknown back into a known change, so presetting it makes this node
             // and all its ancestors Unknown.
-            if ((node.Kind != AnalysisNodeKind.Directory && relations.Count == 0) ||
-                node.MetadataState != AnalysisMetadataState.Complete || !node.IncludedByPolicy)
+            if ((node.Kind != AnalysisKind.Directory && relations.Count == 0) ||
+                node.MetadataState != MeasurementState.Complete || !node.IncludedByPolicy)
                 frame.Amount = new(AnalysisChange.Unknown, 0);
             _pending.Push(frame);
             // For example, a 10-character name with a raw name of length 10 costs 1024 + 20 + 10 =

@@ -33,7 +33,7 @@ internal sealed class AnalysisIndexedFilter:IDisposable,IAnalysisRootMembership
  private AnalysisIndexedFilter(AnalysisFilter filter,AnalysisFilterRequest request,AnalysisIndexedGraphReader source,bool comparison)
  {
   Filter=filter;Request=request;_source=source;_comparison=comparison;
-  ulong rows=comparison?0UL:source.Count(AnalysisGraphTables.Path);
+  ulong rows=comparison?0UL:source.Count(AnalysisIndexedGraph.Paths);
   // Each path row takes two bits of truth (four rows per byte) and one context bit. For example,
   // 10 rows need 3 truth bytes and 2 context bytes, so 5 bytes are reserved. Comparison filters
   // reserve nothing.
@@ -87,7 +87,7 @@ internal sealed class AnalysisIndexedFilter:IDisposable,IAnalysisRootMembership
    int steps=0;long bytes=0;Stopwatch clock=Stopwatch.StartNew();
    // Each Step yields after 512 rows, about 256 KiB of estimated reads, or 20 ms. The captured
    // locals carry the scan position across calls.
-   while((at<=source.Count(AnalysisGraphTables.Path)||candidate is not null)&&steps++<512&&bytes<256*1024L)
+   while((at<=source.Count(AnalysisIndexedGraph.Paths)||candidate is not null)&&steps++<512&&bytes<256*1024L)
    {
     token.ThrowIfCancellationRequested();
     if(candidate is null)
@@ -97,10 +97,10 @@ internal sealed class AnalysisIndexedFilter:IDisposable,IAnalysisRootMembership
      string? identity=next.ObservedIdentity;
      if(identity is null&&next.ObjectId is {} oid)
      {
-      var range=source.Find(AnalysisGraphTables.ObjectByIdentity,AnalysisGraphKeys.Text(oid),false,token);
+      var range=source.Find(AnalysisIndexedGraphRevision.ObjectIdentities,AnalysisGraphKeys.Text(oid),false,token);
       // The identity lookup must give exactly one object, or the covered root cannot be placed.
       if(range.Count!=1)throw new InvalidDataException("Ambiguous covered-root object.");
-      identity=source.ReadObject(source.ReadIndex(AnalysisGraphTables.ObjectByIdentity,range.First,token).Value,token).VerifiedIdentity;
+      identity=source.ReadObject(source.ReadIndex(AnalysisIndexedGraphRevision.ObjectIdentities,range.First,token).Value,token).VerifiedIdentity;
       bytes+=10*1024;
      }
      if(identity!=sought)continue;
@@ -130,7 +130,7 @@ internal sealed class AnalysisIndexedFilter:IDisposable,IAnalysisRootMembership
    }
    return true;
   }
-  while(at<=source.Count(AnalysisGraphTables.Path)||candidate is not null)await AnalysisIo.Run(io,device,Step,cancellation).ConfigureAwait(false);
+  while(at<=source.Count(AnalysisIndexedGraph.Paths)||candidate is not null)await AnalysisIo.Run(io,device,Step,cancellation).ConfigureAwait(false);
   // A unique exact match wins. A case-folded match is used only when there is no exact one. Any
   // ambiguity leaves the scope unknown.
   ulong? scope=exactCount==1?exact:exactCount==0&&foldedCount==1?folded:null;if(scope is not null)_scopes[root.Id]=new(covering,scope,true);
@@ -147,7 +147,7 @@ internal sealed class AnalysisIndexedFilter:IDisposable,IAnalysisRootMembership
   if(ancestor.ParentId==AnalysisGraphKeys.RootPath)_walking=false;else{_ancestors.Add(ancestor.ParentId);_walk=ancestor.ParentId;}
   // The entry directly under RootPath adds no name to the path text. In comparison mode, non-file
   // entries there do add their name.
-  if(ancestor.ParentId!=AnalysisGraphKeys.RootPath||(_comparison&&ancestor.Kind!=AnalysisNodeKind.File))
+  if(ancestor.ParentId!=AnalysisGraphKeys.RootPath||(_comparison&&ancestor.Kind!=AnalysisKind.File))
    if(NeedsPath){_textAvailable&=AnalysisRawNames.HasLosslessText(ancestor);_characters+=ancestor.Name.Length+1;if(_characters>131072){_textAvailable=false;_parts.Clear();}else if(_textAvailable)_parts.Add(ancestor.Name);}
   return Cost(ancestor);
  }

@@ -147,7 +147,7 @@ internal sealed class AnalysisIndexedGraph : IAnalysisScratchOwned, IDisposable
                 // node's stated ParentId.
                 AnalysisIndexedPathRecord parent = AnalysisIndexedPathCodec.Decode(
                     _tables.ReadCurrent(Paths, parentRow, cancellation), node.ParentId, _header.Roots);
-                if (parent.RootIndex != rootIndex || parent.Node.Kind != NodeKind.Directory ||
+                if (parent.RootIndex != rootIndex || parent.Node.Kind != AnalysisKind.Directory ||
                     !parent.Node.IncludedByPolicy || parent.Node.MetadataState != MeasurementState.Exact)
                     throw Invalid();
                 depth = checked(parent.Depth + 1);

@@ -6,9 +6,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using LanteZo.Core.Execution;
-using LanteZo.Core.Roots;
-using LanteZo.Core.Scanning;
 using LanteZo.Core.Threading;
 
 namespace LanteZo.Core.Analysis;

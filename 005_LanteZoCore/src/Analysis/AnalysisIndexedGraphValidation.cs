@@ -95,7 +95,7 @@ internal static class AnalysisIndexedGraphValidation
                                 throw AnalysisIndexedGraph.Invalid();
                             var parentRecord = parents.ReadPathRecord(value.ParentId, token);
                             if (parentRecord.RootIndex != record.RootIndex || parentRecord.Depth + 1 != record.Depth
-                                || parentRecord.Node.Kind != LanteZoNodeKind.Directory
+                                || parentRecord.Node.Kind != AnalysisKind.Directory
                                 || !parentRecord.Node.IncludedByPolicy
                                 || parentRecord.Node.MetadataState != MeasurementState.Observed)
                                 throw AnalysisIndexedGraph.Invalid();
@@ -264,7 +264,7 @@ internal static class AnalysisIndexedGraphValidation
                         owner = next.Key;
                         // The owning directory is checked once, on the first fact of each group.
                         if (fact.DirectoryId is ulong ownerDirectoryId
-                            && reader.ReadPath(ownerDirectoryId, token).Kind != LanteZoNodeKind.Directory)
+                            && reader.ReadPath(ownerDirectoryId, token).Kind != AnalysisKind.Directory)
                             throw AnalysisIndexedGraph.Invalid();
                     }
                     // A group may hold at most 256 facts.

@@ -177,9 +177,9 @@ internal sealed class AnalysisIndexedImportedCoverage
                     || declared.EnumerationFailed != 0)
                 || declared.DenominatorFinal != (own.EnumerationKnown && claimFinished)
                 || _remaining.Count != 0
-                || _knownStale && _header.Freshness == FreshnessStatus.Unknown
+                || _knownStale && _header.Freshness == AnalysisFreshness.Unknown
                 || _unlocated && !own.HasUnlocatedStaleScopes
-                || _header.Freshness != FreshnessStatus.Unknown
+                || _header.Freshness != AnalysisFreshness.Unknown
                     && !_knownStale
                     && declared.StaleScopeNodes.IsEmpty
                     && declared.StaleRootIds.IsEmpty

@@ -349,7 +349,7 @@ public sealed class AnalysisLogicalHierarchy : IAsyncDisposable
         internal void SealRows(CancellationToken token)
         {
             // Every node must have been popped exactly once before the rows are sealed.
-            if (!Finished || _visited != Graph.Count(AnalysisGraphIndex.Nodes)) throw Invalid();
+            if (!Finished || _visited != Graph.Count(AnalysisIndexedGraph.Paths)) throw Invalid();
             _writer!.Flush(token);
             // The committed view is captured before the writer is disposed. Later reads go through
             // _rows.

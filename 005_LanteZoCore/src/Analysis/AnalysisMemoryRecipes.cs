@@ -60,7 +60,7 @@ public static partial class AnalysisMemoryRecipes
             // this same snapshot instance. Otherwise a fresh tree is built and its memory
             // reserved.
             var canonical = published is not null && !published.FilterApplied &&
-                            published.GroupingDimension == AnalysisDimension.None &&
+                            published.GroupingDimension == AnalysisGroupingDimension.None &&
                             ReferenceEquals(published.Snapshot, snapshot)
                 ? published : null;
             return await Task.Run(() => ReadLargestFolders(snapshot, preview, canonical, cancellation), cancellation).ConfigureAwait(false);
@@ -240,7 +240,7 @@ public static partial class AnalysisMemoryRecipes
             token.ThrowIfCancellationRequested();
             // Only policy-included, non-cloud folders with known metadata are offered.
             if (node is not
-                { Kind: AnalysisNodeKind.Folder, IncludedByPolicy: true, Cloud: not true,
+                { Kind: AnalysisKind.Directory, IncludedByPolicy: true, Cloud: not true,
                     MetadataState: MeasurementState.Known } ||
                 !preview.IncludesRoot(node.RootId) ||
                 !folders.TryGetValue(node.Id, out var state)) continue;

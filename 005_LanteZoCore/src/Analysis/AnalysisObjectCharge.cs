@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
-using LanteZo.Core.Persistence;
 using LanteZo.Core.Threading;
 
 namespace LanteZo.Core.Analysis;

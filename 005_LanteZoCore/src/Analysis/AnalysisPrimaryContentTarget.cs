@@ -25,7 +25,7 @@ internal sealed record AnalysisPrimaryContentTarget(
         // reading different content.
         if (entry.Kind != AnalysisKind.File ||
             entry.Cloud != false ||
-            entry.MetadataState != AnalysisMetadataState.Complete ||
+            entry.MetadataState != MeasurementState.Complete ||
             entry.Identity != Identity ||
             entry.Version != Version ||
             entry.CreatedUtc != CreatedUtc ||

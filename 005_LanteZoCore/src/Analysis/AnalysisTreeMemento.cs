@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using LanteZo.Core.Persistence;
 using LanteZo.Core.Threading;
 
 namespace LanteZo.Core.Analysis;

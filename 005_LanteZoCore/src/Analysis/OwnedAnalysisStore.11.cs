@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
-using LanteZo.Core.Processing;
 using LanteZo.Core.Threading;
 
 namespace LanteZo.Core.Analysis;

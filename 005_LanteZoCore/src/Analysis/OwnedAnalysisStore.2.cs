@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using LanteZo.Core.Logic;
 using LanteZo.Core.Threading;
 
 namespace LanteZo.Core.Analysis;

@@ -1,5 +1,4 @@
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Storage;
 using LanteZo.Core.Threading;
 using System;
 using System.Buffers;

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
-using LanteZo.Core.Catalog;
 using LanteZo.Core.Threading;
 
 namespace LanteZo.Core.Analysis;

@@ -3,8 +3,6 @@ using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using LanteZo.Core.Scanning;
-using LanteZo.Core.Services;
 using LanteZo.Core.Threading;
 using Microsoft.Win32.SafeHandles;
 

@@ -1,4 +1,3 @@
-using LanteZo.Core.Cryptography;
 using LanteZo.Core.Threading;
 using System.Text.Json;
 

@@ -124,7 +124,7 @@ public sealed partial class UnixAnalysisPrivateDirectory : AnalysisPrivateDirect
         // Compares the identity recorded when the directory was opened, formatted as in
         // FileIdentity. For example, device 0x803 and inode 0x2A give "linux:803:2A".
         return root is UnixAnalysisBackend && root.Root.Assurance == IdentityAssurance.Verified
-            && root.RootEntry.Kind == AnalysisEntryKind.Directory
+            && root.RootEntry.Kind == AnalysisKind.Directory
             && root.RootEntry.Identity == $"{(_mac ? "darwin" : "linux")}:{current.Device:X}:{current.Inode:X}";
     }
 

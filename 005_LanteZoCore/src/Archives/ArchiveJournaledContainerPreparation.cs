@@ -19,7 +19,7 @@ internal static class ArchiveJournaledContainerPreparation
         Func<ArchiveArtifactReservation, T> create, ArchiveTransformClient transform,
         ArchiveVerificationClient verifier, CancellationToken ct,
         long knownSnapshotBytes = 0L, ArchiveJobPassword? password = null,
-        Action<Jobs.ArchiveJobPhase>? phase = null, Action<string>? reading = null,
+        Action<ArchiveJobPhase>? phase = null, Action<string>? reading = null,
         ArchiveCabSignatureGrant? signatureGrant = null) where T : class, IArchiveRetainedStage
     {
         ArgumentNullException.ThrowIfNull(journal);
@@ -181,11 +181,11 @@ internal static class ArchiveJournaledContainerPreparation
             var verified = await ArchiveRetainedContainerPipeline.RebuildAndVerifyAsync(
                 plan, original, inputs, stage!, transform, verifier, ct,
                 () => { FinalizeSidecars(); Advance(ArchiveTransactionPhase.Rebuilding);
-                    phase?.Invoke(Jobs.ArchiveJobPhase.Rebuilding); },
+                    phase?.Invoke(ArchiveJobPhase.Rebuilding); },
                 sealedStage =>
                 {
                     FinalizeSidecars(); Advance(ArchiveTransactionPhase.Verifying, sealedVersion: sealedStage.Version);
-                    phase?.Invoke(Jobs.ArchiveJobPhase.Checking);
+                    phase?.Invoke(ArchiveJobPhase.Checking);
                 },
                 () => Advance(ArchiveTransactionPhase.Finalizing),
                 original is null ? stage => FinalizeOrigin(stage)

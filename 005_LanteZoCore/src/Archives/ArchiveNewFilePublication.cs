@@ -201,7 +201,7 @@ internal static class ArchiveNewFilePublication
 
     private static void EnsureRetainedTargetsMatchReview(
         IReadOnlyDictionary<int, ArchiveRetainedBinding> captured,
-        ArchiveSourceReview reviewed,
+        ArchiveVerifiedNativeStage reviewed,
         bool reopen,
         CancellationToken cancellation)
     {

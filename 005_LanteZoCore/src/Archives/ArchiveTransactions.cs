@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 
 namespace LanteZo.Core.Archives;
 
-public static class ArchiveManifestSidecar
+public static partial class ArchiveManifestSidecar
 {
     internal const int HeaderBytes = 156, FixedBytes = 160;
     internal static ReadOnlySpan<byte> Magic => "FCAMSC01"u8;

@@ -291,7 +291,7 @@ public static class ArchiveTransformWire
             if (options.Filter == ArchiveSevenZipFilter.Bcj2)
                 contents = checked(contents + length + 131_072);
             // Ciphertext ends with the validator. Random salt/IV are bounded by the header reserve.
-            if (profile.Encryption.Mode != ArchiveWriteEncryptionMode.None) contents = checked(contents + 64);
+            if (profile.Encryption.Mode != ArchiveEncryptionMode.None) contents = checked(contents + 64);
         }
 
         if (features.HeaderGraph is { } headerGraph)

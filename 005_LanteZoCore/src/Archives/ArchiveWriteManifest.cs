@@ -12,6 +12,8 @@ namespace LanteZo.Core.Archives;
 public sealed class ArchiveWriteManifest
 {
     public const ushort Schema = 1;
+    /// <summary>The largest archive container a write may produce: the physical output bound.</summary>
+    public const long ContainerLimit = ArchiveWritePolicy.MaxPhysicalBytes;
     private readonly byte[] _features;
     public ArchiveWriteProfile Profile { get; }
     public IReadOnlyList<ArchiveManifestMember> Members { get; }

@@ -447,7 +447,7 @@ public static class ArchiveZipFeatures
         ArchiveWriteProfile profile)
     {
         ArgumentNullException.ThrowIfNull(profile);
-        if (profile.Format != ArchiveFormat.Zip || profile.Version != 1)
+        if (profile.Format != ArchiveWriteFormat.Zip || profile.Version != 1)
         {
             throw ArchiveZipMetadata.Unsupported();
         }

@@ -13,7 +13,7 @@ namespace LanteZo.Core.Compare;
 public static class NameKeys
 {
     /// <summary>The UCD release the Decomposition_Mapping field came from.</summary>
-    public static string UnicodeVersion => "16.0.0";
+    public static string UnicodeVersion => "15.0.0";
 
     /// <summary>
     /// Hangul syllables U+AC00 to U+D7A3 (11172 of them) decompose by arithmetic, not by table; 588

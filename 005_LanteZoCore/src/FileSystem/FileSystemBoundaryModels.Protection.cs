@@ -90,3 +90,26 @@ public sealed record StorageEfsResultKeys(
                 states.GetValueOrDefault(hash, StorageEfsKeyState.Unknown))).ToImmutableArray());
     }
 }
+
+/// <summary>One user an EFS file is associated with: the user's SID (null when Windows gave none) and certificate hash.</summary>
+public sealed record StorageEfsUser(string? Sid, string CertificateSha1);
+
+/// <summary>
+/// The EFS associations of one held encrypted item, read for one invoker: the users whose keys
+/// can open it and the evidence about the invoker's own keys.
+/// </summary>
+public sealed record StorageEfsAssociationSnapshot(
+    StorageObjectIdentity Identity,
+    string InvokerSid,
+    ImmutableArray<StorageEfsUser> Users,
+    ImmutableArray<StorageEfsKeyEvidence> CurrentUserKeys)
+{
+    /// <summary>
+    /// Whether one of the invoker's associated certificates has a present, provider-associated key
+    /// that matched.
+    /// </summary>
+    public bool HasMatchedCurrentUserKey => CurrentUserKeys.Any(key =>
+        key.InvokerSid == InvokerSid && key.State == StorageEfsKeyState.MatchedAvailable
+        && key is { CertificatePresent: true, ProviderAssociationPresent: true }
+        && Users.Any(user => user.Sid == InvokerSid && user.CertificateSha1 == key.CertificateSha1));
+}

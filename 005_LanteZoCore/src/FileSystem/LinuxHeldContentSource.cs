@@ -103,7 +103,7 @@ public sealed partial class LinuxHeldContentSource : IHeldContentSource
             // parent. Any mismatch means a rename or swap happened during Open.
             using var finalParent = LinuxCopyArtifact.OpenAbsoluteDirectory(parentPath);
             if (UnixFiles.Stat(finalParent) is not { } finalParentInfo ||
-                finalParentInfo.Identity != parentInfo.Identity ||
+                finalParentInfo.Identity != parentInfo.Value.Identity ||
                 UnixFiles.LinuxMountId(finalParent) is not { } finalMount ||
                 finalMount != parentMount ||
                 UnixFiles.StatChild(parent, leaf) is not { } currentResult ||

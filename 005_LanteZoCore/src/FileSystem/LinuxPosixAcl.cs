@@ -230,6 +230,14 @@ internal static partial class LinuxPosixAcl
     private static IOException Failure(string action)
         => new($"Linux could not {action} (errno {Marshal.GetLastPInvokeError()}).");
 
+    [LibraryImport("libc", EntryPoint = "open", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial int Open(string path, int flags);
+    [LibraryImport("libc", EntryPoint = "fgetxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial nint FGetXattr(int fd, string name, byte[]? value, nint size);
+    [LibraryImport("libc", EntryPoint = "fsetxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial int FSetXattr(int fd, string name, byte[] value, nint size, int flags);
+    [LibraryImport("libc", EntryPoint = "fremovexattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial int FRemoveXattr(int fd, string name);
     [LibraryImport("libc", EntryPoint = "fchmod", SetLastError = true)]
     [SuppressMessage("Design", "CA1060:Move pinvokes to native methods class",
         Justification = "POSIX ACL primitives are isolated in this Linux-only byte-preserving helper.")]

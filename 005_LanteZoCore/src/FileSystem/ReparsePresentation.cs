@@ -1,7 +1,11 @@
 namespace LanteZo.Core.FileSystem;
 
 /// <summary>Semantic content extracted from an ordinary Windows reparse buffer.</summary>
-public sealed record StoredLinkTarget(string SubstituteName, string PrintName, bool Relative);
+public sealed record StoredLinkTarget(string SubstituteName, string PrintName, bool Relative)
+{
+    /// <summary>SYMLINK_FLAG_RELATIVE, the only documented flag of a symbolic-link buffer.</summary>
+    public const uint RelativeFlag = 0x00000001;
+}
 
 /// <summary>
 /// Name-surrogate status is read from the tag bits, not from Kind.

@@ -28,6 +28,20 @@ internal static partial class Xattr
     [DllImport("libc", EntryPoint = "fgetxattr", ExactSpelling = true)] internal static extern unsafe nint fgetxattr(int descriptor, byte* name, byte* value, nint size);
     [DllImport("libc", EntryPoint = "fsetxattr", ExactSpelling = true)] internal static extern unsafe int fsetxattr(int descriptor, byte* name, byte* value, nint size, int flags);
 
+    // Managed-string forms of the calls above; path-based ones never follow a final link.
+    [LibraryImport("libc", EntryPoint = "getxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial nint MacGet(string path, string name, byte[]? value, nint size, uint position, int options);
+    [LibraryImport("libc", EntryPoint = "setxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial int MacSet(string path, string name, byte[] value, nint size, uint position, int options);
+    [LibraryImport("libc", EntryPoint = "lgetxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial nint LinuxGet(string path, string name, byte[]? value, nint size);
+    [LibraryImport("libc", EntryPoint = "lsetxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial int LinuxSet(string path, string name, byte[] value, nint size, int flags);
+    [LibraryImport("libc", EntryPoint = "fgetxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial nint LinuxFGet(int descriptor, string name, byte[]? value, nint size);
+    [LibraryImport("libc", EntryPoint = "fsetxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial int LinuxFSet(int descriptor, string name, byte[] value, nint size, int flags);
+
     public static string? Get(string path, string name)
     {
         try

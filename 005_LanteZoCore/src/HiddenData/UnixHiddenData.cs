@@ -703,6 +703,60 @@ public sealed partial class UnixHiddenData : IHiddenData, IHiddenValueOutput, IH
         nint size,
         int options);
 
+    [LibraryImport("libc", EntryPoint = "fgetxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial nint LinuxFdGet(SafeFileHandle file, string name, byte[]? value, nint size);
+
+    [LibraryImport("libc", EntryPoint = "fremovexattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial int LinuxFdRemove(SafeFileHandle file, string name);
+
+    [LibraryImport("libc", EntryPoint = "llistxattr", SetLastError = true, StringMarshalling = StringMarshalling.Utf8)]
+    private static partial nint LinuxList(string path, byte[]? names, nint size);
+
+    [LibraryImport("libc", EntryPoint = "lgetxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial nint LinuxGet(string path, string name, byte[]? value, nint size);
+
+    /// <summary>syscall(__NR_listxattrat, dirfd, path, at_flags, list, size).</summary>
+    [LibraryImport("libc", EntryPoint = "syscall", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial nint LinuxListXattrAt(nint number, nint directory, string path, nuint flags, byte[]? names, nint size);
+
+    /// <summary>syscall(__NR_getxattrat, dirfd, path, at_flags, name, struct xattr_args*, sizeof).</summary>
+    [LibraryImport("libc", EntryPoint = "syscall", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static unsafe partial nint LinuxGetXattrAt(nint number, SafeFileHandle directory, string path, nuint flags, string name, ulong* arguments, nint size);
+
+    [LibraryImport("libc", EntryPoint = "open", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial int InventoryOpen(string path, int flags);
+
+    [LibraryImport("libc", EntryPoint = "listxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial nint MacList(string path, byte[]? names, nint size, int options);
+
+    [LibraryImport("libc", EntryPoint = "getxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial nint MacGet(string path, string name, byte[]? value, nint size, uint position, int options);
+
+    [LibraryImport("libc", EntryPoint = "fgetxattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial nint MacFdGet(SafeFileHandle file, string name, byte[]? value, nint size, uint position, int options);
+
+    [LibraryImport("libc", EntryPoint = "fremovexattr", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static partial int MacFdRemove(SafeFileHandle file, string name, int options);
+
+    /// <summary>
+    /// The inventory of a held macOS folder. The compression-visible view is asked for first when
+    /// requested; a file system that refuses it gives the ordinary view, and CompressionProof
+    /// says which one the names come from.
+    /// </summary>
+    private static (InventoryNames Names, bool CompressionProof) CollectMacHeldInventory(
+        string path, SafeFileHandle directory, bool showCompressionBacking, CancellationToken ct) {
+        if (showCompressionBacking) {
+            // EINVAL or ENOTSUP means this file system has no compression-visible view.
+            var probe = MacFdList(directory, null, 0, MacShowCompression);
+            var error = probe < 0 ? Marshal.GetLastPInvokeError() : 0;
+            if (probe >= 0 || error is not (22 or 45 or 102))
+                return (CollectInventory(path, (buffer, size) => MacFdList(directory, buffer, size, MacShowCompression),
+                    name => MacSizeWithoutMaterialization(path, () => MacFdGet(directory, name, null, 0, 0, MacShowCompression)), ct), true);
+        }
+        return (CollectInventory(path, (buffer, size) => MacFdList(directory, buffer, size, 0),
+            name => MacSizeWithoutMaterialization(path, () => MacFdGet(directory, name, null, 0, 0, 0)), ct), false);
+    }
+
     internal sealed record InventoryNames(
         ImmutableArray<HiddenItem> Items, HiddenInventoryState State, string? Reason);
 }

@@ -1,5 +1,4 @@
 using System.IO.Enumeration;
-using LanteZo.Core.Domain;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Resources;
 

@@ -498,7 +498,7 @@ internal abstract class ExecutorBase : IJobExecutor
             { outcomes = null; }                       // the named entry could not be recycled — the kept note stands
         // Only a single committed result counts as recycled. Anything else falls through to the
         // kept-file note.
-        if (outcomes is { Count: 1 } && outcomes[0] is { Outcome: StepOutcome.Committed } redirect)
+        if (outcomes is { Count: 1 } && outcomes[0] is { Outcome: RecycleOutcome.Recycled } redirect)
         {
             string where = redirect.RecycledId ?? retained;
             Issue(IssueSeverity.Info, where,

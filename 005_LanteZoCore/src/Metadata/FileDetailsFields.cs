@@ -180,6 +180,36 @@ public static partial class FileDetailsFields
         }
     }
 
+    /// <summary>
+    /// A known fact becomes an Available cell with its text, sort key and explanation (the given
+    /// explanation, the per-value detail and where the fact came from). A fact that does not apply
+    /// is Inapplicable; one the platform cannot tell is Unsupported; one not read is NotRequested.
+    /// </summary>
+    private static MetadataValue Value<T>(
+        FileDetailsSnapshot snapshot,
+        ObservedFact<T> fact,
+        Func<T, string> text,
+        Func<T, IComparable?> key,
+        string? explanation,
+        Func<T, string>? detail)
+    {
+        if (fact.State == FactState.Known && fact.Value is T value)
+        {
+            return new MetadataValue(
+                MetadataState.Available,
+                new Cell(text(value), Lines(explanation ?? "", detail?.Invoke(value) ?? "", Source(snapshot, fact)), key(value)!),
+                null,
+                MetadataObservation.Current);
+        }
+        var state = fact.State switch
+        {
+            FactState.NotApplicable => MetadataState.Inapplicable,
+            FactState.Unsupported => MetadataState.Unsupported,
+            _ => MetadataState.NotRequested,
+        };
+        return new MetadataValue(state, null, Lines(fact.Reason ?? "", Source(snapshot, fact)), MetadataObservation.Current);
+    }
+
     public sealed record Cell(
         string Text,
         string Explanation,

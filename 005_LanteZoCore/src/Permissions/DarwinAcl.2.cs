@@ -12,6 +12,9 @@ public enum DarwinAceKind
     /// </summary>
     Allow,
     Deny,
+    InheritedDeny,
+    Unknown,
+    Opaque = Unknown,
 }
 
 /// <summary>

@@ -10,6 +10,8 @@ namespace LanteZo.Core.Permissions;
 
 internal sealed unsafe partial class DarwinPermissionService : IPermissionService
 {
+    private readonly bool dbf, dbg, dbh, dbi, dbj, dbk, dbl, dbm;
+
     public DarwinPermissionService(
         bool qualifyParentWrites = false,
         bool qualifyDescriptorWrites = false,

@@ -22,13 +22,13 @@ internal sealed partial class DarwinPermissionService : IPermissionService
             // Apply without one throws instead of reusing an older observation.
             LaneObservation prior = _checked ?? throw new InvalidOperationException("The Darwin descriptor must be rechecked before dispatch.");
             _checked = null;
-            ReviewedPermissionComponent component = mta.FirstOrDefault(item => ReferenceEquals(item.Change, change)) ?? throw new InvalidOperationException("Darwin requires the original reviewed component.");
+            ReviewedPermissionComponent component = _components.FirstOrDefault(item => ReferenceEquals(item.Change, change)) ?? throw new InvalidOperationException("Darwin requires the original reviewed component.");
             return MacMaterializationPolicy.Run(CancellationToken.None, () =>
             {
                 LaneObservation observation;
                 try
                 {
-                    if (!GroupAuthorityMatches(mtb, CancellationToken.None))
+                    if (!GroupAuthorityMatches(_groupAuthority, CancellationToken.None))
                         return new PermissionMutationReturn(null, false, true, null, false);
                     observation = ReadDescriptor(component.Before.Sections);
                     // When the requested mode sets bit 1024, the snapshot must also pass
@@ -43,7 +43,7 @@ internal sealed partial class DarwinPermissionService : IPermissionService
                     // On hfs volumes the requested mode is tried against exchange admission before
                     // the call. A mode that admission would reject is refused without being
                     // dispatched.
-                    if (change is ChangePermissionMode owner && msw.FileSystem == "hfs")
+                    if (change is ChangePermissionMode owner && _binding.FileSystem == "hfs")
                         CheckExchangeAdmission(observation.Snapshot with
                         {
                             Mode = observation.Snapshot.Mode with { Value = owner.Bits }
@@ -60,17 +60,17 @@ internal sealed partial class DarwinPermissionService : IPermissionService
                 _dispatched = true;
                 int result = change switch
                 {
-                    ChangePermissionMode posix => Fchmod(msy,
+                    ChangePermissionMode posix => Fchmod(_descriptor,
                         posix.Bits),
-                    ChangePermissionTimes times => SetTimes(msy, null, times),
+                    ChangePermissionTimes times => SetTimes(_descriptor, null, times),
                     ChangePermissionFlags flags when flags.TouchedBits ==
-                        0x8000ul => SetHidden(msy,
+                        0x8000ul => SetHidden(_descriptor,
                             observation.Entry.Flags, flags.Bits != 0),
-                    ChangePermissionFlags flags => SetProtectedFlags(msy,
+                    ChangePermissionFlags flags => SetProtectedFlags(_descriptor,
                         PatchFlags(observation.Entry.Flags, flags)),
-                    ApplyDarwinAcl apply => SetAcl(msy, null, apply),
-                    AssignPermissionPrincipal reassignment => SetGroup(msy,
-                        null, msv, reassignment),
+                    ApplyDarwinAcl apply => SetAcl(_descriptor, null, apply),
+                    AssignPermissionPrincipal reassignment => SetGroup(_descriptor,
+                        null, _subject, reassignment),
                     _ => throw new InvalidOperationException(
                         "The component is outside the Darwin descriptor route.")
                 };
@@ -85,7 +85,7 @@ internal sealed partial class DarwinPermissionService : IPermissionService
             {
                 return MacMaterializationPolicy.Run(CancellationToken.None, () =>
                 {
-                    string? refusal = FlushRefusal(msy, msv.RawLocator);
+                    string? refusal = FlushRefusal(_descriptor, _subject.RawLocator);
                     LaneObservation observed = ReadDescriptor(sections);
                     // The folder-change flag is sticky. Once a name or parent mismatch is seen,
                     // every later read-back keeps reporting it.
@@ -117,19 +117,19 @@ internal sealed partial class DarwinPermissionService : IPermissionService
         /// </summary>
         private LaneObservation ReadDescriptor(PermissionSections sections)
         {
-            Mount mount = ReadMount(msy);
-            if (EffectiveUser() != msz || mount != msx.Mount)
+            Mount mount = ReadMount(_descriptor);
+            if (EffectiveUser() != _user || mount != _pin.Mount)
                 throw new PermissionBindingConflictException("The retained object's mount or acting user changed.");
-            Entry entry = ReadEntry(msy, null);
-            if (!SameIdentity(entry, msx.Entry) || entry.Owner != msz)
+            Entry entry = ReadEntry(_descriptor, null);
+            if (!SameIdentity(entry, _pin.Entry) || entry.Owner != _user)
                 throw new PermissionBindingConflictException("The retained descriptor no longer corroborates the reviewed identity or owner.");
             // The live link count replaces the reviewed one. Hard links added or removed through
             // other names do not count as a different object here.
-            PermissionBinding live = msw with { LinkCount = entry.Links };
-            PermissionSnapshot snapshot = ReadSnapshot(msv, live, sections,
-                msy, null, entry, mount);
+            PermissionBinding live = _binding with { LinkCount = entry.Links };
+            PermissionSnapshot snapshot = ReadSnapshot(_subject, live, sections,
+                _descriptor, null, entry, mount);
             CheckExchangeAdmission(snapshot);
-            if (ReadEntry(msy, null) != entry || ReadMount(msy) != msx.Mount)
+            if (ReadEntry(_descriptor, null) != entry || ReadMount(_descriptor) != _pin.Mount)
                 throw new PermissionBindingConflictException("The retained descriptor changed while its security was read.");
             return new LaneObservation(entry, snapshot);
         }
@@ -137,12 +137,12 @@ internal sealed partial class DarwinPermissionService : IPermissionService
         {
             try
             {
-                SafeFileHandle directory = OpenDirectory(msx.Directory);
+                SafeFileHandle directory = OpenDirectory(_pin.Directory);
                 try
                 {
-                    return (UnixFiles.Stat(directory)?.Identity == msx.Identity)
-                        && ReadMount(directory) == msx.ParentMount
-                        && SameIdentity(ReadEntry(directory, msx.Leaf), entry);
+                    return (UnixFiles.Stat(directory)?.Identity == _pin.Identity)
+                        && ReadMount(directory) == _pin.ParentMount
+                        && SameIdentity(ReadEntry(directory, _pin.Leaf), entry);
                 }
                 finally { directory.Dispose(); }
             }
@@ -161,10 +161,10 @@ internal sealed partial class DarwinPermissionService : IPermissionService
             first.Object == second.Object && first.FileSystem == second.FileSystem &&
             first.Kind == second.Kind;
         private PermissionReadBack Unverified(PermissionSections sections, string reason) =>
-            new(Unavailable(msv, sections, PermissionReadStatus.Stale,
+            new(Unavailable(_subject, sections, PermissionReadStatus.Stale,
                 reason, null), PermissionVerification.Unavailable, false,
                 $"The original Darwin descriptor could not be verified after the call. {reason}", false);
-        public void Dispose() => msx.Dispose();
+        public void Dispose() => _pin.Dispose();
     }
 
     /// <summary>

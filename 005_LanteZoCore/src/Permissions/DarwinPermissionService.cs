@@ -8,7 +8,6 @@ using System.IO.Compression;
 using System.Collections.Immutable;
 using System.Threading.Channels;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Network;
 
 namespace LanteZo.Core.Permissions;
 
@@ -65,20 +64,11 @@ internal sealed partial class DarwinPermissionService : IPermissionService
     [LibraryImport("libc", EntryPoint = "acl_create_entry_np")]
     internal static unsafe partial int CreateAclEntry(nint* acl, nint* entry, int index);
 
-    [LibraryImport("libc", EntryPoint = "acl_delete_entry")]
-    internal static partial int DeleteAclEntry(nint acl, nint entry);
-
-    [LibraryImport("libc", EntryPoint = "acl_copy_entry")]
-    internal static partial int CopyAclEntry(nint destination, nint source);
-
     [LibraryImport("libc", EntryPoint = "acl_set_fd_np")]
     internal static partial int SetDescriptorAcl(nint handle, nint acl, int type);
 
     [LibraryImport("libc", EntryPoint = "filesec_init")]
     internal static partial nint CreateFileSecurity();
-
-    [LibraryImport("libc", EntryPoint = "filesec_set_property")]
-    internal static partial int SetFileSecurityProperty(nint security, int property, nint value);
 
     [LibraryImport("libc", EntryPoint = "fchmodx_np")]
     internal static partial int ChangeModeExtended(nint handle, nint security);
@@ -93,10 +83,10 @@ internal sealed partial class DarwinPermissionService : IPermissionService
     // immutable, append-only, dataless, or cloned indicators. Re-review if data
     // layout, timestamp behavior, unreported attributes, or a required flag
     // becomes unavailable.
-    [LibraryImport("libc", EntryPoint = "getattrlistat")]
+    [LibraryImport("libc", EntryPoint = "getattrlistat", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
     private static unsafe partial int GetAttributesAt(
-        nint parent,
-        byte* name,
+        Microsoft.Win32.SafeHandles.SafeFileHandle parent,
+        string name,
         AttrList* attributes,
         byte* data,
         nuint length,
@@ -113,8 +103,8 @@ internal sealed partial class DarwinPermissionService : IPermissionService
     [LibraryImport("libc", EntryPoint = "fstatfs")]
     internal static unsafe partial int GetDescriptorVolume(nint handle, byte* data);
 
-    [LibraryImport("libc", EntryPoint = "openat")]
-    internal static unsafe partial int OpenAt(nint parent, byte* name, int flags);
+    [LibraryImport("libc", EntryPoint = "openat", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    internal static unsafe partial int OpenAt(Microsoft.Win32.SafeHandles.SafeFileHandle parent, string name, int flags);
 
     [LibraryImport("libc", EntryPoint = "fchmod")]
     internal static partial int ChangeDescriptorMode(nint handle, ushort mode);
@@ -149,10 +139,10 @@ internal sealed partial class DarwinPermissionService : IPermissionService
     [LibraryImport("libc", EntryPoint = "getgroups")]
     internal static unsafe partial int GetGroups(int count, uint* groups);
 
-    [LibraryImport("libc", EntryPoint = "fchmodat")]
+    [LibraryImport("libc", EntryPoint = "fchmodat", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
     internal static unsafe partial int ChangeModeAt(
-        nint parent,
-        byte* name,
+        Microsoft.Win32.SafeHandles.SafeFileHandle parent,
+        string name,
         ushort mode,
         int flags);
 
@@ -162,10 +152,10 @@ internal sealed partial class DarwinPermissionService : IPermissionService
     // reference, later body, or required valid bit cannot be proved, route to
     // descriptor-confirmed reading instead of guessing. Re-review for a later
     // source version or a protocol failure with an unmodified result.
-    [LibraryImport("libc", EntryPoint = "setattrlistat")]
+    [LibraryImport("libc", EntryPoint = "setattrlistat", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
     private static unsafe partial int SetAttributesAt(
-        nint parent,
-        byte* name,
+        Microsoft.Win32.SafeHandles.SafeFileHandle parent,
+        string name,
         AttrList* attributes,
         void* data,
         nuint length,
@@ -330,7 +320,7 @@ internal sealed partial class DarwinPermissionService : IPermissionService
         // reported whatever the draft holds.
         if (ModeRefusal(original) is { } refusal) throw new NotSupportedException(refusal);
         // Only last-wins motions the projection models completely.
-        if (draft.Scope != PermissionChangeScope.TargetOnly || draft.Changes.IsDefaultOrEmpty ||
+        if (draft.Scope != PermissionScope.TargetOnly || draft.Changes.IsDefaultOrEmpty ||
             draft.Changes.Length > 4 ||
             draft.Changes.Select(change => change.Section).Distinct().Count() != draft.Changes.Length ||
             draft.Changes.Any(change => change is not (AssignPermissionPrincipal { IsOwner: false } or
@@ -368,7 +358,7 @@ internal sealed partial class DarwinPermissionService : IPermissionService
         // Failures before retention don't change the reviewed original.
         foreach (var flags in ordered.OfType<ChangePermissionFlags>()
                      .Where(flags => flags.Bits == 0 && flags.TouchedBits != FinderHidden))
-            dbq(flags);
+            FlagStep(flags);
         AclDirection? clearing = null;
         // An ACL delta counts only if it changes the access revision. A delta that projects to the
         // same ACL leaves clearing null.
@@ -394,11 +384,11 @@ internal sealed partial class DarwinPermissionService : IPermissionService
         // change.
         if (groupChanged && grantMode != oldMode) grantMode &= unchecked((ushort)~SetId);
         if (groupChanged || clearing is not null)
-            dbo(grantMode);
+            ModeStep(grantMode);
         // A restricting ACL change is taken up here, ahead of the group change. Granting and mixed
         // changes follow the group change.
         if (clearing == AclDirection.Restricts)
-            dbp(acl!);
+            AclStep(acl!);
         if (groupChanged)
         {
             var assignmentRef = assignment!;
@@ -407,7 +397,7 @@ internal sealed partial class DarwinPermissionService : IPermissionService
                 Group = expected.Group with { Value = assignment!.Principal },
                 Mode = expected.Mode with { Value = (ushort)(expected.Mode.Value!.Value & ~SetId) }
             };
-            dbr(assignmentRef, afterGroup, descriptor
+            AddStage(assignmentRef, afterGroup, descriptor
                 ? "fchown group (retained descriptor)" : "fchownat group (checked parent and name)");
             activeGroup = active;
         }

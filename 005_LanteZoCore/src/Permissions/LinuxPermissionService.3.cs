@@ -69,7 +69,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
         // This accepts exactly one non-owner group assignment plus at most one mode change within
         // the twelve permission bits. With a length limit of 2 and one required assignment, only
         // one mode change fits.
-        if (draft.Scope != PermissionChangeScope.Object || draft.Changes.IsDefaultOrEmpty ||
+        if (draft.Scope != PermissionScope.Object || draft.Changes.IsDefaultOrEmpty ||
             draft.Changes.Length > 2 || draft.Changes.Count(change => change is AssignPermissionPrincipal { IsOwner: false }) != 1 ||
             draft.Changes.Any(change => change is not (AssignPermissionPrincipal { IsOwner: false }
                 or ChangePermissionMode { Bits: <= 0x0FFF, TouchedBits: <= 0x0FFF })))

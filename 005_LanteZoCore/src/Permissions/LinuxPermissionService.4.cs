@@ -605,7 +605,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
     {
         // An immutable or append-only object refuses every change until those flags are cleared.
         if ((snapshot.Flags.Value.GetValueOrDefault().Bits &
-            (PosixInterop.EXT2_IMMUTABLE_FL | PosixInterop.EXT2_APPEND_FL)) != 0)
+            (ImmutableInode | AppendOnlyInode)) != 0)
         {
             throw new UnauthorizedAccessException(ClearProtectionFirst);
         }

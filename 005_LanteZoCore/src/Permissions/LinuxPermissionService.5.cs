@@ -317,6 +317,17 @@ internal sealed partial class LinuxPermissionService : IPermissionService
             ulong.TryParse(credentials.Capabilities, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture,
                 out var capabilities) && (capabilities & 8) != 0);
 
+    /// <summary>What the access checks of one CheckBoundAccess call share: the held object, its path and the parent they open.</summary>
+    private struct FixedFunctionState
+    {
+        public SafeFileHandle pin;
+        public CancellationToken cancellation;
+        public string[] names;
+        public Stamp[] ancestry;
+        public SafeFileHandle? parent;
+        public bool additionalFileSystems;
+    }
+
     private sealed record AccessCredentials(
         string EffectiveUid,
         string EffectiveGid,

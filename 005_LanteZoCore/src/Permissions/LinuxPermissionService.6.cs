@@ -8,6 +8,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
 {
     private sealed partial record Mount
     {
+        private readonly ulong mxd, mxe; private readonly string mxf = "", mxg = ""; private readonly bool mxh, mxi; private readonly PermissionMountObservation mxj = null!;
         public ulong Id { get => mxd; init => mxd = value; }
         public ulong Device { get => mxe; init => mxe = value; }
         public string Path { get => mxf; init => mxf = value; }

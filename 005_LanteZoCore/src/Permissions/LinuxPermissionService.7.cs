@@ -24,7 +24,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
                 throw new InvalidOperationException("The original permissions must be rechecked before a call.");
             try
             {
-                var stamp = ReadStamp(myb, "", false);
+                var stamp = ReadStamp(pin, "", false);
                 if (checkedStamp != stamp)
                     return new(null, true, false, null, false, false);
                 if (_flagsHandle is not null)
@@ -34,7 +34,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
                     // Read the flags and the stamp again after the capability check. Either one
                     // could have moved since review.
                     if (ReadInodeFlags(_flagsHandle) != checkedFlags ||
-                        ReadStamp(myb, "", false) != checkedStamp)
+                        ReadStamp(pin, "", false) != checkedStamp)
                         return new(null, true, true, "The reviewed inode flags or security state changed.", false, false);
                 }
                 stamp = checkedStamp.Value;
@@ -49,13 +49,13 @@ internal sealed partial class LinuxPermissionService : IPermissionService
                     ChangePermissionFlags flags when _flagsHandle is not null && checkedFlags is uint checkedValue =>
                         ApplyInodeFlags(_flagsHandle, checkedValue, flags),
                     ChangePermissionMode { Bits: <= 0b111_111_111_111, TouchedBits: 0b111_111_111_111 } mode =>
-                        NativeResult(FchmodAt2(452, myb, "", mode.Bits, 4096)),
+                        NativeResult(FchmodAt2(452, pin, "", mode.Bits, 4096)),
                     ChangePosixAcl acl when !acl.IsDefault || DefaultWritesEnabled =>
                         ApplyAcl(acl, checkedStamp.Value),
                     AssignPermissionPrincipal group when !group.IsOwner && _groupAuthority is { } groups &&
-                        TryGroupId(group.Principal, mxz.Authority.Id, out var gid) &&
+                        TryGroupId(group.Principal, subject.Authority.Id, out var gid) &&
                         groups.Includes(gid) =>
-                        NativeResult(FchownAt(myb, "", uint.MaxValue, gid, 4096)),
+                        NativeResult(FchownAt(pin, "", uint.MaxValue, gid, 4096)),
                     ChangePermissionTimes { Modified: { } modified, Created: null } =>
                         ApplyTime(modified),
                     _ => throw new InvalidOperationException("This change was not prepared for the held Linux descriptor."),
@@ -95,12 +95,12 @@ internal sealed partial class LinuxPermissionService : IPermissionService
             // encoded and written.
             bool removal = change.IsDefault && change.Entries.IsEmpty;
             string attribute = change.IsDefault ? DefaultAttribute : AccessAttribute;
-            PosixAcl? encoded = removal ? null : LinuxPermissionAcl.Encode(change.Entries, mxz.Authority.Id);
+            PosixAcl? encoded = removal ? null : LinuxPermissionAcl.Encode(change.Entries, subject.Authority.Id);
             using var proc = OpenOwnProc(out string pid, CancellationToken.None);
-            WithProcPin(proc, pid, myb, checkedStamp, CancellationToken.None, entry =>
+            WithProcPin(proc, pid, pin, checkedStamp, CancellationToken.None, entry =>
             {
                 // Compare again inside the pin, so the write targets the checked object.
-                if (ReadStamp(myb, "", false) != checkedStamp)
+                if (ReadStamp(pin, "", false) != checkedStamp)
                     return;
                 if (encoded is null)
                     requestedResult = NativeResult(RemoveXattr(entry, attribute));
@@ -127,7 +127,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
                 Seconds = seconds,
                 Nanoseconds = modified.UtcTicks % 10_000_000 * 100,
             };
-            return NativeResult(UtimensAt(myb, "", times, 4096));
+            return NativeResult(UtimensAt(pin, "", times, 4096));
         }
 
         private static PermissionMutationReturn NativeResult(long result)
@@ -157,7 +157,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
 
         private string? FlushRefusal(Dictionary<ulong, Mount> mounts)
         {
-            var to = myd[^1];
+            var to = ancestry[^1];
             // Failing to find, open or confirm the mount root is not a refusal. Only a failed sync
             // returns text.
             if (!mounts.TryGetValue(to.Mount, out var claimed))
@@ -191,9 +191,9 @@ internal sealed partial class LinuxPermissionService : IPermissionService
             Dictionary<ulong, Mount> mounts, CancellationToken ct,
             out Stamp stamp)
         {
-            stamp = ReadStamp(myb, "", false);
+            stamp = ReadStamp(pin, "", false);
             var (mount, device, inode, gid) = stamp.Identity;
-            var (mount0, device0, inode0, gid0) = myd[^1].Identity;
+            var (mount0, device0, inode0, gid0) = ancestry[^1].Identity;
             // The group must match as well as mount, device and inode. The change time must be
             // present to serve as the security revision.
             if (mount0 != mount || device0 != device || inode0 != inode || gid0 != gid ||
@@ -202,19 +202,19 @@ internal sealed partial class LinuxPermissionService : IPermissionService
                 throw new PermissionBindingConflictException(
                     "The held object could not corroborate its reviewed identity or security revision.");
             }
-            var validatedMount = AdmitMount(myb, stamp, mounts, mya.MountRoot, myg);
-            if (validatedMount.FileSystem != mya.FileSystem ||
-                validatedMount.PosixAclDisabled != mya.PosixAclDisabled)
+            var validatedMount = AdmitMount(pin, stamp, mounts, this.binding.MountRoot, fileSystems);
+            if (validatedMount.FileSystem != this.binding.FileSystem ||
+                validatedMount.PosixAclDisabled != this.binding.PosixAclDisabled)
             {
                 throw new PermissionBindingConflictException(
                     "The mounted filesystem or its ACL policy changed after review.");
             }
             // Read-only status comes from the current mount, not from review.
-            var binding = mya with { ReadOnly = validatedMount.ReadOnly };
-            var snapshot = ReadSnapshot(mxz, binding, myb, stamp, proc, pid, sections, ct, _flagsHandle, myh);
+            var binding = this.binding with { ReadOnly = validatedMount.ReadOnly };
+            var snapshot = ReadSnapshot(subject, binding, pin, stamp, proc, pid, sections, ct, _flagsHandle, protectionWrites);
             // A stamp that differs after reading means the snapshot may mix states, so it is
             // discarded.
-            if (ReadStamp(myb, "", false) != stamp)
+            if (ReadStamp(pin, "", false) != stamp)
             {
                 throw new PermissionBindingConflictException(
                     "The held object changed while reading the requested section.");
@@ -226,12 +226,12 @@ internal sealed partial class LinuxPermissionService : IPermissionService
         {
             try
             {
-                using var handle = Walk(myc, mounts, myg, ct, out var current, out _,
-                    myi, false);
+                using var handle = Walk(components, mounts, fileSystems, ct, out var current, out _,
+                    treeParent, false);
                 // The whole path must keep its identities. From the reset depth on, every
                 // component must read ResetUnprotected as true.
                 return (stamp is null || current[^1] == stamp) &&
-                    myd.Select(value => value.Identity).SequenceEqual(current.Select(value => value.Identity)) &&
+                    ancestry.Select(value => value.Identity).SequenceEqual(current.Select(value => value.Identity)) &&
                     (_resetFromDepth is not { } reset || current.Skip(reset).All(value => value.ResetUnprotected == true));
             }
             catch (ReadFailure)
@@ -244,7 +244,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
         public void Dispose()
         {
             _flagsHandle?.Dispose();
-            myb.Dispose();
+            pin.Dispose();
         }
     }
 

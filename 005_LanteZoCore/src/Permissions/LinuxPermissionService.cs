@@ -58,15 +58,17 @@ internal sealed partial class LinuxPermissionService : IPermissionService
 			// inheritance check = 5 entries, and a file adds 3 + inheritance = 4. Keep the
 			// capacity in step with the Add calls.
 			var checks = System.Collections.Immutable.ImmutableArray.CreateBuilder<PermissionAccessCheck>(childIteration ? 5 : 4);
+			var state = new FixedFunctionState { pin = pin, cancellation = cancellation, names = names, ancestry = ancestry, additionalFileSystems = additionalFileSystems };
 			// The masks are the access() bits: 4 read, 2 write, 1 execute/search. 3 is write and
 			// search together, which a directory needs before its entries can be created or
 			// removed.
-			checks.Add(Check(childIteration ? "List names" : "Read content", 4));
-			checks.Add(Check(childIteration ? "Write permission on this directory" : "Write content", 2));
-			checks.Add(Check(childIteration ? "Search known names" : "Execute permission", 1));
-			if (childIteration) checks.Add(Check("Write and search together", 3));
+			checks.Add(Check(childIteration ? "List names" : "Read content", 4, ref state));
+			checks.Add(Check(childIteration ? "Write permission on this directory" : "Write content", 2, ref state));
+			checks.Add(Check(childIteration ? "Search known names" : "Execute permission", 1, ref state));
+			if (childIteration) checks.Add(Check("Write and search together", 3, ref state));
 			Stamp? afterParent = null;
-			checks.Add(CheckInheritance(mounts, stamp, credentials, ref afterParent));
+			checks.Add(CheckDeleteFromParent(mounts, stamp, credentials, ref afterParent, ref state));
+			parent = state.parent;
 			// Everything is read again after the checks. Any difference in credentials, mount,
 			// mount flags, stamp or namespace means the results may describe another state, so no
 			// report is returned.

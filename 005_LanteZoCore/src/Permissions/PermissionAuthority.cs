@@ -9,7 +9,12 @@ public enum PermissionAuthorityKind
     POSIX,
     AppleFilesystem,
     NISPlus,
+    /// <summary>The machine LanteZo runs on; names of its principals are looked up here.</summary>
+    Local,
+    ActiveMachine = Local,
+    RemoteSession,
+    WindowsSmbShare,
 }
 
 /// <summary>The authority namespace that gives a numeric mode and owner their meaning.</summary>
-public sealed record PermissionAuthority(PermissionAuthorityKind Kind, string Id, long Generation);
+public sealed record PermissionAuthority(PermissionAuthorityKind Kind, string Id, long Generation = 0);

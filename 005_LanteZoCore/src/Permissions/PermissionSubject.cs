@@ -25,6 +25,16 @@ public enum PermissionObjectKind
     /// member after it.
     /// </summary>
     BundleResource,
+    Unknown,
+    Unsupported,
+    Volume,
+    VolumeRoot,
+    AttributeDirectory,
+    WindowsItem,
+    File = RegularFile,
+    Regular = RegularFile,
+    Folder = Directory,
+    Symlink = SymbolicLink,
 }
 
 /// <summary>The object whose permissions are viewed or changed, with what was observed at load.</summary>

@@ -18,6 +18,11 @@ public enum PosixAclTag : byte
     Group = 8,
     Mask = 16,
     Other = 32,
+    Owner = UserObj,
+    OwningUser = UserObj,
+    NamedUser = User,
+    OwningGroup = GroupObj,
+    NamedGroup = Group,
 }
 
 /// <summary>One entry of a POSIX ACL.</summary>

@@ -103,7 +103,7 @@ internal sealed class ReviewedPermissionOperation : IDisposable
                     || serverPath.Authority.Id != target.Source.Parent.Session
                     || target.Source.Parent != target.Subject.OriginalLocation
                     || target.Source.Parent.Scheme != "sftp"
-                    || target.Subject.LinkPolicy != LinkPolicy.AffectLink
+                    || target.Subject.LinkPolicy != PermissionLinkPolicy.AffectLink
                     || target.Subject.Kind is not (PermissionObjectKind.File or PermissionObjectKind.Directory)
                     || serverPath.Path != locator
                     || target.Source.Kind != (target.Subject.Kind == PermissionObjectKind.File ? EntryKind.File : EntryKind.Directory)
@@ -188,7 +188,7 @@ internal sealed class ReviewedPermissionOperation : IDisposable
         if (scope != PermissionScope.ReviewedTree || source is not null || tree.RootCount != 1
             || tree.Entries.Any(entry =>
                 entry.Binding is not { FileSystem: "NTFS", ReadOnly: false }
-                || entry.Subject.LinkPolicy != LinkPolicy.AffectLink || entry.Draft.Scope != scope
+                || entry.Subject.LinkPolicy != PermissionLinkPolicy.AffectLink || entry.Draft.Scope != scope
                 || (!entry.VisitOnly
                     && (entry.Binding.Identity.Kind != PermissionObjectKind.Directory
                         && entry.Binding is not { Identity.Kind: PermissionObjectKind.File, LinkCount: 1 }
@@ -208,7 +208,7 @@ internal sealed class ReviewedPermissionOperation : IDisposable
     private static bool MatchesTreeEntry(PermissionTreeEntry entry, ReviewedPermissionTarget target,
         PermissionScope scope, ReviewedPermissionTreeSource? source, bool windowsAccessTree) =>
         entry.Subject == target.Subject && entry.Binding == target.Binding
-        && entry.Subject.LinkPolicy == LinkPolicy.AffectLink && entry.Draft.Scope == scope
+        && entry.Subject.LinkPolicy == PermissionLinkPolicy.AffectLink && entry.Draft.Scope == scope
         && target.Components is [var component] && (windowsAccessTree
             ? component.Change is AddWindowsAce { Entry.Flags: 0 }
             && component.Before.Sections == (PermissionSections.Owner | PermissionSections.Group
@@ -216,9 +216,9 @@ internal sealed class ReviewedPermissionOperation : IDisposable
             && component.Expected.Sections == (PermissionSections.Owner | PermissionSections.Group
                 | PermissionSections.Access | PermissionSections.Inheritance)
             : source is null ? component.Change is ChangePermissionMode
-            : !IsWindowsTreeSource(source) ? (source.Binding.DarwinRoute == DarwinPermissionRoute.NotDarwin
+            : !IsWindowsTreeSource(source) ? (source.Binding.DarwinRoute == DarwinBindingRoute.NotDarwin
                     ? component.Change is ChangePosixAcl { IsDefault: false } acl && !acl.Entries.IsDefaultOrEmpty
-                    : entry.Binding.DarwinRoute != DarwinPermissionRoute.NotDarwin
+                    : entry.Binding.DarwinRoute != DarwinBindingRoute.NotDarwin
                         && component.Change is ApplyDarwinAcl
                         && component.Before.Sections == (PermissionSections.Owner | PermissionSections.Group
                             | PermissionSections.Mode | PermissionSections.Access | PermissionSections.Flags)
@@ -248,7 +248,7 @@ internal sealed class ReviewedPermissionOperation : IDisposable
         ImmutableArray<ReviewedPermissionTarget> targets, PermissionScope scope)
     {
         var root = tree.Entries[0];
-        var unix = source.Binding.DarwinRoute != DarwinPermissionRoute.NotDarwin;
+        var unix = source.Binding.DarwinRoute != DarwinBindingRoute.NotDarwin;
         var windows = IsWindowsTreeSource(source);
         // The root is the retained source itself, with no changes and the same subject, binding
         // and revision. Non-Darwin sources only serve ResetTree. The source's mutation must differ
@@ -256,7 +256,7 @@ internal sealed class ReviewedPermissionOperation : IDisposable
         if (tree.RootCount != 1 || root.ParentIndex != -1 || root.Draft.Scope != scope
             || root.Draft.Changes.Length != 0 || root.Subject != source.Subject
             || root.Binding != source.Binding || root.Before != source.Revision
-            || source.Subject.LinkPolicy != LinkPolicy.AffectLink
+            || source.Subject.LinkPolicy != PermissionLinkPolicy.AffectLink
             || source.Binding.Identity.Kind != PermissionObjectKind.Directory
             || (!unix && scope != PermissionScope.ResetTree)
             || source.Binding.ReadOnly != false
@@ -275,7 +275,7 @@ internal sealed class ReviewedPermissionOperation : IDisposable
         // Needs exactly one directory or volume target whose single Windows DACL change is
         // verified at the root, with expected equal to final.
         if (targets.Length != 1 || (target = targets[0]).Binding?.Identity.Kind is not (PermissionObjectKind.Directory or PermissionObjectKind.Volume)
-            || target.Subject.LinkPolicy != LinkPolicy.AffectLink
+            || target.Subject.LinkPolicy != PermissionLinkPolicy.AffectLink
             || !PermissionSnapshots.Matches(target.Subject, target.Binding.Identity)
             || target.Components is not [{ Change: AddWindowsAce or ChangeWindowsAce or ChangeWindowsInheritance }]
             || (component = target.Components[0]).Before.Sections != WindowsDiscretionary

@@ -40,7 +40,7 @@ internal abstract class UnixFileApplications : IFileApplications
         // Relative paths are refused; links are followed, so the identity is that of the target
         // file.
         if (Path.IsPathFullyQualified(path) &&
-            UnixFiles.Stat(path, follow: true) is { IsRegular: true } stat)
+            UnixFiles.Stat(path, followLinks: true) is { IsRegular: true } stat)
         {
             return stat.Identity;
         }

@@ -32,7 +32,7 @@ internal sealed partial class LinuxFileApplications : UnixFileApplications
     [LibraryImport(Gio)] private static partial int g_app_info_launch(nint app, nint files, nint launchContext, out nint error);
 
     /// <inheritdoc/>
-    protected override (IReadOnlyList<FileApplication> Default, IReadOnlyList<FileApplication> Others) FindApplications(string path)
+    protected override (IReadOnlyList<FileApplication> Recommended, IReadOnlyList<FileApplication> Other) FindApplications(string path)
     {
         try
         {

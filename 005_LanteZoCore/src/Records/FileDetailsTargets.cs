@@ -30,6 +30,45 @@ public static class FileDetailsTargets
         LanteZo.Core.FileSystem.ReparsePresentation.IsCloudTag(tag);
 
     /// <summary>
+    /// Calculates where the stored target of a link points, from the link's own path, without touching the
+    /// file system. A relative target is taken from the link's folder; on Windows the NT prefix "\??\" of an
+    /// absolute substitute name is dropped. False, with the reason, when the target is not known or does not
+    /// make a path.
+    /// </summary>
+    public static bool TryResolve(FileDetailsSnapshot snapshot, bool windows, out string resolved, out string? problem)
+    {
+        resolved = string.Empty;
+        if (snapshot.Target is not { State: FactState.Known, Value: { } target })
+        {
+            problem = "The stored target is not known.";
+            return false;
+        }
+        var stored = target.SubstituteName.Length > 0 ? target.SubstituteName : target.PrintName;
+        if (windows && stored.StartsWith(@"\??\", StringComparison.Ordinal))
+            stored = stored.StartsWith(@"\??\UNC\", StringComparison.OrdinalIgnoreCase) ? @"\\" + stored[8..] : stored[4..];
+        try
+        {
+            var folder = System.IO.Path.GetDirectoryName(snapshot.Path);
+            var combined = target.Relative || !System.IO.Path.IsPathRooted(stored)
+                ? System.IO.Path.Combine(folder ?? string.Empty, stored)
+                : stored;
+            if (!System.IO.Path.IsPathFullyQualified(combined))
+            {
+                problem = "The stored target does not make a full path.";
+                return false;
+            }
+            resolved = System.IO.Path.GetFullPath(combined);
+            problem = null;
+            return true;
+        }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+        {
+            problem = ex.Message;
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Resolves an absolute Unix navigation path. Trailing separators are dropped; for a final "." or "..", the
     /// whole path is canonicalized with <c>UnixFiles.RealPath</c>, otherwise only its containing directory is, and
     /// the final name is appended unresolved. Returns the resolved path and whether it names a directory target —

@@ -138,7 +138,7 @@ public sealed class LaunchAdmission : IDisposable
         string root = AccountMutationCoordinator.InstalledLinuxRoot;
         var machine = MachineLaunchGuard.OpenInstalled();
         return Open(machine, () => legacyPeers(machine, null),
-            () => AccountMutationCoordinator.OpenAfterPermit(machine, root, requireProductRoot: true), InstalledCensusGrace,
+            () => AccountMutationCoordinator.OpenAfterPermit(machine, root, requireTmpfs: true), InstalledCensusGrace,
             ownerWait, waiting);
     }
 
@@ -186,7 +186,7 @@ public sealed class LaunchAdmission : IDisposable
     {
         ArgumentNullException.ThrowIfNull(machine);
         return Open(machine, legacyPeers,
-            () => AccountMutationCoordinator.OpenAfterPermit(machine, accountRoot, requireProductRoot: false), censusGrace,
+            () => AccountMutationCoordinator.OpenAfterPermit(machine, accountRoot, requireTmpfs: false), censusGrace,
             ownerWait, waiting);
     }
 

@@ -509,7 +509,7 @@ public sealed partial class MacLaunchGuard : IDisposable, ILaunchPermit
         {
             // Links are not followed, so a symlink placed at the leaf cannot redirect the
             // endpoint.
-            opened = UnixArchiveNative.Child(directory, leaf, followLink: false);
+            opened = UnixArchiveNative.Child(directory, leaf);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {

@@ -64,7 +64,7 @@ public static partial class MacLegacyProcessCensus
         {
             // A census that read nothing gives null, meaning unknown, rather than false.
             return Collect(diagnostic) is { } processes
-                ? Decide(processes, guard.HasPeerMarker, diagnostic)
+                ? Decide(processes, pid => guard.HasPeerMarker(pid), diagnostic)
                 : null;
         }
         // The answer is unknown; the caller decides.

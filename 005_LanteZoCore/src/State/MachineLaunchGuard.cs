@@ -281,7 +281,7 @@ public sealed partial class MachineLaunchGuard : IDisposable, ILaunchPermit
         var stat = UnixFiles.Stat(held);
         // The path is checked without following links and compared with the held handle, so a
         // renamed, replaced or symlinked root is rejected.
-        var named = UnixFiles.Stat(root, followSymbolicLink: false);
+        var named = UnixFiles.Stat(root, false);
         // Matching mount ids catch a filesystem mounted over the path after it was opened.
         var rootMount = UnixFiles.LinuxMountId(root);
         var heldMount = UnixFiles.LinuxMountId(held);

@@ -182,7 +182,7 @@ public sealed class SharedStateFile<T> where T : class, IVersionedState
         else
         {
             // Symlinks and non-regular files are refused. A missing file reads as null.
-            var meta = LanteZo.Core.FileSystem.UnixFiles.Stat(_path, followFinalSymlink: false);
+            var meta = LanteZo.Core.FileSystem.UnixFiles.Stat(_path, false);
             if (meta == null) return null;
             if (meta is not { IsRegular: true, IsLink: false }) throw new IOException("The saved state is not an ordinary file.");
         }

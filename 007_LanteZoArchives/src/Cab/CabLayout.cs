@@ -37,11 +37,11 @@ internal sealed record CabLayout(CabLogicalMember[] Members, IReadOnlyList<CabLo
             var source = new CabStreamSource(volume.Stream);
             bool previous = CabSetResolver.HasPrevious(header), next = CabSetResolver.HasNext(header);
             bool signed = CabSignatureLocator.Find(header, source.Length, out bool invalid) is not null;
-            bool reserved = (header.Flags & CabinetHeaderFlags.HeaderReserve) != 0 && !signed && !invalid;
+            bool reserved = (header.Flags & CabFormat.HeadReserve) != 0 && !signed && !invalid;
             bool middle = v > 0 && (HasMarkers(volumes[v - 1].Header, false) || HasMarkers(header, true));
             bool displaced = middle && (carry is null || header.Folders.Count == 0 || !MatchesBoundary(volumes[v - 1].Header, header));
             if (displaced && carry is not null) carry.MissingEnd = true;
-            bool[] damage = CabRules.DamagedRuns(header, source.Length, ref id);
+            bool[] damage = CabRules.DamagedRuns(header, source.Length, out id);
             var currentFolders = new CabLogicalFolder[header.Folders.Count];
             var damagedFolder = new bool[currentFolders.Length];
             for (int f = 0; f < currentFolders.Length; f++)

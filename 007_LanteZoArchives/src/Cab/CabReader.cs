@@ -61,7 +61,7 @@ static CabReader Open(string path,ICabFileAccess files,CancellationToken ct,IDis
 		var header=CabHeader.Read(source,0,source.Length,ct);
 		// Either neighbour flag means the cabinet belongs to a set that has to be resolved across
 		// files.
-		bool chained=(header.Flags&(CabHeaderFlags.PrevCabinet|CabHeaderFlags.NextCabinet))!=0;
+		bool chained=(header.Flags&(CabFormat.FlagPrevCabinet|CabFormat.FlagNextCabinet))!=0;
 		if(chained) set=CabSetResolver.Resolve(path,stream,header,files,ct,token,identity);
 		else{
 			var only=new CabSetVolume(path,stream,header,identity,token);

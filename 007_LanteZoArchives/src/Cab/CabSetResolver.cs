@@ -219,8 +219,8 @@ internal static partial class CabSetResolver
         finally { if (files is CabDiskFiles disk) disk.ReleaseNames(); }
     };
 
-    internal static bool HasPrevious(CabHeader header) => (header.Flags & CabFlags.PrevCabinet) != 0;
-    internal static bool HasNext(CabHeader header) => (header.Flags & CabFlags.NextCabinet) != 0;
+    internal static bool HasPrevious(CabHeader header) => (header.Flags & CabFormat.FlagPrevCabinet) != 0;
+    internal static bool HasNext(CabHeader header) => (header.Flags & CabFormat.FlagNextCabinet) != 0;
 
     private static string UnexpectedCabinet(string displayedName) =>
         "“" + displayedName + "” is not the cabinet the set expects";

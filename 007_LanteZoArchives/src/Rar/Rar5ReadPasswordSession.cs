@@ -25,7 +25,7 @@ internal sealed class Rar5ReadPasswordSession : IDisposable
         CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        _password = ArchivePasswordEncoding.Encode(password, includeBom: false);
+        _password = ArchivePasswordEncoding.Encode(password, sevenZip: false);
         _budget = budget;
         _ct = ct;
     }

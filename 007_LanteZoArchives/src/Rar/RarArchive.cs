@@ -305,7 +305,7 @@ internal sealed class RarArchive
                     case Rar5Encryption:
                         if (password is null) throw new InvalidDataException(EncryptedListMessage);
                         if (wholeHeaderCrypto is not null) throw RarData.Unsupported("nested RAR encryption headers");
-                        wholeHeaderCrypto = Rar5CryptoParameters.Parse(typeSpecific, headerEncryption: true);
+                        wholeHeaderCrypto = Rar5CryptoParameters.Parse(typeSpecific, header: true);
                         password.Keys(wholeHeaderCrypto);
                         break;
                     case Rar5End:

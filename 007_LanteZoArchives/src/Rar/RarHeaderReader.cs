@@ -41,7 +41,7 @@ internal ref struct RarHeaderReader(ReadOnlySpan<byte> data)
         return (long)v;
     }
 
-    public int Int(int max)
+    public int Int(int max = int.MaxValue)
     {
         // Checked against max before the cast, so large values cannot wrap to negative ints.
         ulong v = VarInt();

@@ -112,7 +112,7 @@ internal sealed partial class CabLzxDecoder
         {
             throw new ArgumentOutOfRangeException(nameof(output));
         }
-        var reader = new CabBitReader(payload, 0, bigEndianWords: true);
+        var reader = new CabBitReader(payload, 0, words: true);
         // The translation flag, and the size when the flag is set, lead only the first block of
         // the stream.
         if (!_headerRead)
@@ -137,7 +137,7 @@ internal sealed partial class CabLzxDecoder
                 {
                     var pad = reader.Position;                              // the alignment byte after an uncompressed block of odd length
                     RequireBytes(payload, pad, 1);
-                    reader = new CabBitReader(payload, pad + 1, bigEndianWords: true);
+                    reader = new CabBitReader(payload, pad + 1, words: true);
                     PadPending = false;
                 }
                 if (++headers > MaxHeadersPerFrame)
@@ -154,7 +154,7 @@ internal sealed partial class CabLzxDecoder
                     _r0 = BinaryPrimitives.ReadUInt32LittleEndian(payload[registers..]);
                     _r1 = BinaryPrimitives.ReadUInt32LittleEndian(payload[(registers + 4)..]);
                     _r2 = BinaryPrimitives.ReadUInt32LittleEndian(payload[(registers + 8)..]);
-                    reader = new CabBitReader(payload, registers + 12, bigEndianWords: true);
+                    reader = new CabBitReader(payload, registers + 12, words: true);
                 }
             }
 
@@ -174,7 +174,7 @@ internal sealed partial class CabLzxDecoder
                 chunk[untilWrap..].CopyTo(_window);
                 _position = (_position + run) & _windowMask;
                 _produced += run;
-                reader = new CabBitReader(payload, data + run, bigEndianWords: true);
+                reader = new CabBitReader(payload, data + run, words: true);
                 // An uncompressed block of odd size is followed by a pad byte, skipped before the
                 // next block's header.
                 PadPending = run == _remaining && (_blockSize & 1) != 0;
@@ -232,7 +232,7 @@ internal sealed partial class CabLzxDecoder
             // The byte-stream short reads produce zero padding when they reach the end. That is
             // acceptable before matching, but an uncompressed block's raw bytes do not pass through
             // Huffman decoding to reveal the mistake later.
-            reader.AlignWord(raw: true);
+            reader.AlignWord(skipAlignedWord: true);
             RequireBits(ref reader);
             return;
         }

@@ -1,7 +1,4 @@
-using LanteZo.Archives.Sevenz;
-using LanteZo.Core;
 using LanteZo.Core.Archives;
-using Sevenz = LanteZo.Archives.Sevenz;
 
 namespace LanteZo.Archives.Writing;
 

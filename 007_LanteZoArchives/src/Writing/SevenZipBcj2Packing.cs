@@ -44,7 +44,7 @@ internal static class SevenZipBcj2Packing
             using Stream source = opened;
             var sink = new SevenZipCodecEncoder.PackedSink(output, ct);
             var encrypted = encryption?.CreateCipher(sink, false, 85_899_345_920L, ct);
-            ArchiveAesCbcWriteStream? cipher = encrypted?.Cipher;
+            ArchiveAesCbcWriteStream? cipher = encrypted?.Stream;
             try
             {
                 // With encryption, final counts plaintext bytes and sink counts ciphertext bytes.
@@ -70,7 +70,7 @@ internal static class SevenZipBcj2Packing
                     if (cipher.PlaintextBytes != final.Bytes || cipher.CiphertextBytes != sink.Bytes) throw new ArchiveWriteException(ArchiveWriteReason.EntryChanged, "The BCJ2 cipher changed its declared extent."); }
                 // The cipher coder is recorded before the codec it feeds. Its unpacked size is the
                 // codec's compressed output.
-                int link = -1; if (encrypted is { } e) { link = coders.Count; coders.Add(new(new byte[] { 0x06, 0xF1, 0x07, 0x01 }, e.Properties)); sizes.Add(final.Bytes); }
+                int link = -1; if (encrypted is { } e) { link = coders.Count; coders.Add(new(new byte[] { 0x06, 0xF1, 0x07, 0x01 }, e.Attributes)); sizes.Add(final.Bytes); }
                 // This binding feeds the codec's input from the cipher's output.
                 if (coder is not null) { int method = coders.Count; coders.Add(coder); sizes.Add(content.Streams[role].Length); if (link >= 0) bindings.Add(new(method, link)); link = method; }
                 // There is one packed stream per role, in role order.

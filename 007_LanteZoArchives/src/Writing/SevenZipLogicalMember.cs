@@ -1,6 +1,4 @@
 using LanteZo.Core.Archives;
-using LanteZo.Archives;
-using LanteZo.Core.Text;
 
 namespace LanteZo.Archives.Writing;
 

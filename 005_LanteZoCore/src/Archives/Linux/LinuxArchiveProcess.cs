@@ -44,6 +44,8 @@ internal sealed class LinuxArchiveProcess : IArchiveWorkerProcess, IAsyncDisposa
     public uint ExitCode { get { lock (gate) return (uint)(disposed ? (int)finalExit : process.ExitCode); } }
     public TimeSpan TotalProcessorTime { get { lock (gate) return disposed ? finalCpu : Cpu(); } }
     public bool ErrorLimitExceeded => Volatile.Read(in errorExceeded) != 0;
+    /// <summary>The cgroup recorded an out-of-memory event; after disposal the captured events answer.</summary>
+    public bool MemoryLimitExceeded { get { lock (gate) return OutOfMemory(disposed ? FinalMemoryEvents : group.ReadControl("memory.events")); } }
 
     private LinuxArchiveProcess(
         Process process,
@@ -327,6 +329,11 @@ internal sealed class LinuxArchiveProcess : IArchiveWorkerProcess, IAsyncDisposa
                 failure);
         }
     }
+
+    private static bool OutOfMemory(string events) => events.Split('\n').Any(line =>
+        (line.StartsWith("oom ", StringComparison.Ordinal) || line.StartsWith("oom_kill ", StringComparison.Ordinal))
+        && long.TryParse(line.AsSpan(line.IndexOf(' ') + 1), NumberStyles.None, CultureInfo.InvariantCulture, out var count)
+        && count > 0);
 
     private TimeSpan Cpu()
     {

@@ -108,7 +108,7 @@ internal static class UnixArchiveCreationCleanupRecovery
         public void ReviewTarget(CancellationToken ct)
         {
             ObjectDisposedException.ThrowIf(disposed, this);
-            ArchiveFileObservation observation = target.Observe(ct);
+            ArchiveFileObservation observation = ((IArchiveRetainedFile)target).Observe(ct);
             // The version, metadata digest and origin digest must all match the recorded values.
             if (observation.Version != Catalog.Target || observation.MetadataDigest != Catalog.TargetMetadataSha256 || observation.Origin.Digest != Catalog.TargetOriginSha256) throw Changed();
         }

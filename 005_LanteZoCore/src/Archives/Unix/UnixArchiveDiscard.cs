@@ -179,7 +179,7 @@ internal static class UnixArchiveDiscard
             // treated as scratch.
             if (artifact.Version is { } version)
             {
-                file.DestroyOwned(version, guard: null, ct);
+                file.DestroyOwned(version, expectedMetadataDigest: null, ct);
             }
             else
             {
@@ -190,6 +190,16 @@ internal static class UnixArchiveDiscard
             {
                 throw Changed();
             }
+        }
+
+        /// <summary>
+        /// A recorded name counts as present while it holds the recorded object. Any other object
+        /// under that name is a change.
+        /// </summary>
+        public bool HasArtifact(ArchiveDiscardArtifact artifact)
+        {
+            if (Folder()?.ObserveName(Leaf(artifact.Path)) is not { } observed) return false;
+            return observed.ToString() == artifact.Identity ? true : throw Changed();
         }
 
         public void RequireAbsent(string path)

@@ -120,7 +120,7 @@ internal static class UnixArchiveExchangeUpdate
             {
                 // Uses CancellationToken.None so confirmation of an exchange that already happened
                 // is not cut short.
-                ArchiveFileObservation publishedActual = publishedTarget.Observe(CancellationToken.None);
+                ArchiveFileObservation publishedActual = ((IArchiveRetainedFile)publishedTarget).Observe(CancellationToken.None);
                 // The name must bind the version the exchange reported, and that must be the
                 // version whose metadata was applied.
                 if (publishedActual.Version != exchanged.Published

@@ -1,0 +1,74 @@
+using LanteZo.Core.Listing;
+using LanteZo.Core.Operations;
+using LanteZo.Core.Resources;
+
+namespace LanteZo.App.ViewModels;
+
+/// <summary>
+/// One tab of a file panel: its listing, where it stands, and the settings the tab keeps of its
+/// own (name, lock, column profile).
+/// </summary>
+public sealed class TabViewModel : IDisposable
+{
+    private int _sidecarGeneration = -1;
+    private bool _hasSidecars;
+
+    public TabViewModel(ListingModel listing)
+    {
+        Listing = listing;
+    }
+
+    public ListingModel Listing { get; }
+
+    public Location? Location => Listing.Location;
+
+    /// <summary>The local folder the tab shows; null elsewhere.</summary>
+    public string? Path => Listing.Path;
+
+    /// <summary>Grows with every navigation, so captured work can tell the tab moved on.</summary>
+    public long NavigationGeneration { get; private set; }
+
+    public string? CustomName { get; set; }
+
+    /// <summary>A locked tab opens other folders in a new tab instead of navigating.</summary>
+    public bool Locked { get; set; }
+
+    /// <summary>With the lock, returning to the locked folder instead of refusing to leave it.</summary>
+    public bool ReturnToRoot { get; set; }
+
+    /// <summary>The index of the column profile the tab shows.</summary>
+    public int ColumnProfile { get; set; }
+
+    public int Profile => ColumnProfile;
+
+    /// <summary>Whether the listed folder holds checksum files to verify against.</summary>
+    public bool HasSidecars
+    {
+        get
+        {
+            // Read once per listing generation: the store changes only with a new generation.
+            if (_sidecarGeneration != Listing.Generation)
+            {
+                _sidecarGeneration = Listing.Generation;
+                var store = Listing.Store;
+                _hasSidecars = false;
+                for (int i = 0; i < store.Count && !_hasSidecars; i++)
+                    _hasSidecars = store[i].Kind == EntryKind.File && ChecksumManifests.IsManifestName(store[i].Name);
+            }
+            return _hasSidecars;
+        }
+    }
+
+    public string Title => CustomName ?? (Location is { } location
+        ? System.IO.Path.GetFileName(location.Path.TrimEnd('/', '\\')) is { Length: > 0 } name ? name : location.Path
+        : "");
+
+    /// <summary>Shows another location, focusing the named entry once it is listed.</summary>
+    public void Navigate(Location location, string? focus = null)
+    {
+        NavigationGeneration++;
+        Listing.Load(location, focus);
+    }
+
+    public void Dispose() => Listing.Dispose();
+}

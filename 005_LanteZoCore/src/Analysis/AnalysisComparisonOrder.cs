@@ -1,0 +1,11 @@
+namespace LanteZo.Core.Analysis;
+
+/// <summary>Order of comparison rows.</summary>
+public enum AnalysisComparisonOrder
+{
+    CurrentAmount,
+    RelativeChange,
+    Path,
+    Attribution,
+    MetricImpact = CurrentAmount
+}

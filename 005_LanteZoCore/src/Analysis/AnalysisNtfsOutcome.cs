@@ -1,0 +1,9 @@
+namespace LanteZo.Core.Analysis;
+
+/// <summary>Outcome of a fast NTFS read.</summary>
+public enum AnalysisNtfsOutcome
+{
+    Partial,
+    Cancelled,
+    AuthorizationDeclined
+}

@@ -1,0 +1,11 @@
+namespace LanteZo.Core.Analysis;
+
+/// <summary>Text format of an exported report, in the order the export dialogs offer them.</summary>
+public enum AnalysisReportFormat
+{
+    Csv,
+    Html,
+    Markdown,
+    Json,
+    Tsv
+}

@@ -1,0 +1,23 @@
+namespace LanteZo.Core.Analysis;
+
+/// <summary>Which rows an export covers.</summary>
+public enum AnalysisReportScope
+{
+    EntireResult,
+    CurrentFilteredView,
+    SelectedRows,
+    Scope,
+    FullResult = EntireResult,
+    CurrentView = CurrentFilteredView,
+    Visible = CurrentFilteredView,
+    FilteredView = CurrentFilteredView,
+    ActiveFilter = CurrentFilteredView,
+    FilteredResult = CurrentFilteredView,
+    Selection = SelectedRows,
+    Manifest,
+    InventoryAndAnalysis,
+    Namespace,
+    DiskTotal,
+    Differences,
+    Folder
+}

@@ -1,0 +1,43 @@
+namespace LanteZo.Core.Analysis;
+
+/// <summary>Which view of a result a report shows.</summary>
+public enum AnalysisReportViewKind
+{
+    Current,
+    GroupOverview,
+    GroupMembers,
+    SmallGroups,
+    SmallGroupMembers,
+    OtherInScope,
+    AllGroups,
+    OtherGroups,
+    GroupOutsideOther,
+    Group,
+    SmallItems,
+    TopLevelPage,
+    TopLevelTruncatedPage,
+    FolderChildPage,
+    FolderChildTruncatedPage,
+    GroupTruncatedPage,
+    AccountingGroups,
+    SharedReferences,
+    FileTypes,
+    ArchivesAndPaths,
+    FileTypesInGroup,
+    ArchivesAndPathsInGroup,
+    FileTypesInProduct,
+    ArchivesAndPathsInProduct,
+    Type,
+    ContainerType,
+    TypeFiles,
+    ContainerTypeFiles,
+    DirectoryPage,
+    DirectoryHierarchy,
+    ExtensionPage,
+    ScopedExtension,
+    ScopedDirectoryPage,
+    ScopedDirectoryHierarchy,
+    AccountingGroupPaths,
+    SharedReferencePaths,
+    OtherSmallItems
+}

@@ -1,0 +1,23 @@
+namespace LanteZo.Core.Analysis;
+
+/// <summary>Action a user may ask on an analysed entry.</summary>
+public enum AnalysisVerb
+{
+    Preview,
+    Copy,
+    Move,
+    Recycle,
+    PermanentDelete,
+    Replace,
+    FastNtfs,
+    ArchiveContents,
+    StableHash,
+    Delete = PermanentDelete,
+    Remove = Recycle,
+    PrimaryPreview = Preview,
+    ExamineContent = Preview,
+    FastNtfsReadOnlyMetadata = FastNtfs,
+    Review,
+    Cleanup,
+    ReviewBasket
+}

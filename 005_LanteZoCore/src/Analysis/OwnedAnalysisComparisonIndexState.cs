@@ -1,0 +1,9 @@
+namespace LanteZo.Core.Analysis;
+
+/// <summary>State of a saved comparison's index.</summary>
+public enum OwnedAnalysisComparisonIndexState
+{
+    Unavailable,
+    Partial,
+    Exact
+}

@@ -1,0 +1,13 @@
+namespace LanteZo.Core.Analysis;
+
+/// <summary>Choice offered to finish an interrupted replacement.</summary>
+public enum OwnedAnalysisRecoveryAction
+{
+    Restore,
+    CopyPrevious,
+    FinishIncoming,
+    RestorePrevious = Restore,
+    CopyPreviousToNewName = CopyPrevious,
+    KeepIncomingAndFinish = FinishIncoming,
+    Finalize = FinishIncoming
+}

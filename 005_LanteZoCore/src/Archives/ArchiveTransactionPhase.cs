@@ -1,0 +1,29 @@
+namespace LanteZo.Core.Archives;
+
+/// <summary>
+/// The recorded phase of one journaled archive write transaction. Preparing names the reserved
+/// phase in which the stage and sidecars are created; CleanupUnavailable names a commit whose
+/// private artifacts stay for review.
+/// </summary>
+public enum ArchiveTransactionPhase
+{
+    Reserved,
+    Rebuilding,
+    Verifying,
+    Finalizing,
+    ReadyToPublish,
+    Publishing,
+    Reconciling,
+    Activated,
+    Cleaning,
+    Committed,
+    CommittedWithRetainedArtifacts,
+    NotCommitted,
+    RolledBack,
+    NeedsReview,
+    PublishIntent,
+    RetireIntent,
+    DeleteIntent,
+    Preparing = Reserved,
+    CleanupUnavailable = CommittedWithRetainedArtifacts,
+}

@@ -1,0 +1,10 @@
+namespace LanteZo.Core.Archives;
+
+/// <summary>Why no qualified write route covers a format here.</summary>
+public enum ArchiveWriteRouteRefusal
+{
+    None,
+    RuntimeNotQualified,
+    FormatNotQualified,
+    FileSystemNotQualified,
+}

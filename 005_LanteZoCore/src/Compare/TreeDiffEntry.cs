@@ -1,0 +1,36 @@
+using LanteZo.Core.Resources;
+
+namespace LanteZo.Core.Compare;
+
+/// <summary>How one path differs between two compared trees.</summary>
+public enum TreeDiffKind
+{
+    Same,
+    LeftOnly,
+    RightOnly,
+    DifferentSize,
+    DifferentModified,
+    DifferentContent,
+    /// <summary>A file on one side and a folder on the other.</summary>
+    DifferentKind,
+    /// <summary>Neither equal nor different could be decided (content unreadable).</summary>
+    Unknown,
+}
+
+/// <summary>
+/// One path of a tree comparison, relative to both roots ('/' separated), with what each side has
+/// there; a side without the path has no entry.
+/// </summary>
+public sealed record TreeDiffEntry(string RelativePath, TreeDiffKind Kind, EntryData? Left, EntryData? Right)
+{
+    /// <summary>True when the path is a folder on the side (or sides) that have it.</summary>
+    public bool IsFolder => (Left ?? Right)?.IsContainer == true;
+
+    public string Name => RelativePath[(RelativePath.LastIndexOf('/') + 1)..];
+}
+
+/// <summary>A tree comparison: every path that differs (and every equal one), and whether the walk finished.</summary>
+public sealed record TreeCompareResult(IReadOnlyList<TreeDiffEntry> Entries, bool Complete)
+{
+    public int Differences => Entries.Count(entry => entry.Kind != TreeDiffKind.Same);
+}

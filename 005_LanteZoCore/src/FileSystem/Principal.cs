@@ -1,0 +1,25 @@
+namespace LanteZo.Core.FileSystem;
+
+/// <summary>
+/// One security principal as its authority names it: a numeric Unix ID, a Windows SID or a
+/// Darwin UUID. Authority is the id of the machine or server that returned it.
+/// </summary>
+public readonly record struct Principal(PrincipalKind Kind, string Id, string Authority)
+{
+    /// <summary>The raw identifier shown when no name is known.</summary>
+    public string DisplayId => Id;
+}
+
+/// <summary>The namespace a principal's Id belongs to.</summary>
+public enum PrincipalKind
+{
+    User,
+    Group,
+    UnixUser,
+    UnixGroup,
+    Sid,
+    Account,
+    Everyone,
+    Darwin,
+    DarwinUuid,
+}

@@ -1,0 +1,137 @@
+namespace LanteZo.Core.FileSystem;
+
+/// <summary>A storage transform the user can ask for: NTFS compression or EFS encryption on or off.</summary>
+public enum StorageAction
+{
+    Compress,
+    CompressNtfs,
+    Decompress,
+    DisableCompression,
+    RemoveCompression,
+    Encrypt,
+    EncryptEfs,
+    EncryptEfsFile,
+    Decrypt,
+    DecryptEfs,
+    DecryptEfsFile,
+    ChangeFormat,
+}
+
+/// <summary>What one storage call did to one object.</summary>
+public enum StorageEffect
+{
+    NotProcessed,
+    Skipped,
+    NoNativeAttempt,
+    PrepareFailedNoWrite,
+    AlreadySatisfied,
+    AlreadyAdmitted,
+    NoChange,
+    Mutated,
+    Changed,
+    Applied,
+    Completed,
+    Unverified,
+    UnverifiedAfterPreparation,
+    UnverifiedAfterNativeAttempt,
+    Uncertain,
+    Failed,
+}
+
+/// <summary>Why a storage object was refused or failed.</summary>
+public enum StorageReasonKind
+{
+    Unknown,
+    Unsupported,
+    UnsupportedFilesystem,
+    WindowsLimitation,
+    LanteZoBoundary,
+    RefusedPath,
+    NotEligible,
+    Prerequisite,
+    Oversized,
+    ReadOnly,
+    IdentityChanged,
+    Changed,
+    Mismatch,
+    Missing,
+    Unavailable,
+    Busy,
+    Locked,
+    TransientFailure,
+    PermissionOrPolicy,
+    PermissionDenied,
+    AccessDenied,
+    Denied,
+    IoFailed,
+    Failed,
+}
+
+/// <summary>One observed storage state (compression or EFS) of an object.</summary>
+public enum StorageObservationState
+{
+    Unknown,
+    Unsupported,
+    None,
+    No,
+    Clear,
+    Disabled,
+    Yes,
+    Enabled,
+    EfsAes256,
+}
+
+/// <summary>How far a storage transform reaches below the selected objects.</summary>
+public enum StorageScope
+{
+    Selected,
+    SelectedObjects,
+    WholeSelected,
+    TopLevelOnly,
+    ExistingDescendants,
+}
+
+/// <summary>Whether the invoker's EFS key can serve an encryption.</summary>
+public enum StorageEfsKeyState
+{
+    Unknown,
+    Supported,
+    Available,
+    MatchedAvailable,
+    Healthy,
+    OrdinaryCompatible,
+    InteractionRequired,
+    Capi,
+}
+
+/// <summary>Which CSP family holds an EFS key.</summary>
+public enum StorageEfsKeyProvider
+{
+    Unknown,
+    CapiBacked,
+    CngBacked,
+}
+
+/// <summary>How the user answered the EFS key-recovery question.</summary>
+public enum StorageEfsRecoveryChoice
+{
+    DeclaredArrangement,
+    ExportPrivateKey,
+    WindowsReportedExport,
+}
+
+/// <summary>One reviewed storage root held open from review until the transform runs.</summary>
+public interface IStorageReviewLease : IDisposable
+{
+    StorageTarget Target { get; }
+    StorageObservation Observation { get; }
+    bool IsAlive { get; }
+}
+
+/// <summary>Receives the running count of a storage scope.</summary>
+public interface IStorageScopeCountSink
+{
+    void Add(long items, long rewrittenBytes);
+    void End(bool complete);
+    void WaitWhilePaused(CancellationToken ct);
+}

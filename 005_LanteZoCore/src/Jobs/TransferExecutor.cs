@@ -1,0 +1,420 @@
+using System.Security.Cryptography;
+using LanteZo.Core.FileSystem;
+using LanteZo.Core.Resources;
+
+namespace LanteZo.Core.Jobs;
+
+/// <summary>An executor that applies the request's "only files matching" filter.</summary>
+internal interface IHonorsTransferFilter;
+
+/// <summary>An executor that reads its copies back and compares them with their sources.</summary>
+internal interface IHonorsReadBackVerification;
+
+/// <summary>
+/// Copies or moves items between folders on disk. Each file is journaled before it is written;
+/// a conflict follows the request's policy or asks; a replacement is bound to the reviewed
+/// destination; a move within one volume renames, across volumes it copies, checks and then
+/// removes the source. Every change leaves its inverse for Undo.
+/// </summary>
+internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJournal journal)
+    : ExecutorBase(job, fs, journal), IHonorsTransferFilter, IHonorsReadBackVerification
+{
+    private bool Move => Job.Request.Kind == JobKind.Move;
+    private TransferOptions Options => Job.Request.Options;
+
+    public override void Execute()
+    {
+        var request = Job.Request;
+        var destination = request.Destination?.Path ?? throw new InvalidOperationException("A transfer needs a destination folder.");
+        var sources = request.Sources;
+        foreach (var source in sources)
+        {
+            var path = source.FileSystemPath;
+            if (path is not null) Count(path, Target(destination, source), 0);
+        }
+        Job.TotalsFinal = true;
+        for (int index = 0; index < sources.Count; index++)
+        {
+            Job.Checkpoint();
+            var source = sources[index];
+            var path = source.FileSystemPath ?? throw new NotSupportedException("Only items on disk can be transferred here.");
+            var target = Target(destination, source);
+            CheckAdministratorPaths(path, target);
+            if (PathUtil.SafetyComparer.Equals(Path.GetFullPath(path), Path.GetFullPath(target)) && !Move)
+            {
+                target = FreeName(target);
+            }
+            else if (IsInside(target, path))
+            {
+                Issue(IssueSeverity.Error, path, "A folder cannot be copied or moved into itself; nothing was changed.", StepOutcome.CanceledBeforeChange);
+                Job.ItemFailed();
+                Job.RootFailed(index);
+                continue;
+            }
+            if (Transfer(source, path, target, 0)) Job.RootCompleted(index); else Job.RootFailed(index);
+        }
+        Job.SetCurrent(null);
+    }
+
+    private string Target(string destination, ItemRef source) =>
+        Path.Join(destination, Job.Request.Sources.Count == 1 && Job.Request.NewName is { } name ? name : source.Name);
+
+    /// <summary>Adds what a transfer of <paramref name="path"/> will count to the totals, walking it as the transfer will.</summary>
+    private void Count(string path, string target, int depth)
+    {
+        var info = Fs.TryGetInfo(path);
+        if (info is null) { Job.AddTotals(1); return; }
+        if (info.IsDirectory && !info.IsLink && depth < MaxRecursiveTreeDepth && !(Move && SameVolume(path, target) && Fs.TryGetInfo(target) is null))
+        {
+            Job.AddTotals(1);
+            foreach (var child in Children(path)) Count(child, Path.Join(target, Path.GetFileName(child)), depth + 1);
+            return;
+        }
+        if (!info.IsDirectory && Options.Filter is { } filter && !filter.Shows(info.Name, false)) return;
+        Job.AddTotals(1, info.IsDirectory ? 0 : info.Size);
+        if (Options.Verify is VerifyMode.ReadBack or VerifyMode.ContentHash && !info.IsDirectory && !info.IsLink
+            && !(Move && SameVolume(path, target)))
+            Job.AddVerifyTotal(info.Size, false);
+    }
+
+    private static IEnumerable<string> Children(string folder)
+    {
+        try { return Directory.EnumerateFileSystemEntries(folder).Order(StringComparer.Ordinal).ToArray(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return []; }
+    }
+
+    private bool Transfer(ItemRef root, string path, string target, int depth)
+    {
+        Job.Checkpoint();
+        Job.SetCurrent(path);
+        var info = Fs.TryGetInfo(path);
+        if (info is null)
+        {
+            Issue(IssueSeverity.Error, path, "It is no longer there; nothing was transferred.", StepOutcome.Failed, "missing");
+            Job.ItemFailed();
+            return false;
+        }
+        if (depth == 0 && ChangedSinceCompared(root, info, path)) { Job.ItemSkipped(); return false; }
+        if (info.IsLink) return TransferLink(info, path, target);
+        if (info.IsDirectory) return TransferFolder(root, info, path, target, depth);
+        if (Options.Filter is { } filter && !filter.Shows(info.Name, false)) return true;
+        return TransferFile(info, path, target);
+    }
+
+    private bool TransferFolder(ItemRef root, FileSystemItemInfo info, string path, string target, int depth)
+    {
+        var existing = Fs.TryGetInfo(target);
+        if (Move && existing is null && SameVolume(path, target))
+        {
+            // One rename moves the whole folder.
+            int step = Journal.Intent("move", path, target);
+            if (!TryIo(path, "move", () => Fs.Move(path, target, false, true))) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
+            Journal.Done(step, StepOutcome.Committed);
+            Job.RecordUndo(new UndoStep(UndoKind.MoveBack, target, path, -1, info.ModifiedUtc.Ticks));
+            Job.ItemDone();
+            return true;
+        }
+        if (existing is { IsDirectory: false } || existing is { IsLink: true })
+        {
+            Issue(IssueSeverity.Error, target, "A file of the same name stands where the folder would go; the folder was skipped.", StepOutcome.Skipped);
+            Job.ItemSkipped();
+            return false;
+        }
+        if (depth >= MaxRecursiveTreeDepth)
+        {
+            Issue(IssueSeverity.Error, path, "The folder lies too deep to transfer; it was skipped.", StepOutcome.Skipped);
+            Job.ItemSkipped();
+            return false;
+        }
+        if (existing is null)
+        {
+            int step = Journal.Intent("create-folder", path, target);
+            if (!TryIo(target, "create the folder", () => Fs.CreateDirectory(target))) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
+            Journal.Done(step, StepOutcome.Committed);
+            Job.RecordUndo(new UndoStep(UndoKind.RemoveEmptyDirectory, target, path, -1, 0));
+        }
+        bool ok = true;
+        foreach (var child in Children(path))
+            ok &= Transfer(root, child, Path.Join(target, Path.GetFileName(child)), depth + 1);
+        if (ok && Options.PreserveTimestamps) TryIo(target, "set the folder's times", () => Fs.SetTimes(target, info.CreatedUtc, info.ModifiedUtc));
+        if (Move && ok)
+        {
+            // Only an emptied folder is removed; what the filter left stays where it was.
+            if (Children(path).Any()) { Job.ItemDone(); return true; }
+            int step = Journal.Intent("remove-moved-folder", path, target);
+            ok = TryIo(path, "remove the moved folder", () => Fs.DeleteDirectory(path));
+            Journal.Done(step, ok ? StepOutcome.Committed : StepOutcome.Skipped);
+        }
+        if (ok) Job.ItemDone(); else Job.ItemSkipped();
+        return ok;
+    }
+
+    private bool TransferLink(FileSystemItemInfo info, string path, string target)
+    {
+        if (Fs.TryGetInfo(target) is not null)
+        {
+            Issue(IssueSeverity.Warning, target, "An item of the same name is already there; the link was skipped.", StepOutcome.Skipped);
+            Job.ItemSkipped();
+            return false;
+        }
+        int step = Journal.Intent(Move ? "move-link" : "copy-link", path, target);
+        if (Move && SameVolume(path, target))
+        {
+            if (!TryIo(path, "move the link", () => Fs.Move(path, target, false, true))) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
+            Journal.Done(step, StepOutcome.Committed);
+            Job.RecordUndo(new UndoStep(UndoKind.MoveBack, target, path, -1, info.ModifiedUtc.Ticks));
+            Job.ItemDone();
+            return true;
+        }
+        if (!Fs.TryCopyLink(path, target, info.IsDirectory, out var error))
+        {
+            Journal.Done(step, StepOutcome.Failed, error);
+            Issue(IssueSeverity.Error, path, "The link could not be copied: " + (error ?? "the file system refused it."), StepOutcome.Failed);
+            Job.ItemFailed();
+            return false;
+        }
+        Job.RecordUndo(new UndoStep(UndoKind.RemoveCreatedLink, target, info.LinkTarget ?? path, -1, 0));
+        if (Move && !TryIo(path, "remove the moved link", () => { if (info.IsDirectory) Fs.DeleteDirectory(path); else Fs.DeleteFile(path); }))
+        {
+            Journal.Done(step, StepOutcome.PartiallyApplied);
+            Job.ItemFailed();
+            return false;
+        }
+        Journal.Done(step, StepOutcome.Committed);
+        Job.ItemDone();
+        return true;
+    }
+
+    private bool TransferFile(FileSystemItemInfo info, string path, string target)
+    {
+        var existing = Fs.TryGetInfo(target);
+        bool replace = false;
+        QuestionReview? atQuestion = null;
+        if (existing is not null)
+        {
+            if (existing.IsDirectory && !existing.IsLink)
+            {
+                Issue(IssueSeverity.Error, target, "A folder of the same name stands where the file would go; the file was skipped.", StepOutcome.Skipped);
+                Job.ItemSkipped();
+                return false;
+            }
+            var conflict = Conflict(info, existing, path, target);
+            atQuestion = ReviewAtQuestion(conflict, target);
+            switch (Resolve(conflict, info, existing))
+            {
+                case DecisionAction.Skip:
+                    Job.ItemSkipped();
+                    Job.AddBytes(0);
+                    return true;
+                case DecisionAction.KeepBoth:
+                    target = FreeName(target);
+                    break;
+                case DecisionAction.Rename:
+                    var aside = FreeName(target);
+                    if (!TryIo(target, "rename the existing item", () => Fs.Move(target, aside, false, true))) { Job.ItemSkipped(); return false; }
+                    Job.RecordUndo(new UndoStep(UndoKind.RenameBack, aside, target, existing.Size, existing.ModifiedUtc.Ticks));
+                    break;
+                case DecisionAction.Replace:
+                    replace = true;
+                    break;
+                default:
+                    throw new OperationCanceledException();
+            }
+        }
+        if (Move && SameVolume(path, target) && !replace)
+        {
+            int step = Journal.Intent("move", path, target);
+            if (!TryIo(path, "move", () => Fs.Move(path, target, false, true))) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
+            Journal.Done(step, StepOutcome.Committed);
+            Job.AddBytes(info.Size);
+            Job.RecordUndo(new UndoStep(UndoKind.MoveBack, target, path, info.Size, info.ModifiedUtc.Ticks));
+            Job.ItemDone();
+            return true;
+        }
+        // The copy is written beside the destination under a private name, checked, and only then
+        // takes the destination's name, so a reader never sees a half-written file under it.
+        var staging = Path.Join(Path.GetDirectoryName(target), ".lantezo-" + Guid.NewGuid().ToString("N")[..12] + ".tmp");
+        int copyStep = Journal.Intent(Move ? "move-copy" : "copy", path, target, staging);
+        long reported = 0;
+        bool copied = TryIo(path, "copy", () =>
+        {
+            reported = 0;
+            Fs.CopyFile(path, staging, new FileCopyOptions { PreserveMetadata = Options.PreserveTimestamps, AllowDecryptedDestination = false },
+                (done, _) => { Job.AddBytes(done - reported); reported = done; }, Job.Token);
+        });
+        if (!copied)
+        {
+            TryDelete(staging);
+            Journal.Done(copyStep, StepOutcome.Skipped);
+            Job.ItemSkipped();
+            return false;
+        }
+        Job.AddBytes(info.Size - reported);
+        if (Options.Verify is VerifyMode.ReadBack or VerifyMode.ContentHash && !ReadBack(path, staging, info.Size))
+        {
+            TryDelete(staging);
+            Journal.Done(copyStep, StepOutcome.Failed, "The copy read back differently from its source.");
+            Issue(IssueSeverity.Error, path, "The copy read back differently from its source; it was removed and the source kept.", StepOutcome.Failed);
+            Job.ItemFailed();
+            return false;
+        }
+        if (replace)
+        {
+            var review = ReviewForReplacement(target, existing!, atQuestion);
+            if (review is null)
+            {
+                TryDelete(staging);
+                Journal.Done(copyStep, StepOutcome.CanceledBeforeChange);
+                Issue(IssueSeverity.Warning, target, ChangedSinceQuestion, StepOutcome.CanceledBeforeChange);
+                Job.ItemSkipped();
+                return false;
+            }
+            var bound = ReplaceReviewed(staging, target, review, copyStep);
+            if (!bound.Published)
+            {
+                TryDelete(staging);
+                Journal.Done(copyStep, Unpublished(bound), bound.Reason);
+                Issue(IssueSeverity.Error, target, bound.Reason ?? "The destination could not be replaced.", Unpublished(bound));
+                ReportRetained(bound, "The previous version was kept.", target);
+                Job.ItemFailed();
+                return false;
+            }
+            ReportRetained(bound, "The previous version was kept.", target);
+        }
+        else if (!TryIo(target, "publish the copy", () => Fs.Move(staging, target, false, true)))
+        {
+            TryDelete(staging);
+            Journal.Done(copyStep, StepOutcome.Skipped);
+            Job.ItemSkipped();
+            return false;
+        }
+        if (Move)
+        {
+            if (!TryIo(path, "remove the moved file", () => Fs.DeleteFile(path)))
+            {
+                Journal.Done(copyStep, StepOutcome.PartiallyApplied, "The copy was written but the source stays.");
+                Job.RecordUndo(new UndoStep(UndoKind.RemoveFile, target, path, info.Size, info.ModifiedUtc.Ticks));
+                Job.ItemFailed();
+                return false;
+            }
+            Job.RecordUndo(new UndoStep(UndoKind.MoveBack, target, path, info.Size, info.ModifiedUtc.Ticks));
+        }
+        else if (!replace)
+        {
+            var written = Fs.TryGetInfo(target);
+            Job.RecordUndo(new UndoStep(UndoKind.RemoveFile, target, path, written?.Size ?? info.Size, written?.ModifiedUtc.Ticks ?? 0));
+        }
+        Journal.Done(copyStep, StepOutcome.Committed);
+        Job.ItemDone();
+        return true;
+    }
+
+    private ConflictRequest Conflict(FileSystemItemInfo incoming, FileSystemItemInfo existing, string path, string target) =>
+        new("Replace " + existing.Name + "?",
+            $"\"{existing.Name}\" is already in the destination.",
+            incoming, existing, path, target,
+            CanReplace: !existing.IsDirectory,
+            SameItem: PathUtil.SafetyComparer.Equals(Path.GetFullPath(path), Path.GetFullPath(target)),
+            TypeMismatch: incoming.IsDirectory != existing.IsDirectory,
+            IncomingIsNewer: incoming.ModifiedUtc > existing.ModifiedUtc,
+            SuggestedIncomingName: Path.GetFileName(FreeName(target)),
+            SuggestedExistingName: Path.GetFileName(FreeName(target)));
+
+    /// <summary>What to do with a conflict: the request's policy, or the user's answer.</summary>
+    private DecisionAction Resolve(ConflictRequest conflict, FileSystemItemInfo incoming, FileSystemItemInfo existing)
+    {
+        if (conflict.SameItem) return DecisionAction.Skip;
+        switch (Options.Conflicts)
+        {
+            case ConflictPolicy.Skip: return DecisionAction.Skip;
+            case ConflictPolicy.Replace: return DecisionAction.Replace;
+            case ConflictPolicy.ReplaceIfNewer: return incoming.ModifiedUtc > existing.ModifiedUtc ? DecisionAction.Replace : DecisionAction.Skip;
+            case ConflictPolicy.KeepBothRenameNew: return DecisionAction.KeepBoth;
+            case ConflictPolicy.KeepBothRenameExisting: return DecisionAction.Rename;
+        }
+        var answer = Job.Ask(conflict).Action;
+        return answer switch
+        {
+            DecisionAction.ReplaceIfOlder => existing.ModifiedUtc < incoming.ModifiedUtc ? DecisionAction.Replace : DecisionAction.Skip,
+            DecisionAction.Replace when !conflict.CanReplace => DecisionAction.Skip,
+            _ => answer,
+        };
+    }
+
+    /// <summary>Reads the source and its copy again and compares their SHA-256.</summary>
+    private bool ReadBack(string source, string copy, long size)
+    {
+        try
+        {
+            byte[] Hash(string path)
+            {
+                using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan);
+                using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                var buffer = new byte[1 << 20];
+                int read;
+                while ((read = stream.Read(buffer)) > 0)
+                {
+                    Job.Checkpoint();
+                    hash.AppendData(buffer, 0, read);
+                    Job.AddDataProcessed(read);
+                }
+                return hash.GetHashAndReset();
+            }
+            var same = Hash(source).AsSpan().SequenceEqual(Hash(copy));
+            Job.AddVerified(size);
+            return same;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
+    }
+
+    private bool SameVolume(string a, string b)
+    {
+        try
+        {
+            var folder = Path.GetDirectoryName(b) ?? b;
+            return string.Equals(Fs.GetVolumeRoot(a), Fs.GetVolumeRoot(folder), StringComparison.OrdinalIgnoreCase);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            return false;
+        }
+    }
+
+    private static bool IsInside(string target, string source)
+    {
+        var full = Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar);
+        var root = Path.GetFullPath(source).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        return full.StartsWith(root, PathUtil.SafetyComparison);
+    }
+
+    private void TryDelete(string path)
+    {
+        try { if (Fs.TryGetInfo(path) is not null) Fs.DeleteFile(path); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Issue(IssueSeverity.Warning, path, "A partial copy could not be removed; delete it when it is no longer needed.", StepOutcome.PartiallyApplied);
+        }
+    }
+
+    /// <summary>The first free name "name (2).ext", "name (3).ext" … beside <paramref name="path"/>.</summary>
+    internal static string FreeName(string path)
+    {
+        var folder = Path.GetDirectoryName(path) ?? string.Empty;
+        var stem = Path.GetFileNameWithoutExtension(path);
+        var extension = Path.GetExtension(path);
+        for (int n = 2; ; n++)
+        {
+            var candidate = Path.Join(folder, $"{stem} ({n}){extension}");
+            if (!File.Exists(candidate) && !Directory.Exists(candidate) && !IsDanglingLink(candidate)) return candidate;
+        }
+    }
+
+    private static bool IsDanglingLink(string path)
+    {
+        try { return new FileInfo(path).LinkTarget is not null; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return true; }
+    }
+}

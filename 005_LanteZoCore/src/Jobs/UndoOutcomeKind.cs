@@ -1,0 +1,11 @@
+namespace LanteZo.Core.Jobs;
+
+/// <summary>What became of one undo step.</summary>
+public enum UndoOutcomeKind
+{
+    Restored,
+    Removed,
+    Kept,
+    Failed,
+    NotAttempted,
+}
