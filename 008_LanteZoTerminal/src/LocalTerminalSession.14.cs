@@ -281,6 +281,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _foregroundLost = true;
         }
         _jobs.CancelActiveWork();
+        TerminalCancellationSource.CancelAll();
         _remote?.Interaction.Dispose();
         _owner.Post(() => { if (!_disposed) StopRequested?.Invoke(); });
     }

@@ -268,7 +268,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     $" {UiCount(first + index + 1)}. {issue.Severity}: {OutcomeText(issue.Outcome)}  " +
                     TerminalText.Evidence(diagnostic + issue.Message),
                     first + index == selection, null,
-                    issue.Severity >= WorkFailureSeverity.Warning ? FrameTone.Warning : FrameTone.Muted);
+                    issue.Severity >= IssueSeverity.Warning ? FrameTone.Warning : FrameTone.Muted);
             }
             // If the selected issue can no longer be read, the detail panel is not drawn.
             if (job.ReadIssues(selection, 1).FirstOrDefault() is { } shown)
@@ -280,7 +280,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     ("Recorded as " + OutcomeText(shown.Outcome) +
                         (shown.Certainty is { } certainty
                             ? "; certainty " + TerminalText.Evidence(certainty) : ""),
-                        shown.Severity >= WorkFailureSeverity.Warning
+                        shown.Severity >= IssueSeverity.Warning
                             ? FrameTone.Warning : FrameTone.Muted),
                 ];
                 if (shown.SourcePath is { } islSource)

@@ -251,7 +251,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     tone: member == review.InspectIndex ? FrameTone.Selected
                     : RecoveryStateWarns(item.RecoveryDetails) ||
                     recovery.Contains(" inside", StringComparison.Ordinal)
-                        ? FrameTone.Error : FrameTone.Default, width: _width);
+                        ? FrameTone.Error : FrameTone.Default, limit: _width);
             }
             string listSummary = $"Roots {UiCount(Math.Min(selected, review.Offset + 1))}-" +
                 $"{UiCount(Math.Min(selected, review.Offset + rows))}/{UiCount(selected)}";

@@ -502,7 +502,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 (screen.Working?.State.ToString() ?? "checking") +
                 "    Base SHA-256 " +
                 session.BaseSha256[..Math.Min(16, session.BaseSha256.Length)] + "…",
-                fill: _width, tone: screen.Working?.State == EditState.Missing
+                limit: _width, tone: screen.Working?.State == EditState.Missing
                     ? FrameTone.Alert : FrameTone.Warning);
         }
         switch (screen.Stage)
@@ -519,7 +519,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     label, Math.Max(1, _width - 1))
                     .Take(2).Select((line, index) => (line, 8 + index)))
                 {
-                    frame.Put(y, 0, line, fill: _width,
+                    frame.Put(y, 0, line, limit: _width,
                         tone: screen.ServerCheck == CommitCheck.Verified
                             ? FrameTone.Success : FrameTone.Alert);
                 }

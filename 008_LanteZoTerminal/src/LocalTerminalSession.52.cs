@@ -38,7 +38,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 :"Done")
             :"Searching "+TerminalText.TailCell(TerminalText.PathEvidence(session.CurrentFolder??run.Root),
                 Math.Max(10,_width-TerminalText.Width(stats)-HashLabelWidth)))+"  "+stats,
-            role:run.Done?(run.Stop.IsCancellationRequested||session.StoppedEarly?FrameTone.Warning:FrameTone.Success):FrameTone.Accent);
+            tone:run.Done?(run.Stop.IsCancellationRequested||session.StoppedEarly?FrameTone.Warning:FrameTone.Success):FrameTone.Accent);
         var missing=session.Inaccessible;
         if(missing.Count>0)
         {

@@ -49,7 +49,12 @@ internal sealed partial class LocalTerminalSession
         }
         _keymap = new Keymap(registry, overrides);
         _viKeys = navigation.Vi;
-        _moves = navigation.Moves.Count > 0 || _viKeys ? new TerminalMoves(_viKeys, navigation.Moves, _keymap) : TerminalMoves.None;
+        // Movements come from the "move." entries and from the navigation object, which names them bare.
+        var moves = new Dictionary<string, string[]>(StringComparer.Ordinal);
+        foreach (var (id, chords) in overrides ?? new Dictionary<string, string[]>())
+            if (id.StartsWith("move.", StringComparison.Ordinal)) moves[id] = chords;
+        foreach (var (name, chords) in navigation.Moves) moves["move." + name] = chords;
+        _moves = moves.Count > 0 || _viKeys ? new TerminalMoves(_viKeys, moves, _keymap) : TerminalMoves.None;
 
         _hashField = new TerminalTextField();
         _helpField = new TerminalTextField();

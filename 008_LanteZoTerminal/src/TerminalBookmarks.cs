@@ -149,3 +149,15 @@ internal sealed class TerminalBookmarks
         }
     }
 };
+
+/// <summary>terminal-bookmarks.json: the hotlist's folders, in the order shown.</summary>
+internal sealed class TerminalBookmarksState : IVersionedState
+{
+    [JsonPropertyOrder(-2)]
+    public int SchemaVersion { get; set; } = TerminalBookmarks.Schema;
+    public List<string> Folders { get; set; } = [];
+}
+
+[JsonSourceGenerationOptions(WriteIndented = true)]
+[JsonSerializable(typeof(TerminalBookmarksState))]
+internal sealed partial class TerminalBookmarksJsonContext : JsonSerializerContext;

@@ -27,7 +27,7 @@ public static partial class TerminalEntry
     {
         try
         {
-            return PrototypeEntry.Run(TerminalShellIntegration.TakeOptions(TerminalLookHost.TakeOptions(args)), "Terminal.Gui 2.6.0 / ANSI", RunSession);
+            return PrototypeEntry.Run(TerminalShellIntegration.TakeOptions(TerminalLookHost.TakeOptions(args)), "Terminal.Gui 2.5.0 / ANSI", RunSession);
         }
         finally { RestoreTerminalKeyboard(); }
     }
@@ -78,7 +78,7 @@ public static partial class TerminalEntry
             string version = ((Assembly.GetEntryAssembly() ?? typeof(TerminalEntry).Assembly)
                 .GetCustomAttributes<AssemblyInformationalVersionAttribute>()
                 .FirstOrDefault()?.InformationalVersion) ?? "unknown";
-            Console.WriteLine($"lantezo-tui {version} (Terminal.Gui 2.6.0 / ANSI)");
+            Console.WriteLine($"lantezo-tui {version} (Terminal.Gui 2.5.0 / ANSI)");
             return 0;
         }
         if (args.Contains("--help") || args.Contains("-h"))
@@ -95,6 +95,23 @@ public static partial class TerminalEntry
     }
 
     internal static int SessionExitCode { get; private set; }
+
+    /// <summary>
+    /// Gives the terminal its keyboard back as it was before the session: a kitty keyboard mode
+    /// pushed for the session is popped, so the shell or the next program gets plain keys.
+    /// </summary>
+    private static void RestoreTerminalKeyboard()
+    {
+        if (!TerminalInput.KittyKeyboard || Console.IsOutputRedirected) return;
+        TerminalInput.KittyKeyboard = false;
+        try
+        {
+            using var output = Console.OpenStandardOutput();
+            output.Write("\u001b[<u"u8);
+            output.Flush();
+        }
+        catch (IOException) { }
+    }
 
     /// <summary>Reports whether OSC 11 reads a light terminal; null when silent or
     /// answered in a form not understood.</summary>

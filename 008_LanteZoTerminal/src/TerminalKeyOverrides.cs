@@ -202,3 +202,14 @@ internal static class TerminalKeyOverrides
         return read;
     }
 }
+
+/// <summary>The local panel shell's vocabulary that terminal-keys.json may rebind.</summary>
+internal static class LocalShell
+{
+    /// <summary>The movements the "navigation" object may list, by their bare names.</summary>
+    internal static readonly IReadOnlyList<string> MoveIds =
+    [
+        "up", "down", "left", "right", "top", "bottom", "pageUp", "pageDown", "halfPageUp", "halfPageDown",
+        "wordForward", "wordBackward",
+    ];
+}

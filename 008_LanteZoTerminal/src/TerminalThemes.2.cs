@@ -98,6 +98,27 @@ internal static class TerminalThemes
     internal static string? PathBeside(string? keyOverridesPath) =>
         keyOverridesPath is null ? null : Path.Join(Path.GetDirectoryName(keyOverridesPath), FileName);
 
+    /// <summary>
+    /// Reads <c>terminal-theme.json</c>: no settings folder, no file or an elevated session gives the
+    /// defaults; a file that cannot be used gives the defaults and <paramref name="problem"/> saying why.
+    /// </summary>
+    internal static TerminalThemeState Load(string? path, out string? problem)
+    {
+        problem = null;
+        if (path is null || ProcessAuthority.IsElevatedOrRoot) return new TerminalThemeState();
+        var state = JsonFileStore.Load(path, TerminalThemeJsonContext.Default.TerminalThemeState, Schema,
+            () => new TerminalThemeState(), out var status);
+        problem = status switch
+        {
+            StateLoadStatus.Damaged or StateLoadStatus.DamagedMigrationConflict => FileName + " could not be read as JSON; the defaults are used and the file is kept.",
+            StateLoadStatus.Unreadable => FileName + " could not be read; the defaults are used.",
+            StateLoadStatus.TooLarge => FileName + " is too large to be a theme file; the defaults are used.",
+            StateLoadStatus.FutureSchema => FileName + " was written by a newer LanteZo; it is read-only here.",
+            _ => null,
+        };
+        return state;
+    }
+
     // ----- Saving ----------------------------------------------------------------------------------------------
 
     /// <summary>terminal-theme.json's only schema number.</summary>

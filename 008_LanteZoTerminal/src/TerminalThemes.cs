@@ -24,3 +24,7 @@ internal sealed class TerminalThemeState : LanteZo.Core.State.IVersionedState
     public Dictionary<string, Dictionary<string, JsonElement>> Themes { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public bool FollowDesktop { get; set; }
 }
+
+[System.Text.Json.Serialization.JsonSourceGenerationOptions(WriteIndented = true)]
+[System.Text.Json.Serialization.JsonSerializable(typeof(TerminalThemeState))]
+internal sealed partial class TerminalThemeJsonContext : System.Text.Json.Serialization.JsonSerializerContext;

@@ -1,4 +1,3 @@
-using LanteZo.App.Models;
 
 namespace LanteZo.App.Controls;
 

@@ -10,18 +10,14 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Channels;
 using Avalonia.Controls;
-using LanteZo.App.State;
 using LanteZo.Archives;
-using LanteZo.Core.Transfers;
 using LanteZo.Core.Diagnostics;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Localization;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
 using LanteZo.Platform.Windows;
 using LanteZo.Platform.Windows.Elevation;
-using LanteZo.Platform.Windows.Elevation.Ipc;
 using LanteZo.Recovery;
 
 namespace LanteZo.App.Services;

@@ -6,7 +6,6 @@ using System.Text.Json;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
-using LanteZo.App.Tasks;
 using LanteZo.Platform.Windows.Elevation;
 
 namespace LanteZo.App.Services;

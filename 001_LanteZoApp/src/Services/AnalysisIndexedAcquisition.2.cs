@@ -1,4 +1,3 @@
-using LanteZo.Application;
 using LanteZo.Core.Analysis;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Threading;

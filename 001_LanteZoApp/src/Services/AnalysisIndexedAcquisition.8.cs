@@ -2,9 +2,7 @@ namespace LanteZo.App.Services;
 
 using System.Collections.Immutable;
 using LanteZo.Core.Analysis;
-using LanteZo.Core.Analysis.Attributes;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Models;
 using LanteZo.Platform.Windows.Analysis;
 
 internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable

@@ -1,9 +1,5 @@
 using LanteZo.Core.Analysis;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.History;
-using LanteZo.Core.Infrastructure;
-using LanteZo.Core.Indexing;
-using LanteZo.Core.Inventory;
 using LanteZo.Core.Threading;
 using System.Collections.Immutable;
 

@@ -6,7 +6,6 @@ using LanteZo.Core.Jobs;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
 using LanteZo.Core.State;
-using LanteZo.Platform.Windows.Input;
 
 namespace LanteZo.App.Services;
 

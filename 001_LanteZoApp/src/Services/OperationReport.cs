@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using LanteZo.Core.Formatting;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Permissions;
 

@@ -1,8 +1,3 @@
-using LanteZo.Application.AI;
-using LanteZo.Application.IO;
-using LanteZo.Application.Operations;
-using LanteZo.Application.Search;
-using LanteZo.Platform.Abstractions;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

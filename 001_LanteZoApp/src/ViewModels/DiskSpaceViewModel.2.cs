@@ -13,7 +13,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LanteZo.App.Services;
 using LanteZo.Core.Analysis;
-using LanteZo.Core.Configuration;
 using LanteZo.Platform.Windows;
 
 namespace LanteZo.App.ViewModels;

@@ -26,7 +26,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
             string containing = item.ParentKey;
             // The parent is already shown, so only focus moves; otherwise anchor and focus are set
             // inside the callback, after navigation to the parent.
-            if (containing == Selection.Scope) Focus(item.Key, revealInTable: false);
+            if (containing == Selection.Scope) Focus(item.Key);
             else NavigateRows(containing, () => { Selection.Navigate(containing); SetTableAnchor(item.Key); Selection.SetFocus(item.Key); });
         }
         return true;

@@ -4,16 +4,13 @@ using System.ComponentModel;
 using System.Globalization;
 using LanteZo.Archives;
 using LanteZo.App.Services;
-using LanteZo.App.Shell;
 using LanteZo.Core.Analysis;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Settings;
 using LanteZo.Platform.Windows;
 using Avalonia;
 using Avalonia.Media;
 using global::System.Diagnostics.CodeAnalysis;
 using global::System.Runtime.Versioning;
-using static LanteZo.Platform.Windows.WindowsVolumes;
 
 namespace LanteZo.App.ViewModels;
 

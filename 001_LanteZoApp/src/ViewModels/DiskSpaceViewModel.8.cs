@@ -2,7 +2,6 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LanteZo.App.Services;
-using LanteZo.App.ViewModels.Analysis;
 using LanteZo.Core;
 using LanteZo.Core.Analysis;
 using LanteZo.Platform.Windows.Analysis;

@@ -1,7 +1,6 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using LanteZo.App.Services;
-using LanteZo.App.ViewModels.Analysis;
 using LanteZo.Core;
 using LanteZo.Core.Analysis;
 using LanteZo.Platform.Windows.Analysis;

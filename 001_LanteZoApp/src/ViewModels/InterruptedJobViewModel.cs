@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using LanteZo.App.Services;
-using LanteZo.App.Styles;
 using LanteZo.App.Views;
 using LanteZo.Core.Jobs;
 

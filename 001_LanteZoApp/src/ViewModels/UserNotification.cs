@@ -7,8 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using LanteZo.App.Services;
 using LanteZo.Archives;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Errors;
-using LanteZo.Remote;
 
 namespace LanteZo.App.ViewModels;
 

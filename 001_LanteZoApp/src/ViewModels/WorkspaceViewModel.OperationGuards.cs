@@ -1,10 +1,8 @@
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using LanteZo.App.Services;
-using LanteZo.Core.Comparison;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Services;
 using LanteZo.Core.State;
 using LanteZo.Recovery;
 

@@ -1,4 +1,3 @@
-using LanteZo.Core.TextProtocol;
 using System;
 using System.Text.Json;
 using Avalonia;

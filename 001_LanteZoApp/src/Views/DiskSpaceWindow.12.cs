@@ -319,7 +319,7 @@ public sealed partial class DiskSpaceWindow : Window
                                 Text = "Preparing the immutable report scope. Cancel waits for outstanding captured-data work to stop.",
                                 TextWrapping = TextWrapping.Wrap
                             },
-                            [new DialogButton("Cancel", false, IsCancel: true, IsPrimary: true)],
+                            [new DialogButton("Cancel", false, IsCancel: true, IsDefault: true)],
                             closer: closer,
                             suspendCaller: false);
                         // Dismissing only cancels. The capture task is still awaited below, so its

@@ -1,4 +1,3 @@
-using LanteZo.App.Chrome;
 using LanteZo.App.Controls;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;

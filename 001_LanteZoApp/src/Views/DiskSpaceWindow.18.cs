@@ -21,7 +21,6 @@ using LanteZo.App.ViewModels;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Analysis;
 using LanteZo.Core.Platform;
-using LanteZo.Core.Scanning;
 using LanteZo.App.Controls.DiskSpace;
 
 namespace LanteZo.App.Views;

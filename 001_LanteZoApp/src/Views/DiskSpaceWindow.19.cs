@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
 using LanteZo.Core.Analysis;
-using LanteZo.Platform.Abstractions;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Collections;

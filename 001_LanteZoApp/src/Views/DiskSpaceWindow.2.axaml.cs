@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Linq;
 using System.Reflection;
-using LanteZo.App.Accessibility;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;

@@ -324,9 +324,9 @@ public sealed partial class DiskSpaceWindow : Window
                         // that is Ready with Open intent.
                         var buttons = new List<DialogButton>
                         {
-                            new("Cancel", false, isCancel: true),
+                            new("Cancel", false, IsCancel: true),
                             new(comparing ? "Compare observations" : "Open observations", true,
-                                isPrimary: true) { IsAvailable = () =>
+                                IsDefault: true) { IsAvailable = () =>
                                 _website.Value == null && ((choices.SelectedItem as SavedChoice) != null ||
                                 !string.IsNullOrWhiteSpace(name.Text)) &&
                                 inspection.Projection.Phase == SavedAnalysisView.Status.Ready &&
@@ -337,7 +337,7 @@ public sealed partial class DiskSpaceWindow : Window
                             // Delete is withheld for the analysis this session currently has
                             // loaded, matched by filename ignoring case.
                             buttons.Add(new DialogButton("Delete selected analysis…",
-                                SavedAnalysisMaintenanceAction.Delete, isAction: false) { IsAvailable = () =>
+                                SavedAnalysisMaintenanceAction.Delete) { IsAvailable = () =>
                                     _website.Value == null &&
                                     inspection.Projection.Intent == SavedAnalysisView.MaintenanceIntent.Open &&
                                     inspection.Projection.Phase == SavedAnalysisView.Status.Ready &&
@@ -346,7 +346,7 @@ public sealed partial class DiskSpaceWindow : Window
                                         inspection.Projection.Verification.SelectedEntry.FileName,
                                         StringComparison.OrdinalIgnoreCase) != true });
                             buttons.Add(new DialogButton("Restore pending analysis…",
-                                SavedAnalysisMaintenanceAction.Restore, isAction: false) { IsAvailable = () =>
+                                SavedAnalysisMaintenanceAction.Restore) { IsAvailable = () =>
                                     _website.Value == null &&
                                     inspection.Projection.Rows.Any(row => row.Type.StartsWith("Pending ", StringComparison.Ordinal)) &&
                                     (inspection.Projection.Intent == SavedAnalysisView.MaintenanceIntent.Restore ||
@@ -361,7 +361,7 @@ public sealed partial class DiskSpaceWindow : Window
                             // Ready open of this session's own saved inventory when a replacement
                             // exists.
                             buttons.Add(new DialogButton("Review pending replacement…",
-                                SavedAnalysisMaintenanceAction.Replacement, isAction: false) { IsAvailable = () =>
+                                SavedAnalysisMaintenanceAction.Replacement) { IsAvailable = () =>
                                     _website.Value == null &&
                                     (inspection.Projection.Intent == SavedAnalysisView.MaintenanceIntent.Delete ||
                                      inspection.Projection.Intent == SavedAnalysisView.MaintenanceIntent.Open &&

@@ -9,14 +9,12 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using LanteZo.App.Controls.DiskSpace;
-using LanteZo.App.Helpers;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
 using LanteZo.Core.Analysis;
 using System.Collections.Immutable;
 using System.IO;
 using static LanteZo.App.Controls.DiskSpace.AnalysisChartControl;
-using static LanteZo.App.Views.DarkControls;
 using Button = Avalonia.Controls.Button;
 using CheckBox = Avalonia.Controls.CheckBox;
 

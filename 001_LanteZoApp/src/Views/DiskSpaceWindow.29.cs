@@ -5,8 +5,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using LanteZo.App.Services;
 using LanteZo.Core.Analysis;
-using LanteZo.Core.Analysis.Charting;
-using LanteZo.Core.Files;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;

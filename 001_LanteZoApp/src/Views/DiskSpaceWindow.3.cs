@@ -26,20 +26,14 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using LanteZo.App.Controls;
-using LanteZo.App.Filtering;
-using LanteZo.App.Platform;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
 using LanteZo.Archives;
 using LanteZo.Core;
 using LanteZo.Core.Analysis;
 using LanteZo.Core.Diagnostics;
-using LanteZo.Core.Filesystem;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Security;
 using LanteZo.Core.Threading;
-using static LanteZo.App.Views.AnalysisDatasetReading;
-using static LanteZo.App.Views.AnalysisGraphLayout;
 
 namespace LanteZo.App.Views;
 

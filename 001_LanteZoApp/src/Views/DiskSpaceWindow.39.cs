@@ -28,8 +28,6 @@ using Avalonia.Threading;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
 using LanteZo.Core.Analysis;
-using LanteZo.Core.IO;
-using LanteZo.Core.Scanning;
 using LanteZo.Platform.Windows;
 using Avalonia.Skia;
 using SkiaSharp;

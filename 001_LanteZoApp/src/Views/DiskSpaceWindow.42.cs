@@ -12,25 +12,15 @@ using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using LanteZo.App.Commands;
-using LanteZo.App.Operations;
-using LanteZo.App.Selection;
-using LanteZo.Core.Fs;
-using LanteZo.Core.Utilities;
 using LanteZo.App.Services;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Analysis;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using LanteZo.App.ViewModels;
-using LanteZo.App.ViewModels.Rows;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using LanteZo.App.Remote;
-using LanteZo.Core.Model;
-using LanteZo.Core.Remote;
-using LanteZo.Core.Runtime;
 using LanteZo.Core.Search;
 
 namespace LanteZo.App.Views

@@ -34,7 +34,7 @@ namespace LanteZo.App.Views
                         + "\nRecorded locations are not opened, and imported claims cannot grant file actions. The complete record graph and accounting must validate before a tab opens. Maximum input size: 8 GiB."
                         + (comparison ? " Private scratch and profile capacity limits also apply; an input that exceeds them is refused without opening a partial comparison." : "")
                 },
-                new[] { new DialogButton("Cancel", false, IsCancel: true, IsPaneCancel: true), new DialogButton("Import observations", true) },
+                new[] { new DialogButton("Cancel", false, IsCancel: true), new DialogButton("Import observations", true) },
                 closer: closer);
             // A null result from the cancellation closer and an explicit Cancel both yield false.
             // Only the import button confirms.
@@ -56,7 +56,7 @@ namespace LanteZo.App.Views
                     TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                     Text = $"Read the whole local NTFS volume {AnalysisNames.Display(scope.Selection, 80)}.\n\nVolume identifier {volume}\n{detail}\n\nAdministrator approval is required. The helper reads names and metadata, including entries your account normally cannot see. The scan cannot grant cleanup rights. Sizes, allocation and alias coverage can be incomplete."
                 },
-                new[] { new DialogButton("Cancel", false, IsCancel: true, IsPaneCancel: true), new DialogButton("Continue to authorization", true) },
+                new[] { new DialogButton("Cancel", false, IsCancel: true), new DialogButton("Continue to authorization", true) },
                 closer: closer);
             // A confirmation that arrives after cancellation has been requested still counts as
             // refused, so authorization is never started for a cancelled scope.
@@ -80,7 +80,7 @@ namespace LanteZo.App.Views
             using var guard = cancel.Token.Register(() => closed.Close(null));
             try
             {
-                var modal = _dialogs.ShowCustomAsync(title, new TextBlock { Text = detail, TextWrapping = Avalonia.Media.TextWrapping.Wrap }, new[] { new DialogButton("Cancel", false, IsCancel: true, IsPaneCancel: true) }, closer: closed);
+                var modal = _dialogs.ShowCustomAsync(title, new TextBlock { Text = detail, TextWrapping = Avalonia.Media.TextWrapping.Wrap }, new[] { new DialogButton("Cancel", false, IsCancel: true) }, closer: closed);
                 // Cancel only when the dialog finishes first with an explicit false. A null result
                 // means the closer shut the dialog after the token was already cancelled. The work
                 // is awaited in every case, so this method never returns while the work is still
@@ -142,7 +142,7 @@ namespace LanteZo.App.Views
                 // Open also requires no indexed operation in progress, so only one indexed
                 // comparison is open at a time. Delete skips that check, so maintenance stays
                 // available.
-                var action = await _dialogs.ShowCustomAsync("Open saved comparison", layout, new[] { new DialogButton("Cancel", false, IsCancel: true, IsPaneCancel: true), new DialogButton("Open comparison observations", true) { HelpText = "Close the open indexed comparison before opening another; saved-copy maintenance remains available.", IsAvailable = () => !busy && IndexedAnalysisOperations == 0 && choices.SelectedItem is string selected && selected == name.Text }, new DialogButton("Delete selected comparison…", SavedAnalysisMaintenanceAction.Delete) { HelpText = "Review removal of the selected private comparison copy. Open observations and source files are kept.", IsAvailable = () => !busy && choices.SelectedItem is string selected && selected == name.Text } }, control: name, closer: closer);
+                var action = await _dialogs.ShowCustomAsync("Open saved comparison", layout, new[] { new DialogButton("Cancel", false, IsCancel: true), new DialogButton("Open comparison observations", true) { HelpText = "Close the open indexed comparison before opening another; saved-copy maintenance remains available.", IsAvailable = () => !busy && IndexedAnalysisOperations == 0 && choices.SelectedItem is string selected && selected == name.Text }, new DialogButton("Delete selected comparison…", SavedAnalysisMaintenanceAction.Delete) { HelpText = "Review removal of the selected private comparison copy. Open observations and source files are kept.", IsAvailable = () => !busy && choices.SelectedItem is string selected && selected == name.Text } }, control: name, closer: closer);
                 closed = true; cancel.Token.ThrowIfCancellationRequested();
                 // The selection is checked again after the dialog returns, using the same
                 // name-equals-entry rule as the buttons.

@@ -15,12 +15,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using LanteZo.App.Controls;
 using LanteZo.App.Services;
-using LanteZo.App.Trace;
 using LanteZo.App.ViewModels;
-using LanteZo.Application.Buffered;
-using LanteZo.Application.Controllers.Services;
-using LanteZo.Application.Ingest;
-using LanteZo.Application.OnDemand;
 using LanteZo.Core.Analysis;
 
 namespace LanteZo.App.Views;
@@ -90,7 +85,7 @@ public sealed partial class DiskSpaceWindow : Window
             content,
             new[]
             {
-                new DialogButton("Cancel", false, IsPrimary: true, IsCancel: true),
+                new DialogButton("Cancel", false, IsDefault: true, IsCancel: true),
                 new DialogButton("Choose destination…", true) { IsAvailable = () => scopes[scope.SelectedIndex].Scope != AnalysisReportScope.CurrentFilteredView || folderView },
             },
             format,
@@ -131,7 +126,7 @@ public sealed partial class DiskSpaceWindow : Window
         await _dialogs.ShowCustomAsync(
             title,
             new TextBlock { Text = detail, TextWrapping = TextWrapping.Wrap },
-            new[] { new DialogButton("OK", true, IsPrimary: true, IsCancel: true) },
+            new[] { new DialogButton("OK", true, IsDefault: true, IsCancel: true) },
             null,
             closeSignal: closer);
     }
@@ -243,7 +238,7 @@ public sealed partial class DiskSpaceWindow : Window
         await _dialogs.ShowCustomAsync(
             "Review primary-content reads",
             content,
-            new[] { new DialogButton("Close read review", false, IsPrimary: true, IsCancel: true) },
+            new[] { new DialogButton("Close read review", false, IsDefault: true, IsCancel: true) },
             closeSignal: closer,
             dismissOnBackgroundClick: true,
             size: new DialogBehavior { SizeKey = "analysis.duplicate-read-review" });

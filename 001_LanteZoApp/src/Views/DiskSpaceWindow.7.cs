@@ -22,10 +22,8 @@ using LanteZo.App.Controls;
 using LanteZo.App.Controls.DiskSpace;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
-using LanteZo.Application;
 using LanteZo.Core;
 using LanteZo.Core.Analysis;
-using LanteZo.Core.Storage;
 using LanteZo.Platform.Windows;
 
 namespace LanteZo.App.Views;

@@ -16,7 +16,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using LanteZo.App.Commands;
 using LanteZo.App.Controls;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;

@@ -15,7 +15,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using LanteZo.App.Controls;
-using LanteZo.App.Platform;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
 using LanteZo.Core.Analysis;

@@ -9,7 +9,6 @@ using Avalonia.Input;
 using LanteZo.App.Controls;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
-using LanteZo.App.Views.DiskSpace;
 using LanteZo.Core.Analysis;
 using LanteZo.Core.Commands;
 

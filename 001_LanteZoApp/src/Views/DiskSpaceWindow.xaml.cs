@@ -4,7 +4,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using LanteZo.App.ViewModels;
-using LanteZo.Application;
 using LanteZo.Core.Analysis;
 
 namespace LanteZo.App.Views;

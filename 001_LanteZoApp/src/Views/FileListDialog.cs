@@ -152,7 +152,7 @@ internal static class FileListDialog {
         // checkboxes.
         rules.SelectedIndex = 0; Refresh();
         // The focused scope needs marks or a focused entry other than the parent pseudo-entry.
-        var result = await vm.Dialogs.ShowCustomAsync("Create file list", content, [new("Create list", true, IsPrimary: true), new("Cancel", false, IsCancel: true)], initialFocus: format,
+        var result = await vm.Dialogs.ShowCustomAsync("Create file list", content, [new("Create list", true, IsDefault: true), new("Cancel", false, IsCancel: true)], initialFocus: format,
             canPrimary: () => FileListExport.Validate(Current()) is null && (scope.SelectedIndex != 1 || tab.Listing.HasMarks || (tab.Listing.TryGetFocused(out var focused) && focused.Kind != EntryKind.ParentPseudo)),
             behavior: new() { DismissOnBackdrop = false, PreferredSize = new(700, 520), SizeKey = "file-list.create" });
         // Only an explicit true creates the list. A destination index of -1 maps to the viewer.

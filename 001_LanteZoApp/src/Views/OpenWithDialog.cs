@@ -73,7 +73,7 @@ internal static class OpenWithDialog
             // finished.
             buttons.Add(new DialogButton("Choose another app…", "browse") { IsAvailable = () => choices is not null });
         }
-        buttons.Add(new DialogButton("Open", "open", IsPrimary: true));
+        buttons.Add(new DialogButton("Open", "open", IsDefault: true));
 
         void Populate()
         {

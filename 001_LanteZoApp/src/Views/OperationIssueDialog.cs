@@ -115,7 +115,7 @@ internal sealed class OperationHistoryRetirement
             body,
             new[]
             {
-                new DialogButton("Keep history", false, IsDefaultOption: true, IsCancel: true) { HelpText = operationImpact },
+                new DialogButton("Keep history", false, IsDefault: true, IsCancel: true) { HelpText = operationImpact },
                 new DialogButton(action, true, IsDestructiveConfirm: true)
             },
             initialFocusTarget: list,
@@ -184,7 +184,7 @@ internal static class OperationIssueDialog
         return main.Dialogs.ShowCustomAsync(
             "Operation issue details",
             body,
-            new[] { new DialogButton("Close", "close", IsDefaultOption: true, IsCancel: true) },
+            new[] { new DialogButton("Close", "close", IsDefault: true, IsCancel: true) },
             isOpenMotion: true,
             behavior: new DialogBehavior { SizeKey = "operations.issue-details" });
 

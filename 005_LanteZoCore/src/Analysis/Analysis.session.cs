@@ -52,7 +52,7 @@ public sealed class AnalysisCoordinator
         IAnalysisBackend[] materialized = sources.ToArray();
         ValidateStart(materialized, components, storage);
         return new AnalysisSession(_io, materialized, progress, _profileIdentity,
-            components, storage, folderExclusions: exclusions);
+            components, storage, exclusions: exclusions);
     }
 
     // Every start path goes through here so each session obeys the same process gate.
@@ -104,7 +104,7 @@ public sealed class AnalysisCoordinator
             // A rescan reuses the previous session's folder exclusions and takes none of its own.
             return new AnalysisSession(_io, materialized, progress, _profileIdentity,
                 components, storage, identity,
-                folderExclusions: previous.FolderExclusions);
+                exclusions: previous.FolderExclusions);
         }
         catch
         {
@@ -139,7 +139,7 @@ public sealed class AnalysisCoordinator
                 "Standard analysis is available separately.");
         }
         return new AnalysisSession(_io, [source], progress, _profileIdentity, components, storage,
-            ntfsScan: scan);
+            ntfs: scan);
     }
 
 }

@@ -3,7 +3,7 @@ namespace LanteZo.Core.Analysis;
 public abstract class AnalysisPrivateDirectory : IDisposable
 {
     internal abstract void Verify();
-    internal abstract (UInt128 Bytes, UInt128 Entries) Space();
+    internal abstract (UInt128 BudgetBytes, UInt128 AvailableBytes) Space();
     internal abstract AnalysisPrivateFile CreateStaging();
     internal abstract AnalysisPrivateFile OpenRead(string name);
     public abstract void Dispose();

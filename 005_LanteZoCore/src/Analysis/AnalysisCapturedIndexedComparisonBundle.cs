@@ -167,7 +167,7 @@ internal sealed class AnalysisCapturedIndexedComparisonBundle : AnalysisCaptured
 
         internal override Stream Stream => _writing.Stream;
         internal override void Verify() { _directory.Verify(); _held.Verify(); _writing.Verify(); }
-        internal override (UInt128 Available, UInt128 Total) Space()
+        internal override (UInt128 Capacity, UInt128 Available) Space()
         {
             // Every handle is verified before free space is reported.
             Verify();

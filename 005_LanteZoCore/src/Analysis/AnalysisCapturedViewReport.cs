@@ -138,7 +138,7 @@ public sealed class AnalysisCapturedViewReport : AnalysisCapturedReport
                 // Totals count as unmeasured when any item is missing, the bases are incompatible,
                 // or capture coverage is not complete.
                 unknown = totals.Missing.Count > 0 || !totals.CompatibleBasis ||
-                    descriptor.Coverage != AnalysisCoverage.Complete;
+                    descriptor.Coverage != NamespaceCoverage.Complete;
                 logicalUnknown = logical.UnknownFiles != 0;
                 label = (adopted.GeometrySkipped == 0 ? "" : "Other small items in ") +
                     (selected?.Definition.Label ?? $"All {AnalysisGroupingRules.Title(adopted.Dimension)} groups");

@@ -275,7 +275,7 @@ public static class AnalysisComparison
                && other.Facts.Where(z => z.ObjectId is not null).All(ab => empty.Policy.BasisIds.Contains(ab.BasisId, StringComparer.Ordinal));
         bool Complete(AnalysisSnapshot s)
         {
-            if (s.Phase is not AnalysisPhase.Finished || s.Coverage is not AnalysisCoverage.Complete || s.Freshness is not AnalysisFreshness.Current) return false;
+            if (s.Phase is not AnalysisPhase.Finished || s.Coverage is not NamespaceCoverage.Complete || s.Freshness is not AnalysisFreshness.Current) return false;
             // An empty file-bearing set can rely on semantically validated storage facts under its
             // empty policy. Total positive bytes are still unavailable, so this never becomes coverage.
             if (s.Nodes.Any(n => n.IncludedByPolicy && (n.Kind == AnalysisKind.Unknown || n.MetadataState is MeasurementState.Pending or MeasurementState.Failed or MeasurementState.Stale))) return false;
@@ -509,7 +509,7 @@ public static class AnalysisComparison
             if (p.ObservedIdentity is not null && c.ObservedIdentity is not null && p.ObservedIdentity != c.ObservedIdentity)
             { change = AnalysisChange.Replaced; detail = "A different observed object occupies this path. This is a path-value difference, not continuity of the old file."; }
             else if (delta.Magnitude != 0) { change = delta.Negative ? AnalysisChange.Decrease : AnalysisChange.Increase; detail = "Observed metric difference; reported allocation is not a promise of consumed or reclaimable physical space."; }
-            else if (metric is AnalysisMetric.Files or AnalysisMetric.Folders && identityEqual && (!keysEqual || p.AttributionKey != c.AttributionKey))
+            else if (metric is AnalysisMetric.Files && identityEqual && (!keysEqual || p.AttributionKey != c.AttributionKey))
             { change = AnalysisChange.Attribution; detail = "Aliases or their common-parent accounting changed with the same observed amount. No storage growth or unchanged-content proof is inferred."; }
             // Version preserves unchanged-content evidence for a moved file. It is never path identity.
             else if (!keysEqual && evidence == AnalysisComparisonEvidence.CompatibleIdentityAndVersion) { change = AnalysisChange.Moved; detail = "Observed path movement with compatible source identity and version evidence; still no content or current action authority."; }

@@ -158,9 +158,9 @@ public sealed class AnalysisComparisonChart : IAnalysisComparisonChartData, IAna
                     // This resets the default Unknown from the lookup above. An unmapped member
                     // counts as Unknown, while an unmapped own node is left out of the merge.
                     change = null;
-                    foreach (ulong nodeId in item.Members)
+                    foreach (ulong member in item.Members)
                     {
-                        Merge(changeByNode.GetValueOrDefault(nodeId, AnalysisChange.Unknown));
+                        Merge(changeByNode.GetValueOrDefault(member, AnalysisChange.Unknown));
                     }
 
                     foreach (string childKey in item.Children)

@@ -156,9 +156,9 @@ public static class AnalysisComparisonQuery
                     ? AnalysisAggregate.CompatibleAllocation(_directoryFacts[node.Id])
                     : obj is null ? AnalysisMeasurement.Missing(MeasurementState.Unsupported)
                     : AnalysisAggregate.CompatibleAllocation(_facts[obj.Id]);
-                // For Inode or Identity, a known value with no verified identity on this node is
+                // For UniqueFileSize or OnDisk, a known value with no verified identity on this node is
                 // reported as Unsupported.
-                var metadataState = metric is AnalysisMetric.Inode or AnalysisMetric.Identity &&
+                var metadataState = metric is AnalysisMetric.UniqueFileSize or AnalysisMetric.OnDisk &&
                     (node.Kind == AnalysisKind.Directory ? node.ObservedIdentity is null : obj?.VerifiedIdentity is null) && entity.Value.IsKnown
                     ? MeasurementState.Unsupported : entity.Value.State;
                 // A node with no object but with recorded times gets a placeholder object, so time

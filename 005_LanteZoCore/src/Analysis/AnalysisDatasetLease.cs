@@ -89,7 +89,7 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
                         // Exactly one object row must match. Zero or several matches are treated
                         // as corrupt data, not as a missing file.
                         if (matches.Count != 1) throw AnalysisIndexedGraph.Invalid();
-                        var objectAt = reader.ReadIndex(1, matches.First, token) ?? throw AnalysisIndexedGraph.Invalid();
+                        var objectAt = reader.ReadIndex(1, matches.First, token);
                         // Objects are cached by row, so an object reached through many paths is
                         // read, costed and checked for facts only once per call. AddFile still
                         // runs once for each counted path.
@@ -706,7 +706,7 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
     public Task<AnalysisObjectChargeIndex> BuildObjectChargesAsync(AnalysisMetric metric, CancellationToken cancellation = default)
     {
         // Only the two consumption metrics have per-object charges.
-        if (metric is not (AnalysisMetric.ApparentConsumption or AnalysisMetric.AllocationConsumption))
+        if (metric is not (AnalysisMetric.UniqueFileSize or AnalysisMetric.OnDisk))
             throw new ArgumentOutOfRangeException(nameof(metric));
         return _owned.UseAsync(reader => AnalysisObjectChargeIndex.BuildAsync(reader, Descriptor, metric, _io,
             _device, cancellation))!;

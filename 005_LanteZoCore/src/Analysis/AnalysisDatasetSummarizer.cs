@@ -201,7 +201,7 @@ internal sealed class AnalysisDatasetSummarizer
                 if (_metric != AnalysisMetric.OnDisk) { _stage = Stage.Objects; return 1; }
                 // Facts from every object in the group collect into one component set, keyed by
                 // component id.
-                _facts = _reader.Find(FactIndex, AnalysisGraphKeys.FactOwner(_current.Id), false, token);
+                _facts = _reader.Find(FactIndex, AnalysisGraphKeys.FactOwner(_current.Id, null), false, token);
                 _fact = 0; _stage = Stage.Facts;
                 return 1;
 

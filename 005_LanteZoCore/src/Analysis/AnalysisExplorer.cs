@@ -41,7 +41,7 @@ public abstract class AnalysisExportDestination : IAnalysisScratchOwned, IDispos
 {
     internal abstract Stream Stream { get; }
     internal abstract void Verify();
-    internal abstract (UInt128 Used, UInt128 Available) Space();
+    internal abstract (UInt128 Capacity, UInt128 Available) Space();
     internal abstract void FlushDurable();
     internal abstract void PublishNew(string name);
     public abstract void Dispose();

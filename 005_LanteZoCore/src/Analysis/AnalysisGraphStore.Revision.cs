@@ -317,6 +317,8 @@ internal sealed class AnalysisGraphConsumers
 }
 internal static class AnalysisGraphKeys
 {
+    /// <summary>The parent id of a root path: roots hang below no recorded path.</summary>
+    internal const ulong RootPath = 0;
     /// <summary>
     /// No BOM is emitted, and invalid surrogates throw. That exception is turned into `Invalid()`
     /// below.

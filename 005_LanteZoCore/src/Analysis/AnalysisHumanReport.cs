@@ -25,7 +25,7 @@ public static class AnalysisHumanReport
         // be detail-limited, and HTML or Markdown accept at most 5000 declared rows.
         if (!Enum.IsDefined(format) || !Enum.IsDefined(header.Metric) || !Enum.IsDefined(header.Scope) || !Enum.IsDefined(header.ViewKind) ||
             !Enum.IsDefined(header.Coverage) || !Enum.IsDefined(header.Freshness) || header.ObservedUtc < header.StartedUtc || header.Rows > 10_000_000 ||
-            header.Taint == AnalysisTaint.None || (header.Taint & ~(AnalysisTaint.PartialCoverage | AnalysisTaint.IdentitiesUnverified | AnalysisTaint.StaleSource |
+            header.Taint == AnalysisTaint.None || (header.Taint & ~(AnalysisTaint.OrdinarySensitive | AnalysisTaint.ImportedUnverified |
                                                                      AnalysisTaint.PrivilegedDerived)) != 0 ||
             format == AnalysisReportFormat.Csv && header.DetailLimited || format != AnalysisReportFormat.Csv && header.Rows > 5000 || header.ScopeLabel.Length > 262144)
             throw new InvalidDataException("The captured report exceeds its format or detail limits. Choose fewer human-report rows or a full CSV export.");

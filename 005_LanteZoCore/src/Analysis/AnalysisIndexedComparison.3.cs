@@ -96,7 +96,7 @@ internal sealed partial class AnalysisIndexedComparison : IAsyncDisposable
             {
                 // GoodNodes starts true and is cleared only while Entries is enumerated. This
                 // check is therefore only meaningful after all path rows have been read.
-                if (descriptor.Phase != AnalysisPhase.Finished || descriptor.Coverage != AnalysisCoverage.Complete || descriptor.Freshness != AnalysisFreshness.ReportMatchesFilesystem ||
+                if (descriptor.Phase != AnalysisPhase.Finished || descriptor.Coverage != NamespaceCoverage.Complete || descriptor.Freshness != AnalysisFreshness.ReportMatchesFilesystem ||
                     !GoodNodes || !descriptor.IssueTotals.All(static pair => pair.Key is not MeasurementState.Pending and not MeasurementState.Failed and not MeasurementState.Unavailable || pair.Value == 0)) return false;
                 AnalysisDatasetCoverage? coverage = descriptor.CoverageDetails;
                 return coverage is { EnumerationKnown: true, StaleScopesComplete: true, HasUnlocatedStaleScopes: false } &&

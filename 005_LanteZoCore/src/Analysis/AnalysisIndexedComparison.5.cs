@@ -223,7 +223,7 @@ internal sealed partial class AnalysisIndexedComparison : IAsyncDisposable
                 while (filter.Walking) { token.ThrowIfCancellationRequested(); yield return new(null, checked((int)filter.Walk(side.Graph, token))); }
                 // A protected or shared metric with no identity on record is treated as
                 // unsupported, even when the entity value is known.
-                var protectedMissing = view.Metric is AnalysisMetric.Protected or AnalysisMetric.Shared && entity.Value.IsKnown && (node.Kind == AnalysisKind.Directory ? node.ObservedIdentity is null : obj?.VerifiedIdentity is null);
+                var protectedMissing = view.Metric is AnalysisMetric.UniqueFileSize or AnalysisMetric.OnDisk && entity.Value.IsKnown && (node.Kind == AnalysisKind.Directory ? node.ObservedIdentity is null : obj?.VerifiedIdentity is null);
                 var state = protectedMissing ? MeasurementState.Unsupported : entity.Value.State;
                 var times = node.Times;
                 // With no object but recorded times, a placeholder object lets time predicates

@@ -80,7 +80,7 @@ partial class AnalysisIndexedComparison
                 else
                 {
                     bool logical = evidence.ObservedPaths > 1 && evidence.ObservedIdentity is not null
-                        && _metric is AnalysisMetric.DeclaredLength or AnalysisMetric.ValidatedLength;
+                        && _metric is AnalysisMetric.UniqueFileSize;
                     kind = (byte)(logical ? 1 : 0);
                 }
                 ulong? owner = kind == 0 ? null : evidence.AttributionParent;

@@ -132,9 +132,9 @@ internal static class AnalysisIndexedPathCodec
         // Trailing bytes after the last field make the row invalid.
         if (!reader.Empty) throw Invalid();
         var node = new AnalysisNode(id, roots[root].Id, parent, name, kind, objectId, sparse, compressed, cloud)
-        { NameEncoding = nameEncoding };
-        node.RawName = named ? ImmutableArray<byte>.Empty : ImmutableArray.Create(raw.ToArray());
-        node.MetadataState = state; node.IncludedByPolicy = included; node.ObservedIdentity = observed; node.Times = times;
+        { NameEncoding = nameEncoding,
+        RawName = named ? ImmutableArray<byte>.Empty : ImmutableArray.Create(raw.ToArray()),
+        MetadataState = state, IncludedByPolicy = included, ObservedIdentity = observed, Times = times! };
         Validate(node, root, depth, roots, rawBytes);
         return new(node, root, depth);
     }

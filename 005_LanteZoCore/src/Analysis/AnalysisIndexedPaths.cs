@@ -44,7 +44,7 @@ internal sealed class AnalysisIndexedPaths : IDisposable
             acquisition.TimeZoneId is not { Length: > 0 and <= 256 } || roots.IsDefault || roots.Length is < 1 or > 32)
             throw Invalid();
         // Taint must be non-empty and use only SensitiveLocator bits.
-        if (!Enum.IsDefined(origin) || taint == AnalysisTaint.None || (taint & ~AnalysisTaint.SensitiveLocator) != 0) throw Invalid();
+        if (!Enum.IsDefined(origin) || taint == AnalysisTaint.None || (taint & ~AnalysisTaint.OrdinarySensitive) != 0) throw Invalid();
         for (int i = 0; i < roots.Length; i++)
         {
             var root = roots[i];

@@ -329,6 +329,8 @@ public static class AnalysisLimits
     QueryTerms = 128, QueryDepth = 16, RecordBytes = 1024 * 1024, JsonDepth = 16,
     RecordProperties = 128, InventoryRecords = 50_000_000, ReviewPaths = 100_000,
     ReviewLocatorBytes = 32 * 1024 * 1024;
+  /// <summary>A marked selection is a review set: it holds at most ReviewPaths ids and ReviewLocatorBytes of locators.</summary>
+  public const int MaximumMarkedSelection = ReviewPaths, MaximumSelectionLocatorBytes = ReviewLocatorBytes;
   /// <summary>
   /// These products would overflow int, so they use long literals: 4 GiB is 4,294,967,296, which is
   /// above int.MaxValue.

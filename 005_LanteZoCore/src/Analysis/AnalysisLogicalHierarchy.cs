@@ -327,20 +327,20 @@ public sealed class AnalysisLogicalHierarchy : IAsyncDisposable
                 ? Graph.TraversalChildren(record.RootIndex, id, token) : default;
             var frame = new Frame(id, metadata.ParentId, children,
                 metadata.IncludedByPolicy && metadata.Kind == AnalysisKind.Folder &&
-                Graph.Header.Coverage != AnalysisCoverage.Complete);
+                Graph.Header.Coverage != NamespaceCoverage.Complete);
             long cost = 512 + metadata.Name.Length * 2L + metadata.RawName.Length;
             if (metadata.Kind == AnalysisKind.File && metadata.IncludedByPolicy)
             {
                 frame.Amount.Files = 1;
                 AnalysisIndexRange range = Graph.Find(1, AnalysisGraphKeys.Text(metadata.ObjectId), false, token);
                 if (range.Count != 1) throw Invalid();
-                AnalysisObject row = Graph.ReadObject(Graph.ReadIndex(1, range.First, token).Value, token);
+                AnalysisObject recorded = Graph.ReadObject(Graph.ReadIndex(1, range.First, token).Value, token);
                 // An unknown length leaves Bytes at zero and counts the file under its measurement
                 // state.
-                if (row.LogicalLength.IsKnown) frame.Amount.Bytes = row.LogicalLength.Value.Value;
-                else frame.Amount.Missing[(int)row.LogicalLength.State]++;
-                cost += 512 + row.Id.Length * 2L + (row.VerifiedIdentity?.Length ?? 0) * 2L +
-                    (row.VersionEvidence?.Length ?? 0) * 2L;
+                if (recorded.LogicalLength.IsKnown) frame.Amount.Bytes = recorded.LogicalLength.Value.Value;
+                else frame.Amount.Missing[(int)recorded.LogicalLength.State]++;
+                cost += 512 + recorded.Id.Length * 2L + (recorded.VerifiedIdentity?.Length ?? 0) * 2L +
+                    (recorded.VersionEvidence?.Length ?? 0) * 2L;
             }
             _pending.Push(frame);
             return cost;

@@ -49,6 +49,14 @@ public static class AnalysisNames
         return shown;
     }
 
+    /// <summary>A recorded path's name as a label.</summary>
+    public static string DisplayName(AnalysisPathMetadata path, int maximum = 400)
+    {
+        ArgumentNullException.ThrowIfNull(path);
+        if (path.Name.Length != 0) return Display(path.Name, maximum);
+        return NameEvidence(path) is { } evidence ? Display(evidence, maximum, false) : "(unnamed)";
+    }
+
     /// <summary>A node's name as a label; a node with no name shows its raw-name evidence instead.</summary>
     public static string DisplayName(AnalysisNode node, int maximum = 400)
     {
@@ -68,10 +76,12 @@ public static class AnalysisNames
     /// <summary>
     /// True for a name one folder can hold and a path component can carry: not empty, not "." or
     /// "..", without a separator or NUL, and on Windows rules without a character Windows refuses
-    /// in a name, nor a trailing dot or space.
+    /// in a name, nor a trailing dot or space. Names in <paramref name="reserved"/> are refused too.
     /// </summary>
-    public static bool IsOrdinaryChild(string? name, bool windows = false)
+    public static bool IsOrdinaryChild(string? name, bool windows = false, IReadOnlyCollection<string>? reserved = null)
     {
+        if (reserved is not null && name is not null &&
+            reserved.Contains(name, windows ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal)) return false;
         if (string.IsNullOrEmpty(name) || name is "." or ".." || name.Contains('/') || name.Contains('\0')) return false;
         if (Encoding.UTF8.GetByteCount(name) > AnalysisLimits.RawNameBytes) return false;
         if (!windows) return true;

@@ -70,13 +70,20 @@ public sealed partial class AnalysisNativeHandle : SafeHandle
             throw new IOException("A native analysis handle could not be closed.", new System.ComponentModel.Win32Exception(_closeError));
     }
 
-    /// <summary>Closes every handle in order; all are attempted even after a failure.</summary>
-    internal static void CloseAll(IEnumerable<AnalysisNativeHandle> handles)
+    /// <summary>
+    /// Closes every owner in order; all are attempted even after a failure. A native handle is
+    /// closed with CloseChecked, any other owner through its own Dispose.
+    /// </summary>
+    internal static void CloseAll(IEnumerable<IDisposable> handles)
     {
         List<Exception>? failures = null;
         foreach (var item in handles)
         {
-            try { item.CloseChecked(); }
+            try
+            {
+                if (item is AnalysisNativeHandle native) native.CloseChecked();
+                else item.Dispose();
+            }
             catch (Exception failure) { (failures ??= []).Add(failure); }
         }
         if (failures is not null) throw new AggregateException(failures);

@@ -431,7 +431,7 @@ public sealed class AnalysisObjectChargeIndex : IAsyncDisposable
                             _stage = Stage.Objects;
                         else
                         {
-                            _facts = _graph.Find(FactIndex, AnalysisGraphKeys.FactOwner(_current!.Id), false, token);
+                            _facts = _graph.Find(FactIndex, AnalysisGraphKeys.FactOwner(_current!.Id, null), false, token);
                             _fact = 0;
                             _stage = Stage.Facts;
                         }

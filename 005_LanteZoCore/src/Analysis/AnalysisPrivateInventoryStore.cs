@@ -455,7 +455,7 @@ public sealed class AnalysisPrivateInventoryStore : IDisposable
         private bool _closed;
         public BorrowedDirectory(AnalysisPrivateInventoryStore owner,AnalysisPrivateDirectory source) { this.owner = owner; this.source = source; }
         internal override void Verify() { ObjectDisposedException.ThrowIf(_closed, this); owner!.Guard(); source!.Verify(); }
-        internal override (UInt128 Free, UInt128 Capacity) Space() { Verify(); return source!.Space(); }
+        internal override (UInt128 BudgetBytes, UInt128 AvailableBytes) Space() { Verify(); return source!.Space(); }
         internal override AnalysisPrivateFile CreateStaging() { Verify(); return source!.CreateStaging(); }
         internal override AnalysisPrivateScratchFile CreateScratch() { Verify(); return source!.CreateScratch(); }
         internal override AnalysisPrivateFile OpenRead(string name) { Verify(); return source!.OpenRead(name); }

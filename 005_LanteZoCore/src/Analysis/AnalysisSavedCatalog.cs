@@ -273,6 +273,55 @@ public sealed partial class AnalysisSavedCatalog
         w.WriteEndObject();
     });
 
+    /// <summary>
+    /// Reads one named entry exactly as EncodeEntry writes it: schema 4, 5 or 6, every field
+    /// present once, the catalog id matching, and a view that passes ValidateView.
+    /// </summary>
+    private static AnalysisSavedEntry DecodeEntry(byte[] data, Guid catalog)
+    {
+        using var document = Document(data, EntryBytes);
+        var r = document.RootElement;
+        Fields(r, "schema", "kind", "catalog", "inventory", "name", "bytes", "saved", "coverage", "taint", "view");
+        string schema = Text(r.GetProperty("schema"), 16);
+        if (schema is not ("4" or "5" or "6") || Text(r.GetProperty("kind"), 16) != "named")
+            throw Invalid("Unsupported saved analysis catalog schema. No overwrite or downgrade was attempted.");
+        if (Id(r.GetProperty("catalog")) != catalog) throw Invalid("The saved analysis entry belongs to another catalog.");
+        var inventory = Id(r.GetProperty("inventory"));
+        string name = Text(r.GetProperty("name"), 1024);
+        long bytes = Number(r.GetProperty("bytes"), long.MaxValue);
+        string savedText = Text(r.GetProperty("saved"), 64);
+        if (!DateTimeOffset.TryParseExact(savedText, "O", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var saved)
+            || saved.Offset != TimeSpan.Zero || saved.ToString("O", CultureInfo.InvariantCulture) != savedText)
+            throw Invalid("Invalid saved analysis metadata.");
+        var coverage = Enumeration<NamespaceCoverage>(r.GetProperty("coverage"));
+        var taint = (AnalysisTaint)checked((int)Number(r.GetProperty("taint"), int.MaxValue));
+        var v = r.GetProperty("view");
+        string[] fields = ["metric", "chart", "query", "root", "scope", "caseSensitive", "showUnknown", "sort", "sortDescending",
+            "color", "colorRule", "grouping", "groupRule"];
+        Fields(v, schema switch { "4" => fields, "5" => [.. fields, "rootIds"], _ => [.. fields, "rootIds", "panelFilter"] });
+        static bool Flag(JsonElement e) => e.ValueKind switch
+        {
+            JsonValueKind.True => true,
+            JsonValueKind.False => false,
+            _ => throw Invalid("Invalid saved analysis metadata.")
+        };
+        var rootElement = v.GetProperty("root");
+        var view = new AnalysisSavedView(Enumeration<AnalysisMetric>(v.GetProperty("metric")), Text(v.GetProperty("chart"), EntryBytes),
+            Text(v.GetProperty("query"), EntryBytes), rootElement.ValueKind == JsonValueKind.Null ? null : Text(rootElement, EntryBytes),
+            Text(v.GetProperty("scope"), EntryBytes), Flag(v.GetProperty("caseSensitive")), Flag(v.GetProperty("showUnknown")),
+            Enumeration<AnalysisTableSort>(v.GetProperty("sort")), Flag(v.GetProperty("sortDescending")))
+        {
+            ColorDimension = Enumeration<AnalysisColorDimension>(v.GetProperty("color")),
+            ColorRuleVersion = checked((int)Number(v.GetProperty("colorRule"), int.MaxValue)),
+            Grouping = Enumeration<AnalysisGroupingDimension>(v.GetProperty("grouping")),
+            GroupRuleVersion = checked((int)Number(v.GetProperty("groupRule"), int.MaxValue)),
+            RootDisplayIds = schema == "4" || v.GetProperty("rootIds").ValueKind == JsonValueKind.Null ? null : ReadRootDisplayIds(v.GetProperty("rootIds")),
+            PanelFilter = schema == "6" ? Text(v.GetProperty("panelFilter"), EntryBytes) : null
+        };
+        ValidateView(view);
+        return new AnalysisSavedEntry(inventory, name, bytes, saved, coverage, taint, view);
+    }
+
     private static byte[] Encode(Action<Utf8JsonWriter> fields)
     {
         using var stream = new MemoryStream();
@@ -392,9 +441,8 @@ public sealed partial class AnalysisSavedCatalog
             // positional id as well.
             if (view.Grouping == AnalysisGroupingDimension.CapturedLocation && parts.Key == LocationKey(internalRoot)) scope = LocationKey(externalRoot);
         }
-        var result = view with { Root = root };
-        result.Scope = parts.Depth == 0 ? scope : AnalysisTree.OtherKey(scope, parts.Depth);
-        result.RootDisplayIds = new AnalysisRootDisplayIds(builder);
+        var result = view with { Root = root, Scope = parts.Depth == 0 ? scope : AnalysisTree.OtherKey(scope, parts.Depth),
+            RootDisplayIds = new AnalysisRootDisplayIds(builder) };
         ValidateView(result);
         return result;
     }

@@ -289,7 +289,7 @@ internal sealed class AnalysisScratchComposite : IDisposable
             for (int index = 0; index < _tables.Length; index++)
                 _tables[index] = new AnalysisScratchVector(
                     arena, recordLimits[index], 2029758,
-                    verifySequence: false);
+                    ownsArena: false);
             // Generation 0 is captured at construction, so PublishedToken always has a value.
             _published = Publication(0);
         }

@@ -116,7 +116,7 @@ public sealed partial class AnalysisSession : IDisposable
             var started = sources.Select(s => s.RootEntry.ObservedUtc ?? now).Append(now).Min();
             _identity = nextEpoch is null
                 ? new SessionIdentity(Guid.NewGuid(), 1, 1, profileIdentity, started, now)
-                : nextEpoch.Value with { StartedUtc = started, ObservedUtc = now };
+                : nextEpoch with { StartedUtc = started, ObservedUtc = now };
             // Starts one below the epoch's first revision. OwnsObservation therefore accepts
             // nothing until the first Capture hands out exactly _identity.Revision. For a first
             // epoch with revision 1, _revision starts at 0.

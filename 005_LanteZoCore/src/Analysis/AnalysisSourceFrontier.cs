@@ -94,6 +94,23 @@ internal sealed partial class AnalysisSourceFrontier : IAsyncDisposable
         writer.Write(row.Encoding switch { "utf16le" => (byte)1, "unix-bytes" => (byte)2, "utf8" => (byte)3, _ => throw Invalid() });
         writer.Write(row.Raw.Length); writer.Write(row.Raw); Text(writer, row.Identity); Text(writer, row.Version); writer.Flush(); return stream.ToArray();
     }
+    /// <summary>Reads a row exactly as Encode wrote it; a wrong magic, encoding, length or trailing byte is invalid.</summary>
+    private static Row Decode(byte[] bytes)
+    {
+        using var stream = new MemoryStream(bytes, false); using var reader = new BinaryReader(stream, Utf8, true);
+        try
+        {
+            if (reader.ReadInt32() != Magic) { throw Invalid(); }
+            ulong parent = reader.ReadUInt64(), next = reader.ReadUInt64(), path = reader.ReadUInt64(); int depth = reader.ReadInt32();
+            string encoding = reader.ReadByte() switch { 1 => "utf16le", 2 => "unix-bytes", 3 => "utf8", _ => throw Invalid() };
+            int length = reader.ReadInt32(); if (length is < 1 or > AnalysisLimits.RawNameBytes) { throw Invalid(); }
+            byte[] raw = reader.ReadBytes(length); if (raw.Length != length) { throw Invalid(); }
+            string identity = Text(reader), version = Text(reader);
+            if (stream.Position != stream.Length || depth < 0) { throw Invalid(); }
+            return new(parent, next, path, depth, encoding, raw, identity, version);
+        }
+        catch (EndOfStreamException) { throw Invalid(); }
+    }
     private static void Text(BinaryWriter writer, string value) { if (string.IsNullOrEmpty(value) || value.Contains('\0') || Utf8.GetByteCount(value) > MaximumComponentBytes) { throw Invalid(); } var bytes = Utf8.GetBytes(value); writer.Write(bytes.Length); writer.Write(bytes); }
     private static string Text(BinaryReader reader)
     {

@@ -60,7 +60,7 @@ public sealed class AnalysisStore:IDisposable
   // Issues with no node appear only in the issue list, not on nodes. Aliases list every node that
   // shares an object.
   var aliases=_nodes.Where(n=>n.ObjectId!=null).ToLookup(n=>n.ObjectId!,StringComparer.Ordinal);var issues=_issues.Where(i=>i.NodeId!=null).ToLookup(i=>i.NodeId!.Value);
-  return new(session,roots,_nodes.Select(n=>n with{IssueCodes=issues[n.Id].Select(i=>i.Code).Distinct(StringComparer.Ordinal).ToImmutableArray()}).ToImmutableArray(),_objects.Select(o=>o with{ObservedAliases=aliases[o.Id].Select(n=>n.Id).ToImmutableArray()}).ToImmutableArray(),_facts.ToImmutableArray(),_issues.ToImmutableArray(),policy,phase,coverage,AnalysisFreshness.Observed,AnalysisOrigin.LiveSession,AnalysisTaint.OrdinarySensitive)with{IssueTotals=_issueTotals.ToImmutableDictionary(),BoundaryTotals=_boundaryTotals.ToImmutableDictionary()};
+  return new AnalysisSnapshot(session,roots,_nodes.Select(n=>n with{IssueCodes=issues[n.Id].Select(i=>i.Code).Distinct(StringComparer.Ordinal).ToImmutableArray()}).ToImmutableArray(),_objects.Select(o=>o with{ObservedAliases=aliases[o.Id].Select(n=>n.Id).ToImmutableArray()}).ToImmutableArray(),_facts.ToImmutableArray(),_issues.ToImmutableArray(),policy,phase,coverage,AnalysisFreshness.Observed,AnalysisOrigin.LiveSession,AnalysisTaint.OrdinarySensitive)with{IssueTotals=_issueTotals.ToImmutableDictionary(),BoundaryTotals=_boundaryTotals.ToImmutableDictionary()};
  }}
  /// <summary>
  /// After sealing, Append returns null without setting Limited.

@@ -155,6 +155,45 @@ internal sealed class AnalysisNtfsDiscovery : IAsyncDisposable
             return Decode(data.Rows.Read(record, token));
         }, cancellation);
 
+    /// <summary>
+    /// One page of a folder's discovery records, in raw-name order, from <paramref name="offset"/>.
+    /// Records whose raw name repeats under the same parent are ambiguous: they are counted, not
+    /// returned. NextOffset is null once the folder's records are exhausted.
+    /// </summary>
+    internal Task<AnalysisNtfsChildren> ReadChildrenAsync(UInt128 parent, ulong offset, CancellationToken cancellation, int count = PageRecords) =>
+        _owned.RunAsync((data, token) =>
+        {
+            if (data.State != DiscoveryState.Ready) throw NotReady();
+            if (count is < 1 or > PageRecords) throw new ArgumentOutOfRangeException(nameof(count));
+            var prefix = new byte[IdBytes];
+            BinaryPrimitives.WriteUInt128BigEndian(prefix, parent);
+            var children = data.Children!;
+            var range = children.PrefixRange(prefix, token);
+            if (offset > range.Count) throw Invalid();
+            var take = (int)Math.Min((ulong)count, range.Count - offset);
+            var observations = ImmutableArray.CreateBuilder<AnalysisNtfsObservation>(take);
+            var records = ImmutableArray.CreateBuilder<ulong>(take);
+            var ambiguous = 0;
+            for (var i = 0; i < take; i++)
+            {
+                token.ThrowIfCancellationRequested();
+                var position = offset + (ulong)i;
+                var entry = children.Read(range.First + position, token);
+                bool Same(ulong other) => children.Read(range.First + other, token).Key.AsSpan().SequenceEqual(entry.Key);
+                if ((position > 0 && Same(position - 1)) || (position + 1 < range.Count && Same(position + 1)))
+                {
+                    ambiguous++;
+                    continue;
+                }
+                var observation = Decode(data.Rows!.Read(entry.Value, token));
+                if (observation.ParentId != parent) throw Invalid();
+                observations.Add(observation);
+                records.Add(entry.Value);
+            }
+            var next = offset + (ulong)take;
+            return new AnalysisNtfsChildren(observations.ToImmutable(), records.ToImmutable(), next < range.Count ? next : null, ambiguous);
+        }, cancellation);
+
     static IEnumerable<AnalysisSortInput> Keys(
         AnalysisScratchVectorCheckpoint rows, bool byObjectId, CancellationToken cancellation)
     {

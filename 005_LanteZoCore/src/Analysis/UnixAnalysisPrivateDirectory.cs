@@ -128,7 +128,7 @@ public sealed partial class UnixAnalysisPrivateDirectory : AnalysisPrivateDirect
             && root.RootEntry.Identity == $"{(_mac ? "darwin" : "linux")}:{current.Device:X}:{current.Inode:X}";
     }
 
-    internal override (UInt128 DestinationCapacity, UInt128 Estimated) Space() => ReadSpace(Root, _mac, _permissionJournal);
+    internal override (UInt128 BudgetBytes, UInt128 AvailableBytes) Space() => ReadSpace(Root, _mac, _permissionJournal);
     private static unsafe (UInt128 DestinationCapacity, UInt128 Estimated) ReadSpace(
         SafeHandle root, bool mac, bool permissionJournal = false)
     {
@@ -583,7 +583,7 @@ public override void Dispose()
         private readonly List<(string Path, OwnedHandle Handle, LanteZo.Core.FileSystem.UnixStat Stat)> _parents = new();
         private SafeHandle Parent { get { List<(string P, OwnedHandle H, LanteZo.Core.FileSystem.UnixStat S)> c = _parents; return c[c.Count - 1].H.Handle; } }
         private OwnedHandle? _file; private AnalysisPrivateDirectory? _private; private AnalysisPrivateFile? _staging; private FileStream? _stream;
-        private SafeHandle File => _file?.Handle ?? _stream?.SafeFileHandle ?? throw new ObjectDisposedException(nameof(ExportDestination));
+        private SafeHandle File => (SafeHandle?)_file?.Handle ?? _stream?.SafeFileHandle ?? throw new ObjectDisposedException(nameof(ExportDestination));
         private int DirFlags => _mac ? 0x1100104
             : UnixAnalysisPrivateDirectory.LinuxDirectoryFlags(RuntimeInformation.ProcessArchitecture);
         private int ReadFlags => _mac ? 0x1000104
@@ -662,7 +662,7 @@ public override void Dispose()
                 || file.Size < 0 || file.Size > 8L * 1024 * 1024 * 1024)
                 throw new IOException("Unpublished export bytes no longer have qualified private native ownership.");
         }
-        internal override (UInt128 DestinationCapacity, UInt128 Estimated) Space()
+        internal override (UInt128 Capacity, UInt128 Available) Space()
         {
             Verify();
             return ReadSpace(Parent, _mac);

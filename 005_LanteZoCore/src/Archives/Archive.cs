@@ -174,7 +174,7 @@ public sealed record ArchiveWriteProfile
             encryption: encryption);
 
     public static ArchiveWriteProfile ForCab(
-        ArchiveCabMethod method,
+        ArchiveCabMethod method = ArchiveCabMethod.Mszip,
         int windowExponent = 0,
         int level = 0) => new(
             ArchiveWriteFormat.Cab,
@@ -241,6 +241,10 @@ public static class ArchiveWritePolicy
     /// 128 MiB of metadata plus 640 GiB gives the total worker wire allowance.
     /// </summary>
     public const long MaxWorkerWireBytes = MaxMetadataBytes + (640L * 1024 * 1024 * 1024);
+    /// <summary>The content bytes one worker conversation may copy: 640 GiB.</summary>
+    public const long MaximumCopyBytes = 640L * 1024 * 1024 * 1024;
+    /// <summary>The control and metadata bytes one worker conversation may carry: 128 MiB.</summary>
+    public const long MaximumControlBytes = MaxMetadataBytes;
 
     public static void ValidateDigest(string? digest)
     {
@@ -377,7 +381,7 @@ public sealed class ArchiveWriteBudget
     /// Writing "amount &gt; maximum - used" avoids long overflow. With used 99_999 and maximum
     /// 100_000, an amount of 1 passes and 2 throws.
     /// </summary>
-    internal static void Reserve(long used, long amount, long maximum)
+    internal static void Reserve(long used, long amount, long maximum = ArchiveWritePolicy.MaxLogicalBytes)
     {
         if (used < 0 || amount < 0 || used > maximum || amount > maximum - used)
             throw Limit();

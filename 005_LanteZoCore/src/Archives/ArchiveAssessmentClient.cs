@@ -187,6 +187,40 @@ public sealed class ArchiveAssessmentClient
         return (null, reason);
     }
 
+    /// <summary>
+    /// Verifies a sealed stage: a fresh verifying worker reads every byte of it, and its catalog
+    /// must be exactly the expected manifest. For a cabinet, each folder copied unchanged must
+    /// carry the compressed digest its witness requires; encoded folders carry no such demand.
+    /// </summary>
+    internal async Task<ArchiveAssessment> AssessAsync(ArchiveObjectVersion sealedStage, ArchiveWorkerOperation operation,
+        ArchiveObjectAccess access, Func<Stream> openPinnedStage, CancellationToken ct, ArchiveWorkerSecretGrant? password,
+        ArchiveWriteManifest expected, IReadOnlyList<(int ArchiveFileId, string Sha256)>? requiredWitnesses = null,
+        IReadOnlyList<int>? encodedFolders = null, ArchiveCabVerificationProof? cabProof = null)
+    {
+        ArgumentNullException.ThrowIfNull(sealedStage);
+        ArgumentNullException.ThrowIfNull(expected);
+        if (operation != ArchiveWorkerOperation.Verify || access != ArchiveObjectAccess.Read || !_verification)
+        {
+            password?.Dispose();
+            throw new ArchiveWriteException(ArchiveWriteReason.InvalidRequest, "Only a verifying worker reads a sealed stage.");
+        }
+        var assessment = await AssessAsync(new ArchiveAssessmentRequest(expected.Profile, sealedStage.Length, sealedStage.Sha256),
+            openPinnedStage, ct, password, expected.Members.Count).ConfigureAwait(false);
+        if (assessment.Manifest.Digest != expected.Digest)
+            throw new ArchiveWriteException(ArchiveWriteReason.VerificationFailed,
+                "The rebuilt archive does not contain exactly the planned members. Nothing was published.");
+        if (requiredWitnesses is not null)
+        {
+            var witnesses = assessment.FolderWitnesses ?? throw ArchiveAssessmentWire.Fault();
+            foreach (var (folder, sha256) in requiredWitnesses)
+            {
+                if (folder < 0 || folder >= witnesses.Count || witnesses[folder].Sha256 != sha256)
+                    throw Cab.CabPhysicalVerification.RawMismatch();
+            }
+        }
+        return assessment;
+    }
+
     private static void ApplicationExit(IArchiveWorkerProcess process, ref Action reportProgress)
     {
         // After the last frame the worker must close its output. Any trailing byte is a fault.

@@ -42,8 +42,8 @@ internal static class ArchiveContentUpdate
             ct.ThrowIfCancellationRequested();
             snapshot = create(reservation);
             var creationObservation = snapshot.ReviewContentSnapshotCreation(reservation, ct);
-            advance(facts!.Advance(ArchiveContentUpdatePhase.SnapshotCreated, objectIdentity: snapshot.ObjectIdentity,
-                ownerIdentity: creationObservation));
+            advance(facts!.Advance(ArchiveContentUpdatePhase.SnapshotCreated, snapshotIdentity: snapshot.ObjectIdentity,
+                creationPolicy: creationObservation));
             requireCurrent();
             ReviewMetadata(ct, false);
             ReviewPayloads(ct);
@@ -51,7 +51,7 @@ internal static class ArchiveContentUpdate
             advance(facts!.Advance(ArchiveContentUpdatePhase.TransactionOpened, transactionId: transaction.TransactionId));
             requireCurrent();
             var retainedOriginal = transaction.RetainOriginal(snapshot, ct);
-            advance(facts!.Advance(ArchiveContentUpdatePhase.OriginalRetained, retainedOriginal: retainedOriginal.Version));
+            advance(facts!.Advance(ArchiveContentUpdatePhase.OriginalRetained, snapshot: retainedOriginal.Version));
             var stages = new List<IArchiveContentUpdateStage> { prepared.Stage };
             var cleanupArtifacts = new List<ArchiveContentCleanupArtifact>
             {
@@ -99,7 +99,7 @@ internal static class ArchiveContentUpdate
             ReviewMetadata(CancellationToken.None, false);
             ReviewPayloads(CancellationToken.None);
             var published = transaction.ReviewPublished(output, CancellationToken.None);
-            advance(facts!.Advance(ArchiveContentUpdatePhase.RollbackUnavailableCommitted, publishedOutput: published.Version));
+            advance(facts!.Advance(ArchiveContentUpdatePhase.RollbackUnavailableCommitted, published: published.Version));
             // From here the returned result owns the transaction and snapshot, so the finally
             // block must not dispose them.
             disposed = true;

@@ -16,6 +16,20 @@ internal sealed class ArchiveContentUpdateResult<T> : IDisposable where T : clas
     internal T Snapshot { get; }
     internal ArchiveContentCleanupFacts? CleanupFacts { get; private set; }
 
+    /// <summary>Takes ownership of the committed transaction, its snapshot and the published stages.</summary>
+    internal ArchiveContentUpdateResult(IArchiveContentTransaction transaction, T snapshot, ArchiveFileObservation published,
+        ArchiveContentUpdateFacts facts, ArchiveContentUpdateReview review, ArchiveContentCleanupFacts cleanup,
+        IReadOnlyList<IArchiveContentUpdateStage> publishedStages)
+    {
+        this.transaction = transaction;
+        Snapshot = snapshot;
+        Published = published;
+        Facts = facts;
+        this.review = review;
+        CleanupFacts = cleanup;
+        this.publishedStages = publishedStages;
+    }
+
     /// <summary>
     /// Deletes the published stages' artifacts in order, resuming from DeletedCount. A resolved
     /// cleanup is returned unchanged.

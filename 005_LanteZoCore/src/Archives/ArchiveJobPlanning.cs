@@ -9,7 +9,7 @@ namespace LanteZo.Core.Archives;
 /// Planning state for one queued archive job: the sources to capture, their name and heap budgets,
 /// and a selector index keyed by normalized full path.
 /// </summary>
-internal sealed class ArchiveJobPlanning
+internal sealed partial class ArchiveJobPlanning
 {
 	private readonly ArchivePlan plan;
 	private readonly Dictionary<string, int> selectors;

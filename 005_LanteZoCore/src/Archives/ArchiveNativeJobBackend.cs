@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 namespace LanteZo.Core.Archives;
 
 /// <summary>A reviewed archive backend shared by container formats and standalone profiles.</summary>
-internal sealed class ArchiveNativeJobBackend<T> : IArchiveJobBackend where T : class, IArchiveRetainedStage
+internal sealed partial class ArchiveNativeJobBackend<T> : IArchiveJobBackend where T : class, IArchiveRetainedStage
 {
     private readonly Func<ArchivePlan, ArchiveJobAvailability> availability;
     private readonly Func<ArchivePlan, CancellationToken, IArchiveJobNativeScope<T>> open;

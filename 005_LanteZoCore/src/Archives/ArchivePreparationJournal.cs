@@ -466,7 +466,7 @@ internal static class ArchiveJournaledSnapshotPreparation
                         expectedMetadata.Path, manifestLength),
                     new(ArchiveSidecarRole.OriginEvidence,
                         provenanceMetadata.Path, provenanceLength,
-                        OriginSources: records.Length),
+                        originSources: records.Length),
                     new(ArchiveSidecarRole.VerifiedOutput,
                         verifiedMetadata.Path, manifestLength),
                 ];
@@ -479,8 +479,9 @@ internal static class ArchiveJournaledSnapshotPreparation
                     stageReservation.ParentIdentity,
                     target.Reviewed.Version,
                     stageReservation.Path,
-                    StageMaximumLength: stageReservation.MaximumLength,
-                    Sidecars: initialSidecars);
+                    null,
+                    stageMaximumLength: stageReservation.MaximumLength,
+                    sidecars: initialSidecars);
                 stage = ArchiveJournaledStage.Create(
                     journal, facts, stageReservation, create, ct);
                 // Stage creation journals updated facts, so the current record is re-read before

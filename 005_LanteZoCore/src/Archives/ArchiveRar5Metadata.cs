@@ -119,6 +119,45 @@ public sealed class ArchiveRar5Metadata
             crc, blake, shareTimes, owner, encryptionFlags, countPower, filters);
     }
 
+    /// <summary>The packet Decode reads, field for field.</summary>
+    public byte[] Encode()
+    {
+        using var stream = new MemoryStream();
+        using (var writer = new BinaryWriter(stream))
+        {
+            writer.Write((ushort)1);
+            writer.Write((int)Type); writer.Write(HeaderFlags);
+            writer.Write(Attributes); writer.Write(Host);
+            writer.Write(Compression); writer.Write(FilterFeatures);
+            writer.Write(BasicModifiedSeconds.HasValue);
+            if (BasicModifiedSeconds is { } basic) writer.Write(basic);
+            writer.Write(HasCrc32);
+            writer.Write(HasBlake2sp);
+            writer.Write(Times is not null);
+            if (Times is { } times)
+            {
+                writer.Write(times.Flags);
+                foreach (var time in new[] { times.Modified, times.Created, times.Accessed })
+                {
+                    writer.Write(time.HasValue);
+                    if (time is { } value) { writer.Write(value.Seconds); writer.Write(value.Nanoseconds); }
+                }
+            }
+            writer.Write(Owner is not null);
+            if (Owner is { } owner)
+            {
+                writer.Write(owner.Flags);
+                if ((owner.Flags & 1) != 0) { writer.Write(owner.UserName.Length); writer.Write(owner.UserName); }
+                if ((owner.Flags & 2) != 0) { writer.Write(owner.GroupName.Length); writer.Write(owner.GroupName); }
+                if (owner.UserId is { } uid) writer.Write(uid);
+                if (owner.GroupId is { } gid) writer.Write(gid);
+            }
+            writer.Write(EncryptionFlags.HasValue);
+            if (EncryptionFlags is { } encryption) { writer.Write(encryption); writer.Write(CountPower!.Value); }
+        }
+        return stream.ToArray();
+    }
+
     internal static ArchiveWriteException Invalid() => new(
         ArchiveWriteReason.UnsupportedFeature,
         "The RAR member metadata is incomplete, invalid or unsupported.");

@@ -149,7 +149,7 @@ public sealed partial class ArchiveRar5TransformPlan : ArchiveContainerTransform
         // Only files are encrypted, because the constructor rejects encrypted directories.
         bool protectedOutput = type is ArchiveMemberType.File &&
             profile.Encryption.Mode != ArchiveEncryptionMode.None;
-        return new(type, type is ArchiveMemberType.File ? 0x3 : 0x1,
+        return new(type, type is ArchiveMemberType.File ? 0x3UL : 0x1UL,
             (uint)(mode | (type is ArchiveMemberType.File ? 0x8000 : 0x4000)),
             1, type is ArchiveMemberType.File ? Compression(profile, length) : 0, null,
             true, false, times, null, protectedOutput ? 3 : null,

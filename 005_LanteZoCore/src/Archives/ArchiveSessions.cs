@@ -1,5 +1,4 @@
 using System.Buffers;
-using LanteZo.Core.Models;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.ExceptionServices;

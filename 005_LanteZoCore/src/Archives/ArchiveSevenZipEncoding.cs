@@ -343,8 +343,8 @@ internal static class ArchiveSevenZipEncoding
             type,
             unchecked((uint)((mode | (type == ArchiveMemberType.Directory ? 0x4000 : 0x8000)) << 16
                 | 0x8000 | (type == ArchiveMemberType.Directory ? 0x10 : 0x20))),
-            ModifiedFileTime: CapturedFileTime(modified),
-            Graph: type == ArchiveMemberType.File ? Payload(profile, length) : null);
+            modifiedFileTime: CapturedFileTime(modified),
+            graph: type == ArchiveMemberType.File ? Payload(profile, length) : null);
 
     /// <summary>Truncates an extractor timestamp to the representable FILETIME instant.</summary>
     internal static ulong CapturedFileTime(ArchiveTimestamp time) =>

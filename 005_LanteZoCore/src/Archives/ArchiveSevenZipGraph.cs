@@ -210,6 +210,27 @@ public sealed class ArchiveSevenZipMetadata
         return new ArchiveSevenZipMetadata(type, attributes, created, accessed, modified, graph);
     }
 
+    /// <summary>The version 1 image Decode reads: type, then each optional field after its flag, then the graph.</summary>
+    public byte[] Encode()
+    {
+        using var stream = new MemoryStream();
+        using (var writer = new BinaryWriter(stream))
+        {
+            writer.Write((ushort)1);
+            writer.Write((int)Type);
+            writer.Write(Attributes.HasValue);
+            if (Attributes is { } attributes) writer.Write(attributes);
+            foreach (var time in new[] { CreatedFileTime, AccessedFileTime, ModifiedFileTime })
+            {
+                writer.Write(time.HasValue);
+                if (time is { } value) writer.Write(value);
+            }
+            writer.Write(Graph is not null);
+            Graph?.Write(writer);
+        }
+        return stream.ToArray();
+    }
+
     internal static ArchiveWriteException Invalid() => new(ArchiveWriteReason.UnsupportedFeature,
         "The complete 7z semantic metadata or coder graph is invalid or unsupported.");
 }

@@ -17,7 +17,7 @@ public sealed record ArchiveSidecarFacts
         if (!Enum.IsDefined(role) || maximumLength is < 0 or > 134217728)
             throw new ArgumentException("Invalid archive sidecar role or byte bound.");
         ArchiveTransactionFacts.ValidatePath(path);
-        if (identity is not null) ArchiveTransactionFacts.ValidateText(identity);
+        if (identity is not null) ArchiveTransactionFacts.ValidateText(identity, 4096);
         // A version must carry the same identity, including a missing one, and fit the reserved
         // bound.
         if (version is not null &&

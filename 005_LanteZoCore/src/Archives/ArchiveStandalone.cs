@@ -114,7 +114,7 @@ public static class ArchiveStandalone
         Validate(profile, features);
         return new ArchiveWriteManifest(
             profile,
-            [new ArchiveManifestMember(MemberName, ArchiveMemberType.File, 0, length, sha256)],
+            [new ArchiveManifestMember(MemberName, ArchiveMemberType.File, 0, length, sha256, default)],
             features);
     }
 

@@ -121,7 +121,7 @@ internal static class ArchiveUnixUpdateMetadata
             || (actual.Format == ArchiveUnixOuterMetadata.NativeFormat.Mac
                 && actual.Created != expected.Created)
             || candidate.AclPresent != original.AclPresent
-            || !candidate.AclBytes.AsSpan().SequenceEqual(original.AclBytes)
+            || !candidate.AclBytes.SequenceEqual(original.AclBytes)
             || candidate.Origin.Digest != requiredOrigin.Digest
             || original.ExtendedAttributes is null
             || candidate.ExtendedAttributes is null

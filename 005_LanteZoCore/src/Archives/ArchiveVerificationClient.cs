@@ -42,7 +42,7 @@ public sealed class ArchiveVerificationClient
             queue ?? ArchiveWorkerQueue.Shared,
             TimeSpan.FromSeconds(30),
             TimeSpan.FromHours(12),
-            publishVerificationResult: true,
+            verification: true,
             protocolVersion);
         this.protocolVersion = protocolVersion;
     }

@@ -18,11 +18,11 @@ public sealed class ArchiveWorkerRecords
     public ArchiveWorkerRecords(
         ArchiveWorkerProtocol protocol,
         Stream pipe,
-        bool writing)
+        bool control = false)
     {
         _protocol = protocol;
         _pipe = pipe;
-        _writing = writing;
+        _writing = control;
     }
 
     public void Write(ArchiveControlRecord kind, ReadOnlySpan<byte> record)

@@ -348,7 +348,7 @@ internal sealed class ArchiveWorkflowReview
         // no longer hold.
         var vanished = ArchiveCabTransformPlan.VanishedDirectories(
             source?.Manifest.Members.Select(member => member.Name).ToArray() ?? Array.Empty<string>(),
-            plan.Expected.Members.Select(member => member.Name).ToArray(), namedFolders);
+            plan.Expected.Members.Select(member => member.Name).ToArray(), namedFolders, 128);
         return plan.Facts with { VanishedDirectories = vanished.Item1, VanishedDirectorySamples = vanished.Item2 };
     }
 

@@ -6,7 +6,7 @@ using LanteZo.Core.Jobs;
 namespace LanteZo.Core.Archives;
 
 /// <summary>Maps retained write diagnostics at the application boundary without exposing Windows API text.</summary>
-public static class ArchiveWriteMessages
+public static partial class ArchiveWriteMessages
 {
     internal const string UserMessageKey = "LanteZo.ArchiveUserMessage";
     /// <summary>Marks a destination failure whose creation attempt left nothing behind.</summary>

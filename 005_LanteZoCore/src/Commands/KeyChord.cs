@@ -67,6 +67,9 @@ public readonly record struct KeyChord(string Key, KeyMods Mods = KeyMods.None)
         return Named.TryGetValue(key, out var named) ? named : null;
     }
 
+    /// <summary>True for F1 to F12.</summary>
+    public bool IsFunctionKey => Key is { Length: 2 or 3 } && Key[0] == 'F' && char.IsAsciiDigit(Key[1]);
+
     /// <summary>"Ctrl+Alt+Shift+Key", the form <see cref="TryParse"/> reads back.</summary>
     public string ToDisplayString()
     {

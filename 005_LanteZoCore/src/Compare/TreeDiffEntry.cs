@@ -18,19 +18,24 @@ public enum TreeDiffKind
 }
 
 /// <summary>
-/// One path of a tree comparison, relative to both roots ('/' separated), with what each side has
-/// there; a side without the path has no entry.
+/// One path of a tree comparison, relative to both roots ('/' separated), with the item each side
+/// has there; a side without the path has none.
 /// </summary>
-public sealed record TreeDiffEntry(string RelativePath, TreeDiffKind Kind, EntryData? Left, EntryData? Right)
+public sealed record TreeDiffEntry(string RelativePath, TreeDiffKind Kind, ItemRef? Left, ItemRef? Right)
 {
     /// <summary>True when the path is a folder on the side (or sides) that have it.</summary>
     public bool IsFolder => (Left ?? Right)?.IsContainer == true;
 
     public string Name => RelativePath[(RelativePath.LastIndexOf('/') + 1)..];
+
+    public bool IsDifference => Kind != TreeDiffKind.Same;
 }
 
 /// <summary>A tree comparison: every path that differs (and every equal one), and whether the walk finished.</summary>
 public sealed record TreeCompareResult(IReadOnlyList<TreeDiffEntry> Entries, bool Complete)
 {
+    /// <summary>How many folders the walk read on both sides together.</summary>
+    public long FoldersVisited { get; init; }
+
     public int Differences => Entries.Count(entry => entry.Kind != TreeDiffKind.Same);
 }

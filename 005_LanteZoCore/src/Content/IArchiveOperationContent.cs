@@ -7,7 +7,7 @@ namespace LanteZo.Core.Content;
 /// A provider whose content reads can share state across one operation (an archive's decoded
 /// folders, for one): it opens an item within <paramref name="operation"/>'s budget.
 /// </summary>
-public interface IArchiveOperationContent
+internal interface IArchiveOperationContent
 {
     IContentSource OpenForOperation(ItemRef item, ArchiveReadOperation? operation, ContentOutputKind? output,
         out OutputEfsObservation? provenance);

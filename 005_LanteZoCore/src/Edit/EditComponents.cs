@@ -433,7 +433,7 @@ static class EditPrivateCleanup
         // The folder is checked without following links. It must be a real directory owned by the
         // effective user, with no other-write bit (2). The group-write bit (16) is allowed only
         // for a user-private group folder.
-        if (UnixFiles.Stat(folder, followSymlinks: false) is
+        if (UnixFiles.Stat(folder, false) is
             { IsDirectory: true, IsLink: false } folderStat
             && folderStat.Owner == UnixArchiveNative.GetEuid()
             && (folderStat.Mode & 2u) == 0u)

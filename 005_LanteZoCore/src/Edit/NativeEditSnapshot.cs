@@ -18,7 +18,7 @@ internal sealed class NativeEditSnapshot(
 	EditSnapshotAdmission admission,
 	Func<CancellationToken, EditStorageMutation> acquireMutation,
 	ISealedEditSnapshot? seal)
-	: IArchiveOwnedEditInput, IRetainedEditUpload
+	: IArchiveOwnedEditInput, IArchiveRetainedFile, IRetainedEditUpload
 {
 	private readonly object gate = new();
 	private readonly List<EditPublishedRecord> ownedRecords = [.. records];
@@ -322,38 +322,38 @@ internal sealed class NativeEditSnapshot(
 							throw new IOException(
 								"The temporary edit copy is kept for cleanup review at " + capture.Path);
 						}
-						mutation!.Review();
+						mutation!.Review(CancellationToken.None);
 						// The capture folder must hold exactly these entries before anything is
 						// deleted. After the snapshot is gone, "files" must have disappeared too.
 						RequireNames(capture, ["capture.json", "captured.json", "files"]);
 						RequireNames(directory, [Expected.LeafName]);
 						foreach (EditPublishedRecord record in ownedRecords)
 						{
-							record.Review();
+							record.Review(CancellationToken.None);
 						}
 						RequireClearSnapshot();
 						if (seal is null)
 						{
-							directory.DeleteSnapshot(file, Expected.LeafName, Expected);
+							directory.DeleteSnapshot(file, Expected.LeafName, Expected, CancellationToken.None);
 						}
 						else
 						{
-							seal.Retire(Expected);
+							seal.Retire(Expected, CancellationToken.None);
 						}
-						directory.RemoveEmpty();
+						directory.RemoveEmpty(CancellationToken.None);
 						RequireNames(capture, ["capture.json", "captured.json"]);
 						// Records are all reviewed before any is deleted, so a changed record
 						// leaves every record in place.
 						foreach (EditPublishedRecord record in ownedRecords)
 						{
-							record.Review();
+							record.Review(CancellationToken.None);
 						}
 						foreach (EditPublishedRecord record in ownedRecords)
 						{
-							record.Delete();
+							record.Delete(CancellationToken.None);
 						}
-						capture.RemoveEmpty();
-						mutation.Review();
+						capture.RemoveEmpty(CancellationToken.None);
+						mutation.Review(CancellationToken.None);
 					}
 					catch (Exception failure)
 					{

@@ -13,13 +13,18 @@ public readonly record struct Principal(PrincipalKind Kind, string Id, string Au
 /// <summary>The namespace a principal's Id belongs to.</summary>
 public enum PrincipalKind
 {
-    User,
-    Group,
+    /// <summary>A numeric Unix user ID (a Windows ACL row keeps its SID text under the same kind).</summary>
     UnixUser,
+    User = UnixUser,
+    /// <summary>A numeric Unix group ID.</summary>
     UnixGroup,
+    Group = UnixGroup,
+    /// <summary>A Windows security identifier.</summary>
     Sid,
-    Account,
+    Account = Sid,
+    /// <summary>The Windows "Everyone" well-known group.</summary>
     Everyone,
-    Darwin,
+    /// <summary>A Darwin user or group UUID.</summary>
     DarwinUuid,
+    Darwin = DarwinUuid,
 }

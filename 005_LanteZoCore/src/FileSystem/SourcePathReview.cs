@@ -32,6 +32,20 @@ public sealed record SourcePathReview(string Path, FileSystemItemInfo Info, stri
     }
 
     /// <summary>
+    /// Whether the path still leads to the reviewed item: a fresh review equals this one. A path
+    /// that is gone or changes while it is read does not match.
+    /// </summary>
+    public bool Matches(string path, IFileSystemOperations files, Action? check = null)
+    {
+        try
+        {
+            return Capture(path, files, check) is { } now && now.Identity == Identity && now.MountId == MountId
+                && now.FinalPath == FinalPath && now.Info with { Path = Info.Path } == Info;
+        }
+        catch (IOException) { return false; }
+    }
+
+    /// <summary>
     /// Whether a listed item still has the kind, size and modification time it was listed with.
     /// A listing without a size (-1) or a time (0) is not compared on that fact.
     /// </summary>

@@ -233,7 +233,7 @@ namespace LanteZo.Core.Inspect
             for (int i = 0; i < Math.Min(header.Folders.Count, MaxDetailsFolders); i++)
             {
                 var folder = header.Folders[i];
-                string line = FormattableString.Invariant($"CAB folder {i + 1:N0}: {CabTexts.Method(folder.TypeCompress, specific: true)}, {Count(folder.CCFData, "data block")}, data at offset {folder.CoffCabStart:N0}");
+                string line = FormattableString.Invariant($"CAB folder {i + 1:N0}: {CabTexts.Method(folder.TypeCompress, true)}, {Count(folder.CCFData, "data block")}, data at offset {folder.CoffCabStart:N0}");
                 if (header.CbCFFolder != 0)
                 {
                     line += "; reserve: " + Bytes(folder.Reserve.Span.Slice(0, Math.Min(MaxDetailsFolders, folder.Reserve.Length)));

@@ -425,7 +425,7 @@ public sealed class Job
         Manager?.Schedule();
     }
 
-    internal StorageCallAdmission TryAdmitStorageCall(long call)
+    internal StorageCallAdmission TryAdmitStorageCall(StorageJournalCall call)
     {
         lock (_lock)
         {

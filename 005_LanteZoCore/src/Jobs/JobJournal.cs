@@ -68,12 +68,15 @@ public sealed class JobJournal : IDisposable
             ["kind"] = job.Kind.ToString(),
             ["title"] = job.Title,
             ["time"] = job.CreatedUtc.ToString("O"),
-            ["dest"] = job.Request.Destination?.Path,
+            ["dest"] = job.Request.Destination?.Serialize(),
             ["count"] = job.Request.Sources.Count,
-            ["sources"] = new JsonArray(job.Request.Sources.Take(1000)
+            ["sources"] = new JsonArray(job.Request.Sources.Take(64)
                 .Select(s => (JsonNode?)JsonValue.Create(s.FileSystemPath ?? s.ToString())).ToArray()),
         };
         if (job.Request.NewName is { } name) begin["name"] = name;
+        // A copy or move records how to continue it, so an interrupted one can be offered again as it was asked.
+        if (RecoverableTransferIntent.Capture(job.Request, out var problem) is { } transfer) begin["transfer"] = transfer;
+        else if (problem is not null) begin["transferProblem"] = problem;
         journal.Append(begin, flush: true);
         return journal;
     }
@@ -179,7 +182,7 @@ public sealed class JobJournal : IDisposable
         lock (_gate) Append(new JsonObject { ["t"] = "copy-directory", ["path"] = path, ["identity"] = identity }, flush: true);
     }
 
-    internal void CopyArtifactCreated(string source, string destination, string artifact, string identity, object? birth, long? sourceLength)
+    internal void CopyArtifactCreated(string source, string destination, string artifact, string identity, string? birth, long? sourceLength)
     {
         lock (_gate)
         {
@@ -187,7 +190,7 @@ public sealed class JobJournal : IDisposable
             {
                 ["t"] = "copy-artifact", ["src"] = source, ["dst"] = destination, ["path"] = artifact, ["identity"] = identity,
             };
-            if (birth is not null) node["birth"] = Convert.ToString(birth, System.Globalization.CultureInfo.InvariantCulture);
+            if (birth is not null) node["birth"] = birth;
             if (sourceLength is { } length) node["length"] = length;
             Append(node, flush: true);
         }

@@ -118,6 +118,7 @@ public static partial class JournalRecovery
         var created = DateTime.TryParse(begin.Get("time"), System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.RoundtripKind, out var time) ? time : File.GetCreationTimeUtc(path);
         var kind = begin.Get("kind") ?? "";
+        string? transferProblem = null;
         return new InterruptedJob(path, kind, begin.Get("title") ?? kind, created, sources, begin.Get("dest") ?? "",
             intents.Values.OrderBy(i => i.Step).ToArray(), staging, completed, count)
         {
@@ -131,6 +132,9 @@ public static partial class JournalRecovery
             CopyDirectoriesCut = directories.Count > ReceiptLimit,
             ArchiveTransactions = archive,
             ReviewedCopyReceipts = analysisCopies,
+            TransferIntent = begin.Node["transfer"] is System.Text.Json.Nodes.JsonObject transfer
+                ? RecoverableTransferIntent.Read(transfer, out transferProblem) : null,
+            TransferIntentProblem = transferProblem ?? begin.Get("transferProblem"),
         };
     }
 

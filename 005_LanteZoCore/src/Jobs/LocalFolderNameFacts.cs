@@ -1,4 +1,5 @@
 using LanteZo.Core.Compare;
+using LanteZo.Core.FileSystem;
 using LanteZo.Core.Resources;
 
 namespace LanteZo.Core.Jobs;

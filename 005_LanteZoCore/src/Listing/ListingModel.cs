@@ -67,6 +67,12 @@ public sealed class ListingModel : IDisposable
     /// <summary>Why the last load failed, or null.</summary>
     public string? Error { get; private set; }
 
+    /// <summary>True when the shown entries are not the whole location (some could not be read).</summary>
+    public bool IsPartial => State == ListingState.Partial;
+
+    /// <summary>Why the last refresh failed while the earlier entries stayed shown, or null.</summary>
+    public string? LastRefreshError { get; private set; }
+
     /// <summary>The last progress the provider reported while loading, or null.</summary>
     public string? LoadingProgress { get; private set; }
 
@@ -213,6 +219,7 @@ public sealed class ListingModel : IDisposable
         _issues.Clear();
         _issues.AddRange(issues);
         Error = error;
+        LastRefreshError = refresh ? error : null;
         var change = ListingChange.State;
         if (error is not null && (!refresh || entries.Length == 0))
         {
@@ -500,6 +507,15 @@ public sealed class ListingModel : IDisposable
         MarkRevision++;
         Raise(ListingChange.SelectionMembership);
         return changed;
+    }
+
+    /// <summary>Marks (or unmarks) <paramref name="items"/> at <paramref name="indices"/> that this listing shows; returns how many changed.</summary>
+    public int MarkItems(IReadOnlyList<ItemRef> items, IEnumerable<int> indices, bool mark)
+    {
+        ObjectDisposedException.ThrowIf(IsDisposed, this);
+        var location = Location;
+        return MarkNames(indices.Where(index => index >= 0 && index < items.Count && items[index].Parent == location)
+            .Select(index => items[index].Name), mark);
     }
 
     /// <summary>Remembers the items an operation took from this listing, so their marks can be restored.</summary>

@@ -3,6 +3,7 @@ using LanteZo.Core.FileSystem;
 namespace LanteZo.Core.Permissions;
 
 /// <summary>
-/// Unlike the other deltas, this passes no section to the base record.
+/// The section is the owner or the group, after the principal this assigns.
 /// </summary>
-public sealed record AssignPermissionPrincipal(bool IsOwner, Principal Principal) : PermissionDelta;
+public sealed record AssignPermissionPrincipal(bool IsOwner, Principal Principal)
+    : PermissionDelta(IsOwner ? PermissionSections.Owner : PermissionSections.Group);

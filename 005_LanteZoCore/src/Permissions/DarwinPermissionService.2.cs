@@ -232,11 +232,11 @@ internal sealed unsafe partial class DarwinPermissionService : IPermissionServic
             PermissionReadStatus.Unsupported, "This section is unavailable on the active permissions route.");
         if (sections.HasFlag(PermissionSections.Owner)) snapshot = snapshot with
         {
-            Owner = Observe(PrincipalKind.UnixUser, entry.Owner, now, source)
+            Owner = Observe(PrincipalKind.UnixUser, entry.Owner, authority, now, source)
         };
         if (sections.HasFlag(PermissionSections.Group)) snapshot = snapshot with
         {
-            Group = Observe(PrincipalKind.UnixGroup, entry.Group, now, source)
+            Group = Observe(PrincipalKind.UnixGroup, entry.Group, authority, now, source)
         };
         if (sections.HasFlag(PermissionSections.Mode)) snapshot = snapshot with
         {

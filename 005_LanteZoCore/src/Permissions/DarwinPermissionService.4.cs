@@ -119,7 +119,7 @@ internal sealed unsafe partial class DarwinPermissionService : IPermissionServic
                 capability.Section == PermissionSections.Ownership && refusal is not null
                     ? capability with
                     {
-                        State = PermissionCapabilityState.Unavailable,
+                        Availability = PermissionAvailability.Unavailable,
                         Reason = "Ownership writer is not shipped on macOS yet.",
                     }
                     : capability)],
@@ -137,11 +137,8 @@ internal sealed unsafe partial class DarwinPermissionService : IPermissionServic
                 ushort bsdFlags = (ushort)(entry.Flags & 0x9e);
                 PermissionSnapshot acl = snapshot with
                 {
-                    Access = new PermissionObservation<PermissionAclValue>
-                    {
-                        Status = PermissionReadStatus.Observed,
-                        Value = new PermissionAclValue { Format = DarwinAclFormat.Acl1, Acl = new DarwinAcl([]) },
-                    },
+                    Access = new PermissionObservation<PermissionAclValue>(PermissionReadStatus.Observed, snapshot.Access.Source,
+                        snapshot.Access.ObservedAt, new PermissionAclValue(new DarwinAcl(0, [], [.. DarwinPermissionAcl.Header(0, 0)]))),
                     Flags = snapshot.Flags with { Value = new PermissionFlagsValue {
                         Bits = bsdFlags,
                         WritableBits = (uint)((bsdFlags & 0x10) != 0 ? 0x10011 : 0x101) } },

@@ -39,7 +39,6 @@ internal sealed partial class DarwinPermissionService : IPermissionService
         internal int? NativeError { get; } = error;
     }
 
-    private readonly partial record struct Mount(ulong Id, string Type, string Root, uint Flags, uint Owner);
 
     /// <summary>
     /// Both 0x2 and 0x4 must be writable; either one alone returns false.
@@ -199,6 +198,27 @@ internal sealed partial class DarwinPermissionService : IPermissionService
             foreach (var entry in prepared)
                 if (disposable is null || !disposable.Contains(entry.Key))
                     entry.Value.Item1.Mutation.Dispose();
+        }
+
+        // Captures the whole tree under the materialization policy; the counts and the retained
+        // template source come back to this method even when the capture fails.
+        PermissionTreeReview BuildReview()
+        {
+            var builder = new TreeReviewBuilder
+            {
+                roots = roots, entries = entries, ct = ct, inheritance = inheritance, prepared = prepared, scope = scope,
+                limit = limit, service = this, visitedDirectories = visitedDirectories, change = change!,
+                exactExecute = exactExecute, acceptSetIdClear = acceptSetIdClear, reset = reset,
+            };
+            try { return builder.Build(); }
+            finally
+            {
+                template = builder.template is { } source && prepared.TryGetValue(source.Subject.RawLocator, out var held) ? held.Item1 : null;
+                inaccessible = builder.inaccessible;
+                excluded = builder.excluded;
+                protectedEntries = builder.protectedEntries;
+                observedNames = builder.observedNames;
+            }
         }
     }
 

@@ -516,7 +516,7 @@ internal sealed partial class DarwinPermissionService : IPermissionService
     /// verifyExchange is false only for revision comparisons during preview. The returned bytes are
     /// the replacement ACL that the snapshot was projected from.
     /// </summary>
-    private static (PermissionSnapshot, byte[]) ProjectAcl(PermissionSnapshot snapshot, DarwinAclDelta change, bool verifyExchange = true)
+    private static (PermissionSnapshot Snapshot, byte[] Acl) ProjectAcl(PermissionSnapshot snapshot, DarwinAclDelta change, bool verifyExchange = true)
     {
         if (!CanEditAcl(snapshot)) throw new NotSupportedException("An ACL edit requires a qualified Darwin binding.");
         // Lock or append-only flags block every ACL projection, so flag clearing has to be staged

@@ -6,7 +6,7 @@ namespace LanteZo.Core.Permissions;
 /// The identity the permissions broker binds an object by: the unique mount id, the inode, the
 /// device numbers and the file-type bits of the mode.
 /// </summary>
-internal readonly record struct LinuxBrokerIdentity(ulong MountId, ulong Inode, uint DeviceMajor, uint DeviceMinor, ushort Kind);
+internal readonly record struct LinuxBrokerIdentity(ulong Mount, ulong Inode, uint DeviceMajor, uint DeviceMinor, ushort Kind);
 
 /// <summary>Every statx fact a broker change must find unchanged before and after it runs.</summary>
 internal readonly record struct LinuxBrokerStamp(
@@ -43,6 +43,12 @@ internal sealed class LinuxBrokerTarget(string path, LinuxBrokerIdentity identit
 internal sealed record LinuxGroupAuthority(string UserId, string GroupId, string Groups, ulong Capabilities)
 {
     /// <summary>Whether the user is the group's member through the primary or a supplementary group.</summary>
+    /// <summary>
+    /// Whether a chmod keeps set-group-ID on an object of that group: the kernel clears it unless
+    /// the user is the group's member or holds CAP_FSETID (bit 4).
+    /// </summary>
+    internal bool CanKeepSetGroupId(uint group) => Includes(group) || (Capabilities & (1UL << 4)) != 0;
+
     internal bool Includes(uint group)
     {
         var text = group.ToString(System.Globalization.CultureInfo.InvariantCulture);

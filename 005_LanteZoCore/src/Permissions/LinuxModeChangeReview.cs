@@ -55,7 +55,7 @@ public sealed class LinuxModeChangeReview : IUnixModeChangeReview, IDisposable
         if ((source.Kind != EntryKind.File && source.Kind != EntryKind.Directory) || source.Flags.HasFlag(EntryFlags.Link))
             throw new NotSupportedException("Select a regular local file or folder; a symbolic link is not a mode target.");
         // Links are not followed, and the caller's observed identity goes with the subject.
-        var subject = new PermissionSubject(source.Parent, path, path, new PermissionAuthority(PermissionAuthorityKind.Local, "local", 0), source.Kind == EntryKind.Directory ? PermissionObjectKind.Directory : PermissionObjectKind.File, PermissionLinkPolicy.DoNotFollow, ObjectIdentity: expectedObject);
+        var subject = new PermissionSubject(source.Parent, path, path, new PermissionAuthority(PermissionAuthorityKind.Local, "local", 0), source.Kind == EntryKind.Directory ? PermissionObjectKind.Directory : PermissionObjectKind.File, PermissionLinkPolicy.DoNotFollow, ExpectedObject: expectedObject);
         var inspection = new LinuxPermissionService(false, false, false, false, false, false, false, false).Inspect(subject, PermissionSections.Owner | PermissionSections.Group | PermissionSections.Mode | PermissionSections.Access | PermissionSections.Defaults | PermissionSections.Inheritance | PermissionSections.Flags, cancellation);
         // If the constructor throws, the inspection is disposed here, because no review ever takes
         // ownership of it.

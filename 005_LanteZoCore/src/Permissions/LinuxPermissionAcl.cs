@@ -18,7 +18,7 @@ internal static class LinuxPermissionAcl
             snapshot.Access.Status == PermissionReadStatus.Absent) && snapshot.Mode.Value is { } derived)
         {
             // Rows are derived from the mode, e.g. 0o754 gives owner 7, owning group 5, other 4.
-            return ImmutableCollectionsMarshal.AsImmutableArray([
+            return ImmutableCollectionsMarshal.AsImmutableArray<PosixAclEntry>([
                 new(PosixAclTag.Owner, (byte)((derived >> 6) & 7)),
                 new(PosixAclTag.OwningGroup, (byte)((derived >> 3) & 7)),
                 new(PosixAclTag.Other, (byte)(derived & 7))]);

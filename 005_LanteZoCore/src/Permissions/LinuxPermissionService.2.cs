@@ -18,7 +18,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
     /// The route flag must be set, and the object must be a directory that passes mode review. A
     /// default ACL must also have been read and decoded as a POSIX ACL.
     /// </summary>
-    internal Boolean CanResetAclTree(PermissionSnapshot snapshot) => this.ddu && snapshot.Binding?.Identity.Kind == PermissionObjectKind.Directory && LinuxPermissionService.ModeReviewRefusal(snapshot) is null && snapshot.Defaults is { Status: PermissionReadStatus.Present, Value: { Acl: PosixAcl } };
+    internal Boolean CanResetAclTree(PermissionSnapshot snapshot) => this.qualifyAclResets && snapshot.Binding?.Identity.Kind == PermissionObjectKind.Directory && LinuxPermissionService.ModeReviewRefusal(snapshot) is null && snapshot.Defaults is { Status: PermissionReadStatus.Present, Value: { Acl: PosixAcl } };
 
     public PermissionInspection Inspect(PermissionSubject subject, PermissionSections sections, CancellationToken cancellationToken) => this.InspectCore(subject, sections, cancellationToken, null, null);
 

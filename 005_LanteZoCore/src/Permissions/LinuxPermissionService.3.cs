@@ -449,7 +449,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
                 inspection, source, draft, groupAuthority, acceptSetIdClear, ct);
         // If building the operation throws, the prepared target's mutation is disposed before
         // rethrowing.
-        try { return new(new(draft.Scope, ImmutableCollectionsMarshal.AsImmutableArray([prepared.Target])), prepared.Expected); }
+        try { return new(new(draft.Scope, ImmutableCollectionsMarshal.AsImmutableArray([prepared.Target])), prepared.Item2); }
         catch { prepared.Target.Mutation.Dispose(); throw; }
     }
 

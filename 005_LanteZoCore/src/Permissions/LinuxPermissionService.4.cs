@@ -261,7 +261,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
             binding.LinkCount is > 0 and <= uint.MaxValue &&
             binding.Identity?.Kind is PermissionObjectKind.File
                 or PermissionObjectKind.Directory &&
-            SupportsMount(binding.FileSystem, writable: true) &&
+            SupportsMount(binding.FileSystem, additionalFileSystems: true) &&
             snapshot.Subject.LinkPolicy == PermissionLinkPolicy.NoFollow;
     }
 
@@ -486,6 +486,29 @@ internal sealed partial class LinuxPermissionService : IPermissionService
                 WritableBits: 0x30 } &&
             ModeReviewRefusal(snapshot) == null;
 
+    /// <summary>
+    /// Whether a chmod by this thread keeps set-group-ID on the object: the kernel clears it unless
+    /// the caller belongs to the object's group or holds CAP_FSETID (bit 4).
+    /// </summary>
+    private static unsafe bool MayRetainSetGroupId(PermissionSnapshot snapshot)
+    {
+        if (!uint.TryParse(snapshot.Group.Value?.Id, System.Globalization.NumberStyles.None,
+                System.Globalization.CultureInfo.InvariantCulture, out var group))
+            return false;
+        if (GetEffectiveGid() == group) return true;
+        var count = GetGroups(0, null);
+        if (count > 0)
+        {
+            var groups = new uint[count];
+            fixed (uint* buffer = groups)
+                count = GetGroups(count, buffer);
+            if (count > 0 && groups.AsSpan(0, count).Contains(group)) return true;
+        }
+        int* header = stackalloc int[2] { 0x20080522, 0 };
+        uint* capabilities = stackalloc uint[6];
+        return CapGet(header, capabilities) == 0 && (capabilities[0] & (1u << 4)) != 0;
+    }
+
     private static unsafe bool HasImmutableCapability()
     {
         // The header is the kernel's version-3 capability header with pid 0, which selects the
@@ -557,7 +580,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
                         or PermissionObjectKind.Directory };
             // Editing also requires a valid stamp owner that equals the effective uid, and that
             // uid must be non-zero.
-            editable = editable && (stamp.Valid & (uint)Field.User) != 0 &&
+            editable = editable && (stamp.Valid & Uid) != 0 &&
                 GetEffectiveUid() is var user && user != 0 &&
                 user == stamp.User;
             var refusal = editable ? null : capable

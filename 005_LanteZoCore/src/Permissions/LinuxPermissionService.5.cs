@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
+using LanteZo.Core.FileSystem;
 using LanteZo.Core.Resources;
 using Microsoft.Win32.SafeHandles;
 
@@ -205,7 +206,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
             StringComparer.Ordinal);
         // Ownership passes to the operation once it is built. The slot is then nulled so the
         // finally block does not dispose it.
-        PermissionSnapshot?[] templateSource = [null];
+        ReviewedPermissionTreeSource?[] templateSource = [null];
         ChangePosixAcl? template = null;
         string? resetExact = null;
         string? resetWithoutExecute = null;
@@ -253,6 +254,142 @@ internal sealed partial class LinuxPermissionService : IPermissionService
         {
             foreach (var item in prepared.Values) item.Target.Mutation.Dispose();
             templateSource[0]?.Mutation.Dispose();
+        }
+
+        // The reset root is the retained source, so only its descendants are targets.
+        bool IsEligible(PermissionTreeEntry entry) => !reset || entry.ParentIndex >= 0;
+
+        // Binds one mode-tree entry and, for a folder, everything below it.
+        void Capture(ItemRef item, PermissionInspection inspection, int parentIndex, int depth)
+        {
+            if (Admit(inspection) is not { } snapshot) return;
+            var mode = snapshot.Mode.Value!.Value;
+            var directory = snapshot.Binding.Identity.Kind == PermissionObjectKind.Directory;
+            // Without exact execute, execute bits are added only to folders and to files that
+            // already have one, as chmod's X does.
+            var applied = !exactExecute && !directory && (mode & 0x49) == 0
+                ? change! with { Bits = (ushort)(change!.Bits & ~0x49) } : change!;
+            var (target, expected) = PrepareTarget(inspection, item, new PermissionDraft(PermissionScope.Object, [applied]),
+                acceptSetIdClear, ct);
+            var index = Record(target, parentIndex, depth, new PermissionTreeRow(target.Subject, mode,
+                expected.Mode.Value!.Value, target.Binding.LinkCount, CurrentAcl(snapshot)));
+            if (directory)
+                Children((LinuxBoundPermission)target.Mutation, target.Subject,
+                    (childItem, childInspection) => Capture(childItem, childInspection, index, depth + 1));
+        }
+
+        // The reset root is retained as the source; its default ACL becomes each descendant's
+        // access ACL.
+        void CaptureReset(PermissionInspection root)
+        {
+            var snapshot = root.Snapshot;
+            if (!CanResetAclTree(snapshot) || snapshot.Defaults.Value?.Acl is not PosixAcl defaults)
+                throw new NotSupportedException("Resetting inherited access rules requires a qualified folder with a default ACL.");
+            var revision = RequireRevision(snapshot, PermissionObjectRevision.DefaultSections);
+            var lease = root.TransferLease<LinuxBoundPermission>() ??
+                throw new InvalidOperationException("This Linux permission binding has already been released.");
+            templateSource[0] = new ReviewedPermissionTreeSource(snapshot.Subject, snapshot.Binding, revision, lease);
+            template = new ChangePosixAcl(false, defaults.Entries);
+            entries.Add(new PermissionTreeEntry(-1, 0, snapshot.Subject, snapshot.Binding, revision, new PermissionDraft(scope, [])));
+            var sourceDepth = lease.TreeAncestry.Length - 1;
+            Children(lease, snapshot.Subject,
+                (childItem, childInspection) => CaptureResetChild(childItem, childInspection, 0, 1, sourceDepth, defaults));
+        }
+
+        void CaptureResetChild(ItemRef item, PermissionInspection inspection, int parentIndex, int depth, int sourceDepth, PosixAcl defaults)
+        {
+            if (Admit(inspection) is not { } snapshot) return;
+            var directory = snapshot.Binding.Identity.Kind == PermissionObjectKind.Directory;
+            // A new file never gets execute from a default ACL, so a reset file loses it unless
+            // exact execute was asked for.
+            var rows = directory || exactExecute ? defaults.Entries
+                : [.. defaults.Entries.Select(entry => entry with { Rights = (byte)(entry.Rights & ~1) })];
+            aclPreviewBytes += 8L * rows.Length + 2L * snapshot.Subject.RawLocator.Length;
+            if (aclPreviewBytes > ModeTreeAclPreviewBytes)
+                throw new NotSupportedException("The reset preview exceeds its byte limit. Review smaller batches.");
+            var mode = snapshot.Mode.Value!.Value;
+            var (target, expected) = PrepareTarget(inspection, item,
+                new PermissionDraft(PermissionScope.Object, [new ChangePosixAcl(false, rows)]), acceptSetIdClear, ct);
+            ((LinuxBoundPermission)target.Mutation).PreserveTreeResetProtection(sourceDepth);
+            var index = Record(target, parentIndex, depth, new PermissionTreeRow(target.Subject, mode,
+                expected.Mode.Value!.Value, target.Binding.LinkCount, CurrentAcl(snapshot))
+            {
+                ResetBefore = LinuxPermissionAcl.AccessRows(snapshot),
+                ResetAfter = rows,
+            });
+            if (directory)
+                Children((LinuxBoundPermission)target.Mutation, target.Subject,
+                    (childItem, childInspection) => CaptureResetChild(childItem, childInspection, index, depth + 1, sourceDepth, defaults));
+        }
+
+        // A descendant that cannot be bound, is protected or refuses review is counted and left out.
+        PermissionSnapshot? Admit(PermissionInspection inspection)
+        {
+            ct.ThrowIfCancellationRequested();
+            var snapshot = inspection.Snapshot;
+            if (snapshot.Binding is null)
+            {
+                if (snapshot.Owner.Status is PermissionReadStatus.Denied) inaccessible++;
+                else excluded++;
+                return null;
+            }
+            if (snapshot.Flags.Value is { } flags && (flags.Bits & InodeProtection) != 0)
+            {
+                protectedEntries++;
+                return null;
+            }
+            if (ModeReviewRefusal(snapshot) is not null)
+            {
+                excluded++;
+                return null;
+            }
+            if (prepared.Count >= ReviewedPermissionOperation.TargetLimit)
+                throw new NotSupportedException("The tree exceeds the reviewed target limit. Review smaller batches.");
+            return snapshot;
+        }
+
+        int Record(ReviewedPermissionTarget target, int parentIndex, int depth, PermissionTreeRow row)
+        {
+            var component = target.Components[0];
+            entries.Add(new PermissionTreeEntry(parentIndex, depth, target.Subject, target.Binding!, component.Before,
+                new PermissionDraft(scope, [component.Change])));
+            prepared[target.Subject.RawLocator] = (target, row);
+            return entries.Count - 1;
+        }
+
+        PosixAcl CurrentAcl(PermissionSnapshot snapshot) =>
+            snapshot.Access.Value?.Acl as PosixAcl
+            ?? LinuxPermissionAcl.Encode(LinuxPermissionAcl.AccessRows(snapshot), snapshot.Subject.Authority.Id);
+
+        // Lists a held folder once and inspects each member through the folder's captured
+        // ancestry, so a member is bound only while its folder still leads to it.
+        void Children(LinuxBoundPermission folder, PermissionSubject parent, Action<ItemRef, PermissionInspection> visit)
+        {
+            var names = new List<string>();
+            var listing = folder.EnumerateTree((name, _) =>
+            {
+                if (++observedNames > ModeTreeListingLimit)
+                    throw new NotSupportedException("The tree exceeds the directory entry review limit. Review smaller batches.");
+                names.Add(name);
+            }, ct);
+            var components = parent.RawLocator.Split('/', StringSplitOptions.RemoveEmptyEntries);
+            foreach (var name in names)
+            {
+                ct.ThrowIfCancellationRequested();
+                var path = parent.RawLocator == "/" ? "/" + name : parent.RawLocator + "/" + name;
+                if (name is null or "." or ".." || !IsExactPath(path))
+                {
+                    inaccessible++;
+                    continue;
+                }
+                var directory = UnixFiles.Stat(path, followLinks: false) is { IsDirectory: true, IsLink: false };
+                var item = new ItemRef(Location.FileSystem(parent.RawLocator), name, directory ? EntryKind.Directory : EntryKind.File);
+                var subject = new PermissionSubject(item.Parent, path, path, parent.Authority,
+                    directory ? PermissionObjectKind.Directory : PermissionObjectKind.File, PermissionLinkPolicy.RecordedLink);
+                using var inspection = InspectCore(subject, PermissionSections.Ordinary, ct, folder.TreeAncestry, [.. components, name]);
+                visit(item, inspection);
+            }
+            folder.ConfirmTreeListing(listing);
         }
     }
 

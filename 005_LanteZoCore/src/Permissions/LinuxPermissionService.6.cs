@@ -219,6 +219,20 @@ internal sealed partial class LinuxPermissionService : IPermissionService
                 new SafeFileHandle(duplicate, true));
         }
 
+        /// <summary>
+        /// Admits an inode protection change: the writer must be qualified, and the credential and
+        /// a descriptor for the flags ioctl are captured now, so the change binds to both.
+        /// </summary>
+        internal void AdmitProtectionReview(CancellationToken cancellation)
+        {
+            if (!protectionWrites)
+                throw new NotSupportedException(
+                    "The Linux inode protection writer awaits release qualification.");
+            using SafeFileHandle proc = OpenOwnProc(out string pid, cancellation);
+            _flagAuthority = ReadGroupAuthority(proc, pid);
+            _flagsHandle ??= OpenFlagHandle(proc, pid, pin, ancestry[^1], cancellation);
+        }
+
         internal void AdmitGroupReview(LinuxGroupAuthority authority)
         {
             if (!groupWrites)

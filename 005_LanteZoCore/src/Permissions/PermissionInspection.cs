@@ -1,4 +1,5 @@
 using LanteZo.Core.FileSystem;
+using LanteZo.Core.Resources;
 using System;
 using System.Collections.Immutable;
 using System.Globalization;
@@ -279,7 +280,7 @@ public sealed class LinuxAclGrantReview : IDisposable
         {
             var (promise, preview) = LinuxPermissionService.Prepare(inspection, _source,
                 new PermissionDraft(isDefault ? PermissionScope.DefaultsForNewChildren : PermissionScope.Objects,
-                [new ChangePosixAcl(isDefault, draft.Rows)]), preserveIdentity: true, cancellation);
+                [new ChangePosixAcl(isDefault, draft.Rows)]), acceptSetIdClear: true, cancellation);
             try
             {
                 // Rows are read back from the preview, not the draft, so the expected state
@@ -348,7 +349,7 @@ public sealed class LinuxAclGrantReview : IDisposable
         {
             var (promise, preview) = LinuxPermissionService.Prepare(inspection, _source,
                 new PermissionDraft(PermissionScope.Objects, [new ChangePosixAcl(false, draft.Rows)]),
-                preserveIdentity: true, cancellation);
+                acceptSetIdClear: true, cancellation);
             try
             {
                 _prepared = promise;
@@ -389,7 +390,7 @@ public sealed class LinuxAclGrantReview : IDisposable
             var (promise, preview) = LinuxPermissionService.Prepare(inspection, _source,
                 new PermissionDraft(PermissionScope.DefaultsForNewChildren,
                     [new ChangePosixAcl(true, System.Collections.Immutable.ImmutableArray<PosixAclEntry>.Empty)]),
-                preserveIdentity: false, cancellation);
+                acceptSetIdClear: false, cancellation);
             try
             {
                 _prepared = promise;

@@ -97,7 +97,7 @@ public sealed class DarwinModeChangeReview : IUnixModeChangeReview
         var draft = new PermissionDraft(PermissionScope.Objects,
             [new ChangePermissionMode(bits, (ushort)0x0FFF)]);
         var (prepared, snapshot) = DarwinPermissionService.Prepare(inspection, _source, draft,
-            overwriteAccess: true, cancellation);
+            acceptSetIdClear: true, cancellation);
         var actual = snapshot.Mode.Value;
         if (actual is not { } expected)
         {

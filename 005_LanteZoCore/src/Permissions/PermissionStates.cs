@@ -36,10 +36,12 @@ public enum PermissionVerification
 public enum PermissionModel
 {
     Unknown,
-    Posix,
-    UnixMode,
+    /// <summary>POSIX modes with POSIX ACLs.</summary>
     PosixAcl,
-    PosixAclDisabled,
+    Posix = PosixAcl,
+    /// <summary>POSIX modes alone: the mount has ACLs disabled.</summary>
+    UnixMode,
+    PosixAclDisabled = UnixMode,
     DarwinAcl,
     Windows,
     Projected,

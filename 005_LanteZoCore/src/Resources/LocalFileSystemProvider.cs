@@ -12,6 +12,8 @@ public class LocalFileSystemProvider : ResourceProvider
 
     public override string Scheme => "fs";
 
+    public override Compare.IFolderNameFacts? NameFacts => Jobs.LocalFolderNameFacts.Instance;
+
     public override Task EnumerateAsync(Location location, IEnumerationSink sink, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(sink);

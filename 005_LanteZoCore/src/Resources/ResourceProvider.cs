@@ -59,6 +59,14 @@ public abstract class ResourceProvider
         return parent.WithPath(parent.Path.Length == 0 ? entry.Name : parent.Path.TrimEnd('/') + "/" + entry.Name);
     }
 
+    /// <summary>The location a container item opens, or null when the item is no container.</summary>
+    public virtual Location? GetChildLocation(ItemRef item)
+    {
+        if (!item.IsContainer) return null;
+        if (item.FileSystemPath is { } path) return Location.FileSystem(path);
+        return item.Parent.WithPath(item.Parent.Path.Length == 0 ? item.Name : item.Parent.Path.TrimEnd('/') + "/" + item.Name);
+    }
+
     /// <summary>A reference to a listed entry that outlives the listing.</summary>
     public virtual ItemRef GetItemRef(Location listing, in EntryData entry) => ItemRef.FromEntry(listing, entry);
 

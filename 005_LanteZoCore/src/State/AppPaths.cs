@@ -12,6 +12,7 @@ public sealed class AppPaths
     private AppPaths(string profile, string settingsRoot, string localRoot, string? dataRoot, bool portable)
     {
         ProfileName = profile;
+        ProfileDirectory = localRoot;
         DataRoot = dataRoot;
         IsPortable = portable;
         SettingsDirectory = settingsRoot;
@@ -26,11 +27,14 @@ public sealed class AppPaths
         AnalysisSnapshotsDirectory = Path.Join(localRoot, "analysis", "snapshots");
         AnalysisHistoryDirectory = Path.Join(localRoot, "analysis", "history");
         HexRecoveryDirectory = Path.Join(localRoot, "hex-recovery");
+        ElevationExchangeDirectory = Path.Join(localRoot, "elevation-exchange");
         EditSessionsDirectory = Path.Join(localRoot, "edit-sessions");
         NativeEditSessionsDirectory = Path.Join(localRoot, "native-edit-sessions");
     }
 
     public string ProfileName { get; }
+    /// <summary>The profile's own folder of working data; the data folders below lie inside it.</summary>
+    public string ProfileDirectory { get; }
     /// <summary>The --data root this launch uses, or null for the account's own folders.</summary>
     public string? DataRoot { get; }
     public bool IsPortable { get; }
@@ -41,11 +45,15 @@ public sealed class AppPaths
     public string WorkspaceFile { get; }
     public string JournalDirectory { get; }
     public string ListingScratchDirectory { get; }
-    public string AnalysisScratchDirectory { get; init; }
+    public string AnalysisScratchDirectory { get; private set; }
+    /// <summary>Why a configured analysis scratch folder is not used, or null.</summary>
+    public string? AnalysisScratchSelectionError { get; private set; }
     public string DefaultAnalysisScratchDirectory { get; }
     public string AnalysisSnapshotsDirectory { get; }
     public string AnalysisHistoryDirectory { get; }
     public string HexRecoveryDirectory { get; }
+    /// <summary>Where an elevated helper and this profile exchange their requests and answers.</summary>
+    public string ElevationExchangeDirectory { get; }
     public string EditSessionsDirectory { get; }
     public string NativeEditSessionsDirectory { get; }
 
@@ -60,9 +68,28 @@ public sealed class AppPaths
         ("analysis snapshots", AnalysisSnapshotsDirectory),
         ("analysis history", AnalysisHistoryDirectory),
         ("hex recovery", HexRecoveryDirectory),
+        ("elevation exchange", ElevationExchangeDirectory),
         ("edit sessions", EditSessionsDirectory),
         ("native edit sessions", NativeEditSessionsDirectory),
     ];
+
+    /// <summary>
+    /// Uses <paramref name="configured"/> for analysis scratch when it names an existing local
+    /// folder; otherwise the default stays and <see cref="AnalysisScratchSelectionError"/> says why.
+    /// </summary>
+    public void SelectAnalysisScratch(string? configured)
+    {
+        AnalysisScratchSelectionError = null;
+        AnalysisScratchDirectory = DefaultAnalysisScratchDirectory;
+        if (string.IsNullOrWhiteSpace(configured)) return;
+        if (!Path.IsPathFullyQualified(configured))
+            AnalysisScratchSelectionError = "The analysis scratch folder must be a full local path.";
+        else if (!Directory.Exists(configured))
+            AnalysisScratchSelectionError = $"The analysis scratch folder {configured} does not exist.";
+        else if (new DirectoryInfo(configured).LinkTarget is not null)
+            AnalysisScratchSelectionError = "The analysis scratch folder must not be a link.";
+        else AnalysisScratchDirectory = Path.GetFullPath(configured);
+    }
 
     /// <summary>
     /// The profile's folders, created (owner-only on Unix) when missing. The roots, when given,

@@ -9,7 +9,7 @@ namespace LanteZo.Core.Archives.Cab;
 /// </summary>
 internal readonly struct CabFinding : IEquatable<CabFinding>
 {
-    public CabFinding(CabRefusal Rule, int Folder, int File)
+    public CabFinding(CabRefusal Rule, int Folder = -1, int File = -1)
     {
         this.Rule = Rule;
         this.Folder = Folder;

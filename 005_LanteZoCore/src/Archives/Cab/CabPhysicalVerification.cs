@@ -57,51 +57,54 @@ internal static class CabPhysicalVerification
 			var source = new ForwardSource(stream, stream.Length, ct);
 			var header = CabHeader.Read(source, 0, source.Length, ct);
 			CabFinding? geometry = CabRules.ClassifyHeader(header, source.Length);
-			// With zero folders or mixed compression types, Single throws instead of yielding a
-			// type.
+			// The header must classify cleanly and hold exactly the folders the manifest and its
+			// witnesses describe.
 			if (geometry is not null || header.FileTableDamage is not null ||
-				header.Folders.Count != manifest.Folders.Count ||
-				header.Folders.Select(folder => folder.CompressedTypeId).Distinct().Single()
-					!= manifest.Members.Min().Profile.CompressionMethodCode)
+				header.Folders.Count != ArchiveCabFeatures.FolderCount(manifest.Features) ||
+				witnesses.Count != header.Folders.Count)
 			{
 				throw Invalid();
 			}
-			IReadOnlyList<(long Start, long Length)> runs = header.Folders.Select(
-				folder => (folder.Span.Offset, folder.Span.Length)).OrderBy(run => run.Offset).ToArray();
 			var reader = new CabReadBuffer(source);
-			// Compressed-byte equality follows only the header-validated folder data spans.
+			var runs = new (long Start, long Length)[header.Folders.Count];
+			int reserve = header.CbCFData;
+			// Compressed-byte equality follows only the header-validated folder data blocks.
 			for (int i = 0; i < header.Folders.Count; i++)
 			{
 				CabFolderEntry folder = header.Folders[i];
-				var digest = new Crypto.Sha256();
-				uint block = 0;
-				for (long offset = folder.DataStart; offset < folder.DataEnd; ct.ThrowIfCancellationRequested())
+				using var digest = System.Security.Cryptography.IncrementalHash.CreateHash(
+					System.Security.Cryptography.HashAlgorithmName.SHA256);
+				long offset = folder.CoffCabStart;
+				for (int block = 0; block < folder.CCFData; block++, ct.ThrowIfCancellationRequested())
 				{
-					ReadOnlySpan<byte> raw = reader.At(offset, 8, source.Length);
+					// The buffer's window moves on the next read, so the header and reserve are copied.
+					byte[] raw = reader.At(offset, 8 + reserve, source.Length).ToArray();
 					CabBlockHeader info = CabBlockHeader.Read(raw);
 					// Every block but the last must expand to exactly the maximum size. Packed and
-					// plain sizes must both lie between 1 and that maximum.
-					if (block != folder.Blocks - 1 && info.Plain != CabLayoutPlanner.MaximumUncompressedBlockSize ||
-						info.Packed is 0 or > CabLayoutPlanner.MaximumUncompressedBlockSize ||
+					// plain sizes must both lie between 1 and the largest block a decoder accepts.
+					if (block != folder.CCFData - 1 && info.Plain != CabLayoutPlanner.MaximumUncompressedBlockSize ||
+						info.Packed is 0 || info.Packed > CabFormat.FdiBlockLimit(folder.TypeCompress) ||
 						info.Plain is 0 or > CabLayoutPlanner.MaximumUncompressedBlockSize)
 					{
 						throw Invalid();
 					}
-					ReadOnlySpan<byte> packed = reader.At(offset + 8, info.Packed, source.Length);
-					if (CabChecksum.Compute(packed, 0, info.Packed, (ushort)folder.DataUse.Length) !=
-						BinaryPrimitives.ReadUInt32LittleEndian(raw) ^ (uint)folder.DataUse.Length << 16)
+					ReadOnlySpan<byte> packed = reader.At(offset + 8 + reserve, info.Packed, source.Length);
+					// The checksum covers the data, then the two sizes and the reserve. A zero
+					// field means the block carries no checksum.
+					if (info.Checksum != 0 && CabChecksum.Compute(raw.AsSpan(4), CabChecksum.Compute(packed, 0)) != info.Checksum)
 					{
 						throw ChecksumMismatch();
 					}
-					// The digest covers only packed payload bytes, not the 8-byte block headers,
-					// and is matched against the witness with the same folder index.
-					digest.Append(packed);
-					offset += 8 + info.Packed;
-					block++;
+					// The digest covers only packed payload bytes, not the block headers, and is
+					// matched against the witness with the same folder index.
+					digest.AppendData(packed);
+					offset += 8 + reserve + info.Packed;
 				}
-				if (!digest.Digest().SequenceEqual(witnesses[i].CompressedSha256))
+				runs[i] = (folder.CoffCabStart, offset - folder.CoffCabStart);
+				if (Convert.ToHexString(digest.GetHashAndReset()) != witnesses[i].Sha256)
 					throw RawMismatch();
 			}
+			Array.Sort(runs, static (left, right) => left.Start.CompareTo(right.Start));
 			return new CabPhysicalObservation(header, witnesses, runs);
 		}
 		catch (ArchiveWriteException)

@@ -8,6 +8,9 @@ internal sealed record CabBlockFacts(
 /// <summary>The 8-byte CFDATA block header.</summary>
 internal readonly record struct CabBlockHeader(uint Checksum, ushort Packed, ushort Plain)
 {
+	/// <summary>Bytes of the fixed CFDATA header, before any reserve.</summary>
+	internal const int Size = 8;
+
 	/// <summary>
 	/// The checksum is at 0, the packed size at 4 and the unpacked size at 6, all little-endian.
 	/// Fewer than 8 bytes throws.

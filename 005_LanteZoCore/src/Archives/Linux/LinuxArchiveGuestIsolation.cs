@@ -79,7 +79,7 @@ internal static partial class LinuxArchiveGuestIsolation
         // with the same uid.
         if (LinuxArchiveProcessPolicy.Prctl(PrSetDumpable, 0, 0, 0, 0) != 0)
             throw Unavailable("The guest could not refuse tracing.");
-        LinuxArchiveProcessPolicy.Apply(allowNetwork: true, allowProcesses: true);
+        LinuxArchiveProcessPolicy.Apply(readOnlyPaths: true, privateGuestThreads: true);
         return LinuxArchiveIsolation.RunParser(() => action(facts));
     }
 
@@ -169,7 +169,7 @@ internal static partial class LinuxArchiveGuestIsolation
                 ("cgroup.procs", Environment.ProcessId.ToString(CultureInfo.InvariantCulture) + "\n")
             })
             {
-                using SafeFileHandle file = LinuxArchiveNative.OpenAt(cgroupDirectory, name, directory: false, writable: false);
+                using SafeFileHandle file = LinuxArchiveNative.OpenAt(cgroupDirectory, name, write: false, directory: false);
                 RequireRootOwner(UnixFiles.Stat(file), name);
                 if (LinuxArchiveNative.ReadAt(cgroupDirectory, name, 4096) != expected)
                     throw Unavailable("A guest controller differs from its fixed profile.");
@@ -201,7 +201,7 @@ internal static partial class LinuxArchiveGuestIsolation
             {
                 // This count is a runtime-private resource bound, not limited host archive input.
                 if (++runtimeFiles > MaximumRuntimeFiles ||
-                    UnixFiles.Stat(file, follow: false) is not { IsRegular: true, IsLink: false } item || item.Size < 0 ||
+                    UnixFiles.Stat(file, followLinks: false) is not { IsRegular: true, IsLink: false } item || item.Size < 0 ||
                     item.Size > MaximumRuntimeBytes - bytes)
                     throw Unavailable("The guest runtime asset inventory is invalid.");
                 RequireRootOwner(item, "runtime file");

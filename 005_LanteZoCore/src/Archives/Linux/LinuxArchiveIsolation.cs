@@ -194,7 +194,7 @@ internal static partial class LinuxArchiveIsolation {
         if (LinuxArchiveProcessPolicy.Prctl(4, 0, 0, 0, 0) != 0)
             throw LinuxArchiveNative.Unavailable("The archive worker could not refuse external tracing.");
 
-        LinuxArchiveProcessPolicy.Apply(network: false, filesystem: false);
+        LinuxArchiveProcessPolicy.Apply(readOnlyPaths: true);
         Trace("worker syscall policy installed");
         ApplyReadPolicy(readPaths);
         Trace("worker filesystem policy installed");
@@ -287,7 +287,7 @@ internal static partial class LinuxArchiveIsolation {
             if (++entries > 16384 || entry.Depth > 16)
                 throw LinuxArchiveNative.Unavailable("The Linux archive bundle exceeds its inventory limit.");
 
-            var stat = LanteZo.Core.FileSystem.UnixFiles.Stat(entry.Path, follow: false)
+            var stat = LanteZo.Core.FileSystem.UnixFiles.Stat(entry.Path, followLinks: false)
                 ?? throw LinuxArchiveNative.Unavailable("The Linux archive bundle cannot be inspected.");
             // Every entry must be owned by root or the current identity and must have no group or
             // other write bits (0o022).
@@ -358,7 +358,7 @@ internal static partial class LinuxArchiveIsolation {
             if (result.ContainsKey(path))
                 return;
 
-            var stat = LanteZo.Core.FileSystem.UnixFiles.Stat(path, follow: false) ??
+            var stat = LanteZo.Core.FileSystem.UnixFiles.Stat(path, followLinks: false) ??
                 throw LinuxArchiveNative.Unavailable("The archive runtime's system leaf cannot be inspected.");
             // System files must be root-owned regular files with no group or other write bits.
             if (!stat.IsRegular || stat.IsLink || stat.Owner != 0 || (stat.Mode & 0x12) != 0 ||

@@ -10,4 +10,8 @@ internal sealed record UnixArchiveCrossDirectoryReceipt(string PublicParentIdent
 internal sealed class UnixArchiveExchangeNotPerformedException : Exception
 {
     internal int Errno { get; }
+
+    /// <summary>The kernel refused the exchange, so neither name moved.</summary>
+    internal UnixArchiveExchangeNotPerformedException(int errno)
+        : base("The native archive exchange was refused (errno " + errno + "); neither name moved.") => Errno = errno;
 }

@@ -368,7 +368,7 @@ internal sealed partial class UnixArchiveDirectory : IDisposable, IArchiveDestin
 	private static void Limit(UnixArchiveArtifactKind kind, long maximum) {
 		// Stage files may reach 80 GiB. Other kinds are capped at 128 MiB (134,217,728 bytes).
 		// Negative lengths are always rejected.
-		if(maximum is < 0 or > (kind == UnixArchiveArtifactKind.Stage ? 80L * 1024 * 1024 * 1024 : 128L * 1024 * 1024))
+		if(maximum < 0 || maximum > (kind == UnixArchiveArtifactKind.Stage ? 80L * 1024 * 1024 * 1024 : 128L * 1024 * 1024))
 			throw new ArgumentOutOfRangeException(nameof(maximum));
 	}
 	/// <summary>

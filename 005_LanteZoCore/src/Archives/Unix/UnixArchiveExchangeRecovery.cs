@@ -313,9 +313,9 @@ internal sealed class UnixArchiveExchangeRecovery : IDisposable
         // evidence for later cleanup.
         Append(Facts.Advance(
             ArchiveExchangeUpdatePhase.Exchanged,
-            postImage: Facts.Stage,
-            preImage: Facts.Original,
-            fileEvidenceSha256: oldFile.CaptureOuterMetadata(ct).Digest));
+            published: Facts.Stage,
+            retired: Facts.Original,
+            retiredMetadata: oldFile.CaptureOuterMetadata(ct).Digest));
     }
 
     internal void Finish(string summary)

@@ -407,7 +407,7 @@ internal sealed partial class UnixArchiveFile : Stream, IArchiveCreatePublicatio
                 var actual = published.Native;
                 // The change time may move on rename, so it is taken from the expectation before
                 // the native facts are compared.
-                actual.Changed = expected.Changed;
+                actual = actual with { Changed = expected.Changed };
                 if (actual != expected ||
                     published.Origin.Digest != metadata.Origin.Digest ||
                     published.AclPresent != metadata.AclPresent ||

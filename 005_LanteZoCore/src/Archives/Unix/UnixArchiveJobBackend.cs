@@ -87,6 +87,6 @@ internal static class UnixArchiveJobBackend
             new ArchiveAssessmentClient(assess, null, 2),
             new ArchiveTransformClient(transform, null, 2),
             new ArchiveVerificationClient(verify, null, 2),
-            probesOnOrder: true, UnixArchiveTargetReadLease.Open);
+            supportsSourceRemoval: true, UnixArchiveTargetReadLease.Open);
     }
 }

@@ -199,7 +199,7 @@ internal sealed class UnixArchiveJobScope : IArchiveJobNativeScope<UnixArchiveFi
     /// cleanup: discards the private stage folder when the journal allows it,
     /// or names the folder for explicit review.
     /// </summary>
-    public (bool NeedsRecovery, string? StagePath, string? Error) DiscardUnpublished(
+    public (bool NeedsRecovery, string? DeferredStage, string? Error) DiscardUnpublished(
         JobJournal journal, CancellationToken token)
     {
         ArchiveTransactionFacts? facts = journal.DiscardableArchiveTransaction();

@@ -1,0 +1,115 @@
+using System.Globalization;
+using LanteZo.Core.Analysis;
+
+namespace LanteZo.App.ViewModels;
+
+// Focus, marks and scope navigation of the tab, and the text of one entry's measurements.
+public sealed partial class DiskSpaceViewModel
+{
+    /// <summary>The observations the tab shows, before any tree is built from them.</summary>
+    internal AnalysisSnapshot? Observation => _observation;
+
+    /// <summary>
+    /// Focuses an entry of the published tree. A mark toggle applies to real entries only; opening
+    /// an explorable folder makes it the scope instead of focusing it.
+    /// </summary>
+    public void Focus(string key, bool toggleMark = false, bool open = false)
+    {
+        if (_disposed || Tree is not { } tree || !tree.Items.TryGetValue(key, out var item)) return;
+        if (open && key != Selection.Scope && tree.CanExplore(key))
+        {
+            NavigateRows(key, () => Selection.Navigate(key));
+            return;
+        }
+        Selection.SetFocus(key);
+        SetTableAnchor(key);
+        if (toggleMark && !item.Synthetic && item.NodeId is { } id) Selection.ToggleMark(id);
+        Changed?.Invoke();
+    }
+
+    internal void ToggleFocusedMark()
+    {
+        if (Selection.Focus is { } key) Focus(key, toggleMark: true);
+    }
+
+    /// <summary>
+    /// Adds the marks to the review basket; with nothing marked, the focused real entry. Later
+    /// filtering and navigation leave the basket as it is.
+    /// </summary>
+    internal void StageSelection()
+    {
+        if (_disposed || Tree is not { } tree) return;
+        if (Selection.Marks.Count > 0) Selection.StageCaptured(Selection.Marks);
+        else if (Selection.Focus is { } key && tree.Items.GetValueOrDefault(key) is { Synthetic: false, NodeId: { } id })
+            Selection.StageCaptured([id]);
+        else
+        {
+            SetStatus("Mark entries or focus one observed path first.");
+            return;
+        }
+        Changed?.Invoke();
+    }
+
+    /// <summary>Marks the current real members of the focused group; future observations are not selected.</summary>
+    internal void MarkCurrentMembers()
+    {
+        if (_disposed || Tree is not { } tree || Selection.Focus is not { } key) return;
+        try { Selection.MarkCaptured(tree.CaptureMembers(key)); }
+        catch (ArgumentException error) { SetStatus(AnalysisNames.Display(error.Message, 240, false)); return; }
+        Changed?.Invoke();
+    }
+
+    public void Back()
+    {
+        if (Selection.BackScope is { } scope) NavigateRows(scope, Selection.Back);
+    }
+
+    public void Forward()
+    {
+        if (Selection.ForwardScope is { } scope) NavigateRows(scope, Selection.Forward);
+    }
+
+    /// <summary>Makes the parent of the scope the scope, keeping the scope focused.</summary>
+    public void Parent()
+    {
+        if (_disposed || Tree is not { } tree || Selection.Scope == AnalysisTree.RootKey) return;
+        string scope = Selection.Scope;
+        string parent = tree.ParentOf(scope);
+        NavigateRows(parent, () => { Selection.Navigate(parent); Selection.SetFocus(scope); });
+    }
+
+    /// <summary>
+    /// Moves the table to another scope: the selection change is applied, and the rows of the new
+    /// scope are built from the published observations.
+    /// </summary>
+    private void NavigateRows(string scope, Action navigate)
+    {
+        if (_disposed) return;
+        navigate();
+        Dirty = true;
+        Changed?.Invoke();
+        _ = RebuildAsync(true, CancellationToken.None);
+    }
+
+    /// <summary>The word for what is known of an entry's measurement.</summary>
+    internal static string StatusText(AnalysisTreeItem item) =>
+        item.Unknown ? UnavailableLabel(item.MetadataState)
+        : item.IsFilterContext ? "Context of the filter"
+        : !item.IncludedByPolicy ? "Excluded by policy"
+        : item.SharedElsewhere ? "Shared with other paths"
+        : "Observed";
+
+    /// <summary>An entry's value in the metric; exact to the byte when asked.</summary>
+    internal static string ValueText(AnalysisTreeItem item, AnalysisMetric metric, bool exact) =>
+        item.Unknown && item.Value == 0 ? "Unknown"
+        : (exact ? ExactAmount(item.Value, metric) : Amount(item.Value, metric)) + (item.Unknown ? " known so far" : "");
+
+    /// <summary>An entry's file size, or why it is not known.</summary>
+    internal static string LogicalText(AnalysisTreeItem item, bool exact) =>
+        item.LogicalUnknown && item.LogicalSize == 0 ? "Unknown"
+        : (exact ? ExactBytes(item.LogicalSize) : Bytes(item.LogicalSize)) + (item.LogicalUnknown ? " known so far" : "");
+
+    /// <summary>The files counted under an entry, e.g. "1,204 files".</summary>
+    internal static string FilesPhrase(AnalysisTreeItem item) =>
+        item.Files.ToString("N0", CultureInfo.CurrentCulture) + (item.Files == 1 ? " file" : " files");
+}
