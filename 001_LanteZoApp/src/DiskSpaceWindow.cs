@@ -2,7 +2,7 @@ using System.Collections.Concurrent;using System.Collections.Immutable;using Sys
  // Linking to _selectionLifetime cancels this work when the selection ends. _persistenceBusy
  // blocks a second open or compare until finally clears it.
  _persistenceBusy=true;_inventoryCancel=operation;RefreshIndexedPersistence();AnalysisCatalog?catalog=null;bool closed=false;SavedAnalysisInspectionPanel?inspection=null;
- try{string?filename=null;AnalysisSavedEntry?entry=null;var name=new TextBox{Text=_savedInventoryName??"",MaxLength=120,Watermark="Saved analysis.fcdsa"};AutomationProperties.SetName(name,"Saved inventory filename");
+ try{string?filename=null;AnalysisSavedEntry?entry=null;var name=new TextBox{Text=_savedInventoryName??"",MaxLength=120,PlaceholderText="Saved analysis.fcdsa"};AutomationProperties.SetName(name,"Saved inventory filename");
  var choices=new ComboBox{IsVisible=false,HorizontalAlignment=HorizontalAlignment.Stretch,MaxWidth=600};AutomationProperties.SetName(choices,"Saved analyses");var message=new TextBlock{TextWrapping=TextWrapping.Wrap};
  var browse=new Button{Content="Browse saved analyses"};var error=new TextBlock{TextWrapping=TextWrapping.Wrap};var reviewMapping=new CheckBox{Content="Review structural root mapping",IsVisible=comparing};var comparisonMetric=_grouping?.Metric??_explorer.Metric;
  // A blank or whitespace name gives the panel no entry. When not comparing, the catalog entry is

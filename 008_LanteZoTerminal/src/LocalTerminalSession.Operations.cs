@@ -690,7 +690,9 @@ internal sealed partial class LocalTerminalSession
     private static bool IsHexPage(Page page)
         => page is Page.Hex or Page.HexDiscard or Page.HexJump or Page.HexRecoveryDialog
             or Page.HexRecoveryCompare or Page.HexRecoveryPick or Page.HexReinterpret
-            or Page.HexInspect or Page.HexReconsider or Page.HexExitReview;
+            or Page.HexInspect or Page.HexReconsider or Page.HexExitReview
+            or Page.HexEdit or Page.HexValue or Page.HexValueReview or Page.HexGoTo or Page.HexSave or Page.HexSaveReview
+            or Page.HexSaveAs or Page.HexSaveAsReview or Page.HexSaving or Page.HexInterrupted;
 
     private bool ExitPending()
     {

@@ -70,7 +70,7 @@ public sealed partial class DiskSpaceViewModel
 
     public string Chart { get; set; } = "Treemap";
 
-    public AnalysisColorDimension ColorDimension { get; set; }
+    public AnalysisColorDimension ColorDimension { get; set; } = AnalysisColorDimension.FileType;
 
     public AnalysisGroupingDimension Grouping { get => _grouping; set => _grouping = value; }
 
@@ -95,7 +95,11 @@ public sealed partial class DiskSpaceViewModel
 
     public AnalysisComparisonView? ComparisonView { get; set; }
 
-    internal ImmutableArray<Exception> SourceCloseFailures { get; private set; } = ImmutableArray<Exception>.Empty;
+    /// <summary>How many sources of the adopted session failed to close.</summary>
+    internal ulong SourceCloseFailures { get; private set; }
+
+    /// <summary>Completes once everything the tab held is released; faults when a release failed.</summary>
+    internal Task CloseCompletion { get; private set; } = Task.CompletedTask;
 
     /// <summary>Ends with the tab: work of the tab's selection stops when it is cancelled.</summary>
     internal CancellationToken Lifetime => _selectionLifetime.Token;
@@ -165,6 +169,11 @@ public sealed partial class DiskSpaceViewModel
         AfterTablePublished();
     }
 
+    /// <summary>
+    /// Closes the tab's model: running work is cancelled, scans stop, and the leases it holds are
+    /// released. Preparations, the acquisition and the outstanding work are released in the
+    /// background; CloseCompletion tells when that ends.
+    /// </summary>
     public void Dispose()
     {
         if (_disposed) return;
@@ -177,8 +186,10 @@ public sealed partial class DiskSpaceViewModel
         _tableCancel?.Cancel();
         _markCountCancel?.Cancel();
         _matchingCaptureCancel?.Cancel();
-        _deferredRequest?.Dispose();
-        _deferredActive?.Dispose();
+        _deferredRequest?.Cancel();
+        _deferredActive?.Cancel();
+        _rescanSession?.Stop();
+        _session?.Stop();
         _pending?.Lease?.Dispose();
         _pending?.Order.Dispose();
         _pending = null;
@@ -192,6 +203,8 @@ public sealed partial class DiskSpaceViewModel
         _comparisonCurrent?.Dispose();
         _restoredComparisonQuery?.Dispose();
         _buildIdle?.TrySetResult();
+        Task actual = _actualWork.CloseAsync();
+        CloseCompletion = Task.WhenAll(CloseAcquisitionAsync(actual), CloseSelectionWorkAsync(actual));
     }
 
     /// <summary>A byte amount in the largest unit that keeps it at or above one, e.g. "1.5 GB".</summary>

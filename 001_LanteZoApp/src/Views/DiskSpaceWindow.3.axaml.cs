@@ -19,7 +19,7 @@ namespace LanteZo.App.Views;
             internal sealed record DisplayPage(AnalysisDatasetPage<AnalysisIndexedComparisonRow> Page, ImmutableArray<DisplayRow> Rows);
             private sealed class Side {
                 internal readonly bool Previous; internal readonly TextBox Details = new() { IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 100, MaxHeight = 260 }; internal readonly ListBox Members = new() { MinHeight = 90, MaxHeight = 220 }; internal readonly TextBlock Range = Text(string.Empty);
-                internal AnalysisDatasetPage<AnalysisPathMetadata> Page; internal AnalysisComparisonAccountingEntity? Entity; internal string Heading = string.Empty; internal (ulong Id, string Display)? LocatedPath; internal readonly Button Back = new() { Content = "Previous members" }; internal readonly Button Next = new() { Content = "Next members" };
+                internal AnalysisDatasetPage<AnalysisPathMetadata> Page; internal AnalysisComparisonAccountingEntity? Entity; internal string Heading = string.Empty; internal (ulong Id, string Display)? LocatedPath; internal readonly Button Back = new() { Content = "Previous members" }; internal readonly Button Next = new() { Content = "Next members" }; internal readonly Button CopyPath = new() { Content = "Copy recorded path" };
                 public Side(bool previous) => Previous = previous;
                 /// <summary>
                 /// Yields the located display path only while the selected member has the located

@@ -89,7 +89,7 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
                         // Exactly one object row must match. Zero or several matches are treated
                         // as corrupt data, not as a missing file.
                         if (matches.Count != 1) throw AnalysisIndexedGraph.Invalid();
-                        var objectAt = reader.ReadIndex(1, matches.First, token);
+                        var objectAt = reader.ReadIndex(1, matches.First, token).Value;
                         // Objects are cached by row, so an object reached through many paths is
                         // read, costed and checked for facts only once per call. AddFile still
                         // runs once for each counted path.
@@ -107,7 +107,7 @@ public sealed class AnalysisDatasetLease : IAsyncDisposable
                             cached = (item.LogicalLength, aggregate ? BoundedFacts(objectId) : false);
                             objects.Add(objectAt, cached);
                         }
-                        totals.AddFile(cached.Logical, cached.Allocation);
+                        totals.AddFile(cached.Logical, cached.Allocation, 1);
                     }
                     bool BoundedFacts(string objectId)
                     {

@@ -527,7 +527,7 @@ internal sealed partial class AnalysisIndexedComparison : IAsyncDisposable
                 AnalysisIndexRange range = source.Graph.Find(
                     1,
                     AnalysisGraphKeys.Text(node.ObjectId),
-                    exact: false,
+                    false,
                     token);
                 // An object id must resolve to exactly one object.
                 if (range.Count != 1)

@@ -168,7 +168,7 @@ internal sealed class AnalysisIndexedFilter:IDisposable,IAnalysisRootMembership
   if(_walking||_node is null)throw new InvalidOperationException("The filter path is not ready.");
   // Parts were gathered leaf first, so they are reversed here.
   string path=NeedsPath&&_textAvailable?string.Join('/',_parts.AsEnumerable().Reverse()):"";
-  AnalysisTruth truth=Filter.Evaluate(new(_node,obj,path,allocation,Change:change,MetadataFreshnessFailed:stale,MetadataReadFailed:unreadable,ActiveState:active,PathComplete:_textAvailable,Comparison:delta){RootMembership=this});
+  AnalysisTruth truth=Filter.Evaluate(new(_node,obj,path,allocation,Change:change,Stale:stale,Unreadable:unreadable,ActiveState:active,RelativePathTextAvailable:_textAvailable,ExactDelta:delta){RootMembership=this});
   return Request.RootId is null?truth:AnalysisFilter.And(truth,IsMember(Request.RootId));
  }
  internal bool NamespaceMatches(AnalysisNode node,IEnumerable<ulong> ancestors,AnalysisFreshness freshness)

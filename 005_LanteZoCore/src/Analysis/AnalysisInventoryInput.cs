@@ -6,7 +6,7 @@ namespace LanteZo.Core.Analysis;
 /// A readable inventory (or comparison) source: a file the user chose or a private saved entry.
 /// Every read re-verifies that the source is still the object that was opened.
 /// </summary>
-public abstract class AnalysisInventoryInput : IDisposable
+public abstract class AnalysisInventoryInput : IAnalysisScratchOwned
 {
     internal abstract Stream Stream { get; }
     internal abstract string Identity { get; }

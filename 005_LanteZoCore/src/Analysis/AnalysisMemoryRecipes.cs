@@ -211,6 +211,28 @@ public static partial class AnalysisMemoryRecipes
         return preview.Finish(snapshot.Identity, snapshot.Coverage);
     }
 
+    /// <summary>
+    /// The unmeasured-locations recipe over a memory snapshot: every kept issue is offered with
+    /// its 1-based sample number and its node, and the preview learns how many issues were kept
+    /// against how many were recorded.
+    /// </summary>
+    private static AnalysisRecipePreview ReadIssues(AnalysisSnapshot snapshot, AnalysisRecipePreviews preview,
+        CancellationToken token)
+    {
+        var nodes = snapshot.Nodes.ToDictionary(node => node.Id);
+        ulong sample = 0;
+        foreach (var issue in snapshot.Issues)
+        {
+            token.ThrowIfCancellationRequested();
+            sample++;
+            if (!AnalysisRecipePreviews.QualifyingIssue(issue)) continue;
+            preview.AddIssue(issue, issue.NodeId is { } id ? nodes.GetValueOrDefault(id) : null, sample);
+        }
+        ulong recorded = snapshot.IssueTotals.Values.Aggregate(0UL, (sum, count) => checked(sum + count));
+        preview.CompleteIssues(sample, Math.Max(recorded, sample));
+        return preview.Finish(snapshot.Identity, snapshot.Coverage);
+    }
+
     private static AnalysisRecipePreview ReadSmallFolders(AnalysisSnapshot snapshot,
         AnalysisRecipePreviews preview, Dictionary<string, AnalysisObject> objects,
         Dictionary<string, List<StorageFact>> facts, CancellationToken token)

@@ -882,7 +882,7 @@ public sealed class AnalysisObjectChargeIndex : IAsyncDisposable
                     _queryAllocation = AnalysisMeasurement.Missing(MeasurementState.Unsupported);
                     if (!_contextPass && filter.NeedsAllocation)
                     {
-                        _matchFacts = _graph.Find(FactIndex, AnalysisGraphKeys.FactOwner(_matchObj.Id), false, token);
+                        _matchFacts = _graph.Find(FactIndex, AnalysisGraphKeys.FactOwner(_matchObj.Id, null), false, token);
                         _matchFact = 0;
                         _stage = Stage.MatchFacts;
                     }

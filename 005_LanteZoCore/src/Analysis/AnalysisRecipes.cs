@@ -80,7 +80,7 @@ public sealed class AnalysisRecipes
             string threshold = observedUtc.ToUniversalTime().AddDays(-MinimumAgeDays.Value)
                 .ToString("O", CultureInfo.InvariantCulture);
             _olderThan = AnalysisFilter.Parse("modified<" + threshold, TimeZoneInfo.Utc,
-                ignoreCase: false, allowRegularExpressions: false);
+                caseSensitive: true);
         }
         else if (request.MinimumBytes is not null || request.MinimumAgeDays is not null)
         {
@@ -220,7 +220,7 @@ public sealed class AnalysisRecipes
             {
                 return new AnalysisRecipeFinding(AnalysisRecipeMatch.Candidate,
                     "Known .NET restore filename in obj with a recorded project file beside the folder.",
-                    ResultId: obj!.Id, ContextId: marker.Id);
+                    ContextPath: obj!.Id, MarkerPath: marker.Id);
             }
         }
 
@@ -282,7 +282,7 @@ public sealed class AnalysisRecipes
             ? new AnalysisRecipeFinding(AnalysisRecipeMatch.Unknown)
             : new AnalysisRecipeFinding(AnalysisRecipeMatch.Candidate,
                 "Known cache entry filename in Chrome's recorded Default profile layout.",
-                ResultId: node.ParentId, ContextId: localState.Id, Companion: preferences.Id);
+                ContextPath: node.ParentId, MarkerPath: localState.Id, AdditionalMarkerPath: preferences.Id);
     }
 
     /// <summary>

@@ -638,6 +638,24 @@ public sealed partial class AnalysisSavedCatalog
             return catalog.store.BorrowDirectory();
         }
         private void Guard() => ObjectDisposedException.ThrowIf(_closed, this);
+        /// <summary>
+        /// Writes the planned entry with the published size, once, under the held catalog lock and
+        /// only while the catalog still has the identity the write started with.
+        /// </summary>
+        internal void Complete(AnalysisInventoryReceipt receipt, CancellationToken cancellation)
+        {
+            Guard();
+            ArgumentNullException.ThrowIfNull(receipt);
+            if (_completed) throw new InvalidOperationException("This catalog entry was already written.");
+            if (receipt.InventoryId != planned.InventoryId || receipt.Name != planned.Name || receipt.Bytes < 0)
+                throw Invalid("The published inventory does not match its planned catalog entry.");
+            held.Verify();
+            if (catalog.ReadIdentity(cancellation) != identity) throw Invalid("The private catalog identity changed during the save.");
+            var entry = planned with { Bytes = receipt.Bytes };
+            ValidateView(entry.View);
+            catalog.store.WriteMetadataNew(AnalysisPrivateNames.CatalogEntry(identity, entry.InventoryId), EncodeEntry(identity, entry), cancellation);
+            _completed = true;
+        }
         public void Dispose()
         {
             if (_closed) return;

@@ -28,6 +28,28 @@ internal sealed record AnalysisSavedRecipe(Guid Id,string Name,Guid Session,long
   Validate();using var stream=new MemoryStream();using var json=new Utf8JsonWriter(stream);
   json.WriteStartObject();json.WriteString("schema","1");json.WriteString("kind","analysis-saved-recipe");json.WriteString("id",Id.ToString("D"));json.WriteString("name",Name);json.WriteString("session",Session.ToString("D"));json.WriteString("epoch",Epoch.ToString(System.Globalization.CultureInfo.InvariantCulture));json.WriteStartArray("roots");foreach(var root in RootIds)json.WriteStringValue(root);json.WriteEndArray();json.WriteString("scopeFingerprint",ScopeFingerprint);json.WriteString("query",Query);json.WriteBoolean("caseSensitive",CaseSensitive);json.WriteString("metric",MetricText(PresentationMetric));json.WriteEndObject();json.Flush();if(stream.Length>MaximumBytes)throw Invalid();return stream.ToArray();
  }
+ /// <summary>
+ /// Reads a recipe exactly as Encode writes it: every field once, schema 1, and a recipe that
+ /// passes Validate.
+ /// </summary>
+ internal static AnalysisSavedRecipe Decode(byte[] payload){
+  if(payload is null||payload.Length is<1 or>MaximumBytes)throw Invalid();
+  try{
+   using var document=JsonDocument.Parse(payload,new JsonDocumentOptions{MaxDepth=4});var root=document.RootElement;
+   if(root.ValueKind!=JsonValueKind.Object)throw Invalid();var seen=new HashSet<string>(StringComparer.Ordinal);
+   foreach(var property in root.EnumerateObject())if(!Fields.Contains(property.Name)||!seen.Add(property.Name))throw Invalid();
+   if(seen.Count!=Fields.Count)throw Invalid();
+   string Text(string name){var e=root.GetProperty(name);return e.ValueKind==JsonValueKind.String?e.GetString()!:throw Invalid();}
+   if(Text("schema")!="1"||Text("kind")!="analysis-saved-recipe")throw Invalid();
+   var epochText=Text("epoch");if(!long.TryParse(epochText,System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var epoch)||epoch.ToString(System.Globalization.CultureInfo.InvariantCulture)!=epochText)throw Invalid();
+   var list=root.GetProperty("roots");if(list.ValueKind!=JsonValueKind.Array)throw Invalid();var roots=ImmutableArray.CreateBuilder<string>();
+   foreach(var item in list.EnumerateArray()){if(roots.Count>=32)throw Invalid();roots.Add(item.ValueKind==JsonValueKind.String?item.GetString()!:throw Invalid());}
+   var caseSensitive=root.GetProperty("caseSensitive");if(caseSensitive.ValueKind is not(JsonValueKind.True or JsonValueKind.False))throw Invalid();
+   var metric=Text("metric")switch{"file-size"=>AnalysisMetric.FileSize,"unique-file-size"=>AnalysisMetric.UniqueFileSize,"on-disk"=>AnalysisMetric.OnDisk,"files"=>AnalysisMetric.Files,_=>throw Invalid()};
+   var recipe=new AnalysisSavedRecipe(IdText(root.GetProperty("id")),Text("name"),IdText(root.GetProperty("session")),epoch,roots.ToImmutable(),Text("scopeFingerprint"),Text("query"),caseSensitive.GetBoolean(),metric);
+   recipe.Validate();return recipe;
+  }catch(JsonException){throw Invalid();}
+ }
  private void Validate(){
   // Name is capped at both 240 UTF-8 bytes and 120 chars, and must already be trimmed. Root ids
   // must be unique under ordinal comparison.

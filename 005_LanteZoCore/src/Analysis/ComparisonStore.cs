@@ -38,7 +38,7 @@ public sealed record AnalysisComparisonView
         // After the aggregation suffix is split off, the scope must be "scope" or "n:" plus
         // digits, optionally after one "shared:" or "directory:" prefix. Only one prefix is
         // stripped, so "shared:directory:n:5" fails.
-        string scope=AnalysisSavedCatalog.SplitAggregationScope(view.ChartScope).Scope;
+        string scope=AnalysisSavedCatalog.SplitAggregationScope(view.ChartScope).Key;
         if (scope == "scope") return;
         if (scope.StartsWith("shared:", StringComparison.Ordinal))
             scope=scope["shared:".Length..];

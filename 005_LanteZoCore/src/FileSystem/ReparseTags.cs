@@ -53,9 +53,10 @@ public enum ReparseKind
     Unavailable,
     MountPoint,
     SymbolicLink,
-    Symlink,
+    Symlink = SymbolicLink,
+    /// <summary>An app execution alias, as the Store installs them.</summary>
     AppAlias,
-    Store,
+    Store = AppAlias,
     Wof,
     WslLink,
     Cloud,

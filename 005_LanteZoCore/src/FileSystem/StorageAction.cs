@@ -67,18 +67,23 @@ public enum StorageReasonKind
     Failed,
 }
 
-/// <summary>One observed storage state (compression or EFS) of an object.</summary>
+/// <summary>
+/// One observed storage state (compression or EFS) of an object: established on or off, or not
+/// established. The routes' other words for on and off are aliases.
+/// </summary>
 public enum StorageObservationState
 {
     Unknown,
     Unsupported,
-    None,
-    No,
-    Clear,
+    /// <summary>Not compressed or not encrypted.</summary>
     Disabled,
-    Yes,
+    No = Disabled,
+    Clear = Disabled,
+    None = Disabled,
+    /// <summary>Compressed, or encrypted (EFS, AES-256).</summary>
     Enabled,
-    EfsAes256,
+    Yes = Enabled,
+    EfsAes256 = Enabled,
 }
 
 /// <summary>How far a storage transform reaches below the selected objects.</summary>

@@ -19,9 +19,10 @@ public sealed record StorageMutationResult(
 }
 
 /// <summary>
-/// The parameterless IOException base leaves Message at its default; details live only in Problem.
+/// The base message is left unset; details live only in Problem, with the native failure, when
+/// there is one, as the inner exception.
 /// </summary>
-public sealed class StorageInspectionException(StorageProblem Problem) : IOException
+public sealed class StorageInspectionException(StorageProblem Problem, Exception? inner = null) : IOException(null, inner)
 {
     public StorageProblem Problem { get; } = Problem;
 }

@@ -144,6 +144,18 @@ internal sealed partial class StorageNativeAllowance : IDisposable
     internal IDisposable ClaimTraversal() => Claim(true);
     internal IDisposable ClaimScratch() => Claim(false);
 
+    /// <summary>Takes one traversal or scratch claim; a retiring allowance gives none.</summary>
+    IDisposable Claim(bool traversal)
+    {
+        lock (_lock)
+        {
+            if (_retiring || _release is null)
+                throw new InvalidOperationException("The storage native allowance is retiring.");
+            if (traversal) _traversal++; else _scratch++;
+        }
+        return new Slot(this, traversal);
+    }
+
     sealed class Slot : IDisposable
     {
         readonly bool _traversal;

@@ -183,8 +183,13 @@ public sealed class ListingModel : IDisposable
             Provider = provider;
             State = ListingState.Loading;
             LoadingProgress = null;
+            _issues.Clear();
+            Error = null;
+            // The old location's entries and marks leave at once; the new ones arrive with the load.
+            Replace(location, [], []);
+            _focused = -1;
         }
-        Raise(ListingChange.State);
+        Raise(refresh ? ListingChange.State : ListingChange.State | ListingChange.Contents | ListingChange.Structure);
         var sink = new LoadSink(this, sequence);
         var started = DateTime.UtcNow;
         _work = _io.Run(provider.GetDeviceKey(location), IoPriority.UserNavigation, ct =>

@@ -6,7 +6,7 @@ using LanteZo.Core.Archives.Cab;
 namespace LanteZo.Archives.Writing;
 
 // Leaf CAB writer. The caller supplies the compressed bodies; the coordinator owns file selection, scanning, byte accounting, verification and publication.
-internal sealed class CabArchiveWriter
+internal sealed partial class CabArchiveWriter
 {
     private readonly Stream stage;
     private readonly CancellationToken ct;

@@ -28,7 +28,7 @@ internal sealed partial class CabPhysicalBlockSource
         source.ReadExactly(at + head, data);
         if (stored != 0)
         {
-            uint computed = Checksum(header[4..8], Checksum(data, 0));
+            uint computed = CabBlockChecksum.Compute(header[4..8], CabBlockChecksum.Compute(data, 0));
             check = computed == stored ? CabBlockCheck.Matches : CabBlockCheck.Mismatch;
         }
         at += head + packed;
@@ -41,19 +41,4 @@ internal sealed partial class CabPhysicalBlockSource
 
     private InvalidDataException SizeError() =>
         sizeOverflow?.Invoke() ?? new InvalidDataException("A data block of this cabinet does not fit its folder.");
-
-    /// <summary>
-    /// The cabinet checksum: the XOR of the data's little-endian 32-bit words, seeded with seed;
-    /// 1 to 3 trailing bytes form one more word with the first of them in the highest used byte.
-    /// </summary>
-    private static uint Checksum(ReadOnlySpan<byte> data, uint seed)
-    {
-        uint sum = seed;
-        int whole = data.Length & ~3;
-        for (int i = 0; i < whole; i += 4) sum ^= BinaryPrimitives.ReadUInt32LittleEndian(data[i..]);
-        uint tail = 0;
-        var rest = data[whole..];
-        for (int i = 0; i < rest.Length; i++) tail |= (uint)rest[i] << (8 * (rest.Length - 1 - i));
-        return sum ^ tail;
-    }
 }
