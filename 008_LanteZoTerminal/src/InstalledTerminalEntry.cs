@@ -4,6 +4,7 @@ using Terminal.Gui.App;
 using Terminal.Gui.Drivers;
 using Terminal.Gui.Input;
 using LanteZo.Core.FileSystem;
+using LanteZo.Core.Resources;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.State;
 

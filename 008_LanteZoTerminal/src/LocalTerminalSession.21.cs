@@ -258,7 +258,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             text = TerminalText.Cell(text, width);
             var warning = entry.Flags.HasFlag(EntryFlags.Missing) || resultChanged || RecoveryStateWarns(entry.Tag);
             if (cursor) frame.Focus = (x, 3 + index - top);
-            frame.Put(3 + index - top, x, cursor ? TerminalText.PadCell(text, width) : text, emphasis: cursor, fill: width,
+            frame.Put(3 + index - top, x, cursor ? TerminalText.PadCell(text, width) : text, emphasis: cursor, limit: width,
                 tone: warning ? FrameTone.Warning
                     : marked ? FrameTone.Marked
                     : FrameTone.Default);

@@ -36,7 +36,7 @@ internal sealed partial class LocalTerminalSession
                     {
                         // The stat does not follow links, so a symbolic link reports its own entry
                         // and never its target.
-                        var before = UnixFiles.Stat(path, followSymlink: false)
+                        var before = UnixFiles.Stat(path, followLinks: false)
                                      ?? throw new System.IO.IOException("Item missing or unreadable.");
                         var facts = TerminalEntryFacts.Read(path)
                                     ?? throw new System.IO.IOException("Item missing or unreadable.");
@@ -48,7 +48,7 @@ internal sealed partial class LocalTerminalSession
                         // The Unix API exposes birth time on Darwin; Linux has no
                         // UTC birth value through this helper.
                         DateTime? created = OperatingSystem.IsMacOS() ? entry.CreationTimeUtc : null;
-                        var after = UnixFiles.Stat(path, followSymlink: false)
+                        var after = UnixFiles.Stat(path, followLinks: false)
                                     ?? throw new System.IO.IOException("Item disappeared while reading.");
                         // Times come from FileSystemInfo, apart from the stat, so a second stat
                         // must match the first; otherwise the page could show the size and mode of

@@ -57,7 +57,7 @@ internal sealed class MacTerminalPaths : ITerminalSessionPaths, IDisposable
     /// rethrown; on success the returned object disposes it.
     /// </summary>
     internal static MacTerminalPaths Open(
-        LaunchAdmission launch, string? dataRoot, string left, string right, string profile, string notice)
+        LaunchAdmission launch, string? dataRoot, string left, string right, string? profile = null, string? notice = null)
     {
         ArgumentNullException.ThrowIfNull(launch);
         try
@@ -84,7 +84,7 @@ internal sealed class MacTerminalPaths : ITerminalSessionPaths, IDisposable
                     ?? throw new IOException("The terminal data root does not exist.");
                 // An explicit data root is used as given; it must already be a private
                 // directory owned by the current user.
-                if (UnixFiles.Stat(root, followSymlink: false) is not
+                if (UnixFiles.Stat(root, followLinks: false) is not
                     { IsDirectory: true, IsLink: false, Owner: var child } childRoot
                     || child != UnixPermissions.CurrentUserId || (childRoot.Mode & 0x3F) != 0)
                     throw new IOException("The terminal data root must already be an owned mode-0700 directory.");
@@ -122,7 +122,7 @@ internal sealed class MacTerminalPaths : ITerminalSessionPaths, IDisposable
         var real = UnixFiles.RealPath(Path.GetFullPath(path))
             ?? throw new IOException("Choose an existing local directory for each panel.");
         if (RefusePath(real) is { } refusal) throw new IOException(refusal);
-        return UnixFiles.Stat(real, followSymlink: false) is { IsDirectory: true, IsLink: false }
+        return UnixFiles.Stat(real, followLinks: false) is { IsDirectory: true, IsLink: false }
             ? real
             : throw new IOException("Choose an existing ordinary local directory for each panel.");
     }
@@ -166,7 +166,7 @@ internal sealed class MacTerminalPaths : ITerminalSessionPaths, IDisposable
         // Walks from the root down and stops at the first link, which is the folder the shown text
         // names.
         foreach (var a in TerminalLocalFacts.AncestorsFromRoot(full))
-            if (UnixFiles.Stat(a, followSymlink: false) is { IsLink: true })
+            if (UnixFiles.Stat(a, followLinks: false) is { IsLink: true })
             {
                 // The shown text names the linked folder; the plain refusal does not.
                 shown = TerminalText.PathEvidence(a) + " is a symbolic link; panels open real folders only.";

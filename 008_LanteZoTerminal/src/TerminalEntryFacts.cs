@@ -52,7 +52,7 @@ internal sealed record TerminalEntryFacts(
                 return new(link ? 'l' : (attributes & FileAttributes.Directory) != 0 ? 'd' : '-', 0,
                     "", link ? info.LinkTarget : null);
             }
-            if (UnixFiles.Stat(path, follow: false) is not { } stat) return null;
+            if (UnixFiles.Stat(path, followLinks: false) is not { } stat) return null;
             var type = stat.FileType switch {
                 UnixStatKind.Directory => 'd', UnixStatKind.Symlink => 'l', UnixStatKind.Fifo => 'p',
                 UnixStatKind.Socket => 's', UnixStatKind.Character => 'c', UnixStatKind.Block => 'b', _ => '-',

@@ -49,7 +49,7 @@ internal static class TerminalLocalFacts
         }
 
         // No portable directory attribute: lstat, which does not follow a link.
-        UnixStat? link = UnixFiles.Stat(path, follow: false);
+        UnixStat? link = UnixFiles.Stat(path, followLinks: false);
         return link is { IsDirectory: true, IsLink: false };
     }
 
@@ -66,7 +66,7 @@ internal static class TerminalLocalFacts
 
         // The lstat result must be a regular file and not a link, so a symlink to a file is not
         // ordinary.
-        UnixStat? link = UnixFiles.Stat(path, follow: false);
+        UnixStat? link = UnixFiles.Stat(path, followLinks: false);
         return link is { IsRegular: true, IsLink: false };
     }
 
@@ -81,7 +81,7 @@ internal static class TerminalLocalFacts
         {
             // This is lstat, so a linked directory is stamped by the link itself and not by its
             // target.
-            return UnixFiles.Stat(path, follow: false);
+            return UnixFiles.Stat(path, followLinks: false);
         }
 
         try

@@ -24,7 +24,7 @@ internal class CountedListBox : ListBox
         protected override AutomationPeer OnCreateAutomationPeer() => NativeLiveRegionBridges.UseMacBridge ? new RowPeer(this) : base.OnCreateAutomationPeer();
     }
 
-    private sealed class ListPeer : ListBoxAutomationPeer
+    private sealed class ListPeer : SelectingItemsControlAutomationPeer
     {
         private bool _queued;
         public ListPeer(CountedListBox owner) : base(owner)
@@ -49,11 +49,12 @@ internal class CountedListBox : ListBox
 
         protected override IReadOnlyList<AutomationPeer> GetChildrenCore()
         {
-            var children = new List<AutomationPeer>(Owner.ItemCount);
+            var list = (CountedListBox)Owner;
+            var children = new List<AutomationPeer>(list.ItemCount);
             // Only realized, visible containers become children. Rows without a container are not
             // reported.
-            for (int row = 0; row < Owner.ItemCount; row++)
-                if (Owner.ContainerFromIndex(row) is { IsVisible: true } container) children.Add(GetOrCreate(container));
+            for (int row = 0; row < list.ItemCount; row++)
+                if (list.ContainerFromIndex(row) is { IsVisible: true } container) children.Add(GetOrCreate(container));
             return children;
         }
     }

@@ -221,7 +221,7 @@ internal sealed class OverlayDialogService : IDialogService
     /// Takes the dialog slot for a window that shows itself: false while another dialog is open.
     /// Disposing the lease frees the slot.
     /// </summary>
-    internal bool TryOpen(DiskSpaceDeletionConfirmationWindow window, out Lease dialog)
+    internal bool TryOpen(Window window, out Lease dialog)
     {
         if (IsOpen)
         {
@@ -282,6 +282,8 @@ internal sealed class OverlayDialogService : IDialogService
         private readonly Grid _layer;
         private readonly DialogCard _card;
         private readonly Action<object?> _close;
+        private readonly Action _dismiss;
+        private readonly TextBlock _error = new() { TextWrapping = TextWrapping.Wrap, IsVisible = false };
         private IInputElement? _previousFocus;
         private bool _busy;
 
@@ -299,6 +301,9 @@ internal sealed class OverlayDialogService : IDialogService
             _dismissOnBackdrop = dismissOnBackdrop;
             _input = input;
             _close = Close;
+            _dismiss = Dismiss;
+            _error.Classes.Add("error");
+            AutomationProperties.SetLiveSetting(_error, AutomationLiveSetting.Assertive);
             var row = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, ItemSpacing = 8, LineSpacing = 6 };
             if (secondaryActions is not null) row.Children.Add(secondaryActions);
             if (primaryActions is not null) row.Children.Add(primaryActions);
@@ -314,7 +319,8 @@ internal sealed class OverlayDialogService : IDialogService
                 _views.Add((model, view));
                 row.Children.Add(view);
             }
-            _card = new DialogCard(title, content, row, resizable ? 900 : 640)
+            var footer = new StackPanel { Spacing = 6, Children = { _error, row } };
+            _card = new DialogCard(title, content, footer, resizable ? 900 : 640)
             {
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = behavior.AlignTop ? VerticalAlignment.Top : VerticalAlignment.Center,
@@ -356,6 +362,7 @@ internal sealed class OverlayDialogService : IDialogService
             {
                 closer.Attach(_close);
                 closer.AttachRequery(Requery);
+                closer.AttachDismiss(_dismiss);
             }
             _service._shown.Add(this);
             _service._host.Children.Add(_layer);
@@ -393,19 +400,26 @@ internal sealed class OverlayDialogService : IDialogService
         private void Requery()
         {
             if (_completion.Task.IsCompleted) return;
+            bool closable = _closers.All(closer => closer.CanClose);
             foreach ((DialogButton model, Button view) in _views)
             {
                 bool available = !_busy && (model.IsAvailable?.Invoke() ?? true);
-                // The dialog's own check gates every button that is not a way out.
+                // The dialog's own check, and a closer that holds the dialog open, gate every
+                // button that is not a way out.
                 if (available && !model.IsCancel && _validate is not null) available = _validate();
+                if (!model.IsCancel) available &= closable;
                 view.IsEnabled = available;
             }
+            string? error = _closers.Select(closer => closer.Error).FirstOrDefault(text => text is not null);
+            _error.Text = error;
+            _error.IsVisible = error is not null;
         }
 
         private async Task PressAsync(DialogButton model)
         {
             if (_busy || _completion.Task.IsCompleted) return;
-            if (!model.IsCancel && ((model.IsAvailable?.Invoke() ?? true) is false || _validate?.Invoke() == false)) return;
+            if (!model.IsCancel && ((model.IsAvailable?.Invoke() ?? true) is false || _validate?.Invoke() == false
+                || !_closers.All(closer => closer.CanClose))) return;
             if (model.InvokeAsync is { } action)
             {
                 // An action button runs its work and keeps the dialog open.
@@ -455,6 +469,7 @@ internal sealed class OverlayDialogService : IDialogService
             {
                 closer.Detach(_close);
                 closer.DetachRequery(Requery);
+                closer.DetachDismiss(_dismiss);
             }
             _service._shown.Remove(this);
             _service._host.Children.Remove(_layer);

@@ -67,6 +67,44 @@ public sealed class DialogCloser
     /// </summary>
     public void Close(object? result) => _close?.Invoke(result);
     public void Requery() => _requery?.Invoke();
+
+    private Action? _dismiss;
+    private bool _canClose = true;
+    private string? _error;
+
+    internal void AttachDismiss(Action dismiss) => _dismiss = dismiss;
+    internal void DetachDismiss(Action dismiss)
+    {
+        if (ReferenceEquals(_dismiss, dismiss)) _dismiss = null;
+    }
+
+    /// <summary>Closes the dialog as its way out would; with nothing attached, as a plain close.</summary>
+    public void Cancel()
+    {
+        if (_dismiss is { } dismiss) dismiss();
+        else Close(null);
+    }
+
+    /// <summary>Cancels even while the dialog refuses to close, as when its owner goes away.</summary>
+    public void ForceCancel()
+    {
+        _canClose = true;
+        Cancel();
+    }
+
+    /// <summary>Whether the dialog's confirming buttons may close it now.</summary>
+    public bool CanClose
+    {
+        get => _canClose;
+        set { _canClose = value; Requery(); }
+    }
+
+    /// <summary>A problem the dialog shows under its content; null shows none.</summary>
+    public string? Error
+    {
+        get => _error;
+        set { _error = value; Requery(); }
+    }
 }
 
 public sealed record DialogBehavior

@@ -113,3 +113,50 @@ public sealed partial class DiskSpaceViewModel
     internal static string FilesPhrase(AnalysisTreeItem item) =>
         item.Files.ToString("N0", CultureInfo.CurrentCulture) + (item.Files == 1 ? " file" : " files");
 }
+
+// The state of a selection requested for the end of a scan.
+public sealed partial class DiskSpaceViewModel
+{
+    internal AnalysisDeferredSelectionState DeferredSelectionState { get; private set; } = AnalysisDeferredSelectionState.None;
+
+    /// <summary>What the deferred selection did last; null before any request.</summary>
+    internal string? DeferredSelectionText { get; private set; }
+
+    /// <summary>A selection is requested and not yet settled.</summary>
+    internal bool HasDeferredSelection => !_disposed && (_deferredRequest is not null || _deferredActive is not null);
+
+    /// <summary>The requested matches are captured and wait for review.</summary>
+    internal bool CanReviewDeferredSelection => !_disposed && (_deferredReady is not null || _deferredIndexedReady is not null);
+
+    internal bool HasIndexedDeferredReview => !_disposed && _deferredIndexedReady is not null;
+
+    /// <summary>Withdraws the requested selection; marks and the review basket stay as they are.</summary>
+    internal void CancelDeferredSelection()
+    {
+        if (!HasDeferredSelection && !CanReviewDeferredSelection) return;
+        RetireDeferredRequest();
+        DeferredSelectionState = AnalysisDeferredSelectionState.None;
+        DeferredSelectionText = "The deferred selection was cancelled. Marks and the review basket are unchanged.";
+        Changed?.Invoke();
+    }
+
+    /// <summary>Ends the request and releases what it captured, so nothing of it can be applied later.</summary>
+    private void RetireDeferredRequest()
+    {
+        var request = _deferredRequest;
+        var active = _deferredActive;
+        _deferredRequest = null;
+        _deferredActive = null;
+        request?.Cancel();
+        request?.Dispose();
+        if (!ReferenceEquals(active, request))
+        {
+            active?.Cancel();
+            active?.Dispose();
+        }
+        _deferredReady?.Dispose();
+        _deferredReady = null;
+        _deferredIndexedReady?.Dispose();
+        _deferredIndexedReady = null;
+    }
+}

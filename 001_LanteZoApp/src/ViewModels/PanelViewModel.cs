@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using LanteZo.App.Services;
 
 namespace LanteZo.App.ViewModels;
 
@@ -7,8 +8,9 @@ public sealed class PanelViewModel
 {
     private TabViewModel? _activeTab;
 
-    public PanelViewModel(string id)
+    public PanelViewModel(AppServices services, string id)
     {
+        Services = services;
         Id = id;
         Tabs.CollectionChanged += (_, _) =>
         {
@@ -18,6 +20,9 @@ public sealed class PanelViewModel
     }
 
     public string Id { get; }
+
+    /// <summary>The services the panel's tabs list and act through.</summary>
+    internal AppServices Services { get; }
 
     public ObservableCollection<TabViewModel> Tabs { get; } = [];
 

@@ -116,7 +116,7 @@ internal sealed class OperationHistoryRetirement
             new[]
             {
                 new DialogButton("Keep history", false, IsDefault: true, IsCancel: true) { HelpText = operationImpact },
-                new DialogButton(action, true, IsDestructiveConfirm: true)
+                new DialogButton(action, true, IsDanger: true)
             },
             initialFocusTarget: list,
             isOpenMotion: true,

@@ -165,7 +165,7 @@ internal sealed partial class PosixAccessEditor : StackPanel
 	private void ValidateEntry()
 	{
 		Principal principal = default;
-		var problem = _draft.ValidateNewPrincipal(_kind.SelectedIndex == 1, _principal.Text, ref principal);
+		var problem = _draft.ValidateNewPrincipal(_kind.SelectedIndex == 1, _principal.Text, out principal);
 		_add.IsEnabled = problem is null;
 		// An empty field shows no message, though Add stays disabled until the principal is valid.
 		_problem.IsVisible = PendingEntry && problem is not null;

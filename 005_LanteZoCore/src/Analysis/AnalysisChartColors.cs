@@ -50,7 +50,7 @@ public static class AnalysisChartColors
         // groups use the text after "age:" as the key. Every other case is "unknown".
         if (item.GroupDefinition is { } group) return Find(dimension switch
         {
-            AnalysisColorDimension.FileType => item.GroupingDimension is AnalysisGroupingDimension.AllFiles or AnalysisGroupingDimension.FileTypeAndDate ? group.Family == "other" ? "other-type" : group.Family : "folder",
+            AnalysisColorDimension.FileType => item.GroupingDimension is AnalysisGroupingDimension.FileType ? group.Family == "other" ? "other-type" : group.Family : "folder",
             AnalysisColorDimension.ModifiedAge => item.GroupingDimension == AnalysisGroupingDimension.ModifiedAge && group.Value.StartsWith("age:", StringComparison.Ordinal) ? group.Value[4..] : "unknown",
             _ => "unknown"});
         // Synthetic "other" aggregates use the special category rather than the file-type one.

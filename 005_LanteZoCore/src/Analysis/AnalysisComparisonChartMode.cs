@@ -1,10 +1,10 @@
 namespace LanteZo.Core.Analysis;
 
-/// <summary>How a comparison view is drawn.</summary>
+/// <summary>How a comparison view is drawn, in the order the chart-view switch offers them; None draws no chart.</summary>
 public enum AnalysisComparisonChartMode
 {
-    Table,
-    None,
+    Treemap,
     Sunburst,
-    Treemap
+    Table,
+    None
 }

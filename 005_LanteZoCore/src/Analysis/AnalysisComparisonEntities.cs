@@ -36,7 +36,7 @@ internal sealed class AnalysisComparisonEntities : IAsyncDisposable
         // Logical size and file count take their totals from an exact summary and use no charge
         // index. Other metrics build a charge index that produces the entities and is closed once
         // they are built.
-        if (metric is AnalysisMetric.Logical or AnalysisMetric.Files)
+        if (metric is AnalysisMetric.FileSize or AnalysisMetric.Files)
         {
             var exact = await AnalysisDatasetSummarizer.RunAsync(source, metric, io, device, cancellation).ConfigureAwait(false);
             return await BuildAsync(source, descriptor, metric, exact.Totals, null, io, device, cancellation).ConfigureAwait(false);
@@ -447,7 +447,7 @@ internal sealed class AnalysisComparisonEntities : IAsyncDisposable
                     // Unknown paths count as failed; other items inherit the combined charge
                     // state.
                     var itemState = path.Kind is AnalysisKind.Unknown ? MeasurementState.Failed : _chargeState;
-                    if (_metric is AnalysisMetric.Logical or AnalysisMetric.Files)
+                    if (_metric is AnalysisMetric.FileSize or AnalysisMetric.Files)
                     {
                         // These metrics key every path on its own, so each entity has exactly one
                         // member, measured directly. Files counts 1; Logical takes the object's

@@ -120,7 +120,7 @@ internal sealed class AnalysisDatasetSummarizer
                 if (_path > _reader.Count(PathIndex))
                 {
                     // File counts and logical sizes need only the path pass.
-                    _stage = _metric == AnalysisMetric.LogicalSizes || _metric == AnalysisMetric.Files
+                    _stage = _metric == AnalysisMetric.FileSize || _metric == AnalysisMetric.Files
                         ? Stage.Done : Stage.Objects;
                     return 1;
                 }
@@ -130,7 +130,7 @@ internal sealed class AnalysisDatasetSummarizer
                     // Every included file is counted, whatever the metric.
                     _count = checked(_count + 1);
                     if (_metric == AnalysisMetric.Files) Add(1, 1, false);
-                    else if (_metric == AnalysisMetric.LogicalSizes)
+                    else if (_metric == AnalysisMetric.FileSize)
                     {
                         // A missing object is an unsupported measurement, never a zero.
                         var logical = path.ObjectId is null ? null : Object(path.ObjectId, token);

@@ -11,6 +11,7 @@ public static class AnalysisGroupingRules
     public static string Title(AnalysisGroupingDimension dimension)
         => dimension switch
         {
+            AnalysisGroupingDimension.None => "No grouping",
             AnalysisGroupingDimension.FolderHierarchy => "Folder hierarchy",
             AnalysisGroupingDimension.FileType => "File-type family",
             AnalysisGroupingDimension.Extension => "Filename extension",

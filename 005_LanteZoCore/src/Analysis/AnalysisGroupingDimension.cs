@@ -1,20 +1,12 @@
 namespace LanteZo.Core.Analysis;
 
-/// <summary>What a grouped view groups files by.</summary>
+/// <summary>What a grouped view groups files by; None is the ungrouped folder view.</summary>
 public enum AnalysisGroupingDimension
 {
     None,
-    ModifiedAge,
-    FileType,
-    CapturedLocation,
     FolderHierarchy,
+    FileType,
     Extension,
-    Off = None,
-    Unassigned = None,
-    Folder = CapturedLocation,
-    Directory = CapturedLocation,
-    Kind = FileType,
-    AllFiles,
-    Containment,
-    FileTypeAndDate
+    ModifiedAge,
+    CapturedLocation
 }

@@ -197,8 +197,8 @@ internal sealed partial class AnalysisIndexedComparison : IAsyncDisposable {
                             change = delta.Value.Negative
                                 ? AnalysisChange.Shrunk
                                 : AnalysisChange.Grew;
-                        else if ((metric is AnalysisMetric.PhysicalSize
-                            or AnalysisMetric.LogicalSize) && sameFile &&
+                        else if ((metric is AnalysisMetric.UniqueFileSize
+                            or AnalysisMetric.FileSize) && sameFile &&
                             (!samePaths || !SameAttribution(before, now, token)))
                             change = AnalysisChange.Attribution;
                         else if (!samePaths && evidence ==

@@ -657,10 +657,10 @@ public sealed class AnalysisObjectChargeIndex : IAsyncDisposable
 
         private void Emit(CancellationToken token)
         {
-            var missingIdentity = Metric is not (AnalysisMetric.ReferencedFileSet or AnalysisMetric.Files) &&
+            var missingIdentity = Metric is not (AnalysisMetric.FileSize or AnalysisMetric.Files) &&
                 (_directoryEmission ? _directory!.ObservedIdentity is null : _first!.VerifiedIdentity is null);
             var measurement = Metric is AnalysisMetric.Files ? AnalysisMeasurement.Known(1)
-                : Metric is AnalysisMetric.ReferencedFileSet ? _matchObj!.LogicalLength
+                : Metric is AnalysisMetric.FileSize ? _matchObj!.LogicalLength
                 : _override ?? (Metric is AnalysisMetric.OnDisk ? _selected[_emit].Fact.Measurement : _first!.LogicalLength);
             var component = _override is null && Metric is AnalysisMetric.OnDisk ? _selected[_emit].Row : 0;
             // Bit 1 marks one row standing for several verified paths. Bit 2 marks a missing
@@ -860,7 +860,7 @@ public sealed class AnalysisObjectChargeIndex : IAsyncDisposable
                     if (_matchObject == _object)
                     {
                         if (_contextPass) BeginEmission();
-                        else if (!_eligible || Metric is AnalysisMetric.Files or AnalysisMetric.ReferencedFileSet || _first!.VerifiedIdentity is null)
+                        else if (!_eligible || Metric is AnalysisMetric.Files or AnalysisMetric.FileSize || _first!.VerifiedIdentity is null)
                             FinishQueryGroup();
                         else if (_paths > 1)
                         {
@@ -946,7 +946,7 @@ public sealed class AnalysisObjectChargeIndex : IAsyncDisposable
                     _referenceLogical.Add(_matchObj!.LogicalLength);
                     // Files, ReferencedFileSet and unverified groups emit one row per matching
                     // path. Verified groups wait for the end of the first pass.
-                    if (Metric is AnalysisMetric.Files or AnalysisMetric.ReferencedFileSet || _first!.VerifiedIdentity is null)
+                    if (Metric is AnalysisMetric.Files or AnalysisMetric.FileSize || _first!.VerifiedIdentity is null)
                     { _emitForPath = true; BeginEmission(); }
                     else _stage = Stage.MatchAliases;
                     return filter.EvaluationBytes;
@@ -957,7 +957,7 @@ public sealed class AnalysisObjectChargeIndex : IAsyncDisposable
         private MeasurementState ActiveState()
         {
             if (Metric is AnalysisMetric.Files) return MeasurementState.Known;
-            if (Metric is AnalysisMetric.ReferencedFileSet) return _matchObj!.LogicalLength.State;
+            if (Metric is AnalysisMetric.FileSize) return _matchObj!.LogicalLength.State;
             if (_override is { } measurement) return measurement.State;
             // A known length without a verified identity is reported to the filter as Unsupported.
             if (Metric is AnalysisMetric.UniqueFileSize)

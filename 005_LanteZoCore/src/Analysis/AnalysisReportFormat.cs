@@ -3,9 +3,9 @@ namespace LanteZo.Core.Analysis;
 /// <summary>Text format of an exported report, in the order the export dialogs offer them.</summary>
 public enum AnalysisReportFormat
 {
-    Csv,
-    Html,
     Markdown,
+    Html,
+    Csv,
     Json,
     Tsv
 }

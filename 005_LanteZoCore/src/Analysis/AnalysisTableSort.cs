@@ -7,21 +7,5 @@ public enum AnalysisTableSort
     Name,
     FileSize,
     FilePaths,
-    MeasurementState,
-    Default = ActiveMetric,
-    DefaultMeasure = ActiveMetric,
-    Amount = ActiveMetric,
-    Size = FileSize,
-    Files = FilePaths,
-    Objects = FilePaths,
-    State = MeasurementState,
-    Completeness = MeasurementState,
-    Metadata = MeasurementState,
-    Reclaim,
-    FileContents,
-    Disposition,
-    SelectionOrder,
-    Modified,
-    Accounted,
-    Attributes
+    MeasurementState
 }

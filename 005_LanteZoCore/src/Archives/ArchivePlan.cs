@@ -12,7 +12,7 @@ public sealed record ArchivePlan(
     ArchiveBaseline? Baseline,
     IReadOnlyList<ArchiveChange> Changes,
     CompressionLevel CompressionLevel,
-    bool ReplaceExisting,
+    bool Standalone,
     ArchiveWriteProfile? Profile)
 {
     /// <summary>The reviewed native archive a changed plan must still find in place.</summary>

@@ -52,7 +52,7 @@ internal sealed class ArchiveTargetReview
 
     /// <summary>Creates the committed intent for a changed reviewed archive.</summary>
     internal ArchivePlan CreatePlan(
-        IReadOnlyList<ArchiveChange> changes, bool replaceExisting = false,
+        IReadOnlyList<ArchiveChange> changes, bool standalone = false,
         bool moveSources = false)
     {
         ArgumentNullException.ThrowIfNull(changes);
@@ -68,7 +68,7 @@ internal sealed class ArchiveTargetReview
         var plan = new ArchivePlan(
             Path, Baseline, Array.AsReadOnly([.. changes]),
             System.IO.Compression.CompressionLevel.Optimal,
-            replaceExisting, Profile)
+            standalone, Profile)
         {
             NativeBaseline = Native,
             ReviewedManifestDigest = Assessment.Manifest.Digest,

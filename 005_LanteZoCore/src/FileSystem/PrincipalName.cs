@@ -1,7 +1,7 @@
 namespace LanteZo.Core.FileSystem;
 
 /// <summary>The outcome of naming a principal: its name and account type, or why there is none.</summary>
-public readonly record struct PrincipalName(NameStatus Status, string? Name = null, string? Type = null, string? Message = null);
+public sealed record PrincipalName(NameStatus Status, string? Name = null, string? Type = null, string? Message = null);
 
 /// <summary>Where the lookup of a principal's name stands.</summary>
 public enum NameStatus

@@ -20,22 +20,28 @@ public enum StorageAction
 /// <summary>What one storage call did to one object.</summary>
 public enum StorageEffect
 {
+    /// <summary>No call was made for this object.</summary>
     NotProcessed,
+    /// <summary>The object was passed over on purpose (e.g. in use by another program).</summary>
     Skipped,
-    NoNativeAttempt,
-    PrepareFailedNoWrite,
+    /// <summary>The object already had the requested state.</summary>
     AlreadySatisfied,
-    AlreadyAdmitted,
-    NoChange,
-    Mutated,
+    AlreadyAdmitted = AlreadySatisfied,
+    NoChange = AlreadySatisfied,
+    /// <summary>The call changed the object and the change was observed afterwards.</summary>
     Changed,
-    Applied,
-    Completed,
-    Unverified,
-    UnverifiedAfterPreparation,
-    UnverifiedAfterNativeAttempt,
+    Mutated = Changed,
+    Applied = Changed,
+    Completed = Changed,
+    /// <summary>A call may have run but its result could not be established.</summary>
     Uncertain,
+    Unverified = Uncertain,
+    UnverifiedAfterPreparation = Uncertain,
+    UnverifiedAfterNativeAttempt = Uncertain,
+    /// <summary>The call failed, or preparation failed so that no write was attempted.</summary>
     Failed,
+    NoNativeAttempt = Failed,
+    PrepareFailedNoWrite = Failed,
 }
 
 /// <summary>Why a storage object was refused or failed.</summary>

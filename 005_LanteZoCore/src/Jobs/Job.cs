@@ -425,13 +425,20 @@ public sealed class Job
         Manager?.Schedule();
     }
 
+    /// <summary>Admits the one native call a flushed storage intent stands for, unless the job is canceled,
+    /// paused or closed; a call not admitted is denied for good.</summary>
     internal StorageCallAdmission TryAdmitStorageCall(StorageJournalCall call)
     {
         lock (_lock)
         {
-            if (IsCancellationRequested) return StorageCallAdmission.Canceled;
-            if (_paused) return StorageCallAdmission.Paused;
-            return State.IsFinished() ? StorageCallAdmission.Closed : StorageCallAdmission.Admitted;
+            var admission = IsCancellationRequested ? StorageCallAdmission.Canceled
+                : _paused ? StorageCallAdmission.Paused
+                : State.IsFinished() ? StorageCallAdmission.Closed
+                : StorageCallAdmission.Admitted;
+            if (admission == StorageCallAdmission.Admitted)
+                return call.TryAdmit() ? admission : StorageCallAdmission.Closed;
+            call.TryDeny();
+            return admission;
         }
     }
 

@@ -252,6 +252,85 @@ internal sealed class StorageTransformJournalCollector
             throw Invalid();
     }
 
+    /// <summary>
+    /// Applies one decoded record. Records must come in sequence from 1, the begin record first, each of the
+    /// job and schema the header set; an intent must settle before the next, and nothing may follow the end.
+    /// A record that breaks the protocol damages the collector instead of throwing.
+    /// </summary>
+    internal void Read(JsonElement root)
+    {
+        if (_damaged) return;
+        try
+        {
+            ValidateTree(root);
+            var record = JsonSerializer.Deserialize<StorageEnvelope>(root, Json) ?? throw Invalid();
+            if (_ended || record.Q != _sequence + 1) throw Invalid();
+            if (record.T == "storage-begin")
+            {
+                if (Header is not null || record.Q != 1) throw Invalid();
+                var header = Payload<StorageJournalHeader>(record);
+                ValidateHeader(header);
+                if (record.Job != header.JobId || record.V != StorageJournalPolicy.VersionFor(header)) throw Invalid();
+                Header = header;
+                _job = header.JobId;
+                _version = record.V;
+            }
+            else
+            {
+                RequireHeader();
+                if (record.Job != _job || record.V != _version) throw Invalid();
+                switch (record.T)
+                {
+                    case "storage-intent":
+                        if (Pending is not null || Summary is not null) throw Invalid();
+                        var intent = Payload<StorageJournalIntent>(record);
+                        ValidateIntent(intent);
+                        Pending = intent;
+                        LastIntent = intent;
+                        _lastCall = intent.Call;
+                        break;
+                    case "storage-result":
+                        var outcome = Payload<StorageJournalOutcome>(record);
+                        ValidateOutcome(outcome);
+                        if (outcome.Result?.Effect == StorageEffect.Uncertain) _uncertain = true;
+                        Pending = null;
+                        LastOutcome = outcome;
+                        break;
+                    case "storage-root":
+                        var root = Payload<StorageJournalRootSummary>(record);
+                        if (Pending is not null || Summary is not null || root.SourceIndex < 0 || root.SourceIndex >= Header!.Roots.Length
+                            || root.SourceIndex >= 64 || (_rootSummaries & (1UL << root.SourceIndex)) != 0
+                            || !Enum.IsDefined(root.Completeness))
+                            throw Invalid();
+                        ValidateCounts(root.Counts);
+                        _rootSummaries |= 1UL << root.SourceIndex;
+                        break;
+                    case "storage-summary":
+                        if (Pending is not null || Summary is not null) throw Invalid();
+                        var summary = Payload<StorageJournalSummary>(record);
+                        ValidateSummary(summary);
+                        Summary = summary;
+                        break;
+                    case "storage-end":
+                        if (Summary is null || Pending is not null || !CanFinish || Summary.PersistenceFault || Summary.ReviewPending)
+                            throw Invalid();
+                        var terminal = Payload<StorageJournalTerminal>(record);
+                        if (terminal.State != ToSnapshot(Summary).FinalState()) throw Invalid();
+                        _ended = true;
+                        break;
+                    default:
+                        throw Invalid();
+                }
+            }
+            _sequence = record.Q;
+        }
+        catch (Exception ex) when (ex is InvalidDataException or JsonException or ArgumentException
+            or InvalidOperationException or NotSupportedException or OverflowException)
+        {
+            _damaged = true;
+        }
+    }
+
     internal StorageResultSnapshot ToSnapshot(StorageJournalSummary s) => new(
         Header!.Action, Header.Scope, Header.ReviewRevision, s.Counts.ToCounts())
     {

@@ -17,6 +17,76 @@ internal static partial class StorageTransformJournalReader
         Read(input, expectedJob, prefixLength, prefixDigest, ct, null);
 
     /// <summary>
+    /// Reads the framed records of a storage journal, at most its first <paramref name="prefixLength"/> bytes
+    /// when given, and never more than the journal limit. A torn, oversized or unchecked frame damages the
+    /// collector and ends the reading; <paramref name="observe"/> sees the collector after each record.
+    /// </summary>
+    internal static StorageJournalReadResult Read(
+        Stream input,
+        Guid expectedJob = default,
+        long? prefixLength = null,
+        string? prefixDigest = null,
+        CancellationToken cancellation = default,
+        Action<StorageTransformJournalCollector>? observe = null)
+    {
+        var state = new JournalReadState
+        {
+            digest = IncrementalHash.CreateHash(HashAlgorithmName.SHA256),
+            collector = new StorageTransformJournalCollector(),
+            expectedJob = expectedJob,
+            prefixDigest = prefixDigest,
+        };
+        try
+        {
+            var frame = new MemoryStream();
+            int next;
+            while (true)
+            {
+                cancellation.ThrowIfCancellationRequested();
+                if (prefixLength is { } end && state.bytes >= end) break;
+                frame.SetLength(0);
+                while ((next = input.ReadByte()) >= 0)
+                {
+                    frame.WriteByte((byte)next);
+                    if (next == 10 || frame.Length > 262144) break;
+                }
+                if (frame.Length == 0) break;
+                var bytes = frame.ToArray();
+                if (state.bytes + bytes.Length > StorageJournalPolicy.JournalBytes)
+                {
+                    state.limit = true;
+                    break;
+                }
+                if (prefixLength is { } limit && state.bytes + bytes.Length > limit)
+                {
+                    // A prefix must end on a frame boundary.
+                    state.collector.Fault();
+                    break;
+                }
+                try
+                {
+                    using var document = Decode(bytes);
+                    state.collector.Read(document.RootElement);
+                }
+                catch (Exception ex) when (ex is InvalidDataException or JsonException)
+                {
+                    state.collector.Fault();
+                }
+                state.digest.AppendData(bytes);
+                state.bytes += bytes.Length;
+                observe?.Invoke(state.collector);
+                if (state.collector.Damaged || next < 0) break;
+            }
+            if (prefixLength is { } expected && state.bytes != expected) state.collector.Fault();
+            return Finish(ref state);
+        }
+        finally
+        {
+            state.digest.Dispose();
+        }
+    }
+
+    /// <summary>
     /// A job or digest mismatch faults the collector instead of throwing, so the caller still
     /// receives whatever evidence was read.
     /// </summary>
