@@ -1,7 +1,5 @@
 namespace LanteZo.Recovery;
 
-using LanteZo.Core.Assessments.Lost;
-
 /// <summary>
 /// A run held by a recovered row. Null image offset is a gap, preserving the sequence's length and state.
 /// </summary>

@@ -80,7 +80,7 @@ static async Task<AnalysisComparisonCompatibility>CompatibilityAsync(SourceInfo 
 if(sw.ElapsedMilliseconds>=20)break;}return true;},cancellation).ConfigureAwait(false);if(!oldDirectories.Files||!newDirectories.Files)basis=(previous.FileFacts==0&&!previous.HasFiles&&a.Policy.BasisIds.Length>0&&current.FileBasesAcceptedByPeer)||(current.FileFacts==0&&!current.HasFiles&&b.Policy.BasisIds.Length>0&&previous.FileBasesAcceptedByPeer)?true:false;basis&=at.CompatibleBasis&&bt.CompatibleBasis&&oldDirectories.Directories&&newDirectories.Directories;}
 // Every active root on both sides must be mapped. Only the counts are compared here.
 bool roots=map.Count==a.Roots.Count(r=>r.Disposition==AnalysisRootDisposition.Active)&&map.Count==b.Roots.Count(r=>r.Disposition==AnalysisRootDisposition.Active);
-bool encodings=map.All(pair=>previous.Encodings[RootIndex(a.Roots,pair.Key)]==current.Encodings[RootIndex(b.Roots,pair.Value)]);
+bool encodings=map.All(pair=>previous.Encodings[ValidRootIndex(a.Roots,pair.Key)]==current.Encodings[ValidRootIndex(b.Roots,pair.Value)]);
 // Host continuity is never claimed for structural comparisons. Single throws unless each mapped id
 // names exactly one root.
 bool host=!structural&&a.Identity.HostProfileIdentity is{HasHostContext:true}h&&h==b.Identity.HostProfileIdentity&&map.All(pair=>AnalysisComparison.SameCapturedBinding(a.Roots.Single(r=>r.Id==pair.Key),b.Roots.Single(r=>r.Id==pair.Value)));

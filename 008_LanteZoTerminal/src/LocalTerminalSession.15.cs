@@ -455,17 +455,17 @@ sealed partial class LocalTerminalSession : IDisposable
         string name = LeafName(root.Path);
         string lookAlike = _deleteLookAlikes.GetValueOrDefault(root.Path);
         // A root that cannot go to the bin says so before anything else.
-        if (root.TrashProblem is { } stays) return new("  stays   ", name, "   " + stays, badge: lookAlike);
+        if (root.TrashProblem is { } stays) return new("  stays   ", name, "   " + stays, LooksLike: lookAlike);
         // Folder contents are itemised only for permanent deletion.
         return root.Kind switch
         {
             LocalDeleteRootKind.Folder => new("  folder  ", name, "/" + (permanent ?
                 $"   {(root.Partial ? "at least " : "")}{UiCount(root.Files)} file{Plural(root.Files)}, {UiCount(root.Folders)} folder{Plural(root.Folders)}" +
                 (root.Links > 0 ? ", " + UiCount(root.Links) + " link" + Plural(root.Links) : "") +
-                ", " + TerminalText.Bytes(root.Bytes) + (root.Mounts > 0 ? ", " + UiCount(root.Mounts) + " mount kept" : "") : ""), badge: lookAlike),
-            LocalDeleteRootKind.Link => new("  link    ", name, "   removed as a link; its target stays", badge: lookAlike),
-            LocalDeleteRootKind.Special => new("  special ", name, "", badge: lookAlike),
-            _ => new("  file    ", name, "   " + TerminalText.Bytes(root.Bytes), badge: lookAlike)
+                ", " + TerminalText.Bytes(root.Bytes) + (root.Mounts > 0 ? ", " + UiCount(root.Mounts) + " mount kept" : "") : ""), LooksLike: lookAlike),
+            LocalDeleteRootKind.Link => new("  link    ", name, "   removed as a link; its target stays", LooksLike: lookAlike),
+            LocalDeleteRootKind.Special => new("  special ", name, "", LooksLike: lookAlike),
+            _ => new("  file    ", name, "   " + TerminalText.Bytes(root.Bytes), LooksLike: lookAlike)
         };
     }
 

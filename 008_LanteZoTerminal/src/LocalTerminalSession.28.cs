@@ -460,6 +460,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             FileDiffPath(left), FileDiffPath(right));
         _page = Page.FileDiff;
         _status = "";
+        screen.Settled = () => _owner.TryPost(() => { if (!_disposed && ReferenceEquals(_fileDiff, screen)) Changed?.Invoke(); });
         // The task is not awaited; PrepareFileDiffAsync reports every exception through the
         // screen.
         _ = PrepareFileDiffAsync(screen);

@@ -591,7 +591,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var kind = view.Kinds[view.Choice];
         frame.Put(0, 0, kind == RecoverySearchKind.DiskGaps
             ? "=^.^=  SEARCH FOR LOST PARTITIONS / READ-ONLY IMAGE"
-            : "=^.^=  SEARCH FREE SPACE / READ-ONLY IMAGE", strong: true, tone: FrameTone.Accent);
+            : "=^.^=  SEARCH FREE SPACE / READ-ONLY IMAGE", emphasis: true, tone: FrameTone.Accent);
         var lines = new List<(string Text, FrameTone Tone)>();
         void add(string text, FrameTone tone = FrameTone.Default) =>
             TerminalText.Wrap(text, Math.Max(1, _width - 2))

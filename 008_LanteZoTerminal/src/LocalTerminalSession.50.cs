@@ -341,7 +341,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         _fullNamesOffset = 0;
         PushOverlay(Page.FullNames);
     }
-    private static string FullNameLine(string value, bool isPath, bool twin, string? looksLike, TerminalText.PathStyle? style = null)
+    private static string FullNameLine(string value, bool isPath, bool twin, string? looksLike = null, TerminalText.PathStyle? style = null)
     {
         // A path is named by its leaf, which is the part that can have twins.
         string name = isPath ? LeafName(value) : value;

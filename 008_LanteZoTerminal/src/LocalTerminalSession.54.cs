@@ -76,10 +76,10 @@ internal sealed partial class LocalTerminalSession
     private static ReviewItem StepItem(UndoStep step) => step.Kind switch
     {
         UndoKind.RestoreRecycled => new("  restore from " + RecycleText.FromDestination + "  ", step.To, "", Safe: true),
-        UndoKind.MoveBack => new("  move back  ", step.From, "", Safe: true, Arrow: step.To),
+        UndoKind.MoveBack => new("  move back  ", step.From, "", Safe: true, Target: step.To),
         UndoKind.RemoveFolder => new("  remove empty folder  ", step.From, "", Safe: true),
         UndoKind.RemoveFile => new("  remove created file  ", step.From, "", Safe: true),
-        UndoKind.RenameBack => new("  rename back  ", step.From, "", Safe: true, Arrow: step.To),
+        UndoKind.RenameBack => new("  rename back  ", step.From, "", Safe: true, Target: step.To),
         UndoKind.UndoRegistry => step.Registry is { } change
             ? new("  " + RegistryStepText(change), null, "", Safe: false)
             : new("  undo a Registry change", null, "", Safe: false),

@@ -69,6 +69,24 @@ internal sealed partial class LocalTerminalSession : IDisposable
         /// recorded yet.
         /// </summary>
         internal (int Hunk, int Width, int Line, bool Paths) Widest = (-1, 0, 0, false);
+        /// <summary>Told, on the worker's thread, once the comparison has finished or failed.</summary>
+        internal Action? Settled;
+
+        /// <summary>The comparison's result; dropped when the screen was closed meanwhile.</summary>
+        internal void Finish(FileDiffData data)
+        {
+            if (Stop.IsCancellationRequested) return;
+            Data = data;
+            Problem = null;
+            Settled?.Invoke();
+        }
+
+        /// <summary>Why the comparison ended without a result; an unexpected failure says so.</summary>
+        internal void Fail(string problem, bool unexpected)
+        {
+            Problem = unexpected ? "The comparison failed unexpectedly: " + problem : problem;
+            Settled?.Invoke();
+        }
     }
 
     private sealed class HexRun

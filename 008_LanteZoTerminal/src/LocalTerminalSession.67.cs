@@ -143,7 +143,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
     }
 
     private readonly record struct ReviewItem(string Prefix, string Name, string Suffix = "", bool IsPath = false,
-        string? LooksLike = null, string? Target = null, string Arrow = " -> ", TerminalText.PathStyle? Style = null);
+        string? LooksLike = null, string? Target = null, string Arrow = " -> ", TerminalText.PathStyle? Style = null, bool Safe = true)
+    {
+        /// <summary>This one row as the review lists draw it, fitted to <paramref name="width"/>.</summary>
+        internal string Render(int width) => ReviewRows([this], width, new HashSet<string>(StringComparer.Ordinal), out _)[0];
+    }
 
     private sealed class ListingTwins
     {

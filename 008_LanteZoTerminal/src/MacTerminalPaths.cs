@@ -117,7 +117,7 @@ internal sealed class MacTerminalPaths : ITerminalSessionPaths, IDisposable
 
     private static string RequireDirectory(string path)
     {
-        // The refusal checks run on the resolved path. Stat then uses followSymlink: false, so a
+        // The refusal checks run on the resolved path. Stat then uses followLinks: false, so a
         // link found there is refused rather than followed.
         var real = UnixFiles.RealPath(Path.GetFullPath(path))
             ?? throw new IOException("Choose an existing local directory for each panel.");

@@ -309,7 +309,7 @@ internal sealed class OverlayDialogService : IDialogService
             if (primaryActions is not null) row.Children.Add(primaryActions);
             foreach (DialogButton model in buttons)
             {
-                var view = new Button { Content = model.Presentation?.Snapshot.Text ?? model.Text, IsDefault = model.IsDefault, MinWidth = 80 };
+                var view = new Button { Content = model.Presentation?.Snapshot.Text ?? model.Text, MinWidth = 80 };
                 if (model.IsDefault) view.Classes.Add("primary");
                 if (model.IsDanger) view.Classes.Add("danger");
                 ApplyPresentation(model, view);

@@ -137,9 +137,9 @@ internal sealed class WindowsPageEngine : IPageEngine
             : null;
     public void ClearFind() => _view.ClearFind();
     public Task<bool> ScrollByPageAsync(int direction) => _view.ScrollByPageAsync(direction);
-    public Task<(double X, double Y)?> CaptureScrollPositionAsync(CancellationToken ct) =>
+    public Task<(double Horizontal, double Vertical)?> CaptureScrollPositionAsync(CancellationToken ct) =>
         _view.CaptureScrollPositionAsync(ct);
-    public Task<bool> RestoreScrollPositionAsync((double X, double Y) position, CancellationToken ct) =>
+    public Task<bool> RestoreScrollPositionAsync((double Horizontal, double Vertical) position, CancellationToken ct) =>
         _view.RestoreScrollPositionAsync(position, ct);
     public void Dispose() => _view.Dispose();
     public void ReturnFocus(nint window) => _view.ReturnFocus(window);

@@ -36,7 +36,7 @@ internal static class SavedComparisonMaintenanceDialog
         // Only the button carrying true yields true. Keep, a dismissed dialog or a cancellation
         // close all yield false.
         return await dialogs.ShowCustomAsync("Delete saved comparison", body,
-            new[] { new DialogButton("Keep comparison", false, IsDefault: true, IsCancel: true), new DialogButton("Delete comparison", true, IsDestructive: true) },
+            new[] { new DialogButton("Keep comparison", false, IsDefault: true, IsCancel: true), new DialogButton("Delete comparison", true, IsDanger: true) },
             null, null, closer) is bool value && value;
     }
 }

@@ -532,8 +532,8 @@ internal sealed class CompareTextView : Grid, IDisposable
             var difference = row.Difference;
             // Completed copy selections own the viewport while they remain selected.
             // Otherwise preserve the long-standing first-difference reveal behavior.
-            var caret = _selectionEnd is { } end && end.Row == pending.Index
-                ? end.Offset
+            var caret = _selectionEnd is { } selectionEnd && selectionEnd.Row == pending.Index
+                ? selectionEnd.Offset
                 : difference.Start >= 0 ? difference.Start : source.EndingDiffers
                     ? Math.Max(source.LeftText.Length, source.RightText.Length) : 0;
             // Measure both exact source boundaries before scrolling. The viewport

@@ -60,6 +60,5 @@ internal sealed class DialogButtonPanel : StackPanel
         if (_confirmLabel is not null) buttons.Add((_confirmLabel, _confirm));
         if (_cancelLabel is not null) buttons.Add((_cancelLabel, _cancel));
         foreach (var (_, button) in buttons.OrderBy(b => WrapButtons.Contains(b.Label) ? 0 : 1)) _row.Children.Add(button);
-        _confirm.IsDefault = ConfirmEnabled && _confirmLabel is not null;
     }
 }

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using LanteZo.Core.Permissions;
 
 namespace LanteZo.App.Views;
 

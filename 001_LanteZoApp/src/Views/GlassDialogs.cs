@@ -62,6 +62,14 @@ internal sealed class GlassDialog
             else if (part is string { Length: > 0 } text) panel.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap });
         }
         if (_footer is not null) panel.Children.Add(_footer);
+        // Enter confirms where nothing inside took the key, as a dialog's default button would.
+        panel.KeyDown += (_, e) =>
+        {
+            if (e.Handled || e.Key != Avalonia.Input.Key.Enter || e.KeyModifiers != Avalonia.Input.KeyModifiers.None) return;
+            if (_footer?.ConfirmButton is not { IsEnabled: true } confirm) return;
+            e.Handled = true;
+            confirm.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        };
         return panel;
     }
 

@@ -19,7 +19,13 @@ public enum LocalCopyDestinationMode
     ExactName,
 
     /// <summary>The entered path is a destination folder; source names are appended.</summary>
-    IntoFolder
+    IntoFolder,
+
+    /// <summary>The name the review gives <see cref="ExactName"/>: the entered path's parent and its name.</summary>
+    ParentAndName = ExactName,
+
+    /// <summary>The name the review gives <see cref="IntoFolder"/>.</summary>
+    FolderIntoDestination = IntoFolder
 }
 
 /// <summary>Validated, already-resolved destination intent handed to a copy start.</summary>

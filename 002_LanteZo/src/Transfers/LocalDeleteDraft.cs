@@ -294,7 +294,7 @@ public sealed class LocalDeleteDraft : IDisposable
                                 _owner.Post(() => { if (!_disposed && !_submitted && _revision == revision) PreparationChanged?.Invoke(); });
                             continue;
                         }
-                        var stat = UnixFiles.Stat(path, followLink: false)
+                        var stat = UnixFiles.Stat(path, followLinks: false)
                             ?? throw new IOException("A selected item is missing.");
                         // The link test comes first: the stat does not follow links, so a link to
                         // a folder is removed by name and never counted as a folder.
@@ -307,7 +307,7 @@ public sealed class LocalDeleteDraft : IDisposable
                             // The parent is stat'ed following links. A folder whose device or
                             // mount id differs from its parent's is a mount point and refuses the
                             // whole preparation.
-                            var parent = UnixFiles.Stat(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(path))!, followLink: true);
+                            var parent = UnixFiles.Stat(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(path))!, followLinks: true);
                             if (parent is not { } p || p.Device != stat.Device || UnixFiles.LinuxMountId(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(path))!) != review.MountId)
                                 throw new IOException(TerminalSafeName(item.Name) + " is where another file system is mounted. LanteZo does not delete a mount point or move it to the Trash.");
                         }
@@ -395,7 +395,7 @@ public sealed class LocalDeleteDraft : IDisposable
                 if (PathUtil.HasAmbiguousUnixName(path)) { counts.Unaddressable++; continue; }
                 // An entry that vanished between listing and stat is skipped without being
                 // counted.
-                if (UnixFiles.Stat(path, followLink: false) is not { } e) continue;
+                if (UnixFiles.Stat(path, followLinks: false) is not { } e) continue;
                 if (e.IsLink) counts.Links++;
                 else if (e.IsDirectory)
                 {

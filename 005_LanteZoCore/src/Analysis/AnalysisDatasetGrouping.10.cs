@@ -13,7 +13,7 @@ public sealed record AnalysisDatasetGroup(
     ulong Members,
     ulong Charges)
 {
-    public AnalysisTotals Shared { get; init; } = new(0, 0, 0, ImmutableDictionary<MeasurementState, ulong>.Empty, AccountingComplete: true);
+    public AnalysisTotals Shared { get; init; } = new(0, 0, 0, ImmutableDictionary<MeasurementState, ulong>.Empty, CompatibleBasis: true);
     public ulong SharedCharges { get; init; }
     /// <summary>
     /// True when any shared figure is non-zero or any missing entry exists, so a group left at its

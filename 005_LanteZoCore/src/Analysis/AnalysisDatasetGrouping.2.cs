@@ -62,7 +62,7 @@ public sealed partial class AnalysisDatasetGrouping:IAsyncDisposable
         /// <summary>
         /// A null id yields no object. The id must match exactly one object index entry.
         /// </summary>
-        internal AnalysisObject? Object(string? id,CancellationToken token){if(id==null)return null;var range=Graph.Find(AnalysisIndexedGraphRevision.ObjectIds,AnalysisGraphKeys.Text(id),false,token);if(range.Count!=1)throw AnalysisDatasetGrouping.Invalid();return Graph.ReadObject(Graph.ReadIndex(IndexFamily.Object,range.First,token).Value,token);}
+        internal AnalysisObject? Object(string? id,CancellationToken token){if(id==null)return null;var range=Graph.Find(AnalysisIndexedGraphRevision.ObjectIds,AnalysisGraphKeys.Text(id),false,token);if(range.Count!=1)throw AnalysisDatasetGrouping.Invalid();return Graph.ReadObject(Graph.ReadIndex(AnalysisIndexedGraphRevision.ObjectIds,range.First,token).Value,token);}
         AnalysisGroupDefinition Classify(AnalysisNode node,AnalysisObject? obj)=>AnalysisGroupingRules.Classify(Dimension,node,obj,Graph.Header.Identity,Graph.Header.Roots);
         private static AnalysisScratchVector CreateVector(AnalysisScratchWorkspace workspace,int records=10000000)
         {

@@ -396,10 +396,10 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable
             AnalysisFilterSummary? filter = scope.owner.Filter;
             // Without a filter the summary is an empty string, not null. Optional parts are
             // appended after " · " only when they apply.
-            selection.FilterSummary = filter == null ? "" : filter.Request.Summary +
+            selection = selection with { FilterSummary = filter == null ? "" : filter.Request.Summary +
                 (filter.Request.RootId == null ? "" : " · captured root " + filter.Request.RootId) +
                 (filter.Request.CaseSensitive ? " · case sensitive" : "") +
-                (filter.Request.UnknownOnly ? " · uncertain results" : "");
+                (filter.Request.UnknownOnly ? " · uncertain results" : "") };
             return selection;
         }
     }

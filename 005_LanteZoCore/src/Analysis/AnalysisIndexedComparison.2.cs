@@ -379,16 +379,7 @@ internal sealed partial class AnalysisIndexedComparison : IAsyncDisposable
             AnalysisIndexedComparisonChartProjection projection,
             CancellationToken cancellation = default)
         {
-            return _owned.UseAsync(async state =>
-            {
-                var body = await state.Projection(projection, cancellation).ConfigureAwait(false);
-                Func<ulong, CancellationToken, Task<AnalysisPathMetadata>> path =
-                    (id, token) => _source.ReadPathAsync(Previous, id, token);
-                var semantic = await AnalysisProjectionSemanticSurface.BuildAsync(
-                    body, path, cancellation).ConfigureAwait(false);
-                cancellation.ThrowIfCancellationRequested();
-                return new ChartCapture(body, semantic);
-            });
+            return CaptureAsync(projection, (id, token) => _source.ReadPathAsync(Previous, id, token), cancellation);
         }
     }
 }

@@ -306,7 +306,7 @@ internal sealed partial class AnalysisIndexedComparison : IAsyncDisposable
             {
                 // The copied state becomes the new query's own scratch storage, separate from this
                 // query's.
-                copy = await AnalysisIo.Run(this._owner._io, this._owner._devices, _ => state.Copy(), cancellation).ConfigureAwait(false);
+                copy = await AnalysisIo.Run(this._owner._io, this._owner._devices, _ => state.Retain(), cancellation).ConfigureAwait(false);
                 cancellation.ThrowIfCancellationRequested();
                 retained = new(this._owner, copy, source, this.View);
                 // Ownership has passed to the retained query. Clearing the locals keeps the

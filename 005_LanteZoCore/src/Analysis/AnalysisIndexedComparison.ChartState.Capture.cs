@@ -4,7 +4,7 @@ partial class AnalysisIndexedComparison
 {
     internal sealed partial class Chart : IAsyncDisposable
     {
-        private async Task<ChartCapture> CaptureAsync(AnalysisChartProjection projection,
+        private async Task<ChartCapture> CaptureAsync(AnalysisIndexedComparisonChartProjection projection,
             Func<ulong, CancellationToken, Task<AnalysisPathMetadata>> readMetadata, CancellationToken cancellation)
         {
             // Rejects a projection that was made for a different comparison side.

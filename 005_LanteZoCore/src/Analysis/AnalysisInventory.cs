@@ -2,7 +2,7 @@ namespace LanteZo.Core.Analysis;
 
 /// <summary>
 /// One loaded inventory: its identity and its read-only snapshot. The import memory it holds is
-/// returned to the shared import budget when this inventory and every copy taken with Retain have
+/// returned to the shared import budget when this inventory and every lease taken with Retain have
 /// been disposed.
 /// </summary>
 public sealed class AnalysisInventory : IDisposable
@@ -10,26 +10,23 @@ public sealed class AnalysisInventory : IDisposable
     private Shared? _shared;
 
     internal AnalysisInventory(Guid inventoryId, AnalysisSnapshot snapshot, long reservedBytes)
-        : this(inventoryId, new Shared(snapshot, reservedBytes))
-    {
-    }
-
-    private AnalysisInventory(Guid inventoryId, Shared shared)
     {
         InventoryId = inventoryId;
-        _shared = shared;
+        _shared = new Shared(snapshot, reservedBytes);
     }
 
     public Guid InventoryId { get; }
 
     public AnalysisSnapshot Snapshot => (Volatile.Read(ref _shared) ?? throw new ObjectDisposedException(nameof(AnalysisInventory))).Snapshot;
 
-    /// <summary>Another owner of the same loaded inventory; each must be disposed.</summary>
-    public AnalysisInventory Retain()
+    /// <summary>A lease on the same loaded snapshot; the import memory stays held until every lease is disposed.</summary>
+    public AnalysisSnapshotLease Retain() =>
+        Lease(Volatile.Read(ref _shared) ?? throw new ObjectDisposedException(nameof(AnalysisInventory)));
+
+    private static AnalysisSnapshotLease Lease(Shared shared)
     {
-        var shared = Volatile.Read(ref _shared) ?? throw new ObjectDisposedException(nameof(AnalysisInventory));
         shared.AddReference();
-        return new AnalysisInventory(InventoryId, shared);
+        return new AnalysisSnapshotLease(shared.Snapshot, shared.Release, () => Lease(shared));
     }
 
     public void Dispose() => Interlocked.Exchange(ref _shared, null)?.Release();

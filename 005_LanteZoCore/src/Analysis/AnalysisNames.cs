@@ -12,6 +12,9 @@ public static class AnalysisNames
 {
     private const string Ellipsis = "…";
 
+    /// <summary>Why a chosen file without a local path is refused.</summary>
+    public const string LocalFilePathRequirement = "Only a file with a local path on this computer can be opened.";
+
     /// <summary>
     /// Text fit for one label. A name (<paramref name="name"/> true) keeps every character visible:
     /// controls become \u escapes and leading or trailing spaces are marked. Plain text turns

@@ -70,6 +70,7 @@ public sealed partial class AnalysisSession
         }
         finally
         {
+            lock (_sync) _activeDevice = null;
             await CloseSourcesAsync().ConfigureAwait(false);
             lock (_sync)
                 if (_phase is AnalysisPhase.Scanning or AnalysisPhase.Refreshing or AnalysisPhase.Pausing or AnalysisPhase.Paused)
@@ -206,6 +207,8 @@ public sealed partial class AnalysisSession
         if (_unavailableSources.Contains(source) || root.Disposition == AnalysisRootDisposition.Covered) return true;
         var token = _cancel.Token;
         var device = source.IoDeviceKey;
+        // While this root is walked, a device that stops responding stops the run.
+        lock (_sync) _activeDevice = device;
         var paths = _folderExclusions.EncodePaths(_roots, index);
         var detailed = _policy.ComponentPreset == "detailed" ? source as IAnalysisDetailedBackend : null;
         var rootEntry = detailed is null ? source.RootEntry

@@ -1,6 +1,9 @@
 using System.IO;
 using System.Collections.Immutable;
 using System.Security.Cryptography;
+using LanteZo.Core.Forensic;
+using LanteZo.Core.Privacy;
+using LanteZo.Core.Roots;
 using LanteZo.Core.Threading;
 
 namespace LanteZo.Core.Analysis;
@@ -180,4 +183,13 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                 : "History capture was not confirmed. Existing history and any remaining private files were kept; review them before retrying."), captureFailure);
     }
 
+    /// <summary>
+    /// Holds resources shared by the IO steps so that finally can release whatever was acquired.
+    /// </summary>
+    private sealed class RollingWork
+    {
+        public AnalysisPrivateInventoryStore.DatasetWrite? Output;
+        public PrivateScratchFile? Incoming;
+        public FileLock? Writer;
+    }
 }

@@ -7,6 +7,13 @@ public sealed partial class OwnedAnalysisStore :
     IOwnedAnalysisRollingRecoveryReader
 {
     /// <summary>
+    /// Holds the catalog lock so the finally block can release it whatever step failed.
+    /// </summary>
+    private sealed class RollingWork
+    {
+        public AnalysisCatalogLockHandle? Writer;
+    }
+    /// <summary>
     /// Retention maintenance for generated history copies. Any failure is reported through
     /// AnalysisRollingCaptureException. RecoveryRequired covers an uncertain close or deletion.
     /// RetentionFailed means deletion had started. Deferred means nothing was deleted.

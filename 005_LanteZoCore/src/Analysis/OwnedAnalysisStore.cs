@@ -563,6 +563,23 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         return result!;
     }
 
+    private static AnalysisSavedEntry[] RollingEntries(Contents data, string? incoming, CancellationToken cancellation, bool checkDirectory = true)
+    {
+        // Only isolated history stores can capture. Pending maintenance blocks automatic capture
+        // until it is explicitly recovered.
+        if (!data.Rolling) throw new InvalidOperationException("This owner is not an isolated history store.");
+        RequireProfile(data, cancellation);
+        using var catalog = new AnalysisSavedCatalog(data.Store).Read(cancellation);
+        if (catalog.PendingDeletions.Length != 0 || catalog.PendingReplacements.Length != 0)
+            throw new InvalidDataException("History has pending private maintenance. Fresh explicit recovery is required before automatic capture.");
+        ValidateRollingShape(data.Store, catalog, incoming, cancellation, checkDirectory, false);
+        // The sizes are summed as UInt128 so that many large entries cannot overflow. The bound 8L
+        // << 30 is 8,589,934,592 bytes (8 GiB).
+        if (catalog.Entries.Aggregate(UInt128.Zero, (total, row) => total + (UInt128)row.Bytes) > (UInt128)(8L << 30))
+            throw new InvalidDataException("Existing history exceeds its absolute byte bound. Review it before automatic capture.");
+        return catalog.Entries.ToArray();
+    }
+
     private static void ValidateRollingShape(AnalysisPrivateInventoryStore store, AnalysisCatalogSnapshot catalog, string? allowedIncoming, CancellationToken cancellation, bool checkDirectory = true, bool reviewUnindexed = false)
     {
         // History stores accept only entries named after their own inventory identity, with no

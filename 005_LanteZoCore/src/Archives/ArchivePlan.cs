@@ -15,6 +15,8 @@ public sealed record ArchivePlan(
     bool Standalone,
     ArchiveWriteProfile? Profile)
 {
+    /// <summary>The plan replaces the existing payload of a standalone compressed file as a whole, not members.</summary>
+    public bool ReplaceExisting => Standalone;
     /// <summary>The reviewed native archive a changed plan must still find in place.</summary>
     internal ArchiveFileObservation? NativeBaseline { get; init; }
     /// <summary>The manifest digest of the assessment the changes were reviewed over.</summary>

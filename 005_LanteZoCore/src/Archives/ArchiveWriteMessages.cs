@@ -65,8 +65,8 @@ public static partial class ArchiveWriteMessages
 
     public static string ForUser(
         ArchiveWriteException error,
-        ArchiveWriteFormat? format,
-        ArchiveJobPhase? phase)
+        ArchiveWriteFormat? format = null,
+        ArchiveJobPhase? phase = null)
     {
         ArgumentNullException.ThrowIfNull(error);
         // Phase is checked before drive errors. Once saving has begun, "no archive was changed"

@@ -27,7 +27,7 @@ sealed class ProviderArchiveTestExecutor : ExecutorBase
         // An empty request is refused. Past this check every source has a FileSystemPath, which is
         // why later reads use the null-forgiving operator.
         if (request.Sources.Count == 0
-            || request.Sources.Any(source => source.Kind != ResourceItemKind.File
+            || request.Sources.Any(source => source.Kind != EntryKind.File
                 || source.FileSystemPath is null))
         {
             return new RefusedExecutor(

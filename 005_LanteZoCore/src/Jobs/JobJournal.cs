@@ -23,6 +23,9 @@ public sealed class JobJournal : IDisposable
     private readonly Dictionary<Guid, ArchiveContentCleanupFacts> _contentCleanups = [];
     private readonly Dictionary<Guid, ArchiveCreationCleanupFacts> _creationCleanups = [];
     private readonly Dictionary<Guid, ArchiveExchangeUpdateFacts> _exchangeUpdates = [];
+    private readonly Dictionary<Guid, ArchiveContentRecoveryFacts> _contentRecoveries = [];
+    private readonly Dictionary<Guid, ArchiveContentRestorationFacts> _contentRestorations = [];
+    private readonly Dictionary<Guid, ArchiveDiscardFacts> _discards = [];
     private readonly HashSet<int> _open = [];
     private int _step;
     private string? _permissionId;
@@ -468,6 +471,61 @@ public sealed class JobJournal : IDisposable
             throw new InvalidOperationException("The archive exchange update moved on since this state.");
     }
 
+    public void ArchiveContentRestoration(ArchiveContentRestorationFacts facts)
+    {
+        lock (_gate)
+        {
+            facts.ValidateAfter(CurrentArchiveTransaction(facts.Nonce), CurrentArchiveContentUpdate(facts.Nonce),
+                _contentCleanups.TryGetValue(facts.Nonce, out var cleanup)
+                    ? cleanup
+                    : throw new InvalidOperationException("The journal records no content cleanup for this restoration."),
+                _contentRestorations.GetValueOrDefault(facts.Nonce));
+            AppendArchive(facts.ToJson());
+            _contentRestorations[facts.Nonce] = facts;
+        }
+    }
+
+    public void ArchiveContentRecovery(ArchiveContentRecoveryFacts facts)
+    {
+        lock (_gate)
+        {
+            facts.ValidateAfter(CurrentArchiveTransaction(facts.Nonce), CurrentArchiveContentUpdate(facts.Nonce),
+                _contentCleanups.GetValueOrDefault(facts.Nonce), _contentRecoveries.GetValueOrDefault(facts.Nonce),
+                _contentRestorations.GetValueOrDefault(facts.Nonce));
+            AppendArchive(facts.ToJson());
+            _contentRecoveries[facts.Nonce] = facts;
+        }
+    }
+
+    public void RequireCurrentArchiveContentRecovery(ArchiveContentRecoveryFacts facts)
+    {
+        lock (_gate)
+            if (!_contentRecoveries.TryGetValue(facts.Nonce, out var current) || !ReferenceEquals(current, facts))
+                throw new InvalidOperationException("The archive content recovery moved on since this state.");
+    }
+
+    public void ArchiveDiscard(ArchiveDiscardFacts facts)
+    {
+        lock (_gate)
+        {
+            facts.ValidateAfter(CurrentArchiveTransaction(facts.Nonce), _discards.GetValueOrDefault(facts.Nonce));
+            AppendArchive(facts.ToJson());
+            _discards[facts.Nonce] = facts;
+        }
+    }
+
+    /// <summary>The discard recorded for the transaction, or null when none was.</summary>
+    public ArchiveDiscardFacts? CurrentArchiveDiscard(Guid nonce)
+    {
+        lock (_gate) return _discards.GetValueOrDefault(nonce);
+    }
+
+    public void RequireCurrentArchiveDiscard(ArchiveDiscardFacts facts)
+    {
+        if (!ReferenceEquals(CurrentArchiveDiscard(facts.Nonce), facts))
+            throw new InvalidOperationException("The archive discard moved on since this state.");
+    }
+
     /// <summary>Everything this journal recorded about archive transactions, as recovery reads it.</summary>
     public ArchiveTransactionRecovery RetainedArchiveRecovery()
     {
@@ -532,6 +590,9 @@ public sealed class JobJournal : IDisposable
             case ArchiveContentCleanupFacts.RecordType: var cc = ArchiveContentCleanupFacts.Parse(node); _contentCleanups[cc.Nonce] = cc; break;
             case ArchiveCreationCleanupFacts.RecordType: var cl = ArchiveCreationCleanupFacts.Parse(node); _creationCleanups[cl.Nonce] = cl; break;
             case ArchiveExchangeUpdateFacts.RecordType: var x = ArchiveExchangeUpdateFacts.Parse(node); _exchangeUpdates[x.Nonce] = x; break;
+            case ArchiveContentRecoveryFacts.RecordType: var cr = ArchiveContentRecoveryFacts.Parse(node); _contentRecoveries[cr.Nonce] = cr; break;
+            case ArchiveContentRestorationFacts.RecordType: var rs = ArchiveContentRestorationFacts.Parse(node); _contentRestorations[rs.Nonce] = rs; break;
+            case ArchiveDiscardFacts.RecordType: var d = ArchiveDiscardFacts.Parse(node); _discards[d.Nonce] = d; break;
             case "recovery": _needsRecovery = true; return;
             case "preparation-review": NeedsPreparationReview = true; return;
             default: return;

@@ -27,13 +27,12 @@ public sealed class JobManager
     private readonly ArchiveJobBackends _archiveBackends;
     private readonly IStorageTransforms _storageTransforms;
     private readonly int _backgroundCap;
-    private readonly TimeSpan _finishedRetention;
     private readonly Func<string, CancellationToken, PermissionJournalFile>? _permissionJournalFactory;
     private readonly AccountMutationCoordinator? _mutationOwner;
     private readonly LinuxHeldJournalDirectory? _heldJournals;
 
     /// <param name="backgroundCap">How many ordinary transfers run at once; two when null.</param>
-    /// <param name="finishedRetention">How long a finished job stays in the list; a day when null.</param>
+    /// <param name="keepFinished">How many finished jobs stay in the list; 200 when null.</param>
     internal JobManager(
         IFileSystemOperations files,
         ProviderRegistry providers,
@@ -41,7 +40,7 @@ public sealed class JobManager
         ArchiveJobBackends archiveBackends,
         IStorageTransforms storageTransforms,
         int? backgroundCap = null,
-        TimeSpan? finishedRetention = null,
+        int? keepFinished = null,
         Func<string, CancellationToken, PermissionJournalFile>? permissionJournalFactory = null,
         AccountMutationCoordinator? mutationOwner = null,
         LinuxHeldJournalDirectory? heldJournals = null)
@@ -55,11 +54,14 @@ public sealed class JobManager
         _archiveBackends = archiveBackends ?? ArchiveJobBackends.Empty;
         _storageTransforms = storageTransforms;
         _backgroundCap = Math.Max(1, backgroundCap ?? 2);
-        _finishedRetention = finishedRetention ?? TimeSpan.FromDays(1);
+        KeepFinished = keepFinished ?? 200;
         _permissionJournalFactory = permissionJournalFactory;
         _mutationOwner = mutationOwner;
         _heldJournals = heldJournals;
     }
+
+    /// <summary>How many finished jobs stay in <see cref="Jobs"/>, newest kept; older ones are retired.</summary>
+    public int KeepFinished { get; set; }
 
     /// <summary>The file system every executor works through.</summary>
     public IFileSystemOperations FileOperations { get; }
@@ -316,8 +318,8 @@ public sealed class JobManager
         List<Job> retired;
         lock (_gate)
         {
-            var cutoff = DateTime.UtcNow - _finishedRetention;
-            retired = _jobs.Where(j => j.State.IsFinished() && j.FinishedUtc < cutoff).ToList();
+            var finished = _jobs.Where(j => j.State.IsFinished()).OrderByDescending(j => j.FinishedUtc).ToList();
+            retired = finished.Skip(Math.Max(0, KeepFinished)).ToList();
             foreach (var job in retired) _jobs.Remove(job);
             int throttled = _running.Count(j => JobExecutors.MayThrottle(j.Request));
             foreach (var job in _jobs)

@@ -297,13 +297,14 @@ internal sealed class StorageTransformJournalCollector
                         LastOutcome = outcome;
                         break;
                     case "storage-root":
-                        var root = Payload<StorageJournalRootSummary>(record);
-                        if (Pending is not null || Summary is not null || root.SourceIndex < 0 || root.SourceIndex >= Header!.Roots.Length
-                            || root.SourceIndex >= 64 || (_rootSummaries & (1UL << root.SourceIndex)) != 0
-                            || !Enum.IsDefined(root.Completeness))
+                        var rootSummary = Payload<StorageJournalRootSummary>(record);
+                        if (Pending is not null || Summary is not null || rootSummary.SourceIndex < 0
+                            || rootSummary.SourceIndex >= Header!.Roots.Length || rootSummary.SourceIndex >= 64
+                            || (_rootSummaries & (1UL << rootSummary.SourceIndex)) != 0
+                            || !Enum.IsDefined(rootSummary.Completeness))
                             throw Invalid();
-                        ValidateCounts(root.Counts);
-                        _rootSummaries |= 1UL << root.SourceIndex;
+                        ValidateCounts(rootSummary.Counts);
+                        _rootSummaries |= 1UL << rootSummary.SourceIndex;
                         break;
                     case "storage-summary":
                         if (Pending is not null || Summary is not null) throw Invalid();

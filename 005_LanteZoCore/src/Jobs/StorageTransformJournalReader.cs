@@ -65,7 +65,7 @@ internal static partial class StorageTransformJournalReader
                 }
                 try
                 {
-                    using var document = Decode(bytes);
+                    using var document = StorageTransformJournalWriter.Decode(bytes);
                     state.collector.Read(document.RootElement);
                 }
                 catch (Exception ex) when (ex is InvalidDataException or JsonException)

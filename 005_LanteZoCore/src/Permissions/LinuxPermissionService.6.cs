@@ -44,7 +44,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
         string[] components;
         LinuxPermissionService.Stamp[] ancestry;
         bool defaultWrites, groupWrites, fileSystems, protectionWrites;
-        LinuxPermissionService.Stamp[] treeParent;
+        LinuxPermissionService.Stamp[]? treeParent;
         Stamp? _checked;
         int? _resetFromDepth;
         LinuxGroupAuthority? _groupAuthority, _flagAuthority;
@@ -61,7 +61,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
             bool qualifyGroupWrites,
             bool additionalFileSystems,
             bool qualifyProtectionWrites,
-            Stamp[] treeParent)
+            Stamp[]? treeParent)
         {
             this.subject = subject;
             this.binding = binding;

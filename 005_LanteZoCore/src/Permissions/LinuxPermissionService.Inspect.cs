@@ -56,7 +56,7 @@ internal sealed partial class LinuxPermissionService
             if (ReadStamp(pin, "", false) != stamp)
                 throw new ReadFailure(PermissionReadStatus.Stale, "The original object changed during inspection.");
             var lease = new LinuxBoundPermission(subject, snapshot.Binding, pin, names, ancestry, qualifyDefaultWrites,
-                qualifyGroupWrites, qualifyAdditionalFileSystems, qualifyProtectionWrites, treeParent ?? []);
+                qualifyGroupWrites, qualifyAdditionalFileSystems, qualifyProtectionWrites, treeParent);
             pin = null;
             return new PermissionInspection(snapshot, lease);
         }

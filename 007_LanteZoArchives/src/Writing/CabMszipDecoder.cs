@@ -2,6 +2,7 @@ namespace LanteZo.Archives.Writing;
 
 using System.Buffers.Binary;
 using SharpCompress.Compressors.Deflate;
+using LanteZo.Stubs.SharpCompress.Deflate;
 
 /// <summary>One-span MSZIP decoder: CK block headers, a reused Deflate
 /// inflater, and the 32 KiB history carried over between blocks.</summary>
