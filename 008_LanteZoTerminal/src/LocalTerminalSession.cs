@@ -380,7 +380,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// <summary>
     /// Each of these two-element arrays has one slot per panel, at index 0 and index 1.
     /// </summary>
-    private readonly ListingMode?[] _listingMode = new ListingMode?[2];
+    private readonly ListingMode[] _listingMode = new ListingMode[2];
     /// <summary>
     /// Column widths in terminal cells. The name column plus full size and time takes 12 + 8 + 13 =
     /// 33 cells. With the compact size and time it takes 12 + 6 + 7 = 25 cells.

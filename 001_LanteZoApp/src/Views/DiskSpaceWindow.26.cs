@@ -248,25 +248,6 @@ public sealed partial class DiskSpaceWindow : Window
                 : null,
             "Copy the literal path from the captured inventory.");
 
-        private async Task CopyCapturedPathAsync()
-        {
-            if (_clipboardPath == null) return;
-            await CopyCapturedTextAsync(_clipboardPath, "path");
-        }
-
-        private async Task CopyCapturedTextAsync(string text, string what)
-        {
-            if (_disposed || string.IsNullOrEmpty(text)) return;
-            using var work = _actualWork.Enter();
-            if (_window.Clipboard is { } clipboard)
-            {
-                await clipboard.SetTextAsync(text);
-                // A closed window must not publish a clipboard confirmation.
-                if (!_disposed) _status.Text = CopiedMessage(what);
-            }
-            else _inspectorStatus.Text = "The clipboard is unavailable.";
-        }
-
         private static IEnumerable<AnalysisClipboardPath.Part> ClipboardAncestry(AnalysisExplorerInspection detail)
         {
             // This yields the entry, then Ancestors from the last index down, so three ancestors

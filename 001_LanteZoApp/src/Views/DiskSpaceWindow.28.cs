@@ -404,7 +404,6 @@ public sealed partial class DiskSpaceWindow : Window
         private async void History(object? sender, RoutedEventArgs args) => await ShowHistoryAsync();
         private async void SaveInventory(object? sender, RoutedEventArgs args) => await SaveInventoryAsync();
         private async void SavedChanges(object? sender, RoutedEventArgs args) => await OpenInventoryAsync(false);
-        private async void RuntimeRescan(object? sender, RoutedEventArgs args) => await RescanRuntimeAsync();
         private void RuntimeResume(object? sender, RoutedEventArgs args)
         {
             if (_runtimeRefresh is null) return;

@@ -524,7 +524,6 @@ public sealed partial class DiskSpaceWindow : Window
     private static string ExactDuplicatePath(AnalysisPrimaryReadItem item) =>
         AnalysisRecipeDialog.LocationLabel(item.Root) + "\n" + AnalysisNames.Display(item.RelativePath, 8192, true);
 
-    private static TextBlock DuplicateText(string text) => new() { Text = text, TextWrapping = TextWrapping.Wrap };
     /// <summary>
     /// Horizontal scrolling is off, so long labels wrap inside the list.
     /// </summary>

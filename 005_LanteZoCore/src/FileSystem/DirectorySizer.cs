@@ -19,9 +19,19 @@ public static class DirectorySizer
 
     public static SizeProgress Compute(
         string root, Action<SizeProgress>? progress, CancellationToken ct,
+        TimeSpan? reportEvery = null) => Compute(root, progress, ct, out _, reportEvery);
+
+    /// <summary>
+    /// As <see cref="Compute(string, Action{SizeProgress}?, CancellationToken, TimeSpan?)"/>, and
+    /// also sums the folders' own entry sizes (the root's included) into
+    /// <paramref name="folderBytes"/>; on Unix that is each directory's st_size, on Windows zero.
+    /// </summary>
+    public static SizeProgress Compute(
+        string root, Action<SizeProgress>? progress, CancellationToken ct, out long folderBytes,
         TimeSpan? reportEvery = null)
     {
         long bytes = 0, files = 0, dirs = 0;
+        folderBytes = 0;
         int inaccessible = 0;
         var interval = reportEvery ?? TimeSpan.FromMilliseconds(250);
         var last = DateTime.UtcNow;
@@ -35,6 +45,8 @@ public static class DirectorySizer
             try
             {
                 PathUtil.RefuseAmbiguousUnixName(dir);
+                if (!OperatingSystem.IsWindows() && UnixFiles.Stat(dir, followLinks: false) is { IsDirectory: true } folder)
+                    folderBytes += folder.Size;
                 foreach (var entry in new DirectoryInfo(dir).EnumerateFileSystemInfos("*", Options))
                 {
                     ct.ThrowIfCancellationRequested();

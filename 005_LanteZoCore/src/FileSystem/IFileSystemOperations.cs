@@ -242,4 +242,25 @@ public interface IFileSystemOperations
     /// </summary>
     bool IsMountPoint(string path) => !OperatingSystem.IsWindows() && PortableFileOperations.IsUnixMountPoint(path);
 
+    /// <summary>
+    /// Counts a folder's files, bytes and subfolders without following links (see
+    /// <see cref="DirectorySizer"/>); <paramref name="progress"/> hears each interim count with the
+    /// folder being counted. FolderSize, asked for with <paramref name="includeFolderSize"/>, is the
+    /// bytes plus the folders' own entry sizes; otherwise null. Cancelled is true when the folder was
+    /// replaced by another object while it was counted, so the count describes neither of them.
+    /// </summary>
+    (SizeProgress Result, long? FolderSize, bool Cancelled) SumProgress(string path, Action<SizeProgress, string> progress,
+        CancellationToken ct, bool includeFolderSize = false)
+    {
+        var before = GetFileIdentity(path);
+        var result = DirectorySizer.Compute(path, interim => progress(interim, path), ct, out long folderBytes);
+        var replaced = before is not null && before != GetFileIdentity(path);
+        return (result, includeFolderSize ? result.Bytes + folderBytes : null, replaced);
+    }
+
+    /// <summary>Compares two local folder trees (see <see cref="Compare.TreeCompare"/>).</summary>
+    Task<Compare.TreeCompareResult> CompareTreesAsync(string leftRoot, string rightRoot, Compare.CompareCriteria criteria,
+        TimeSpan tolerance, Compare.TreeCompareProgress? progress, CancellationToken ct)
+        => Compare.TreeCompare.CompareAsync(leftRoot, rightRoot, criteria, tolerance, progress, ct);
+
 }

@@ -60,7 +60,7 @@ internal static class SevenZipArchiveWriter
                 // This turns the LZMA2 property byte into a dictionary size. For example, 16 gives
                 // 2 << 19 = 1 MiB and 17 gives 3 << 19 = 1.5 MiB.
                 var dictionaryId = (2 | (final.Properties[0] & 1)) << ((final.Properties[0] >> 1) + 11);
-                inner = new SharpCompress.Compressors.LZMA.Lzma2EncoderStream(packOuter, dictionaryId, 32);
+                inner = new LanteZo.Stubs.SharpCompress.LZMA.Lzma2EncoderStream(packOuter, dictionaryId, 32);
             }
             else if (final.Method == 0x030101UL)
             {
@@ -338,7 +338,7 @@ internal static class SevenZipArchiveWriter
             string digest;
             if (mode == SevenZipHeaderMode.Lzma2)
             {
-                using var codec = new SharpCompress.Compressors.LZMA.Lzma2EncoderStream(packOuter, 1 << 20, 32);
+                using var codec = new LanteZo.Stubs.SharpCompress.LZMA.Lzma2EncoderStream(packOuter, 1 << 20, 32);
                 using var h = new HeaderWriter(codec, ct);
                 // The properties are copied before any data is written and kept for the coder
                 // entry below.

@@ -6,6 +6,7 @@ using LanteZo.Core.Archives;
 using SharpCompress.Compressors.BZip2;
 using SharpCompress.Compressors.Filters;
 using SharpCompress.Compressors.LZMA;
+using LanteZo.Stubs.SharpCompress.LZMA;
 using SharpCompress.Compressors.PPMd;
 
 namespace LanteZo.Archives.Writing;
