@@ -7,7 +7,6 @@ using System.Security.Principal;
 using LanteZo.Core.Content;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Workspace;
 using LanteZo.Core.State;
 using LanteZo.Platform.Windows.Archives;
 using LanteZo.Platform.Windows.Elevation;

@@ -1,8 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.Immutable;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Errors;
-using LanteZo.Core.HealthChecks;
 using LanteZo.Core.Permissions;
 using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;

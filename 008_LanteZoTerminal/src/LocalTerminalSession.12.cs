@@ -281,7 +281,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
       _panelFindPattern = FieldText;
       if (Active.TryGetFocused(out var current) && current.Name.Contains(FieldText, StringComparison.OrdinalIgnoreCase))
         StatusEvidence($"Found {TerminalText.NameEvidence(current.Name)}   {FindAgainKeys}");
-      else StartPanelFind(initial: true);
+      else StartPanelFind(forward: true);
     }
     else { var before = FieldText; Edit(key, text); if (FieldText != before) JumpToTyped(); }
   }

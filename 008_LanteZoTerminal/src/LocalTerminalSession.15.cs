@@ -1,14 +1,10 @@
 using LanteZo.Core.Analysis;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Console;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
-using LanteZo.Core.Recents;
-using LanteZo.Core.Redaction;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
-using LanteZo.Core.Transfer;
 using LanteZo.Transfers;
 using System.Collections.Concurrent;
 

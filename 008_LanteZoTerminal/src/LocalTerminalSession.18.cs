@@ -3,16 +3,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using LanteZo.Archives;
 using LanteZo.Core.Analysis;
-using LanteZo.Core.Comparison;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Errors;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Hashing;
-using LanteZo.Core.Journaling;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
-using LanteZo.Core.Paths;
-using LanteZo.Core.Sorting;
 using LanteZo.Core.Threading;
 using LanteZo.Core.Transfers;
 using LanteZo.Recovery;
@@ -340,13 +334,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
             [
                 ("Choose a new absolute output path. The extension selects Markdown, HTML or CSV.", FrameTone.Default),
                 ("Suggested folder: the target panel when it is local.", FrameTone.Muted)
-            ], firstRow: 4, lastRow: 7);
+            ], start: 4, end: 7 + 1);
             PutField(frame, 8, "Output > ");
             DrawDetails(frame,
             [
                 ("Uses this captured view and measure, including incomplete coverage.", FrameTone.Muted),
                 ("No existing name is replaced. The next screen reviews the exact choice.", FrameTone.Muted)
-            ], firstRow: 10, lastRow: _height - 3);
+            ], start: 10, end: _height - 3 + 1);
             if (screen.Problem is not null)
                 frame.Put(_height - 3, 0, TerminalText.Evidence(screen.Problem), false, _width, FrameTone.Warning);
             frame.Put(_height - 1, 0, "Enter Review   Esc Back   Ctrl+U Clear path", false, null, FrameTone.Accent);
@@ -359,7 +353,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             [
                 screen.Problem ?? "Capturing rows and writing private, unpublished output…",
                 "Destination  " + TerminalText.PathEvidence(screen.OutputPath)
-            ], firstRow: 4, lastRow: _height - 2);
+            ], start: 4, end: _height - 2 + 1);
             frame.Put(_height - 1, 0, "C or Esc Cancel and wait for private output to close", false, null, FrameTone.Accent);
             return;
         }
@@ -381,7 +375,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         };
         // Every review fact remains scrollable. It may exceed one minimum 40 x 12 pane; Enter stays visible and
         // no detail is truncated to fit a screenful.
-        DrawDetails(frame, paragraphs, firstRow: 4, lastRow: _height - 3);
+        DrawDetails(frame, paragraphs, start: 4, end: _height - 3 + 1);
         if (screen.Problem is not null)
             frame.Put(_height - 3, 0, TerminalText.Evidence(screen.Problem), false, _width, FrameTone.Warning);
         // The review has _height - 3 - 4 rows of room; at height 12 that is 5, so the hint appears

@@ -1,6 +1,4 @@
 using LanteZo.Archives;
-using LanteZo.Core.Extensions;
-using LanteZo.Core.IO;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;

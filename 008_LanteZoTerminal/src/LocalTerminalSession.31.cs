@@ -8,7 +8,6 @@ using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
-using LanteZo.Core.Presentation;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
@@ -52,7 +51,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // passes through GuardSubmittingKey like a typed key rather than being held by an earlier
         // guard.
         _entries[^1].GuardUntil = 0;
-        if (!GuardSubmittingKey(key)) DispatchPageKey(key, capture: null);
+        if (!GuardSubmittingKey(key)) DispatchPageKey(key, text: null);
     }
     private IEnumerable<(string Text, FrameTone Tone)> HostHelpParagraphs()
     {
@@ -302,7 +301,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         {
             var index = first + row;
             var selected = index == _hotlistIndex;
-            ClickRow(3 + row, () => _hotlistIndex = index, reinvoke: () => DispatchPageKey(new KeyChord("Enter", KeyMods.None)));
+            ClickRow(3 + row, () => _hotlistIndex = index, open: () => DispatchPageKey(new KeyChord("Enter", KeyMods.None)));
             // Only the first nine rows get a number, matching the 1-9 keys.
             var number = index < 9 ? (index + 1).ToString(CultureInfo.InvariantCulture) : " ";
             var prefix = (selected ? "> " : "  ") + number + "  ";
@@ -468,7 +467,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // capped at 255. With several items the field is emptied, and keys never edit it (see
         // LinkReviewKey).
         if (items.Length == 1)
-            SetRenameField(_field, items[0].Name, keepHidden: true, 255);
+            SetRenameField(_field, items[0].Name, whole: true, 255);
         else
             _field.Set("", 255);
         _page = Page.LinkReview;

@@ -1,11 +1,8 @@
 using LanteZo.Archives;
 using LanteZo.Core;
-using LanteZo.Core.Checksums;
 using LanteZo.Core.Clipboard;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Configuration;
-using LanteZo.Core.Contents;
-using LanteZo.Core.Drives;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;

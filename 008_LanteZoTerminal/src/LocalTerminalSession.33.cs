@@ -1,18 +1,11 @@
 using System.Collections.Immutable;
 using LanteZo.Core;
-using LanteZo.Core.Browse;
-using LanteZo.Core.Cache;
 using LanteZo.Core.Diagnostics;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.FileSystem.Networking;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;
-using LanteZo.Core.Preview;
-using LanteZo.Core.Remote;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Tagging;
 using LanteZo.Core.Transfers;
-using LanteZo.Core.Video;
 using TuiKey = Terminal.Gui.Input.Key;
 
 namespace LanteZo.Terminal;

@@ -223,7 +223,7 @@ internal sealed partial class LocalTerminalSession
                 _propertiesProblem is null ? FrameTone.Warning : FrameTone.Danger));
         }
 
-        DrawDetails(frame, lines, top: 3, bottom: _height - 2);
+        DrawDetails(frame, lines, start: 3, end: _height - 2);
         // A pending status message replaces the footer hint and takes the danger tone.
         frame.Put(_height - 2, 0, _status.Length > 0
             ? StatusShown
@@ -307,7 +307,7 @@ internal sealed partial class LocalTerminalSession
                 _propertiesProblem is null ? FrameTone.Warning : FrameTone.Danger));
         }
 
-        DrawDetails(frame, lines, top: 3, bottom: _height - 2);
+        DrawDetails(frame, lines, start: 3, end: _height - 2);
         frame.Put(_height - 2, 0, _status.Length > 0
             ? StatusShown
             : _width < 70

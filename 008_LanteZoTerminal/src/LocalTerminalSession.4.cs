@@ -1,9 +1,6 @@
 using LanteZo.Core.Archives;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Conflicts;
-using LanteZo.Core.Conflicts.Providers;
 using LanteZo.Core.Edit;
-using LanteZo.Core.Fs;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;

@@ -8,9 +8,6 @@ using LanteZo.Core.FileSystem;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Shell;
-using LanteZo.Core.Theming;
-using LanteZo.Core.Viewer;
 using LanteZo.Recovery;
 
 namespace LanteZo.Terminal;

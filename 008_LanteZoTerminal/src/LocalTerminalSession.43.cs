@@ -9,19 +9,12 @@ using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
-using LanteZo.Core.Paths;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
 using LanteZo.Core.Threading;
-using LanteZo.Core.Informer;
-using LanteZo.Core.Viewer;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using LanteZo.Remote;
-using LtBrowserState = LanteZo.Application.Navigation.BrowserState;
-using ViewerLine = LanteZo.Core.Viewer.ViewerLine;
-using ViewerLineKind = LanteZo.Core.Viewer.ViewerLineKind;
-using ViewerNavigationIntent = LanteZo.Core.Viewer.ViewerNavigationIntent;
 
 namespace LanteZo.Terminal;
 

@@ -104,7 +104,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // Only a successful capture prefills the field with the current name, selected so
                 // that typing replaces it.
                 var field = FieldOf(Page.RegistryRenameValueName);
-                if (field is not null) SetRenameField(field, draft.SourceName, selectName: true);
+                if (field is not null) SetRenameField(field, draft.SourceName, whole: true);
             }
             // A newer open may already have installed its own source, so the field is cleared only
             // while it still refers to this one.
@@ -154,7 +154,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             if (result is not null)
             {
                 var field = FieldOf(Page.RegistryRenameKeyName);
-                if (field is not null) SetRenameField(field, draft.SourceName, selectName: true);
+                if (field is not null) SetRenameField(field, draft.SourceName, whole: true);
             }
             if (ReferenceEquals(_registryKeyRenameStop, stop)) _registryKeyRenameStop = null;
             stop.Dispose();

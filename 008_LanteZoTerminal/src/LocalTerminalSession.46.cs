@@ -1,11 +1,9 @@
 using System.Collections.Immutable;
 using System.Security.Cryptography;
 using LanteZo.Archives;
-using LanteZo.Core.Bookmarks;
 using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Jobs.Operations;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;

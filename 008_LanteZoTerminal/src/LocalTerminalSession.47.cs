@@ -131,7 +131,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         {
             if (screen.Stage is RemoteEditStage.SavingCopy or RemoteEditStage.Discarding) screen.Problem = "Wait for this private-file operation to finish before leaving its review.";
             else if (screen.Stage == RemoteEditStage.Committing) { CloseRemoteEdit(); _status = "The commit job continues in Operations (F12); its private edit is retained."; }
-            else if (screen.Stage is RemoteEditStage.ConfirmCommit or RemoteEditStage.SaveCopy or RemoteEditStage.ConfirmDiscard) { screen.Stage = RemoteEditStage.Ready; _field.Set("", width: 4096, selectionAnchor: 0, cursor: 0); }
+            else if (screen.Stage is RemoteEditStage.ConfirmCommit or RemoteEditStage.SaveCopy or RemoteEditStage.ConfirmDiscard) { screen.Stage = RemoteEditStage.Ready; _field.Set("", 4096, 0, 0); }
             else if (screen.Stage == RemoteEditStage.Capturing) { CloseRemoteEdit(); _status = "Left the commit review while it was sealed; nothing more is submitted. F12 shows a commit already accepted."; }
             else CloseRemoteEdit();
             return;
@@ -196,7 +196,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // The stage leaves ConfirmCommit before the async capture starts, so a second Enter fails
         // the stage guard above.
         screen.Stage = RemoteEditStage.Capturing; screen.Problem = null;
-        _field.Set("", width: 4096, selectionAnchor: 0, cursor: 0);
+        _field.Set("", 4096, 0, 0);
         TrackRemoteEditTask(screen, CaptureRemoteEditCommitAsync(screen, record, expected, expectedDigest));
     }
 
@@ -321,7 +321,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             var field = FieldOf(Page.RemoteEdit); if (field == null) return;
             // The proposed copy path is the TARGET folder joined with the file's display name,
             // e.g. a target folder plus "notes.txt".
-            field.Set(Path.Join(target.Path, record.DisplayName), width: 4096, selectionAnchor: 0, cursor: 0);
+            field.Set(Path.Join(target.Path, record.DisplayName), 4096, 0, 0);
             screen.Stage = RemoteEditStage.SaveCopy;
             screen.Problem = TerminalText.ControlNameProblem(record.DisplayName) is { } problem
                 ? problem + " Type another name for the copy." : null;
@@ -356,7 +356,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         problem =>
         {
             if (problem != null) { screen.Problem = problem; return; }
-            screen.Stage = RemoteEditStage.SavingCopy; screen.Problem = null; FieldOf(Page.RemoteEdit)?.Set("", width: 4096, selectionAnchor: 0, cursor: 0);
+            screen.Stage = RemoteEditStage.SavingCopy; screen.Problem = null; FieldOf(Page.RemoteEdit)?.Set("", 4096, 0, 0);
             TrackRemoteEditTask(screen, SaveRemoteEditCopyAsync(screen, record, destination, parent));
         }, problem => screen.Message.SetEvidence(problem.Shown), () =>
         {

@@ -4,7 +4,6 @@ using LanteZo.Archives.Progress;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Archives.Unix;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Interactions;
 using LanteZo.Interactions;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
@@ -168,7 +167,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         _status = "Archive unlock canceled. The source archive was not changed.";
         if (goBack && !_disposed)
         {
-            StepHistory(back: false);
+            StepHistory(forward: true);
         }
     }
 
@@ -291,7 +290,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (attempt is not null)
         {
             frame.Put(2, 0, TerminalText.TailCell("\"" + ShownLocationPath(attempt.Location, _archives) + "\"", _width),
-                accent: FrameTone.Target);
+                tone: FrameTone.Target);
         }
         frame.Put(4, 0, "Checking the archive and its private read view…", tone: FrameTone.Muted);
         // The opening status is implied by the page itself, so only other statuses get the warning
@@ -310,7 +309,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (attempt is not null)
         {
             frame.Put(2, 0, TerminalText.TailCell("\"" + ShownLocationPath(attempt.Location, _archives) + "\"", _width),
-                accent: FrameTone.Target);
+                tone: FrameTone.Target);
             frame.Put(4, 0, attempt.Retry
                 ? FitKeys(_width, ["That password did not open the archive. Try again or Esc to leave.",
                    "That password did not open the archive. Try again or Esc."])

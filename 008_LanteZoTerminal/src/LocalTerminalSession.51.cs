@@ -15,25 +15,17 @@ using LanteZo.Archives;
 using LanteZo.Archives.SevenZip;
 using LanteZo.Archives.Tar;
 using LanteZo.Archives.Zip;
-using LanteZo.Core.Common;
 using LanteZo.Core.Commands;
 using LanteZo.Core.History;
-using LanteZo.Core.Integrity;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Jobs.Conflicts;
-using LanteZo.Core.Launching;
 using LanteZo.Core.Listing;
-using LanteZo.Core.Quarantine;
 using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
-using LanteZo.Core.Providers.Network;
-using LanteZo.Core.Secrets;
 using LanteZo.Core.WorkingSets;
 using LanteZo.Recovery;
 using LanteZo.Core.Selection;
 using LanteZo.Core.Settings;
-using LanteZo.Core.Sizing;
 using LanteZo.Core.Threading;
 using LanteZo.Remote;
 
@@ -502,7 +494,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
             results.Adopt(run.Results);
             _page = Page.Panels;
-            NavigateActive(ResultSetProvider.LocationOf(run.Results), preferFileName: null);
+            NavigateActive(ResultSetProvider.LocationOf(run.Results), focusName: null);
             _status = "Find results opened in the panel: " + Many(run.Results.Count, "reference") + (run.Results.IsComplete ? "." : " (partial).") + " Mark local originals; F5 copies or F6 moves to TARGET. F5 review can keep folders.";
             return;
         }
@@ -647,11 +639,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // the result.
         if (freshExactFocus && Active.Location == item.Parent)
         {
-            Active.Load(item.Parent, preferFileName: null);
+            Active.Load(item.Parent, focusName: null);
         }
         else
         {
-            NavigateActive(item.Parent, preferFileName: null);
+            NavigateActive(item.Parent, focusName: null);
         }
 
         Active.FocusItem(item);

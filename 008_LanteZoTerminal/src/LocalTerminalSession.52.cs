@@ -13,7 +13,6 @@ using LanteZo.Core.Listing;
 using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
-using LanteZo.Core.Viewing;
 
 namespace LanteZo.Terminal;
 

@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Config;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.History;
 using LanteZo.Core.Jobs;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using LanteZo.Archives.WindowsStructuredStorage;
 using LanteZo.Core;
-using LanteZo.Core.Actions;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Archives.Unix;
 using LanteZo.Core.Compare;

@@ -7,7 +7,6 @@ using LanteZo.Core.Operations;
 using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
-using ConfigTheme = LanteZo.Core.Configuration.Theme;
 
 namespace LanteZo.Terminal;
 

@@ -3,13 +3,11 @@ using LanteZo.Archives;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Resources.FileSystem;
 using LanteZo.Core.Search;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using LanteZo.Recovery.Unix;
 using LanteZo.Remote;
-using ProcessResources = LanteZo.Core.Resources.ProcessResources;
 using Terminal.Gui.App;
 using Terminal.Gui.Configuration;
 using Terminal.Gui.Drawing;
@@ -17,7 +15,6 @@ using Terminal.Gui.Input;
 using Terminal.Gui.ViewBase;
 using Terminal.Gui.Views;
 using LanteZo.Core;
-using LanteZo.Core.Viewers;
 using UiKey = Terminal.Gui.Input.Key;
 
 namespace LanteZo.Terminal;
@@ -45,7 +42,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         internal bool Opening { get; set; }
     }
     private sealed record DeviceCheck(
-        UnixBlockDevice Device, string Name, bool Authorize, string Refusal, bool CensusUnknown);
+        UnixBlockDevice Device, string Name, bool Authorize, string Refusal, bool CensusUnknown = false);
     private sealed class RecoveryEvidenceView(
         Location location, EntryData entry)
     {

@@ -10,7 +10,6 @@ using LanteZo.Core.Operations;
 using LanteZo.Core.Platform;
 using LanteZo.Core.Resources;
 using LanteZo.Recovery;
-using CoreMarkdown = LanteZo.Core.Content.Markdown;
 using CommandChord = LanteZo.Core.Commands.KeyChord;
 using CommandMods = LanteZo.Core.Commands.KeyMods;
 

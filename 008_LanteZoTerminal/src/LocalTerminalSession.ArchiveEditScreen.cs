@@ -6,7 +6,6 @@ using LanteZo.Core.Jobs;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
-using LanteZo.Core.Versioning;
 using LanteZo.Edits;
 using System;
 using System.Collections.Concurrent;

@@ -13,8 +13,6 @@ using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
-using LanteZo.Core.UI;
-using LanteZo.Core.Validation;
 
 namespace LanteZo.Terminal
 {

@@ -3,14 +3,11 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Entries;
 using LanteZo.Core.Inspect;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
-using LanteZo.Core.Path;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Session;
 
 internal sealed partial class LocalTerminalSession
 {

@@ -1,13 +1,10 @@
 namespace LanteZo.Terminal;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Entries;
 using LanteZo.Core.Inspect;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
-using LanteZo.Core.Path;
 using LanteZo.Core.Permissions;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Session;
 using LanteZo.Platform.Windows.Permissions;
 
 internal sealed partial class LocalTerminalSession

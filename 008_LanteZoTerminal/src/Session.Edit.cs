@@ -2,7 +2,6 @@ using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
-using LanteZo.Core.Panels;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
 using System.Buffers;

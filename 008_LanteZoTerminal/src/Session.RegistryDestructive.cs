@@ -7,9 +7,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Cycler;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Jobs.Scanners;
 using LanteZo.Platform.Windows;
 using Microsoft.Win32;
 

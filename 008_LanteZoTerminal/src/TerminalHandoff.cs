@@ -3,19 +3,18 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using LanteZo.Core.Panels;
 
 /// <summary>
 /// Runs one outside program in the terminal and, when it exits, releases the ownership handed in
 /// through Dispose.
 /// </summary>
-sealed class TerminalHandoff(string executable, IReadOnlyList<string> arguments, string workingDirectory, string banner, string editedPath, IDisposable ownership) : IDisposable
+sealed class TerminalHandoff(string executable, IReadOnlyList<string> arguments, string workingDirectory, string banner, string? editedPath = null, IDisposable? ownership = null) : IDisposable
 {
     internal string Executable { get; } = executable;
     internal IReadOnlyList<string> Arguments { get; } = arguments;
     internal string WorkingDirectory { get; } = workingDirectory;
     internal string Banner { get; } = banner;
-    internal string EditedPath { get; } = editedPath;
+    internal string? EditedPath { get; } = editedPath;
     readonly IDisposable? _ownership = ownership;
     internal bool FollowsDirectory { get; init; }
     internal string? LastDirectory { get; set; }

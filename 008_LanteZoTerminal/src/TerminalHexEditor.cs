@@ -2,7 +2,6 @@ namespace LanteZo.Terminal;
 using LanteZo.Core.Content;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Panels;
 using LanteZo.Platform.Windows;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using LanteZo.Core.Columns;
-using LanteZo.Core.Entries;
 using LanteZo.Core.State;
 using Terminal.Gui.App;
 using Terminal.Gui.Configuration;

@@ -10,8 +10,9 @@ namespace LanteZo.App.Controls;
 public sealed class RichTip : StackPanel
 {
     public RichTip(string? title, string? shortcut = null, string? body = null,
-        IReadOnlyList<string>? notes = null, string? footer = null)
+        IReadOnlyList<string>? notes = null, string? footer = null, string? help = null)
     {
+        body ??= help;
         Title = title;
         Body = body;
         Spacing = 4;

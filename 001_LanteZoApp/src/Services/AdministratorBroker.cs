@@ -19,6 +19,7 @@ using LanteZo.Core.Search;
 using LanteZo.Platform.Windows;
 using LanteZo.Platform.Windows.Elevation;
 using LanteZo.Recovery;
+using Location = LanteZo.Core.Resources.Location;
 
 namespace LanteZo.App.Services;
 

@@ -6,8 +6,6 @@ namespace LanteZo.App.Services;
 
 internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
 {
-   enum CandidateCheck { Qualified, Protected, Unavailable }
-
    // Selects either a direct child's qualified parent or a tree branch's every recorded parent
    // to its containing live folder.
    static async Task<BranchSelection> GetBranchSelectionAsync(

@@ -624,23 +624,6 @@ internal sealed partial class AnalysisIndexedAcquisition
     private static bool IsCopyReviewRefusal(Exception error) => error is IOException
         or NotSupportedException or UnauthorizedAccessException or ArgumentException;
 
-    private sealed class ReviewedCopySource
-    {
-        public ReviewedCopySource(string device, ItemRef reference, WindowsAnalysisBackend backend,
-            ReviewedCopyItem item)
-        {
-            Device = device;
-            Reference = reference;
-            Backend = backend;
-            Item = item;
-        }
-
-        public string Device { get; }
-        public ItemRef Reference { get; }
-        public WindowsAnalysisBackend Backend { get; }
-        public ReviewedCopyItem Item { get; }
-    }
-
     private static ReviewedCopySource HoldCopySource(string location, string device, ItemRef reference,
         AnalysisPrimaryReadItem item, WindowsAnalysisPrivateDirectory.ReviewedOutputFolder destination,
         IReadOnlySet<string> protectedIds, CancellationToken cancellation)

@@ -211,64 +211,6 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
 		internal string Destination { get; }
 		internal ImmutableArray<AnalysisReviewedCopyRow> Rows { get; }
 
-		/// <summary>
-		/// Copies the selected staged sources to the destination as a job.
-		/// </summary>
-		internal async Task<Job> SubmitAsync(
-			ImmutableHashSet<ulong> included,
-			CancellationToken cancellation)
-		{
-			await RequireCurrentRevisionAsync(cancellation).ConfigureAwait(false);
-			var resources = _resources ?? throw new ObjectDisposedException(nameof(ReviewedCopy));
-			var eligible = included
-				.Select(id => resources.Sources[id])
-				.ToImmutableArray();
-			// Every source is revalidated before the job starts, so one stale source aborts the
-			// whole copy with nothing written.
-			foreach (var source in eligible)
-			{
-				await source.Binding.RevalidateAsync(cancellation).ConfigureAwait(false);
-				resources.RefreshFile(source.Binding.Path, source.Binding.TotalBytes, false);
-			}
-			// An empty selection still passes the revision check and produces a job with no
-			// entries.
-			if (eligible.Length == 0)
-			{
-				return _runtime._services.Jobs.CreateReviewedAnalysisCopy(
-					Destination,
-					[]);
-			}
-			var entries = eligible
-				.Select(item => new ReviewedAnalysisCopyEntry(
-					item.Reference,
-					item.Binding.TotalBytes))
-				.ToImmutableArray();
-			try
-			{
-				return await _runtime._services.Jobs.SubmitReviewedAnalysisCopyAsync(
-					entries,
-					Destination,
-					(index, token) => resources.CopyAsync(eligible[index], token),
-					cancellation).ConfigureAwait(false);
-			}
-			catch (DeviceIoStoppedException error)
-			{
-				// CancellationToken.None keeps a cancelled caller from skipping the wait for user
-				// device I/O before the rethrow.
-				await _runtime._analysis.WaitForUserDeviceIoAsync(CancellationToken.None)
-					.ConfigureAwait(false);
-				throw new InvalidOperationException(error.Decision.Message, error);
-			}
-			catch (Exception error)
-			{
-				await _runtime._analysis.WaitForUserDeviceIoAsync(CancellationToken.None)
-					.ConfigureAwait(false);
-				throw new InvalidOperationException(
-					"Selected analysis files could not be copied; the destination may contain partial output.",
-					error);
-			}
-		}
-
 		private async Task RequireCurrentRevisionAsync(CancellationToken cancellation)
 		{
 			// Only the synchronous check runs under the gate; the awaits below stay outside the

@@ -149,10 +149,4 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
             return job!;
         }
     }
-
-    private sealed record CandidateBinding(
-        RootBinding Root,
-        AnalysisPathMetadata Leaf,
-        AnalysisBranchComponent RootDirectory,
-        AnalysisBranchComponent[] Parents);
 }

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using Avalonia.Input;
 using Avalonia.Threading;
+using IDataObject = System.Runtime.InteropServices.ComTypes.IDataObject;
 
 namespace LanteZo.App.Services;
 

@@ -65,7 +65,7 @@ public sealed class DialogCloser
     /// <summary>
     /// Does nothing while no delegate is attached.
     /// </summary>
-    public void Close(object? result) => _close?.Invoke(result);
+    public void Close(object? result = null) => _close?.Invoke(result);
     public void Requery() => _requery?.Invoke();
 
     private Action? _dismiss;

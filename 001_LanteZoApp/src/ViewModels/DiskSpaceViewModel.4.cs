@@ -295,7 +295,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
             { notice = "The saved display scope is unavailable. Showing the captured top level."; }
         }
         // Rebuilt once, after every setting is applied.
-        await model.RebuildAsync(all: true, cancellation);
+        await model.RebuildAsync(force: true, cancellation);
         // A cancellation that the rebuild did not throw for still prevents returning a model.
         cancellation.ThrowIfCancellationRequested();
         // No tree after the rebuild means the saved filter could not be applied.
@@ -313,7 +313,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
             if (restoredPage != 0 && model.Tree.ChildrenOf(model.Selection.Scope).IsEmpty)
             {
                 model.Selection.ResetNavigation(_restoredScope);
-                await model.RebuildAsync(all: true, cancellation);
+                await model.RebuildAsync(force: true, cancellation);
                 cancellation.ThrowIfCancellationRequested();
                 notice = "The saved small-item page is absent. Showing its captured folder or group.";
             }

@@ -109,6 +109,30 @@ public sealed partial class DiskSpaceViewModel
         item.LogicalUnknown && item.LogicalSize == 0 ? "Unknown"
         : (exact ? ExactBytes(item.LogicalSize) : Bytes(item.LogicalSize)) + (item.LogicalUnknown ? " known so far" : "");
 
+    /// <summary>The number of file paths counted under an entry, with a note when it is incomplete.</summary>
+    internal static string FilePathsText(AnalysisTreeItem item) =>
+        item.Files.ToString("N0", CultureInfo.CurrentCulture) + (item.Unknown || item.NamespaceIncomplete ? " known so far" : "");
+
+    /// <summary>Why an entry is shown the way it is, when that needs saying; otherwise null.</summary>
+    internal static string? EntryExplanation(AnalysisTreeItem item) =>
+        item.IsFilterContext ? "Shown as context for the filter: it leads to matching entries but does not match itself, and its own amount is not counted."
+        : !item.IncludedByPolicy ? "Excluded by the scan policy; what it holds is not counted."
+        : item.Synthetic ? "A group of captured entries, not a folder on disk."
+        : item.NamespaceIncomplete ? "Not every entry inside it could be read, so its amounts are lower bounds."
+        : item.SharedElsewhere ? "Some of what it holds is shared with paths elsewhere and is counted only once."
+        : null;
+
+    /// <summary>An entry's measurements exact to the unit, one per line, as the inspector shows them.</summary>
+    internal static string InspectorExactMeasurements(AnalysisTreeItem item, AnalysisMetric metric)
+    {
+        string text = MeasureHeading(metric) + ": " + ValueText(item, metric, true)
+            + "\nFile size: " + LogicalText(item, true)
+            + "\nFile paths: " + FilePathsText(item);
+        if (item.IdentityUnverified > 0)
+            text += "\nIdentity unverified: " + ExactAmount(item.IdentityUnverified, metric) + "; aliases may be counted more than once.";
+        return text;
+    }
+
     /// <summary>The files counted under an entry, e.g. "1,204 files".</summary>
     internal static string FilesPhrase(AnalysisTreeItem item) =>
         item.Files.ToString("N0", CultureInfo.CurrentCulture) + (item.Files == 1 ? " file" : " files");

@@ -13,7 +13,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
     /// <summary>
     /// Only one build runs at a time, and no build runs while a comparison is shown.
     /// </summary>
-    private async Task RebuildAsync(bool force, CancellationToken cancellation)
+    internal async Task RebuildAsync(bool force = true, CancellationToken cancellation = default)
     {
         if (_disposed || Comparison is not null)
             return;

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using LanteZo.App.Services;
 using LanteZo.Core.Analysis;
+using LanteZo.Core.FileSystem;
 
 namespace LanteZo.App.ViewModels;
 
@@ -226,6 +227,22 @@ public sealed partial class DiskSpaceViewModel
     /// <summary>An amount of the metric: a count for files, otherwise bytes.</summary>
     internal static string Amount(UInt128 value, AnalysisMetric metric) =>
         metric == AnalysisMetric.Files ? Count((long)UInt128.Min(value, long.MaxValue), "file") : Bytes(value);
+
+    /// <summary>
+    /// Whether recorded roots are exactly the given locations, in any order; a location matches a
+    /// root by its canonical or its displayed locator.
+    /// </summary>
+    internal static bool SameLocations(IReadOnlyList<RootBinding> recorded, IReadOnlyList<string> locations)
+    {
+        if (recorded.Count != locations.Count) return false;
+        var wanted = new HashSet<string>(locations.Select(PathUtil.NormalizeForCompare), PathUtil.SafetyComparer);
+        return recorded.All(root => wanted.Contains(PathUtil.NormalizeForCompare(root.CanonicalLocator))
+            || wanted.Contains(PathUtil.NormalizeForCompare(root.DisplayLocator)));
+    }
+
+    /// <summary>The note that part of an amount comes from entries whose identity could not be verified.</summary>
+    internal static string IdentityNote(UInt128 unverified, AnalysisMetric metric) =>
+        Amount(unverified, metric) + " with unverified identity, shown beside the known total; aliases may be counted more than once";
 
     internal static string ExactAmount(UInt128 value, AnalysisMetric metric) =>
         metric == AnalysisMetric.Files ? Count((long)UInt128.Min(value, long.MaxValue), "file") : ExactBytes(value);

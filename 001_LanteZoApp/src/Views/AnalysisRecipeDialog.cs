@@ -137,7 +137,7 @@ internal static class AnalysisRecipeDialog
         // already-cancelled token runs the callback at once and then throws below.
         using var registration = lifetime.Register(() => Avalonia.Threading.Dispatcher.UIThread.Post(() => closer.Close(null)));
         lifetime.ThrowIfCancellationRequested();
-        var buttons = new List<DialogButton> { new("Close", false, IsCancel: true, ReturnFocus: true) };
+        var buttons = new List<DialogButton> { new("Close", false, IsCancel: true) };
         // Offered only with a private store; choosing it returns the Saved marker directly as the
         // dialog result.
         if (hasPrivateStore) buttons.Add(new DialogButton("Saved recipes…", new Choice.Saved(), DefaultFocus: false));
@@ -372,7 +372,7 @@ internal static class AnalysisRecipeDialog
         try
         {
             var result = await dialogs.ShowCustomAsync(preview.Definition.Title, content,
-                [new DialogButton("Close preview", false, IsCancel: true, ReturnFocus: true)], closer: closer,
+                [new DialogButton("Close preview", false, IsCancel: true)], closer: closer,
                 behavior: new DialogBehavior { SizeKey = "analysis.recipe-preview" });
             // Close preview returns false and cancellation closes with null; both come back as an
             // empty array.

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Location = LanteZo.Core.Resources.Location;
 
 namespace LanteZo.App.Views;
 

@@ -60,7 +60,7 @@ public sealed partial class DiskSpaceWindow : Window
             }
         }
 
-        private void OnChromeFocus(object? _, FocusChangedEventArgs e)
+        private void OnChromeFocus(object? _, RoutedEventArgs e)
         {
             // Only a Border whose child is a disabled button with non-empty help text sets the
             // hint. The message uses the button's text, then its automation name, then "This
@@ -71,7 +71,7 @@ public sealed partial class DiskSpaceWindow : Window
             _status.Text = _statusHint;
         }
 
-        private void OnChromeBlur(object? _, FocusChangedEventArgs e)
+        private void OnChromeBlur(object? _, RoutedEventArgs e)
         {
             // Restores the model's status only if a hint is showing and focus leaves a Border, so
             // other blur events leave the status alone.

@@ -303,7 +303,7 @@ public sealed partial class DiskSpaceWindow : Window
                 target.ContextMenu = menu;
                 _entryMenus[target] = menu;
                 // Preserve the Shift+F10/context-key gesture and, separately, request a menu on the released button.
-                target.AddHandler(InputElement.ContextRequestedEvent, (_, args) =>
+                target.AddHandler(Control.ContextRequestedEvent, (_, args) =>
                 {
                     // A request without a position is left unhandled. A pointer request is
                     // consumed so the attached menu does not open at once; it opens only after the

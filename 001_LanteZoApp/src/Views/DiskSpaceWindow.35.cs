@@ -209,12 +209,12 @@ public sealed partial class DiskSpaceWindow : Window
         }
 
         public async Task<bool> NavigateGroupAsync(
-            string key,
-            ulong offset,
-            bool record,
-            AnalysisTableSort? sort,
-            bool? descending,
-            CancellationToken cancellation,
+            string? key,
+            ulong offset = 0,
+            bool record = true,
+            AnalysisTableSort? sort = null,
+            bool? descending = null,
+            CancellationToken cancellation = default,
             int? geometrySkipped = null,
             Action? onPublished = null)
         {

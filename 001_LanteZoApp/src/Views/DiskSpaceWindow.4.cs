@@ -220,7 +220,7 @@ public sealed partial class DiskSpaceWindow : Window
                 ? (FileGlyph, palette.FileIcon, "File")
                 : (OtherGlyph, palette.TextMuted,
                     item.Synthetic ? "Group" : "Other entry");
-        var icon = new Path
+        var icon = new Avalonia.Controls.Shapes.Path
         {
             Data = glyph, Width = 14, Height = 14,
             Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center,

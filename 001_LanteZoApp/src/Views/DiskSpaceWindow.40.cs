@@ -58,7 +58,7 @@ public sealed partial class DiskSpaceWindow : Window
         {
             offset = start;
             list.ItemsSource = captured.Skip(offset).Take(128)
-                .Select(row => row.Name + " · " + DiskSpaceWindow.DuplicateState(row.State)
+                .Select(row => row.Name + " · " + DiskSpaceWindow.DuplicateStateLabel(row.State)
                     + "\n" + (row.RootId is null ? "" : locations.GetValueOrDefault(row.RootId, "Location unavailable") + " · ")
                     + $"captured entry {row.PathId:N0}" + (row.Bytes is null ? "" : " · " + DiskSpaceViewModel.Bytes(row.Bytes.Value))).ToArray();
             previous.IsEnabled = offset > 0;
@@ -67,7 +67,7 @@ public sealed partial class DiskSpaceWindow : Window
             // 178".
             page.Text = $"Entries {offset + 1:N0}–{offset + list.ItemCount:N0} of {captured.Length:N0}";
         }
-        string Next(AnalysisDuplicateCandidate row) => row.Name + " · " + DiskSpaceWindow.DuplicateState(row.State) + "\n"
+        string Next(AnalysisDuplicateCandidate row) => row.Name + " · " + DiskSpaceWindow.DuplicateStateLabel(row.State) + "\n"
             + (row.RootId is null ? "" : locations.GetValueOrDefault(row.RootId, "Location unavailable") + " · ") + $"captured entry {row.PathId:N0}"
             + (row.Bytes is null ? "" : " · " + DiskSpaceViewModel.Bytes(row.Bytes.Value));
         var inspect = Link("Open selected item");

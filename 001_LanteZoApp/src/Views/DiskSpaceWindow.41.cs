@@ -263,12 +263,12 @@ public sealed partial class DiskSpaceWindow : Window
     {
         // Coalesces several focus or bring-into-view events into one posted reveal.
         var revealQueued = false;
-        viewport.AddHandler(InputElement.GotFocusEvent, (object? _, FocusChangedEventArgs _) =>
+        viewport.AddHandler(InputElement.GotFocusEvent, (object? _, GotFocusEventArgs _) =>
         {
             viewport.InvalidateMeasure();
             RevealFocus();
         }, RoutingStrategies.Bubble);
-        viewport.AddHandler(InputElement.LostFocusEvent, (object? _, FocusChangedEventArgs _) => viewport.InvalidateMeasure(), RoutingStrategies.Bubble);
+        viewport.AddHandler(InputElement.LostFocusEvent, (object? _, RoutedEventArgs _) => viewport.InvalidateMeasure(), RoutingStrategies.Bubble);
         viewport.AddHandler(RequestBringIntoViewEvent, (object? _, RequestBringIntoViewEventArgs args) =>
         {
             // Only requests raised by the focused element or one of its descendants trigger a

@@ -434,10 +434,11 @@ public sealed partial class DiskSpaceWindow : Window
             AnalysisOrigin.ImportedInventory => "Imported inventory",
             _ => "Live analysis observation"
         };
-        private static TextBlock Text(string value, bool live = false)
+        private static TextBlock Text(string value, bool live = false, bool secondary = false)
         {
             var text = new TextBlock { Text = value,
                 TextWrapping = TextWrapping.Wrap };
+            if (secondary) text[!TextBlock.ForegroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("FcAnalysisSecondary");
             // Polite live text is announced by screen readers when it changes, without
             // interrupting current speech.
             if (live)

@@ -40,7 +40,7 @@ public sealed partial class DiskSpaceWindow
                 _entryMenus[target] = menu;
                 // Handled in the tunnel phase, so focus moves to the entry under the pointer
                 // before the menu builds its items.
-                target.AddHandler(InputElement.ContextRequestedEvent,
+                target.AddHandler(Control.ContextRequestedEvent,
                     (_, args) => FocusEntryAt(target, args),
                     RoutingStrategies.Tunnel);
                 target.AddHandler(InputElement.KeyDownEvent, (_, args) =>

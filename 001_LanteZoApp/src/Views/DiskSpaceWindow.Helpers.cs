@@ -13,7 +13,74 @@ namespace LanteZo.App.Views;
 // rows, link buttons, the reading font and the comparison amounts.
 public sealed partial class DiskSpaceWindow
 {
+    private sealed partial class SessionView
+    {
+        /// <summary>A scope history button: its caption, what it does and its key binding in the tip.</summary>
+        private void AddScopeHistoryButton(Panel host, string label, Action action, string help, string command)
+        {
+            var button = new Button { Content = label };
+            string? gesture = _window._keymap().GetGestureText(command);
+            AutomationProperties.SetName(button, label);
+            AutomationProperties.SetHelpText(button, help);
+            ToolTip.SetTip(button, new RichTip(label, gesture, help));
+            button.Click += (_, _) => action();
+            host.Children.Add(button);
+        }
+    }
+
+    private sealed partial class IndexedSessionView
+    {
+        /// <summary>
+        /// Shows a captured folder: the folder first, then where in it to start and how to order
+        /// it. The order of these arguments is the one the view's buttons and keys use.
+        /// </summary>
+        private Task<bool> NavigateAsync(ulong folder, ulong offset = 0, bool record = true,
+            AnalysisHierarchySort? sort = null, bool? descending = null, CancellationToken cancellation = default,
+            int? geometrySkipped = null, Action? onPublished = null)
+            => NavigateChildAsync(offset, record, cancellation, geometrySkipped, folder, sort, descending, onPublished);
+    }
+
+    private partial class TabPeer
+    {
+        public TabPeer(AnalysisTabItem owner) : base(owner) => _owner = owner;
+    }
+
     private static readonly ReadingFontSize ReadingFontSource = new();
+
+    /// <summary>A wrapping line of review text, as the duplicate and copy reviews show it.</summary>
+    internal static TextBlock ReviewText(string text) => DuplicateText(text);
+
+    /// <summary>A wrapping reading line in one of the analysis text roles, such as "Text" or "Secondary".</summary>
+    private static TextBlock Line(string text, string role)
+    {
+        var label = ReadingLabel(role);
+        label.Text = text;
+        return label;
+    }
+
+    /// <summary>A quiet heading over a group of lines.</summary>
+    private static TextBlock Muted(string text)
+    {
+        var label = ReadingLabel("Secondary", FontWeight.SemiBold);
+        label.Text = text;
+        return label;
+    }
+
+    /// <summary>A framed group on the analysis reading surface.</summary>
+    private static Border Section(Control content)
+        => ReadingSurface(content, new Thickness(12, 10), new Thickness(1));
+
+
+    /// <summary>The explorer sort that matches a saved table sort, so a saved view reopens in the same order.</summary>
+    private static AnalysisHierarchySort SavedIndexedSort(AnalysisTableSort sort) => sort switch
+    {
+        AnalysisTableSort.Name => AnalysisHierarchySort.Name,
+        AnalysisTableSort.FileSize => AnalysisHierarchySort.FileSize,
+        AnalysisTableSort.FilePaths => AnalysisHierarchySort.Files,
+        AnalysisTableSort.MeasurementState => AnalysisHierarchySort.State,
+        _ => AnalysisHierarchySort.Metric,
+    };
+
 
     /// <summary>The font size that reading text uses in the analysis views, before its increments.</summary>
     internal static double ReadingFontBase
@@ -36,18 +103,6 @@ public sealed partial class DiskSpaceWindow
         };
         AutomationProperties.SetName(viewport, name);
         return viewport;
-    }
-
-    /// <summary>A scope history button: its caption, what it does and its key binding in the tip.</summary>
-    private void AddScopeHistoryButton(Panel host, string label, Action action, string help, string command)
-    {
-        var button = new Button { Content = label };
-        string? gesture = _keymap().GetGestureText(command);
-        AutomationProperties.SetName(button, label);
-        AutomationProperties.SetHelpText(button, help);
-        ToolTip.SetTip(button, new RichTip(label, gesture, help));
-        button.Click += (_, _) => action();
-        host.Children.Add(button);
     }
 
     /// <summary>A titled paragraph of an explanation.</summary>
@@ -155,5 +210,15 @@ public sealed partial class DiskSpaceWindow
 
             public void Dispose() => Interlocked.Exchange(ref _dispose, null)?.Invoke();
         }
+    }
+}
+
+internal static class ControlConfiguration
+{
+    /// <summary>Runs <paramref name="configure"/> on a control being built inline and returns the control.</summary>
+    internal static T With<T>(this T control, Action<T> configure)
+    {
+        configure(control);
+        return control;
     }
 }

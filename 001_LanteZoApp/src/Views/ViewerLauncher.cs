@@ -6,6 +6,7 @@ using LanteZo.App.ViewModels;
 using LanteZo.Core.Content;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
+using ResourceProvider = LanteZo.Core.Resources.ResourceProvider;
 
 namespace LanteZo.App.Views;
 

@@ -1,8 +1,3 @@
-using LanteZo.Core.BatchOperations;
-using LanteZo.Core.Files;
-using LanteZo.Core.Files.ArchivePackaging;
-using LanteZo.Core.Files.Preview;
-using LanteZo.Core.Files.Toast;
 
 namespace LanteZo.Platform.Windows.Archives;
 

@@ -4,7 +4,6 @@ using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
 using LanteZo.Core.Archives;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Paths;
 using LanteZo.Core.State;
 using LanteZo.Platform.Windows.Elevation;
 using LanteZo.Platform.Windows.Shell;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading;
 using LanteZo.Core.Archives;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Shell;
 using LanteZo.Platform.Windows.Elevation;
 using LanteZo.Platform.Windows.Shell;
 using Microsoft.Win32.SafeHandles;

@@ -8,8 +8,6 @@ using System.Security.Principal;
 using System.Threading;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Permissions;
-using LanteZo.Core.Pipes;
-using LanteZo.Core.Utils;
 using LanteZo.Platform.Windows.Elevation;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;

@@ -9,14 +9,6 @@ using LanteZo.Platform.Windows.Drives;
 using LanteZo.Platform.Windows.Elevation;
 using FileSystemRights = System.Security.AccessControl.FileSystemRights;
 using Microsoft.Win32.SafeHandles;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.Security.Authentication.Identity;
-using Windows.Win32.Security.Authorization;
-using Windows.Win32.Storage.FileSystem;
-using Windows.Win32.System.Memory;
-using Windows.Win32.System.Pipes;
-using Windows.Win32.System.Threading;
 
 namespace LanteZo.Platform.Windows.Permissions;
 

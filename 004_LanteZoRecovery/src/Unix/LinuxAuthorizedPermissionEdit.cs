@@ -260,26 +260,26 @@ internal sealed class LinuxAuthorizedPermissionEdit : IDisposable
                 ReadOnly = mountReadOnly,
             },
         };
-        updated.Owner = new PermissionObservation<LanteZo.Core.FileSystem.Principal>(
+        updated = updated with { Owner = new PermissionObservation<LanteZo.Core.FileSystem.Principal>(
             PermissionReadStatus.Present, Source, now,
                 new LanteZo.Core.FileSystem.Principal(
                     LanteZo.Core.FileSystem.PrincipalKind.User,
                     result.Uid.ToString(CultureInfo.InvariantCulture),
-                    authority));
-        updated.Group = new PermissionObservation<LanteZo.Core.FileSystem.Principal>(
+                    authority)) };
+        updated = updated with { Group = new PermissionObservation<LanteZo.Core.FileSystem.Principal>(
             PermissionReadStatus.Present, Source, now,
                 new LanteZo.Core.FileSystem.Principal(
                     LanteZo.Core.FileSystem.PrincipalKind.Group,
                     result.Gid.ToString(CultureInfo.InvariantCulture),
-                    authority));
+                    authority)) };
         // Keeps permission, set-id and sticky bits and drops the file type. Example: 0x81ED
         // becomes 0x1ED, which is 0755.
-        updated.Mode = new PermissionObservation<ushort>(
+        updated = updated with { Mode = new PermissionObservation<ushort>(
             PermissionReadStatus.Present, Source, now,
-            (ushort)(result.Mode & 0xFFFu));
-        updated.Access = Acl(result.Access);
-        updated.Defaults = Acl(result.Defaults);
-        updated.Flags = new PermissionObservation<PermissionFlagsValue>(
+            (ushort)(result.Mode & 0xFFFu)) };
+        updated = updated with { Access = Acl(result.Access) };
+        updated = updated with { Defaults = Acl(result.Defaults) };
+        updated = updated with { Flags = new PermissionObservation<PermissionFlagsValue>(
             Status(result.Flags.Status), Source, now,
             result.Flags.Status == LinuxBrokerReadStatus.Present ?
                 new PermissionFlagsValue(result.Flags.Bits, result.Flags.Known,
@@ -288,15 +288,15 @@ internal sealed class LinuxAuthorizedPermissionEdit : IDisposable
                     (!mountReadOnly && result.Flags.Known == uint.MaxValue
                         ? LinuxPermissionBits.ImmutableObject |
                             LinuxPermissionBits.AppendOnly : 0)) : null,
-            null, Error(result.Flags.Error));
-        updated.FileCapabilities = new PermissionObservation<PermissionFileCapabilities>(
+            null, Error(result.Flags.Error)) };
+        updated = updated with { FileCapabilities = new PermissionObservation<PermissionFileCapabilities>(
             Status(result.Capabilities.Status), Source, now,
             result.Capabilities.Status == LinuxBrokerReadStatus.Present
                 ? new PermissionFileCapabilities(result.Capabilities.Bytes)
                 : null,
-            null, Error(result.Capabilities.Error));
+            null, Error(result.Capabilities.Error)) };
         // No capabilities carry over from the ordinary snapshot.
-        updated.Capabilities = ImmutableArray<PermissionCapability>.Empty;
+        updated = updated with { Capabilities = ImmutableArray<PermissionCapability>.Empty };
         return updated;
     }
 
@@ -325,7 +325,7 @@ internal sealed class LinuxAuthorizedPermissionEdit : IDisposable
         // Any change in identity, mode, ownership, links, size, attributes
         // or times since the snapshot was read is a conflict.
         var expected = new LinuxBrokerStamp(
-            snapshot.Identity, snapshot.Mode, snapshot.Uid, snapshot.Gid,
+            snapshot.Identity, (ushort)snapshot.Mode, snapshot.Uid, snapshot.Gid,
             snapshot.LinkCount, snapshot.Size, snapshot.Attributes,
             snapshot.AttributeMask, snapshot.ChangeSeconds,
             snapshot.ChangeNanoseconds, snapshot.ModificationSeconds,
@@ -399,8 +399,7 @@ internal sealed class LinuxAuthorizedPermissionEdit : IDisposable
                 // failed with the stale error code.
                 return new PermissionMutationReturn(
                     error,
-                    outcome.State is LinuxBrokerWriteState.DirectoryMutationMayHaveOccurred or
-                        LinuxBrokerWriteState.SetterMayHaveCommitted,
+                    outcome.State == LinuxBrokerWriteState.Unchanged,
                     outcome.State == LinuxBrokerWriteState.SetterMayHaveCommitted &&
                         outcome.SetterError == StaleError,
                     _detail);
@@ -408,7 +407,7 @@ internal sealed class LinuxAuthorizedPermissionEdit : IDisposable
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
             {
                 return new PermissionMutationReturn(
-                    Cancelled: true);
+                    CanceledBeforeChange: true);
             }
             catch (DBusException exception)
             {
@@ -417,9 +416,8 @@ internal sealed class LinuxAuthorizedPermissionEdit : IDisposable
                 _observed = _review;
                 _detail = exception.PermissionsRefusal;
                 return new PermissionMutationReturn(
-                    Cancelled: exception.Name == "System.Error.ECANCELED",
-                    CommitMayHaveOccurred: true,
-                    ReviewedBindingChanged: exception.Name == "System.Error.ESTALE",
+                    CanceledBeforeChange: exception.Name == "System.Error.ECANCELED",
+                    BindingConflict: exception.Name == "System.Error.ESTALE",
                     Detail: _detail);
             }
         }

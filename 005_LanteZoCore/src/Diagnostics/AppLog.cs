@@ -18,6 +18,8 @@ public static class AppLog
 
     public static void Warn(string message) => Write("warn", message);
 
+    public static void Warn(string message, Exception error) => Write("warn", message + ": " + error.GetType().Name + ": " + error.Message);
+
     /// <summary>The entries logged last, oldest first.</summary>
     public static IReadOnlyList<string> RecentEntries
     {

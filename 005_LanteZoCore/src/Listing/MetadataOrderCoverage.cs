@@ -62,7 +62,7 @@ public sealed class MetadataOrderSnapshot : IDisposable
         bool insertKey = false;
         if (value.Value is LanteZo.Core.FileSystem.Principal principal && principalName is not null)
         {
-            var name = principalName.Value;
+            var name = principalName;
             if (_principals is not null && _principals.TryGetValue(principal, out var existing)) cachedKey = existing.Key;
             else insertKey = true;
             // A cached principal key reuses its recorded size. Otherwise the size is id plus
@@ -116,7 +116,7 @@ public sealed class MetadataOrderSnapshot : IDisposable
         if (chunk.Contains(slot)) throw new InvalidOperationException("Duplicate snapshot index.");
         if (value.Value is LanteZo.Core.FileSystem.Principal p && principalName is not null)
         {
-            var name = principalName.Value;
+            var name = principalName;
             var cached = cachedKey ?? new LanteZo.Core.FileSystem.PrincipalOrderKey(p, name,
                 comparison ?? System.Globalization.CultureInfo.CurrentCulture.CompareInfo);
             key = cached;

@@ -38,7 +38,7 @@ internal sealed partial class DarwinPermissionService : IPermissionService
     // because its arrays are read before enforcement. AT_EACCESS is also not a
     // qualified Admitted policy. It does not follow magiclinks.
     internal bool CanCheckAccess(PermissionSnapshot snapshot) =>
-        UsesAcl && snapshot.Subject.LinkPolicy == PermissionLinkPolicy.NoFollow &&
+        dbk && snapshot.Subject.LinkPolicy == PermissionLinkPolicy.NoFollow &&
         snapshot.Binding?.Identity?.Kind is PermissionObjectKind.Regular or PermissionObjectKind.Directory &&
         snapshot.Flags.Value is { } flags && (flags.Bits & 0x40000000UL) == 0;
 
@@ -201,14 +201,6 @@ internal sealed partial class DarwinPermissionService : IPermissionService
     private const int ExtendedAclType = 0x00000100;
     private const int FileSecurityAclProperty = 5;
     private const int FirstAclEntry = 0; private const int NextAclEntry = -1;
-    private bool firstFlag;
-    private bool secondFlag;
-    private bool thirdFlag;
-    private bool fourthFlag;
-    private bool fifthFlag;
-    private bool UsesAcl;
-    private bool seventhFlag;
-    private bool eighthFlag;
     private const string Source = "Darwin getattrlistat";
     // This v1 projection does not negotiate Darwin's other vvp_attr layout.
     private const int SearchNoFollow = unchecked((int)0x61100000);

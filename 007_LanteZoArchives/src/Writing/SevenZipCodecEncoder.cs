@@ -5,6 +5,7 @@ using System.IO.Compression;
 using LanteZo.Core.Archives;
 using SharpCompress.Compressors.BZip2;
 using SharpCompress.Compressors.Filters;
+using LanteZo.Stubs.SharpCompress.Filters;
 using SharpCompress.Compressors.LZMA;
 using LanteZo.Stubs.SharpCompress.LZMA;
 using SharpCompress.Compressors.PPMd;

@@ -4,6 +4,7 @@ using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using LanteZo.Core.Archives;
 using SharpCompress.Compressors.Filters;
+using LanteZo.Stubs.SharpCompress.Filters;
 namespace LanteZo.Archives.Writing;
 internal sealed class StrictSevenZipFolderDecoder:Stream{
 private readonly List<Node> nodes=[];
