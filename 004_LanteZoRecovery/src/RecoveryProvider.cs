@@ -42,6 +42,7 @@ public sealed class RecoveryProvider : ResourceProvider
         public bool Owned { get; } = owned;
         public List<string> Warnings { get; } = [];
         public List<Scanned> Volumes { get; } = [];
+        public object SearchGate { get; } = new();
         public bool DiskSearched, DiskSearchPending;
         public long Unpartitioned;
     }
@@ -126,53 +127,85 @@ public sealed class RecoveryProvider : ResourceProvider
     private void Enumerate(Location location, IEnumerationSink sink, CancellationToken ct)
     {
         var disk = Scan(location, ct);
-        lock (disk)
+        if (location.Session is null)
         {
-            if (location.Session is null)
-            {
-                ListDisk(location, disk, sink, ct);
-                return;
-            }
-            var scanned = VolumeOf(disk, location);
-            if (scanned.Volume is not { } volume) throw new IOException(scanned.Problem ?? "This volume's file system could not be read.");
+            ListDisk(location, disk, sink, ct);
+            return;
+        }
+        Scanned scanned;
+        lock (disk) scanned = VolumeOf(disk, location);
+        if (scanned.Volume is not { } volume) throw new IOException(scanned.Problem ?? "This volume's file system could not be read.");
+        // The search runs outside the disk's lock, so the window can still ask about the disk while it reads.
+        lock (scanned)
+        {
             if (scanned.SearchPending && scanned.Reader is { } reader)
             {
-                scanned.SearchPending = false;
-                reader.SearchFreeSpace(volume, (done, total) => sink.ReportProgress(
+                var found = reader.SearchFreeSpace(volume, (done, total) => sink.ReportProgress(
                     $"Searching free space: {RecoveryItem.Bytes(done)} of {RecoveryItem.Bytes(total)} read"), ct);
+                lock (disk)
+                {
+                    scanned.SearchPending = false;
+                    if (found is { Children.Count: > 0 })
+                    {
+                        volume.Root.Children.Add(found);
+                        volume.Orphans ??= found;
+                    }
+                    volume.OpenListings = VolumeReader.OpenListings(volume.Root);
+                    volume.FreeSpaceSearched = true;
+                }
             }
+        }
+        var entries = new List<EntryData>();
+        lock (disk)
+        {
             var folder = Resolve(volume.Root, location.Path) ?? throw new DirectoryNotFoundException("This folder is not in the volume's scan any more.");
             foreach (var warning in volume.Warnings) sink.ReportNote(warning);
             var token = location.Container + "|" + location.Session + "|";
-            var entries = new List<EntryData>();
             var seen = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (var item in folder.Children)
             {
                 var ordinal = seen[item.Name] = seen.TryGetValue(item.Name, out var count) ? count + 1 : 0;
                 entries.Add(Entry(item, ordinal, token + item.Record));
             }
-            sink.AddBatch(entries.ToArray());
         }
+        sink.AddBatch(entries.ToArray());
     }
 
     private void ListDisk(Location location, Disk disk, IEnumerationSink sink, CancellationToken ct)
     {
-        if (disk.DiskSearchPending)
+        lock (disk.SearchGate)
         {
-            disk.DiskSearchPending = false;
-            var slots = disk.Volumes.Select(v => v.Slot).ToList();
-            var found = PartitionSearch.Full(disk.Source, slots, (done, total) => sink.ReportProgress(
-                $"Searching for lost partitions: {done:N0} of {total:N0} places checked"), ct);
-            foreach (var slot in found) AddVolume(disk, slot, ct);
-            disk.DiskSearched = true;
+            bool pending;
+            List<VolumeSlot> slots;
+            lock (disk)
+            {
+                pending = disk.DiskSearchPending;
+                slots = disk.Volumes.Select(v => v.Slot).ToList();
+            }
+            if (pending)
+            {
+                var found = PartitionSearch.Full(disk.Source, slots, (done, total) => sink.ReportProgress(
+                    $"Searching for lost partitions: {done:N0} of {total:N0} places checked"), ct);
+                var read = found.Select(slot => (slot, Read(disk.Source, slot, ct))).ToList();
+                lock (disk)
+                {
+                    foreach (var (slot, volume) in read) Add(disk, slot, volume);
+                    disk.DiskSearchPending = false;
+                    disk.DiskSearched = true;
+                }
+            }
         }
-        foreach (var warning in disk.Warnings) sink.ReportNote(warning);
-        var token = location.Container + "|";
-        var entries = disk.Volumes.Select(scanned => new EntryData(scanned.EntryName, EntryKind.Directory, scanned.Slot.Length)
+        EntryData[] entries;
+        lock (disk)
         {
-            Tag = VolumeTag(scanned, token + scanned.Number),
-            Flags = scanned.Volume is null ? EntryFlags.Unavailable : EntryFlags.None,
-        }).ToArray();
+            foreach (var warning in disk.Warnings) sink.ReportNote(warning);
+            var token = location.Container + "|";
+            entries = disk.Volumes.Select(scanned => new EntryData(scanned.EntryName, EntryKind.Directory, scanned.Slot.Length)
+            {
+                Tag = VolumeTag(scanned, token + scanned.Number),
+                Flags = scanned.Volume is null ? EntryFlags.Unavailable : EntryFlags.None,
+            }).ToArray();
+        }
         sink.AddBatch(entries);
     }
 
@@ -195,7 +228,7 @@ public sealed class RecoveryProvider : ResourceProvider
         var runs = item.Extents.Take(64).Select(e => new RecoveryRun(
             e.State is ExtentState.Hole or ExtentState.Lost || e.Offset < 0 ? null : e.Offset, e.Length, e.State)).ToArray();
         var tag = new RecoveryEntryTag(item.IsFolder ? null : item.State, item.Reasons, ordinal, item.NameUncertain,
-            DeletedFolder: item.IsFolder && item.Deleted, Live: !item.Deleted, DeletedInside: item.IsFolder ? item.DeletedBelow : 0)
+            DeletedFolder: item.IsFolder && item.Deleted, Live: !item.Deleted && !item.Pseudo, DeletedInside: item.IsFolder ? item.DeletedBelow : 0)
         {
             SourceToken = token,
             ZeroFilled = item.ZeroFilled,
@@ -267,8 +300,7 @@ public sealed class RecoveryProvider : ResourceProvider
         try
         {
             var slots = PartitionTable.Find(source, disk.Warnings);
-            foreach (var slot in slots) AddVolume(disk, slot, ct);
-            foreach (var slot in PartitionSearch.Quick(source, slots, ct)) AddVolume(disk, slot, ct);
+            foreach (var slot in slots.Concat(PartitionSearch.Quick(source, slots, ct))) Add(disk, slot, Read(source, slot, ct));
             var all = disk.Volumes.Select(v => v.Slot).ToList();
             disk.Unpartitioned = slots.Count == 1 && slots[0].Offset == 0 && slots[0].Length >= source.Length - 512 ? 0
                 : PartitionSearch.Gaps(source.Length, all).Sum(g => g.Length);
@@ -290,26 +322,25 @@ public sealed class RecoveryProvider : ResourceProvider
         return disk;
     }
 
-    private static void AddVolume(Disk disk, VolumeSlot slot, CancellationToken ct)
+    /// <summary>Reads the file system at <paramref name="slot"/>: its reader and volume, or why there is none.</summary>
+    private static (VolumeReader? Reader, RecoveryVolume? Volume, string? Problem) Read(IBlockSource source, VolumeSlot slot, CancellationToken ct)
     {
-        var number = (disk.Volumes.Count + 1).ToString(CultureInfo.InvariantCulture);
         VolumeReader? reader = null;
         try
         {
-            reader = VolumeReader.Open(disk.Source, slot);
-            if (reader is null)
-            {
-                disk.Volumes.Add(new Scanned(number, slot, null, null, "No FAT, exFAT or NTFS file system was recognised at " +
-                    PartitionSearch.Place(slot.Offset, CultureInfo.CurrentCulture) + "."));
-                return;
-            }
-            disk.Volumes.Add(new Scanned(number, slot, reader, reader.Read(ct), null));
+            reader = VolumeReader.Open(source, slot);
+            return reader is null
+                ? (null, null, "No FAT, exFAT or NTFS file system was recognised at " + PartitionSearch.Place(slot.Offset, CultureInfo.CurrentCulture) + ".")
+                : (reader, reader.Read(ct), null);
         }
         catch (Exception error) when (error is InvalidDataException or IOException or ArgumentException or IndexOutOfRangeException or OverflowException)
         {
-            disk.Volumes.Add(new Scanned(number, slot, null, null, (reader?.FileSystem ?? "The file system") + " could not be read: " + error.Message));
+            return (null, null, (reader?.FileSystem ?? "The file system") + " could not be read: " + error.Message);
         }
     }
+
+    private static void Add(Disk disk, VolumeSlot slot, (VolumeReader? Reader, RecoveryVolume? Volume, string? Problem) read) =>
+        disk.Volumes.Add(new Scanned((disk.Volumes.Count + 1).ToString(CultureInfo.InvariantCulture), slot, read.Reader, read.Volume, read.Problem));
 
     private static Scanned VolumeOf(Disk disk, Location location) =>
         disk.Volumes.FirstOrDefault(v => v.Number == location.Session)

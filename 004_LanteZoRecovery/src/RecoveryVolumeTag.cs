@@ -11,6 +11,30 @@ public sealed record RecoveryVolumeTag(string FileSystem, string Details) : IDis
     /// <summary>The origin and where it lies.</summary>
     public RecoveryVolumeFacts? Facts { get; init; }
     public RecoveryInside Inside { get; init; }
+
+    /// <summary>The volume's facts as labelled values, in the order its evidence shows them.</summary>
+    public List<(string Label, string Value)> AndValues
+    {
+        get
+        {
+            if (Facts is not { } facts) return [("File system", "not recognised"), ("Details", Details)];
+            var values = new List<(string Label, string Value)>
+            {
+                ("File system", FileSystem),
+                ("Position", $"0x{facts.Offset:X}-0x{facts.Offset + facts.Length - 1:X}"),
+                ("Size", RecoveryItem.Bytes(facts.Length)),
+            };
+            if (facts.Label is not null) values.Add(("Label", facts.Label));
+            values.Add(("Found", facts.Origin switch
+            {
+                VolumeOrigin.BackupTable => "only in the backup partition table",
+                VolumeOrigin.Search => "by searching, at " + PartitionSearch.Place(facts.Offset, null),
+                _ => facts.DamagedStart ? "in the partition table; first sector damaged" : "in the partition table",
+            }));
+            values.Add(("Holds", facts.Count.ToString("N0") + (facts.WholeFileSystem ? " file" : " deleted item") + (facts.Count == 1 ? "" : "s")));
+            return values;
+        }
+    }
 }
     public sealed class RecoveryVolumeFacts
     {

@@ -35,11 +35,11 @@ internal Task<AnalysisCapturedIndexedComparisonReport>CaptureReportAsync(Analysi
 /// undoes these in order: scratch first, then the lease, then the slot.
 /// </summary>
 internal async Task<Chart>BuildChartAsync(bool previous,CancellationToken cancellation=default)
-{cancellation.ThrowIfCancellationRequested();var reader=Retain();AnalysisOwnedDatasetIo<HierarchyState.State>? hierarchy=null;State? state=null;bool admitted=false,transferred=false;
+{cancellation.ThrowIfCancellationRequested();var reader=Retain();AnalysisDatasetHierarchy? hierarchy=null;ChartState? state=null;bool admitted=false,transferred=false;
 // The slot is claimed under explorer admission. `admitted` records the claim so the slot is
 // cleared only by the caller that set it.
 try{using(AnalysisExplorerAdmission.Acquire()){if(Interlocked.CompareExchange(ref s_chart,1,0)!=0)throw new InvalidOperationException("The indexed comparison chart place is in use. Close the other chart first.");admitted=true;
-await reader.UseAsync(active=>{state=active;return Task.FromResult(true);}).ConfigureAwait(false);cancellation.ThrowIfCancellationRequested();var chart=new Chart(this,reader,hierarchy!,state!,previous);transferred=true;return chart;}
+var build=new ChartBuild{previous=previous,owner=this,cancellation=cancellation};try{await reader.UseAsync(build.BuildAsync).ConfigureAwait(false);}finally{hierarchy=build.hierarchy;state=build.state;}cancellation.ThrowIfCancellationRequested();var chart=new Chart(this,reader,hierarchy!,state!,previous);transferred=true;return chart;}
 }finally{if(!transferred){try{if(state!=null)await AnalysisIo.ReleaseScratchAsync(_io,_devices,state).ConfigureAwait(false);}finally{await CloseAsync(hierarchy,reader).ConfigureAwait(false);}if(admitted)Interlocked.Exchange(ref s_chart,0);}}}
 /// <summary>
 /// The key is 9 bytes: the kind, then the path in big-endian order, so byte order sorts by kind and

@@ -413,6 +413,9 @@ internal interface ITerminalSessionPaths : IDisposable
     /// <summary>The command-history file; null keeps command history memory-only this launch.</summary>
     string? PromptHistoryPath => null;
 
+    /// <summary>The settings folder the terminal's own files live in, as a full path; null without one.</summary>
+    string? FullConfigDirectory => KeyOverridesPath is { } keys ? Path.GetDirectoryName(Path.GetFullPath(keys)) : null;
+
     IFileSystemOperations? FileOperations => null;
     LocalFileSystemProvider? LocalProvider => null;
     long? ListingMemoryBudgetBytes => null;

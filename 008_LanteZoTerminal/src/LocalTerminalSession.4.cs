@@ -128,7 +128,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 		void Section(string heading, string value, FrameTone tone)
 		{
 			lines.Add((heading, FrameTone.Accent));
-			lines.AddRange(TerminalText.WordWrap("- " + TerminalText.PathEvidence(value, TerminalText.PathStyle.Native), Math.Max(1, _width - 4)).Select(line => (line, tone)));
+			lines.AddRange(TerminalText.WordWrap("- " + TerminalText.PathEvidence(value, TerminalText.LocalPathStyle), Math.Max(1, _width - 4)).Select(line => (line, tone)));
 			lines.Add((string.Empty, FrameTone.Default));
 		}
 		void Hash(string heading, string hash, FrameTone tone)

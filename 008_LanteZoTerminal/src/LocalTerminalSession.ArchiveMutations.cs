@@ -494,7 +494,7 @@ namespace LanteZo.Terminal
                         }
                         Job job = ArchiveMutationHost.Submit(_jobs, plan,
                             "Create " + review.Format.Name + " archive " + Path.GetFileName(probe.Path),
-                            accepted => _ui.OpenOperationProgress(accepted.Id));
+                            accepted => _origins.TryAdd(accepted, (review.Origin, review.Source, review.MarkRevision)));
                         StatusEvidence(job.ShortId + " packs " + Many(changes.Length, "root") +
                             " into " + TerminalText.PathEvidence(probe.Path) + ". F12 shows it.");
                         ClosePackReview();

@@ -128,6 +128,6 @@ internal sealed partial class LocalTerminalSession
         WhenLocationAllowed(location, PanelAsNow(), () => NavigateActive(location, name));
     }
 
-    /// <summary>Why the local folder cannot be used here, or null.</summary>
-    private string? Check(string path) => _paths.RefusalShown(path);
+    /// <summary>Why the local folder cannot be used here, or null; no folder has nothing to refuse.</summary>
+    private string? Check(string? path) => path is null ? null : _paths.RefusalShown(path);
 }

@@ -37,8 +37,8 @@ internal sealed partial class AnalysisIndexedAcquisition
                 ObjectId: { } objectId,
                 Kind: AnalysisKind.File
             }
-            || !seedLocal(leaf, root.Id)
-            || !qualifiedName(leaf))
+            || !PanelTargetIsExactHit(leaf, root.Id)
+            || !Utf16NameMatches(leaf))
         {
             return null;
         }
@@ -92,8 +92,8 @@ internal sealed partial class AnalysisIndexedAcquisition
                 var parent = await readPath(child.ParentId, cancellation).ConfigureAwait(false);
                 if (parent.Id != child.ParentId
                     || parent.Kind != AnalysisKind.Directory
-                    || !seedLocal(parent, root.Id)
-                    || (parent.ParentId != 0 && !qualifiedName(parent)))
+                    || !PanelTargetIsExactHit(parent, root.Id)
+                    || (parent.ParentId != 0 && !Utf16NameMatches(parent)))
                 {
                     return null;
                 }
@@ -103,7 +103,7 @@ internal sealed partial class AnalysisIndexedAcquisition
                     parent.Times.CreatedUtc!.Value,
                     1);
                 // The topmost parent is the root directory. It is kept separately from the
-                // intermediate parents, and its name is not checked by qualifiedName.
+                // intermediate parents, and its name is not checked by Utf16NameMatches.
                 if (parent.ParentId == 0)
                 {
                     if (parent.ObservedIdentity != root.ObservedObjectIdentity)
@@ -728,7 +728,7 @@ internal sealed partial class AnalysisIndexedAcquisition
         }
         var leaf = await read(row.PathId, cancellation).ConfigureAwait(false);
         // ChangedUtc must be present because MatchesFile compares it later.
-        if (leaf.Id != row.PathId || leaf.Kind != AnalysisKind.File || !seedLocal(leaf, root.Id)
+        if (leaf.Id != row.PathId || leaf.Kind != AnalysisKind.File || !PanelTargetIsExactHit(leaf, root.Id)
             || leaf.Times?.ChangedUtc is null)
         {
             return null;
@@ -741,7 +741,7 @@ internal sealed partial class AnalysisIndexedAcquisition
         }
         // The leaf name is checked only under a directory root; a file root's leaf is matched by
         // identity alone.
-        if (root.Kind != AnalysisKind.Directory || !qualifiedName(leaf))
+        if (root.Kind != AnalysisKind.Directory || !Utf16NameMatches(leaf))
         {
             return null;
         }
@@ -760,7 +760,7 @@ internal sealed partial class AnalysisIndexedAcquisition
             }
             var parent = await read(walk.ParentId, cancellation).ConfigureAwait(false);
             if (parent.Id != walk.ParentId || parent.Kind != AnalysisKind.Directory
-                || !seedLocal(parent, root.Id))
+                || !PanelTargetIsExactHit(parent, root.Id))
             {
                 return null;
             }
@@ -777,7 +777,7 @@ internal sealed partial class AnalysisIndexedAcquisition
                 intermediates.Reverse();
                 return new CandidateBinding(root, leaf, component, [.. intermediates]);
             }
-            if (!qualifiedName(parent))
+            if (!Utf16NameMatches(parent))
             {
                 return null;
             }

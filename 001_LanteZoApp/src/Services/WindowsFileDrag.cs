@@ -52,7 +52,7 @@ internal static partial class WindowsFileDrag
             try
             {
                 // The final mouse-up must be observed by the drop target after native dragging ends.
-                _ = press.Pointer.Capture(null);
+                press.Pointer.Capture(null);
                 var dropSource = new DropSource();
                 int hr = DoDragDrop(data, dropSource, (uint)allowed, out uint effect);
                 // Only failure codes throw; the drop and cancel success codes pass through.

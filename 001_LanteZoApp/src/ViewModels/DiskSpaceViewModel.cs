@@ -28,7 +28,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
 
     internal const int UnreadItemsShown = 100;
 
-    private (AnalysisTree Folders, ImmutableArray<(string Root, ulong Id)> changed)? _unreadFolders;
+    private (AnalysisTree Tree, ImmutableArray<(string ContextKey, ulong Directory)> Folders)? _unreadFolders;
     private bool _previewLimited;
     private readonly AppServices? _services;
     private readonly TimeZoneInfo _zone;

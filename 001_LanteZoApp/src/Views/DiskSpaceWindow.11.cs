@@ -78,7 +78,7 @@ public sealed partial class DiskSpaceWindow : Window
             rows ??= [.. Enumerable.Range(0, _rootEditors.Count)];
             for (var displayedRoot = 0; displayedRoot < rows.Count; displayedRoot++)
                 foreach (var line in (_folderExclusionEditors[_rootEditors[rows[displayedRoot]]].Editor.Text
-                    ?? "").Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries))
+                    ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     // The exclusion is tagged with its position in rows, not with the editor
                     // index. With rows [2, 5], lines from editor 5 are tagged 1.

@@ -323,7 +323,7 @@ public sealed partial class DiskSpaceWindow
         /// </summary>
         public bool HasTemporaryWork => _persistenceBusy || _runtimeRescanCancel != null || _selection.Marks.Count != 0 || _selection.Basket.Count != 0 || !_revisionSaved && _source.Descriptor.Origin == AnalysisOrigin.Live && _source.Descriptor.Persistence == AnalysisPersistence.Temporary;
         public bool IsComparison => false;
-        public (string Scope, string Screen) TabScope => (TabScopeName(_source.Descriptor.Roots), OriginRole(_source.Descriptor.Origin));
+        public (string, string) TabScope => (TabScopeName(_source.Descriptor.Roots), OriginRole(_source.Descriptor.Origin));
         public bool ShowsLocations(IReadOnlyList<string> roots) => _source.Descriptor.Origin == AnalysisOrigin.Live && DiskSpaceViewModel.SameLocations(_source.Descriptor.Roots, roots);
         public bool HoldsResults => true;
         public IEnumerable<Control> EscapeTargets => new[] { _treemap, _sunburst, _list };

@@ -19,7 +19,6 @@ public sealed partial class DiskSpaceWindow : Window
 {
     private sealed partial class IndexedComparisonView : StackPanel, IAnalysisSessionView, IAnalysisSavedReferenceTarget
     {
-        internal sealed partial record DisplayRow(AnalysisIndexedComparisonRow Row, string PreviousName, string CurrentName, string Text);
 
         private Task ExportReportAsync() => RunAsync("Exporting captured comparison observations…", async token =>
         {

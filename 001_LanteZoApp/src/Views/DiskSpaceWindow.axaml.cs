@@ -480,7 +480,7 @@ public sealed partial class DiskSpaceWindow : Window
         RefreshIndexedCloseNotice();
         // Adding a tab cancels any pending close-when-empty.
         _closeWhenEmpty = false;
-        string name = UniqueTabName(TabName(view, tabRole));
+        string name = UniqueTabName(TabName(view, tabRole), null);
         var item = new AnalysisTabItem { Role = tabRole };
         item.Classes.Add("analysisTab");
         item.Header = name;

@@ -271,7 +271,7 @@ private sealed partial class IndexedComparisonView : StackPanel, IAnalysisSessio
     /// </summary>
     public bool HasTemporaryWork => !_disposed && (_busy || _work.HasUnconfirmedClose || _result is null || _savedComparisonView is null || CaptureAppliedComparisonView() != _savedComparisonView || ComparisonDraftChanged());
     public bool IsComparison => true;
-    public (string Location, string Workspace) TabScope => (DiskSpaceWindow.TabScopeName(_currentSource.Descriptor.Roots), "comparison");
+    public (string, string) TabScope => (DiskSpaceWindow.TabScopeName(_currentSource.Descriptor.Roots), "comparison");
     public bool HoldsResults => true;
     public IEnumerable<Control> EscapeTargets => [_chartTreemap, _chartSunburst, _rows];
     public bool IsQuery(TextBox box) => box == _queryText;

@@ -243,13 +243,14 @@ internal sealed class FatReader : VolumeReader
         bytes.Length >= 64 && bytes[..11].SequenceEqual(".          "u8) && (bytes[11] & 0x10) != 0 &&
         bytes.Slice(32, 11).SequenceEqual("..         "u8) && (bytes[43] & 0x10) != 0;
 
-    public override void SearchFreeSpace(RecoveryVolume volume, Action<long, long>? progress, CancellationToken ct)
+    public override RecoveryItem? SearchFreeSpace(RecoveryVolume volume, Action<long, long>? progress, CancellationToken ct)
     {
         var total = FreeSpaceSearchBytes ?? 0;
         long swept = 0;
-        var found = volume.Orphans;
+        var found = new RecoveryItem { Name = "Lost records", IsFolder = true, Pseudo = true, Parent = volume.Root, Record = "found in free space",
+            Reasons = "Folders' lists of contents found in free space, which no folder the scan reached points to." };
         string? label = null;
-        var open = volume.OpenListings;
+        var open = 0;
         var head = new byte[64];
         for (long cluster = 2; cluster < _clusters + 2 && cluster < _fat.Length; cluster++)
         {
@@ -259,12 +260,6 @@ internal sealed class FatReader : VolumeReader
             if (_listed.Contains(cluster)) continue;
             Source.ReadPadded(ClusterOffset(cluster), head);
             if (!IsListingStart(head)) continue;
-            if (found is null)
-            {
-                found = new RecoveryItem { Name = "Lost records", IsFolder = true, Pseudo = true, Parent = volume.Root, Record = "found in free space" };
-                volume.Root.Children.Add(found);
-                volume.Orphans = found;
-            }
             var folder = new RecoveryItem
             {
                 Name = $"Folder at cluster {cluster}",
@@ -284,12 +279,9 @@ internal sealed class FatReader : VolumeReader
             Assess(folder, $"Found in free space at cluster {cluster}: a folder's list of contents that no folder the scan reached points to. Its name is lost.");
             List(folder, listing, ClusterOffset(cluster), ref label, ref open, 1, ct);
         }
-        volume.OpenListings = CountOpen(volume.Root);
-        volume.FreeSpaceSearched = true;
         progress?.Invoke(total, total);
+        return found;
     }
-
-    private static int CountOpen(RecoveryItem item) => (item.OpenListing ? 1 : 0) + item.Children.Sum(CountOpen);
 
     /// <summary>The entry's name: its long name when the parts before it belong to it, else its 8.3 name.</summary>
     private static (string? Name, bool Uncertain) Name(ReadOnlySpan<byte> entry, List<(byte Checksum, string Part)> parts, bool deleted)

@@ -134,7 +134,8 @@ internal sealed class NtfsReader : VolumeReader
             if (!record.Directory) Fill(item, record);
             items[record.Number] = item;
         }
-        var orphans = new RecoveryItem { Name = "Lost records", IsFolder = true, Pseudo = true, Record = "records whose folder is gone" };
+        var orphans = new RecoveryItem { Name = "Lost records", IsFolder = true, Pseudo = true, Record = "records whose folder is gone",
+            Reasons = "MFT records whose folder record is gone or was reused; where they stood is unknown." };
         foreach (var record in records.Values)
         {
             if (!items.TryGetValue(record.Number, out var item) || record.Number == RootRecord) continue;

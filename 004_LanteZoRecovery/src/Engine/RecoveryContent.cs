@@ -5,7 +5,8 @@ namespace LanteZo.Recovery;
 /// <summary>
 /// The bytes of one recovered item, read from its image: resident bytes as they are, extents in
 /// file order, compressed units inflated. Where other data, a bad read or nothing stands now, and
-/// past what the file system vouches for, it reads zeros, so nothing of another file leaks in.
+/// past what the file system vouches for, it reads zeros, so nothing of another file leaks in. A
+/// compressed unit that no longer decodes throws <see cref="RecoveryDataException"/>.
 /// </summary>
 internal sealed class RecoveryContent(IBlockSource source, RecoveryItem item, Action? release) : IContentSource
 {
@@ -90,8 +91,10 @@ internal sealed class RecoveryContent(IBlockSource source, RecoveryItem item, Ac
             else
             {
                 try { Lznt1.Decompress(raw, unit); }
-                // A unit that does not decode reads as zeros, as a lost one does.
-                catch (InvalidDataException) { Array.Clear(unit); }
+                catch (InvalidDataException error)
+                {
+                    throw new RecoveryDataException($"Compression unit {index + 1} of {item.Name} no longer decodes; other data may have been written over it.", error);
+                }
             }
         }
         _unitIndex = index;

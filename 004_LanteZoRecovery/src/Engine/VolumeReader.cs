@@ -26,9 +26,16 @@ internal abstract class VolumeReader
     /// <summary>Lists the whole file system into a volume.</summary>
     public abstract RecoveryVolume Read(CancellationToken ct);
 
-    /// <summary>Reads the free space for what the scan could not reach and adds it to <paramref name="volume"/>.</summary>
-    public virtual void SearchFreeSpace(RecoveryVolume volume, Action<long, long>? progress, CancellationToken ct) =>
+    /// <summary>
+    /// Reads the free space for what the scan of <paramref name="volume"/> could not reach; returns
+    /// a grouping row holding the finds, which the caller adds to the volume. The volume itself is
+    /// not changed, so it can be listed while the search runs.
+    /// </summary>
+    public virtual RecoveryItem? SearchFreeSpace(RecoveryVolume volume, Action<long, long>? progress, CancellationToken ct) =>
         throw new NotSupportedException(FileSystem + " free space is not searched.");
+
+    /// <summary>Deleted folders at any depth whose lists of contents may go on past what was read.</summary>
+    public static int OpenListings(RecoveryItem item) => (item.OpenListing ? 1 : 0) + item.Children.Sum(OpenListings);
 
     /// <summary>The reader for the file system at <paramref name="slot"/>, or null when none is recognised there.</summary>
     public static VolumeReader? Open(IBlockSource source, VolumeSlot slot)

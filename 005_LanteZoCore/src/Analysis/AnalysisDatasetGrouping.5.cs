@@ -167,16 +167,16 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable
             int skipped, CancellationToken cancellation)
         {
             using var admission = AnalysisExplorerAdmission.Acquire();
-            return await owner._owned.UseAsync(state => BuildAsync(state, owner.Descriptor,
-                owner.Filter, owner._io, owner._device, parent, skipped, cancellation)).ConfigureAwait(false);
+            return await owner._owned.UseAsync(state => CreateAsync(state, parent, skipped, owner.Descriptor,
+                owner.Filter, owner._io, owner._device, cancellation)).ConfigureAwait(false);
         }
         public async Task<Subset> CreateSiblingAsync(string? parent, int skipped,
             CancellationToken cancellation = default)
         {
             using var admission = AnalysisExplorerAdmission.Acquire();
             // A sibling is built from the shared snapshot, not from this subset's own state.
-            return await _owned.UseAsync(state => BuildAsync(state.Snapshot, Descriptor, Filter,
-                _io, _device, parent, skipped, cancellation)).ConfigureAwait(false);
+            return await _owned.UseAsync(state => CreateAsync(state.Snapshot, parent, skipped, Descriptor, Filter,
+                _io, _device, cancellation)).ConfigureAwait(false);
         }
         public Task<AnalysisDatasetGrouping> OpenSnapshotAsync(CancellationToken cancellation = default) =>
             _owned.RunAsync((state, _) =>
@@ -187,58 +187,6 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable
                 try { return new AnalysisDatasetGrouping(retained, Descriptor, _io, _device, Filter); }
                 catch { AnalysisIo.CloseOnWorker(retained); throw; }
             }, cancellation);
-        static async Task<Subset> BuildAsync(State snapshot, AnalysisDatasetDescriptor descriptor,
-            AnalysisFilterSummary filter, DeviceIoScheduler io, AnalysisIoDevices device,
-            string? parent, int skipped, CancellationToken cancellation)
-        {
-            SubsetState state = await AnalysisIo.Run(io, device,
-                ct => SubsetState.Create(snapshot, parent, skipped, io, device, ct), cancellation).ConfigureAwait(false);
-            try
-            {
-                await AnalysisIo.WriteRunsAsync(io, device,
-                    state.SelectedEntries(cancellation), writer => state.Selected.WriteRun(writer),
-                    30020002).ConfigureAwait(false);
-                await AnalysisIo.WriteRunsAsync(io, device,
-                    state.PathEntries(cancellation), writer => state.Paths.WriteRun(writer),
-                    30020002).ConfigureAwait(false);
-                await AnalysisIo.WriteRunsAsync(io, device,
-                    state.OrderEntries(cancellation), writer => state.Order.WriteRun(writer),
-                    50000010).ConfigureAwait(false);
-                await AnalysisIo.WriteRunsAsync(io, device,
-                    state.ChargeEntries(cancellation), writer => state.Charges.WriteRun(writer),
-                    10000000).ConfigureAwait(false);
-                await AnalysisIo.WriteRunsAsync(io, device,
-                    state.SharedEntries(cancellation), writer => state.Shared.WriteRun(writer),
-                    10000000).ConfigureAwait(false);
-                await AnalysisIo.WriteRunsAsync(io, device,
-                    state.CandidateEntries(cancellation), writer => state.Candidates.WriteRun(writer),
-                    20000000).ConfigureAwait(false);
-                await AnalysisIo.WriteRunsAsync(io, device,
-                    state.MemberEntries(cancellation), writer => state.Members.WriteRun(writer),
-                    20000000).ConfigureAwait(false);
-                // Indexes are completed only after all their runs are written, and this happens on
-                // the IO worker.
-                await AnalysisIo.Run(io, device, _ =>
-                {
-                    state.Selected.Complete(); state.Paths.Complete(); state.Order.Complete();
-                    state.Charges.Complete(); state.Shared.Complete(); state.Candidates.Complete(); state.Members.Complete();
-                    return true;
-                }, cancellation).ConfigureAwait(false);
-                // A cancellation that arrives after the indexes are complete still aborts, and the
-                // finally block releases the scratch.
-                cancellation.ThrowIfCancellationRequested();
-                var result = new Subset(state, descriptor, filter, io, device);
-                // Clearing the local hands the scratch over to the Subset, so the finally block
-                // does not release it.
-                state = null!;
-                return result;
-            }
-            finally
-            {
-                if (state is not null) await AnalysisIo.ReleaseScratchAsync(io, device, state)
-                    .ConfigureAwait(false);
-            }
-        }
         public Task<AnalysisDatasetPage<AnalysisTreeItem>> ReadGeometryAsync(ulong offset = 0, int maximum = 128,
             CancellationToken cancellation = default) => _owned.RunAsync((state, token) => state.ReadGeometry(offset, maximum, token), cancellation);
         public Task<AnalysisDatasetPage<AnalysisTreeItem>> ReadChildGeometryAsync(string groupKey, ulong offset = 0,

@@ -12,7 +12,7 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable
     public sealed partial class Subset : IAsyncDisposable
     {
         /// <summary>Creates the complete subset.</summary>
-        public static async Task<Subset> CreateAsync(State snapshot, string? parent, int skipped,
+        private static async Task<Subset> CreateAsync(State snapshot, string? parent, int skipped,
             AnalysisDatasetDescriptor descriptor, AnalysisFilterSummary filter, LanteZo.Core.Threading.DeviceIoScheduler io,
             AnalysisIoDevices device, CancellationToken cancellation)
         {
@@ -48,8 +48,13 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable
                     await AnalysisIo.ReleaseScratchAsync(io, device, state).ConfigureAwait(false);
             }
 
-            Task Build(IEnumerable<AnalysisSortInput> entries, Action<AnalysisSortedIndexReader> publish, int limit)
-                => AnalysisIo.Run(io, device, entries, publish, limit, cancellation);
+            async Task Build(IEnumerable<AnalysisSortInput> entries, Action<AnalysisSortedIndexReader> publish, int limit)
+            {
+                using IEnumerator<AnalysisSortInput> rows = entries.GetEnumerator();
+                AnalysisSortedIndex index = await AnalysisExternalSort.BuildSparseAsync(state.Workspace, io, device, rows, cancellation, maximumRecords: limit).ConfigureAwait(false);
+                try { await AnalysisIo.Run(io, device, _ => { publish(index.Acquire()); return true; }, cancellation).ConfigureAwait(false); }
+                finally { await AnalysisIo.ReleaseScratchAsync(io, device, index).ConfigureAwait(false); }
+            }
         }
     }
 

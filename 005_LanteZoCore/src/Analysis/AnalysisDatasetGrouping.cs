@@ -22,7 +22,7 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable
 
    public AnalysisDatasetDescriptor Descriptor { get; }
    public AnalysisMetric Metric { get; }
-   public AnalysisFilterSummary Filter { get; }
+   public AnalysisFilterSummary? Filter { get; }
    public AnalysisGroupingDimension Dimension { get; }
    public AnalysisTotals Totals { get; }
    public AnalysisLogicalTotals LogicalTotals { get; }
@@ -41,16 +41,13 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable
       State state = io.WorkingSetDevice == null
          ? await State.BuildAsync(source, descriptor, metric, totals, dimension, io, device, cancellation).ConfigureAwait(false)
          : await io.RunArtifactAsync(singleStream => State.BuildAsync(source, descriptor, metric, totals, dimension, io, device, cancellation, singleStream), cancellation).ConfigureAwait(false);
-      // A saturated match count throws instead of being reported as a lower bound.
-      AnalysisFilterSummary filter = new(state.Filter.MatchedPathsSaturated
-         ? throw new IOException("The analysis filter matched too many immutable paths.")
-         : state.Filter.MatchedPaths, state.Filter.MatchedPathsSaturated, Audit.AnalysisAudit.ComputeKnownBytesHash(state.Filter.KnownBytes),
-         state.Filter.Unknown, state.Filter.UnknownLowerBound, state.Filter.Unresolved);
+      // An unfiltered grouping has no filter summary.
+      AnalysisFilterSummary? filter = source.Query is null || source.Query.IsUnfiltered ? null : source.Query.Summary;
       return new AnalysisDatasetGrouping(state, descriptor, io, device, filter);
    }
 
    private AnalysisDatasetGrouping(State state, AnalysisDatasetDescriptor descriptor, DeviceIoScheduler io,
-      AnalysisIoDevices device, AnalysisFilterSummary filter)
+      AnalysisIoDevices device, AnalysisFilterSummary? filter)
    { Descriptor = descriptor; Metric = state.Metric; Filter = filter; Dimension = state.Dimension; Totals = state.Totals;
      LogicalTotals = state.LogicalTotals; Count = state.Summaries.Count; MeasurementBases = state.MeasurementBases; _owned = new(state, io, device); _io = io; _device = device; }
 

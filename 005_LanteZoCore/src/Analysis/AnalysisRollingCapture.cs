@@ -24,6 +24,7 @@ internal sealed class AnalysisRollingCaptureException : IOException
     /// Tells IOException handlers what the bounded command durably committed.
     /// </summary>
     internal AnalysisRollingCaptureOutcome Outcome { get; }
+    internal AnalysisRollingCaptureException(AnalysisRollingCaptureOutcome outcome, Exception? inner = null) : base(outcome.Detail, inner) => Outcome = outcome;
 }
 
 /// <summary>Capability for deleting or replacing one exact private-history entry.</summary>

@@ -4,4 +4,4 @@ public sealed record OwnedAnalysisDeletionOutcome(OwnedAnalysisDeletionState Sta
 /// <summary>
 /// Catchable as IOException; the full deletion outcome stays available through Outcome.
 /// </summary>
-public sealed class OwnedAnalysisDeletionException(OwnedAnalysisDeletionOutcome outcome) : IOException(outcome.Detail) { public OwnedAnalysisDeletionOutcome Outcome { get; } = outcome; }
+public sealed class OwnedAnalysisDeletionException(OwnedAnalysisDeletionOutcome outcome, Exception? inner = null) : IOException(outcome.Detail, inner) { public OwnedAnalysisDeletionOutcome Outcome { get; } = outcome; }

@@ -19,6 +19,7 @@ public sealed record OwnedAnalysisRecoveryOutcome(
 public sealed class OwnedAnalysisRecoveryException : IOException
 {
     public OwnedAnalysisRecoveryOutcome Outcome { get; }
+    public OwnedAnalysisRecoveryException(OwnedAnalysisRecoveryOutcome outcome, Exception? inner = null) : base(outcome.Detail, inner) => Outcome = outcome;
 }
 
 /// <summary>Validated selected recovery inventory ready for its one-use apply commitment.</summary>

@@ -125,6 +125,7 @@ public sealed record OwnedAnalysisReplacementOutcome(
 public sealed class OwnedAnalysisReplacementException : IOException
 {
     public OwnedAnalysisReplacementOutcome Outcome { get; }
+    public OwnedAnalysisReplacementException(OwnedAnalysisReplacementOutcome outcome, Exception? inner = null) : base(outcome.Detail, inner) => Outcome = outcome;
 }
 
 public sealed class OwnedAnalysisReplacementReview : IAsyncDisposable

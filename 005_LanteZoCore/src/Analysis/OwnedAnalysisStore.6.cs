@@ -11,7 +11,7 @@ namespace LanteZo.Core.Analysis;
 /// </summary>
 public sealed partial class OwnedAnalysisStore : IAsyncDisposable
 {
-    public async Task<AnalysisRollingRecoveryReview> InspectRollingRecoveryAsync(
+    internal async Task<AnalysisRollingRecoveryReview> InspectRollingRecoveryAsync(
         string name, CancellationToken cancellation = default)
     {
         AnalysisSavedCatalog.ValidateVersionName(name);
@@ -57,7 +57,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         }, cancellation).ConfigureAwait(false);
     }
 
-    public async Task<AnalysisRollingCaptureOutcome> RecoverRollingAsync(
+    internal async Task<AnalysisRollingCaptureOutcome> RecoverRollingAsync(
         AnalysisRollingRecoveryReview review, CancellationToken cancellation = default)
     {
         ArgumentNullException.ThrowIfNull(review);
@@ -186,7 +186,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         }).ConfigureAwait(false);
     }
 
-    public async Task<AnalysisRollingOpaqueDeleteReview> InspectRollingOpaqueDeleteAsync(Guid id,
+    internal async Task<AnalysisRollingOpaqueDeleteReview> InspectRollingOpaqueDeleteAsync(Guid id,
         string name, CancellationToken cancellation = default)
     {
         var data = await _owned.CurrentAsync().ConfigureAwait(false);

@@ -30,7 +30,7 @@ internal sealed class ReviewedAnalysisCopyOperation : IAsyncDisposable
         if (!destination.IsFileSystem ||
             entries.IsDefaultOrEmpty ||
             entries.Length > MaximumEntries ||
-            entries.Any(entry => entry.Source.Kind != ProviderKind.FileSystem ||
+            entries.Any(entry => entry.Source.Kind != EntryKind.File ||
                 entry.Source.FileSystemPath is null ||
                 entry.Bytes < 0 ||
                 !AnalysisNames.IsOrdinaryChild(entry.Source.Name)) ||

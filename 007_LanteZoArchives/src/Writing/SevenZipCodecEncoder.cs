@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.IO.Compression;
 using LanteZo.Core.Archives;
 using SharpCompress.Compressors.BZip2;
+using LanteZo.Stubs.SharpCompress.BZip2;
 using SharpCompress.Compressors.Filters;
 using LanteZo.Stubs.SharpCompress.Filters;
 using SharpCompress.Compressors.LZMA;
