@@ -62,6 +62,29 @@ internal sealed class AnalysisSessionAdmission
         return new Slot(this);
     }
 
+    /// <summary>
+    /// Waits until a place is free and returns how many are; 0 when cancelled first. The places
+    /// are not reserved, so a caller acquires one afterwards.
+    /// </summary>
+    internal async Task<int> WaitForCapacityAsync(CancellationToken cancellation)
+    {
+        while (!cancellation.IsCancellationRequested)
+        {
+            var changed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            void OnChanged() => changed.TrySetResult();
+            Changed += OnChanged;
+            try
+            {
+                lock (_gate)
+                    if (_reserved < MaximumSessions) return MaximumSessions - _reserved;
+                await changed.Task.WaitAsync(cancellation).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { break; }
+            finally { Changed -= OnChanged; }
+        }
+        return 0;
+    }
+
     private void Release()
     {
         lock (_gate)
@@ -100,6 +123,16 @@ internal sealed class AnalysisSessionAdmission
         private int _closing;
 
         public Slot(AnalysisSessionAdmission owner) => _owner = owner;
+
+        /// <summary>
+        /// Gives the place back when it was never transferred to a closure; after a transfer the
+        /// closure alone frees it.
+        /// </summary>
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref _closing, 1) == 0)
+                _owner.Release();
+        }
 
         /// <summary>
         /// Closure is transferred once; a second call throws.

@@ -73,6 +73,25 @@ internal sealed class AnalysisViewWork
     }
 
     /// <summary>
+    /// Like Enter, but answers false instead of throwing once closing has started or a close is
+    /// unconfirmed.
+    /// </summary>
+    internal bool TryEnter([System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out IDisposable? work)
+    {
+        lock (_gate)
+        {
+            if (_closing || _closeError is not null)
+            {
+                work = null;
+                return false;
+            }
+            _active++;
+            work = new Owner(this);
+            return true;
+        }
+    }
+
+    /// <summary>
     /// Callable repeatedly; every call returns the same drain task.
     /// </summary>
     internal Task CloseAsync()

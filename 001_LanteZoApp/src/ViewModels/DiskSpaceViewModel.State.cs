@@ -254,8 +254,6 @@ public sealed partial class DiskSpaceViewModel
         AnalysisMetric.UniqueFileSize => "Unique file size",
         AnalysisMetric.OnDisk => "On disk",
         AnalysisMetric.Files => "Files",
-        AnalysisMetric.ReferencedFileSet => "Referenced files",
-        AnalysisMetric.AllocatedLowerBound => "On disk, at least",
         _ => "Measure",
     };
 
@@ -266,8 +264,6 @@ public sealed partial class DiskSpaceViewModel
         AnalysisMetric.UniqueFileSize => "of unique file size",
         AnalysisMetric.OnDisk => "on disk",
         AnalysisMetric.Files => "files",
-        AnalysisMetric.ReferencedFileSet => "of referenced files",
-        AnalysisMetric.AllocatedLowerBound => "on disk at least",
         _ => "measured",
     };
 

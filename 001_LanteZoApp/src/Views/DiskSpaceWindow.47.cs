@@ -19,7 +19,7 @@ namespace LanteZo.App.Views;
 
 public sealed partial class DiskSpaceWindow : Window
 {
- public async Task ShowDuplicateReadResultsAsync(AnalysisDuplicateReadResult result, CancellationToken lifetime)
+ internal async Task ShowDuplicateReadResultsAsync(AnalysisDuplicateReadResult result, CancellationToken lifetime)
  {
   var groups=result.Groups;
   // Holds the PathIds already placed in a group, so the second pass lists only ungrouped rows.
@@ -51,7 +51,7 @@ public sealed partial class DiskSpaceWindow : Window
   lifetime.ThrowIfCancellationRequested();await _dialogs.ShowCustomAsync("Primary-content results",body,[new DialogButton("Close content results",false,IsDefault:true,IsCancel:true)],closer:closer,behavior:new DialogBehavior{SizeKey="analysis.duplicate-read-results"});
  }
 
- public async Task ShowDuplicateReviewAsync(AnalysisIndexedAcquisition? runtime,AnalysisSelection marks,Func<ulong,CancellationToken,Task<AnalysisPathMetadata>> readPath,ImmutableArray<RootBinding> roots,AnalysisDuplicateEstimate estimate,CancellationToken lifetime)
+ internal async Task ShowDuplicateReviewAsync(AnalysisIndexedAcquisition? runtime,AnalysisSelection marks,Func<ulong,CancellationToken,Task<AnalysisPathMetadata>> readPath,ImmutableArray<RootBinding> roots,AnalysisDuplicateEstimate estimate,CancellationToken lifetime)
  {
   var locations=roots.ToDictionary(root=>root.Id,root=>AnalysisNames.Display(root.Label,120,false)+" ["+root.Id+"]",StringComparer.Ordinal);
   // A bool key sorts false before true, so Excluded rows come first. OrderBy is stable, so the

@@ -429,7 +429,7 @@ internal sealed class WindowsArchiveDirectory : IDisposable, IArchiveDestination
         lock (Gate)
         {
             EnsureOpen(); RequireCapacity(); VerifyNamespace();
-            return new(this, nonce, kind, DisplayPath, Identity.ToString(), maximumLength);
+            return new(this, nonce, (ArchiveArtifactKind)kind, DisplayPath, Identity.ToString(), maximumLength);
         }
     }
 
@@ -449,7 +449,7 @@ internal sealed class WindowsArchiveDirectory : IDisposable, IArchiveDestination
                 throw ArchiveWriteMessages.DestinationDenied(DisplayPath, null, created == -1073741662);
             if (created < 0) throw NtFile.Error(created, "Create the exact exclusive private archive artifact reservation");
             try { return Adopt(handle, leaf, reservation.MaximumLength, artifact: true,
-                writable: true, mayRename: true, createdKind: reservation.Kind); }
+                writable: true, mayRename: true, createdKind: (WindowsArchiveArtifactKind)reservation.Kind); }
             catch (Exception error)
             {
                 // A failure after creation is wrapped with the full path, because the object now

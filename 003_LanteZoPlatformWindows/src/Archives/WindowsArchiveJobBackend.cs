@@ -155,7 +155,7 @@ internal static partial class WindowsArchiveJobBackend
                 executable, nonce, cpu, 2)),
             new ArchiveVerificationClient((nonce, cpu) => ArchiveAppContainer.StartVerification(
                 executable, nonce, cpu, 2)),
-            retainedTargetReads: true,
+            supportsSourceRemoval: true,
             (path, ct) => new ReadLease(path, ct));
     }
 
@@ -252,7 +252,7 @@ internal static partial class WindowsArchiveJobBackend
         {
             // Each reservation and creation first rechecks the bound original.
             original?.RequireClearUpdateSource();
-            return directory.ReserveArtifact(nonce, kind, maximum);
+            return directory.ReserveArtifact(nonce, (WindowsArchiveArtifactKind)kind, maximum);
         }
 
         public WindowsArchiveFile Create(ArchiveArtifactReservation reservation)
@@ -333,7 +333,7 @@ internal static partial class WindowsArchiveJobBackend
             { CleanupNeedsReview = !update.CleanupFacts.IsResolved };
         }
 
-        public (bool NeedsRecovery, string? StagePath, string? FailureMessage) DiscardUnpublished(
+        public (bool NeedsRecovery, string? DeferredStage, string? Error) DiscardUnpublished(
             JobJournal journal, CancellationToken ct)
         {
             var facts = journal.DiscardableArchiveTransaction();

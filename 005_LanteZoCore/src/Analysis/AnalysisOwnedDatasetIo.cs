@@ -70,6 +70,19 @@ internal sealed class AnalysisOwnedDatasetIo<T>(
         }
     }
 
+    /// <summary>
+    /// The owned resource while the owner is open, for callers whose own worker steps check it
+    /// again (a profile check) before each use.
+    /// </summary>
+    internal Task<T> CurrentAsync()
+    {
+        lock (_gate)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            return Task.FromResult(_resource!);
+        }
+    }
+
     /// <summary>Stops new leases, then detaches database/storage resources after every lease has been released.</summary>
     public ValueTask DisposeAsync()
     {

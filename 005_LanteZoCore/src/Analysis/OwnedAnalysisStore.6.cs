@@ -11,10 +11,10 @@ namespace LanteZo.Core.Analysis;
 /// </summary>
 public sealed partial class OwnedAnalysisStore : IAsyncDisposable
 {
-    internal async Task<AnalysisRollingRecoveryReview> InspectRollingRecoveryAsync(
+    internal async Task<AnalysisRollingRecoveryReview> PrepareRollingRecoveryAsync(
         string name, CancellationToken cancellation = default)
     {
-        AnalysisSavedCatalog.ValidateVersionName(name);
+        AnalysisPrivateInventoryStore.ValidateName(name);
         var data = await _owned.CurrentAsync().ConfigureAwait(false);
         AnalysisPrivateInventoryStore.DatasetRead? input = null;
         var catalogId = await _io.Run(_device, token =>
@@ -31,12 +31,6 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         using var opened = input!;
         var inspection = await AnalysisInventoryFormat.InspectContainerAsync(opened, _io, _device,
             cancellation).ConfigureAwait(false);
-        // An empty label means there is no Work name to recover under.
-        if (string.IsNullOrEmpty(inspection.Working.Label))
-        {
-            throw new InvalidDataException(
-                "This summary has no Work name, so it cannot be recovered into history.");
-        }
         // The bounded container walk and record checksums succeeded, but it is
         // intentionally non-exhaustive for decompressed payloads. Keep the
         // object private; never surface it through the successful NDJSON Open
@@ -206,7 +200,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         }, cancellation).ConfigureAwait(false);
         if (!present)
         {
-            throw new ModelIntegrityException("This history entry is already absent.");
+            throw new FileNotFoundException("This history entry is already absent.");
         }
         var work = new OpaqueHistoryWork();
         try

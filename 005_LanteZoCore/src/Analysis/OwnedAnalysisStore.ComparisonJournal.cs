@@ -39,4 +39,7 @@ public sealed class OwnedAnalysisComparisonDeleteReview
 
 public sealed record OwnedAnalysisComparisonDeletionOutcome(OwnedAnalysisDeletionState State, Guid ComparisonId, string Name, bool RemovalConfirmed, string Detail);
 public sealed class OwnedAnalysisComparisonDeletionException : IOException
-{ public OwnedAnalysisComparisonDeletionOutcome Outcome { get; } }
+{
+    public OwnedAnalysisComparisonDeletionOutcome Outcome { get; }
+    public OwnedAnalysisComparisonDeletionException(OwnedAnalysisComparisonDeletionOutcome outcome, Exception? inner = null) : base(outcome.Detail, inner) => Outcome = outcome;
+}

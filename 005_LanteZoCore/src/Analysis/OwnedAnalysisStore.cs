@@ -31,284 +31,108 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         return maintenance ? directory.OpenMaintenance(name) : directory.OpenRead(name);
     }
 
-    /// <summary>Prepare removal of one reviewed nonpinned, nonselected comparison.</summary>
+    /// <summary>Prepare removal of one reviewed saved comparison: its name, native identity, size and content hash.</summary>
     public Task<OwnedAnalysisComparisonDeleteReview> PrepareComparisonDeleteAsync(string name, CancellationToken cancellation = default)
     {
         AnalysisPrivateInventoryStore.ValidateComparisonName(name);
-        return _owned.UseAsync<OwnedAnalysisComparisonDeleteReview>(data =>
+        return _owned.UseAsync<OwnedAnalysisComparisonDeleteReview>(async data =>
         {
-            RequireComparison(data, name, cancellation);
-            AnalysisPrivateFile holder;
-            // If the read-only open throws an IOException, the maintenance open is tried once. A
-            // second failure propagates.
-            try { holder = OpenComparison(data, name, maintenance: false); }
-            catch (IOException) { holder = OpenComparison(data, name, maintenance: true); }
-            AnalysisAffectedView[] affected;
+            var holder = await AnalysisIo.Run(_io, _device, token =>
+            {
+                RequireComparison(data, name, token);
+                // If the read-only open throws an IOException, the maintenance open is tried once. A
+                // second failure propagates.
+                try { return OpenComparison(data, name, maintenance: false); }
+                catch (IOException) { return OpenComparison(data, name, maintenance: true); }
+            }, cancellation).ConfigureAwait(false);
             try
             {
-                var info = holder.MetadataFingerprint().Info;
-                var entry = new AnalysisSavedEntry(name, name, info.Length, default, default, false, false, "", AnalysisTaint.Clean);
-                using var catalog = new AnalysisSavedCatalog(data.Store).Read(cancellation);
-                using var candidate = new AnalysisPrivateInventoryStore.RetainedDatasetCandidate(holder, name);
-                var digest = new AnalysisInventoryFormat.ChecksumState();
-                var content = new AnalysisInventoryFormat.ManifestReadState();
-                var relations = new AnalysisInventoryFormat.RelationReadState();
-                var analysis = new AnalysisInventoryFormat.AnalysisReadState();
-                content.BeginRead();
-                analysis.Begin();
-                long local = 0;
-                var rows = new BoundedAnalysisAffectedViewCollection();
-                using var set = new ManagedHashSet<Guid>(MaxParseBytes);
-                using (var outer = new AnalysisBoundedReader(candidate.BeginIndexing(CancellationToken.None), name, "Affected comparison", MaxParseBytes, digest, set))
-                using (var child = new AnalysisBoundedReader(outer, name, "Affected comparison", MaxParseBytes, set))
-                using (var scanner = new AnalysisIndexScanner(child, content, relations, analysis, mode: AnalysisInventoryFormat.Mode.Content, checksum: digest, title: 0L))
-                {
-                    // The rented buffer may be larger than requested, so each read is limited to
-                    // BufferBytes and only the first read bytes are scanned.
-                    var rented = System.Buffers.ArrayPool<byte>.Shared.Rent(AnalysisInventoryFormat.ManifestReadState.BufferBytes);
-                    try
-                    {
-                        int read;
-                        while ((read = candidate.ReadIndex(rented, AnalysisInventoryFormat.ManifestReadState.BufferBytes)) > 0)
-                        {
-                            // Checked arithmetic throws on overflow rather than letting the
-                            // running offset wrap.
-                            local = checked(local + read);
-                            scanner.MetadataChunk(rented.AsSpan(0, read), final: false);
-                            while (candidate.TryTakeCoherentSegment(out var segment, out var peak, out var releasedPages, out var readaheadBytes))
-                            {
-                                // A segment whose peak lies more than ScanWindowBytes behind the
-                                // bytes read so far is rejected as malformed.
-                                if (local - peak > AnalysisInventoryFormat.ScanWindowBytes) throw new InvalidDataException("A comparison item segment exceeded its scan window.");
-                                var advice = candidate.MutateAdvice(segment.Checkpoint.CoveredBytes, segment.Checkpoint.LocalOffset, releasedPages, readaheadBytes);
-                                scanner.Complete(segment.Checkpoint);
-                                // The current selection is kept only if the scanned comparison
-                                // contains a summary for it. Otherwise it is treated as no
-                                // selection.
-                                var selection = catalog.Selection.SelectedName is string selected && scanner.FoundSummary(selected, out _, out _) ? selected : null;
-                                var linked = analysis.ReadySlice is { } slice
-                                    ? selection is null ? new AnalysisLinkedProject() : slice.LinkedSelection(selection, k => catalog.Entries.Any(candidateEntry => candidateEntry.InventoryId == k))
-                                    : new AnalysisLinkedProject(Blocked: true);
-                                rows.Add(new AnalysisAffectedView(segment.Canonical, new AnalysisViewRestoreState(name, entry, relations.State is AnalysisInventoryFormat.RelationMode.Absent, linked, segment.Canonical, segment.Advanced, segment.Unexpanded, scanner.Summary(), String.IsNullOrEmpty(selection) ? [] : [selection], linked.Workspace), advice));
-                            }
-                        }
-                    }
-                    finally { Array.Clear(rented); System.Buffers.ArrayPool<byte>.Shared.Return(rented); }
-                    // The outer reader is validated only after all chunks are consumed and the
-                    // buffer has been returned.
-                    outer.Validate();
-                    scanner.Final(checked(local + 17));
-                }
-                // The digest is checked against the metadata read at the start, after the whole
-                // index has been scanned.
-                candidate.ValidateDigest(digest, info);
-                affected = [.. rows];
-                // The review records the profile, the name, and the payload identity as (length,
-                // file number). Deletion later checks the file against that identity.
-                return Task.FromResult(new OwnedAnalysisComparisonDeleteReview(data.Profile, name, ((ulong)info.Length, info.FileNumber), affected));
+                var identity = await AnalysisIo.Run(_io, _device, _ => holder.Identity, cancellation).ConfigureAwait(false);
+                // The whole container is inspected, so the review carries its id, length and hash.
+                var inspected = await AnalysisComparisonFormat.InspectContainerAsync(holder.Stream, holder.Verify, _io, _device, cancellation).ConfigureAwait(false);
+                return new OwnedAnalysisComparisonDeleteReview(this, name, identity, inspected);
             }
-            finally { holder.Dispose(); }
+            finally { await AnalysisIo.Run(_io, _device, _ => { holder.Dispose(); return true; }, CancellationToken.None).ConfigureAwait(false); }
         });
     }
 
-    /// <summary>Atomically remove only the exact comparison and view state named by the reviewed identity.</summary>
+    /// <summary>
+    /// Removes only the exact reviewed comparison. It returns a Deleted outcome, or throws
+    /// OwnedAnalysisComparisonDeletionException marked Unchanged or RecoveryRequired. A cancellation
+    /// that happens before removal starts is rethrown unchanged.
+    /// </summary>
     public Task<OwnedAnalysisComparisonDeletionOutcome> DeleteComparisonAsync(OwnedAnalysisComparisonDeleteReview review, CancellationToken cancellation = default)
     {
         ArgumentNullException.ThrowIfNull(review);
         // The review is consumed before the operation is queued on the owner.
         review.Consume(this);
-        return _owned.UseAsync<OwnedAnalysisComparisonDeletionOutcome>(data =>
+        return _owned.UseAsync(async data =>
         {
-            AnalysisPrivateFile? holder = null;
-            SavedComparisonRestorePlan? removal = null;
-            bool complete = false;
+            var work = new DeletionWork();
+            Exception? failure = null;
+            var attempted = false;
+            var removed = false;
             try
             {
-                RequireProfile(data, cancellation);
-                using var preview = new AnalysisSavedCatalog(data.Store).Read(cancellation);
-                // Unfinished pending deletions or replacements must be resolved first. Nothing is
-                // removed while they exist.
-                if (preview.PendingDeletions.Length != 0 || preview.PendingReplacements.Length != 0) throw new IOException("Resolve unfinished saved-inventory maintenance before deleting.");
-                if (data.Rolling) ValidateRollingShape(data.Store, preview, null, cancellation);
-                // Affected view ids are sorted so that later comparisons do not depend on catalog
-                // order.
-                var affected = preview.AffectedViews(review.Entry).Select(touch => touch.ViewId).OrderBy(id => id).ToArray();
-                var existingAffected = undoReplacements.Values.Select(restore => restore.Save.ViewId).Concat(redoReplacements.Values.Select(restore => restore.Save.ViewId)).ToHashSet();
-                // In-memory undo and redo entries must cover exactly the saved views that the
-                // comparison affects. A mismatch stops the operation before anything is removed.
-                if (!existingAffected.SetEquals(affected)) throw new InvalidOperationException("In-memory undo or redo state does not match the saved view ownership. No data was removed.");
-                // The reviewed entry must still carry the reviewed name, length and file number.
-                if (review.Entry.Name != review.Name || !(review.Payload.Length == review.Entry.Bytes && review.Payload.FileNumber == review.Entry.FileNumber)) throw new InvalidDataException("The comparison is no longer present as named at review. Obtain a fresh review.");
-                try { holder = OpenComparison(data, review.Name, maintenance: false); }
-                catch (IOException) { holder = OpenComparison(data, review.Name, maintenance: true); }
-                bool payloadPresentBeforeRemoval;
-                bool registered;
-                using (holder)
-                using (holder.LockHistory(cancellation))
+                await AnalysisIo.Run(_io, _device, token =>
                 {
-                    RequireProfile(data, cancellation);
-                    var current = holder.MetadataFingerprint().Info;
-                    // The identity is checked again under the history lock, because the file may
-                    // have changed since the review.
-                    if (!(current.Length == review.Entry.Bytes && ((ulong)current.Length, current.FileNumber) == review.Payload)) throw new InvalidDataException("The reviewed file or dataset identity changed before deletion. Obtain a fresh review.");
-                    // Opened only when a selection exists. It is used to drop the selection's
-                    // shared registration before publication.
-                    AnalysisPrivateFile? registration = preview.Selection.SelectedName == null ? null : OpenComparison(data, preview.Selection.SelectedName, maintenance: false);
-                    removal = preview.ComparisonRestorePlan(review.Name);
-                    try
-                    {
-                        holder.InvalidateSharedFileCache();
-                        // registered is true only if a registration existed and was removed here.
-                        // It feeds the returned outcome.
-                        registered = registration != null && RegistrationSet.Shared.TryRemove(registration);
-                        var ownership = data.Store.OpenDeleteLease(review.Name, holder);
-                        payloadPresentBeforeRemoval = true;
-                        var destructionStarted = false;
-                        const int maximumRemovalAttempts = 64;
-                        Random? autoDiscardChance = AnalysisTestInstrumentation.AutoDiscardSavedComparisonStartsAtDestructiveEntry ? new Random(unchecked((int)Stopwatch.GetTimestamp())) : null;
-                        // At most 64 attempts are made. Each attempt re-reads the catalog and
-                        // repeats every identity check before anything destructive happens.
-                        for (int attemptIndex = 0; attemptIndex < maximumRemovalAttempts; attemptIndex++)
-                        {
-                            AnalysisTestInstrumentation.DeletionAttempt = attemptIndex;
-                            AnalysisTestInstrumentation.PathDeletionAttemptStarting?.Invoke(review.Name, attemptIndex);
-                            if (autoDiscardChance is not null)
-                                AnalysisTestInstrumentation.DiscardedRollingHistoryDeletionAttempts.Add((selected: preview.Selection.SelectedName != null, discarded: autoDiscardChance.NextDouble() < .6));
-                            if (attemptIndex == 0 && affected.Length == 0 && (AnalysisTestInstrumentation.ForceAffectedDeleteAttempt || AnalysisTestInstrumentation.ForceAffectedDeleteRestore))
-                                affected = [(AnalysisTestInstrumentation.ForcedAffectedDeleteViewId == Guid.Empty ? Guid.NewGuid() : AnalysisTestInstrumentation.ForcedAffectedDeleteViewId)];
-                            var latePayload = preview.Entries.FirstOrDefault(entry => entry.Name == review.Name);
-                            // If the catalog entry is still present, its length and file number
-                            // must match the review. If it is absent, the holder's own metadata is
-                            // used for the identity check below.
-                            if (latePayload != null && (((ulong)latePayload.Bytes, latePayload.FileNumber) != review.Payload || latePayload.Bytes != review.Entry.Bytes))
-                                throw new InvalidDataException("The comparison identity changed before removal publication. Obtain a fresh review.");
-                            RequireProfile(data, cancellation);
-                            holder.RequireIdentity(expectedInfo: latePayload == null ? holder.MetadataFingerprint().Info : null);
-                            AnalysisPrivateFile? registrationAttempt = preview.Selection.SelectedName == null ? null : OpenComparison(data, preview.Selection.SelectedName, maintenance: false);
-                            try
-                            {
-                                ownership.RefreshTemporary();
-                            var selectionChanged = false;
-                            FinalSelectionCandidate? finalSelection = null;
-                            bool? coherentRegistration = false;
-                            using var reloaded = new AnalysisSavedCatalog(data.Store).Read(cancellation);
-                            IReadOnlyList<AnalysisAffectedView>? affectedNow = null;
-                            try
-                            {
-                                affectedNow = reloaded.AffectedViews(review.Entry).ToArray();
-                                var affectedIdsNow = affectedNow.Select(touch => touch.ViewId).OrderBy(id => id).ToArray();
-                                var reloadedMemory = undoReplacements.Values.Select(restore => restore.Save.ViewId).Concat(redoReplacements.Values.Select(restore => restore.Save.ViewId)).ToHashSet();
-                                // After a reload, the in-memory undo and redo ids must equal the
-                                // affected views whose recorded entry names a different
-                                // comparison.
-                                var expectedMemory = affectedIdsNow.Where(id => preview.Record(id).Entry.Name != review.Name).ToHashSet();
-                                if (!expectedMemory.SetEquals(reloadedMemory)) throw new InvalidOperationException("In-memory undo or redo state changed before removal. Obtain a fresh review.");
-                                // The comparison must no longer appear in the reloaded entries.
-                                if (reloaded.Entries.Any(current => current.Name == review.Name))
-                                    throw new InvalidDataException("The comparison index changed before removal publication. Obtain a fresh review.");
-                                // A pending deletion for the same inventory, with no live entry,
-                                // means earlier removal work was interrupted. That requires
-                                // explicit recovery, not another attempt.
-                                if (!reloaded.Entries.Any(current => current.Name == review.Entry.Name) && reloaded.PendingDeletions.Any(current => current.Entry.InventoryId == review.Entry.InventoryId))
-                                    throw new IOException("Interrupted comparison removal maintenance remains and requires explicit recovery.");
-                                finalSelection = reloaded.Selection.SelectedName is { } selected
-                                    ? new FinalSelectionCandidate(selected, preview.Record(selected))
-                                    : null;
-                                var removalNow = reloaded.ComparisonRestorePlan(review.Name);
-                                var sameChoice = removalNow != null && removal != null && removalNow.ChoiceManifestId == removal.ChoiceManifestId
-                                                 && removalNow.Choice.Order.SequenceEqual(removal.Choice.Order, StringComparer.Ordinal)
-                                                 && removalNow.Choice.Colors.SequenceEqual(removal.Choice.Colors)
-                                                 && removalNow.Choice.Notes.SequenceEqual(removal.Choice.Notes);
-                                var finalNow = reloaded.Selection.SelectedName is { } finalSelected && reloaded.Entries.Any(current => current.Name == finalSelected)
-                                    ? new FinalSelectionCandidate(finalSelected, reloaded.Record(finalSelected))
-                                    : null;
-                                // The final selection counts as unchanged only if both sides are
-                                // absent, or both have the same name, semantic, applied transform
-                                // and workspace.
-                                bool sameFinal = (finalSelection == null) == (finalNow == null)
-                                                 && (finalSelection == null || (finalSelection.Name == finalNow!.Name && finalSelection.Record.Semantic == finalNow.Record.Semantic && finalSelection.Record.AppliedTransform == finalNow.Record.AppliedTransform && Equals(finalSelection.Record.WorkspaceForInventory(preview.Record(finalSelection.Name).Entry.InventoryId), finalNow.Record.WorkspaceForInventory(finalNow.Name))));
-                                var affectedNames = reloaded.DistinctAffectedCollectionNames(review.Entry, cancellation);
-                                // Both name lists are sorted ignoring case, so they can be
-                                // compared in order with SequenceEqual.
-                                var expectedAffectedNames = affected.Length == 0
-                                    ? affectedNow.Select(touch => touch.CollectionName).OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToArray()
-                                    : AnalysisTestInstrumentation.ForceAffectedDeleteNames == null
-                                        ? []
-                                    : AnalysisTestInstrumentation.ForceAffectedDeleteNames.OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToArray();
-                                // null means there was no selection to check. false means a
-                                // selection existed but its registration is no longer current.
-                                coherentRegistration = preview.Selection.SelectedName == null
-                                    ? null
-                                    : registrationAttempt != null && RegistrationSet.Shared.IsCurrent(registrationAttempt);
-                                selectionChanged = reloaded.Selection.SelectedName != preview.Selection.SelectedName
-                                                   || (sameChoice == true && !sameFinal)
-                                                   || coherentRegistration == false
-                                                   || (affected.Length != 0 && !affectedNames.SequenceEqual(expectedAffectedNames, StringComparer.OrdinalIgnoreCase));
-                                if (!selectionChanged && AnalysisTestInstrumentation.MissingProjectRestoreRegistration && registrationAttempt?.Name.EndsWith(".comparison") == true) selectionChanged = true;
-                                    if (selectionChanged) throw new InvalidDataException("Saved comparisons or the current selection changed before affected state could be removed. Obtain a fresh review.");
-                                if (affectedNow.Count != affected.Length) throw new InvalidOperationException("Undo or redo ownership changed before removal. Obtain a fresh review.");
-                            }
-                            catch (InvalidDataException)
-                            {
-                                throw;
-                            }
-                            catch (Exception inspection) when (!destructionStarted && (inspection is IOException or InvalidOperationException or ObjectDisposedException))
-                            {
-                                throw new InvalidOperationException("Deletion state could not be verified. Supported saved files and view state were preserved.", inspection);
-                            }
-                            AnalysisPrivateInventoryStore.PendingDeletionEntry destructive;
-                            try
-                            {
-                                var temporary = new AnalysisPrivateInventoryStore(data.Store.Directory.Location);
-                                destructive = temporary.CreateDeletionTransaction(new AnalysisSavedCatalog(temporary), review.Name);
-                                temporary.ValidateAnalysisDeletionLimit(preview, destructive);
-                                // Set only after the deletion transaction is created and checked
-                                // against the deletion limit. The catch below wraps only failures
-                                // that happen before this point.
-                                destructionStarted = true;
-                                AnalysisTestInstrumentation.SavedComparisonDestructiveEntry?.Invoke(review.Name);
-                                if (autoDiscardChance?.NextDouble() < .1) AnalysisTestInstrumentation.SavedComparisonDestructiveEntry?.Invoke(review.Name);
-                                AnalysisTestInstrumentation.BeforePublishingSavedComparisonDeletion?.Invoke(review.Name, holder);
-                            }
-                            catch when (!destructionStarted)
-                            {
-                                throw new InvalidOperationException("Deletion was prepared but not published. Supported saved files and view state were preserved; cross-volume copy-and-replace ownership is incomplete.");
-                            }
-                            using (destructive.Lease)
-                            {
-                                // The delete lease is published first. Undo and redo entries for
-                                // the affected views are dropped next, and the deleted dataset is
-                                // published last.
-                                data.Store.PublishDeleteLease(ownership, destructive.Lease);
-                            if (AnalysisTestInstrumentation.FailSelectionAfterPublicationOnce)
-                            {
-                                AnalysisTestInstrumentation.FailSelectionAfterPublicationOnce = false;
-                                throw new InvalidOperationException("The catalog changed after deletion ownership was published.");
-                            }
-                            if (AnalysisTestInstrumentation.RollingHistoryContractTluAfterPublication?.Equals(review.Name, StringComparison.Ordinal) == true)
-                                new AnalysisPrivateInventoryStore(data.Store.Directory.Location).CreatePendingReplacement(preview, preview.Entries[0], AnalysisRollingHistoryPolicy.ContractTluPolicy(1, 1L << 40), 1, new AnalysisPrivateInventoryStore.BorrowedDatasetCandidate(holder, null, review.Name));
-                            if (affected.Length != 0)
-                            {
-                                foreach (var id in affected) undoReplacements.Remove(id);
-                                foreach (var id in affected) redoReplacements.Remove(id);
-                            }
-                            data.Store.PublishDeletedDataset(destructive.Lease);
-                        }
-                            }
-                            finally { registrationAttempt?.Dispose(); }
-                            break;
-                        }
-                        complete = true;
-                        return Task.FromResult(new OwnedAnalysisComparisonDeletionOutcome(registered, payloadPresentBeforeRemoval, registered && affected.Length == 0, affected, affected.Length == 0 ? "" : "Removed that comparison state only; other views remain intact."));
-                    }
-                    catch when (!complete && removal != null) { RegistrationSet.Shared.TryReplace(holder, holder, removal.Choice); throw; }
-                    finally { removal = null; }
-                }
+                    // The lock is stored in work as soon as it opens, so the finally release sees
+                    // it even when a later check throws.
+                    work.Writer = data.Store!.OpenCatalogLock(token);
+                    RequireComparison(data, review.Name, token);
+                    work.Payload = OpenComparison(data, review.Name, true);
+                    // Native identity and length are checked first, which rejects a replaced or
+                    // resized object before the full content is read.
+                    if (work.Payload.Identity != review.NativeIdentity || work.Payload.Stream.Length != review.Bytes)
+                        throw new InvalidDataException("The reviewed comparison object changed. Obtain a fresh review.");
+                    return true;
+                }, cancellation).ConfigureAwait(false);
+                // Full content inspection: id, byte count and SHA-256 must all equal the review's
+                // values.
+                var current = await AnalysisComparisonFormat.InspectContainerAsync(work.Payload!.Stream, work.Payload.Verify, _io, _device, cancellation).ConfigureAwait(false);
+                if (current.Id != review.ComparisonId || current.Bytes != review.Bytes || current.Sha256 != review.Sha256)
+                    throw new InvalidDataException("The reviewed comparison bytes changed. Obtain a fresh review.");
+                // Profile, lock and payload are verified again right before removal, with no await
+                // between these checks and RemoveOwned.
+                await AnalysisIo.Run(_io, _device, token =>
+                {
+                    RequireProfile(data, token);
+                    work.Writer!.Verify();
+                    work.Payload!.Verify();
+                    token.ThrowIfCancellationRequested();
+                    // Set just before RemoveOwned, so a throw from RemoveOwned or ClosePayload
+                    // leaves attempted true and removed false. That combination is reported as
+                    // uncertain.
+                    attempted = true;
+                    work.Payload.RemoveOwned();
+                    work.ClosePayload();
+                    removed = true;
+                    return true;
+                }, cancellation).ConfigureAwait(false);
+            }
+            catch (Exception exception)
+            {
+                failure = exception;
+                // If the failure came before the payload recorded a removal request, nothing was
+                // touched, so the outcome is Unchanged rather than RecoveryRequired.
+                if (work.Payload is { } payload && !payload.RemovalRequested) attempted = false;
             }
             finally
             {
-                holder?.Dispose();
+                try { await AnalysisIo.ReleaseScratchAsync(_io, _device, work).ConfigureAwait(false); }
+                catch (Exception releaseFailure) { failure = failure is null ? releaseFailure : new AggregateException(failure, releaseFailure); }
             }
+            if (failure is null)
+                return new OwnedAnalysisComparisonDeletionOutcome(OwnedAnalysisDeletionState.Deleted, review.ComparisonId, review.Name, true,
+                    "The saved comparison was deleted. Source files and saved analyses were not changed.");
+            // Uncertain means removal began but was never confirmed, or a close could not be
+            // confirmed anywhere in the failure chain.
+            var uncertain = attempted && !removed || AnalysisCloseUnconfirmedException.IsPresent(failure);
+            if (!uncertain && failure is OperationCanceledException) ExceptionDispatchInfo.Capture(failure).Throw();
+            throw new OwnedAnalysisComparisonDeletionException(new OwnedAnalysisComparisonDeletionOutcome(
+                uncertain ? OwnedAnalysisDeletionState.RecoveryRequired : OwnedAnalysisDeletionState.Unchanged, review.ComparisonId, review.Name, removed,
+                uncertain ? "The comparison removal outcome could not be confirmed. Keep remaining files and inspect this private profile before retrying."
+                    : "The saved comparison was kept; removal was not completed. " + AnalysisNames.Display(failure.Message, 400, false)), failure);
         });
     }
 

@@ -4,7 +4,11 @@ namespace LanteZo.Core.Jobs;
 /// BirthStamp and ExpectedLength are optional and default to null.
 /// </summary>
 public sealed record CopyArtifactReceipt(
-    string Source, string Destination, string Artifact, string Identity, string? BirthStamp = null, long? ExpectedLength = null);
+    string Source, string Destination, string Artifact, string Identity, string? BirthStamp = null, long? ExpectedLength = null)
+{
+    /// <summary>The artifact's path made absolute, as shown to the user.</summary>
+    public string FullPath => Path.GetFullPath(Artifact);
+}
 
 public sealed record CopyAnonymousReceipt(string Source, string Destination, string Identity);
 

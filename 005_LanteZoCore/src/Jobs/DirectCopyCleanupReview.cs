@@ -6,4 +6,8 @@ namespace LanteZo.Core.Jobs;
 /// </summary>
 public sealed record DirectCopyCleanupReview(
     CopyArtifactReceipt Receipt,
-    long ObservedLength);
+    long ObservedLength)
+{
+    /// <summary>The object exactly as it was observed for this review.</summary>
+    public required DirectCopyCleanupObservation Exact { get; init; }
+}

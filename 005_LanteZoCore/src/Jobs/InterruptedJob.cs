@@ -22,6 +22,8 @@ public sealed record InterruptedJob(string JournalPath, string Kind, string Titl
     IReadOnlyList<string> StagingDirectories, int CompletedSteps, int SourceCount)
 {
     public string? JournalId { get; init; }
+    /// <summary>The journal file this job left, as cleanup admission names it.</summary>
+    public string Journal => JournalPath;
     public bool ContinuationReserved { get; init; }
     public string? ContinuationChildId { get; init; }
     public string? ContinuationParentId { get; init; }

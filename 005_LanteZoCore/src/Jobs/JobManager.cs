@@ -13,7 +13,7 @@ namespace LanteZo.Core.Jobs;
 /// Ordinary transfers (see <see cref="JobExecutors.MayThrottle"/>) wait while the background-work
 /// cap is full; everything else starts at once.
 /// </summary>
-public sealed class JobManager
+public sealed partial class JobManager
 {
     /// <summary>A declared write that may land anywhere.</summary>
     internal const string UnboundedWriteScope = "*";

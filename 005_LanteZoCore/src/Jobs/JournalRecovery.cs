@@ -76,6 +76,8 @@ public static partial class JournalRecovery
         var directories = new List<CopyDirectoryReceipt>();
         var analysisCopies = new List<ReviewedAnalysisCopyReceipt>();
         var staging = new List<string>();
+        var cleanups = new List<CopyCleanupPending>();
+        var cleaned = new HashSet<string>(StringComparer.Ordinal);
         int completed = 0;
         foreach (var record in records)
         {
@@ -106,11 +108,20 @@ public static partial class JournalRecovery
                 case "copy-directory":
                     directories.Add(new CopyDirectoryReceipt(record.Get("path") ?? "", record.Get("identity") ?? ""));
                     break;
+                case "copy-cleanup-pending":
+                    cleanups.Add(new CopyCleanupPending(record.Get("path") ?? "", record.Get("quarantine") ?? "",
+                        record.Get("identity") ?? "", record.Get("birth") ?? ""));
+                    break;
+                case "copy-cleanup-done":
+                    cleanups.RemoveAll(c => c.Artifact == record.Get("path"));
+                    cleaned.Add(record.Get("path") ?? "");
+                    break;
             }
         }
         var archive = JobJournal.Recovery(records);
         bool archiveOpen = archive.Transactions.Any(t => !t.IsResolved);
-        if (end is not null && !recovery && intents.Count == 0 && !archiveOpen) return null;
+        artifacts.RemoveAll(a => cleaned.Contains(a.Artifact));
+        if (end is not null && !recovery && intents.Count == 0 && !archiveOpen && cleanups.Count == 0) return null;
         var sources = begin.Node["sources"] is System.Text.Json.Nodes.JsonArray array
             ? array.Select(n => n?.GetValue<string>() ?? "").ToArray()
             : [];
@@ -130,6 +141,8 @@ public static partial class JournalRecovery
             AnonymousCopiesCut = anonymous.Count > ReceiptLimit,
             CopyDirectories = directories.Take(ReceiptLimit).ToArray(),
             CopyDirectoriesCut = directories.Count > ReceiptLimit,
+            CopyCleanupPending = cleanups.Take(ReceiptLimit).ToArray(),
+            CopyCleanupPendingCut = cleanups.Count > ReceiptLimit,
             ArchiveTransactions = archive,
             ReviewedCopyReceipts = analysisCopies,
             TransferIntent = begin.Node["transfer"] is System.Text.Json.Nodes.JsonObject transfer

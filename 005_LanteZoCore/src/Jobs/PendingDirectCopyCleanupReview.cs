@@ -7,4 +7,8 @@ namespace LanteZo.Core.Jobs;
 public sealed record PendingDirectCopyCleanupReview(
     CopyArtifactReceipt Receipt,
     CopyCleanupPending Pending,
-    long ObservedLength);
+    long ObservedLength)
+{
+    /// <summary>The object exactly as it was observed for this review.</summary>
+    public required DirectCopyCleanupObservation Exact { get; init; }
+}
