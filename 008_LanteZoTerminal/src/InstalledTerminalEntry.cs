@@ -334,7 +334,7 @@ internal sealed class InstalledTerminalPaths : ITerminalSessionPaths
         return refusal is null ? null : rawShown ?? TerminalText.Evidence(refusal);
     }
 
-    private static string? RefusePath(string path) => RefusePath(path, out _);
+    internal static string? RefusePath(string path) => RefusePath(path, out _);
     private static string? RefusePath(string path, out string? shown)
     {
         shown = null;

@@ -244,7 +244,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 frame.Put(row + i, 0, (index == _questionRow ? ">" : " ") +
                     " ? Server question  " + TerminalText.Evidence(question.Profile.Display) +
                     "  " + QuestionKindText(question) + "   Enter opens it",
-                    index == _questionRow, width: _width, FrameTone.Warning);
+                    index == _questionRow, limit: _width, FrameTone.Warning);
             }
             if (questions > visible)
                 frame.Put(row + visible, 0, "  and " + Many(questions - visible, "more question"), tone: FrameTone.Muted);

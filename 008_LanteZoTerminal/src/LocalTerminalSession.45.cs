@@ -490,7 +490,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var snapshot = _registryRenameSnapshot;
         if (snapshot is not null)
         {
-            frame.Put(5, 0, $"TYPE  {RegistryValueCodec.TypeName(snapshot.Type)}  ·  {UiCount(snapshot.Data.LongLength)} exact bytes", width: _width, tone: FrameTone.Muted);
+            frame.Put(5, 0, $"TYPE  {RegistryValueCodec.TypeName(snapshot.Type)}  ·  {UiCount(snapshot.Data.LongLength)} exact bytes", limit: _width, tone: FrameTone.Muted);
             PutField(frame, 7, "New name > ", FrameTone.Target);
             frame.Put(9, 0, "TO  " + TerminalText.TailCell(TerminalText.PathEvidence(FieldText.Length == 0 ? "(Default)" : FieldText), _width - 5), tone: FrameTone.Target);
         }

@@ -273,7 +273,7 @@ sealed partial class LocalTerminalSession : IDisposable
         for(var index=0;index<4;index++) {
             var preset=(WindowsGrantPreset)index;
             frame.Put(8+index,0,(preset==_windowsGrantPreset?"  > ":"    ")+WindowsGrantLabel(preset),
-                foreground:preset==_windowsGrantPreset?FrameTone.Accent:FrameTone.Muted);
+                tone:preset==_windowsGrantPreset?FrameTone.Accent:FrameTone.Muted);
         }
         if(_height>=22)
         {

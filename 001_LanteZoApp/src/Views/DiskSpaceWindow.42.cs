@@ -27,23 +27,6 @@ namespace LanteZo.App.Views
 {
     public sealed partial class DiskSpaceWindow : Window
     {
-        private sealed partial class ry
-        {
-            /// <summary>
-            /// Posting defers the close until the current handler returns. The ??= caches the
-            /// delegate, so repeated requests reuse one instance.
-            /// </summary>
-            internal void RequestClose ( ) { Dispatcher.UIThread.Post(this.gyx ??= this.CloseDialog); }
-
-            internal void CloseDialog ( ) { this.closer.Close(false); }
-
-            /// <summary>
-            /// Passes only when a format and a scope are chosen. Without the folder view flag, a
-            /// chart format blocks it. A Selection scope needs JSON or at most 5000 marked items,
-            /// so 5001 marked blocks Markdown.
-            /// </summary>
-            internal bool CanConfirm ( ) { return ((this.format.SelectedIndex >= 0) && (this.scope.SelectedIndex >= 0) && (this.folderView || this.gyy().ChartFormat is null)) && ((this.gyy().Scope is not (AnalysisReportScope.Selection)) || this.gyy().Format is (AnalysisReportFormat.Json) || !(this.marked > 5000)); }
-        }
 
         private sealed class ResourceLimitsHandler
         {

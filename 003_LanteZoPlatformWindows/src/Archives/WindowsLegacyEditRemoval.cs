@@ -212,7 +212,7 @@ internal static class WindowsLegacyEditRemoval
         if (Identity(file) != identity) return "was replaced";
         // A file with another link or one that is no longer regular is
         // reported before any byte is hashed.
-        try { WindowsArchiveNative.Regular(file, 1024L * 1024 * 1024, requireEmpty: true, allowProtected: false); }
+        try { WindowsArchiveNative.Regular(file, 1024L * 1024 * 1024, requireSingleLink: true, mayRename: false); }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
         { return "has another link or is no longer a regular file"; }
         var first = RandomAccess.GetLength(file);

@@ -54,6 +54,17 @@ public static class AnalysisIo
     return CloseCore(scheduler, () => device, source.Dispose);
   }
 
+  /// <summary>
+  /// Removes a private maintenance record that a finished step left behind. An absent record is
+  /// already in the wanted state.
+  /// </summary>
+  internal static bool RemoveStaleMaintenanceRecordIfPresent(AnalysisPrivateDirectory directory, string name)
+  {
+    if (!directory.Entries(CancellationToken.None).Contains(name, StringComparer.Ordinal)) return false;
+    using var record = directory.OpenMaintenance(name);
+    record.RemoveOwned();
+    return true;
+  }
   internal static void CloseOnWorker(IDisposable source)
   {
     // Only native close confirms release; exceptions stay unconfirmed for retry.

@@ -7,14 +7,14 @@ namespace LanteZo.Core.Analysis;
 
 public sealed partial class OwnedAnalysisStore : IAsyncDisposable
 {
-    private async Task<OwnedAnalysisReplacementOutcome> ReplaceSavedAsync(
+    private async Task<OwnedAnalysisReplacementOutcome> ExecuteReplacementAsync(
         Contents data,
         OwnedAnalysisDeleteReview review,
         Guid incomingId,
-        AnalysisInventoryFormat.ContainerInspection incomingDetails,
-        AnalysisSavedView view,
-        AnalysisPrivateInventoryStore.DatasetWrite prepared,
         Guid operation,
+        AnalysisSavedView view,
+        AnalysisInventoryFormat.ContainerInspection incomingDetails,
+        AnalysisPrivateInventoryStore.DatasetWrite prepared,
         AnalysisIoDevices devices,
         CancellationToken cancellation)
     {
@@ -23,7 +23,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             Guid? pendingOperation,
             AnalysisInventoryReceipt? receipt,
             string message) =>
-            new OwnedAnalysisReplacementOutcome(state, pendingOperation, receipt, message);
+            new OwnedAnalysisReplacementOutcome(state, review.Entry.InventoryId, incomingId, review.Entry.Name, pendingOperation, receipt, message);
 
         // Every private name includes the operation id, so files from separate replacement
         // attempts of the same entry never share a name.
@@ -37,30 +37,21 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         {
             await AnalysisIo.Run(_io, devices, ct =>
             {
-                // Catalog bytes were captured under mutation serialization. Re-prove the private
-                // index before removing the existing versions from the canonical store.
-                AnalysisInventoryFormat.ValidateCatalog(data.Index);
-                if (data.Snapshot.Current().Any(entry => entry.Schema == AnalysisContainerKind.Catalog
-                    && entry.InventoryId == review.CatalogId))
-                    throw new OwnedAnalysisCatalogChangedException("The private analysis catalog changed while the replacement was being prepared.");
-                var live = AnalysisInventoryFormat.CatalogEntryBuffer(
-                    data.Index.Span,
-                    review.Entry.InventoryId,
-                    review.Entry.Bytes,
-                    review.Entry.Sha256);
-                // The live catalog entry must match the reviewed one byte for byte, name included;
-                // any difference aborts before the old version is opened.
-                if (!MemoryExtensions.SequenceEqual(live.Bytes, review.CatalogEntry.Bytes)
-                    || !live.Name.Span.SequenceEqual(review.CatalogEntry.Name.Span))
-                {
-                    throw new OwnedAnalysisCatalogChangedException("The private analysis catalog changed while the replacement was being prepared.");
-                }
-
-                work.Old = AnalysisPrivateInventoryStore.PreparedStream.Open(
-                    data.Layout,
-                    review.Entry.InventoryId,
-                    checked((long)review.Entry.Bytes),
-                    review.PayloadSha256);
+                // The catalog lock is held until every name has settled. The reviewed entry must
+                // still be cataloged unchanged, and the incoming version must fit the budget.
+                RequireProfile(data, ct);
+                work.Writer = data.Store!.OpenCatalogLock(ct);
+                RequireCatalog(data, review.CatalogId, ct);
+                new AnalysisSavedCatalog(data.Store).ValidateReplacementBudget(review.Entry, incomingId, incomingDetails.Bytes,
+                    incomingDetails.Coverage, incomingDetails.Taint, view, ct);
+                using var directory = data.Store.BorrowDirectory();
+                work.Metadata = directory.OpenMaintenance(originalMetadata);
+                var metadata = MetadataIdentity(work.Metadata);
+                if (metadata.Identity != review.MetadataIdentity || metadata.MetadataDigest != review.MetadataSha256)
+                    throw new InvalidDataException("The private analysis catalog changed while the replacement was being prepared.");
+                work.Old = directory.OpenReplacementFile(review.Entry.Name);
+                if (work.Old.Identity != review.PayloadIdentity)
+                    throw new InvalidDataException("The reviewed saved bytes changed.");
                 return true;
             }, cancellation).ConfigureAwait(false);
 
@@ -78,11 +69,12 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             await AnalysisIo.Run(_io, devices, _ =>
             {
                 prepared.Verify();
+                prepared.PreparedStream.Position = 0;
                 return true;
             }, cancellation).ConfigureAwait(false);
             var verifiedIncoming = await AnalysisInventoryFormat.InspectContainerAsync(
-                work.Incoming.Stream,
-                work.Incoming.Verify,
+                prepared.PreparedStream,
+                prepared.Verify,
                 _io,
                 devices,
                 cancellation).ConfigureAwait(false);
@@ -91,25 +83,42 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             if (verifiedIncoming != incomingDetails)
                 throw new InvalidDataException("The published incoming inventory no longer matches the prepared bytes.");
 
-            work.Backup = await AnalysisIo.Run(_io, devices, _ =>
-                AnalysisPrivateInventoryStore.CopyToInternal(prepared, data.Layout, incomingName), cancellation).ConfigureAwait(false);
+            // The previous version is copied to its operation-specific name, so it can be put back
+            // until the catalog names the new version.
+            work.Backup = await AnalysisIo.Run(_io, devices, ct =>
+            {
+                work.Old.Stream.Position = 0;
+                return AnalysisPrivateInventoryStore.BeginReplacementWrite(data.Store!.BorrowDirectory(), previousName, ct);
+            }, cancellation).ConfigureAwait(false);
             var buffer = new byte[64 * 1024];
             long copied = 0;
             while (copied < review.Entry.Bytes)
             {
                 var read = await AnalysisIo.Run(_io, devices, ct =>
-                    work.Old.Stream.Read(buffer, 0, (int)Math.Min(buffer.Length, review.Entry.Bytes - copied)),
-                    cancellation).ConfigureAwait(false);
+                {
+                    work.Old.Verify();
+                    int count = work.Old.Stream.Read(buffer, 0, (int)Math.Min(buffer.Length, review.Entry.Bytes - copied));
+                    if (count == 0) throw new InvalidDataException("The previous saved bytes ended early.");
+                    work.Backup.Stream.Write(buffer, 0, count);
+                    return count;
+                }, cancellation).ConfigureAwait(false);
                 copied += read;
             }
-            await AnalysisIo.Run(_io, devices, _ =>
+            await AnalysisIo.Run(_io, devices, ct =>
             {
-                work.Backup.Verify();
+                work.MutationAttempted = true;
+                work.Backup.Prepare();
+                work.PreviousPublished = true;
+                work.Backup.PublishPrepared(review.Entry.InventoryId, ct);
+                work.CloseBackup();
+                using var directory = data.Store!.BorrowDirectory();
+                work.Previous = directory.OpenReplacementFile(previousName);
+                work.PreviousIdentity = work.Previous.Identity;
                 return true;
             }, cancellation).ConfigureAwait(false);
             var verifiedBackup = await AnalysisInventoryFormat.InspectContainerAsync(
-                work.Backup.PreparedStream,
-                work.Backup.Verify,
+                work.Previous!.Stream,
+                work.Previous.Verify,
                 _io,
                 devices,
                 cancellation).ConfigureAwait(false);
@@ -118,9 +127,32 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             // reviewed hash.
             if (verifiedBackup.Sha256 != review.PayloadSha256)
                 throw new InvalidDataException("The complete previous-version backup could not be verified.");
-            await AnalysisIo.Run(_io, devices, _ =>
+            await AnalysisIo.Run(_io, devices, ct =>
             {
-                data.Layout.SyncRelative(AnalysisPrivateNames.Inventory);
+                RequireCatalog(data, review.CatalogId, ct);
+                work.Writer!.Verify();
+                // The incoming version is published under its generated name, the catalog record
+                // moves to its pending-replacement name, and then the saved name switches.
+                work.IncomingPublished = true;
+                prepared.PublishPrepared(incomingId, ct);
+                work.ClosePrepared();
+                using var directory = data.Store!.BorrowDirectory();
+                work.Incoming = directory.OpenReplacementFile(incomingName);
+                work.IncomingIdentity = work.Incoming.Identity;
+                work.Metadata!.MoveOwnedNew(pending);
+                work.SwitchAttempted = true;
+                work.Incoming.ReplaceOwned(work.Old);
+                work.Switched = true;
+                work.CloseOld();
+                // The catalog names the new version only after the switch.
+                work.CatalogAttempted = true;
+                new AnalysisSavedCatalog(data.Store).CompleteReplacement(review.CatalogId, new AnalysisSavedEntry(incomingId,
+                    review.Entry.Name, incomingDetails.Bytes, DateTimeOffset.UtcNow, incomingDetails.Coverage, incomingDetails.Taint, view), ct);
+                work.Committed = true;
+                // The previous copy and the pending record are removed last.
+                work.Previous.RemoveOwned(); work.ClosePrevious(); work.PreviousPublished = false;
+                work.Metadata.RemoveOwned(); work.CloseMetadata();
+                work.Cleaned = true;
                 return true;
             }, cancellation).ConfigureAwait(false);
         }
@@ -224,9 +256,9 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             failure);
     }
 
-    private async Task<OwnedAnalysisReplacementRecoveryReview.FileProof> InspectReplacementFileAsync(
-        string name,
+    private async Task<OwnedAnalysisReplacementRecoveryReview.FileProof> ReadRecoveryFileAsync(
         Contents data,
+        string name,
         bool present,
         CancellationToken cancellation)
     {
@@ -234,17 +266,18 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         if (!present)
             return new OwnedAnalysisReplacementRecoveryReview.FileProof(
                 new OwnedAnalysisRecoveryFile(name, false, null, null), null, null);
-        Stream? input = null;
+        AnalysisPrivateFile? input = null;
         try
         {
-            var datasetInventoryId = await AnalysisIo.Run(_io, _device, _ =>
+            var nativeIdentity = await AnalysisIo.Run(_io, _device, _ =>
             {
-                // Assigned inside the callback so the finally block releases the stream even if
-                // reading the dataset id throws.
-                input = data.Layout.OpenFile(name);
-                return AnalysisPrivateInventoryStore.DatasetInventoryId(input);
+                // Assigned inside the callback so the finally block releases the file even if
+                // reading its identity throws.
+                using var directory = data.Store!.BorrowDirectory();
+                input = directory.OpenRead(name);
+                return input.Identity;
             }, cancellation).ConfigureAwait(false);
-            var inspection = await AnalysisInventoryFormat.InspectContainerAsync(input, _io, _device, cancellation).ConfigureAwait(false);
+            var inspection = await AnalysisInventoryFormat.InspectContainerAsync(input!.Stream, input.Verify, _io, _device, cancellation).ConfigureAwait(false);
             return new OwnedAnalysisReplacementRecoveryReview.FileProof(
                 new OwnedAnalysisRecoveryFile(name, true, new OwnedAnalysisPreparedInventory(
                     inspection.Id,
@@ -254,7 +287,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                     inspection.Started,
                     inspection.Observed,
                     inspection.Sha256), null),
-                datasetInventoryId,
+                nativeIdentity,
                 inspection);
         }
         catch (Exception exception) when ((exception is InvalidDataException or IOException
@@ -266,7 +299,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         }
         finally
         {
-            if (input is not null) await AnalysisIo.ReleaseScratchAsync(_io, _device, input).ConfigureAwait(false);
+            if (input is not null) await AnalysisIo.Run(_io, _device, _ => { input.Dispose(); return true; }, CancellationToken.None).ConfigureAwait(false);
         }
     }
 }

@@ -84,7 +84,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         bool existing = await _owned.RunAsync((data, token) =>
         {
             using var directory = data.Store.BorrowDirectory();
-            return AnalysisIo.LeafExists(directory, name) == true;
+            return directory.Entries(token).Contains(name, StringComparer.Ordinal);
         }, cancellation).ConfigureAwait(false);
         if (existing)
         {
@@ -98,15 +98,11 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                 this, review.CatalogId, name, id, review.PayloadIdentity,
                 (long)review.OpaqueBytes!, review.PayloadSha256!, review);
         }
-        // The payload name is absent, so the review covers only a native metadata object, with no
-        // catalog id and zero bytes.
-        return await _owned.UseAsync(data =>
-        {
-            var metadata = AnalysisIo.ReadOptionalNativeMaintenanceObject(data.Store, name);
-            if (metadata.Value is null) throw new InvalidOperationException("The owned history filename no longer exists.");
-            return Task.FromResult(new AnalysisRollingOpaqueDeleteReview(
-                this, null, name, id, metadata.Identity, 0, null!));
-        }).ConfigureAwait(false);
+        // The payload name is absent, so the review covers only the entry's remaining catalog
+        // metadata object, with zero payload bytes.
+        var metadataReview = await PrepareDeleteCoreAsync(id, cancellation, true).ConfigureAwait(false);
+        return new AnalysisRollingOpaqueDeleteReview(
+            this, metadataReview.CatalogId, name, id, metadataReview.MetadataIdentity, 0, metadataReview.MetadataSha256, metadataReview);
     }
 
     internal Task<OwnedAnalysisDeletionOutcome> DeleteOpaqueHistoryAsync(
@@ -115,15 +111,11 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(review);
         // Consume runs before either deletion path starts.
         review.Consume(this);
-        // An indexed review goes through full deletion. Otherwise only a leftover metadata object
-        // remains, and just the deletion finish runs.
+        // Every review carries its indexed entry review, payload present or not, and goes through
+        // full deletion.
         return review.Indexed is { } indexed
             ? DeleteAsync(indexed, cancellation)
-            : FinishDeletionAsync(
-                review.InventoryId, review.Name,
-                () => Task.FromResult(new OwnedAnalysisDeletionOutcome(
-                    null, OwnedAnalysisDeletionState.Deleted,
-                    "The opaque history filename and its native metadata object were removed.")));
+            : throw new InvalidOperationException("This history removal review has no reviewed catalog entry. Obtain a fresh review.");
     }
 
     public Task<OwnedAnalysisRecoveryOutcome> RecoverReplacementAsync(
@@ -165,14 +157,28 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             // the current catalog entry still have the identities recorded in the review.
             await AnalysisIo.Run(_io, _device, _ =>
             {
+                // The catalog lock is held for the whole recovery.
+                work.Writer = data.Store!.OpenCatalogLock(cancellation);
                 RequireCatalog(data, review.CatalogId, cancellation);
                 var basis = SelectRecovery(data, pending.OperationId, cancellation);
                 using var directory = data.Store.BorrowDirectory();
                 if (ReadMetadataIdentity(directory, marker) != review.Marker
                     || basis.Pending.Current is { } current && ReadMetadataIdentity(
                         directory, AnalysisPrivateNames.CatalogEntry(basis.CatalogId, current.InventoryId))
-                        != review.CurrentObject)
+                        != review.CurrentMetadata)
                     throw new InvalidDataException("The recovery metadata object or bytes changed during inspection.");
+                // Each reviewed file that is present is opened once, under its reviewed name, and must
+                // still be the reviewed object.
+                for (int index = 0; index < proofs.Length; index++)
+                    if (proofs[index].Display.Present)
+                    {
+                        work.Files[index] = index == 0 ? directory.OpenMaintenance(proofs[index].Display.Name)
+                            : directory.OpenReplacementFile(proofs[index].Display.Name);
+                        MatchRecoveryObject(work.Files[index]!, proofs[index]);
+                    }
+                work.Marker = directory.OpenMaintenance(marker);
+                if (action == OwnedAnalysisRecoveryAction.CopyPrevious)
+                    work.CopySource = directory.OpenRead(review.CopySource!.Name);
                 return true;
             }, cancellation).ConfigureAwait(false);
 
@@ -180,7 +186,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             {
                 // Exactly one proof must carry the previous inventory id. Single throws if none or
                 // several do.
-                var source = proofs.Single(proof => proof.FileId == pending.Previous.InventoryId);
+                var source = proofs.Single(proof => proof.Display == review.CopySource);
                 await VerifyRecoveryBytesAsync(work.CopySource!, source, cancellation).ConfigureAwait(false);
                 // Set before the copy starts, so a failure inside the copy is reported as
                 // Interrupted rather than Kept.
@@ -236,16 +242,28 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                         {
                             RequireCatalog(data, review.CatalogId, cancellation);
                             using var directory = data.Store.BorrowDirectory();
-                            RetireRecoveryPayload(work, 0, review.Original.Entry!.Name);
+                            RetireRecoveryPayload(work, 0, pending.Previous.Name);
                             return true;
                         }, cancellation).ConfigureAwait(false);
                     }
                     await AnalysisIo.Run(_io, _device, _ =>
                     {
                         RequireCatalog(data, review.CatalogId, cancellation);
-                        using var directory = data.Store.BorrowDirectory();
-                        RetireRecoveryPayload(work, 1, review.OriginalProof.Name);
-                        RetireRecoveryPayload(work, 2, review.PreviousProof.Name);
+                        // An original name that holds the incoming version gets the verified previous
+                        // copy back.
+                        if (OwnedAnalysisReplacementRecoveryReview.IsIncoming(review.OriginalProof, pending) && work.Files[2] is { } restored)
+                        {
+                            work.MutationAttempted = true;
+                            restored.ReplaceOwned(work.Files[0]!);
+                            work.CloseFile(0); work.Files[0] = restored; work.Files[2] = null;
+                        }
+                        RetireRecoveryPayload(work, 1, review.IncomingProof.Display.Name);
+                        RetireRecoveryPayload(work, 2, review.PreviousProof.Display.Name);
+                        // The pending record becomes the previous catalog entry again.
+                        work.FinalMetadataAttempted = true;
+                        work.Marker!.MoveOwnedNew(AnalysisPrivateNames.CatalogEntry(review.CatalogId, pending.Previous.InventoryId));
+                        work.CloseMarker();
+                        work.Resolved = true;
                         return true;
                     }, cancellation).ConfigureAwait(false);
                 }
@@ -269,7 +287,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                         RequireCatalog(data, review.CatalogId, cancellation);
                         using var directory = data.Store.BorrowDirectory();
                         AnalysisIo.RemoveStaleMaintenanceRecordIfPresent(
-                            directory, AnalysisPrivateNames.CatalogEntry(review.CatalogId, pending.PreviousId));
+                            directory, AnalysisPrivateNames.CatalogEntry(review.CatalogId, pending.Previous.InventoryId));
                         return true;
                     }, cancellation).ConfigureAwait(false);
                     // When the original name is empty, the incoming payload is copied under the
@@ -283,16 +301,33 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                         {
                             RequireCatalog(data, review.CatalogId, cancellation);
                             using var directory = data.Store.BorrowDirectory();
-                            RetireRecoveryPayload(work, 0, review.OriginalProof.Name);
+                            RetireRecoveryPayload(work, 0, review.OriginalProof.Display.Name);
                             return true;
                         }, cancellation).ConfigureAwait(false);
                     }
                     await AnalysisIo.Run(_io, _device, _ =>
                     {
                         RequireCatalog(data, review.CatalogId, cancellation);
-                        using var directory = data.Store.BorrowDirectory();
-                        RetireRecoveryPayload(work, 1, review.IncomingProof.Name);
-                        RetireRecoveryPayload(work, 2, review.PreviousProof.Name);
+                        // An original name that still holds the previous version takes the incoming
+                        // version, once the previous bytes have their own copy.
+                        if (OwnedAnalysisReplacementRecoveryReview.IsOld(review.OriginalProof, pending) && work.Files[1] is { } incoming)
+                        {
+                            work.MutationAttempted = true;
+                            incoming.ReplaceOwned(work.Files[0]!);
+                            work.CloseFile(0); work.Files[0] = incoming; work.Files[1] = null;
+                        }
+                        // A reconstructed catalog entry uses the default view.
+                        if (pending.Current is null)
+                            new AnalysisSavedCatalog(data.Store!).CompleteReplacement(review.CatalogId, new AnalysisSavedEntry(pending.IncomingId,
+                                pending.Previous.Name, selected.Inspection!.Bytes, DateTimeOffset.UtcNow, selected.Inspection.Coverage,
+                                selected.Inspection.Taint, AnalysisSavedView.Default), cancellation);
+                        work.IncomingCatalogConfirmed = true;
+                        RetireRecoveryPayload(work, 1, review.IncomingProof.Display.Name);
+                        RetireRecoveryPayload(work, 2, review.PreviousProof.Display.Name);
+                        work.FinalMetadataAttempted = true;
+                        work.Marker!.RemoveOwned();
+                        work.CloseMarker();
+                        work.Resolved = true;
                         return true;
                     }, cancellation).ConfigureAwait(false);
                 }
@@ -335,7 +370,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             };
             // The operation id is returned only for a copy, because only that action leaves the
             // pending replacement in place.
-            return new(state, action == OwnedAnalysisRecoveryAction.CopyPrevious
+            return new(state, pending.Previous.InventoryId, pending.IncomingId, name, action == OwnedAnalysisRecoveryAction.CopyPrevious
                 ? pending.OperationId : null, receipt, completed);
         }
 
@@ -347,7 +382,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         // succeeded. Leftover cleanup is returned as a state, not thrown.
         if (work.IncomingCatalogConfirmed && !uncertain)
             return new(
-                OwnedAnalysisRecoveryState.IncomingSavedCleanupPending, pending.OperationId, receipt,
+                OwnedAnalysisRecoveryState.IncomingSavedCleanupPending, pending.Previous.InventoryId, pending.IncomingId, name, pending.OperationId, receipt,
                 "The incoming named analysis was saved. Remaining previous-version cleanup is pending; inspect it again before maintenance.");
         var outcome = uncertain ? OwnedAnalysisRecoveryState.Uncertain
             : work.MutationAttempted ? OwnedAnalysisRecoveryState.Interrupted : OwnedAnalysisRecoveryState.Kept;
@@ -366,7 +401,83 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
         // Wrapped failures still carry the outcome, operation id and any receipt, so callers can
         // tell saved, interrupted and uncertain states apart.
         throw new OwnedAnalysisRecoveryException(
-            new(outcome, pending.OperationId, receipt, summary + failure.Message), failure);
+            new(outcome, pending.Previous.InventoryId, pending.IncomingId, name, pending.OperationId, receipt, summary + failure.Message), failure);
+    }
+
+    /// <summary>
+    /// The catalog, the pending replacement, its marker and the current catalog entry must all still
+    /// be the reviewed ones. After a copy, every reviewed file that was present must remain.
+    /// </summary>
+    private static void VerifyRecoveryObjects(Contents data, (Guid CatalogId, AnalysisPendingReplacement Pending) selected,
+        string marker, OwnedAnalysisReplacementRecoveryReview review, OwnedAnalysisReplacementRecoveryReview.FileProof[] proofs,
+        bool copied)
+    {
+        if (selected.CatalogId != review.CatalogId || selected.Pending != review.Pending)
+            throw new InvalidDataException("The pending replacement changed during recovery. Review it again.");
+        using var directory = data.Store!.BorrowDirectory();
+        if (ReadMetadataIdentity(directory, marker) != review.Marker
+            || selected.Pending.Current is { } current && ReadMetadataIdentity(
+                directory, AnalysisPrivateNames.CatalogEntry(selected.CatalogId, current.InventoryId)) != review.CurrentMetadata)
+            throw new InvalidDataException("The recovery metadata object or bytes changed during inspection.");
+        if (copied)
+        {
+            var names = directory.Entries(CancellationToken.None);
+            if (proofs.Any(proof => proof.Display.Present && !names.Contains(proof.Display.Name, StringComparer.Ordinal)))
+                throw new InvalidDataException("A reviewed recovery file disappeared during the copy.");
+        }
+    }
+
+    /// <summary>
+    /// Copies one verified recovery payload to a new private name, publishes it without replacing
+    /// anything, and returns the published object after its complete bytes re-inspect to the source.
+    /// </summary>
+    private async Task<AnalysisPrivateFile> CopyRecoveryPayloadAsync(Contents data, AnalysisPrivateFile source,
+        AnalysisInventoryFormat.ContainerInspection inspection, string name, CancellationToken cancellation)
+    {
+        bool generated = AnalysisPrivateNames.IsReplacementPayload(name);
+        var output = await AnalysisIo.Run(_io, _device, token =>
+        {
+            source.Verify();
+            source.Stream.Position = 0;
+            return generated ? AnalysisPrivateInventoryStore.BeginReplacementWrite(data.Store.BorrowDirectory(), name, token)
+                : AnalysisPrivateInventoryStore.BeginDatasetWrite(data.Store.BorrowDirectory(), name, token);
+        }, cancellation).ConfigureAwait(false);
+        AnalysisPrivateFile? published = null;
+        try
+        {
+            var buffer = new byte[64 * 1024];
+            long copied = 0;
+            while (copied < inspection.Bytes)
+            {
+                copied += await AnalysisIo.Run(_io, _device, token =>
+                {
+                    source.Verify();
+                    int count = source.Stream.Read(buffer, 0, (int)Math.Min(buffer.Length, inspection.Bytes - copied));
+                    if (count == 0) throw new InvalidDataException("The recovery payload ended early.");
+                    output.Stream.Write(buffer, 0, count);
+                    return count;
+                }, cancellation).ConfigureAwait(false);
+            }
+            published = await AnalysisIo.Run(_io, _device, token =>
+            {
+                output.Prepare();
+                output.PublishPrepared(inspection.Id, token);
+                using var directory = data.Store!.BorrowDirectory();
+                return generated ? directory.OpenReplacementFile(name) : directory.OpenMaintenance(name);
+            }, cancellation).ConfigureAwait(false);
+            var copiedInspection = await AnalysisInventoryFormat.InspectContainerAsync(published.Stream, published.Verify, _io, _device,
+                cancellation).ConfigureAwait(false);
+            if (copiedInspection.Sha256 != inspection.Sha256 || copiedInspection.Id != inspection.Id)
+                throw new InvalidDataException("The copied recovery payload could not be verified.");
+            var result = published;
+            published = null;
+            return result;
+        }
+        finally
+        {
+            await AnalysisIo.ReleaseScratchAsync(_io, _device, output).ConfigureAwait(false);
+            if (published is not null) await AnalysisIo.Run(_io, _device, _ => { published.Dispose(); return true; }, CancellationToken.None).ConfigureAwait(false);
+        }
     }
 
     private static void MatchRecoveryObject(

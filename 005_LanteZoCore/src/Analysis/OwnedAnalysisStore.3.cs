@@ -248,8 +248,9 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable {
         _ = completed.Task.ContinueWith(t => _ = t.Exception,
             CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted,
             TaskScheduler.Default);
-        Task? completedOperation = null;
-        Task lifetime;
+        var scope = new ReplacementScope {
+            prepare = prepare, cancellation = cancellation, owner = this, devices = devices, previousId = previousId,
+            view = view, retainedSource = retainedSource!, ready = ready, decision = decision, completed = completed };
         try {
             OwnedAnalysisDeleteReview old = await PrepareDeleteAsync(previousId, cancellation)
                 .ConfigureAwait(false);
@@ -257,160 +258,19 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable {
             // of it.
             if (old.IsRecovery) throw new InvalidOperationException(
                 "Finish pending maintenance before replacing this analysis.");
-            lifetime = _owned.UseAsync<OwnedAnalysisReplacementOutcome>(async data => {
-                RequireProfile(data, cancellation);
-                var scratch = new AnalysisScratchScope();
-                bool completionQueued = false;
-                try {
-                    // Write the owner-private form to the volume that will
-                    // receive it, then validate the edited live-view fingerprint.
-                    Guid incomingId = Guid.NewGuid();
-                    var (preparedOwned, quota) = await AnalysisPrivateInventoryStore
-                        .CreateProfileQuotaAsync(
-                            cancellation => prepare(
-                                () => data.Store!.PrepareOwnCatalogUpdate(out _, cancellation),
-                                "replacement.{0:N}.inv", incomingId, cancellation),
-                            devices, cancellation).ConfigureAwait(false);
-                    AnalysisPrivateInventoryStore.DatasetWrite prepared = preparedOwned;
-                    using (prepared) using (quota) {
-                        var (incomingIdentity, _) = await prepared.OpenPublishedVerifiedAsync(
-                            true, false, _io, false, cancellation).ConfigureAwait(false);
-                        // Proves only that the prepared output opens as published and verified;
-                        // the handle itself is not kept.
-                        incomingIdentity.Dispose();
-                        using var catalog = new AnalysisSavedCatalog(data.Store!);
-                        var review = catalog.PrepareReplacement(
-                            previousId, incomingId, prepared.Identity, prepared.Bytes,
-                            prepared.Digest, prepared.PayloadMaximum,
-                            view, old.CatalogIdentity, cancellation);
-                        // Checked after preparing, so a change to the old entry during the write
-                        // still aborts the replacement.
-                        if (await old.DeleteIsStaleAsync(data, review.Old.Entry, cancellation)
-                                .ConfigureAwait(false))
-                            throw new InvalidOperationException(
-                                "Replacing the selected analysis changed outside this app.");
-                        var owner = new OwnedAnalysisReplacementReview(review, decision);
-                        ready.SetResult(owner);
-                        // Blocks this owned request until the UI decides. A null version means the
-                        // user declined.
-                        var version = await decision.Task.ConfigureAwait(false);
-                        // A worker may finish catalog switching after the UI
-                        // cancels, closes, or loses its host. Never observe that
-                        // possibly authoritative completion synchronously here.
-                        cancellation = CancellationToken.None;
-                        if (!version.HasValue) {
-                            completionQueued = true;
-                            EnqueueDeclinedReplacementCleanup(review, completed);
-                        } else if (version.Value != review.Version)
-                            throw new InvalidOperationException("This replacement review was replaced before it could apply.");
-                        else {
-                            var pending = new TaskCompletionSource<(bool Running, Task<bool> Result, Task Completed)>(
-                                TaskCreationOptions.RunContinuationsAsynchronously);
-                            // State values: 0 is unclaimed, 1 is claimed by the explicit apply
-                            // path, 2 means the store is attached, 3 means the transaction is
-                            // about to run, and 4 means the completion continuation claimed it.
-                            // Only the first compare-exchange from 0 wins.
-                            var state = 0;
-                            Task<bool> cancelDeclined() => FinishUnclaimedResultTransactionAsync(
-                                    data, review, cancellation);
-                            async Task afterDecisionCancellation() {
-                                var current = await pending.Task.ConfigureAwait(false);
-                                if (current.Running) await current.Completed.ConfigureAwait(false);
-                                // State 3 means the explicit path passed its cancellation check
-                                // and owns the outcome, so there is nothing left to decline.
-                                if (Volatile.Read(ref state) == 3) return;
-                                if (!await cancelDeclined().ConfigureAwait(false))
-                                    throw new InvalidOperationException("A newer saved-analysis version appeared before this operation could finish.");
-                            }
-                            completedOperation = completed.Task.ContinueWith(
-                                async _ => {
-                                    // Claim the decision synchronously so the
-                                    // declined cancellation path cannot also race the
-                                    // explicit replacement decision below.
-                                    if (Interlocked.CompareExchange(ref state, 4, 0) != 0) {
-                                        // Another path already claimed the decision, so this
-                                        // reports that nothing ran here and leaves the outcome to
-                                        // the claimant.
-                                        pending.SetResult((false, Task.FromResult(false), Task.CompletedTask));
-                                        return;
-                                    }
-                                    var run = review.FinishAsync(cancellation);
-                                    pending.SetResult((true, run, FinishOwnedReplacementSourceAsync(run, data)));
-                                }, cancellation, TaskContinuationOptions.None, TaskScheduler.Default).Unwrap();
-                            using (cancellation.Register(() => {
-                                // Completed remains installed, so a transaction
-                                // that finished before cancellation cannot be
-                                // reported as declined. A concurrently running
-                                // transaction is reconciled by the continuation.
-                                _ = afterDecisionCancellation();
-                            })) {
-                                // Proceeds only while no other path has claimed the decision.
-                                if (Interlocked.CompareExchange(ref state, 1, 0) == 0) {
-                                    // Keep the prepared row in the same authoritative
-                                    // request as its transaction.
-                                    using var store = new AnalysisPrivateInventoryStore(
-                                        devices, devices.PrivateScratch);
-                                    review.ExistingStore = store;
-                                    // Between states 2 and 3 the transaction has not started, so
-                                    // the cancellation path may still finish it as declined. Once
-                                    // 3 is stored it may not.
-                                    Interlocked.Exchange(ref state, 2);
-                                    cancellation.ThrowIfCancellationRequested();
-                                    Interlocked.Exchange(ref state, 3);
-                                    // The transaction result becomes the value this owned request
-                                    // returns at its end.
-                                    completed.TrySetResult(new(await review.FinishAsync().ConfigureAwait(false),
-                                        Task.CompletedTask));
-                                }
-                            }
-                            await FinishOwnedReplacementSourceAsync(afterDecisionCancellation(), data)
-                                .ConfigureAwait(false);
-                        }
-                        return await completed.Task.ConfigureAwait(false);
-                    }
-                } catch (Exception exception) {
-                    // Once ready has succeeded, the caller already holds the review. Later
-                    // failures reach it only through the lifetime task.
-                    if (!ready.Task.IsCompletedSuccessfully) ready.TrySetException(exception);
-                    throw;
-                } finally {
-                    scratch.Dispose();
-                    // When declined cleanup has been queued, this scope leaves the retained source
-                    // undisposed.
-                    if (retainedSource is not null && !completionQueued)
-                        await retainedSource.DisposeAsync().ConfigureAwait(false);
-                }
-            });
+            var preparation = new ReplacementPreparation { old = old, scope = scope };
+            scope.lifetime = _owned.UseAsync(preparation.PrepareAsync);
         } catch {
             // Failures before or while starting the owned request dispose the retained source
-            // here, since the request's own finally may never have run.
+            // here, since the request's completion never runs.
             if (retainedSource is not null)
                 await retainedSource.DisposeAsync().ConfigureAwait(false);
             throw;
         }
-        // Observers are attached before awaiting ready, so faults raised after the review is
-        // handed out are still observed.
-        ObserveLifetime();
+        // The completion gathers the lifetime, the store's close failure and the retained source's
+        // disposal, and reports a failure before the review through ready.
+        _ = scope.CompleteAsync();
         return await ready.Task.ConfigureAwait(false);
-
-        void ObserveLifetime() {
-            // The combined lifetime covers both the owned request and the transaction outcome, so
-            // a fault in either reaches the continuations below.
-            lifetime = Task.WhenAll(lifetime, completed.Task);
-            _ = lifetime.ContinueWith(
-                // Observe the combined owner when callers deliberately keep
-                // only the public preparation task, such as cancellation races.
-                t => _ = t.Exception,
-                CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted,
-                TaskScheduler.Default);
-            // Also observe failures which occur after the public review has
-            // already completed; otherwise the saved operation/removal result is
-            // unobserved until finalization.
-            _ = lifetime.ContinueWith(
-                t => _ = ready.Task.Exception,
-                CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted,
-                TaskScheduler.Default);
-        }
     }
 
     private static Selected Select(Contents data, Guid inventoryId,
@@ -484,154 +344,46 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable {
         if (inventoryId == Guid.Empty)
             throw new ArgumentException("A generated inventory identity is required.", nameof(inventoryId));
         return _owned.UseAsync<OwnedAnalysisDeleteReview>(async data => {
-            RequireProfile(data, cancellation);
-            Selected selected = Select(data, inventoryId, cancellation);
-            // A row already pending deletion is finished instead of transitioned. Opaque handling
-            // applies only to entries that are not AI-eligible.
-            if (selected.Pending is not null) return AnalysisInventoryFormat.FinishPendingDeletion(
-                data.Store!, selected.Catalog, selected.Entry,
-                opaque: opaque && !selected.Entry.AiEligible,
-                cancellation: cancellation);
-            var scratch = new AnalysisScratchScope();
-            // Retain the exact selected metadata after this shared request.
-            (string Identity, string MetadataDigest) retainedIdentity;
-            // The directory is opened only to read the reviewed metadata. It is closed before the
-            // writer below is created.
-            using (var directory = data.Store!.OpenForCatalogWrite(out _, cancellation))
-                retainedIdentity = ReadMetadataIdentity(
-                directory, AnalysisPrivateNames.CatalogEntry(
-                    selected.Catalog, inventoryId));
-            var identityScope = scratch.Register(new AnalysisStaleIdentityScope(
-                data.Store, selected.Catalog, inventoryId, selected.Entry));
-            string file = selected.PayloadPresent
-                ? AnalysisPrivateNames.EntryPayload(inventoryId)
-                : AnalysisPrivateNames.PendingDeletion(selected.Catalog, inventoryId,
-                    selected.Pending!.OperationId);
-            string recovery = AnalysisPrivateNames.EntryPayload(inventoryId);
-            AnalysisPrivateFile? retained = null;
-            // Own a writer before opening either member's share. A scratch
-            // failure here must not orphan or reopen the retained preview.
-            AnalysisPrivateWriter writer = data.Store.PrepareOwnCatalogUpdate(
-                out DetachedAnalysisQuota quota, cancellation);
+            AnalysisPrivateFile? payload = null;
             try {
-                bool pendingPayloadPresent = selected.Pending?.PayloadPresent ?? true;
-                // Inventory identifiers already fit the fixed scratch grammar.
-                // Recovery removal is an idempotent, name-specific cleanup only
-                // when a payload is actually planned for deletion.
-                if (pendingPayloadPresent)
-                    scratch.Add(recovery);
-                // Null when no payload is planned for deletion. Otherwise the first reservation
-                // uses the snapshot limit only when coverage is at or above NoEventLimit and the
-                // payload is available, and the per-process temporary limit in every other case.
-                // If that yields null, the per-profile temporary limit is tried.
-                DetachedAnalysisQuota? backup = pendingPayloadPresent
-                    ? quota.ReserveCounted(selected.Entry.Bytes,
-                        selected.Entry.Coverage >= AnalysisCoverage.NoEventLimit
-                        && selected.Entry.PayloadAvailable
-                        ? AnalysisDatasetQuotaLimits.Snapshot
-                        : AnalysisDatasetQuotaLimits.TemporaryProcessBytes)
-                      ?? quota.ReserveCounted(selected.Entry.Bytes,
-                          AnalysisDatasetQuotaLimits.TemporaryProfileBytes)
-                    : null;
-                // The metadata backup is an exact fixed-size object, so it is
-                // bounded to one catalog object rather than the selected
-                // payload. Reserve it atomically with the payload backup above.
-                DetachedAnalysisQuota? metadataBackup = quota.ReserveCounted(
-                    AnalysisPrivateStorage.MaximumMetadataBytes);
-                AnalysisPrivateFile? payload = null;
-                AnalysisPrivateFile? metadata = null;
-                try {
-                    // Validate the user's selected share through its already
-                    // trusted capability, after the one writer above exists,
-                    // but before the real payload transition below opens the
-                    // preview or a second live writer.
-                    var (_, currentDigest) = MetadataIdentity(writer.Output);
-                    // Compares the live writer's metadata against the digest taken at review time.
-                    // Any byte difference aborts before the payload or metadata is opened for
-                    // deletion.
-                    if (!string.Equals(currentDigest, retainedIdentity.MetadataDigest,
-                            StringComparison.Ordinal))
-                        throw new InvalidDataException(
-                            "The selected catalog entry changed since it was reviewed.");
-                    // When the payload was already resolved by recovery, only
-                    // the fixed metadata object remains to transition.
-                    payload = selected.PayloadPresent
-                        ? data.Store.OpenPayloadForDeletion(inventoryId)
-                        : null;
-                    metadata = data.Store.OpenCatalogEntryForDeletion(
-                        selected.Catalog, inventoryId);
-                    AnalysisPrivateFile? backupFile = pendingPayloadPresent
-                        ? data.Store.CreateScratch(true, quota.Create(backup!))
-                        : null;
-                    // A metadata backup is always created, even when no payload backup is.
-                    AnalysisPrivateFile backupMetadata = data.Store.CreateScratch(
-                        true, quota.Create(metadataBackup));
-                    using (backup)
-                    using (metadataBackup) {
-                    AnalysisSavedEntry transitioning = AnalysisPendingDeletion
-                        .MarkTransitioning(selected.Entry);
-                    // If the selected entry belongs to recovery's reviewed set,
-                    // writing this representative row rebinds the epoch to the
-                    // unchanged remaining set.
-                    AnalysisPendingDeletion.TransitionAuthority? expected = selected
-                        .Pending is null
-                            ? null
-                            : AnalysisPendingDeletion.Authority(
-                                selected.Catalog, selected.Pending.OperationId,
-                                new[] { selected.Pending.Entry }, transitioning);
-                    // Recovery has marked an unmapped payload absent.
-                    // Reserve its marker component before writing so a
-                    // proven full profile cannot leave the epoch half-
-                    // changed; failed user actions below leave it pending.
-                    bool payloadAllowance = !pendingPayloadPresent
-                        && !opaque && selected.Entry.AiEligible;
-                    // One unit is reserved only for an AI-eligible, non-opaque entry whose payload
-                    // recovery already marked absent. It is always forgiven in the finally,
-                    // whether or not the transition succeeded.
-                    if (payloadAllowance) quota.Reserve(1);
-                    try {
-                        Guid operationId = Guid.NewGuid();
-                        var transition = AnalysisInventoryFormat
-                            .TransitionPendingDeletion(
-                                writer, backupFile, backupMetadata, payload,
-                                metadata, recovery, selected.Catalog, operationId,
-                                selected.Entry, transitioning, expected, backup,
-                                metadataBackup, scratch, cancellation);
-                        if (payloadAllowance) transition.BackupForwardOperating();
-                    } finally {
-                        if (payloadAllowance) quota.ForgiveReservation(true);
+                // The exact selected metadata and payload are identified under one worker turn.
+                var (selected, metadata) = await AnalysisIo.Run(_io, _device, token => {
+                    Selected selected = Select(data, inventoryId, token);
+                    using var directory = data.Store!.BorrowDirectory();
+                    var metadata = ReadMetadataIdentity(directory, selected.MetadataName);
+                    payload = selected.PayloadPresent ? directory.OpenRead(selected.Entry.Name) : null;
+                    return (selected, metadata);
+                }, cancellation).ConfigureAwait(false);
+                string payloadIdentity = "", payloadSha = "";
+                AnalysisInventoryFormat.ContainerInspection? inspection = null;
+                long? opaqueBytes = null;
+                if (payload is not null) {
+                    payloadIdentity = await AnalysisIo.Run(_io, _device, _ => payload.Identity, cancellation).ConfigureAwait(false);
+                    // Opaque history bytes are hashed as they are. A named analysis is inspected as
+                    // a whole container, which must match its catalog entry.
+                    if (opaque) {
+                        var bytes = await InspectOpaqueBytesAsync(payload.Stream, payload.Verify, cancellation).ConfigureAwait(false);
+                        opaqueBytes = bytes.Bytes; payloadSha = bytes.Sha256;
+                    } else {
+                        inspection = await AnalysisInventoryFormat.InspectContainerAsync(payload.Stream, payload.Verify, _io, _device,
+                            cancellation).ConfigureAwait(false);
+                        ValidateContainer(selected.Entry, inspection);
+                        payloadSha = inspection.Sha256;
                     }
-                    var deletionScope = scratch.Register(new AnalysisMaintenanceBindingScope(
-                        data.Store.Devices, data.Store.Profile));
-                    var deletion = new DeletionWork {
-                        Writer = writer,
-                        Metadata = metadata,
-                        Payload = payload,
-                        NewPending = true,
-                    };
-                    var result = scratch.Register(new AnalysisOwnedDeleteReview(
-                        deletion, deletionScope,
-                        AnalysisPendingDeletion.AddUsingReviewedMetadataEpoch(
-                            selected.Catalog, selected.Entry, transitioning,
-                            retainedIdentity.MetadataDigest),
-                        cancellation));
-                    // Ownership of the writer, metadata and payload has moved into deletion.
-                    // Clearing the locals keeps the catch blocks below from disposing them.
-                    writer = null!;
-                    metadata = null!;
-                    payload = null;
-                    return result;
-                    }
-                } catch {
-                    // Releases only the files opened in this block; the outer catch then disposes
-                    // the writer.
-                    payload?.Dispose(); metadata?.Dispose(); throw;
                 }
-                // CA2000 presumes the explicitly disposable locals could
-                // remain live; writer ownership has moved into deletion.
-                #pragma warning disable CA2000
-            } catch { writer.Dispose(); throw; }
-            #pragma warning restore CA2000
+                // The catalog must be unchanged across the unlocked inspection.
+                await AnalysisIo.Run(_io, _device, token => {
+                    payload?.Verify();
+                    RequireCatalog(data, selected.Catalog, token);
+                    return true;
+                }, cancellation).ConfigureAwait(false);
+                return new OwnedAnalysisDeleteReview(this, selected.Catalog, selected.Entry,
+                    selected.Pending?.OperationId ?? Guid.Empty, selected.PayloadPresent, metadata.Identity,
+                    metadata.MetadataDigest, payloadIdentity, payloadSha, inspection, opaqueBytes);
+            } finally {
+                if (payload is not null)
+                    await AnalysisIo.Run(_io, _device, _ => { payload.Dispose(); return true; }, CancellationToken.None).ConfigureAwait(false);
+            }
         });
     }
 

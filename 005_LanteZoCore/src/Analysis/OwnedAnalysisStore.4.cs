@@ -6,7 +6,7 @@ namespace LanteZo.Core.Analysis;
 
 public sealed partial class OwnedAnalysisStore : IAsyncDisposable
 {
-    public Task<OwnedAnalysisInventoryDetails> OpenAsync(Guid inventoryId, CancellationToken cancellation = default) =>
+    public Task<OwnedAnalysisInventoryDetails> InspectAsync(Guid inventoryId, CancellationToken cancellation = default) =>
         _owned.UseAsync(async data =>
         {
             AnalysisPrivateInventoryStore.DatasetRead? input = null;
@@ -57,13 +57,13 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             }
         });
 
-    private Task<OwnedAnalysisDeletionOutcome> ConfirmDeleteAsync(OwnedAnalysisDeleteReview review,
+    private Task<OwnedAnalysisDeletionOutcome> ConfirmDeleteAsync(OwnedAnalysisDeleteReview review, bool restore,
         AnalysisPrivateFile? inheritedWriter, CancellationToken cancellation)
     {
-        var restore = inheritedWriter is not null;
         return _owned.UseAsync(async data =>
         {
-            var work = new DeletionWork();
+            // A writer inherited from the history lock belongs to its caller and is not closed here.
+            var work = new DeletionWork { Writer = inheritedWriter, InheritedWriter = inheritedWriter is not null };
             Exception? failure = null;
             // Recovery reuses the earlier operation id, so the pending name below matches the one
             // left by the interrupted attempt.
@@ -79,38 +79,38 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                         // This is set before any check, so a restore that fails anywhere in this
                         // method is reported as Uncertain rather than Kept.
                         work.MutationAttempted = true;
-                        var directory = data.Store.BorrowDirectory();
+                        using var directory = data.Store!.BorrowDirectory();
                         RequireProfile(data, token);
+                        // The catalog lock is held from the checks through every rename and removal.
+                        work.Writer ??= data.Store.OpenCatalogLock(token);
                         using var snapshot = new AnalysisSavedCatalog(data.Store).Read(token);
-                        // True only when exactly one of the original and pending transaction names
+                        if (snapshot.CatalogId != review.CatalogId)
+                            throw new InvalidDataException("The private catalog identity changed. Review the current analysis again.");
+                        var names = directory.Entries(token);
+                        // True only when exactly one of the original and pending metadata names
                         // exists. When both or neither exist, no payload is opened, so the hash
                         // check below is skipped.
                         var guardedReviewNamePresent = new[] { original, pending }
-                            .Select(candidate => directory.TestNamedOwnedEntry(
-                                AnalysisPrivateNames.CatalogTransaction(review.CatalogId, candidate),
-                                AnalysisDataset.ReservedEntryMaximumBytes))
-                            .Count(static present => present) == 1;
+                            .Count(candidate => names.Contains(candidate, StringComparer.Ordinal)) == 1;
                         var matches = review.IsRecovery
                             ? snapshot.PendingDeletions.Any(value => value.Entry == review.Entry)
                             : snapshot.Entries.Any(value => value == review.Entry);
                         if (!matches)
                             throw new InvalidDataException("The saved analysis changed after review. Sample a fresh review.");
-                        if (!new[] { review.Entry.Name, AnalysisPrivateNames.DatasetReceipt(review.Entry.Name) }
-                            .All(name => directory.TestNamedOwnedEntry(
-                                AnalysisPrivateNames.CatalogTransaction(review.CatalogId, name), ulong.MaxValue)))
+                        if (review.PayloadPresent != names.Contains(review.Entry.Name, StringComparer.Ordinal))
                             throw new InvalidDataException("The reviewed private data identity changed. Obtain a fresh review.");
-                        // A restore reads the payload under its original name, and a deletion
-                        // reads it under the pending name.
-                        work.Payload = guardedReviewNamePresent ? directory.OpenNamedOwnedFile(
-                            AnalysisPrivateNames.CatalogTransaction(review.CatalogId, restore ? original : pending),
-                            AnalysisDataset.ReservedEntryMaximumBytes) : null;
-                        work.Metadata = directory.TestNamedOwnedEntry(AnalysisPrivateNames.CatalogTransaction(review.CatalogId,
-                            AnalysisPrivateNames.DatasetReceipt(review.Entry.Name)), ulong.MaxValue)
-                            ? directory.OpenNamedOwnedFile(
-                                AnalysisPrivateNames.CatalogTransaction(review.CatalogId, AnalysisPrivateNames.DatasetReceipt(review.Entry.Name)),
-                                ulong.MaxValue)
+                        // The payload keeps its saved name. The metadata is the live catalog entry
+                        // for a fresh deletion and the pending record for a recovery or a restore.
+                        work.Payload = guardedReviewNamePresent && review.PayloadPresent
+                            ? directory.OpenMaintenance(review.Entry.Name) : null;
+                        work.Metadata = guardedReviewNamePresent
+                            ? directory.OpenMaintenance(review.IsRecovery ? pending : original)
                             : null;
-                        work.MetadataRemovalRequested = true;
+                        var metadataIdentity = work.Metadata is null ? default : MetadataIdentity(work.Metadata);
+                        if (work.Metadata is null || metadataIdentity.Identity != review.MetadataIdentity ||
+                            metadataIdentity.MetadataDigest != review.MetadataSha256 ||
+                            work.Payload is not null && work.Payload.Identity != review.PayloadIdentity)
+                            throw new InvalidDataException("The reviewed private data identity changed. Obtain a fresh review.");
                         return false;
                     }, cancellation).ConfigureAwait(false);
                     if (work.Payload is not null)
@@ -134,10 +134,24 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                     await AnalysisIo.Run(_io, _device, token =>
                     {
                         RequireProfile(data, token);
-                        work.Payload?.VerifyReference(data.Store.BorrowDirectory());
+                        work.Writer!.Verify();
+                        work.Payload?.Verify();
                         var metadata = work.Metadata ?? throw new InvalidDataException("The reviewed metadata reference is missing.");
-                        metadata.VerifyNamedReference(data.Store.BorrowDirectory(), pending, metadata.RemovalToken);
+                        token.ThrowIfCancellationRequested();
+                        // A restore moves the pending record back to its catalog name and keeps the
+                        // saved bytes.
+                        if (restore) { metadata.MoveOwnedNew(original); work.Restored = true; return true; }
+                        // The pending record is made durable before any data is removed, so an
+                        // interrupted deletion stays visible as pending.
+                        if (!review.IsRecovery) { metadata.MoveOwnedNew(pending); work.NewPending = true; }
                         work.DataRemovalAttempted = true;
+                        if (work.Payload is not null) { work.Payload.RemoveOwned(); work.ClosePayload(); }
+                        work.PayloadAbsent = true;
+                        work.MetadataRemovalRequested = true;
+                        metadata.RemoveOwned();
+                        work.CloseMetadata();
+                        work.MetadataAbsent = true;
+                        work.NewPending = false;
                         return true;
                     }, cancellation).ConfigureAwait(false);
                 }
@@ -160,9 +174,9 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                         work.Metadata is { RemovalRequested: false } metadata && metadata.MaintenanceName == pending)
                         try
                         {
-                            await AnalysisIo.Run(_io, _device, _ =>
-                                    metadata.VerifyNamedReference(data.Store.BorrowDirectory(), pending, metadata.RemovalToken),
+                            await AnalysisIo.Run(_io, _device, _ => { metadata.MoveOwnedNew(original); return true; },
                                 CancellationToken.None).ConfigureAwait(false);
+                            work.NewPending = false;
                         }
                         catch (Exception rollback)
                         {
@@ -189,10 +203,10 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             if (failure is null)
                 return restore
                     ? new OwnedAnalysisDeletionOutcome(OwnedAnalysisDeletionState.Restored,
-                        review.Entry.InventoryId, review.Entry.Name, false, Message: "The named analysis was restored. Its saved file was kept.")
+                        review.Entry.InventoryId, review.Entry.Name, false, null, "The named analysis was restored. Its saved file was kept.")
                     : new OwnedAnalysisDeletionOutcome(OwnedAnalysisDeletionState.Deleted,
                         review.Entry.InventoryId, review.Entry.Name, true,
-                        Message: "The named analysis and its private catalog record were deleted. Source files were not changed.");
+                        null, "The named analysis and its private catalog record were deleted. Source files were not changed.");
             // Any one of these makes the state Uncertain, and Uncertain outranks RecoveryRequired
             // below. An unconfirmed close, an unconfirmed rollback, a removal that was started but
             // whose target is not known to be absent, or a restore that began but did not finish

@@ -252,6 +252,21 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
     private Task<OwnedAnalysisDeletionOutcome> DeleteUnderHistoryLockAsync(OwnedAnalysisDeleteReview review, AnalysisPrivateFile held, CancellationToken cancellation)
         => ChangeNamedAsync(review, false, cancellation, held);
 
+    /// <summary>
+    /// Deletes or restores one reviewed saved analysis. The review is single-use, and a restore needs
+    /// a pending deletion whose saved file is still present.
+    /// </summary>
+    private Task<OwnedAnalysisDeletionOutcome> ChangeNamedAsync(OwnedAnalysisDeleteReview review, bool restore,
+        CancellationToken cancellation, AnalysisPrivateFile? held = null)
+    {
+        ArgumentNullException.ThrowIfNull(review);
+        if (restore && (!review.IsRecovery || !review.PayloadPresent))
+            throw new InvalidOperationException("Only a pending saved analysis whose file is present can be restored.");
+        review.Consume(this);
+        return FinishDeletionAsync(review.Entry.InventoryId, review.Entry.Name,
+            () => ConfirmDeleteAsync(review, restore, held, cancellation));
+    }
+
     private static void RequireAbsent(AnalysisPrivateDirectory directory, string name, CancellationToken cancellation)
     {
         // This check ignores case, unlike the ordinal name checks elsewhere, so a file that

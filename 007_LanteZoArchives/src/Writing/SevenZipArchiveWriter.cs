@@ -10,7 +10,7 @@ namespace LanteZo.Archives.Writing;
 /// Writes the 7z header either raw or as an encoded header (0x17) that describes a packed,
 /// optionally compressed and AES-encrypted header stream written just before it.
 /// </summary>
-internal static class SevenZipArchiveWriter
+internal static partial class SevenZipArchiveWriter
 {
     private static readonly UnicodeEncoding Utf16 = new(false, false, true);
     private const long FileTimeEpochSeconds = -11644473600L;

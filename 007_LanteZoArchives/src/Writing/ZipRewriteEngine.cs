@@ -5,7 +5,7 @@ using LanteZo.Core.Archives;
 
 namespace LanteZo.Archives.Writing;
 
-internal static class ZipRewriteEngine
+internal static partial class ZipRewriteEngine
 {
     /// <summary>
     /// Collects output in a 1 MiB buffer and passes it to the stage stream only in full-buffer

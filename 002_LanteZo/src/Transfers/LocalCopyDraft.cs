@@ -1,0 +1,420 @@
+using LanteZo.Core.FileSystem;
+using LanteZo.Core.Jobs;
+using LanteZo.Core.Listing;
+using LanteZo.Core.Resources;
+using LanteZo.Core.Search;
+using LanteZo.Core.Threading;
+using Microsoft.Win32.SafeHandles;
+
+namespace LanteZo.Transfers;
+
+/// <summary>
+/// A local copy or move draft (F5/F6, duplicate and rename). The panel's <see cref="SelectionSnapshot"/>
+/// retains exact item references from a folder or a result set; each preparation resolves the typed
+/// destination against the file system, reviews every root's identity and mapping, and the reviewed
+/// answer alone can be submitted as a job.
+/// </summary>
+public sealed class LocalCopyDraft : IDisposable
+{
+    private readonly ListingModel _source;
+    private readonly Location _sourceLocation;
+    private readonly SelectionSnapshot _roots;
+    private readonly int _visibleCount;
+    private readonly int _generation;
+    private readonly int _view;
+    private readonly int _focus;
+    private readonly long _markRevision;
+    private readonly Location? _suggestion;
+    private readonly Func<bool> _current;
+    private readonly IUiDispatcher _owner;
+    private readonly DeviceIoScheduler _io;
+    private readonly IFileSystemOperations _files;
+    private readonly Func<string, string?>? _pathRefusal;
+    private CancellationTokenSource? _probe;
+    private int _revision;
+    private long _preparationState;   // Worker progress: [63:32] revision, [31:0] prepared roots.
+    private bool _submitted;
+    private bool _disposed;
+
+    private LocalCopyDraft(ListingModel source, Location sourceLocation, SelectionSnapshot roots, int visibleCount,
+        Location? suggestion, Func<bool> current, IUiDispatcher owner, DeviceIoScheduler io, IFileSystemOperations files,
+        Func<string, string?>? pathRefusal, int generation, long markRevision, int appliedView, int focusedStore)
+    {
+        _source = source;
+        _sourceLocation = sourceLocation;
+        _roots = roots;
+        _visibleCount = visibleCount;
+        _suggestion = suggestion;
+        _current = current;
+        _owner = owner;
+        _io = io;
+        _files = files;
+        _pathRefusal = pathRefusal;
+        _generation = generation;
+        _markRevision = markRevision;
+        _view = appliedView;
+        _focus = focusedStore;
+    }
+
+    /// <summary>A folder on disk, or a result set whose references name local items.</summary>
+    private static bool CanCapture(Location? location)
+        => location is { IsFileSystem: true } || ResultSetProvider.IsResultSet(location);
+
+    /// <summary>Captures the marked roots, or the focused one, synchronously. A large marked set goes
+    /// through <see cref="CaptureAsync"/>.</summary>
+    /// <param name="suggestion">The destination panel's folder when the review opened.</param>
+    /// <param name="current">Whether that panel is still the destination and still shows the suggestion.</param>
+    public static LocalCopyDraft? Capture(ListingModel source, Location? suggestion, Func<bool> current,
+        IUiDispatcher owner, DeviceIoScheduler io, IFileSystemOperations files, Func<string, string?>? pathRefusal = null)
+    {
+        if (!owner.CheckAccess()) throw new InvalidOperationException("Capture the listing on its owning loop.");
+        var sourceLocation = source.Location;
+        if (!CanCapture(sourceLocation)) return null;
+        if (source.CaptureTransferRoots() is not { } capturedRoots) return null;
+        var (set, visible) = capturedRoots;
+        // Lifetime is anchored to the model's generation, mark revision and applied view; a focused
+        // capture also to the focused row.
+        return new LocalCopyDraft(source, sourceLocation!, set, visible, suggestion, current, owner, io, files, pathRefusal,
+            source.Generation, source.MarkRevision, source.AppliedViewSpecVersion,
+            source.HasMarks ? -1 : source.FocusedStoreIndex);
+    }
+
+    public static async Task<LocalCopyDraft?> CaptureAsync(ListingModel source, Location? suggestion, Func<bool> current,
+        IUiDispatcher owner, DeviceIoScheduler io, IFileSystemOperations files, Func<string, string?>? pathRefusal = null,
+        CancellationToken ct = default)
+    {
+        if (!owner.CheckAccess())
+            throw new InvalidOperationException("Capture the listing on its owning loop.");
+        // Small marked sets take the synchronous path; only a large accumulated mark set is deferred.
+        if (source.MarkedCount <= 64)
+            return Capture(source, suggestion, current, owner, io, files, pathRefusal);
+        if (!CanCapture(source.Location)) return null;
+
+        using var captured = await source.CaptureTransferRootsAsync(ct).ConfigureAwait(false);
+        ct.ThrowIfCancellationRequested();
+        if (captured is null) return null;
+        if (!captured.IsCurrent || !CanCapture(captured.Location)) return null;
+
+        var completion = new TaskCompletionSource<LocalCopyDraft?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // On cancellation the capture is released and the task is completed as cancelled, even if
+        // the posted callback has not run yet.
+        using var registration = ct.Register(() => { captured.Dispose(); completion.TrySetCanceled(ct); });
+        owner.Post(() =>
+        {
+            using (captured)
+            {
+                try
+                {
+                    if (ct.IsCancellationRequested)
+                    {
+                        completion.TrySetCanceled(ct);
+                        return;
+                    }
+                    // Re-checked on the owning loop: a model change since the capture voids it.
+                    if (!captured.IsCurrent || !CanCapture(captured.Location))
+                    {
+                        completion.TrySetResult(null);
+                        return;
+                    }
+                    // The roots are taken out of the capture, so from here this method must
+                    // release them until a draft owns them.
+                    var roots = captured.TakeRoots();
+                    if (roots is null)
+                    {
+                        completion.TrySetResult(null);
+                        return;
+                    }
+                    try
+                    {
+                        var draft = new LocalCopyDraft(source, captured.Location, roots, captured.VisibleRoots,
+                            suggestion, current, owner, io, files, pathRefusal, captured.Generation,
+                            captured.MarkRevision, captured.AppliedView, captured.FocusedStore);
+                        // If cancellation already completed the task, the new draft is disposed at
+                        // once so its retained roots are not leaked.
+                        if (!completion.TrySetResult(draft)) draft.Dispose();
+                    }
+                    catch
+                    {
+                        roots.Release();
+                        throw;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    completion.TrySetException(ex);
+                }
+            }
+        });
+        return await completion.Task.ConfigureAwait(false);
+    }
+
+    /// <summary>The draft's owner-side preparation/probe completion is advisory state, not freshness authority.</summary>
+    public event Action? PreparationChanged;
+
+    public int HiddenRootCount => _roots.Count - _visibleCount;
+    public long MarkRevision => _markRevision;
+    public Location SourceLocation => _sourceLocation;
+
+    /// <summary>The count a review shows for a boundary choice made with <paramref name="includeHidden"/>.</summary>
+    public int EffectiveCount(bool includeHidden) => includeHidden ? _roots.Count : _visibleCount;
+
+    public int PreparedRootCount
+    {
+        get
+        {
+            var state = Interlocked.Read(ref _preparationState);
+            // A value left by an older revision reads as 0 prepared.
+            return (int)(state >> 32) == _revision ? (int)state : 0;
+        }
+    }
+
+    private void Invalidate()
+    {
+        RequireOwner();
+        // Bumping the revision makes earlier reviews fail IsCurrent and makes already posted
+        // repaints drop themselves.
+        _revision++;
+        var probe = _probe;
+        if (probe is null) return;
+        _probe = null;
+        probe.Cancel();
+        probe.Dispose();
+    }
+
+    public Task<LocalCopyReview> PrepareAsync(LocalCopyInput input)
+    {
+        RequireOwner();
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        // A new preparation first cancels any probe still running for the previous one.
+        Invalidate();
+        var revision = _revision;
+        Interlocked.Exchange(ref _preparationState, (long)revision << 32);
+        var count = EffectiveCount(input.IncludeHidden);
+        if (_submitted || !SelectionIsCurrent())
+            return Task.FromResult(new LocalCopyReview(this, revision, input, count,
+                "The panel or selection changed. Open a new transfer review."));
+        if (input.Kind is not (JobKind.Copy or JobKind.Move))
+            return Task.FromResult(new LocalCopyReview(this, revision, input, count,
+                "Only a copy or a move can be reviewed here."));
+        if (input.UsePanelSuggestion && !_current())
+            return Task.FromResult(new LocalCopyReview(this, revision, input, count,
+                "The target panel changed. Type the destination or open a new transfer review."));
+        // This happens when every marked item is hidden and hidden marks are excluded.
+        if (count == 0)
+            return Task.FromResult(new LocalCopyReview(this, revision, input, count,
+                "No marked items are visible. Include hidden marks or cancel and change the selection."));
+        var probe = _probe = new CancellationTokenSource();
+        // The worker gets its own retained view of the effective roots.
+        var items = _roots.Retain(count);
+        return PrepareOwnedAsync(items, input, revision, probe.Token);
+    }
+
+    private async Task<LocalCopyReview> PrepareOwnedAsync(SelectionSnapshot items, LocalCopyInput input,
+        int revision, CancellationToken cancellation)
+    {
+        try
+        {
+            var device = PathUtil.GetDeviceKey(items[0].FileSystemPath ?? _sourceLocation.Path);
+            return await _io.RunOwned(device, IoPriority.Interactive, ct =>
+            {
+                var (path, endsInSeparator) = LocalCopyDestination.Parse(_sourceLocation, input, _suggestion);
+                var target = LocalCopyDestination.Resolve(path, endsInSeparator, input.Mode, items.Count, _files, ct);
+                if (_pathRefusal?.Invoke(target.Location.Path) is { } destinationRefusal)
+                    throw new IOException(destinationRefusal);
+                // A rename keeps the one item in its own folder and changes only its name.
+                if (input.Rename && (items.Count != 1 || target.NewName is null
+                    || items[0].FileSystemPath is not { } renamed
+                    || !PathUtil.SafetyComparer.Equals(ParentOf(renamed), Path.TrimEndingDirectorySeparator(target.Location.Path))))
+                    throw new IOException("A rename keeps the item in its folder. Change only the name.");
+                var flatten = input.Options.Flatten;
+                var sources = new Dictionary<ItemRef, SourcePathReview>(items.Count);
+                var mappings = new List<LocalCopyMapping>(items.Count);
+                var folders = new HashSet<string>(PathUtil.SafetyComparer);
+                var skippedLinks = 0;
+                var unreadable = 0;
+                string? firstUnreadable = null;
+                // Prepared-root repaints are posted at most about 64 times per preparation.
+                var batch = 1 + (items.Count - 1) / 64;
+                for (var m = 0; m < items.Count; m++)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    var item = items[m];
+                    // One unusable item refuses the whole preparation through the catch below.
+                    var source = item.FileSystemPath
+                        ?? throw new IOException("A selected item is not a local file. Copy it from its own folder.");
+                    var parentRefusal = _pathRefusal?.Invoke(ParentOf(source));
+                    if (parentRefusal is not null) throw new IOException(parentRefusal);
+                    var review = SourcePathReview.Capture(source, _files, ct.ThrowIfCancellationRequested)
+                        ?? throw new IOException("A selected item is missing. Refresh the panel and select it again.");
+                    if (!SourcePathReview.MatchesSelectionMetadata(item, _files))
+                        throw new IOException("A selected item changed since it was listed. Refresh the panel and select it again.");
+                    var destination = target.PathFor(item, flatten);
+                    LocalCopyDestination.CheckMapping(source, destination, review, target.Evidence, _files);
+                    var existing = _files.TryGetInfo(destination);
+                    var folder = review.Info is { IsDirectory: true, IsLink: false };
+                    mappings.Add(new LocalCopyMapping(source, destination, existing is not null,
+                        folder && existing is { IsDirectory: true, IsLink: false }));
+                    // Every folder level between the destination and a root's relative folder counts once.
+                    if (!flatten && !string.IsNullOrEmpty(item.RelativeFolder))
+                        for (var level = Path.GetDirectoryName(destination);
+                             level is not null && PathUtil.IsSameOrUnder(level, target.Location.Path)
+                             && !PathUtil.SafetyComparer.Equals(Path.TrimEndingDirectorySeparator(level),
+                                 Path.TrimEndingDirectorySeparator(target.Location.Path));
+                             level = Path.GetDirectoryName(level))
+                            folders.Add(level);
+                    // A reviewed Linux copy binds each source by identity, which a link does not
+                    // have, so a link root stays where it is and the others go.
+                    if (review.Info.IsLink && input.Kind == JobKind.Copy && OperatingSystem.IsLinux()) skippedLinks++;
+                    else sources.Add(item, review);
+                    if (!review.Info.IsLink && !CanRead(source, folder))
+                    {
+                        unreadable++;
+                        firstUnreadable ??= source;
+                    }
+                    var prepared = m + 1;
+                    ReportPrepared(revision, prepared);
+                    if (prepared == items.Count || prepared % batch == 0)
+                        _owner.Post(() => { if (!_disposed && !_submitted && _revision == revision) PreparationChanged?.Invoke(); });
+                }
+                ct.ThrowIfCancellationRequested();
+                var existingFolders = folders.Count(level => _files.TryGetInfo(level) is { IsDirectory: true });
+                var problem = sources.Count == 0
+                    ? "Only links are selected, and a reviewed Linux copy cannot yet create a link it can prove it made."
+                    : null;
+                return new LocalCopyReview(this, revision, input, items.Count, problem, target, mappings, sources)
+                {
+                    ExistingRelativeFolderCount = existingFolders,
+                    NewRelativeFolderCount = folders.Count - existingFolders,
+                    SkippedLinkCount = skippedLinks,
+                    UnreadableCount = unreadable,
+                    FirstUnreadable = firstUnreadable,
+                };
+            }, cancellation).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            // A cancelled preparation surfaces as cancellation, not as a refused review; any
+            // other listed failure becomes the review's refusal text.
+            cancellation.ThrowIfCancellationRequested();
+            return new LocalCopyReview(this, revision, input, items.Count, ex.Message);
+        }
+        finally { items.Release(); }
+    }
+
+    /// <summary>Whether this account may read a root: open a file for reading, or list a folder.
+    /// Anything that is no ordinary file or folder is left to the job.</summary>
+    private static bool CanRead(string path, bool folder)
+    {
+        try
+        {
+            if (folder)
+            {
+                using var entries = Directory.EnumerateFileSystemEntries(path).GetEnumerator();
+                entries.MoveNext();
+            }
+            else
+            {
+                using SafeFileHandle handle = OperatingSystem.IsWindows()
+                    ? File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)
+                    : UnixFiles.OpenRegularFileForRead(path, followFinalSymlink: false);
+            }
+            return true;
+        }
+        catch (UnauthorizedAccessException) { return false; }
+        catch (IOException) { return true; }
+    }
+
+    /// <summary>The item's mapping for the review's root at <paramref name="index"/>, clamped to the roots.</summary>
+    public LocalCopyMapping MappingAt(LocalCopyReview review, int index)
+    {
+        if (!ReferenceEquals(review.Draft, this) || review.Mappings.Count == 0)
+            throw new InvalidOperationException("This review holds no mapping of this draft.");
+        return review.Mappings[Math.Clamp(index, 0, review.Mappings.Count - 1)];
+    }
+
+    private void ReportPrepared(int revision, int count)
+    {
+        long observed, desired;
+        do
+        {
+            observed = Interlocked.Read(ref _preparationState);
+            // A late report from an older worker is dropped instead of overwriting new progress.
+            if ((int)(observed >> 32) != revision) return;
+            desired = ((long)revision << 32) | (uint)count;
+        }
+        while (Interlocked.CompareExchange(ref _preparationState, desired, observed) != observed);
+    }
+
+    public bool IsCurrent(LocalCopyReview review)
+    {
+        RequireOwner();
+        // A review of the target panel's folder also needs that panel to still show it.
+        return !_disposed && !_submitted && ReferenceEquals(review.Draft, this)
+               && review.Revision == _revision && SelectionIsCurrent()
+               && (!review.Input.UsePanelSuggestion || _current());
+    }
+
+    /// <summary>Submits the reviewed copy or move; <paramref name="register"/> sees the job before it can start.</summary>
+    public Job Submit(LocalCopyReview review, QueueMode mode, JobManager jobs, Action<Job> register)
+    {
+        ArgumentNullException.ThrowIfNull(register);
+        if (!IsCurrent(review) || !review.IsPrepared || review.Sources is not { } sources || review.Target is not { } target)
+            throw new InvalidOperationException("The transfer review is no longer current. Review it again.");
+        // The flag is set before the job is submitted, so repaints and IsCurrent see the draft as
+        // spent from here on.
+        _submitted = true;
+        var options = review.Input.Options;
+        // The job takes the reviewed roots in their captured order, without the skipped links.
+        var roots = new SelectionSnapshot(_roots.Take(review.RootCount).Where(sources.ContainsKey), _roots.Store);
+        try
+        {
+            return jobs.SubmitWithRegistration(new JobRequest
+            {
+                Kind = review.Input.Kind,
+                Sources = roots,
+                Destination = target.Location,
+                NewName = target.NewName,
+                ExpectedSources = sources,
+                ExpectedDestinationPath = target.Evidence,
+                Mode = mode,
+                Options = new TransferOptions
+                {
+                    Conflicts = options.Conflicts,
+                    Verify = options.Verify,
+                    Filter = options.Filter,
+                    RateLimit = options.RateLimit,
+                    Flatten = options.Flatten,
+                },
+            }, register);
+        }
+        catch { roots.Release(); throw; }
+    }
+
+    private bool SelectionIsCurrent()
+    {
+        // The requested and the applied view versions must both equal the captured one, so a view
+        // change still waiting to be applied also voids the selection.
+        return !_source.IsDisposed && _source.Location == _sourceLocation &&
+               ReferenceEquals(_source.Store, _roots.Store) && _source.Generation == _generation &&
+               _source.MarkRevision == _markRevision &&
+               _source.ViewSpecVersion == _view && _source.AppliedViewSpecVersion == _view &&
+               (_focus < 0 || _source.FocusedStoreIndex == _focus);
+    }
+
+    /// <summary>The item's own parent; falls back to the item when it has none.</summary>
+    private static string ParentOf(string path) => Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(path)) ?? path;
+
+    private void RequireOwner()
+    {
+        if (!_owner.CheckAccess()) throw new InvalidOperationException("Use the transfer draft on its owning loop.");
+    }
+
+    public void Dispose()
+    {
+        if (_disposed) return;
+        // Invalidate runs before the roots are released, so a running probe is cancelled first.
+        Invalidate();
+        _disposed = true;
+        _roots.Release();
+    }
+}
