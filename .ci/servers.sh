@@ -63,18 +63,23 @@ PermitRootLogin no
 UsePAM no
 Subsystem sftp internal-sftp
 EOF
-if ! { [ -f "$state/sshd.pid" ] && kill -0 "$(cat "$state/sshd.pid")" 2>/dev/null; }; then
+listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+if ! listening "$ssh_port"; then
     /usr/sbin/sshd -t -f "$state/sshd_config"
     /usr/sbin/sshd -f "$state/sshd_config"
     log "sshd started on 127.0.0.1:$ssh_port"
 fi
 
 # The agent holding the test key, on a fixed socket.
-if ! SSH_AUTH_SOCK=$agent_sock ssh-add -l >/dev/null 2>&1; then
+agent_rc=0
+SSH_AUTH_SOCK=$agent_sock ssh-add -l >/dev/null 2>&1 || agent_rc=$?
+if [ "$agent_rc" -eq 2 ]; then # no agent answers on the socket
     rm -f "$agent_sock"
     ssh-agent -a "$agent_sock" >/dev/null
-    SSH_AUTH_SOCK=$agent_sock ssh-add -q "$state/agent_key"
     log "ssh-agent started on $agent_sock"
+fi
+if ! SSH_AUTH_SOCK=$agent_sock ssh-add -L 2>/dev/null | grep -qF "$(cut -d' ' -f2 "$state/agent_key.pub")"; then
+    SSH_AUTH_SOCK=$agent_sock ssh-add -q "$state/agent_key"
 fi
 
 # FTP with TLS: a self-signed certificate for 127.0.0.1, two vsftpd instances.
@@ -121,7 +126,6 @@ EOF
 echo "$user" > "$state/vsftpd.users"
 write_vsftpd "$state/vsftpd.conf" "$ftp_port" NO 40000 40049
 write_vsftpd "$state/vsftpd-implicit.conf" "$ftps_port" YES 40050 40099
-listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 for conf in vsftpd.conf:$ftp_port vsftpd-implicit.conf:$ftps_port; do
     if ! listening "${conf#*:}"; then
         /usr/sbin/vsftpd "$state/${conf%%:*}"

@@ -396,7 +396,7 @@ public partial class WindowsFileOperations : PortableFileOperations, IWindowsCop
             0x00100002u, 7u,
             0, 3u, 0x02200000u, 0))
         {
-            if (handle.IsInvalid || !FlushFileBuffers(handle.DangerousGetHandle()))
+            if (handle.IsInvalid || FlushFileBuffers(handle.DangerousGetHandle()) == 0)
                 AppLog.Warn($"A replacement in a folder could not be written through (Win32 error {Marshal.GetLastPInvokeError()}).");
         }
     }
@@ -486,7 +486,7 @@ public partial class WindowsFileOperations : PortableFileOperations, IWindowsCop
         { try { input.Dispose(); } finally { parent.Dispose(); } }
     }
 
-    private readonly ConcurrentDictionary<string, (long Available, bool Known, long Total, long ReservedRel)> _recycleVolumes =
+    private readonly ConcurrentDictionary<string, (long checkedAt, bool hasBin, long freeBytes, long totalBytes)> _recycleVolumes =
         new(StringComparer.OrdinalIgnoreCase);
 
     public WindowsFileOperations()

@@ -376,7 +376,7 @@ sealed partial class LocalTerminalSession : IDisposable
             var parts = TerminalText.WordWrap(!review.Roots.Any(root => root.Kind == LocalDeleteRootKind.Folder) ? link + TerminalText.Bytes(review.Bytes) + " in files." :
                 files + counts + move + size + (review.Partial ? tail : "") + ".", Math.Max(20, _width - 1));
             for (int index = 0; index < parts.Length && index < 2; index++)
-                frame.Put(warning + index, 0, parts[index], width: _width, tone: FrameTone.Target);
+                frame.Put(warning + index, 0, parts[index], limit: _width, tone: FrameTone.Target);
             // At most two lines, as the affordances stay visible.
             warningRows = Math.Max(1, Math.Min(2, parts.Length));
         }

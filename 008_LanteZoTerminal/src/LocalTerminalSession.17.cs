@@ -194,7 +194,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     {
         "enumeration-unavailable" or "root-enumeration-unavailable" => "could not be listed",
         _ when AnalysisReadFailure.Reason(code) != AnalysisReadReason.None =>
-            "could not be listed: " + AnalysisReadFailure.Describe(code).Reason.ToLowerInvariant(),
+            "could not be listed: " + AnalysisReadFailure.Describe(code).Title.ToLowerInvariant(),
         "navigation-link-not-followed" => "a link: not followed",
         "special-entry-not-traversed" => "a FIFO, socket or device: not entered",
         "source-mount-boundary" or "source-volume-boundary" => "another file system: not entered",
@@ -222,7 +222,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 "Nothing failed: the analysis was told to leave this folder out.",
             _ => "Nothing failed: the scan stops at this boundary on purpose."
         },
-        _ => AnalysisReadFailure.Describe(code).Advice
+        _ => AnalysisReadFailure.Describe(code).Guidance
     };
 
     private static string? UsagePath(UsageRun run, AnalysisTree tree, ulong nodeId)

@@ -447,7 +447,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var column = cols;
         foreach (var part in rendered)
         {
-            frame.Put(row, column, part.Text, !part.Cursor, null, tone, part.Cursor ? TerminalRole.PromptSelection : null, 0, true);
+            frame.Put(row, column, part.Text, !part.Selected, null, tone, part.Selected ? TerminalRole.PromptSelection : null, 0, true);
             column += TerminalText.Width(part.Text);
         }
         // The cursor column counts from the label end in terminal cells.
@@ -503,8 +503,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var column = x;
         foreach (var part in rendered)
         {
-            frame.Put(row, column, part.Text, !part.Cursor, null, tone,
-                part.Cursor ? TerminalRole.PromptSelection : null);
+            frame.Put(row, column, part.Text, !part.Selected, null, tone,
+                part.Selected ? TerminalRole.PromptSelection : null);
             column += TerminalText.Width(part.Text);
         }
         frame.Cursor = (x + cursor, row);

@@ -447,7 +447,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         screen.EditorOpen = true;
         _handoff = new TerminalHandoff(
             command.Executable,
-            [.. command.Prefix, record.WorkingPath],
+            [.. command.Arguments, record.WorkingPath],
             Path.GetDirectoryName(record.WorkingPath)!,
             "lantezo-tui: private edit of " +
             TerminalText.PathEvidence(record.MemberDisplay, TerminalText.PathStyle.Unix, false) +

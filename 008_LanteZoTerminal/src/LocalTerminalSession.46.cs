@@ -88,7 +88,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // The wait is declared before the provider is touched, so a passphrase question raised by
         // this open can appear at once. _viewerOpening serves as its running test.
         AwaitServer(location, () => _viewerOpening);
-        var itemRef = provider.GetItemRef(location, out _);
+        var itemRef = provider.GetItemRef(location, item);
         OpenViewerWith(
             () => new ArchiveMemberContent(provider.OpenContent(itemRef) ?? throw new IOException("The server did not open this file.")),
             hex, Page.Panels, "Opening remote file through its verified connection…",
@@ -252,7 +252,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 {
                     if (Typed(FieldText, typed))
                         FinishRemoteQuestion(new TerminalRemoteAnswer(key.Key == "O"
-                            ? Remote.Sftp.HostKeyDecision.TrustOnce : Remote.Sftp.HostKeyDecision.Remember));
+                            ? Remote.Sftp.HostKeyDecision.AcceptOnce : Remote.Sftp.HostKeyDecision.Remember));
                     else if (FieldText.Length == 0)
                         _remoteProblem = changed ? "Type CHANGE first, then O to trust this changed identity until LanteZo exits, or R to remember it."
                             : "Type trust first, then O to trust this identity until LanteZo exits, or R to remember it.";
@@ -265,7 +265,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 if (key == new KeyChord("Enter"))
                 {
                     if (!Typed(FieldText, "PLAIN")) _remoteProblem = "Type PLAIN to consent to an unencrypted connection.";
-                    else FinishRemoteQuestion(new TerminalRemoteAnswer(PlainFtpAllowed: true));
+                    else FinishRemoteQuestion(new TerminalRemoteAnswer(AllowPlain: true));
                     return;
                 }
                 EditRemoteField(key, text);
@@ -293,7 +293,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     // Replies are collected in prompt order and sent together only after the last
                     // prompt is answered. The field and secret are cleared between prompts.
                     if (++_remotePromptStep == question.Prompts.Count)
-                        FinishRemoteQuestion(new TerminalRemoteAnswer(KeyboardReplies: _remoteReplies.ToArray()));
+                        FinishRemoteQuestion(new TerminalRemoteAnswer(Replies: _remoteReplies.ToArray()));
                     return;
                 }
                 if (visiblePrompt) EditRemoteField(key, text);

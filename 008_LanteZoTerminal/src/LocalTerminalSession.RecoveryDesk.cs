@@ -1,5 +1,6 @@
 using LanteZo.Archives.Unix;
 using LanteZo.Core.Archives.Unix;
+using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Resources;
 using LanteZo.Recovery;

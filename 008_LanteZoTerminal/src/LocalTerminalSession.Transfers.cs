@@ -557,8 +557,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
             case "Escape": PopEntry(); break;
             case "Up": SelectJob(jobs, _jobIndex - 1); break;
             case "Down": SelectJob(jobs, _jobIndex + 1); break;
-            case "PageUp": SelectJob(jobs, _jobIndex - OperationsLayout(jobs).PageStep); break;
-            case "PageDown": SelectJob(jobs, _jobIndex + OperationsLayout(jobs).PageStep); break;
+            case "PageUp": SelectJob(jobs, _jobIndex - OperationsLayout(jobs).Rows); break;
+            case "PageDown": SelectJob(jobs, _jobIndex + OperationsLayout(jobs).Rows); break;
             case "Home": SelectJob(jobs, 0); break;
             case "End": SelectJob(jobs, jobs.Count - 1); break;
             case "P":

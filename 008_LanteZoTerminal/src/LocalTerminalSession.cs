@@ -228,7 +228,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     private CancellationTokenSource? _panelJumpStop;
     private string? _panelFindProblem;
     private int _helpOffset;
-    private (int Row, string Heading)[] _helpSections = [];
+    private (int Offset, string Name)[] _helpSections = [];
     private readonly TerminalTextField _helpField;
     private bool _helpSearching;
     private bool _helpPromptBackward;
@@ -558,7 +558,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     private string? _remoteProblem;
     private readonly List<TerminalRemoteQuestion> _waitingQuestions = new();
     private LocalTerminalSession.RemoteWait _remoteWait;
-    private (string Message, Func<bool> Ready)? _pendingRemoteWait;
+    private (string Id, Func<bool> Running)? _pendingRemoteWait;
     private bool _viewerOpening;
     private long _inputSerial;
     private long _remoteShownAt;

@@ -123,7 +123,7 @@ sealed class TerminalHandoff(string executable, IReadOnlyList<string> arguments,
     /// VISUAL wins over EDITOR. The first non-empty one decides. If it is rejected, the result is
     /// null with a problem, with no fallback to EDITOR or the default list.
     /// </summary>
-    internal static (string Program, string[] Arguments)? EditorCommand(out string problem)
+    internal static (string Executable, string[] Arguments)? EditorCommand(out string problem)
     {
         var values = new[] { Variable("VISUAL"), Variable("EDITOR") };
         const string ShellSyntax = "'\"$`;|&<>()\\*?[]{}~!#";

@@ -141,7 +141,7 @@ internal sealed class TerminalRemoteQuestion(
     internal CertificateCheck? Certificate { get; init; }
     internal SecretRequest? Secret { get; init; }
     internal string Instruction { get; init; } = string.Empty;
-    internal IReadOnlyList<(string Prompt, bool Echo)> Prompts { get; init; } =
+    internal IReadOnlyList<(string Display, bool Visible)> Prompts { get; init; } =
         [];
     internal Task<TerminalRemoteAnswer?> Answer => _answer.Task;
     /// <summary>
@@ -199,7 +199,7 @@ internal sealed class TerminalRemoteInteraction(
 
     public IReadOnlyList<string>? AnswerPrompts(RemoteProfile profile,
         string instruction,
-        IReadOnlyList<(string Prompt, bool Echo)> prompts) => prompts.Count == 0 ?
+        IReadOnlyList<(string Display, bool Visible)> prompts) => prompts.Count == 0 ?
             [] : Ask(new ProviderSecretRequest(ProviderSecretKind.KeyboardInteractive,
                 profile.Display), new(
                 TerminalRemoteQuestionKind.KeyboardInteractive, profile) {

@@ -220,7 +220,7 @@ internal static class TerminalText
     /// <summary>The cause to show about a filesystem error: outside Windows, where an I/O error carries a small OS
     /// error code, the system's description of that code is appended unless the message already names it.
     ///</summary>
-    internal static string Reason(Exception error)
+    internal static string Reason(this Exception error)
     {
         var message = error.Message;
         // A small positive HResult on an I/O error is taken as a raw OS error code. Its
@@ -380,7 +380,7 @@ internal static class TerminalText
         => OperatingSystem.IsWindows() ? PathStyle.Windows : PathStyle.Unix;
 
     /// <summary>An evidence-escaped absolute path as shown among its parents, quoted with the local style.</summary>
-    internal static string PathEvidence(string path) => PathEvidence(path, LocalPathStyle);
+    internal static string PathEvidence(this string path) => PathEvidence(path, LocalPathStyle);
 
     /// <summary>An absolute path, quoted and evidence-escaped component by component. <paramref name="twin"/>
     /// escapes every non-ASCII character, for the one occurrence a name may not be shown as itself.</summary>
@@ -722,7 +722,9 @@ internal static class TerminalText
 
     /// <summary>Greedy wrapping on terminal cell boundaries, never splitting a grapheme; a grapheme wider than the line
     /// is shown as a "?" line of its own.</summary>
-    internal static IEnumerable<string> Wrap(string text, int width)
+    internal static List<string> Wrap(string text, int width) => [.. WrapLines(text, width)];
+
+    private static IEnumerable<string> WrapLines(string text, int width)
     {
         width = Math.Max(1, width);
         var used = 0;
@@ -809,7 +811,9 @@ internal static class TerminalText
     /// <summary>Greedy wrapping that keeps words whole: a line breaks after a '/' or after a space that does not glue
     /// a number to its unit or a key to its action, then after a glued space, and only where there is none is a word
     /// cut. Line feeds are forced breaks.</summary>
-    internal static IEnumerable<string> WordWrap(string text, int width)
+    internal static string[] WordWrap(string text, int width) => [.. WordWrapLines(text, width)];
+
+    private static IEnumerable<string> WordWrapLines(string text, int width)
     {
         width = Math.Max(1, width);
         List<string> elements = Graphemes(text).ToList();

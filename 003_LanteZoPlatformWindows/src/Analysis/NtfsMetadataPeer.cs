@@ -95,6 +95,10 @@ internal sealed class NtfsMetadataPeer : IDisposable
 
     internal bool HasExited => WaitForSingleObject(_process, 0) == 0;
 
+    /// <summary>The owners this process's token may assign, with the token's stamp.</summary>
+    internal Permissions.WindowsPermissionToken.OwnerSet ReadOwnerChoices(string authority) =>
+        Permissions.WindowsPermissionToken.ReadOwners(_process, authority);
+
     /// <summary>Reads one token class into native memory, where its SID pointers stay valid,
     /// and hands the buffer to <paramref name="read"/>.</summary>
     static T ReadToken<T>(SafeAccessTokenHandle token, int kind, Func<nint, T> read)

@@ -69,7 +69,7 @@ internal static class WindowsArchiveCreationCleanupRecovery
                                 // an error here.
                                 files[i] = directory.OpenRecoveryArtifactOrAbsent(
                                     Path.GetFileName(artifact.Path), Identity(artifact.Version.Identity),
-                                    artifact.Kind, artifact.Version.Length);
+                                    (WindowsArchiveArtifactKind)artifact.Kind, artifact.Version.Length);
                                 files[i]?.ReviewRecoveredCleanup(
                                     artifact, preparation.ParentIdentity, ct);
                             }

@@ -270,7 +270,7 @@ internal static partial class WindowsArchiveJobBackend
                 // This blocks on the asynchronous publication. Writer evidence is consumed only
                 // when artifacts are not retained.
                 var result = ArchiveNewFilePublication.PublishAsync(
-                    journal, prepared, inputs, directory.CreateArtifact, ct, consumeWriterEvidence: !retainArtifacts)
+                    journal, prepared, inputs, directory.CreateArtifact, ct, cleanup: !retainArtifacts)
                     .GetAwaiter().GetResult();
                 publicationTarget = prepared.Stage;
                 publishedObservation = result.Published;

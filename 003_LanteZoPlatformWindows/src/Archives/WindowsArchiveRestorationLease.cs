@@ -196,7 +196,7 @@ internal sealed class WindowsArchiveRestorationLease : IArchiveContentRestoratio
 			if (!claimed)
 				throw Changed();
 
-			return directory.ReserveArtifact(nonce, kind, maximum);
+			return directory.ReserveArtifact(nonce, (WindowsArchiveArtifactKind)kind, maximum);
 		}
 	}
 

@@ -81,10 +81,10 @@ internal sealed class WindowsArchiveSelectionTree : IArchiveSelectionTree, IDisp
 		// Entries of SourceObjectKindEntry are reported as Unsupported. Anything that is not a
 		// directory is reported as File.
 		WindowsArchiveNative.SourceDirectoryNamespace(held, ct, (leaf, identity, disposition) =>
-			visit(new(leaf, disposition == NtNamespace.SourceObjectKindEntry
+			visit(new(leaf, disposition == WindowsArchiveNative.SourceObjectKindEntry
 				? ArchiveSelectionKind.Unsupported
-				: disposition == NtNamespace.SourceObjectKindDirectory ? ArchiveSelectionKind.Directory
-				: ArchiveSelectionKind.File, new FileIdentity(identity).ToString())));
+				: disposition == WindowsArchiveNative.SourceObjectKindDirectory ? ArchiveSelectionKind.Directory
+				: ArchiveSelectionKind.File, identity.ToString())));
 		root.RequireSelectionRoot();
 	}
 	public void CaptureFile(ArchiveCapturedInputs inputs, int id, ArchiveSelectionNode file, CancellationToken ct)

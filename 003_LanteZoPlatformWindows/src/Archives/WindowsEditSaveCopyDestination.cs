@@ -31,7 +31,7 @@ internal sealed class WindowsEditSaveCopyDestination : EditSaveCopyDestination
         Guid nonce, ArchiveArtifactKind kind, long maximum, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        return directory.ReserveArtifact(nonce, kind, maximum);
+        return directory.ReserveArtifact(nonce, (WindowsArchiveArtifactKind)kind, maximum);
     }
 
     internal override IArchiveRetainedStage Create(ArchiveArtifactReservation reservation,

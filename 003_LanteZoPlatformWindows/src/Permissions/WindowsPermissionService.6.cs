@@ -5,7 +5,6 @@ using System.Security.Principal;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Permissions;
 using LanteZo.Platform.Windows.Analysis;
-using LanteZo.Platform.Windows.Drives;
 using LanteZo.Platform.Windows.Elevation;
 using FileSystemRights = System.Security.AccessControl.FileSystemRights;
 using Microsoft.Win32.SafeHandles;

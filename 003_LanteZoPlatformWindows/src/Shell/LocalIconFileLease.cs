@@ -43,6 +43,21 @@ public sealed class LocalIconFileLease : IDisposable
         }
     }
 
+    /// <summary>
+    /// Whether the held folder, or any folder above it on the held chain, has one of the given
+    /// identities (as <see cref="ProtectedHexFile.Identity"/> spells them).
+    /// </summary>
+    public bool ContainsAnyIdentity(IReadOnlySet<string> identities, CancellationToken ct)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        foreach (var handle in _chain)
+        {
+            ct.ThrowIfCancellationRequested();
+            if (identities.Contains(ProtectedHexFile.Identity(handle).ToString())) return true;
+        }
+        return false;
+    }
+
     /// <summary>Holds a regular file and every folder above it; null when a component is a link or cannot be held.</summary>
     public static LocalIconFileLease? TryOpen(string path, LeaseLinks links, string? root = null) =>
         Walk(path, links, root, directory: false, inheritable: false, ReadAttributes | Synchronize | ReadControl);

@@ -4,13 +4,13 @@ namespace LanteZo.Core.Analysis;
 public enum AnalysisGroupKind
 {
     Entries,
-    RowLocal,
     SharedAcrossGroups,
     DirectoryAllocation,
-    Reference,
-    Known,
     MetadataOnly,
-    Member,
-    Extension,
-    Custom
+    RowLocal = Entries,
+    Member = Entries,
+    Custom = Entries,
+    Known = Entries,
+    Extension = Entries,
+    Reference = SharedAcrossGroups
 }

@@ -932,7 +932,10 @@ public static partial class AnalysisInventoryFormat {
         ArgumentNullException.ThrowIfNull(devices);
         ArgumentNullException.ThrowIfNull(createDirectory);
         ArgumentNullException.ThrowIfNull(write);
-        AnalysisPrivateInventoryStore.ValidateName(name);
+        // A bounded new inventory takes its saved name; a replacement takes a generated payload name.
+        if (maximumBytes is not null) AnalysisPrivateInventoryStore.ValidateName(name);
+        else if (!AnalysisPrivateNames.IsReplacementPayload(name))
+            throw new ArgumentException("A generated private replacement payload name is required.", nameof(name));
         await DatasetSaves.WaitAsync(cancellation).ConfigureAwait(false);
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(
             cancellation);

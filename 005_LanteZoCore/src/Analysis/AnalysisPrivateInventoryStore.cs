@@ -493,7 +493,7 @@ public sealed class AnalysisPrivateInventoryStore : IDisposable
     private sealed class GuardedWriteStream(
         Stream inner,
         Action verify,
-        Func<(UInt128 Free, UInt128 Capacity)> space,
+        Func<(UInt128 Capacity, UInt128 Free)> space,
         CancellationToken cancellation,
         long? maximumBytes = null) : GuardedStream(inner, verify, cancellation)
     {
@@ -578,7 +578,7 @@ public sealed class AnalysisPrivateInventoryStore : IDisposable
             AnalysisPrivateFile file,
             string name,
             CancellationToken cancellation,
-            Func<(UInt128 Free, UInt128 Capacity)> space,
+            Func<(UInt128 Capacity, UInt128 Free)> space,
             long? maximumBytes = null)
         {
             _store = store;

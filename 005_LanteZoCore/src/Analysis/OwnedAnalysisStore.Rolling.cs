@@ -5,6 +5,20 @@ namespace LanteZo.Core.Analysis;
 public sealed partial class OwnedAnalysisStore
 {
     /// <summary>
+    /// Recovers a reviewed history entry whose complete bytes were also loaded as the shown preview.
+    /// The preview must come from exactly the reviewed bytes.
+    /// </summary>
+    internal Task<AnalysisRollingCaptureOutcome> RecoverRollingAsync(AnalysisRollingRecoveryReview review,
+        AnalysisIndexedInventory inventory, CancellationToken cancellation = default)
+    {
+        ArgumentNullException.ThrowIfNull(review);
+        ArgumentNullException.ThrowIfNull(inventory);
+        if (inventory.InventoryId != review.InventoryId || inventory.SourceBytes != review.Bytes || inventory.SourceSha256 != review.Sha256)
+            throw new InvalidDataException("The shown history preview does not match the reviewed history bytes. Inspect it again.");
+        return RecoverRollingAsync(review, cancellation);
+    }
+
+    /// <summary>
     /// Applies the retention policy to the existing history without a capture: the entries the plan
     /// evicts are reviewed and removed under one catalog lock. A plan that is not ready removes
     /// nothing and is returned as Deferred.

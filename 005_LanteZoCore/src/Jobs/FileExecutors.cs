@@ -47,7 +47,8 @@ internal sealed class DeleteExecutor(Job job, IFileSystemOperations fs, JobJourn
             }
             else
             {
-                ok = TryIo(path, "delete", () => Fs.DeleteFile(path));
+                // A link to a folder is removed as the link it is, never through to its target.
+                ok = TryIo(path, "delete", () => { if (info.IsDirectory) Fs.DeleteDirectory(path); else Fs.DeleteFile(path); });
             }
             Journal.Done(step, ok ? StepOutcome.Committed : StepOutcome.Failed);
             if (ok)

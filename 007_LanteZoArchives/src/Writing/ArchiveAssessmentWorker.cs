@@ -46,7 +46,7 @@ public static class ArchiveAssessmentWorker {
             using var rarPasswords = request.Profile.Format == ArchiveWriteFormat.Rar5
                 ? Rar5WorkerPasswords.Receive(receive, input, request.Profile,
                     verification ? ArchiveWorkerRole.Verification : ArchiveWorkerRole.Read,
-                    ArchiveAssessmentWire.RequestDigest(request), passwordEncrypted: true, false, ct)
+                    ArchiveAssessmentWire.RequestDigest(request), true, false, ct)
                 : null;
             using var sevenPassword = request.Profile.Format == ArchiveWriteFormat.SevenZip
                 ? SevenZipWorkerPassword.Receive(receive, input, request.Profile,

@@ -24,7 +24,7 @@ internal sealed class ArchiveEditHost(JobManager jobs,EditSessionStore sessions,
  {if(!record.IsSupported||!record.IsNativeArchive||record.ArchiveProfile is null)throw new NotSupportedException("This retained edit has no supported native archive profile.");
   // Encryption and CAB settings from the stored profile are cleared so only the supplied password
   // decides them, not settings saved with the record.
-  var profile=record.ArchiveProfile with{Encryption=null,Cab=null};profile=WithPasswordMode(profile,password);
+  var stored=record.ArchiveProfile;var profile=new ArchiveWriteProfile(stored.Format,stored.Version,stored.CompressionLevel,stored.DictionaryBytes,stored.SevenZip,stored.Rar5);profile=WithPasswordMode(profile,password);
   // A plan with no changes serves only to ask whether a writer can review this archive.
   var plan=new ArchivePlan(record.ArchivePath,null,Array.Empty<ArchiveChange>(),CompressionLevel.Optimal,false,profile);
   if(!_jobs.CanReviewArchive(plan))throw new IOException(_jobs.ArchiveAvailability(plan).Reason??"This archive writer is unavailable here.");
@@ -74,7 +74,7 @@ internal sealed class ArchiveEditHost(JobManager jobs,EditSessionStore sessions,
  {if(!ArchiveListingRevision.IsToken(revision))return revision;return listing.Scheme=="zip"?_zip.ResolveListingRevision(revision,ct):_archives.ResolveListingRevision(revision,ct);}
  // Encrypted editing switches to standard encryption and drops CAB options.
  private static ArchiveWriteProfile WithPasswordMode(ArchiveWriteProfile profile,ArchiveJobPassword? password)
- =>password is null?profile:profile with{Encryption=new(ArchiveEncryptionMode.Standard,19),Cab=null};
+ =>password is null?profile:new(profile.Format,profile.Version,profile.CompressionLevel,profile.DictionaryBytes,profile.SevenZip,profile.Rar5,new(ArchiveEncryptionMode.Standard,19));
  // Turns an open failure that needs the existing password into a password request.
  private async Task<ArchiveTargetReview> ReviewTargetAsync(string path,ArchiveWriteProfile profile,ArchiveJobPassword? password,CancellationToken ct,string? expected=null)
  {try{return await _jobs.ReviewArchiveUpdateAsync(path,profile,password,ct,expected:expected).ConfigureAwait(false);}

@@ -85,9 +85,9 @@ internal static class ArchiveMutationHost
                 ArchiveHostRouteFacts.RuntimeIdentifier(),
                 format => OperatingSystem.IsLinux()
                     ? Core.Archives.Linux.LinuxArchiveJobBackend.Create(
-                        format, executable, inProcessForTests: false)
+                        format, executable)
                     : Core.Archives.MacOS.MacArchiveJobBackend.Create(
-                        format, executable, inProcessForTests: false),
+                        format, executable),
                 ArchiveHostRouteFacts.FileSystemOf,
                 Core.Archives.Unix.UnixArchiveJobBackend.TargetProblem);
         return new JobManager(

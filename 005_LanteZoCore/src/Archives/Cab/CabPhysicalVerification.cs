@@ -68,12 +68,20 @@ internal static class CabPhysicalVerification
 			var reader = new CabReadBuffer(source);
 			var runs = new (long Start, long Length)[header.Folders.Count];
 			int reserve = header.CbCFData;
+			Span<byte> encodedFolder = stackalloc byte[4];
 			// Compressed-byte equality follows only the header-validated folder data blocks.
 			for (int i = 0; i < header.Folders.Count; i++)
 			{
 				CabFolderEntry folder = header.Folders[i];
 				using var digest = System.Security.Cryptography.IncrementalHash.CreateHash(
 					System.Security.Cryptography.HashAlgorithmName.SHA256);
+				// The witness digest covers this tag, the method, the block count, the folder's
+				// reserve and every raw record, in that order, as the worker's catalog hashes it.
+				digest.AppendData("FCCABW1"u8);
+				BinaryPrimitives.WriteUInt16LittleEndian(encodedFolder, folder.TypeCompress);
+				BinaryPrimitives.WriteUInt16LittleEndian(encodedFolder[2..], folder.CCFData);
+				digest.AppendData(encodedFolder);
+				digest.AppendData(folder.Reserve.Span);
 				long offset = folder.CoffCabStart;
 				for (int block = 0; block < folder.CCFData; block++, ct.ThrowIfCancellationRequested())
 				{
@@ -89,14 +97,15 @@ internal static class CabPhysicalVerification
 						throw Invalid();
 					}
 					ReadOnlySpan<byte> packed = reader.At(offset + 8 + reserve, info.Packed, source.Length);
-					// The checksum covers the data, then the two sizes and the reserve. A zero
-					// field means the block carries no checksum.
-					if (info.Checksum != 0 && CabChecksum.Compute(raw.AsSpan(4), CabChecksum.Compute(packed, 0)) != info.Checksum)
+					// The checksum covers the data, then the two sizes, as the worker's reader checks
+					// it. A zero field means the block carries no checksum.
+					if (info.Checksum != 0 && CabChecksum.Compute(raw.AsSpan(4, 4), CabChecksum.Compute(packed, 0)) != info.Checksum)
 					{
 						throw ChecksumMismatch();
 					}
-					// The digest covers only packed payload bytes, not the block headers, and is
-					// matched against the witness with the same folder index.
+					// The whole record goes into the digest, which is matched against the witness
+					// with the same folder index.
+					digest.AppendData(raw);
 					digest.AppendData(packed);
 					offset += 8 + reserve + info.Packed;
 				}

@@ -49,8 +49,9 @@ public sealed record HostKeyCheck(
 /// <summary>A password or key passphrase the connection needs.</summary>
 public sealed record SecretRequest(bool Passphrase, bool Retry);
 
-/// <summary>A secret the user gave, and whether it may be kept for this session.</summary>
-public sealed record SecretAnswer(string Secret, bool Remember);
+/// <summary>A secret the user gave, and whether the user asked to keep it beyond this run (no
+/// keychain is used: the session store holds it in memory only).</summary>
+public sealed record SecretAnswer(string Secret, bool Save);
 
 /// <summary>The questions a connection may put to the user. Calls block the connecting thread.</summary>
 public interface IRemoteInteraction

@@ -21,12 +21,16 @@ public sealed class SftpConnections(
     private const int SignInAttempts = 3;
     private readonly ConcurrentDictionary<string, IRemoteSession> _open = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, object> _gates = new(StringComparer.Ordinal);
+    // Keys and certificates the user trusted in this run, so that reconnecting does not ask again
+    // (also when remembering them in the trust file failed).
+    private readonly ConcurrentDictionary<string, byte> _trusted = new(StringComparer.Ordinal);
     private volatile bool _disposed;
 
     internal HostKeyTrust HostKeys => hostKeys;
     internal CertificateTrust Certificates => certificates;
     internal SessionSecretStore Secrets => secrets;
     internal IRemoteInteraction Interaction => interaction;
+    internal ConcurrentDictionary<string, byte> TrustedThisRun => _trusted;
 
     public RemoteProfile? Profile(string id) => profiles(id);
 
@@ -124,8 +128,10 @@ public sealed class RemoteSignIn
     public bool TrustHostKey(string keyType, byte[] key)
     {
         var check = _connections.HostKeys.Check(_profile.Host, _profile.Port, keyType, key);
-        if (check.Status == HostKeyStatus.Known) return true;
+        var trust = TrustKey("ssh", check.Fingerprint);
+        if (check.Status == HostKeyStatus.Known || _connections.TrustedThisRun.ContainsKey(trust)) return true;
         var decision = _connections.Interaction.DecideHostKey(_profile, check);
+        if (decision is HostKeyDecision.AcceptOnce or HostKeyDecision.Remember) _connections.TrustedThisRun.TryAdd(trust, 0);
         if (decision == HostKeyDecision.Remember)
         {
             try { _connections.HostKeys.Remember(check); }
@@ -139,8 +145,10 @@ public sealed class RemoteSignIn
     {
         if (certificate is null) return false;
         var check = _connections.Certificates.Check(_profile.Host, _profile.Port, RemoteCertificate.From(certificate, chain, errors));
-        if (check.Status == CertificateStatus.Trusted) return true;
+        var trust = TrustKey("tls", check.Certificate.Sha256);
+        if (check.Status == CertificateStatus.Trusted || _connections.TrustedThisRun.ContainsKey(trust)) return true;
         var decision = _connections.Interaction.DecideCertificate(_profile, check);
+        if (decision is HostKeyDecision.AcceptOnce or HostKeyDecision.Remember) _connections.TrustedThisRun.TryAdd(trust, 0);
         if (decision == HostKeyDecision.Remember)
         {
             try { _connections.Certificates.Remember(check); }
@@ -165,4 +173,7 @@ public sealed class RemoteSignIn
             ?? throw new RemoteSignInException("Sign-in was cancelled.", false);
 
     public bool AllowUnencrypted() => _connections.Interaction.AllowUnencrypted(_profile);
+
+    private string TrustKey(string kind, string fingerprint) => string.Join('\n', kind, _profile.Host.ToLowerInvariant(),
+        _profile.Port.ToString(System.Globalization.CultureInfo.InvariantCulture), fingerprint);
 }

@@ -189,8 +189,10 @@ internal sealed class RemoteMutationExecutor(Job job, SftpProvider provider) : R
 /// Copies local or server items onto a server, and moves items within one server. Every file is
 /// written under a hidden temporary name, checked (size, and the bytes read back when asked), and
 /// only then given its name, so a broken transfer never leaves a cut file under the real name.
+/// "Only files matching" applies to the files copied.
 /// </summary>
-internal sealed class RemoteTransferExecutor(Job job, IFileSystemOperations fs, SftpProvider provider) : RemoteJobExecutor(job, provider)
+internal sealed class RemoteTransferExecutor(Job job, IFileSystemOperations fs, SftpProvider provider)
+    : RemoteJobExecutor(job, provider), IHonorsTransferFilter, IHonorsReadBackVerification
 {
     private enum Outcome { Done, Skipped, Failed }
 
@@ -366,6 +368,12 @@ internal sealed class RemoteTransferExecutor(Job job, IFileSystemOperations fs, 
         var request = Job.Request;
         var target = RemotePath.Combine(folder, name);
         Job.SetCurrent(display);
+        // "Only files matching" leaves other files where they are.
+        if (request.Options.Filter is { } filter && !filter.Shows(name, false))
+        {
+            Job.ItemSkipped();
+            return Outcome.Skipped;
+        }
         var existing = _target.Stat(target, ct);
         var replace = false;
         if (request.ExpectedTarget is { } expected)

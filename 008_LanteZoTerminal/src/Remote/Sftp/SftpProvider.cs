@@ -107,6 +107,10 @@ public sealed class SftpProvider(
         return profile.Protocol + "://" + profile.Display + (path.StartsWith('/') ? path : path.Length == 0 ? "/~" : "/~/" + path);
     }
 
+    /// <summary>The folder above, from the resolved path, so the start folder has a parent too.</summary>
+    public override Location? GetParent(Location location) =>
+        RemotePath.Parent(Resolve(location)) is { } parent ? location.WithPath(parent) : null;
+
     public override Location? GetChildLocation(Location parent, in EntryData entry) =>
         entry.IsContainer ? parent.WithPath(RemotePath.Combine(Resolve(parent), entry.Name)) : null;
 
@@ -124,7 +128,14 @@ public sealed class SftpProvider(
     public override Task EnumerateAsync(Location location, IEnumerationSink sink, CancellationToken ct) => Task.Run(() =>
     {
         var session = SessionOf(location, ct);
-        var entries = session.List(Resolve(location), ct);
+        IReadOnlyList<RemoteEntry> entries;
+        try { entries = session.List(Resolve(location), ct); }
+        catch (IOException) when (!session.IsConnected)
+        {
+            // A dropped connection is let go, so that a refresh connects anew.
+            connections.Disconnect(session.Profile.Id);
+            throw;
+        }
         var batch = new List<EntryData>(Math.Min(BatchSize, entries.Count));
         foreach (var entry in entries)
         {
