@@ -76,12 +76,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
             case "Left":
                 // Left goes to the nearest section starting above the current offset, or to the
                 // top if there is none. Right stays put when no later section exists.
-                int previous = Array.FindLastIndex(_helpSections, section => section.Offset < _helpOffset);
-                _helpOffset = previous < 0 ? 0 : _helpSections[previous].Offset;
+                int previous = Array.FindLastIndex(_helpSections, section => section.Line < _helpOffset);
+                _helpOffset = previous < 0 ? 0 : _helpSections[previous].Line;
                 break;
             case "Right":
-                int next = Array.FindIndex(_helpSections, section => section.Offset > _helpOffset);
-                if (next >= 0) _helpOffset = _helpSections[next].Offset;
+                int next = Array.FindIndex(_helpSections, section => section.Line > _helpOffset);
+                if (next >= 0) _helpOffset = _helpSections[next].Line;
                 break;
             case "Home": _helpOffset = 0; break;
             case "End": _helpOffset = int.MaxValue; break;

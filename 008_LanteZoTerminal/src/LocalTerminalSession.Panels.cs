@@ -339,7 +339,7 @@ internal sealed partial class LocalTerminalSession
         // onto the same offset, only the last is kept. Worked numbers: with 100 rows and 18
         // visible, lastTop is 82, so sections at 85 and 95 both become 82 and the later name wins.
         _helpSections = textualSections
-            .Select(section => (Math.Min(section.Offset, lastTop), section.Name))
+            .Select(section => (Math.Min(section.Line, lastTop), section.Heading))
             .GroupBy(section => section.Item1)
             .Select(group => group.Last()).ToArray();
         _helpParagraphs = paragraphRows.ToArray();
@@ -347,8 +347,8 @@ internal sealed partial class LocalTerminalSession
         if (_helpOpenAt is { } initialName)
         {
             _helpOpenAt = null;
-            var target = textualSections.FirstOrDefault(section => section.Name == initialName);
-            if (target.Name is not null) _helpOffset = target.Offset;
+            var target = textualSections.FirstOrDefault(section => section.Heading == initialName);
+            if (target.Heading is not null) _helpOffset = target.Line;
         }
         // Clamping comes after the jump, so a section near the end still shows a full page.
         _helpOffset = Math.Clamp(_helpOffset, 0, lastTop);
@@ -359,7 +359,7 @@ internal sealed partial class LocalTerminalSession
             frame.Put(4 + row, 0, text, row + _helpOffset == _helpFoundLine, tone: role);
         }
         // If no section starts at or before the offset, the label falls back to PANELS.
-        var currentSection = _helpSections.LastOrDefault(section => section.Offset <= _helpOffset).Name ?? "PANELS";
+        var currentSection = _helpSections.LastOrDefault(section => section.Line <= _helpOffset).Heading ?? "PANELS";
         // The range shown is 1-based. Worked numbers: offset 0 with 18 visible of 100 rows reads
         // "1-18 / 100".
         frame.Put(_height - 2, 0, _helpMessage ?? $"Key atlas {UiCount(Math.Min(textualRows.Count, _helpOffset + 1))}-{UiCount(Math.Min(textualRows.Count, _helpOffset + viewRows))} / {UiCount(textualRows.Count)}  [{currentSection}]", false, _width, FrameTone.Muted);

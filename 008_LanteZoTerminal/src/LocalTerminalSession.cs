@@ -228,7 +228,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     private CancellationTokenSource? _panelJumpStop;
     private string? _panelFindProblem;
     private int _helpOffset;
-    private (int Offset, string Name)[] _helpSections = [];
+    private (int Line, string Heading)[] _helpSections = [];
     private readonly TerminalTextField _helpField;
     private bool _helpSearching;
     private bool _helpPromptBackward;

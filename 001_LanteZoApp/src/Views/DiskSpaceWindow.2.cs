@@ -290,94 +290,11 @@ public sealed partial class DiskSpaceWindow : Window
         Func<string?>? preparedViewNotice = null, AnalysisSelection? reviewedMarks = null,
         string? tabRole = null)
     {
-        cancellation.ThrowIfCancellationRequested();
-        // The admission slot is released in the outer finally unless the session takes it over, so
-        // every failure path before the tab is fully initialized gives the slot back.
-        AnalysisSessionAdmission.Slot admission = reservedAdmission ?? AnalysisSessionAdmission.Control.Reserve();
-        bool transferredToSession = false;
-        try
-        {
-        AnalysisDatasetLease? retainedSource = null;
-        try
-        {
-            retainedSource = await prepareSource(cancellation);
-            // The artifact duplicate check runs only for read-only sources opened without an extra
-            // owner; history views pass their source as additionalOwner and skip it.
-            if (additionalOwner is null && retainedSource.Descriptor.ReadOnly is { } artifactSource)
-            {
-                var sameArtifact = _sessions.OfType<IndexedSessionView>().Select(view => view.SourceArtifactSubject).FirstOrDefault(subject =>
-                    subject?.ResourceKind == artifactSource.Binding.Locator.ResourceKind &&
-                    AnalysisArtifactSubjectMatching.Matches(subject, artifactSource.Subject));
-                if (sameArtifact is not null)
-                {
-                    // The duplicate lease is released and cleared first, so the catch below does
-                    // not dispose it a second time when the rejection is thrown.
-                    await retainedSource.DisposeAsync(); retainedSource = null;
-                    TabItem? existing = _tabs.Items.OfType<TabItem>().FirstOrDefault(tab => ReferenceEquals(tab.Content, _sessions.OfType<IndexedSessionView>().First(view => ReferenceEquals(view.SourceArtifactSubject, sameArtifact)).Model.Home));
-                    if (existing is not null) { _tabs.SelectedItem = existing; throw new AnalysisToolRejected("That captured artifact is already open. Selected its existing tab."); }
-                }
-            }
-            // A filter may reference only the tab's chosen metric.
-            if (filter?.Expression.MetricReferences().Any(reference => reference.Metric != metric) == true)
-                throw new ArgumentException("Public filter and metric must use a single canonical measurement identity.");
-            // Comparison leases are rejected here; inventories are the only subject this tab
-            // explores.
-            if (retainedSource.SubjectKind == AnalysisDatasetSubjectKind.Comparison) throw new ArgumentException("Inventory exploration requires an inventory source.");
-            var model = new DiskSpaceViewModel(metric: metric, indexed: retainedSource, openedInventory: openedInventory, admission: AnalysisAdmission.Control, historyNotice: historyNotice, tabRole: tabRole);
-            model.SetCancellationLifetime(_indexedLifetime.Token);
-            // The recorded-result handoff is restored before initialization so initialization can
-            // use it.
-            if (runtimeHandoff is not null) model.RestoreRecordedResultHandoff(runtimeHandoff(), clearHandoff: true);
-            await model.InitializeAsync(cancellation, filter, runtimeAcquisition: runtimeAcquisition, prepareView: prepareView, reviewedMarks: reviewedMarks);
-            // A restored scroll focus takes precedence over the saved view's layout.
-            if (restoredFocus is not null) model.RestoreStructuredTableScroll(restoredFocus());
-            else if (saved is not null) TableEditorViewSurface.Restore(model, saved);
-            string? identity = model.Indexed?.IndexedSourceIdentity;
-            // A second duplicate check runs after initialization, because the indexed source
-            // identity is known only once the model has initialized.
-            if (identity is not null && _sessions.OfType<IndexedSessionView>().Any(session => session.Model.Indexed?.IndexedSourceIdentity == identity))
-            {
-                await model.DisposeAsync();
-                TabItem? existing = _tabs.Items.OfType<TabItem>().FirstOrDefault(tab => ReferenceEquals(tab.Content, _sessions.OfType<IndexedSessionView>().FirstOrDefault(session => session.Model.Indexed?.IndexedSourceIdentity == identity)?.Model.Home));
-                if (existing is not null) _tabs.SelectedItem = existing;
-                throw new AnalysisToolRejected("That measurement is already open for its selected scope.");
-            }
-            // Optional notices are combined with the resilience message, dropping blanks and exact
-            // duplicates, and joined with two spaces.
-            string?[] optionalNotices = [preparedViewNotice?.Invoke()];
-            model.OptionalViewNoticesChanged += () =>
-            {
-                string accepted = string.Join("  ", optionalNotices.Where(notice => !string.IsNullOrWhiteSpace(notice)).Distinct(StringComparer.Ordinal));
-                model.PresentedViewNotice = string.Join("  ", new[] { model.IndexedResilienceMessage, accepted }.Where(text => !string.IsNullOrWhiteSpace(text)));
-            };
-
-            var content = new IndexedSessionView(model, _indexedLifetime.Token) { ToolAdmission = admission };
-            var tab = new TabItem { Header = TabLabels.Create(model), Content = content };
-            AutomationProperties.SetName(tab, "Analysis · " + model.CapturedTitle);
-            admission.Attach(model.SessionToolState);
-            AttachSession(model, content, _sessions.Count == 0 ? CreateBar(services) : null, skipNativeOverlap: true);
-            _tabs.Items.Add(tab); _tabs.SelectedItem = tab;
-            content.IsVisible = true;
-            await content.InitializeAsync(cancellation);
-            // Ownership passes to the tab only after its content initializes; any earlier failure
-            // disposes the lease and the admission slot.
-            transferredToSession = true;
-            return model.Indexed!;
-        }
-        catch
-        {
-            if (retainedSource is not null) await retainedSource.DisposeAsync();
-            throw;
-        }
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (StaleAnalysisSourceException) { throw new InvalidDataException("The recorded item changed before its observations were prepared. Inspect the current artifact and take a new observation."); }
-        catch (NotSupportedException error) when (message(error).Contains("hash algorithm", StringComparison.OrdinalIgnoreCase)) { throw new InvalidDataException("Artifact algorithm required by this build is unavailable; no substitute was used."); }
-        catch (Exception error) when (IndexedExpectedError(error)) { throw new InvalidDataException(LanteZo.Core.Analysis.AnalysisCloseUnconfirmedException.IsPresent(error) ? LanteZo.Core.Analysis.AnalysisCloseUnconfirmedException.ForOperation("Prepared analysis tab", error).Message : "Artifact could not be displayed: " + LanteZo.Core.Analysis.AnalysisNames.Display(error.Message)); }
-        finally { if (!transferredToSession) admission.Dispose(); }
-        // Unwraps close-unconfirmed errors so the hash algorithm text test above sees the wrapped
-        // message.
-        static string message(Exception error) => AnalysisCloseUnconfirmedException.IsPresent(error) ? AnalysisCloseUnconfirmedException.ForOperation("Desktop operation", error).Message : error.Message;
+        // The tab is built by StartIndexedSessionAsync, which owns the lease, the admission slot and
+        // the runtime handoff from here on.
+        return await StartIndexedSessionAsync(prepareSource, prepareView is null ? null : async (lease, token) => await prepareView(lease, token),
+            preparedViewNotice, additionalOwner, runtimeHandoff!, runtimeAcquisition, reservedAdmission, saved, metric, filter,
+            restoredFocus, reviewedMarks, historyNotice, openedInventory!, tabRole!, services!, cancellation);
     }
     /// <summary>
     /// Operation cancellation is listed so callers that do not catch it first treat it as expected.
@@ -432,88 +349,8 @@ public sealed partial class DiskSpaceWindow : Window
         IReadOnlyDictionary<string, string>? structuralRoots = null, string? previousName = null, CancellationToken cancellation = default,
         Func<AnalysisComparisonCompatibility?, Task<bool>>? reviewLimited = null, IndexedComparisonBuilder? compare = null, AppServices? services = null)
     {
-        cancellation.ThrowIfCancellationRequested();
-        AnalysisSessionAdmission.Slot admission = AnalysisSessionAdmission.Control.Reserve();
-        bool transferred = false;
-        try
-        {
-        AnalysisDatasetLease? retainedPrevious = null;
-        try
-        {
-            // Ownership of the previous lease moves to retainedPrevious; clearing the parameter
-            // leaves one reference for the catch below to dispose.
-            retainedPrevious = previous;
-            previous = null!;
-            AnalysisComparisonLease? comparison = await IndexedComparisonProgressAsync(
-                "Comparing captured observations",
-                ct => Task.Run(() => (compare ?? AnalysisComparisonOperation.CompareIsolatedAsync)(
-                    retainedPrevious!, current, metric, IndexedChangeLimit,
-                    new AnalysisComparisonOptions(ColumnProjection.Persisted), ct),
-                    CancellationToken.None),
-                cancellation);
-            if (comparison is null) return false;
-            AnalysisChangesView? view = null;
-            try
-            {
-                bool invitedObservationGrowth = structuralRoots is not null;
-                var record = comparison.Record;
-                // A truncated or structurally extended comparison must be reviewed when a reviewer
-                // is supplied; declining abandons the tab.
-                if ((record.ComparisonLimits.Truncated || invitedObservationGrowth) && reviewLimited is not null && !await reviewLimited(record.Compatibility)) return false;
-                if (invitedObservationGrowth)
-                {
-                    string relationFailure = "Recorded the changed comparison, but LanteZo could not observe added, removed, or replaced locations from these inventories.";
-                    // Both source leases are handed to the changes view, which disposes them
-                    // through these callbacks.
-                    IAsyncDisposable[]? preparedSources =
-                    [
-                        new CallbackAsyncDisposable(() => retainedPrevious.DisposeAsync()),
-                        new CallbackAsyncDisposable(() => current.DisposeAsync())
-                    ];
-                    try
-                    {
-                        comparison = await IndexedComparisonProgressAsync(
-                            "Observing added, removed, or replaced locations",
-                            ct => Task.Run(() => AnalysisComparisonOperation.ExtendObservationCandidatesAsync(
-                                    comparison!, structuralRoots!, ct),
-                                CancellationToken.None),
-                            cancellation);
-                        if (comparison is null) return false;
-                        record = comparison.Record;
-                    }
-                    catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { throw; }
-                    catch (Exception error) when (IndexedExpectedError(error))
-                    {
-                        // A close-unconfirmed failure always abandons the comparison without
-                        // asking, because its resources could not be confirmed released.
-                        if (LanteZo.Core.Analysis.AnalysisCloseUnconfirmedException.IsPresent(error) || await _dialogs.ShowMessageAsync("Observation unavailable", LanteZo.Core.Analysis.AnalysisNames.Display(error.Message) + "\n\nKeep the changed inventory comparison without added, removed, or replaced locations?", "&Keep changed comparison", "Cancel", cancellation: cancellation) != MessageBoxResult.Ok) return false;
-                        relationFailure = LanteZo.Core.Analysis.AnalysisCloseUnconfirmedException.IsPresent(error) ? LanteZo.Core.Analysis.AnalysisCloseUnconfirmedException.ForOperation("Structural comparison", error).Message : LanteZo.Core.Analysis.AnalysisNames.Display(error.Message);
-                    }
-                    view = new AnalysisChangesView(comparison, relationFailure, preparedSources);
-                }
-                else
-                {
-                    view = new AnalysisChangesView(comparison);
-                }
-                // Comparison tabs open with no unsaved changes.
-                var model = new DiskSpaceViewModel(services, AnalysisAdmission.Control, comparison: view, previousName: previousName) { HasUnsavedChanges = false };
-                string title = view.CapturedTitle ?? AnalysisCapturedTitle.Format(view.CurrentName, DateTime.Now, record.Compatibility.WindowsContext);
-                var tab = new TabItem { Header = TabLabels.CreateComparisonTab(title, previousName, view.CurrentName), Content = CreateIndexedComparisonContent(model, admission), Tag = record.Identity.RootIdentity };
-                AutomationProperties.SetName(tab, "Opened captured comparison · " + title);
-                admission.ToolState = model.SessionToolState;
-                AttachSession(model, (IndexedComparisonView)tab.Content, _sessions.Count == 0 ? CreateIndexedComparisonBar(model, services) : null);
-                _tabs.Items.Add(tab);
-                _tabs.SelectedItem = tab;
-                ((IndexedComparisonView)tab.Content).IsVisible = true;
-                ((IndexedComparisonView)tab.Content).StartLoad();
-                transferred = true;
-                return true;
-            }
-            catch { await comparison.DisposeAsync(); throw; }
-        }
-        catch { await retainedPrevious!.DisposeAsync(); throw; }
-        }
-        finally { if (!transferred) admission.Dispose(); }
+        // The comparison tab is built by Open, which holds the admission, the leases and the view.
+        return await Open(previous, current, metric, previousName ?? "", structuralRoots!, reviewLimited!, compare!, services!, cancellation);
     }
 
     /// <summary>

@@ -17,18 +17,6 @@ public sealed partial class DiskSpaceWindow
     private sealed partial class IndexedSessionView : StackPanel, IAnalysisSessionView, IDisposable, IAnalysisSavedReferenceTarget
     {
 
-        internal sealed class ComparisonAddition
-        {
-            public AnalysisDatasetLease previous = null!;
-            public ImmutableDictionary<string, string> mapping = null!;
-            public jw dialog = null!;
-
-            internal Task<bool> AddAsync(CancellationToken token) =>
-                dialog.fbl.fbf.fbd._window.AddIndexedComparisonSessionAsync(previous, dialog.fbl.fbf.fbd._source,
-                    dialog.comparisonMetric, mapping, dialog.filename, token,
-                    dialog.fbl.fbg, null, dialog.fbl.fbf.fbd._services);
-        }
-
         internal sealed class ListRangeInput
         {
             public bool captured;

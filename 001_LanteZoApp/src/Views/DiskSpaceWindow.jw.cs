@@ -82,5 +82,17 @@ public sealed partial class DiskSpaceWindow
                 finally { fbl.loading = false; if (!fbl.closed && !fbl.fbf.fbd._disposed) browse.IsEnabled = true; }
             }
         }
+
+        internal sealed class ComparisonAddition
+        {
+            public AnalysisDatasetLease previous = null!;
+            public ImmutableDictionary<string, string> mapping = null!;
+            public jw dialog = null!;
+
+            internal Task<bool> AddAsync(CancellationToken token) =>
+                dialog.fbl.fbf.fbd._window.AddIndexedComparisonSessionAsync(previous, dialog.fbl.fbf.fbd._source,
+                    dialog.comparisonMetric, mapping, dialog.filename, token,
+                    dialog.fbl.fbg, null, dialog.fbl.fbf.fbd._services);
+        }
     }
 }
