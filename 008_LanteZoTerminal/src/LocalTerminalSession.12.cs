@@ -453,7 +453,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
       catch (Exception caught) when (caught is IOException or UnauthorizedAccessException or ArgumentException)
       { _status = "Location unchanged: " + caught.Message; }
     }
-    else if (PromptKey("location", key, Completes.Folders) == PromptResult.Continue)
+    else if (PromptKey("location", key, Completes.Folders) == PromptOutcome.Unhandled)
       Edit(key, text);
   }
 

@@ -265,7 +265,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // The styled name overlay is drawn only on plain rows, so it never hides the cursor,
             // marked or warning tone.
             if (!cursor && !marked && !warning && (style != TerminalRole.Body || emphasis > 0))
-                frame.Put(3 + index - top, x + 3 + glyphWidth, name, limit: Math.Max(1, width - 3 - glyphWidth), role: style, emphasis: emphasis);
+                frame.Put(3 + index - top, x + 3 + glyphWidth, name, limit: Math.Max(1, width - 3 - glyphWidth), role: style, ls: emphasis);
             // An inactive panel still marks its focused row with a ">" in its own role.
             if (index == focused && !active)
                 frame.Put(3 + index - top, x, ">", role: TerminalRole.InactiveCursor);

@@ -75,13 +75,13 @@ internal static class TerminalLocalFacts
     /// directory's attributes with its creation and last-write times; on Unix
     /// it is the directory's lstat.
     /// </summary>
-    internal static object? ChangeStamp(string path)
+    internal static DeviceChangeStamp ChangeStamp(string path)
     {
         if (!OperatingSystem.IsWindows())
         {
             // This is lstat, so a linked directory is stamped by the link itself and not by its
             // target.
-            return UnixFiles.Stat(path, followLinks: false);
+            return new("unix-lstat", UnixFiles.Stat(path, followLinks: false));
         }
 
         try
@@ -89,14 +89,14 @@ internal static class TerminalLocalFacts
             DirectoryInfo info = new(path);
             // The tuple compares field by field, so two stamps are equal when the attributes and
             // both times match. A missing directory gives null.
-            return info.Exists
+            return new("windows-directory", info.Exists
                        ? (object)((info.Attributes, info.CreationTimeUtc, info.LastWriteTimeUtc))
-                       : null;
+                       : null);
         }
         catch (Exception caught) when (caught is IOException or
                                            UnauthorizedAccessException or ArgumentException)
         {
-            return null;
+            return new("windows-directory", null);
         }
     }
 

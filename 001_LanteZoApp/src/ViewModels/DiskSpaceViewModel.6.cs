@@ -114,7 +114,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
                         tree,
                         order,
                         parent != scope || OpensWithin(tree, scope),
-                        sort == AnalysisTableSort.Default && !descending,
+                        sort == AnalysisTableSort.ActiveMetric && !descending,
                         token);
                 }
                 catch

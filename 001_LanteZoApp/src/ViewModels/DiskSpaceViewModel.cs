@@ -45,7 +45,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
     private bool _building;
     private bool _rebuildRequested;
     private int _generation, _interaction;
-    private AnalysisGroupingDimension _grouping = AnalysisGroupingDimension.Kind;
+    private AnalysisGroupingDimension _grouping = AnalysisGroupingDimension.FileType;
     private int _viewHolds;
     private TaskCompletionSource? _buildIdle;
     internal const string SharedHierarchyExplanation = "When several names refer to one file, the chart counts its measured amount once at their common parent in this analysis. Removing one name can leave the file reachable through its other names.";

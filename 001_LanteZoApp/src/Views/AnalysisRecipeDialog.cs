@@ -102,7 +102,7 @@ internal static class AnalysisRecipeDialog
             var selected = scope.SelectedItems!.Cast<Location>().ToArray();
             UInt128? requestedBytes = null;
             int? observedDays = null;
-            if (definition.Recipe == AnalysisMetadataRecipe.LargestDirectories && metric == AnalysisMetric.FileCount)
+            if (definition.Recipe == AnalysisMetadataRecipe.LargestDirectories && metric == AnalysisMetric.Files)
                 validationMessage = "Choose a byte measure in the analysis to rank the largest files.";
             else if (selected.Length == 0) validationMessage = "Choose at least one captured location.";
             else if (definition.Recipe == AnalysisMetadataRecipe.NodeModules
@@ -218,7 +218,7 @@ internal static class AnalysisRecipeDialog
             content.Children.Add(Text("Partial observations. Unobserved entries may change this preview."));
         if (preview.CoverageNote is { } coverageRule)
             content.Children.Add(Text(coverageRule));
-        var metric = preview.Metric switch { AnalysisMetric.Allocation => "recorded allocation", AnalysisMetric.VerifiedSize => "recorded size with verified identity", AnalysisMetric.FileCount => "recorded file count", _ => "recorded file size" };
+        var metric = preview.Metric switch { AnalysisMetric.OnDisk => "recorded allocation", AnalysisMetric.UniqueFileSize => "recorded size with verified identity", AnalysisMetric.Files => "recorded file count", _ => "recorded file size" };
         var visibleRules = preview.Definition.Recipe switch
         {
             AnalysisMetadataRecipe.LargeFolders =>

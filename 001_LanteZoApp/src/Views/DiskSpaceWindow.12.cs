@@ -298,7 +298,7 @@ public sealed partial class DiskSpaceWindow : Window
                 // otherwise. For other grouping, a "scope" address gives ExtensionPage or
                 // ScopedExtension, and anything else gives ScopedDirectoryPage or
                 // ScopedDirectoryHierarchy, each split the same way by depth.
-                var address=AnalysisSavedCatalog.SplitAggregationScope(folder);var type=tree.GroupingDimension==AnalysisGroupingDimension.Directory?address.Depth==0?AnalysisReportViewKind.DirectoryPage:AnalysisReportViewKind.DirectoryHierarchy:address.SemanticKind=="scope"?address.Depth==0?AnalysisReportViewKind.ExtensionPage:AnalysisReportViewKind.ScopedExtension:address.Depth==0?AnalysisReportViewKind.ScopedDirectoryPage:AnalysisReportViewKind.ScopedDirectoryHierarchy;
+                var address=AnalysisSavedCatalog.SplitAggregationScope(folder);var type=tree.GroupingDimension==AnalysisGroupingDimension.FolderHierarchy?address.Depth==0?AnalysisReportViewKind.DirectoryPage:AnalysisReportViewKind.DirectoryHierarchy:address.SemanticKind=="scope"?address.Depth==0?AnalysisReportViewKind.ExtensionPage:AnalysisReportViewKind.ScopedExtension:address.Depth==0?AnalysisReportViewKind.ScopedDirectoryPage:AnalysisReportViewKind.ScopedDirectoryHierarchy;
                 var options = await ReviewReportOptionsAsync(_window._dialogs, true, marks.Length, cancel.Token, type);
                 if (options is null) return;
                 cancel.Token.ThrowIfCancellationRequested();

@@ -309,7 +309,7 @@ public sealed partial class DiskSpaceWindow : Window {
                 }
                 // Only folder grouping verifies its scope; other groupings keep the parent scope
                 // unchecked.
-                if (Saved.Grouping == AnalysisGroupingDimension.Folder) {
+                if (Saved.Grouping == AnalysisGroupingDimension.FolderHierarchy) {
                     ulong? scopeId = await VerifyAsync(current, parentScope, true, token);
                     // An unverified folder falls back to the whole capture.
                     nextScope = scopeId.HasValue ? AnalysisTree.Key(scopeId.GetValueOrDefault()) : "scope";
@@ -319,7 +319,7 @@ public sealed partial class DiskSpaceWindow : Window {
                     }
                 }
                 // Focus is restored only for folder grouping and only when it verifies.
-                RestoredFocus = Saved.Grouping == AnalysisGroupingDimension.Folder
+                RestoredFocus = Saved.Grouping == AnalysisGroupingDimension.FolderHierarchy
                     ? await VerifyAsync(current, Focus, false, token)
                     : null;
                 // The with-expression returns a copy; Saved itself keeps its original scope.

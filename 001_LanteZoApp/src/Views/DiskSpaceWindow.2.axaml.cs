@@ -321,7 +321,7 @@ public sealed partial class DiskSpaceWindow : Window
                     _coverage.Text += " " + acquisition;
                 if (Model.HistoryNotice is { } history)
                     _coverage.Text += " " + history;
-                if (tree.Projection.Metric == AnalysisMetric.UniqueFileArea
+                if (tree.Projection.Metric == AnalysisMetric.UniqueFileSize
                     && totals.IdentityUnverified > 0)
                     _coverage.Text += $" {totals.IdentityUnverified} path bytes have unverified identities and are excluded from unique chart area.";
             }

@@ -190,7 +190,7 @@ public sealed partial class DiskSpaceWindow : Window
             }
             catch { if (retained is not null) await retained.DisposeAsync(); throw; }
         }
-        return AddPreparedIndexedSessionAsync(prepareSource, AnalysisMetric.AllocatedLowerBound, null, null, cancellation, services,
+        return AddPreparedIndexedSessionAsync(prepareSource, AnalysisMetric.OnDisk, null, null, cancellation, services,
             historyNotice: "Imported inventory · offline observations. Recorded locations stay disconnected; source actions require a separate current-source binding and review.");
     }
 
@@ -274,7 +274,7 @@ public sealed partial class DiskSpaceWindow : Window
     /// <summary>
     /// The tab works on a lease from source.RetainAsync, not on the lease passed in.
     /// </summary>
-    internal Task<AnalysisDatasetExplorer> AddIndexedSessionAsync(AnalysisDatasetLease source, AnalysisMetric metric = AnalysisMetric.AllocatedLowerBound,
+    internal Task<AnalysisDatasetExplorer> AddIndexedSessionAsync(AnalysisDatasetLease source, AnalysisMetric metric = AnalysisMetric.OnDisk,
         AnalysisFilterRequest? filter = null, CancellationToken cancellation = default, AppServices? services = null, string? historyNotice = null)
         => AddPreparedIndexedSessionAsync(token => source.RetainAsync(token), metric, filter, null, cancellation, services, historyNotice: historyNotice);
 

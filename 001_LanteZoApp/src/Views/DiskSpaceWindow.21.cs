@@ -97,7 +97,7 @@ public sealed partial class DiskSpaceWindow : Window
 			body.Children.Add(SessionText($"Metadata evidence: {ComparisonEvidence(selectedRow.Evidence)}. No current source or content proof is supplied."));
 			AddComparisonFacts("Previous", selectedRow.Previous);
 			AddComparisonFacts("Current", selectedRow.Current);
-			if (comparison.Metric == AnalysisMetric.LogicalBytes)
+			if (comparison.Metric == AnalysisMetric.FileSize)
 			{
 				(ImmutableArray<string> previousBasis, ImmutableArray<string> currentBasis) = await Model.ComparisonBasesAsync(selectedRow.Previous, selectedRow.Current);
 				// After the await, a disposed view, another open dialog or a replaced comparison

@@ -426,7 +426,7 @@ public sealed partial class DiskSpaceWindow : Window
                 GroupPage? groupPage = null;
                 // Without a saved view, or with Unassigned grouping, the view opens ungrouped and
                 // has no group explorer.
-                if (saved is { Grouping: not AnalysisGroupingDimension.Unassigned })
+                if (saved is { Grouping: not AnalysisGroupingDimension.None })
                 {
                     groups = await AnalysisDatasetGroupExplorer.CreateAsync(source, saved.Metric,
                         saved.Grouping, filter, cancellation);
@@ -500,7 +500,7 @@ public sealed partial class DiskSpaceWindow : Window
         private AnalysisTableSort GroupSort() => _sort.SelectedIndex switch
         {
             1 => AnalysisTableSort.Modified,
-            2 => AnalysisTableSort.Size,
+            2 => AnalysisTableSort.FileSize,
             3 => AnalysisTableSort.Accounted,
             4 => AnalysisTableSort.Attributes,
             _ => AnalysisTableSort.Name

@@ -95,7 +95,7 @@ public sealed partial class DiskSpaceWindow : Window
         private static AnalysisTableSort TableSort(AnalysisHierarchySort sort) => sort switch
         {
             AnalysisHierarchySort.Name => AnalysisTableSort.Name,
-            AnalysisHierarchySort.AllocatedProduct => AnalysisTableSort.Size,
+            AnalysisHierarchySort.AllocatedProduct => AnalysisTableSort.FileSize,
             AnalysisHierarchySort.Disposition => AnalysisTableSort.Disposition,
             AnalysisHierarchySort.Completeness => AnalysisTableSort.Completeness,
             _ => AnalysisTableSort.SelectionOrder

@@ -150,7 +150,7 @@ public sealed partial class DiskSpaceWindow : Window
                     var dataset = await AddPreparedIndexedSessionAsync(
                         async token => await run.AcquireDatasetAsync(token)
                             ?? throw new InvalidOperationException("The completed indexed result is unavailable."),
-                        view?.Metric ?? AnalysisMetric.AllocatedBytes, null, view, linked.Token, services,
+                        view?.Metric ?? AnalysisMetric.OnDisk, null, view, linked.Token, services,
                         null, null, descriptorSource,
                         descriptorAdmission, descriptorSource, prepareIndexedView, restoredFocus, null, tabRole: tabRole);
                     return new AcquiredAnalysisView(dataset, null);

@@ -50,7 +50,7 @@ public sealed partial class DiskSpaceWindow : Window
                 foreach (var charge in charges.Rows)
                     text.AppendLine($"{AnalysisNames.Display(charge.ComponentId ?? "Primary content", 128, false)}: " +
                         $"{(charge.Measurement.IsKnown ? ((UInt128)charge.Measurement.Value!).ToString(CultureInfo.InvariantCulture) : DiskSpaceViewModel.MeasurementLabel(charge.Measurement.State))}" +
-                        $"{(grouping.Metric == AnalysisMetric.PathCount ? " paths" : " bytes")} · " +
+                        $"{(grouping.Metric == AnalysisMetric.Files ? " paths" : " bytes")} · " +
                         "basis " + AnalysisNames.Display(charge.BasisId ?? "Not reported", 128, false) + $" · {charge.ObservedAliases:N0} observed aliases · " +
                         (charge.IdentityUnverified ? "Identity unverified" : "Captured identity") +
                         (charge.DirectorySelf ? " · Directory metadata" : ""));

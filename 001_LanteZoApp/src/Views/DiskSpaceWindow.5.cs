@@ -126,7 +126,7 @@ public sealed partial class DiskSpaceWindow : Window
         AnalysisPhase phase, ScanPolicy policy, string? singleRootFolder = null)
         => phase == AnalysisPhase.Complete &&
             policy.BasisIds.Length == 1 &&
-            view != null && view.Metric == AnalysisMetric.Allocation &&
+            view != null && view.Metric == AnalysisMetric.OnDisk &&
             view.Grouping == AnalysisGroupingDimension.None && view.Root == null &&
             !view.ShowUnknown &&
             view.PanelFilter == null &&

@@ -186,7 +186,7 @@ public sealed partial class DiskSpaceWindow : Window
                 var tree = Model.Tree;
                 // A branch exists only under folder grouping, and never for scopes prefixed with
                 // "other:".
-                if (tree is not { GroupingDimension: AnalysisGroupingDimension.Folder } ||
+                if (tree is not { GroupingDimension: AnalysisGroupingDimension.FolderHierarchy } ||
                     Model.Selection.Scope.StartsWith("other:", StringComparison.Ordinal)) return null;
                 // Breadcrumb is the selected parent; otherwise a chart-selected child is already the branch.
                 var scope = Model.Selection.Focus is { } parent
@@ -296,8 +296,8 @@ public sealed partial class DiskSpaceWindow : Window
             + (_comparisonChartHost?.IsVisible == true ? _comparisonChartHost.DesiredSize.Height : 0) + 220;
         /// <summary>Concise comparison metric name.</summary>
         static string ComparisonMetric(AnalysisMetric metric) => metric switch
-        { AnalysisMetric.LogicalSize => "File size", AnalysisMetric.PhysicalSize => "Unique file size",
-            AnalysisMetric.DiskSizeReported => "On disk — reported", _ => "Files" };
+        { AnalysisMetric.FileSize => "File size", AnalysisMetric.UniqueFileSize => "Unique file size",
+            AnalysisMetric.OnDisk => "On disk — reported", _ => "Files" };
         static string ChangeLabel(AnalysisChange change) => change switch
         {
             AnalysisChange.Added => "+ Added", AnalysisChange.Removed => "− Removed",

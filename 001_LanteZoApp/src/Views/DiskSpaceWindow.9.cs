@@ -529,8 +529,8 @@ public sealed partial class DiskSpaceWindow : Window
             // column has no sort and shows no text but keeps its automation name. "% of parent"
             // sorts by Amount, like Measure.
             string[] columnLabels = ["Mark", "Name", "Measure", "% of parent", "File size", "Files", "State"];
-            AnalysisTableSort?[] sorts = [null, AnalysisTableSort.Name, AnalysisTableSort.Amount, AnalysisTableSort.Amount,
-                AnalysisTableSort.FileSize, AnalysisTableSort.Files, AnalysisTableSort.State];
+            AnalysisTableSort?[] sorts = [null, AnalysisTableSort.Name, AnalysisTableSort.ActiveMetric, AnalysisTableSort.ActiveMetric,
+                AnalysisTableSort.FileSize, AnalysisTableSort.FilePaths, AnalysisTableSort.MeasurementState];
             for (int itemIndex = 0; itemIndex < columnLabels.Length; itemIndex++)
             {
                 TextBlock label = ReadingLabel("Secondary", FontWeight.SemiBold);

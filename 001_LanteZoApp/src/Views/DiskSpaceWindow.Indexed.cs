@@ -111,7 +111,7 @@ public partial class DiskSpaceWindow
             // with missing measurements still shows its number, plus "some sizes unknown" in the
             // detail.
             bool unknownMeasure = area == 0 &&
-                (totals.Missing.Count > 0 || metric == AnalysisMetric.AllocatedBytes && totals.IdentityUnverified > 0);
+                (totals.Missing.Count > 0 || metric == AnalysisMetric.OnDisk && totals.IdentityUnverified > 0);
             string primary =
                 !totals.CompatibleBasis ? "No combined size on disk: the locations measure allocation differently" :
                 unknownMeasure ? metric == AnalysisMetric.Files ? "File count unknown" : "Size unknown" :
@@ -122,8 +122,8 @@ public partial class DiskSpaceWindow
             // files, and logical bytes when measuring logical bytes.
             if (metric != AnalysisMetric.Files)
                 parts.Add(paths == "files" ? Count(logical.Files, "file", "files") : Count(logical.Files, "reference path", "reference paths"));
-            if (metric != AnalysisMetric.LogicalBytes)
-                parts.Add($"{DiskSpaceViewModel.Bytes(logical.KnownBytes)} {DiskSpaceViewModel.MeasureNoun(AnalysisMetric.LogicalBytes)}");
+            if (metric != AnalysisMetric.FileSize)
+                parts.Add($"{DiskSpaceViewModel.Bytes(logical.KnownBytes)} {DiskSpaceViewModel.MeasureNoun(AnalysisMetric.FileSize)}");
             // This is skipped when the primary already says unknown, so the caveat is not stated
             // twice.
             if (!unknownMeasure && (unknown || logical.UnknownFiles > 0))
@@ -136,7 +136,7 @@ public partial class DiskSpaceWindow
         /// counts as unknown here.
         /// </summary>
         private static bool MeasureUnknown(AnalysisTotals totals, AnalysisMetric metric) =>
-            totals.Missing.Count > 0 || metric == AnalysisMetric.AllocatedBytes && totals.IdentityUnverified > 0;
+            totals.Missing.Count > 0 || metric == AnalysisMetric.OnDisk && totals.IdentityUnverified > 0;
 
         private void Publish(AnalysisDatasetExplorer explorer)
         {

@@ -421,7 +421,7 @@ public sealed partial class DiskSpaceWindow
         private static AnalysisTableSort IndexedSavedSort(
             AnalysisHierarchySort sort) => sort switch
             {
-                AnalysisHierarchySort.Size => AnalysisTableSort.DefaultMeasure,
+                AnalysisHierarchySort.Size => AnalysisTableSort.ActiveMetric,
                 AnalysisHierarchySort.Name => AnalysisTableSort.Name,
                 AnalysisHierarchySort.Reclaim => AnalysisTableSort.Reclaim,
                 AnalysisHierarchySort.FileContents => AnalysisTableSort.FileContents,

@@ -120,8 +120,8 @@ public sealed partial class DiskSpaceWindow
             // "Entries 1–50 of 120".
             _range.Text=(page.Total==0?"No entries":$"Entries {page.Offset+1:N0}–{page.NextOffset:N0} of {page.Total:N0}")+" · "+page.Sort switch
             {
-                AnalysisTableSort.Name=>"Name",AnalysisTableSort.Files=>"Files",AnalysisTableSort.Size=>"File size",
-                AnalysisTableSort.Metadata=>"State",_=>DiskSpaceViewModel.MeasureHeading(groups.Metric)
+                AnalysisTableSort.Name=>"Name",AnalysisTableSort.FilePaths=>"Files",AnalysisTableSort.FileSize=>"File size",
+                AnalysisTableSort.MeasurementState=>"State",_=>DiskSpaceViewModel.MeasureHeading(groups.Metric)
             }+(page.Descending?" · Descending":" · Ascending");
             _breadcrumbs.Children.Clear();
             _breadcrumbs.Children.Add(ActionButton("All groups",()=>_=NavigateGroupAsync(null,geometrySkipped:0),
@@ -229,8 +229,8 @@ public sealed partial class DiskSpaceWindow
         /// shown as a count, not bytes.
         /// </summary>
         static string Amount(AnalysisTotals totals,AnalysisMetric metric)=>
-            totals.CompatibleBasis?(AnalysisGroupedChart.Area(totals,metric)==0&&(totals.Missing.Count!=0||metric==AnalysisMetric.StatePresent&&totals.IdentityUnverified!=0)?
-                "Unknown":(metric==AnalysisMetric.CapturedLinkCount?totals.Known.ToString("N0",CultureInfo.CurrentCulture):DiskSpaceViewModel.Bytes(AnalysisGroupedChart
+            totals.CompatibleBasis?(AnalysisGroupedChart.Area(totals,metric)==0&&(totals.Missing.Count!=0||metric==AnalysisMetric.OnDisk&&totals.IdentityUnverified!=0)?
+                "Unknown":(metric==AnalysisMetric.Files?totals.Known.ToString("N0",CultureInfo.CurrentCulture):DiskSpaceViewModel.Bytes(AnalysisGroupedChart
                 .Area(totals,metric)))+" known"):"Incompatible measurement bases";
         static string Missing(AnalysisTotals totals)=>DiskSpaceViewModel.MissingLabel(totals.Missing);
     }

@@ -224,7 +224,7 @@ private sealed partial class IndexedComparisonView : StackPanel, IAnalysisSessio
         // For allocated and space-charge metrics, an entity observed at more than one path with an
         // attribution parent focuses that parent's files bucket, but only if the projection has
         // that bucket.
-        if (entityValue is not null && entityValue.ObservedPaths > 1 && entityValue.AttributionParent is { } parent && projection.Metric is AnalysisMetric.AllocatedSize or AnalysisMetric.SpaceChargeBytes)
+        if (entityValue is not null && entityValue.ObservedPaths > 1 && entityValue.AttributionParent is { } parent && projection.Metric is AnalysisMetric.OnDisk or AnalysisMetric.OnDisk)
         {
             var bucket = AnalysisGeometryOrder.BucketKey(parent, AnalysisHierarchyBucketKind.Files);
             if (projection.Items.ContainsKey(bucket)) key = bucket;

@@ -36,7 +36,13 @@ internal sealed class DeleteExecutor(Job job, IFileSystemOperations fs, JobJourn
             {
                 BoundTreeDeletion? result = null;
                 ok = TryIo(path, "delete", () => result = Fs.DeleteTreeBound(path, Job.Checkpoint));
-                if (ok && result is { } tree && (tree.Failed > 0 || tree.ReadOnlyKept > 0 || tree.InUse > 0))
+                if (ok && result is null)
+                {
+                    // A file system that cannot remove a tree item by item as it walks it removes nothing.
+                    ok = false;
+                    Issue(IssueSeverity.Error, path, "This file system cannot delete a folder tree here; nothing was deleted.", StepOutcome.CanceledBeforeChange);
+                }
+                else if (ok && result is { } tree && (tree.Failed > 0 || tree.ReadOnlyKept > 0 || tree.InUse > 0))
                 {
                     ok = false;
                     foreach (var problem in tree.Problems.Take(16))
@@ -113,8 +119,9 @@ internal sealed class RecycleExecutor(Job job, IFileSystemOperations fs, JobJour
             var outcome = result?.Outcome is RecycleOutcome.ReviewRequired ? StepOutcome.Uncertain
                 : result?.Outcome is RecycleOutcome.Aborted ? StepOutcome.CanceledBeforeChange : StepOutcome.Failed;
             Journal.Done(step, outcome, result?.Reason);
-            if (result is not null)
-                Issue(IssueSeverity.Error, path, result.Reason ?? "It could not be moved to " + RecycleText.Destination + ".", outcome);
+            if (ran)
+                Issue(IssueSeverity.Error, path, result?.Reason ?? "It could not be moved to " + RecycleText.Destination + " here; nothing was changed.",
+                    result is null ? StepOutcome.CanceledBeforeChange : outcome);
             if (ran) Job.ItemFailed(); else Job.ItemSkipped();
             Job.RootFailed(index);
         }
