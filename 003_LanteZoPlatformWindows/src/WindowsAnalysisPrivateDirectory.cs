@@ -16,7 +16,7 @@ namespace LanteZo.Platform.Windows;
 /// relative to the held folder with the same descriptor, and published by a rename that never
 /// replaces an existing name.
 /// </summary>
-public sealed class WindowsAnalysisPrivateDirectory : AnalysisPrivateDirectory
+public sealed partial class WindowsAnalysisPrivateDirectory : AnalysisPrivateDirectory
 {
     private const uint GenericRead = 0x80000000, GenericWrite = 0x40000000, Delete = 0x00010000, Synchronize = 0x00100000,
         ReadControl = 0x00020000, ListDirectory = 0x1, AddFile = 0x2, Traverse = 0x20, ReadAttributes = 0x80;
@@ -88,7 +88,7 @@ public sealed class WindowsAnalysisPrivateDirectory : AnalysisPrivateDirectory
 
     /// <summary>The capacity and the space available to this user on the held folder's volume,
     /// which must be a local NTFS or ReFS volume.</summary>
-    private static unsafe (UInt128, UInt128) ReadSpace(SafeFileHandle folder)
+    internal static unsafe (UInt128, UInt128) ReadSpace(SafeFileHandle folder)
     {
         var volume = WindowsArchiveNative.Volume(folder, false);
         if (volume.FileSystem is not ("NTFS" or "ReFS") || (volume.DeviceCharacteristics & 0x10) != 0)

@@ -31,7 +31,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         frame.Put(1, 0, from + TerminalText.ReviewCell(TerminalText.PathEvidence(review.Source.Path), width), limit: _width, tone: FrameTone.Default);
         frame.Put(2, 0, "LINKS IN " + TerminalText.ReviewCell(TerminalText.PathEvidence(review.Destination.Path), width), limit: _width, tone: FrameTone.Target);
         var relative = review.Kind == LinkKind.Symbolic ? review.Relative ? "; targets stored relative to the link (F3: absolute)" : "; targets stored absolute (F3: relative)" : "";
-        frame.Put(3, 0, "KIND  " + kind + " (F2 changes it)" + relative, endX: _width, tone: FrameTone.Accent);
+        frame.Put(3, 0, "KIND  " + kind + " (F2 changes it)" + relative, limit: _width, tone: FrameTone.Accent);
         int rows = 5;
         // A single item also gets an editable link name, so the list moves down from row 5 to row
         // 7.

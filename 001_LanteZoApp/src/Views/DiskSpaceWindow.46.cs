@@ -253,7 +253,7 @@ public sealed partial class DiskSpaceWindow : Window
                     HashResidentDuplicateFiles(reviewScope.Plan, consent, _duplicateMaximumFileBytes, token)), token, TaskCreationOptions.LongRunning, TaskScheduler.Default),
                 lifetime,
                 "Reading the approved primary contents on their source devices. Cancel requests a stop and waits for the active read to finish.");
-            await ShowDuplicateReadResultAsync(result, lifetime);
+            await ShowDuplicateReadResultsAsync(result, lifetime);
         }
     }
 }

@@ -51,7 +51,7 @@ public sealed partial class DiskSpaceWindow : Window
   lifetime.ThrowIfCancellationRequested();await _dialogs.ShowCustomAsync("Primary-content results",body,[new DialogButton("Close content results",false,IsDefault:true,IsCancel:true)],closer:closer,behavior:new DialogBehavior{SizeKey="analysis.duplicate-read-results"});
  }
 
- internal async Task ShowDuplicateReviewAsync(AnalysisIndexedAcquisition? runtime,AnalysisSelection marks,Func<ulong,CancellationToken,Task<AnalysisPathMetadata>> readPath,ImmutableArray<RootBinding> roots,AnalysisDuplicateEstimate estimate,CancellationToken lifetime)
+ internal async Task ShowDuplicateReviewAsync(AnalysisDuplicateEstimate estimate,ImmutableArray<RootBinding> roots,Func<ulong,CancellationToken,Task<AnalysisPathMetadata>> readPath,AnalysisIndexedAcquisition? runtime,AnalysisSelection marks,CancellationToken lifetime)
  {
   var locations=roots.ToDictionary(root=>root.Id,root=>AnalysisNames.Display(root.Label,120,false)+" ["+root.Id+"]",StringComparer.Ordinal);
   // A bool key sorts false before true, so Excluded rows come first. OrderBy is stable, so the
@@ -118,7 +118,7 @@ public sealed partial class DiskSpaceWindow : Window
     // runtime is non-null here because openReadReview is only set by a button that exists when
     // examineContent is true, and that requires a runtime.
     var plan=await IndexedComparisonProgressAsync("Preparing content read review",cancellation=>runtime!.PrepareDuplicateReadPlanAsync(marks,readPath,roots,cancellation),lifetime,"Working with captured observations. Cancel requests a stop and waits for outstanding work to finish.");
-    await ShowDuplicateReadConsentAsync(plan,estimate.UnknownBytePaths,lifetime);
+    await CaptureReviewedPrimaryReadsAsync(plan,estimate.UnknownBytePaths,lifetime);
    }
   }
   finally{dialogLifetime.Dispose();}

@@ -150,7 +150,7 @@ public sealed partial class DiskSpaceWindow
             };
             _stageBasket.Click += (_, _) => ToggleMark(_focus);
             _reviewBasket.Click += async (_, _) => await ReviewCapturedAsync(true);
-            _reviewCleanup.Click += async (_, _) => await ReviewCleanupAsync();
+            _reviewCleanup.Click += async (_, _) => await ReviewCleanupAsync(AnalysisVerb.Review);
             AutomationProperties.SetHelpText(_reviewCleanup, "Review marked entries, or the focused real entry when there are no marks.");
             _reviewBasketActions.Click += async (_, _) => await ReviewCapturedAsync(true);
             _reviewMarked.Click += async (_, _) => await ReviewCapturedAsync(false);

@@ -35,7 +35,7 @@ public sealed partial class DiskSpaceWindow
             await InspectAsync(focus);
         }
 
-        private async Task ReviewSelectionAsync(bool basket)
+        private async Task ReviewCapturedAsync(bool basket)
         {
             IReadOnlyCollection<ulong> CapturedEntries() =>
                 [.. _selection.Orders(basket ? AnalysisSelectionOrder.RecordedAscending : AnalysisSelectionOrder.Ascending)];
@@ -209,7 +209,7 @@ public sealed partial class DiskSpaceWindow
             }
         }
 
-        private async Task ReviewSelectedCleanupAsync(AnalysisVerb verb, bool basket)
+        private async Task ReviewCleanupAsync(AnalysisVerb verb, bool basket = false)
         {
             if (_disposed || _window._dialogs.IsOpen) return;
             CleanupSelection selection = CleanupSelection.Capture(
@@ -275,7 +275,7 @@ public sealed partial class DiskSpaceWindow
                 await OpenPanelResultsAsync(selection);
         }
 
-        private async Task FindReviewedDuplicatesAsync()
+        private async Task ReviewDuplicatesAsync()
         {
             if (_disposed || _window._dialogs.IsOpen || _selection.Marks.Count == 0) return;
             using IDisposable actualWork = _actualWork.Enter();
@@ -283,7 +283,7 @@ public sealed partial class DiskSpaceWindow
             try
             {
                 AnalysisDatasetDescriptor dataset = _source.Descriptor;
-                DuplicateMark[] marks = CaptureDuplicateMarks(dataset.Identity, _selection.Marks);
+                AnalysisSelection marks = CaptureDuplicateMarks(dataset.Identity, _selection.Marks);
                 CancellationToken token = _selectionLifetime.Token;
                 AnalysisDuplicateEstimate estimate = await _window.IndexedComparisonProgressAsync(
                     "Estimating duplicate content reads",

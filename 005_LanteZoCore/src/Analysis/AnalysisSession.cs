@@ -1049,7 +1049,7 @@ public sealed partial class AnalysisSession : IDisposable
                     _activeDevice = _storage!.Devices;
                     // The phase moves to Finalizing unless the run already stopped or failed.
                     phase = _phase is AnalysisPhase.Stopped or AnalysisPhase.Failed ? _phase : AnalysisPhase.Finalizing;
-                    coverage = !_partial && phase == AnalysisPhase.Finished && _ntfs is null ? NamespaceCoverage.Full : NamespaceCoverage.Partial;
+                    coverage = !_partial && _phase == AnalysisPhase.Finished && _ntfs is null ? NamespaceCoverage.Full : NamespaceCoverage.Partial;
                     freshness = _freshness;
                     _phase = phase;
                     // The frozen snapshot is fixed before publishing. The published identity then

@@ -379,21 +379,94 @@ internal sealed class UndoRunner(UndoPlan plan, IFileSystemOperations fs, Action
 
     internal void Run()
     {
-        foreach (var step in plan.Steps.Reverse())
+        var steps = plan.Steps.Reverse().ToArray();
+        for (int i = 0; i < steps.Length; i++)
         {
             checkpoint();
-            int? intent = journal?.Intent("undo-" + step.Kind, step.From, step.To);
-            var outcome = Apply(step);
-            if (intent is { } n)
-                journal!.Done(n, outcome.Outcome switch
-                {
-                    UndoOutcomeKind.Restored or UndoOutcomeKind.Removed => StepOutcome.Committed,
-                    UndoOutcomeKind.Failed => StepOutcome.Failed,
-                    _ => StepOutcome.Skipped,
-                }, outcome.Reason);
-            _outcomes.Add(outcome);
-            stepDone?.Invoke(outcome);
+            if (steps[i].Kind == UndoKind.RenameBatchBack)
+            {
+                // The names of one bulk rename go back together, through private names, since they may
+                // have been exchanged among its items.
+                int end = i;
+                while (end + 1 < steps.Length && steps[end + 1].Kind == UndoKind.RenameBatchBack) end++;
+                foreach (var outcome in ApplyBatch(steps[i..(end + 1)])) Record(outcome);
+                i = end;
+                continue;
+            }
+            int? intent = journal?.Intent("undo-" + steps[i].Kind, steps[i].From, steps[i].To);
+            var result = Apply(steps[i]);
+            if (intent is { } n) journal!.Done(n, Outcome(result), result.Reason);
+            Record(result);
         }
+    }
+
+    private void Record(UndoOutcome outcome)
+    {
+        _outcomes.Add(outcome);
+        stepDone?.Invoke(outcome);
+    }
+
+    private static StepOutcome Outcome(UndoOutcome outcome) => outcome.Outcome switch
+    {
+        UndoOutcomeKind.Restored or UndoOutcomeKind.Removed => StepOutcome.Committed,
+        UndoOutcomeKind.Failed => StepOutcome.Failed,
+        _ => StepOutcome.Skipped,
+    };
+
+    /// <summary>Renames a bulk rename's items back: each unchanged item first takes a private name, then its
+    /// old one, unless something outside the batch took that name meanwhile.</summary>
+    private IEnumerable<UndoOutcome> ApplyBatch(UndoStep[] batch)
+    {
+        var results = new UndoOutcome?[batch.Length];
+        var parked = new List<(int Index, string Temp)>();
+        var leaving = new HashSet<string>(batch.Select(s => s.From), PathUtil.SafetyComparer);
+        for (int i = 0; i < batch.Length; i++)
+        {
+            var step = batch[i];
+            UndoOutcome Result(UndoOutcomeKind kind, string reason) => new(step.Kind, step.From, step.To, kind, reason);
+            try
+            {
+                var now = fs.TryGetInfo(step.From);
+                if (now is null) { results[i] = Result(UndoOutcomeKind.Failed, "It is no longer where the job put it."); continue; }
+                if (!Unchanged(step, now)) { results[i] = Result(UndoOutcomeKind.Kept, "It changed after the job, so it was left where it is."); continue; }
+                if (!leaving.Contains(step.To) && !string.Equals(step.From, step.To, StringComparison.OrdinalIgnoreCase) && fs.TryGetInfo(step.To) is not null)
+                {
+                    results[i] = Result(UndoOutcomeKind.Kept, "Something else now has its old name, so it was left where it is.");
+                    continue;
+                }
+                var temp = Path.Join(Path.GetDirectoryName(step.From), ".lantezo-undo-" + Guid.NewGuid().ToString("N")[..12]);
+                int? intent = journal?.Intent("undo-rename-park", step.From, step.To, temp);
+                fs.Move(step.From, temp, false, true);
+                if (intent is { } n) journal!.Done(n, StepOutcome.Committed);
+                parked.Add((i, temp));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                results[i] = Result(UndoOutcomeKind.Failed, ErrorText.Describe(ex));
+            }
+        }
+        foreach (var (index, temp) in parked)
+        {
+            var step = batch[index];
+            int? intent = journal?.Intent("undo-" + step.Kind, temp, step.To);
+            try
+            {
+                fs.Move(temp, step.To, false, true);
+                results[index] = new UndoOutcome(step.Kind, step.From, step.To, UndoOutcomeKind.Restored, "Put back.");
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // It goes back to the name the job gave it rather than stay under the private one.
+                try { fs.Move(temp, step.From, false, true); }
+                catch (Exception again) when (again is IOException or UnauthorizedAccessException)
+                {
+                    journal?.RequireRecovery();
+                }
+                results[index] = new UndoOutcome(step.Kind, step.From, step.To, UndoOutcomeKind.Failed, ErrorText.Describe(ex));
+            }
+            if (intent is { } n) journal!.Done(n, Outcome(results[index]!), results[index]!.Reason);
+        }
+        return results.Select(r => r!);
     }
 
     /// <summary>What every step came to; steps never reached read as not attempted, for <paramref name="reason"/>.</summary>
