@@ -80,13 +80,6 @@ public sealed partial class DiskSpaceWindow
             return new RecordedSourceChoice(path.Name, path.Kind);
         }
 
-        private async Task BindIndexedSourceAsync()
-        {
-            try { if (IndexedRecordedChoice() is { } choice) ApplyRecordedChoice(await BindRecordedSourceAsync(choice, CancellationToken.None)); }
-            catch (OperationCanceledException) { }
-            catch (Exception error) when (Expected(error)) { ApplySourcePresentation(SourceBinding.BindingFailed(error.Message)); }
-        }
-
         private async Task ExportExternalAsync()
         {
             if (_disposed || _persistenceBusy || !HasInventoryStore) return;
@@ -294,10 +287,10 @@ public sealed partial class DiskSpaceWindow
             var otherParts = AnalysisSavedCatalog.SplitAggregationScope(key);
             // A paged aggregation bucket opens only for the whole scope or a directory item with a
             // node. The scope key maps to the root, 0.
-            if (otherParts.Page > 0 && (otherParts.SourceKey == "scope" || (chart.Items.TryGetValue(otherParts.SourceKey, out var group) && group != null && group.Kind == AnalysisKind.Directory && group.NodeId != null)))
+            if (otherParts.Depth > 0 && (otherParts.Key == "scope" || (chart.Items.TryGetValue(otherParts.Key, out var group) && group != null && group.Kind == AnalysisKind.Directory && group.NodeId != null)))
             {
-                var parent = otherParts.SourceKey == "scope" ? 0ul : chart.Items[otherParts.SourceKey].NodeId!.Value;
-                if (enter) _ = NavigateAsync(parent, 0, true, null, null, default, otherParts.Page);
+                var parent = otherParts.Key == "scope" ? 0ul : chart.Items[otherParts.Key].NodeId!.Value;
+                if (enter) _ = NavigateAsync(parent, 0, true, null, null, default, otherParts.Depth);
                 else FocusOtherChartItem();
                 return;
             }
@@ -349,7 +342,7 @@ public sealed partial class DiskSpaceWindow
             // While a loop runs, callers get its existing task, so awaiting a rebuild also waits
             // for any passes queued behind it.
             return _building ? _buildTask!
-                : (_buildTask = BuildLoopAsync());
+                : (_buildTask = BuildAsync());
         }
 
         private (string Progress, string Ready) RebuildMessages(RebuildChange change) => change switch
@@ -372,101 +365,6 @@ public sealed partial class DiskSpaceWindow
             _pageOffsets.Clear();
             if (_building) _ = RebuildAsync(null, RebuildChange.Order);
             else _ = NavigateAsync(_scope, 0, false);
-        }
-
-        /// <summary>
-        /// This is the single rebuild loop. It repeats while RebuildAsync keeps setting _again, so
-        /// rapid changes run as one more pass instead of overlapping passes. _building stays true
-        /// for the whole loop, and only the loop clears it.
-        /// </summary>
-        private async Task BuildLoopAsync()
-        {
-            _building = true;
-            while (_again && !_disposed)
-            {
-                _again = false;
-                var cancellation = _lifetime.Token;
-                RebuildChange? change;
-                if (_needsProgress)
-                {
-                    // Messages are read from the queued change before it is cleared.
-                    // _rebuildInFlight keeps the change so a request arriving during this pass can
-                    // merge with it.
-                    var (progress, ready) = RebuildMessages(_rebuildChange ?? RebuildChange.Query);
-                    change = _rebuildChange;
-                    _rebuildChange = null;
-                    _rebuildInFlight = change;
-                    _rebuildInFlightReady = ready;
-                    var services = _services!;
-                    CapturedFolderRequest? folder = _requestedFolder;
-                    _requestedFolder = null;
-                    _needsProgress = false;
-                    Lease? busy = null;
-                    var actualWork = _actualWork.Enter();
-                    try
-                    {
-                        // A progress slot may be refused. The pass still runs, but without a
-                        // status message or interaction hold, and busy stays null.
-                        if (services.Processes.TryOpen(UserWorkKind.IndexedView, IndexedView, progress, IndexedViewTaskLimit, out busy))
-                        {
-                            _status.Text = progress;
-                            Interaction(true);
-                        }
-                        var source = await _source.RetainAsync(cancellation);
-                        // When the retained source is the explorer itself, no second lease is
-                        // taken, and folder binding below is skipped.
-                        var explorer = source == _explorer ? (AnalysisDatasetLease?)null : await _explorer.RetainAsync(cancellation);
-                        try
-                        {
-                            if (folder != null && explorer != null)
-                                await BindFolderAsync(source, explorer, folder, cancellation);
-                            // Location, grouping, measure, folder and combined changes return to
-                            // the top scope, scope 0. A pure order or query change keeps the
-                            // current folder.
-                            if (change is RebuildChange.Location or RebuildChange.Grouping or RebuildChange.Measure or RebuildChange.Several or RebuildChange.Folder)
-                                _scope = 0;
-                            // Sort resets to Order for every scope-resetting change except
-                            // Measure, which keeps the user's sort.
-                            await NavigateAsync( _scope, 0, false, change is RebuildChange.Location or RebuildChange.Grouping or RebuildChange.Several or RebuildChange.Folder ? (AnalysisHierarchySort?)AnalysisHierarchySort.Order : null, null, cancellation);
-                            await WaitForInteractionAsync(cancellation);
-                        }
-                        finally
-                        {
-                            if (explorer != null) await explorer.DisposeAsync();
-                            await source.DisposeAsync();
-                        }
-                        _status.Text = _rebuildInFlightReady!;
-                    }
-                    catch (OperationCanceledException) when (_lifetime.IsCancellationRequested || _disposed)
-                    {
-                    }
-                    catch (Exception error) when (Expected(error))
-                    {
-                        _status.Text = "Query unavailable: " + AnalysisNames.Display(error.Message) + " The earlier result was kept.";
-                    }
-                    finally
-                    {
-                        // In-flight state is cleared on every outcome so a later request never
-                        // merges with a finished pass.
-                        _preparedChart = null; _rebuildInFlight = null; _rebuildInFlightReady = null;
-                        actualWork?.Dispose();
-                        busy?.Dispose(); Interaction(false);
-                    }
-                }
-                if (!_disposed && _needsContext)
-                {
-                    _needsContext = false; _reportTeardown = null;
-                    await LoadContextAsync(cancellation, showFailure: true);
-                }
-                if (_selection.Marks.Count != 0)
-                    ScheduleScopeRefresh(Task.Delay(_window.LongerTextDelay(_debounceMilliseconds * 2), cancellation));
-                if (_needsRefresh && !_disposed)
-                {
-                    _needsRefresh = false; RefreshContext();
-                    await RefreshViewAsync(capturedFolder: false, _lifetime.Token);
-                }
-            }
-            _building = false;
         }
     }
 }

@@ -336,7 +336,7 @@ public sealed partial class DiskSpaceWindow : Window
             }
         }
 
-        private async Task BindIndexedRecordedSourceAsync()
+        private async Task BindIndexedSourceAsync()
         {
             // Nothing is bound without services or a recent recorded source choice.
             if (_disposed) return;

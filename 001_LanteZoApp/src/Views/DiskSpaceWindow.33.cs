@@ -54,8 +54,7 @@ public sealed partial class DiskSpaceWindow : Window
                         {
                             // Copies the record so setting RootId does not alter the requested or
                             // applied filter instance.
-                            filter = (_requestedFilter ?? AppliedFilter()) with {};
-                            filter.RootId = _rootId;
+                            filter = (_requestedFilter ?? AppliedFilter()) with { RootId = _rootId };
                         }
                         var dimension = capturedFolder is not null ? AnalysisGroupingDimension.None :
                             (AnalysisGroupingDimension)Math.Max(0, _group.SelectedIndex);

@@ -303,6 +303,9 @@ internal sealed class FatReader : VolumeReader
         var baseName = Encoding.Latin1.GetString(shortName, 1, 7).TrimEnd();
         var extension = Encoding.Latin1.GetString(shortName, 8, 3).TrimEnd();
         var firstChar = deleted ? "_" : Encoding.Latin1.GetString(shortName, 0, 1);
+        // Byte 12 marks a short name written in lower case: 0x08 its base, 0x10 its extension.
+        if ((entry[12] & 0x08) != 0) (firstChar, baseName) = (firstChar.ToLowerInvariant(), baseName.ToLowerInvariant());
+        if ((entry[12] & 0x10) != 0) extension = extension.ToLowerInvariant();
         var full = firstChar + baseName + (extension.Length > 0 ? "." + extension : "");
         if (full.Trim('_').Length == 0 && deleted) return (null, true);
         return (full, deleted);

@@ -154,7 +154,17 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
                 throw new IOException("The item ended early; it was not copied.");
         });
         if (ok && existing is not null && Fs.TryGetInfo(target) is not null)
-            ok = TryIo(target, "replace", () => Fs.Move(staging, target, true, true));
+        {
+            // A replacement binds to the destination as it was found; one that changed since stays.
+            var review = ReviewForReplacement(target, existing, null);
+            var bound = review is null ? null : ReplaceReviewed(staging, target, review, step);
+            if (bound is not { Published: true })
+            {
+                Issue(IssueSeverity.Warning, target, bound?.Reason ?? ChangedSinceQuestion, bound is null ? StepOutcome.CanceledBeforeChange : Unpublished(bound));
+                ok = false;
+            }
+            if (bound is not null) ReportRetained(bound, "The previous version was kept.", target);
+        }
         else if (ok)
             ok = TryIo(target, "publish the copy", () => Fs.Move(staging, target, false, true));
         if (!ok)

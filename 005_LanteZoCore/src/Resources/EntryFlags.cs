@@ -41,6 +41,8 @@ public enum EntryFlags : long
     Broken = 1L << 18,
     /// <summary>A device, pipe, socket or another non-regular file.</summary>
     SpecialFile = 1L << 19,
+    /// <summary>The entry has no bytes of its own to read as a file's content.</summary>
+    NotContent = SpecialFile,
     /// <summary>A member recorded as removed that the archive still lists.</summary>
     Ghost = 1L << 20,
     ProviderUnavailable = 1L << 21,
@@ -50,4 +52,6 @@ public enum EntryFlags : long
     Package = 1L << 25,
     /// <summary>A row LanteZo adds itself, not an item of the location.</summary>
     LanteZoPseudoEntry = 1L << 26,
+    /// <summary>The entry's name cannot stand as a local name as it is (a server or archive spelling LanteZo does not act on).</summary>
+    UnsupportedName = 1L << 27,
 }

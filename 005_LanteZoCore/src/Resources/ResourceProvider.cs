@@ -43,6 +43,14 @@ public abstract class ResourceProvider
         return name.Length > 0 ? name : GetDisplayPath(location);
     }
 
+    /// <summary>The name the location has as an entry of its parent's listing, or null at the top.</summary>
+    public virtual string? GetNameInParent(Location location)
+    {
+        var path = location.Path.TrimEnd('/', '\\');
+        var name = path.Length == 0 ? "" : path[(path.LastIndexOfAny(['/', '\\']) + 1)..];
+        return name.Length > 0 ? name : null;
+    }
+
     /// <summary>The location one level up, or null at the top.</summary>
     public virtual Location? GetParent(Location location)
     {
