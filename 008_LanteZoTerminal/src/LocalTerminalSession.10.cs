@@ -2,13 +2,9 @@ using System.Buffers.Binary;
 using System.Collections.Immutable;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Permissions;
-using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
-using LanteZo.Core.WorkingSets;
 using LanteZo.Platform.Windows;
-using LanteZo.Platform.Windows.Registry;
 using LanteZo.Recovery;
-using LanteZo.Remote;
 
 namespace LanteZo.Terminal;
 

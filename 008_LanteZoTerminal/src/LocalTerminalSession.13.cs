@@ -90,7 +90,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (!_exitWhenIdle && Active.Location is { Scheme: "sftp" }) { OpenRemoteViewer(hex); return; }
         if (!_exitWhenIdle && Active.Location is { Scheme: "mtp" }) { OpenMtpViewer(hex); return; }
         // _exitWhenIdle skips every scheme-specific viewer above and ends here with the refusal.
-        if (_exitWhenIdle || Active.Location is not { IsFileSystem: true } || !Active.TryGetFocused(out var entry) || entry.Kind != EntryKind.File || entry.Has(EntryFlags.ReparsePoint) || entry.Has(EntryFlags.SystemOwned))
+        if (_exitWhenIdle || Active.Location is not { IsFileSystem: true } || !Active.TryGetFocused(out var entry) || entry.Kind != EntryKind.File || entry.Has(EntryFlags.ReparsePoint) || entry.Has(EntryFlags.System))
         {
             StatusEvidence((Active.TryGetFocused(out var current) && current.Has(EntryFlags.ReparsePoint))
                 ? $"{TerminalText.NameEvidence(current.Name)} is a symbolic link{(FactsFor(Active, current)?.LinkTarget is { } target ? $" -> {TerminalText.PathEvidence(target)}" : "")}; the viewer opens ordinary files only. Enter follows the link."

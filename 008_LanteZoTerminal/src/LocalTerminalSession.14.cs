@@ -14,11 +14,8 @@ using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
-using LanteZo.Remote;
 using LanteZo.Remote.Ftp;
-using LanteZo.Remote.Mtp;
 using LanteZo.Remote.Sftp;
-using LanteZo.Remote.UserInteraction;
 
 namespace LanteZo.Terminal;
 

@@ -8,9 +8,7 @@ using LanteZo.Core.FileSystem;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Threading;
-using LanteZo.Core.Transfers;
 using LanteZo.Recovery;
-using LanteZo.Recovery.Windows;
 
 namespace LanteZo.Terminal;
 

@@ -1,18 +1,12 @@
 using System.Security.Cryptography;
 using System.Buffers.Binary;
 using LanteZo.Archives;
-using LanteZo.Core.Clipboard;
-using LanteZo.Core.History;
 using LanteZo.Core;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Platform;
-using LanteZo.Core.Settings;
-using LanteZo.Core.Transfers;
-using LanteZo.Core.WorkingSets;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
-using LanteZo.Remote;
 
 namespace LanteZo.Terminal;
 

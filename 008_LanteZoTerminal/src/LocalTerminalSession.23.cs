@@ -2,7 +2,6 @@ using LanteZo.Archives;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;
-using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;

@@ -290,7 +290,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             member.Kind is not (EntryKind.File or EntryKind.Directory) ||
             member.Kind == EntryKind.File && member.Size < 0 ||
                 string.IsNullOrEmpty(member.ProviderSourceIdentity) ||
-                member.Flags.HasFlag(EntryFlags.AvailableState)))
+                member.Flags.HasFlag(EntryFlags.Unavailable)))
         {
             _status = FitKeys(_width,
                 "MTP copy needs available files or folders with object IDs; file sizes must be known. Clear other marks.",
@@ -303,7 +303,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // Recovery refuses the selection if any member carries AvailableState. The specific
             // reason is given only when one focused item is used with no marks; otherwise a
             // generic message tells the user to clear the mark.
-            if (members.Any(member => member.Flags.HasFlag(EntryFlags.AvailableState)))
+            if (members.Any(member => member.Flags.HasFlag(EntryFlags.Unavailable)))
             {
                 _status = Active.MarkedCount == 0 && members.Length == 1
                     ? members[0].RecoveryDetails switch

@@ -539,7 +539,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
     private string MarkerFor(ListingModel listing, in EntryData entry)
     {
-        if (entry.Kind == EntryKind.Archive) return "/";
+        if (entry.Has(EntryFlags.Archive)) return "/";
         if (FactsFor(listing, in entry) is { } facts) return facts.Marker;
         return entry.Has(EntryFlags.Link) ? "@" :
             entry.Kind == EntryKind.Directory ? "/" : "";

@@ -373,7 +373,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             return;
         }
         if (!Active.TryGetFocused(out EntryData data) || data.Kind != EntryKind.File
-            || data.Has(EntryFlags.Unavailable | EntryFlags.Inconsistent)
+            || data.Has(EntryFlags.Unavailable | EntryFlags.Ghost)
             || Active.Location is not { } location
             || !InArchiveLocation(location) || Active.Provider is null)
         {

@@ -10,10 +10,8 @@ using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
-using LanteZo.Core.Recovery;
 using LanteZo.Recovery;
 using LanteZo.Platform.Windows;
-using LanteZo.Remote;
 using LanteZo.Transfers;
 
 namespace LanteZo.Terminal;

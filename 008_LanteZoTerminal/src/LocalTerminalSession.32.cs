@@ -1,8 +1,6 @@
 using LanteZo.Archives;
 using LanteZo.Core;
-using LanteZo.Core.Clipboard;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Configuration;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
@@ -11,7 +9,6 @@ using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
 using LanteZo.Recovery;
-using LanteZo.Remote;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;

@@ -5,7 +5,6 @@ using LanteZo.Core.FileSystem;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Transfers;
 using TuiKey = Terminal.Gui.Input.Key;
 
 namespace LanteZo.Terminal;

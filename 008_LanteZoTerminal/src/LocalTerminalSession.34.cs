@@ -644,7 +644,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 ? LsTypeKey.OrphanLink
                 : LsTypeKey.Link;
         }
-        else if (entry.IsContainer && !entry.Has(EntryFlags.Package) || entry.Kind == EntryKind.Volume)
+        else if (entry.IsContainer && !entry.Has(EntryFlags.Package) || entry.Kind == EntryKind.Drive)
         {
             role = TerminalRole.Folder;
             bool sticky = (executableMode & 0x200) != 0;
@@ -684,8 +684,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         else
         {
             role = entry.Has(EntryFlags.Package) ? TerminalRole.Archive :
-                   entry.Has(EntryFlags.CloudHydrated) ? TerminalRole.Cloud :
-                   entry.Has(EntryFlags.CloudDehydrated) ? TerminalRole.BodyCapable : TerminalRole.Regular;
+                   entry.Has(EntryFlags.Cloud) && !entry.Has(EntryFlags.Offline) ? TerminalRole.Cloud :
+                   entry.Has(EntryFlags.Offline) ? TerminalRole.BodyCapable : TerminalRole.Regular;
             type = LsTypeKey.File;
         }
 

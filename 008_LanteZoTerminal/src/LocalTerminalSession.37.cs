@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using LanteZo.Archives;
-using LanteZo.Archives.Mutations;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Content;
@@ -13,11 +12,7 @@ using LanteZo.Core.Permissions;
 using LanteZo.Core.Platform;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Selection;
-using LanteZo.Core.Settings;
 using LanteZo.Core.Threading;
-using LanteZo.Core.Transfers;
-using LanteZo.Recovery.FileSystem;
-using LanteZo.Remote;
 
 namespace LanteZo.Terminal;
 

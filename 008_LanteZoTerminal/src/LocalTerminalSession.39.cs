@@ -505,7 +505,7 @@ internal sealed partial class LocalTerminalSession
         }
 
         // This flag check runs before any I/O is queued.
-        if (entry.Has(EntryFlags.Offline | EntryFlags.Hidden | EntryFlags.ProtectedItem))
+        if (entry.Has(EntryFlags.Offline | EntryFlags.Hidden | EntryFlags.Protected))
         {
             _quickContent = new QuickViewContent(key, title,
                 "Not read: the item is offline, unavailable or protected.", Array.Empty<(string, FrameTone)>());

@@ -242,7 +242,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 		// Only one focused file or directory with no marks qualifies. Metadata-only and redirect
 		// entries are refused.
 		if (Active.MarkedCount != 0 || !Active.TryGetFocused(out EntryData source) ||
-			source.Kind is not (EntryKind.File or EntryKind.Directory) || source.Has(EntryFlags.ArchiveMetaOnly | EntryFlags.Redirect))
+			source.Kind is not (EntryKind.File or EntryKind.Directory) || source.Has(EntryFlags.NotContent | EntryFlags.Link))
 		{
 			_status = "Focus one ordinary archive member and clear marks before renaming it.";
 			return;

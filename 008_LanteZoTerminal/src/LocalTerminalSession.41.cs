@@ -3,10 +3,8 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Clipboard;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Listing;
-using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
 using LanteZo.Recovery;
 

@@ -8,10 +8,8 @@ using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Settings;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
-using LanteZo.Remote;
 
 namespace LanteZo.Terminal;
 

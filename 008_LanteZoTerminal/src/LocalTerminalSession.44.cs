@@ -7,7 +7,6 @@ using System.Text.Json;
 using Microsoft.Win32.SafeHandles;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
-using LanteZo.Core.History;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
@@ -194,11 +193,11 @@ internal sealed partial class LocalTerminalSession:IDisposable{
  bool RegistryKeyRenameCurrent(RegistryKeyRenameDraft draft)=>!_disposed&&!_exitWhenIdle&&!_foregroundLost
   &&RegistryHkcuWritable(draft.Parent)&&ReferenceEquals(Active,draft.Listing)&&Active.Location==draft.Parent&&Active.Generation==draft.Generation
   &&Active.State==LanteZo.Core.Listing.ListingState.Complete&&!Active.IsRefreshing&&Active.Issues.Count==0&&Active.MarkedCount==0&&Active.FocusedStoreIndex==draft.FocusedStore
-  &&Active.TryGetFocused(out var focused)&&focused.Kind==LanteZo.Core.Resources.EntryKind.RegistryKey&&focused.Name==draft.SourceName&&!focused.Has(LanteZo.Core.Resources.EntryFlags.Links);
+  &&Active.TryGetFocused(out var focused)&&focused.Kind==LanteZo.Core.Resources.EntryKind.RegistryKey&&focused.Name==draft.SourceName&&!focused.Has(LanteZo.Core.Resources.EntryFlags.Link);
  void OpenRegistryRenameKey(){if(!RegistryHkcuWritable(Active.Location)){_status="Registry key rename is available under HKCU only.";return;}
   if(Active.State!=LanteZo.Core.Listing.ListingState.Complete||Active.IsRefreshing||Active.Issues.Count!=0){_status="Wait for a complete Registry listing before renaming; R reads it again.";return;}
   // Links are refused along with marks and non-key focus, so only one ordinary key can be renamed.
-  if(Active.MarkedCount!=0||!Active.TryGetFocused(out var focused)||focused.Kind!=LanteZo.Core.Resources.EntryKind.RegistryKey||focused.Has(LanteZo.Core.Resources.EntryFlags.Links)){_status="Clear marks and focus exactly one ordinary HKCU key before pressing F2.";return;}
+  if(Active.MarkedCount!=0||!Active.TryGetFocused(out var focused)||focused.Kind!=LanteZo.Core.Resources.EntryKind.RegistryKey||focused.Has(LanteZo.Core.Resources.EntryFlags.Link)){_status="Clear marks and focus exactly one ordinary HKCU key before pressing F2.";return;}
   // The focused store index and source name are recorded so that currency can later prove focus
   // has not moved.
   CloseRegistryRenameKey();var draft=_registryKeyRename=new(Active,Active.Location,Active.Generation,Active.FocusedStoreIndex,focused.Name,"");

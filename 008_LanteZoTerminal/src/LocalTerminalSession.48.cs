@@ -793,7 +793,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             for (var index = 0; index < Active.Store.Count; index++)
             {
                 var peer = Active.Store[index];
-                if (peer.Kind != EntryKind.Root)
+                if (peer.Kind != EntryKind.Parent)
                     names.Add(peer.Name);
             }
             FindListedLookAlikes(

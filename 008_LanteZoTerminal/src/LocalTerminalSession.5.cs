@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using LanteZo.Archives;
-using LanteZo.Archives.Progress;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Archives.Unix;
 using LanteZo.Core.Commands;

@@ -406,7 +406,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         {
             EntryData data = store[state.Seen];
             // Links and empty names never take part in twin detection.
-            if (data.Kind != EntryKind.Link && data.Name is { Length: > 0 } nameAt)
+            if (!data.Has(EntryFlags.Link) && data.Name is { Length: > 0 } nameAt)
                 if (System.Text.Ascii.IsValid(nameAt.AsSpan()))
                 {
                     // An ASCII name is its own canonical form; it is a twin of an earlier

@@ -12,22 +12,14 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using LanteZo.Archives;
-using LanteZo.Archives.SevenZip;
-using LanteZo.Archives.Tar;
-using LanteZo.Archives.Zip;
 using LanteZo.Core.Commands;
-using LanteZo.Core.History;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
-using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
-using LanteZo.Core.WorkingSets;
 using LanteZo.Recovery;
 using LanteZo.Core.Selection;
-using LanteZo.Core.Settings;
 using LanteZo.Core.Threading;
-using LanteZo.Remote;
 
 namespace LanteZo.Terminal;
 
@@ -567,7 +559,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 return;
             }
 
-            if ((item.Flags & (EntryFlags.Blocked | EntryFlags.Unsafe)) != 0)
+            if ((item.Flags & (EntryFlags.Locked | EntryFlags.UnsupportedName)) != 0)
             {
                 _searchNotice = "This archive member is protected or unsafe; it cannot be read here.";
                 return;

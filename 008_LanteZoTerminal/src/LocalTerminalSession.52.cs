@@ -10,7 +10,6 @@ using LanteZo.Core.Compare;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
-using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
 

@@ -123,7 +123,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         ItemRef[] selected;
         // Error rows are never removed from the set. The selection is disposed even if filtering
         // throws.
-        try { selected = selection.Where(item => item.Kind != EntryKind.Error).ToArray(); }
+        try { selected = selection.Where(item => !item.Flags.HasFlag(EntryFlags.Unavailable)).ToArray(); }
         finally { (selection as IDisposable)?.Dispose(); }
         if (selected.Length == 0) { _status = "Focus or mark references to remove from this set. Originals stay untouched."; return; }
         var removed = owningSet.Remove(selected);

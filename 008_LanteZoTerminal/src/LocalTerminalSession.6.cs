@@ -1,5 +1,4 @@
 using System.Text.Json;
-using LanteZo.Archives.WindowsStructuredStorage;
 using LanteZo.Core;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Archives.Unix;
@@ -7,19 +6,13 @@ using LanteZo.Core.Compare;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Edit;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.History;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Permissions;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
-using LanteZo.Core.Settings;
-using LanteZo.Core.Transfers;
-using LanteZo.Platform.Windows.Hex;
 using LanteZo.Platform.Windows.Permissions;
-using LanteZo.Platform.Windows.Properties;
 using LanteZo.Recovery;
-using LanteZo.Remote;
 #if WINDOWS
 using LanteZo.Platform.Windows.Registry;
 #endif

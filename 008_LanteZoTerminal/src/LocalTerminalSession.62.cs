@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using LanteZo.Core;
-using LanteZo.Core.Configuration;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
-using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
 

@@ -6,21 +6,13 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Configuration;
 using LanteZo.Core.Edit;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
-using LanteZo.Core.Recovery;
 using LanteZo.Core.Resources;
 using LanteZo.Recovery;
-using LanteZo.Remote;
-using LanteZo.Remote.Registry;
-using LanteZo.Remote.PortForward;
-using LanteZo.Remote.Terminal;
-using LanteZo.Platform.Windows.Devices;
-using LanteZo.Platform.Windows.Registry;
 
 namespace LanteZo.Terminal;
 

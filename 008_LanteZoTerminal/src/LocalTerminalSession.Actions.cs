@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LanteZo.Archives;
-using LanteZo.Archives.Core;
 using LanteZo.Archives.Reading;
 using LanteZo.Archives.Writing;
 using LanteZo.Core.Archives;
@@ -11,9 +10,6 @@ using LanteZo.Core.Commands;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Transfers;
-using LanteZo.Core.Transfers.Conflicts;
-using LanteZo.Remote;
 using LanteZo.Recovery;
 using LanteZo.Core.Search;
 using LanteZo.Platform.Windows;
@@ -63,7 +59,7 @@ internal sealed partial class LocalTerminalSession
             if (RegistryHkcuWritable(Active.Location)
                 && Active.MarkedCount == 0
                 && Active.TryGetFocused(out EntryData registryValue)
-                && registryValue.Kind == EntryKind.Container)
+                && registryValue.Kind == EntryKind.RegistryValue)
             {
                 _actions.Add(new PanelAction("F2", "Review a rename of this exact HKCU value", new KeyChord("F2")));
                 _actions.Add(new PanelAction("F4", "Review an exact edit of this HKCU value", new KeyChord("F4")));
@@ -73,7 +69,7 @@ internal sealed partial class LocalTerminalSession
             if (RegistryHkcuWritable(Target.Location)
                 && Active.MarkedCount == 0
                 && Active.TryGetFocused(out EntryData registryEntryToCopy)
-                && registryEntryToCopy.Kind == EntryKind.Container)
+                && registryEntryToCopy.Kind == EntryKind.RegistryValue)
                 _actions.Add(new PanelAction("F5", "Review copying this value to the HKCU TARGET key", new KeyChord("F5")));
             if (RegistryHkcuWritable(Target.Location)
                 && Active.MarkedCount == 0
@@ -88,7 +84,7 @@ internal sealed partial class LocalTerminalSession
             if (Active.TryGetFocused(out EntryData mtpEntry)
                 && mtpEntry.IsContainer && !mtpEntry.Has(EntryFlags.ProviderUnavailable))
                 _actions.Add(new PanelAction("Enter", "Open the focused device or folder", new KeyChord("Enter")));
-            if (file && !activeEntry.Has(EntryFlags.ProviderUnavailable | EntryFlags.ProviderTransient))
+            if (file && !activeEntry.Has(EntryFlags.ProviderUnavailable | EntryFlags.Offline))
                 _actions.Add(new PanelAction("F3", "View this device file read-only", new KeyChord("F3")));
             if (subject && Active.Location.Session is not null && Target.Location?.IsFileSystem == true)
                 _actions.Add(new PanelAction("F5", "Review copying storage, files or folders to local TARGET", new KeyChord("F5")));

@@ -92,10 +92,10 @@ internal sealed partial class LocalTerminalSession
         // Registry key hints depend on the focused entry, so they apply only while nothing is
         // marked.
         var regContainer = Active.Location?.Scheme == "reg" && Active.MarkedCount == 0
-            && Active.TryGetFocused(out var markEntry) && markEntry.Kind == Core.Resources.EntryKind.RegistryContainer;
+            && Active.TryGetFocused(out var markEntry) && markEntry.Kind == Core.Resources.EntryKind.RegistryKey;
         var regValue = Active.Location?.Scheme == "reg" && Active.MarkedCount == 0
             && Active.TryGetFocused(out var valueEntry) && valueEntry.Kind == Core.Resources.EntryKind.RegistryValue
-            && !valueEntry.Has(Core.Resources.EntryFlags.NameIsDefault);
+            && valueEntry.Name.Length != 0;
         // Marks hidden by the panel's glob are still marked; saying only
         // "N marked" is a lie the next operation's count would expose.
         var leftHidden = HiddenMarks(0);

@@ -1,4 +1,3 @@
-using LanteZo.Archives.Unix;
 using LanteZo.Core.Archives.Unix;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;

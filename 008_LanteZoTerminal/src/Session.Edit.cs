@@ -74,8 +74,8 @@ internal sealed partial class LocalTerminalSession
         if (_foregroundLost || Active.Location is not { IsFileSystem: true } d ||
             Active.State != ListingState.Complete || Active.IsRefreshing ||
             Active.Issues.Count > 0 || !Active.TryGetFocused(out raw) ||
-            raw.Kind != EntryKind.File || raw.Has(EntryFlags.Symlink | EntryFlags.Junction |
-                EntryFlags.Reparse | EntryFlags.Encrypted | EntryFlags.Unreadable))
+            raw.Kind != EntryKind.File || raw.Has(EntryFlags.Symlink | EntryFlags.ReparsePoint |
+                EntryFlags.Reparse | EntryFlags.Encrypted | EntryFlags.Unavailable))
         {
             _status = "Focus an ordinary local file in a complete listing to edit its existing bytes.";
             return;

@@ -249,7 +249,7 @@ internal sealed partial class CompareLineDetails : Grid, IDisposable
     private string Description(CompareRow row)
     {
         // Modified rows are checked first, before the gap and text checks.
-        if (row.Kind == DiffKind.Modified)
+        if (row.Kind == DiffKind.Change)
             return "Unaligned source line; no line-by-line match was claimed.";
         if (row.LeftLine is null || row.RightLine is null)
             return row.LeftLine is not null ? "Only the left file has this line." : "Only the right file has this line.";

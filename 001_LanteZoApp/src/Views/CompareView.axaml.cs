@@ -25,7 +25,7 @@ internal static class CompareTextSearch
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (rows[index] is not CompareRow row
-                || changedOnly && row.Kind == DiffKind.Same && !row.EndingDiffers)
+                || changedOnly && row.Kind == DiffKind.Equal && !row.EndingDiffers)
             {
                 continue;
             }

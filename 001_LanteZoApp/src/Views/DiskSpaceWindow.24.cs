@@ -396,7 +396,7 @@ public sealed partial class DiskSpaceWindow : Window
         private readonly TextBlock _draftMarker;
         private readonly TextBlock _draftError;
 
-        private (AnalysisFilterRequest Request, string Query)? _failedQuery;
+        private (AnalysisFilterRequest Request, string Error)? _failedQuery;
 
         // The value last observed, not a check of the clipboard's current content — nothing may
         // read it, and checking would race anything that later wrote to the clipboard.
@@ -437,7 +437,7 @@ public sealed partial class DiskSpaceWindow : Window
 
         private readonly AppServices _services;
         private bool _revisionSaved;
-        private CommandFocus _commandFocus = CommandFocus.Keyboard;
+        private CommandFocus? _commandFocus;
         private bool _inventoryPending;
         private string? _savedInventoryName;
         private Guid? _savedInventoryId;

@@ -374,7 +374,7 @@ public sealed partial class DiskSpaceWindow : Window
                 if (_grouping != null
                         ? item?.GroupDefinition == null && item?.NodeId == null
                         : item?.Synthetic != false || item.NodeId == null) return false;
-                ActivateChart(key);
+                ActivateChart(key, false, false);
                 return true;
             }
             // Use the actual rendered ListBoxItem that owns the point, not a proportional row guess.
@@ -512,7 +512,7 @@ public sealed partial class DiskSpaceWindow : Window
         private AnalysisTreeItem? DisplayItem(object row) => row switch
         {
             AnalysisHierarchyRow hierarchy => AnalysisIndexedChart.Row(hierarchy, _explorer.Metric),
-            AnalysisDatasetGroup group when _grouping is { } grouping => AnalysisGroupedChart.GroupItem(group, grouping.Dimension, grouping.Metric),
+            AnalysisDatasetGroup group when _grouping is { } grouping => AnalysisGroupedChart.GroupItem(group, grouping.Dimension, grouping.Metric, _groupKey ?? "scope"),
             AnalysisDatasetGroupRow grouped when _grouping is { } grouping => GroupMemberItem(grouped, grouping.Metric),
             _ => null
         };

@@ -8,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using LanteZo.App.Controls;
 using LanteZo.App.Controls.DiskSpace;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;

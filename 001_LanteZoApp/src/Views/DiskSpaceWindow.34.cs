@@ -14,7 +14,7 @@ public sealed partial class DiskSpaceWindow : Window
 {
     private sealed partial class IndexedSessionView : StackPanel, IAnalysisSessionView, IDisposable, IAnalysisSavedReferenceTarget
     {
-        public async Task ShowChargesAsync(ulong offset)
+        public async Task ChargesAsync(ulong offset)
         {
             // No new read starts after disposal, or while a close is still unconfirmed.
             if (_disposed || _actualWork.HasUnconfirmedClose || _grouping is not { } grouping
