@@ -313,7 +313,7 @@ public partial class WindowsFileOperations : PortableFileOperations, IWindowsCop
     private static void RemoveZip(
         Microsoft.Win32.SafeHandles.SafeFileHandle directory, string leaf, bool transacted,
         Func<Microsoft.Win32.SafeHandles.SafeFileHandle, WindowsFileTransaction?,
-            (long Length, ArchiveOriginSnapshot Origin)> review, Action? beforeCommit)
+            (long Length, ArchiveOriginSnapshot Origin)> review, Action? beforeCommit = null)
     {
         using var transaction = transacted ? new WindowsFileTransaction("LanteZo ZIP cleanup") : null;
         int status;
@@ -452,6 +452,7 @@ public partial class WindowsFileOperations : PortableFileOperations, IWindowsCop
                 0x8010_0000, NtFile.FILE_SHARE_ALL, NtFile.FILE_OPEN,
                 ZipLinkFileOptions, "Hold the rebuild metadata through publication");
             RequireZipLinkIdentity(stageMetadata, stagePin);
+            ArchiveOriginSnapshot publishedOrigin;
             using (var outer = NtFile.OpenOrThrow(directory, stage,
                        0xC010_0000,
                        NtFile.FILE_SHARE_READ, NtFile.FILE_OPEN, ZipLinkFileOptions,
@@ -466,7 +467,7 @@ public partial class WindowsFileOperations : PortableFileOperations, IWindowsCop
                 WindowsArchiveNative.RequireSnapshotStreams(outer, rebuilt.Version.Length, rebuiltOrigin, false);
                 // If the rebuild records the same origin text as the original, the original's
                 // observed mark is published. Otherwise the rebuild's own mark is kept.
-                var publishedOrigin = string.Equals(original.Origin, rebuilt.Origin, StringComparison.Ordinal)
+                publishedOrigin = string.Equals(original.Origin, rebuilt.Origin, StringComparison.Ordinal)
                     ? origin : rebuiltOrigin;
                 // From here on the stage may be written outside the checks above. Failures after
                 // this point throw, and are reported as a rebuild needing review. Every earlier

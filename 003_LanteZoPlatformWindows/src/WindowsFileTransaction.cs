@@ -19,10 +19,11 @@ internal sealed class WindowsFileTransaction : IDisposable
     private readonly List<SafeFileHandle> _pins = [];
     private bool _committed, _disposed;
 
-    internal WindowsFileTransaction(string description)
+    internal WindowsFileTransaction(string description, TimeSpan timeout = default)
     {
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-        _transaction = CreateTransaction(0, 0, 0, 0, 0, 0, description);
+        // A zero timeout lets the transaction live until it is committed or rolled back.
+        _transaction = CreateTransaction(0, 0, 0, 0, 0, (uint)Math.Clamp(timeout.TotalMilliseconds, 0, uint.MaxValue), description);
         if (_transaction.IsInvalid) throw new Win32Exception(Marshal.GetLastPInvokeError(), "Windows could not start a file transaction.");
     }
 
@@ -84,6 +85,40 @@ internal sealed class WindowsFileTransaction : IDisposable
     }
 
     /// <summary>Opens an existing path inside this transaction, never following a link.</summary>
+    /// <summary>The transaction's own identifier, as the kernel transaction manager knows it.</summary>
+    internal Guid Id
+    {
+        get
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (!GetTransactionId(_transaction, out var id))
+                throw new Win32Exception(Marshal.GetLastPInvokeError(), "Windows could not read the file transaction's identifier.");
+            return id;
+        }
+    }
+
+    /// <summary>
+    /// Opens a name (or a stream of it) below the held folder inside the transaction with the given
+    /// disposition, returning the NT status; on failure the handle is an invalid one, safe to dispose.
+    /// </summary>
+    internal SafeFileHandle TryOpenHeldChild(SafeFileHandle directory, string leaf, uint access, uint disposition, out int status)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        var previous = RtlGetCurrentTransaction();
+        if (!RtlSetCurrentTransaction(_transaction.DangerousGetHandle()))
+            throw new Win32Exception(Marshal.GetLastPInvokeError(), "Windows could not enter the file transaction.");
+        try
+        {
+            status = NtFile.TryOpen(directory, leaf, access, NtFile.FILE_SHARE_READ | NtFile.FILE_SHARE_DELETE,
+                disposition, 0x00200040u, out var handle);
+            return handle;
+        }
+        finally
+        {
+            RtlSetCurrentTransaction(previous);
+        }
+    }
+
     internal SafeFileHandle OpenExisting(string path, uint access, uint share, string operation)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
@@ -146,6 +181,8 @@ internal sealed class WindowsFileTransaction : IDisposable
     [DllImport("ktmw32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern SafeFileHandle CreateTransaction(nint attributes, nint uow, uint options, uint isolationLevel,
         uint isolationFlags, uint timeout, string description);
+    [DllImport("ktmw32.dll", SetLastError = true)]
+    private static extern bool GetTransactionId(SafeFileHandle transaction, out Guid id);
     [DllImport("ktmw32.dll", SetLastError = true)]
     private static extern bool CommitTransaction(SafeFileHandle transaction);
     [DllImport("ktmw32.dll", SetLastError = true)]

@@ -311,7 +311,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     {
       // The origin row can be negative when nothing was focused, so the search starts from row 0
       // in that case.
-      pending = listing.FindVisibleAsync(Math.Max(0, PanelFindOriginRow(listing)), wrap: true,
+      pending = listing.FindVisibleAsync(Math.Max(0, PanelFindOriginRow(listing)), forward: true,
         prefix ? name => name.StartsWith(typed.AsSpan(), StringComparison.OrdinalIgnoreCase)
                : name => name.Contains(typed.AsSpan(), StringComparison.OrdinalIgnoreCase),
         source.Token);

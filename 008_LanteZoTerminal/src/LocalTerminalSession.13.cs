@@ -542,7 +542,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     private string? SessionStateRefusal()
     {
         // One matching selected path refuses the whole operation.
-        foreach (var item in Active.GetSelection(true))
+        foreach (var item in Active.GetSelection())
             if (item.FileSystemPath is { } path && (PathUtil.IsSameOrUnder(_paths.Journals, path) || PathUtil.IsSameOrUnder(_paths.Scratch, path)))
                 return $"{TerminalText.PathEvidence(path)} holds this LanteZo session's own files (journals and scratch), so it is not moved, renamed or deleted while LanteZo runs. Quit LanteZo first.";
         return null;

@@ -330,50 +330,15 @@ internal sealed partial class LocalTerminalSession : IDisposable
         NavigateActive(destination, name);
         Action check = () =>
         {
-            var panel = FocusedPanel;
-            // Two matches are enough to tell exactly one row from several.
-            var matches = panel.Destination == destination
-                ? panel.Listing.Items.Where(row => row.Name == name && !row.IsSymbolicLink).Take(2).ToArray()
-                : [];
-            var row = matches.FirstOrDefault();
-            // A node id of 0 additionally requires the listed allocated size to equal the analyzed
-            // value, clamped to long.MaxValue.
-            var multiple = node == 0;
-            if (row is null)
-                TryStatus("The folder no longer holds " + TerminalText.NameEvidence(name) + "; nothing was removed.");
-            // One name can cover several rows whose only difference is case.
-            else if (matches.Length != 1)
-                TryStatus("The folder holds more than one row named " + TerminalText.NameEvidence(name)
-                    + "; none was removed.");
-            else if (panel.Destination != destination || panel.Listing.Epoch != panel.Generation)
-                TryStatus(DestinationScanFailureStatus(panel) ?? "The folder finished no readable listing to remove from.");
-            else if (multiple && row.AllocatedSize != (long)System.UInt128.Min(item.Value, (System.UInt128)long.MaxValue))
-                TryStatus("The folder's " + TerminalText.NameEvidence(name) + " changed since the analysis; nothing was removed.");
-            else if (row.IsDirectory || row.IsSymbolicLink || row.FileIdentity is null
-                ? multiple || UsagePath(run, tree, 0) is not { } scopePath
-                    || !Path.IsPathFullyQualified(scopePath)
-                    || !ReferenceEquals(_usage, run) || VisiblePage != Page.DiskUsage
-                    || run.Scope != item.Key
-                    || !string.Equals(Path.TrimEndingDirectorySeparator(scopePath), path,
-                        FileSystemIdentityResolver.PathComparison)
-                    || File.ResolveLinkTarget(scopePath, returnFinalTarget: false) is not null
-                : run.Destinations is not { } destinations || row.SameLocalDestinationFile(
-                    destinations[destination.Kind].ResolveNode(new NodeId(row.Id)))
-                    && run.Destinations is { } currentDestinations
-                    && ReferenceEquals(currentDestinations, destinations)
-                    && currentDestinations[destination.Kind].ResolveNode(new NodeId(row.Id)) is not null)
-                TryStatus("Analyze the folder first, then remove the place in it you want handled.");
-            else
+            // The review opens only for the exact name the analysis measured, focused alone in
+            // the folder the panel now lists; it returns to the analysis when it closes.
+            if (Active.Location != destination || !Active.TryGetFocused(out var row) || row.Name != name)
             {
-                _page = Page.Panels;
-                RequestDeletion(destination.Kind, destination.Locator,
-                    [new SpaceAttributionNameSnapshot(row.Name, NameRole.EntryName)],
-                    row.Id, () => UsageAsNow(run)(), new BufferedDeletionToken(() => VisiblePage != Page.DiskUsage || !UsageAsNow(run)()),
-                    receipt => _status = "Removed " + TerminalText.NameEvidence(name) + (receipt.LineStatus is { } status
-                        ? status : receipt.SubjectCount > 1 ? " and " + (receipt.SubjectCount - 1) + " others" : ""));
+                TryStatus("The folder no longer holds " + TerminalText.NameEvidence(name) + "; nothing was removed.");
+                ShowPage(Page.DiskUsage);
                 return;
             }
-            ShowPage(Page.DiskUsage);
+            OpenDeleteReview(false, focusedOnly: true, toUsage: true);
         };
         // When WaitForListing does not take the check, it runs at once against the listing the
         // panel already holds.
@@ -390,17 +355,17 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
     private static string MetricName(AnalysisMetric metric) => metric switch
     {
-        AnalysisMetric.Logical => "file size",
-        AnalysisMetric.Unique => "unique file size (hard links once)",
-        AnalysisMetric.Allocated => "on disk (files' blocks; folders' own are not counted)",
+        AnalysisMetric.FileSize => "file size",
+        AnalysisMetric.UniqueFileSize => "unique file size (hard links once)",
+        AnalysisMetric.OnDisk => "on disk (files' blocks; folders' own are not counted)",
         _ => "files"
     };
 
     private static string MetricLabel(AnalysisMetric metric) => metric switch
     {
-        AnalysisMetric.Logical => "file size",
-        AnalysisMetric.Unique => "unique file size",
-        AnalysisMetric.Allocated => "on disk",
+        AnalysisMetric.FileSize => "file size",
+        AnalysisMetric.UniqueFileSize => "unique file size",
+        AnalysisMetric.OnDisk => "on disk",
         _ => "files"
     };
 

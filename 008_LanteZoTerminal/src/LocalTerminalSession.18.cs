@@ -234,7 +234,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // losing foreground requests cancellation and Back refuses until the private output lane is closed.
             await using var report = await AnalysisCapturedMemoryReport.CaptureAsync(
                     screen.Revision, screen.Tree, _io, format: screen.Format, scope: AnalysisReportScope.CurrentView,
-                    viewNodeId: screen.Scope, cancellationToken: screen.Stop.Token).ConfigureAwait(false);
+                    folder: screen.Scope, cancellation: screen.Stop.Token).ConfigureAwait(false);
             var receipt = await report.ExportNewAsync(name, new AnalysisIoDevices(
                     PathUtil.GetDeviceKey(folder), PathUtil.GetDeviceKey(_paths.Scratch)),
                 () => AnalysisExportDestination.Create(AnalysisExportKind.Report, path),
@@ -269,16 +269,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
         _owner.TryPost(() =>
         {
             if (!ReferenceEquals(_usageExport, screen)) return;
-            screen.Result = message;
+            StatusEvidence(message);
             screen.Problem = null;
             screen.Checking = false;
-            screen.ScopeCapture.Dispose();
-            screen.LeafCapture?.Dispose();
             _usageExport = null;
             _usageExportTask = null;
             AppendStatus(success ? "Disk usage report exported." : "Disk usage report was not confirmed complete.");
             _page = Page.DiskUsage;
-            FocusCurrent();
         });
     }
 

@@ -397,13 +397,13 @@ sealed partial class LocalTerminalSession
         }
         var capture = Active.CaptureTransferRoots();
         // An empty capture still holds a snapshot, so it is released before returning.
-        if (capture == null || capture.Value.Snapshot.Count == 0)
-        { capture?.Snapshot.Release(); _status = "Focus or mark ordinary archive members for F8."; return; }
+        if (capture == null || capture.Value.Roots.Count == 0)
+        { capture?.Roots.Release(); _status = "Focus or mark ordinary archive members for F8."; return; }
         // Any earlier deletion screen is closed so its tasks and snapshot are released before
         // being replaced.
         CloseArchiveDelete();
         var screen = _archiveDelete = new ArchiveDeleteScreen(Active, location,
-            capture.Value.Snapshot, capture.Value.Changes);
+            capture.Value.Roots, capture.Value.VisibleRoots);
         _field.Set("", 16, 0, 0);
         _page = Page.ArchiveDelete;
         TrackArchiveDelete(screen, PrepareArchiveDeleteAsync(screen, null));

@@ -26,8 +26,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
             : ResultSetProvider.IsResultSet(draft.SourceLocation) ? TerminalText.Evidence(_providers.For(draft.SourceLocation).GetDisplayPath(draft.SourceLocation)) : ShownLocationPath(draft.SourceLocation);
         // "Source " is seven cells wide, and the path is written again from column 7 with the Path
         // role over the same text. Both cuts keep at least 10 cells, even below 17 columns.
-        frame.Put(1, 0, "Source " + TerminalText.ReviewCell(source, Math.Max(10, _width - 7)), width: _width);
-        frame.Put(1, 7, TerminalText.ReviewCell(source, Math.Max(10, _width - 7)), width: _width - 7, role: TerminalRole.Path);
+        frame.Put(1, 0, "Source " + TerminalText.ReviewCell(source, Math.Max(10, _width - 7)), limit: _width);
+        frame.Put(1, 7, TerminalText.ReviewCell(source, Math.Max(10, _width - 7)), limit: _width - 7, role: TerminalRole.Path);
         frame.PutRule(2, 0, _width - 1);
         frame.Put(3, 0, _renameReview || _duplicateReview ? "Destination (literal path, Ctrl+U clears)" :
             FitKeys(_width,

@@ -272,7 +272,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
         // An explicit selection is used as given. The panel selection is narrowed to files and
         // directories.
-        var members = (selected?.ToArray() ?? Active.GetSelection(false)
+        var members = (selected?.ToArray() ?? Active.GetSelection()
             .Where(item => item.Kind is EntryKind.File or EntryKind.Directory).ToArray());
         if (members.Length == 0)
         {

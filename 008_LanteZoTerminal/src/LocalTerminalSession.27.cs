@@ -434,6 +434,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     // entries.
                     Volatile.Write(ref done, i + 1);
                 }
+                return done;
             }, deadline.Token).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException) { late = true; }

@@ -20,7 +20,6 @@ using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
-using LanteZo.Remote;
 using LanteZo.Recovery;
 using Wcwidth;
 
@@ -315,7 +314,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     {
         if (listing.MarkedCount == 0)
             return [];
-        var selection = listing.GetSelection(false);
+        var selection = listing.GetSelection();
         try
         {
             return selection.Where(item => item.Kind == EntryKind.File).Take(3).ToList();
@@ -416,15 +415,15 @@ internal sealed partial class LocalTerminalSession : IDisposable
             return;
         }
 
-        if (left.Flags.HasFlag(ItemFlags.IsLink) || right.Flags.HasFlag(ItemFlags.IsLink))
+        if (left.Flags.HasFlag(EntryFlags.IsLink) || right.Flags.HasFlag(EntryFlags.IsLink))
         {
             _status = "File comparison does not follow links. Open their targets explicitly first.";
             return;
         }
 
-        if (left.Flags.HasFlag(ItemFlags.Unknown) || right.Flags.HasFlag(ItemFlags.Unknown)
-                                                  || left.Flags.HasFlag(ItemFlags.IsContainer) || right.Flags.HasFlag(ItemFlags.IsContainer)
-                                                  || left.Flags.HasFlag(ItemFlags.Unavailable) || right.Flags.HasFlag(ItemFlags.Unavailable))
+        if (left.Flags.HasFlag(EntryFlags.Virtual) || right.Flags.HasFlag(EntryFlags.Virtual)
+                                                  || left.Flags.HasFlag(EntryFlags.Package) || right.Flags.HasFlag(EntryFlags.Package)
+                                                  || left.Flags.HasFlag(EntryFlags.Unavailable) || right.Flags.HasFlag(EntryFlags.Unavailable))
         {
             _status = "One selected file is unavailable or protected; choose two readable ordinary files.";
             return;

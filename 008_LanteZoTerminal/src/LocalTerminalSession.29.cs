@@ -328,7 +328,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             var note = data.Binary.Equal ? "Byte-identical"
                 : !data.Binary.RangesTruncated ? "Bytes differ; " + Many(data.Binary.Ranges.Count, "hex run")
                 : FitKeys(_width, "Bytes differ; " + Many(data.Binary.Ranges.Count, "hex run") + " (more runs beyond the 10,000 shown)", "Bytes differ; more than " + UiCount(data.Binary.Ranges.Count) + " hex runs");
-            frame.Put(5, 0, note, width: _width, tone: data.Binary.Equal ? FrameTone.Success : FrameTone.Warning);
+            frame.Put(5, 0, note, limit: _width, tone: data.Binary.Equal ? FrameTone.Success : FrameTone.Warning);
             if (!screen.Hex)
             {
                 Note(data.Approximate ? "Text alignment incomplete; unaligned regions differ." : data.Heuristic ? "Text alignment is heuristic; exact bytes are in Hex." : Many(data.TextHunks.Count, "text hunk") + "; exact byte comparison is in Hex.", data.Approximate ? FrameTone.Warning : FrameTone.Muted);
@@ -445,13 +445,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var length = Math.Max(sample.Left.Length, sample.Right.Length);
         // The sample can stop before the run does. The header then says how much of the run is
         // shown.
-        var truncated = sample.Offset + length < range.Start + range.Count;
-        var count = Many(range.Count, "differing byte");
+        var truncated = sample.Offset + length < range.Offset + range.Length;
+        var count = Many(range.Length, "differing byte");
         // Counted from the run's start: a run at 0x100 with a sample ending at 0x140 reports 64
         // bytes.
-        var details = TerminalText.Bytes(sample.Offset + length - range.Start);
-        frame.Put(9, 0, truncated ? FitKeys(_width, $"Offset 0x{range.Start:X}  ·  {count}  ·  first {details} shown", $"Offset 0x{range.Start:X}  ·  {count}  ·  {details} shown", $"0x{range.Start:X}  ·  {count}  ·  {details} shown", $"0x{range.Start:X} · {count} · {details} shown")
-            : FitKeys(_width, $"Offset 0x{range.Start:X}  ·  {count}", $"0x{range.Start:X}  ·  {count}"), width: _width, tone: FrameTone.Warning);
+        var details = TerminalText.Bytes(sample.Offset + length - range.Offset);
+        frame.Put(9, 0, truncated ? FitKeys(_width, $"Offset 0x{range.Offset:X}  ·  {count}  ·  first {details} shown", $"Offset 0x{range.Offset:X}  ·  {count}  ·  {details} shown", $"0x{range.Offset:X}  ·  {count}  ·  {details} shown", $"0x{range.Offset:X} · {count} · {details} shown")
+            : FitKeys(_width, $"Offset 0x{range.Offset:X}  ·  {count}", $"0x{range.Offset:X}  ·  {count}"), limit: _width, tone: FrameTone.Warning);
 
         // This is the width of the largest offset, never fewer than 8 digits. Length 0x100000000
         // needs 8 digits (0xFFFFFFFF) and 0x100000001 needs 9. Max(1, …) keeps an empty file at

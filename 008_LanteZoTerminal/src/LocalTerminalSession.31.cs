@@ -11,7 +11,6 @@ using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
-using LanteZo.Remote;
 
 namespace LanteZo.Terminal;
 
@@ -256,7 +255,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // refuse true (Go), its own text is passed on. Ordinary needs reach, an entry that
             // exists and is not Missing, and a path that is not an archive.
             return (refuse ? refusal : null,
-                refusal is null && new LocalFileSystem(paths).EntryAt(folder) is not { Kind: EntryKind.Missing } and not null
+                refusal is null && TerminalLocalFacts.IsOrdinaryDirectory(folder)
                 && !ArchiveRegistry.IsArchive(folder));
         }, (answer, _) =>
         {
@@ -440,7 +439,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // A retry goes through the parameterless overload, so every check, including the reach
         // check, runs again on the listing as it is then.
         if (WaitForListing(OpenLinkReview)) return;
-        var items = Active.GetSelection(includeDirectories: false).Where(item => item.Kind is EntryKind.File or EntryKind.Directory).ToArray();
+        var items = Active.GetSelection().Where(item => item.Kind is EntryKind.File or EntryKind.Directory).ToArray();
         if (items.Length == 0)
         {
             _status = "Mark or focus the files and folders to link to.";
@@ -502,10 +501,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // LongRunning asks for a dedicated thread, so a plan over many items does not hold
                 // a pool thread.
                 var result = await Task.Factory.StartNew(() =>
-                    LinkPlanner.Plan(review.Items, review.Destination, new LocalFileSystem(paths), name, options, token), token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                    LinkPlanner.Plan(review.Items, review.Destination, files, name, options, token), token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                 // The result is applied through PostWork, and only if this review is still the
                 // open one at the same generation. Otherwise it is discarded.
-                PostWork(() => { if (ReferenceEquals(_link, review) && _page == Page.LinkReview && generation == review.Generation) { review.Computing = false; review.Rows = result.Previews; review.Problem = result.Problem; RestartCompareCountdown(); } });
+                PostWork(() => { if (ReferenceEquals(_link, review) && _page == Page.LinkReview && generation == review.Generation) { review.Computing = false; review.Rows = result.Previews; review.Problem = result.Problem; Changed?.Invoke(); } });
             }
             catch (OperationCanceledException)
             {

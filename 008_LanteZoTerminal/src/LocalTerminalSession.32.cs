@@ -39,7 +39,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (review.Rows is not { } seen) { if (review.Computing) frame.Put(rows, 0, "Planning the links" + TerminalGlyphs.Ellipsis, limit: _width, tone: FrameTone.Muted); }
         else review.PageRows = PutRootList(frame, rows, last, seen.Count, ref review.Offset, index => {
             var row = seen[index];
-            var text = TerminalText.NameEvidence(Path.GetFileName(row.LinkPath), conflict: false, group: false) + " " + TerminalText.Arrow + " " + TerminalText.PathEvidence(row.TargetText);
+            var text = TerminalText.NameEvidence(Path.GetFileName(row.LinkPath), false, false) + " " + TerminalText.Arrow + " " + TerminalText.PathEvidence(row.TargetText);
             return row.Problem is { } issue ? ("! " + text + "  " + TerminalText.Evidence(issue), FrameTone.Warning) : ("  " + text, FrameTone.Default);
         });
         var blocked = review.Rows?.Count(row => row.Problem != null) ?? 0;

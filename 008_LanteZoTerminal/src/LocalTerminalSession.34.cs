@@ -391,7 +391,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             {
                 var (result, folderSize, _) = task.Result;
                 listing.SetComputedSize(name, result.Bytes, complete: true,
-                    includes: folderSize, foldersIncomplete: result.Inaccessible > 0);
+                    includes: folderSize is not null, foldersIncomplete: result.Inaccessible > 0);
                 sizing.Counted++;
                 if (result.Inaccessible > 0)
                 {

@@ -322,12 +322,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
         ItemRef[] roots;
         try
         {
-            roots = capture.Value.Snapshot.ToArray();
+            roots = capture.Value.Roots.ToArray();
         }
         finally
         {
             // The snapshot is released even if copying it throws.
-            capture.Value.Snapshot.Release();
+            capture.Value.Roots.Release();
         }
         if (roots.Length == 0)
         {
@@ -336,7 +336,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
         var draft = _mtpUpload = new MtpUploadDraft(Active, source, Active.Generation, Active.MarkRevision,
             Active.AppliedViewSpecVersion, Active.HasMarks ? -1 : Active.FocusedStoreIndex,
-            Target, folder, Target.Generation, roots, capture.Value.Visible);
+            Target, folder, Target.Generation, roots, capture.Value.VisibleRoots);
         _page = Page.MtpUploadReview;
         BeginMtpUploadCapture(draft, destination);
     }

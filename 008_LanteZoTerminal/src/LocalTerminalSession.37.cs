@@ -342,7 +342,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // except out of memory, become the problem text.
         try
         {
-            captured = await _io.RunOwned(PathUtil.GetDeviceKey(path), IoPriority.OperationProbe, ct =>
+            captured = await _io.RunOwned<IUnixModeChangeReview>(PathUtil.GetDeviceKey(path), IoPriority.OperationProbe, ct =>
             {
                 if (System.OperatingSystem.IsLinux())
                     return LinuxModeChangeReview.Capture(source, identity, ct);

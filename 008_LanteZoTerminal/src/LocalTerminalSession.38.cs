@@ -514,7 +514,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
         IReadOnlyList<ItemRef> items;
         if (marked == 1)
-            items = Active.GetSelection(false);
+            items = Active.GetSelection();
         else if (!Active.TryGetFocused(out EntryData focused) || focused.Kind == EntryKind.Parent || Active.FocusedStoreIndex < 0)
             items = Array.Empty<ItemRef>();
         else

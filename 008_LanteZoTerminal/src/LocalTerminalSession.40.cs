@@ -9,7 +9,6 @@ using LanteZo.Core.Jobs;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using LanteZo.Recovery.Unix;
-using LanteZo.Remote;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Listing;
 using LanteZo.Core.State;
@@ -134,10 +133,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // Folders are judged per purpose. If any folder of a purpose is on the disk, the
             // purpose is in writes. A null counts as unknown only when no folder answered true.
             // For example, [false, null] is unknown and [null, true] is writes.
-            foreach (var folder in _paths.WriteFolders.GroupBy(f => f.Purpose))
+            foreach (var folder in _paths.WriteFolders.GroupBy(f => f.Role))
             {
-                var shares = folder.Select(f => sharesDisk(device.Device, f.Folder)).ToList();
-                var annotated = TerminalText.Evidence(folder.Key) + " (" + TerminalText.PathEvidence(folder.First().Folder) + ")";
+                var shares = folder.Select(f => sharesDisk(device.Device, f.Path)).ToList();
+                var annotated = TerminalText.Evidence(folder.Key) + " (" + TerminalText.PathEvidence(folder.First().Path) + ")";
                 if (shares.Contains(true)) writes.Add(annotated);
                 else if (shares.Contains(null)) unknown.Add(annotated);
             }
@@ -181,7 +180,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     }
 
     private bool DeviceScanOriginShown() => _page == Page.Panels && _active == _deviceScanOrigin.Panel
-        && Equals(Active.Location, _deviceScanOrigin.Location);
+        && Equals(Active.Location, _deviceScanOrigin.Origin);
 
     private void DeviceScanOriginLeft()
     {

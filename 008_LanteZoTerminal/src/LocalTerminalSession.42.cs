@@ -31,8 +31,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // The number found is the listing's count now minus the count when the search started,
         // never below 0; -1 means either count is unknown and picks the plain "done" wording.
         // Example: 120 now and 100 before gives 20; 95 now and 100 before gives 0.
-        int found = total is { } all && run.After is { } before ? Math.Max(0, all - before) : -1;
-        string from = TerminalText.Bytes(run.From);
+        int found = total is { } all && run.Limit is { } before ? Math.Max(0, all - before) : -1;
+        string from = TerminalText.Bytes(run.Offset);
         return run.Kind == RecoverySearchKind.LostPartitions
             ? found > 0
                 ? FitKeys(_width,
@@ -113,7 +113,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // Closable only when the opener is still a tab in this panel and no origin entry still
         // points at this listing.
         return active.OpenedFrom is { } from && tabs.Count > 1 && tabs.Contains(from)
-            && !_origins.Values.Any(owner => owner.Listing == active.Listing);
+            && !_origins.Values.Any(owner => owner.Panel == active.Listing);
     }
 
     private bool CloseImageTab(string? imageName)

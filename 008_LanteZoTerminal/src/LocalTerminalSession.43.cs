@@ -14,7 +14,6 @@ using LanteZo.Core.Search;
 using LanteZo.Core.Threading;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
-using LanteZo.Remote;
 
 namespace LanteZo.Terminal;
 
@@ -459,7 +458,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // The reviewed subtree digest travels with the change as expectedSha256, so the job
             // can refuse a subtree that no longer matches what was reviewed.
             var change = new RegistryChange(RegistryAction.DeleteKey, draft.Parent, draft.Name, null, null,
-                expectedSha256: evidence.Digest);
+                TreeDigest: evidence.Digest);
             try
             {
                 var job = _jobs.Submit(new JobRequest

@@ -436,7 +436,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                             TerminalText.PathEvidence(
                                 record.RemotePath,
                                 TerminalText.PathStyle.Unix,
-                                captionSafe: false)
+                                twin: false)
                         : "archive  " + TerminalText.Evidence(record.MemberDisplay) +
                             "  in " + TerminalText.PathEvidence(record.ArchivePath)
                     : "recovery  " + TerminalText.Evidence(

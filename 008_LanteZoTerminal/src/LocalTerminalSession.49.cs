@@ -112,7 +112,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 			var captured=Active.CaptureTransferRoots();
 			if(captured==null){_status="Focus or mark a file or folder to copy.";return;}
 			// The captured selection is released even when copying it throws.
-			try{roots=captured.Value.Selection.ToArray();}finally{captured.Value.Selection.Release();}
+			try{roots=captured.Value.Roots.ToArray();}finally{captured.Value.Roots.Release();}
 			visibleRoots=captured.Value.VisibleRoots;
 		}
 		else
@@ -162,7 +162,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 		// A root must sit directly in the source folder. The one exception is a remote source with
 		// a ResultOrigin, where a root from the same scheme and session is accepted. Links, other
 		// kinds and names flagged with encoding evidence are always refused.
-		if(selected.Any(item=>item.Parent!=source&&(review.ResultOrigin==null||source.IsFileSystem||item.Parent.Scheme!=source.Scheme||item.Parent.Session!=source.Session)||(item.Kind!=EntryKind.File&&item.Kind!=EntryKind.Directory)||(item.Flags&ItemFlags.NameEncodingEvidence)!=0))
+		if(selected.Any(item=>item.Parent!=source&&(review.ResultOrigin==null||source.IsFileSystem||item.Parent.Scheme!=source.Scheme||item.Parent.Session!=source.Session)||(item.Kind!=EntryKind.File&&item.Kind!=EntryKind.Directory)||(item.Flags&EntryFlags.UnsupportedName)!=0))
 		{review.Problem="Select ordinary files and folders; a link or unsupported item is selected.";return;}
 		// This applies only within one server session. Resolved paths are compared, so a target
 		// equal to or below a selected folder is refused before preparation starts.

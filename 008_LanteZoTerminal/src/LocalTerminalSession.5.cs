@@ -211,8 +211,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 var decision = ProviderPromptGate.Ask<ArchiveJobPassword>(
                     new ProviderSecretRequest(ProviderSecretKind.ArchiveJob, _archives!.GetDisplayName(attempt.Location),
                         attempt.Retry),
-                    activeInputProtected: true,
-                    blockingPolicy: false,
+                    userInitiated: true,
+                    synchronousOwnerThread: false,
                     () => CurrentArchiveRead(attempt),
                     () => new ArchiveJobPassword(_archiveSecret.Span),
                     null);

@@ -237,15 +237,14 @@ internal sealed partial class LocalTerminalSession : IDisposable
         {
             // The page and the form state are captured, so the allowed-path callback runs only if
             // the user has not moved on meanwhile.
-            int asNow = PageAsNow();
+            var asNow = PageAsNow();
             var state = form.State;
             WhenPathAllowed(
                 root,
-                () => PageAsNow() == asNow && form.State == state,
+                () => asNow() && form.State == state,
                 () =>
                 {
                     // Any open edit is closed before the search starts from the checked path.
-                    form.State = form.State with { Editing = null };
                     form.Problem = null;
                     StartSearch(true);
                 },
@@ -253,7 +252,6 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 null,
                 new ProblemLine(() => form.Problem, line =>
                 {
-                    form.State = form.State with { Editing = null };
                     form.Problem = line;
                 }));
             return;
@@ -521,7 +519,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         (ItemRef item, _) = run.Rows[run.Index];
         if (_keymap.Resolve(key, CommandContext.Panels) == "file.addToWorkingSet" || key == new KeyChord("W", KeyMods.Alt))
         {
-            OpenWorkingSets(false, item);
+            OpenWorkingSets(false, [item]);
             return;
         }
 
@@ -536,10 +534,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // The callback runs only if the same row and page are still current when the path
             // check ends.
             int row = run.Index;
-            int asNow = PageAsNow();
+            var asNow = PageAsNow();
             GoToResultChecked(
                 item,
-                () => run.Index == row && PageAsNow() == asNow,
+                () => run.Index == row && asNow(),
                 new ProblemLine(() => _searchNotice, line => _searchNotice = line));
             return;
         }
@@ -566,12 +564,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
             }
 
             int row = run.Index;
-            int asNow = PageAsNow();
+            var asNow = PageAsNow();
             if ((item.Parent.IsFileSystem || InArchiveLocation(item.Parent)) && OuterPath(item.Parent) is { } outer)
             {
                 WhenPathAllowed(
                     outer,
-                    () => run.Index == row && PageAsNow() == asNow,
+                    () => run.Index == row && asNow(),
                     () => _searchNotice = null,
                     null,
                     null,
@@ -631,7 +629,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // the result.
         if (freshExactFocus && Active.Location == item.Parent)
         {
-            Active.Load(item.Parent, focusName: null);
+            Active.Load(item.Parent, preferFileName: null);
         }
         else
         {

@@ -37,7 +37,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             :"Searching "+TerminalText.TailCell(TerminalText.PathEvidence(session.CurrentFolder??run.Root),
                 Math.Max(10,_width-TerminalText.Width(stats)-HashLabelWidth)))+"  "+stats,
             tone:run.Done?(run.Stop.IsCancellationRequested||session.StoppedEarly?FrameTone.Warning:FrameTone.Success):FrameTone.Accent);
-        var missing=session.Inaccessible;
+        var missing=session.Log.Where(entry=>entry.Kind is SearchLogKind.Inaccessible or SearchLogKind.Unreadable).Select(entry=>entry.Path).ToList();
         if(missing.Count>0)
         {
             var problem=UiCount(missing.Count)+" not searched (unreadable)"+(run.ShowLog?
@@ -55,8 +55,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 ?"Every folder under the root was read."
                 :"Nothing skipped so far; the search is still reading.",tone:FrameTone.Muted);
             for(var index=run.LogTop;index<Math.Min(log.Count,run.LogTop+rows);index++)
-                frame.Put(top+index-run.LogTop,0,log[index].Describe(TerminalText.PathEvidence,TerminalText.Evidence),
-                    maxWidth:_width,role:log[index].Kind==SearchLogKind.Unreadable?FrameTone.Warning:FrameTone.Muted);
+                frame.Put(top+index-run.LogTop,0,TerminalText.PathEvidence(log[index].Path)+"  "+TerminalText.Evidence(log[index].Message),
+                    limit:_width,tone:log[index].Kind==SearchLogKind.Unreadable?FrameTone.Warning:FrameTone.Muted);
             frame.Put(_height-1,0,"L Results  Up/Down PgUp/PgDn Scroll  Esc Back",tone:FrameTone.Accent);
             return;
         }
@@ -134,7 +134,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                         {
                             OnEntryReviewed=(folder,folders)=>
                             {
-                                _treeCompareFolder=folder;_treeCompareFolders=folders;Changed?.Invoke();
+                                _treeCompareFolder=folder;_treeCompareFolders=(int)folders;Changed?.Invoke();
                             },
                             OnNameChecked=reason=>{_nameChecks=reason;Changed?.Invoke();}
                         },stop.Token);
@@ -332,8 +332,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 &&review.SubmitPending==pending&&review.Revision==revision,
                 ()=>SubmitSync(review,true,revision,approved),
                 problem:new(()=>review.Problem,value=>review.Problem=value),
-                holding:"Checking TARGET's folder"+TerminalGlyphs.Ellipsis+" Esc cancels the submit.",
-                failed:()=>{if(review.SubmitPending==pending)review.SubmitPending=0;});
+                checkingWords:"Checking TARGET's folder"+TerminalGlyphs.Ellipsis+" Esc cancels the submit.",
+                settled:()=>{if(review.SubmitPending==pending)review.SubmitPending=0;});
             return;
         }
         // The plan on screen may have changed while folders were being checked; approve what is reviewed.

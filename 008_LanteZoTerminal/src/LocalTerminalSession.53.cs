@@ -10,7 +10,6 @@ using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
-using LanteZo.Remote;
 using LanteZo.Remote.Sftp;
 using Microsoft.Win32.SafeHandles;
 

@@ -176,7 +176,7 @@ internal sealed partial class LocalTerminalSession
         TerminalMove? move = null;
         // A pair completes only on the page where its first key was pressed.
         if (pending is { } previous && previous.Page == page
-            && _moves.Pair(previous.Key, normalized) is { } pair
+            && _moves.Pair(previous.Chord, normalized) is { } pair
             && Allows(pair))
             move = pair;
         else if (page != Page.Viewer && _moves.Starts(normalized, Allows))

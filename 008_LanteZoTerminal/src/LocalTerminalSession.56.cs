@@ -36,7 +36,7 @@ internal sealed partial class LocalTerminalSession : IDisposable {
 			("Exact original path  " + TerminalText.PathEvidence(_propertiesPath ?? ""), FrameTone.Target),
 			("Account SID  " + TerminalText.Evidence(review?.GrantedSid ?? "unavailable"), FrameTone.Target),
 			("Allow  " + (review?.GrantedRights is { } rights ? WindowsGrantLabel(rights) : "unavailable")
-				+ "  ·  mask 0x" + review?.GrantedMask.ToString("X8") + "  ·  flags 0", FrameTone.Default),
+				+ "  ·  mask 0x" + review?.GrantedMask?.ToString("X8") + "  ·  flags 0", FrameTone.Default),
 			("Access rules  " + UiCount(review?.BeforeRuleCount) + " before  " + TerminalText.Arrow + "  " + UiCount(review?.ExpectedRuleCount) + " after", FrameTone.Default),
 			(folder
 				? "Scope  This bound NTFS folder only; no child or parent ACL"

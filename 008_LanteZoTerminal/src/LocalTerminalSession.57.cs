@@ -184,14 +184,14 @@ internal sealed partial class LocalTerminalSession : System.IDisposable
             }
             // The selection may be disposable, so it is copied to an array before disposal and no
             // live view is kept in the pending state.
-            var selection = Active.GetSelection(false);
+            var selection = Active.GetSelection();
             try
             {
                 _workingSetPending = selection.ToArray();
             }
             finally
             {
-                (selection as IDisposable)?.Dispose();
+                selection.Release();
             }
             // An empty selection and one over 4,096 items are both refused, and pending is cleared
             // so a later Enter adds nothing.

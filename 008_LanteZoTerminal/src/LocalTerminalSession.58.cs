@@ -28,8 +28,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         ItemRef[] references;
         // The references are copied out before the snapshot is released, because the method keeps
         // using them afterwards.
-        try { references = snapshot.Value.References.ToArray(); }
-        finally { snapshot.Value.References.Release(); }
+        try { references = snapshot.Value.Roots.ToArray(); }
+        finally { snapshot.Value.Roots.Release(); }
         if (references.Length <= 1) return false;
         // A batch where every reference is a plain file system item is left to the ordinary
         // sibling batch.
@@ -68,7 +68,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // Every reference must share the first reference's scheme and session.
         if (references.Any(reference => reference.Parent.Scheme != parent.Scheme || reference.Parent.Session != parent.Session))
         { _status = "Batch F5/F6 needs references from one server connection. Review other servers separately."; return true; }
-        var differentFolders = references.Any(reference => !parent.SameLocation(reference.Parent));
+        var differentFolders = references.Any(reference => parent != reference.Parent);
         var target = Target.Location;
         // Names are compared with the path safety comparer for a file system target, and
         // case-insensitively otherwise.
@@ -78,8 +78,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (kind == JobKind.Move && ResultSetProvider.IsWorkingSet(originList) && (_workingSetStore?.IsReadOnly ?? true))
         { _status = "This working set is read-only. F6 cannot save moved server references."; return true; }
 
-        var visible = snapshot.Value.Visible;
-        GoToResult(references[0], refreshReadOnly: true);
+        var visible = snapshot.Value.VisibleRoots;
+        GoToResult(references[0], freshExactFocus: true);
         // GoToResult may leave the panel page or land elsewhere. The key still counts as handled,
         // with whatever status that left.
         if (_page != Page.Panel || Active.Location != parent) return true;
@@ -107,7 +107,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // is refused until they are cleared.
         if (Active.Location == reference.Parent && Active.MarkedCount > 0)
         { refuse("The source panel has marks. Unmark them before reviewing this one reference."); return; }
-        GoToResult(reference, refreshReadOnly: true);
+        GoToResult(reference, freshExactFocus: true);
         // This forwards the message GoToResult left in _status.
         if (_page != Page.Panel) { refuse(_status); return; }
         if (!WaitForListing(() => OpenPreparedTransfer([reference], kind)))
@@ -124,7 +124,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // Error rows are never removed from the set. The selection is disposed even if filtering
         // throws.
         try { selected = selection.Where(item => !item.Flags.HasFlag(EntryFlags.Unavailable)).ToArray(); }
-        finally { (selection as IDisposable)?.Dispose(); }
+        finally { selection.Release(); }
         if (selected.Length == 0) { _status = "Focus or mark references to remove from this set. Originals stay untouched."; return; }
         var removed = owningSet.Remove(selected);
         // Marks are dropped before the refresh so none point at rows that were removed.
@@ -257,7 +257,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             var first = Math.Clamp(_workingSetItemIndex - page + 1, 0, Math.Max(0, references.Count - page));
             for (var index = 0; index < page && first + index < references.Count; ++index)
             {
-                var entry = references[first + index].Value;
+                var entry = references[first + index].Item1;
                 // Archive members show their container's path instead of the in-archive parent.
                 var location = entry.Parent.IsFileSystem ? entry.Parent.Path : entry.Parent.Container?.Path ?? entry.Parent.Path;
                 var nameWidth = Math.Min(MaxLinkHops, Math.Max(20, _width / 2));
@@ -271,7 +271,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         else
         {
             var sets = store.All;
-            frame.Put(2, 0, _workingSetPending is { } pending ? $"Choose a set for {Many(pending.Length, "visible reference")}, or F7 to create one." : sets.Count == 0 ? "0 sets · F7 creates one" : $"{Many(sets.Count, "set")} · F7 creates · Enter opens", width: _width, tone: FrameTone.Target);
+            frame.Put(2, 0, _workingSetPending is { } pending ? $"Choose a set for {Many(pending.Length, "visible reference")}, or F7 to create one." : sets.Count == 0 ? "0 sets · F7 creates one" : $"{Many(sets.Count, "set")} · F7 creates · Enter opens", limit: _width, tone: FrameTone.Target);
             var first = Math.Clamp(_workingSetListIndex - page + 1, 0, Math.Max(0, sets.Count - page));
             for (var index = 0; index < page && first + index < sets.Count; ++index)
             {
@@ -281,7 +281,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 var marker = "  ·  " + Many(set.Count, "reference");
                 // Two cells go to the focus marker. The title keeps at least 4 cells.
                 var title = TerminalText.ReviewCell(TerminalText.Evidence(set.Title), Math.Max(4, _width - 2 - TerminalText.Width(marker)));
-                frame.Put(3 + index, 0, (focused ? "> " : "  ") + title + marker, width: _width, tone: focused ? FrameTone.Selection : FrameTone.Normal);
+                frame.Put(3 + index, 0, (focused ? "> " : "  ") + title + marker, limit: _width, tone: focused ? FrameTone.Selection : FrameTone.Normal);
             }
         }
         if (_workingSetMode is WorkingSetMode.Name or WorkingSetMode.Delete)
@@ -294,6 +294,6 @@ internal sealed partial class LocalTerminalSession : IDisposable
             WorkingSetMode.Delete => "Enter Remove set after exact name   Esc Keep references",
             WorkingSetMode.Items => FitKeys(_width, "P Panel   Enter Original   F5 Copy one   F6 Move server   F8 Remove ref   Esc Sets", "P Panel Enter Original F5 Copy F6 Move F8 Remove Esc Sets"),
             _ => store.All.Count == 0 ? $"F7 New set   Esc {WorkingSetReturnName}" : FitKeys(_width, $"Enter Open / Add references   F7 New   F2 Name   F8 Remove set   Esc {WorkingSetReturnName}", $"Enter Open/Add F7 New F2 Name F8 Remove Esc {WorkingSetReturnName}"),
-        }, width: _width, tone: FrameTone.Accent);
+        }, limit: _width, tone: FrameTone.Accent);
     }
 }

@@ -31,7 +31,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     private static readonly ChecksumKind[] AllHashKinds = [ChecksumKind.Adler32, ChecksumKind.Crc32,
         ChecksumKind.Crc64, ChecksumKind.Sha256, ChecksumKind.Sha1, ChecksumKind.Md5];
     private static readonly AnalysisMetric[] UsageMetrics =
-        [AnalysisMetric.Bytes, AnalysisMetric.OnDisk, AnalysisMetric.URelative, AnalysisMetric.PRelative];
+        [AnalysisMetric.FileSize, AnalysisMetric.UniqueFileSize, AnalysisMetric.OnDisk, AnalysisMetric.Files];
     /// <summary>
     /// Junction points are offered only on Windows; other systems get symbolic and hard links.
     /// </summary>

@@ -53,7 +53,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         internal volatile AnalysisProgress? Progress;
         internal volatile AnalysisTree? Tree;
         internal volatile bool Finished;
-        internal AnalysisMetric Metric = AnalysisMetric.PhysicalBytes;
+        internal AnalysisMetric Metric = AnalysisMetric.OnDisk;
         internal string Scope = "scope";
         internal string? FocusKey;
         internal int Building;
@@ -71,7 +71,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         internal string? RowsScope;
         internal string? CoverageScope;
         internal ImmutableArray<AnalysisTreeItem> Rows;
-        internal (long Adopted, long Covered, long Delta) Coverage;
+        internal (long Files, long Indeterminate, long Unsupported) Coverage;
         internal AnalysisTree? LimitedOf;
         internal bool Limited;
 

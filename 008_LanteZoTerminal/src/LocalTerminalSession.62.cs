@@ -65,7 +65,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         /// A hunk of -1 matches no real hunk index, which marks that no widest line has been
         /// recorded yet.
         /// </summary>
-        internal (int Hunk, int Width, int Line, bool Paths) Widest = (-1, 0, 0, false);
+        internal (int Hunk, int Cells, int Stop, bool Controls) Widest = (-1, 0, 0, false);
         /// <summary>Told, on the worker's thread, once the comparison has finished or failed.</summary>
         internal Action? Settled;
 

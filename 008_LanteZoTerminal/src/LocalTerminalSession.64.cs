@@ -7,7 +7,6 @@ using LanteZo.Core.Search;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using LanteZo.Recovery.Unix;
-using LanteZo.Remote;
 using Terminal.Gui.App;
 using Terminal.Gui.Configuration;
 using Terminal.Gui.Drawing;

@@ -46,7 +46,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 return (blh.ArchiveEdits().Check(record, review), review.SourceSha256);
             }
 
-            internal void blj() => blh.ShowArchiveEditPassword(screen, missing: true, failed: triedPassword);
+            internal void blj() => blh.ShowArchiveEditPassword(screen, forCommit: true, retry: triedPassword);
         }
 
         private sealed class ar
@@ -563,7 +563,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     // Each source must be a direct child of the draft's source folder and an
                     // ordinary file or folder, not unavailable, a link or a reparse point.
                     if (source.Parent != draft.Source || source.Kind is not (EntryKind.File or EntryKind.Folder) ||
-                        (source.Flags & (ItemFlags.Unavailable | ItemFlags.Link | ItemFlags.ReparsePoint)) != 0)
+                        (source.Flags & (EntryFlags.Unavailable | EntryFlags.Link | EntryFlags.ReparsePoint)) != 0)
                         throw new IOException("Only ordinary local files and folders can be uploaded. F4 can exclude a hidden mark.");
                     string path = source.FileSystemPath ?? throw new IOException("A selected local item has no path.");
                     string refused = bpq._paths.Refusal(path);

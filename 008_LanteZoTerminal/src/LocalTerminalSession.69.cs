@@ -333,7 +333,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 opened.check = new DeviceCheck(null, view.Name, false,
                     e is OperationCanceledException
                         ? "LanteZo did not scan " + TerminalText.Evidence(view.Name) + ": reading it was not approved."
-                        : e is DeviceInUseException
+                        : e is DeviceHeldException
                             ? TerminalText.Evidence(e.Message)
                             : "LanteZo did not scan " + TerminalText.Evidence(view.Name) + ": " + TerminalText.Evidence(e.Message),
                     false);

@@ -262,7 +262,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _status = "Open an ordinary local folder to rename its items.";
             return;
         }
-        ItemRef[] items = Active.GetSelection(false)
+        ItemRef[] items = Active.GetSelection()
             .Where(item => item.Kind is EntryKind.File or EntryKind.Directory)
             .ToArray();
         if (items.Length == 0)

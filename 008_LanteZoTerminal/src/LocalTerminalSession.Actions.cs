@@ -12,6 +12,7 @@ using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
 using LanteZo.Recovery;
 using LanteZo.Core.Search;
+using LanteZo.Core.Threading;
 using LanteZo.Platform.Windows;
 
 namespace LanteZo.Terminal;
@@ -499,7 +500,7 @@ internal sealed partial class LocalTerminalSession
         // ArchiveAddCurrent.
         CloseArchiveAdd();
         ArchiveAddScreen screen = _archiveAdd = new(Active, source, captured.Value.Roots,
-            captured.Value.Hidden, Target, archiveLocation, moveSources, standaloneTarget);
+            captured.Value.VisibleRoots, Target, archiveLocation, moveSources, standaloneTarget);
         _field.Set("", 8);
         _page = Page.ArchiveAdd;
         // The first preparation runs without a password; a protected archive asks for one
@@ -508,45 +509,20 @@ internal sealed partial class LocalTerminalSession
     }
     private async Task PrepareArchiveAddAsync(ArchiveAddScreen screen, ArchiveJobPassword? password)
     {
+        var request = new ArchiveAddReview { session = this, screen = screen, password = password, triedPassword = password is not null };
         try
         {
-            ArchiveStreamHost host = new(screen.ChildLocation, screen.ParentProvider, screen.ParentPath,
-                _archives!.Probe, _archives.OpenSession, _archives.OpenFile, _archives.ArmCompletion);
-            var open = await host.OpenAsync(screen.CancellationSource.Token);
-            // The user may have closed or replaced this screen during the await, so an archive
-            // opened for it is disposed here.
-            if (!ArchiveAddCurrent(screen))
-            { if (open.Status == ArchiveOpenStatus.Opened) open.Document!.Archive.Dispose(); return; }
-            if (open.Status == ArchiveOpenStatus.PasswordRequired)
-            { ShowArchiveAddPassword(screen, false); return; }
-            if (open.Status == ArchiveOpenStatus.PasswordWrong)
-            {
-                // A wrong password leads back to the password page only during a retry; otherwise
-                // the screen falls back to Setup with the detail.
-                if (screen.PasswordRetry) ShowArchiveAddPassword(screen, true);
-                else { screen.Stage = ArchiveAddStage.Setup; screen.Problem = open.Detail + " drive stability still proves the same archive."; Changed?.Invoke(); }
-                return;
-            }
-            if (open.Status != ArchiveOpenStatus.Opened || open.Document is null)
-            { screen.Stage = ArchiveAddStage.Setup; screen.Problem = open.Detail; Changed?.Invoke(); return; }
-            screen.Document = open.Document;
-            // Planning with no sources and an empty name gives the baseline review before any
-            // entries are counted.
-            var start = await ArchiveMemberHost.PlanAddAsync(open.Document.Archive!, Array.Empty<ArchiveAddSource>(), new(""),
-                screen.Conflicts, password, screen.LiveVersion, screen.LiveSize, false, screen.CancellationSource.Token);
-            if (!ArchiveAddCurrent(screen))
-            { start.Plan?.Dispose(); open.Document.Archive.Dispose(); return; }
-            screen.Review = start.Review ?? throw new InvalidOperationException("LanteZo did not receive an add review.");
-            // The secret revision and length in effect now are recorded as the reviewed ones, so
-            // later typing can be told apart from what was reviewed.
-            screen.SecretRevision = screen.ReviewedSecretRevision = _archiveAddSecretRevision;
-            screen.SecretLength = screen.ReviewedSecretLength = _archiveAddSecret.Length;
-            ReplanArchiveAdd(screen);
+            // The complete destination archive is reviewed and the marked roots planned into it
+            // on the archive's device lane; the screen takes the review only while it is current.
+            var prepared = await _io.RunOwned(ArchiveLane(screen.Destination), IoPriority.Interactive, request.PrepareReview,
+                screen.Stop.Token).ConfigureAwait(false);
+            var ready = new ArchiveAddReady { prepared = prepared, request = request };
+            if (!_owner.TryPost(ready.Publish)) prepared.Item1.Dispose();
         }
-        catch (OperationCanceledException) { if (ArchiveAddCurrent(screen)) { screen.Stage = ArchiveAddStage.Setup; screen.Problem = "Archive addition was cancelled before it could change it."; Changed?.Invoke(); } }
-        catch (ArchiveFormatException error) { if (ArchiveAddCurrent(screen)) { screen.Stage = ArchiveAddStage.Setup; screen.Problem = Messages.Archive(error.Problem, screen.Review?.Format); Changed?.Invoke(); } }
-        catch (MemberSyncException error) { if (ArchiveAddCurrent(screen)) { screen.Stage = ArchiveAddStage.Setup; screen.Problem = Messages.ArchiveAdd(error.Problem); Changed?.Invoke(); } }
-        catch (Exception error) { if (ArchiveAddCurrent(screen)) ArchiveAddFailed(screen, error.Message); }
+        catch (Exception error) when (NeedsArchivePassword(error)) { password?.Dispose(); _owner.TryPost(request.AskPassword); }
+        catch (OperationCanceledException) when (screen.Stop.IsCancellationRequested) { password?.Dispose(); }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        { password?.Dispose(); _owner.TryPost(new ArchiveAddFailure { error = error, request = request }.Fail); }
     }
     private void ShowArchiveAddPassword(ArchiveAddScreen screen, bool retry)
     {

@@ -197,7 +197,7 @@ namespace LanteZo.Terminal
             ItemRef[] sources;
             // The selection may be a disposable view, so it is copied to an array before it is
             // released.
-            IReadOnlyList<ItemRef> selection = Active.GetSelection(false);
+            IReadOnlyList<ItemRef> selection = Active.GetSelection();
             try
             {
                 sources = selection.ToArray();
@@ -477,12 +477,12 @@ namespace LanteZo.Terminal
                             // The key is normalised the same way as when the probe recorded it:
                             // full path with no trailing separator. A source the probe did not
                             // record is refused.
-                            if (!probe.Sources.TryGetValue(Path.TrimEndingDirectorySeparator(
+                            if (!probe.ExpectedRoots.TryGetValue(Path.TrimEndingDirectorySeparator(
                                     Path.GetFullPath(item.FileSystemPath)), out SourcePathReview? reviewed) ||
-                                !reviewed.Matches(_jobs.FileOperations, ApprovePackSourceChange))
+                                !reviewed.Matches(item.FileSystemPath, _jobs.FileOperations))
                                 throw new IOException("A source was added outside the reviewed selection.");
-                            return new ArchiveChange(item.FileSystemPath, item.Name,
-                                folder ? ArchiveChangeKind.Folder : ArchiveChangeKind.File);
+                            return new ArchiveChange(folder ? ArchiveChangeKind.AddDirectory : ArchiveChangeKind.AddFile,
+                                item.Name, item.FileSystemPath);
                         }).ToArray();
                         ArchivePlan plan = ArchiveMutationHost.PlanNew(probe.Path, changes,
                             review.Format.Profile, probe.ExpectedRoots);

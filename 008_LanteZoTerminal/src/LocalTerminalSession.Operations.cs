@@ -311,11 +311,9 @@ internal sealed partial class LocalTerminalSession
                     ? "" : InterruptedScanProblem(scan);
                 ended = RecentlyEnded(_paths.Journals);
                 presence = awaiting.Select(job => job.CopyArtifacts
-                    .Select(AffectedLocation.CopyArtifact)
-                    .Select(location => _locationInspector.Inspect(location)).ToArray()).ToArray();
-                directories = awaiting.Select(job => job.CopyArtifacts
-                    .Select(AffectedLocation.CopyArtifactDirectory)
-                    .Select(location => _locationInspector.Inspect(location)).ToArray()).ToArray();
+                    .Select(CopyArtifactObservation.Observe).ToArray()).ToArray();
+                directories = awaiting.Select(job => job.CopyDirectories
+                    .Select(CopyDirectoryObservation.Observe).ToArray()).ToArray();
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException
                 or InvalidOperationException or ArgumentException)
@@ -339,8 +337,8 @@ internal sealed partial class LocalTerminalSession
                     return;
                 _cleanupJob = null;
                 _interrupted = awaiting;
-                _artifactPresence = presence;
-                _directoryPresence = directories;
+                _artifactPresence = presence.ToArray();
+                _directoryPresence = directories.ToArray();
                 _recentlyEnded = ended;
                 _interruptedScanProblem = problem;
                 // Any unavailable directory or undecodable journal marks the scan Failed, even
@@ -518,18 +516,13 @@ internal sealed partial class LocalTerminalSession
                 }
                 _cleanupAdmission = admission;
                 _cleanupJob = job;
-                // Either kind of review can report descendants.
-                _cleanupDescendants = review?.Exact.Descendants == true
-                    || pending?.Exact.Descendants == true;
                 _cleanupReview = review;
                 _pendingCleanupReview = pending;
-                _cleanupFields = new FormHost(1);
-                _cleanupField = _cleanupFields[0];
-                _cleanupField.Set("", 16, 0);
+                _field.Set("", 16, 0, 0);
                 _cleanupProblem = null;
                 _cleanupBusy = false;
-                _cleanupScroll = _detailOffset = 0;
-                _page = Page.CleanupReview;
+                _detailOffset = 0;
+                _page = Page.CleanupConfirm;
                 Changed?.Invoke();
             });
         });

@@ -104,7 +104,7 @@ internal sealed partial class LocalTerminalSession
                     Become(Page.Interrupted, Page.ArchiveRecovery);
                 }
                 Changed?.Invoke();
-            }, whenRefused: () =>
+            }, dropped: () =>
             {
                 lock (_archiveRecoveryGate)
                 {
@@ -294,7 +294,7 @@ internal sealed partial class LocalTerminalSession
         var confirming = _archiveRecoveryBackupApproved && !_archiveRecoveryBusy;
         // The list starts one row lower when the caution line is shown, and ends one row higher to
         // leave room for the confirmation field.
-        DrawDetails(frame, rows, top: review.RemovesBackup ? 3 : 2, bottom: _height - (confirming ? 4 : 3));
+        DrawDetails(frame, rows, review.RemovesBackup ? 3 : 2, _height - (confirming ? 4 : 3));
         if (confirming)
         {
             PutField(frame, _height - 3, TypeWordLabel(PermanentConfirmation), FrameTone.Warning);

@@ -131,7 +131,7 @@ internal sealed partial class LocalTerminalSession
         var prefix = (provider ?? _providers.For(location)).GetDisplayPath(location);
         if (location.Scheme is "sftp" or "ftp")
         {
-            return TerminalText.BarePathEvidence(prefix, TerminalText.PathStyle.Unix, hasTwin: false);
+            return TerminalText.BarePathEvidence(prefix, TerminalText.PathStyle.Unix, twin: false);
         }
         var relative = location.Path.Replace('/', '\\');
         // A device display path that ends with the member path is split back into a name and a
@@ -139,14 +139,14 @@ internal sealed partial class LocalTerminalSession
         // "DCIM\a.jpg".
         if (location.Scheme == "mtp" && location.Path.Length > 0 && prefix.Length > relative.Length && prefix.EndsWith("\\" + relative, StringComparison.Ordinal))
         {
-            return TerminalText.BareNameEvidence(prefix[..^(relative.Length + 1)], TerminalText.PathStyle.Windows, hasTwin: false) + "\\" + TerminalText.MemberPathEvidence(location.Path, '\\');
+            return TerminalText.BareNameEvidence(prefix[..^(relative.Length + 1)], TerminalText.PathStyle.Windows, twin: false) + "\\" + TerminalText.MemberPathEvidence(location.Path, '\\');
         }
         return TerminalText.BarePathEvidence(prefix);
     }
 
     /// <summary>A name in the manner of the launching host's own paths.</summary>
     private string ShownDevicePath(Location folder, ResourceProvider provider, string? name = null) =>
-        ShownLocationPath(folder, provider) + (name is null ? "" : "\\" + TerminalText.BareNameEvidence(name, TerminalText.PathStyle.Windows, hasTwin: false));
+        ShownLocationPath(folder, provider) + (name is null ? "" : "\\" + TerminalText.BareNameEvidence(name, TerminalText.PathStyle.Windows, twin: false));
 
     /// <summary>A name inside a shown container, in the manner of <em>its</em> paths: the same separator.</summary>
     private static string ShownRelativeName(string relativeFolder, string name, bool twin = false)

@@ -54,7 +54,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 && Active.TryGetFocused(out var focused)) item = results.GetItemRef(source, focused);
             else if (Active.MarkedCount == 1)
             {
-                using var marked = Active.GetSelection(true);
+                var marked = Active.GetSelection();
                 if (marked.Count == 1) item = marked[0];
             }
             // A single nonlocal reference can be copied out of an archive or a connected server,
@@ -715,7 +715,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // The path check runs first, then re-enters with pathChecked set. Its problems show on
             // the detail page's message line.
             WhenPathAllowed(directory, PageAsNow(), () => GoToIssue(issue, true),
-                extras: new ProblemLine(
+                problem: new ProblemLine(
                     () => _operationDetailMessage,
                     value => _operationDetailMessage = value));
             return;

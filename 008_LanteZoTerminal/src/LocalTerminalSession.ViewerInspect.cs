@@ -115,36 +115,11 @@ internal sealed partial class LocalTerminalSession
         var inspectGeneration = _viewerInspectGeneration;
         var viewerGeneration = _viewerGeneration;
         var stop = _viewerInspectStop = new CancellationTokenSource();
-        // The token reaches the scan through RunCancellation, not Task.Run, so the task always
-        // starts and reaches the staleness check.
-        _ = Task.Run(() =>
-        {
-            var cancellation = RunCancellation.FromToken(stop.Token);
-            InspectionLine[] lines;
-            try
-            {
-                lines = InspectionReport.Scan(viewer.Resource, _sizeFloor, cancellation).ToArray();
-            }
-            catch (Exception exception)
-            {
-                lines =
-                [
-                    new InspectionLine(exception is UnsupportedSupportBrandException
-                        ? OperationProblems.SupportBrandRefusal(exception.Message)
-                        : "Bounded static facts could not be gathered: " + exception.Message)
-                ];
-            }
-            // Publishes only if no newer open or close happened, the viewer generation is
-            // unchanged, and the same viewer is still held.
-            if (inspectGeneration != _viewerInspectGeneration || viewerGeneration != _viewerGeneration ||
-                stop.IsCancellationRequested || !ReferenceEquals(_viewer, viewer))
-            {
-                return;
-            }
-            _viewerInspectLines = lines;
-            _viewerInspectBusy = false;
-            Request();
-        }, CancellationToken.None);
+        // The scan runs on a worker; ViewerInspection publishes its lines only while this
+        // inspection and this viewer are still the current ones.
+        var inspection = new ViewerInspection { viewer = viewer, stop = stop, session = this,
+            inspectGeneration = inspectGeneration, viewerGeneration = viewerGeneration };
+        _ = Task.Run(inspection.Inspect, CancellationToken.None);
     }
 
     private void CloseViewerInspect()

@@ -220,7 +220,7 @@ internal sealed partial class LocalTerminalSession
         { _status = $"Hash at most {UiCount(10_000)} files at a time; {UiCount(Active.MarkedCount)} items are marked."; return; }
         var files = new List<HashFile>();
         int skippedDirectories = 0, skippedLinks = 0;
-        foreach (var item in Active.GetSelection(false))
+        foreach (var item in Active.GetSelection())
         {
             if (item.Kind != EntryKind.File) { skippedDirectories++; continue; }
             // Links are skipped even when they point at files.

@@ -321,9 +321,9 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// two separate entries.
     /// </summary>
     private readonly Dictionary<(int Cursor, string Identity), TerminalEntryFacts> _facts = new();
-    private readonly List<(int Cursor, string Identity)> _factsWanted = new();
+    private readonly List<(int Generation, string Path)> _factsWanted = new();
     private readonly Dictionary<string, List<Action>> _hungTargetLanes = new();
-    private readonly Dictionary<string, (bool Finished, long Desired, long Shown)> _factsLanes = new();
+    private readonly Dictionary<string, (bool Busy, long NextAllowed, long Backoff)> _factsLanes = new();
     private const int MaxLinkHops = 40;
     private const int HexSampleRuns = 128;
     private const int HexSampleBytes = 4096;

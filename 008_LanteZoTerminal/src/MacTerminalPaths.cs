@@ -3,7 +3,6 @@ using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.State;
 using LanteZo.Core.Threading;
-using LanteZo.Remote;
 using Terminal.Gui.Drivers;
 
 namespace LanteZo.Terminal;

@@ -56,12 +56,17 @@ internal sealed class OverlayDialogService : IDialogService
         DialogCloser? onClose = null, DialogCloser? auxiliaryCloser = null, Control? control = null,
         Control? result = null, Control? initialFocusTarget = null, Func<bool>? canPrimary = null,
         bool? dismissOnBackdrop = null, bool? dismissOnBackgroundClick = null, DialogBehavior? size = null,
-        Control? primaryActions = null, bool suspendCaller = false, bool input = false, bool isOpenMotion = false)
+        Control? primaryActions = null, bool suspendCaller = false, bool input = false, bool isOpenMotion = false,
+        Func<bool>? confirmationValidate = null, bool allowScroll = false, Control? message = null)
     {
         behavior ??= size ?? new DialogBehavior();
+        // A message line of the caller's (such as its own error text) sits under the content, and
+        // long content may scroll inside the card.
+        if (message is not null) content = new StackPanel { Spacing = 8, Children = { content, message } };
+        if (allowScroll) content = new ScrollViewer { Content = content, MaxHeight = 560, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         var shown = new Shown(this, title, content, buttons.ToArray(),
             initialFocus ?? control ?? result ?? initialFocusTarget,
-            validate ?? canPrimary,
+            validate ?? canPrimary ?? confirmationValidate,
             new[] { closer, close, closeSignal, cancel, onClose, auxiliaryCloser }.OfType<DialogCloser>().Distinct().ToArray(),
             resizable || behavior.SizeKey is not null || behavior.PreferredSize is not null,
             primaryActions, secondaryActions, behavior,

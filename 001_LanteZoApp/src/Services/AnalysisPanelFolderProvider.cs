@@ -109,6 +109,39 @@ internal sealed class AnalysisPanelFolderProvider : ResourceProvider
             return _folders.GetValueOrDefault(location);
         }
     }
+    /// <summary>
+    /// Lists the published entries. An entry that carries a panel target is verified again
+    /// against the live file system: a verified one is listed as its current item, which file
+    /// commands may act on, and the count of verified entries feeds the banner. Any other entry is
+    /// listed as recorded.
+    /// </summary>
+    public override async Task EnumerateAsync(Location location, IEnumerationSink sink, CancellationToken ct)
+    {
+        using var lease = Retain(location, out var published);
+        var rows = new EntryData[published.Folder.Entries.Length];
+        int verified = 0;
+        for (int index = 0; index < rows.Length; index++)
+        {
+            ct.ThrowIfCancellationRequested();
+            EntryData entry = published.Folder.Entries[index];
+            if (entry.Tag is AnalysisIndexedAcquisition.PanelTarget proof
+                && await proof.TryVerifyAsync(ct).ConfigureAwait(false) is { } current)
+            {
+                _verified.AddOrUpdate(current, new VerifiedRow(location, proof));
+                entry = new EntryData(entry.Name, current.Kind, current.Size, current.Modified)
+                {
+                    Flags = current.Flags,
+                    Attributes = current.NativeAttributes,
+                    NativeReparseTag = current.NativeReparseTag,
+                    Tag = current,
+                };
+                verified++;
+            }
+            rows[index] = entry;
+        }
+        Volatile.Write(ref published.Verified, verified);
+        sink.AddBatch(rows);
+    }
     /// <inheritdoc />
     public override Location? GetParent(Location location) => null;
     /// <inheritdoc />

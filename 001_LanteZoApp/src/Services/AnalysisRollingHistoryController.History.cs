@@ -47,7 +47,7 @@ internal sealed partial class AnalysisRollingHistoryController
                 .ThenBy(row => row.InventoryId)
                 .ToArray();
             // An offset past the end gives an empty page, not an error.
-            AnalysisHistoryRow[] page = rows.Skip(offset).Take(128).ToArray();
+            AnalysisHistoryRow[] page = rows.Skip(offset).Take(AnalysisHistoryPage.MaximumRows).ToArray();
             // Locations are read only for indexed rows on this page, including pending deletions
             // whose payload is present. PendingAbsent and unindexed rows get no location.
             AnalysisSavedEntry[] recorded = catalog.Entries.Concat(catalog.PendingDeletions

@@ -541,7 +541,7 @@ internal static partial class SettingsImport
                 review.AddBookmark(
                     shortcut,
                     FarText(values.GetValueOrDefault("Name" + index)),
-                    ctrl: first ? ctrl : null);
+                    slot: first ? ctrl : null);
                 if (review.Bookmarks.Count > before) first = false;
             }
         }
@@ -644,7 +644,7 @@ internal static partial class SettingsImport
             review.AddBookmark(
                 values?.GetValueOrDefault("Path")?.Text,
                 values?.GetValueOrDefault("Name")?.Text,
-                ctrl: slot == 10 ? 0 : slot < 10 ? slot : null);
+                slot: slot == 10 ? 0 : slot < 10 ? slot : null);
         }
     }
 

@@ -13,7 +13,7 @@ namespace LanteZo.App.Services;
 using ColumnProfileSet = Controls.ColumnProfileSet;
 
 /// <summary>One workspace exactly as rebuilt in another window or process.</summary>
-internal sealed partial record WorkspaceTransfer(Panel[] Panels, Node Layout, int ActivePanel,
+internal sealed partial record WorkspaceTransfer(WorkspaceTransfer.Panel[] Panels, WorkspaceTransfer.Node Layout, int ActivePanel,
     ColumnProfile[]? ColumnProfiles = null)
 {
     internal const int MaxCharacters = 65536;

@@ -6,7 +6,7 @@ namespace LanteZo.App.ViewModels;
 /// Shows dialogs over a window. Each method returns once the dialog closes. The named forms that
 /// callers use for one purpose (closer, close, closeSignal, cancel, onClose, auxiliaryCloser; the
 /// initial focus as initialFocus, control, result or initialFocusTarget; the primary check as
-/// validate or canPrimary; dismissOnBackdrop or dismissOnBackgroundClick; behavior or size) are
+/// validate, canPrimary or confirmationValidate; dismissOnBackdrop or dismissOnBackgroundClick; behavior or size) are
 /// all taken by ShowCustomAsync.
 /// </summary>
 public interface IDialogService
@@ -39,7 +39,10 @@ public interface IDialogService
         Control? primaryActions = null,
         bool suspendCaller = false,
         bool input = false,
-        bool isOpenMotion = false);
+        bool isOpenMotion = false,
+        Func<bool>? confirmationValidate = null,
+        bool allowScroll = false,
+        Control? message = null);
 
     Task<MessageBoxResult> ShowMessageAsync(string title, string message, string confirmLabel = "&OK",
         string? cancelLabel = null, CancellationToken cancellation = default);

@@ -48,9 +48,8 @@ internal static class AnalysisHistoryBrowser
             var list = new ListBox
             {
                 ItemsSource = page.Rows.ToArray(),
-                DisplayMemberBinding = new Avalonia.Data.Binding(nameof(AnalysisHistoryRow.Title)),
                 MaxHeight = 260,
-                IsVisible = page.Rows.Count > 0
+                IsVisible = page.Rows.Length > 0
             };
             if (selectedRow is not null)
                 list.SelectedItem = selectedRow;
@@ -140,13 +139,13 @@ internal static class AnalysisHistoryBrowser
                         // 57". An empty page reads "Rows 0-0" at offset 0, or "Rows 21-20" at
                         // offset 20.
                         Text =
-                            $"Rows {offset + (page.Rows.Count == 0 ? 0 : 1):N0}-"
-                            + $"{offset + page.Rows.Count:N0} of {page.TotalInventories:N0}. "
+                            $"Rows {offset + (page.Rows.Length == 0 ? 0 : 1):N0}-"
+                            + $"{offset + page.Rows.Length:N0} of {page.Total:N0}. "
                             + "Catalog and bounded inventory markers are combined with separate private source receipts; rows can still disappear before an action. "
                             + "External privacy and file cleanup remain separate.",
                         TextWrapping = Avalonia.Media.TextWrapping.Wrap
                     },
-                    page.Rows.Count == 0
+                    page.Rows.Length == 0
                         ? new TextBlock
                         {
                             Text = "No private history copies are listed on this page.",
@@ -182,7 +181,7 @@ internal static class AnalysisHistoryBrowser
                     offset = Math.Max(0, offset - page.Limit);
                     continue;
                 case Action.Next:
-                    // Not bounded by TotalInventories, so paging past the end shows an empty page.
+                    // Not bounded by Total, so paging past the end shows an empty page.
                     // Checked arithmetic throws OverflowException rather than wrapping to a
                     // negative offset.
                     offset = checked(offset + page.Limit);
@@ -298,6 +297,7 @@ internal static class AnalysisHistoryBrowser
                         await services.AnalysisHistory.PinHistoryAsync(
                             row,
                             filename.Text!,
+                            dialogs,
                             cancellation);
                         await dialogs.ShowInformationAsync(
                             "Named copy saved",

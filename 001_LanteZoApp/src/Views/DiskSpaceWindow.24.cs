@@ -23,7 +23,7 @@ public sealed partial class DiskSpaceWindow : Window
 {
     private sealed partial class SessionView : Grid, IAnalysisSessionView, IDisposable
     {
-        private async Task ReviewFilesAsync(bool basket)
+        private async Task ReviewMarksAsync(bool basket = false)
         {
             // Returns before entering work or taking a lease. A second review is refused while one
             // is open, and a view without a tree has nothing to capture.

@@ -71,6 +71,24 @@ public sealed partial class DiskSpaceWindow
             }
         }
 
+        private static async Task<AnalysisCleanupReviewEvidence> ReadIndexedCleanupEvidenceAsync(AnalysisDatasetLease owner, AnalysisPathMetadata path, CancellationToken cancellation)
+        {
+            // An object id takes precedence over a directory. Only the first 64 facts are read,
+            // and HasMore flags that the list was cut short. Other paths yield no evidence.
+            if (path.ObjectId is { } objectId)
+            {
+                var metadata = await owner.ReadObjectAsync(objectId, cancellation);
+                var facts = await owner.ReadObjectFactsAsync(objectId, 0, 64, cancellation);
+                return new AnalysisCleanupReviewEvidence(metadata, facts.Rows, facts.HasMore);
+            }
+            if (path.Kind == AnalysisKind.Directory)
+            {
+                var facts = await owner.ReadDirectoryFactsAsync(path.Id, 0, 64, cancellation);
+                return new AnalysisCleanupReviewEvidence(null, facts.Rows, facts.HasMore);
+            }
+            return new AnalysisCleanupReviewEvidence(null, ImmutableArray<StorageFact>.Empty, false);
+        }
+
         private RecordedSourceChoice? IndexedRecordedChoice()
         {
             // A recorded choice exists only for a non-live dataset whose shown inspection is the

@@ -83,66 +83,20 @@ public sealed partial class DiskSpaceWindow : Window
 
         // A local function, so button availability reads the live count each time it is evaluated.
         bool HasIncludedFiles() => included.Count > 0;
-    }
 
-    private static async Task<ReportOptions?> ShowReportOptionsAsync(IDialogService dialogs, bool chartAvailable, CancellationToken cancellation)
-    {
-        // The item order is relied on elsewhere: indexes 0–2 are table formats, 3 is SVG and 4 is
-        // PNG. Update, ReadOptions and the button gate all test these indexes.
-        ComboBox format = new() { ItemsSource = new[] { "Markdown (.md)", "HTML (.html)", "Spreadsheet-safe CSV (.csv)", "Current comparison chart · SVG (.svg)", "Current comparison chart · PNG (.png)" }, SelectedIndex = 0 };
-        ComboBox scope = new() { ItemsSource = new[] { "Captured comparison query, cohort and ranking", "Entire unfiltered comparison" }, SelectedIndex = 0 };
-        CheckBox redact = new() { Content = "Omit names, paths, source identifiers and query text", IsChecked = true };
-        TextBlock detail = new() { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-        // ReadOptions maps index 0 to 960×720, 1 to 1280×960 and anything else to 1600×1200. The
-        // default is 1280×960. The picker is shown for both chart formats, but only PNG reads it.
-        ComboBox size = new() { ItemsSource = new[] { "960 × 720", "1280 × 960", "1600 × 1200" }, SelectedIndex = 1, IsVisible = false };
-        AutomationProperties.SetName(size, "Comparison chart image dimensions");
-        AutomationProperties.SetName(format, "Comparison report format");
-        AutomationProperties.SetName(scope, "Comparison report scope");
-        format.SelectionChanged += (_, _) => Update();
-        scope.SelectionChanged += (_, _) => Update();
-        size.SelectionChanged += (_, _) => Update();
-        redact.IsCheckedChanged += (_, _) => Update();
-        Update();
-        DialogCloser closer = new();
-        using var registration = cancellation.Register(() => closer.Close(false));
-        var body = new StackPanel { Spacing = 8, Children = { format, scope, size, redact, detail } };
-        return await dialogs.ShowCustomAsync("Choose comparison report", body,
-            [new DialogButton("Cancel", false, true, true), new DialogButton("Choose destination…", true) { IsAvailable = () => format.SelectedIndex <= 2 || chartAvailable }], format,
-            closer: closer) is true ? ReadOptions() : null;
-
-        void Update()
+        // Counts the included files and bytes, warns when included files share a name (their
+        // copies would meet in the one destination folder), and names the count on the button.
+        void UpdateReviewedCopySelection()
         {
-            bool image = format.SelectedIndex is 3 or 4;
-            bool imageAvailable = image && chartAvailable;
-            size.IsVisible = imageAvailable;
-            // The captured query is appended only for scope 0, with a chart available and a
-            // non-blank query.
-            detail.Text = format.SelectedIndex is >= 0 and <= 2
-                ? (format.SelectedIndex switch {
-                    0 => "A complete Markdown table with sizes, folders and references.",
-                    1 => "A standalone HTML table that opens in a browser.",
-                    _ => "Spreadsheet handoff: exact filenames, paths and sizes with leading spaces and apostrophes neutralised."
-                }) + (scope.SelectedIndex == 0 && chartAvailable && !string.IsNullOrWhiteSpace(comparisonReport.Query)
-                    ? "\nQuery used: " + comparisonReport.Query : "")
-                : !chartAvailable && image
-                    ? "Open, refresh or reopen a completed comparison before exporting the chart."
-                : redact.IsChecked == true
-                    ? "Folder names and major shares remain; paths, snapshot names and source identifiers are omitted."
-                    : "Includes the current top-20 rows and share-of-scan values from open snapshots.";
-        }
-        ReportOptions? ReadOptions()
-        {
-            if (format.SelectedIndex == 3) return new ComparisonChartSvgOptions();
-            if (format.SelectedIndex == 4) return new ComparisonChartPngOptions(size.SelectedIndex is 0 ? 960 : size.SelectedIndex == 1 ? 1280 : 1600, size.SelectedIndex is 0 ? 720 : size.SelectedIndex == 1 ? 960 : 1200);
-            // Any format index other than 0 or 1, including -1, falls through to Csv. Scope 1 or a
-            // missing query passes null, meaning the unfiltered comparison. A missing sort column
-            // falls back to ComparisonView.SortPerspective.
-            return new ComparisonTableOptions(format.SelectedIndex == 0 ? ComparisonReportFormat.Markdown
-                    : format.SelectedIndex == 1 ? ComparisonReportFormat.Html : ComparisonReportFormat.Csv, redact.IsChecked == true,
-                scope.SelectedIndex == 1 || comparisonReport.Query is null ? null : new ComparisonReportQuery(
-                    comparisonReport.Query, comparisonReport.SortColumn ?? ComparisonView.SortPerspective,
-                    comparisonReport.SortDescending, comparisonReport.Cohort));
+            var chosen = rows.Where(row => included.Contains(row.PathId)).ToArray();
+            count.Text = $"{chosen.Length:N0} of {rows.Length:N0} files included · {chosen.Sum(row => row.Bytes):N0} bytes";
+            var shared = chosen.GroupBy(row => row.Name, StringComparer.OrdinalIgnoreCase)
+                .Where(group => group.Count() > 1).Select(group => group.Key).ToArray();
+            conflict.Text = shared.Length == 0 ? "" : "Included files share a name, and only one copy of each name can be created: "
+                + string.Join(", ", shared.Take(5).Select(name => AnalysisNames.Display(name, 120, false))) + (shared.Length > 5 ? " …" : "");
+            conflict.IsVisible = shared.Length != 0;
+            confirm.Update(new DialogButtonSnapshot(chosen.Length == 1 ? "Queue reviewed copy of 1 file" : $"Queue reviewed copy of {chosen.Length:N0} files",
+                null, chosen.Length == 0 ? "Include at least one file." : null));
         }
     }
 

@@ -70,6 +70,8 @@ public sealed partial class DiskSpaceWindow
         Button? _comparisonReportExport;
         ListBox? _savedComparisons;
         Button? _scanPanelFolder;
+        // The backing flag of _persistenceBusy.
+        bool djj;
     }
 
     private sealed partial class IndexedSessionView
@@ -157,5 +159,30 @@ public sealed partial class DiskSpaceWindow
     sealed partial class LocationEditorRow
     {
         readonly Button _remove;
+    }
+
+    private sealed partial class ReportOptionsForm
+    {
+        public CheckBox redact = null!;
+    }
+
+    private sealed partial class ComparisonReportDialog
+    {
+        public CheckBox redact = null!;
+    }
+
+    private sealed partial class CommandFrameFocus
+    {
+        public Button command = null!;
+    }
+
+    private sealed partial class ReviewedCopyRowHandler
+    {
+        public CheckBox include = null!;
+    }
+
+    private sealed partial class TabCloseHandler
+    {
+        public Button close = null!;
     }
 }

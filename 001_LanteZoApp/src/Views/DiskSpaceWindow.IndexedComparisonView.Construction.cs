@@ -8,6 +8,7 @@ using Avalonia.Media;
 using LanteZo.App.Controls;
 using LanteZo.App.Controls.DiskSpace;
 using LanteZo.App.Services;
+using LanteZo.App.ViewModels;
 using LanteZo.Core.Analysis;
 
 namespace LanteZo.App.Views;
@@ -148,6 +149,22 @@ public sealed partial class DiskSpaceWindow
                     new WrapPanel { ItemSpacing = 8, Children = { side.Back, side.Range, side.Next, side.CopyPath } },
                 },
             };
+        }
+
+        /// <summary>
+        /// A side's full input total in the comparison's metric: the known amount, with the
+        /// identity-unverified part and the paths whose measurement is missing noted. Totals on
+        /// incompatible bases have no combined amount.
+        /// </summary>
+        private string Bytes(AnalysisTotals totals, bool exact = false)
+        {
+            if (!totals.CompatibleBasis) return "No combined amount (the locations measure differently)";
+            AnalysisMetric metric = _result.Metric;
+            string text = exact ? DiskSpaceViewModel.ExactAmount(totals.Known, metric) : DiskSpaceViewModel.Amount(totals.Known, metric);
+            if (totals.IdentityUnverified > 0)
+                text += " (" + (exact ? DiskSpaceViewModel.ExactAmount(totals.IdentityUnverified, metric) : DiskSpaceViewModel.Amount(totals.IdentityUnverified, metric)) + " identity unverified)";
+            ulong missing = totals.Missing.Values.Aggregate(0UL, (sum, count) => sum + count);
+            return missing == 0 ? text : text + $" · {missing:N0} paths unmeasured";
         }
     }
 }

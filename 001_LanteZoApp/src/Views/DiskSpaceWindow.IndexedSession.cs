@@ -124,7 +124,7 @@ public sealed partial class DiskSpaceWindow
             _openPanelResults.Click += async (_, _) => await OpenPanelResultsAsync();
             _main.Children.Add(_selectionSummary);
             _main.Children.Add(actions);
-            _showCapturedFolder.Click += async (_, _) => await ShowFocusedInRecordedFolderAsync();
+            _showCapturedFolder.Click += async (_, _) => await ShowCapturedFolderAsync();
             Explain(_showCapturedFolder, "Find the selected entry in this inventory's recorded folder structure. No live location is opened. Display filters are cleared with an explanation if they hide the entry.");
             Explain(_markMembers, "Marks the captured real entries of the focused group or current group scope. Hidden aliases are excluded. Marks do not include entries observed later. At most 100,000 distinct paths can be marked.");
             Explain(_stageBasket, AddToBasketHelp);

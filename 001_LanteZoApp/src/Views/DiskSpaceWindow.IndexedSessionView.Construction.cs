@@ -171,6 +171,8 @@ public sealed partial class DiskSpaceWindow
             var evidence = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
             foreach (var button in new[] { _previewFile, _revealInPanel, _showCapturedFolder, _copyCapturedPath, _copyInspectorDetails })
                 evidence.Children.Add(button);
+            _previewFile.Click += async (_, _) => await PreviewFocusedAsync();
+            _revealInPanel.Click += async (_, _) => await RevealFocusedAsync();
             _copyCapturedPath.Click += async (_, _) => await CopyCapturedPathAsync();
             _copyInspectorDetails.Click += async (_, _) => await CopyCapturedTextAsync(_details.Text, "the details");
             foreach (var control in new Control[] { _inspectorStatus, _inspectionReading, evidence, _details })

@@ -223,12 +223,12 @@ public sealed partial class DiskSpaceWindow
             // Not a using: the work scope ends in finally, before the panel results are opened.
             IDisposable actualWork = _actualWork.Enter();
             CancellationToken token = _selectionLifetime.Token;
-            // Copied into a local, so the evidence callbacks keep the explorer that was current
-            // when the review began.
-            IReviewVisibilityExplorer explorer = _explorer;
-            AnalysisGrouping grouping = _grouping;
-            ulong? folder = _scope;
-            ulong? group = _groupKey;
+            // Copied into locals, so the review callbacks keep the explorer and the scope that
+            // were current when the review began.
+            AnalysisDatasetExplorer explorer = _explorer;
+            AnalysisDatasetGroupExplorer? grouping = _grouping;
+            ulong scope = _scope;
+            string? group = _groupKey;
             bool showInResults = false;
             Interaction(true);
             try
@@ -236,17 +236,17 @@ public sealed partial class DiskSpaceWindow
                 AnalysisDatasetDescriptor dataset = _source.Descriptor;
                 AnalysisIndexedAcquisition? acquisition = _runtimeAcquisition;
                 AnalysisCleanupReviewDialog.Outcome outcome = await AnalysisCleanupReviewDialog.ShowAsync(
-                    _window._dialogs, selection.Paths, selection.Label, verb, basket,
-                    dataset.Identity, dataset.Roots, dataset.Origin, dataset.Taint, dataset.Phase,
-                    dataset.Coverage, dataset.Freshness, acquisition?.HasRuntimeRescanContext ?? false,
+                    _window._dialogs, verb, selection.Paths, dataset.Roots, basket,
+                    dataset.Origin, dataset.Taint, dataset.Phase, dataset.Freshness,
+                    acquisition?.HasRuntimeRescanContext ?? false, dataset.Identity, selection.Label, dataset.Coverage,
+                    CopyReviewRefusal(acquisition, selection.Paths.Count), PanelResultsRefusal(_services, selection.Paths.Count),
                     _source.FindPathAsync, _source.ReadPathAsync,
-                    (path, evidenceToken) => AnalysisCleanupReviewEvidenceReader.ReadAsync(ReviewCleanupSubjectAsync, path, evidenceToken),
-                    selectionToken => AnalysisCleanupReviewEvidenceReader.ReadSelectionVisibilityAsync(
-                        explorer, selectionToken),
-                    totalsToken => AnalysisCleanupReviewEvidenceReader.ExecuteTotalsAsync(
-                        explorer, totalsToken),
-                    CopyReviewRefusal(acquisition, selection.Paths.Count), token,
-                    PanelResultsRefusal(_services, selection.Paths.Count));
+                    (path, evidenceToken) => ReadIndexedCleanupEvidenceAsync(_source, path, evidenceToken),
+                    classifyToken => grouping is not null
+                        ? grouping.ClassifyMarksAsync(selection.Paths, group, classifyToken)
+                        : explorer.ClassifyMarksAsync(selection.Paths, scope, classifyToken),
+                    totalsToken => _source.ReadCleanupTotalsAsync(selection.Paths, totalsToken),
+                    token);
                 if (outcome == AnalysisCleanupReviewDialog.Outcome.ChooseCopy)
                 {
                     string? message = await _window.ChooseReviewedCopyAsync(

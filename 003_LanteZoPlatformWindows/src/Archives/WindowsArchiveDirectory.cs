@@ -650,7 +650,7 @@ internal sealed class WindowsArchiveDirectory : IDisposable, IArchiveDestination
     {
         // Final artifacts may be up to 80 GiB and every other kind up to 128 MiB. Negative lengths
         // are refused.
-        if (maximumLength is < 0 or >
+        if (maximumLength < 0 || maximumLength >
             (kind == WindowsArchiveArtifactKind.Final ? 80L * 1024 * 1024 * 1024 :
                 128L * 1024 * 1024)) throw new ArgumentOutOfRangeException(
                 nameof(maximumLength));

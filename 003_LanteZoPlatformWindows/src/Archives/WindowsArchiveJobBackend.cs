@@ -279,7 +279,7 @@ internal static partial class WindowsArchiveJobBackend
                     CleanupNeedsReview = !result.Cleanup.IsResolved,
                 };
             }
-            update = WindowsArchiveContentUpdate.Publish(journal, prepared, original, inputs, TimeSpan.FromMinutes(2), ct);
+            update = ArchiveContentUpdate.Publish(journal, prepared, original, inputs, directory.CreateArtifact, TimeSpan.FromMinutes(2), ct);
             publishedObservation = update.Published;
             // A failure to reopen the updated archive is recorded, not thrown, so the finished
             // publication is still returned. ReviewPublication reports it later.
@@ -397,6 +397,37 @@ internal sealed class WindowsArchiveOuterMetadata
     public ReadOnlySpan<byte> SecurityDescriptor => security;
     public ArchiveOriginSnapshot Origin { get; }
     public string Digest { get; }
+
+    /// <summary>
+    /// Binds the held object's identity, times, attributes, links, security descriptor and origin
+    /// into one digest. A folder has one link.
+    /// </summary>
+    internal WindowsArchiveOuterMetadata(LanteZo.Core.FileSystem.FileIdentity identity, NtFile.BasicInfo basic,
+        uint attributes, byte[] security, ArchiveOriginSnapshot origin, uint linkCount = 1)
+    {
+        ArgumentNullException.ThrowIfNull(security);
+        ArgumentNullException.ThrowIfNull(origin);
+        if (security.Length is 0 or > MaxSecurityBytes || origin.State == ArchiveOriginState.Unavailable)
+            throw new ArgumentException("Incomplete Windows archive outer metadata.");
+        var descriptor = new System.Security.AccessControl.RawSecurityDescriptor(security, 0);
+        Identity = identity; CreationTime = basic.CreationTime; LastWriteTime = basic.LastWriteTime;
+        Attributes = attributes; LinkCount = linkCount; this.security = security.ToArray();
+        OwnerSid = descriptor.Owner?.Value ?? "";
+        GroupSid = descriptor.Group?.Value ?? "";
+        DaclProtected = (descriptor.ControlFlags & System.Security.AccessControl.ControlFlags.DiscretionaryAclProtected) != 0;
+        Origin = origin;
+        using var stream = new MemoryStream(256 + security.Length);
+        using var writer = new BinaryWriter(stream);
+        writer.Write("FCWOMD1\0"u8); writer.Write(1);
+        writer.Write(identity.ToString()); writer.Write(CreationTime); writer.Write(LastWriteTime);
+        writer.Write(Attributes); writer.Write(LinkCount); writer.Write(OwnerSid); writer.Write(GroupSid);
+        writer.Write(DaclProtected ? 1 : 0);
+        // The length prefix keeps the descriptor bytes from running into the origin digest.
+        writer.Write(security.Length); writer.Write(security);
+        writer.Write(Convert.FromHexString(origin.Digest));
+        writer.Flush();
+        Digest = Convert.ToHexString(SHA256.HashData(stream.GetBuffer().AsSpan(0, checked((int)stream.Length))));
+    }
 }
 
 /// <summary>Parses the exact recovery identity spelling: 16 uppercase hexadecimal digits, ':', 32 uppercase hexadecimal digits.</summary>

@@ -30,6 +30,7 @@ internal sealed class DeleteExecutor(Job job, IFileSystemOperations fs, JobJourn
                 continue;
             }
             if (ChangedSinceCompared(source, info, path)) { Job.ItemSkipped(); Job.RootFailed(index); continue; }
+            if (ChangedSinceReview(source, path)) { Job.ItemFailed(); Job.RootFailed(index); continue; }
             int step = Journal.Intent("delete", path, null);
             bool ok = true;
             if (info.IsDirectory && !info.IsLink)
@@ -96,6 +97,7 @@ internal sealed class RecycleExecutor(Job job, IFileSystemOperations fs, JobJour
                 continue;
             }
             if (ChangedSinceCompared(source, info, path)) { Job.ItemSkipped(); Job.RootFailed(index); continue; }
+            if (ChangedSinceReview(source, path)) { Job.ItemFailed(); Job.RootFailed(index); continue; }
             if (Fs.ClassifyRecycle(path, info.Size) is not (RecycleClassification.Native or RecycleClassification.Sidecar or RecycleClassification.Eligible))
             {
                 Issue(IssueSeverity.Error, path, "It cannot go to " + RecycleText.Destination + " here; nothing was changed. Delete it permanently if that is what you want.",

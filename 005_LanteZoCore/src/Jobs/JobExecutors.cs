@@ -255,6 +255,16 @@ internal abstract class ExecutorBase : IJobExecutor
     protected readonly JobJournal Journal;
     protected const string ChangedSinceQuestion = "Not replaced: the destination changed after the conflict question, or could not be read completely. Review the conflict again.";
 
+    /// <summary>True, with the reason, when the request reviewed its sources and this root no longer leads
+    /// to the item reviewed (or was not reviewed): the root is then left alone.</summary>
+    protected bool ChangedSinceReview(ItemRef source, string path)
+    {
+        if (Job.Request.ExpectedSources is not { } reviewed
+            || reviewed.TryGetValue(source, out var review) && review.Matches(path, Fs, Job.Checkpoint)) return false;
+        Issue(IssueSeverity.Error, path, "It changed after it was reviewed, so nothing was done to it. Review it again.", StepOutcome.CanceledBeforeChange);
+        return true;
+    }
+
     /// <summary>Re-reads the entry right before it is removed — its stamp and length for a file, all it holds
     /// for a folder — and checks any names written beside it and the reviewed source tree. True when the
     /// user compared "only as compared" and the entry cannot be confirmed as compared — then it STAYS,

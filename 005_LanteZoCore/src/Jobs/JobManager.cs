@@ -123,6 +123,7 @@ public sealed partial class JobManager
         if (_permissionJournalFactory is null)
             throw new InvalidOperationException("Permission changes need a private journal, which this session does not have.");
         var request = new JobRequest { Kind = JobKind.Permissions, Sources = operation.Targets.Select(t => t.Source).ToArray() };
+        operation.TransferToJob();
         var job = new Job(this, request, TitleOf(request))
         {
             PermissionOperation = operation,
@@ -131,7 +132,12 @@ public sealed partial class JobManager
             PermissionTreeTemplate = operation.TreeSource?.Subject.DisplayPath,
             ReviewedTreeSummary = operation.Tree?.Summary,
         };
-        return Enqueue(job, register);
+        try { return Enqueue(job, register); }
+        catch
+        {
+            operation.ReleaseFromJob();
+            throw;
+        }
     }
 
     /// <summary>Submits an archive change; the job takes the password over.</summary>
@@ -358,7 +364,7 @@ public sealed partial class JobManager
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException)
         {
             archiveOperation?.Dispose();
-            job.PermissionOperation?.Dispose();
+            job.PermissionOperation?.ReleaseFromJob();
             job.AddIssue(new JobIssue(IssueSeverity.Error, _journals,
                 "The job journal could not be written, so nothing was changed: " + ErrorText.Describe(ex), StepOutcome.CanceledBeforeChange));
             RollBack(job);
@@ -403,7 +409,7 @@ public sealed partial class JobManager
             }
             journal.Dispose();
             archiveOperation?.Dispose();
-            job.PermissionOperation?.Dispose();
+            job.PermissionOperation?.ReleaseFromJob();
             lease?.Dispose();
             job.Finished(state);
             if (job.UndoOf is { } original && job.UndoReport is { } report) original.UndoFinished(report);

@@ -23,8 +23,11 @@ internal interface IStorageEfsFileBackup
         CancellationToken ct);
 }
 
+/// <summary>A storage adapter that can set up the invoking user's EFS key before an EFS change.</summary>
+internal interface IStorageEfsSetup;
+
 /// <summary>A held object of an EFS change, and the recovery approval its change runs under.</summary>
-internal interface IStorageEfsObjectLease
+internal interface IStorageEfsObjectLease : IStorageObjectLease
 {
     StorageEfsRecoveryApproval? RecoveryApproval { get; }
 }

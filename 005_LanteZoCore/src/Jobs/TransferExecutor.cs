@@ -33,6 +33,11 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
             if (path is not null) Count(path, Target(destination, source), 0);
         }
         Job.TotalsFinal = true;
+        if (!PrepareDestination(destination))
+        {
+            for (int index = 0; index < sources.Count; index++) { Job.ItemFailed(); Job.RootFailed(index); }
+            return;
+        }
         for (int index = 0; index < sources.Count; index++)
         {
             Job.Checkpoint();
@@ -40,6 +45,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
             var path = source.FileSystemPath ?? throw new NotSupportedException("Only items on disk can be transferred here.");
             var target = Target(destination, source);
             CheckAdministratorPaths(path, target);
+            if (ChangedSinceReview(source, path)) { Job.ItemFailed(); Job.RootFailed(index); continue; }
             if (PathUtil.SafetyComparer.Equals(Path.GetFullPath(path), Path.GetFullPath(target)) && !Move)
             {
                 target = FreeName(target);
@@ -51,13 +57,66 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
                 Job.RootFailed(index);
                 continue;
             }
+            if (KeepsRelativeFolder(source) && !CreateFolders(Path.GetDirectoryName(target)!, null)) { Job.ItemSkipped(); Job.RootFailed(index); continue; }
             if (Transfer(source, path, target, 0)) Job.RootCompleted(index); else Job.RootFailed(index);
         }
         Job.SetCurrent(null);
     }
 
+    /// <summary>Where a root lands: in the destination, or under its recorded relative folder there unless
+    /// the request flattens; a single root may take the reviewed new name.</summary>
     private string Target(string destination, ItemRef source) =>
-        Path.Join(destination, Job.Request.Sources.Count == 1 && Job.Request.NewName is { } name ? name : source.Name);
+        Path.Join(KeepsRelativeFolder(source) ? RelativeFolders.Resolve(destination, source.RelativeFolder!) : destination,
+            Job.Request.Sources.Count == 1 && Job.Request.NewName is { } name ? name : source.Name);
+
+    private bool KeepsRelativeFolder(ItemRef source) => !Options.Flatten && !string.IsNullOrEmpty(source.RelativeFolder);
+
+    /// <summary>
+    /// The reviewed destination must still be the folder, or the nearest existing parent, the user approved;
+    /// a missing folder the review approved is then created. False, with the reason, when it changed.
+    /// </summary>
+    private bool PrepareDestination(string destination)
+    {
+        if (Job.Request.ExpectedDestinationPath is not { } review) return true;
+        Job.SetCurrent(destination);
+        if (!PathUtil.SafetyComparer.Equals(Path.TrimEndingDirectorySeparator(review.Directory), Path.TrimEndingDirectorySeparator(destination))
+            || !review.Matches(Fs, Job.Checkpoint))
+        {
+            Issue(IssueSeverity.Error, destination, "The destination changed after it was reviewed; nothing was transferred. Review it again.", StepOutcome.CanceledBeforeChange);
+            return false;
+        }
+        return !review.CreatesDirectory || CreateFolders(destination, review);
+    }
+
+    /// <summary>
+    /// Creates the missing folders down to <paramref name="folder"/>, each journaled and undone by removing it
+    /// while empty. Under a reviewed destination each level is created only beside its proven parent, the
+    /// first one beside the reviewed existing folder.
+    /// </summary>
+    private bool CreateFolders(string folder, DestinationPathReview? review)
+    {
+        var missing = new Stack<string>();
+        for (var level = folder; Fs.TryGetInfo(level) is null; level = Path.GetDirectoryName(level)!) missing.Push(level);
+        bool top = true;
+        while (missing.TryPop(out var level))
+        {
+            var parent = Path.GetDirectoryName(level)!;
+            int step = Journal.Intent("create-folder", level, null);
+            bool created = TryIo(level, "create the folder", () =>
+            {
+                if (review is null) { Fs.CreateDirectory(level); return; }
+                var proof = DestinationPathReview.Capture(parent, Fs, Job.Checkpoint);
+                if (top && (proof.Identity != review.Identity || proof.FinalPath != review.FinalPath || proof.MountId != review.MountId))
+                    throw new IOException("The destination changed after it was reviewed.");
+                Fs.CreateReviewedLeaf(proof, parent, Path.GetFileName(level), true, Job.Checkpoint, Journal);
+            });
+            top = false;
+            if (!created) { Journal.Done(step, StepOutcome.Skipped); return false; }
+            Journal.Done(step, StepOutcome.Committed);
+            Job.RecordUndo(new UndoStep(UndoKind.RemoveEmptyDirectory, level, level, -1, 0));
+        }
+        return true;
+    }
 
     /// <summary>Adds what a transfer of <paramref name="path"/> will count to the totals, walking it as the transfer will.</summary>
     private void Count(string path, string target, int depth)

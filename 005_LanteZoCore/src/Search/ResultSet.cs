@@ -32,6 +32,9 @@ public sealed class ResultSet
 
     public int Count { get { lock (_gate) return _items.Count; } }
 
+    /// <summary>Raised after references were removed or re-pointed (not for each added row).</summary>
+    public event Action? Changed;
+
     /// <summary>Problems met while the set was filled; lock the list while writing it.</summary>
     public List<string> Issues { get; } = [];
 
@@ -61,20 +64,22 @@ public sealed class ResultSet
     public int Remove(IEnumerable<ItemRef> items)
     {
         var remove = items.ToHashSet();
+        int removed;
         lock (_gate)
         {
-            var removed = _items.RemoveAll(entry => remove.Contains(entry.Ref));
+            removed = _items.RemoveAll(entry => remove.Contains(entry.Ref));
             if (removed > 0) _rewrites++;
-            return removed;
         }
+        if (removed > 0) Changed?.Invoke();
+        return removed;
     }
 
     /// <summary>Points references at where their items went (after a move); the path shown is the new one unless given.</summary>
     public void ReplaceRange(IReadOnlyDictionary<ItemRef, (ItemRef Value, string Search)> replacements)
     {
+        var changed = false;
         lock (_gate)
         {
-            var changed = false;
             for (var i = 0; i < _items.Count; i++)
                 if (replacements.TryGetValue(_items[i].Ref, out var next))
                 {
@@ -83,6 +88,7 @@ public sealed class ResultSet
                 }
             if (changed) _rewrites++;
         }
+        if (changed) Changed?.Invoke();
     }
 }
 

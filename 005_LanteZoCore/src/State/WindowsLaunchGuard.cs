@@ -111,6 +111,18 @@ public sealed class WindowsLaunchGuard : IDisposable, ILaunchPermit
         }
     }
 
+    /// <summary>True when process <paramref name="processId"/> holds a launch marker of this guard's scope.</summary>
+    public bool HasPeerMarker(int processId)
+    {
+        lock (_stateGate)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (!EventWaitHandle.TryOpenExisting(MarkerName(_prefix, processId), out var other)) return false;
+            other.Dispose();
+            return true;
+        }
+    }
+
     /// <summary>Ends the scan and lets launches in again.</summary>
     public void ExitScan()
     {

@@ -70,6 +70,13 @@ public sealed class DeviceIoScheduler : IDisposable
     public Task<T> Run<T>(string device, IoPriority priority, Func<CancellationToken, T> work, CancellationToken ct = default)
         => Enqueue(device, priority, work, ct, owned: false);
 
+    /// <summary>As <see cref="Run{T}(string, IoPriority, Func{CancellationToken, T}, CancellationToken)"/>, for work that returns nothing.</summary>
+    public Task Run(string device, IoPriority priority, Action<CancellationToken> work, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(work);
+        return Enqueue(device, priority, token => { work(token); return true; }, ct, owned: false);
+    }
+
     /// <summary>
     /// As <see cref="Run{T}(string, IoPriority, Func{CancellationToken, T}, CancellationToken)"/>,
     /// but the result belongs to the scheduler until it is handed over: a result that arrives

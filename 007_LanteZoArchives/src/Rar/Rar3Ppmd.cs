@@ -1,12 +1,12 @@
 using System;
 using System.IO;
-using SharpCompress.Compressors.PPMd;
+using LanteZo.Stubs.SharpCompress.PPMd;
 
 namespace LanteZo.Archives.Rar;
 
 /// <summary>RAR 3.x's PPMd-H model.</summary>
 /// <remarks>
-/// The model and its suballocator are SharpCompress's; this class turns the exceptions that
+/// The model and its suballocator are PpmdModelH's; this class turns the exceptions that
 /// corrupt data can drive them into into <see cref="RarData.Corrupt(string)"/>.
 /// The model is initialised here from the block header's size and order.
 /// </remarks>
@@ -67,7 +67,7 @@ internal sealed class Rar3Ppmd
 }
 
 /// <summary>PPMd's range decoder, reading this archive's byte-aligned input.</summary>
-internal struct RarPpmdRangeDecoder : SharpCompress.Compressors.PPMd.IPpmdRangeDecoder
+internal struct RarPpmdRangeDecoder : IPpmdRangeDecoder
 {
     private const uint RangeTop = 1 << 24;
     private const uint RangeBottom = 1 << 15;

@@ -74,9 +74,8 @@ internal static partial class SevenZipArchiveWriter
                 // The four little-endian bytes after the property byte are the dictionary size,
                 // raised to at least 4096.
                 var dictionary = (int)Math.Max(4096, BinaryPrimitives.ReadUInt32LittleEndian(properties[1..]));
-                inner = SharpCompress.Compressors.LZMA.LzmaStream.Create(
-                    new SharpCompress.Compressors.LZMA.LzmaEncoderProperties(true, dictionary, 32,
-                        literalPositionBits, literalContextBits, positionBits), false, packOuter)!;
+                inner = new LanteZo.Stubs.SharpCompress.LZMA.LzmaEncoderStream(true, dictionary, 32,
+                        literalPositionBits, literalContextBits, positionBits, packOuter);
             }
             string digest;
             long logicalBytes;

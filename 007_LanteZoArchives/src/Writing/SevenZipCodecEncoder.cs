@@ -9,7 +9,7 @@ using SharpCompress.Compressors.Filters;
 using LanteZo.Stubs.SharpCompress.Filters;
 using SharpCompress.Compressors.LZMA;
 using LanteZo.Stubs.SharpCompress.LZMA;
-using SharpCompress.Compressors.PPMd;
+using LanteZo.Stubs.SharpCompress.PPMd;
 
 namespace LanteZo.Archives.Writing;
 

@@ -228,7 +228,41 @@ internal sealed class StrictPpmdReadStream : StrictDecoderStream
         : base(input, packedLength, ct)
     {
         if (properties.Length != 5 || length < 0) throw Malformed(null);
-        Start(PpmdStream.Create(new PpmdProperties(properties), Input, false));
+        Start(new Counted(PpmdStream.Create(new PpmdProperties(properties), Input, false), length));
+    }
+
+    /// <summary>7z's PPMd data carries no end mark: the coder ends after the declared length.</summary>
+    private sealed class Counted(Stream decoder, long length) : Stream
+    {
+        private long produced;
+
+        public override int Read(Span<byte> buffer)
+        {
+            int take = (int)Math.Min(buffer.Length, length - produced);
+            if (take == 0) return 0;
+            int read = decoder.Read(buffer[..take]);
+            if (read <= 0) throw Malformed(null);
+            produced += read;
+            return read;
+        }
+
+        public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) decoder.Dispose();
+            base.Dispose(disposing);
+        }
+
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => length;
+        public override long Position { get => produced; set => throw new NotSupportedException(); }
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 }
 

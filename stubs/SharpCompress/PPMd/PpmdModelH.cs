@@ -5,7 +5,7 @@
 // written once and each caller brings its coder: a decoder through IPpmdRangeDecoder, the 7z encoder
 // through Ppmd7zRangeEncoder. The model follows the variant H definition to the bit, its memory
 // allocator included, because both sides must restart the model at the same symbol.
-using System.Buffers.Binary;
+using System.Runtime.CompilerServices;
 
 namespace LanteZo.Stubs.SharpCompress.PPMd;
 
@@ -107,10 +107,12 @@ internal class PpmdModelH
     // ---- heap fields: a context is NumStats(2) SummFreq(2) Stats(4) Suffix(4); with one symbol
     // its state sits at +2. A state is Symbol(1) Freq(1) Successor(4).
 
-    private int U16(int o) => BinaryPrimitives.ReadUInt16LittleEndian(heap.AsSpan(o, 2));
-    private void U16(int o, int value) => BinaryPrimitives.WriteUInt16LittleEndian(heap.AsSpan(o, 2), (ushort)value);
-    private int U32(int o) => (int)BinaryPrimitives.ReadUInt32LittleEndian(heap.AsSpan(o, 4));
-    private void U32(int o, int value) => BinaryPrimitives.WriteUInt32LittleEndian(heap.AsSpan(o, 4), (uint)value);
+    // Fields are read in the machine's byte order: only the model reads them, and the unit of
+    // slack past the last block keeps every read of a valid offset inside the heap.
+    private int U16(int o) => Unsafe.ReadUnaligned<ushort>(ref heap[o]);
+    private void U16(int o, int value) => Unsafe.WriteUnaligned(ref heap[o], (ushort)value);
+    private int U32(int o) => (int)Unsafe.ReadUnaligned<uint>(ref heap[o]);
+    private void U32(int o, int value) => Unsafe.WriteUnaligned(ref heap[o], (uint)value);
 
     private int NumStats(int c) => U16(c);
     private int SummFreq(int c) => U16(c + 2);

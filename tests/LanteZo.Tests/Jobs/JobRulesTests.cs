@@ -95,6 +95,52 @@ public class JobRulesTests
     }
 
     [Fact]
+    public void AReviewedCopyCreatesItsNewFolderKeepsRelativeFoldersAndLeavesAReplacedSourceAlone()
+    {
+        var root = Directory.CreateTempSubdirectory("lantezo-review-").FullName;
+        try
+        {
+            var from = Directory.CreateDirectory(Path.Combine(root, "from")).FullName;
+            var to = Path.Combine(root, "to", "new");
+            File.WriteAllText(Path.Combine(from, "a.txt"), "alpha");
+            File.WriteAllText(Path.Combine(from, "b.txt"), "beta");
+            var files = new PortableFileOperations();
+            var a = new ItemRef(Location.FileSystem(from), "a.txt", EntryKind.File) { RelativeFolder = "sub" };
+            var b = new ItemRef(Location.FileSystem(from), "b.txt", EntryKind.File);
+            var reviewed = new Dictionary<ItemRef, SourcePathReview>
+            {
+                [a] = SourcePathReview.Capture(a.FileSystemPath!, files)!,
+                [b] = SourcePathReview.Capture(b.FileSystemPath!, files)!,
+            };
+            var destination = DestinationPathReview.Capture(to, files, () => { });
+            // b.txt is replaced by another file after the review.
+            File.Delete(Path.Combine(from, "b.txt"));
+            File.WriteAllText(Path.Combine(from, "b.txt"), "other");
+            var jobs = new JobManager(files, new ProviderRegistry(new LocalFileSystemProvider()),
+                Path.Combine(root, "journals"), ArchiveJobBackends.Empty, new NoStorageTransforms());
+
+            var copy = Run(jobs, jobs.Submit(new JobRequest
+            {
+                Kind = JobKind.Copy,
+                Sources = [a, b],
+                Destination = Location.FileSystem(to),
+                ExpectedSources = reviewed,
+                ExpectedDestinationPath = destination,
+            }));
+
+            Assert.True(destination.CreatesDirectory);
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(to, "sub", "a.txt")));
+            Assert.False(File.Exists(Path.Combine(to, "b.txt")));
+            Assert.Contains(copy.Issues, issue => issue.Path == Path.Combine(from, "b.txt") && issue.Outcome == StepOutcome.CanceledBeforeChange);
+            Assert.Equal(JobState.CompletedWithIssues, copy.State);
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
     public void AChecksumFileVerifiesWhatItListsAndNamesWhatDiffers()
     {
         var root = Directory.CreateTempSubdirectory("lantezo-sums-").FullName;

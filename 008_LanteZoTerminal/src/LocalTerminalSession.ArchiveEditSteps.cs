@@ -1,0 +1,105 @@
+using LanteZo.Core.Edit;
+using LanteZo.Core.FileSystem;
+using LanteZo.Core.Resources;
+using LanteZo.Core.Threading;
+
+namespace LanteZo.Terminal;
+
+internal sealed partial class LocalTerminalSession
+{
+    /// <summary>
+    /// F5 in an archive edit: seals the private working copy and publishes it as a new local file,
+    /// never over an existing name; the archive is not touched and the private edit stays open.
+    /// The destination folder reviewed first is checked again, with the path policy and the
+    /// account's mutation lease, while the copy is written.
+    /// </summary>
+    private async Task SaveArchiveEditCopyAsync(ArchiveEditScreen screen, EditSessionRecord record, string destination, string parent)
+    {
+        var working = Location.FileSystem(Path.GetDirectoryName(record.WorkingPath) ?? record.WorkingPath);
+        try
+        {
+            var lost = await _io.RunOwned(PathUtil.GetDeviceKey(parent), IoPriority.UserInitiated, ct =>
+            {
+                var review = CaptureSaveCopyTarget(ct, destination, parent);
+                var sealedCopy = CaptureRemoteEditSaveCopy(record, working, ct);
+                try
+                {
+                    using var ownership = _jobs.BeginDirectMutation();
+                    PublishRemoteEditSaveCopy(sealedCopy, destination, review, ownership!, ct);
+                }
+                catch
+                {
+                    sealedCopy.Dispose();
+                    throw;
+                }
+                // The published copy stands; a sealed temporary that cannot be removed is told.
+                try { sealedCopy.Dispose(); return (string?)null; }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                { return "The private sealed copy could not be removed: " + ex.Message; }
+            }, screen.Stop.Token).ConfigureAwait(false);
+            _owner.TryPost(() =>
+            {
+                if (_disposed) return;
+                StatusEvidence("Saved a separate copy to " + TerminalText.PathEvidence(destination) +
+                    ". The private edit stays open." + (lost is null ? "" : " " + TerminalText.Evidence(lost)));
+                if (ArchiveEditCurrent(screen))
+                {
+                    screen.Stage = ArchiveEditStage.Ready;
+                    screen.Message.SetEvidence(StatusShown);
+                }
+                Changed?.Invoke();
+            });
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException
+            or OperationCanceledException)
+        {
+            _owner.TryPost(() =>
+            {
+                if (!ArchiveEditCurrent(screen)) return;
+                screen.Stage = ArchiveEditStage.Ready;
+                screen.Problem = "Save copy was not confirmed: " + error.Message + " The private edit is kept.";
+                Changed?.Invoke();
+            });
+        }
+    }
+
+    /// <summary>
+    /// Reviews the private working copy of an archive edit against its baseline, off the owner's
+    /// loop; the screen then tells whether there is anything to commit.
+    /// </summary>
+    private async Task ReadArchiveEditWorkingAsync(ArchiveEditScreen screen, EditSessionRecord record)
+    {
+        var local = Location.FileSystem(Path.GetDirectoryName(record.WorkingPath) ?? record.WorkingPath);
+        try
+        {
+            var review = await _io.RunOwned(_providers.For(local).GetDeviceKey(local), IoPriority.UserInitiated,
+                ct => EditStore().ReviewWorking(record, _providers.For(local), ct.ThrowIfCancellationRequested),
+                screen.Stop.Token).ConfigureAwait(false);
+            _owner.TryPost(() =>
+            {
+                if (!ArchiveEditCurrent(screen)) return;
+                screen.Working = review;
+                screen.Stage = ArchiveEditStage.Ready;
+                screen.Problem = review.State switch
+                {
+                    EditState.Changed => "Working copy differs from its archive baseline. Enter reviews an explicit commit.",
+                    EditState.Missing => "The working copy is missing. This retained session needs recovery or discard.",
+                    EditState.Unavailable => "The working copy is unavailable now. Close the editor and review F4 again.",
+                    _ => "No uncommitted changes. Enter opens the editor again."
+                };
+                Changed?.Invoke();
+            });
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException
+            or OperationCanceledException)
+        {
+            _owner.TryPost(() =>
+            {
+                if (!ArchiveEditCurrent(screen)) return;
+                screen.Stage = ArchiveEditStage.Failed;
+                screen.Problem = error.Message + " The private edit is kept.";
+                Changed?.Invoke();
+            });
+        }
+    }
+}
