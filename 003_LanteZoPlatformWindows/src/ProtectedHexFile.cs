@@ -15,13 +15,15 @@ namespace LanteZo.Platform.Windows;
 public sealed class ProtectedHexFile : IContentSource
 {
     private readonly SafeFileHandle _file;
-    private readonly ContentRevision _revision;
+    private ContentRevision _revision;
 
     public ProtectedHexFile(string path)
     {
         ArgumentException.ThrowIfNullOrEmpty(path);
         LocalPath = Path.GetFullPath(path);
-        _file = File.OpenHandle(LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        // A file the account may write is held writable, so a save writes through this same handle.
+        try { _file = File.OpenHandle(LocalPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read); CanWrite = true; }
+        catch (UnauthorizedAccessException) { _file = File.OpenHandle(LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read); }
         try
         {
             if (File.GetAttributes(_file).HasFlag(FileAttributes.Directory))
@@ -47,6 +49,9 @@ public sealed class ProtectedHexFile : IContentSource
 
     public bool CanSeek => true;
 
+    /// <summary>True when the held handle may write, so the file can be saved in place.</summary>
+    public bool CanWrite { get; }
+
     internal SafeFileHandle Handle => _file;
 
     public int Read(long offset, Span<byte> buffer)
@@ -55,7 +60,16 @@ public sealed class ProtectedHexFile : IContentSource
         return RandomAccess.Read(_file, buffer, offset);
     }
 
-    /// <summary>The revision as opened; null once the held file's length or time has changed.</summary>
+    /// <summary>Writes saved bytes through the held handle and flushes them to disk; the revision then follows the write.</summary>
+    internal void WriteDurably(long offset, ReadOnlySpan<byte> bytes)
+    {
+        if (!CanWrite) throw new IOException("The file is held for reading only; it cannot be saved in place.");
+        RandomAccess.Write(_file, bytes, offset);
+        RandomAccess.FlushToDisk(_file);
+        _revision = _revision with { Length = RandomAccess.GetLength(_file), ModifiedTicks = File.GetLastWriteTimeUtc(_file).Ticks };
+    }
+
+    /// <summary>The revision as opened or last saved; null once the held file's length or time has changed.</summary>
     public ContentRevision? GetRevision() =>
         RandomAccess.GetLength(_file) == _revision.Length && File.GetLastWriteTimeUtc(_file).Ticks == _revision.ModifiedTicks
             ? _revision : null;

@@ -237,7 +237,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     folder: screen.Scope, cancellation: screen.Stop.Token).ConfigureAwait(false);
             var receipt = await report.ExportNewAsync(name, new AnalysisIoDevices(
                     PathUtil.GetDeviceKey(folder), PathUtil.GetDeviceKey(_paths.Scratch)),
-                () => AnalysisExportDestination.Create(AnalysisExportKind.Report, path),
+                () => OperatingSystem.IsWindows() ? LanteZo.Platform.Windows.WindowsAnalysisPrivateDirectory.OpenExportDestination(folder) : UnixAnalysisPrivateDirectory.OpenExportDestination(folder),
                 screen.RedactPaths, screen.Stop.Token).ConfigureAwait(false);
             success = true;
             message = $"Wrote {TerminalText.Bytes(receipt.Bytes)} report {TerminalText.NameEvidence(name, false, false)} in " +

@@ -84,7 +84,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // moves while it runs.
             var rescanPanel = _active;
             var rescanned = Active;
-            _ = Task.Run(() => SpinScan(() => OpenLocation(scanned), () => Rescan(rescanPanel, rescanned)));
+            _ = Task.Run(new ImageForget { rescanPanel = rescanPanel, rescanned = rescanned, scan = new ImageScan { session = this, scanned = scanned } }.Run);
             _status = RecoveryProvider.IsDevice(scanned)
                 ? "Scanning the disk again; LanteZo still holds it, read-only."
                 : "Scanning the image again. Its source is read-only.";
@@ -122,44 +122,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var paths = _paths;
         var shown = TerminalText.NameEvidence(entry.Name);
         StatusEvidence(FitKeys(_width, $"Reading the volumes of {shown} read-only…", "Reading the image's volumes…"));
-        _ = Task.Run(() =>
-        {
-            try
-            {
-                var source = TerminalContentSource.Open(path);
-                try
-                {
-                    var summary = RecoveryImages.Summarize([source]);
-                    if (summary.Volumes.Count == 0)
-                        throw new LanteZoException("No supported file system signature was found in this image.");
-                    // A volume whose Kind is LVM or LUKS makes the image be summarized a second
-                    // time with skitWorkers, always at least two.
-                    var index = summary.Volumes.FindIndex(volume => volume.Kind is "LVM" or "LUKS");
-                    if (index >= 0) summary = RecoveryImages.Summarize([source],
-                        skitWorkers: Math.Max(2, Environment.ProcessorCount));
-                    var archive = ArchiveLocation.WithModeInArchive(opener, ArchiveAccessMode.Relaxed,
-                        ArchiveAccessMode.Relaxed, ArchiveAccessMode.Transparent);
-                    RecoveryImageSearches.Record(paths, opener, path, summary.Volumes.Count);
-                    var targetPath = NavigationTargets.Resolve(panel, Location.ParseAddress(archive.Address));
-                    var navigation = NavigateActive(archive, targetPath);
-                    // The status reports an inaccessible navigation first, and otherwise counts
-                    // the volumes.
-                    _status = navigation is { Accessible: false } ?
-                        $"{navigation.Message} Its source is read-only." :
-                        summary.Volumes.Count == 1 ? "One image volume is ready: its source is read-only." :
-                        $"All {Many(summary.Volumes.Count, "image volume")} are ready: each is its own root in its own recovery tab, and the source is read-only.";
-                }
-                finally { source.Dispose(); }
-            }
-            catch (FileSystemAuthorizationException e)
-            {
-                var location = Location.ParseAddress(e.Address);
-                _ = Task.Run(() => SpinScan(() => OpenLocation(location), () =>
-                    AddLogicalPaneTransition(panel, location, e.TargetPath)));
-                _status = "Switching to the elevated helper and reopening the image...";
-            }
-            catch (Exception e) { _status = TextSafety.Control(e.Message); }
-        });
+        // The volumes are counted off the loop; the image then opens read-only in a new tab.
+        _ = Task.Run(new ImageScan { session = this, paths = paths, path = path, shown = shown, panel = panel, opener = opener }.Run);
     }
 
     // A folder row opens its evidence; a file row with surviving content opens in the viewer.
@@ -395,18 +359,18 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (_recoveryEvidence.Entry.Tag is RecoveryVolumeTag volume)
         {
             volume.AndValues.ForEach(value => add(value.Label + ": " +
-                TerminalText.Evidence(TextSafety.All(value.Value))));
+                TerminalText.Evidence(value.Value)));
         }
         else
         {
-            foreach (var value in evidence.Details)
+            foreach (var value in evidence.DetailsText.Split('\n').Select(line => (Label: "", Value: TerminalText.Evidence(line))))
             {
                 // A labelled value gets a blank line before it, except right after a line indented
                 // by ten spaces. Page Up also treats such lines as continuations.
                 if (lines.Count > 0 && value.Label.Length > 0 && !lines[^1].Text.StartsWith("          ", StringComparison.Ordinal))
                     lines.Add(("", FrameTone.Default));
                 add(value.Label.Length == 0 ? value.Value : value.Label + ": " +
-                    TerminalText.Evidence(TextSafety.All(value.Value)));
+                    TerminalText.Evidence(value.Value));
             }
         }
         add("The source image is never changed by viewing or recovery.", FrameTone.Muted);

@@ -43,9 +43,9 @@ internal static class AnalysisPanelResults
             if (location == "[Displayed location exceeds the report bound; use the full inventory for raw names.]" || locationBytes > 2 * 1024 * 1024)
                 throw new NotSupportedException(LimitMessage);
             AnalysisIndexedAcquisition.PanelTarget? target = null;
-            // Capture targets are made only for LocalVital taint with a callback, for included,
+            // Capture targets are made only for ordinary local taint with a callback, for included,
             // known, non-cloud metadata. A file also needs a parent id above zero.
-            if (taint == AnalysisTaint.LocalVital && captureTarget is not null
+            if (taint == AnalysisTaint.Ordinary && captureTarget is not null
                 && item is { IncludedByPolicy: true, MetadataState: MeasurementState.Known, Cloud: not true }
                 && (item.Kind == AnalysisKind.Directory || item.Kind == AnalysisKind.File && item.ParentId > 0))
                 target = await captureTarget(item, cancellation).ConfigureAwait(false);

@@ -16,7 +16,7 @@ public sealed record RecoveryReviewRecord(
     /// <summary>
     /// Exact, case-sensitive match on the enum name.
     /// </summary>
-    public bool IsStorage => Kind == nameof(OperationKind.StorageTransform);
+    public bool IsStorage => Kind == nameof(JobKind.StorageTransform);
 
     /// <summary>
     /// A retained leaf takes precedence and its verification state picks the suffix. Otherwise an

@@ -31,7 +31,7 @@ internal static class AnalysisRollingHistoryPolicyDialog
 
         var body = new StackPanel { Spacing = 8 };
         Add("Rolling history saves complete metadata inventories from successful live analyses. Captured paths, names, queries and observed metadata can be sensitive. File contents are excluded. Imported, stopped and failed sessions are not captured automatically; incomplete coverage remains visibly incomplete.");
-        Add("Folder: " + AnalysisNames.Display(directory, 4096, neutralizeFormatting: false));
+        Add("Folder: " + AnalysisNames.Display(directory, 4096, name: false));
         Add(Describe("Current", current));
         Add(Describe("Proposed", proposed));
         if (proposed.Enabled)

@@ -36,7 +36,7 @@ public sealed partial class DiskSpaceWindow : Window
             // never touch a disposed source.
             using var cancel=new CancellationTokenSource(); var closer=new DialogCloser(); var work=run(cancel.Token);
             if(work.IsCompleted)return await work;
-            var dismissed=_window._dialogs.ShowCustomAsync(title,new TextBlock{Text="Working in this profile's private inventory store. Cancel requests a stop; an outstanding native call remains owned until it returns.",TextWrapping=TextWrapping.Wrap,MaxWidth=600},[new DialogButton("Cancel",false,IsCancel:true,IsPrimary:true)],closer:closer,suspendCaller:false);
+            var dismissed=_window._dialogs.ShowCustomAsync(title,new TextBlock{Text="Working in this profile's private inventory store. Cancel requests a stop; an outstanding native call remains owned until it returns.",TextWrapping=TextWrapping.Wrap,MaxWidth=600},[new DialogButton("Cancel",false,IsCancel:true,IsDefault:true)],closer:closer,suspendCaller:false);
             // After a dismissal the work is still awaited. If the work honours the token,
             // OperationCanceledException comes from here.
             try{if(await Task.WhenAny(work,dismissed)==dismissed){cancel.Cancel();Model.SetStatus("Stopping inventory work. Waiting for its native request to return…");}return await work;}
@@ -158,30 +158,16 @@ public sealed partial class DiskSpaceWindow : Window
             var button=CandidateRecipeButton(toolbar);_dataControls.Add(button);
             button.Click+=async(_,_)=>
             {
-                if(_disposed)return;
-                var saved=Model.PublishedReportView;
-                // The branch policy takes precedence. Without one, the displayed tree must exist.
-                var dialog=CandidateRecipeDialog.Create(Model.BranchPolicy??Model.Tree!.Snapshot.Identity.ComponentPolicy,Model.ExcludeUnlabeled,saved);
-                var result=await _window._dialogs.ShowAsync("Preview candidate filters" + ScreenReaderSafety.VisibleSuffix,dialog,CandidateRecipeDialog.DefaultButtons(),closeToken:Model.Lifetime,keyboard:true);
-                if(result is not CandidateRecipeResult candidate||_disposed)return;
-                // Zero means no admission capacity, which also covers cancellation. Capacity is
-                // checked again after filtering, because filtering can take a long time.
-                if(await _window._admissionPool.WaitForCapacityAsync(Model.Lifetime)==0||_disposed)return;
+                if(_disposed||Model.Tree is not {} tree)return;
                 var view=Model.Lifetime;
                 Model.Interaction(true);
                 try
                 {
-                    // Filtering runs off the UI thread under the view lifetime. If it fails, the
-                    // predicate is closed with that error before rethrowing.
-                    var lease=Model.CaptureDisplayedRevision();using(lease){var predicate=CandidateRecipeDialog.PredicateFor(candidate.Recipe,view);AnalysisFilteredSnapshot filtered;try{filtered=await Task.Run(()=>lease.Snapshot.Filter(predicate),view);}catch(Exception preparationError){predicate.CloseIfPresent(preparationError);throw;}
-                    var source=lease.Snapshot.Identity;
-                    if(await _window._admissionPool.WaitForCapacityAsync(view)==0||_disposed)return;
-                    // This is reference identity, not value equality. Any revision swap during
-                    // filtering aborts the tab.
-                    if(!ReferenceEquals(source,Model.Tree?.Snapshot.Identity))throw new InvalidOperationException("The displayed revision changed during candidate filtering.");
-                    var label=CandidateRecipeDialog.Summary(candidate.Recipe,saved);
-                    var reason="Preview candidate filters in another tab. It applies "+label+" to the displayed revision and does not bind, replace or save a new analysis.";
-                    await _window.AddPreparedIndexedSessionAsync(filtered,Model.Metric,null,saved,view,null,"Preview candidate filters: "+label,reason,source,identity=>identity);}
+                    // The recipes read the displayed revision in memory; the lease holds it until
+                    // the dialogs close. A memory session has no live runtime, so nothing is staged.
+                    using var lease=Model.CaptureDisplayedRevision();
+                    var source=new RecipeMemorySource{Tree=tree,Source=lease,Snapshot=lease.Snapshot};
+                    await _window.ShowCandidateRecipesAsync(lease.Snapshot.Identity,lease.Snapshot.Roots,tree.Metric,Model.Query,Model.HistoryServices!,null,source.PreviewAsync,source.PreviewSavedAsync,source.ReadPathAsync,view);
                 }
                 catch(OperationCanceledException){}
                 catch(Exception ex) when(IndexedExpectedError(ex))

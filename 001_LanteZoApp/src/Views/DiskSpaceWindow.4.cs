@@ -385,7 +385,7 @@ public sealed partial class DiskSpaceWindow : Window
                 : "File totals describe the scanned scope. Capacity describes the containing filesystem.";
             var observed = sample.ObservedUtc.ToLocalTime();
             if (roots.Length != 1)
-                filesystems.Children.Add(Muted(AnalysisNames.Display(root.Label, 120, canonical: false)));
+                filesystems.Children.Add(Muted(AnalysisNames.Display(root.Label, 120, name: false)));
             filesystems.Children.Add(CapacityBar(
                 sample, roots.Length == 1 ? fullAllocation : null));
             Grid figures = new()
@@ -417,7 +417,7 @@ public sealed partial class DiskSpaceWindow : Window
             }
             // The measurement time is shown in local time with its UTC offset.
             filesystems.Children.Add(Line(
-                $"{boundary}\nMeasured {observed:g} ({observed:zzz})\nVolume ID {AnalysisNames.Display(sample.VolumeIdentity, 120, canonical: false)}", "Secondary"));
+                $"{boundary}\nMeasured {observed:g} ({observed:zzz})\nVolume ID {AnalysisNames.Display(sample.VolumeIdentity, 120, name: false)}", "Secondary"));
         }
 
         await _dialogs.ShowCustomAsync("Volume capacity", panel,

@@ -430,7 +430,7 @@ public sealed partial class DiskSpaceWindow : Window
         /// </summary>
         private static string OriginLabel(AnalysisOrigin origin) => origin switch
         {
-            AnalysisOrigin.Inventory => "Saved inventory",
+            AnalysisOrigin.Saved => "Saved inventory",
             AnalysisOrigin.ImportedInventory => "Imported inventory",
             _ => "Live analysis observation"
         };

@@ -493,7 +493,7 @@ internal static class VerificationResultsDialog
         foreach (var n in report.Notes) yield return n;
         foreach (var n in notes) yield return n;
         foreach (var j in jobs.Where(j => j.State == JobState.Unverified && j.VerificationReport is not { IsComplete: true }))
-            foreach (var m in j.Issues.Where(i => i.Severity >= JobIssueSeverity.Error && i.Path.Length == 0).Take(8))
+            foreach (var m in j.Issues.Where(i => i.Severity >= IssueSeverity.Error && i.Path.Length == 0).Take(8))
                 yield return "It stopped on: " + m.Message;
     }
 

@@ -383,8 +383,8 @@ internal sealed partial class WindowsPermissionService : IPermissionService
                         : change.Replacement is null ? ElevatedFileSecurityOperation.RemoveRule
                         : ElevatedFileSecurityOperation.ReplaceRule,
                         before.Digest, expected.Digest, Index: change.Occurrence,
-                        OldRule: AuditRule(change.Expected),
-                        NewRule: AuditRule(change.Replacement))),
+                        OldRule: ToWire(change.Expected),
+                        NewRule: ToWire(change.Replacement))),
             _ => throw new NotSupportedException(
                 "Choose an owner from the requesting token or one known access or audit entry.")
         };
