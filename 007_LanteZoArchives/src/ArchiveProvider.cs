@@ -261,7 +261,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester
                 else decodedOnly++;
             }
             catch (Exception e) when (e is InvalidDataException or IOException or NotSupportedException or CryptographicException
-                or SharpCompress.Common.ArchiveException)
+                or SharpCompress.Common.SharpCompressException)
             {
                 damaged++;
                 lines.Add(new ArchiveTestLine(IssueSeverity.Error, name, e.Message));
@@ -621,7 +621,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester
                     content.CopyTo(Stream.Null);
                 }
             }
-            catch (Exception e) when (e is InvalidDataException or CryptographicException or SharpCompress.Common.ArchiveException)
+            catch (Exception e) when (e is InvalidDataException or CryptographicException or SharpCompress.Common.SharpCompressException)
             {
                 throw new InvalidDataException("The supplied archive password is incorrect.", e);
             }

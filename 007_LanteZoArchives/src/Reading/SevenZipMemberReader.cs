@@ -83,22 +83,63 @@ internal sealed class SevenZipMemberReader : IMemberReader
             yield return new MemberInfo(i, entry.Key ?? "", entry.IsDirectory ? MemberKind.Directory
                 : entry.LinkTarget is { Length: > 0 } ? MemberKind.SymbolicLink : MemberKind.File,
                 entry.Size, entry.CompressedSize, entry.LastModifiedTime?.ToUniversalTime(), entry.IsEncrypted,
-                entry.LinkTarget is { Length: > 0 } link ? link : null, entry.CompressionType.ToString());
+                entry.LinkTarget is { Length: > 0 } link ? link : null, Method(entry));
         }
+    }
+
+    /// <summary>The member's compression method; SharpCompress names none for a coder it does not know, 7zAES among them.</summary>
+    private static string? Method(IArchiveEntry entry)
+    {
+        try { return entry.CompressionType.ToString(); }
+        catch (SharpCompress.Common.InvalidFormatException) { return entry.IsEncrypted ? "7zAES" : null; }
     }
 
     public Stream Open(int index, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        return _entries[index].OpenEntryStream();
+        var entry = _entries[index];
+        return entry.Crc != 0 ? new CrcChecked(entry.OpenEntryStream(), (uint)entry.Crc, entry.Key ?? "") : entry.OpenEntryStream();
     }
 
-    /// <summary>True when the member carries a CRC-32 that the read checks.</summary>
+    /// <summary>True when the member carries a CRC-32 that the read checks (<see cref="CrcChecked"/>).</summary>
     internal bool Verifies(int index) => _entries[index].Crc != 0;
 
     public void Dispose()
     {
         _archive.Dispose();
         _stream.Dispose();
+    }
+
+    /// <summary>A member's content whose CRC-32 is checked at its end: SharpCompress's entry stream checks none.</summary>
+    private sealed class CrcChecked(Stream inner, uint expected, string name) : Stream
+    {
+        private LanteZo.Archives.Writing.ArchiveCrc32 _crc;
+
+        public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
+        public override int Read(Span<byte> buffer)
+        {
+            int read = inner.Read(buffer);
+            _crc.Append(buffer[..read]);
+            if (read == 0 && !buffer.IsEmpty && _crc.Value != expected)
+                throw new InvalidDataException($"The CRC of \"{name}\" does not match its content.");
+            return read;
+        }
+
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => inner.Length;
+        public override long Position { get => inner.Position; set => throw new NotSupportedException(); }
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) inner.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }
