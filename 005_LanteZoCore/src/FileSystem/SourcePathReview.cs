@@ -17,14 +17,15 @@ public sealed record SourcePathReview(string Path, FileSystemItemInfo Info, stri
         check?.Invoke();
         var info = files.TryGetInfo(path);
         if (info is null) return null;
-        // A link is reviewed as itself; only an ordinary item has a held identity and final path.
-        var identity = info.IsLink ? null : files.GetFileIdentity(path) ?? DirectoryIdentity(path, info);
+        // A link is reviewed as itself, by its own stat identity; only an ordinary item has a held
+        // identity and final path.
+        var identity = info.IsLink ? DirectoryIdentity(path, info) : files.GetFileIdentity(path) ?? DirectoryIdentity(path, info);
         var finalPath = info.IsLink ? null : files.GetFinalPath(path);
         var mount = OperatingSystem.IsLinux() ? UnixFiles.LinuxMountId(path) : null;
         check?.Invoke();
         var again = files.TryGetInfo(path);
         if (again is null) return null;
-        var againIdentity = again.IsLink ? null : files.GetFileIdentity(path) ?? DirectoryIdentity(path, again);
+        var againIdentity = again.IsLink ? DirectoryIdentity(path, again) : files.GetFileIdentity(path) ?? DirectoryIdentity(path, again);
         if (again != info || againIdentity != identity
             || (OperatingSystem.IsLinux() && UnixFiles.LinuxMountId(path) != mount))
             throw new IOException("The source changed while it was reviewed.");
@@ -54,13 +55,14 @@ public sealed record SourcePathReview(string Path, FileSystemItemInfo Info, stri
         if (item.FileSystemPath is not { } path) return false;
         var info = files.TryGetInfo(path);
         if (info is null) return false;
-        var directory = info.IsDirectory && !info.IsLink;
+        // A link to a folder is listed as a folder; a link's size is not read here, so it is not compared.
+        var directory = info.IsDirectory;
         if (directory != item.IsContainer) return false;
-        if (!directory && item.Size >= 0 && item.Size != info.Size) return false;
+        if (!directory && !info.IsLink && item.Size >= 0 && item.Size != info.Size) return false;
         return item.Modified <= 0 || item.Modified == info.ModifiedUtc.Ticks;
     }
 
-    // Folders have no held-file identity on every platform; on Unix their stat identity serves.
+    // Folders and links have no held-file identity on every platform; on Unix their stat identity serves.
     private static string? DirectoryIdentity(string path, FileSystemItemInfo info)
-        => info.IsDirectory && !OperatingSystem.IsWindows() ? UnixFiles.Stat(path, followLinks: false)?.Identity.ToString() : null;
+        => (info.IsDirectory || info.IsLink) && !OperatingSystem.IsWindows() ? UnixFiles.Stat(path, followLinks: false)?.Identity.ToString() : null;
 }

@@ -228,7 +228,8 @@ public sealed class SearchSession
         return !directory && !entry.Has(EntryFlags.Link | EntryFlags.SpecialFile) && TextMatches(path, entry.Size, ct);
     }
 
-    private bool NameMatches(string name, bool directory) => _query.Names is not { } mask || mask.Shows(name, directory);
+    private bool NameMatches(string name, bool directory) =>
+        _query.Names is not { } mask || (mask.Shows(name, directory) && (!directory || mask.NamesFolder(name)));
 
     /// <summary>Whether the file holds alternate data streams (Windows) or extended attributes (Unix) of the kind asked.</summary>
     private bool CarriesHiddenData(string path, string kind)

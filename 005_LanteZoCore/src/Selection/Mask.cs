@@ -118,6 +118,10 @@ public sealed class Mask
 
     public bool Shows(string name, bool isDirectory) => Shows(name.AsSpan(), isDirectory);
 
+    /// <summary>Whether a pattern names the folder: a search, unlike a listing, takes no folder that no pattern names.</summary>
+    public bool NamesFolder(string name) =>
+        Shows(name, true) && _include.Any(pattern => (pattern.Folder || !pattern.Explicit) && Matches(pattern.Text, name));
+
     /// <summary>Glob match with '*' and '?', ignoring case.</summary>
     internal static bool Matches(ReadOnlySpan<char> pattern, ReadOnlySpan<char> name)
     {
