@@ -15,8 +15,6 @@ using LanteZo.Core.Permissions;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows.Analysis;
 using LanteZo.Platform.Windows.Elevation;
-using LanteZo.Platform.Windows.Exchange;
-using static LanteZo.Platform.Windows.Exchange.WindowsExchangeNative;
 
 namespace LanteZo.Platform.Windows.Permissions;
 
@@ -144,14 +142,14 @@ internal sealed partial class WindowsPermissionService : IPermissionService
                 "A file owned by another account has additional hard-link names. Only a strictly restrictive change can be approved.");
         }
         var projected = ProjectAuthorizedChange(before, delta);
-        current = RequireAuthorizedRevision(projected.Before, reviewed.Sections);
+        current = RequireAuthorizedRevision(projected.Snapshot, reviewed.Sections);
         // The projected digest must equal the reviewed Expected, so the descriptor handed back is
         // exactly the reviewed result.
         if (current.Digest != change.Expected) throw new PermissionBindingConflictException(
             "The projected descriptor differs from the reviewed result.");
         // Audit verification is requested for any descriptor write and for every audit entry
         // change.
-        return (before, projected.Flags, projected.Descriptor,
+        return (before, projected.Mask, projected.Descriptor,
             WritesAuthorizedDescriptor(before, delta) || delta is ChangeWindowsAuditAce);
     }
     private static PermissionSnapshot ReadAuthorizedChangeSnapshot(
@@ -179,7 +177,7 @@ internal sealed partial class WindowsPermissionService : IPermissionService
                 return result with
                 {
                     Audit = new(access.Present ? PermissionReadStatus.Available
-                            : PermissionReadStatus.Absent, Source, now, new(new(access)))
+                            : PermissionReadStatus.Absent, Source, now, new PermissionAclValue(access))
                 };
             })
             : ReadHeldDescriptor(candidate,

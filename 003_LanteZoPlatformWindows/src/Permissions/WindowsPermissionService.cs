@@ -18,7 +18,6 @@ using LanteZo.Core.Permissions;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows.Analysis;
 using LanteZo.Platform.Windows.Elevation;
-using LanteZo.Platform.Windows.Interop;
 using CoreSnapshot = LanteZo.Core.Permissions.PermissionSnapshot;
 using NativeFile = Microsoft.Win32.SafeHandles.SafeFileHandle;
 using SecurityMask = LanteZo.Core.Permissions.PermissionSections;
@@ -47,13 +46,14 @@ internal sealed partial class WindowsPermissionService : IPermissionService
             bool requested, bool system, out FileStamp? afterChain)
         {
             afterChain = null;
-            var result = WindowsPermissionMetadata.ReadFile(names, system, cancellation);
+            var (directory, file, chain, binding) = WindowsFileSecurityPrivilege.Read(system, () => (Walk(root, names, authority,
+                cancellation, out var opened, out var walked, out var bound, 0, system, false, false), opened, walked, bound));
+            using var heldDirectory = directory; using var heldFile = file;
             // This is deferred, so the descriptor is queried only for requested sections. The
-            // metadata chain above is always opened.
-            var held = () => WindowsFileSecurityPrivilege.Read(system, () =>
-                QueryNativeFile(() => ReadCompleteSecurityDescriptor(
-                    result.File, cancellation, skip => WindowsPermissionDescriptor.DecodeFile(
-                        skip, root, names, authority))));
+            // chain above is always walked.
+            var held = () => WindowsFileSecurityPrivilege.Read(system, () => system
+                ? ReadCompleteSecurityDescriptor(file, cancellation, skip => WindowsPermissionDescriptor.AuditOnly(skip, authority.Id))
+                : QuerySecurityDescriptor(file, DiscretionarySecurityInformation, "Read the held security descriptor", cancellation, skip => skip.ToArray()));
             // This stays default only when the section was not requested, and then the NotFound
             // result below is returned instead.
             LanteZo.Platform.Windows.Elevation.FileSecurityDescriptorRead dac = default!;
@@ -63,12 +63,12 @@ internal sealed partial class WindowsPermissionService : IPermissionService
                     PermissionReadStatus.Value, held(), 0);
             }
 
-            if (!system) afterChain = result.AfterChain;
-            if (requested && dac.Descriptor is { } value)
+            if (!system) afterChain = Screen(file, binding.Identity.MountInstance, names.Length == 0, authority, cancellation, true);
+            if (requested && dac.Descriptor is not null)
             {
                 // The reviewed target is rechecked against the chain read in this same pass, and a
                 // mismatch throws.
-                RequireReviewedTarget(reviewed, result.Chain!, value.Identity);
+                RequireReviewedTarget(reviewed, chain, binding);
             }
             return requested ? dac : new LanteZo.Platform.Windows.Elevation.FileSecurityDescriptorRead(
                 PermissionReadStatus.NotFound, null, 0);
@@ -271,8 +271,7 @@ internal sealed partial class WindowsPermissionService : IPermissionService
         // The name is read under the audit privilege only for audit changes. It is the path of the
         // last chain entry.
         return (WindowsFileSecurityPrivilege.Read(audit, () =>
-            WindowsPermissionMetadata.ReadFile(names, audit, cancellation).Chain!
-                .Last().File.ReadPath()), owner);
+            ReadWalkedPath(root, names, subject.Authority, audit, cancellation)), owner);
     }
 
     internal static FileSecurityApply ApplyAuthorizedChange(
@@ -301,47 +300,14 @@ internal sealed partial class WindowsPermissionService : IPermissionService
             if (ownerAssignment is { CanUseWriteOwner: true } assignment)
             {
                 var rebound = WindowsFileSecurityPrivilege.WithOwnerAccess(() =>
-                    NtfsMetadataVolume.Open(
-                        names, NtfsMetadataAccess.WriteOwner, cancellation)
-                    .RebindDescriptorOwner(assignment.Descriptor, isCurrent,
-                        () => dispatched = true, cancellation));
+                    WriteAuthorizedChange(reviewed, root, names, subject, requester, assignment.Principal, WriteOwnerAccess,
+                        isCurrent, () => dispatched = true, cancellation));
                 if (rebound is not null)
                     return rebound;
             }
             return WindowsFileSecurityPrivilege.Write(audit, () =>
-            {
-                // A projected owner is carried only for the volume root. File owner changes never
-                // reach the session with one.
-                var projectedOwner = volumeRoot ? ownerAssignment : null;
-                // The volume root is bound by its root path, with unknown kind and identity, not
-                // by the file subject.
-                var pathSubject = volumeRoot
-                    ? new PermissionSubject(
-                        Location.FileSystem(root), root, root, subject.Authority,
-                        PermissionObjectKind.Unknown, PermissionLinkPolicy.Unknown,
-                        PermissionIdentity.Unknown, null, null, null, null)
-                    : subject;
-                var session = new WindowsPermissionSession(
-                    pathSubject, step.Snapshot!, requester, actor, null, projectedOwner);
-                var request = reviewed with
-                {
-                    Authority = session.Authority,
-                    CurrentState = step.Snapshot,
-                    Target = pathSubject
-                };
-                session.Preview(request);
-                var projected = ProjectAuthorizedChange(step.Snapshot!, reviewed.Change!);
-                // The write goes ahead only while the caller's check holds. When a volume-root
-                // owner is pending, the owner on disk must also still equal it.
-                session.Write(new PermissionChangeRequest(
-                    request, projected.Snapshot, projected.Mask, projected.Descriptor,
-                    () => isCurrent() && (projectedOwner is not { } pending
-                        || NtfsMetadataVolume.Open(
-                            names, NtfsMetadataAccess.Handoff, cancellation)
-                            .SameDescriptorOwner(pending.Descriptor))),
-                    () => dispatched = true);
-                return new FileSecurityApply(FileSecurityChangeStatus.Applied, 0, null);
-            });
+                WriteAuthorizedChange(reviewed, root, names, subject, requester, ownerAssignment?.Principal,
+                    owner ? WriteOwnerAccess : WriteDac, isCurrent, () => dispatched = true, cancellation));
         }
         catch (Exception ex) when (IsAuthorizedChangeFailure(ex))
         {

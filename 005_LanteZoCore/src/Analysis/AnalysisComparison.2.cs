@@ -33,6 +33,39 @@ public static class AnalysisComparison
         return MapRoots(previous, current, null);
     }
 
+    /// <summary>
+    /// Checks a reviewed structural mapping by the rules a supplied map must meet: 1 to 32 current
+    /// roots mapped, no previous root chosen twice, and each pair active on both sides with the
+    /// same Kind and NameRules. A null Previous leaves that current root unmapped. The message
+    /// says what to change, or how many roots are mapped.
+    /// </summary>
+    public static (bool Valid, string Message) ValidateRootMapping(
+        System.Collections.Immutable.ImmutableArray<RootBinding> previousRoots,
+        System.Collections.Immutable.ImmutableArray<RootBinding> currentRoots,
+        IReadOnlyList<(RootBinding Current, RootBinding? Previous)> mapping)
+    {
+        ArgumentNullException.ThrowIfNull(mapping);
+        var used = new HashSet<string>(StringComparer.Ordinal);
+        int mapped = 0;
+        foreach (var (after, before) in mapping)
+        {
+            if (before is null) continue;
+            if (!used.Add(before.Id))
+                return (false, "Each Previous root can be mapped to one Current root only.");
+            if (!previousRoots.Contains(before) || !currentRoots.Contains(after)
+                || before.Kind != after.Kind || before.NameRules != after.NameRules
+                || before.Disposition != AnalysisRootDisposition.Active || after.Disposition != AnalysisRootDisposition.Active)
+                return (false, "Map only recorded roots of the same kind and name rules.");
+            mapped++;
+        }
+        return mapped switch
+        {
+            0 => (false, "Map at least one Current root to a Previous root, or cancel."),
+            > 32 => (false, "Map at most 32 roots."),
+            _ => (true, mapped.ToString("N0", CultureInfo.CurrentCulture) + (mapped == 1 ? " root is mapped." : " roots are mapped."))
+        };
+    }
+
     public static AnalysisComparisonResult Build(AnalysisSnapshot previous, AnalysisSnapshot current,
         AnalysisMetric metric, IReadOnlyDictionary<string, string>? structuralRoots = null,
         CancellationToken cancellation = default)

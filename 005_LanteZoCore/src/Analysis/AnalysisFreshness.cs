@@ -17,7 +17,7 @@ public enum AnalysisFreshness
     ObservedDuringScan = Observed,
     MayBeStale = PossiblyStale,
     NeedsCheck = PossiblyStale,
-    Changed,
+    Changed = Verified + 1,
     SourceChanged = Changed,
     Different = Changed,
     Unavailable = SourceUnavailable,

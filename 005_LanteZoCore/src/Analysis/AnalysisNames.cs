@@ -19,14 +19,15 @@ public static class AnalysisNames
     /// Text fit for one label. A name (<paramref name="name"/> true) keeps every character visible:
     /// controls become \u escapes and leading or trailing spaces are marked. Plain text turns
     /// line breaks and other controls into single spaces. The result is at most
-    /// <paramref name="maximum"/> characters, ending with "…" when cut.
+    /// <paramref name="maximum"/> characters, ending with "…" when cut; with
+    /// <paramref name="ends"/> the "…" stands in the middle, so both ends of a long path stay.
     /// </summary>
-    public static string Display(string? text, int maximum = 400, bool name = true)
+    public static string Display(string? text, int maximum = 400, bool name = true, bool ends = false)
     {
         if (string.IsNullOrEmpty(text)) return "";
         if (maximum < 1) maximum = 1;
         var builder = new StringBuilder(Math.Min(text.Length, maximum) + 8);
-        for (int i = 0; i < text.Length && builder.Length <= maximum; i++)
+        for (int i = 0; i < text.Length && (ends || builder.Length <= maximum); i++)
         {
             char c = text[i];
             if (char.IsHighSurrogate(c) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1]))
@@ -46,8 +47,11 @@ public static class AnalysisNames
         if (shown.Length > maximum)
         {
             int keep = Math.Max(0, maximum - Ellipsis.Length);
+            int tail = ends ? keep / 2 : 0;
+            keep -= tail;
             if (keep > 0 && char.IsHighSurrogate(shown[keep - 1])) keep--;
-            shown = shown[..keep] + Ellipsis;
+            if (tail > 0 && char.IsLowSurrogate(shown[^tail])) tail--;
+            shown = shown[..keep] + Ellipsis + shown[^tail..];
         }
         return shown;
     }

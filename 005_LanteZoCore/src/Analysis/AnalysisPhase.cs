@@ -24,11 +24,11 @@ public enum AnalysisPhase
     Complete = Finished,
     Succeeded = Finished,
     Current = Finished,
-    Stopping,
     Cancelled = Stopped,
     Blocked = Failed,
     Offline,
     Comparing,
     Partial,
-    Derived
+    Stopping,
+    Derived = Finished
 }

@@ -157,6 +157,13 @@ public sealed class ItemRef : IEquatable<ItemRef>
     public override bool Equals(object? obj) => Equals(obj as ItemRef);
 
     /// <summary>
+    /// The same item as listed then: equal, and with the same listed size and modification time,
+    /// so an entry that was replaced or rewritten under the same name is another entry.
+    /// </summary>
+    public bool SameEntry(ItemRef? other) =>
+        Equals(other) && Size == other!.Size && Modified == other.Modified;
+
+    /// <summary>
     /// This must hash the same fields that Equals compares.
     /// </summary>
     public override int GetHashCode() => HashCode.Combine(Parent, Name, Kind, Ordinal);
