@@ -54,7 +54,7 @@ internal static class ContentCopy
         if (representation == ContentCopyRepresentation.SourceText && rendered.Contains('\0')) return Incomplete("Source text contains U+0000 (NUL). Native text clipboards can stop at NUL, so it was not copied. Choose Copy displayed text for visible symbols, or Hex mode for original byte values.");
         if (n == 0 && length > 0) return Incomplete("INCOMPLETE READING: no bytes could be copied from the requested range. " + (reader.ReadError ?? "The source ended before its reported length."));
         // The copied count is the trimmed byte count, not the number of characters.
-        return new(rendered, length, returned, ByteLimit, representation, exceeded, stopped);
+        return new(rendered, length, returned, ByteLimit, representation, exceeded, stopped, null);
     }
 
     /// <summary>Largest valid UTF-8/UTF-16 prefix, using a full charset encoder otherwise.</summary>

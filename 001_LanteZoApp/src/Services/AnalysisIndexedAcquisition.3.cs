@@ -101,7 +101,7 @@ AnalysisIndexedAcquisition : IAsyncDisposable{
                     // rethrowing. On success it passes to the store.
                     try{RequireSamePrivateRoot(directory,_protection[0]??throw new IOException("The prepared private profile is unavailable."));}catch{DisposePreparedOnWorker(directory);throw;}
                     AnalysisCatalogSnapshot? result=null;
-                    try{using var store=new AnalysisPrivateInventoryStore(directory,createIfMissing:false);
+                    try{using var store=new AnalysisPrivateInventoryStore(directory);
                         result=new AnalysisSavedCatalog(store).Read(token);
                         return result;
                     }

@@ -35,7 +35,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
     private AnalysisSession? _rescanPredecessor;
     private string[] _runtimeLocations = [];
     private string? _rescanProfileCorrelation;
-    private AnalysisComponentPreset? _runtimeComponents;
+    private AnalysisComponentPreset _runtimeComponents;
 
     private AnalysisIndexedAcquisition(
         AppServices services, bool indexedStorage, bool useConfiguredScratch)

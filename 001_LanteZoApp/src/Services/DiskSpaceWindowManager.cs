@@ -91,7 +91,7 @@ public sealed class DiskSpaceWindowManager(AppServices services) : IDisposable
     {
         DiskSpaceWindow window = Window ??= Create();
         if (window.CanAddSession)
-            window.AddSession(new DiskSpaceViewModel(snapshot), roots: null, startMeasurement: false);
+            window.AddSession(new DiskSpaceViewModel(snapshot), roots: null, startAtOnce: false);
         else
             window.ExplainSessionLimit();
         BringForward();
@@ -143,7 +143,7 @@ public sealed class DiskSpaceWindowManager(AppServices services) : IDisposable
                 {
                     PanelFolder = services.ActivePanelFolder?.Invoke()
                 },
-                roots, startMeasurement: false);
+                roots, startAtOnce: false);
         else
             window.ExplainSessionLimit();
         BringForward();

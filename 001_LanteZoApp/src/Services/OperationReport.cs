@@ -95,9 +95,9 @@ internal static class OperationReport
         {
             PermissionOperationReport.Write(snapshot.State, snapshot.Job.PermissionReviewScope,
                 snapshot.Job.Request.Sources.Count, snapshot.Permissions, Line,
-                reviewedTree: snapshot.Job.ReviewedTreeSummary,
+                tree: snapshot.Job.ReviewedTreeSummary,
                 treeTemplate: snapshot.Job.PermissionTreeTemplate,
-                usesServerPath: snapshot.Job.PermissionUsesServerPath);
+                serverPath: snapshot.Job.PermissionUsesServerPath);
             return;
         }
         Line("LanteZo operation report");

@@ -51,7 +51,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
         ObjectDisposedException.ThrowIf(_disposed, this);
         using var work = _actualWork.Enter();
         ComparisonInputs inputs = await PrepareComparisonAsync(name, entry, captured, metric, cancellation).ConfigureAwait(true);
-        using (inputs) return await inputs.BuildAsync(cancellation: cancellation).ConfigureAwait(true);
+        using (inputs) return await inputs.BuildAsync(null, cancellation).ConfigureAwait(true);
     }
 
     internal async Task<ComparisonInputs> PrepareComparisonAsync(

@@ -133,6 +133,41 @@ public sealed partial class DiskSpaceViewModel
         return text;
     }
 
+    /// <summary>
+    /// The inspector's reading of an entry: a warning when its amounts are incomplete or shared
+    /// (empty otherwise), its amount in the metric, and its file size and file paths.
+    /// </summary>
+    internal static (string Warning, string Amount, string Details) InspectorReading(AnalysisTreeItem item, AnalysisMetric metric)
+    {
+        string details = "File size: " + LogicalText(item, false) + "\nFile paths: " + FilePathsText(item);
+        if (item.IdentityUnverified > 0)
+            details += "\nIdentity unverified: " + Amount(item.IdentityUnverified, metric) + "; aliases may be counted more than once.";
+        return (item.Unknown || item.NamespaceIncomplete || item.SharedElsewhere ? EntryExplanation(item) ?? StatusText(item) : "",
+            MeasureHeading(metric) + ": " + ValueText(item, metric, false), details);
+    }
+
+    /// <summary>An entry's reading as plain text, one line each, as the inspector copies it.</summary>
+    internal static string InspectorMeasurements(AnalysisTreeItem item, AnalysisMetric metric)
+    {
+        var (warning, amount, details) = InspectorReading(item, metric);
+        return (warning.Length == 0 ? "" : warning + "\n") + amount + "\n" + details;
+    }
+
+    /// <summary>
+    /// What a scan boundary recorded under an issue code means for the entry; null for a code that
+    /// marks no boundary.
+    /// </summary>
+    internal static string? DescribeBoundary(string code) => AnalysisCoverage.BoundaryKind(code) switch
+    {
+        AnalysisBoundaryKind.Mount => "Another file system or volume starts here. The scan stays on the volume it started on, so what is inside is not counted.",
+        AnalysisBoundaryKind.NavigationLink => "A link to another location. It was not followed, so its target is not counted here.",
+        AnalysisBoundaryKind.CloudDirectory => "A cloud folder that was not listed, so its online-only contents are not counted.",
+        AnalysisBoundaryKind.SpecialEntry => "A special entry, such as a device or pipe, which the scan does not enter.",
+        AnalysisBoundaryKind.UnverifiedRootOverlap => "This location may overlap another scanned location. The overlap could not be verified, so it is not counted twice.",
+        AnalysisBoundaryKind.FolderExclusion => "Skipped by a folder exclusion rule of the scan, so what it holds is not counted.",
+        _ => null,
+    };
+
     /// <summary>The files counted under an entry, e.g. "1,204 files".</summary>
     internal static string FilesPhrase(AnalysisTreeItem item) =>
         item.Files.ToString("N0", CultureInfo.CurrentCulture) + (item.Files == 1 ? " file" : " files");

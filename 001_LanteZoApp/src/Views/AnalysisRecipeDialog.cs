@@ -140,7 +140,7 @@ internal static class AnalysisRecipeDialog
         var buttons = new List<DialogButton> { new("Close", false, IsCancel: true) };
         // Offered only with a private store; choosing it returns the Saved marker directly as the
         // dialog result.
-        if (hasPrivateStore) buttons.Add(new DialogButton("Saved recipes…", new Choice.Saved(), DefaultFocus: false));
+        if (hasPrivateStore) buttons.Add(new DialogButton("Saved recipes…", new Choice.Saved(), IsDefault: false));
         // The Close button yields false, which this cast turns into null, as it does for a
         // cancelled close.
         return await dialogs.ShowCustomAsync("Candidate recipes", form, buttons, recipe, closer: closer,

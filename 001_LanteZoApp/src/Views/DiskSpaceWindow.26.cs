@@ -495,15 +495,16 @@ public sealed partial class DiskSpaceWindow : Window
         }
 
         /// <summary>
-        /// Unlisted indices, including -1 when nothing is selected, fall back to Name.
+        /// Follows the Order choices (Measure, Name, File size, Files, State). Unlisted indices,
+        /// including -1 when nothing is selected, fall back to the measure.
         /// </summary>
         private AnalysisTableSort GroupSort() => _sort.SelectedIndex switch
         {
-            1 => AnalysisTableSort.Modified,
+            1 => AnalysisTableSort.Name,
             2 => AnalysisTableSort.FileSize,
-            3 => AnalysisTableSort.Accounted,
-            4 => AnalysisTableSort.Attributes,
-            _ => AnalysisTableSort.Name
+            3 => AnalysisTableSort.FilePaths,
+            4 => AnalysisTableSort.MeasurementState,
+            _ => AnalysisTableSort.ActiveMetric
         };
 
         /// <summary>

@@ -71,7 +71,7 @@ public sealed partial class DiskSpaceWindow : Window
                 explorer = await AnalysisDatasetExplorer.CreateAsync(retained, metric, filter, cancel);
                 if (saved is not null && target != 0)
                 {
-                    await explorer.InspectAsync(target, cancel: cancel);
+                    await explorer.InspectAsync(target, cancellation: cancel);
                     // A target that is hidden by the filter resets the scope to the captured top
                     // level.
                     if (explorer.Inspection?.Row.IsVisible != true)
@@ -104,7 +104,7 @@ public sealed partial class DiskSpaceWindow : Window
                 // hierarchy.
                 if (focusNodeId is { } savedFocus && (saved is null || saved.Grouping == AnalysisGroupingDimension.None))
                 {
-                    if (await explorer.InspectAsync(savedFocus, cancel: cancel) && explorer.Inspection?.Row.IsVisible == true)
+                    if (await explorer.InspectAsync(savedFocus, cancellation: cancel) && explorer.Inspection?.Row.IsVisible == true)
                     {
                         var focus = await explorer.LocateChildAsync(savedFocus, saved is null ? AnalysisHierarchySort.Size : SavedIndexedSort(saved.Sort), saved?.SortDescending ?? true, cancel);
                         // Rounds down to the start of a 128-row page. For example, offset 300

@@ -176,7 +176,7 @@ public sealed partial class DiskSpaceWindow : Window
             // StartBranchRefreshAsync when it unwinds.
             _stopBranchRefresh.Click += (_, _) => _branchRefresh?.Cancel();
             ToolTip.SetTip(_stopBranchRefresh, new RichTip("Stop branch refresh",
-                description: "Close the pending result and keep the earlier captured observations."));
+                body: "Close the pending result and keep the earlier captured observations."));
         }
         /// <summary>The selected real-folder row, if any.</summary>
         ulong? BranchFolder

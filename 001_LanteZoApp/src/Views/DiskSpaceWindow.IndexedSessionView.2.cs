@@ -389,7 +389,7 @@ public sealed partial class DiskSpaceWindow
                 new(string.Empty, false, false);
             AnalysisMetric metric = _grouping?.Metric ?? _explorer.Metric;
             AnalysisGroupingDimension grouping = _grouping?.Dimension ??
-                AnalysisGroupingDimension.Containment;
+                AnalysisGroupingDimension.None;
             // Group page settings take precedence over hierarchy page settings. With neither page,
             // the default is size order, descending.
             AnalysisTableSort sort = _groupPage?.Sort ??

@@ -220,7 +220,7 @@ public sealed partial class DiskSpaceWindow
                 (group.Kind==AnalysisGroupKind.Reference?"Shared charges are counted here once. Member references keep their captured file sizes and receive no duplicate area.\n":group.Kind==AnalysisGroupKind.MetadataOnly?"Directory metadata allocation is separate from file contents. These members reference captured directories.\n":"Charges are assigned using all captured aliases before the display filter.\n")+
                 $"Shared subtotal: {Amount(group.Shared,groups.Metric)}\nMissing: {Missing(group.Totals)}\nThis group is an accounting category, with no filesystem entry or action authority.";
             _inspectorStatus.Text="Captured accounting group ready.";
-            ResetCharges(group.Definition.Key);
+            ResetCharges(group.Definition.Key, 0);
             UpdateCharts();
         }
         /// <summary>

@@ -76,7 +76,7 @@ public sealed partial class DiskSpaceWindow : Window
             try
             {
                 var observations = await AddIndexedSessionAsync(
-                    dataset, AnalysisMetric.Observed, null, cancellation,
+                    dataset, AnalysisMetric.OnDisk, null, cancellation,
                     memoryServices, history?.Detail);
                 return new AcquiredAnalysisView(observations, null);
             }
@@ -293,7 +293,7 @@ public sealed partial class DiskSpaceWindow : Window
         panel.Children.Add(status);
         void SelectionChanged()
         {
-            var selected = choices.Select(c => (c.Root, c.Select.SelectedItem)).ToArray();
+            var selected = choices.Select(c => (c.Root, (c.Select.SelectedItem as RootMappingChoice)?.Root)).ToArray();
             (bool valid, string message) = AnalysisComparison.ValidateRootMapping(
                 previousRoots, currentRoots, selected);
             status.Text = valid
@@ -309,7 +309,7 @@ public sealed partial class DiskSpaceWindow : Window
                 {
                     IsAvailable = () => AnalysisComparison.ValidateRootMapping(
                         previousRoots, currentRoots,
-                        choices.Select(c => (c.Root, c.Select.SelectedItem)).ToArray()).Valid,
+                        choices.Select(c => (c.Root, (c.Select.SelectedItem as RootMappingChoice)?.Root)).ToArray()).Valid,
                 },
             },
             choices.FirstOrDefault().Select,
@@ -318,11 +318,11 @@ public sealed partial class DiskSpaceWindow : Window
         (bool mapped, string message) = AnalysisComparison.ValidateRootMapping(
              previousRoots,
              currentRoots,
-             choices.Select(c => (c.Root, c.Select.SelectedItem)).ToArray());
-        // The keys are current root ids and the values are the mapped previous root ids. Current
-        // roots left on "no mapping" are omitted.
+             choices.Select(c => (c.Root, (c.Select.SelectedItem as RootMappingChoice)?.Root)).ToArray());
+        // The keys are the mapped previous root ids and the values the current root ids, as the
+        // comparison takes a structural map. Current roots left on "no mapping" are omitted.
         return mapped ? choices.Where(c => c.Select.SelectedItem is RootMappingChoice { Root: not null }).ToImmutableDictionary(
-            c => c.Root.Id, c => ((RootMappingChoice)c.Select.SelectedItem!).Root!.Id) : null;
+            c => ((RootMappingChoice)c.Select.SelectedItem!).Root!.Id, c => c.Root.Id) : null;
     }
 
     internal double ChartShare { get; private set; } = CanvasChart.DefaultPositionShare;

@@ -32,7 +32,7 @@ private sealed partial class IndexedComparisonView : StackPanel, IAnalysisSessio
     private readonly CancellationTokenSource _lifetime = new();
     private AnalysisIndexedComparison? _result;
     private AnalysisIndexedComparison.Query? _queryResult;
-    private AnalysisComparisonView _applied = AnalysisComparisonView.Default;
+    private AnalysisComparisonView _applied = new();
     private readonly ComboBox _metric;
     private readonly TextBox _queryText;
     private readonly ComboBox _querySide, _cohort, _order;
