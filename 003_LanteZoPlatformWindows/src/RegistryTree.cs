@@ -24,7 +24,7 @@ public sealed class RegistryTree
     }
 
     internal sealed record Value(string Name, uint Type, byte[] Data);
-    internal sealed record Key(string RelativePath, IReadOnlyList<Value> Values, IReadOnlyList<string> Links);
+    internal sealed record Key(string RelativePath, IReadOnlyList<Value> Values, IReadOnlyList<string> Links, bool IsLink = false);
 
     internal IReadOnlyList<Key> Keys { get; }
     public int KeyCount => Keys.Count;
@@ -35,6 +35,8 @@ public sealed class RegistryTree
     /// <summary>Reads the subtree at <paramref name="root"/>; a missing root throws.</summary>
     public static RegistryTree Scan(Location root, CancellationToken ct)
     {
+        // A root that is itself a link key is counted as its one key, never followed.
+        if (RootIsLink(root)) return new RegistryTree([new Key("", [], [], true)], 1);
         using var key = WindowsRegistryProvider.Open(root, false)
             ?? throw new IOException("The Registry key no longer exists.");
         var keys = new List<Key>();
@@ -72,6 +74,15 @@ public sealed class RegistryTree
         }
         Visit(key, "");
         return new RegistryTree(keys, links);
+    }
+
+    private static bool RootIsLink(Location root)
+    {
+        var path = root.Path.TrimEnd('\\');
+        var slash = path.LastIndexOf('\\');
+        if (slash < 0) return false;
+        using var parent = WindowsRegistryProvider.Open(root.WithPath(path[..slash]), false);
+        return parent is not null && WindowsRegistryProvider.LinkTarget(parent, path[(slash + 1)..]) is not null;
     }
 
     /// <summary>

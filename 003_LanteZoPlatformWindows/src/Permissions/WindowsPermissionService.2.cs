@@ -14,7 +14,6 @@ using LanteZo.Core.Jobs;
 using LanteZo.Core.Permissions;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows.Analysis;
-using LanteZo.Platform.Windows.Elevation;
 
 namespace LanteZo.Platform.Windows.Permissions;
 
@@ -249,98 +248,6 @@ internal sealed partial class WindowsPermissionService : IPermissionService
                 _ => "Audit success and failure"
             };
         return $"{kind} {rule.Sid}, mask 0x{rule.Rights:X8}, flags 0x{rule.Flags:X2}";
-    }
-    internal static ReviewedPermissionOperation PrepareAuthorizedChange(
-        PermissionInspection inspection, ItemRef source, PermissionDraft draft,
-        PermissionRevision accepted, bool portable, string? exchangeRoot,
-        nint owner, CancellationToken cancellation, bool approveVolumeRoot = false)
-    {
-        // Accepts only one change to the object itself, made on the inspected local path, through
-        // the native host, on a writable bound file or volume.
-        cancellation.ThrowIfCancellationRequested();
-        var before = inspection.Snapshot;
-        if (portable || !ElevationBroker.IsNativeFileSecurityHost
-            || !CanBindAuthorizedInspection(before) || before.Binding?.Identity is not
-                { Kind: PermissionObjectKind.File or PermissionObjectKind.Volume } identity
-            || before.Binding.ReadOnly != false || source.FileSystemPath != before.Subject.RawLocator
-            || draft.Scope != PermissionScope.Self || draft.Changes.Length != 1)
-        {
-            throw new NotSupportedException(
-                "Review one security change on the original local NTFS file or volume root.");
-        }
-        var change = draft.Changes[0];
-        bool volumeRoot = identity.Kind == PermissionObjectKind.Volume;
-        // A volume root needs explicit approval, a drive source, and an access-rule add or change.
-        if (volumeRoot && (!approveVolumeRoot
-            || source.Kind != EntryKind.Drive
-            || change is not (AddWindowsAce or ChangeWindowsAce)))
-        {
-            throw new NotSupportedException(
-                "Approve one discretionary access rule change for the reviewed volume root.");
-        }
-        var expected = RequireAuthorizedRevision(before, change.Section);
-        var projected = RequireAuthorizedRevision(
-            PreviewAuthorizedChange(before, change), change.Section);
-        // The caller's accepted revision must equal this projection, and a change that leaves the
-        // revision unchanged is refused.
-        if (accepted != projected || projected == expected)
-            throw new PermissionBindingConflictException(
-                "The projected Windows descriptor differs from the approved change.");
-        using var peer = NtfsMetadataPeer.HoldSelf();
-        // This applies the same hard-link rule as at apply time, here against the SID of the
-        // current user.
-        if (!volumeRoot && before.Binding.LinkCount is > 1 && before.Owner.Value?.Id
-            != peer.UserSid.Value
-            && !StrictlyRestrictsFileAccess(before.Access.Value?.Acl as WindowsDacl, change))
-        {
-            throw new UnauthorizedAccessException(
-                "A file owned by another account has additional hard-link names. Only a strictly restrictive change can be approved.");
-        }
-        WindowsPermissionToken.Stamp? assignableStamp = null;
-        // The owner must be one the requesting token can assign. The choice stamp is kept so the
-        // choice can be checked again later.
-        if (change is AssignPermissionPrincipal { IsOwner: true } assign)
-        {
-            var owners = peer.ReadOwnerChoices(before.Subject.Authority.Id);
-            if (!owners.Choices.Contains(assign.Principal))
-                throw new UnauthorizedAccessException(
-                    "Select an owner SID assignable by the requesting Windows token.");
-            assignableStamp = owners.Stamp;
-        }
-        var (sections, delta) = AuthorizedDelta(change, expected, projected);
-        // From here the lease is held by this method. It is disposed if building the operation
-        // fails; otherwise it travels with the mutation.
-        var lease = inspection.TransferLease<WindowsInspectionPin>()
-            ?? throw new IOException("The authorized inspection has ended. Inspect the item again.");
-        try
-        {
-            var mutation = new AuthorizedFileMutation(
-                before, lease, change, sections, delta, assignableStamp,
-                portable, exchangeRoot, owner);
-            // Checking the live item now makes a stale inspection fail before an operation is
-            // returned.
-            mutation.CheckCurrent(expected.Sections, cancellation);
-            var operation = sections == PermissionSections.Owner ? "owner" : "DACL";
-            var component = new ReviewedPermissionComponent(
-                change,
-                expected,
-                projected,
-                volumeRoot ? "Windows administrator NtSetSecurityObject volume-root DACL"
-                    : sections == PermissionSections.Audit
-                    ? "Windows administrator NtSetSecurityObject SACL"
-                    : WritesAuthorizedDescriptor(before, change)
-                    ? HasLegacyDacl(before) ? "Windows administrator NtSetSecurityObject legacy DACL"
-                    : "Windows administrator NtSetSecurityObject DACL"
-                    : $"Windows administrator SetSecurityInfo {operation}");
-            return new ReviewedPermissionOperation(
-                PermissionScope.Self,
-                [new(source, before.Subject, before.Binding, [component], projected, mutation)]);
-        }
-        catch
-        {
-            lease.Dispose();
-            throw;
-        }
     }
     /// <summary>
     /// Turns a delta into the elevated change record. It carries the digests before and after so

@@ -198,20 +198,4 @@ internal sealed partial class WindowsPermissionService : IPermissionService
                     "A Windows token or its assignable owner choices changed during authorization.");
         }
     }
-
-    private sealed partial class AuthorizedFileMutation : IBoundPermissionMutation, IDisposable
-    {
-        private PermissionSnapshot? previous;
-        private WindowsInspectionPin? inspection;
-        private PermissionDelta? reviewed;
-        private PermissionSections? sections;
-        private ElevatedFileSecurityChange? request;
-        private WindowsPermissionToken.Stamp? tokenChallenge;
-        private bool clearReadOnly;
-        private string? authority;
-        private nint approximate;
-        private bool _ready, _used;
-        private FileSecurityApply _result;
-        private string? _detail;
-    }
 }

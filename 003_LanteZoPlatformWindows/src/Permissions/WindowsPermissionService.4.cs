@@ -6,9 +6,7 @@ using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
-using LanteZo.Core.Jobs;
 using LanteZo.Core.Permissions;
-using LanteZo.Platform.Windows.Elevation;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 
@@ -19,111 +17,6 @@ namespace LanteZo.Platform.Windows.Permissions;
 /// </summary>
 internal sealed partial class WindowsPermissionService : IPermissionService
 {
-    private sealed partial class AuthorizedFileMutation : IBoundPermissionMutation
-    {
-        public AuthorizedFileMutation(
-            PermissionSnapshot original, WindowsInspectionPin pin,
-            PermissionDelta delta, PermissionSections sections,
-            ElevatedFileSecurityChange change,
-            WindowsPermissionToken.Stamp? ownerToken, bool portable,
-            string exchangeRoot, nint owner)
-        {
-            blo = original;
-            blp = pin;
-            blq = delta;
-            blr = sections;
-            bls = change;
-            blt = ownerToken;
-            blu = portable;
-            blv = exchangeRoot;
-            blw = owner;
-        }
-
-        public PermissionSnapshot CheckCurrent(
-            PermissionSections requested,
-            CancellationToken cancellation)
-        {
-            // Cleared first so that any throw below leaves the mutation not ready; it becomes
-            // ready again only after every check passes.
-            _ready = false;
-            // The authorization is single-use and only covers the exact sections that were
-            // reviewed.
-            if (_used
-                || requested != AuthorizedRevisionSections(blr))
-                throw new InvalidOperationException(
-                    "The reviewed authorization already ran or has different security sections.");
-            // The token is compared only when an owner token was stamped at review time; without
-            // one, this check is skipped.
-            if (blt is { } token
-                && WindowsPermissionToken.CurrentStamp() != token)
-                throw new PermissionBindingConflictException(
-                    "The requesting Windows token changed after the owner was reviewed.");
-            CheckPinnedSecurityTarget(blo, blp, true, cancellation);
-            _ready = true;
-            return blo;
-        }
-
-        public PermissionMutationReturn Apply(
-            PermissionDelta component) =>
-            Apply(component, CancellationToken.None);
-
-        public PermissionReadBack Observe(
-            PermissionSections requested)
-        {
-            // No read-back revision can be claimed without a helper result that carries an
-            // observed revision. An Uncertain result whose observed revision equals the expected
-            // one is also reported as possibly changed.
-            if (requested != AuthorizedRevisionSections(blr)
-                || _result is not
-                { } result
-                || result.ObservedRevision is null
-                || (result.Status ==
-                        FileSecurityChangeStatus.Uncertain
-                    && result.ObservedRevision ==
-                        bls.Expected))
-                return new(blo,
-                    PermissionVerification.PossiblyChanged,
-                    false,
-                    _detail,
-                    false,
-                    null);
-            var moved = false;
-            string refusal = null;
-            try
-            {
-                CheckPinnedSecurityTarget(
-                    blo, blp, false, CancellationToken.None);
-            }
-            catch (PermissionBindingConflictException)
-                when (result.Status ==
-                    FileSecurityChangeStatus.Verified)
-            {
-                moved = true;
-                refusal = "The helper read back security on the original file. Its original namespace changed.";
-            }
-            catch (Exception exception)
-                when (IsAuthorizedChangeFailure(exception))
-            {
-                refusal = "The helper read back security on the original file. The original namespace could not be confirmed.";
-            }
-            // The helper's observed revision is still reported as verified when the namespace
-            // moved or could not be confirmed. The refusal text carries that caveat instead.
-            return new(blo,
-                PermissionVerification.Verified,
-                moved,
-                refusal,
-                false,
-                new PermissionRevision(
-                    requested,
-                    result.ObservedRevision));
-        }
-
-        /// <summary>
-        /// Releases the pinned file handle held since inspection.
-        /// </summary>
-        public void Dispose() => blp.Dispose();
-    }
-
     private sealed record WindowsInspectionPin(
         SafeFileHandle File,
         string Root,
