@@ -1,9 +1,6 @@
-using System.Buffers.Binary;
 using System.Collections.Immutable;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Permissions;
 using LanteZo.Core.Resources;
-using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 
 namespace LanteZo.Terminal;

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Content;

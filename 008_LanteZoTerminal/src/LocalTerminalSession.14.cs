@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
@@ -12,7 +11,6 @@ using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
-using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using LanteZo.Remote.Ftp;
 using LanteZo.Remote.Sftp;

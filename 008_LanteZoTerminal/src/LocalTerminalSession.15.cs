@@ -2,11 +2,9 @@ using LanteZo.Core.Analysis;
 using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
 using LanteZo.Transfers;
-using System.Collections.Concurrent;
 
 namespace LanteZo.Terminal;
 

@@ -1,15 +1,11 @@
-using System.Buffers;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Globalization;
-using System.Text.RegularExpressions;
 using LanteZo.Archives;
 using LanteZo.Core;
 using LanteZo.Core.Analysis;
-using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
-using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using Wcwidth;
 

@@ -1,12 +1,9 @@
-using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using LanteZo.Archives;
 using LanteZo.Core.Analysis;
 using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Listing;
-using LanteZo.Core.Operations;
 using LanteZo.Core.Threading;
 using LanteZo.Recovery;
 

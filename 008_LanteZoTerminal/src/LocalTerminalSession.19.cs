@@ -1,9 +1,7 @@
-using System.Security.Cryptography;
 using System.Buffers.Binary;
 using LanteZo.Archives;
 using LanteZo.Core;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Platform;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;

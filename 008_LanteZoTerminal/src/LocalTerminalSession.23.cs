@@ -1,8 +1,5 @@
-using LanteZo.Archives;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;
-using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using Terminal.Gui.App;

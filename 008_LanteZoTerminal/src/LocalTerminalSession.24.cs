@@ -1,8 +1,6 @@
-using System.Threading.Channels;
 using LanteZo.Core.Archives;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 
 namespace LanteZo.Terminal;

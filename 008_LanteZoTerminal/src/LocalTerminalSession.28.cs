@@ -19,9 +19,7 @@ using LanteZo.Core.Content;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
-using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
-using Wcwidth;
 
 namespace LanteZo.Terminal;
 

@@ -1,10 +1,8 @@
-using System.Collections.Concurrent;
 using System.Text;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Compare;
 using LanteZo.Core.Resources;
-using LanteZo.Core.State;
 namespace LanteZo.Terminal;
 
 using LanteZo.Core.Listing;

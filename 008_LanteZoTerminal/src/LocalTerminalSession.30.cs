@@ -1,16 +1,12 @@
-using System.Collections.Immutable;
 using System.Globalization;
-using System.Threading.Channels;
 using LanteZo.Archives;
 using LanteZo.Core;
 using LanteZo.Core.Commands;
 using LanteZo.Core.HiddenData;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
-using LanteZo.Recovery;
 using LanteZo.Platform.Windows;
 using LanteZo.Transfers;
 

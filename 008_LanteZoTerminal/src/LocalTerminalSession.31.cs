@@ -1,15 +1,10 @@
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Text.Json;
 using LanteZo.Archives;
-using LanteZo.Core.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
-using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 
 namespace LanteZo.Terminal;

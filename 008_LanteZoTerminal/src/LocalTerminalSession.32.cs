@@ -1,14 +1,11 @@
-using LanteZo.Archives;
 using LanteZo.Core;
 using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
-using LanteZo.Recovery;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;

@@ -1,10 +1,7 @@
-using System.Collections.Immutable;
 using LanteZo.Core;
 using LanteZo.Core.Diagnostics;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;
-using LanteZo.Core.Resources;
 using TuiKey = Terminal.Gui.Input.Key;
 
 namespace LanteZo.Terminal;

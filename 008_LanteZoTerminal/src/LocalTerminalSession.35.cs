@@ -396,127 +396,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var token = stop.Token;
         try
         {
-            var captured = await Task.Run(() =>
+            // Every root is reviewed off the owner's loop against one budget for the whole
+            // selection; the destination identity is captured last.
+            var captured = await Task.Run(new cn
             {
-                var results = new Dictionary<ItemRef, SourcePathReview>(selected.Length);
-                var captures = new Dictionary<ItemRef, ReviewedSourceTree>(selected.Length);
-                // A name map is built only when the effective roots include folders.
-                Dictionary<string, string>? nameMap = folders ? [] : null;
-                foreach (var source in selected)
-                {
-                    token.ThrowIfCancellationRequested();
-                    var capturedTree = SourceTreeEvidence.Capture(source, token);
-                    var description = capturedTree is null
-                        ? draft.Provider.DescribePathForWithin(source.Location, token)
-                        : CanonicalTransferJob.DeviceDescriptionFromFinding(source.Location,
-                            capturedTree.RootIndex(), token) + "\n" + capturedTree.Description;
-                    results[source] = new SourcePathReview(source.Location.Path,
-                        DevicePathPolicies.Current.Capture(), description);
-                    if (capturedTree is not null) captures[source] = capturedTree;
-                    if (nameMap is not null)
-                    {
-                        // The root's mapping always overwrites. Nested names use TryAdd, so the
-                        // first mapping seen for a name is kept. Skip(1) leaves out the root entry
-                        // itself.
-                        var mapped = targetProvider.MapNameForCreation(source.Name);
-                        nameMap[source.Name] = mapped;
-                        foreach (var captureEntry in capturedTree!.AllEntries().Skip(1))
-                        {
-                            nameMap.TryAdd(captureEntry.Name, targetProvider.MapNameForCreation(captureEntry.Name));
-                        }
-                    }
-                }
-
-                MtpUploadMapping[]? builtMappings = null;
-                if (nameMap is not null)
-                {
-                    var trusted = targetProvider as ITrustedMtpMutationDestination
-                        ?? throw new NotSupportedException(
-                            "The provider cannot prepare trusted folder-tree creation.");
-                    var semanticNames = new Dictionary<ItemRef, List<string>>(selected.Length);
-                    var attempted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    var plans = new Dictionary<ItemRef, MtpTreeCreationPlan>(selected.Length);
-                    foreach (var source in selected)
-                    {
-                        var sourceTree = captures[source];
-                        var names = new List<string>(sourceTree.EntryCount);
-                        semanticNames[source] = names;
-                        foreach (var captureEntry in sourceTree.AllEntries())
-                        {
-                            names.Add(nameMap[TransferKeys.SemanticName(captureEntry.Name)]);
-                            attempted.Add(CreationAttemptKey(targetProvider,
-                                draft.Target.Path, captureEntry));
-                        }
-                    }
-                    // Plans for every root are built before any folder is created.
-                    foreach (var source in selected)
-                        plans[source] = trusted.CreateTreeCreationPlan(
-                            draft.Target, semanticNames[source], token);
-
-                    var created = new Dictionary<string, Location>(selected.Length);
-                    // Shorter paths sort first, so a parent is always created before its children:
-                    // "a/b" (length 3) comes before "a/b/c" (length 5). Ordinal order only breaks
-                    // ties between paths of equal length.
-                    var ordered = plans.Values
-                        .SelectMany(plan => plan.Entries)
-                        .OrderBy(item => item.Path.Length)
-                        .ThenBy(item => item.Path, StringComparer.Ordinal);
-                    foreach (var creation in ordered)
-                    {
-                        token.ThrowIfCancellationRequested();
-                        // An empty ParentPath means the folder goes directly under the upload
-                        // target.
-                        var parent = creation.ParentPath.Length == 0
-                            ? draft.Target
-                            : created.TryGetValue(creation.ParentPath, out var reused) ? reused
-                            : throw new IOException("A device folder parent was not prepared first.");
-                        if (!folders)
-                            throw new NotSupportedException("This device provider has no trusted folder-tree creator.");
-                        var createdLocation = trusted.CreateFolder(parent, creation.Name, token);
-                        // The device must report the exact planned path. Any difference aborts the
-                        // capture rather than mapping files into an unexpected folder.
-                        if (!creation.Path.Equals(createdLocation.Path, StringComparison.Ordinal))
-                            throw new IOException("The device folder path changed while it was being prepared.");
-                        // This is keyed by planned path so that later, longer entries can find
-                        // their parent here.
-                        created[creation.Path] = createdLocation;
-                    }
-                    builtMappings = selected.Select(source =>
-                    {
-                        var names = semanticNames[source];
-                        var creations = plans[source].Entries;
-                        if (names.Count != creations.Count)
-                            throw new IOException("The device folder tree changed while it was being prepared.");
-                        return new MtpUploadMapping(nameMap[TransferKeys.SemanticName(source.Name)],
-                            new Dictionary<string, Location>(plans[source].Paths, StringComparer.Ordinal));
-                    }).ToArray();
-                    // This is a final cross-check. Every planned folder must have been created,
-                    // and the mapping for its source entry must point at exactly the created path.
-                    // Otherwise the whole capture fails.
-                    for (var sourceIndex = 0; sourceIndex < selected.Length; sourceIndex++)
-                    {
-                        var source = selected[sourceIndex];
-                        var plan = plans[source];
-                        for (var entryIndex = 0; entryIndex < plan.Entries.Count; entryIndex++)
-                        {
-                            var creation = plan.Entries[entryIndex];
-                            if (!created.TryGetValue(creation.Path, out var createdLocation)
-                                || !builtMappings[sourceIndex].FolderPaths.TryGetValue(
-                                    captures[source].EntryByIndex(entryIndex + 1).SourcePath,
-                                    out var mapped)
-                                || !mapped.Path.Equals(createdLocation.Path, StringComparison.Ordinal))
-                            {
-                                throw new IOException("Prepared device folder identities are incomplete.");
-                            }
-                        }
-                    }
-                }
-                // The destination identity is captured last, after any folders have been created.
-                // It therefore describes the target as prepared, and the job is later given this
-                // value.
-                return (results, captures, builtMappings, targetProvider.CaptureDestinationIdentity(
-                    draft.Target, LocationCapabilities.CreateFolder, token));
-            }, token).ConfigureAwait(false);
+                bpq = this, draft = draft, selected = selected, token = token,
+                targetProvider = targetProvider, folders = folders, generation = generation,
+            }.bpr, token).ConfigureAwait(false);
             (reviewed, trees, mappings, identity) = captured;
         }
         catch (OperationCanceledException) { }

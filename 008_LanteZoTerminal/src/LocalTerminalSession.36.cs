@@ -565,7 +565,8 @@ internal sealed partial class LocalTerminalSession : IDisposable {
         }
     }
 
-    internal TimeSpan PathCheckDeadline { get; set; }
+    /// <summary>How long a path check may take, queue wait included, before its folder counts as not answering; tests shorten it.</summary>
+    internal TimeSpan PathCheckDeadline { get; set; } = TimeSpan.FromSeconds(3);
 
     /// <summary>
     /// Paths with the same device key share one lane name, so checks on one disk are grouped
@@ -575,7 +576,8 @@ internal sealed partial class LocalTerminalSession : IDisposable {
 
     private static string LaneMount(string path) => PathUtil.GetDeviceKey(path);
 
-    internal TimeSpan InlineCheckWait { get; set; }
+    /// <summary>How long the first check on an idle lane is awaited within the keypress before it answers through a post.</summary>
+    internal TimeSpan InlineCheckWait { get; set; } = TimeSpan.FromMilliseconds(50);
 
     /// <summary>
     /// Pairs a message naming the path with a generic one.

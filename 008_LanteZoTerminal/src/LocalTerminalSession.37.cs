@@ -1,17 +1,13 @@
-using System.Buffers;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using LanteZo.Archives;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Content;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;
-using LanteZo.Core.Platform;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Selection;
 using LanteZo.Core.Threading;
 
 namespace LanteZo.Terminal;

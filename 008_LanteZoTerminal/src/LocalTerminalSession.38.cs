@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;

@@ -1,10 +1,8 @@
 using LanteZo.Core.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Edit;
-using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Search;
 using LanteZo.Archives;
 using LanteZo.Recovery;
 using System;

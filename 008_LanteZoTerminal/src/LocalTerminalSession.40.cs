@@ -1,16 +1,13 @@
 using System.Globalization;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using LanteZo.Archives;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Jobs;
 using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using LanteZo.Recovery.Unix;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Listing;
 using LanteZo.Core.State;
 using LanteZo.Core.Resources;
 

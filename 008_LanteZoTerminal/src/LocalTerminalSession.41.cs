@@ -1,9 +1,7 @@
-using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
-using LanteZo.Core.FileSystem;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Recovery;

@@ -1,11 +1,9 @@
-using System.Collections.Concurrent;
 using System.Buffers;
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Linq;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;

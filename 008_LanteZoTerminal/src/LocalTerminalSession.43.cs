@@ -2,18 +2,14 @@ using System.IO;
 using System.ComponentModel;
 using System.Security;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text.RegularExpressions;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
-using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Search;
 using LanteZo.Core.Threading;
 using LanteZo.Platform.Windows;
-using LanteZo.Recovery;
 
 namespace LanteZo.Terminal;
 

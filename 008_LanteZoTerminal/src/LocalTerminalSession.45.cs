@@ -4,7 +4,6 @@ using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
 using LanteZo.Platform.Windows;
-using Microsoft.Win32;
 using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Security;

@@ -1,11 +1,9 @@
-using System.IO.Compression;
 using System.IO.Enumeration;
 using System.Reflection;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Edit;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
-using LanteZo.Core.State;
 using LanteZo.Core.Threading;
 using LanteZo.Edits;
 using LanteZo.Remote.Sftp;
@@ -72,34 +70,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
     {
         try
         {
-            await screen.Edits.RemoveConfirmedAsync(
-                review, screen.Stop.Token).ConfigureAwait(false);
+            var local = Location.FileSystem(Path.GetDirectoryName(review.Record.WorkingPath) ?? review.Record.WorkingPath);
+            var result = await _io.RunOwned(_providers.For(local).GetDeviceKey(local), IoPriority.UserInitiated,
+                ct => ExecuteRemoteEditDiscard(review, local, ct), screen.Stop.Token).ConfigureAwait(false);
             // The outcome is applied on the UI thread. The screen may have been closed or replaced
             // while removal ran.
-            AppOn(() =>
-            {
-                if (!RemoteEditCurrent(screen))
-                {
-                    return;
-                }
-                // When the edit was resumed from the retained list, the user goes back there and
-                // the removed record is dropped, instead of returning to the panels.
-                if (IsRetainedEditReturn(screen))
-                {
-                    RemoveRetainedRecord(review, screen.ReturnPage);
-                    _field.Set("");
-                    return;
-                }
-                var left = _left;
-                ClosePage(Page.RemoteEdit, Page.Panels);
-                // After returning to the panels, the left pane is loaded if it was never loaded
-                // while the edit screen was shown.
-                if (left is not null && !left.IsLoaded)
-                {
-                    LoadPane(left);
-                }
-                _field.Set("");
-            });
+            AppOn(() => RemoteEditDiscardDone(screen, result));
         }
         catch (OperationCanceledException)
         {
@@ -209,14 +185,14 @@ internal sealed partial class LocalTerminalSession : IDisposable
     {
         try
         {
-            var edits = await Services.Get<EditStorage>()
-                .ListSessionsAsync(list.Stop.Token).ConfigureAwait(false);
+            var edits = await Task.Run(() => RetainedEdits(list.Stop.Token), list.Stop.Token)
+                .ConfigureAwait(false);
             AppOn(() =>
             {
                 // A load that finishes after the list was closed or reopened is dropped.
                 if (_retainedEditList != list)
                     return;
-                list.Rows = edits;
+                ShowRetainedEdited(list, edits);
                 list.Index = 0;
                 list.Problem = null;
             });
@@ -629,77 +605,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             return;
         var stop = _remoteDescendantStop = new CancellationTokenSource();
         var told = 0L;
-        _io.RunOwned(
-            provider.GetDeviceKey(review.Location),
-            IoPriority.Scan,
-            cancel =>
-            {
-                foreach (var reviewed in review.Sources)
-                {
-                    if (reviewed.Kind != EntryKind.Directory ||
-                        !counts.TryGetValue(reviewed.Index, out var count))
-                    {
-                        continue;
-                    }
-                    try
-                    {
-                        EntryCounter
-                            .EnumerateCountingLinksOnceAsync(
-                                provider, reviewed.Item, cancel)
-                            .GetAwaiter().GetResult();
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        throw;
-                    }
-                    catch (Exception exception)
-                    {
-                        count.Problem = "Partial count: " +
-                            TerminalText.Evidence(exception.Message);
-                    }
-                    finally
-                    {
-                        // Runs in finally so a directory is marked Done with whatever was counted,
-                        // even when enumeration failed. Cancellation is rethrown above, so
-                        // directories not yet reached stay not Done.
-                        Interlocked.Exchange(
-                            ref count.Items,
-                            EntryCounter.CountedItems);
-                        count.Partial |= EntryCounter.Partial;
-                        count.Done = true;
-                    }
-                    var now = Environment.TickCount64;
-                    // Limits progress redraws to about one every 125 ms, however many directories
-                    // finish in that time.
-                    if (now - Interlocked.Read(ref told) >= 125)
-                    {
-                        Interlocked.Exchange(ref told, now);
-                        AppOn(() => Changed?.Invoke());
-                    }
-                }
-                return true;
-            },
-            stop.Token).ContinueWith(task =>
-            {
-                // Only a faulted run is reported here. Any directory still not Done is flagged, so
-                // the totals are not shown as complete.
-                if (task.IsFaulted)
-                {
-                    AppOn(() =>
-                    {
-                        // Ignores the result if another review or another count has replaced this
-                        // one in the meantime.
-                        if (_remoteMutation != review || _remoteDescendants != counts)
-                            return;
-                        foreach (var count in counts.Values.Where(count => !count.Done))
-                        {
-                            count.Problem =
-                                "Item count stopped; totals are partial until you refresh.";
-                        }
-                        Changed?.Invoke();
-                    });
-                }
-            }, TaskScheduler.Default);
+        ScanRemoteDescendants(told, review, counts, provider, stop);
     }
 
     private string? RemoteDescendantTotal()

@@ -1,13 +1,9 @@
-using System.Security.Cryptography;
 using LanteZo.Archives;
 using LanteZo.Core.Archives;
-using LanteZo.Core.Archives.Unix;
 using LanteZo.Core.Commands;
 using LanteZo.Interactions;
-using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
-using LanteZo.Recovery;
 
 namespace LanteZo.Terminal;
 

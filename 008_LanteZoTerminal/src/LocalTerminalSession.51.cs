@@ -14,12 +14,9 @@ using System.Threading.Tasks;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
-using LanteZo.Recovery;
 using LanteZo.Core.Selection;
-using LanteZo.Core.Threading;
 
 namespace LanteZo.Terminal;
 

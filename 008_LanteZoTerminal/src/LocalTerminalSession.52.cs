@@ -1,7 +1,5 @@
-using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Globalization;
-using System.Security.Cryptography;
 using Wcwidth;
 using LanteZo.Archives;
 using LanteZo.Core.Archives;
@@ -9,7 +7,6 @@ using LanteZo.Core.Commands;
 using LanteZo.Core.Compare;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
 
@@ -140,7 +137,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                         },stop.Token);
                 }
                 catch(OperationCanceledException){}
-                catch(Exception problem)when(problem is IOException or UnauthorizedAccessException or ArgumentException or ProviderException)
+                catch(Exception problem)when(problem is IOException or UnauthorizedAccessException or ArgumentException)
                 {
                     error=problem.Message;
                 }

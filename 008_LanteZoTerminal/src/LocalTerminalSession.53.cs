@@ -1,17 +1,13 @@
 using System.Buffers;
-using System.Collections.Concurrent;
 using LanteZo.Archives;
 using LanteZo.Core;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Compare;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
-using LanteZo.Platform.Windows;
 using LanteZo.Recovery;
 using LanteZo.Remote.Sftp;
-using Microsoft.Win32.SafeHandles;
 
 namespace LanteZo.Terminal;
 

@@ -1,6 +1,5 @@
 using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 
 namespace LanteZo.Terminal;
@@ -97,8 +96,8 @@ internal sealed partial class LocalTerminalSession
         // An empty value name is the key's default value.
         string Value(string name) => name.Length == 0 ? "the default value" : "value " + TerminalText.NameEvidence(name, false, false);
         var target = c.TargetName;
-        // A SymbolicLink kind reads as a shortcut, and any other kind as a registry key.
-        var kind = c.Kind == LanteZo.Core.Resources.ResourceKind.SymbolicLink ? "shortcut" : "registry key";
+        // A key step always names a registry key: no step creates or renames a link.
+        var kind = "registry key";
         string KeyName(string name) => kind + " " + TerminalText.NameEvidence(name, true, false);
         var text = c.Action switch
         {

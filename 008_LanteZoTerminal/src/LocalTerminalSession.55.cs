@@ -1,5 +1,4 @@
 using System.Buffers;
-using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Globalization;
@@ -10,14 +9,12 @@ using System.Text.Json;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;
 using LanteZo.Core.Records;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
 using LanteZo.Platform.Windows.Permissions;
-using LanteZo.Recovery;
 
 namespace LanteZo.Terminal;
 

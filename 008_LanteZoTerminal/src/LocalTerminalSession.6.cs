@@ -1,4 +1,3 @@
-using System.Text.Json;
 using LanteZo.Core;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Archives.Unix;
@@ -6,22 +5,19 @@ using LanteZo.Core.Compare;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Edit;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Permissions;
 using LanteZo.Core.Resources;
-using LanteZo.Core.Search;
 using LanteZo.Platform.Windows.Permissions;
 using LanteZo.Recovery;
 #if WINDOWS
-using LanteZo.Platform.Windows.Registry;
 #endif
 
 namespace LanteZo.Terminal;
 
 internal sealed partial class LocalTerminalSession : IDisposable
 {
-    internal Func<long> Clock { get; set; }
+    internal Func<long> Clock { get; set; } = () => Environment.TickCount64;
 
     internal string OpenQuestionForTests => _question?.Text;
 

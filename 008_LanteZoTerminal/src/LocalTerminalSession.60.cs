@@ -3,7 +3,6 @@ using LanteZo.Archives.Writing;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Edit;
-using LanteZo.Core.FileSystem;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using LanteZo.Core;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Listing;

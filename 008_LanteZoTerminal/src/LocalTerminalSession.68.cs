@@ -9,13 +9,10 @@ using LanteZo.Core.Archives;
 using LanteZo.Core.Edit;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Permissions;
 using LanteZo.Core.Resources;
-using LanteZo.Core.State;
 using LanteZo.Edits;
-using LanteZo.Platform.Windows.Mtp;
 namespace LanteZo.Terminal;
 internal sealed partial class LocalTerminalSession : IDisposable
 {

@@ -3,13 +3,11 @@ using System.Security;
 using LanteZo.Archives.Writing;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Edit;
-using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Edits;
 using LanteZo.Recovery;
-using LanteZo.Recovery.Unix;
 using LanteZo.Remote.Sftp;
 
 namespace LanteZo.Terminal;

@@ -1,7 +1,5 @@
 using System.Buffers;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using LanteZo.Archives;
@@ -9,10 +7,8 @@ using LanteZo.Core.Commands;
 using LanteZo.Core.Edit;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
-using LanteZo.Recovery;
 
 namespace LanteZo.Terminal;
 

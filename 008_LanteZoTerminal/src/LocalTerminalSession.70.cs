@@ -5,9 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LanteZo.Core.Edit;
-using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Resources;
 using LanteZo.Core.State;
 using LanteZo.Remote.Sftp;
 
@@ -201,12 +199,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
         Changed?.Invoke();
     }
 
-    EditDiscardResult ExecuteRemoteEditDiscard(LanteZo.Edits.EditDiscardReview review, LanteZo.Core.Resources.Location local, CancellationToken ct)
+    EditDiscardResult? ExecuteRemoteEditDiscard(LanteZo.Edits.EditDiscardReview review, LanteZo.Core.Resources.Location local, CancellationToken ct)
     {
         return review.Execute(EditStore(), _providers.For(local), ct.ThrowIfCancellationRequested, ct);
     }
 
-    void RemoteEditDiscardDone(RemoteEditScreen screen, EditDiscardResult result)
+    void RemoteEditDiscardDone(RemoteEditScreen screen, EditDiscardResult? result)
     {
         if (!RemoteEditCurrent(screen)) return;
         // Only a Complete result closes the edit. A null result means the working copy changed

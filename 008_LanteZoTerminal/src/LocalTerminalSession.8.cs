@@ -1,4 +1,3 @@
-using System.Buffers;
 using System.Buffers.Text;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -7,9 +6,7 @@ using LanteZo.Core.Content;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
-using LanteZo.Core.Platform;
 using LanteZo.Core.Resources;
-using LanteZo.Recovery;
 using CommandChord = LanteZo.Core.Commands.KeyChord;
 using CommandMods = LanteZo.Core.Commands.KeyMods;
 

@@ -3,7 +3,6 @@ using LanteZo.Core.Commands;
 using LanteZo.Core.Edit;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
 using LanteZo.Edits;

@@ -1,4 +1,3 @@
-using LanteZo.Core.Operations;
 
 namespace LanteZo.Terminal;
 

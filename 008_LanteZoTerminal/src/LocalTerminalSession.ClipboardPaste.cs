@@ -1,4 +1,3 @@
-using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Transfers;
 

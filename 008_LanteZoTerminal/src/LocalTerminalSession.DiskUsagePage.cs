@@ -1,4 +1,3 @@
-using System.Collections.Immutable;
 using LanteZo.Core.Analysis;
 
 namespace LanteZo.Terminal;

@@ -1,11 +1,8 @@
-using LanteZo.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Content;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Threading;
 using LanteZo.Platform.Windows;
-using LanteZo.Recovery;
 
 namespace LanteZo.Terminal;
 

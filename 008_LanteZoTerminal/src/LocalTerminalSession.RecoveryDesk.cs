@@ -1,7 +1,6 @@
 using LanteZo.Core.Archives.Unix;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Resources;
 using LanteZo.Recovery;
 
 namespace LanteZo.Terminal;
@@ -232,6 +231,20 @@ internal sealed partial class LocalTerminalSession
                 Changed?.Invoke();
             });
         });
+    }
+
+    /// <summary>
+    /// A landed scan replaced the jobs under an open archive recovery review, so that review is
+    /// closed (every recorded file kept) and the list shows again; a running recovery keeps its
+    /// review until it ends.
+    /// </summary>
+    private void UpdateArchiveScan(IReadOnlyList<InterruptedJob> awaiting)
+    {
+        if (_archiveRecoveryBusy || _archiveRecoveryReview is null) return;
+        CloseArchiveRecoveryReview();
+        Become(Page.ArchiveRecovery, Page.Interrupted);
+        if (!awaiting.Any(job => job.ArchiveTransactions.HasRecords))
+            _interruptedMessage = "No interrupted archive update is left; no file was removed.";
     }
 
     private void CloseArchiveRecoveryReview()

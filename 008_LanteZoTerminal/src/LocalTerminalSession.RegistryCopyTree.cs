@@ -7,7 +7,6 @@ using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
 using LanteZo.Platform.Windows;
-using Microsoft.Win32;
 
 namespace LanteZo.Terminal;
 

@@ -1,7 +1,6 @@
 using System;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
 

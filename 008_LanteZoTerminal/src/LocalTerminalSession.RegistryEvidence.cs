@@ -1,6 +1,5 @@
 using System;
 using LanteZo.Core.Commands;
-using LanteZo.Core.Jobs;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
 

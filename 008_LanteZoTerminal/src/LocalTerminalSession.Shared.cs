@@ -1,4 +1,3 @@
-using LanteZo.Core.Archives;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Recovery;

@@ -5,6 +5,7 @@ using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
+using LanteZo.Core.Search;
 using LanteZo.Core.Threading;
 using LanteZo.Recovery;
 

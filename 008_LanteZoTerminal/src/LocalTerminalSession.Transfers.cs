@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using LanteZo.Archives;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
-using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
 using LanteZo.Transfers;

@@ -1,10 +1,8 @@
 namespace LanteZo.Terminal;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Inspect;
-using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;

@@ -1,10 +1,8 @@
 namespace LanteZo.Terminal;
-using LanteZo.Core.Commands;
 using LanteZo.Core.Inspect;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Permissions;
-using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows.Permissions;
 
 internal sealed partial class LocalTerminalSession

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using LanteZo.Core.Commands;
-using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;

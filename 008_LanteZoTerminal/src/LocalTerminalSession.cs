@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Collections.Immutable;
 using System.Security.Cryptography;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Archives.Unix;
@@ -16,12 +15,10 @@ using LanteZo.Core.Records;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
 using LanteZo.Core.Threading;
-using LanteZo.Edits;
 using LanteZo.Platform.Windows.Mtp;
 using LanteZo.Platform.Windows.Permissions;
 using LanteZo.Recovery;
 using LanteZo.Transfers;
-using TerminalGui = Terminal.Gui;
 
 namespace LanteZo.Terminal;
 

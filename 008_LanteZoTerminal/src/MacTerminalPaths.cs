@@ -1,8 +1,6 @@
-using LanteZo.Archives;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.State;
-using LanteZo.Core.Threading;
 using Terminal.Gui.Drivers;
 
 namespace LanteZo.Terminal;

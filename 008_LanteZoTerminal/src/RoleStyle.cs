@@ -1,6 +1,5 @@
 using System.Globalization;
 
-using LanteZo.Themes;
 
 namespace LanteZo.Terminal;
 

@@ -1,6 +1,5 @@
 using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
@@ -102,31 +101,25 @@ internal sealed partial class LocalTerminalSession
         {
             try
             {
-                var editor = TerminalHexEditor.Open(path, _foregroundLost,
-                    TerminalCancellationSource.Register());
+                var editor = new TerminalHexEditor(path, raw.Size, raw.Modified);
                 HexSaveJournal.FileIdentity? identity = null;
                 HexRecoveryRecord? interrupted = null;
                 HexRecoveryInspection? inspection = null;
-                // A blocked editor is disposed on the worker thread and never becomes a HexRun;
-                // only its blocker text reaches the status line.
-                if (editor.BlocksFileAction)
+                // A pending journal of an interrupted save of this very file opens the editor on
+                // its interrupted page; an unreadable journal closes the editor again.
+                try
                 {
-                    editor.Dispose();
-                    _owner.TryPost(() =>
-                    {
-                        if (_disposed || _hexOpening != opening || !IsLive(Page.BrowserPath))
-                            return;
-                        StatusEvidence(editor.Blocker!);
-                        _page = Page.BrowserPath;
-                        Changed?.Invoke();
-                    });
-                    return;
+                    identity = editor.TargetIdentity;
+                    foreach (var journal in HexSaveJournal.Pending(_paths.HexRecoveryDirectory))
+                        if (HexSaveJournal.Read(journal) is { } record && record.Matches(path, editor.Length, identity))
+                        { interrupted = record; break; }
                 }
+                catch { editor.Dispose(); throw; }
                 _owner.TryPost(() =>
                 {
-                    // If the user moved off the browser page or a newer open began, no HexRun will
+                    // If the user moved off the panels or a newer open began, no HexRun will
                     // own this editor, so it is disposed here.
-                    if (_disposed || _hexOpening != opening || !IsLive(Page.BrowserPath))
+                    if (_disposed || _hexOpening != opening || VisiblePage != Page.Panels)
                     {
                         editor.Dispose();
                         return;
@@ -144,7 +137,7 @@ internal sealed partial class LocalTerminalSession
                     // another entry at that index, the new editor is dropped and nothing is
                     // written.
                     if (sourceListing.Location is not { IsFileSystem: true } ||
-                        sourceIndex >= sourceListing.ViewCount ||
+                        sourceIndex >= sourceListing.TotalCount ||
                         !sourceListing.GetItemRef(sourceIndex).SameEntry(item))
                     {
                         var stale = "The focused file changed before its editor opened; no bytes were changed.";
@@ -152,30 +145,26 @@ internal sealed partial class LocalTerminalSession
                         editor.Dispose();
                         return;
                     }
-                    _hex = new HexRun
+                    _hex = new HexRun(editor)
                     {
-                        Editor = editor,
                         Busy = interrupted is not null,
                         Interrupted = interrupted,
                         Inspection = inspection,
                         JournalPath = interrupted?.JournalPath,
-                        SourceItem = item,
-                        SourceListing = sourceListing,
-                        SourceListingId = sourceListing.Id,
-                        SourceIndex = sourceIndex,
-                        Grouping = HexEditorPerRow(editor.Length),
                         Cursor = 0,
-                        MessageShown = interrupted is not null
+                        Message = interrupted is not null
                             ? "Original bytes verified. Its journal's saved exit allows finishing; a save that stopped before its own original check must be rolled back first."
-                            : editor.Writable
-                            ? (editor.Length == 0
+                            : editor.Length == 0
                                 ? "This empty file stays fixed at zero bytes."
-                                : "Use arrows or HJKL. E edits a byte; S reviews writing it in place; A saves a new copy.")
-                            : editor.Blocker is { } verifyIssue
-                                ? "Inspecting interrupted bytes: " + verifyIssue
-                                : "The lock and identity checks passed; reading the held original…",
-                        OpeningStatus = openingStatus,
+                                : "Use arrows or HJKL. E edits a byte; S reviews writing it in place; A saves a new copy.",
                     };
+                    // The reader loads pages on its own; each loaded page redraws the editor while
+                    // it is still the current one.
+                    editor.PageLoaded += () => _owner.TryPost(() =>
+                    {
+                        if (!_disposed && ReferenceEquals(_hex?.Editor, editor)) Changed?.Invoke();
+                    });
+                    ShowPage(interrupted is null ? Page.HexEdit : Page.HexInterrupted);
                     WhenPanelPathAllowed(path, () => _status = openingStatus);
                     var recoveryPath = interrupted?.JournalPath;
                     if (recoveryPath is not null)
@@ -190,8 +179,7 @@ internal sealed partial class LocalTerminalSession
                             string? problem = null;
                             try
                             {
-                                checkedInspection = editor.Inspect(interrupted,
-                                    TerminalCancellationSource.Register());
+                                checkedInspection = editor.Inspect(interrupted);
                             }
                             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                 or InvalidDataException)
@@ -230,114 +218,9 @@ internal sealed partial class LocalTerminalSession
                             });
                         });
                     }
-                    if (!editor.Writable)
-                        _hex.Message = editor.Blocker ?? "Loading bytes at the top…";
-                    else if (recoveryPath is null)
-                    {
+                    if (recoveryPath is null)
                         StatusEvidence("Once a unique lock and file identity are held, reading this held file's existing bytes starts automatically.");
-                        _hex.Work = Task.Run(() =>
-                        {
-                            byte[] loaded = Array.Empty<byte>();
-                            int count = 0;
-                            string? message = null;
-                            var cancel = TerminalCancellationSource.Register();
-                            try
-                            {
-                                while (editor.Loaded < editor.Length && message is null)
-                                {
-                                    cancel.Token.ThrowIfCancellationRequested();
-                                    if (_foregroundLost)
-                                    {
-                                        message = "Foreground was lost while reading; ownership will be retaken automatically in each 2-page read chunk.";
-                                        break;
-                                    }
-                                    // A read takes at most two pages and never more than what
-                                    // remains. For example, if 3000 bytes remain and two pages are
-                                    // larger than that, want is 3000.
-                                    var want = (int)Math.Min((long)TerminalHexEditor.PageSize * 2, editor.Length - editor.Loaded);
-                                    // The buffer is reused when the chunk size is unchanged and
-                                    // reallocated otherwise.
-                                    if (loaded.Length != want) loaded = new byte[want];
-                                    int read = editor.Read(editor.Loaded, loaded, want);
-                                    if (editor.ReadError is not null)
-                                    {
-                                        message = "Read stopped: " + editor.ReadError;
-                                        // The file is closed without setting its end, so a failed
-                                        // read never changes its length.
-                                        editor.Close(setEndOfFile: false);
-                                        break;
-                                    }
-                                    count = read;
-                                    _hex.Message = "Reading " + editor.Loaded.HexOffset(TerminalText.HexOffsetDigits(editor.Length)) + " verified bytes…";
-                                    break;
-                                }
-                            }
-                            finally
-                            {
-                                cancel.Dispose();
-                            }
-                            _owner.TryPost(() =>
-                            {
-                                if (_disposed || _hex is null || !ReferenceEquals(_hex.Editor, editor)) return;
-                                var hex = _hex;
-                                if (message is not null) hex.Message = message;
-                                else if (count > 0)
-                                {
-                                    byte[]? inheritedPrefix = null;
-                                    int inheritedPrefixCount = 0;
-                                    // Bytes already held by a retained editor are reused only when
-                                    // it has the same basis, the same length and an equal file
-                                    // identity.
-                                    if (_hexRetained is { } retained
-                                        && ReferenceEquals(retained.Editor.BasisId, editor.BasisId)
-                                        && retained.Editor.Length == editor.Length
-                                        && retained.Editor.TargetIdentity?.Equals(editor.TargetIdentity) == true)
-                                    {
-                                        // Only bytes that both this chunk and the retained editor
-                                        // have loaded are copied, one byte at a time, stopping at
-                                        // the first byte that cannot be read.
-                                        var limit = (int)Math.Min(count, retained.Editor.Loaded);
-                                        inheritedPrefix = new byte[count];
-                                        while (inheritedPrefixCount < limit && retained.Editor.TryRead(
-                                            inheritedPrefixCount, inheritedPrefix.AsSpan(inheritedPrefixCount, 1), out var n)
-                                            && n == 1)
-                                            inheritedPrefixCount++;
-                                    }
-                                    editor.PublishLoaded(loaded, count);
-                                    if (inheritedPrefixCount > 0)
-                                        editor.PublishLoaded(inheritedPrefix!, inheritedPrefixCount);
-                                    hex.Message = editor.Loaded >= editor.Length ? "Full file loaded. Edit or inspect carefully." : "Loading bytes at the top…";
-                                }
-                                else if (editor.Loaded >= editor.Length)
-                                {
-                                    // Once everything is loaded, the retained editor is no longer
-                                    // needed, and the end of the original is observed on another
-                                    // thread.
-                                    ReleaseRetainedHex();
-                                    hex.Message = "Observing the checked original length…";
-                                    hex.Work = Task.Run(() =>
-                                    {
-                                        string? observed = null;
-                                        string? blocker = null;
-                                        var cancel = TerminalCancellationSource.Register();
-                                        try { observed = editor.EofConfirm(cancel.Token); }
-                                        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                                        { blocker = ex.Message; }
-                                        catch (OperationCanceledException)
-                                        { blocker = "The observation was canceled safely."; }
-                                        finally { cancel.Dispose(); }
-                                        _owner.TryPost(() =>
-                                        {
-                                            if (_disposed || _hex is null || !ReferenceEquals(_hex.Editor, editor)) return;
-                                            hex.Message = blocker ?? observed ?? editor.ReadError ?? "Full file loaded.";
-                                            Changed?.Invoke();
-                                        });
-                                    });
-                                }
-                                Changed?.Invoke();
-                            });
-                        });
-                    }
+                    Changed?.Invoke();
                 });
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -345,10 +228,10 @@ internal sealed partial class LocalTerminalSession
                 var problem = ex.Reason();
                 _owner.TryPost(() =>
                 {
-                    // A failed open is shown only while this open is still current and the browser
-                    // page is live.
-                    if (!_disposed && _hexOpening == opening && IsLive(Page.BrowserPath))
-                        Fail(problem);
+                    // A failed open is shown only while this open is still current and the panels
+                    // are shown.
+                    if (!_disposed && _hexOpening == opening && VisiblePage == Page.Panels)
+                        _status = problem;
                 });
             }
             catch (InvalidDataException ex)
@@ -356,13 +239,11 @@ internal sealed partial class LocalTerminalSession
                 var problem = ex.Message;
                 _owner.TryPost(() =>
                 {
-                    if (!_disposed && _hexOpening == opening && IsLive(Page.BrowserPath))
+                    if (!_disposed && _hexOpening == opening && VisiblePage == Page.Panels)
                     {
-                        // An unreadable journal still opens the interrupted page, with a run that
-                        // holds only the opening status.
-                        _hex = new HexRun { OpeningStatus = openingStatus };
+                        // An unreadable journal closed the editor again; it stays for the hex
+                        // recovery review.
                         StatusEvidence("Interrupted journal needs recovery review: " + problem);
-                        _page = Page.HexInterrupted;
                     }
                 });
             }
@@ -621,9 +502,9 @@ internal sealed partial class LocalTerminalSession
                 break;
             case Page.HexInterrupted:
                 frame.Put(_height - 4, 0, FitKeys(_width, "Interrupted in-place save; the original may hold a mix of old and new ranges.", "Interrupted in-place save: old and new ranges may mix."), tone: FrameTone.Error);
-                frame.Put(_height - 3, 0, _hex.Interrupted is { } jr ? "Journal " + TerminalText.TailCell(TerminalText.PathEvidence(jr.JournalPath), Math.Max(12, _width - 9)) : FitKeys(_width, "The journal could not be read; keep it for a later recovery review.", "The journal could not be read; keep it for recovery."), tone: FrameTone.Target, width: _width);
+                frame.Put(_height - 3, 0, _hex.Interrupted is { } jr ? "Journal " + TerminalText.TailCell(TerminalText.PathEvidence(jr.JournalPath), Math.Max(12, _width - 9)) : FitKeys(_width, "The journal could not be read; keep it for a later recovery review.", "The journal could not be read; keep it for recovery."), tone: FrameTone.Target, limit: _width);
                 if (_hex.Inspection is { } inspection)
-                    frame.Put(_height - 2, 0, inspection.Blocker ?? $"Original {UiCount(inspection.OriginalRanges)}; replaced {UiCount(inspection.ReplacedRanges)}; mixed {UiCount(inspection.MixedRanges)} ranges.", tone: inspection.Blocker is null ? FrameTone.Info : FrameTone.Error, width: _width);
+                    frame.Put(_height - 2, 0, inspection.Blocker ?? $"Original {UiCount(inspection.OriginalRanges)}; replaced {UiCount(inspection.ReplacedRanges)}; mixed {UiCount(inspection.MixedRanges)} ranges.", tone: inspection.Blocker is null ? FrameTone.Info : FrameTone.Error, limit: _width);
                 if (_hex.RecoveryWord is { } recoveryWord)
                 {
                     PutField(frame, _height - 2, TypeWordLabel(recoveryWord), tone: FrameTone.Warning);

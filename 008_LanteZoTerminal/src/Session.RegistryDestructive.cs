@@ -1,7 +1,6 @@
 namespace LanteZo.Terminal;
 
 using System;
-using System.Buffers;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -9,7 +8,6 @@ using System.Threading.Tasks;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
 using LanteZo.Platform.Windows;
-using Microsoft.Win32;
 
 /// <summary>Registry deletion stays on the shared journal and Ctrl+Z rules; the terminal contributes only a keyboard surface.</summary>
 internal sealed partial class LocalTerminalSession

@@ -1,7 +1,6 @@
 namespace LanteZo.Terminal;
 
 using System;
-using System.Buffers;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -11,7 +10,6 @@ using System.Threading.Tasks;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
 using LanteZo.Platform.Windows;
-using Microsoft.Win32;
 
 /// <summary>Registry data edits stay exact, typed, reviewed and reversible for the full Ctrl+Z retention.</summary>
 internal sealed partial class LocalTerminalSession

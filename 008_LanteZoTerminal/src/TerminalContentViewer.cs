@@ -1,6 +1,5 @@
 using System.Globalization;
 using LanteZo.Core.Content;
-using LanteZo.Core.FileSystem;
 using LanteZo.Core.Resources;
 
 namespace LanteZo.Terminal;

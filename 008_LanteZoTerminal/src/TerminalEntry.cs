@@ -5,11 +5,9 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using LanteZo.Archives.Writing;
-using LanteZo.Core;
 using LanteZo.Core.Commands;
 using LanteZo.Recovery;
 using Terminal.Gui.App;
-using Terminal.Gui.Configuration;
 using Terminal.Gui.Drawing;
 using Terminal.Gui.Drivers;
 using Terminal.Gui.Input;
@@ -41,8 +39,26 @@ public static partial class TerminalEntry
         if (OperatingSystem.IsLinux() && args is { Length: > 0 } && args[0] == "--lantezo-recovery-process-census")
             return LanteZo.Core.State.LinuxRecoveryCensus.RunHelper(
                 args, Console.Out, (Func<int, bool?>?)null, null);
+        // The device check that an approved copy of this program runs (LocalHandoff): 0 when the
+        // disk opens for reading, 1 with the reason otherwise.
+        if (OperatingSystem.IsLinux() && args is ["--check-device", var device])
+            return CheckDevice(device);
         try { return RunPairedCore(args); }
         finally { RestoreTerminalKeyboard(); }
+    }
+
+    private static int CheckDevice(string device)
+    {
+        try
+        {
+            using var held = LanteZo.Recovery.Unix.UnixDeviceSource.Open(device, "read-only scan", CancellationToken.None);
+            return 0;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or DeviceHeldException)
+        {
+            Console.Error.WriteLine(ex.Message);
+            return 1;
+        }
     }
 
     /// <summary>Runs under the Windows shell rather than the other way round.

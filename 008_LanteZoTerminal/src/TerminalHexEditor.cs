@@ -1,7 +1,6 @@
 namespace LanteZo.Terminal;
 using LanteZo.Core.Content;
 using LanteZo.Core.FileSystem;
-using LanteZo.Core.Resources;
 using LanteZo.Platform.Windows;
 
 /// <summary>
@@ -38,6 +37,8 @@ sealed class TerminalHexEditor : IDisposable
     internal bool CanUndo => _overlay.CanUndo;
     internal bool CanRedo => _overlay.CanRedo;
     internal bool ExcludesWriters => ProtectedHexFile.ExcludesWriters;
+    /// <summary>The volume and object of the held file, as a save journal records them.</summary>
+    internal HexSaveJournal.FileIdentity TargetIdentity => HexSaveJournal.Identify(_file);
     internal string? ReadError => _reader.ReadError;
     internal event Action PageLoaded { add => _reader.PageLoaded += value; remove => _reader.PageLoaded -= value; }
     internal bool TryRead(long offset, Span<byte> bytes, out int read) => _reader.TryRead(offset, bytes, out read);

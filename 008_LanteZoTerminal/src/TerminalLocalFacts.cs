@@ -1,5 +1,4 @@
 using LanteZo.Core.FileSystem;
-using static LanteZo.Core.FileSystem.UnixFiles;
 
 namespace LanteZo.Terminal;
 

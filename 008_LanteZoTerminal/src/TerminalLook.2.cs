@@ -1,4 +1,3 @@
-using LanteZo.Core;
 using LanteZo.Themes;
 using Terminal.Gui.ViewBase;
 

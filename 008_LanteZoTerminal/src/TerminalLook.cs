@@ -1,4 +1,3 @@
-using LanteZo.Core.State;
 using Terminal.Gui.App;
 using Terminal.Gui.Configuration;
 using Terminal.Gui.Drawing;

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 
 using LanteZo.Core.Resources;
-using LanteZo.Core.State;
 using LanteZo.Interactions;
 using LanteZo.Remote.Ftp;
 using LanteZo.Remote.Sftp;

@@ -1,4 +1,3 @@
-using LanteZo.Core.Commands;
 
 namespace LanteZo.Terminal;
 

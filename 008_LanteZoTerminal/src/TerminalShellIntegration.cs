@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 
-using LanteZo.Core.Listing;
 
 
 namespace LanteZo.Terminal;

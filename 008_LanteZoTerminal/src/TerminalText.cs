@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Wcwidth;
-using LanteZo.Core;
 using LanteZo.Core.Compare;
 
 namespace LanteZo.Terminal;

@@ -3,7 +3,6 @@ using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Resources;
 using LanteZo.Core.State;
-using static LanteZo.Core.State.AccountMutationCoordinator;
 
 namespace LanteZo.Terminal;
 

@@ -1,4 +1,3 @@
-using Terminal.Gui.Drivers;
 using Terminal.Gui.Input;
 
 namespace LanteZo.Terminal;

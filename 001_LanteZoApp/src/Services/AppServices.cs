@@ -37,11 +37,15 @@ public sealed class AppServices
         Jobs = jobs;
         // Without a settings file nothing can be written, so the settings are read-only.
         SettingsReadOnly = settingsReadOnly || settingsFile is null;
+        Ui = ui;
         AnalysisSavedReferences = new AnalysisSavedReferences(ui);
         AnalysisProtection = new AnalysisProtectedObjects(paths, io);
         AnalysisHistory = new AnalysisRollingHistoryController(this);
         Windows = new DiskSpaceWindowManager(this);
     }
+
+    /// <summary>Runs work on the UI thread, as the analysis progress reports need.</summary>
+    internal IUiDispatcher Ui { get; }
 
     /// <summary>The scheduler every device read and write of the app goes through.</summary>
     internal DeviceIoScheduler Io { get; }

@@ -326,8 +326,8 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
       string scope = Selection.Scope;
       IsCapturingMatches = true;
       SetStatus("Capturing matching files in this displayed scope and revision…");
-      var captured = await Task.Run(() => tree.MarkMatchingFiles(
-        Selection.Marks, scope, cancel.Token), cancel.Token);
+      var captured = await Task.Run(() => tree.CaptureMatchingFiles(
+        scope, cancel.Token), cancel.Token);
       cancel.Token.ThrowIfCancellationRequested();
       // The tree may have been rebuilt during the await. Node ids are only meaningful within the
       // same session and epoch, so a mismatch adds nothing.
@@ -457,14 +457,14 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
       string remainder = query[anchor.Length..];
       if (remainder.Length != 0 && remainder[0] is not ('/' or '\\')) continue;
       if (RootFolder(tree, root.Id) is not { } rootFolder) continue;
-      if (FindTypedPath(tree, rootFolder.Key, remainder, windowsNames) is { } match) return match;
+      if (ResolvePath(tree, rootFolder.Key, remainder, windowsNames) is { } match) return match;
     }
     // The fallback matches case-insensitively if any root uses Windows rules, and tries the
     // current scope before the top scope.
     bool anyWindowsNames = tree.Snapshot.Roots.Any(root =>
       root.NameRules == AnalysisNameRules.Windows);
-    return FindTypedPath(tree, Selection.Scope, query, anyWindowsNames) ??
-      FindTypedPath(tree, "scope", query, anyWindowsNames);
+    return ResolvePath(tree, Selection.Scope, query, anyWindowsNames) ??
+      ResolvePath(tree, "scope", query, anyWindowsNames);
   }
   /// <summary>
   /// Serializes the current projected container as an absolute path in the

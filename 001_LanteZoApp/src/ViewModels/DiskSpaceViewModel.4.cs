@@ -355,7 +355,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
         {
             // The flag lets the observer cancel at most once and not after the run is marked
             // finished.
-            lock (sync) { if (finished || key != device.Value || health.Quarantined) return; finished = true; }
+            lock (sync) { if (finished || key != device || health != DeviceHealth.NotResponding) return; finished = true; }
             stop.Cancel();
         };
         services.Io.HealthChanged += observer;

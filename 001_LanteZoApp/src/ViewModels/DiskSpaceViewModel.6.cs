@@ -380,7 +380,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
     private static void AppendNotice(string text, ref axy report)
         => report.notice = report.notice is null ? text : report.notice + " " + text;
 
-    private void FinishSaving()
+    private void ReleaseSavingState()
     {
         IsSaving = false;
         if (!_disposed)

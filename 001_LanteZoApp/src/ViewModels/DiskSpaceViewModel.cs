@@ -118,7 +118,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
         var identity=acquisition.RuntimeSettings;
         // A memory-preparation notice marks private storage as unavailable, which makes
         // AcquisitionWarning show that notice instead of the private-boundary list.
-        var result=new DiskSpaceViewModel(services,acquisition.IndexedStorage){_acquisition=acquisition,_session=session,_runtimeRoots=ImmutableArray.Create(identity.Roots),_runtimeComponents=identity.Components,Components=identity.Components,Phase=session.Snapshot().Phase,SourceCloseFailures=session.SourceCloseFailures,_privateStorageUnavailable=acquisition.MemoryPreparationNotice is not null};
+        var result=new DiskSpaceViewModel(services,acquisition.IndexedStorage){_acquisition=acquisition,_session=session,_runtimeRoots=ImmutableArray.Create(identity.Locations),_runtimeComponents=identity.Components,Components=identity.Components,Phase=session.Snapshot().Phase,SourceCloseFailures=session.SourceCloseFailures,_privateStorageUnavailable=acquisition.MemoryPreparationNotice is not null};
         result.SetContinuityNotice(acquisition.Profile); result.HistoryObservation=result.ObserveHistoryAsync(acquisition);
         // A saved view restores presentation settings only. The snapshot always comes from the
         // acquisition.

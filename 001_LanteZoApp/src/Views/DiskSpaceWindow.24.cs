@@ -243,7 +243,7 @@ public sealed partial class DiskSpaceWindow : Window
             target.Focus(NavigationMethod.Tab);
         }
 
-        private async Task Start()
+        private async Task StartFromSetupAsync()
         {
             if (_window._dialogs.IsOpen)
                 return;

@@ -90,15 +90,17 @@ public sealed partial class DiskSpaceWindow : Window
         }
 
         /// <summary>
-        /// Hierarchy sorts without a table counterpart fall back to selection order.
+        /// The table order of a folder page's order; SavedIndexedSort turns it back, so a range
+        /// is read again in the order it was shown. Core orders folder pages by these five only.
         /// </summary>
         private static AnalysisTableSort TableSort(AnalysisHierarchySort sort) => sort switch
         {
             AnalysisHierarchySort.Name => AnalysisTableSort.Name,
-            AnalysisHierarchySort.AllocatedProduct => AnalysisTableSort.FileSize,
-            AnalysisHierarchySort.Disposition => AnalysisTableSort.Disposition,
-            AnalysisHierarchySort.Completeness => AnalysisTableSort.Completeness,
-            _ => AnalysisTableSort.SelectionOrder
+            AnalysisHierarchySort.AllocatedProduct => AnalysisTableSort.ActiveMetric,
+            AnalysisHierarchySort.FileSize => AnalysisTableSort.FileSize,
+            AnalysisHierarchySort.Files => AnalysisTableSort.FilePaths,
+            AnalysisHierarchySort.Completeness => AnalysisTableSort.MeasurementState,
+            _ => throw new ArgumentOutOfRangeException(nameof(sort), "This folder order has no table order.")
         };
 
         /// <summary>

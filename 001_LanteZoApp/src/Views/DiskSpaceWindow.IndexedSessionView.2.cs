@@ -423,9 +423,9 @@ public sealed partial class DiskSpaceWindow
             {
                 AnalysisHierarchySort.Size => AnalysisTableSort.ActiveMetric,
                 AnalysisHierarchySort.Name => AnalysisTableSort.Name,
-                AnalysisHierarchySort.Reclaim => AnalysisTableSort.Reclaim,
-                AnalysisHierarchySort.FileContents => AnalysisTableSort.FileContents,
-                AnalysisHierarchySort.Objects => AnalysisTableSort.Objects,
+                AnalysisHierarchySort.FileSize => AnalysisTableSort.FileSize,
+                AnalysisHierarchySort.State => AnalysisTableSort.MeasurementState,
+                AnalysisHierarchySort.Objects => AnalysisTableSort.FilePaths,
                 _ => throw new InvalidOperationException(
                     "Unsupported displayed table order."),
             };

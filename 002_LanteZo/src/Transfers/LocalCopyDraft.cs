@@ -79,6 +79,31 @@ public sealed class LocalCopyDraft : IDisposable
             source.HasMarks ? -1 : source.FocusedStoreIndex);
     }
 
+    /// <summary>
+    /// A draft over roots captured earlier (the internal clipboard's) from <paramref name="source"/>
+    /// at <paramref name="origin"/>. The caller hands over a snapshot of its own, which the draft
+    /// owns; it is released at once when the source no longer lists the store it came from.
+    /// </summary>
+    public static LocalCopyDraft? CaptureRoots(ListingModel source, Location origin, SelectionSnapshot roots, int visibleRoots,
+        Location? suggestion, Func<bool> current, IUiDispatcher owner, DeviceIoScheduler io, IFileSystemOperations files,
+        Func<string, string?>? pathRefusal = null)
+    {
+        if (!owner.CheckAccess()) throw new InvalidOperationException("Capture the listing on its owning loop.");
+        if (source.IsDisposed || source.Location != origin || !CanCapture(origin) || roots.Count == 0
+            || !ReferenceEquals(source.Store, roots.Store))
+        {
+            roots.Release();
+            return null;
+        }
+        // Lifetime is anchored to the model as it stands now: marked roots, not the focused row.
+        try
+        {
+            return new LocalCopyDraft(source, origin, roots, Math.Min(visibleRoots, roots.Count), suggestion, current,
+                owner, io, files, pathRefusal, source.Generation, source.MarkRevision, source.AppliedViewSpecVersion, -1);
+        }
+        catch { roots.Release(); throw; }
+    }
+
     public static async Task<LocalCopyDraft?> CaptureAsync(ListingModel source, Location? suggestion, Func<bool> current,
         IUiDispatcher owner, DeviceIoScheduler io, IFileSystemOperations files, Func<string, string?>? pathRefusal = null,
         CancellationToken ct = default)

@@ -1,5 +1,4 @@
 using LanteZo.Core.Edit;
-using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
