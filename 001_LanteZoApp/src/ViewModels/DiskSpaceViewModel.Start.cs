@@ -92,6 +92,7 @@ public sealed partial class DiskSpaceViewModel
                 if (!await fast.Confirm(new FastNtfsScopeReview(input[0], scan.Source.Root.DisplayLocator, Components), token))
                 {
                     await AnalysisIo.ReleaseAsync(_services.Io, scan.Source);
+                    await ReleaseUnstartedAsync();
                     _scanStarted = false;
                     SetStatus("Fast NTFS analysis was not started.");
                     return;

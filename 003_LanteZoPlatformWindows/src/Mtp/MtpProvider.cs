@@ -59,7 +59,7 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
         ct.ThrowIfCancellationRequested();
         if (!IsSupported) throw new PlatformNotSupportedException("Phones and cameras require Windows.");
         try { List(location, sink, ct); }
-        catch (COMException e) { throw new IOException($"{GetDisplayPath(location)}: {e.Message}", e); }
+        catch (COMException e) { throw new IOException(e.Message, e); }
         return Task.CompletedTask;
     }
 
@@ -86,7 +86,7 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
         {
             try
             {
-                var entry = Describe(properties, id);
+                var entry = Describe(properties, keys, id);
                 batch.Add(entry);
                 // The first object of a name is the one its path leads to, as when the path is walked.
                 if (named.Add(entry.Name)) lock (_gate) _objects[(device, Join(location.Path, entry.Name))] = id;
@@ -118,7 +118,7 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
         content.Properties(out var properties);
         var id = item.ProviderSourceIdentity
             ?? Resolve(device, content, properties, Join(item.Parent.Path, item.Name), CancellationToken.None);
-        var entry = Describe(properties, id);
+        var entry = Describe(properties, keys, id);
         if (entry.IsContainer) throw new IOException($"{item.Name} is a folder on the device.");
         content.Transfer(out var resources);
         return new MtpContentSource(resources, id, item.Name, entry.Size, entry.Modified);
@@ -160,6 +160,7 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
         manager.RefreshDeviceList();
         uint count = 0;
         Marshal.ThrowExceptionForHR(manager.GetDevices(null, ref count));
+        if (count == 0) return [];
         var ids = new nint[count];
         Marshal.ThrowExceptionForHR(manager.GetDevices(ids, ref count));
         var result = new List<string>((int)count);
@@ -245,7 +246,7 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
             {
                 foreach (var child in Children(content, id, ct))
                 {
-                    if (Describe(properties, child).Name != name) continue;
+                    if (Describe(properties, keys, child).Name != name) continue;
                     found = child;
                     break;
                 }
@@ -277,8 +278,8 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
         }
     }
 
-    /// <summary>One device object as a row: its file name (or its own name), kind, size, times and flags.</summary>
-    private static EntryData Describe(IPortableDeviceProperties properties, string id)
+    /// <summary>The properties <see cref="Describe"/> reads, asked for together.</summary>
+    private static IPortableDeviceKeyCollection Keys()
     {
         var keys = (IPortableDeviceKeyCollection)new PortableDeviceKeyCollectionClass();
         keys.Add(PortableDeviceApi.ObjectName);
@@ -289,6 +290,12 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
         keys.Add(PortableDeviceApi.ObjectIsSystem);
         keys.Add(PortableDeviceApi.ObjectDateCreated);
         keys.Add(PortableDeviceApi.ObjectDateModified);
+        return keys;
+    }
+
+    /// <summary>One device object as a row: its file name (or its own name), kind, size, times and flags.</summary>
+    private static EntryData Describe(IPortableDeviceProperties properties, IPortableDeviceKeyCollection keys, string id)
+    {
         properties.GetValues(id, keys, out var values);
         var name = values.GetStringValue(PortableDeviceApi.ObjectOriginalFileName, out var fileName) >= 0 && fileName.Length > 0 ? fileName
             : values.GetStringValue(PortableDeviceApi.ObjectName, out var objectName) >= 0 && objectName.Length > 0 ? objectName : id;

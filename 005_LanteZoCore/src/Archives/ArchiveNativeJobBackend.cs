@@ -28,6 +28,7 @@ internal sealed partial class ArchiveNativeJobBackend<T> : IArchiveJobBackend wh
         // other format is rejected at construction.
         if (format is not (ArchiveWriteFormat.SevenZip or ArchiveWriteFormat.Zip or ArchiveWriteFormat.Tar
             or ArchiveWriteFormat.TarGz or ArchiveWriteFormat.TarXz or ArchiveWriteFormat.TarZstd
+            or ArchiveWriteFormat.TarBzip2 or ArchiveWriteFormat.Rar5 or ArchiveWriteFormat.Cab
             or ArchiveWriteFormat.Iso9660 or ArchiveWriteFormat.UdfIso) && !ArchiveStandalone.IsStandalone(format))
             throw new ArgumentException("A shared container profile is required.");
         Format = format;
