@@ -59,7 +59,11 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
         ct.ThrowIfCancellationRequested();
         if (!IsSupported) throw new PlatformNotSupportedException("Phones and cameras require Windows.");
         try { List(location, sink, ct); }
-        catch (COMException e) { throw new IOException(e.Message, e); }
+        catch (COMException e)
+        {
+            if (location.Session is { } device) Forget(device);
+            throw new IOException(e.Message, e);
+        }
         return Task.CompletedTask;
     }
 
@@ -79,6 +83,7 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
         }
         var content = Content(device);
         content.Properties(out var properties);
+        var keys = Keys();
         var parent = Resolve(device, content, properties, location.Path, ct);
         var batch = new List<EntryData>(BatchSize);
         var named = new HashSet<string>(StringComparer.Ordinal);
@@ -108,7 +113,11 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
     {
         if (!IsSupported || item.Kind != EntryKind.File || item.Parent.Scheme != Scheme || item.Parent.Session is not { } device) return null;
         try { return Open(item, device); }
-        catch (COMException e) { throw new IOException($"{item.Name}: {e.Message}", e); }
+        catch (COMException e)
+        {
+            Forget(device);
+            throw new IOException($"{item.Name}: {e.Message}", e);
+        }
     }
 
     [SupportedOSPlatform("windows")]
@@ -116,6 +125,7 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
     {
         var content = Content(device);
         content.Properties(out var properties);
+        var keys = Keys();
         var id = item.ProviderSourceIdentity
             ?? Resolve(device, content, properties, Join(item.Parent.Path, item.Name), CancellationToken.None);
         var entry = Describe(properties, keys, id);
@@ -133,16 +143,28 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
     {
         if (!IsSupported) return;
         lock (_gate)
+            foreach (var device in _open.Keys.ToArray())
+                Forget(device);
+    }
+
+    /// <summary>
+    /// Closes one device and drops the object ids read from it, after it failed a call (it may have
+    /// been unplugged), so the next call opens it afresh.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    private void Forget(string device)
+    {
+        lock (_gate)
         {
-            foreach (var device in _open.Values)
+            if (_open.Remove(device, out var open))
             {
                 // A device that was unplugged is already closed; its object is released all the same.
-                try { device.Close(); }
+                try { open.Close(); }
                 catch (COMException) { }
-                Marshal.ReleaseComObject(device);
+                Marshal.ReleaseComObject(open);
             }
-            _open.Clear();
-            _objects.Clear();
+            foreach (var key in _objects.Keys.Where(key => key.Device == device).ToArray())
+                _objects.Remove(key);
         }
     }
 
@@ -237,6 +259,7 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
     {
         var id = PortableDeviceApi.DeviceObjectId;
         var walked = "";
+        IPortableDeviceKeyCollection? keys = null;
         foreach (var name in path.Split('/', StringSplitOptions.RemoveEmptyEntries))
         {
             walked = Join(walked, name);
@@ -246,7 +269,7 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
             {
                 foreach (var child in Children(content, id, ct))
                 {
-                    if (Describe(properties, keys, child).Name != name) continue;
+                    if (Describe(properties, keys ??= Keys(), child).Name != name) continue;
                     found = child;
                     break;
                 }
