@@ -30,6 +30,7 @@ internal sealed partial class LocalTerminalSession
         _zip = new ZipProvider();
         _archives = new Archives.ArchiveProvider();
         _providers = providers ?? new ProviderRegistry(paths.LocalProvider ?? new LocalFileSystemProvider(), _zip, _archives, _recovery);
+        if (_mtp is not null && !_providers.IsRegistered("mtp")) _providers.Register(_mtp);
         _jobs = jobs ?? ArchiveMutationHost.CreateUnixJobs(paths.FileOperations ?? new PortableFileOperations(), _providers,
             paths.Journals, paths.MutationOwner, paths.HeldJournals);
         ArchiveMutationHost.BindProviders(_jobs, _zip, _archives);

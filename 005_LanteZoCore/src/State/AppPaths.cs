@@ -96,7 +96,7 @@ public sealed class AppPaths
     /// replace the platform's configuration and local data folders; a data root or a portable root
     /// replaces both.
     /// </summary>
-    public static AppPaths Resolve(string profile, string? settingsRoot = null, string? localRoot = null,
+    public static AppPaths Resolve(string? profile, string? settingsRoot = null, string? localRoot = null,
         string? dataRoot = null, string? portableRoot = null)
     {
         var paths = Compute(profile, settingsRoot, localRoot, dataRoot, portableRoot);
@@ -108,7 +108,7 @@ public sealed class AppPaths
     /// As <see cref="Resolve"/>, refusing any folder on the way that is a link or belongs to
     /// another account, so no write ever follows a link planted in the profile's tree.
     /// </summary>
-    public static AppPaths ResolveGuardedLinux(string profile, string? dataRoot = null)
+    public static AppPaths ResolveGuardedLinux(string? profile, string? dataRoot = null)
     {
         var paths = Compute(profile, null, null, dataRoot, null);
         foreach (var (purpose, folder) in paths.WriteFolders)
@@ -132,13 +132,15 @@ public sealed class AppPaths
     }
 
     /// <summary>The folders startup would write for these choices, without creating any.</summary>
-    public static AppStartupWritePlan PlanStartup(string profile, string? settingsRoot, string? localRoot,
+    public static AppStartupWritePlan PlanStartup(string? profile, string? settingsRoot, string? localRoot,
         string? dataRoot, string? portableRoot) =>
         AppStartupWritePlan.ForCandidates([Compute(profile, settingsRoot, localRoot, dataRoot, portableRoot)],
             Path.GetFullPath(Path.GetTempPath()), rootSessionParent: null, portableProbe: portableRoot);
 
-    private static AppPaths Compute(string profile, string? settingsRoot, string? localRoot, string? dataRoot, string? portableRoot)
+    private static AppPaths Compute(string? profile, string? settingsRoot, string? localRoot, string? dataRoot, string? portableRoot)
     {
+        // Without --profile the profile is the default one.
+        profile ??= DefaultProfile;
         ArgumentException.ThrowIfNullOrWhiteSpace(profile);
         if (profile.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || profile is "." or "..")
             throw new ArgumentException("A profile name is one plain folder name.", nameof(profile));
@@ -151,6 +153,9 @@ public sealed class AppPaths
             Path.Join(settingsRoot ?? PlatformConfigRoot(), profile),
             Path.Join(localRoot ?? PlatformLocalRoot(), profile), null, false);
     }
+
+    /// <summary>The profile a start without --profile uses.</summary>
+    public const string DefaultProfile = "Default";
 
     private static string Home() => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
