@@ -267,7 +267,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// Not readonly, unlike _hashField and _helpField, so the field instance itself can be
     /// replaced.
     /// </summary>
-    private TerminalTextField _fieldOverride = new();
+    private TerminalTextField? _fieldOverride;
     private bool _decisionAsking;
     private string? _decisionProblem;
     private string? _cleanupProblem;

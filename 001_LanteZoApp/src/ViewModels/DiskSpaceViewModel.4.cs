@@ -423,16 +423,27 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
         // Any non-blank query, a root filter, or a panel filter counts as filtered; otherwise the
         // unfiltered projection is reused.
         bool filtered = !string.IsNullOrWhiteSpace(query) || root is not null || view.PanelFilter is not null;
-        // Namespace-only filters hiding unknowns test a node's own facts and skip lease-synthetic
-        // nodes. Other filters use facts sharing its export id, or one synthesized fact: observed
-        // at ApparentBytes when that is 0 or more, else unknown with zero sizes.
+        // The root-relative path of a node, root name left out (a/b/c.txt); "" when its text is
+        // not lossless all the way up.
+        string RelativePath(AnalysisNode node)
+        {
+            if (!pathTextAvailable[node.Id]) return "";
+            var parts = new Stack<string>();
+            for (var current = node; current.ParentId != 0; current = nodes[current.ParentId]) parts.Push(current.Name);
+            return string.Join('/', parts);
+        }
+        // Namespace-only filters hiding unknowns skip lease-synthetic nodes. Each node is tested
+        // with the compatible allocation of the facts of its object; an unknown answer is kept in
+        // the unknown set and shown only when unknown results are asked for.
         var projected = filtered
-            ? AnalysisAggregate.Project(s, metric, (node, _) => filter.Matches(node, filter.IsNamespaceOnly && !showUnknown
-                ? s.Facts.Where(f => f.NodeId == node.Id)
-                : (allocation[node.ExportId] is { } values ? values : [node.ApparentBytes is >= 0 ? new StorageFact(
-                    StorageFactKind.Observed, node.ApparentBytes.Value, node.ApparentBytes.Value,
-                    node.ApparentBytes.Value, node.Id, SizePrecision.ExactLogical, false, node.ExportId) : new StorageFact(
-                    StorageFactKind.Unknown, 0, 0, 0, node.Id, SizePrecision.Unknown, false, node.ExportId)])),
+            ? AnalysisAggregate.Project(s, metric, (node, obj) =>
+                {
+                    var truth = filter.Evaluate(new AnalysisFilterItem(node, obj!, RelativePath(node),
+                        AnalysisAggregate.CompatibleAllocation(node.ObjectId is { } id ? allocation[id] : []),
+                        RelativePathTextAvailable: pathTextAvailable[node.Id]));
+                    if (truth == AnalysisTruth.Unknown) unknown.Add(node.Id);
+                    return truth == AnalysisTruth.True || truth == AnalysisTruth.Unknown && showUnknown;
+                },
                 token, filter.IsNamespaceOnly && !showUnknown ? node => !IsLeaseSynthetic(node) : null)
             : all;
         projected = projected with

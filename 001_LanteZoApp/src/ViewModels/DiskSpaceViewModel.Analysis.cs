@@ -71,18 +71,20 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
         TableTree? nextOrder = null;
         try
         {
+            nextLease = AcquireProjectionLease();
+            var snapshot = nextLease?.Snapshot ?? _observation;
+            var rootDisplayIds = _rootDisplayIds;
             // Rebuild sequentially. Each candidate owns its retained order until
             // publication/cancellation, so failure and cancellation never release
             // the visible order instead.
             (AnalysisTree Tree, TableTree Order, string Scope)? built = await Task.Run(
-                () => projectionEngine.Build(
-                    analysisLeases,
+                () => BuildProjection(
+                    snapshot,
                     query,
                     scope,
                     root,
                     metric,
                     sensitive,
-                    false,
                     sort,
                     descending,
                     expanded,
@@ -91,6 +93,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
                     hierarchyTarget,
                     panelFilter,
                     showUnknown,
+                    rootDisplayIds,
                     token),
                 token).ConfigureAwait(true);
 
@@ -115,17 +118,12 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
                     () =>
                     {
                         token.ThrowIfCancellationRequested();
-                        return projectionEngine.BuildOrder(
+                        return BuildTable(
                             built.Value.Tree,
-                            query,
                             requestedScope,
-                            metric,
-                            sensitive,
-                            false,
+                            expanded,
                             sort,
                             descending,
-                            showUnknown,
-                            grouping,
                             token);
                     }, token).ConfigureAwait(true);
                 built = (built.Value.Tree, nextOrder, requestedScope);

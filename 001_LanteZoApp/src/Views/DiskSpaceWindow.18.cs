@@ -35,7 +35,7 @@ public sealed partial class DiskSpaceWindow : Window
         /// <summary>Applies the query controls to the recorded comparison observations.</summary>
         private async Task ApplyComparisonQueryAsync(
             Button apply,
-            Button growth,
+            Border growth,
             LanteZo.Core.Analysis.AnalysisComparisonResult comparison,
             TextBox query,
             CheckBox sensitive,
@@ -187,7 +187,7 @@ public sealed partial class DiskSpaceWindow : Window
             if (metric.SelectedIndex >= 0 && metric.SelectedIndex != (int)selected)
             {
                 metric.IsEnabled = false;
-                ChangeComparisonMetricAsync((AnalysisMetric)metric.SelectedIndex);
+                _ = ApplyComparisonMetricAsync((AnalysisMetric)metric.SelectedIndex);
             }
         }
 
@@ -295,7 +295,7 @@ public sealed partial class DiskSpaceWindow : Window
                     // Drilling into an entry that cannot be explored opens its inspection instead
                     // of changing scope.
                     if (drill && !data.CanExplore(key))
-                        _owner.InspectComparisonAsync(row);
+                        _ = _owner.ShowComparisonDialogAsync(row);
                 }
                 if (drill && data.CanExplore(key))
                 {

@@ -37,7 +37,7 @@ public sealed partial class DiskSpaceWindow
 				// the chart as it was when the export was requested.
 				AnalysisChartControl? chartView = exported.View.Chart == AnalysisComparisonChartMode.None
 					? null
-					: (exported.View.Chart == AnalysisComparisonChartMode.Sunburst ? _comparisonSunburst: _comparisonTreemap)?.CaptureExportView();
+					: (exported.View.Chart == AnalysisComparisonChartMode.Sunburst ? (AnalysisChartControl?)_comparisonSunburst: _comparisonTreemap)?.CaptureExportView();
 				var options = await ReviewComparisonReportOptionsAsync(_window._dialogs, cancellation.Token,
 					canChart: chartView is not null && chartData is not null);
 				if (options is null)

@@ -423,7 +423,7 @@ public sealed partial class DiskSpaceWindow : Window
         private AnalysisDatasetPage<AnalysisObjectCharge>? _chargePage;
         private ulong? _chargeOwner;
 
-        private readonly List<(string Key, ulong Offset, int Index)> _groupPast = [], _groupFuture = [];
+        private readonly List<(string? Key, ulong Offset, int Skipped)> _groupPast = [], _groupFuture = [];
 
         private ImmutableHashSet<ulong> _visibilityMarks = ImmutableHashSet<ulong>.Empty;
         private object? _visibilityOwner;

@@ -168,7 +168,7 @@ public sealed partial class DiskSpaceWindow
         public (string, string) TabScope => (TabScopeName(_source.Descriptor.Roots), OriginRole(_source.Descriptor.Origin));
         public bool ShowsLocations(IReadOnlyList<string> roots) => _source.Descriptor.Origin == AnalysisOrigin.Live && DiskSpaceViewModel.SameLocations(_source.Descriptor.Roots, roots);
         public bool HoldsResults => true;
-        public IEnumerable<Control> EscapeTargets => new[] { _treemap, _sunburst, _list };
+        public IEnumerable<Control> EscapeTargets => new Control[] { _treemap, _sunburst, _list };
         public bool IsQuery(TextBox box) => ReferenceEquals(box, _query);
 
         private void UpdateIndexedReading(string scope, string amount, string facts, NamespaceCoverage coverage, AnalysisFreshness freshness, bool uncertainMatches)

@@ -250,7 +250,7 @@ namespace LanteZo.App.Views
 
             public Func<UInt128?> fullAllocation;
 
-            public Func<CapacityContext?> currentAnalysis;
+            public Func<CapacityContext> currentAnalysis;
 
             public VolumeCapacityHandler ( ) { }
 

@@ -157,7 +157,7 @@ public sealed partial class DiskSpaceWindow : Window
     /// without a wrapping text block.
     /// </summary>
     private static readonly IDataTemplate WrappingChoice = new FuncDataTemplate<
-        object>(static (choice, _) => choice is not Control,
+        object>(static choice => choice is not Control,
         static (choice, _) => new TextBlock { Text = choice?.ToString(),
             TextWrapping = TextWrapping.Wrap });
 

@@ -140,7 +140,7 @@ public sealed partial class DiskSpaceWindow
             "predicates appear in the uncertain cohort. Select one side when root IDs or labels differ.");
          var apply = new Button { Content = "Apply comparison query" };
          var growth = CreateGrowthInsight();
-         ((Button)growth.Child).Click += (_, _) => OpenFreeSpaceInsightForCurrentComparison();
+         ((Button)growth.Child).Click += async (_, _) => await OpenFreeSpaceInsightForCurrentComparison();
          SetGrowthInsightAvailability(growth, comparison.Compatibility,
             Model.ComparisonReady);
          heading.Children.Add(growth);
@@ -148,10 +148,8 @@ public sealed partial class DiskSpaceWindow
          {
             // Every apply path reads all controls at the moment of applying. Rows and charts are
             // rebuilt only after the model finishes.
-            await Model.ApplyComparisonViewAsync(query.Text ?? "", AnalysisViews.SideAt(querySide.SelectedIndex),
-               sensitive.IsChecked == true, (AnalysisComparisonCohort)status.SelectedIndex,
-               (AnalysisComparisonOrder)sort.SelectedIndex, unknown.IsChecked == true);
-            RebuildComparisonRowsAndCharts();
+            await ApplyComparisonQueryAsync(apply, growth, comparison, query, sensitive, querySide, queryError,
+               unknown, status, sort, UpdateComparisonSurface, UpdateActions, false);
          };
          query.KeyDown += async (_, event_) =>
          {
@@ -159,10 +157,8 @@ public sealed partial class DiskSpaceWindow
             // Marked handled so Enter is consumed here rather than also reaching other key
             // handlers.
             event_.Handled = true;
-            await Model.ApplyComparisonViewAsync(query.Text ?? "", AnalysisViews.SideAt(querySide.SelectedIndex),
-               sensitive.IsChecked == true, (AnalysisComparisonCohort)status.SelectedIndex,
-               (AnalysisComparisonOrder)sort.SelectedIndex, unknown.IsChecked == true);
-            RebuildComparisonRowsAndCharts();
+            await ApplyComparisonQueryAsync(apply, growth, comparison, query, sensitive, querySide, queryError,
+               unknown, status, sort, UpdateComparisonSurface, UpdateActions, false);
          };
          query.TextChanged += (_, _) => UpdateActions();
          querySide.SelectionChanged += async (_, _) =>
@@ -171,21 +167,16 @@ public sealed partial class DiskSpaceWindow
             // there is nothing to re-evaluate.
             if (!string.IsNullOrWhiteSpace(query.Text))
             {
-               await Model.ApplyComparisonViewAsync(query.Text,
-                  AnalysisViews.SideAt(querySide.SelectedIndex), sensitive.IsChecked == true,
-                  (AnalysisComparisonCohort)status.SelectedIndex,
-                  (AnalysisComparisonOrder)sort.SelectedIndex, unknown.IsChecked == true);
-               RebuildComparisonRowsAndCharts();
+               await ApplyComparisonQueryAsync(apply, growth, comparison, query, sensitive, querySide, queryError,
+                  unknown, status, sort, UpdateComparisonSurface, UpdateActions, false);
             }
          };
          sensitive.IsCheckedChanged += async (_, _) =>
          {
             if (!string.IsNullOrWhiteSpace(query.Text))
             {
-               await Model.ApplyComparisonViewAsync(query.Text, AnalysisViews.SideAt(querySide.SelectedIndex),
-                  sensitive.IsChecked == true, (AnalysisComparisonCohort)status.SelectedIndex,
-                  (AnalysisComparisonOrder)sort.SelectedIndex, unknown.IsChecked == true);
-               RebuildComparisonRowsAndCharts();
+               await ApplyComparisonQueryAsync(apply, growth, comparison, query, sensitive, querySide, queryError,
+                  unknown, status, sort, UpdateComparisonSurface, UpdateActions, false);
             }
          };
          filters.Children.Add(query);
@@ -210,10 +201,10 @@ public sealed partial class DiskSpaceWindow
          list.ItemTemplate = new FuncDataTemplate<AnalysisComparisonRow>((row, _) =>
          {
             var stack = new StackPanel { Spacing = 1 };
-            var path = new TextBlock { Text = row.RootRelativePath, TextTrimming = TextTrimming.CharacterEllipsis };
+            var path = new TextBlock { Text = (row.Current ?? row.Previous)!.Paths[0], TextTrimming = TextTrimming.CharacterEllipsis };
             // Rows are formatted with the metric captured from this comparison result.
             var delta = new TextBlock { Text = ComparisonDelta(row.Delta, comparison.Metric, false),
-               Foreground = LanteZo.App.Controls.LanteZoControls.Brush("LanteZo.Meter", Colors.DodgerBlue),
+               Foreground = Application.Current?.FindResource("LanteZo.Meter") as IBrush ?? new SolidColorBrush(Colors.DodgerBlue),
                TextTrimming = TextTrimming.CharacterEllipsis };
             ToolTip.SetTip(delta, new RichTip("Comparison summary", null,
                "Previous: " + (row.Previous == null ? "Unknown" : Number(row.Previous, true)) + "\nCurrent: " +
@@ -225,23 +216,96 @@ public sealed partial class DiskSpaceWindow
             return stack;
          }, false);
          var updatingRows = false;
+         // The growth preset reads the growing rows of the current side, by absolute difference.
+         Task OpenFreeSpaceInsightForCurrentComparison()
+         {
+            if (!apply.IsEnabled || !Model.ComparisonReady || !comparison.Compatibility.ComparableValues) return Task.CompletedTask;
+            query.Text = GrowthRecipeQuery;
+            querySide.SelectedIndex = 1;
+            return ApplyComparisonQueryAsync(apply, growth, comparison, query, sensitive, querySide, queryError,
+               unknown, status, sort, UpdateComparisonSurface, UpdateActions, true);
+         }
+         // Rows come from the applied query (its uncertain cohort when asked), else from the whole
+         // comparison; the count always measures against the whole comparison.
+         void UpdateComparisonSurface()
+         {
+            if (_disposed || !Model.ComparisonReady || !ReferenceEquals(_comparisonRows, list)) return;
+            Model.SetComparisonView(Model.ComparisonView with
+            {
+               Cohort = (AnalysisComparisonCohort)Math.Max(0, status.SelectedIndex),
+               Order = (AnalysisComparisonOrder)Math.Max(0, sort.SelectedIndex),
+               ShowUnknown = unknown.IsChecked == true
+            });
+            var applied = _comparisonQueryResult;
+            IEnumerable<AnalysisComparisonRow> source = applied is not null
+               ? unknown.IsChecked == true ? applied.Unknown : applied.Matches
+               : comparison.Rows;
+            var rows = AnalysisComparisonProjection.Apply(source, Model.ComparisonView.Cohort, Model.ComparisonView.Order).ToArray();
+            var selected = list.SelectedItem as AnalysisComparisonRow;
+            list.ItemsSource = rows;
+            if (selected is not null && rows.Contains(selected)) list.SelectedItem = selected;
+            count.Text = $"{rows.Length:N0} of {comparison.Rows.Length:N0} accounting rows · {status.SelectedItem} · {sort.SelectedItem}" +
+               (applied is not null ? $" · applied query · {applied.Unknown.Length:N0} uncertain query matches" : "") +
+               ". Shared aliases remain together. Totals above describe the full inventories.";
+         }
+         // Marks an unapplied query draft and keeps the focused row in the saved view.
+         void UpdateActions()
+         {
+            if (_disposed || !Model.ComparisonReady || !ReferenceEquals(_comparisonRows, list)) return;
+            var view = Model.ComparisonView;
+            Model.SetComparisonDraftChanged((query.Text ?? "") != view.Query
+               || (sensitive.IsChecked == true) != view.CaseSensitive || querySide.SelectedIndex != (int)view.QuerySide);
+            if (list.SelectedItem is not AnalysisComparisonRow row) return;
+            bool previousFocus = row.Current is null && row.Previous is not null;
+            ulong focus = (previousFocus ? row.Previous : row.Current)?.NodeIds.FirstOrDefault() ?? 0;
+            Model.SetComparisonView(view with { FocusNode = focus, PreviousFocus = previousFocus });
+         }
+         // A change of cohort, order or uncertain toggle re-lists the rows once at a time.
+         void ReplaceComparisonRows(object? sender, EventArgs e)
+         {
+            if (updatingRows) return;
+            updatingRows = true;
+            try { UpdateComparisonSurface(); }
+            finally { updatingRows = false; }
+         }
+         // The running query is cancelled before its result is dropped; the whole comparison shows.
+         Task ClearComparisonQueryAsync()
+         {
+            _comparisonQueryCancel?.Cancel();
+            _comparisonQueryGeneration++;
+            query.Text = "";
+            unknown.IsChecked = false;
+            unknown.IsVisible = false;
+            list.ItemsSource = null;
+            _comparisonQueryResult?.Dispose();
+            _comparisonQueryResult = null;
+            Model.SetComparisonView(Model.ComparisonView with { Query = "", ShowUnknown = false });
+            UpdateActions();
+            queryError.Text = "All observations · no query applied.";
+            UpdateComparisonSurface();
+            return Task.CompletedTask;
+         }
+         string Summary(DiskSpaceViewModel model) => "Compare observations · " + ComparisonMetric(comparison.Metric) +
+            "\nPrevious interval: " + Interval(model.ComparisonPreviousIdentity) +
+            "\nCurrent captured revision: " + Interval(model.ComparisonCurrentIdentity) +
+            "\n" + totals + "\n" + comparisonKind;
          status.SelectionChanged += ReplaceComparisonRows;
          sort.SelectionChanged += ReplaceComparisonRows;
          unknown.IsCheckedChanged += ReplaceComparisonRows;
          list.SelectionChanged += (_, _) => UpdateActions();
-         list.DoubleTapped += async (_, _) => await InspectComparisonAsync();
+         list.DoubleTapped += async (_, _) => await ShowComparisonDialogAsync(null);
          // Tunnel routing lets the window see Enter before the ListBox handles the key itself.
          list.AddHandler(KeyDownEvent, async (_, event_) =>
          {
-            if (event_.Key == Key.Enter) await InspectComparisonAsync();
+            if (event_.Key == Key.Enter) await ShowComparisonDialogAsync(null);
          }, RoutingStrategies.Tunnel);
          var footer = new StackPanel { Margin = new Thickness(10, 6), Spacing = 6 };
          _comparisonFooter = footer;
          footer.Children.Add(ActionButton("Inspect comparison entry",
-            () => InspectComparisonAsync(),
+            () => ShowComparisonDialogAsync(null),
             "Read both path sets, measured values and compatibility evidence. Historical rows supply no current file target."));
          footer.Children.Add(ActionButton("Copy summary",
-            () => Services.Clipboard.Copy(Summary(Model)),
+            () => CopyCapturedTextAsync((Summary(Model), ""), "the comparison summary"),
             "Copy the displayed totals and comparison scope as text."));
          AddComparisonPersistence(footer);
          footer.Children.Add(SessionText(
@@ -266,43 +330,10 @@ public sealed partial class DiskSpaceWindow
          // Rows must be populated before the saved focus can be matched against list.Items.
          UpdateComparisonSurface();
          // A FocusNode of 0 means no saved focus. SingleOrDefault leaves the selection empty when
-         // no row owns the node. It assumes at most one row per OwningNode.
+         // no row owns the node. It assumes at most one row per focus node.
          if (savedView.FocusNode != 0)
             list.SelectedItem = list.Items.Cast<AnalysisComparisonRow>()
-               .SingleOrDefault(candidate => candidate.OwningNode == savedView.FocusNode);
-      }
-
-      private async Task InspectComparisonAsync(AnalysisComparisonRow selected = null)
-      {
-         selected ??= _comparisonRows?.SelectedItem as AnalysisComparisonRow;
-         if (selected == null) return;
-         // At most 12 aliases are listed. For example, 15 recorded aliases give 12 lines followed
-         // by "…".
-         string path(IReadOnlyList<string> values) => values.Count == 0 ? "None recorded" :
-            string.Join("\n", values.Take(12)) + (values.Count <= 12 ? "" : "\n…");
-         // An unknown value shows its explanation instead of observed or not observed.
-         string line(string label, AnalysisUnknownBool value) => value is not AnalysisUnknownBool.Known known ?
-            label + ": " + value.Explanation :
-            label + ": " + (known.Value ? AnalysisUnknownIdentityNames.Transition(label, "observed") :
-               AnalysisUnknownIdentityNames.Transition(label, "not observed"));
-         var details = line(
-               AnalysisUnknownIdentityNames.DestinationSuccessor("Reparse tag"),
-               selected.ReparseTagMatch) + "\n" +
-             line(
-               AnalysisUnknownIdentityNames.DestinationSuccessor("Hard-link group continuity"),
-               selected.HardLinkGroupMatch) + "\n" +
-             line(
-               AnalysisUnknownIdentityNames.DestinationSuccessor("Volume identity"),
-               selected.VolumeMatch);
-         await StandardDialog.ShowAsync(this, "Compared observation",
-            AnalysisNames.Display(selected.RootRelativePath, AnalysisConstants.MaximumPathBytes + 16), [
-            "Change: " + selected.Change,
-            "Previous: " + (selected.Previous == null ? "Unknown" : Number(selected.Previous, false)),
-            "Current: " + (selected.Current == null ? "Unknown" : Number(selected.Current, false)),
-            "Observed change: " + ComparisonDelta(selected.Delta, Model.ComparisonView.Metric, false),
-            "", "Previous paths (all recorded aliases)", path(selected.PreviousPaths), "",
-            "Current paths (all recorded aliases)", path(selected.CurrentPaths), "", details,
-            "Historical observations provide no file target and perform no filesystem operation."]);
+               .SingleOrDefault(candidate => IsAnchorFocusRow(candidate, savedView));
       }
 
       /// <summary>
@@ -356,41 +387,11 @@ public sealed partial class DiskSpaceWindow
             if (metric.SelectedIndex >= 0 && metric.SelectedIndex != (int)selected)
             {
                metric.IsEnabled = false;
-               // The task is not awaited. ChangeComparisonMetricAsync turns model failures into a
-               // dialog itself.
-               _ = ChangeComparisonMetricAsync((AnalysisMetric)metric.SelectedIndex);
+               // The task is not awaited. ApplyComparisonMetricAsync shows model failures in the
+               // view itself.
+               _ = ApplyComparisonMetricAsync((AnalysisMetric)metric.SelectedIndex);
             }
          };
-      }
-
-      private async Task ChangeComparisonMetricAsync(AnalysisMetric metric)
-      {
-         var left = Model.LeftSource; var right = Model.RightSource;
-         string saved = AnalysisNames.Display(Model.ComparisonPreviousName ?? "", 256, false);
-         // Both sides need storage to recompute. Otherwise the user is told and the saved result
-         // is left as is.
-         if (left?.Storage is not { } leftStore || right?.Storage is not { } rightStore)
-         {
-            await StandardDialog.ShowAsync(this, "Comparison evidence unavailable",
-               saved + " has no current side selected right now. The saved result and every previous observation remain unchanged.");
-            return;
-         }
-         if (!await StandardDialog.ConfirmAsync(this, "Compare observations",
-            "Compare these captured observations as " + ComparisonMetric(metric) + "?\n\nNeither side changes. Opening reads only verified inventory bundles, never source files.",
-            "Compare", "Keep current metric"))
-         {
-            // On cancel, focus returns to the dialog's default action.
-            StandardDialog.FocusDefaultAction(this);
-            return;
-         }
-         // A failed recompute only shows a dialog; the previous comparison stays displayed.
-         try { await Model.ChangeCompletedComparisonMetricAsync(metric); }
-         catch (Exception exception)
-         {
-            await StandardDialog.ShowAsync(this, "Comparison unavailable",
-               saved + " remains saved without current source identities. Select previous and current sides still present on this computer to compare them. " +
-               FriendlyException("comparison", exception));
-         }
       }
    }
 }

@@ -128,7 +128,7 @@ private sealed partial class IndexedComparisonView : StackPanel, IAnalysisSessio
             // does not dispose the chart now in use.
             _chartOwner = replacement; replacement = null; _chartProjection = loaded; _chartFocus = null; _chartMode = mode; DrawChart();
             _chartRoots = roots;
-            _chartRoot.ItemsSource = roots.Select(root => root.Name).ToArray(); _chartRoot.SelectedIndex = roots.Length == 0 ? -1 : 0;
+            _chartRoot.ItemsSource = roots.Select(root => root.Root).ToArray(); _chartRoot.SelectedIndex = roots.Length == 0 ? -1 : 0;
         }
         finally { if (replacement is not null) await replacement.DisposeAsync(); }
     });
