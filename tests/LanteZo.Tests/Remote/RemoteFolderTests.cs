@@ -1,7 +1,9 @@
 using LanteZo.Core.Archives;
+using LanteZo.Core.Edit;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Resources;
+using LanteZo.Edits;
 using LanteZo.Remote.Sftp;
 using LanteZo.Terminal;
 using Xunit;
@@ -122,8 +124,7 @@ public sealed class RemoteFolderTests : IDisposable
         var back = Directory.CreateDirectory(Path.Join(_root, "back")).FullName;
         var data = System.Security.Cryptography.RandomNumberGenerator.GetBytes(300_000);
         File.WriteAllBytes(Path.Join(local, _name), data);
-        var jobs = new JobManager(new PortableFileOperations(), new ProviderRegistry(new LocalFileSystemProvider(), _host.Provider),
-            Path.Join(_root, "jobs"), ArchiveJobBackends.Empty, new NoStorageTransforms());
+        var jobs = Jobs();
         var verify = new TransferOptions { Verify = VerifyMode.ServerReported }; // F5's verification (F6 toggles it)
 
         var up = Run(jobs.Submit(new JobRequest { Kind = JobKind.Copy, Destination = server, Options = verify, RequireRemoteDestinationDirectory = true,
@@ -135,6 +136,75 @@ public sealed class RemoteFolderTests : IDisposable
         Assert.Equal(data, File.ReadAllBytes(Path.Join(back, _name)));
         _host.Provider.SessionOf(server, CancellationToken.None).DeleteFile(RemotePathOf(server, _name), CancellationToken.None);
     });
+
+    [Fact]
+    public void F6MovesAServerFileIntoAnotherFolderOfTheSameServer() => Off(() =>
+    {
+        var server = Open("sftp", "LANTEZO_SFTP_PORT");
+        var session = _host.Provider.SessionOf(server, CancellationToken.None);
+        var sub = RemotePathOf(server, _name + ".d");
+        session.CreateDirectory(sub, CancellationToken.None);
+        Put(server, "moved text");
+        var into = server.WithPath(sub);
+        Run(Jobs().Submit(new JobRequest { Kind = JobKind.Move, Destination = into, Sources = [Listed(server)] }));
+        Assert.Null(session.Stat(RemotePathOf(server, _name), CancellationToken.None));
+        Assert.Equal("moved text", Read(Listed(into)));
+        session.DeleteFile(RemotePathOf(into, _name), CancellationToken.None);
+        session.DeleteDirectory(sub, CancellationToken.None);
+    });
+
+    [Fact]
+    public void F5CopiesBetweenTwoServersSftpToFtpes() => Off(() =>
+    {
+        var sftp = Open("sftp", "LANTEZO_SFTP_PORT");
+        var ftp = Open("ftpes", "LANTEZO_FTP_PORT");
+        var ftpSession = _host.Provider.SessionOf(ftp, CancellationToken.None);
+        var sub = RemotePathOf(ftp, _name + ".d"); // the same account's folder: the copy goes one below
+        ftpSession.CreateDirectory(sub, CancellationToken.None);
+        Put(sftp, "between servers");
+        var into = ftp.WithPath(sub);
+        var copy = Run(Jobs().Submit(new JobRequest { Kind = JobKind.Copy, Destination = into, RequireRemoteDestinationDirectory = true,
+            RequireSourceListingRevision = true, Options = new TransferOptions { Verify = VerifyMode.ServerReported }, Sources = [Listed(sftp)] }));
+        Assert.Contains(copy.Issues, i => i.Message.Contains("read back: SHA-256 "));
+        Assert.Equal("between servers", Read(Listed(into)));
+        ftpSession.DeleteFile(RemotePathOf(into, _name), CancellationToken.None);
+        ftpSession.DeleteDirectory(sub, CancellationToken.None);
+        _host.Provider.SessionOf(sftp, CancellationToken.None).DeleteFile(RemotePathOf(sftp, _name), CancellationToken.None);
+    });
+
+    /// <summary>F4 as the session does it: a private copy is prepared (or resumed), changed, sealed and
+    /// committed over exactly the reviewed server revision, then recorded as the new baseline.</summary>
+    [Fact]
+    public void F4EditsAServerFileInARetainedPrivateCopyAndCommitsItBack() => Off(() =>
+    {
+        var server = Open("sftp", "LANTEZO_SFTP_PORT");
+        Put(server, "before");
+        var (item, path, id, none) = (Listed(server), RemotePathOf(server, _name), server.Session!, CancellationToken.None);
+        var store = new EditSessionStore(Path.Join(_root, "edits"), new PortableFileOperations());
+        EditPreparationResult Prepare() => EditSessionPreparation.Prepare(_host.Provider, () => store.FindRemote(id, path),
+            (provider, ct) => store.CreateRemoteFrom(id, "server", path, provider, item, _host.Provider.GetOriginMark(server), ct), () => null, () => { }, none);
+        var edit = Prepare();
+        Assert.True(edit.Created);
+        File.WriteAllText(edit.Session.WorkingPath, "after");
+        Assert.Equal(EditState.Edited, store.ReviewWorking(edit.Session, new LocalFileSystemProvider(), () => { }).State);
+        var (revision, sha256) = RemoteEditRevision.Read(_host.Provider, server, path, none, null);
+        Assert.Equal(CommitCheck.Current, EditSessionStore.CheckRemote(edit.Session, revision));
+        using var copy = store.PrepareCommit(edit.Session, _root, none, () => { });
+        Run(Jobs().Submit(new JobRequest { Kind = JobKind.Copy, Sources = [ItemRef.ForFileSystemPath(copy.Path, EntryKind.File)],
+            Destination = server.WithPath(RemotePath.Parent(path)!), NewName = _name, ExpectedTarget = revision, ExpectedTargetSha256 = sha256,
+            RequireRemoteDestinationDirectory = true, Options = new TransferOptions { Conflicts = ConflictPolicy.Replace, Verify = VerifyMode.ServerReported } }));
+        var committed = RemoteEditRevision.Read(_host.Provider, server, path, none, null);
+        Assert.Equal(copy.Sha256, committed.Sha256, ignoreCase: true);
+        store.CommittedRemote(edit.Session, copy.Sha256, committed.Revision!.Value);
+        var resumed = Prepare();
+        Assert.False(resumed.Created);
+        Assert.Equal(EditState.Unchanged, store.ReviewWorking(resumed.Session, new LocalFileSystemProvider(), () => { }).State);
+        Assert.Equal("after", Read(Listed(server)));
+        _host.Provider.SessionOf(server, none).DeleteFile(path, none);
+    });
+
+    private JobManager Jobs() => new(new PortableFileOperations(), new ProviderRegistry(new LocalFileSystemProvider(), _host.Provider),
+        Path.Join(_root, "jobs"), ArchiveJobBackends.Empty, new NoStorageTransforms());
 
     /// <summary>Server work runs off the owner (panel) thread, as in the session: questions asked on the owner are refused.</summary>
     private static void Off(Action work)
