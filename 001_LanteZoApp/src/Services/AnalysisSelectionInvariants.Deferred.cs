@@ -61,8 +61,8 @@ internal static class AnalysisDeferredIndexedMatches
                 // The path is read only for a well-formed key. A folder that is not available
                 // fails the capture instead of widening it to the whole scope.
                 if (!nodeOwner
-                    || (await source.ReadPathAsync(nodeId, cancellation)).Kind
-                        != AnalysisPathKind.Available)
+                    || (await source.ReadPathAsync(nodeId, cancellation))?.Kind
+                        is null or AnalysisKind.Unavailable)
                 {
                     throw new InvalidOperationException(
                         "The requested folder is unavailable. No broader selection was substituted.");

@@ -219,7 +219,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
         {
             before = saved.Previous.Retain(); now = saved.Current.Retain();
             var previous = before.Snapshot; var current = now.Snapshot;
-            result = await Task.Run(() => AnalysisComparisons.Compare(previous, current));
+            result = await Task.Run(() => AnalysisComparison.Build(previous, current, saved.View.Metric, saved.StructuralRoots, cancellation));
             cancellation.ThrowIfCancellationRequested();
             model = new DiskSpaceViewModel(services)
             {
@@ -245,8 +245,8 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
                     saved.View.Query, saved.View.CaseSensitive, saved.View.QuerySide, cancellation).ConfigureAwait(true);
             }
             if (saved.View.FocusNode is not 0 &&
-                model.Comparison.Rows.Count(r => CompareEntity(r, saved.View.FocusKind) != 0 &&
-                    CompareEntity(r, saved.View.FocusKind) == saved.View.FocusNode) != 1)
+                model.Comparison.Rows.Count(r => (saved.View.PreviousFocus ? r.Previous : r.Current)?.NodeIds
+                    .Contains(saved.View.FocusNode) == true) != 1)
                 throw new InvalidDataException("Saved comparison focus does not identify one accounting row.");
             if (saved.View.Chart != AnalysisComparisonChartMode.None)
             {

@@ -381,7 +381,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
         AnalysisPrivateDirectory directory = OperatingSystem.IsWindows()
             ? new LanteZo.Platform.Windows.WindowsAnalysisPrivateDirectory(parent, leaf)
             : new UnixAnalysisPrivateDirectory(parent, leaf);
-        return new(directory, trusted: false);
+        return new(directory, leaveOpen: false);
     }
 
     public string? ContinuityNotice { get; private set; }

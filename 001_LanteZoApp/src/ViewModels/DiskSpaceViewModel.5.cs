@@ -280,7 +280,14 @@ _tableAnchorEpoch == tree.Snapshot.Identity.Epoch && _tableAnchorScope == Select
         var baseline = !additive && ReferenceEquals(ordered, _rangeOrderOwner) && ReferenceEquals(Selection.Marks, _rangePublishedMarks)
             ? _rangeBaseline!
             : Selection.Marks;
-        try { Selection.MarkRangeCaptured(baseline, real => { if (real) marked++; else synthetic++; }); }
+        // Real rows of the range are marked; accounting groups are only counted.
+        IEnumerable<ulong> RangeIds()
+        {
+            for (var i = first; i <= last; i++)
+                if (rows[i] is { Synthetic: false, NodeId: { } id }) { marked++; yield return id; }
+                else synthetic++;
+        }
+        try { Selection.MarkRangeCaptured(baseline, RangeIds()); }
         // A refused range keeps the previously published marks.
         catch (InvalidOperationException exception) { SetStatus(exception.Message); return false; }
         // The anchor and range state are stored only after MarkRangeCaptured succeeds, so a

@@ -377,8 +377,8 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
             : tree.Items.GetValueOrDefault(current);
     }
 
-    private static void AppendNotice(string text, ref axy report)
-        => report.notice = report.notice is null ? text : report.notice + " " + text;
+    private static void AppendNotice(string text, ref string? notice)
+        => notice = notice is null ? text : notice + " " + text;
 
     private void ReleaseSavingState()
     {

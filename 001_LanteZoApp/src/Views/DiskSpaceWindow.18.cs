@@ -192,7 +192,7 @@ public sealed partial class DiskSpaceWindow : Window
         }
 
         /// <summary>Builds the comparison chart only after its visible controller is selected.</summary>
-        private sealed class ComparisonChartController
+        internal sealed class ComparisonChartController
         {
             /// <summary>
             /// This key names the root of the captured hierarchy. Up is disabled while the scope
@@ -234,6 +234,11 @@ public sealed partial class DiskSpaceWindow : Window
                 _initial = initial;
                 _saved = saved;
             }
+
+            internal string Scope => _scope;
+            internal string? Focus { set => _focus = value; }
+            internal ListBox Rows => _rows;
+            internal TextBlock Caption => _caption;
 
             internal void Render()
             {

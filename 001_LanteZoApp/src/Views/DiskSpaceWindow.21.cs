@@ -35,10 +35,10 @@ public sealed partial class DiskSpaceWindow : Window
 				body.Children.Add(new Expander { Header = "Measurement details", Content = exact });
 			}
 			var (path, reason) = Model.FocusedClipboardPath();
-			body.Children.Add(path is null ? Unavailable("Copy path", reason!) : ActionButton("Copy path", () => _ = _window._clipboard.SetTextAsync(path), "Copy the literal observation path shown here."));
+			body.Children.Add(path is null ? Unavailable("Copy path", reason!) : ActionButton("Copy path", () => _ = _window.Clipboard?.SetTextAsync(path), "Copy the literal observation path shown here."));
 			// A null focus becomes an empty key, so the button is offered only when a focused item
 			// is in the tree.
-			if (Model.Tree?.Items.ContainsKey(Model.Selection.Focus ?? "") ?? false) body.Children.Add(ActionButton("Copy details", () => _ = _window._clipboard.SetTextAsync($"{displayedDetails}{Environment.NewLine}{exactDetails}"), "Copy the selection explanation and exact captured measurements."));
+			if (Model.Tree?.Items.ContainsKey(Model.Selection.Focus ?? "") ?? false) body.Children.Add(ActionButton("Copy details", () => _ = _window.Clipboard?.SetTextAsync($"{displayedDetails}{Environment.NewLine}{exactDetails}"), "Copy the selection explanation and exact captured measurements."));
 			if (Model.Tree?.GroupingDimension != SnapshotComparisonDimension.None && Model.Tree?.Items.GetValueOrDefault(Model.Selection.Focus ?? "")?.NodeId is { } revealNode) body.Children.Add(ActionButton("Show in captured folder", () => { ClearLists(); Model.SelectFromInspector(revealNode); _ = RefreshTreeAsync(); }, "Navigate within these captured observations; the live source is not opened."));
 			body.Children.Add(ActionButton("Mark current members", Model.MarkCurrentMembers, "Capture current real members; future observations are not selected."));
 			body.Children.Add(ActionButton("Add to review basket", Model.StageSelection, AddToBasketHelp));
@@ -117,7 +117,7 @@ public sealed partial class DiskSpaceWindow : Window
 			// Built after all text is added. Only direct TextBlock children are joined, so basis
 			// list entries are left out of the copy.
 			string description = string.Join('\n', body.Children.OfType<TextBlock>().Select(label => label.Text ?? string.Empty));
-			body.Children.Add(ActionButton("Copy details", () => _ = _window._clipboard.SetTextAsync(description), "Copy the selected change's displayed measurements and explanation."));
+			body.Children.Add(ActionButton("Copy details", () => _ = _window.Clipboard?.SetTextAsync(description), "Copy the selected change's displayed measurements and explanation."));
 			await _window._dialogs.ShowCustomAsync("Comparison entry", body, [new("Close", false, true, true)], secondaryActions: null, primaryActions: null, close: null, validate: null);
 		}
 	}

@@ -47,7 +47,7 @@ namespace LanteZo.App.Views;
                 AnalysisIndexedComparison.Query? query = null;
                 try {
                     query = await BuildQueryAsync(_result, viewSnapshot, token, _previousRootIds, _currentRootIds);
-                    var page = await ReadPageAsync(_result, 0, token, query, thumbnails: false);
+                    var page = await ReadPageAsync(_result, 0, token, query);
                     // A cancellation that arrives after the read must not publish a stale page;
                     // the catch block then disposes the new query.
                     token.ThrowIfCancellationRequested();

@@ -26,7 +26,11 @@ public sealed partial class DiskSpaceWindow : Window
 {
     private sealed partial class SessionView : Grid, IAnalysisSessionView, IDisposable
     {
-        internal sealed partial class ComparisonChartLoad
+        /// <summary>Loads the chosen side's recorded chart for <paramref name="view"/> once the preceding load has finished.</summary>
+        private Task LoadComparisonChartAsync(ComparisonChartController view, Task? preceding, int generation, bool previous)
+            => new ComparisonChartLoad(this, view, preceding ?? Task.CompletedTask, generation, previous).LoadAsync();
+
+        internal sealed partial class ComparisonChartLoad(SessionView session, ComparisonChartController view, Task preceding, int generation, bool previous)
         {
             /// <summary>
             /// Every exit re-checks disposal, cancellation and the generation, so a load replaced
@@ -36,9 +40,9 @@ public sealed partial class DiskSpaceWindow : Window
             {
                 // Held for the whole load so the session counts this work as in progress until the
                 // finally block has run.
-                using var work = view.session._actualWork.Enter();
+                using var work = session._actualWork.Enter();
                 using var cancel = new CancellationTokenSource();
-                view.session._comparisonChartCancel = cancel;
+                session._comparisonChartCancel = cancel;
                 AnalysisComparisonChart? chart = null;
                 try
                 {
@@ -48,42 +52,41 @@ public sealed partial class DiskSpaceWindow : Window
                         // completed task so later awaits return at once.
                         await preceding;
                         preceding = Task.CompletedTask;
-                        if (view.session._disposed || cancel.IsCancellationRequested || generation != view.session._comparisonChartGeneration) return;
-                        chart = await view.session.Model.BuildComparisonChartAsync(previous, cancel.Token);
-                        if (view.session._disposed || cancel.IsCancellationRequested || generation != view.session._comparisonChartGeneration) return;
+                        if (session._disposed || cancel.IsCancellationRequested || generation != session._comparisonChartGeneration) return;
+                        chart = await session.Model.BuildComparisonChartAsync(previous, cancel.Token);
+                        if (session._disposed || cancel.IsCancellationRequested || generation != session._comparisonChartGeneration) return;
                         // A chart that cannot explore the current scope is treated as a failure.
                         // The table is kept and a caption is shown.
-                        if (!chart.CanExplore(view.scope)) throw new InvalidDataException("Saved comparison chart scope is unavailable.");
+                        if (!chart.CanExplore(view.Scope)) throw new InvalidDataException("Saved comparison chart scope is unavailable.");
                         // Focus is taken from the selected row before the chart is published, so
                         // the first draw already shows that focus.
-                        view.focus = view.rows.SelectedItem is AnalysisComparisonRow row ? chart.FocusKey(row) : null;
-                        view.session._comparisonChartData = chart;
+                        view.Focus = view.Rows.SelectedItem is AnalysisComparisonRow row ? chart.FocusKey(row) : null;
+                        session._comparisonChartData = chart;
                         // Ownership passes to the session here. Clearing the local stops the
                         // finally block from disposing a chart that is still in use.
                         chart = null;
-                        view.ShowChart();
-                        view.RefreshChartActions();
+                        view.Render();
                     }
                     catch (Exception failure) when (failure is OperationCanceledException or InvalidOperationException or InvalidDataException or OverflowException)
                     {
                         // Only the current, undisposed load writes the caption. A stale failure
                         // stays silent.
-                        if (!view.session._disposed && generation == view.session._comparisonChartGeneration)
-                            view.caption.Text = "Chart unavailable. " + AnalysisNames.Display(failure.Message) + " The comparison table remains available.";
+                        if (!session._disposed && generation == session._comparisonChartGeneration)
+                            view.Caption.Text = "Chart unavailable. " + AnalysisNames.Display(failure.Message) + " The comparison table remains available.";
                     }
                 }
                 finally
                 {
                     chart?.Dispose();
                     // Cleared only if no newer load has installed its own source since.
-                    if (ReferenceEquals(view.session._comparisonChartCancel, cancel)) view.session._comparisonChartCancel = null;
-                    if (generation == view.session._comparisonChartGeneration)
+                    if (ReferenceEquals(session._comparisonChartCancel, cancel)) session._comparisonChartCancel = null;
+                    if (generation == session._comparisonChartGeneration)
                     {
                         // Only the current generation clears the busy flag. An older load
                         // finishing late must not unblock persistence while a newer one is
                         // running.
-                        view.session._comparisonChartBusy = false;
-                        if (!view.session._disposed) view.session.RefreshComparisonPersistence();
+                        session._comparisonChartBusy = false;
+                        if (!session._disposed) session.RefreshComparisonPersistence();
                     }
                 }
             }

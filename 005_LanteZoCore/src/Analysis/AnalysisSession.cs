@@ -65,6 +65,12 @@ public sealed partial class AnalysisSession : IDisposable
         get { lock (_sync) return _sourceCloseFailures; }
     }
 
+    /// <summary>The bound roots as the walk now holds them: private and unreadable roots already marked.</summary>
+    public ImmutableArray<RootBinding> Roots
+    {
+        get { lock (_sync) return _roots; }
+    }
+
     internal bool OwnsObservation(SessionIdentity identity)
     {
         // Accepts only revisions this epoch has already handed out, from its first revision

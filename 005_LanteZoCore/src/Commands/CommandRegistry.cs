@@ -67,7 +67,7 @@ public sealed class CommandRegistry
         C("file.mkdir", "New folder", "File", "F7", bar: "MkDir"),
         C("file.delete", "Delete", "File", "F8, Delete", bar: "Delete"),
         C("file.deletePermanent", "Delete permanently", "File", "Shift+F8, Shift+Delete"),
-        C("file.rename", "Rename", "File", "Shift+F6"),
+        C("file.rename", "Rename", "File", "F2,Shift+F6"),
         C("file.duplicate", "Duplicate", "File", "Shift+F5"),
         C("file.open", "Open", "File", "Enter"),
         C("file.openWith", "Open with", "File", "Shift+Enter"),

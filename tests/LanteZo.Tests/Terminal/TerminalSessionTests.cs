@@ -91,6 +91,96 @@ public sealed class TerminalSessionTests : IDisposable
         Assert.Contains("hello from the left panel", Screen(text => text.Contains("hello")));
     }
 
+    [Fact]
+    public void F7EnterWhileCheckingWaitsForReadyThenCreates()
+    {
+        Press("F7");
+        // One posted step at a time, so the parent's evidence is still queued when Enter comes.
+        while (!_session.Render(120, 40).AsMonospaceText().Contains("Enter a name.") && _posted.TryDequeue(out var work)) work();
+        Type("made");
+        // Enter is offered only once the parent's evidence is in; an earlier Enter is no submit.
+        Assert.Contains("Checking", _session.Render(120, 40).AsMonospaceText());
+        Press("Enter");
+        Assert.False(Directory.Exists(Path.Join(Left, "made")));
+        Screen(text => text.Contains("Ready."));
+        Press("Enter");
+        Screen(text => text.Contains("made/"));
+        Assert.True(Directory.Exists(Path.Join(Left, "made")));
+    }
+
+    [Fact]
+    public void PanelKeysReachTheirPages()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "sub"));
+        File.WriteAllText(Path.Join(Left, "sub", "inner.txt"), "inner bytes\n");
+        Screen(text => text.Contains("sub/"));
+        Press("Down");
+        Press("Down");
+        Assert.Contains("notes.txt", Screen(_ => true));
+        Press("O");
+        Assert.Contains("Order changes", Screen(text => text.Contains("Order changes")));
+        Press("Escape");
+        Press("H");
+        Assert.Contains("SHA-256", Screen(text => text.Contains("SHA-256")));
+        Press("Escape");
+        Press("X");
+        Assert.Contains("68 65 6C 6C 6F", Screen(text => text.Contains("68 65 6C 6C 6F")));
+        Press("Escape");
+        Screen(text => text.Contains("notes.txt"));
+        Press("Up");
+        Press("D");
+        Assert.Contains("sub/", Screen(text => text.Contains("DISK USAGE") && text.Contains("sub/")));
+        Press("Escape");
+        _session.OnKey(new KeyChord("/"), "/");
+        Type("zz");
+        Press("Enter");
+        Assert.DoesNotContain("notes.txt", Screen(text => !text.Contains("notes.txt")));
+    }
+
+    [Fact]
+    public void ICompareTwoTextFiles()
+    {
+        File.WriteAllText(Path.Join(Right, "notes.txt"), "hello from the right panel\n");
+        Press("Tab");
+        _session.OnKey(new KeyChord("R", KeyMods.Ctrl), "");
+        Screen(text => text.Split("notes.txt").Length == 3);
+        Press("Tab");
+        Press("Down");
+        Press("I");
+        // The reread may still be settling; the status then asks to wait and I is pressed again.
+        Assert.Contains("right panel", Screen(text =>
+        {
+            if (text.Contains("Wait for the other")) Press("I");
+            return text.Contains("right panel");
+        }));
+    }
+
+    [Fact]
+    public void F2RenamesAndShiftF8DeletesForGood()
+    {
+        Press("Down");
+        Press("F2");
+        Screen(text => text.Contains("Rename"));
+        _session.OnKey(new KeyChord("U", KeyMods.Ctrl), "");
+        Type("kept.txt");
+        Assert.Contains("kept.txt\"", Screen(text => text.Contains("Enter/F8 Start")));
+        Press("Enter");
+        Screen(text => text.Contains("kept.txt") && !text.Contains("notes.txt"));
+        Assert.True(File.Exists(Path.Join(Left, "kept.txt")));
+        _session.OnKey(new KeyChord("F8", KeyMods.Shift), "");
+        // A word typed before the review is prepared is cleared, so the typing waits for it.
+        Screen(text => text.Contains("Waiting for the typed confirmation."));
+        Type("delete");
+        Press("Enter");
+        Screen(text => !text.Contains("kept.txt"));
+        Assert.False(File.Exists(Path.Join(Left, "kept.txt")));
+    }
+
+    private void Type(string word)
+    {
+        foreach (var letter in word) _session.OnKey(new KeyChord(char.ToUpperInvariant(letter).ToString()), letter.ToString());
+    }
+
     private void Press(string key) => _session.OnKey(new KeyChord(key), "");
 
     /// <summary>Runs the posted work until the frame satisfies <paramref name="until"/> (or 10 s pass)
