@@ -1,11 +1,18 @@
 using System.Diagnostics;
+using LanteZo.Core.Archives;
+using LanteZo.Core.FileSystem;
+using LanteZo.Core.Jobs;
 using LanteZo.Core.Resources;
 using LanteZo.Recovery;
 using Xunit;
 
 namespace LanteZo.Tests.Recovery;
 
-/// <summary>Disk images made at test time by dosfstools, mtools and ntfs-3g's tools (no mount), read as the terminal's R does.</summary>
+/// <summary>
+/// Disk images made at test time by dosfstools, mtools and ntfs-3g's tools, and, for files deleted
+/// from NTFS and exFAT, mounted through a loop device by ntfs-3g and exfat-fuse (root and /dev/fuse);
+/// read as the terminal's R does.
+/// </summary>
 public class RecoveryImageTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("lantezo-recovery-").FullName;
@@ -158,6 +165,209 @@ public class RecoveryImageTests : IDisposable
         Assert.Equal(kept, Read(provider, volume, Named(List(provider, volume), "kept.txt")));
     }
 
+    [Fact]
+    public void DeletedNtfsFilesAndAFolderAreListedWithTheirEvidenceAndRecoveredToAFolder()
+    {
+        // "notes.txt" stays resident in its MFT record; "gone-report.bin" lies in clusters, and so
+        // does "inner.bin" in the folder "dir", deleted with it.
+        var image = Path.Combine(_dir, "ntfs.img");
+        var gone = Write("gone-report.bin", 60000);
+        var notes = Write("notes.txt", 300);
+        var inner = Write("inner.bin", 20000);
+        var kept = Write("kept.bin", 5000);
+        Tool("truncate", "-s", "16M", image);
+        Tool("mkntfs", "-F", "-Q", "-L", "Data", image);
+        Mounted(image, "ntfs-3g", mount =>
+        {
+            Directory.CreateDirectory(Path.Combine(mount, "dir"));
+            foreach (var name in new[] { "gone-report.bin", "notes.txt", "kept.bin" }) File.Copy(Path.Combine(_dir, name), Path.Combine(mount, name));
+            File.Copy(Path.Combine(_dir, "inner.bin"), Path.Combine(mount, "dir", "inner.bin"));
+            Tool("sync");
+            File.Delete(Path.Combine(mount, "gone-report.bin"));
+            File.Delete(Path.Combine(mount, "notes.txt"));
+            Directory.Delete(Path.Combine(mount, "dir"), recursive: true);
+        });
+
+        var provider = new RecoveryProvider();
+        var volume = RecoveryProvider.ForImage(image, 1);
+        var entries = List(provider, volume);
+        Assert.Equal("NTFS", provider.FileSystemOf(volume));
+        Assert.True(((RecoveryEntryTag)Named(entries, "kept.bin").Tag!).Live);
+        var deleted = Named(entries, "gone-report.bin");
+        var tag = (RecoveryEntryTag)deleted.Tag!;
+        Assert.False(tag.Live);
+        Assert.Equal(RecoveryState.Recoverable, tag.State);
+        Assert.Contains("is marked free", tag.Reasons);
+        Assert.All(tag.Runs, run => Assert.Equal(ExtentState.Free, run.State));
+        Assert.Equal(gone, Read(provider, volume, deleted));
+        var resident = (RecoveryEntryTag)Named(entries, "notes.txt").Tag!;
+        Assert.Equal(RecoveryState.Recoverable, resident.State);
+        Assert.True(resident.Resident);
+        var folder = Named(entries, "dir");
+        Assert.True(((RecoveryEntryTag)folder.Tag!).DeletedFolder);
+        Assert.Equal(1, ((RecoveryEntryTag)folder.Tag!).DeletedInside);
+
+        var target = Recover(provider, volume, entries, "gone-report.bin", "notes.txt", "dir");
+        Assert.Equal(gone, File.ReadAllBytes(Path.Combine(target, "gone-report.bin")));
+        Assert.Equal(notes, File.ReadAllBytes(Path.Combine(target, "notes.txt")));
+        Assert.Equal(inner, File.ReadAllBytes(Path.Combine(target, "dir", "inner.bin")));
+    }
+
+    [Fact]
+    public void ADeletedNtfsCompressedFileIsDecompressedFromItsFreeClusters()
+    {
+        // Files written into a folder marked compressed are stored LZNT1-compressed in 64 KB units.
+        var image = Path.Combine(_dir, "ntfs.img");
+        var text = System.Text.Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(0, 6000).Select(i => $"line {i} of a compressible text; ")));
+        var packed = new byte[text.Length + 30000];
+        text.CopyTo(packed, 0);
+        Random.Shared.NextBytes(packed.AsSpan(text.Length));
+        File.WriteAllBytes(Path.Combine(_dir, "packed.txt"), packed);
+        Tool("truncate", "-s", "16M", image);
+        Tool("mkntfs", "-F", "-Q", image);
+        Mounted(image, "ntfs-3g", mount =>
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(mount, "packed")).FullName;
+            // FILE_ATTRIBUTE_COMPRESSED | FILE_ATTRIBUTE_DIRECTORY, big-endian, through ntfs-3g's attribute.
+            Assert.Equal(0, SetAttribute(folder, "system.ntfs_attrib_be", [0, 0, 0x08, 0x10], 4, 0));
+            File.Copy(Path.Combine(_dir, "packed.txt"), Path.Combine(folder, "packed.txt"));
+            Tool("sync");
+            File.Delete(Path.Combine(folder, "packed.txt"));
+        }, "-o", "compression");
+
+        var provider = new RecoveryProvider();
+        var folder = RecoveryProvider.ForImage(image, 1).WithPath("packed");
+        var deleted = Named(List(provider, folder), "packed.txt");
+        Assert.True(deleted.Flags.HasFlag(EntryFlags.Compressed));
+        var tag = (RecoveryEntryTag)deleted.Tag!;
+        Assert.Equal(RecoveryState.Recoverable, tag.State);
+        Assert.Contains("NTFS-compressed", tag.Reasons);
+        Assert.True(tag.Runs.Where(run => run.State != ExtentState.Hole).Sum(run => run.Length) < packed.Length);
+        Assert.Equal(packed, Read(provider, folder, deleted));
+    }
+
+    [System.Runtime.InteropServices.DllImport("libc", EntryPoint = "setxattr", SetLastError = true)]
+    private static extern int SetAttribute(string path, string name, byte[] value, nint size, int flags);
+
+    [Fact]
+    public void DeletedExFatFilesAreListedWithTheirEvidenceAndRecoveredToAFolder()
+    {
+        // 4 KB clusters. "gone.bin" is written in one run, which its entry records (no FAT chain);
+        // "folder/inner.bin" goes with its folder.
+        var image = Path.Combine(_dir, "exfat.img");
+        var gone = Write("gone.bin", 70000);
+        var inner = Write("inner.bin", 9000);
+        var kept = Write("kept.bin", 5000);
+        Tool("truncate", "-s", "16M", image);
+        Tool("mkfs.exfat", "-L", "EXVOL", image);
+        Mounted(image, "mount.exfat-fuse", mount =>
+        {
+            File.Copy(Path.Combine(_dir, "gone.bin"), Path.Combine(mount, "gone.bin"));
+            File.Copy(Path.Combine(_dir, "kept.bin"), Path.Combine(mount, "kept.bin"));
+            Directory.CreateDirectory(Path.Combine(mount, "folder"));
+            File.Copy(Path.Combine(_dir, "inner.bin"), Path.Combine(mount, "folder", "inner.bin"));
+            Tool("sync");
+            File.Delete(Path.Combine(mount, "gone.bin"));
+            Directory.Delete(Path.Combine(mount, "folder"), recursive: true);
+        });
+
+        var provider = new RecoveryProvider();
+        var volume = RecoveryProvider.ForImage(image, 1);
+        var entries = List(provider, volume);
+        Assert.Equal("exFAT", provider.FileSystemOf(volume));
+        Assert.True(((RecoveryEntryTag)Named(entries, "kept.bin").Tag!).Live);
+        Assert.Equal(kept, Read(provider, volume, Named(entries, "kept.bin")));
+        var deleted = Named(entries, "gone.bin");
+        var tag = (RecoveryEntryTag)deleted.Tag!;
+        Assert.False(tag.Live);
+        Assert.Equal(RecoveryState.Recoverable, tag.State);
+        Assert.Contains("marked not in use", tag.Reasons);
+        Assert.Contains("one contiguous run", tag.Reasons);
+        Assert.Equal(ExtentState.Free, Assert.Single(tag.Runs).State);
+        Assert.Equal(gone, Read(provider, volume, deleted));
+        var folder = Named(entries, "folder");
+        Assert.True(((RecoveryEntryTag)folder.Tag!).DeletedFolder);
+        var inside = List(provider, provider.GetChildLocation(volume, folder)!);
+        Assert.Equal(RecoveryState.Recoverable, ((RecoveryEntryTag)Named(inside, "inner.bin").Tag!).State);
+
+        var target = Recover(provider, volume, entries, "gone.bin", "folder");
+        Assert.Equal(gone, File.ReadAllBytes(Path.Combine(target, "gone.bin")));
+        Assert.Equal(inner, File.ReadAllBytes(Path.Combine(target, "folder", "inner.bin")));
+    }
+
+    [Fact]
+    public void ADeletedFragmentedExFatFileWhoseChainWasClearedIsTakenInOrder()
+    {
+        // exfat-fuse clears a deleted file's FAT chain. "split.bin" gets clusters 24-26, then
+        // "between.bin" (still there) 27-28, then the rest of "split.bin" 29 on.
+        var image = Path.Combine(_dir, "exfat.img");
+        Write("first.bin", 70000);
+        var split = Write("split.bin", 40000);
+        Write("between.bin", 5000);
+        Tool("truncate", "-s", "16M", image);
+        Tool("mkfs.exfat", "-L", "EXVOL", image);
+        Mounted(image, "mount.exfat-fuse", mount =>
+        {
+            File.Copy(Path.Combine(_dir, "first.bin"), Path.Combine(mount, "first.bin"));
+            File.WriteAllBytes(Path.Combine(mount, "split.bin"), split[..10000]);
+            File.Copy(Path.Combine(_dir, "between.bin"), Path.Combine(mount, "between.bin"));
+            using (var append = new FileStream(Path.Combine(mount, "split.bin"), FileMode.Append)) append.Write(split.AsSpan(10000));
+            Tool("sync");
+            File.Delete(Path.Combine(mount, "split.bin"));
+        });
+
+        var provider = new RecoveryProvider();
+        var volume = RecoveryProvider.ForImage(image, 1);
+        var deleted = Named(List(provider, volume), "split.bin");
+        var tag = (RecoveryEntryTag)deleted.Tag!;
+        Assert.Equal(RecoveryState.Partial, tag.State);
+        Assert.True(tag.RunGuessed);
+        Assert.Contains("no longer reaches its end", tag.Reasons);
+        Assert.Equal(new RecoveryLoss(8192, 40000, true, false, true), tag.Loss);
+        var bytes = Read(provider, volume, deleted);
+        Assert.Equal(split[..12288], bytes[..12288]);
+        Assert.All(bytes[12288..20480], b => Assert.Equal(0, b));
+    }
+
+    /// <summary>Recovers the named rows into a new local folder as the terminal's F5 review submits it: a copy job whose sources are recovery items.</summary>
+    private string Recover(RecoveryProvider provider, Location listing, List<EntryData> entries, params string[] names)
+    {
+        var target = Directory.CreateDirectory(Path.Combine(_dir, "recovered")).FullName;
+        var jobs = new JobManager(new PortableFileOperations(), new ProviderRegistry(new LocalFileSystemProvider(), provider),
+            Path.Combine(_dir, "journals"), ArchiveJobBackends.Empty, new NoStorageTransforms());
+        var job = jobs.Submit(new JobRequest
+        {
+            Kind = JobKind.Copy,
+            Sources = names.Select(name => provider.GetItemRef(listing, Named(entries, name))).ToArray(),
+            Destination = Location.FileSystem(target),
+        });
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!job.State.IsFinished() && DateTime.UtcNow < deadline) Thread.Sleep(20);
+        Assert.True(job.State == JobState.Succeeded, job.State + ": " + string.Join("; ", job.Issues.Select(i => i.Message)));
+        return target;
+    }
+
+    /// <summary>
+    /// Mounts the image through a loop device with a FUSE driver, runs <paramref name="write"/> on the
+    /// mount and unmounts it; a block-device mount's unmount waits until the driver wrote everything.
+    /// </summary>
+    private void Mounted(string image, string driver, Action<string> write, params string[] options)
+    {
+        var mount = Directory.CreateDirectory(Path.Combine(_dir, "mnt")).FullName;
+        var loop = Tool("losetup", "--find", "--show", image).Trim();
+        try
+        {
+            Tool(driver, [.. options, loop, mount]);
+            try { write(mount); }
+            finally { Tool("umount", mount); }
+        }
+        finally
+        {
+            Tool("losetup", "--detach", loop);
+            Directory.Delete(mount);
+        }
+    }
+
     private byte[] Write(string name, int length)
     {
         var bytes = new byte[length];
@@ -192,8 +402,8 @@ public class RecoveryImageTests : IDisposable
         return path;
     }
 
-    /// <summary>Runs a Debian tool from PATH; a missing tool fails the test.</summary>
-    private static void Tool(string name, params string[] args)
+    /// <summary>Runs a Debian tool from PATH and returns what it printed; a missing tool fails the test.</summary>
+    private static string Tool(string name, params string[] args)
     {
         var start = new ProcessStartInfo(name) { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) start.ArgumentList.Add(arg);
@@ -203,6 +413,7 @@ public class RecoveryImageTests : IDisposable
         var error = process.StandardError.ReadToEnd();
         process.WaitForExit();
         Assert.True(process.ExitCode == 0, $"{name} failed: {error}{output.Result}");
+        return output.Result;
     }
 
     private static EntryData Named(List<EntryData> entries, string name) =>
