@@ -3,8 +3,8 @@ using LanteZo.Core.Resources;
 
 namespace LanteZo.Platform.Windows;
 
-/// <summary>Describes Registry changes for the job list and checks where a subtree may be copied.</summary>
-public static class RegistryChangeRunner
+/// <summary>Describes Registry changes for the job list, checks where a subtree may be copied, and applies them.</summary>
+public static partial class RegistryChangeRunner
 {
     /// <summary>One line naming the change, the value or key and where it happens.</summary>
     public static string Describe(RegistryChange change)

@@ -270,7 +270,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 {
                     var job = _jobs.Submit(new JobRequest
                     {
-                        Kind = (JobKind)ModeCells, Registry = change, Destination = draft.Parent,
+                        Kind = JobKind.Registry, Registry = change, Destination = draft.Parent,
                         Description = RegistryChangeRunner.Describe(change)
                     });
                     // The dialog closes only after Submit returns. If admission throws, the review
@@ -460,7 +460,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 {
                     var job = _jobs.Submit(new JobRequest
                     {
-                        Kind = (JobKind)ModeCells, Registry = change, Destination = draft.Parent,
+                        Kind = JobKind.Registry, Registry = change, Destination = draft.Parent,
                         Description = RegistryChangeRunner.Describe(change)
                     });
                     // As with keys, the dialog closes only after admission succeeds, so a refusal

@@ -29,10 +29,12 @@ internal sealed partial class LocalTerminalSession
         _recovery = new RecoveryProvider();
         _zip = new ZipProvider();
         _archives = new Archives.ArchiveProvider();
-        _providers = providers ?? new ProviderRegistry(paths.LocalProvider ?? new LocalFileSystemProvider(), _zip, _archives, _recovery);
+        _providers = providers ?? new ProviderRegistry(paths.LocalProvider ?? new LocalFileSystemProvider(), _zip, _archives, _recovery, new ResultSetProvider());
         if (_mtp is not null && !_providers.IsRegistered("mtp")) _providers.Register(_mtp);
-        _jobs = jobs ?? ArchiveMutationHost.CreateUnixJobs(paths.FileOperations ?? new PortableFileOperations(), _providers,
-            paths.Journals, paths.MutationOwner, paths.HeldJournals);
+        if (OperatingSystem.IsWindows() && !_providers.IsRegistered("reg")) _providers.Register(new LanteZo.Platform.Windows.WindowsRegistryProvider());
+        _jobs = jobs ?? (paths is WindowsTerminalPaths windows ? windows.CreateJobs(windows.FileOperations, _providers)
+            : ArchiveMutationHost.CreateUnixJobs(paths.FileOperations ?? new PortableFileOperations(), _providers,
+            paths.Journals, paths.MutationOwner, paths.HeldJournals));
         ArchiveMutationHost.BindProviders(_jobs, _zip, _archives);
         _jobs.JobFinished += HandleJobFinished;
         _jobs.JobRetired += HandleJobRetired;

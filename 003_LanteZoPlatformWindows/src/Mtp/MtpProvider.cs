@@ -6,18 +6,20 @@ using LanteZo.Core.Resources;
 namespace LanteZo.Platform.Windows.Mtp;
 
 /// <summary>
-/// The Windows device route: phones and cameras (MTP and other portable devices) as read-only
-/// "mtp" locations, through the Windows Portable Devices API. <see cref="Devices"/> (no session,
+/// The Windows device route: phones and cameras (MTP and other portable devices) as "mtp"
+/// locations, through the Windows Portable Devices API. <see cref="Devices"/> (no session,
 /// empty path) lists the connected devices; a device's location has its Plug and Play id as the
 /// session, its path empty for the device's storages and otherwise the names of the storage and
 /// folders joined with "/". Each row carries its device object id as its source identity. A device
-/// is opened for reading on first use and stays open until <see cref="CloseAll"/>.
+/// is opened for reading on first use, and for writing on the first reviewed change, and stays open
+/// until <see cref="CloseAll"/>.
 /// </summary>
-public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
+public sealed partial class MtpProvider : ResourceProvider, ISelectedSourceReview, IMtpMutationDestination
 {
     private const int BatchSize = 256;
     private readonly object _gate = new();
     private readonly Dictionary<string, IPortableDevice> _open = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, IPortableDevice> _writable = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _names = new(StringComparer.Ordinal);
     private readonly Dictionary<(string Device, string Path), string> _objects = [];
     private IPortableDeviceManager? _manager;
@@ -143,7 +145,7 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
     {
         if (!IsSupported) return;
         lock (_gate)
-            foreach (var device in _open.Keys.ToArray())
+            foreach (var device in _open.Keys.Union(_writable.Keys).ToArray())
                 Forget(device);
     }
 
@@ -156,13 +158,14 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
     {
         lock (_gate)
         {
-            if (_open.Remove(device, out var open))
-            {
-                // A device that was unplugged is already closed; its object is released all the same.
-                try { open.Close(); }
-                catch (COMException) { }
-                Marshal.ReleaseComObject(open);
-            }
+            foreach (var opened in new[] { _open, _writable })
+                if (opened.Remove(device, out var open))
+                {
+                    // A device that was unplugged is already closed; its object is released all the same.
+                    try { open.Close(); }
+                    catch (COMException) { }
+                    Marshal.ReleaseComObject(open);
+                }
             foreach (var key in _objects.Keys.Where(key => key.Device == device).ToArray())
                 _objects.Remove(key);
         }
@@ -222,12 +225,13 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
         throw new DirectoryNotFoundException($"{name} is no longer connected.");
     }
 
-    /// <summary>The content of a device, opened for reading the first time it is asked for.</summary>
+    /// <summary>The content of a device, opened for reading (or for reading and writing) the first time it is asked for.</summary>
     [SupportedOSPlatform("windows")]
-    private IPortableDeviceContent Content(string device)
+    private IPortableDeviceContent Content(string device, bool writable = false)
     {
+        var opened = writable ? _writable : _open;
         IPortableDevice? open;
-        lock (_gate) _open.TryGetValue(device, out open);
+        lock (_gate) opened.TryGetValue(device, out open);
         if (open is null)
         {
             var client = (IPortableDeviceValues)new PortableDeviceValuesClass();
@@ -236,7 +240,8 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
             client.SetUnsignedIntegerValue(PortableDeviceApi.ClientMajorVersion, (uint)Math.Max(0, version.Major));
             client.SetUnsignedIntegerValue(PortableDeviceApi.ClientMinorVersion, (uint)Math.Max(0, version.Minor));
             client.SetUnsignedIntegerValue(PortableDeviceApi.ClientRevision, (uint)Math.Max(0, version.Build));
-            client.SetUnsignedIntegerValue(PortableDeviceApi.ClientDesiredAccess, PortableDeviceApi.GenericRead);
+            client.SetUnsignedIntegerValue(PortableDeviceApi.ClientDesiredAccess,
+                writable ? PortableDeviceApi.GenericRead | PortableDeviceApi.GenericWrite : PortableDeviceApi.GenericRead);
             var created = (IPortableDevice)new PortableDeviceFtmClass();
             try { created.Open(device, client); }
             catch (COMException e)
@@ -246,8 +251,8 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
             }
             lock (_gate)
             {
-                if (_open.TryGetValue(device, out open)) { created.Close(); Marshal.ReleaseComObject(created); }
-                else _open[device] = open = created;
+                if (opened.TryGetValue(device, out open)) { created.Close(); Marshal.ReleaseComObject(created); }
+                else opened[device] = open = created;
             }
         }
         open.Content(out var content);
@@ -255,7 +260,8 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
     }
 
     /// <summary>The object id of a path on a device: "" is the device object, then one name per level.</summary>
-    private string Resolve(string device, IPortableDeviceContent content, IPortableDeviceProperties properties, string path, CancellationToken ct)
+    private string Resolve(string device, IPortableDeviceContent content, IPortableDeviceProperties properties, string path, CancellationToken ct,
+        bool fresh = false)
     {
         var id = PortableDeviceApi.DeviceObjectId;
         var walked = "";
@@ -263,8 +269,9 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
         foreach (var name in path.Split('/', StringSplitOptions.RemoveEmptyEntries))
         {
             walked = Join(walked, name);
-            string? found;
-            lock (_gate) _objects.TryGetValue((device, walked), out found);
+            string? found = null;
+            // A fresh walk asks the device at every level, as a reviewed change does.
+            if (!fresh) lock (_gate) _objects.TryGetValue((device, walked), out found);
             if (found is null)
             {
                 foreach (var child in Children(content, id, ct))
@@ -274,7 +281,7 @@ public sealed class MtpProvider : ResourceProvider, ISelectedSourceReview
                     break;
                 }
                 if (found is null) throw new DirectoryNotFoundException($"{DeviceName(device)}\\{walked.Replace('/', '\\')} is no longer on the device.");
-                lock (_gate) _objects.TryAdd((device, walked), found);
+                lock (_gate) _objects[(device, walked)] = found;
             }
             id = found;
         }

@@ -13,7 +13,10 @@ internal static class PortableDeviceApi
     private static readonly Guid ObjectProperties = new("EF6B490D-5CD8-437A-AFFC-DA8B60EE4A3C");
     private static readonly Guid ClientInformation = new("204D9F0C-2292-4080-9F42-40664E70F859");
 
+    public static readonly PropertyKey ObjectParentId = new(ObjectProperties, 3);
     public static readonly PropertyKey ObjectName = new(ObjectProperties, 4);
+    public static readonly PropertyKey ObjectPersistentUniqueId = new(ObjectProperties, 5);
+    public static readonly PropertyKey ObjectFormat = new(ObjectProperties, 6);
     public static readonly PropertyKey ObjectContentType = new(ObjectProperties, 7);
     public static readonly PropertyKey ObjectIsHidden = new(ObjectProperties, 9);
     public static readonly PropertyKey ObjectIsSystem = new(ObjectProperties, 10);
@@ -21,6 +24,9 @@ internal static class PortableDeviceApi
     public static readonly PropertyKey ObjectOriginalFileName = new(ObjectProperties, 12);
     public static readonly PropertyKey ObjectDateCreated = new(ObjectProperties, 18);
     public static readonly PropertyKey ObjectDateModified = new(ObjectProperties, 19);
+    public static readonly PropertyKey ObjectCanDelete = new(ObjectProperties, 26);
+    /// <summary>WPD_STORAGE_ACCESS_CAPABILITY: 0 read-write, 1 read-only, 2 read-only but deletable.</summary>
+    public static readonly PropertyKey StorageAccessCapability = new(new Guid("01A3057A-74D6-4E80-BEA7-DC4C212CE50A"), 11);
     public static readonly PropertyKey ClientName = new(ClientInformation, 2);
     public static readonly PropertyKey ClientMajorVersion = new(ClientInformation, 3);
     public static readonly PropertyKey ClientMinorVersion = new(ClientInformation, 4);
@@ -31,10 +37,17 @@ internal static class PortableDeviceApi
 
     public static readonly Guid ContentTypeFolder = new("27E2E392-A111-48E0-AB0C-E17705A05F85");
     public static readonly Guid ContentTypeFunctionalObject = new("99ED0160-17FF-4C44-9D98-1D7A6F941921");
+    public static readonly Guid ContentTypeGenericFile = new("0085E0A6-8D34-45D7-BC5C-447E59C73D48");
+    /// <summary>WPD_OBJECT_FORMAT_PROPERTIES_ONLY (a folder) and WPD_OBJECT_FORMAT_UNSPECIFIED (a file of any kind).</summary>
+    public static readonly Guid FormatPropertiesOnly = new("30010000-AE6C-4804-98BA-C57B46965FE7");
+    public static readonly Guid FormatUnspecified = new("30000000-AE6C-4804-98BA-C57B46965FE7");
 
     /// <summary>WPD_DEVICE_OBJECT_ID: the root object every device has.</summary>
     public const string DeviceObjectId = "DEVICE";
     public const uint GenericRead = 0x80000000;
+    public const uint GenericWrite = 0x40000000;
+    public const uint StorageReadWrite = 0, StorageReadOnlyWithDeletion = 2;
+    public const ushort VtLpwstr = 31;
     public const uint StgmRead = 0;
     public const int SFalse = 1;
     public const ushort VtDate = 7;
@@ -50,7 +63,7 @@ internal readonly struct PropertyKey(Guid formatId, uint propertyId)
     public readonly uint PropertyId = propertyId;
 }
 
-/// <summary>A PROPVARIANT, read here only for its type and a date value.</summary>
+/// <summary>A PROPVARIANT, read here for its type and a date value, and written as an object id string.</summary>
 [StructLayout(LayoutKind.Explicit, Size = 24)]
 internal struct PropVariant
 {
@@ -70,6 +83,9 @@ internal class PortableDeviceValuesClass;
 
 [ComImport, Guid("DE2D022D-2480-43BE-97F0-D1FA2CF98F4F")]
 internal class PortableDeviceKeyCollectionClass;
+
+[ComImport, Guid("08A99E2F-6D6D-4B80-AF5A-BAF2BCBE4CB9")]
+internal class PortableDevicePropVariantCollectionClass;
 
 [ComImport, Guid("A1567595-4C2F-4574-A6FA-ECEF917B9A40"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 internal interface IPortableDeviceManager
@@ -97,6 +113,37 @@ internal interface IPortableDeviceContent
         out IEnumPortableDeviceObjectIDs objects);
     void Properties(out IPortableDeviceProperties properties);
     void Transfer(out IPortableDeviceResources resources);
+    void CreateObjectWithPropertiesOnly(IPortableDeviceValues values, ref nint objectId);
+    void CreateObjectWithPropertiesAndData(IPortableDeviceValues values, out System.Runtime.InteropServices.ComTypes.IStream data,
+        ref uint optimalWriteBufferSize, ref nint cookie);
+    void Delete(uint options, IPortableDevicePropVariantCollection objectIds, nint results);
+}
+
+[ComImport, Guid("89B2E422-4F1B-4316-BCEF-A44AFEA83EB3"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IPortableDevicePropVariantCollection
+{
+    void GetCount(out uint count);
+    void GetAt(uint index, nint value);
+    void Add(in PropVariant value);
+}
+
+/// <summary>The stream a new object's bytes are written to; its first slots are IStream's.</summary>
+[ComImport, Guid("88E04DB3-1012-4D64-9996-F703A950D3F4"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IPortableDeviceDataStream
+{
+    void Read(nint buffer, uint count, nint read);
+    void Write(nint buffer, uint count, nint written);
+    void Seek(long move, uint origin, nint position);
+    void SetSize(long size);
+    void CopyTo(nint stream, long count, nint read, nint written);
+    void Commit(uint flags);
+    void Revert();
+    void LockRegion(long offset, long count, uint type);
+    void UnlockRegion(long offset, long count, uint type);
+    void Stat(nint statistics, uint flags);
+    void Clone(out nint stream);
+    void GetObjectID([MarshalAs(UnmanagedType.LPWStr)] out string objectId);
+    void Cancel();
 }
 
 [ComImport, Guid("10ECE955-CF41-4728-BFA0-41EEDF1BBF19"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -111,6 +158,7 @@ internal interface IPortableDeviceProperties
     void GetSupportedProperties([MarshalAs(UnmanagedType.LPWStr)] string objectId, out nint keys);
     void GetPropertyAttributes([MarshalAs(UnmanagedType.LPWStr)] string objectId, in PropertyKey key, out nint attributes);
     void GetValues([MarshalAs(UnmanagedType.LPWStr)] string objectId, IPortableDeviceKeyCollection? keys, out IPortableDeviceValues values);
+    [PreserveSig] int SetValues([MarshalAs(UnmanagedType.LPWStr)] string objectId, IPortableDeviceValues values, out IPortableDeviceValues results);
 }
 
 [ComImport, Guid("FD8878AC-D841-4D17-891C-E6829CDB6934"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

@@ -53,6 +53,10 @@ internal static class WindowsArchiveJobs
           format, executable, false, workerHostProblem),
         LanteZo.Core.Archives.ArchiveHostRouteFacts.FileSystemOf,
         LanteZo.Platform.Windows.Archives.WindowsArchiveJobBackend.TargetProblem);
+    // The Registry job (reg: edits under HKCU) and the device jobs (mtp: folders, deletions,
+    // renames and copies onto a device) run through the dispatch the manager consults.
+    LanteZo.Platform.Windows.RegistryChangeRunner.Register();
+    LanteZo.Platform.Windows.Mtp.MtpJobs.Register();
     return new LanteZo.Core.Jobs.JobManager(files, providers, journals,
       backends ?? LanteZo.Core.Archives.ArchiveJobBackends.Empty,
       new LanteZo.Core.FileSystem.NoStorageTransforms(null),
