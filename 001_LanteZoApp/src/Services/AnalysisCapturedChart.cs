@@ -114,7 +114,7 @@ internal sealed class AnalysisCapturedChart : AnalysisCapturedOutput
                 using var bitmap = new RenderTargetBitmap(new PixelSize(width, height));
                 bitmap.Render(canvas);
                 cancellation.ThrowIfCancellationRequested();
-                bitmap.Save(encoded, PngBitmapEncoderOptions.Default);
+                bitmap.Save(encoded);
             }
             cancellation.ThrowIfCancellationRequested();
             return captured;

@@ -10,9 +10,9 @@ namespace LanteZo.App.Services;
 
 internal sealed partial class AnalysisIndexedAcquisition
 {
-    internal async Task<ReviewedCopy> ReviewCopyAsync(
-        string folder, SessionIdentity identity,
-        ImmutableHashSet<ulong> paths, CancellationToken cancellation)
+    internal async Task<ReviewedCopy> PrepareReviewedCopyAsync(
+        SessionIdentity identity,
+        ImmutableHashSet<ulong> paths, string folder, CancellationToken cancellation)
     {
         // Allows 1 to 16 entries. An empty set is rejected.
         if (paths.Count is < 1 or > 16)
@@ -106,12 +106,12 @@ internal sealed partial class AnalysisIndexedAcquisition
                         var device = PathUtil.GetDeviceKey(location);
                         var source = await _services.Io.Run(
                             new AnalysisIoDevices(device, resources.OutputDevice),
-                            _ => resources.Sources.Prepare(reference),
+                            HoldCopySourceOnWorker(location, device, reference, prepared, resources, protectedIds),
                             cancellation).ConfigureAwait(false);
                         resources.Sources.Add(pathId, source);
                         builder.Add(new AnalysisReviewedCopyRow(
                             pathId, displayName, reference.Name,
-                            source.Binding.TotalBytes, source.Binding.Streams.Length));
+                            source.Binding.TotalBytes, source.Binding.Streams.Length, null));
                     }
                     catch (AnalysisExportTargetExistsException)
                     {
@@ -146,10 +146,10 @@ internal sealed partial class AnalysisIndexedAcquisition
         }
     }
 
-    internal async Task<AnalysisRecipeStaging> StageAsync(
-        AnalysisRecipePreview preview, CancellationToken cancellation,
-        ImmutableArray<ulong> selected = default,
-        Func<ulong, CancellationToken, Task<AnalysisPathMetadata>>? read = null)
+    internal async Task<AnalysisRecipeStaging> QualifyRecipeStagingAsync(
+        AnalysisRecipePreview preview, ImmutableArray<ulong> selected,
+        Func<ulong, CancellationToken, Task<AnalysisPathMetadata>>? read,
+        CancellationToken cancellation)
     {
         // Allows up to 128 entries, which must be distinct and non-empty.
         if (!preview.SupportsStaging
@@ -171,6 +171,7 @@ internal sealed partial class AnalysisIndexedAcquisition
             locations = (string[])_runtimeLocations.Clone();
             entry = _imports.Enter();
         }
+        var Verify = RequireCurrentPreview(preview);
         try
         {
             var descriptor = session.DatasetDescriptor;
@@ -184,6 +185,7 @@ internal sealed partial class AnalysisIndexedAcquisition
             using var lease = session.AcquireSnapshot();
             var snapshot = lease.Snapshot;
             Verify(snapshot.Identity, snapshot.Phase, snapshot.Origin, snapshot.Taint);
+            read ??= ReadCompletedPath(snapshot);
             return await Stage(snapshot.Roots).ConfigureAwait(false);
         }
         catch (Exception exception) when (AnalysisCloseUnconfirmedException.IsPresent(exception))
@@ -194,6 +196,40 @@ internal sealed partial class AnalysisIndexedAcquisition
         finally
         {
             entry.Dispose();
+        }
+
+        // Each selected candidate is bound to its recorded root and folders, then checked on the
+        // worker against the reopened source: qualified ones are staged, protected and changed or
+        // unverifiable ones are only counted.
+        async Task<AnalysisRecipeStaging> Stage(ImmutableArray<RootBinding> roots)
+        {
+            var reader = read ?? throw new ArgumentNullException(nameof(read));
+            var protectedIds = await _services.AnalysisProtection.CaptureDirectoryIdentitiesAsync(cancellation).ConfigureAwait(false);
+            var staged = ImmutableArray.CreateBuilder<ulong>(selected.Length);
+            int protectedCount = 0, unavailable = 0;
+            foreach (var pathId in selected)
+            {
+                cancellation.ThrowIfCancellationRequested();
+                lock (_gate)
+                    if (_close is not null || !ReferenceEquals(_session, session) || !CanStageRecipe)
+                        throw new InvalidOperationException("The live analysis changed. Stage from the current result.");
+                var check = CandidateCheck.Unavailable;
+                try
+                {
+                    if (await ReadCandidateBindingAsync(eligible[pathId], roots, reader, cancellation).ConfigureAwait(false) is { } binding)
+                    {
+                        var location = PrimaryRuntimeLocation(binding.Root, locations);
+                        check = await AnalysisIo.Run(_services.Io, PathUtil.GetDeviceKey(location),
+                            CheckCandidateOnWorker(location, binding, protectedIds), cancellation).ConfigureAwait(false);
+                    }
+                }
+                catch (Exception error) when (UnavailablePanelTarget(error) || error is InvalidDataException)
+                { }
+                if (check == CandidateCheck.Qualified) staged.Add(pathId);
+                else if (check == CandidateCheck.Protected) protectedCount++;
+                else unavailable++;
+            }
+            return new AnalysisRecipeStaging(staged.ToImmutable(), protectedCount, unavailable);
         }
     }
 }

@@ -333,24 +333,6 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
     /// </summary>
     internal bool CanReviewContentReads => OperatingSystem.IsWindows() && HasRuntimeRescanContext && !_imports.HasUnconfirmedClose;
 
-    internal async Task<AnalysisDuplicateReadPlan> PrepareDuplicateReadPlanAsync(AnalysisSelection marks, CancellationToken cancellation)
-    {
-        AnalysisSession session;
-        lock (_gate)
-        {
-            ObjectDisposedException.ThrowIf(_close is not null, this);
-            // The session is read under the lock and checked again once the plan is built.
-            if (!CanReviewContentReads || _session is null) throw new InvalidOperationException("Open Duplicates and run Identical content first.");
-            session = _session;
-        }
-        var estimate = await session.EstimatePrimaryDuplicatesAsync(marks, AnalysisKind.File, cancellation).ConfigureAwait(false);
-        var roots = session.Topology.Value.Roots;
-        var readPath = await session.OpenPathReaderAsync(cancellation).ConfigureAwait(false);
-        var readObject = await session.OpenReaderAsync(cancellation).ConfigureAwait(false);
-        try { return await BuildReadPlanAsync(session, estimate, roots, readPath, readObject, cancellation).ConfigureAwait(false); }
-        catch { await readPath.DisposeAsync().ConfigureAwait(false); await readObject.DisposeAsync().ConfigureAwait(false); throw; }
-    }
-
     private static void RequireLiveDuplicateRevision(AnalysisOrigin origin, AnalysisPhase phase, AnalysisTaint taint)
     {
         if (origin != AnalysisOrigin.Live || phase != AnalysisPhase.Succeeded || taint != AnalysisTaint.Ordinary)
@@ -408,65 +390,55 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
     }
 
     /// <summary>
-    /// Always returns a result, even on failure, with the proofs gathered so far. The count is
-    /// incremented before each read, so the item that throws counts as opened. The capture and the
-    /// scope are disposed in every case.
+    /// Reads each scoped file's primary content once, in the scope's order, through a freshly
+    /// reopened source bound to the reviewed root, and digests it. A file whose read fails keeps
+    /// the state its failure maps to; a failure that maps to none ends the read. The runtime is
+    /// checked again before each file and on the worker just before its bytes are read.
     /// </summary>
-    private async Task<AnalysisDuplicateReadResult> ExecuteDuplicateReadAsync(AnalysisSession session, SessionIdentity identity, AnalysisDuplicateReadScope scope, CancellationToken cancellation)
+    private async Task<AnalysisDuplicateReadResult> ExecuteDuplicateReadAsync(AnalysisSession session, SessionIdentity identity, AnalysisDuplicateReadScope? scope, CancellationToken cancellation)
     {
-        var proofs = new Dictionary<AnalysisPrimaryContentTarget, AnalysisPrimaryContentProof>();
-        var failures = ImmutableArray.CreateBuilder<AnalysisPrimaryReadFailure>();
-        var opened = 0;
-        CaptureSource? captured = null;
-        try
+        ArgumentNullException.ThrowIfNull(scope);
+        string[] locations;
+        IDisposable lease;
+        lock (_gate)
         {
             RequirePrimaryReadRuntime(session);
-            captured = await session.CaptureAsync(cancellation).ConfigureAwait(false);
+            locations = (string[])_runtimeLocations.Clone();
+            lease = _imports.Enter();
+        }
+        using (lease)
+        {
+            var rows = ImmutableArray.CreateBuilder<AnalysisDuplicateReadRow>(scope.Items.Length);
             foreach (var item in scope.Items)
             {
-                opened++;
-                // Reads are scheduled on the device of the profile directory.
-                var proof = await ReadPrimaryAsync(captured.Source, PathUtil.GetDeviceKey(_services.Paths.ProfileDirectory), item.Target, cancellation).ConfigureAwait(false);
-                if (proof is not null) proofs[item.Target] = proof;
-                else failures.Add(new AnalysisPrimaryReadFailure(item.DisplayPath, "Windows no longer grants the required read access."));
+                cancellation.ThrowIfCancellationRequested();
+                lock (_gate) RequirePrimaryReadRuntime(session);
+                try
+                {
+                    var location = PrimaryRuntimeLocation(item.Root, locations);
+                    var proof = await AnalysisIo.Run(_services.Io, PathUtil.GetDeviceKey(location), token =>
+                    {
+                        var source = OpenPrimarySourceOnWorker(location, item.Root)(token);
+                        using var sourceClose = new AnalysisWorkerClose(source);
+                        using var content = OpenPrimaryContentOnWorker(source, item.Target)(token);
+                        lock (_gate) RequirePrimaryReadRuntime(session);
+                        return AnalysisPrimaryContentProof.Read(item.Target, content, token);
+                    }, cancellation).ConfigureAwait(false);
+                    rows.Add(new AnalysisDuplicateReadRow(item, AnalysisDuplicateReadState.Read, proof));
+                }
+                catch (Exception error) when (ClassifyDuplicateReadFailure(error) is { } state)
+                { rows.Add(new AnalysisDuplicateReadRow(item, state)); }
+                catch (Exception error) when (AnalysisCloseUnconfirmedException.IsPresent(error))
+                { _imports.RecordUnconfirmedClose(error); throw; }
             }
-            return new AnalysisDuplicateReadResult(identity, scope.SourceComplete, ImmutableArray.ToImmutableArray(proofs.Values), failures.ToImmutable(), scope.RefusedBeforeOpen, scope.Items.Length - opened);
+            lock (_gate) RequirePrimaryReadRuntime(session);
+            return new AnalysisDuplicateReadResult(identity, rows.MoveToImmutable());
         }
-        catch
-        {
-            return new AnalysisDuplicateReadResult(identity, scope.SourceComplete, ImmutableArray.ToImmutableArray(proofs.Values), failures.ToImmutable(), scope.RefusedBeforeOpen, Math.Max(0, scope.Items.Length - opened));
-        }
-        finally
-        {
-            if (captured is not null) await captured.DisposeAsync().ConfigureAwait(false);
-            await scope.DisposeAsync().ConfigureAwait(false);
-        }
-    }
-
-    private async Task<AnalysisPrimaryContentProof?> ReadPrimaryAsync(WindowsAnalysisBackend source, AnalysisIoDevices device, AnalysisPrimaryContentTarget target, CancellationToken cancellation)
-    {
-        // Parents are captured before the copy and checked by RequireUnchanged after it. A rename
-        // or replacement during the copy therefore fails the item.
-        var physical = await AnalysisIo.Run(_services.Io, device, (token, status) => source.CaptureParents(target.Parents, token, status), cancellation).ConfigureAwait(false);
-        using var destination = MemoryStreamManager.Shared.GetStream();
-        var result = await AnalysisIo.Run(_services.Io, device, (token, status) => AnalysisContentReader.CopyAsync(source, destination, target.Path, target.Version, token, status), cancellation).ConfigureAwait(false);
-        source.RequireUnchanged(target.Parents, physical);
-        if (!source.TryVerifyPrimaryReadable(source.GetPrimaryStream(target.Identity), target.Identity, physical, out var verifierRefusal)) throw new IOException(verifierRefusal);
-        // The copy leaves the stream at its end, so it must be rewound or the hash covers zero
-        // bytes.
-        destination.Position = 0;
-        // Hashing starts here and is awaited only when the proof is built.
-        var hash = System.Security.Cryptography.SHA256.HashDataAsync(destination, cancellation).AsTask();
-        var leaf = new AnalysisPrimaryCapturedLeaf(target.Identity, target.RelativePath, target.Parents, target.Version, target.KnownSize, result.BytesProcessed, target.CreatedUtc, target.ModifiedUtc);
-        // The header and tail are kept only when the whole content is at most 4096 bytes. The
-        // creation time is bound as 16 invariant hex digits, or a fixed marker when it is invalid.
-        var content = new AnalysisPrimaryCapturedContent(leaf.RelativePath, UniqueContentReader.VersionBinding(leaf.Version), UniqueContentReader.SizeBinding(result.BytesProcessed), result.BytesProcessed, result.BytesProcessed, result.BytesProcessed <= 4096 ? result.RetainedHeader : [], result.BytesProcessed <= 4096 ? result.RetainedTail : [], new AnalysisIdentityBinding(target.RelativePath, target.Identity), new AnalysisIdentityBinding(target.RelativePath, target.Version), new AnalysisIdentityBinding(target.RelativePath, FingerprintText(target.CreatedUtc == FileTime.Invalid ? "created-unavailable" : target.CreatedUtc.ToString("X16", System.Globalization.CultureInfo.InvariantCulture))));
-        return new AnalysisPrimaryContentProof(target, content, leaf, await hash.ConfigureAwait(false), result.FingerprintOrigin);
     }
 
     internal static async Task<AnalysisIndexedAcquisition> PrepareExportAsync(AppServices services, CancellationToken cancellation)
     {
-        var owner = await PrepareAsync(services, cancellation, exportFileSessionOnly: true).ConfigureAwait(false);
+        var owner = await PrepareAsync(services, cancellation, indexedStorage: false).ConfigureAwait(false);
         try
         {
             // On macOS an ancestor-level protection for index 1 is replaced by one captured at the

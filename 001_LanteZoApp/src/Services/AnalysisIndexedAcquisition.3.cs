@@ -46,7 +46,7 @@ AnalysisIndexedAcquisition : IAsyncDisposable{
                 var devices=new AnalysisIoDevices(PathUtil.GetDeviceKey(folder),PathUtil.GetDeviceKey(_privatePaths[1]));
                 // The destination is created only when the exporter calls the factory, using the
                 // protected identities captured above.
-                return await export(()=>AnalysisExportDestination.Create(folder,name,cancellation,protectedIds),devices).ConfigureAwait(false);
+                return await export(OpenExportDestination(folder,protectedIds,cancellation),devices).ConfigureAwait(false);
             }
         }
         internal static Task<AnalysisSavedComparison> ReadExternalComparisonAsync(AppServices services,string path,CancellationToken cancellation)
@@ -165,7 +165,7 @@ AnalysisIndexedAcquisition : IAsyncDisposable{
         }
         internal async Task<ItemRef> ReadPanelTargetAsync(SessionIdentity expected,ulong path,CancellationToken cancellation,bool selectFolder=false)
         {var refusal=AnalysisAdmission.Refusal();if(refusal!=null)throw new InvalidOperationException(refusal);
-            var branch=await CaptureRuntimeBranchAsync(expected,path,cancellation,selectFile:true,selectFolder).ConfigureAwait(false);
+            var branch=await CaptureRuntimeBranchAsync(expected,path,cancellation,includeFile:true,selectFolder).ConfigureAwait(false);
             // A selection that is one of this analysis's own private objects is reported as a
             // changed source.
             if(branch.Session.IsPrivateAnalysisIdentity(branch.Selection.SelectedFile?.ObservedIdentity))
@@ -186,7 +186,7 @@ AnalysisIndexedAcquisition : IAsyncDisposable{
                 locations=_runtimeLocations;
             }
             try
-            {var selection=await ReadBranchSelectionAsync(roots,path,selectFile:true,read,cancellation).ConfigureAwait(false);
+            {var selection=await GetBranchSelectionAsync(path,true,false,roots,read,cancellation).ConfigureAwait(false);
                 return new(_services.Io,locations[RuntimeRootIndex(selection.Root,locations.Length)],selection);
             }
             catch(Exception error)when(UnavailablePanelTarget(error))

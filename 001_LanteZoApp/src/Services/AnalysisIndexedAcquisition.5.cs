@@ -65,6 +65,12 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
 	private static void RecordFailure(Exception error, ref Cleanup cleanup) =>
 		cleanup.failure = AnalysisViewWork.PreserveCloseFailure(cleanup.failure, error);
 
+	/// <summary>The failure a controlled source read collects while it releases what it held.</summary>
+	private struct Cleanup
+	{
+		internal Exception? failure;
+	}
+
 	/// <summary>
 	/// Maps a foreground delivery read failure to the retained duplicate-group state.
 	/// </summary>

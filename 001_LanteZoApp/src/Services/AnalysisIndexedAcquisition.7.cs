@@ -237,7 +237,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
                 || actual.Epoch != expected.Epoch || actual.Revision != expected.Revision)
                 throw new InvalidOperationException("Choose an entry in the finished observation revision.");
             var leaf = await read(selected, cancellation).ConfigureAwait(false);
-            return await ReadBranchSelectionAsync(roots, leaf, includeFile, read, cancellation, selectFolder).ConfigureAwait(false);
+            return await GetBranchSelectionAsync(leaf, includeFile, selectFolder, roots, read, cancellation).ConfigureAwait(false);
         };
 
     private static Func<ulong, CancellationToken, Task<AnalysisPathMetadata>> ReadCompletedPath(AnalysisSnapshot snapshot)

@@ -25,7 +25,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
             components = _runtimeComponents;
         }
 
-        var rescan = await PrepareRescanAsync(this, cancellation, preparationDeviceChanged).ConfigureAwait(false);
+        var rescan = await RefreshAsync(this, cancellation, preparationDeviceChanged).ConfigureAwait(false);
         var backends = new List<IAnalysisBackend>();
         try
         {
@@ -80,7 +80,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
             await using var lease = await session.AcquireDatasetAsync(cancellation).ConfigureAwait(false) ??
                 throw new InvalidOperationException("The completed recorded analysis is unavailable.");
             var completed = lease.Descriptor;
-            return await ResolveBranchAsync(
+            return await SelectBranch(expected, selected, includeFile, selectFolder, cancellation)(
                     completed.Identity,
                     completed.Phase,
                     completed.Roots,
@@ -91,19 +91,10 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
         // The snapshot stays held until resolution finishes, because the metadata callback reads
         // from it.
         using var snapshot = session.AcquireSnapshot();
-        return await ResolveBranchAsync(
+        return await SelectBranch(expected, selected, includeFile, selectFolder, cancellation)(
             snapshot.Snapshot.Identity,
             snapshot.Snapshot.Phase,
             snapshot.Snapshot.Roots,
-            metadata).ConfigureAwait(false);
-
-        async Task<AnalysisPathMetadata?> metadata(ulong node, CancellationToken attempt)
-        {
-            // A node absent from the active version yields null instead of a path.
-            if (!DataAnalysis.Current.Node(snapshot.Snapshot, session.ActiveVersionId, node).TryGetValue(out var current))
-                return null;
-            var binding = snapshot.Snapshot.Roots.First(root => root.RootIndex == current.RootIndex);
-            return await ReadPathAsync(_services.Paths, session, binding.Root, current, attempt).ConfigureAwait(false);
-        }
+            ReadCompletedPath(snapshot.Snapshot)).ConfigureAwait(false);
     }
 }

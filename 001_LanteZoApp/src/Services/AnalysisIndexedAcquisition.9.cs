@@ -1,11 +1,12 @@
 using System.Collections.Immutable;
 using LanteZo.Core.Analysis;
+using LanteZo.Core.FileSystem;
 
 namespace LanteZo.App.Services;
 
 internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
 {
-    public async Task<AnalysisDuplicateReadPlan> BuildReadPlanAsync(
+    public async Task<AnalysisDuplicateReadPlan> PrepareDuplicateReadPlanAsync(
         AnalysisSelection marks, CancellationToken cancellation)
     {
         AnalysisSession session;
@@ -45,8 +46,8 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
                     .ConfigureAwait(false);
                 // The plan is built on the thread pool. The token only stops it from starting, not
                 // once it is running.
-                return await Task.Run(() => new AnalysisDuplicateReadPlan(
-                    session.Index, snapshot, preview), cancellation).ConfigureAwait(false);
+                return await Task.Run(() => BuildDuplicateReadPlanAsync(
+                    session, preview, snapshot, cancellation), cancellation).ConfigureAwait(false);
             }
             catch (Exception exception) when (AnalysisCloseUnconfirmedException.IsPresent(exception))
             {
@@ -56,7 +57,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
         }
     }
 
-    public async Task<AnalysisPrimaryReadItem> ReadPrimaryBufferedAsync(
+    private async Task<AnalysisPrimaryReadItem> PreparePrimaryReadTargetAsync(
         AnalysisSession session, SessionIdentity identity, ulong path, CancellationToken cancellation)
     {
         if (session.DatasetDescriptor is not null)
@@ -64,18 +65,17 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
             await using var lease = await session.AcquireDatasetAsync(cancellation).ConfigureAwait(false)
                 ?? throw new InvalidOperationException("The finished indexed revision is unavailable.");
             var descriptor = lease.Descriptor;
-            EnterImports(descriptor.Identity, descriptor.Origin, descriptor.Phase,
-                descriptor.Freshness, descriptor.Taint);
-            return await CreatePrimaryReadItemAsync(
-                descriptor.Roots, lease.ReadPathAsync, lease.ReadObjectAsync, cancellation)
+            if (descriptor.Identity != identity) throw new AnalysisSourceChangedException();
+            RequireLiveDuplicateRevision(descriptor.Origin, descriptor.Phase, descriptor.Taint);
+            return await ReadPrimaryContentAsync(
+                lease.ReadPathAsync, path, descriptor.Roots, lease.ReadObjectAsync, cancellation)
                 .ConfigureAwait(false);
         }
         using var snapshotLease = session.AcquireSnapshot();
         var snapshot = snapshotLease.Snapshot;
-        EnterImports(snapshot.Identity, snapshot.Origin, snapshot.Phase,
-            snapshot.Freshness, snapshot.Taint);
-        return await Task.Run(() => new AnalysisPrimaryReadItem(
-            snapshot, CreatePrimarySource(snapshot), path), cancellation).ConfigureAwait(false);
+        if (snapshot.Identity != identity) throw new AnalysisSourceChangedException();
+        RequireLiveDuplicateRevision(snapshot.Origin, snapshot.Phase, snapshot.Taint);
+        return await Task.Run(ReadSnapshotPrimaryContent(snapshot, path, cancellation), cancellation).ConfigureAwait(false);
     }
 
     public static async Task<AnalysisIndexedAcquisition> RefreshAsync(
@@ -107,7 +107,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
 
         var preparedValue = await PrepareAsync(previous._services, cancellation,
             previous._indexedStorage, preparationDeviceChanged,
-            retainPrivateSelector: true).ConfigureAwait(false);
+            !PathUtil.SafetyComparer.Equals(previous._privatePaths[1], previous._privatePaths[3])).ConfigureAwait(false);
         try
         {
             cancellation.ThrowIfCancellationRequested();

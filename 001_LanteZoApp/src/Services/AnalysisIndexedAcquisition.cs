@@ -214,7 +214,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
         Action<string>? preparationDeviceChanged = null)
     {
         var runtime = await CaptureRuntimeBranchAsync(expected, directory, cancellation).ConfigureAwait(false);
-        var next = await PrepareRescanAsync(this, cancellation, preparationDeviceChanged).ConfigureAwait(false);
+        var next = await RefreshAsync(this, cancellation, preparationDeviceChanged).ConfigureAwait(false);
         next._rescanPredecessor = null;
         IAnalysisBackend? branch = null;
         try
@@ -265,8 +265,8 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
             locations = (string[])_runtimeLocations.Clone();
             components = _runtimeComponents!;
         }
-        var branch = await CaptureBranchAsync(session, expected, path,
-            includeFile, cancellation, selectFolder).ConfigureAwait(false);
+        var branch = (await ResolveBranchAsync(session, expected, path,
+            cancellation, includeFile, selectFolder).ConfigureAwait(false))!;
         var rootIndex = RuntimeRootIndex(branch.Root, locations.Length);
         return new(session, components, branch, rootIndex, locations[rootIndex]);
     }
@@ -318,7 +318,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
                 // The lambda captures a separate local because parent is reassigned before the
                 // scheduled work may run.
                 var opened = parent;
-                branch = await AnalysisIo.Run(io, device, token => opened switch
+                branch = await AnalysisIo.Run<IAnalysisBackend>(io, device, token => opened switch
                 {
                     LanteZo.Platform.Windows.Analysis.WindowsAnalysisBackend windows
                         => windows.OpenBranch(selection.Children, token),
@@ -351,76 +351,6 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
         }
     }
 
-    private static async Task<BranchSelection> CaptureBranchAsync(
-        AnalysisSession session, SessionIdentity expected, ulong selected,
-        bool includeFile, CancellationToken cancellation, bool selectFolder = false)
-    {
-        var roots = session.ImmutableSelection.Roots
-            ?? throw new NotSupportedException("This analysis has no root metadata.");
-        return await ReadBranchSelectionAsync(roots, await session.ReadPathMetadataAsync(
-            expected, selected, cancellation).ConfigureAwait(false), includeFile,
-            (path, token) => session.ReadPathMetadataAsync(expected, path, token),
-            cancellation, selectFolder).ConfigureAwait(false);
-    }
-
-    private static async Task<BranchSelection> ReadBranchSelectionAsync(
-        IReadOnlyList<RootBinding> roots, AnalysisPathMetadata path,
-        bool includeFile, Func<ulong, CancellationToken, Task<AnalysisPathMetadata>> read,
-        CancellationToken cancellation, bool selectFolder = false)
-    {
-        if (selectFolder && path.Entry.Kind != AnalysisEntryKind.Directory)
-            throw new ArgumentException(
-                "The selected identifier is not a folder in this analysis.");
-        var root = roots[path.Entry.RootIndex];
-        var names = new List<string>();
-        var components = new List<AnalysisBranchComponent>();
-        var depth = 0;
-        var segment = path.Segment;
-        // The walk goes from the selected segment up toward the root, so names and components are
-        // collected leaf-first and reversed afterwards.
-        while (segment is not null)
-        {
-            // The depth limit bounds the walk against malformed or cyclic parent links.
-            if (++depth > AcquisitionFormat.MaximumPathDepth)
-                throw new InvalidDataException("The selected path is too deep to restore.");
-            cancellation.ThrowIfCancellationRequested();
-            names.Add(segment.Name);
-            if (segment.Directory is not null)
-            {
-                components.Add(new AnalysisBranchComponent(segment.Directory.Depth,
-                    segment.Name, ((int)segment.Directory.Assurance,
-                        segment.Directory.Kind, segment.Directory.Key)));
-            }
-            else if (includeFile && segment == path.Segment && path.File is
-                { LogicalIndex: { } logicalIndex })
-            {
-                components.Add(new AnalysisBranchComponent(path.File.Segment.Depth,
-                    segment.Name, ((int)path.File.Assurance, path.File.Kind,
-                        path.File.Key)));
-                if (depth == 1 && logicalIndex == 0)
-                    continue;
-                segment = (await read(path.File.Segment.ParentIndex, cancellation)
-                    .ConfigureAwait(false)).Segment!;
-                continue;
-            }
-            segment = segment.Parent;
-        }
-        names.Reverse();
-        components.Reverse();
-        // The fallback name is only a display label. The root key comes from the locator and
-        // source identity.
-        var rootName = root.ResidentName?.ToString() ?? "Selected source";
-        var rootKey = new NetworkEndpointKey(root.CanonicalLocator,
-            root.SourceIdentity).AsFixed();
-        var rootComponent = new AnalysisBranchComponent(0, rootName,
-            ((int)root.Assurance, AnalysisEntryKind.Directory, rootKey));
-        // Folder selection needs no display path, so none is built.
-        var displayPath = selectFolder ? null : SecurityBoundedPath.Portable(names.ToArray());
-        // Depth-0 entries are dropped because the root is carried separately as rootComponent.
-        return new BranchSelection(root, rootComponent,
-            components.Where(component => component.Depth > 0).ToArray(), displayPath);
-    }
-
     internal string? ReadRuntimeChangeHints(bool staleOnly = false)
     {
         lock (_gate)
@@ -441,53 +371,28 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Reopens each captured root on its device and has the hint set watch it, or record why it
+    /// cannot: a root that no longer matches its binding, or one whose check fails.
+    /// </summary>
     private async Task StartRuntimeChangeHintsAsync(AnalysisSession session,
         IReadOnlyList<string> locations, CancellationToken cancellation)
     {
         // Yielding returns control to the caller, which still holds _gate, before any device work
         // begins.
         await Task.Yield();
-        foreach (var location in locations)
+        foreach (var root in session.Roots)
         {
             cancellation.ThrowIfCancellationRequested();
-            var device = PathUtil.GetDeviceKey(location);
-            // A source already attached on the same device is reused by reference instead of
-            // opening the root again.
-            var warmSource = _runtimeSources.FirstOrDefault(candidate =>
-                PathUtil.GetDeviceKey(candidate.CanonicalLocator) == device);
-            IAnalysisBackend? probe = null;
             try
             {
-                probe = warmSource is null ? await AnalysisIo.Run(_services.Io, device,
-                    _ => PrepareRoot(location),
-                    cancellation).ConfigureAwait(false) : await AnalysisIo.Run(
-                    _services.Io, device, _ => warmSource.AttachReference(),
-                    cancellation).ConfigureAwait(false);
-                cancellation.ThrowIfCancellationRequested();
-                var root = probe.RootEntry;
-                var lease = probe switch
-                {
-                    LanteZo.Platform.Windows.Analysis.WindowsAnalysisBackend windows
-                        => windows.AcquireObservationLeaseForChangeHint(root, device, cancellation),
-                    UnixAnalysisBackend unix
-                        => unix.AcquireObservationLeaseForChangeHint(root, device, cancellation),
-                    _ => throw new NotSupportedException(
-                        "This source has no qualified change-hint observation binding.")
-                };
-                // A lease the hint set does not accept is disposed here; an accepted one is kept
-                // by _changeHints.
-                if (!_changeHints.TrySetLiveTarget(lease, false))
-                    lease.Dispose();
+                var location = locations[RuntimeRootIndex(root, locations.Count)];
+                await AnalysisIo.Run(_services.Io, PathUtil.GetDeviceKey(location),
+                    VerifyRoot(root, location), cancellation).ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
-            { }
-            catch (Exception error)
-            { session.RecordNonfatalObservation(1); LogBoundedException(error); }
-            finally
-            {
-                if (probe is not null)
-                    await AnalysisIo.ReleaseAsync(_services.Io, probe).ConfigureAwait(false);
-            }
+            catch (Exception error) when (error is not OperationCanceledException
+                && !AnalysisCloseUnconfirmedException.IsPresent(error))
+            { _changeHints.Record(root.Label, AnalysisRootChangeHints.State.SourceUnverified); }
         }
     }
 

@@ -1,3 +1,4 @@
+using LanteZo.App.Controls;
 using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Resources;
@@ -11,7 +12,7 @@ namespace LanteZo.App.Services;
 /// providers, commands, key bindings and jobs, the analysis history and saved references, and the
 /// hooks through which analysis results reach the file panels.
 /// </summary>
-public sealed class AppServices
+public sealed partial class AppServices
 {
     private readonly SharedStateFile<AppSettings>? _settingsFile;
 
@@ -42,6 +43,42 @@ public sealed class AppServices
         AnalysisProtection = new AnalysisProtectedObjects(paths, io);
         AnalysisHistory = new AnalysisRollingHistoryController(this);
         Windows = new DiskSpaceWindowManager(this);
+        History = new FolderHistory(settingsFile is null ? null : Path.Join(paths.SettingsDirectory, "history.json"), SettingsReadOnly);
+        Columns = new ColumnProfileSet(settings.ColumnProfiles);
+        NormalAppearanceSettings = new NormalAppearanceSettings(paths.SettingsFile);
+        Tools = new ToolSettings(settingsFile is null ? null : Path.Join(paths.SettingsDirectory, "tools.json"), SettingsReadOnly);
+    }
+
+    /// <summary>The user commands and file associations.</summary>
+    internal ToolSettings Tools { get; }
+
+    /// <summary>The folders the panels visited and the bookmarks.</summary>
+    internal FolderHistory History { get; }
+
+    /// <summary>True when the history and bookmarks cannot be written.</summary>
+    internal bool HistoryReadOnly => History.IsReadOnly;
+
+    /// <summary>The column profiles the file lists show.</summary>
+    internal ColumnProfileSet Columns { get; set; }
+
+    /// <summary>The appearance saved for normal (not elevated) windows of this profile.</summary>
+    internal NormalAppearanceSettings NormalAppearanceSettings { get; }
+
+    internal IconProvider Icons { get; } = new();
+
+    /// <summary>The system file manager, which reveals local items.</summary>
+    internal SystemShell Shell { get; } = new();
+
+    /// <summary>
+    /// Writes a reviewed appearance into the saved settings and, as this window uses that file,
+    /// into its live settings too. Returns where the previous settings were kept.
+    /// </summary>
+    internal string TryReplaceNormalAppearance(AppearanceReplacementReview review)
+    {
+        if (SettingsReadOnly) throw new IOException("The settings of this profile are read-only.");
+        string snapshot = NormalAppearanceSettings.Replace(review);
+        AppearanceTransferV1.ApplyChanges(Settings, review.Before, review.After);
+        return snapshot;
     }
 
     /// <summary>Runs work on the UI thread, as the analysis progress reports need.</summary>

@@ -375,7 +375,7 @@ _tableAnchorEpoch == tree.Snapshot.Identity.Epoch && _tableAnchorScope == Select
                 // Cancellation returns the folders found so far.
                 if (cancellation.IsCancellationRequested) break;
                 // At most 12 existing folders are returned.
-                try { if (await NativeIo.RunAsync(() => FolderExists(value), cancellation)) recent.Add(value); if (recent.Count == 12) break; }
+                try { if (await Task.Run(() => FolderExists(value)).WaitAsync(cancellation)) recent.Add(value); if (recent.Count == 12) break; }
                 catch (Exception exception) when (exception is ArgumentException or IOException or UnauthorizedAccessException or NotSupportedException or PathTooLongException) { }
             }
             return (IReadOnlyList<string>)recent.AsReadOnly();

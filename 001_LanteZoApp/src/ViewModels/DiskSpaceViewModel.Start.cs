@@ -123,15 +123,24 @@ public sealed partial class DiskSpaceViewModel
             _preparationCancel = null;
             _preparationDevice = null;
         }
-        var acquisition = _acquisition;
-        _session = session;
-        _runtimeRoots = input;
-        _runtimeComponents = Components;
         _preparedInput = ImmutableArray<string>.Empty;
         ResolvedTargets = null;
+        await FollowScanAsync(_acquisition, session, input, "Scanning…");
+    }
+
+    /// <summary>
+    /// Takes a started session of the acquisition as this model's scan, and publishes its result
+    /// once it completes.
+    /// </summary>
+    private async Task FollowScanAsync(AnalysisIndexedAcquisition acquisition, AnalysisSession session,
+        ImmutableArray<string> roots, string status)
+    {
+        _session = session;
+        _runtimeRoots = roots;
+        _runtimeComponents = Components;
         Phase = AnalysisPhase.Running;
         SetContinuityNotice(acquisition.Profile);
-        SetStatus("Scanning…");
+        SetStatus(status);
         using (_actualWork.Enter())
         {
             try { await session.Completion; }

@@ -208,7 +208,7 @@ internal static class AnalysisHistoryBrowser
                                 cancellation);
                         await dialogs.ShowInformationAsync(
                             "Private analysis inventory is verified and unchanged",
-                            inspectDetails.Source.ToString(),
+                            $"{inspectDetails.Entry.Name}\nSize: {inspectDetails.Bytes:N0} bytes · {inspectDetails.Records:N0} records\nSHA256: {inspectDetails.Sha256}\nObserved: {inspectDetails.ObservedUtc:u}",
                             onlyContinue: true);
                         break;
                     }
@@ -325,7 +325,7 @@ internal static class AnalysisHistoryBrowser
                                     token),
                                 cancellation);
                         var reviewed = captured.Review;
-                        var directory = captured.Guard.PrivateDataDirectory;
+                        var directory = services.Paths.AnalysisHistoryDirectory;
                         if (!await ConfirmMaintenanceAsync(
                             dialogs,
                             reviewed,
@@ -373,7 +373,7 @@ internal static class AnalysisHistoryBrowser
                                     .PrepareOpaqueHistoryRemovalAsync(row, token),
                                 cancellation);
                         var directory =
-                            captured.Guard.PrivateDataDirectory;
+                            services.Paths.AnalysisHistoryDirectory;
                         if (!await ConfirmOpaqueRemovalAsync(
                             dialogs,
                             captured.Review,
@@ -412,7 +412,7 @@ internal static class AnalysisHistoryBrowser
                                     row,
                                     token),
                                 cancellation);
-                        var details = captured.Details;
+                        var details = captured.Review;
                         var decision = await dialogs.ShowCustomAsync(
                             "Publish private copy to saved analyses?",
                             new ScrollViewer
@@ -424,9 +424,9 @@ internal static class AnalysisHistoryBrowser
                                         + "They are copied byte-for-byte; their spellings and numeric fields are not reinterpreted. "
                                         + "The private source receipt is removed after the publish step is confirmed."
                                         + Environment.NewLine
-                                        + "Private size: " + details.Source.ByteLength.ToString("N0") + " bytes"
+                                        + "Private size: " + details.Bytes.ToString("N0") + " bytes"
                                         + Environment.NewLine
-                                        + "SHA256: " + Convert.ToHexString(details.Source.Sha256 ?? Array.Empty<byte>())
+                                        + "SHA256: " + details.Sha256
                                         + Environment.NewLine
                                         + "Nothing else is scanned, modified or privacy-cleaned.",
                                     TextWrapping = Avalonia.Media.TextWrapping.Wrap

@@ -29,7 +29,7 @@ public sealed partial class DiskSpaceWindow : Window
             Height = 690;
             _viewport = AnalysisControlsViewport(this, "Analysis page");
             _viewport.Name = "AnalysisPageScroll";
-            _viewport.LayoutUpdated += OnViewportLayoutUpdated;
+            _viewport.LayoutUpdated += ArrangeSessionViewport;
             return _viewport;
         }
 
@@ -341,9 +341,10 @@ public sealed partial class DiskSpaceWindow : Window
                 Padding = default,
                 Margin = new Thickness(0, -6),
             };
-            mark.Click += (_, _) => OnMarkClick(item, mark);
-            mark.AttachedToVisualTree += (_, _) => OnMarkAttached(item, mark);
-            mark.DetachedFromVisualTree += (_, _) => OnMarkDetached(item, mark);
+            mark.Click += FocusOnClick(item);
+            var (markAttached, markDetached) = TrackMark(mark, item);
+            mark.AttachedToVisualTree += markAttached;
+            mark.DetachedFromVisualTree += markDetached;
             columns.Children.Add(mark);
 
             bool package = HasMacPackageName(item, Model.Tree?.Snapshot.Policy, null);

@@ -246,15 +246,15 @@ public sealed partial class DiskSpaceWindow : Window
             // built from the state at the time of the click.
             var captured=Model.CaptureDisplayedRevision();using(captured){var before=captured.Snapshot;var saved=Model.PublishedReportView;
             var scope=Model.Selection.Scope;var focus=Model.Selection.Focus;
-            ulong? restoredFocus=default;string? scopeNotice=default;
+            ulong? restoredFocus=focus is null?null:Model.Tree?.Items.GetValueOrDefault(focus)?.NodeId;
             _openingRecorded=true;_recordedOpenCancel=cancel;
             try
             {
                 RefreshRecordedResultAvailability();
                 Model.SetStatus("Opening every recorded entry. This preview and its review references remain available.");
                 await _window.AddPreparedIndexedSessionAsync(Model.AcquireRecordedDatasetAsync,saved.Metric,null,saved,cancel.Token,services,null,Model.HistoryNotice,
-                    useCurrentView:(imported,token)=>imported.SqliteDatabase is null?Task.FromResult(saved):throw new InvalidDataException("Recorded result has no exact reopened report reference."),
-                    restoreFocus:()=>restoredFocus,metadataFor:()=>(saved,restoredFocus is null?null:focus,scope,scopeNotice).ToRecordedResultHandoff(),getFocus:()=>restoredFocus is null?null:focus,createScope:"recorded");
+                    prepareView:(imported,token)=>Task.FromResult(saved),
+                    restoredFocus:()=>restoredFocus,runtimeHandoff:()=>Model.DetachRecordedResultOwner(),tabRole:"recorded");
                 Model.RecordedResultPublished();
             }
             catch(Exception ex) when(IndexedExpectedError(ex))
@@ -284,8 +284,8 @@ public sealed partial class DiskSpaceWindow : Window
                 // otherwise. For other grouping, a "scope" address gives ExtensionPage or
                 // ScopedExtension, and anything else gives ScopedDirectoryPage or
                 // ScopedDirectoryHierarchy, each split the same way by depth.
-                var address=AnalysisSavedCatalog.SplitAggregationScope(folder);var type=tree.GroupingDimension==AnalysisGroupingDimension.FolderHierarchy?address.Depth==0?AnalysisReportViewKind.DirectoryPage:AnalysisReportViewKind.DirectoryHierarchy:address.SemanticKind=="scope"?address.Depth==0?AnalysisReportViewKind.ExtensionPage:AnalysisReportViewKind.ScopedExtension:address.Depth==0?AnalysisReportViewKind.ScopedDirectoryPage:AnalysisReportViewKind.ScopedDirectoryHierarchy;
-                var options = await ReviewReportOptionsAsync(_window._dialogs, true, marks.Length, cancel.Token, type);
+                var address=AnalysisSavedCatalog.SplitAggregationScope(folder);var type=tree.GroupingDimension==AnalysisGroupingDimension.FolderHierarchy?address.Depth==0?AnalysisReportViewKind.DirectoryPage:AnalysisReportViewKind.DirectoryHierarchy:address.Key=="scope"?address.Depth==0?AnalysisReportViewKind.ExtensionPage:AnalysisReportViewKind.ScopedExtension:address.Depth==0?AnalysisReportViewKind.ScopedDirectoryPage:AnalysisReportViewKind.ScopedDirectoryHierarchy;
+                var options = await ChooseReportOptionsAsync(_window._dialogs, type, true, marks.Length, cancel.Token);
                 if (options is null) return;
                 cancel.Token.ThrowIfCancellationRequested();
                 var captureTask = AnalysisCapturedMemoryReport.CaptureAsync(

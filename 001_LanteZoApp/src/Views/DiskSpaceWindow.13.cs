@@ -115,9 +115,9 @@ public sealed partial class DiskSpaceWindow : Window
                 // Escape cancels session work only when nothing handled it earlier. Any other key
                 // goes to selection first, and tree keys only when selection declined it.
                 if (e.Key == Key.Escape && !e.Handled)
-                    e.Handled = _window.CancelSessionWork();
+                    e.Handled = CancelSessionWork();
                 else
-                    e.Handled = SelectionKey(e) || TreeKey(_window.FlowRight(e.Key));
+                    e.Handled = SelectionKey(e) || _window.FlowRight(e.Key) is { } right && TreeKey(right);
             }, RoutingStrategies.Bubble, false);
         }
 
@@ -157,7 +157,7 @@ public sealed partial class DiskSpaceWindow : Window
             if (_disposed)
                 return;
             PresentRuntimeChangeHint(_runtimeChangeHint,
-                Model.RuntimeChangeHints(showLocalDefaults: true));
+                Model.RuntimeChangeHints());
         }
 
         /// <summary>Starts the scan with the form's defaults, unless the
@@ -343,62 +343,42 @@ public sealed partial class DiskSpaceWindow : Window
             DiskSpaceViewModel? replacement = null;
             try
             {
-                admission = _window._admissionPool.Acquire();
-                // A different location becomes a new session that replaces this one. The same
-                // location restarts this model in place.
-                if (location != Model.RootFull)
+                // A session that already holds or reads a result is replaced by a new session for
+                // the location. A session still in setup starts this model in place.
+                if (Model.Tree is not null || Model.Running || Model.IsPreparing)
                 {
-                    var model = new DiskSpaceViewModel(
-                        Model.Drive,
-                        location,
-                        Model.HistoryServices);
+                    admission = _window._admissionPool.Acquire();
+                    var model = new DiskSpaceViewModel(Model.HistoryServices, false) { PanelFolder = Model.PanelFolder };
                     replacement = model;
-                    IReadOnlyList<string> ancestors = await Model.WithAdmittedWorkAsync(() => Task.Run(() =>
-                    {
-                        // Closed results are drained before the carried-forward state is restored,
-                        // so none of them leak into the new session.
-                        while (model.TakeClosedResult() is not null) { }
-                        return model.RestoreSession(Model.CarryForwardForMount());
-                    }));
                     if (_disposed || _window._closed)
                         return;
-                    await admission.Started.ConfigureAwait(false);
-                    // Cleared only once the admission has started. If anything fails before this
-                    // point, the finally block still gets the replacement.
+                    // Ownership of the model and its slot moves to the new session here.
+                    AnalysisSessionAdmission.Slot slot = admission;
+                    admission = null;
                     replacement = null;
-                    _window.AddReservedSession(model, ancestors, admission, "scan");
+                    _window.AddReservedSession(model, [location], slot, "scan").StartAtOnce();
                     // The replacement is added before this session closes, so the window is never
-                    // left without a session.
-                    _window.CloseSession(this);
+                    // left without a session. The close runs once this work has ended.
+                    Dispatcher.UIThread.Post(() => _window.CloseTabAsync(this));
                 }
                 else
                 {
-                    // Clearing the scope makes the restart cover the whole location rather than a
-                    // folder chosen earlier.
-                    Model.ScopeFolder = null;
-                    Model.LocationText = location;
-                    await Model.StartAsync();
-                    if (_disposed)
-                        return;
-                    _window.SettleScanning();
-                    // When a handoff is pending, the workspace is not shown and the admission is
-                    // not recorded as accepted.
-                    if (_window.Handoff is not null)
-                        return;
-                    _window.ShowWorkspace();
-                    admission.RecordAccepted();
+                    await Model.StartAsync([location]);
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
             {
-                replacement?.Dispose();
                 if (!_disposed)
                     Model.SetStatus($"Scan unavailable: {AnalysisNames.Display(ex.Message, 400)}");
             }
             finally
             {
+                // A replacement that was never handed over is closed, and its slot freed after that.
                 if (admission is not null)
-                    await DiskSpaceViewModel.CloseRejectedAdmissionAsync(admission, replacement);
+                {
+                    replacement?.Dispose();
+                    await admission.CloseAfterAsync(replacement?.CloseCompletion ?? Task.CompletedTask);
+                }
             }
         }
         #region Tree mechanics

@@ -158,7 +158,7 @@ public sealed partial class DiskSpaceWindow : Window
         }
 
         private Task<bool> ConfirmFastNtfsScopeAsync(FastNtfsScopeReview scope, CancellationToken token) =>
-            ConfirmFastNtfsAsync(_window._dialogs, scope, token);
+            DiskSpaceWindow.ConfirmFastNtfsScopeAsync(scope, _window._dialogs, token);
 
         private async void OnAttachedForHelperCheck(object? _, VisualTreeAttachmentEventArgs __) =>
             await Model.CheckFastNtfsHelperAsync();

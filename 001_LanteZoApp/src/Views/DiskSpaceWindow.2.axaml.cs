@@ -378,7 +378,8 @@ public sealed partial class DiskSpaceWindow : Window
                 _measurementDetails.IsVisible = focus is not null || other is not null;
                 _inspectorExact.Text = (focus ?? other?.Node) is { } exact
                     ? DiskSpaceViewModel.InspectorExactMeasurements(exact, tree.Projection.Metric) : "";
-                var path = Model.FocusedDisplayPath(out var note);
+                var (path, note) = Model.FocusedClipboardPath() is (string literal, var reason)
+                    ? (AnalysisNames.Display(literal, 4096, false), reason.Length == 0 ? null : reason) : ((string?)null, (string?)null);
                 if (other is not null)
                     _selectionReading.Show(other.Value.Node, tree.Projection.Metric, OtherBucketNotes(other.Value.Order));
                 else _selectionReading.Show(focus, tree.Projection.Metric,

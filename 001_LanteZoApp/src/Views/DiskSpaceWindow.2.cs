@@ -30,25 +30,18 @@ public sealed partial class DiskSpaceWindow : Window
         while (true)
         {
             string extension = report?.Extension ?? ".fcdsa";
-            string? entered = await dialogs.ShowInputAsync("Export captured " + (report?.Noun ?? "inventory"), "Name fixed by security: " + extension, name, cancel: cancellation);
+            string? entered = await dialogs.ShowInputAsync("Export captured " + (report is null ? "inventory" : report.ComparisonBundle ? "comparison" : "report"), "Name fixed by security: " + extension, name, cancel: cancellation);
             // A dismissed prompt yields null and ends the review without writing.
             if (entered == null) return null;
             try
             {
-                (string path, Func<CancellationToken, Task> write) output = report == null
-                    ? (AnalysisInventoryExport.PathForUserName(entered, folder),
-                        token => AnalysisInventoryExport.WriteAsync(folder, entered, observed, observed, default(AnalysisSavedView?), 262144, token))
-                    : (ReportExport.PathForUserName(entered, folder, report.Extension),
-                        token => report.Writer(folder, entered, observed, observed, token));
-                using CancelDialogLifetime progress = new(output.path, cancellation);
-                // The write starts before the dialog is shown and is awaited afterwards, so its
-                // failures, including an existing target, surface here.
-                Task write = output.write(progress.Token);
-                CancellationToken cancel = progress.Token;
-                _ = await Task.WhenAny(write, dialogs.ShowCustomAsync(report == null ? "Writing captured inventory" : "Writing captured report", new TextBlock { Text = "The selected scope is being generated from its private source. Cancel discards incomplete output.", TextWrapping = TextWrapping.Wrap }, DialogButtons.Cancel, cancellation: cancel));
-                progress.BeginFinalization();
-                await write;
-                return null;
+                // The extension is fixed by the output kind; a typed stem gets it appended. The
+                // caller writes the reviewed name, and an existing target surfaces here.
+                string chosen = entered.Trim().EndsWith(extension, StringComparison.OrdinalIgnoreCase) ? entered.Trim() : entered.Trim() + extension;
+                AnalysisExportDestination.ValidateName(chosen);
+                if (Path.Exists(Path.Combine(folder, chosen)))
+                    throw new AnalysisExportTargetExistsException(chosen, new IOException(chosen + " already exists."));
+                return chosen;
             }
             catch (LanteZo.Core.Analysis.AnalysisExportTargetExistsException)
             {
@@ -90,7 +83,7 @@ public sealed partial class DiskSpaceWindow : Window
                     // acquisition is always disposed.
                     Task<AnalysisExportReceipt> startExport() => Task.Run(async () =>
                     {
-                        await using AnalysisIndexedAcquisition indexed = await AnalysisIndexedAcquisition.PrepareAsync(services, cancel.Token, promptStaleCleanup: true);
+                        await using AnalysisIndexedAcquisition indexed = await AnalysisIndexedAcquisition.PrepareAsync(services, cancel.Token);
                         return await export(indexed, folder, name, cancel.Token);
                     }, CancellationToken.None);
                     while (true)
@@ -139,39 +132,6 @@ public sealed partial class DiskSpaceWindow : Window
            (coverage == NamespaceCoverage.Complete ? "Traversal complete under captured policy." : "Partial observations remain partial.") +
            (taint.HasFlag(AnalysisTaint.Elevated) ? " Includes privileged-derived observations." : "");
 
-    internal async Task<DiskSpaceViewModel> AddExternalComparisonSessionAsync(AppServices services, string path, CancellationToken cancellation)
-            {
-                // The path is made absolute once, so the existence check, validation and later
-                // import all read the same file.
-                string observed = Path.GetFullPath(path);
-                if (!File.Exists(observed)) throw new ArgumentException("No imported comparison artifact exists at the selected path.");
-                AnalysisComparisonInput.ValidateImportFile(observed);
-                FileInfo info = new(observed);
-                var model = new DiskSpaceViewModel(services, AnalysisAdmission.Control, openedComparison: () =>
-                {
-                    AnalysisComparisonReceipt comparison = AnalysisComparisonInput.ImportExternal(observed, AnalysisAdmission.AssertCurrent);
-                    // The receipt pairs the file's own size and write time with the hashes
-                    // reported by the import.
-                    return new AnalysisComparisonReceipt(observed, info.Length, info.LastWriteTimeUtc, comparison.PreviousSchemaHash, comparison.CurrentSchemaHash, comparison.ValueHash, comparison.ZeroPolicyHash, comparison.MaximumPolicyHash);
-                }) { HasUnsavedChanges = false, StatusMessage = "Imported comparison artifact · immutable offline bundle; not the private native snapshot." };
-                ContentControl label = TabLabels.CreateLabel(path, 132);
-                var content = new DiskSpaceTabContent();
-                content.BindTitle(model);
-                var header = new DockPanel();
-                var close = TabLabels.CloseButton(model);
-                DockPanel.SetDock(close, Dock.Right);
-                header.Children.Add(close);
-                header.Children.Add(label);
-                var tab = new TabItem { Header = header, Content = content, Tag = path };
-                AutomationProperties.SetName(tab, "Imported captured comparison · offline");
-                // The shared bar is created only for the first session in the window.
-                AttachSession(model, content, _sessions.Count == 0 ? CreateBar(services) : null, skipNativeOverlap: true);
-                _tabs.Items.Add(tab);
-                _tabs.SelectedItem = tab;
-                content.IsVisible = true;
-                await model.InitializeAsync(cancellation);
-                return model;
-            }
     internal Task<AnalysisDatasetExplorer> AddExternalIndexedSessionAsync(AppServices services, string path, CancellationToken cancellation)
     {
         // The path is validated before any acquisition, so a rejected path starts no work.
@@ -181,7 +141,7 @@ public sealed partial class DiskSpaceWindow : Window
             AnalysisDatasetLease? retained = null;
             try
             {
-                await using AnalysisIndexedAcquisition prepared = await AnalysisIndexedAcquisition.PrepareAsync(services, token, promptStaleCleanup: true);
+                await using AnalysisIndexedAcquisition prepared = await AnalysisIndexedAcquisition.PrepareAsync(services, token);
                 await using AnalysisIndexedInventory imported = await prepared.LoadExternalInventoryAsync(path, token);
                 // The lease is assigned before the method returns so that, if disposing the
                 // imported inventory or the acquisition throws after acquisition succeeded, the
@@ -400,7 +360,7 @@ public sealed partial class DiskSpaceWindow : Window
             await ObserveCancellationCleanupAsync(task);
             throw;
         }
-        finally { await WaitForDialogCloseAsync(dismissed); }
+        finally { progress.Cancel(); await WaitForDialogCloseAsync(dismissed); }
         async Task ObserveCancellationCleanupAsync<TProgress>(Task<TProgress> task)
         {
             try
@@ -411,53 +371,6 @@ public sealed partial class DiskSpaceWindow : Window
             catch (OperationCanceledException) when (!progress.Token.IsCancellationRequested) { }
         }
     }
-    private async Task OpenIndexedComparisonAsync(AppServices services, CancellationToken lifetime, AnalysisViewWork owner)
-    {
-        // One acquisition serves every pass of the picker loop and is disposed when the method
-        // ends.
-        await using AnalysisIndexedAcquisition indexed = await AnalysisIndexedAcquisition.PrepareAsync(services, lifetime, promptStaleCleanup: true);
-        var top = TopLevel.GetTopLevel(this)!;
-        while (true)
-        {
-            var comparisonType = new FilePickerFileType("Captured comparison") { Patterns = ["*.fcdsc"], MimeTypes = [AnalysisComparison.MediaType] };
-            IStorageFile? saved = null;
-            // The picker starts in the folder of the first recent source that looks like a
-            // comparison bundle.
-            foreach (string text in services.Settings.RecentAnalysisSources)
-            {
-                if (MenuHost.Decode(text) is { Length: > 0 } recentPath && AnalysisComparisonBundle.TryHasBundleNameLookingContents(recentPath))
-                    saved = await top.StorageProvider.TryGetFileFromPathAsync(recentPath);
-                if (saved is not null) break;
-            }
-            var file = await top.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
-            {
-                Title = "Open captured comparison", AllowMultiple = false,
-                SuggestedStartLocation = saved is null ? null : await top.StorageProvider.TryGetFolderFromPathAsync(Path.GetDirectoryName(saved.Path.LocalPath)!),
-                FileTypeFilter = [comparisonType]
-            });
-            using var picked = new PickedStorageItems(file);
-            lifetime.ThrowIfCancellationRequested();
-            // A dismissed picker ends without opening anything.
-            if (file.Count == 0) return;
-            string? path = file[0].TryGetLocalPath();
-            // Storage without a local path is refused, and the picker opens again.
-            if (path is null) { await _dialogs.ShowMessageAsync("Unsupported comparison file", AnalysisNames.LocalFilePathRequirement + " Copy the comparison bundle promptly after Save as."); continue; }
-            try
-            {
-                await AddIndexedSessionAsync(await indexed.LoadComparisonAsync(path, lifetime), cancellation: lifetime, services: services);
-                return;
-            }
-            catch (AnalysisComparisonException error)
-            {
-                await _dialogs.ShowMessageAsync(error.Code == "schema-required" ? "Newer comparison artifact" : "Comparison unavailable", error.Code == "corrupted"
-                    ? "The selected comparison artifact cannot be verified. Choose a different file."
-                    : AnalysisNames.Display(error.Message));
-            }
-            catch (Exception error) when (error is InvalidDataException or IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException or NotSupportedException or FormatException or OverflowException)
-            { await _dialogs.ShowMessageAsync("Comparison unavailable", AnalysisNames.Display(error.Message)); }
-        }
-    }
-
     private async Task DeleteIndexedComparisonAsync(AppServices services, string name, AnalysisViewWork owner, CancellationToken cancellation)
     {
         try
@@ -506,7 +419,7 @@ public sealed partial class DiskSpaceWindow : Window
             AnalysisSavedIndexedComparison? imported = null;
             try
             {
-                await using AnalysisIndexedAcquisition indexed = await AnalysisIndexedAcquisition.PrepareAsync(services, token, promptStaleCleanup: true);
+                await using AnalysisIndexedAcquisition indexed = await AnalysisIndexedAcquisition.PrepareAsync(services, token);
                 // Same pattern as the inventory import: the assignment lets the catch release the
                 // comparison when disposing the acquisition throws after loading succeeded.
                 return imported = await indexed.LoadExternalComparisonAsync(path, token);

@@ -66,7 +66,7 @@ public sealed partial class DiskSpaceWindow
 						"Previous: " + ExportObservation(previousChartSnapshot.Identity, previousChartSnapshot.Coverage, previousChartSnapshot.Taint)
 						+ "\nCurrent: " + ExportObservation(currentChartSnapshot.Identity, currentChartSnapshot.Coverage, currentChartSnapshot.Taint),
 						cancellation.Token,
-						(acquisition, baseDirectory, fileName, token) => ArchiveComparisonArtifactAsync(acquisition, image, options, baseDirectory, fileName, token),
+						(acquisition, baseDirectory, fileName, token) => acquisition.ExportChartAsync(image, baseDirectory, fileName, options.RedactPaths, token),
 						_actualWork.RecordUnconfirmedClose, options);
 					// The window may have been disposed during the awaits. A null status leaves
 					// the existing message unchanged.
@@ -85,8 +85,8 @@ public sealed partial class DiskSpaceWindow
 					+ (output.DetailLimited ? " of " + output.MatchingRows.ToString("N0") + "; detail limited" : "");
 				string? status = await _window.ExportExternalInventoryAsync(services,
 					caption, cancellation.Token,
-					(acquisition, baseDirectory, fileName, token) => ArchiveComparisonInventoryAsync(acquisition, output, options,
-						baseDirectory, fileName, token),
+					(acquisition, baseDirectory, fileName, token) => acquisition.ExportComparisonReportAsync(output,
+						baseDirectory, fileName, options.RedactPaths, token),
 					_actualWork.RecordUnconfirmedClose, options);
 				if (!_disposed && status is not null) Model.SetStatus(status);
 			}

@@ -39,7 +39,7 @@ public sealed partial class DiskSpaceWindow : Window
 			// A null focus becomes an empty key, so the button is offered only when a focused item
 			// is in the tree.
 			if (Model.Tree?.Items.ContainsKey(Model.Selection.Focus ?? "") ?? false) body.Children.Add(ActionButton("Copy details", () => _ = _window.Clipboard?.SetTextAsync($"{displayedDetails}{Environment.NewLine}{exactDetails}"), "Copy the selection explanation and exact captured measurements."));
-			if (Model.Tree?.GroupingDimension != SnapshotComparisonDimension.None && Model.Tree?.Items.GetValueOrDefault(Model.Selection.Focus ?? "")?.NodeId is { } revealNode) body.Children.Add(ActionButton("Show in captured folder", () => { ClearLists(); Model.SelectFromInspector(revealNode); _ = RefreshTreeAsync(); }, "Navigate within these captured observations; the live source is not opened."));
+			if (Model.Tree?.GroupingDimension != AnalysisGroupingDimension.None && Model.Tree?.Items.GetValueOrDefault(Model.Selection.Focus ?? "")?.NodeId is not null) body.Children.Add(ActionButton("Show in captured folder", () => { closer.Close(); _ = Model.ShowFocusedInHierarchyAsync(); }, "Navigate within these captured observations; the live source is not opened."));
 			body.Children.Add(ActionButton("Mark current members", Model.MarkCurrentMembers, "Capture current real members; future observations are not selected."));
 			body.Children.Add(ActionButton("Add to review basket", Model.StageSelection, AddToBasketHelp));
 			var previewTarget = FocusedPreviewPath;
@@ -57,9 +57,9 @@ public sealed partial class DiskSpaceWindow : Window
 			bool revealRequested = false;
 			reveal.Click += (_, _) => { revealRequested = true; closer.Close(); };
 			body.Children.Add(reveal);
-			string? bindRequested = null;
+			RecordedSourceChoice? bindRequested = null;
 			var recorded = RecordedChoice();
-			if (recorded is not null) body.Children.Add(ActionButton("Bind current source…", () => { bindRequested = recorded.Path; closer.Close(); }, "Choose a current item for a fresh Standard analysis."));
+			if (recorded is not null) body.Children.Add(ActionButton("Bind current source…", () => { bindRequested = recorded; closer.Close(); }, "Choose a current item for a fresh Standard analysis."));
 			Model.Interaction(true);
 			try
 			{
@@ -119,6 +119,22 @@ public sealed partial class DiskSpaceWindow : Window
 			string description = string.Join('\n', body.Children.OfType<TextBlock>().Select(label => label.Text ?? string.Empty));
 			body.Children.Add(ActionButton("Copy details", () => _ = _window.Clipboard?.SetTextAsync(description), "Copy the selected change's displayed measurements and explanation."));
 			await _window._dialogs.ShowCustomAsync("Comparison entry", body, [new("Close", false, true, true)], secondaryActions: null, primaryActions: null, close: null, validate: null);
+
+			// One side's recorded facts: its path and aliases, amount and modification time; a
+			// side absent from that observation says so.
+			void AddComparisonFacts(string title, AnalysisComparisonEntity? entity)
+			{
+				body.Children.Add(SessionText(title, 16));
+				if (entity is null)
+				{
+					body.Children.Add(SessionText("Not present in this observation."));
+					return;
+				}
+				body.Children.Add(SessionText(AnalysisNames.Display(entity.Paths.FirstOrDefault() ?? "", 4096, false) + AliasCount(entity)));
+				body.Children.Add(SessionText(ComparisonValue(entity.Value, comparison.Metric)
+					+ (entity.ModifiedUtc is { } modified ? " · modified " + modified.ToLocalTime().ToString("g") : "")
+					+ (entity.Fresh ? "" : " · not confirmed current")));
+			}
 		}
 	}
 }

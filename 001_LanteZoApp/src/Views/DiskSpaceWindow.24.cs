@@ -29,9 +29,8 @@ public sealed partial class DiskSpaceWindow : Window
             // is open, and a view without a tree has nothing to capture.
             if (_disposed || _reviewingMarks || Model.Tree is not { } tree)
                 return;
-            // Basket levels are copied into a new list, while marked levels are returned as they
-            // are. Callers must read the result once and keep it, not call this again per row.
-            IReadOnlyList<string?> Captured() => basket ? [.. tree.BasketLevels] : tree.MarkedLevels;
+            // The live basket or marks; the review pages a copy captured when it opens.
+            ImmutableHashSet<ulong> Captured() => MarkedEntryIds(basket);
             // An empty capture opens no dialog and leaves the interaction state untouched.
             if (Captured().Count == 0)
                 return;
@@ -53,19 +52,18 @@ public sealed partial class DiskSpaceWindow : Window
                     Model.Interaction(true);
                     try
                     {
-                        // Read again inside the lease. From here on, rows index both captured and
-                        // ids, so the two must come from this one read.
-                        IReadOnlyList<string?> captured = Captured();
-                        // Identities are resolved off the UI thread. The array keeps the order of
-                        // captured, so ids[i] belongs to captured[i].
-                        ImmutableArray<ulong> ids = await Task.Run(
-                            () => captured.Select(tree.IdentityFor).ToImmutableArray());
-                        // The await can outlast disposal, or another dialog may have opened
-                        // meanwhile. Returning here still runs the finally blocks, which reset the
-                        // flags and release the lease.
+                        // Read again inside the lease. The pages list this capture in id order,
+                        // while each row reads its state from the live set.
+                        var page = new MarkedEntriesPage
+                        {
+                            View = this, Basket = basket, Tree = tree, Captured = Captured(),
+                            Describe = id => MarkedEntryDetails(tree, id), Current = Captured,
+                        };
+                        page.Ids = page.SortedCaptured();
+                        // Another dialog may have opened meanwhile. Returning here still runs the
+                        // finally blocks, which reset the flags and release the lease.
                         if (_disposed || _window._dialogs.IsOpen)
                             return;
-                        int offset = 0;
                         ListBox list = new() { MinHeight = 120, MaxHeight = 300 };
                         AutomationProperties.SetName(
                             list, basket ? "Captured basket entries" : "Captured marked entries");
@@ -110,71 +108,20 @@ public sealed partial class DiskSpaceWindow : Window
                                 details
                             }
                         };
-                        // Pages are fixed at 25 rows. The offset is clamped to 0..Length-25 (or 0
-                        // when fewer), so the last page is always full. With 60 ids, asking for
-                        // offset 50 gives 35 and shows rows 36–60, and asking for -25 gives 0.
-                        void Refresh(int next, ulong? focus)
-                        {
-                            offset = Math.Max(0, Math.Min(next, Math.Max(0, ids.Length - 25)));
-                            int limit = Math.Min(offset + 25, ids.Length);
-                            label.Text = $"Showing {offset + 1:N0}–{limit:N0} of {ids.Length:N0}. Shown in Files.";
-                            list.ItemsSource = Enumerable.Range(offset, limit - offset)
-                                .Select(row =>
-                                {
-                                    // row is an absolute index into the capture, not a position in
-                                    // the page.
-                                    string display = NameMode.DisplayName(OriginalNames[row], captured[row]!);
-                                    return AnalysisItemFormat.Compose(display, captured[row],
-                                        basket ? "Basket entry" : "Marked entry", []);
-                                })
-                                .ToArray();
-                            // A focus selects a row only when the search finds it inside the
-                            // current page. Otherwise nothing is selected and the placeholder text
-                            // below is shown.
-                            list.SelectedIndex = focus is ulong selected
-                                && BinarySearch(ids, identity => identity < selected) is int found
-                                && found >= offset && found < limit
-                                ? found - offset : -1;
-                            details.Text = list.SelectedItem is string value ? value
-                                : basket ? "No basket entries are shown." : "No marks are shown.";
-                        }
-                        // Clearing the selection leaves the last details text in place; only a
-                        // real selection replaces it.
-                        list.SelectionChanged += (_, _) =>
-                        {
-                            if (list.SelectedIndex >= 0)
-                                details.Text = (string)list.SelectedItem!;
-                        };
-                        // Refresh clamps, so pressing Previous on the first page or Next on the
-                        // last leaves the page unchanged.
-                        previous.Click += (_, _) => Refresh(offset - 25, null);
-                        next.Click += (_, _) => Refresh(offset + 25, null);
-                        // Acts on the snapshot taken when the dialog opened. The list is not
-                        // rebuilt here, so a removed entry stays listed until the page is
-                        // refreshed.
-                        remove.Click += (_, _) =>
-                        {
-                            if (list.SelectedIndex < 0)
-                                return;
-                            // Converts the page-relative selection back to an index into captured
-                            // and ids.
-                            int position = offset + list.SelectedIndex;
-                            // Basket entries are removed by captured level and marks by identity,
-                            // matching how each was captured.
-                            if (basket)
-                                Model.Tree.SetBasket(captured[position], false);
-                            else
-                                _window._selection.Mark(ids[position], false);
-                            _window.Refresh();
-                        };
+                        page.List = list; page.Label = label; page.Details = details;
+                        page.Previous = previous; page.Next = next; page.Remove = remove;
+                        list.SelectionChanged += page.OnSelectionChanged;
+                        previous.Click += page.OnPrevious;
+                        next.Click += page.OnNext;
+                        remove.Click += page.OnRemove;
                         // The first page is filled before the dialog is shown, so it never opens
                         // empty.
-                        Refresh(0, null);
+                        page.Show(0);
                         await _window._dialogs.ShowCustomAsync(
                             basket ? "Review captured basket" : "Review marked entries",
                             panel,
-                            new DialogButton("Keep files / Close review", false, IsCancel: true),
-                            cancel: review);
+                            [new DialogButton("Keep files / Close review", false, true, true)],
+                            close: review);
                     }
                     finally
                     {
@@ -359,8 +306,8 @@ public sealed partial class DiskSpaceWindow : Window
         private readonly ListBox _list;
         private readonly TreemapControl _treemap;
         private readonly SunburstControl _sunburst;
-        private readonly List<(ulong Scope, ulong Offset, int Index)> _past = [];
-        private readonly List<(ulong Scope, ulong Offset, int Index)> _future = [];
+        private readonly List<(ulong Scope, ulong Offset, int Skipped)> _past = [];
+        private readonly List<(ulong Scope, ulong Offset, int Skipped)> _future = [];
         private readonly List<ulong> _pageOffsets = [];
         private CancellationTokenSource? _buildCancel;
         private CancellationTokenSource? _navigationCancel;

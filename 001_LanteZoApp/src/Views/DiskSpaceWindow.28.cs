@@ -34,7 +34,7 @@ public sealed partial class DiskSpaceWindow : Window
                 var captured = await InventoryProgressAsync(
                     "Preparing replacement inventory",
                     token => AnalysisOwnedStoreAccess.PrepareReplacementAsync(_services, previous, source, view,
-                        _actualWork, token: token), cancel);
+                        _actualWork, () => Dispatcher.UIThread.Post(() => { if (!_disposed) RefreshIndexedPersistence(); }), token), cancel);
                 // The prepared replacement is disposed on every path, including declined, canceled
                 // and failed.
                 try
@@ -134,7 +134,7 @@ public sealed partial class DiskSpaceWindow : Window
 
                     var outcome = await InventoryProgressAsync(
                         "Recovering named analysis",
-                        token => captured.ApplyAsync(action.Action, action.CreateName, token), cancel);
+                        token => captured.ApplyAsync(action.Item1, action.Item2, token), cancel);
                     if (!_disposed) PersistenceStatus = outcome.Detail;
                 }
                 finally { await captured.DisposeAsync(); }
@@ -199,8 +199,8 @@ public sealed partial class DiskSpaceWindow : Window
                                 : AnalysisReportViewKind.ArchivesAndPathsInGroup
                             : _grouping.OtherScopeKey is null ? AnalysisReportViewKind.FileTypesInProduct
                                 : AnalysisReportViewKind.ArchivesAndPathsInProduct;
-                    var options = await ReviewReportOptionsAsync(
-                        _window._dialogs, true, marks.Length, cancel.Token, scope);
+                    var options = await ChooseReportOptionsAsync(
+                        _window._dialogs, scope, true, marks.Length, cancel.Token);
                     // A null result means the options dialog was dismissed. The finally blocks
                     // still release the lease and clear busy.
                     if (options is null)
@@ -212,38 +212,13 @@ public sealed partial class DiskSpaceWindow : Window
                         RootDisplayIds = view.RootDisplayIds,
                         PanelFilter = view.PanelFilter,
                     };
-                    // The capture runs off the UI thread. The frame and its retained copy stay
-                    // held only until the capture finishes.
-                    var captureTask = Task.Run(async () =>
+                    // The capture runs off the UI thread on the retained lease.
+                    var capture = new ReportCapture
                     {
-                        await using var frame = await reportLease.AcquireFrameAsync(cancel.Token);
-                        await using var complete = await frame.RetainAsync(cancel.Token);
-                        var output = await AnalysisCapturedReport.CaptureAsync(
-                            _services.Io, _explorer, view, typeof(GridRow), cancel.Token);
-                        // The fixed brush is used when the MutedBrush resource is not found.
-                        _gridAdapter.Prepare(view.GridColumns, view.ShowUnknown, view.Sort,
-                            Application.Current?.FindResource("MutedBrush") as IBrush
-                                ?? new SolidColorBrush(Color.FromRgb(0x9E, 0xA7, 0xAF)));
-                        var unpaginated = (CapturedGridRows)_gridAdapter.CapturedRows(
-                            _explorer, _explorer.Reader.Dataset, view.Root, output.TypedView,
-                            filter, marks, cancel.Token);
-                        var rows = unpaginated.All;
-                        IReadOnlyList<SortedRow> ordered = AnalysisCapturedReport.OrderWithin(
-                            rows,
-                            _compound ? SortedRow.CompoundComparer : SortedRow.Comparer,
-                            cancel.Token);
-                        // Paging starts at row 0 when no start row is given.
-                        var pages = ordered.PageRows(
-                            options.GridStartRow ?? 0, options.GridMaxRows, cancel.Token);
-                        // The layer label says whether paging dropped rows. For example, 1,200
-                        // rows paged down to 500 gives "500 of 1,200 captured proportion rows",
-                        // and keeping all 1,200 gives "1,200 captured proportion rows".
-                        return output.WithLayer(new AnalysisCapturedReport.Layer("proportions",
-                            pages.Rows.Count() == unpaginated.Count
-                                ? $"{unpaginated.Count:N0} captured proportion rows"
-                                : $"{pages.Rows.Count():N0} of {unpaginated.Count:N0} captured proportion rows",
-                            cancel.Token));
-                    });
+                        owner = this, cancel = cancel, options = options, source = reportLease,
+                        savedView = view, filter = filter, marks = marks
+                    };
+                    var captureTask = Task.Run(capture.CaptureAsync);
                     var closer = new DialogCloser();
                     try
                     {
@@ -285,8 +260,7 @@ public sealed partial class DiskSpaceWindow : Window
                             var receipt = await _window.ExportExternalInventoryAsync(
                                 _services, ExportObservation(recorded.Identity, recorded.Coverage,
                                     recorded.Taint),
-                                cancel.Token, (inventory, path, compare, token) =>
-                                    inventory.ExportHtmlAsync(path, compare, report, image, options, token),
+                                cancel.Token, new ReportExport { image = image, report = report, capture = capture }.ExportAsync,
                                 RememberViewCloseFailure, options);
                             // A null receipt leaves the current status unchanged.
                             if (!_disposed && receipt is not null) PersistenceStatus = receipt;
@@ -371,12 +345,6 @@ public sealed partial class DiskSpaceWindow : Window
 
         private void Inspector(string text) => _inspectorStatus.Text = text;
 
-        /// <summary>
-        /// Notices accumulate with a space between them. For example, "A" followed by "B" gives "A
-        /// B".
-        /// </summary>
-        internal static void Notice(string text, ref Jump jump) =>
-            jump = jump.Notice is null ? jump with { Notice = text } : jump with { Notice = jump.Notice + " " + text };
 
         #endregion
         #region Chargeback and comparison

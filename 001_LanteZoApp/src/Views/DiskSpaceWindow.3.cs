@@ -262,9 +262,9 @@ public sealed partial class DiskSpaceWindow : Window
         CancellationToken cancellation)
     {
         var result = await IndexedComparisonProgressAsync(
-            "Reading selected observations", token => AnalysisPanelFolder.ReadResultsAsync(
-                selection, roots, taint, read,
-                owner, revision, token), cancellation,
+            "Reading selected observations", token => AnalysisPanelResults.ReadAsync(
+                selection.Paths, selection.Label, roots, taint, read, token,
+                (item, itemToken) => owner.CapturePanelTargetAsync(revision, roots, item, read, itemToken)!), cancellation,
             "The results tab checks live files and folders before making file commands available.");
         cancellation.ThrowIfCancellationRequested();
         // A missing handler and a handler that returns false are both reported as an unavailable
@@ -395,7 +395,7 @@ public sealed partial class DiskSpaceWindow : Window
             // Each step opens a short-lived acquisition without scratch, disposed as soon as the
             // read or save finishes.
             await using var prepared = await AnalysisIndexedAcquisition.PrepareAsync(
-                services, token, requireScratch: false, avoid: null, recipePersistence: true);
+                services, token, indexedStorage: false);
             return await prepared.ReadRecipesAsync(identity, roots, token);
         }, lifetime,
             "Working with captured observations. Cancel requests a stop and waits for outstanding work to finish.");
@@ -411,7 +411,7 @@ public sealed partial class DiskSpaceWindow : Window
         return await IndexedComparisonProgressAsync("Saving private recipe", async token =>
         {
             await using var prepared = await AnalysisIndexedAcquisition.PrepareAsync(
-                services, token, requireScratch: false, avoid: null, recipePersistence: true);
+                services, token, indexedStorage: false);
             await prepared.SaveRecipeAsync(recipe, identity, roots, token);
             // A new recipe is returned only after it has been saved.
             return recipe;

@@ -136,7 +136,7 @@ public sealed partial class DiskSpaceWindow : Window
                     AnalysisComparisonReceipt? completed = null;
                     try
                     {
-                        await using var prepared = await AnalysisIndexedAcquisition.PrepareAsync(services, stop, preferPrimaryWorker: true);
+                        await using var prepared = await AnalysisIndexedAcquisition.PrepareAsync(services, stop);
                         return completed = await prepared.SaveComparisonAsync(captured, name.Text, stop);
                     }
                     catch (Exception failure) when (completed is not null)

@@ -140,7 +140,7 @@ public sealed partial class DiskSpaceWindow : Window
         }
 
         async Task<SideRead> ReadSideAsync(
-            LedgerSide side,
+            Side side,
             AnalysisComparisonAccountingEntity? entity,
             CancellationToken token)
         {

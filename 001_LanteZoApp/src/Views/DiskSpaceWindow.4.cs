@@ -183,7 +183,7 @@ public sealed partial class DiskSpaceWindow : Window
         await using var review = await preparing;
         if (token.IsCancellationRequested) return null;
         // A null result means the user chose no files, so nothing is submitted.
-        var included = await ReviewCopyChoicesAsync(_dialogs, review.Destination, review.Rows, token);
+        var included = await ChooseReviewedCopyFilesAsync(_dialogs, review.Rows, review.Destination, token);
         if (included is null) return null;
         var job = await review.SubmitAsync(included, token);
         return $"Reviewed copy submitted for {included.Count:N0} {(included.Count == 1 ? "file" : "files")}. See Operations for progress and results (job {job.ShortId}).";

@@ -143,7 +143,7 @@ public sealed partial class DiskSpaceWindow : Window
                     var opened = openedInventory?.Invoke();
                     if (opened is not null) indexedView.RememberOpenedInventory(opened);
                     indexedView.RefreshRuntimeRescanControls();
-                    if (focusNodeId is not null) await indexedView.RestoreRuntimeFocusAsync(focusNodeId.Value);
+                    if (focusNodeId is not null) await indexedView.RestoreFocusAfterPredecessorAsync(focusNodeId.Value);
                     cancel.ThrowIfCancellationRequested();
                     ObjectDisposedException.ThrowIf(_closed, this);
                     if (runtimeHandoff is not null)

@@ -123,11 +123,11 @@ namespace LanteZo.App.Views
                     busy = true; closer.CanClose = false; error.Text = ""; status.Text = "Scanning"; browse.IsEnabled = false; choices.IsVisible = true;
                     try
                     {
-                        var items = await RunIndexedAnalysisMaintenanceAsync(() => services.AnalysisSnapshots.Browse(), closer, "Finding saved comparisons", "The comparison files have not been opened.", cancel.Token);
+                        var items = await RunIndexedAnalysisMaintenanceAsync(async token => { await using var indexed = await AnalysisIndexedAcquisition.PrepareAsync(services, token); return (IReadOnlyList<string>)await indexed.ReadComparisonNamesAsync(token); }, closer, "Finding saved comparisons", "The comparison files have not been opened.", cancel.Token);
                         // Stop before touching the controls if the window or the indexed lifetime
                         // was cancelled during the scan.
                         cancel.Token.ThrowIfCancellationRequested();
-                        choices.ItemsSource = items.Select(item => item.Name).ToArray();
+                        choices.ItemsSource = items.ToArray();
                         status.Text = items.Count == 0 ? "No saved comparisons" : items.Count + " saved comparisons";
                     }
                     catch (OperationCanceledException) { }
@@ -152,7 +152,7 @@ namespace LanteZo.App.Views
                     await browsing.CloseAsync();
                     await DeleteIndexedComparisonAsync(services, chosen, owner, cancel.Token);
                 }
-                else if (action is true) await IndexedComparisonProgressAsync("Opening comparison", token => services.Analyses.OpenIndexedAsync(name.Text, browsing, token), cancel.Token, "Working with captured observations. Cancel requests a stop and waits for outstanding work to finish.");
+                else if (action is true) await AddPreparedIndexedComparisonSessionAsync(services, token => IndexedComparisonProgressAsync("Opening comparison", async stop => { await using var indexed = await AnalysisIndexedAcquisition.PrepareAsync(services, stop); return await indexed.LoadSavedComparisonAsync(name.Text, stop); }, token, "Working with captured observations. Cancel requests a stop and waits for outstanding work to finish."), cancel.Token, null);
             }
             finally
             {

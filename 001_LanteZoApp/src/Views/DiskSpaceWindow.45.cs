@@ -132,7 +132,7 @@ public sealed partial class DiskSpaceWindow : Window
         var error = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
         // This message updates only after an edit. The export button runs the same validation
         // independently, so an invalid initial name cannot be confirmed.
-        name.TextChanged += (_, _) => { var valid = AnalysisFormatValidator.ValidateReportName(name.Text); error.Text = valid.IsValid ? "" : valid.Reason; };
+        name.TextChanged += (_, _) => error.Text = ExportNameProblem(name.Text) ?? "";
 
         var body = new StackPanel { Spacing = 8, Children = {
             new TextBlock { Text = report?.Description ?? "Export the entire captured inventory, including exact paths, raw names, identities and observed metadata. Display filters, selected rows and the current chart do not limit this export. File contents and operation approvals are excluded.", TextWrapping = Avalonia.Media.TextWrapping.Wrap },
@@ -144,6 +144,6 @@ public sealed partial class DiskSpaceWindow : Window
         using var registration = cancellation.Register(() => closer.Close(false));
         // Returns the text exactly as typed, not trimmed. It passed the same validator that gates
         // the button.
-        return await dialogs.ShowCustomAsync(report is null ? "Export entire inventory" : report.ComparisonBundle ? "Export comparison bundle" : "Export captured report", body, [new DialogButton("Cancel", false, true, true), new DialogButton(report is null ? "Export new inventory" : report.ComparisonBundle ? "Export new comparison bundle" : "Export new report", true) { IsAvailable = () => AnalysisFormatValidator.ValidateReportName(name.Text).IsValid }], name, closer: closer) is true ? name.Text : null;
+        return await dialogs.ShowCustomAsync(report is null ? "Export entire inventory" : report.ComparisonBundle ? "Export comparison bundle" : "Export captured report", body, [new DialogButton("Cancel", false, true, true), new DialogButton(report is null ? "Export new inventory" : report.ComparisonBundle ? "Export new comparison bundle" : "Export new report", true) { IsAvailable = () => ExportNameProblem(name.Text) is null }], name, closer: closer) is true ? name.Text : null;
     }
 }

@@ -97,7 +97,14 @@ public sealed partial class DiskSpaceWindow : Window
             : null;
 
         ReportOptions SelectedOptions() =>
-            new ReportOptions(scopes[scope.SelectedIndex].Scope, redact.IsChecked == true, size.SelectedIndex == 0 ? 960 : size.SelectedIndex == 1 ? 1280 : 1600);
+            new ReportOptions(format.SelectedIndex < 3 ? (AnalysisReportFormat)format.SelectedIndex : AnalysisReportFormat.Markdown,
+                scopes[scope.SelectedIndex].Scope, redact.IsChecked == true)
+            {
+                ViewKind = viewKind,
+                ChartFormat = format.SelectedIndex < 3 ? null : (AnalysisChartFormat)(format.SelectedIndex - 3),
+                ChartWidth = size.SelectedIndex == 0 ? 960 : size.SelectedIndex == 1 ? 1280 : 1600,
+                ChartHeight = size.SelectedIndex == 0 ? 720 : size.SelectedIndex == 1 ? 960 : 1200
+            };
 
         void Update()
         {
@@ -169,49 +176,48 @@ public sealed partial class DiskSpaceWindow : Window
         if (plan.Items.IsEmpty)
             content.Children.Insert(3, DuplicateText("No marked candidates have a qualified local NTFS file binding."));
 
-        AnalysisDuplicateReadResult? consent = null;
+        ImmutableHashSet<ulong>? consent = null;
         var closer = new DialogCloser();
         // Set by the read button and by Close, so a second close request does nothing.
         bool closing = false;
+        list.ItemsSource = plan.Items;
         list.SelectionChanged += (_, _) => Update(list.SelectedIndex);
         toggle.Click += (_, _) =>
         {
-            AnalysisSourceIdentity identity = MarkdownText(((AnalysisPrimaryReadItem)list.SelectedItem!).Target.Identity);
-            ulong id = MarkdownText(((AnalysisPrimaryReadItem)list.SelectedItem!).Target.Id);
-            reviewScope = reviewScope.ToggleExclusion(identity, id);
+            ulong id = ((AnalysisPrimaryReadItem)list.SelectedItem!).Target.PathId;
+            selected = selected.Contains(id) ? selected.Remove(id) : selected.Add(id);
+            reviewScope = plan.Select(selected);
             Update(list.SelectedIndex);
         };
         read.Click += (_, _) =>
         {
-            if (reviewScope.Plan.Items.IsEmpty) return;
+            if (!reviewScope.CanRead) return;
             // Consent is sealed before closing. A non-null consent after the dialog returns is
             // what starts the reads.
-            consent = MarkdownText(reviewScope.Seal());
+            consent = selected;
             closing = true;
             // Posted so the dialog closes after this click handler returns.
             Dispatcher.UIThread.Post(() => closer.Close(false));
         };
         void Update(int index)
         {
-            summary.Text = reviewScope.Plan.Items.IsEmpty
-                ? "0 included · 0 excluded. Close review to return to the scan and filters without reading file contents."
-                : $"Ready to read the reviewed contents of {reviewScope.Plan.Items.Length:N0} included content {(reviewScope.Plan.Items.Length == 1 ? "path" : "paths")}.";
-            read.IsEnabled = reviewScope.Plan.Items.Length > 0;
+            summary.Text = reviewScope.Items.IsEmpty
+                ? "0 included · " + (plan.Items.Length - selected.Count).ToString("N0") + " excluded. Close review to return to the scan and filters without reading file contents."
+                : $"Ready to read the reviewed contents of {reviewScope.Items.Length:N0} included content {(reviewScope.Items.Length == 1 ? "path" : "paths")}.";
+            read.IsEnabled = reviewScope.CanRead;
             if (index < 0)
             {
                 toggle.IsEnabled = false;
                 toggle.Content = "Exclude selected file";
                 details.Text = "Select a path to see how to exclude it before reading its contents.";
-                MarkdownAnnounce(summary, summary.Text);
                 return;
             }
             // The list index is used directly on reviewScope.Plan.Items, so the list must show
             // those items in the same order.
-            AnalysisPrimaryReadItem candidate = reviewScope.Plan.Items[index];
+            AnalysisPrimaryReadItem candidate = plan.Items[index];
             toggle.IsEnabled = true;
-            toggle.Content = reviewScope.Selected.Contains(candidate.Target.PathId) ? "Exclude selected file" : "Include selected file";
-            details.Text = $"{candidate.Target.Location}\nPlatform File ID: {(candidate.CanReadPrimaryContents ? "Windows file identity #" + candidate.Target.Id : "owned by another source")}";
-            MarkdownAnnounce(summary, summary.Text);
+            toggle.Content = selected.Contains(candidate.Target.PathId) ? "Exclude selected file" : "Include selected file";
+            details.Text = $"{AnalysisNames.Display(candidate.Root.Label, 120, false)} · {AnalysisNames.Display(candidate.RelativePath, 800, true)}\nFile identity: {AnalysisNames.Display(candidate.Target.Identity, 120, false)}";
         }
         void Close()
         {
@@ -220,7 +226,7 @@ public sealed partial class DiskSpaceWindow : Window
             // and the dialog stays open.
             if (_busy)
             {
-                Status = "Wait for the current analysis operation to finish before closing this review.";
+                summary.Text = "Wait for the current analysis operation to finish before closing this review.";
                 return;
             }
             closing = true;
@@ -245,15 +251,14 @@ public sealed partial class DiskSpaceWindow : Window
         lifetime.ThrowIfCancellationRequested();
         if (consent is not null)
         {
-            // Hashing runs on a long-running task off the UI thread. It is limited to
-            // _duplicateMaximumFileBytes per file and stops through the progress token.
-            AnalysisDuplicateReadResult result = await IndexedComparisonProgressAsync(
+            // Hashing runs off the UI thread through the single-use plan, within its read limit,
+            // and stops through the progress token.
+            AnalysisDuplicateReadResult? result = await IndexedComparisonProgressAsync(
                 "Reading approved primary contents",
-                token => Task<AnalysisDuplicateReadResult>.Factory.StartNew(() => RunSuppressedAayPhase("read approved duplicate hashes", () =>
-                    HashResidentDuplicateFiles(reviewScope.Plan, consent, _duplicateMaximumFileBytes, token)), token, TaskCreationOptions.LongRunning, TaskScheduler.Default),
+                token => plan.ReadAsync(consent, token),
                 lifetime,
                 "Reading the approved primary contents on their source devices. Cancel requests a stop and waits for the active read to finish.");
-            await ShowDuplicateReadResultsAsync(result, lifetime);
+            if (result is not null) await ShowDuplicateReadResultsAsync(result, lifetime);
         }
     }
 }

@@ -36,7 +36,7 @@ public sealed partial class DiskSpaceWindow : Window
   var list=DuplicateList("Primary-content evidence rows");
   list.ItemsSource=rows;
   var details=DuplicateDetails("Primary-content evidence details");
-  list.SelectionChanged+=(_,_)=>{if(list.SelectedItem is DuplicateReadDisplay row)details.Text=DuplicateReadDetail(row);};
+  list.SelectionChanged+=(_,_)=>{if(list.SelectedItem is DuplicateReadDisplay row)details.Text=row.Details;};
   // Every row not in state Read counts as unavailable, including Changed and Unreadable. For
   // example, 10 rows with 7 read shows "3 unavailable".
   var read=result.Rows.Count(row=>row.State==AnalysisDuplicateReadState.Read);
@@ -45,7 +45,7 @@ public sealed partial class DiskSpaceWindow : Window
   // Index 2 puts the keeper note after the two summary texts and before the list. The note appears
   // only when there is at least one group.
   body.Children.Add(list);body.Children.Add(details);if(!groups.IsEmpty)body.Children.Insert(2,DuplicateText("Each group suggests its first captured entry as a keeper. Your marks and review basket still carry your own selections."));
-  var closer=new DialogCloser();using var registration=lifetime.Register(closer.Close);
+  var closer=new DialogCloser();using var registration=lifetime.Register(()=>closer.Close());
   // Once the token is cancelled, Register has already run Close synchronously. Throwing here keeps
   // the dialog from opening.
   lifetime.ThrowIfCancellationRequested();await _dialogs.ShowCustomAsync("Primary-content results",body,[new DialogButton("Close content results",false,IsDefault:true,IsCancel:true)],closer:closer,behavior:new DialogBehavior{SizeKey="analysis.duplicate-read-results"});
@@ -76,7 +76,7 @@ public sealed partial class DiskSpaceWindow : Window
   var body=new StackPanel{Spacing=8,Children={markedSummary,observationSummary,summary,unknown,limits,access,page,list,pages,inspect,detail}};
   // Index 2 puts the coverage warning after the marked and observation summaries.
   if(estimate.Coverage!=NamespaceCoverage.Complete)body.Children.Insert(2,ReviewText("Partial observations. This estimate covers captured marks only."));
-  var offset=0;DialogCloser? closer=null;AnalysisInspection? inspection=null;var openReadReview=false;
+  var offset=0;DialogCloser? closer=null;Task? inspection=null;var openReadReview=false;
   var dialogLifetime=CancellationTokenSource.CreateLinkedTokenSource(lifetime);
   try
   {
@@ -87,7 +87,7 @@ public sealed partial class DiskSpaceWindow : Window
    inspect.Click+=(_,_)=>{if(list.SelectedItem is AnalysisDuplicateCandidate row&&runtime!=null)
    {
     if(row.RootId==null){closer!.Error="This captured path is outside the analysed roots.";return;}
-    try{inspection=runtime.StartInspectAsync(row.RootId,new(row.Path,row.NamespaceKind),readPath,dialogLifetime.Token);closer!.Close();}
+    try{inspection=ShowRecordedPathAsync(row);}
     catch(Exception error){closer!.Error=error.Message;}
    }};
    // A content read needs at least two candidate objects before any digests can match.
@@ -117,10 +117,44 @@ public sealed partial class DiskSpaceWindow : Window
    {
     // runtime is non-null here because openReadReview is only set by a button that exists when
     // examineContent is true, and that requires a runtime.
-    var plan=await IndexedComparisonProgressAsync("Preparing content read review",cancellation=>runtime!.PrepareDuplicateReadPlanAsync(marks,readPath,roots,cancellation),lifetime,"Working with captured observations. Cancel requests a stop and waits for outstanding work to finish.");
+    var plan=await IndexedComparisonProgressAsync("Preparing content read review",cancellation=>runtime!.PrepareDuplicateReadPlanAsync(marks,cancellation),lifetime,"Working with captured observations. Cancel requests a stop and waits for outstanding work to finish.");
     await CaptureReviewedPrimaryReadsAsync(plan,estimate.UnknownBytePaths,lifetime);
    }
   }
   finally{dialogLifetime.Dispose();}
+
+  // Pages of 128 candidates; each row names the entry, why it is or is not a candidate, and its
+  // recorded size.
+  void SetPage(int start)
+  {
+   offset=Math.Clamp(start,0,Math.Max(0,(captured.Length-1)/128*128));
+   list.ItemTemplate=new Avalonia.Controls.Templates.FuncDataTemplate<AnalysisDuplicateCandidate>((row,_)=>ReviewText(row is null?"":AnalysisNames.Display(row.Name,256,false)+" · "+DuplicateStateLabel(row.State)+(row.Bytes is {} bytes?" · "+DiskSpaceViewModel.Bytes(bytes):"")),false);
+   list.ItemsSource=captured.Skip(offset).Take(128).ToArray();
+   page.Text=captured.Length==0?"No marked entries.":$"Entries {offset+1:N0}–{offset+list.ItemCount:N0} of {captured.Length:N0}";
+   previous.IsEnabled=offset>0;
+   next.IsEnabled=offset+128<captured.Length;
+  }
+
+  // Shows the recorded path of a candidate under its location; a failed read is shown on the dialog.
+  async Task ShowRecordedPathAsync(AnalysisDuplicateCandidate row)
+  {
+   try
+   {
+    var parts=new Stack<string>();
+    var path=await readPath(row.PathId,dialogLifetime.Token);
+    for(var depth=0;;depth++)
+    {
+     if(depth>256){parts.Push("…");break;}
+     parts.Push(path.Name);
+     if(path.ParentId==0)break;
+     path=await readPath(path.ParentId,dialogLifetime.Token);
+    }
+    detail.Text=locations[row.RootId!]+"\n"+AnalysisNames.Display(string.Join('/',parts),4096);
+   }
+   catch(Exception error) when(IndexedExpectedError(error))
+   {
+    if(!dialogLifetime.IsCancellationRequested&&closer is not null)closer.Error=AnalysisNames.Display(error.Message,400,false);
+   }
+  }
  }
 }

@@ -34,11 +34,7 @@ public sealed partial class DiskSpaceWindow : Window
         using var previewCancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime);
         var preview = await IndexedComparisonProgressAsync(
             "Reading the selected file",
-            token => runtime.Presentation.ReadPrimaryFilePreviewAsync(
-                identity,
-                path,
-                AnalysisPrimaryPreviewLimits.Default,
-                token),
+            token => runtime.PreviewPrimaryAsync(identity, path, token),
             previewCancellation.Token,
             "Reading a bounded preview from the reviewed live file. Cancel waits for the active read to finish.");
         // Stops before any dialog is built if cancellation arrived during the read.

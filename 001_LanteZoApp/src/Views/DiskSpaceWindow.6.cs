@@ -99,8 +99,8 @@ public sealed partial class DiskSpaceWindow : Window
             action.SelectionChanged += (_, _) =>
             {
                 var selected = (ActionChoice)action.SelectedItem!;
-                spaceEffect.Text = selected.Effect;
-                confirm.Snapshot = new(selected.Confirmation);
+                spaceEffect.Text = selected.SpaceEffect;
+                confirm.Update(new(selected.Confirmation));
                 SetChoiceStatus("");
                 capabilities = new();
                 InvalidateCount();
@@ -246,6 +246,192 @@ public sealed partial class DiskSpaceWindow : Window
             // Confirmation is checked again at close, because capabilities can change after the
             // button was shown.
             return result is true && CanConfirm() ? Outcome.ChooseCopy : Outcome.Keep;
+
+            ActionChoice Chosen() => (ActionChoice)action.SelectedItem!;
+
+            // The availability line: empty when the chosen action may proceed, otherwise why not.
+            void SetChoiceStatus(string text)
+            {
+                availability.Text = text;
+                availability.IsVisible = text.Length != 0;
+                actionStatus.SetWarning(text.Length != 0);
+            }
+
+            // Shows what the chosen action does to space and whether this review allows it.
+            void UpdateChoice()
+            {
+                var chosen = Chosen();
+                spaceEffect.Text = chosen.SpaceEffect;
+                var capability = capabilities.For(chosen.Verb);
+                SetChoiceStatus(binding.Length != 0 ? binding
+                    : !capability.Enabled ? capability.Reason
+                    : chosen.Verb == AnalysisVerb.Copy && copyRefusal is not null ? copyRefusal : "");
+            }
+
+            // What the chosen action could free is counted again for its own capabilities.
+            void InvalidateCount()
+            {
+                var capability = capabilities.For(Chosen().Verb);
+                measuredText.Text = capability.Enabled && binding.Length == 0
+                    ? "Expected free-space gain depends on the outcome of each entry."
+                    : "Expected free-space gain is unknown.";
+                UpdateChoice();
+            }
+
+            // Confirmation needs a fresh live binding, an action this source allows and no page
+            // being read; a copy also needs no copy refusal.
+            bool CanConfirm()
+            {
+                var chosen = Chosen();
+                return binding.Length == 0 && !readingPage && capabilities.For(chosen.Verb).Enabled
+                    && (chosen.Verb != AnalysisVerb.Copy || copyRefusal is null);
+            }
+
+            // The recorded path of an entry, from its location's top down; "…" past 256 levels.
+            async Task<string> LocationAsync(AnalysisPathMetadata path)
+            {
+                var parts = new Stack<string>();
+                var current = path;
+                for (int depth = 0; current is not null; depth++)
+                {
+                    if (depth > 256) { parts.Push("…"); break; }
+                    parts.Push(current.Name);
+                    current = current.ParentId == 0 ? null : await readPath(current.ParentId, token);
+                }
+                return AnalysisNames.Display(string.Join('/', parts), 1024, false);
+            }
+
+            // A failure of background work: an unconfirmed close is kept for the caller and ends
+            // the dialog; anything else expected is shown beside what failed.
+            bool Failed(Exception error, TextBlock target)
+            {
+                if (error is OperationCanceledException && token.IsCancellationRequested) return true;
+                if (AnalysisCloseUnconfirmedException.IsPresent(error))
+                {
+                    unconfirmed ??= error;
+                    closer.Close(Outcome.Keep);
+                    return true;
+                }
+                if (!IndexedExpectedError(error)) return false;
+                target.Text = "Unavailable: " + AnalysisNames.Display(error.Message, 320, false);
+                return true;
+            }
+
+            // Loads the page of review entries that starts at the given position.
+            Task ShowPage(int start)
+            {
+                if (readingPage || start < 0 || (start >= ids.Length && ids.Length != 0)) return pageWork;
+                return pageWork = LoadPageAsync(start);
+            }
+
+            async Task LoadPageAsync(int start)
+            {
+                readingPage = true;
+                previous.IsEnabled = next.IsEnabled = inspect.IsEnabled = false;
+                pageLabel.Text = "Reading review entries…";
+                try
+                {
+                    var entries = new List<Entry>();
+                    foreach (var id in ids.Skip(start).Take(PageSize))
+                    {
+                        token.ThrowIfCancellationRequested();
+                        var path = await findPath(id, token);
+                        entries.Add(new Entry(id, path, path is null
+                            ? $"Entry {id:N0} · not shown in this captured view"
+                            : AnalysisNames.DisplayName(new AnalysisNode(path.Id, path.RootId, path.ParentId, path.Name, path.Kind), 256)
+                                + " · " + DescribeKind(path.Kind)
+                                + (locations.TryGetValue(path.RootId, out var root) ? " · " + AnalysisRecipeDialog.LocationLabel(root) : "")));
+                    }
+                    token.ThrowIfCancellationRequested();
+                    offset = start;
+                    list.ItemsSource = entries;
+                    pageLabel.Text = ids.Length == 0 ? "No entries to review."
+                        : $"Review entries {start + 1:N0}–{start + entries.Count:N0} of {ids.Length:N0}";
+                }
+                catch (Exception error) when (Failed(error, pageLabel)) { }
+                finally
+                {
+                    readingPage = false;
+                    previous.IsEnabled = offset > 0;
+                    next.IsEnabled = offset + PageSize < ids.Length;
+                    inspect.IsEnabled = list.ItemCount > 0;
+                }
+            }
+
+            // Shows the recorded details of a review entry: a row of the shown page, or the first
+            // row when a position past the page is given.
+            void ShowDetails(int index, bool announce = false)
+            {
+                if (readingDetails || list.ItemCount == 0) return;
+                int row = index < list.ItemCount ? index : Math.Clamp(index - offset, 0, list.ItemCount - 1);
+                if (list.Items[row] is not Entry entry) return;
+                detailWork = LoadDetailsAsync(entry, announce);
+            }
+
+            async Task LoadDetailsAsync(Entry entry, bool announce)
+            {
+                readingDetails = true;
+                details.Text = "Reading the recorded entry…";
+                try
+                {
+                    var path = entry.Path ?? await readPath(entry.Id, token);
+                    token.ThrowIfCancellationRequested();
+                    if (path is null || !locations.TryGetValue(path.RootId, out var root))
+                    {
+                        details.Text = $"Entry {entry.Id:N0} is absent from this captured revision.";
+                        allocationDetails.Text = "";
+                    }
+                    else
+                    {
+                        var evidence = await readEvidence(path, token);
+                        var location = await LocationAsync(path);
+                        token.ThrowIfCancellationRequested();
+                        details.Text = DescribeEntry(path, root, location, evidence);
+                        allocationDetails.Text = "Recorded allocation · " + DescribeAmount(
+                            AnalysisAggregate.CompatibleAllocation(AnalysisAggregate.SelectComponents(evidence.Facts.ToArray())));
+                    }
+                    if (announce) technical.IsExpanded = true;
+                }
+                catch (Exception error) when (Failed(error, details)) { }
+                finally { readingDetails = false; }
+            }
+
+            // Classifies the selection against the displayed scope and filters, then measures it;
+            // each answer replaces its waiting text.
+            async Task UpdatePageControlsAsync()
+            {
+                try
+                {
+                    var seen = await classify(token);
+                    token.ThrowIfCancellationRequested();
+                    var parts = new List<string> { $"{seen.InScope:N0} in the displayed scope" };
+                    if (seen.Elsewhere != 0) parts.Add($"{seen.Elsewhere:N0} elsewhere in this result");
+                    if (seen.HiddenByFilter != 0) parts.Add($"{seen.HiddenByFilter:N0} hidden by the filter");
+                    if (seen.Missing != 0) parts.Add($"{seen.Missing:N0} absent from this revision");
+                    visibility.Text = string.Join(" · ", parts) + ".";
+                }
+                catch (Exception error) when (Failed(error, visibility)) { }
+                try
+                {
+                    var totals = await summarize(token);
+                    token.ThrowIfCancellationRequested();
+                    var (summary, part, breakdown) = DescribeTotals(totals);
+                    selectionTotals.Text = summary;
+                    measuredDetails.Text = part;
+                    measuredDetails.IsVisible = part.Length != 0;
+                    if (breakdown.Length != 0) allocationDetails.Text = breakdown;
+                }
+                catch (Exception error) when (Failed(error, selectionTotals)) { }
+            }
+
+            // Reads the first entry's details once its page is in, so they are ready to inspect.
+            async Task WarmDetailsAsync()
+            {
+                try { await pageWork; } catch (Exception error) when (Failed(error, details)) { }
+                if (token.IsCancellationRequested || list.ItemCount == 0) return;
+                ShowDetails(0);
+                await detailWork;
+            }
         }
     }
 

@@ -139,7 +139,7 @@ public sealed partial class DiskSpaceWindow : Window
         readonly TextBlock _fastNtfsHelp;
         readonly Expander _folderExclusionSetup;
         readonly StackPanel _folderExclusionRows;
-        readonly Dictionary<TextBox, (StackPanel, TextBlock, TextBox)> _folderExclusionEditors;
+        readonly Dictionary<TextBox, (StackPanel Row, TextBlock Label, TextBox Editor)> _folderExclusionEditors;
         bool _reviewingMarks;
         DialogCloser? _markReviewCloser;
         CommandFocus _commandFocus;
@@ -228,7 +228,7 @@ public sealed partial class DiskSpaceWindow : Window
                 RefreshBranchAvailability();
                 await _window.RefreshBranchAsync(runtime, services, tree.Snapshot.Identity, folder,
                     Model.PublishedReportView, cancel.Token,
-                    status => Model.SetStatus(_window.WithPaths(status)));
+                    status => Model.SetStatus(status));
             }
             catch (OperationCanceledException) when (cancel.IsCancellationRequested)
             {

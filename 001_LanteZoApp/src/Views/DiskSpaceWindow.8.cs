@@ -113,10 +113,10 @@ public sealed partial class DiskSpaceWindow : Window
                 switch ((AnalysisComparisonChartMode)mode.SelectedIndex)
                 {
                     case AnalysisComparisonChartMode.Treemap:
-                        if (_comparisonTreemap is not null) BringChartIntoView(_comparisonTreemap);
+                        _comparisonTreemap?.BringIntoView();
                         break;
                     case AnalysisComparisonChartMode.Sunburst:
-                        if (_comparisonSunburst is not null) BringChartIntoView(_comparisonSunburst);
+                        _comparisonSunburst?.BringIntoView();
                         break;
                 }
             }, "Scroll to the selected recorded chart. The complete table remains below it.");
@@ -128,6 +128,8 @@ public sealed partial class DiskSpaceWindow : Window
             host.Children.Add(_comparisonTreemap);
             host.Children.Add(_comparisonSunburst);
             host.Children.Add(legend);
+            ComparisonChartController chartView = new(this, host, mode, saved.ChartScope, _comparisonTreemap,
+                _comparisonSunburst, null, legend, caption, navigation, rows, side, reveal, true, saved);
             // Seeded from the saved view so that the first Activated event for the saved scope
             // does not trigger another render. initial stays true until a render happens, and
             // while it is true every activation is handled as a drill, which compares focus as
@@ -140,7 +142,7 @@ public sealed partial class DiskSpaceWindow : Window
             {
                 chart.Activated += (path, _, explicitFocus) =>
                 {
-                    string scope = AnalysisChartSelection.CategoryScope(path)!;
+                    string scope = _comparisonChartData?.ParentOf(path) ?? path;
                     // A drill is ignored only when both scope and focus are unchanged. A plain
                     // activation is ignored whenever the scope is unchanged, even if the path
                     // differs.
@@ -151,36 +153,33 @@ public sealed partial class DiskSpaceWindow : Window
                     initialScope = scope;
                     initialFocus = path;
                     initial = false;
-                    // In Table mode the path is passed as null, so the render is unscoped.
-                    RenderComparisonChart(caption, navigation, mode, comparisonChartBusy: false,
-                        mode.SelectedIndex == 0 ? null : path, focus: drilling);
+                    chartView.Activate(path, false, drilling);
                 };
                 // ??= creates one delegate and subscribes it to both charts.
                 chart.InteractionChanged +=
-                    interactionChanged ??= _ => PreserveViewport(Content);
+                    interactionChanged ??= chartView.SetBusy;
             }
             // While a chart render is still cancellable and a chart mode is selected, changing
             // rows cannot update the chart. The view is marked unapplied, which disables save and
             // both exports until the chart finishes or Table is chosen.
-            rows.SelectionChanged += (_, _) =>
+            rows.SelectionChanged += (_, e) =>
             {
                 if (_comparisonChartCancel is not null &&
-                    mode.SelectedIndex != (int)AnalysisComparisonChartMode.Table)
+                    mode.SelectedIndex != (int)AnalysisComparisonChartMode.None)
                 {
                     _comparisonChartUnapplied = true;
                     Model.SetStatus("Stop the selected chart to change comparison rows; the final applied view is still " +
                         "shown below, and interrupted work is not kept.");
                     RefreshComparisonPersistence();
-                    PreserveViewport(Content);
                 }
+                else chartView.OnRowSelected(null, e);
             };
             // Serialized so that fast mode switches cannot run persistence writes at the same
-            // time. The argument is true when Table is selected.
-            mode.SelectionChanged += (_, _) => DiskSpaceWindow.RunSerialized(() =>
-                PersistComparisonChartAsync(mode.SelectedIndex == 0));
-            side.SelectionChanged += (_, _) => ShowComparisonChart();
+            // time.
+            mode.SelectionChanged += (_, _) => chartView.Load();
+            side.SelectionChanged += (_, _) => chartView.Load();
             // Restores a saved non-table chart when the view is built. Table needs no chart work.
-            if (saved.Chart != AnalysisComparisonChartMode.Table) ShowComparisonChart();
+            if (saved.Chart != AnalysisComparisonChartMode.None) chartView.Load();
         }
 
         private void RetireComparisonChart()
@@ -220,7 +219,7 @@ public sealed partial class DiskSpaceWindow : Window
             {
                 AnalysisCapturedComparisonBundle bundle;
                 using (LanteZo.App.ViewModels.DiskSpaceViewModel.ComparisonCapture captured =
-                           Model.CaptureComparison(output: true))
+                           Model.CaptureComparison(forExport: true))
                 {
                     AnalysisSnapshot previousSnapshot = captured.Previous.Snapshot,
                         currentSnapshot = captured.Current.Snapshot;
@@ -236,7 +235,7 @@ public sealed partial class DiskSpaceWindow : Window
                             DiskSpaceWindow.ExportObservation(currentSnapshot.Identity,
                                 currentSnapshot.Coverage, currentSnapshot.Taint);
                         var options = new DiskSpaceWindow.ReportOptions(AnalysisReportFormat.Markdown,
-                            AnalysisReportScope.InventoryAndAnalysis, includePaths: false)
+                            AnalysisReportScope.InventoryAndAnalysis, RedactPaths: false)
                         { ComparisonBundle = true };
                         string? output = await _window.ExportExternalInventoryAsync(services,
                             observation, cancel.Token,
@@ -285,7 +284,7 @@ public sealed partial class DiskSpaceWindow : Window
             {
                 AnalysisCapturedComparisonBundle bundle;
                 using (LanteZo.App.ViewModels.DiskSpaceViewModel.ComparisonCapture captured =
-                           Model.CaptureComparison(output: true))
+                           Model.CaptureComparison(forExport: true))
                 {
                     bundle = AnalysisCapturedComparisonBundle.Capture(services.Io,
                         captured.Previous, captured.Current, captured.View, captured.Roots,
@@ -299,7 +298,7 @@ public sealed partial class DiskSpaceWindow : Window
                             DiskSpaceWindow.ExportObservation(currentSnapshot.Identity,
                                 currentSnapshot.Coverage, currentSnapshot.Taint);
                         var options = new DiskSpaceWindow.ReportOptions(AnalysisReportFormat.Markdown,
-                            AnalysisReportScope.InventoryAndAnalysis, includePaths: false)
+                            AnalysisReportScope.InventoryAndAnalysis, RedactPaths: false)
                         { ComparisonBundle = true };
                         string? output = await _window.ExportExternalInventoryAsync(services,
                                 observation, cancel.Token,
@@ -353,7 +352,7 @@ public sealed partial class DiskSpaceWindow : Window
             // return early.
             _comparisonExport.IsVisible = Model.HistoryServices is not null;
             _comparisonReportExport = DiskSpaceWindow.ActionButton("Export comparison report…",
-                () => _ = ExportComparisonReportAsync(), "Export the captured comparison as Markdown, " +
+                () => _ = ExportComparisonAsync(), "Export the captured comparison as Markdown, " +
                 "inert HTML, spreadsheet-safe CSV, or the selected chart as PNG/SVG. Review its " +
                 "scope and path omission before choosing a destination.");
             _comparisonReportExport.IsVisible = Model.HistoryServices is not null;
@@ -395,31 +394,23 @@ public sealed partial class DiskSpaceWindow : Window
         {
             if (_disposed || _persistenceBusy) return;
             _persistenceBusy = true; RefreshComparisonPersistence();
-            // The claim is suspended, not taken. The finally block always resumes it, including
-            // after a cancelled prompt.
-            _actualWork.SuspendComparisonClaim();
-            var holder = Model.TakeTemporaryStorage(TemporaryStorage.Compare);
-            // Remembered before the try block so the preserved-form follow-up runs even when the
-            // prompt or the save fails.
-            bool preservedForm = holder is not null;
+            using var work = _actualWork.Enter();
             try
             {
-                // An already-opened comparison is offered under its stored name with the extension
-                // removed. Otherwise the default uses the local time as yyyy-MM-dd HH-mm, with a
-                // hyphen instead of a colon so the name stays a valid filename.
+                // An already-opened comparison is offered under its stored name. Otherwise the
+                // default uses the local time as yyyy-MM-dd HH-mm, with a hyphen instead of a colon
+                // so the name stays a valid filename.
                 string name = Model.SavedComparisonName is { } saved
-                    ? saved[..^LanteZo.App.ViewModels.DiskSpaceViewModel.ComparisonExtension.Length]
+                    ? saved
                     : DateTime.Now.ToString("yyyy-MM-dd HH-mm", System.Globalization.CultureInfo.InvariantCulture) +
-                        " comparison";
+                        " comparison.fcdsc";
                 string? entered = await _window.TextPromptAsync("Save comparison", name,
                     "Save captured comparison", "Save", ComparisonNameError,
                     placeholder: "Spring cleanup comparison");
                 // A null result means the prompt was dismissed. Nothing is saved, and the finally
                 // block still restores state.
                 if (_disposed || entered is null) return;
-                var (status, _) = Model.SavePrivateComparison(
-                    LanteZo.App.ViewModels.DiskSpaceViewModel.ComparisonSavedName(entered));
-                if (!_disposed) Model.SetStatus(status);
+                await Model.SaveComparisonNewAsync(entered);
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException or
                 InvalidOperationException or ArgumentException or NotSupportedException or
@@ -430,34 +421,22 @@ public sealed partial class DiskSpaceWindow : Window
             }
             finally
             {
-                // Temporary work is reclaimed only if storage was taken and the view is still
-                // alive.
-                if (!_disposed && holder is not null) ReclaimTemporaryWork();
                 _persistenceBusy = false; if (!_disposed) RefreshComparisonPersistence();
-                _actualWork.ResumeComparisonClaim();
-                // Fire-and-forget, started only after busy is cleared and the claim is resumed.
-                if (preservedForm) _ = _window.PreservedFormActionAsync(this);
             }
         }
 
         private async Task OpenComparisonSavedAsync()
         {
-            var box = _savedComparisons; if (_disposed || _persistenceBusy || box is null ||
-                box.SelectedItem is not AnalysisNamedInventory selected) return;
-            // Asked before busy is set and the claim is taken. Declining leaves everything
-            // untouched.
-            if (!await _window.OfferPreservedFormReloadAsync(this)) return;
+            // Chosen before busy is set. Declining leaves everything untouched.
+            if (_disposed || _persistenceBusy || await ChooseSavedComparisonAsync() is not { } selected) return;
             _persistenceBusy = true; RefreshComparisonPersistence();
-            _actualWork.ClaimComparisonAction();
-            var compareHolder = Model.TakeTemporaryStorage(TemporaryStorage.Compare);
+            using var work = _actualWork.Enter();
             try
             {
-                // The local load is prepared and temporary work reclaimed before the saved
-                // comparison replaces the view.
-                Model.PrepareLocalLoad();
-                if (!_disposed) ReclaimTemporaryWork();
-                (string status, _) = Model.OpenPrivateComparison(selected.Name);
-                if (!_disposed) Model.SetStatus(status);
+                // The saved comparison opens in a tab of its own; this view is left as it is.
+                if (!_window.CanAddSession) { _window.ExplainSessionLimit(); return; }
+                _window.AddSession(await Model.OpenSavedComparisonAsync(selected, _window._indexedLifetime.Token));
+                if (!_disposed) Model.SetStatus("Opened " + AnalysisNames.Display(selected, 240, false) + " in a new tab.");
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException or
                 InvalidOperationException or ArgumentException or NotSupportedException or
@@ -468,51 +447,7 @@ public sealed partial class DiskSpaceWindow : Window
             }
             finally
             {
-                // Here the taken storage is disposed rather than reclaimed, because the opened
-                // comparison replaces it.
-                compareHolder?.Dispose();
                 _persistenceBusy = false; if (!_disposed) RefreshComparisonPersistence();
-                _actualWork.ResumeComparisonClaim();
-            }
-        }
-
-        private async Task DeleteSavedComparisonAsync(string name)
-        {
-            if (_disposed || _persistenceBusy) return;
-            // The comparison currently planned cannot be deleted while the planner still has a
-            // selection.
-            if (Model.PlannedSavedComparison == name &&
-                Model.HistoryServices?.Planner.Selected is not null)
-            {
-                Model.SetStatus("Make another local comparison current before deleting the selected local comparison.");
-                return;
-            }
-            _persistenceBusy = true; RefreshComparisonPersistence();
-            _actualWork.ClaimComparisonAction();
-            try
-            {
-                // The dialog runs inside try, so a declined confirmation still passes through
-                // finally and clears busy.
-                if (!await _window.ConfirmAsync("Delete saved comparison",
-                        "Delete “" + AnalysisNames.Display(name, 240, false) +
-                        "”? The two inventories remain private and in their regular history.",
-                        "Delete comparison", dangerous: true)) return;
-                Model.DeletePrivateComparison(name);
-                // The list is refreshed with no selection, because the deleted entry may have been
-                // the selected one.
-                RefreshSavedComparisons(selectedName: null);
-            }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException or
-                InvalidOperationException or ArgumentException or NotSupportedException or
-                AggregateException or OverflowException)
-            {
-                if (!_disposed) Model.SetStatus("Could not delete this saved comparison: " +
-                    AnalysisNames.Display(error.Message, 500, false));
-            }
-            finally
-            {
-                _persistenceBusy = false; if (!_disposed) RefreshComparisonPersistence();
-                _actualWork.ResumeComparisonClaim();
             }
         }
 

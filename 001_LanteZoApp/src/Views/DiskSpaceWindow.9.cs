@@ -332,7 +332,7 @@ public sealed partial class DiskSpaceWindow : Window
             AutomationProperties.SetName(_rescanHelp, "Rescan all locations");
             _rescan.Click += async (_, _) => await RescanAllAsync();
             AddBranchRefreshControls(toolbar);
-            AddRecipeControls(_analysisActions.Commands);
+            AddRecipeControls((WrapPanel)_analysisActions.Commands);
             AutomationProperties.SetName(_metric, "Analysis metric");
             AutomationProperties.SetName(_group, "Analysis grouping");
             ToolTip.SetTip(_group, new RichTip("Group captured measurements", null,
@@ -510,21 +510,14 @@ public sealed partial class DiskSpaceWindow : Window
             // press before the list item acts on it. The release handler bubbles with handled
             // events included.
             _list.AddHandler(Avalonia.Input.InputElement.PointerPressedEvent, TablePressed, RoutingStrategies.Tunnel, true);
-            _list.AddHandler(Avalonia.Input.InputElement.PointerReleasedEvent, TableReleased, RoutingStrategies.Bubble, true);
-            // Losing capture forgets the tracked pointer, so a later release is not treated as the
+            _list.AddHandler(Avalonia.Input.InputElement.PointerReleasedEvent, ActivityReleased, RoutingStrategies.Bubble, true);
+            // Losing capture ends the tracked press, so a later release is not treated as the
             // end of that press.
-            _list.PointerCaptureLost += (_, _) => tablePointer = null;
-            _list.AttachedToVisualTree += (_, _) =>
-            {
-                // Removing first keeps a repeated attach from subscribing the window handler
-                // twice. The flag records whether it is currently subscribed.
-                if (tablePointerRegistered) _window.PointerPressed -= WindowTablePointerPressed;
-                _window.PointerPressed += WindowTablePointerPressed; tablePointerRegistered = true;
-            };
-            _list.DetachedFromVisualTree += (_, _) =>
-            {
-                if (tablePointerRegistered) _window.PointerPressed -= WindowTablePointerPressed; tablePointerRegistered = false;
-            };
+            _list.PointerCaptureLost += TablePointerCaptureLost;
+            // While attached, the window also ends the press on a release anywhere or when it is
+            // deactivated; detaching unwires that and ends any open press.
+            _list.AttachedToVisualTree += ActivityWindowAttached;
+            _list.DetachedFromVisualTree += ActivityWindowDetached;
             // These two arrays are read by the same index and must stay the same length. The Mark
             // column has no sort and shows no text but keeps its automation name. "% of parent"
             // sorts by Amount, like Measure.
@@ -553,7 +546,7 @@ public sealed partial class DiskSpaceWindow : Window
                     AutomationProperties.SetName(button, $"Order by {columnName}");
                     ToolTip.SetTip(button, new RichTip($"Order by {columnName}", null,
                         "Click again to reverse the order. Numeric sorting uses exact recorded integers; missing values follow known amounts either way, and partial amounts rank by their known subtotal. Charts keep their accounting order."));
-                    button.Click += (_, _) => _window.SortTable(order);
+                    button.Click += (_, _) => SortBy(order);
                     _sortHeaders.Add((order, button, label, columnName));
                     columnHeader = button;
                 }
@@ -562,7 +555,7 @@ public sealed partial class DiskSpaceWindow : Window
             }
             _tableHeader.WideChanged += RefreshSortHeaders;
             // Zero minimum height and small padding keep table rows compact.
-            _list.Styles.Add(new Avalonia.Styling.Style(selector => selector.OfType<ListBoxItem>())
+            _list.Styles.Add(new Avalonia.Styling.Style(selector => Avalonia.Styling.Selectors.OfType<ListBoxItem>(selector))
             {
                 Setters = { new Avalonia.Styling.Setter(TemplatedControl.PaddingProperty, new Thickness(4,1)),
                             new Avalonia.Styling.Setter(Layoutable.MinHeightProperty, 0d) }

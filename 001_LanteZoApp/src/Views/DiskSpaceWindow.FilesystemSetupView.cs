@@ -37,19 +37,13 @@ public sealed partial class DiskSpaceWindow
                     Model.SetStatus(reason);
                     return;
                 }
-                // The rescan is requested only when the scope review is confirmed with a value.
-                if (await _window.EditDialogAsync(await BuildFastNtfsScopeReviewAsync(
-                    Model.RootToken, Model.IncludeSmall, Model.IncludeMetadata,
-                    Model.UseRapidDisk, _actualWork, Model.WorkSettings.OriginalSnapshot,
-                    this)) is { Value: not null } result)
-                    Model.RequestFastNtfsRescan(result.Value);
+                // The scan starts only when the scope review is confirmed.
+                OnStartFastNtfs(_fastNtfsScan, new RoutedEventArgs());
             };
             _setupOptionsPanel.Children.Add(_fastNtfsScan);
             _setupOptionsPanel.Children.Add(_fastNtfsHelp);
-            // Availability is refreshed each time the view is attached, tagged with the model
-            // version at that moment.
-            AttachedToVisualTree += (_, _) =>
-                _ = RefreshFastNtfsUnavailableAsync(Model.Version);
+            // The helper is checked once the view is first attached; availability follows.
+            AttachedToVisualTree += OnAttachedForHelperCheck;
         }
 
         private void RefreshFastNtfsSetup()

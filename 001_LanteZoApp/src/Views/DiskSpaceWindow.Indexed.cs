@@ -55,7 +55,7 @@ public partial class DiskSpaceWindow
             // Scope, offset and geometry subset are captured before navigating. After a successful
             // step they are pushed onto the opposite stack, so back and forward stay symmetric.
             var previous = (_scope, _offset, _explorer.GeometrySkipped);
-            await NavigateAsync(target.Parent, target.Offset, false, geometrySkipped: target.GeometrySkipped, onPublished: () =>
+            await NavigateAsync(target.Scope, target.Offset, false, geometrySkipped: target.Skipped, onPublished: () =>
                 {
                     // The pop runs only if the stack still has the same depth and top entry it had
                     // before awaiting. If another navigation changed the history meanwhile, the
@@ -168,7 +168,7 @@ public partial class DiskSpaceWindow
             bool completeRootEnumeration = page.Children.Offset == 0 && !page.Children.HasMore;
             var visibleBuckets = page.Buckets.Select(bucket => AnalysisIndexedChart.Bucket(bucket, explorer.Metric));
             RefreshListShares(visibleRows, completeRootEnumeration, visibleBuckets, page.Scope?.Totals is { } scopeTotal ? AnalysisGroupedChart.Area(scopeTotal, explorer.Metric) : null);
-            try { _list.ItemsSource = page.Children.Rows; _list.SelectedItem = page.Children.Rows.FirstOrDefault(row => row.NodeId == _focus); }
+            try { _list.ItemsSource = page.Children.Rows; _list.SelectedItem = page.Children.Rows.FirstOrDefault(row => row.Path.Id == _focus); }
             finally { _publishing = false; }
             if (hadFocus) _list.Focus();
             var total = page.Scope?.Totals ?? explorer.Totals;
@@ -248,12 +248,12 @@ public partial class DiskSpaceWindow
                 GroupButtons();
                 return;
             }
-            Offer(_previous, _offset <= 0 ? "This is the first page of entries." : null, false);
-            Offer(_next, _shownPage?.Children.HasMore == true ? null : "This is the last page of entries.", false);
+            Offer(_previous, _offset <= 0 ? "This is the first page of entries." : null);
+            Offer(_next, _shownPage?.Children.HasMore == true ? null : "This is the last page of entries.");
             // Parent is available below the root and also inside the Other subset at the root.
             _parent.IsEnabled = _parent.IsVisible = _scope != 0 || _explorer.GeometrySkipped != 0;
-            Offer(_back, _past.Count > 0 ? null : "There is no earlier scope to return to.", false);
-            Offer(_forward, _future.Count > 0 ? null : "There is no later scope to return to.", false);
+            Offer(_back, _past.Count > 0 ? null : "There is no earlier scope to return to.");
+            Offer(_forward, _future.Count > 0 ? null : "There is no later scope to return to.");
             // History buttons stay hidden until either stack has an entry.
             _back.IsVisible = _forward.IsVisible = _past.Count != 0 || _future.Count != 0;
         }
@@ -280,7 +280,7 @@ public partial class DiskSpaceWindow
             _sunburst.SetView(chartData, scope, focus, _selection.Marks, dimension);
         }
 
-        internal Task InspectAsync(ulong path, ulong alias = 0, ulong fact = 0, ulong issue = 0) => _inspecting = InspectCoreAsync(path, alias, fact, issue);
+        internal Task InspectAsync(ulong path, ulong alias = 0, ulong fact = 0, ulong issue = 0) => _inspecting = ShowSelectedAsync(path, alias, fact, issue);
 
         private Task EvidenceAsync(int action)
         {

@@ -41,8 +41,8 @@ public sealed partial class DiskSpaceWindow
             var items = ImmutableArray.CreateBuilder<DisplayRow>(page.Rows.Length);
             foreach (AnalysisIndexedComparisonRow row in page.Rows)
             {
-                var previous = await EntityLabelAsync(true, row.Previous).ConfigureAwait(false);
-                var current = await EntityLabelAsync(false, row.Current).ConfigureAwait(false);
+                var previous = await EntityLabelAsync(result, true, row.Previous, cancellation).ConfigureAwait(false);
+                var current = await EntityLabelAsync(result, false, row.Current, cancellation).ConfigureAwait(false);
                 // A null Delta means the difference is unknown. A known Delta with no percent
                 // means the previous value is zero or absent. The format gives 12.5 as "+12.5%",
                 // -3.25 as "-3.25%" and 0 as "0%", with at most three decimals.
@@ -364,33 +364,12 @@ public sealed partial class DiskSpaceWindow
 
             async Task<AnalysisIndexedComparison.Query?> BuildCanonicalQueryAsync()
             {
-                AnalysisEntityPredicate single;
-                AnalysisCrossSnapshotEntityPredicate compound;
                 // A non-default cohort, order or side with an empty text query still needs a
-                // query, with a match-anything predicate. Device identities are read only when
-                // text must be translated for each snapshot.
-                if (string.IsNullOrWhiteSpace(view.Query))
-                {
-                    compound = AnalysisCrossSnapshotEntityPredicate.Any;
-                }
-                else
-                {
-                    AnalysisDeviceIdentity previous = await result.Previous.ReadIdentityAsync(token).ConfigureAwait(false);
-                    AnalysisDeviceIdentity current = await result.Current.ReadIdentityAsync(token).ConfigureAwait(false);
-                    single = AnalysisEntityQueryCompiler.Compile(view.Query, view.CaseSensitive);
-                    // The same QuerySide is applied to both snapshots. Each snapshot gets its own
-                    // identity and root-id map.
-                    compound = AnalysisCrossSnapshotEntityTranslator.Translate(
-                        single,
-                        previous,
-                        view.QuerySide,
-                        previousRootIds,
-                        current,
-                        view.QuerySide,
-                        currentRootIds);
-                }
-                return await result.QueryAsync(
-                    new(compound, view.Order, view.Cohort),
+                // query, which then matches anything. The comparison compiles the text for each
+                // snapshot, with that snapshot's root-id map.
+                return await result.QueryAsync(view,
+                    previousRootIds is null ? null : new AnalysisRootDisplayIds(previousRootIds),
+                    currentRootIds is null ? null : new AnalysisRootDisplayIds(currentRootIds),
                     token).ConfigureAwait(false);
             }
         }
@@ -473,12 +452,7 @@ public sealed partial class DiskSpaceWindow
             {
                 _selected = row;
                 _focusedPath = 0;
-                string more = row.MorePrecisionAvailable
-                    ? "\nExact digests for this row are stored in a saved comparison."
-                    : "";
-                string catalogue = row.CatalogueRows > 1
-                    ? $"\nThis row summarizes {row.CatalogueRows:N0} archive catalogue records; inspect the returned path pages."
-                    : "";
+                string more = row.Explanation is { } explanation ? "\n" + explanation : "";
                 var relative = row.Delta is null
                     ? "Relative change unknown"
                     : row.RelativePercent is { } percent
@@ -486,10 +460,10 @@ public sealed partial class DiskSpaceWindow
                         : "New / zero baseline";
                 // _result is not null here because InspectAsync returns early without it.
                 _details.Text =
-                    $"Change: {Change(row.Change)} · {Evidence(row.Evidence)} · groups {row.Previous?.DuplicateGroups ?? 0:N0} → {row.Current?.DuplicateGroups ?? 0:N0}\n" +
-                    $"Previous: {Value(row.Previous?.Value, _result!.Metric)} · Current: {Value(row.Current?.Value, _result.Metric)} · Difference: {Delta(row.Delta, _result.Metric)} · {relative}{catalogue}{more}";
-                ApplySide(_before, previous, $"Previous: {AnalysisNames.Display(row.Previous?.Label)} · {Value(row.Previous?.Value, _result.Metric)}");
-                ApplySide(_after, current, $"Current: {AnalysisNames.Display(row.Current?.Label)} · {Value(row.Current?.Value, _result.Metric)}");
+                    $"Change: {Change(row.Change)} · {Evidence(row.Evidence)} · observed paths {row.Previous?.ObservedPaths ?? 0:N0} → {row.Current?.ObservedPaths ?? 0:N0}\n" +
+                    $"Previous: {Value(row.Previous?.Value, _result!.Metric)} · Current: {Value(row.Current?.Value, _result.Metric)} · Difference: {Delta(row.Delta, _result.Metric)} · {relative}{more}";
+                ApplySide(_before, previous, $"Previous: {Value(row.Previous?.Value, _result.Metric)}");
+                ApplySide(_after, current, $"Current: {Value(row.Current?.Value, _result.Metric)}");
                 _rows.Focus();
             }
             finally
@@ -497,34 +471,6 @@ public sealed partial class DiskSpaceWindow
                 _publishing = false;
             }
         }
-
-        /// <summary>
-        /// Path reads run on the thread pool with ConfigureAwait(false). This lambda must not touch
-        /// controls; it only reads side.Previous. A side with no entity shows that snapshot's
-        /// absent paths instead of members.
-        /// </summary>
-        private Task<SideRead> ReadSideAsync(Side side, AnalysisComparisonAccountingEntity? entity, CancellationToken token)
-            => Task.Run(async () =>
-            {
-                if (entity is null)
-                    return new SideRead(null,
-                        "Not observed: this side has no recorded evidence for the row.",
-                        await PathPageReader.ReadAsync(offset => side.Previous
-                            ? _result!.Previous.ReadAbsentPathsAsync(PageSize, offset, token)
-                            : _result!.Current.ReadAbsentPathsAsync(PageSize, offset, token)).ConfigureAwait(false));
-                token.ThrowIfCancellationRequested();
-                AnalysisDatasetPage<AnalysisPathMetadata> page = await PathPageReader.ReadAsync(offset => side.Previous
-                    ? _result!.ReadMembersAsync(true, entity.Id, offset, PageSize, token)
-                    : _result!.ReadMembersAsync(false, entity.Id, offset, PageSize, token)).ConfigureAwait(false);
-                return new SideRead(entity,
-                    $"Kind: {AnalysisNames.EntityKind(entity.Kind)}\nLabel: {AnalysisNames.Display(entity.Label)}\nChange: {Change(entity.Change)}\nValue: {Value(entity.Value, _result!.Metric)} · Observed paths: {entity.ObservedPaths:N0} · Size evidence: {entity.Subtree:N0} bytes\n" +
-                    $"Definite files: {entity.DefiniteFiles:N0} · Known entries: {entity.KnownDirectories:N0}\n" +
-                    $"Duplicate groups: {entity.DuplicateGroups:N0} · Duplicate wasted: {entity.DuplicateWasted:N0}\n" +
-                    $"Held: {entity.Held:N0} · Ownership unknown: {entity.HeldUnknown:N0}\n" +
-                    $"Scope anomalies: {entity.ScopeAnomalies:N0} · Scoped observed paths: {entity.ScopeExists:N0}\n" +
-                    $"Shown paths: definite {entity.VisibleDefinite:N0} · uncertain {entity.VisibleUncertain:N0}{(entity.MorePrecisionAvailable ? "\nExact digests for this entity are stored in a saved comparison." : "")}",
-                    page);
-            }, token);
 
         private static void ApplySide(Side side, SideRead value, string explanation)
         {

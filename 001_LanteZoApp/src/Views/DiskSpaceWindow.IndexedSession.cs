@@ -49,9 +49,9 @@ public sealed partial class DiskSpaceWindow
             // subscribed only for the duration of this rescan.
             void health(string root, DeviceHealth observed)
             {
-                if (StorageAvailability.IsPreparingDevice(root, observed))
+                if (observed == DeviceHealth.Responsive)
                     preparingDevice = root;
-                if (StorageAvailability.IsUnresponsive(observed))
+                if (observed == DeviceHealth.NotResponding)
                     bindingUnresponsive = true;
             }
             _services.Io.HealthChanged += health;
@@ -61,17 +61,20 @@ public sealed partial class DiskSpaceWindow
                 // the phase is Scanning are ignored.
                 if (_disposed || _runtimePhase != AnalysisPhase.Indexing)
                     return;
-                _window.StatusText = AnalysisBindingProgress.Message(progress.Message, preparingDevice,
-                    bindingUnresponsive);
+                _status.Text = bindingUnresponsive
+                    ? "Rescan: the device is not responding. Waiting for its outstanding work; previous observations are kept."
+                    : $"Rescan: {DiskSpaceViewModel.PhaseLabel(progress.Phase)} · {progress.ObservedPaths:N0} observed paths"
+                        + (preparingDevice is { } device ? " · " + AnalysisNames.Display(device, 120, false) : "") + ".";
             });
             RefreshRuntimeRescanControls();
             try
             {
                 // The refreshed result opens in a separate tab, so this tab's result, marks and
                 // basket stay untouched.
-                await _window.AddOwnedAcquisitionAsync(_services, token => original.AcquireReplacementAsync(_services,
-                    observationProgress, token), captured with { Scope = "scope" }, cancel.Token, LoadAcquiredAsync,
-                    () => restored, "rescan");
+                // Once the replacement prepares its locations, its scan reports are shown.
+                await _window.AddOwnedAcquisitionAsync(_services, token => original.RebuildAsync(token,
+                    device => { preparingDevice = device; _runtimePhase = AnalysisPhase.Indexing; }, observationProgress),
+                    captured with { Scope = "scope" }, cancel.Token, null, () => restored, "rescan");
                 if (!_disposed) _status.Text = "Refreshed observations opened in another tab. This result, marks and review basket were kept.";
             }
             catch (Exception ex) when (Expected(ex))
@@ -179,7 +182,7 @@ public sealed partial class DiskSpaceWindow
             void select(object? sender, PointerEventArgs e)
             {
                 if (_list.InputHitTest(e.GetPosition(_list)) is Visual hit
-                    && hit.FindAncestorOfType<ListBoxItem>(true) is { DataContext: FileRowViewModel row, IsEnabled: true })
+                    && hit.FindAncestorOfType<ListBoxItem>(true) is { DataContext: { } row, IsEnabled: true })
                     SelectToRow(row);
             }
             // Only a Shift + left mouse press in the top 38 px of the list is taken. Marking it
@@ -200,7 +203,7 @@ public sealed partial class DiskSpaceWindow
                 // The release must land at or below 38 px, at a non-negative X, on an enabled row
                 // for a range to start.
                 if (e.GetCurrentPoint(_list).Position is { X: >= 0, Y: >= 38 } position
-                    && _list.GetVisualHitTestResult(position) is ListBoxItem { DataContext: FileRowViewModel row, IsEnabled: true } item)
+                    && _list.InputHitTest(position) is Visual hit && hit.FindAncestorOfType<ListBoxItem>(true) is { DataContext: { } row, IsEnabled: true } item)
                 {
                     // Drop any earlier subscription before wiring again so only one PointerMoved
                     // handler is attached.

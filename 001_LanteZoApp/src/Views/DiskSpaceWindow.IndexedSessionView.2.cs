@@ -554,8 +554,7 @@ public sealed partial class DiskSpaceWindow
                             {
                                 AnalysisIndexedAcquisition prepared =
                                     await AnalysisIndexedAcquisition.PrepareAsync(
-                                        _services!, token,
-                                        startupRetryEligible: true);
+                                        _services!, token);
                                 try
                                 {
                                     return saved = await prepared.SaveInventoryAsync(

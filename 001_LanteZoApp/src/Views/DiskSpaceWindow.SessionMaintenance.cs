@@ -16,7 +16,7 @@ public sealed partial class DiskSpaceWindow
 {
     private sealed partial class IndexedSessionView : StackPanel, IAnalysisSessionView, IDisposable, IAnalysisSavedReferenceTarget
     {
-        private async Task RestoreFocusAfterPredecessorAsync(ulong focus)
+        internal async Task RestoreFocusAfterPredecessorAsync(ulong focus)
         {
             // Raised only around the programmatic selection. It is cleared in finally even if
             // scrolling throws, and before InspectAsync runs. If focus is not on the shown page,
@@ -37,8 +37,7 @@ public sealed partial class DiskSpaceWindow
 
         private async Task ReviewCapturedAsync(bool basket)
         {
-            IReadOnlyCollection<ulong> CapturedEntries() =>
-                [.. _selection.Orders(basket ? AnalysisSelectionOrder.RecordedAscending : AnalysisSelectionOrder.Ascending)];
+            IReadOnlyCollection<ulong> CapturedEntries() => basket ? _selection.Basket : _selection.Marks;
 
             // Only one captured review may run at a time, and none starts while a close awaits
             // confirmation.
@@ -74,15 +73,11 @@ public sealed partial class DiskSpaceWindow
                 loading = true;
                 try
                 {
-                    var page = await _source.LoadSelectionAsync(captured, requestedOffset, AnalysisSelectionReviewDialog.PageSize, reviewToken);
-                    // The dialog may have closed during the await. The page is then disposed
+                    var page = await LoadSelectionPageAsync(captured, requestedOffset, basket, reviewToken);
+                    // The dialog may have closed during the await. The page is then dropped
                     // unused so nothing is shown in a closed review.
                     if (closed || reviewToken.IsCancellationRequested)
-                    {
-                        page.Dispose();
                         return;
-                    }
-                    using (page)
                     {
                         // The captured array is a snapshot, so removals never shrink it. A later
                         // page can therefore come back empty. Step back one page at a time until a
@@ -156,13 +151,13 @@ public sealed partial class DiskSpaceWindow
                     int currentOffset = offset;
                     try
                     {
-                        if (basket) _selection.Remove(current.Path);
-                        else _selection.UnmarkExact(current.Path);
+                        if (basket) _selection.RemoveFromBasket(current.Path);
+                        else if (_selection.Marks.Contains(current.Path)) _selection.ToggleMark(current.Path);
                         RefreshSelection();
                         await LoadSelectionAsync(currentOffset);
                     }
                     catch (OperationCanceledException) when (closed) { }
-                    catch (Exception exception) when (_ownsSession && UnavailableShape(exception.Message))
+                    catch (Exception exception) when (_ownsSession && exception is InvalidOperationException)
                     {
                         if (closed) return;
                         // Reload from the start, then set the label. The load overwrites the label
@@ -175,15 +170,10 @@ public sealed partial class DiskSpaceWindow
                 inspect.Click += async (_, _) =>
                 {
                     if (closed || list.SelectedItem is not AnalysisPathDisplay current) return;
-                    try
-                    {
-                        AnalysisSelectionPreview preview = await _source.LoadSelectionPreviewAsync(current.Path, reviewToken);
-                        // The entry may have been removed or unmarked while the preview loaded.
-                        // Show it only if it is still a member, with its current mark.
-                        if (!closed && _selection.Members.TryGetValue(current.Path, out var mark))
-                            _window.ShowSelectionPreview(preview, mark);
-                    }
-                    catch (OperationCanceledException) when (reviewToken.IsCancellationRequested) { }
+                    // The review closes and the entry's captured metadata opens in this view's
+                    // inspector.
+                    closer.Close(null);
+                    await InspectAsync(current.Path);
                 };
 
                 Task dialogTask = _window._dialogs.ShowCustomAsync(
@@ -287,9 +277,7 @@ public sealed partial class DiskSpaceWindow
                 CancellationToken token = _selectionLifetime.Token;
                 AnalysisDuplicateEstimate estimate = await _window.IndexedComparisonProgressAsync(
                     "Estimating duplicate content reads",
-                    comparisonToken => AnalysisDuplicateReviewReader.EstimateCoreAsync(
-                        _explorer, _source.Descriptor.Identity, marks, comparisonToken,
-                        totalBytes => _window.ConfirmDuplicateContentAsync(totalBytes, comparisonToken)),
+                    comparisonToken => _source.EstimateDuplicatesAsync(marks, comparisonToken),
                     token, "Working with captured observations. Cancel requests a stop and waits for outstanding work to finish.");
                 await _window.ShowDuplicateReviewAsync(
                     estimate, dataset.Roots, _source.ReadPathAsync,

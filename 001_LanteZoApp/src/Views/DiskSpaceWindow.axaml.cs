@@ -325,7 +325,8 @@ public sealed partial class DiskSpaceWindow : Window
             c => ((RootMappingChoice)c.Select.SelectedItem!).Root!.Id, c => c.Root.Id) : null;
     }
 
-    internal double ChartShare { get; private set; } = CanvasChart.DefaultPositionShare;
+    // The chart starts with 16 of the 25 star rows the session layout gives chart and table.
+    internal double ChartShare { get; private set; } = 16d / 25;
 
     internal async Task WaitForIndexedCloseAsync()
     {

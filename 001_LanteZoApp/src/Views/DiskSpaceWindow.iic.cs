@@ -53,7 +53,7 @@ private sealed partial class IndexedComparisonView : StackPanel, IAnalysisSessio
     private int _chartMode;
     private bool _chartInteracting;
     private const int PageSize = 32;
-    private DisplayPage _page = AnalysisDatasetPage.Empty<IndexedDisplayRow>();
+    private DisplayPage _page = new(new AnalysisDatasetPage<AnalysisIndexedComparisonRow>(0, 0, []), []);
     private LanteZo.Core.Analysis.AnalysisMetric _publishedMetric = LanteZo.Core.Analysis.AnalysisMetric.OnDisk;
     private AnalysisIndexedComparisonRow? _selected;
     private ulong _focusedPath;

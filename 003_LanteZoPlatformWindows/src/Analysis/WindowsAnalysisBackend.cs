@@ -14,7 +14,7 @@ namespace LanteZo.Platform.Windows.Analysis;
 /// Links, junctions and mount points are measured as the link itself; an object on another volume
 /// is excluded. Names travel as UTF-16LE bytes, relative names joined by a backslash.
 /// </summary>
-public sealed unsafe class WindowsAnalysisBackend : IAnalysisBackend
+public sealed unsafe partial class WindowsAnalysisBackend : IAnalysisBackend
 {
     private const uint ListAccess = 0x1 /* FILE_LIST_DIRECTORY */ | NtFile.SYNCHRONIZE | NtFile.FILE_READ_ATTRIBUTES;
     private const uint ReparsePoint = 0x400, Sparse = 0x200, Compressed = 0x800, Offline = 0x1000,

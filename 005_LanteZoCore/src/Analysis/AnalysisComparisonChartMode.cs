@@ -1,10 +1,9 @@
 namespace LanteZo.Core.Analysis;
 
-/// <summary>How a comparison view is drawn, in the order the chart-view switch offers them; None draws no chart.</summary>
+/// <summary>How a comparison view is drawn, in the order the chart-view switch offers them; None (the table alone) draws no chart.</summary>
 public enum AnalysisComparisonChartMode
 {
+    None,
     Treemap,
-    Sunburst,
-    Table,
-    None
+    Sunburst
 }

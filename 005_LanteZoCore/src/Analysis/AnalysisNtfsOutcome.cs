@@ -5,5 +5,7 @@ public enum AnalysisNtfsOutcome
 {
     Partial,
     Cancelled,
-    AuthorizationDeclined
+    AuthorizationDeclined,
+    /// <summary>Discovery read every record of the volume.</summary>
+    Finished
 }

@@ -6,4 +6,12 @@ namespace LanteZo.Core.Analysis;
 /// </summary>
 public interface IAnalysisBoundContent : IDisposable
 {
+    /// <summary>Reads the next bytes of the content into <paramref name="buffer"/>; 0 at its end.</summary>
+    int Read(Span<byte> buffer, CancellationToken cancellation);
+
+    /// <summary>
+    /// Throws <see cref="AnalysisSourceChangedException"/> when the object no longer has the
+    /// identity and version the content was bound to.
+    /// </summary>
+    void RequireUnchanged();
 }

@@ -1,0 +1,196 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using LanteZo.App.Controls;
+using LanteZo.App.Services;
+using LanteZo.App.ViewModels;
+using LanteZo.Core.Listing;
+using LanteZo.Core.Platform;
+using LanteZo.Core.Resources;
+using Location = LanteZo.Core.Resources.Location;
+
+namespace LanteZo.App.Views;
+
+/// <summary>
+/// The main window: the main menu and toolbar rendered from <see cref="MainMenuModel"/>, the two
+/// file panels side by side with a splitter between them, a status line, and the layer its
+/// dialogs show on. Each menu entry and toolbar button runs its command through the model.
+/// </summary>
+public sealed partial class MainWindow : Window
+{
+    private readonly Grid _panels = new() { ColumnDefinitions = new ColumnDefinitions("*,4,*") };
+    private readonly List<PanelView> _panelViews = [];
+    private readonly List<(Control Control, string Id)> _commandControls = [];
+    private readonly TextBlock _status = new() { Margin = new Thickness(8, 3), TextTrimming = TextTrimming.CharacterEllipsis };
+    private PanelSplitter? _splitter;
+
+    internal MainWindow(AppServices services, IPlatform platform, Func<ListingModel> newListing, string left, string right)
+    {
+        Title = "LanteZo";
+        Width = 1200;
+        Height = 760;
+        var dialogLayer = new Panel();
+        Model = new MainViewModel(services, new OverlayDialogService(dialogLayer), platform) { NewListing = newListing };
+        Model.View.TopLevel = this;
+        services.ActivePanelFolder = () => Model.ActiveTab?.Path;
+        RegisterCommands();
+
+        var menu = BuildMenu();
+        var toolbar = BuildToolbar();
+        DockPanel.SetDock(menu, Dock.Top);
+        DockPanel.SetDock(toolbar, Dock.Top);
+        DockPanel.SetDock(_status, Dock.Bottom);
+        var shell = new DockPanel { Children = { menu, toolbar, _status, _panels } };
+        Content = new Grid { Children = { shell, dialogLayer } };
+
+        foreach (var (id, folder) in new[] { ("left", left), ("right", right) })
+        {
+            var panel = Model.Workspace.Add(new PanelViewModel(services, id));
+            Model.OpenTab(panel, Location.FileSystem(folder));
+        }
+        ShowPanels();
+        Model.WorkspaceReplaced += ShowPanels;
+        Model.Workspace.ActivePanelChanged += RefreshCommands;
+        Model.Notified += () => _status.Text = Model.LastNotification is { } last
+            ? (last.IsError ? "⚠ " : "") + last.Message + (last.Occurrences > 1 ? $" (×{last.Occurrences})" : "")
+            : "";
+        Opened += (_, _) => _panelViews.FirstOrDefault()?.List.Focus();
+        Closed += (_, _) =>
+        {
+            foreach (var panel in Model.Workspace.Panels)
+                foreach (var tab in panel.Tabs) tab.Dispose();
+            try { services.History.Save(); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+        };
+    }
+
+    internal MainViewModel Model { get; }
+
+    internal IReadOnlyList<PanelView> PanelViews => _panelViews;
+
+    /// <summary>
+    /// An automation focus request for an address box of a panel that is gone (replaced by a
+    /// workspace change, say) or hidden would put the keyboard nowhere visible: it is dropped.
+    /// </summary>
+    internal bool ShouldRejectStalePanelAccessibilityFocus(PanelAddressTextBox box) =>
+        !_panelViews.Any(view => ReferenceEquals(view.Address, box) && Model.Workspace.Panels.Contains(view.Panel))
+        || !box.IsEffectivelyVisible;
+
+    /// <summary>The splitter of an earlier layout no longer resizes anything: its focus request is dropped.</summary>
+    internal bool ShouldRejectRetiredResizeAccessibilityFocus(PanelSplitter splitter) =>
+        !ReferenceEquals(splitter, _splitter) || !splitter.IsEffectivelyVisible;
+
+    /// <summary>Shows the workspace's first two panels side by side, with the splitter between them.</summary>
+    private void ShowPanels()
+    {
+        _panels.Children.Clear();
+        _panelViews.Clear();
+        var panels = Model.Workspace.Panels;
+        for (int i = 0; i < Math.Min(2, panels.Count); i++)
+        {
+            var view = new PanelView(Model, panels[i], i == 0 ? "Left panel" : "Right panel");
+            Grid.SetColumn(view, i * 2);
+            _panels.Children.Add(view);
+            _panelViews.Add(view);
+        }
+        _splitter = new PanelSplitter { ResizeDirection = GridResizeDirection.Columns, Background = Brushes.Gray, Focusable = true };
+        Grid.SetColumn(_splitter, 1);
+        _panels.Children.Add(_splitter);
+        _splitter.DragCompleted += (_, _) =>
+        {
+            double left = _panels.ColumnDefinitions[0].ActualWidth, right = _panels.ColumnDefinitions[2].ActualWidth;
+            if (left + right > 0) _splitter.Share = (int)Math.Round(100 * left / (left + right));
+        };
+        RefreshCommands();
+    }
+
+    private Menu BuildMenu()
+    {
+        var menu = new Menu();
+        foreach (var (header, items) in MainMenuModel.Layout)
+        {
+            var top = new MenuItem { Header = header };
+            AddItems(top, items);
+            top.SubmenuOpened += (_, _) => RefreshCommands();
+            menu.Items.Add(top);
+        }
+        return menu;
+    }
+
+    private void AddItems(MenuItem parent, IEnumerable<object> items)
+    {
+        foreach (var item in items)
+        {
+            switch (item)
+            {
+                case "-":
+                    parent.Items.Add(new Separator());
+                    break;
+                case MainMenuModel.Submenu submenu:
+                    var child = new MenuItem { Header = submenu.Header };
+                    AddItems(child, submenu.Items);
+                    parent.Items.Add(child);
+                    break;
+                case string id when MainMenuModel.IsPlatformApplicable(id):
+                    var entry = new MenuItem { Header = CommandTitle(id), Icon = MenuIconFactory.Create(id) };
+                    if (Model.Services.Keymap.GetChords(id) is [var chord, ..] && KeyMapper.ToGesture(chord) is { } gesture)
+                        entry.InputGesture = gesture;
+                    entry.Click += (_, _) => Model.Execute(id);
+                    _commandControls.Add((entry, id));
+                    parent.Items.Add(entry);
+                    break;
+            }
+        }
+    }
+
+    private Control BuildToolbar()
+    {
+        var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, Margin = new Thickness(4, 2) };
+        foreach (var id in MainMenuModel.PrimaryToolbar)
+        {
+            if (!MainMenuModel.IsPlatformApplicable(id)) continue;
+            var button = new Button { Content = MenuIconFactory.Create(id), Padding = new Thickness(6, 4) };
+            ToolTip.SetTip(button, CommandTitle(id));
+            Avalonia.Automation.AutomationProperties.SetName(button, CommandTitle(id));
+            button.Click += (_, _) => Model.Execute(id);
+            _commandControls.Add((button, id));
+            bar.Children.Add(button);
+        }
+        return bar;
+    }
+
+    private string CommandTitle(string id) => Model.Services.Commands.Get(id)?.Title ?? id;
+
+    /// <summary>Enables the entries and buttons of the commands that can run now.</summary>
+    private void RefreshCommands()
+    {
+        foreach (var (control, id) in _commandControls)
+        {
+            var availability = Model.GetAvailability(id);
+            control.IsEnabled = availability.Enabled;
+            if (control is Button) ToolTip.SetTip(control, availability.Enabled ? CommandTitle(id) : CommandTitle(id) + " — " + availability.Reason);
+        }
+    }
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (e.Handled || Model.Dialogs.IsOpen) return;
+        // A key chord of the key map runs its command, as the menu entry would.
+        foreach (var (_, id) in _commandControls)
+        {
+            foreach (var chord in Model.Services.Keymap.GetChords(id))
+            {
+                if (KeyMapper.ToGesture(chord) is { } gesture && gesture.Matches(e))
+                {
+                    e.Handled = true;
+                    Model.Execute(id);
+                    return;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,123 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using LanteZo.App.Controls;
+using LanteZo.App.ViewModels;
+using LanteZo.Core.Listing;
+using LanteZo.Core.Resources;
+using Location = LanteZo.Core.Resources.Location;
+
+namespace LanteZo.App.Views;
+
+/// <summary>
+/// One file panel of the main window: its address box over the list of its shown tab. Enter in
+/// the address box opens the typed folder; opening a folder row (or "..") navigates the tab.
+/// </summary>
+internal sealed class PanelView : DockPanel
+{
+    private readonly MainViewModel _main;
+    private readonly TextBlock _state = new() { Margin = new Avalonia.Thickness(6, 2), Classes = { "muted" } };
+
+    internal PanelView(MainViewModel main, PanelViewModel panel, string name)
+    {
+        _main = main;
+        Panel = panel;
+        AutomationProperties.SetName(Address, name + " address");
+        AutomationProperties.SetName(List, name);
+        SetDock(Address, Dock.Top);
+        SetDock(_state, Dock.Bottom);
+        Children.Add(Address);
+        Children.Add(_state);
+        Children.Add(List);
+        Address.KeyDown += OnAddressKey;
+        List.RowInvoked += Open;
+        List.GotFocus += (_, _) => _main.Workspace.ActivePanel = Panel;
+        Address.GotFocus += (_, _) => _main.Workspace.ActivePanel = Panel;
+        panel.ActiveTabChanged += ShowTab;
+        ShowTab();
+    }
+
+    internal PanelViewModel Panel { get; }
+
+    internal PanelAddressTextBox Address { get; } = new() { Margin = new Avalonia.Thickness(2), VerticalContentAlignment = VerticalAlignment.Center };
+
+    internal FileListControl List { get; } = new();
+
+    private TabViewModel? _shown;
+
+    private void ShowTab()
+    {
+        if (_shown is not null) _shown.Listing.Changed -= OnListingChanged;
+        _shown = Panel.ActiveTab;
+        List.Tab = _shown;
+        if (_shown is not null) _shown.Listing.Changed += OnListingChanged;
+        UpdateAddress();
+    }
+
+    private void OnListingChanged(object? sender, ListingChange change) => UpdateAddress();
+
+    private void UpdateAddress()
+    {
+        var listing = _shown?.Listing;
+        string display = listing?.Location is { } location ? _main.Services.Providers.Display(location) : "";
+        if (!Address.IsKeyboardFocusWithin) Address.Text = display;
+        _state.Text = listing is null ? "" : listing.State switch
+        {
+            ListingState.Loading or ListingState.Idle => "Reading…",
+            ListingState.Failed => "Not readable: " + Services.Formatters.SafeName(listing.Error ?? "unknown error"),
+            _ => $"{listing.TotalCount:N0} items" + (listing.HasMarks ? $", {listing.MarkedCount:N0} marked" : ""),
+        };
+        if (listing?.Location is { } shown && listing.State is ListingState.Complete) _main.Services.History.Visit(shown);
+    }
+
+    private void OnAddressKey(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape)
+        {
+            UpdateAddress();
+            List.Focus();
+            e.Handled = true;
+            return;
+        }
+        if (e.Key != Key.Enter || _shown is not { } tab) return;
+        e.Handled = true;
+        string text = (Address.Text ?? "").Trim();
+        if (text.Length == 0) return;
+        // A folder path opens here; any other text is refused with its reason.
+        string path;
+        try { path = Path.GetFullPath(Environment.ExpandEnvironmentVariables(text), tab.Path ?? Environment.CurrentDirectory); }
+        catch (Exception error) when (error is ArgumentException or NotSupportedException or PathTooLongException)
+        {
+            _main.Notify("That is not a folder path: " + Services.Formatters.SafeName(error.Message), true);
+            return;
+        }
+        if (!Directory.Exists(path))
+        {
+            _main.Notify($"There is no folder “{Services.Formatters.SafeName(path)}”.", true);
+            return;
+        }
+        tab.Navigate(Location.FileSystem(path));
+        List.Focus();
+    }
+
+    /// <summary>Opens a row: a folder (or the parent row) is shown in this tab; a file is viewed.</summary>
+    private void Open(int row)
+    {
+        if (_shown is not { Listing: { IsDisposed: false } listing } tab || listing.Location is not { } location) return;
+        if (row < 0 || row >= listing.VisibleCount) return;
+        var entry = listing.GetVisible(row);
+        var provider = _main.Services.Providers.For(location);
+        if (entry.Kind == EntryKind.Parent)
+        {
+            if (provider.GetParent(location) is { } parent) tab.Navigate(parent, provider.GetNameInParent(location));
+            return;
+        }
+        if (provider.GetChildLocation(location, entry) is { } child)
+        {
+            tab.Navigate(child);
+            return;
+        }
+        if (entry.Kind == EntryKind.File) _main.Execute("file.view");
+    }
+}

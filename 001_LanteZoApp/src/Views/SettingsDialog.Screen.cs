@@ -1,0 +1,97 @@
+using Avalonia.Controls;
+using LanteZo.App.Services;
+using LanteZo.App.ViewModels;
+using LanteZo.Core.State;
+
+namespace LanteZo.App.Views;
+
+// The settings screen: one page per editor (saved filters, user commands, file associations,
+// disk-usage history) and the import of other file managers' settings. Save applies every page
+// that parses; the first page that does not is shown with its problem.
+internal static partial class SettingsDialog
+{
+    internal const string UserCommandsPage = "User commands";
+
+    internal static async Task ShowAsync(MainViewModel vm, string? page = null)
+    {
+        var services = vm.Services;
+        string sample = vm.ActiveTab?.Path ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        bool readOnly = services.SettingsReadOnly;
+        var tools = services.Tools;
+        var filters = new SavedFiltersEditor(services.Settings.Filters, readOnly, services.Jobs);
+        var commands = new UserCommandsEditor(tools.State.UserCommands, sample, readOnly || tools.IsReadOnly, services.Jobs);
+        var associations = new AssociationsEditor(tools.State.Associations, () => services.Settings.Filters, sample, readOnly || tools.IsReadOnly, services.Jobs);
+        var history = new AnalysisHistorySettingsEditor(services.AnalysisHistory.Policy, services.Paths.AnalysisHistoryDirectory);
+        var status = new TextBlock { Classes = { "error" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        var import = new StackPanel { Spacing = 8, Children = { new TextBlock { Text = "Import settings, workspaces and bookmarks from another file manager.", TextWrapping = Avalonia.Media.TextWrapping.Wrap } } };
+        foreach (var source in Enum.GetValues<ImportSource>())
+        {
+            var button = new Button { Content = "Import from " + source switch
+            {
+                ImportSource.TotalCommander => "Total Commander…",
+                ImportSource.DoubleCommander => "Double Commander…",
+                ImportSource.FarManager => "Far Manager…",
+                _ => "Altap Salamander…",
+            } };
+            button.IsEnabled = !vm.ImportReadOnly;
+            button.Click += async (_, _) =>
+            {
+                if (await SettingsImportDialog.ShowAsync(vm, source, button, () => false) is { } result)
+                    await SettingsImportDialog.ShowResultAsync(vm, result);
+            };
+            import.Children.Add(button);
+        }
+        var tabs = new TabControl();
+        foreach (var (header, content) in new (string, Control)[]
+                 {
+                     ("Saved filters", filters.View), (UserCommandsPage, commands.View), ("File associations", associations.View),
+                     ("Disk usage history", history.View), ("Import", import),
+                 })
+            tabs.Items.Add(new TabItem { Header = header, Content = new ScrollViewer { Content = content } });
+        if (page is not null)
+            tabs.SelectedItem = tabs.Items.OfType<TabItem>().FirstOrDefault(t => Equals(t.Header, page));
+        var body = new DockPanel { Children = { status, tabs } };
+        DockPanel.SetDock(status, Dock.Bottom);
+        var closer = new DialogCloser();
+        var buttons = new DialogButtonList(new DialogButton("Save", true, IsDefault: true), new DialogButton("Cancel", false, IsCancel: true));
+
+        bool Fail(string? error, Control field, int index)
+        {
+            status.Text = error ?? "A setting is not valid.";
+            tabs.SelectedIndex = index;
+            field.Focus();
+            return false;
+        }
+        // Every page is read before anything is written, so a page that does not parse changes nothing.
+        bool Validate()
+        {
+            if (readOnly) return true;
+            if (!filters.TryGet(out _, out var error, out var field)) return Fail(error, field, 0);
+            if (!commands.TryGet(out _, out error, out field)) return Fail(error, field, 1);
+            if (!associations.TryGet(out _, out error, out var associationField)) return Fail(error, associationField ?? (Control)tabs, 2);
+            if (!history.TryGet(out _, out error, out var invalid)) return Fail(error, invalid, 3);
+            return true;
+        }
+        if (await vm.Dialogs.ShowCustomAsync("Settings", body, buttons, initialFocus: tabs, validate: Validate, closer: closer, resizable: true,
+                behavior: new() { DismissOnBackdrop = false, PreferredSize = new(820, 620), SizeKey = "settings" }) is not true || readOnly)
+            return;
+        filters.TryGet(out var savedFilters, out _, out _);
+        commands.TryGet(out var userCommands, out _, out _);
+        associations.TryGet(out var savedAssociations, out _, out _);
+        history.TryGet(out var policy, out _, out _);
+        try
+        {
+            services.Settings.Filters = savedFilters;
+            services.SaveSettings();
+            if (!tools.IsReadOnly) tools.Save(userCommands, savedAssociations);
+            vm.Notify("Settings saved.");
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            vm.Notify("The settings were not saved: " + Formatters.SafeName(error.Message), true);
+            return;
+        }
+        if (!Equals(policy, services.AnalysisHistory.Policy))
+            await services.AnalysisHistory.ReviewAndApplyAsync(vm.Dialogs, policy);
+    }
+}
