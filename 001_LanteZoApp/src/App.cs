@@ -1,5 +1,9 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
 using LanteZo.App.Services;
 using LanteZo.App.Views;
@@ -17,7 +21,38 @@ public sealed class App : Application
     public override void Initialize()
     {
         Styles.Add(new FluentTheme());
+        Styles.Add(AppStyles());
         Name = "LanteZo";
+    }
+
+    /// <summary>
+    /// The classes the code-built screens use: the dialog card and its title, and the muted,
+    /// small, error and warning texts. Colours come from the theme's resources, so they follow it.
+    /// </summary>
+    private static Styles AppStyles()
+    {
+        static Style Of<T>(string @class, params Setter[] setters) where T : Control
+        {
+            var style = new Style(s => s.OfType<T>().Class(@class));
+            foreach (var setter in setters) style.Setters.Add(setter);
+            return style;
+        }
+        static DynamicResourceExtension Resource(string key) => new(key);
+        return new Styles
+        {
+            Of<Border>("card",
+                new Setter(Border.BackgroundProperty, Resource("SystemControlBackgroundAltHighBrush")),
+                new Setter(Border.BorderBrushProperty, Resource("SystemControlForegroundBaseMediumLowBrush")),
+                new Setter(Border.BorderThicknessProperty, new Thickness(1)),
+                new Setter(Border.CornerRadiusProperty, new CornerRadius(6)),
+                new Setter(Border.PaddingProperty, new Thickness(16)),
+                new Setter(Border.BoxShadowProperty, BoxShadows.Parse("0 4 16 0 #40000000"))),
+            Of<TextBlock>("dialogTitle", new Setter(TextBlock.FontSizeProperty, 16.0), new Setter(TextBlock.FontWeightProperty, FontWeight.SemiBold)),
+            Of<TextBlock>("muted", new Setter(TextBlock.ForegroundProperty, Resource("SystemControlForegroundBaseMediumBrush"))),
+            Of<TextBlock>("small", new Setter(TextBlock.FontSizeProperty, 12.0)),
+            Of<TextBlock>("error", new Setter(TextBlock.ForegroundProperty, Brushes.Firebrick)),
+            Of<TextBlock>("warning", new Setter(TextBlock.ForegroundProperty, Brushes.DarkOrange)),
+        };
     }
 
     public override void OnFrameworkInitializationCompleted()
