@@ -85,7 +85,10 @@ internal sealed class DesktopStart : IDisposable
         var commands = new CommandRegistry();
         var keymap = new Keymap(commands, settings.KeyBindings.Count > 0 ? settings.KeyBindings : null);
         string journals = paths.JournalDirectory;
-        var owner = new AccountMutationCoordinator(Path.Join(paths.ProfileDirectory, "state"));
+        // The coordinator refuses a state folder that is not private to this account.
+        string state = Path.Join(paths.ProfileDirectory, "state");
+        CreatePrivate(state);
+        var owner = new AccountMutationCoordinator(state);
         LinuxHeldJournalDirectory? held = null;
         JobManager jobs;
         if (OperatingSystem.IsLinux() || OperatingSystem.IsMacOS())

@@ -50,11 +50,19 @@ public sealed partial class MainWindow
         string? single = sources is [{ IsContainer: false } one] ? one.Name : null;
         using var dialog = new ArchiveCreationDialog(Path.Join(folder.Path, stem + ".zip"), summary, ArchiveCreationFormat.All,
             jobs.ArchiveAvailability, single);
-        if (await vm.Dialogs.ShowCustomAsync("Create archive", dialog.Content,
-                new DialogButtonList(new DialogButton("Create", true, IsDefault: true), new DialogButton("Cancel", false, IsCancel: true)),
-                initialFocus: dialog.InitialFocus, canPrimary: () => dialog.CanConfirm, behavior: new() { DismissOnBackdrop = false }) is not true
-            || dialog.Selection is not { } selection)
-            return;
+        // What will be packed is measured off the UI thread while the dialog is open.
+        using var measuring = new CancellationTokenSource();
+        var roots = sources.Select(item => (item.FileSystemPath!, item.IsContainer)).ToList();
+        _ = Task.Run(() => PackEstimate.Measure(roots, folder.Path, measuring.Token), measuring.Token).ContinueWith(done =>
+        {
+            if (done.IsCompletedSuccessfully) dialog.SetEstimate(done.Result);
+            else if (!measuring.IsCancellationRequested) dialog.ShowEstimate("What will be packed could not be measured.");
+        }, TaskScheduler.FromCurrentSynchronizationContext());
+        var answer = await vm.Dialogs.ShowCustomAsync("Create archive", dialog.Content,
+            new DialogButtonList(new DialogButton("Create", true, IsDefault: true), new DialogButton("Cancel", false, IsCancel: true)),
+            initialFocus: dialog.InitialFocus, canPrimary: () => dialog.CanConfirm, behavior: new() { DismissOnBackdrop = false });
+        measuring.Cancel();
+        if (answer is not true || dialog.Selection is not { } selection) return;
         var reviewed = await Task.Run(() => ReviewSources(sources));
         if (jobs.FileOperations.TryGetInfo(selection.Path) is not null)
         {

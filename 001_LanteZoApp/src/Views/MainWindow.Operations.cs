@@ -108,8 +108,6 @@ public sealed partial class MainWindow
             {
                 if (cut is not null) _fileClipboard.CompleteMove(cut, job);
                 snapshot.Staging?.Complete();
-                Model.ActiveTab?.Listing.Refresh();
-                Model.Notify(job.Title + ": " + job.State + ".", job.State != JobState.Completed);
             });
         }
         services.Jobs.JobFinished += Finished;

@@ -7,6 +7,7 @@ using Avalonia.Media;
 using LanteZo.App.Controls;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
+using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Platform;
 using LanteZo.Core.Resources;
@@ -57,6 +58,13 @@ public sealed partial class MainWindow : Window
         Model.Notified += () => _status.Text = Model.LastNotification is { } last
             ? (last.IsError ? "⚠ " : "") + last.Message + (last.Occurrences > 1 ? $" (×{last.Occurrences})" : "")
             : "";
+        // A finished operation is told in the status line, and the panels show its effect.
+        services.Jobs.JobFinished += job => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            foreach (var view in _panelViews) view.Panel.ActiveTab?.Listing.Refresh();
+            Model.Notify(job.Title + ": " + job.State.Describe() + (job.Issues.Count > 0 ? " — " + job.Issues[0].Message : "."),
+                job.State is not JobState.Completed);
+        });
         Opened += (_, _) => _panelViews.FirstOrDefault()?.List.Focus();
         Closed += (_, _) =>
         {
@@ -68,6 +76,9 @@ public sealed partial class MainWindow : Window
     }
 
     internal MainViewModel Model { get; }
+
+    /// <summary>The window's peer reports the focused row of a file list, not the list, as the focus.</summary>
+    protected override Avalonia.Automation.Peers.AutomationPeer OnCreateAutomationPeer() => new DescendantFocusWindowAutomationPeer(this);
 
     internal IReadOnlyList<PanelView> PanelViews => _panelViews;
 

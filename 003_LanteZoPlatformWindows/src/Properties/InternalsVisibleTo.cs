@@ -4,4 +4,5 @@ using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo("LanteZo.Terminal")]
 [assembly: InternalsVisibleTo("LanteZo.App")]
 [assembly: InternalsVisibleTo("LanteZo.Terminal.WindowsHost")]
+[assembly: InternalsVisibleTo("lantezo-ntfs-metadata")]
 [assembly: InternalsVisibleTo("LanteZo.Tests")]
