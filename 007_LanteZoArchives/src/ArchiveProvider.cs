@@ -380,7 +380,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester
         ArchiveKind.Zstd => new ArchiveWriteProfile(ArchiveWriteFormat.Zstd),
         ArchiveKind.SevenZip => ArchiveWriteProfile.ForSevenZip(),
         ArchiveKind.Rar when IsRar5(path) => ArchiveWriteProfile.ForRar5(),
-        ArchiveKind.Cab => ArchiveWriteProfile.ForCab(),
+        ArchiveKind.Cab => ArchiveWriteProfile.ForCab(ArchiveCabMethod.Preserve, 0, 3),
         _ => null,
     };
 

@@ -176,7 +176,7 @@ public sealed record ArchiveWriteProfile
     public static ArchiveWriteProfile ForCab(
         ArchiveCabMethod method = ArchiveCabMethod.Mszip,
         int windowExponent = 0,
-        int level = 0) => new(
+        int level = 2) => new(
             ArchiveWriteFormat.Cab,
             2,
             level,

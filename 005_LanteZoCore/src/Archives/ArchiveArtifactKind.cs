@@ -1,6 +1,11 @@
 namespace LanteZo.Core.Archives;
 
-/// <summary>The role of one private archive artifact; the Unix and Windows artifact kinds share these numbers.</summary>
+/// <summary>
+/// The role of one private archive artifact; the Unix and Windows artifact kinds share these
+/// numbers. A sidecar is always kept as a manifest artifact and origin evidence as a provenance
+/// artifact: the flows' other names for them (hidden copy in creation cleanup, preservation in
+/// content cleanup, replaced archive in an exchange update) stand for those two.
+/// </summary>
 public enum ArchiveArtifactKind
 {
     Stage,
@@ -8,13 +13,13 @@ public enum ArchiveArtifactKind
     Provenance,
     Snapshot,
     ContentUpdateSnapshot,
-    Preservation,
-    ReplacedArchive,
-    HiddenCopy,
     UnrelatedPrivate,
     OriginEvidence = Provenance,
     Origin = Provenance,
     Metadata = Manifest,
     Sidecar = Manifest,
+    HiddenCopy = Manifest,
+    Preservation = Manifest,
+    ReplacedArchive = Manifest,
     Output = Stage,
 }

@@ -211,7 +211,7 @@ public sealed class ArchiveSevenZipTransformPlan : ArchiveContainerTransformPlan
     }
     private static void Namespace(IEnumerable<(ArchiveManifestMember Member, bool Targeted)> members, CancellationToken ct)
     {
-        var names = new Dictionary<string, (ArchiveMemberType Type, bool Targeted)>(StringComparer.Ordinal); var directories = new HashSet<string>(StringComparer.Ordinal);
+        var names = new Dictionary<string, (ArchiveMemberType Type, bool Targeted)>(StringComparer.Ordinal); var files = new HashSet<string>(StringComparer.Ordinal);
         foreach (var (member, targeted) in members)
         {
             ct.ThrowIfCancellationRequested();
@@ -221,15 +221,16 @@ public sealed class ArchiveSevenZipTransformPlan : ArchiveContainerTransformPlan
             // check passes false for all.
             if (names.TryGetValue(path, out var previous) && (targeted || previous.Targeted || previous.Type != member.Type)) throw ArchiveManifestMember.Invalid();
             names[path] = (member.Type, targeted);
-            if (member.Type == ArchiveMemberType.Directory) directories.Add(path);
+            if (member.Type == ArchiveMemberType.File) files.Add(path);
         }
         var paths = names.Keys.ToArray(); Array.Sort(paths, StringComparer.Ordinal);
-        foreach (var directory in directories)
+        // A file may not be the parent of any other member.
+        foreach (var file in files)
         {
             ct.ThrowIfCancellationRequested();
             // The search lands on the first sorted path not below the prefix, so one comparison
             // tells whether any path starts with it.
-            var prefix = directory + "/"; var index = Array.BinarySearch(paths, prefix, StringComparer.Ordinal); if (index < 0) index = ~index;
+            var prefix = file + "/"; var index = Array.BinarySearch(paths, prefix, StringComparer.Ordinal); if (index < 0) index = ~index;
             if (index < paths.Length && paths[index].StartsWith(prefix, StringComparison.Ordinal)) throw ArchiveManifestMember.Invalid();
         }
     }

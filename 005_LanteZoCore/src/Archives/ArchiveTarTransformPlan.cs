@@ -94,7 +94,7 @@ public sealed class ArchiveTarTransformPlan : ArchiveContainerTransformPlan
         if (source != null) ArgumentNullException.ThrowIfNull(source.Manifest);
         // The profile must match the source's own profile, so a transform never changes the
         // compression or format.
-        if (profile.Format is not ArchiveWriteFormat.Tar and not ArchiveWriteFormat.TarBzip2 and not ArchiveWriteFormat.TarGzip and not ArchiveWriteFormat.TarXz ||
+        if (profile.Format is not ArchiveWriteFormat.Tar and not ArchiveWriteFormat.TarBzip2 and not ArchiveWriteFormat.TarGzip and not ArchiveWriteFormat.TarXz and not ArchiveWriteFormat.TarZstd ||
             (source != null && profile != source.Manifest.Profile)) throw Unsupported();
         var ustar = false;
         if (source != null)
@@ -322,7 +322,7 @@ public sealed class ArchiveTarTransformPlan : ArchiveContainerTransformPlan
     private static void ValidateNamespace(IEnumerable<(ArchiveManifestMember Member, bool Added)> planned, CancellationToken ct)
     {
         var display = new Dictionary<string, (ArchiveMemberType Type, bool Added)>(StringComparer.Ordinal);
-        var directories = new HashSet<string>(StringComparer.Ordinal);
+        var files = new HashSet<string>(StringComparer.Ordinal);
         foreach (var (member, added) in planned)
         {
             ct.ThrowIfCancellationRequested();
@@ -332,14 +332,15 @@ public sealed class ArchiveTarTransformPlan : ArchiveContainerTransformPlan
             // involving an added member is rejected.
             if (display.TryGetValue(key, out var previous) && (added || previous.Added || previous.Type != member.Type)) throw ArchiveManifestMember.Invalid();
             display[key] = (member.Type, added);
-            if (member.Type == ArchiveMemberType.Directory) directories.Add(key);
+            if (member.Type == ArchiveMemberType.File) files.Add(key);
         }
         var names = display.Keys.ToArray();
         Array.Sort(names, StringComparer.Ordinal);
-        foreach (var directory in directories)
+        // A file may not be the parent of any other member.
+        foreach (var file in files)
         {
             ct.ThrowIfCancellationRequested();
-            var prefix = directory + "/";
+            var prefix = file + "/";
             var index = Array.BinarySearch(names, prefix, StringComparer.Ordinal);
             if (index < 0) index = ~index;
             if (index < names.Length && names[index].StartsWith(prefix, StringComparison.Ordinal)) throw ArchiveManifestMember.Invalid();

@@ -12,7 +12,7 @@ namespace LanteZo.Core.Archives;
 /// reason it cannot be changed here, if it cannot. Content is read from a private copy of the
 /// member, so a reader can seek.
 /// </summary>
-public sealed class ZipProvider : ResourceProvider
+public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
 {
     /// <summary>The profile the archive worker rewrites ZIPs with.</summary>
     public static ArchiveWriteProfile WorkerProfile { get; } = new(ArchiveWriteFormat.Zip);
@@ -37,6 +37,35 @@ public sealed class ZipProvider : ResourceProvider
         var archive = ArchivePath(location);
         await Task.Run(() => List(location, archive, sink, ct), ct).ConfigureAwait(false);
     }
+
+    /// <summary>Every item was listed from this archive as it still is: the same object, length and time.</summary>
+    public bool MatchesSelectedSources(IReadOnlyList<ItemRef> items, CancellationToken ct)
+    {
+        foreach (var item in items)
+        {
+            ct.ThrowIfCancellationRequested();
+            if (item.Parent.Scheme != Scheme || item.ArchiveSourceToken is not { } token
+                || !listings.TryGetValue(token, out var listed) || listed.Identity != item.ArchiveSourceIdentity)
+                return false;
+            var info = new FileInfo(listed.Path);
+            if (!info.Exists || info.Length != listed.Length || info.LastWriteTimeUtc.Ticks != listed.Modified
+                || GetSourceIdentity(listed.Path) != listed.Identity)
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>Inside the archive the folder one up; at its root, the local folder that holds the archive.</summary>
+    public override Location? GetParent(Location location) =>
+        location.Path.Trim('/').Length == 0 && location.Container is { IsFileSystem: true } container
+            ? Location.FileSystem(Path.GetDirectoryName(container.Path) ?? "/")
+            : base.GetParent(location);
+
+    /// <summary>At the archive's root, the archive file's name in its folder.</summary>
+    public override string? GetNameInParent(Location location) =>
+        location.Path.Trim('/').Length == 0 && location.Container is { IsFileSystem: true } container
+            ? Path.GetFileName(container.Path)
+            : base.GetNameInParent(location);
 
     public override IContentSource? OpenContent(ItemRef item)
     {

@@ -37,7 +37,7 @@ public static class ArchiveAssessmentWorker {
             // Unsupported formats are rejected before any password or source bytes are requested.
             if (!ArchiveStandalone.IsStandalone(request.Profile.Format) &&
                 request.Profile.Format is not (ArchiveWriteFormat.Store or ArchiveWriteFormat.Tar or
-                    ArchiveWriteFormat.Gzip or ArchiveWriteFormat.TarBzip2 or ArchiveWriteFormat.Zstd or
+                    ArchiveWriteFormat.TarGzip or ArchiveWriteFormat.TarBzip2 or ArchiveWriteFormat.TarZstd or
                     ArchiveWriteFormat.SevenZip or ArchiveWriteFormat.Rar5 or ArchiveWriteFormat.Cab))
                 throw new ArchiveWriteException(ArchiveWriteReason.UnsupportedProfile,
                     "This worker profile has not been implemented.");
@@ -127,7 +127,7 @@ public static class ArchiveAssessmentWorker {
                     source.Position = 0;
                     StrictTarCatalog.CompareDecoder(source, tarCatalog, ct);
                 }
-                else if (request.Profile.Format == ArchiveWriteFormat.Gzip)
+                else if (request.Profile.Format == ArchiveWriteFormat.TarGzip)
                 {
                     var gzip = GzipTarRewriteEngine.Read(source, ct);
                     tarCatalog = gzip.Tar;
@@ -158,7 +158,7 @@ public static class ArchiveAssessmentWorker {
                     StrictTarCatalog.CompareDecoder(decoder, tarCatalog, ct);
                     decoder.CopyTo(Stream.Null);
                 }
-                else if (request.Profile.Format == ArchiveWriteFormat.Zstd)
+                else if (request.Profile.Format == ArchiveWriteFormat.TarZstd)
                 {
                     var zstd = ZstdTarRewriteEngine.Read(source, ct);
                     tarCatalog = zstd.Tar;

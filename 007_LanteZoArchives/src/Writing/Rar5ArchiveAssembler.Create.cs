@@ -93,14 +93,18 @@ internal static class Rar5ArchiveAssembler
     {
         var metadata = entry.Metadata;
         bool directory = metadata.Type == ArchiveMemberType.Directory;
-        if (directory != (entry.Captured is null && entry.Retained is null) || entry.Captured is not null && entry.Retained is not null)
+        // A folder is new (no payload) or kept from the source (its empty retained payload); only
+        // a file takes captured content.
+        if (directory && entry.Captured is not null || !directory && entry.Captured is null && entry.Retained is null ||
+            entry.Captured is not null && entry.Retained is not null)
             throw Invalid();
         int nameBytes = Utf8.GetByteCount(entry.Name);
         if (nameBytes > ArchiveFormats.MaximumRarNameUtf8Bytes) throw Invalid();
 
         long length = 0, packedLength = 0, physicalLength = 0;
         string sha256 = EmptySha256;
-        uint? crc = null;
+        // A folder carries the CRC-32 of its empty data when its header records one.
+        uint? crc = directory ? 0u : null;
         Rar5EncodedContent? encoded = null;
         (ArchiveAesCbcWriteStream Cipher, byte[] Iv)? aes = null;
         if (entry.Retained is { } retained)

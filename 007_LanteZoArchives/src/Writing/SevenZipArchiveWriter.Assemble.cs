@@ -25,6 +25,8 @@ internal static partial class SevenZipArchiveWriter
         ct.ThrowIfCancellationRequested();
         if (!stage.CanWrite || !stage.CanSeek || stage.Length != 0 || stage.Position != 0)
             throw Invalid("The 7z stage must be empty, writable and seekable.");
+        // The session's ciphers serve this one output only.
+        encryption?.ClaimArchive();
         var expected = plan.Expected.Members;
         if (plan.Members.Count != expected.Count) throw Invalid("The 7z plan and its manifest disagree on the members.");
         var features = ArchiveSevenZipFeatures.Decode(plan.Expected.Features);

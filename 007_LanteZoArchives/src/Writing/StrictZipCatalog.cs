@@ -176,8 +176,6 @@ internal static class StrictZipCatalog
                 compressed, dataOffset));
         }
         if (position != central.Length) throw Invalid("The ZIP central directory holds bytes past its entries.");
-        if (StrictSevenZipFraming.WholeHash(source, length, ct) != revision)
-            throw new ArchiveWriteException(ArchiveWriteReason.SourceChanged, "The ZIP changed while it was read.");
         return new ZipWriteCatalog(revision, length, comment, members.AsReadOnly());
     }
 

@@ -66,14 +66,9 @@ internal static class TarRewriteEngine
                     case ArchiveChangeKind.Replace:
                         if (member.Type != ArchiveMemberType.File || edit!.InputId is not { } id || !inputs.TryGetValue(id, out var input))
                             throw Invalid();
-                        var replaced = member with
-                        {
-                            Length = input.Length,
-                            Mode = input.Mode,
-                            Modified = input.Modified.UnixSeconds,
-                            Accessed = null,
-                            Changed = null,
-                        };
+                        // A replacement keeps the member's metadata and takes only the input's
+                        // content, as the reviewed plan expects.
+                        var replaced = member with { Length = input.Length };
                         Write(writer, counter, replaced, edit.NewName ?? member.Name, Open(openInput, input), input.Sha256, written, occurrences, ct);
                         break;
                     case ArchiveChangeKind.Delete:
@@ -94,17 +89,20 @@ internal static class TarRewriteEngine
                     if (addition.InputId is not null) throw Invalid();
                     var directory = addition.DirectoryMetadata;
                     var entry = new TarWriteMember(addition.Name, ArchiveMemberType.Directory, 0, 0,
-                        directory?.Mode ?? 493, 0, 0, "", "", directory?.Modified.UnixSeconds ?? 0m, null, null,
+                        directory?.Mode ?? 493, 0, 0, "", "", Added(format, directory?.Modified.UnixSeconds ?? 0m), null, null,
                         Convert.ToHexString(SHA256.HashData([])), 0);
                     Write(writer, counter, entry, addition.Name, null, entry.Sha256, written, occurrences, ct);
                     continue;
                 }
                 if (addition.InputId is not { } inputId || !inputs.TryGetValue(inputId, out var added)) throw Invalid();
                 var file = new TarWriteMember(addition.Name, ArchiveMemberType.File, 0, added.Length, added.Mode,
-                    0, 0, "", "", added.Modified.UnixSeconds, null, null, added.Sha256, 0);
+                    0, 0, "", "", Added(format, added.Modified.UnixSeconds), null, null, added.Sha256, 0);
                 Write(writer, counter, file, addition.Name, Open(openInput, added), added.Sha256, written, occurrences, ct);
             }
         }
+        // The platform writer ends the archive only after entries of its own; the PAX entries are
+        // written here, so their end marker is too.
+        if (format == TarEntryFormat.Pax || written.Count == 0) counter.Write(new byte[1024]);
         output.Flush();
         return new TarRewriteManifest(format, written.AsReadOnly());
     }
@@ -115,15 +113,12 @@ internal static class TarRewriteEngine
         CancellationToken ct)
     {
         var type = member.Type == ArchiveMemberType.Directory ? TarEntryType.Directory : TarEntryType.RegularFile;
-        TarEntry entry;
         if (writer.Format == TarEntryFormat.Pax)
         {
-            var extended = new Dictionary<string, string>(StringComparer.Ordinal);
-            if (member.Accessed is { } accessed) extended["atime"] = accessed.ToString(CultureInfo.InvariantCulture);
-            if (member.Changed is { } changed) extended["ctime"] = changed.ToString(CultureInfo.InvariantCulture);
-            entry = new PaxTarEntry(type, name, extended);
+            WritePax(counter, member, name, content, expectedSha256, written, occurrences, ct);
+            return;
         }
-        else entry = new UstarTarEntry(type, name);
+        TarEntry entry = new UstarTarEntry(type, name);
         var posix = (PosixTarEntry)entry;
         entry.Mode = (UnixFileMode)member.Mode;
         entry.Uid = member.Uid;
@@ -134,7 +129,8 @@ internal static class TarRewriteEngine
         HashedContent? hashed = null;
         try
         {
-            if (content is not null)
+            // A folder takes no data stream; its (empty) kept section is only closed.
+            if (content is not null && type == TarEntryType.RegularFile)
             {
                 hashed = new HashedContent(content, member.Length, counter, ct);
                 entry.DataStream = hashed;
@@ -152,6 +148,112 @@ internal static class TarRewriteEngine
             hashed?.Dispose();
             content?.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Writes one PAX entry. The platform writer rounds every PAX time to 100 ns ticks, so the
+    /// headers are written here: the extended header carries the exact modification time, the
+    /// access and change times the member has, and the path, size, ids and names the ustar fields
+    /// cannot hold; the ustar header, the content and its padding follow.
+    /// </summary>
+    private static void WritePax(CountingOutput counter, TarWriteMember member, string name, Stream? content,
+        string expectedSha256, List<TarWriteMember> written, Dictionary<(string, ArchiveMemberType), int> occurrences,
+        CancellationToken ct)
+    {
+        static bool Plain(string text, int bytes) => text.All(static c => c is > '\0' and < '\u0080') && text.Length <= bytes;
+        static string Time(decimal value) => value.ToString(CultureInfo.InvariantCulture);
+        var records = new List<(string Key, string Value)>();
+        if (!Plain(name, 100)) records.Add(("path", name));
+        if (member.Length > 8589934591L) records.Add(("size", member.Length.ToString(CultureInfo.InvariantCulture)));
+        if (member.Uid > 2097151) records.Add(("uid", member.Uid.ToString(CultureInfo.InvariantCulture)));
+        if (member.Gid > 2097151) records.Add(("gid", member.Gid.ToString(CultureInfo.InvariantCulture)));
+        if (member.UserName.Length > 0 && !Plain(member.UserName, 32)) records.Add(("uname", member.UserName));
+        if (member.GroupName.Length > 0 && !Plain(member.GroupName, 32)) records.Add(("gname", member.GroupName));
+        records.Add(("mtime", Time(member.Modified)));
+        if (member.Accessed is { } accessed) records.Add(("atime", Time(accessed)));
+        if (member.Changed is { } changed) records.Add(("ctime", Time(changed)));
+        using var extended = new MemoryStream();
+        foreach (var (key, value) in records)
+        {
+            // A record's length counts its own digits: "NN key=value\n".
+            int body = ArchiveWritePolicy.Utf8.GetByteCount($" {key}={value}\n"), length = body + 1;
+            while (length != body + length.ToString(CultureInfo.InvariantCulture).Length)
+                length = body + length.ToString(CultureInfo.InvariantCulture).Length;
+            extended.Write(ArchiveWritePolicy.Utf8.GetBytes($"{length} {key}={value}\n"));
+        }
+        long seconds = Math.Max(0L, (long)decimal.Floor(member.Modified));
+        WriteUstarHeader(counter, "PaxHeader", 420, 0, 0, extended.Length, seconds, (byte)'x', "", "");
+        counter.Write(extended.GetBuffer().AsSpan(0, (int)extended.Length));
+        Pad(counter, extended.Length);
+        // The ustar name keeps the longest whole-character start of the path; the extended path
+        // replaces it.
+        string shortName = name;
+        while (ArchiveWritePolicy.Utf8.GetByteCount(shortName) > 100) shortName = shortName[..^(char.IsLowSurrogate(shortName[^1]) ? 2 : 1)];
+        WriteUstarHeader(counter, shortName, member.Mode, member.Uid > 2097151 ? 0 : member.Uid, member.Gid > 2097151 ? 0 : member.Gid,
+            member.Length > 8589934591L ? 0 : member.Length, Math.Min(seconds, 8589934591L),
+            member.Type == ArchiveMemberType.Directory ? (byte)'5' : (byte)'0',
+            Plain(member.UserName, 32) ? member.UserName : "", Plain(member.GroupName, 32) ? member.GroupName : "");
+        HashedContent? hashed = null;
+        try
+        {
+            long offset = counter.Written;
+            if (content is not null)
+            {
+                hashed = new HashedContent(content, member.Length, counter, ct);
+                hashed.CopyTo(counter, 64 * 1024);
+                Pad(counter, member.Length);
+            }
+            string sha256 = hashed?.Finish() ?? Convert.ToHexString(SHA256.HashData([]));
+            if (sha256 != expectedSha256)
+                throw new ArchiveWriteException(ArchiveWriteReason.SourceChanged, "TAR member content changed while it was written.");
+            int occurrence = occurrences.GetValueOrDefault((name, member.Type));
+            occurrences[(name, member.Type)] = occurrence + 1;
+            written.Add(member with { Name = name, Offset = offset, Sha256 = sha256, Occurrence = occurrence });
+        }
+        finally
+        {
+            hashed?.Dispose();
+            content?.Dispose();
+        }
+    }
+
+    /// <summary>An added member's time: a ustar header holds whole seconds, so the plan cuts it there.</summary>
+    private static decimal Added(TarEntryFormat format, decimal modified) =>
+        format == TarEntryFormat.Ustar ? decimal.Truncate(modified) : modified;
+
+    /// <summary>One ustar header block; numbers in octal, the checksum over the block with its own field as spaces.</summary>
+    private static void WriteUstarHeader(Stream output, string name, int mode, int uid, int gid, long size, long modified,
+        byte type, string user, string group)
+    {
+        var header = new byte[512];
+        ArchiveWritePolicy.Utf8.GetBytes(name, header.AsSpan(0, 100));
+        void Octal(int at, int width, long value) =>
+            System.Text.Encoding.ASCII.GetBytes(Convert.ToString(value, 8).PadLeft(width - 1, '0'), header.AsSpan(at, width - 1));
+        Octal(100, 8, mode);
+        Octal(108, 8, uid);
+        Octal(116, 8, gid);
+        Octal(124, 12, size);
+        Octal(136, 12, modified);
+        header[156] = type;
+        "ustar\0"u8.CopyTo(header.AsSpan(257));
+        "00"u8.CopyTo(header.AsSpan(263));
+        System.Text.Encoding.ASCII.GetBytes(user, header.AsSpan(265, 32));
+        System.Text.Encoding.ASCII.GetBytes(group, header.AsSpan(297, 32));
+        Octal(329, 8, 0);
+        Octal(337, 8, 0);
+        header.AsSpan(148, 8).Fill((byte)' ');
+        long sum = 0;
+        foreach (byte item in header) sum += item;
+        System.Text.Encoding.ASCII.GetBytes(Convert.ToString(sum, 8).PadLeft(6, '0'), header.AsSpan(148, 6));
+        header[154] = 0;
+        output.Write(header);
+    }
+
+    /// <summary>Zero bytes up to the next 512-byte block after <paramref name="length"/> bytes.</summary>
+    private static void Pad(Stream output, long length)
+    {
+        int padding = (int)((512 - length % 512) % 512);
+        if (padding != 0) output.Write(new byte[padding]);
     }
 
     private static Stream Open(Func<int, Stream> openInput, TarInputDescriptor input)

@@ -107,13 +107,19 @@ internal static partial class ZipRewriteEngine
                 {
                     if (input.Sha256 != member.Sha256 || input.Length != member.Length) throw Invalid("A captured input disagrees with the plan.");
                     ushort method = level is null ? (ushort)0 : (ushort)8;
-                    // The first pass measures what the local header must hold; the second writes it.
-                    var (crc, compressed) = Encode(open(input.Id), input, method, level, Stream.Null, buffer, ct);
-                    bool zip64 = input.Length >= uint.MaxValue || compressed >= uint.MaxValue;
+                    // The worker reads each input once: the local header is written first and its
+                    // CRC and sizes are filled in after the data. ZIP64 is taken wherever deflate's
+                    // worst-case growth could reach 4 GiB.
+                    bool zip64 = input.Length + (method == 8 ? (input.Length >> 12) + (input.Length >> 14) + 64 : 0) >= uint.MaxValue;
                     ushort needed = Needed(zip64, method, item.Type);
-                    WriteLocal(output, needed, utf8, method, metadata, crc, compressed, input.Length, zip64, name);
-                    var (again, length) = Encode(open(input.Id), input, method, level, new Unclosed(output), buffer, ct);
-                    if (again != crc || length != compressed) throw Changed();
+                    WriteLocal(output, needed, utf8, method, metadata, 0, 0, input.Length, zip64, name);
+                    var (crc, compressed) = Encode(open(input.Id), input, method, level, new Unclosed(output), buffer, ct);
+                    if (!zip64 && compressed >= uint.MaxValue) throw Changed();
+                    using (var header = new MemoryStream())
+                    {
+                        WriteLocal(header, needed, utf8, method, metadata, crc, compressed, input.Length, zip64, name);
+                        output.Patch(offset, header.GetBuffer().AsSpan(0, (int)header.Length));
+                    }
                     written.Add(new Written(name, needed, utf8, method, crc, compressed, input.Length, offset, metadata, comment));
                 }
                 else

@@ -52,6 +52,24 @@ internal static partial class ZipRewriteEngine
 
         internal void Clear() => buffer.AsSpan().Clear();
 
+        /// <summary>
+        /// Rewrites bytes already written at <paramref name="at"/>: in the buffer while they are
+        /// still there, otherwise in the stage, which is then put back at its end.
+        /// </summary>
+        internal void Patch(long at, ReadOnlySpan<byte> bytes)
+        {
+            long buffered = Written - used;
+            if (at >= buffered)
+            {
+                bytes.CopyTo(buffer.AsSpan((int)(at - buffered)));
+                return;
+            }
+            Drain();
+            stage.Position = at;
+            stage.Write(bytes);
+            stage.Position = Written;
+        }
+
         public override bool CanRead => false;
         public override bool CanSeek => false;
         public override bool CanWrite => true;
@@ -113,7 +131,7 @@ internal static partial class ZipRewriteEngine
         byte[] Comment);
 
     private static void WriteLocal(
-        Output output,
+        Stream output,
         ushort needed,
         ushort flags,
         ushort method,

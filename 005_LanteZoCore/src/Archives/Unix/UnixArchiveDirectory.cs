@@ -306,6 +306,7 @@ internal sealed partial class UnixArchiveDirectory : IDisposable, IArchiveDestin
 	}
 
 	internal void CheckPrivate(SafeFileHandle held) => UnixArchiveNative.RequirePrivate(held, user);
+	internal void CheckPrivateWorking(SafeFileHandle held) => UnixArchiveNative.RequirePrivateWorking(held, user);
 	internal UnixArchiveDirectory? PrivateStageParent => privateStageParent;
 	internal UnixArchiveFile AdoptMovedStage(SafeFileHandle stage, string leaf, LanteZo.Core.FileSystem.FileIdentity identity, long maximumLength) {
 		UnixArchiveNative.Leaf(leaf);

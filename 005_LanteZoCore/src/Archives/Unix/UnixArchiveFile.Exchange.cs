@@ -34,7 +34,8 @@ internal sealed partial class UnixArchiveFile
             original.parent.VerifyNamespace(); parent.VerifyNamespace();
             parent.RequireName(KnownName, Identity);
             original.parent.RequireName(original.KnownName, original.Identity);
-            parent.CheckPrivate(held);
+            // The stage already carries the original's permission bits (ApplyUpdateMetadata).
+            parent.CheckPrivateWorking(held);
             ((IArchiveRetainedFile)this).Review(expectedStage, ct);
             ((IArchiveRetainedFile)original).Review(expectedOriginal, ct);
             var stageMetadata = CaptureOuterMetadata(ct);
