@@ -81,7 +81,8 @@ namespace LanteZo.App.Controls
             EnsureStore();
             var children = new List<AutomationPeer>();
             var(revision, rows, extra) = ExposedChildren();
-            foreach (var row in rows)
+            // The parent row ("..") has no store index and so no item peer.
+            foreach (var row in rows.Where(row => row >= 0))
                 children.Add(Item(row));
             if (extra >= 0)
                 children.Add(Item(extra));
@@ -130,7 +131,7 @@ namespace LanteZo.App.Controls
             get
             {
                 EnsureStore();
-                return _list.IsFocused && _list.AutomationListing is { FocusedIndex: >= 0 } listing
+                return _list.IsFocused && _list.AutomationListing is { FocusedStoreIndex: >= 0 } listing
                     ? Item(listing.FocusedStoreIndex)
                     : null;
             }

@@ -1,0 +1,83 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using LanteZo.App.Services;
+using LanteZo.Core.Listing;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(LanteZo.Tests.App.DesktopStartTests))]
+
+namespace LanteZo.Tests.App;
+
+/// <summary>
+/// The desktop app as its start builds it (App, the profile's services, MainWindow with two
+/// panels), headless: a command run through MainViewModel.Execute does its job on real files.
+/// </summary>
+public sealed class DesktopStartTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-app-").FullName;
+
+    /// <summary>The app as Program builds it, on Avalonia's headless platform.</summary>
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<LanteZo.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    [AvaloniaFact]
+    public async Task BulkRenameFromTheMenuCommandRenamesTheFocusedFile()
+    {
+        string left = Directory.CreateDirectory(Path.Join(_root, "left")).FullName;
+        string right = Directory.CreateDirectory(Path.Join(_root, "right")).FullName;
+        File.WriteAllText(Path.Join(left, "notes.txt"), "kept contents");
+        var app = (LanteZo.App.App)Application.Current!;
+        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: left, Right: right));
+        window.Show();
+        try
+        {
+            Assert.Equal(2, window.PanelViews.Count);
+            var tab = window.Model.ActiveTab!;
+            await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FindStoreIndex("notes.txt") >= 0);
+            Assert.True(tab.Listing.FocusName("notes.txt"));
+
+            window.Model.Execute("file.bulkRename");
+            var mask = await Find<TextBox>(window, box => box.Text == "[N]");
+            mask.Text = "[N]-renamed";
+            var rename = await Find<Button>(window, button => Equals(button.Content, "Rename") && button.IsEffectivelyEnabled);
+            rename.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+            string renamed = Path.Join(left, "notes-renamed.txt");
+            await Until(() => File.Exists(renamed));
+            Assert.False(File.Exists(Path.Join(left, "notes.txt")));
+            Assert.Equal("kept contents", File.ReadAllText(renamed));
+            await Until(() => window.Model.LastNotification?.Message.Contains("Completed") == true);
+        }
+        finally { window.Close(); }
+    }
+
+    private static async Task<T> Find<T>(Window window, Func<T, bool> match) where T : Control
+    {
+        T? found = null;
+        await Until(() => (found = window.GetVisualDescendants().OfType<T>().FirstOrDefault(match)) is not null);
+        return found!;
+    }
+
+    /// <summary>Runs the UI thread's work until the condition holds; fails after 20 seconds.</summary>
+    private static async Task Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The window did not get there in 20 seconds.");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); }
+        catch (IOException) { }
+    }
+}
