@@ -116,7 +116,7 @@ internal sealed partial class WindowsStorageTransforms : IStorageTransforms, ISt
     }
 
     // Every STMA-relevant fact for one component, captured from its held handle.
-    internal sealed record NodeFacts(
+    internal sealed partial record NodeFacts(
         StorageObjectIdentity Identity,
         uint Attributes,
         uint Links,
@@ -131,7 +131,11 @@ internal sealed partial class WindowsStorageTransforms : IStorageTransforms, ISt
         ulong AllocationUnit);
 
     // Capture one node from its held handle.
-    private sealed record Node(Held Handle, NodeFacts Facts);
+    private sealed record Node(Held Handle, NodeFacts Facts)
+    {
+        /// <summary>The component name the node was opened by; empty for a volume root.</summary>
+        internal string Name { get; init; } = "";
+    }
 
     private sealed class NativePath(List<Node> nodes, VolumeFacts volume, int ownedFrom = 0)
         : IDisposable

@@ -597,7 +597,7 @@ internal sealed partial class WindowsStorageTransforms :
                 // cleared, and then the child binding takes the path, so path is cleared. The
                 // finally block disposes only whatever was not handed on when a step throws.
                 path = _path.BorrowAncestorsAndAppend(
-                    new WindowsStorageTransforms.Node(held, facts));
+                    new WindowsStorageTransforms.Node(held, facts) { Name = entry.Name });
                 held = null;
                 var child = new EfsPathBinding(
                     _pin, path, _windows, _consent, _invoke, _recovery,

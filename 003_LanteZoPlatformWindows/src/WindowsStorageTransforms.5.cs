@@ -38,7 +38,7 @@ sealed partial class WindowsStorageTransforms : IStorageTransforms, IStorageEfsS
             public string Path { get; }
             public StorageObjectIdentity Identity => _original.Identity;
             public long RewrittenBytes(StorageAction action) => _original.IsDirectory ? 0 : RewriteLength(action, _original.Attributes, _original.Size);
-            internal Frame(Traversal owner, Frame? parent, string path, string name, Held handle, NodeFacts original, int depth, StorageProblem? cursorProblem)
+            internal Frame(Traversal owner, Frame? parent, string path, string name, Held handle, NodeFacts original, int depth, StorageProblem? cursorProblem = null)
             {
                 Owner = owner; _parent = parent; Path = path; _name = name; _handle = handle; _original = original; Depth = depth; _cursorProblem = cursorProblem;
                 owner._frames.Add(this);

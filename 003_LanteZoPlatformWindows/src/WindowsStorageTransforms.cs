@@ -161,7 +161,7 @@ sealed partial class WindowsStorageTransforms : IStorageTransforms, IStorageEfsS
             if (choice.Action == DecisionAction.DeclareEfsRecoveryArrangement)
             {
                 return StorageEfsRecoveryApproval.DeclareArrangement(
-                    consent, result, selected!.CertificateSha1, useCertificateOwnedByAnotherAccount: true);
+                    consent, result, selected!.CertificateSha1, acknowledged: true);
             }
             if (choice.Action != DecisionAction.BackUpEfsCertificate)
                 throw Refuse("efs-recovery-action", "Choose a recovery declaration or request the Windows backup wizard.");
@@ -202,7 +202,7 @@ sealed partial class WindowsStorageTransforms : IStorageTransforms, IStorageEfsS
             using NativePath path = Walk(target.Path, false, ct);
             // With no expected identity this check is skipped.
             if (expected is not null && expected != path.LeafFacts.Identity) throw Changed("efs-backup-identity-changed", "The selected file no longer names the originally reviewed object.");
-            using Held windows = ProtectedWindowsPath(ct);
+            using NativePath windows = ProtectedWindowsPath(ct);
             StorageEfsAssociationSnapshot association;
             // This reopens the leaf under its held parent and compares identity and source facts.
             // It runs once now and is handed to the association reader to repeat during its reads.
@@ -278,7 +278,7 @@ sealed partial class WindowsStorageTransforms : IStorageTransforms, IStorageEfsS
                     if (facts.Identity != parent.Facts.Identity || facts.CaseFlags != parent.Facts.CaseFlags ||
                         facts.DeletePending || (facts.Attributes & 0x400u /* reparse point */) != 0 || ManagedAttributes(facts.Attributes))
                         throw Changed("ancestor-changed", "A path ancestor changed during binding; inspect this selection again.");
-                    nodes.Add(new Node(held, Facts(held.File, volume.Binding, ct)));
+                    nodes.Add(new Node(held, Facts(held.File, volume.Binding, ct)) { Name = parts[i] });
                 }
                 catch { held.Dispose(); throw; }
             }

@@ -1,7 +1,6 @@
 using LanteZo.Archives.Writing;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Commands;
-using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Platform;
@@ -98,7 +97,10 @@ internal sealed class DesktopStart : IDisposable
         }
         else
         {
-            jobs = new JobManager(platform.FileOperations, providers, journals, ArchiveJobBackends.Empty, new NoStorageTransforms(), mutationOwner: owner);
+            // NTFS compression and EFS run through the Windows adapter; a key that needs the user's consent asks on the UI thread.
+            jobs = new JobManager(platform.FileOperations, providers, journals, ArchiveJobBackends.Empty,
+                new LanteZo.Platform.Windows.WindowsStorageTransforms().CreateEfsJobCandidate(invokeProviderOwner: action => Avalonia.Threading.Dispatcher.UIThread.Invoke(action)),
+                mutationOwner: owner);
         }
         ArchiveMutationHost.BindProviders(jobs, zip, archives);
         var services = new AppServices(paths, settings, readOnly ? null : settingsFile, io, providers, commands, keymap, jobs, ui, readOnly);

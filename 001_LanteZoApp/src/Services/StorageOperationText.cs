@@ -8,28 +8,18 @@ internal static class StorageOperationText
 {
     internal static string Action(StorageAction action) => action switch
     {
-        StorageAction.Compress => "Compress",
-        StorageAction.CompressNtfs => "Compress with NTFS compression",
-        StorageAction.Decompress => "Decompress",
-        StorageAction.DisableCompression => "Turn off compression for new contents",
-        StorageAction.RemoveCompression => "Remove compression",
-        StorageAction.Encrypt => "Encrypt",
+        StorageAction.Compress => "Compress with NTFS compression",
+        StorageAction.Decompress => "Remove compression",
         StorageAction.EncryptEfs => "Encrypt with EFS",
-        StorageAction.EncryptEfsFile => "Encrypt file with EFS",
-        StorageAction.Decrypt => "Decrypt",
         StorageAction.DecryptEfs => "Decrypt EFS",
-        StorageAction.DecryptEfsFile => "Decrypt EFS file",
         StorageAction.ChangeFormat => "Change storage format",
         _ => action.ToString(),
     };
 
     internal static string Scope(StorageScope scope) => scope switch
     {
-        StorageScope.Selected => "Selected items",
-        StorageScope.SelectedObjects => "Selected objects only",
-        StorageScope.WholeSelected => "Selected items and everything inside them",
-        StorageScope.TopLevelOnly => "Selected folders' top-level contents only",
-        StorageScope.ExistingDescendants => "Existing contents of the selected folders",
+        StorageScope.SelectedObjects => "Selected items only",
+        StorageScope.ExistingDescendants => "Selected items and everything inside them",
         _ => scope.ToString(),
     };
 

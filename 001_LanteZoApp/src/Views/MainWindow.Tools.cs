@@ -4,6 +4,7 @@ using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Operations;
 using LanteZo.Core.Resources;
+using LanteZo.Core.Search;
 using LanteZo.Core.Verification;
 using Location = LanteZo.Core.Resources.Location;
 
@@ -66,14 +67,16 @@ public sealed partial class MainWindow
                 return Task.Run(() => AdministratorWindow.Start(AdministratorWindow.CreateStartInfo(journal), false));
             }, () => vm.ActiveTab?.Path is { } path && AdministratorWindow.LocalVolume(path) is not null ? null : "Open a folder on a local drive first.");
             vm.Register("file.createLink", CreateLinkInAdministratorWindowAsync, () => LocalSelectionRefusal());
-            vm.Register("file.storageAttributes", () => ReviewStorageSelectionAsync(efs: false), () => LocalSelectionRefusal());
-            vm.Register("file.efsProtection", () => ReviewStorageSelectionAsync(efs: true), () => LocalSelectionRefusal());
         }
         else
         {
-            foreach (var id in new[] { "file.createLink", "file.storageAttributes", "file.efsProtection", "file.efsFileBackup" })
+            foreach (var id in new[] { "file.createLink" })
                 vm.Register(id, () => Task.CompletedTask, () => WindowsOnly);
         }
+        // On every system: without qualified storage transforms these end in the platform's own refusal.
+        vm.Register("file.storageAttributes", () => ChangeStorageAsync(efs: false), () => LocalSelectionRefusal());
+        vm.Register("file.efsProtection", () => ChangeStorageAsync(efs: true), () => LocalSelectionRefusal());
+        vm.Register("file.efsFileBackup", BackUpEfsKeyAsync, () => LocalSelectionRefusal());
     }
 
     /// <summary>
@@ -117,7 +120,17 @@ public sealed partial class MainWindow
             return;
         }
         var failing = report.Files.Where(f => f.Outcome is VerifiedOutcome.Failed or VerifiedOutcome.Missing or VerifiedOutcome.Unreadable).ToList();
-        await VerificationResultsDialog.ShowAsync(Model, [job], report, failing);
+        if (!Equals(await VerificationResultsDialog.ShowAsync(Model, [job], report, failing), VerificationResultsDialog.ShowFailed)) return;
+        // The files with problems are listed as a result set in a new tab of the active panel.
+        var services = Model.Services;
+        if (Model.Workspace.ActivePanel is not { } panel) return;
+        if (services.Providers.Get(ResultSetProvider.ResultScheme) is not ResultSetProvider results)
+            services.Providers.Register(results = new ResultSetProvider());
+        var set = new ResultSet(Guid.NewGuid().ToString("N"), "Failed verification", job.Title);
+        foreach (var file in failing) set.Add(ItemRef.ForFileSystemPath(file.Path, EntryKind.File), file.Path);
+        set.Complete();
+        results.Adopt(set);
+        panel.ActiveTab = Model.OpenTab(panel, ResultSetProvider.LocationOf(set));
     }
 
     /// <summary>Shows which selected items NTFS compression or EFS would refuse, before any change.</summary>

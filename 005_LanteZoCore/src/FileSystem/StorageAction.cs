@@ -1,19 +1,20 @@
 namespace LanteZo.Core.FileSystem;
 
 /// <summary>A storage transform the user can ask for: NTFS compression or EFS encryption on or off.</summary>
+/// <remarks>The routes' other words for one action are aliases of it.</remarks>
 public enum StorageAction
 {
     Compress,
-    CompressNtfs,
+    CompressNtfs = Compress,
     Decompress,
-    DisableCompression,
-    RemoveCompression,
-    Encrypt,
+    DisableCompression = Decompress,
+    RemoveCompression = Decompress,
     EncryptEfs,
-    EncryptEfsFile,
-    Decrypt,
+    Encrypt = EncryptEfs,
+    EncryptEfsFile = EncryptEfs,
     DecryptEfs,
-    DecryptEfsFile,
+    Decrypt = DecryptEfs,
+    DecryptEfsFile = DecryptEfs,
     ChangeFormat,
 }
 
@@ -93,26 +94,32 @@ public enum StorageObservationState
 }
 
 /// <summary>How far a storage transform reaches below the selected objects.</summary>
+/// <remarks>The routes' other words for the two reaches are aliases.</remarks>
 public enum StorageScope
 {
-    Selected,
+    /// <summary>The selected objects themselves only.</summary>
     SelectedObjects,
-    WholeSelected,
-    TopLevelOnly,
+    TopLevelOnly = SelectedObjects,
+    /// <summary>The selected objects and everything that exists inside the selected folders.</summary>
     ExistingDescendants,
+    WholeSelected = ExistingDescendants,
+    Selected = ExistingDescendants,
 }
 
 /// <summary>Whether the invoker's EFS key can serve an encryption.</summary>
+/// <remarks>The routes' other words for a usable key, and for one that needs provider interaction, are aliases.</remarks>
 public enum StorageEfsKeyState
 {
     Unknown,
-    Supported,
-    Available,
-    MatchedAvailable,
+    /// <summary>The certificate and its private key are present and usable without interaction.</summary>
     Healthy,
-    OrdinaryCompatible,
+    Supported = Healthy,
+    Available = Healthy,
+    MatchedAvailable = Healthy,
+    OrdinaryCompatible = Healthy,
+    /// <summary>The key exists but its provider must ask the user before it can be used.</summary>
     InteractionRequired,
-    Capi,
+    Capi = InteractionRequired,
 }
 
 /// <summary>Which CSP family holds an EFS key.</summary>

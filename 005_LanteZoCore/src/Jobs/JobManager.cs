@@ -351,6 +351,9 @@ public sealed partial class JobManager
     {
         ArchiveJobOperation? archiveOperation;
         lock (_gate) _archiveOperations.Remove(job, out archiveOperation);
+        var storage = TakeStorageOwner(job);
+        var storageOwner = storage?.Owner;
+        FileStream? storageJournal = null;
         // The journal comes first: a job that cannot be journaled is withdrawn, having changed nothing.
         JobJournal journal;
         try
@@ -360,10 +363,12 @@ public sealed partial class JobManager
                 ? JobJournal.CreatePermissions(
                     _permissionJournalFactory!(PermissionJournalNames.Name(job.CreatedUtc, job.Id), job.Token), job, permissions)
                 : JobJournal.Create(_journals, job);
+            storageJournal = OpenStorageJournal(job, journal, storage?.Header);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException)
         {
             archiveOperation?.Dispose();
+            storageOwner?.Dispose();
             job.PermissionOperation?.ReleaseFromJob();
             job.AddIssue(new JobIssue(IssueSeverity.Error, _journals,
                 "The job journal could not be written, so nothing was changed: " + ErrorText.Describe(ex), StepOutcome.CanceledBeforeChange));
@@ -383,7 +388,7 @@ public sealed partial class JobManager
             }
             job.Started();
             job.UndoOf?.UndoRunning();
-            var executor = JobExecutors.Create(job, FileOperations, _providers, journal, _archiveBackends, archiveOperation, _storageTransforms, null);
+            var executor = JobExecutors.Create(job, FileOperations, _providers, journal, _archiveBackends, archiveOperation, _storageTransforms, storageOwner);
             executor.Execute();
             state = job.SettledState();
         }
@@ -402,13 +407,16 @@ public sealed partial class JobManager
         }
         finally
         {
+            FinishStorageJournal(job, journal);
             try { journal.Finish(state, job.Summary.Length == 0 ? null : job.Summary); }
             catch (Exception ex) when (ex is IOException or ObjectDisposedException)
             {
                 job.AddIssue(new JobIssue(IssueSeverity.Warning, journal.Path, "The job journal could not be finished: " + ex.Message, StepOutcome.Uncertain));
             }
             journal.Dispose();
+            storageJournal?.Dispose();
             archiveOperation?.Dispose();
+            storageOwner?.Dispose();
             job.PermissionOperation?.ReleaseFromJob();
             lease?.Dispose();
             job.Finished(state);

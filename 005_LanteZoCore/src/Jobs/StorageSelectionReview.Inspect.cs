@@ -34,6 +34,8 @@ public sealed partial class StorageSelectionReview
                 lock (_gate) pin = _pins[i];
                 try
                 {
+                    // One root at a time is inspected under the native slot this pass holds.
+                    using var rootWork = StorageReviewResources.EnterRootInspection(Targets[i]);
                     if (pin is null || !pin.IsAlive)
                     {
                         if (pin is not null) ReviewedStorageRoots.DisposeLease(pin);

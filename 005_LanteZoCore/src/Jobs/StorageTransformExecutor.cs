@@ -39,6 +39,8 @@ internal sealed partial class StorageTransformExecutor(
         ReviewedStorageRoots.RequireAction(adapter, _request.Action);
         if (!owner.IsAlive || writer.Header.JobId != job.Id)
             throw new InvalidOperationException("Execution requires its reviewed owner and durable writer.");
+        // The adapter's native calls run under the process-wide native slot, bound to this job's thread.
+        using var native = StorageReviewResources.EnterNative(job.Token, job);
         _account = new(_request);
         var pins = owner.Leases;
         foreach (var root in _request.Roots)

@@ -59,7 +59,7 @@ internal static class WindowsArchiveJobs
     LanteZo.Platform.Windows.Mtp.MtpJobs.Register();
     return new LanteZo.Core.Jobs.JobManager(files, providers, journals,
       backends ?? LanteZo.Core.Archives.ArchiveJobBackends.Empty,
-      new LanteZo.Core.FileSystem.NoStorageTransforms(null),
+      new LanteZo.Platform.Windows.WindowsStorageTransforms().CreateEfsJobCandidate(),
       null,
       null,
       (leaf, ct) =>
