@@ -554,6 +554,16 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _status = "F3 views this device file; F5 reviews a copy to a local TARGET folder.";
             return;
         }
+        // A local file that reads as an archive opens as its folder: a ZIP through the ZIP provider,
+        // which can change it, any other archive through the read-only archive reader.
+        if (Active.TryGetFocused(out row) && row.Kind == EntryKind.File && Active.Location is { IsFileSystem: true } here
+            && !InArchive(Active) && Archives.ArchiveRegistry.IsArchive(Path.Join(here.Path, row.Name)))
+        {
+            var archive = Path.Join(here.Path, row.Name);
+            var root = new Location(StartsAsZip(archive) ? "zip" : "arc", "", Location.FileSystem(archive));
+            WhenLocationAllowed(root, PanelAsNow(), () => NavigateActive(root, null), null, null, null);
+            return;
+        }
         if (Active.TryGetFocused(out row) && row.Kind == EntryKind.File)
         {
             // Links on an SFTP server are never followed from here. Otherwise the file's type
@@ -568,6 +578,17 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     _ => "Enter opens folders, links and archives. F3 views this file and F4 edits it.",
                 };
         }
+    }
+
+    private static bool StartsAsZip(string path)
+    {
+        Span<byte> head = stackalloc byte[4];
+        try
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1);
+            return stream.ReadAtLeast(head, 4, throwOnEndOfStream: false) == 4 && (head.SequenceEqual("PK\x03\x04"u8) || head.SequenceEqual("PK\x05\x06"u8));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
     }
 
     private void ActivatePanel(int panel)

@@ -240,7 +240,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 : entry.Flags.HasFlag(EntryFlags.Missing) ? " [gone]"
                 : resultChanged ? " [changed]" : "";
             var twin = IsNormalizationTwin(listing, entry.Name);
-            var displayName = result is not null ? ShownRelativeName(result.RelativeFolder, entry.Name, twin)
+            var displayName = result is not null ? ShownRelativeName(result.RelativeFolder ?? "", entry.Name, twin)
                 : twin ? TerminalText.TwinEvidence(entry.Name) : TerminalText.Evidence(entry.Name);
             var (style, emphasis) = NameStyle(listing, in entry);
             var glyph = TerminalIcons.Enabled ? TerminalIcons.For(in entry, style) + " " : "";

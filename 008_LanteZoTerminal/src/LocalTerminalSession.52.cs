@@ -146,7 +146,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     // The page waits on this, so it must still be told when reading or naming broke
                     // (a foreground close is the one exit without one, and needs none).
                     _owner.Post(()=>FinishTreeCompare(stop,result,left,right,overlap,
-                        error??(stop.IsCancellationRequested?null
+                        error??(result is not null||stop.IsCancellationRequested?null
                             :"A folder could not be read; nothing was planned.")));
                 }
             },CancellationToken.None,TaskCreationOptions.LongRunning,TaskScheduler.Default);
@@ -379,7 +379,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
         return new()
         {
-            Kind=request.Kind,Sources=request.Sources,Mode=request.Mode,Description=request.Description,
+            Kind=request.Kind,Sources=request.Sources,Destination=request.Destination,ExpectedTargets=request.ExpectedTargets,
+            Mode=request.Mode,Description=request.Description,
             OnlyAsCompared=request.OnlyAsCompared,ResolvingNames=request.ResolvingNames,
             ExpectedContents=request.ExpectedContents,ExpectedSourceTrees=request.ExpectedSourceTrees,
             ExpectedSources=expected,Options=request.Options

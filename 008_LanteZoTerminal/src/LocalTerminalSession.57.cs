@@ -310,6 +310,7 @@ internal sealed partial class LocalTerminalSession : System.IDisposable
         {
             _workingSetPending = null;
             _page = Page.Panels;
+            if (_providers.Get(ResultSetProvider.ResultScheme) is ResultSetProvider results) results.Adopt(current);
             // Opening focuses the item under the cursor, or nothing when the set is empty.
             NavigateActive(ResultSetProvider.LocationOf(current), items.Count > 0 ? items[_workingSetItemIndex].Item1.Name : null);
             _status = "Working set opened. Mark local, archive or same-server references for batch F5; Enter opens one original.";

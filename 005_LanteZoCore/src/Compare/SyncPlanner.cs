@@ -94,11 +94,14 @@ public static class SyncPlanner
         {
             var sources = new List<ItemRef>();
             var expected = new Dictionary<ItemRef, (long Size, long Ticks)>();
+            var trees = new Dictionary<ItemRef, ReviewedSourceTree>();
+            var contents = new Dictionary<ItemRef, FolderContents>();
             foreach (var item in group)
             {
                 var source = (sourceIsLeft ? item.Entry.Left : item.Entry.Right)
                     ?? throw new InvalidOperationException("A copy line has no source item.");
                 sources.Add(source);
+                AsCompared(source, item.Entry, sourceIsLeft, trees, contents);
                 if ((sourceIsLeft ? item.Entry.Right : item.Entry.Left) is { } existing)
                     expected[source] = (existing.Size, existing.Modified);
             }
@@ -109,6 +112,8 @@ public static class SyncPlanner
                 Destination = Child(target, group.Key),
                 OnlyAsCompared = true,
                 ExpectedTargets = expected,
+                ExpectedSourceTrees = trees,
+                ExpectedContents = contents,
                 Options = new TransferOptions { Conflicts = expected.Count > 0 ? ConflictPolicy.Replace : ConflictPolicy.Skip },
                 Description = "Synchronize " + (group.Key.Length == 0 ? "the target folder" : group.Key),
             };
@@ -116,16 +121,34 @@ public static class SyncPlanner
         foreach (var group in included.Where(item => item.Action == SyncAction.Remove)
                      .GroupBy(item => Folder(item.Entry.RelativePath), StringComparer.Ordinal))
         {
+            var trees = new Dictionary<ItemRef, ReviewedSourceTree>();
+            var contents = new Dictionary<ItemRef, FolderContents>();
+            var removed = group.Select(item =>
+            {
+                var target = (sourceIsLeft ? item.Entry.Right : item.Entry.Left)
+                    ?? throw new InvalidOperationException("A removal line has no target item.");
+                AsCompared(target, item.Entry, !sourceIsLeft, trees, contents);
+                return target;
+            }).ToList();
             yield return new JobRequest
             {
                 Kind = permanent ? JobKind.Delete : JobKind.Recycle,
-                Sources = [.. group.Select(item => (sourceIsLeft ? item.Entry.Right : item.Entry.Left)
-                    ?? throw new InvalidOperationException("A removal line has no target item."))],
+                Sources = removed,
                 OnlyAsCompared = true,
+                ExpectedSourceTrees = trees,
+                ExpectedContents = contents,
                 Options = new TransferOptions { PermanentlyDeleteUnrecyclable = false },
                 Description = "Remove what only the target has" + (group.Key.Length == 0 ? "" : " in " + group.Key),
             };
         }
+    }
+
+    /// <summary>Records what the comparison read of one side's item, for the job to act only on that.</summary>
+    private static void AsCompared(ItemRef item, TreeDiffEntry entry, bool left,
+        Dictionary<ItemRef, ReviewedSourceTree> trees, Dictionary<ItemRef, FolderContents> contents)
+    {
+        if ((left ? entry.LeftTree : entry.RightTree) is { } tree) trees[item] = tree;
+        if ((left ? entry.LeftContents : entry.RightContents) is { } held) contents[item] = held;
     }
 
     private static string Folder(string relativePath)

@@ -22,12 +22,14 @@ public static class TreeCompare
     /// <summary>The most folders one comparison reads (both sides together).</summary>
     public const long MaxFolders = 1_000_000;
 
+    /// <param name="files">When given, each differing item is recorded as compared (its reviewed tree, a folder's
+    /// contents), so a synchronization can act only on what was compared.</param>
     public static Task<TreeCompareResult> CompareAsync(string leftRoot, string rightRoot, CompareCriteria criteria,
-        TimeSpan tolerance, TreeCompareProgress? progress, CancellationToken ct) =>
-        Task.Run(() => Compare(leftRoot, rightRoot, criteria, tolerance, progress, ct), ct);
+        TimeSpan tolerance, TreeCompareProgress? progress, CancellationToken ct, FileSystem.IFileSystemOperations? files = null) =>
+        Task.Run(() => Compare(leftRoot, rightRoot, criteria, tolerance, progress, ct, files), ct);
 
     private static TreeCompareResult Compare(string leftRoot, string rightRoot, CompareCriteria criteria,
-        TimeSpan tolerance, TreeCompareProgress? progress, CancellationToken ct)
+        TimeSpan tolerance, TreeCompareProgress? progress, CancellationToken ct, FileSystem.IFileSystemOperations? files)
     {
         var entries = new List<TreeDiffEntry>();
         var pending = new Queue<string>();
@@ -62,7 +64,16 @@ public static class TreeCompare
                     kind = TreeDiffKind.Same;
                 }
                 else kind = CompareFiles(a, b, Path.Join(leftFolder, name), Path.Join(rightFolder, name), criteria, tolerance, ct);
-                entries.Add(new TreeDiffEntry(path, kind, leftItem, rightItem));
+                var entry = new TreeDiffEntry(path, kind, leftItem, rightItem);
+                if (kind != TreeDiffKind.Same && files is not null)
+                    entry = entry with
+                    {
+                        LeftTree = TreeOf(files, Path.Join(leftFolder, name), pair.Left, ct),
+                        LeftContents = ContentsOf(Path.Join(leftFolder, name), pair.Left, ct),
+                        RightTree = TreeOf(files, Path.Join(rightFolder, name), pair.Right, ct),
+                        RightContents = ContentsOf(Path.Join(rightFolder, name), pair.Right, ct),
+                    };
+                entries.Add(entry);
             }
         }
         return new TreeCompareResult(entries, true) { FoldersVisited = folders };
@@ -86,6 +97,17 @@ public static class TreeCompare
         }
         return TreeDiffKind.Same;
     }
+
+    private static readonly LocalFileSystemProvider Local = new();
+
+    /// <summary>The item's reviewed tree as compared; null without an item or when it cannot be captured whole.</summary>
+    private static Jobs.ReviewedSourceTree? TreeOf(FileSystem.IFileSystemOperations files, string path, EntryData? item, CancellationToken ct) =>
+        item is not null && Jobs.FileTreeReview.Capture(path, files, Local, ct.ThrowIfCancellationRequested) is { } tree
+            ? new Jobs.ReviewedSourceTree(tree, Local) : null;
+
+    /// <summary>All a (real) folder holds as compared.</summary>
+    private static Jobs.FolderContents? ContentsOf(string path, EntryData? item, CancellationToken ct) =>
+        item is { IsContainer: true } folder && !folder.Has(EntryFlags.Link) ? Jobs.FolderContents.Read(path, ct, 1_000_000L) : null;
 
     private static List<EntryData> List(string folder)
     {

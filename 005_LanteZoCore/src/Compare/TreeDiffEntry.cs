@@ -29,6 +29,14 @@ public sealed record TreeDiffEntry(string RelativePath, TreeDiffKind Kind, ItemR
     public string Name => RelativePath[(RelativePath.LastIndexOf('/') + 1)..];
 
     public bool IsDifference => Kind != TreeDiffKind.Same;
+
+    /// <summary>What the left item was as compared (a difference only): its reviewed tree, and a folder's contents.</summary>
+    public Jobs.ReviewedSourceTree? LeftTree { get; init; }
+    public Jobs.FolderContents? LeftContents { get; init; }
+
+    /// <summary>What the right item was as compared (a difference only).</summary>
+    public Jobs.ReviewedSourceTree? RightTree { get; init; }
+    public Jobs.FolderContents? RightContents { get; init; }
 }
 
 /// <summary>A tree comparison: every path that differs (and every equal one), and whether the walk finished.</summary>

@@ -261,6 +261,6 @@ public interface IFileSystemOperations
     /// <summary>Compares two local folder trees (see <see cref="Compare.TreeCompare"/>).</summary>
     Task<Compare.TreeCompareResult> CompareTreesAsync(string leftRoot, string rightRoot, Compare.CompareCriteria criteria,
         TimeSpan tolerance, Compare.TreeCompareProgress? progress, CancellationToken ct)
-        => Compare.TreeCompare.CompareAsync(leftRoot, rightRoot, criteria, tolerance, progress, ct);
+        => Compare.TreeCompare.CompareAsync(leftRoot, rightRoot, criteria, tolerance, progress, ct, this);
 
 }
