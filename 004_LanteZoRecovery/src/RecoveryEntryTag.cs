@@ -21,7 +21,7 @@ public sealed record RecoveryEntryTag(
     public string SourceToken { get; init; }
 
     /// <summary>The source's own same-content identity key, null when it had none.</summary>
-    public string SourceIdentity { get; init; }
+    public string? SourceIdentity { get; init; }
 
     /// <summary>Where the read was zero-filled, in ascending order; empty for every other client.</summary>
     public IReadOnlyList<(long Offset, long Length)> ZeroFilled { get; init; } = Array.Empty<(long, long)>();

@@ -1,4 +1,8 @@
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+using LanteZo.Core.FileSystem;
+using LanteZo.Core.Jobs;
 using LanteZo.Core.Resources;
 
 namespace LanteZo.Recovery;
@@ -10,7 +14,7 @@ namespace LanteZo.Recovery;
 /// system, each with its recoverability and evidence. Files with surviving content open through
 /// <see cref="OpenContent"/>, which is what recovering them to a folder reads.
 /// </summary>
-public sealed class RecoveryProvider : ResourceProvider
+public sealed class RecoveryProvider : ResourceProvider, ISelectedSourceReview
 {
     private const string DeviceScheme = "device";
     private readonly object _gate = new();
@@ -40,6 +44,8 @@ public sealed class RecoveryProvider : ResourceProvider
     {
         public IBlockSource Source { get; } = source;
         public bool Owned { get; } = owned;
+        /// <summary>What the image or disk was when the scan began; null when it could not be told.</summary>
+        public string? Identity { get; init; }
         public List<string> Warnings { get; } = [];
         public List<Scanned> Volumes { get; } = [];
         public object SearchGate { get; } = new();
@@ -165,7 +171,7 @@ public sealed class RecoveryProvider : ResourceProvider
             foreach (var item in folder.Children)
             {
                 var ordinal = seen[item.Name] = seen.TryGetValue(item.Name, out var count) ? count + 1 : 0;
-                entries.Add(Entry(item, ordinal, token + item.Record));
+                entries.Add(Entry(item, ordinal, token + item.Record, disk.Identity));
             }
         }
         sink.AddBatch(entries.ToArray());
@@ -202,28 +208,31 @@ public sealed class RecoveryProvider : ResourceProvider
             var token = location.Container + "|";
             entries = disk.Volumes.Select(scanned => new EntryData(scanned.EntryName, EntryKind.Directory, scanned.Slot.Length)
             {
-                Tag = VolumeTag(scanned, token + scanned.Number),
+                Tag = VolumeTag(scanned, token + scanned.Number, disk.Identity),
                 Flags = scanned.Volume is null ? EntryFlags.Unavailable : EntryFlags.None,
             }).ToArray();
         }
         sink.AddBatch(entries);
     }
 
-    private static RecoveryVolumeTag VolumeTag(Scanned scanned, string token)
+    private static RecoveryVolumeTag VolumeTag(Scanned scanned, string token, string? source)
     {
+        var identity = source is null ? null : string.Create(CultureInfo.InvariantCulture,
+            $"{source}|volume {scanned.Number} at {scanned.Slot.Offset}+{scanned.Slot.Length} {scanned.Volume?.FileSystem}");
         if (scanned.Volume is not { } volume)
-            return new RecoveryVolumeTag("Unknown", scanned.Problem ?? "No FAT, exFAT or NTFS file system was recognised here.") { SourceToken = token };
+            return new RecoveryVolumeTag("Unknown", scanned.Problem ?? "No FAT, exFAT or NTFS file system was recognised here.") { SourceToken = token, SourceIdentity = identity };
         var count = volume.WholeFileSystem ? volume.Root.CountBelow : volume.Root.DeletedBelow;
         var facts = new RecoveryVolumeFacts(volume.Origin, volume.Offset, volume.DamagedStart, volume.Label, volume.Length, count, volume.WholeFileSystem);
         return new RecoveryVolumeTag(volume.FileSystem, facts.Describe(CultureInfo.CurrentCulture, " · ", label => "label " + label))
         {
             SourceToken = token,
+            SourceIdentity = identity,
             Facts = facts,
             Inside = Inside(volume.Root),
         };
     }
 
-    private static EntryData Entry(RecoveryItem item, int ordinal, string token)
+    private static EntryData Entry(RecoveryItem item, int ordinal, string token, string? source)
     {
         var runs = item.Extents.Take(64).Select(e => new RecoveryRun(
             e.State is ExtentState.Hole or ExtentState.Lost || e.Offset < 0 ? null : e.Offset, e.Length, e.State)).ToArray();
@@ -231,6 +240,7 @@ public sealed class RecoveryProvider : ResourceProvider
             DeletedFolder: item.IsFolder && item.Deleted, Live: !item.Deleted && !item.Pseudo, DeletedInside: item.IsFolder ? item.DeletedBelow : 0)
         {
             SourceToken = token,
+            SourceIdentity = source is null ? null : source + "|" + Evidence(item),
             ZeroFilled = item.ZeroFilled,
             Inside = item.IsFolder ? Inside(item) : default,
             Runs = runs,
@@ -289,6 +299,8 @@ public sealed class RecoveryProvider : ResourceProvider
         }
         IBlockSource source;
         var owned = device is null;
+        // Told before the image opens: a file replaced or written meanwhile tells otherwise at review.
+        var identity = device is null ? ImageIdentity(container.Path) : DeviceIdentity(container.Path, device);
         if (device is null) source = new ImageFileSource(container.Path);
         else if (device.Held is { } held) source = held;
         else
@@ -296,7 +308,7 @@ public sealed class RecoveryProvider : ResourceProvider
             source = (OpenDevice ?? throw new NotSupportedException("This session cannot read disks."))(container.Path, device.Name, ct);
             owned = true;
         }
-        var disk = new Disk(source, owned);
+        var disk = new Disk(source, owned) { Identity = identity };
         try
         {
             var slots = PartitionTable.Find(source, disk.Warnings);
@@ -413,10 +425,61 @@ public sealed class RecoveryProvider : ResourceProvider
             Flags = entry.Flags,
             Ordinal = tag?.Ordinal ?? 0,
             RecoverySourceToken = tag?.SourceToken ?? (entry.Tag as RecoveryVolumeTag)?.SourceToken,
-            RecoverySourceIdentity = tag?.SourceIdentity,
+            RecoverySourceIdentity = tag?.SourceIdentity ?? (entry.Tag as RecoveryVolumeTag)?.SourceIdentity,
             RecoveryEvidence = tag?.Reasons ?? (entry.Tag as RecoveryVolumeTag)?.Details,
             RecoveryDetails = entry.Tag as IDisplayDetails,
         };
+    }
+
+    /// <summary>
+    /// Every item is still what its listing showed: its image is the file, length and time the scan read (a held
+    /// disk is still held as it was), and the scan still lists it with the same evidence.
+    /// </summary>
+    public bool MatchesSelectedSources(IReadOnlyList<ItemRef> items, CancellationToken ct)
+    {
+        foreach (var item in items)
+        {
+            ct.ThrowIfCancellationRequested();
+            if (item.Parent.Scheme != Scheme || item.RecoverySourceIdentity is not { } identity
+                || Known(item.Parent) is not { Identity: { } scanned } || !identity.StartsWith(scanned + "|", StringComparison.Ordinal)
+                || CurrentIdentity(item.Parent.Container!) != scanned)
+                return false;
+        }
+        return SelectedSourceReview.Matches(this, items, ct);
+    }
+
+    /// <summary>What the image or held disk of a scan is now; null when it is gone or cannot be told.</summary>
+    private string? CurrentIdentity(Location container)
+    {
+        if (container.Scheme != DeviceScheme) return ImageIdentity(container.Path);
+        lock (_gate) return _devices.TryGetValue(container.Path, out var device) ? DeviceIdentity(container.Path, device) : null;
+    }
+
+    /// <summary>An image file as it stands: its file identity, length and times, so any write or replacement tells.</summary>
+    private static string? ImageIdentity(string path)
+    {
+        var info = new FileInfo(path);
+        if (!info.Exists) return null;
+        if (!OperatingSystem.IsLinux() && !OperatingSystem.IsMacOS())
+            return string.Create(CultureInfo.InvariantCulture, $"image {info.Length} {info.LastWriteTimeUtc.Ticks}");
+        return UnixFiles.Stat(path) is { } stat
+            ? string.Create(CultureInfo.InvariantCulture,
+                $"image {stat.Identity.VolumeSerial}:{stat.Identity.FileId} {stat.Size} {info.LastWriteTimeUtc.Ticks} {stat.ChangeSeconds}.{stat.ChangeNanoseconds}")
+            : null;
+    }
+
+    private static string DeviceIdentity(string path, HeldDevice device) =>
+        string.Create(CultureInfo.InvariantCulture, $"device {device.Identity ?? path} {device.Length}");
+
+    /// <summary>A digest of what a scan says of an item: its record, state, size, times and where its content lies.</summary>
+    private static string Evidence(RecoveryItem item)
+    {
+        var text = new StringBuilder();
+        text.Append(CultureInfo.InvariantCulture, $"{item.Record}|{item.State}|{item.Deleted}|{item.Size}|{item.ValidLength}|{item.Modified}|{item.RunGuessed}");
+        foreach (var extent in item.Extents) text.Append(CultureInfo.InvariantCulture, $"|{extent.Offset}+{extent.Length}:{extent.State}");
+        foreach (var unit in item.Compressed?.Units ?? [])
+            text.Append(CultureInfo.InvariantCulture, $"|{unit.Kind}:{unit.Lost}:{string.Join(",", unit.Pieces.Select(p => p.Offset + "+" + p.Length))}");
+        return Convert.ToHexString(SHA256.HashData([.. Encoding.UTF8.GetBytes(text.ToString()), .. item.Resident ?? []]));
     }
 
     /// <summary>The bytes of a listed file with surviving content; null for folders, name-only and overwritten items.</summary>

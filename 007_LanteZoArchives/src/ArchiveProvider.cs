@@ -22,7 +22,7 @@ namespace LanteZo.Archives;
 /// Member content is copied to a private temporary file, so a reader can seek. Tests every member
 /// of an archive it reads (<see cref="IArchiveTester"/>).
 /// </summary>
-public sealed class ArchiveProvider : ResourceProvider, IArchiveTester
+public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelectedSourceReview
 {
     /// <summary>Unprotected indexes kept at once; the oldest is released first.</summary>
     private const int HeldIndexes = 8;
@@ -62,6 +62,35 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester
             ?? throw new FileNotFoundException("The archive member no longer exists.", item.Name);
         return index.Copy(member, item.Name, CancellationToken.None);
     }
+
+    /// <summary>Every item was listed from this archive as it still is: the same object, length and time.</summary>
+    public bool MatchesSelectedSources(IReadOnlyList<ItemRef> items, CancellationToken ct)
+    {
+        foreach (var item in items)
+        {
+            ct.ThrowIfCancellationRequested();
+            if (item.Parent.Scheme != Scheme || item.ArchiveSourceToken is not { } token
+                || !_listings.TryGetValue(token, out var listed) || listed.Identity != item.ArchiveSourceIdentity)
+                return false;
+            var info = new FileInfo(listed.Path);
+            if (!info.Exists || info.Length != listed.Length || info.LastWriteTimeUtc.Ticks != listed.Modified
+                || GetSourceIdentity(listed.Path) != listed.Identity)
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>Inside the archive the folder one up; at its root, the local folder that holds the archive.</summary>
+    public override Location? GetParent(Location location) =>
+        location.Path.Trim('/').Length == 0 && location.Container is { IsFileSystem: true } container
+            ? Location.FileSystem(Path.GetDirectoryName(Path.GetFullPath(container.Path)) ?? "/")
+            : base.GetParent(location);
+
+    /// <summary>At the archive's root, the archive file's name in its folder.</summary>
+    public override string? GetNameInParent(Location location) =>
+        location.Path.Trim('/').Length == 0 && location.Container is { IsFileSystem: true } container
+            ? Path.GetFileName(container.Path)
+            : base.GetNameInParent(location);
 
     public override string GetDeviceKey(Location location) =>
         location.Container is { IsFileSystem: true } container ? PathUtil.GetDeviceKey(container.Path) : base.GetDeviceKey(location);

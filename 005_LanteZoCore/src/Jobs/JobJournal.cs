@@ -365,18 +365,28 @@ public sealed class JobJournal : IDisposable
             throw new InvalidOperationException("The archive transaction moved on since this state.");
     }
 
-    /// <summary>The transaction whose stage may be discarded: the last one recorded that published nothing.</summary>
+    /// <summary>
+    /// The transaction whose stage may be discarded: the last one recorded that published nothing and
+    /// that no content update, exchange or creation cleanup has taken over (as recovery reads it).
+    /// </summary>
     public ArchiveTransactionFacts? DiscardableArchiveTransaction()
     {
         lock (_gate)
-            return _transactions.Values.LastOrDefault(f => !f.IsResolved && f.Published is null);
+            return _transactions.Values.LastOrDefault(f => !f.IsResolved && f.Published is null &&
+                !_contentUpdates.ContainsKey(f.Nonce) && !_exchangeUpdates.ContainsKey(f.Nonce) &&
+                !_creationCleanups.ContainsKey(f.Nonce));
     }
 
     /// <summary>Records that a new archive's publication stays for review, and returns the state recorded.</summary>
     internal ArchiveTransactionFacts RecordArchiveCreationReview(Guid nonce, bool recoveryNeeded)
     {
         if (recoveryNeeded) RequireRecovery(); else RequirePreparationReview();
-        var next = CurrentArchiveTransaction(nonce).AdvanceCreationPublication(ArchiveTransactionPhase.NeedsReview);
+        var current = CurrentArchiveTransaction(nonce);
+        // The stage and sidecars stay unresolved; once the name may have been claimed the archive
+        // does too, so only an unclaimed name leaves them discardable.
+        var unresolved = current.Sidecars.Select(s => s.Path).Prepend(current.StagePath);
+        if (recoveryNeeded) unresolved = unresolved.Append(current.ArchivePath);
+        var next = current.AdvanceCreationPublication(ArchiveTransactionPhase.NeedsReview, unresolved: unresolved.ToArray());
         ArchiveTransaction(next);
         return next;
     }

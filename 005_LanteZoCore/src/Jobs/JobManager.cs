@@ -315,6 +315,17 @@ public sealed partial class JobManager
         JobAdmissionRolledBack?.Invoke(job);
     }
 
+    /// <summary>
+    /// Clears finished jobs from <see cref="Jobs"/> before the history limit would, with their reports and
+    /// unused Undo; it changes no files. Jobs not finished, or already gone, stay as they are.
+    /// </summary>
+    public void Retire(IEnumerable<Job> jobs)
+    {
+        List<Job> retired;
+        lock (_gate) retired = jobs.Distinct().Where(j => j.State.IsFinished() && _jobs.Remove(j)).ToList();
+        foreach (var job in retired) JobRetired?.Invoke(job);
+    }
+
     // ---- the queue ----
 
     /// <summary>Starts every waiting job that may start now.</summary>
@@ -457,7 +468,8 @@ public sealed partial class JobManager
     internal bool CoversArchive(ArchivePlan plan) => _archiveBackends.Covers(plan);
 
     /// <summary>Reviews an archive before a change to it; with <paramref name="freshSafetyEvidence"/> the
-    /// backend's availability is checked again first instead of trusted from before.</summary>
+    /// backend's availability is checked again first instead of trusted from before. An archive protected otherwise
+    /// than the profile asks is reviewed under the protection it has (the callers read it back from the review).</summary>
     internal Task<ArchiveTargetReview> ReviewArchiveUpdateAsync(
         string path, ArchiveWriteProfile profile, ArchiveJobPassword? password, CancellationToken ct,
         bool freshSafetyEvidence = false, string? expected = null)
@@ -469,7 +481,7 @@ public sealed partial class JobManager
             if (!now.Available)
                 throw new ArchiveWriteException(ArchiveWriteReason.WorkerUnavailable, now.Reason ?? ArchiveJobAvailability.Unqualified.Reason);
         }
-        return _archiveBackends.ReviewUpdateAsync(path, profile, password, ct, false, expected);
+        return _archiveBackends.ReviewUpdateAsync(path, profile, password, ct, preserveEncryption: true, expected);
     }
 
     /// <summary>Reads the archive a review retained, while it is held.</summary>

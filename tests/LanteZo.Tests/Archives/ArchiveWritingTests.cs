@@ -98,6 +98,12 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         using var view = _archives.OpenReadView(Root(archive), password, default, false);
         var dir = Root(archive).WithPath("dir");
         Assert.Equal("bravo bravo\n", Encoding.ASCII.GetString(Read(dir, Named(List(dir), "b.txt"))));
+        // Encrypted names: the review asks AES-256 of the data, finds the names encrypted too and keeps them so.
+        var hidden = Path.Combine(_dir, "hidden.7z");
+        Assert.Equal(["a.txt:6", "a.txt:6 dir/c.txt:8"], Jobs(["password", "right", "names"],
+            ["create", "SevenZip", hidden, "a.txt", Src("a.txt")], ["add", hidden, "dir/c.txt", Src("c.txt")]));
+        Assert.NotEqual(0, Exit(_dir, "7z", "l", "-pwrong", hidden));
+        Assert.Equal("charlie\n", Tool(_dir, "7z", "x", "-so", "-pright", hidden, "dir/c.txt"));
     }
 
     [Fact]
@@ -308,12 +314,14 @@ internal static class ArchiveJobChild
         var jobs = new JobManager(files, new ProviderRegistry(new LocalFileSystemProvider(), zip, archives), journals, backends,
             new NoStorageTransforms(), mutationOwner: new AccountMutationCoordinator(state), heldJournals: LinuxHeldJournalDirectory.Open(journals));
         string? password = null;
+        var names = false;
         ArchiveJobPassword? Password() => password is null ? null : new ArchiveJobPassword(password);
         foreach (var step in File.ReadAllLines(script).Select(line => line.Split('\t')))
         {
             if (step[0] == "password")
             {
                 password = step[1];
+                names = step.Length > 2 && step[2] == "names";
                 continue;
             }
             var archive = step[step[0] == "create" ? 2 : 1];
@@ -323,7 +331,7 @@ internal static class ArchiveJobChild
                 var format = Enum.Parse<ArchiveWriteFormat>(step[1]);
                 var profile = format switch
                 {
-                    ArchiveWriteFormat.SevenZip => ArchiveWriteProfile.ForSevenZip(encryption: password is null ? null : new ArchiveEncryptionOptions(ArchiveEncryptionMode.Data, 19)),
+                    ArchiveWriteFormat.SevenZip => ArchiveWriteProfile.ForSevenZip(encryption: password is null ? null : new ArchiveEncryptionOptions(names ? ArchiveEncryptionMode.DataAndNames : ArchiveEncryptionMode.Data, 19)),
                     ArchiveWriteFormat.Rar5 => ArchiveWriteProfile.ForRar5(),
                     ArchiveWriteFormat.Cab => ArchiveWriteProfile.ForCab(),
                     _ => new ArchiveWriteProfile(format),

@@ -180,4 +180,73 @@ public class JobRulesTests
         Assert.True(job.State.IsFinished(), job.Title + " did not finish: " + string.Join("; ", job.Issues.Select(i => i.Message)));
         return job;
     }
+
+    [Fact]
+    public void ClearingHistoryRetiresOnlyFinishedJobs()
+    {
+        var root = Directory.CreateTempSubdirectory("lantezo-jobs-").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(root, "a.txt"), "alpha");
+            var jobs = new JobManager(new PortableFileOperations(), new ProviderRegistry(new LocalFileSystemProvider()),
+                Path.Combine(root, "journals"), ArchiveJobBackends.Empty, new NoStorageTransforms());
+            var retired = new List<Job>();
+            jobs.JobRetired += retired.Add;
+            var copy = Run(jobs, jobs.Submit(new JobRequest
+            {
+                Kind = JobKind.Copy,
+                Sources = [new ItemRef(Location.FileSystem(root), "a.txt", EntryKind.File, 5, 0)],
+                Destination = Location.FileSystem(Directory.CreateDirectory(Path.Combine(root, "to")).FullName),
+            }));
+            jobs.Retire([copy, copy]);
+            Assert.Equal([copy], retired);
+            Assert.DoesNotContain(copy, jobs.Jobs);
+            Assert.True(File.Exists(Path.Combine(root, "to", "a.txt")));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void AFailedArchivePreparationMayBeDiscardedButAPossiblyClaimedNameIsKept()
+    {
+        var root = Directory.CreateTempSubdirectory("lantezo-jobs-").FullName;
+        try
+        {
+            var job = new Job(null, new JobRequest { Kind = JobKind.ArchiveUpdate }, "Create new.zip");
+            using var journal = JobJournal.Create(root, job);
+            var archive = Path.Combine(root, "new.zip");
+            ArchiveTransactionFacts Prepare(string id)
+            {
+                // Reserved, rebuilt, finalized and verified, as a preparation journals it.
+                var facts = new ArchiveTransactionFacts(Guid.NewGuid(), 1, new ArchiveWriteProfile(ArchiveWriteFormat.Zip),
+                    ArchiveTransactionPhase.Preparing, archive, "parent", null,
+                    Path.Combine(root, ".lantezo-archive-stage-" + id, "stage.tmp"), null);
+                journal.ArchiveTransaction(facts);
+                Assert.Equal(facts.StagePath, Assert.Single(ArchiveDiscardFacts.Begin(journal.DiscardableArchiveTransaction()!).Unrecorded));
+                foreach (var next in new Func<ArchiveTransactionFacts, ArchiveTransactionFacts>[] { f => f.BindCreatedStage(id),
+                    f => f.AdvancePreparation(ArchiveTransactionPhase.Rebuilding), f => f.AdvancePreparation(ArchiveTransactionPhase.Finalizing),
+                    f => f.AdvancePreparation(ArchiveTransactionPhase.Verifying, new ArchiveObjectVersion(id, 3, new string('A', 64))) })
+                {
+                    journal.ArchiveTransaction(facts = next(facts));
+                    Assert.True(ArchiveDiscardFacts.IsDiscardable(journal.DiscardableArchiveTransaction()!));
+                }
+                return facts;
+            }
+
+            // Publication failed before the name was claimed: only the stage stays, and it may go.
+            var unclaimed = journal.RecordArchiveCreationReview(Prepare("one").Nonce, recoveryNeeded: false);
+            Assert.True(ArchiveDiscardFacts.IsDiscardable(unclaimed));
+            // The name may be claimed: the archive is unresolved too, so the stage is kept.
+            var claimed = journal.RecordArchiveCreationReview(Prepare("two").Nonce, recoveryNeeded: true);
+            Assert.Contains(archive, claimed.UnresolvedArtifacts);
+            Assert.False(ArchiveDiscardFacts.IsDiscardable(journal.DiscardableArchiveTransaction()!));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
 }
