@@ -23,6 +23,7 @@ public static class Program
             return 2;
         }
         App.Options = options;
+        X11ClipboardAtoms.Ensure();
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 

@@ -167,7 +167,7 @@ public sealed partial class MainWindow
         var retirement = new OperationHistoryRetirement(ShownOperations());
         if (retirement.Jobs.Count == 0) return;
         if (retirement.NeedsConfirmation && !await retirement.ConfirmAsync(Model, "Clear")) return;
-        foreach (var job in retirement.Jobs) _clearedOperations.Add(job);
+        Model.Services.Jobs.Retire(retirement.Jobs);
         Model.Notify($"Cleared {retirement.Jobs.Count:N0} finished operation{(retirement.Jobs.Count == 1 ? "" : "s")} from the list.");
     }
 }

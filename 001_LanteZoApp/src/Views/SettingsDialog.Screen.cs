@@ -53,7 +53,10 @@ internal static partial class SettingsDialog
         var body = new DockPanel { Children = { status, tabs } };
         DockPanel.SetDock(status, Dock.Bottom);
         var closer = new DialogCloser();
-        var buttons = new DialogButtonList(new DialogButton("Save", true, IsDefault: true), new DialogButton("Cancel", false, IsCancel: true));
+        // The pages are read when Save is pressed, not while the user types: reading one moves the
+        // focus to its first problem and rebuilds the user-command list.
+        var buttons = new DialogButtonList(new DialogButton("Save", true, IsDefault: true) { InvokeAsync = () => { if (Validate()) closer.Close(true); return Task.CompletedTask; } },
+            new DialogButton("Cancel", false, IsCancel: true));
 
         bool Fail(string? error, Control field, int index)
         {
@@ -72,7 +75,7 @@ internal static partial class SettingsDialog
             if (!history.TryGet(out _, out error, out var invalid)) return Fail(error, invalid, 3);
             return true;
         }
-        if (await vm.Dialogs.ShowCustomAsync("Settings", body, buttons, initialFocus: tabs, validate: Validate, closer: closer, resizable: true,
+        if (await vm.Dialogs.ShowCustomAsync("Settings", body, buttons, initialFocus: tabs, closer: closer, resizable: true,
                 behavior: new() { DismissOnBackdrop = false, PreferredSize = new(820, 620), SizeKey = "settings" }) is not true || readOnly)
             return;
         filters.TryGet(out var savedFilters, out _, out _);

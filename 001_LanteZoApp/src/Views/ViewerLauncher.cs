@@ -32,7 +32,7 @@ public static class ViewerLauncher
     /// closing the window releases them.
     /// </summary>
     private static async Task OpenCore(
-        AppServices services, ItemRef item, IContentSource source, bool hex, TabViewModel? tab, long askedAt)
+        AppServices services, ItemRef item, IContentSource source, bool hex, TabViewModel? tab, long askedAt, PictureBrowseContext? browse = null)
     {
         ProviderReadLease? readLease = null;
         PagedReader? reader = null;
@@ -63,7 +63,9 @@ public static class ViewerLauncher
         // variable, so without the copy it would see null and never release the lease.
         var keptReadLease = readLease;
         window.Closed += (_, _) => keptReadLease?.Dispose();
-        if (tab is not null && item.Kind == EntryKind.File && PictureBrowseContext.IsPictureName(item.Name))
+        if (browse is not null)
+            window.BrowseContext = browse;
+        else if (tab is not null && item.Kind == EntryKind.File && PictureBrowseContext.IsPictureName(item.Name))
             window.BrowseContext = new PictureBrowseContext(tab, item);
         window.Show();
         // From here the window owns the reader, source and lease. Clearing readLease keeps the
@@ -167,7 +169,8 @@ public static class ViewerLauncher
     /// </summary>
     /// <param name="path">The path to open.</param>
     /// <returns>True when the viewer opened; otherwise false.</returns>
-    public static async Task<bool> TryOpenPath(AppServices services, string path, long? askedAt = null)
+    /// <param name="browse">The picture browsing the viewer that steps here hands on, if any.</param>
+    internal static async Task<bool> TryOpenPath(AppServices services, string path, long? askedAt = null, PictureBrowseContext? browse = null)
     {
         var asked = askedAt ?? Environment.TickCount64;
         try
@@ -177,7 +180,7 @@ public static class ViewerLauncher
             var deviceKey = services.Providers.For(item.Parent).GetDeviceKey(item.Parent);
             var source = await services.Io.Run(deviceKey, IoPriority.UserActive, _ => new FileContentSource(path));
             // On failure OpenCore has already disposed the source, so nothing is released here.
-            await OpenCore(services, item, source, false, null, asked);
+            await OpenCore(services, item, source, false, null, asked, browse);
             return true;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or OperationCanceledException)

@@ -194,7 +194,7 @@ public sealed class ViewerWindow : Window
             _status.Text = "Only pictures in local folders can be stepped through.";
             return;
         }
-        if (await ViewerLauncher.TryOpenPath(_services, path)) Close();
+        if (await ViewerLauncher.TryOpenPath(_services, path, browse: _browse)) Close();
         else _status.Text = "The next picture could not be opened.";
     }
 }

@@ -56,6 +56,36 @@ public sealed class DesktopStartTests : IDisposable
         finally { window.Close(); }
     }
 
+    [AvaloniaFact]
+    public async Task UserCommandTypedInSettingsIsSavedWhenSavePressed()
+    {
+        string left = Directory.CreateDirectory(Path.Join(_root, "left")).FullName;
+        string data = Path.Join(_root, "data");
+        var app = (LanteZo.App.App)Application.Current!;
+        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: data, Left: left, Right: left));
+        window.Show();
+        try
+        {
+            window.Model.Execute("app.userMenu");
+            var add = await Find<Button>(window, button => Equals(button.Content, "Add command"));
+            add.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            // Typing a name rebuilds the command list; the dialog must not read its pages meanwhile.
+            var name = await Find<TextBox>(window, box => box.Watermark == "New command" && box.IsEffectivelyEnabled);
+            name.Text = "Say hello";
+            Dispatcher.UIThread.RunJobs();
+            var label = await Find<TextBlock>(window, text => text.Text == "Program");
+            ((Panel)label.Parent!).Children.OfType<TextBox>().Single().Text = "/bin/echo";
+            Dispatcher.UIThread.RunJobs();
+            var save = await Find<Button>(window, button => Equals(button.Content, "Save"));
+            save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            string tools = Path.Join(data, "Default", "settings", "tools.json");
+            await Until(() => File.Exists(tools) && File.ReadAllText(tools).Contains("Say hello"));
+            Assert.Contains("/bin/echo", File.ReadAllText(tools));
+        }
+        finally { window.Close(); }
+    }
+
     private static async Task<T> Find<T>(Window window, Func<T, bool> match) where T : Control
     {
         T? found = null;
