@@ -69,6 +69,11 @@ internal sealed class ArchiveTargetReviewer
                 profile.DictionaryBytes, profile.SevenZip, profile.Rar5, observed, profile.Cab);
             assessment = await Assess(profile).ConfigureAwait(false);
         }
+        // A read worker on protocol 2 reports a failure that needs the password as Unsafe.
+        catch (ArchiveWriteException refusal) when (refusal.Reason == ArchiveWriteReason.Unsafe && _assessor.UsesSecretProtocol)
+        {
+            throw ArchiveWriteException.PasswordRequired();
+        }
         lease.File.Review(native, ct);
         return new ArchiveTargetReview(path, profile, native, assessment);
 

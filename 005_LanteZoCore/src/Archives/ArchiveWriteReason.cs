@@ -40,10 +40,8 @@ public enum ArchiveWriteReason
     Blocked,
     WriterUnavailable,
     UnsupportedWriteOption,
-    UnsupportedCodec,
     UnsafeInternalName,
     TooLarge,
-    TargetOpenFailed,
     StructureMismatch,
     PostWriteVerificationFailed,
     PolicyRejected,
@@ -71,4 +69,6 @@ public enum ArchiveWriteReason
     Changed = SourceChanged,
     Invalid = InvalidRequest,
     Unsafe = UnsafeInternalName,
+    UnsupportedCodec = UnsupportedFeature,
+    TargetOpenFailed = UnsupportedFeature,
 }

@@ -91,6 +91,8 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
             ["create", "SevenZip", archive, "a.txt", Src("a.txt"), "dir", Src("dir")],
             ["add", archive, "dir/c.txt", Src("c.txt")],
             ["delete", archive, "a.txt"]));
+        // Without its password the member commands' review asks for it (the terminal's password stage).
+        Assert.Equal(["PasswordRequired"], Jobs(["locked", archive]));
         // p7zip reads the members with the password only.
         Assert.NotEqual(0, Exit(_dir, "7z", "t", "-pwrong", archive));
         Assert.Equal("charlie\n", Tool(_dir, "7z", "x", "-so", "-pright", archive, "dir/c.txt"));
@@ -322,6 +324,12 @@ internal static class ArchiveJobChild
             {
                 password = step[1];
                 names = step.Length > 2 && step[2] == "names";
+                continue;
+            }
+            if (step[0] == "locked")
+            {
+                try { new ArchiveMemberHost(jobs, zip, archives).ReviewAsync(new Location("arc", "", Location.FileSystem(step[1])), null, default).GetAwaiter().GetResult().Dispose(); }
+                catch (ArchiveWriteException refusal) { Console.WriteLine("members\t" + refusal.Reason); }
                 continue;
             }
             var archive = step[step[0] == "create" ? 2 : 1];
