@@ -3,7 +3,7 @@ using LanteZo.App.Services;
 
 namespace LanteZo.App;
 
-/// <summary>The start of the desktop program, and of the archive helper processes it runs as.</summary>
+/// <summary>The start of the desktop program, and of the archive and picture helper processes it runs as.</summary>
 public static class Program
 {
     [STAThread]
@@ -15,6 +15,9 @@ public static class Program
             if (OperatingSystem.IsLinux() && ArchiveWorker.IsLinuxArgument(args[0])) return ArchiveWorker.RunLinux(args);
             if (OperatingSystem.IsMacOS() && ArchiveWorker.IsMacArgument(args[0])) return ArchiveWorker.RunMac(args);
             if (OperatingSystem.IsWindows() && ArchiveWorker.IsArgument(args[0])) return ArchiveWorker.Run(args);
+            // The picture helper: the Linux sandbox step execs the worker, which decodes one picture.
+            if (args[0] == LinuxPictureSandbox.Argument) return LinuxPictureSandbox.Run(args);
+            if (args[0] == PictureWorker.Argument) return PictureWorker.Run();
         }
         if (DesktopStartOptions.Parse(args, out var problem) is not { } options)
         {

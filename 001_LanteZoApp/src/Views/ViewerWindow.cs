@@ -9,19 +9,22 @@ using Avalonia.Threading;
 using LanteZo.App.Services;
 using LanteZo.Core.Content;
 using LanteZo.Core.Resources;
+using LanteZo.Core.Threading;
 
 namespace LanteZo.App.Views;
 
 /// <summary>
 /// A read-only viewer of one content source, a page of the paged reader at a time, as text or as
 /// a hex dump. It owns the reader (and through it the source) and disposes it when it closes.
-/// With a picture browse context, it steps to the previous or next picture of the panel.
+/// With a picture browse context, it steps to the previous or next picture of the panel. A picture
+/// file is decoded by the sandboxed picture helper and shown as a picture until Hex is checked.
 /// </summary>
 public sealed class ViewerWindow : Window
 {
     private const int PageBytes = PagedReader.PageSize;
     private readonly AppServices _services;
     private readonly PagedReader _reader;
+    private readonly string _deviceKey;
     private readonly Func<CancellationToken, Task<IContentSource>> _reopen;
     private readonly TextBox _page = new()
     {
@@ -30,6 +33,8 @@ public sealed class ViewerWindow : Window
         TextWrapping = TextWrapping.NoWrap,
         FontFamily = new FontFamily("Cascadia Mono,Consolas,Menlo,DejaVu Sans Mono,monospace"),
     };
+    private readonly Image _picture = new() { Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, IsVisible = false };
+    private DecodedPicture? _decoded;
     private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 4) };
     private readonly Button _previousPage = new() { Content = "Previous page" };
     private readonly Button _nextPage = new() { Content = "Next page" };
@@ -48,11 +53,13 @@ public sealed class ViewerWindow : Window
         _services = services;
         _reader = reader;
         _reopen = reopen;
+        _deviceKey = deviceKey;
         Title = name + " — Viewer";
         Width = 900;
         Height = 700;
         _hex.IsChecked = hex;
         AutomationProperties.SetName(_page, "Content of " + name);
+        AutomationProperties.SetName(_picture, "Picture " + name);
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
         var reload = new Button { Content = "Reload" };
         var bar = new WrapPanel { ItemSpacing = 8, LineSpacing = 6, Margin = new Thickness(8) };
@@ -63,7 +70,7 @@ public sealed class ViewerWindow : Window
         DockPanel.SetDock(_status, Dock.Bottom);
         layout.Children.Add(bar);
         layout.Children.Add(_status);
-        layout.Children.Add(_page);
+        layout.Children.Add(new Panel { Children = { _page, _picture } });
         Content = layout;
 
         _previousPage.Click += (_, _) => Show(Math.Max(0, _offset - PageBytes));
@@ -86,12 +93,17 @@ public sealed class ViewerWindow : Window
         };
         // A page finished loading in the background: show it when it is the one waited for.
         _reader.PageLoaded += () => Dispatcher.UIThread.Post(() => { if (!_lifetime.IsCancellationRequested) Show(_offset); });
-        Opened += (_, _) => Show(0);
+        Opened += (_, _) =>
+        {
+            Show(0);
+            if (!hex && PictureBrowseContext.IsPictureName(name)) _ = ShowPictureAsync();
+        };
         Closed += (_, _) =>
         {
             _lifetime.Cancel();
             _reader.Dispose();
             _lifetime.Dispose();
+            _decoded?.Bitmap.Dispose();
         };
     }
 
@@ -125,10 +137,17 @@ public sealed class ViewerWindow : Window
             return;
         }
         _shown = read;
+        // A decoded picture stands in for the text; Hex shows its bytes.
+        _picture.IsVisible = _decoded is not null && _hex.IsChecked != true;
+        _page.IsVisible = !_picture.IsVisible;
         _page.Text = _hex.IsChecked == true ? HexDump(buffer.AsSpan(0, read), offset) : Encoding.UTF8.GetString(buffer, 0, read);
         _previousPage.IsEnabled = offset > 0;
         _nextPage.IsEnabled = offset + read < length;
         string position = length == 0 ? "Empty file." : $"Bytes {offset + 1:N0}–{offset + read:N0} of {length:N0}.";
+        if (_picture.IsVisible && _decoded is { } shown)
+            position = $"{shown.Format} picture, {shown.Width:N0}×{shown.Height:N0} pixels"
+                + (shown.Frames > 1 ? $", the first of {shown.Frames:N0} frames" : "")
+                + (shown.Incomplete ? ", incomplete" : "") + $", {length:N0} bytes.";
         if (_reader.ReadError is { } error) position += " " + error;
         if (!_firstShown)
         {
@@ -136,6 +155,48 @@ public sealed class ViewerWindow : Window
             position += $" Opened in {Math.Max(0, Environment.TickCount64 - AskedAt):N0} ms.";
         }
         _status.Text = position;
+    }
+
+    /// <summary>
+    /// Reads the whole file on its I/O pool, has the picture helper decode it and shows it; a
+    /// picture that cannot be decoded keeps its bytes shown and says why.
+    /// </summary>
+    private async Task ShowPictureAsync()
+    {
+        try
+        {
+            var bytes = await _services.Io.Run(_deviceKey, IoPriority.UserActive, ct =>
+            {
+                byte[]? all = null;
+                _reader.WithSource(source =>
+                {
+                    if (source.Length > PictureDecoder.InputLimit)
+                        throw new IOException($"The file is too large to decode as a picture ({source.Length:N0} bytes).");
+                    all = new byte[source.Length];
+                    int done = 0, read;
+                    while (done < all.Length && (read = source.Read(done, all.AsSpan(done))) > 0)
+                        done += read;
+                    if (done < all.Length) Array.Resize(ref all, done);
+                });
+                return all!;
+            }, _lifetime.Token);
+            var picture = await PictureDecoder.DecodeAsync(bytes, _lifetime.Token);
+            if (_lifetime.IsCancellationRequested)
+            {
+                picture.Bitmap.Dispose();
+                return;
+            }
+            _decoded = picture;
+            _picture.Source = picture.Bitmap;
+            Show(_offset);
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ObjectDisposedException
+            or InvalidOperationException or PlatformNotSupportedException or System.ComponentModel.Win32Exception)
+        {
+            if (!_lifetime.IsCancellationRequested)
+                _status.Text = "The picture could not be decoded: " + error.Message + " Its bytes are shown.";
+        }
     }
 
     /// <summary>Sixteen bytes a line: the offset, the bytes in hex and their printable ASCII.</summary>
