@@ -26,6 +26,7 @@ public sealed partial class MainWindow
         vm.Register("app.operations", ShowOperationsAsync);
         vm.Register("app.clearHistory", ClearHistoryAsync,
             () => ShownOperations().Any(j => j.State.IsFinished()) ? null : "No finished operation is listed.");
+        WatchDecisions();
     }
 
     /// <summary>The marked items of the active panel, else its focused item.</summary>

@@ -86,6 +86,38 @@ public sealed class DesktopStartTests : IDisposable
         finally { window.Close(); }
     }
 
+    [AvaloniaFact]
+    public async Task ACopyOntoAnExistingFileAsksAndReplacesWhenReplaceIsChosen()
+    {
+        string left = Directory.CreateDirectory(Path.Join(_root, "left")).FullName;
+        string right = Directory.CreateDirectory(Path.Join(_root, "right")).FullName;
+        File.WriteAllText(Path.Join(left, "same.txt"), "incoming");
+        File.WriteAllText(Path.Join(right, "same.txt"), "existing");
+        var app = (LanteZo.App.App)Application.Current!;
+        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: left, Right: right));
+        window.Show();
+        try
+        {
+            var tab = window.Model.ActiveTab!;
+            await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FindStoreIndex("same.txt") >= 0);
+            // A copy onto an existing file, as Paste submits it.
+            var other = window.Model.Workspace.Panels.First(panel => panel != window.Model.Workspace.ActivePanel).ActiveTab!;
+            window.Model.Services.Jobs.Submit(new LanteZo.Core.Jobs.JobRequest
+            {
+                Kind = LanteZo.Core.Jobs.JobKind.Copy, Sources = [tab.Listing.GetItemRef(tab.Listing.FindStoreIndex("same.txt"))],
+                Destination = other.Location, Description = "Copy same.txt"
+            });
+            // The job waits on its conflict question until the window's answer reaches it.
+            var replace = await Find<Button>(window, button => Equals(button.Content, "Replace") && button.IsEffectivelyEnabled);
+            Assert.Equal("existing", File.ReadAllText(Path.Join(right, "same.txt")));
+            replace.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+            await Until(() => window.Model.Services.Jobs.Jobs.All(job => job.FinishedUtc is not null));
+            Assert.Equal("incoming", File.ReadAllText(Path.Join(right, "same.txt")));
+        }
+        finally { window.Close(); }
+    }
+
     private static async Task<T> Find<T>(Window window, Func<T, bool> match) where T : Control
     {
         T? found = null;
