@@ -43,6 +43,26 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
     }
 
+    /// <summary>
+    /// A read view lists the archive as it was opened, so after an archive job of this session the
+    /// shown panels inside that archive drop their view and are refreshed; the active panel's view
+    /// is opened anew as on arrival, asking again for a password the archive needs.
+    /// </summary>
+    private void ReopenArchiveViews(ArchivePlan? plan)
+    {
+        for (var side = 0; side < _tabs.Length && plan is not null; side++)
+        {
+            var tab = _tabs[side][_tabIndex[side]];
+            if (tab.Listing.Location is not { Scheme: "arc", Container: { IsFileSystem: true } container } location
+                || Path.GetFullPath(container.Path) != plan.ArchivePath
+                || !tab.ArchiveViews.Remove(location.WithPath(""), out var view))
+                continue;
+            view.Dispose();
+            if (side == _active && _page == Page.Panels) BeginArchiveRead(location);
+            RefreshWhenShown(tab.Listing);
+        }
+    }
+
     private void BeginArchiveRead(Location location)
     {
         // Only one kind of "arc" location reaches the password flow: one the archive service says

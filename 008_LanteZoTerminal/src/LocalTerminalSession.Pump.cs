@@ -27,6 +27,7 @@ internal sealed partial class LocalTerminalSession
         while (_finished.TryDequeue(out var job))
         {
             ClipboardJobFinished(job);
+            ReopenArchiveViews(job.Request.Archive);
             if (_origins.TryRemove(job, out var origin)) RefreshWhenShown(origin.Panel);
             _referenceMoveOrigins.TryRemove(job, out _);
             // The folders a job wrote to may be on show in either panel.

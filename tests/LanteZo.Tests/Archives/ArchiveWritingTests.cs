@@ -130,6 +130,50 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         }
     }
 
+    /// <summary>
+    /// A terminal panel inside a 7z lists it through the tab's read view; once an archive job of that archive finishes,
+    /// the view is opened anew and the panel lists the archive as it is now. Here the job runs in this process (as root
+    /// in CI, where the route refuses it), so 7z makes the change first.
+    /// </summary>
+    [Fact]
+    public void ATerminalPanelInsideAnArchiveListsItAnewAfterAnArchiveJob()
+    {
+        var left = Directory.CreateDirectory(Path.Combine(_dir, "L")).FullName;
+        var right = Directory.CreateDirectory(Path.Combine(_dir, "R")).FullName;
+        var archive = Path.Combine(left, "panel.7z");
+        Sources("unused");
+        Tool(Path.Combine(_dir, "src"), "7z", "a", "-ms=off", archive, "a.txt", "dir");
+        var posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        using var paths = new LanteZo.Terminal.PrototypePaths(Path.Combine(_dir, "fixture"), left, right);
+        using var session = new LanteZo.Terminal.LocalTerminalSession(paths, new LanteZo.Terminal.OwnerDispatcher(posted.Enqueue), null, null);
+        paths.CompleteStartup();
+        string Screen(Func<string, bool> until)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (true)
+            {
+                while (posted.TryDequeue(out var work)) work();
+                var text = session.Render(120, 40).AsMonospaceText();
+                if (until(text) || DateTime.UtcNow > deadline) return text;
+                Thread.Sleep(20);
+            }
+        }
+        Screen(text => text.Contains("panel.7z"));
+        session.OnKey(new LanteZo.Core.Commands.KeyChord("Down"), "");
+        session.OnKey(new LanteZo.Core.Commands.KeyChord("Enter"), "");
+        Assert.Contains("a.txt", Screen(text => text.Contains("a.txt") && text.Contains("Archive reader ready")));
+        Tool(_dir, "7z", "d", archive, "a.txt");
+        var jobs = (JobManager)typeof(LanteZo.Terminal.LocalTerminalSession)
+            .GetField("_jobs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(session)!;
+        var job = jobs.SubmitArchive(new ArchivePlan(archive, null, [new(ArchiveChangeKind.Delete, "a.txt", null)],
+            System.IO.Compression.CompressionLevel.Optimal, false, ArchiveWriteProfile.ForSevenZip()), null, QueueMode.Background, "Remove a.txt", null);
+        Screen(_ => job.State.IsFinished());
+        var shown = Screen(text => text.Contains("dir/") && !text.Contains("a.txt") && !text.Contains("refreshing"));
+        Assert.DoesNotContain("Cannot list", shown);
+        Assert.DoesNotContain("a.txt", shown);
+        Assert.Contains("dir/", shown);
+    }
+
     /// <summary>The members after each of the five jobs of <see cref="Edits"/>, as "name:length", folders without a slash.</summary>
     private static readonly string[] Edited =
     [
