@@ -113,6 +113,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
     private void PanelChanged(int panel, ListingModel source, ListingChange change)
     {
         if (_disposed || !ReferenceEquals(_panels[panel], source)) return;
+        // A refresh asked for while this listing was still busy is made now that it has settled.
+        if (source.State != ListingState.Loading && !source.IsRefreshing && _deferredRefresh.Contains(source)) _owner.Post(FlushDeferredRefreshes);
 
         if (panel == _active && (change & (ListingChange.State | ListingChange.Contents)) != 0)
         {
@@ -238,8 +240,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // While a page holds the panels, refreshes are queued instead of changing the listings
         // under it. FlushDeferredRefreshes replays them once no such page is live.
         if (PanelsHeldByPage) { _deferredRefresh.Add(listing); return; }
+        // A busy listing may have read its folder before the change; it is refreshed once it settles.
         if (listing.State != ListingState.Loading && !listing.IsRefreshing) listing.Refresh();
         else if (ReferenceEquals(listing, Active)) _folderDirty = true;
+        else _deferredRefresh.Add(listing);
     }
 
     private void FlushDeferredRefreshes()

@@ -258,8 +258,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _status = "Open an ordinary local folder to rename its items.";
             return;
         }
+        // In the panel's order (rows hidden by the filter last), so the counter and the preview follow what is shown.
         ItemRef[] items = Active.GetSelection()
             .Where(item => item.Kind is EntryKind.File or EntryKind.Directory)
+            .OrderBy(item => (uint)Active.GetVisibleIndex(Active.FindStoreIndex(item.Name)))
             .ToArray();
         if (items.Length == 0)
         {

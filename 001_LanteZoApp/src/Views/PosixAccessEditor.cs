@@ -158,6 +158,7 @@ internal sealed partial class PosixAccessEditor : StackPanel
 		// entry.
 		if (!hasDefault) _principal.Text = string.Empty;
 		foreach (var box in _newRights) box.IsEnabled = hasDefault;
+		_rendering = false;
 		RefreshSelection();
 		ValidateEntry();
 	}

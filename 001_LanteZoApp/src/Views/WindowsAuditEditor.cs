@@ -4,6 +4,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Media;
 using LanteZo.App.Controls;
 using LanteZo.App.Services;
+using LanteZo.Core.FileSystem;
 using LanteZo.Core.Permissions;
 using LanteZo.Platform.Windows.Permissions;
 using System;
@@ -108,6 +109,26 @@ internal sealed class WindowsAuditEditor : StackPanel {
 		_reset.IsVisible = dirty;
 		_sid.IsEnabled = _mask.IsEnabled = _success.IsEnabled = _failure.IsEnabled = editable;
 		Changed?.Invoke();
+	}
+
+	/// <summary>
+	/// The reviewed audit change: an added, changed or removed explicit entry. (null, null) means
+	/// there is nothing to apply.
+	/// </summary>
+	internal (ChangeWindowsAuditAce? Delta, string? Error) ReadChange() {
+		if (!Dirty) return (null, null);
+		var selected = Adding ? null : Selected;
+		if (_remove.IsChecked == true) return (new ChangeWindowsAuditAce(_entries.SelectedIndex, selected!, null!), null);
+		var text = (_mask.Text ?? "").Trim();
+		if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) text = text[2..];
+		if (text.Length is < 1 or > 8 || !uint.TryParse(text, System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out uint mask))
+			return (null, "Enter up to eight hexadecimal digits for the audit rights mask.");
+		try {
+			var entry = WindowsPermissionAuditPatch.FileEntry(new Principal(PrincipalKind.Sid, (_sid.Text ?? "").Trim(), _authority), WindowsFileAccessRights.MapGeneric(mask), Flags);
+			return (new ChangeWindowsAuditAce(Adding ? null : _entries.SelectedIndex, selected!, entry), null);
+		} catch (Exception exception) when (exception is ArgumentException or FormatException or OverflowException) {
+			return (null, "Enter a valid SID, supported file rights and at least one of success or failure.");
+		}
 	}
 
 	internal static string Describe(WindowsAuditAce? entry) {

@@ -409,6 +409,37 @@ public sealed class LinuxAclGrantReview : IDisposable
         _inspection = null;
     }
 
+    /// <summary>Prepares the whole access or default ACL an editor proposes as one reviewed change.</summary>
+    public void PrepareChange(ChangePosixAcl change, CancellationToken cancellation)
+    {
+        if (_prepared is not null) throw new InvalidOperationException("This ACL change was already prepared.");
+        if (Refusal is { } refusal) throw new NotSupportedException(refusal);
+        if (_inspection is not { } inspection) throw new ObjectDisposedException(nameof(LinuxAclGrantReview));
+        if (change.IsDefault && Snapshot.Binding?.Identity.Kind != PermissionObjectKind.Directory)
+            throw new NotSupportedException("Default ACL rules require a bound directory.");
+        IsDefaultRule = change.IsDefault;
+        IsRemoval = change.IsDefault && change.Entries.IsEmpty;
+        IsNamedRemoval = false;
+        try
+        {
+            var (promise, preview) = LinuxPermissionService.Prepare(inspection, _source, new PermissionDraft(change.IsDefault
+                ? PermissionScope.DefaultsForNewChildren : PermissionScope.Objects, [change]), acceptSetIdClear: true, cancellation);
+            try
+            {
+                ExpectedRows = change.IsDefault ? PosixAccessDraft.DefaultRows(preview) : LinuxPermissionAcl.AccessRows(preview);
+                ExpectedMode = preview.Mode.Value;
+                _prepared = promise;
+            }
+            catch { promise.Dispose(); throw; }
+        }
+        finally
+        {
+            // The inspection is consumed whether preparation succeeds or fails.
+            inspection.Dispose();
+            _inspection = null;
+        }
+    }
+
     public LanteZo.Core.Jobs.Job Submit(LanteZo.Core.Jobs.JobManager jobs)
     {
         ArgumentNullException.ThrowIfNull(jobs);

@@ -112,6 +112,20 @@ public sealed class DarwinModeChangeReview : IUnixModeChangeReview
         return expected;
     }
 
+    /// <summary>Fixes one reviewed change of the extended ACL, as the ACL editor proposes it.</summary>
+    public void PrepareAcl(DarwinAclDelta change, CancellationToken cancellation)
+    {
+        ArgumentNullException.ThrowIfNull(change);
+        if (_prepared is not null) throw new InvalidOperationException("This change has already been prepared.");
+        var inspection = _inspection ?? throw new ObjectDisposedException(nameof(DarwinModeChangeReview));
+        if (Refusal is { } refusal) throw new NotSupportedException(refusal);
+        var (prepared, _) = DarwinPermissionService.Prepare(inspection, _source,
+            new PermissionDraft(PermissionScope.Objects, [change]), acceptSetIdClear: false, cancellation);
+        _prepared = prepared;
+        inspection.Dispose();
+        _inspection = null;
+    }
+
     public Jobs.Job Submit(Jobs.JobManager jobs, Action<Jobs.Job>? register = null)
     {
         ArgumentNullException.ThrowIfNull(jobs);

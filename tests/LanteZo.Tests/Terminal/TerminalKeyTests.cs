@@ -152,12 +152,15 @@ public sealed class TerminalKeyTests : IDisposable
         Screen(text => text.Contains("Name mask"));
         Press("U", KeyMods.Ctrl);
         Type("[N]-[C]");
-        Screen(text => text.Contains("2 items will be renamed"));
+        var preview = Screen(text => text.Contains("2 items will be renamed"));
         Press("Enter");
         Screen(_ => Directory.GetFiles(Left).Count(file => file.EndsWith("-1.txt") || file.EndsWith("-2.txt")) == 2);
         // Each name takes one number of the counter, in the order the preview lists them.
         Assert.Equal(["notes-", "other-"], Directory.GetFiles(Left).Select(Path.GetFileName).Select(name => name![..6]).Order());
         Assert.Equal(["1.txt", "2.txt"], Directory.GetFiles(Left).Select(Path.GetFileName).Select(name => name![6..]).Order());
+        // That is the panel's order (by name), not the folder's.
+        Assert.True(preview.IndexOf("notes-1.txt") is > 0 and var first && first < preview.IndexOf("other-2.txt"));
+        Assert.True(File.Exists(Path.Join(Left, "notes-1.txt")) && File.Exists(Path.Join(Left, "other-2.txt")));
     }
 
     [Fact]
@@ -269,12 +272,43 @@ public sealed class TerminalKeyTests : IDisposable
     [Fact]
     public void ROnADiskImageListsItsDeletedFileF3ReadsItAndF5ReviewsItsRecovery()
     {
+        var (_, original) = ScanImageWithDeletedFile();
+        Press("F3");
+        Assert.Contains("recover these deleted lines", Screen(text => text.Contains("recover these deleted lines")));
+        Press("Escape");
+        Screen(text => text.Contains("gone-report.txt") && !text.Contains("READ-ONLY VIEW"));
+        Press("F5");
+        var review = Screen(text => text.Contains("RECOVER / IMAGE") && text.Contains("Ready."));
+        Assert.Contains("> " + Right, review.Replace("To    \"", "> ").Replace("\"", ""));
+        Assert.Contains("gone-report.txt", review);
+        Approve();
+        JobsTakenIn();
+        Assert.Equal(File.ReadAllBytes(original), File.ReadAllBytes(Path.Join(Right, "gone-report.txt")));
+    }
+
+    [Fact]
+    public void F5RefusesToRecoverFromADiskImageWrittenSinceItsScan()
+    {
+        var (image, _) = ScanImageWithDeletedFile();
+        using (var write = File.OpenHandle(image, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+            RandomAccess.Write(write, new byte[] { 0xA5 }, RandomAccess.GetLength(write) - 1);
+        Press("F5");
+        Assert.Contains("evidence changed", Screen(text => text.Contains("RECOVER / IMAGE") && text.Contains("evidence changed")));
+        Approve();
+        JobsTakenIn();
+        Assert.Empty(Directory.GetFileSystemEntries(Right));
+    }
+
+    /// <summary>A FAT image in the left panel holding one deleted file, scanned with R, the file focused.</summary>
+    private (string Image, string Original) ScanImageWithDeletedFile()
+    {
         var staging = Path.Join(_root, "staging");
         Directory.CreateDirectory(staging);
-        File.WriteAllText(Path.Join(staging, "gone-report.txt"), string.Concat(Enumerable.Repeat("recover these deleted lines\n", 300)));
+        var original = Path.Join(staging, "gone-report.txt");
+        File.WriteAllText(original, string.Concat(Enumerable.Repeat("recover these deleted lines\n", 300)));
         var image = Path.Join(Left, "disk.img");
         Tool("mkfs.fat", "-C", "-F", "16", "-n", "LANTEZO", image, "16384");
-        Tool("mcopy", "-i", image, Path.Join(staging, "gone-report.txt"), "::/");
+        Tool("mcopy", "-i", image, original, "::/");
         Tool("mdel", "-i", image, "::/gone-report.txt");
         Press("R", KeyMods.Ctrl);
         Screen(text => text.Contains("disk.img"));
@@ -282,14 +316,7 @@ public sealed class TerminalKeyTests : IDisposable
         Press("R");
         Assert.Contains("deleted items", Screen(text => text.Contains("gone-report.txt")));
         Press("Down");
-        Press("F3");
-        Assert.Contains("recover these deleted lines", Screen(text => text.Contains("recover these deleted lines")));
-        Press("Escape");
-        Screen(text => text.Contains("gone-report.txt") && !text.Contains("READ-ONLY VIEW"));
-        Press("F5");
-        var review = Screen(text => text.Contains("RECOVER / IMAGE"));
-        Assert.Contains("> " + Right, review.Replace("To    \"", "> ").Replace("\"", ""));
-        Assert.Contains("gone-report.txt", review);
+        return (image, original);
     }
     private void Type(string word)
     {
@@ -344,6 +371,15 @@ public sealed class TerminalKeyTests : IDisposable
         for (var row = 0; row < 3 && !Screen(_ => true).Contains(">  tarred.txt"); row++) Press("Down");
         Press("F3");
         Assert.Contains("tarred words", Screen(text => text.Contains("tarred words")));
+        Press("Escape");
+        Screen(text => text.Contains("tarred.txt") && !text.Contains("READ-ONLY VIEW"));
+        Press("F5");
+        Screen(text => text.Contains("EXTRACT") && text.Contains("Ready."));
+        Approve();
+        Screen(_ => File.Exists(Path.Join(Right, "tarred.txt")));
+        Assert.Equal(File.ReadAllBytes(Path.Join(staging, "tarred.txt")), File.ReadAllBytes(Path.Join(Right, "tarred.txt")));
+        Press("Back");
+        Assert.Contains(">  bundle.tar", Screen(text => text.Contains(">  bundle.tar")));
     }
 
     /// <summary>
