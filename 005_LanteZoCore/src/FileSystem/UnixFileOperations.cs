@@ -69,7 +69,11 @@ public sealed class UnixFileOperations : PortableFileOperations, IFileSystemOper
             var back = UnixIdentifiedRemoval.MoveIdentified(retained, destination, expectedIdentity, CancellationToken.None);
             return new BoundReplacement(false, placed.Changed, back.Moved ? null : retained, placed.Reason);
         }
-        return new BoundReplacement(true, false, retained) { RetainedIdentity = expectedSha256 };
+        // Once the incoming file is in place the previous one is deleted by its identity; it stays at
+        // the retained name, reported with the reason, only when that deletion fails.
+        var removed = UnixIdentifiedRemoval.DeleteFile(retained, expectedIdentity, CancellationToken.None);
+        return removed.Deleted ? new BoundReplacement(true, false)
+            : new BoundReplacement(true, false, retained, "The incoming file was published, but the replaced file remains at a recovery name: " + removed.Reason);
     }
 
     public override BoundDeletion DeleteReviewedFile(string path, string expectedIdentity, string expectedSha256, long expectedLength, CancellationToken ct)

@@ -173,6 +173,45 @@ public class JobRulesTests
         }
     }
 
+    [Fact]
+    public void ReplaceAnsweredOnACopyConflictDeletesTheOldFileAsTheDecisionPageWarns()
+    {
+        var root = Directory.CreateTempSubdirectory("lantezo-replace-").FullName;
+        try
+        {
+            var from = Directory.CreateDirectory(Path.Combine(root, "from")).FullName;
+            var to = Directory.CreateDirectory(Path.Combine(root, "to")).FullName;
+            File.WriteAllText(Path.Combine(from, "same.txt"), "incoming");
+            File.WriteAllText(Path.Combine(to, "same.txt"), "existing");
+            var files = new UnixFileOperations();
+            // The decision page warns that Replace deletes the old file exactly where this holds.
+            Assert.True(files.CanReplaceReviewed(Path.Combine(to, "same.txt")));
+            var jobs = new JobManager(files, new ProviderRegistry(new LocalFileSystemProvider()),
+                Path.Combine(root, "journals"), ArchiveJobBackends.Empty, new NoStorageTransforms());
+
+            var copy = jobs.Submit(new JobRequest
+            {
+                Kind = JobKind.Copy,
+                Sources = [new ItemRef(Location.FileSystem(from), "same.txt", EntryKind.File, 8, 0)],
+                Destination = Location.FileSystem(to),
+            });
+            // Answered as the terminal's R key answers it.
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (copy.Decision is null && !copy.State.IsFinished() && DateTime.UtcNow < deadline) Thread.Sleep(20);
+            Assert.True(copy.Decision is { Request: ConflictRequest } pending
+                && LanteZo.Transfers.LocalCopyConflict.TryAnswer(pending, new Decision(DecisionAction.Overwrite, false)));
+            Run(jobs, copy);
+
+            Assert.Equal(JobState.Succeeded, copy.State);
+            Assert.Equal("incoming", File.ReadAllText(Path.Combine(to, "same.txt")));
+            Assert.Equal([Path.Combine(to, "same.txt")], Directory.GetFileSystemEntries(to));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
     private static Job Run(JobManager jobs, Job job)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
