@@ -103,8 +103,8 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
     }
 
     /// <summary>
-    /// Opens the archive a location is in with <paramref name="password"/> and keeps its index
-    /// until the returned location is disposed. Without a password, an archive whose list or members
+    /// Opens the archive a location is in with <paramref name="password"/> and keeps its index and
+    /// the password until the returned location is disposed. Without a password, an archive whose list or members
     /// are encrypted throws <see cref="ArchiveReadPasswordRequiredException"/>; a wrong password
     /// throws <see cref="InvalidDataException"/>. <paramref name="reload"/> reads the archive anew
     /// even when an unprotected index of it is held.
@@ -129,9 +129,22 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         lock (_gate)
         {
             if (_views.Remove(root, out var old)) old.Dispose();
+            index.Password = password;
             _views[root] = index;
         }
         return new PreparedLocation(location, new ViewLease(this, root, index));
+    }
+
+    /// <summary>A copy, which the caller disposes, of the password the open view of a location's archive holds; null when it holds none.</summary>
+    public ArchiveJobPassword? CopyViewPassword(Location location)
+    {
+        ArgumentNullException.ThrowIfNull(location);
+        lock (_gate)
+        {
+            if (!_views.TryGetValue(location.WithPath(""), out var view) || view.Password is not { } held) return null;
+            using var grant = held.CreateGrant();
+            return grant.UseOnce(value => new ArchiveJobPassword(value));
+        }
     }
 
     /// <summary>True when the location is inside a single compressed stream (gzip, bzip2, xz or Zstandard) with one payload.</summary>
@@ -508,6 +521,9 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         internal Dictionary<string, List<Child>> Children { get; } = new(StringComparer.Ordinal);
         internal bool Encrypted => Members.Exists(member => member.Encrypted);
 
+        /// <summary>The password an open view was opened with; disposed with the index.</summary>
+        internal ArchiveJobPassword? Password { get; set; }
+
         /// <summary>Why the archive cannot be changed here, or null when the bound writer takes a change.</summary>
         internal string? WriteProblem { get; private set; }
 
@@ -693,6 +709,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         public void Dispose()
         {
             lock (_read) Reader.Dispose();
+            Password?.Dispose();
         }
     }
 }

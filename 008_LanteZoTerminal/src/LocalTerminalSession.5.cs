@@ -46,7 +46,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     /// <summary>
     /// A read view lists the archive as it was opened, so after an archive job of this session the
     /// shown panels inside that archive drop their view and are refreshed; the active panel's view
-    /// is opened anew as on arrival, asking again for a password the archive needs.
+    /// is opened anew with the password the dropped view held, asking only when that opens nothing.
     /// </summary>
     private void ReopenArchiveViews(ArchivePlan? plan)
     {
@@ -57,13 +57,16 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 || Path.GetFullPath(container.Path) != plan.ArchivePath
                 || !tab.ArchiveViews.Remove(location.WithPath(""), out var view))
                 continue;
+            var reopen = side == _active && _page == Page.Panels;
+            var password = reopen ? _archives?.CopyViewPassword(location) : null;
             view.Dispose();
-            if (side == _active && _page == Page.Panels) BeginArchiveRead(location);
+            if (reopen) BeginArchiveRead(location, password);
             RefreshWhenShown(tab.Listing);
         }
     }
 
-    private void BeginArchiveRead(Location location)
+    /// <summary><paramref name="reused"/>, a password a dropped view of the archive held, is tried first; it is disposed here when no attempt starts.</summary>
+    private void BeginArchiveRead(Location location, ArchiveJobPassword? reused = null)
     {
         // Only one kind of "arc" location reaches the password flow: one the archive service says
         // needs password preparation, while the session is neither winding down nor in the
@@ -71,6 +74,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (_archives is null || location.Scheme != "arc" || !_archives.HasPasswordPreparation(location) ||
             _exitWhenIdle || _foregroundLost)
         {
+            reused?.Dispose();
             return;
         }
         var tab = _tabs[_active][_tabIndex[_active]];
@@ -78,6 +82,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // prompt.
         if (tab.ArchiveViews.ContainsKey(location.WithPath("")))
         {
+            reused?.Dispose();
             return;
         }
         // At most one attempt is in flight. A newer request supersedes the older one without going
@@ -94,7 +99,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         _status = OpeningArchiveReader;
         // Fire and forget. The outcome returns through CompleteArchiveRead or FinishArchiveRead,
         // and both check that the attempt is still current.
-        _ = PrepareArchiveReadAsync(attempt);
+        _ = PrepareArchiveReadAsync(attempt, reused);
     }
 
     /// <summary>

@@ -9,15 +9,15 @@ internal sealed partial class LocalTerminalSession
     /// Opens the read view of an archive that may need its password, off the owner's loop on the
     /// archive's device lane. Without a password an encrypted archive asks for one; a wrong one
     /// asks again (Retry). The view that opens owns the password it was opened with; a password
-    /// that opened nothing is disposed here. Every attempt ends through FinishArchiveRead.
+    /// that opened nothing is disposed here. A given password is tried before any is asked for.
+    /// Every attempt ends through FinishArchiveRead.
     /// </summary>
-    private async Task PrepareArchiveReadAsync(ArchiveReadAttempt attempt)
+    private async Task PrepareArchiveReadAsync(ArchiveReadAttempt attempt, ArchiveJobPassword? password = null)
     {
         var read = new ArchiveRead { session = this, attempt = attempt };
         var token = attempt.Stop.Token;
         try
         {
-            ArchiveJobPassword? password = null;
             while (true)
             {
                 token.ThrowIfCancellationRequested();
@@ -49,7 +49,7 @@ internal sealed partial class LocalTerminalSession
                 if (password is null) return;
             }
         }
-        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { password?.Dispose(); }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
             _owner.TryPost(new ArchiveReadFailed { error = error, read = read }.Show);

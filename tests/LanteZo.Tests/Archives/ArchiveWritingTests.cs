@@ -100,6 +100,11 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         using var view = _archives.OpenReadView(Root(archive), password, default, false);
         var dir = Root(archive).WithPath("dir");
         Assert.Equal("bravo bravo\n", Encoding.ASCII.GetString(Read(dir, Named(List(dir), "b.txt"))));
+        // The view holds its password until it is disposed.
+        using (var copy = _archives.CopyViewPassword(dir)) Assert.NotNull(copy);
+        view.Dispose();
+        Assert.Throws<ObjectDisposedException>(() => password.CreateGrant());
+        Assert.Null(_archives.CopyViewPassword(dir));
         // Encrypted names: the review asks AES-256 of the data, finds the names encrypted too and keeps them so.
         var hidden = Path.Combine(_dir, "hidden.7z");
         Assert.Equal(["a.txt:6", "a.txt:6 dir/c.txt:8"], Jobs(["password", "right", "names"],
@@ -132,8 +137,8 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
 
     /// <summary>
     /// A terminal panel inside a 7z lists it through the tab's read view; once an archive job of that archive finishes,
-    /// the view is opened anew and the panel lists the archive as it is now. Here the job runs in this process (as root
-    /// in CI, where the route refuses it), so 7z makes the change first.
+    /// the view is opened anew, with the password the old view held, and the panel lists the archive as it is now. Here
+    /// the job runs in this process (as root in CI, where the route refuses it), so 7z makes the change first.
     /// </summary>
     [Fact]
     public void ATerminalPanelInsideAnArchiveListsItAnewAfterAnArchiveJob()
@@ -142,7 +147,7 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         var right = Directory.CreateDirectory(Path.Combine(_dir, "R")).FullName;
         var archive = Path.Combine(left, "panel.7z");
         Sources("unused");
-        Tool(Path.Combine(_dir, "src"), "7z", "a", "-ms=off", archive, "a.txt", "dir");
+        Tool(Path.Combine(_dir, "src"), "7z", "a", "-ms=off", "-pright", "-mhe=on", archive, "a.txt", "dir");
         var posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
         using var paths = new LanteZo.Terminal.PrototypePaths(Path.Combine(_dir, "fixture"), left, right);
         using var session = new LanteZo.Terminal.LocalTerminalSession(paths, new LanteZo.Terminal.OwnerDispatcher(posted.Enqueue), null, null);
@@ -161,8 +166,11 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         Screen(text => text.Contains("panel.7z"));
         session.OnKey(new LanteZo.Core.Commands.KeyChord("Down"), "");
         session.OnKey(new LanteZo.Core.Commands.KeyChord("Enter"), "");
+        Assert.Contains("UNLOCK ARCHIVE", Screen(text => text.Contains("UNLOCK ARCHIVE")));
+        foreach (var typed in "right") session.OnKey(new LanteZo.Core.Commands.KeyChord(typed.ToString().ToUpperInvariant()), typed.ToString());
+        session.OnKey(new LanteZo.Core.Commands.KeyChord("Enter"), "");
         Assert.Contains("a.txt", Screen(text => text.Contains("a.txt") && text.Contains("Archive reader ready")));
-        Tool(_dir, "7z", "d", archive, "a.txt");
+        Tool(_dir, "7z", "d", "-pright", archive, "a.txt");
         var jobs = (JobManager)typeof(LanteZo.Terminal.LocalTerminalSession)
             .GetField("_jobs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(session)!;
         var job = jobs.SubmitArchive(new ArchivePlan(archive, null, [new(ArchiveChangeKind.Delete, "a.txt", null)],
@@ -170,6 +178,7 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         Screen(_ => job.State.IsFinished());
         var shown = Screen(text => text.Contains("dir/") && !text.Contains("a.txt") && !text.Contains("refreshing"));
         Assert.DoesNotContain("Cannot list", shown);
+        Assert.DoesNotContain("UNLOCK ARCHIVE", shown);
         Assert.DoesNotContain("a.txt", shown);
         Assert.Contains("dir/", shown);
     }
