@@ -217,8 +217,11 @@ public sealed class TerminalKeyTests : IDisposable
         Screen(text => text.Contains("only.txt"));
         Press("Tab");
         Press("R", KeyMods.Ctrl);
-        Screen(text => text.Contains("sub/"));
+        // Compare gives up on panels still refreshing after 5 s, so it starts once both have settled.
+        Screen(text => text.Contains("sub/") && !text.Contains("refreshing"));
         Text("=");
+        // The form opens once both panel paths are checked; the keys below are its own.
+        Screen(text => text.Contains("Up/Down Field"));
         Press("Down");
         Press("Down");
         Press("Down");

@@ -158,9 +158,12 @@ public sealed class TerminalSessionTests : IDisposable
     [Fact]
     public void F2RenamesAndShiftF8DeletesForGood()
     {
+        // Each key waits for what it needs on screen: the listing, the focus on notes.txt, the rename form.
+        Screen(text => text.Contains("notes.txt"));
         Press("Down");
+        Screen(text => text.Contains(">  notes.txt"));
         Press("F2");
-        Screen(text => text.Contains("Rename"));
+        Screen(text => text.Contains("Rename one item"));
         _session.OnKey(new KeyChord("U", KeyMods.Ctrl), "");
         Type("kept.txt");
         Assert.Contains("kept.txt\"", Screen(text => text.Contains("Enter/F8 Start")));
@@ -172,7 +175,8 @@ public sealed class TerminalSessionTests : IDisposable
         Screen(text => text.Contains("Waiting for the typed confirmation."));
         Type("delete");
         Press("Enter");
-        Screen(text => !text.Contains("kept.txt"));
+        // The job runs after the review closes: the left panel is settled and empty when both show 0 items.
+        Screen(text => !text.Contains("kept.txt") && text.Split("0 items").Length == 3);
         Assert.False(File.Exists(Path.Join(Left, "kept.txt")));
     }
 
