@@ -145,6 +145,9 @@ public partial class WindowsFileOperations : PortableFileOperations, IWindowsCop
         { return new(false, false, $"The compared file could not be deleted through its handle: {ex.Message}"); }
     }
 
+    /// <summary>Reviewed replace works where PrepareReviewedReplacement and ReplaceReviewedCore accept the volume.</summary>
+    public override bool CanReplaceReviewed(string destination) => IsReplaceVolume(destination);
+
     /// <summary>Retained-target replacement is available only when both paths are on a replace-capable local volume.</summary>
     public override string? PrepareReviewedReplacement(string source, string destination)
     {
