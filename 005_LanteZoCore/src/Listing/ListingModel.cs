@@ -192,6 +192,7 @@ public sealed class ListingModel : IDisposable
         Raise(refresh ? ListingChange.State : ListingChange.State | ListingChange.Contents | ListingChange.Structure);
         var sink = new LoadSink(this, sequence);
         var started = DateTime.UtcNow;
+        // The hand-over runs on its own thread, not the pool: Dispose waits for it synchronously.
         _work = _io.Run(provider.GetDeviceKey(location), IoPriority.UserNavigation, ct =>
             {
                 provider.EnumerateAsync(location, sink, ct).GetAwaiter().GetResult();
@@ -207,7 +208,7 @@ public sealed class ListingModel : IDisposable
                     if (task.IsCanceled) return;
                     Commit(sequence, location, provider, sink, entries, sink.Issues, error, refresh, focusName, DateTime.UtcNow - started);
                 });
-            }, TaskScheduler.Default);
+            }, CancellationToken.None, TaskContinuationOptions.LongRunning, TaskScheduler.Default);
     }
 
     private void Commit(long sequence, Location location, ResourceProvider? provider, LoadSink? sink, EntryData[] entries,
