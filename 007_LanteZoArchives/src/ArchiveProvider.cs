@@ -70,11 +70,8 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         {
             ct.ThrowIfCancellationRequested();
             if (item.Parent.Scheme != Scheme || item.ArchiveSourceToken is not { } token
-                || !_listings.TryGetValue(token, out var listed) || listed.Identity != item.ArchiveSourceIdentity)
-                return false;
-            var info = new FileInfo(listed.Path);
-            if (!info.Exists || info.Length != listed.Length || info.LastWriteTimeUtc.Ticks != listed.Modified
-                || GetSourceIdentity(listed.Path) != listed.Identity)
+                || !_listings.TryGetValue(token, out var listed) || listed.Identity != item.ArchiveSourceIdentity
+                || !StillAsListed(listed))
                 return false;
         }
         return true;
@@ -198,11 +195,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
     /// </summary>
     internal string ResolveListingRevision(string token, CancellationToken ct)
     {
-        if (!_listings.TryGetValue(token, out var listed)) throw Changed();
-        var info = new FileInfo(listed.Path);
-        if (!info.Exists || info.Length != listed.Length || info.LastWriteTimeUtc.Ticks != listed.Modified
-            || GetSourceIdentity(listed.Path) != listed.Identity)
-            throw Changed();
+        if (!_listings.TryGetValue(token, out var listed) || !StillAsListed(listed)) throw Changed();
         using var stream = new FileStream(listed.Path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024);
         var digest = Sha256(stream, ct);
         if (stream.Length != listed.Length) throw Changed();
@@ -478,6 +471,14 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         "The archive changed since it was listed. Refresh the listing and try again.");
 
     private sealed record Listed(string Path, string? Identity, long Length, long Modified);
+
+    /// <summary>Whether the archive is still the object, length and time its listing read.</summary>
+    private bool StillAsListed(Listed listed)
+    {
+        var info = new FileInfo(listed.Path);
+        return info.Exists && info.Length == listed.Length && info.LastWriteTimeUtc.Ticks == listed.Modified
+            && GetSourceIdentity(listed.Path) == listed.Identity;
+    }
 
     /// <summary>One listed child of a folder: a member, or a folder (Member null) that member names imply.</summary>
     private sealed record Child(string Name, MemberInfo? Member, int Ordinal, long Modified);

@@ -45,11 +45,8 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
         {
             ct.ThrowIfCancellationRequested();
             if (item.Parent.Scheme != Scheme || item.ArchiveSourceToken is not { } token
-                || !listings.TryGetValue(token, out var listed) || listed.Identity != item.ArchiveSourceIdentity)
-                return false;
-            var info = new FileInfo(listed.Path);
-            if (!info.Exists || info.Length != listed.Length || info.LastWriteTimeUtc.Ticks != listed.Modified
-                || GetSourceIdentity(listed.Path) != listed.Identity)
+                || !listings.TryGetValue(token, out var listed) || listed.Identity != item.ArchiveSourceIdentity
+                || !StillAsListed(listed))
                 return false;
         }
         return true;
@@ -94,11 +91,7 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
     /// </summary>
     internal string ResolveListingRevision(string token, CancellationToken ct)
     {
-        if (!listings.TryGetValue(token, out var listed)) throw Changed();
-        var info = new FileInfo(listed.Path);
-        if (!info.Exists || info.Length != listed.Length || info.LastWriteTimeUtc.Ticks != listed.Modified
-            || GetSourceIdentity(listed.Path) != listed.Identity)
-            throw Changed();
+        if (!listings.TryGetValue(token, out var listed) || !StillAsListed(listed)) throw Changed();
         using var stream = new FileStream(listed.Path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         var buffer = new byte[1024 * 1024];
@@ -247,4 +240,12 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
         "The ZIP archive changed since it was listed. Refresh the listing and try again.");
 
     private sealed record Listed(string Path, string? Identity, long Length, long Modified);
+
+    /// <summary>Whether the archive is still the object, length and time its listing read.</summary>
+    private bool StillAsListed(Listed listed)
+    {
+        var info = new FileInfo(listed.Path);
+        return info.Exists && info.Length == listed.Length && info.LastWriteTimeUtc.Ticks == listed.Modified
+            && GetSourceIdentity(listed.Path) == listed.Identity;
+    }
 }
