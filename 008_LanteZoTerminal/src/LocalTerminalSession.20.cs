@@ -217,7 +217,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             ("Enter or F8", "starts; F9 queues"),
             ("Esc", "cancels the review")));
         paragraphs.Add(($"{fiveKey} freezes the effective source selection and suggests the TARGET directory. No write starts on this key.", FrameTone.Default));
-        paragraphs.Add(($"{sixKey} reviews a move of ordinary files and folders. On one mount it renames each by identity; to another mount it copies, compares every byte, then deletes each source by identity. Folder merges are refused.", FrameTone.Default));
+        paragraphs.Add(($"{sixKey} reviews a move of ordinary files and folders. On one mount it renames each by identity; to another mount it copies, compares every byte, then deletes each source by identity. A folder merges into an existing folder of its name; each file name that collides there is decided in Operations.", FrameTone.Default));
         paragraphs.Add(("F2 renames one focused ordinary file or folder in its folder through the guarded Move review. In a qualified archive it reviews the complete native catalog and exact member scope; occupied names are refused.", FrameTone.Default));
         paragraphs.Add(("Shift+F5 duplicates one focused ordinary item after a same-folder exact-name review. Clear marks first; Escape creates nothing.", FrameTone.Default));
         paragraphs.Add(("F2 means Into folder; F3 means Use exact name. F4 includes or hides marked roots outside the filter.", FrameTone.Default));

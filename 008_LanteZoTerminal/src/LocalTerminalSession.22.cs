@@ -64,7 +64,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var conflicts = _renameReview ? "Conflicts Ask    Existing names are reviewed in Operations" :
             _transferKind == JobKind.Move
             ? "Conflicts Ask    Same mount: rename   Other mount: copy, compare, delete"
-            : "Conflicts Ask    F6 Verification " + (_verify == VerifyMode.Native ? "native" : "read back");
+            : "Conflicts Ask    F6 Verification " + (_verify == VerifyMode.None ? "native" : "read back");
         // When the move policy row is cut to "Other: copy", the throughput row below carries the
         // rest of that policy instead of the recheck note.
         var compactMovePolicy = !_renameReview && _transferKind == JobKind.Move && conflicts.Length >= _width;
@@ -427,7 +427,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 pairs.Add(("Enter Decide", 1));
             if (job.State == JobState.Running)
                 pairs.Add(("P Pause", 4));
-            else if (job.State is JobState.Paused or JobState.Failed)
+            else if (job.State is JobState.Paused)
                 pairs.Add(("P Resume", 4));
             // Cancel is offered for unfinished jobs; Undo only for finished ones.
             if (!job.State.IsFinished())

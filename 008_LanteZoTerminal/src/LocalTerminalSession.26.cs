@@ -524,8 +524,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     review.InspectIndex = Math.Max(0, review.Members.Count - 1);
                     break;
                 case "F2":
-                    review.Conflicts = review.Conflicts == ConflictPolicy.Rename
-                        ? ConflictPolicy.Overwrite : ConflictPolicy.Rename;
+                    review.Conflicts = review.Conflicts == ConflictPolicy.Ask
+                        ? ConflictPolicy.Skip : ConflictPolicy.Ask;
                     break;
                 // A size block takes priority over every ready state, so Enter only raises the
                 // flag here.

@@ -4,6 +4,7 @@ using LanteZo.Core.Commands;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
+using LanteZo.Core.Platform;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
 using LanteZo.Core.Threading;
@@ -33,7 +34,7 @@ internal sealed partial class LocalTerminalSession
         if (_mtp is not null && !_providers.IsRegistered("mtp")) _providers.Register(_mtp);
         if (OperatingSystem.IsWindows() && !_providers.IsRegistered("reg")) _providers.Register(new LanteZo.Platform.Windows.WindowsRegistryProvider());
         _jobs = jobs ?? (paths is WindowsTerminalPaths windows ? windows.CreateJobs(windows.FileOperations, _providers)
-            : ArchiveMutationHost.CreateUnixJobs(paths.FileOperations ?? new PortableFileOperations(), _providers,
+            : ArchiveMutationHost.CreateUnixJobs(paths.FileOperations ?? new PortablePlatform().FileOperations, _providers,
             paths.Journals, paths.MutationOwner, paths.HeldJournals));
         ArchiveMutationHost.BindProviders(_jobs, _zip, _archives);
         _jobs.JobFinished += HandleJobFinished;

@@ -460,10 +460,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
         else SelectedJobRow(jobs);
         _lastOperationsNewestJob = last;
         // Jobs that finished while the panels were up arrive together when
-        // this opens, so the screen points at the first failed row, once per
-        // opening.
+        // this opens, so the screen points at the first row waiting for a
+        // decision, else at the first failed one, once per opening.
+        var waiting = jobs.Any(job => job.Decision is { Task.IsCompleted: false });
         for (var i = 0; i < jobs.Count; i++)
-            if (jobs[i].State == JobState.Failed)
+            if (waiting ? jobs[i].Decision is { Task.IsCompleted: false } : jobs[i].State == JobState.Failed)
             { SelectJob(jobs, i); break; }
         PushOverlay(Page.Operations);
     }

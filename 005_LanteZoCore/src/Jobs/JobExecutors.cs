@@ -395,6 +395,46 @@ internal abstract class ExecutorBase : IJobExecutor
 
     public abstract void Execute();
 
+    protected static ConflictRequest Conflict(FileSystemItemInfo incoming, FileSystemItemInfo existing, string path, string target) =>
+        new("Replace " + existing.Name + "?",
+            $"\"{existing.Name}\" is already in the destination.",
+            incoming, existing, path, target,
+            CanReplace: !existing.IsDirectory,
+            SameItem: PathUtil.SafetyComparer.Equals(Path.GetFullPath(path), Path.GetFullPath(target)),
+            TypeMismatch: incoming.IsDirectory != existing.IsDirectory,
+            IncomingIsNewer: incoming.ModifiedUtc > existing.ModifiedUtc,
+            SuggestedIncomingName: Path.GetFileName(TransferExecutor.FreeName(target)),
+            SuggestedExistingName: Path.GetFileName(TransferExecutor.FreeName(target)));
+
+    /// <summary>What to do with a conflict: the request's policy, or the user's answer.</summary>
+    protected DecisionAction Resolve(ConflictRequest conflict)
+    {
+        var (incoming, existing) = (conflict.Incoming, conflict.Existing);
+        if (conflict.SameItem) return DecisionAction.Skip;
+        switch (Job.Request.Options.Conflicts)
+        {
+            case ConflictPolicy.Skip: return DecisionAction.Skip;
+            case ConflictPolicy.Replace: return DecisionAction.Replace;
+            case ConflictPolicy.ReplaceIfNewer: return incoming.ModifiedUtc > existing.ModifiedUtc ? DecisionAction.Replace : DecisionAction.Skip;
+            case ConflictPolicy.KeepBothRenameNew: return DecisionAction.KeepBoth;
+            case ConflictPolicy.KeepBothRenameExisting: return DecisionAction.Rename;
+        }
+        var answer = Job.Ask(conflict).Action;
+        return answer switch
+        {
+            DecisionAction.ReplaceIfOlder => existing.ModifiedUtc < incoming.ModifiedUtc ? DecisionAction.Replace : DecisionAction.Skip,
+            DecisionAction.Replace when !conflict.CanReplace => DecisionAction.Skip,
+            _ => answer,
+        };
+    }
+
+    /// <summary>The user's answer stops the whole job: it is cancelled, so it ends as Cancelled and not as Failed.</summary>
+    protected OperationCanceledException CancelledByAnswer()
+    {
+        Job.Cancel();
+        return new OperationCanceledException(Job.Token);
+    }
+
     /// <summary>The destination listing a conflict question was answered from.</summary>
     protected sealed record QuestionReview(FileTreeReview Review);
 
@@ -576,7 +616,7 @@ internal abstract class ExecutorBase : IJobExecutor
                         continue;
                     default:
                         // Any answer other than skip or retry cancels the whole job.
-                        throw new OperationCanceledException();
+                        throw CancelledByAnswer();
                 }
             }
         }

@@ -91,7 +91,8 @@ public static partial class JournalRecovery
                         analysisCopies.Add(new ReviewedAnalysisCopyReceipt(record.Step, record.Get("src") ?? "", record.Get("dst") ?? "", null));
                     break;
                 case "done":
-                    intents.Remove(record.Step);
+                    // A finished step's staging object was published or removed; only open steps leave one.
+                    if (intents.Remove(record.Step, out var closed) && closed.Staged.Length > 0) staging.Remove(closed.Staged);
                     completed++;
                     if (Enum.TryParse<StepOutcome>(record.Get("outcome"), out var outcome))
                         for (int i = 0; i < analysisCopies.Count; i++)

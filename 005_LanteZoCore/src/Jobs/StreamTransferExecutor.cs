@@ -116,16 +116,30 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
         }
         Job.SetCurrent(item.Name);
         var existing = Fs.TryGetInfo(target);
+        QuestionReview? atQuestion = null;
+        bool replace = false;
         if (existing is not null)
         {
-            switch (Job.Request.Options.Conflicts)
+            // The item as it would arrive stands beside the existing one, so an Ask policy puts the two to the user.
+            var incoming = new FileSystemItemInfo(item.ToString(), item.Name, false, false, Math.Max(0, item.Size),
+                new DateTime(Math.Max(0, item.Modified), DateTimeKind.Utc), default, FileAttributes.Normal);
+            var conflict = Conflict(incoming, existing, item.ToString(), target);
+            if (Job.Request.Options.Conflicts == ConflictPolicy.Ask) atQuestion = ReviewAtQuestion(conflict, target);
+            switch (Resolve(conflict))
             {
-                case ConflictPolicy.KeepBothRenameNew:
+                case DecisionAction.KeepBoth:
                     target = TransferExecutor.FreeName(target);
                     break;
-                case ConflictPolicy.Replace when !existing.IsDirectory:
-                case ConflictPolicy.ReplaceIfNewer when !existing.IsDirectory && item.Modified > existing.ModifiedUtc.Ticks:
+                case DecisionAction.Rename:
+                    var aside = TransferExecutor.FreeName(target);
+                    if (!TryIo(target, "rename the existing item", () => Fs.Move(target, aside, false, true))) { Job.ItemSkipped(); return false; }
+                    Job.RecordUndo(new UndoStep(UndoKind.RenameBack, aside, target, existing.Size, existing.ModifiedUtc.Ticks));
                     break;
+                case DecisionAction.Replace when !existing.IsDirectory:
+                    replace = true;
+                    break;
+                case DecisionAction.Cancel:
+                    throw CancelledByAnswer();
                 default:
                     Issue(IssueSeverity.Warning, target, "An item of the same name is already there; it was kept and this one skipped.", StepOutcome.Skipped);
                     Job.ItemSkipped();
@@ -153,10 +167,10 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
             if (content.Length >= 0 && written != content.Length)
                 throw new IOException("The item ended early; it was not copied.");
         });
-        if (ok && existing is not null && Fs.TryGetInfo(target) is not null)
+        if (ok && replace && Fs.TryGetInfo(target) is not null)
         {
             // A replacement binds to the destination as it was found; one that changed since stays.
-            var review = ReviewForReplacement(target, existing, null);
+            var review = ReviewForReplacement(target, existing!, atQuestion);
             var bound = review is null ? null : ReplaceReviewed(staging, target, review, step);
             if (bound is not { Published: true })
             {
@@ -177,7 +191,7 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
         }
         if (item.Modified > 0) TryIo(target, "set the time", () => Fs.SetTimes(target, null, new DateTime(item.Modified, DateTimeKind.Utc)));
         Journal.Done(step, StepOutcome.Committed);
-        if (existing is null)
+        if (!replace)
         {
             var info = Fs.TryGetInfo(target);
             Job.RecordUndo(new UndoStep(UndoKind.RemoveFile, target, item.ToString(), info?.Size ?? written, info?.ModifiedUtc.Ticks ?? 0));

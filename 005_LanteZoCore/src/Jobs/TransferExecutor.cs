@@ -259,7 +259,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
             }
             var conflict = Conflict(info, existing, path, target);
             atQuestion = ReviewAtQuestion(conflict, target);
-            switch (Resolve(conflict, info, existing))
+            switch (Resolve(conflict))
             {
                 case DecisionAction.Skip:
                     Job.ItemSkipped();
@@ -277,7 +277,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
                     replace = true;
                     break;
                 default:
-                    throw new OperationCanceledException();
+                    throw CancelledByAnswer();
             }
         }
         if (Move && SameVolume(path, target) && !replace)
@@ -295,12 +295,27 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
         var staging = Path.Join(Path.GetDirectoryName(target), ".lantezo-" + Guid.NewGuid().ToString("N")[..12] + ".tmp");
         int copyStep = Journal.Intent(Move ? "move-copy" : "copy", path, target, staging);
         long reported = 0;
-        bool copied = TryIo(path, "copy", () =>
+        void Progress(long done) { Job.AddBytes(done - reported); reported = done; Pace(); }
+        bool copied;
+        try
         {
-            reported = 0;
-            Fs.CopyFile(path, staging, new FileCopyOptions { PreserveMetadata = Options.PreserveTimestamps, AllowDecryptedDestination = false },
-                (done, _) => { Job.AddBytes(done - reported); reported = done; }, Job.Token);
-        });
+            copied = TryIo(path, "copy", () =>
+            {
+                reported = 0;
+                if (OperatingSystem.IsLinux() && Job.Request.ExpectedDestinationPath is { Identity: not null } review)
+                    CopyAsArtifact(review, path, target, staging, Progress);
+                else
+                    Fs.CopyFile(path, staging, new FileCopyOptions { PreserveMetadata = Options.PreserveTimestamps, AllowDecryptedDestination = false },
+                        (done, _) => Progress(done), Job.Token);
+            });
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled copy leaves no private file behind and closes its step, so its job ends as cancelled.
+            TryDelete(staging);
+            Journal.Done(copyStep, StepOutcome.CanceledBeforeChange);
+            throw;
+        }
         if (!copied)
         {
             TryDelete(staging);
@@ -368,37 +383,53 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
         return true;
     }
 
-    private ConflictRequest Conflict(FileSystemItemInfo incoming, FileSystemItemInfo existing, string path, string target) =>
-        new("Replace " + existing.Name + "?",
-            $"\"{existing.Name}\" is already in the destination.",
-            incoming, existing, path, target,
-            CanReplace: !existing.IsDirectory,
-            SameItem: PathUtil.SafetyComparer.Equals(Path.GetFullPath(path), Path.GetFullPath(target)),
-            TypeMismatch: incoming.IsDirectory != existing.IsDirectory,
-            IncomingIsNewer: incoming.ModifiedUtc > existing.ModifiedUtc,
-            SuggestedIncomingName: Path.GetFileName(FreeName(target)),
-            SuggestedExistingName: Path.GetFileName(FreeName(target)));
-
-    /// <summary>What to do with a conflict: the request's policy, or the user's answer.</summary>
-    private DecisionAction Resolve(ConflictRequest conflict, FileSystemItemInfo incoming, FileSystemItemInfo existing)
+    /// <summary>
+    /// On Linux under a reviewed destination the private copy is a journaled copy artifact: it is created through
+    /// the pinned destination folder and recorded with its identity and its source's length before a byte is
+    /// written, so the partial file a killed copy leaves is the one cleanup finds and removes. A copy that fails
+    /// here removes its own artifact.
+    /// </summary>
+    private void CopyAsArtifact(DestinationPathReview review, string path, string target, string staging, Action<long> progress)
     {
-        if (conflict.SameItem) return DecisionAction.Skip;
-        switch (Options.Conflicts)
+        using var artifact = new LinuxCopyArtifact(Journal, path, target, staging, review, anonymous: false);
+        using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan);
+        artifact.RecordSource(input.SafeFileHandle, null);
+        using var output = new FileStream(artifact.Create(), FileAccess.Write, 1);
+        try
         {
-            case ConflictPolicy.Skip: return DecisionAction.Skip;
-            case ConflictPolicy.Replace: return DecisionAction.Replace;
-            case ConflictPolicy.ReplaceIfNewer: return incoming.ModifiedUtc > existing.ModifiedUtc ? DecisionAction.Replace : DecisionAction.Skip;
-            case ConflictPolicy.KeepBothRenameNew: return DecisionAction.KeepBoth;
-            case ConflictPolicy.KeepBothRenameExisting: return DecisionAction.Rename;
+            artifact.Record(output.SafeFileHandle);
+            var buffer = new byte[1 << 20];
+            long copied = 0;
+            int read;
+            while ((read = input.Read(buffer)) > 0)
+            {
+                Job.Token.ThrowIfCancellationRequested();
+                output.Write(buffer, 0, read);
+                progress(copied += read);
+            }
+            output.Flush(flushToDisk: true);
+            LinuxPosixAcl.CopyFile(input, output, Job.Token);
+            if (Options.PreserveTimestamps) File.SetLastWriteTimeUtc(output.SafeFileHandle, File.GetLastWriteTimeUtc(input.SafeFileHandle));
         }
-        var answer = Job.Ask(conflict).Action;
-        return answer switch
+        catch
         {
-            DecisionAction.ReplaceIfOlder => existing.ModifiedUtc < incoming.ModifiedUtc ? DecisionAction.Replace : DecisionAction.Skip,
-            DecisionAction.Replace when !conflict.CanReplace => DecisionAction.Skip,
-            _ => answer,
-        };
+            // Only an artifact that is gone is settled; one that stays is left to the journal's recovery.
+            try { if (artifact.IsNamedAt(staging)) Fs.DeleteFile(staging); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            if (!File.Exists(staging)) artifact.Confirm();
+            throw;
+        }
+        artifact.Confirm();
     }
+
+    /// <summary>Holds the copy back while it runs ahead of the review's rate limit (bytes a second; 0 is unlimited).</summary>
+    private void Pace()
+    {
+        var delay = _pace.Delay(Job.BytesDone, Options.RateLimit, 0, _pace.Clock.Elapsed);
+        if (delay > TimeSpan.Zero && Job.Token.WaitHandle.WaitOne(delay)) Job.Token.ThrowIfCancellationRequested();
+    }
+
+    private readonly TransferPace _pace = new();
 
     /// <summary>Reads the source and its copy again and compares their SHA-256.</summary>
     private bool ReadBack(string source, string copy, long size)
