@@ -230,7 +230,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // Captured state remains owned by the UI object while this task publishes it. Closing the page or
             // losing foreground requests cancellation and Back refuses until the private output lane is closed.
             await using var report = await AnalysisCapturedMemoryReport.CaptureAsync(
-                    screen.Revision, screen.Tree, _io, format: screen.Format, scope: AnalysisReportScope.CurrentView,
+                    screen.Revision, screen.Tree, _io, format: screen.Format, scope: AnalysisReportScope.Scope,
                     folder: screen.Scope, cancellation: screen.Stop.Token).ConfigureAwait(false);
             var receipt = await report.ExportNewAsync(name, new AnalysisIoDevices(
                     PathUtil.GetDeviceKey(folder), PathUtil.GetDeviceKey(_paths.Scratch)),
@@ -273,6 +273,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _usageExportTask = null;
             AppendStatus(success ? "Disk usage report exported." : "Disk usage report was not confirmed complete.");
             _page = Page.DiskUsage;
+            Changed?.Invoke();
         });
     }
 

@@ -188,7 +188,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             ("Up/Down", "picks a hash"),
             ("F5", "copies the picked hash to the clipboard"),
             ("V", "verifies a checksum file")));
-        paragraphs.Add(("H hashes the marked files (or the focused one) with SHA-256 from a held handle; Tab or Alt+A adds CRC-32, MD5, SHA-1, SHA-384 and SHA-512. Type or paste an expected value to see which row MATCHES.", FrameTone.Default));
+        paragraphs.Add(("H hashes the marked files (or the focused one) with SHA-256 from a held handle; Tab or Alt+A adds Adler32, CRC-32, CRC64, MD5, SHA-1, SHA-384 and SHA-512. Type or paste an expected value to see which row MATCHES.", FrameTone.Default));
         paragraphs.Add(("V on a checksum file (SHA256SUMS, *.sha256, *.md5, *.sfv…) verifies the files it lists as a read-only job; Operations shows the counts and D lists mismatched or missing files.", FrameTone.Default));
         paragraphs.Add(("DISK USAGE", FrameTone.Accent));
         paragraphs.AddRange(HelpTable(

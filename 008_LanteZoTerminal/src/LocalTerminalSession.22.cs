@@ -290,7 +290,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 frame.Put(0, Math.Max(0, _width - TerminalText.Width(position)), position, tone: FrameTone.Muted);
             }
             var selectedJob = jobs[_jobIndex];
-            frame.Put(ch - 6, 0, TerminalText.Evidence(selectedJob.Summary));
+            frame.Put(ch - 6, 0, SummaryEvidence(selectedJob.Summary));
             if (selectedJob.Kind != JobKind.RemoteCredential)
             {
                 var counts = $"Committed roots {UiCount(selectedJob.CompletedRootCount)}  Skipped {UiCount(selectedJob.ItemsSkipped)}  " +

@@ -211,7 +211,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             ? FrameTone.Warning : job.State == JobState.Completed
                 ? FrameTone.Accent : FrameTone.Default;
         frame.Put(1, 0, KindText(job.Kind) + " / " + job.State.Describe(), false, null, tone);
-        frame.Put(2, 0, TerminalText.Evidence(job.Summary), false, _width, tone);
+        frame.Put(2, 0, SummaryEvidence(job.Summary), false, _width, tone);
         var counts = OperationDetailCountRows(job);
         for (int row = 0; row < counts.Count; row++)
             frame.Put(3 + row, 0, counts[row], false, _width);
@@ -429,6 +429,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
             ? TerminalText.PathEvidence(fallback)
             : "(source name no longer retained for this root)";
     }
+
+    /// <summary>A job's summary with each part escaped and its " · " separators kept, so the frame draws them
+    /// plainly where glyphs are narrow.</summary>
+    private static string SummaryEvidence(string summary) =>
+        string.Join(" · ", summary.Split(" · ").Select(part => TerminalText.Evidence(part)));
 
     // Stored times are UTC; show them in local time.
     private static string LocalTime(DateTime? utc) => utc is { } value

@@ -404,6 +404,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 _status = "No distinct file is selected in the other panel. Mark two files or focus a namesake there.";
                 return;
             }
+            // The right panel's file is shown on the right, whichever panel is active
+            if (_active == 1) (left, right) = (right, left);
         }
 
         // This applies to both branches; two marks can still name the same item.

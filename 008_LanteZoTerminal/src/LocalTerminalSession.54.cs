@@ -78,7 +78,7 @@ internal sealed partial class LocalTerminalSession
         UndoKind.MoveBack => new("  move back  ", step.From, "", Safe: true, Target: step.To),
         UndoKind.RemoveFolder => new("  remove empty folder  ", step.From, "", Safe: true),
         UndoKind.RemoveFile => new("  remove created file  ", step.From, "", Safe: true),
-        UndoKind.RenameBack => new("  rename back  ", step.From, "", Safe: true, Target: step.To),
+        UndoKind.RenameBack or UndoKind.RenameBatchBack => new("  rename back  ", step.From, "", Safe: true, Target: step.To),
         UndoKind.UndoRegistry => step.Registry is { } change
             ? new("  " + RegistryStepText(change), null, "", Safe: false)
             : new("  undo a Registry change", null, "", Safe: false),

@@ -29,7 +29,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     private static readonly TimeSpan RenamePreviewPause = TimeSpan.FromMilliseconds(150);
     private static readonly ChecksumKind[] DefaultHashKinds = [ChecksumKind.Sha256];
     private static readonly ChecksumKind[] AllHashKinds = [ChecksumKind.Adler32, ChecksumKind.Crc32,
-        ChecksumKind.Crc64, ChecksumKind.Sha256, ChecksumKind.Sha1, ChecksumKind.Md5];
+        ChecksumKind.Crc64, ChecksumKind.Sha256, ChecksumKind.Sha1, ChecksumKind.Md5, ChecksumKind.Sha384, ChecksumKind.Sha512];
     private static readonly AnalysisMetric[] UsageMetrics =
         [AnalysisMetric.FileSize, AnalysisMetric.UniqueFileSize, AnalysisMetric.OnDisk, AnalysisMetric.Files];
     /// <summary>

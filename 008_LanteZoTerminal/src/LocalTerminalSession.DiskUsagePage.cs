@@ -26,7 +26,7 @@ internal sealed partial class LocalTerminalSession
 
     /// <summary>
     /// The disk usage page: the folder shown and its total, one row a child with its share, a bar
-    /// and its value (and from 100 columns its file count), the focused row's whole name below the
+    /// and its value (and from 100 columns its file count and time), the focused row's whole name below the
     /// table, then the scan's state and the keys. I shows the unread and boundary items instead.
     /// </summary>
     private void DrawDiskUsage(TerminalFrame frame)
@@ -44,7 +44,9 @@ internal sealed partial class LocalTerminalSession
         var state = run.Problem is { } problem ? "Stopped: " + TerminalText.Evidence(problem)
             : run.Finished ? "Read in " + (run.Took is { } took ? Duration(took) : Duration(run.Clock.Elapsed)) + UsageVolumeText(run)
             : "Reading" + TerminalGlyphs.Ellipsis + "  C stops and keeps what it read" + UsageVolumeText(run);
-        frame.Put(_height - 2, 0, state, limit: _width, tone: run.Problem is not null ? FrameTone.Warning : FrameTone.Muted);
+        // A pending status message (an order, a grouping, an export's outcome) replaces the scan's state.
+        frame.Put(_height - 2, 0, _status.Length > 0 ? StatusShown : state, limit: _width,
+            tone: _status.Length > 0 ? FrameTone.Target : run.Problem is not null ? FrameTone.Warning : FrameTone.Muted);
 
         if (tree is null)
         {
@@ -60,20 +62,22 @@ internal sealed partial class LocalTerminalSession
         }
 
         var rows = UsageRows(run, tree);
+        GroupUsageOffLoop(run, tree);
         var total = tree.Items.TryGetValue(run.Scope, out var scope) ? scope.Value : rows.Aggregate(UInt128.Zero, (sum, row) => sum + row.Value);
         var files = scope?.Files ?? rows.Aggregate(0ul, (sum, row) => sum + row.Files);
         frame.Put(1, 0, TerminalText.Cell($"{UsageValue(run.Metric, total)} {MetricLabel(run.Metric)} in {UiCount((long)Math.Min(files, long.MaxValue))} files"
             + (scope is not null && scope.Unknown ? ", some unread (I lists them)" : "") + "  ·  " + UsageSortText(run)
             + (ScanLimited(run, tree) ? "  ·  the scan reached its limit" : ""), _width), tone: FrameTone.Target);
 
-        // Columns: share, bar, value, from 100 columns the file count, then the name.
+        // Columns: share, bar, value, from 100 columns the file count and the time, then the name.
         var wide = _width >= 100;
         var barWidth = wide ? Math.Min(30, _width / 6) : 10;
         var valueWidth = 11;
         var filesWidth = wide ? 12 : 0;
-        var nameStart = 7 + barWidth + 1 + valueWidth + 1 + filesWidth;
+        var timeWidth = wide ? 17 : 0;
+        var nameStart = 7 + barWidth + 1 + valueWidth + 1 + filesWidth + timeWidth;
         frame.Put(2, 0, TerminalText.Cell("Share".PadLeft(6) + " " + new string(' ', barWidth) + " " + MetricLabel(run.Metric).PadLeft(valueWidth)
-            + (wide ? "Files".PadLeft(filesWidth) : "") + " Name", _width), role: TerminalRole.ColumnHeader);
+            + (wide ? "Files".PadLeft(filesWidth) + " " + "Modified".PadRight(timeWidth - 1) : "") + " Name", _width), role: TerminalRole.ColumnHeader);
 
         var tableRows = Math.Max(1, _height - 6);
         var focus = Math.Clamp(UsageFocus(run, rows), 0, Math.Max(0, rows.Length - 1));
@@ -89,6 +93,8 @@ internal sealed partial class LocalTerminalSession
             frame.PutBar(y, 7, barWidth, share);
             frame.Put(y, 8 + barWidth, UsageValue(run.Metric, item.Value).PadLeft(valueWidth), focused);
             if (wide) frame.Put(y, 9 + barWidth + valueWidth, UiCount((long)Math.Min(item.Files, long.MaxValue)).PadLeft(filesWidth - 1), focused, tone: FrameTone.Muted);
+            if (wide && item.ModifiedUtc is { } modified)
+                frame.Put(y, 9 + barWidth + valueWidth + filesWidth, modified.ToLocalTime().ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture), focused, tone: FrameTone.Muted);
             var name = UsageName(run, tree, item) + UsageMarker(run, tree, item);
             frame.Put(y, nameStart, name, focused, limit: Math.Max(1, _width - nameStart),
                 tone: item.Unknown ? FrameTone.Warning : FrameTone.Default,
@@ -96,7 +102,7 @@ internal sealed partial class LocalTerminalSession
             if (focused) frame.Focus = (nameStart, y);
         }
         if (rows.Length == 0)
-            frame.Put(3, 0, run.Group != UsageGroup.None && run.GroupWanted ? "Grouping" + TerminalGlyphs.Ellipsis : "This folder holds nothing that was read.", tone: FrameTone.Muted);
+            frame.Put(3, 0, run.Group != UsageGroup.None && (run.GroupWanted || run.GroupBuilding != 0) ? "Grouping" + TerminalGlyphs.Ellipsis : "This folder holds nothing that was read.", tone: FrameTone.Muted);
         else
             frame.Put(_height - 3, 0, TerminalText.Cell(UsageName(run, tree, rows[focus]), _width), tone: FrameTone.Muted);
 

@@ -128,6 +128,9 @@ internal sealed partial class LocalTerminalSession
             }
         }
         var prefix = (provider ?? _providers.For(location)).GetDisplayPath(location);
+        // A result set's title and description are words, not a path: a space before a slash stays a space.
+        if (location.Scheme == LanteZo.Core.Search.ResultSetProvider.ResultScheme)
+            return TerminalText.Evidence(prefix);
         if (location.Scheme is "sftp" or "ftp")
         {
             return TerminalText.BarePathEvidence(prefix, TerminalText.PathStyle.Unix, twin: false);

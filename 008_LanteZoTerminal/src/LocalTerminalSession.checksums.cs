@@ -262,9 +262,9 @@ internal sealed partial class LocalTerminalSession
     private static Dictionary<ChecksumKind, string> Hash(IHeldContentSource source,
         ChecksumKind[] kinds, byte[] buffer, HashRun run)
     {
-        // one incremental digest per kind; CRC32 is not an IncrementalHash
-        // algorithm, so it keeps its own accumulator below
-        var hashers = kinds.Where(kind => kind != ChecksumKind.Crc32)
+        // one incremental digest per kind; CRC32, Adler32 and CRC64 are not IncrementalHash
+        // algorithms, so they keep their own accumulators below
+        var hashers = kinds.Where(kind => kind is not (ChecksumKind.Crc32 or ChecksumKind.Adler32 or ChecksumKind.Crc64))
             .ToDictionary(kind => kind, kind => IncrementalHash.CreateHash(kind switch
             {
                 ChecksumKind.Md5 => HashAlgorithmName.MD5,
@@ -273,8 +273,9 @@ internal sealed partial class LocalTerminalSession
                 ChecksumKind.Sha512 => HashAlgorithmName.SHA512,
                 _ => HashAlgorithmName.SHA256,
             }));
-        bool crc = kinds.Contains(ChecksumKind.Crc32);
-        uint crc32 = 0;
+        bool crc = kinds.Contains(ChecksumKind.Crc32), adler = kinds.Contains(ChecksumKind.Adler32), crc64 = kinds.Contains(ChecksumKind.Crc64);
+        uint crc32 = 0, adler32 = 1;
+        ulong crc64Register = ulong.MaxValue;
         try
         {
             long position = 0;
@@ -285,6 +286,8 @@ internal sealed partial class LocalTerminalSession
                 run.Stop.Token.ThrowIfCancellationRequested();
                 foreach (var hasher in hashers.Values) hasher.AppendData(buffer, 0, read);
                 if (crc) crc32 = Crc32.Append(crc32, buffer.AsSpan(0, read));
+                if (adler) adler32 = Checksums.AppendAdler32(adler32, buffer.AsSpan(0, read));
+                if (crc64) crc64Register = Checksums.AppendCrc64(crc64Register, buffer.AsSpan(0, read));
                 position += read;
                 // Interlocked lets the terminal thread read a whole 64-bit value.
                 Interlocked.Exchange(ref run.CurrentBytes, position);
@@ -299,6 +302,8 @@ internal sealed partial class LocalTerminalSession
             // CRC32 as eight lower-case hex digits
             if (crc) result[ChecksumKind.Crc32] = crc32.ToString("x8",
                 CultureInfo.InvariantCulture);
+            if (adler) result[ChecksumKind.Adler32] = adler32.ToString("x8", CultureInfo.InvariantCulture);
+            if (crc64) result[ChecksumKind.Crc64] = (~crc64Register).ToString("x16", CultureInfo.InvariantCulture);
             return result;
         }
         finally { foreach (var hasher in hashers.Values) hasher.Dispose(); }

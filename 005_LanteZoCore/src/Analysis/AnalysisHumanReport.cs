@@ -47,7 +47,8 @@ public static class AnalysisHumanReport
         // first.
         var observed = $"{header.StartedUtc.ToUniversalTime():u} – {header.ObservedUtc.ToUniversalTime():u}";
         // Any non-zero coverage value counts as partial.
-        var coverage = header.Coverage == 0 ? "Traversal complete under captured policy" : "PARTIAL OBSERVATIONS — not a complete inventory";
+        var complete = header.Coverage is NamespaceCoverage.Complete or NamespaceCoverage.CompleteUnderPolicy;
+        var coverage = complete ? "Traversal complete under captured policy" : "PARTIAL OBSERVATIONS — not a complete inventory";
         var identity = (redactPaths ? "Names, locators and source identifiers omitted." :
             "Sensitive displayed locations included; raw identities and names are available only in a full .fcdsa inventory.") +
             (header.Taint.HasFlag(AnalysisTaint.PrivilegedDerived) ? " Includes privileged-derived observations." : "");
@@ -68,7 +69,7 @@ public static class AnalysisHumanReport
                 "observed_utc", "paths_redacted", "spreadsheet_safe", "declared_item_rows", "notes"]));
             // The metadata row carries the header totals. Its namespace_incomplete cell is true
             // whenever coverage is partial, and its notes cell holds the scope description.
-            await WriteLine(Row("metadata", rootOrGroup, "", "", header.Totals, header.Logical, header.Coverage != 0, false, false,
+            await WriteLine(Row("metadata", rootOrGroup, "", "", header.Totals, header.Logical, !complete, false, false,
                 $"{MetricDefinition(header.Metric)} {filter} {identity} {caveats} Display text is escaped and may be abbreviated. Reports contain observations, not authenticated provenance or permission to access recorded sources. Formula-leading display text is prefixed with an apostrophe."));
         }
         else if (format == AnalysisReportFormat.Html)

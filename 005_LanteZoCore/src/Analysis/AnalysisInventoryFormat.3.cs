@@ -16,7 +16,7 @@ namespace LanteZo.Core.Analysis;
 
 public static partial class AnalysisInventoryFormat {
     /// <summary>
-    /// Exports a CSV, TSV or JSON report. The format must match the one implied by the filename's
+    /// Exports a Markdown, HTML or CSV report. The format must match the one implied by the filename's
     /// extension.
     /// </summary>
     internal static Task<AnalysisExportReceipt> ExportReportNewAsync(
@@ -33,7 +33,7 @@ public static partial class AnalysisInventoryFormat {
         ArgumentNullException.ThrowIfNull(header);
         ArgumentNullException.ThrowIfNull(rows);
         if (format is not (AnalysisReportFormat.Csv
-            or AnalysisReportFormat.Tsv or AnalysisReportFormat.Json))
+            or AnalysisReportFormat.Markdown or AnalysisReportFormat.Html))
             throw new ArgumentOutOfRangeException(nameof(format));
         AnalysisExportDestination.ValidateName(name);
         if (AnalysisExportDestination.ReportFormatOf(name) != format)

@@ -26,7 +26,8 @@ public enum RenameCase
 /// <summary>
 /// The rules of a bulk rename. The masks build the new name and extension from tokens: [N] the old name
 /// without its extension, [E] the old extension, [N2-5] or [E1-3] a part of them by character position,
-/// [C] the counter, [P] the folder's name; "[[" and "]]" are brackets. Then every match of
+/// [C] the counter, [P] the folder's name, [YMD] and [hms] the date and time the item was last changed (each of the
+/// letters Y, M, D, h, m and s stands for its part, in local time); "[[" and "]]" are brackets. Then every match of
 /// <see cref="Search"/> is replaced, and the case changed.
 /// </summary>
 public sealed record RenameRules(
@@ -133,8 +134,8 @@ public static class BulkRenamePlanner
         var stem = folder ? item.Name : Path.GetFileNameWithoutExtension(item.Name);
         var extension = folder ? string.Empty : Path.GetExtension(item.Name).TrimStart('.');
         var parent = Path.GetFileName(Path.TrimEndingDirectorySeparator(item.Parent.Path));
-        var name = Expand(rules.NameMask, stem, extension, parent, counter, rules.CounterDigits);
-        var newExtension = Expand(rules.ExtensionMask, stem, extension, parent, counter, rules.CounterDigits);
+        var name = Expand(rules.NameMask, stem, extension, parent, counter, rules.CounterDigits, item.Modified);
+        var newExtension = Expand(rules.ExtensionMask, stem, extension, parent, counter, rules.CounterDigits, item.Modified);
         var result = newExtension.Length > 0 ? name + "." + newExtension : name;
         if (rules.Search.Length > 0)
         {
@@ -146,7 +147,7 @@ public static class BulkRenamePlanner
     }
 
     /// <summary>Fills a mask's tokens.</summary>
-    private static string Expand(string mask, string stem, string extension, string parent, long counter, int digits)
+    private static string Expand(string mask, string stem, string extension, string parent, long counter, int digits, long modified)
     {
         var text = new StringBuilder();
         for (int i = 0; i < mask.Length; i++)
@@ -158,13 +159,13 @@ public static class BulkRenamePlanner
             int close = mask.IndexOf(']', i + 1);
             if (close < 0) throw new ArgumentException("A '[' in the mask has no closing ']'.");
             var token = mask[(i + 1)..close];
-            text.Append(Token(token, stem, extension, parent, counter, digits));
+            text.Append(Token(token, stem, extension, parent, counter, digits, modified));
             i = close;
         }
         return text.ToString();
     }
 
-    private static string Token(string token, string stem, string extension, string parent, long counter, int digits)
+    private static string Token(string token, string stem, string extension, string parent, long counter, int digits, long modified)
     {
         if (token.Length == 0) throw new ArgumentException("The mask holds an empty [].");
         switch (char.ToUpperInvariant(token[0]))
@@ -179,7 +180,14 @@ public static class BulkRenamePlanner
             case 'E':
                 return Range(extension, token[1..], token);
             default:
-                throw new ArgumentException("The mask holds an unknown token [" + token + "].");
+                if (!token.All(part => "YMDhms".Contains(part)))
+                    throw new ArgumentException("The mask holds an unknown token [" + token + "].");
+                if (modified <= 0) throw new ArgumentException("The mask token [" + token + "] needs a modification time that an item lacks.");
+                var local = new DateTime(modified, DateTimeKind.Utc).ToLocalTime();
+                return string.Concat(token.Select(part => local.ToString(part switch
+                {
+                    'Y' => "yyyy", 'M' => "MM", 'D' => "dd", 'h' => "HH", 'm' => "mm", _ => "ss",
+                }, CultureInfo.InvariantCulture)));
         }
     }
 

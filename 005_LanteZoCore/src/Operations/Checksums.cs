@@ -94,24 +94,14 @@ public static class Checksums
             }
             case ChecksumKind.Adler32:
             {
-                uint a = 1, b = 0;
-                while ((read = stream.Read(buffer)) > 0)
-                {
-                    ct.ThrowIfCancellationRequested();
-                    for (int i = 0; i < read; i++) { a = (a + buffer[i]) % 65521; b = (b + a) % 65521; }
-                    progress?.Invoke(read);
-                }
-                return ((b << 16) | a).ToString("x8", CultureInfo.InvariantCulture);
+                uint adler = 1;
+                while ((read = stream.Read(buffer)) > 0) { ct.ThrowIfCancellationRequested(); adler = AppendAdler32(adler, buffer.AsSpan(0, read)); progress?.Invoke(read); }
+                return adler.ToString("x8", CultureInfo.InvariantCulture);
             }
             case ChecksumKind.Crc64:
             {
                 ulong crc = ulong.MaxValue;
-                while ((read = stream.Read(buffer)) > 0)
-                {
-                    ct.ThrowIfCancellationRequested();
-                    for (int i = 0; i < read; i++) crc = Crc64Table[(byte)(crc ^ buffer[i])] ^ (crc >> 8);
-                    progress?.Invoke(read);
-                }
+                while ((read = stream.Read(buffer)) > 0) { ct.ThrowIfCancellationRequested(); crc = AppendCrc64(crc, buffer.AsSpan(0, read)); progress?.Invoke(read); }
                 return (~crc).ToString("x16", CultureInfo.InvariantCulture);
             }
         }
@@ -130,6 +120,21 @@ public static class Checksums
             progress?.Invoke(read);
         }
         return Convert.ToHexStringLower(hash.GetHashAndReset());
+    }
+
+    /// <summary>Adds bytes to an Adler-32 value; a new value starts at 1, and the value is the checksum.</summary>
+    public static uint AppendAdler32(uint adler, ReadOnlySpan<byte> bytes)
+    {
+        uint a = adler & 0xFFFF, b = adler >> 16;
+        foreach (var value in bytes) { a = (a + value) % 65521; b = (b + a) % 65521; }
+        return (b << 16) | a;
+    }
+
+    /// <summary>Adds bytes to a CRC64 register; a new register starts at all ones, and the checksum is its complement.</summary>
+    public static ulong AppendCrc64(ulong crc, ReadOnlySpan<byte> bytes)
+    {
+        foreach (var value in bytes) crc = Crc64Table[(byte)(crc ^ value)] ^ (crc >> 8);
+        return crc;
     }
 
     private static readonly ulong[] Crc64Table = BuildCrc64Table();
