@@ -185,7 +185,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
     {
         // The panels, the inspection pages, the overlays, and Decision once it no longer asks.
         Page.Panels or Page.Properties or Page.PermissionInspect or Page.PosixAclInspect or Page.DarwinAclInspect or Page.Operations or Page.OperationDetail
-            or Page.Interrupted or Page.Quit or Page.DiskUsage or Page.Hotlist => true,
+            or Page.Interrupted or Page.Quit or Page.DiskUsage or Page.Hotlist
+            or Page.Help or Page.Sort or Page.WorkingSets or Page.HiddenData or Page.SyncReview or Page.SearchResults => true,
         Page.Decision => !_decisionAsking,
         _ => SubmitsWithLetter(page),
     };

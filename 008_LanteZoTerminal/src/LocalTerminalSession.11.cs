@@ -3,6 +3,7 @@ using LanteZo.Core.Commands;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
+using LanteZo.Core.Search;
 
 namespace LanteZo.Terminal;
 
@@ -188,7 +189,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _panelFindProblem = null;
             return;
         }
-        if (key == new KeyChord("L", KeyMods.Control))
+        if (key == new KeyChord("L", KeyMods.Control) || _keymap.Resolve(key, [CommandContext.FilePanels]) == "nav.goto")
         {
             CancelPanelFind();
             var shown = Active.Location;
@@ -412,21 +413,15 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 _status = "Already at the top of this location.";
                 return;
             }
-            // File system and archive parents go through the path check. Other parents need
+            // Going up out of a recovery image onto the file system closes the image's tab, as
+            // Enter on its upward entry does.
+            if (location.Scheme == "recovery" && parent.IsFileSystem && CloseImageTab(NameInParent(location)))
+                return;
+            // File system, archive and image parents go through the path check. Other parents need
             // LocationRefusal to return null. Every refusal reports the top of the location.
-            if ((parent.IsFileSystem || InArchiveLocation(parent)) && OuterPath(parent) is { } outer)
-            {
-                // The name of the folder being left is passed along for focus in the parent.
-                WhenPanelPathAllowed(outer, () => NavigateActive(parent, NameInParent(location)),
-                    "Already at the top of this location.", null);
-                return;
-            }
-            if (LocationRefusal(parent) is null)
-            {
-                NavigateActive(parent, NameInParent(location));
-                return;
-            }
-            _status = "Already at the top of this location.";
+            // The name of the folder being left is passed along for focus in the parent.
+            WhenLocationAllowed(parent, PanelAsNow(), () => NavigateActive(parent, NameInParent(location)),
+                "Already at the top of this location.");
             return;
         }
         if (key == new KeyChord("J", KeyMods.Control) || key == new KeyChord("F12", KeyMods.None))
@@ -515,7 +510,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
         EntryData focused = default;
         if (Active.TryGetFocused(out focused)
-            && (focused.IsContainer || focused.Has(EntryFlags.Archive))
+            && (focused.IsContainer || focused.Kind == EntryKind.Upward || focused.Has(EntryFlags.Archive))
             && !focused.Has(EntryFlags.Link)
             && Active.Provider is { } provider && Active.Location is { } current)
         {
@@ -536,6 +531,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
             }
         }
         EntryData row = default;
+        // A result panel's file row opens the folder where its original lives, focused there.
+        if (Active.Provider is ResultSetProvider && Active.TryGetFocused(out row) && row.Tag is ResultTag result)
+        {
+            GoToResultChecked(result.Item, PanelAsNow(), new ProblemLine(() => _status, line => _status = line));
+            return;
+        }
         if (Active.Location?.Scheme == "recovery" && Active.TryGetFocused(out row)
             && row.Kind == EntryKind.File)
         {

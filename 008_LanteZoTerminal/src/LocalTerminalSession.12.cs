@@ -213,8 +213,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     if (go.Count == 0 || Active.Location is null)
     { _status = forward ? "No next location in this panel." : "No previous location in this panel."; return; }
     var visit = go[^1];
-    if (!visitChecked && OuterPath(visit.Location) is { } outer
-        && (visit.Location.IsFileSystem || InArchiveLocation(visit.Location)))
+    if (!visitChecked && OuterPath(visit.Location) is { } outer && Mounted(visit.Location))
     {
       var location = visit.Location;
       string unavailable = "History location unavailable: ";

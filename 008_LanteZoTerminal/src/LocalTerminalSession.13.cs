@@ -6,6 +6,7 @@ using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Selection;
 using LanteZo.Core.Resources;
+using LanteZo.Core.Search;
 
 namespace LanteZo.Terminal;
 
@@ -88,6 +89,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (!_exitWhenIdle && InArchive(Active)) { OpenMemberViewer(hex); return; }
         if (!_exitWhenIdle && Active.Location is { Scheme: "sftp" }) { OpenRemoteViewer(hex); return; }
         if (!_exitWhenIdle && Active.Location is { Scheme: "mtp" }) { OpenMtpViewer(hex); return; }
+        // A result panel's row reads the original it references, where it lives.
+        if (!_exitWhenIdle && Active.Provider is ResultSetProvider && Active.TryGetFocused(out var reference) && reference.Tag is ResultTag result)
+        {
+            ViewResult(result.Item, hex ? "file.viewAlternate" : "file.view", PanelAsNow(), null, Page.Panels);
+            return;
+        }
         // _exitWhenIdle skips every scheme-specific viewer above and ends here with the refusal.
         if (_exitWhenIdle || Active.Location is not { IsFileSystem: true } || !Active.TryGetFocused(out var entry) || entry.Kind != EntryKind.File || entry.Has(EntryFlags.ReparsePoint) || entry.Has(EntryFlags.System))
         {

@@ -166,7 +166,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var sortName = listing.Sort.Field switch
         {
             SortField.Name => "name",
-            SortField.Type => "ext",
+            SortField.Ext or SortField.Type => "ext",
             SortField.Date => "time",
             SortField.Size => "size",
             _ => "native",

@@ -34,9 +34,9 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // entry's own size.
         if (entry.Tag is RecoveryVolumeTag { Facts: { } volume })
             return ShortBytes(volume.Length);
-        // A folder says <DIR>; a virtual container falls through to the
-        // size it reports.
-        if (entry.Kind == EntryKind.Directory && !entry.Has(EntryFlags.Virtual))
+        // A folder says <DIR> until its size is counted (Ctrl+Space); a
+        // virtual container falls through to the size it reports.
+        if (entry.Kind == EntryKind.Directory && !entry.Has(EntryFlags.Virtual) && entry.Size < 0)
             return "<DIR>";
         // A negative size means unknown and reads as "?".
         if (entry.Size < 0)

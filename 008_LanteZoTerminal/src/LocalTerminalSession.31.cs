@@ -336,7 +336,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
 
         _captureEscape = leaving;
-        var panel = _keymap.Resolve(key, CommandContext.Panel) ?? "none";
+        var panel = _keymap.Resolve(key, CommandContext.Panel) ?? FixedPanelKey(key, text) ?? "none";
         var global = _keymap.Resolve(key, CommandContext.Global) ?? "none";
         var chars = text is { Length: > 0 } ? "  text " + TerminalText.Evidence(text) : "";
         // Two-key sequences are named too, on the key normalised the way a move reads it.
@@ -346,6 +346,44 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var move = _moves.Single(normalized) is { } single ? "  move: " + TerminalMoves.IdOf(single)
             : _moves.Starts(normalized, _ => true) ? "  move: first of two keys" : "";
         Record($"{key.ToDisplayString(), -18}{chars}  panel: {panel}  global: {global}{move}");
+    }
+
+    /// <summary>
+    /// What a fixed panel key runs (PanelKey and OnKeyCore check these whatever the keymap binds):
+    /// its command id where it has one. Typed characters count by their text, and a capital letter
+    /// as its letter, as the panels read them.
+    /// </summary>
+    private static string? FixedPanelKey(KeyChord key, string? text)
+    {
+        if (TerminalInput.IsTypedText(key, text) && text is { Length: 1 } && !char.IsAsciiLetter(text[0]))
+            return text switch
+            {
+                "'" => "nav.bookmarks", "~" => "nav.home", "=" => "compare.dirs", "/" => "panel filter",
+                "." or "," => "tab.next / tab.prev", "[" or "]" => "nav.back / nav.forward",
+                "+" or "-" => "mark by mask", "*" => "invert marks", ":" => "file.contextMenu", _ => null,
+            };
+        if (key.Mods == KeyMods.Shift && key.Key.Length == 1 && char.IsAsciiLetterUpper(key.Key[0])) key = key with { Mods = KeyMods.None };
+        return (key.Mods, key.Key) switch
+        {
+            (KeyMods.Alt, "F6") => "file.createLink",
+            (KeyMods.Ctrl, "Space") => "mark.countFolderSizes",
+            (KeyMods.Alt, "T") => "listing mode",
+            (KeyMods.Alt, ".") => "nav.toggleHidden",
+            (KeyMods.Alt, "W") => "file.addToWorkingSet",
+            (KeyMods.Ctrl, "O") => "terminal.open",
+            (KeyMods.Ctrl, "L") => "nav.goto",
+            (KeyMods.Ctrl, "J") => "operations",
+            (KeyMods.None, var letter) => letter switch
+            {
+                "A" => "file.properties", "B" => "clipboard.paste", "C" => "file.contextMenu", "D" => "tools.diskSpace",
+                "E" => "file.editsessions", "F" => "search.find", "H" => "file.checksum", "I" => "compare.files",
+                "M" => "file.bulkRename", "N" or "P" => "next / previous name", "O" => "sort menu", "Q" => "panel.quickView",
+                "R" => "deleted-item scan", "S" => "find as you type", "T" => "new empty file", "U" => "mark.none",
+                "V" => "file.verifyChecksums", "W" => "working sets", "X" => "hex editor", "Y" => "hex journals",
+                "Z" => "suspend", "F12" => "operations", _ => null,
+            },
+            _ => null,
+        };
     }
 
     /// <summary>

@@ -245,11 +245,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     {
         // Only places backed by a mounted file system go through a lane check on their outer path.
         // The rest are answered at once from the refusal text, with no probe.
-        bool mounted = location.IsFileSystem || InArchiveLocation(location)
-            || location.Scheme == "recovery"
-            && location.Container is { IsFileSystem: true }
-            && !LanteZo.Recovery.RecoveryProvider.IsDevice(location);
-        if (mounted && OuterPath(location) is { } path)
+        if (Mounted(location) && OuterPath(location) is { } path)
         {
             WhenPathAllowed(path, current, action, refused, also, problem);
             return;

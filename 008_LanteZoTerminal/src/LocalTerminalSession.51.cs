@@ -542,46 +542,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
         string? command = _keymap.Resolve(key, CommandContext.Panels);
         if (command is "file.view" or "file.viewAlternate")
         {
-            if (item.Kind != EntryKind.File)
-            {
-                _searchNotice = "F3 reads files; Enter opens a folder result.";
-                return;
-            }
-
-            if (item.Flags.HasFlag(EntryFlags.Link))
-            {
-                _searchNotice = "This result is a link, and F3 does not follow links. Enter shows it in its folder.";
-                return;
-            }
-
-            if ((item.Flags & (EntryFlags.Locked | EntryFlags.UnsupportedName)) != 0)
-            {
-                _searchNotice = "This archive member is protected or unsafe; it cannot be read here.";
-                return;
-            }
-
             int row = run.Index;
             var asNow = PageAsNow();
-            if ((item.Parent.IsFileSystem || InArchiveLocation(item.Parent)) && OuterPath(item.Parent) is { } outer)
-            {
-                WhenPathAllowed(
-                    outer,
-                    () => run.Index == row && asNow(),
-                    () => _searchNotice = null,
-                    null,
-                    null,
-                    new ProblemLine(() => _searchNotice, line => _searchNotice = line));
-                return;
-            }
-
-            // Locations that are neither local nor archives get their own refusal message.
-            if (LocationRefusal(item.Parent) is { } refused)
-            {
-                _searchNotice = refused;
-                return;
-            }
-
-            _searchNotice = null;
+            ViewResult(item, command, () => run.Index == row && asNow(),
+                new ProblemLine(() => _searchNotice ?? "", line => _searchNotice = line), Page.SearchResults);
         }
     }
 
@@ -624,13 +588,15 @@ internal sealed partial class LocalTerminalSession : IDisposable
         StatusEvidence("Found " + TerminalText.PathEvidence(ResultPath(item)));
         // The panel already shows this folder, so it is reloaded so that its listing can include
         // the result.
+        // The listing focuses the result once it has loaded; FocusItem below only reaches a
+        // listing that is already there.
         if (freshExactFocus && Active.Location == item.Parent)
         {
-            Active.Load(item.Parent, preferFileName: null);
+            Active.Load(item.Parent, preferFileName: item.Name);
         }
         else
         {
-            NavigateActive(item.Parent, focusName: null);
+            NavigateActive(item.Parent, focusName: item.Name);
         }
 
         Active.FocusItem(item);

@@ -201,9 +201,9 @@ internal sealed partial class LocalTerminalSession : System.IDisposable
                 _status = "Focus or mark 1–4,096 visible items to add as references.";
                 return;
             }
-            // Folders and items already inside result or analysis locations are refused, so a set
-            // only ever references originals.
-            if (_workingSetPending.Any(item => item.Kind == EntryKind.Folder || item.Parent.Scheme is "results" or "analysis-folder"))
+            // Items already inside result or analysis locations are refused, so a set only ever
+            // references originals (files or folders, as a Find result can be either).
+            if (_workingSetPending.Any(item => item.Parent.Scheme is "results" or "analysis-folder"))
             {
                 _workingSetPending = null;
                 _status = "Collect originals from a local folder, archive or server, not references to references.";

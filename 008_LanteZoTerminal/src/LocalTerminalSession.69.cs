@@ -565,7 +565,14 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 if (opened != null && !ReferenceEquals(opened, before))
                 {
                     opened.OpenedFrom = before;
-                    session._status = volumes == 1
+                    session._status = volumes == 0
+                        ? session.FitKeys(session._width,
+                        [
+                            $"No volume was found in {scan.shown}: it may be no disk image. Press {session.DeeperSearchKey} to search it for lost partitions.",
+                            $"No volume found; it may be no disk image. Press {session.DeeperSearchKey} to search it.",
+                            "No volume found; it may be no disk image.",
+                        ])
+                        : volumes == 1
                         ? session.FitKeys(session._width,
                         [
                             "Reading deleted items read-only. On a file: Enter shows its evidence, F3 views it, F5 reviews recovery to TARGET.",

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using LanteZo.Core.Edit;
 using LanteZo.Core.Jobs;
+using LanteZo.Core.Resources;
 using LanteZo.Core.State;
 using LanteZo.Remote.Sftp;
 
@@ -498,13 +499,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
         _searchNotice = value;
     }
 
-    void OpenSearchHit(string? path, LanteZo.Core.Resources.ItemRef item, string command)
+    void OpenSearchHit(string? path, LanteZo.Core.Resources.ItemRef item, string command, Page returnTo = Page.SearchResults)
     {
         if (path != null)
         {
             // file.viewAlternate selects the alternate viewer, both for plain paths and for
             // archive members.
-            OpenViewerAt(path, item.Size, item.Modified, command == "file.viewAlternate", Page.SearchResults);
+            OpenViewerAt(path, item.Size, item.Modified, command == "file.viewAlternate", returnTo);
             return;
         }
         var provider = _providers.For(item.Parent);
@@ -512,8 +513,55 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // raises an IOException.
         OpenViewerWith(() => new ArchiveMemberContent(provider.OpenContent(item)
             ?? throw new IOException("This member cannot be read from its archive.")),
-            command == "file.viewAlternate", Page.SearchResults,
+            command == "file.viewAlternate", returnTo,
             "Reading the result from its archive…", "Read-only archive member", null);
+    }
+
+    /// <summary>F3 on a Find result or a result panel's reference: the original is read where it
+    /// lives, once its folder or archive passes the path check. Problems go to <paramref name="problem"/>,
+    /// or to the status line when it is null.</summary>
+    void ViewResult(LanteZo.Core.Resources.ItemRef item, string command, Func<bool> current, ProblemLine? problem, Page returnTo)
+    {
+        void Say(string? line) { if (problem is null) _status = line ?? ""; else problem.Set(line!); }
+        if (item.Kind != EntryKind.File)
+        {
+            Say("F3 reads files; Enter opens a folder result.");
+            return;
+        }
+
+        if (item.Flags.HasFlag(EntryFlags.Link))
+        {
+            Say("This result is a link, and F3 does not follow links. Enter shows it in its folder.");
+            return;
+        }
+
+        if ((item.Flags & (EntryFlags.Locked | EntryFlags.UnsupportedName)) != 0)
+        {
+            Say("This archive member is protected or unsafe; it cannot be read here.");
+            return;
+        }
+
+        if ((item.Parent.IsFileSystem || InArchiveLocation(item.Parent)) && OuterPath(item.Parent) is { } outer)
+        {
+            WhenPathAllowed(
+                outer,
+                current,
+                () => { Say(null); OpenSearchHit(item.FileSystemPath, item, command, returnTo); },
+                null,
+                null,
+                problem);
+            return;
+        }
+
+        // Locations that are neither local nor archives get their own refusal message.
+        if (LocationRefusal(item.Parent) is { } refused)
+        {
+            Say(refused);
+            return;
+        }
+
+        Say(null);
+        OpenSearchHit(null, item, command, returnTo);
     }
 
     bool SearchResultCurrent(Func<bool> asNow, SearchRun run, int index)

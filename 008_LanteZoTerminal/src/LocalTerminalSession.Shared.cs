@@ -96,6 +96,11 @@ internal sealed partial class LocalTerminalSession
 
     private static bool InArchiveLocation(Location location) => location.Scheme is "zip" or "arc";
 
+    /// <summary>A place backed by a mounted file system: a folder, an archive or a disk image in one.</summary>
+    private static bool Mounted(Location location) => location.IsFileSystem || InArchiveLocation(location)
+        || location.Scheme == "recovery" && location.Container is { IsFileSystem: true }
+        && !LanteZo.Recovery.RecoveryProvider.IsDevice(location);
+
     private static bool InArchive(ListingModel listing) => listing.Location is { } shown && InArchiveLocation(shown);
     private static string DisplayPath(ListingModel listing) => listing.Location switch
     {

@@ -79,9 +79,15 @@ internal static class TerminalKeyOverrides
                 // then rejected by the registry check.
                 if (entry.Name == NavigationEntry)
                 {
+                    // "navigation": "vi" is the short form the key atlas gives for { "vi": true }.
+                    if (entry.Value.ValueKind == JsonValueKind.String && entry.Value.GetString() == "vi")
+                    {
+                        chosen = chosen with { Vi = true };
+                        continue;
+                    }
                     if (entry.Value.ValueKind != JsonValueKind.Object)
                     {
-                        problem = $"navigation must be an object, got {entry.Value.ValueKind}";
+                        problem = $"navigation must be \"vi\" or an object, got {entry.Value.ValueKind}";
                         return none;
                     }
                     Dictionary<string, string[]> moves = new(StringComparer.Ordinal);

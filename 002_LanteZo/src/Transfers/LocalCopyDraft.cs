@@ -82,7 +82,7 @@ public sealed class LocalCopyDraft : IDisposable
     /// <summary>
     /// A draft over roots captured earlier (the internal clipboard's) from <paramref name="source"/>
     /// at <paramref name="origin"/>. The caller hands over a snapshot of its own, which the draft
-    /// owns; it is released at once when the source no longer lists the store it came from.
+    /// owns; it is released at once when the source no longer lists the items it came from.
     /// </summary>
     public static LocalCopyDraft? CaptureRoots(ListingModel source, Location origin, SelectionSnapshot roots, int visibleRoots,
         Location? suggestion, Func<bool> current, IUiDispatcher owner, DeviceIoScheduler io, IFileSystemOperations files,
@@ -90,10 +90,18 @@ public sealed class LocalCopyDraft : IDisposable
     {
         if (!owner.CheckAccess()) throw new InvalidOperationException("Capture the listing on its owning loop.");
         if (source.IsDisposed || source.Location != origin || !CanCapture(origin) || roots.Count == 0
-            || !ReferenceEquals(source.Store, roots.Store))
+            || !ReferenceEquals(source.Store, roots.Store) && roots.Any(root => source.FindStoreIndex(root.Name) < 0))
         {
             roots.Release();
             return null;
+        }
+        // A refresh since the capture (a finished copy reloads its source) lists the roots anew: they
+        // are taken against the store that lists them now, and each preparation reviews them again.
+        if (!ReferenceEquals(source.Store, roots.Store))
+        {
+            var listed = new SelectionSnapshot(roots, source.Store);
+            roots.Release();
+            roots = listed;
         }
         // Lifetime is anchored to the model as it stands now: marked roots, not the focused row.
         try

@@ -18,7 +18,8 @@ internal sealed class RecoveryContent(IBlockSource source, RecoveryItem item, Ac
     public bool CanSeek => true;
     public string? LocalPath => null;
 
-    public ContentRevision? GetRevision() => null;
+    /// <summary>The item's bytes as the scan found them: its length, fixed for as long as it is open.</summary>
+    public ContentRevision? GetRevision() => new ContentRevision(Length, 0, null);
 
     public int Read(long offset, Span<byte> buffer)
     {

@@ -59,7 +59,7 @@ public sealed class CommandRegistry
         C("app.checkUpdates", "Check for updates", "Application", "", CommandContext.Global),
         C("app.changeShortcut", "Change shortcut", "Application", "", CommandContext.Global),
         C("file.view", "View", "File", "F3", bar: "View"),
-        C("file.viewAlternate", "View as hex", "File", "Shift+F3"),
+        C("file.viewAlternate", "View as hex", "File", "Alt+F3"),
         C("file.edit", "Edit", "File", "F4", bar: "Edit"),
         C("file.editNew", "New text file", "File", "Shift+F4"),
         C("file.copy", "Copy", "File", "F5", bar: "Copy"),

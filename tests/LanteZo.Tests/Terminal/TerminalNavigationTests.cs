@@ -1,0 +1,83 @@
+using LanteZo.Core.Commands;
+using Xunit;
+
+namespace LanteZo.Tests.Terminal;
+
+/// <summary>
+/// Going up (Enter on "..", Backspace in a disk-image tab), Find results (F3 reads one, Enter shows it in
+/// its folder) and a second paste of the session buffer, driven through the keys as TerminalKeyTests does.
+/// </summary>
+public sealed partial class TerminalKeyTests
+{
+    [Fact]
+    public void EnterOnTheParentRowGoesUpAndFocusesTheFolderLeft()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "sub"));
+        File.WriteAllText(Path.Join(Left, "sub", "inner.txt"), "inner\n");
+        Screen(text => text.Contains("sub/"));
+        Press("Down");
+        Press("Enter");
+        Screen(text => text.Contains("inner.txt"));
+        Press("Home");
+        Press("Enter");
+        Assert.Contains(">  sub/", Screen(text => text.Contains("notes.txt") && text.Contains(">  sub/")));
+    }
+
+    [Fact]
+    public void BackspaceInADiskImageReachesItsVolumeListAndEnterOnTheParentRowClosesItsTab()
+    {
+        ScanImageWithDeletedFile();
+        Press("Back");
+        var volumes = Screen(text => !text.Contains("gone-report.txt") && text.Contains("Volume"));
+        Assert.DoesNotContain("Already at the top", volumes);
+        Press("Home");
+        Press("Enter");
+        Assert.Contains(">  disk.img", Screen(text => text.Contains(">  disk.img") && text.Contains("notes.txt")));
+    }
+
+    [Fact]
+    public void F3ReadsAFindResultAndEnterShowsItFocusedInItsFolder()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "d"));
+        File.WriteAllText(Path.Join(Left, "d", "target.md"), "found words\n");
+        Screen(text => text.Contains("d/"));
+        Press("F");
+        Press("U", KeyMods.Ctrl);
+        Type("target.md");
+        Press("Enter");
+        var results = Screen(text => text.Contains("P Panel") && text.Contains("target.md"));
+        Assert.DoesNotContain("target.md/target.md", results);
+        Assert.Contains("d/target.md", results);
+        Press("F3");
+        Assert.Contains("found words", Screen(text => text.Contains("found words")));
+        Press("Escape");
+        Screen(text => text.Contains("P Panel"));
+        Press("Enter");
+        Assert.Contains(">  target.md", Screen(text => text.Contains(">  target.md")));
+    }
+
+    [Fact]
+    public void ACopiedBufferIsPastedAgainAfterItsFirstCopyFinished()
+    {
+        Directory.CreateDirectory(Path.Join(Right, "again"));
+        Press("Down");
+        Press("C", KeyMods.Ctrl);
+        Press("Tab");
+        Press("R", KeyMods.Ctrl);
+        Screen(text => text.Contains("again/"));
+        Press("B");
+        Screen(text => text.Contains("Enter/F8 Start"));
+        Approve();
+        Screen(_ => File.Exists(Path.Join(Right, "notes.txt")));
+        JobsTakenIn();
+        Press("Home");
+        Press("Down");
+        Press("Enter");
+        Screen(text => text.Contains("..") && !text.Contains("again/"));
+        Press("B");
+        Assert.Contains("Enter/F8 Start", Screen(text => text.Contains("Enter/F8 Start") || text.Contains("no longer listed")));
+        Approve();
+        Screen(_ => File.Exists(Path.Join(Right, "again", "notes.txt")));
+        Assert.Equal("hello from the left panel\n", File.ReadAllText(Path.Join(Right, "again", "notes.txt")));
+    }
+}
