@@ -39,6 +39,56 @@ internal sealed class SystemShell
         using var process = Process.Start(start) ?? throw new IOException("The file manager could not be started.");
     }
 
+    /// <summary>Opens a local file in the program the system opens it with.</summary>
+    internal void Open(string path) => Start(OperatingSystem.IsMacOS() ? "/usr/bin/open" : "xdg-open", path);
+
+    /// <summary>Opens a local file in the system's text editor (its default program outside macOS).</summary>
+    internal void Edit(string path)
+    {
+        if (OperatingSystem.IsMacOS()) Start("/usr/bin/open", "-t", path);
+        else Open(path);
+    }
+
+    /// <summary>Opens the system's terminal in a local folder.</summary>
+    internal void OpenTerminal(string folder)
+    {
+        if (OperatingSystem.IsWindows()) { Start("cmd.exe", folder, "/k"); return; }
+        if (OperatingSystem.IsMacOS()) { Start("/usr/bin/open", "-a", "Terminal", folder); return; }
+        // The freedesktop terminal chooser first, then the Debian alternative, then xterm.
+        foreach (var terminal in new[] { "xdg-terminal-exec", "x-terminal-emulator", "xterm" })
+        {
+            try
+            {
+                using var process = Process.Start(new ProcessStartInfo(terminal) { UseShellExecute = false, WorkingDirectory = folder });
+                return;
+            }
+            catch (System.ComponentModel.Win32Exception) { }
+        }
+        throw new IOException("No terminal program was found (xdg-terminal-exec, x-terminal-emulator or xterm).");
+    }
+
+    /// <summary>Starts a program on a file; on Windows, the file itself through the shell.</summary>
+    private static void Start(string program, params string[] arguments)
+    {
+        ProcessStartInfo start;
+        if (OperatingSystem.IsWindows())
+        {
+            start = program == "cmd.exe"
+                ? new ProcessStartInfo(program, arguments[1]) { UseShellExecute = false, WorkingDirectory = arguments[0] }
+                : new ProcessStartInfo(arguments[^1]) { UseShellExecute = true };
+        }
+        else
+        {
+            start = new ProcessStartInfo(program) { UseShellExecute = false };
+            foreach (var argument in arguments) start.ArgumentList.Add(argument);
+        }
+        try { using var process = Process.Start(start); }
+        catch (System.ComponentModel.Win32Exception error)
+        {
+            throw new IOException(Path.GetFileName(program) + " could not be started: " + error.Message, error);
+        }
+    }
+
     private static bool TryRun(ProcessStartInfo start)
     {
         try

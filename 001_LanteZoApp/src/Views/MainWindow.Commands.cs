@@ -34,6 +34,7 @@ public sealed partial class MainWindow
         RegisterOperationCommands();
         RegisterFileCommands();
         RegisterToolCommands();
+        RegisterFileMenuCommands();
     }
 
     /// <summary>The marked folders of the active panel, else the folder it shows.</summary>
@@ -64,6 +65,8 @@ public sealed partial class MainWindow
     private async Task ViewFocusedAsync(bool hex, bool browse)
     {
         if (Focused() is not { } item || Model.ActiveTab is not { } tab) return;
+        // A saved "view" association views a local file in its own program.
+        if (!hex && item.FileSystemPath is { } path && await RunAssociationAsync("view", path)) return;
         var services = Model.Services;
         var provider = services.Providers.For(item.Parent);
         string device = provider.GetDeviceKey(item.Parent);

@@ -190,18 +190,14 @@ public sealed partial class MainWindow : Window
     {
         base.OnKeyDown(e);
         if (e.Handled || Model.Dialogs.IsOpen) return;
-        // A key chord of the key map runs its command, as the menu entry would.
-        foreach (var (_, id) in _commandControls)
+        // A key chord of the key map runs its command, as the menu entry would: a key the
+        // window's global commands bind (F2, the user menu) before the panels' own.
+        if (KeyMapper.ToChord(e.Key, e.KeyModifiers) is { } pressed
+            && Model.Services.Keymap.Resolve(pressed, [LanteZo.Core.Commands.CommandContext.Global, LanteZo.Core.Commands.CommandContext.Panel]) is { } id
+            && _commandControls.Any(control => control.Id == id))
         {
-            foreach (var chord in Model.Services.Keymap.GetChords(id))
-            {
-                if (KeyMapper.ToGesture(chord) is { } gesture && gesture.Matches(e))
-                {
-                    e.Handled = true;
-                    Model.Execute(id);
-                    return;
-                }
-            }
+            e.Handled = true;
+            Model.Execute(id);
         }
     }
 }

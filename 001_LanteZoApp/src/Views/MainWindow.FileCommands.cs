@@ -1,0 +1,160 @@
+using System.Text;
+using LanteZo.App.Services;
+using LanteZo.App.ViewModels;
+using LanteZo.Core.FileSystem;
+using LanteZo.Core.Jobs;
+using LanteZo.Core.Resources;
+using LanteZo.Core.Search;
+using LanteZo.Core.Threading;
+using LanteZo.Transfers;
+using Location = LanteZo.Core.Resources.Location;
+
+namespace LanteZo.App.Views;
+
+// The file commands of the File menu, its keys and the context menu, each through the review,
+// draft and job that the terminal program takes for the same command.
+public sealed partial class MainWindow
+{
+    private void RegisterFileMenuCommands()
+    {
+        var vm = Model;
+        vm.Register("file.copy", () => TransferAsync(JobKind.Copy), () => TransferRefusal(JobKind.Copy));
+        vm.Register("file.move", () => TransferAsync(JobKind.Move), () => TransferRefusal(JobKind.Move));
+        vm.Register("file.rename", () => TransferAsync(JobKind.Move, rename: true), () => OneItemRefusal());
+        vm.Register("file.duplicate", () => TransferAsync(JobKind.Copy, duplicate: true), () => OneItemRefusal());
+        vm.Register("file.delete", () => DeleteAsync(permanent: false), () => DeleteRefusal());
+        vm.Register("file.deletePermanent", () => DeleteAsync(permanent: true), () => DeleteRefusal());
+        vm.Register("file.mkdir", () => CreateItemAsync(JobKind.CreateDirectory), () => LocalFolderRefusal());
+        vm.Register("file.editNew", () => CreateItemAsync(JobKind.CreateFile), () => LocalFolderRefusal());
+        RegisterOpenCommands();
+    }
+
+    /// <summary>The active tab of the panel that is not active: the target of a copy or move.</summary>
+    private TabViewModel? OtherTab() =>
+        Model.Workspace.Panels.FirstOrDefault(p => !ReferenceEquals(p, Model.Workspace.ActivePanel))?.ActiveTab;
+
+    private string? LocalFolderRefusal() =>
+        Model.ActiveTab?.Location is { IsFileSystem: true } ? null : "Open a local folder first.";
+
+    private string? TransferRefusal(JobKind kind)
+    {
+        if (Model.ActiveTab?.Location is not { } source || !(source.IsFileSystem || ResultSetProvider.IsResultSet(source)))
+            return "Open a local folder or a result set first.";
+        if (Selection().Count == 0) return "Mark or focus the items first.";
+        if (OtherTab()?.Location is not { IsFileSystem: true }) return "Open a local folder in the other panel to " + (kind == JobKind.Copy ? "copy" : "move") + " into.";
+        return null;
+    }
+
+    private string? OneItemRefusal()
+    {
+        if (LocalFolderRefusal() is { } refusal) return refusal;
+        if (Model.ActiveTab!.Listing.HasMarks) return "Clear the marks, and focus the one item.";
+        return Focused() is null ? "Focus a file or folder first." : null;
+    }
+
+    private string? DeleteRefusal() => LocalFolderRefusal() ?? (Selection().Count == 0 ? "Mark or focus the items first." : null);
+
+    private string SelectionSummary(IReadOnlyList<ItemRef> items) =>
+        items.Count == 1 ? "“" + Formatters.SafeName(items[0].Name) + "”" : $"{items.Count:N0} items";
+
+    /// <summary>
+    /// Copies or moves the selection into the other panel's folder; rename and duplicate keep the one
+    /// focused item in its own folder under the name the user types.
+    /// </summary>
+    private async Task TransferAsync(JobKind kind, bool rename = false, bool duplicate = false)
+    {
+        var vm = Model;
+        var services = vm.Services;
+        if (vm.ActiveTab is not { Location: { } sourceLocation } tab) return;
+        bool inPlace = rename || duplicate;
+        var target = inPlace ? tab : OtherTab();
+        if (target?.Location is not { } suggestion) return;
+        var items = Selection();
+        string? exactPath = null;
+        (int, int)? select = null;
+        if (inPlace && Focused() is { } focused)
+        {
+            string name = rename ? focused.Name
+                : PathUtil.MakeUniqueName(focused.Name, candidate => tab.Listing.FindStoreIndex(candidate) >= 0, focused.IsContainer);
+            exactPath = Path.Join(sourceLocation.Path, name);
+            string stem = focused.IsContainer ? name : Path.GetFileNameWithoutExtension(name);
+            select = (exactPath.Length - name.Length, stem.Length == 0 ? name.Length : stem.Length);
+        }
+        // The destination panel must still be the one chosen, showing the folder it showed.
+        bool Current() => ReferenceEquals(target, inPlace ? Model.ActiveTab : OtherTab()) && target.Location == suggestion;
+        using var draft = await LocalCopyDraft.CaptureAsync(tab.Listing, suggestion, Current, services.Ui, services.Io, services.Jobs.FileOperations);
+        if (draft is null) { vm.Notify("Focus or mark an item to transfer.", true); return; }
+        var input = new TransferDialogInput(kind, items, SelectionSummary(items), exactPath ?? suggestion.Path,
+            rename ? "New name" : "Destination", draft.HiddenRootCount, ResultSetProvider.IsResultSet(sourceLocation))
+        {
+            BaseLocation = sourceLocation,
+            InitialLocation = suggestion,
+            LocalDraft = draft,
+        };
+        if (await TransferReviewDialog.ShowAsync(vm.Dialogs, input, rename, select) is not { LocalReview: { } review } result) return;
+        var job = draft.Submit(review, result.Queue ? QueueMode.Later : QueueMode.Automatic, services.Jobs, _ => { });
+        vm.Notify(job.Title + (result.Queue ? " queued." : " started."));
+    }
+
+    /// <summary>Moves the selection to the trash, or deletes it permanently, after the delete review.</summary>
+    private async Task DeleteAsync(bool permanent)
+    {
+        var vm = Model;
+        var services = vm.Services;
+        if (vm.ActiveTab is not { Location.IsFileSystem: true } tab) return;
+        var items = Selection();
+        using var draft = await LocalDeleteDraft.CaptureAsync(tab.Listing, services.Ui, services.Io, services.Jobs.FileOperations);
+        if (draft is null) { vm.Notify("Focus or mark an item to delete.", true); return; }
+        var input = new DeleteDialogInput(items, SelectionSummary(items), permanent, draft.HiddenRootCount, [], false);
+        if (await TransferReviewDialog.ShowDeleteAsync(vm.Dialogs, input, draft) is not { } review) return;
+        var job = draft.Submit(review, services.Jobs, _ => { });
+        vm.Notify(job.Title + " started.");
+    }
+
+    /// <summary>
+    /// Creates a folder (F7) or an empty text file (Shift+F4) in the active folder under the name typed;
+    /// the new text file then opens in the editor.
+    /// </summary>
+    private async Task CreateItemAsync(JobKind kind)
+    {
+        var vm = Model;
+        var services = vm.Services;
+        if (vm.ActiveTab is not { Location: { IsFileSystem: true } parent } tab) return;
+        bool folder = kind == JobKind.CreateDirectory;
+        var evidence = await services.Io.RunOwned(PathUtil.GetDeviceKey(parent.Path), IoPriority.Foreground,
+            ct => DestinationPathReview.Capture(parent.Path, services.Jobs.FileOperations, ct.ThrowIfCancellationRequested));
+        string? name = await vm.Dialogs.ShowInputAsync(folder ? "New folder" : "New text file",
+            (folder ? "Name of the new folder in " : "Name of the new text file in ") + Formatters.SafeName(parent.Path) + ":", folder ? "" : "new.txt");
+        if (string.IsNullOrEmpty(name)) return;
+        string? problem = PathUtil.ValidateNewName(name);
+        if (problem is null && Encoding.UTF8.GetByteCount(name) > 255) problem = "A name holds at most 255 UTF-8 bytes.";
+        if (problem is not null) { vm.Notify(problem, true); return; }
+        if (tab.Location != parent) { vm.Notify("The panel now shows another folder. Try again.", true); return; }
+        var job = services.Jobs.Submit(new JobRequest
+        {
+            Kind = kind, Destination = parent, NewName = name, ExpectedDestinationPath = evidence,
+            Description = (folder ? "Create folder " : "Create file ") + name,
+        });
+        vm.Notify(job.Title + " started.");
+        if (folder || await FinishedAsync(job) is not JobState.Completed) return;
+        var created = new ItemRef(parent, name, EntryKind.File, 0);
+        tab.Listing.Refresh();
+        await EditAsync(created);
+    }
+
+    /// <summary>The state a job ends in.</summary>
+    private Task<JobState> FinishedAsync(Job job)
+    {
+        var jobs = Model.Services.Jobs;
+        var ended = new TaskCompletionSource<JobState>(TaskCreationOptions.RunContinuationsAsynchronously);
+        void Finished(Job finished)
+        {
+            if (finished != job) return;
+            jobs.JobFinished -= Finished;
+            ended.TrySetResult(job.State);
+        }
+        jobs.JobFinished += Finished;
+        if (job.State.IsFinished()) Finished(job);
+        return ended.Task;
+    }
+}

@@ -1,0 +1,127 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using LanteZo.App.Services;
+using LanteZo.App.Views;
+using LanteZo.Core.Listing;
+using Xunit;
+
+namespace LanteZo.Tests.App;
+
+/// <summary>
+/// The file commands of the desktop window, each run as its menu entry runs it (MainViewModel.Execute),
+/// answered in the window's own dialogs, and checked on disk.
+/// </summary>
+public sealed class DesktopFileCommandTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-app-files-").FullName;
+    private string Left => Path.Join(_root, "left");
+    private string Right => Path.Join(_root, "right");
+
+    private async Task<MainWindow> OpenAsync(string focus)
+    {
+        Directory.CreateDirectory(Left);
+        Directory.CreateDirectory(Right);
+        var app = (LanteZo.App.App)Avalonia.Application.Current!;
+        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: Left, Right: Right));
+        window.Show();
+        var tab = window.Model.ActiveTab!;
+        await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FindStoreIndex(focus) >= 0);
+        foreach (var panel in window.Model.Workspace.Panels)
+            await Until(() => panel.ActiveTab!.Listing.State == ListingState.Ready);
+        Assert.True(tab.Listing.FocusName(focus));
+        return window;
+    }
+
+    [AvaloniaFact]
+    public async Task CopyReviewsTheOtherPanelsFolderAndCopiesThere()
+    {
+        Directory.CreateDirectory(Left);
+        File.WriteAllText(Path.Join(Left, "report.txt"), "contents");
+        var window = await OpenAsync("report.txt");
+        try
+        {
+            window.Model.Execute("file.copy");
+            var copy = await Find<Button>(window, button => Equals(button.Content, "Copy") && button.IsEffectivelyEnabled);
+            await Find<TextBox>(window, box => box.Text == Right);
+            copy.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => File.Exists(Path.Join(Right, "report.txt")));
+            Assert.Equal("contents", File.ReadAllText(Path.Join(Right, "report.txt")));
+            Assert.True(File.Exists(Path.Join(Left, "report.txt")));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task DeletePermanentlyRemovesTheFocusedFolderAfterItsReview()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "old", "inner"));
+        File.WriteAllText(Path.Join(Left, "old", "inner", "a.txt"), "a");
+        var window = await OpenAsync("old");
+        try
+        {
+            window.Model.Execute("file.deletePermanent");
+            await Find<TextBlock>(window, text => text.Text?.StartsWith("1 file(s)") == true, window.Model);
+            var delete = await Find<Button>(window, button => Equals(button.Content, "Delete permanently") && button.IsEffectivelyEnabled);
+            delete.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => !Directory.Exists(Path.Join(Left, "old")));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task NewFolderThenRenameKeepTheirFolder()
+    {
+        Directory.CreateDirectory(Left);
+        File.WriteAllText(Path.Join(Left, "draft.txt"), "text");
+        var window = await OpenAsync("draft.txt");
+        try
+        {
+            window.Model.Execute("file.mkdir");
+            (await Find<TextBox>(window, box => box.IsEffectivelyEnabled && box.Text == "")).Text = "made";
+            (await Find<Button>(window, button => Equals(button.Content, "OK"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var listing = window.Model.ActiveTab!.Listing;
+            await Until(() => Directory.Exists(Path.Join(Left, "made")) && listing.State == ListingState.Ready && listing.FindStoreIndex("made") >= 0);
+            Assert.True(listing.FocusName("draft.txt"));
+
+            // Rename offers the focused item's own path, its stem selected, and renames in place.
+            window.Model.Execute("file.rename");
+            var name = await Find<TextBox>(window, box => box.Text?.EndsWith("draft.txt") == true, window.Model);
+            name.Text = Path.Join(Left, "final.txt");
+            var rename = await Find<Button>(window, button => Equals(button.Content, "Rename") && button.IsEffectivelyEnabled);
+            rename.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => File.Exists(Path.Join(Left, "final.txt")));
+            Assert.False(File.Exists(Path.Join(Left, "draft.txt")));
+            Assert.Equal("text", File.ReadAllText(Path.Join(Left, "final.txt")));
+        }
+        finally { window.Close(); }
+    }
+
+    internal static async Task<T> Find<T>(Window window, Func<T, bool> match, LanteZo.App.ViewModels.MainViewModel? model = null) where T : Control
+    {
+        T? found = null;
+        await Until(() => (found = window.GetVisualDescendants().OfType<T>().FirstOrDefault(match)) is not null,
+            () => model?.LastNotification?.Message + " | " + string.Join(" / ", window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t?.Length > 0).TakeLast(8)));
+        return found!;
+    }
+
+    /// <summary>Runs the UI thread's work until the condition holds; fails after 20 seconds.</summary>
+    internal static async Task Until(Func<bool> condition, Func<string>? shown = null)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The window did not get there in 20 seconds. " + shown?.Invoke());
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); }
+        catch (IOException) { }
+    }
+}
