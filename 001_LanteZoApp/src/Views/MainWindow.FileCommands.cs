@@ -27,6 +27,7 @@ public sealed partial class MainWindow
         vm.Register("file.mkdir", () => CreateItemAsync(JobKind.CreateDirectory), () => LocalFolderRefusal());
         vm.Register("file.editNew", () => CreateItemAsync(JobKind.CreateFile), () => LocalFolderRefusal());
         RegisterOpenCommands();
+        RegisterSearchAndArchiveCommands();
     }
 
     /// <summary>The active tab of the panel that is not active: the target of a copy or move.</summary>

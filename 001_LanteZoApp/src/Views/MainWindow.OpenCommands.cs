@@ -52,7 +52,7 @@ public sealed partial class MainWindow
     private async Task OpenFocusedAsync()
     {
         if (Focused() is not { } item || Model.ActiveTab is not { } tab) return;
-        if (Model.Services.Providers.For(item.Parent).GetChildLocation(item) is { } child)
+        if ((Model.Services.Providers.For(item.Parent).GetChildLocation(item) ?? ArchiveRoot(item)) is { } child)
         {
             tab.Navigate(child);
             return;

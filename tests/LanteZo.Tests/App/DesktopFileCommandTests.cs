@@ -99,6 +99,50 @@ public sealed class DesktopFileCommandTests : IDisposable
         finally { window.Close(); }
     }
 
+    [AvaloniaFact]
+    public async Task FindListsMatchesUnderTheFolderAndShowsThemInATab()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "deep"));
+        File.WriteAllText(Path.Join(Left, "deep", "wanted.md"), "x");
+        File.WriteAllText(Path.Join(Left, "other.txt"), "x");
+        var window = await OpenAsync("deep");
+        try
+        {
+            window.Model.Execute("search.find");
+            (await Find<TextBox>(window, box => box.Text == "*")).Text = "*.md";
+            (await Find<Button>(window, button => Equals(button.Content, "Find"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Find<TextBlock>(window, text => text.Text == "1 found.", window.Model);
+            (await Find<Button>(window, button => Equals(button.Content, "Show in panel") && button.IsEffectivelyEnabled)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => window.Model.ActiveTab!.Listing is { State: ListingState.Ready, TotalCount: > 0 } shown
+                && shown.Location?.Scheme == LanteZo.Core.Search.ResultSetProvider.ResultScheme);
+            var results = window.Model.ActiveTab!.Listing;
+            Assert.Equal("wanted.md", results.GetItemRef(0).Name);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task UnpackCopiesEveryMemberIntoTheOtherPanelsFolder()
+    {
+        Directory.CreateDirectory(Left);
+        using (var zip = System.IO.Compression.ZipFile.Open(Path.Join(Left, "pack.zip"), System.IO.Compression.ZipArchiveMode.Create))
+        {
+            using (var writer = new StreamWriter(zip.CreateEntry("top.txt").Open())) writer.Write("top");
+            using (var writer = new StreamWriter(zip.CreateEntry("sub/inner.txt").Open())) writer.Write("inner");
+        }
+        var window = await OpenAsync("pack.zip");
+        try
+        {
+            window.Model.Execute("file.unpack");
+            await Find<TextBox>(window, box => box.Text == Right);
+            (await Find<Button>(window, button => Equals(button.Content, "OK"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => File.Exists(Path.Join(Right, "sub", "inner.txt")) && File.Exists(Path.Join(Right, "top.txt")),
+                () => window.Model.LastNotification?.Message ?? "");
+            Assert.Equal("inner", File.ReadAllText(Path.Join(Right, "sub", "inner.txt")));
+        }
+        finally { window.Close(); }
+    }
+
     internal static async Task<T> Find<T>(Window window, Func<T, bool> match, LanteZo.App.ViewModels.MainViewModel? model = null) where T : Control
     {
         T? found = null;

@@ -1,0 +1,168 @@
+using Avalonia.Controls;
+using LanteZo.App.Services;
+using LanteZo.App.ViewModels;
+using LanteZo.Core.FileSystem;
+using LanteZo.Core.Jobs;
+using LanteZo.Core.Listing;
+using LanteZo.Core.Operations;
+using LanteZo.Core.Resources;
+using LanteZo.Core.Search;
+using LanteZo.Core.Threading;
+using Location = LanteZo.Core.Resources.Location;
+
+namespace LanteZo.App.Views;
+
+// Find files, archives (unpack and test) and checksums of the selection.
+public sealed partial class MainWindow
+{
+    private void RegisterSearchAndArchiveCommands()
+    {
+        var vm = Model;
+        vm.Register("search.find", FindFilesAsync, () => LocalFolderRefusal());
+        vm.Register("file.unpack", UnpackAsync, () => ArchiveRefusal() ?? (OtherTab()?.Location is { IsFileSystem: true } ? null : "Open a local folder in the other panel to unpack into."));
+        vm.Register("file.testarchive", TestArchivesAsync, () => Selection() switch
+        {
+            [] => "Mark or focus the archives first.",
+            var items when items.Any(i => i.IsContainer || i.FileSystemPath is null) => "Only local archive files can be tested.",
+            _ => null,
+        });
+        vm.Register("file.checksum", ChecksumsAsync, () => Selection() switch
+        {
+            [] => "Mark or focus the files first.",
+            var items when items.Any(i => i.IsContainer || i.FileSystemPath is null) => "Checksums are calculated for local files only.",
+            _ => null,
+        });
+    }
+
+    /// <summary>Finds files under the active folder; the results open in a new tab, or the panel goes to the one chosen.</summary>
+    private async Task FindFilesAsync()
+    {
+        var vm = Model;
+        if (vm.ActiveTab?.Path is not { } folder || vm.Workspace.ActivePanel is not { } panel) return;
+        var result = await SearchDialog.ShowAsync(vm.Dialogs, folder, vm.Services.Io);
+        switch (result)
+        {
+            case { Outcome: SearchDialogOutcome.ShowResults, Set: { } set }:
+                if (vm.Services.Providers.Get(ResultSetProvider.ResultScheme) is not ResultSetProvider results)
+                    vm.Services.Providers.Register(results = new ResultSetProvider());
+                results.Adopt(set);
+                panel.ActiveTab = vm.OpenTab(panel, ResultSetProvider.LocationOf(set));
+                break;
+            case { Outcome: SearchDialogOutcome.GoToItem, Item: { } item }:
+                vm.ActiveTab?.Navigate(item.Parent, item.Name);
+                break;
+        }
+    }
+
+    /// <summary>The focused archive file as the location its provider lists, or why there is none.</summary>
+    private string? ArchiveRefusal() => Focused() switch
+    {
+        null => "Focus an archive first.",
+        { IsContainer: true } => "The focused item is a folder.",
+        var item when ArchiveRoot(item) is null => "The focused file is not an archive LanteZo can open.",
+        _ => null,
+    };
+
+    /// <summary>
+    /// The root of a local archive file as a location: a ZIP through the ZIP provider, which can change
+    /// it, any other archive through the read-only archive reader. Null for anything else.
+    /// </summary>
+    private static Location? ArchiveRoot(ItemRef item)
+    {
+        if (item.IsContainer || item.FileSystemPath is not { } path || !LanteZo.Archives.ArchiveRegistry.IsArchive(path)) return null;
+        Span<byte> head = stackalloc byte[4];
+        bool zip;
+        try
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1);
+            zip = stream.ReadAtLeast(head, 4, throwOnEndOfStream: false) == 4 && (head.SequenceEqual("PK\x03\x04"u8) || head.SequenceEqual("PK\x05\x06"u8));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return null; }
+        return new Location(zip ? "zip" : "arc", "", Location.FileSystem(path));
+    }
+
+    /// <summary>Unpacks every member of the focused archive into a folder (the other panel's at first), as a copy out of the archive.</summary>
+    private async Task UnpackAsync()
+    {
+        var vm = Model;
+        var services = vm.Services;
+        if (Focused() is not { } archive || ArchiveRoot(archive) is not { } inside
+            || OtherTab()?.Path is not { } suggestion) return;
+        string? typed = await vm.Dialogs.ShowInputAsync("Unpack", $"Unpack every member of “{Formatters.SafeName(archive.Name)}” into:", suggestion);
+        if (string.IsNullOrWhiteSpace(typed)) return;
+        string target = Path.GetFullPath(typed, vm.ActiveTab?.Path ?? suggestion);
+        Directory.CreateDirectory(target);
+        var destination = Location.FileSystem(target);
+        var evidence = await services.Io.RunOwned(PathUtil.GetDeviceKey(target), IoPriority.Foreground,
+            ct => DestinationPathReview.Capture(target, services.Jobs.FileOperations, ct.ThrowIfCancellationRequested));
+        // The archive is listed as a panel lists it, and its top-level members are copied out.
+        using var listing = (vm.NewListing ?? throw new InvalidOperationException("No listing can be made now."))();
+        var listed = new TaskCompletionSource();
+        void Changed(object? sender, ListingChange change)
+        {
+            if (listing.State is ListingState.Ready or ListingState.Complete or ListingState.Failed) listed.TrySetResult();
+        }
+        listing.Changed += Changed;
+        listing.Load(inside);
+        Changed(null, default!);
+        await listed.Task;
+        listing.Changed -= Changed;
+        if (listing.State is ListingState.Failed)
+        {
+            vm.Notify($"“{Formatters.SafeName(archive.Name)}” could not be read: " + Formatters.SafeName(listing.Error ?? "unknown error"), true);
+            return;
+        }
+        var members = Enumerable.Range(0, listing.Store.Count).Where(i => listing.Store[i].Kind != EntryKind.Parent)
+            .Select(listing.GetItemRef).ToList();
+        if (members.Count == 0) { vm.Notify($"“{Formatters.SafeName(archive.Name)}” holds nothing to unpack."); return; }
+        var job = services.Jobs.Submit(new JobRequest
+        {
+            Kind = JobKind.Copy, Sources = members, Destination = destination, ExpectedDestinationPath = evidence,
+            Options = new TransferOptions { Conflicts = ConflictPolicy.Ask },
+            Description = $"Extract {members.Count:N0} member(s) of {archive.Name}",
+        });
+        vm.Notify(job.Title + " started.");
+    }
+
+    /// <summary>Tests the selected archives: each member is decoded and checked; Operations and the status line tell the outcome.</summary>
+    private Task TestArchivesAsync()
+    {
+        var items = Selection();
+        var job = Model.Services.Jobs.Submit(new JobRequest
+        {
+            Kind = JobKind.ArchiveTest, Sources = items, Description = "Test " + SelectionSummary(items),
+        });
+        Model.Notify(job.Title + " started.");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Calculates a checksum of each selected file and shows them, to copy or save as a checksum file beside them.</summary>
+    private async Task ChecksumsAsync()
+    {
+        var vm = Model;
+        var files = Selection();
+        if (vm.ActiveTab?.Path is not { } folder || files.Count == 0) return;
+        var kinds = new[] { ChecksumKind.Sha256, ChecksumKind.Md5, ChecksumKind.Sha1, ChecksumKind.Sha512, ChecksumKind.Crc32 };
+        string? chosen = await vm.Dialogs.ChooseAsync("Calculate checksums", "Checksum of " + SelectionSummary(files) + ":",
+            kinds.Select(Checksums.Name).Append("Cancel").ToList());
+        if (kinds.FirstOrDefault(k => Checksums.Name(k) == chosen) is var kind && chosen is null or "Cancel") return;
+        string text = await vm.Dialogs.RunAsync("Calculating checksums…", () => string.Join("\n", files.Select(file =>
+        {
+            using var stream = new FileStream(file.FileSystemPath!, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 1 << 16);
+            return Checksums.Compute(kind, stream, null, CancellationToken.None) + "  " + file.Name;
+        })) + "\n");
+        string manifest = Path.Join(folder, Checksums.Name(kind).Replace("-", "") + "SUMS");
+        var shown = new TextBox { Text = text, IsReadOnly = true, AcceptsReturn = true, FontFamily = new Avalonia.Media.FontFamily("monospace"), MaxHeight = 320, MinWidth = 520 };
+        var answer = await vm.Dialogs.ShowCustomAsync("Checksums (" + Checksums.Name(kind) + ")", shown,
+            new DialogButtonList(new DialogButton("Copy", "copy", IsDefault: true), new DialogButton("Save " + Path.GetFileName(manifest), "save"),
+                new DialogButton("Close", null, IsCancel: true)), resizable: true);
+        if (answer is "copy") vm.CopyTextToClipboard(text);
+        else if (answer is "save")
+        {
+            if (File.Exists(manifest) && !await vm.Dialogs.ConfirmAsync("Save checksums", Path.GetFileName(manifest) + " exists. Replace it?", "Replace", destructive: true)) return;
+            await File.WriteAllTextAsync(manifest, text);
+            vm.Notify("Saved the checksums to " + Formatters.SafeName(manifest) + ".");
+            vm.ActiveTab.Listing.Refresh();
+        }
+    }
+}
