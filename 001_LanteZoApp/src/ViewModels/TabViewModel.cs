@@ -63,11 +63,36 @@ public sealed class TabViewModel : IDisposable
         ? System.IO.Path.GetFileName(location.Path.TrimEnd('/', '\\')) is { Length: > 0 } name ? name : location.Path
         : "");
 
+    /// <summary>The locations Back returns to, the last first.</summary>
+    public List<Location> BackHistory { get; } = [];
+
+    /// <summary>The locations Back left, which Forward returns to, the last first.</summary>
+    public List<Location> ForwardHistory { get; } = [];
+
     /// <summary>Shows another location, focusing the named entry once it is listed.</summary>
     public void Navigate(Location location, string? focus = null)
     {
+        // A new location is remembered for Back; any new navigation discards the forward list.
+        if (Location is { } current && !Equals(current, location))
+        {
+            BackHistory.Add(current);
+            ForwardHistory.Clear();
+        }
         NavigationGeneration++;
         Listing.Load(location, focus);
+    }
+
+    /// <summary>Returns to the previous (or, forward, the next) location; false when there is none.</summary>
+    public bool Step(bool forward)
+    {
+        var go = forward ? ForwardHistory : BackHistory;
+        if (go.Count == 0 || Location is not { } current) return false;
+        var location = go[^1];
+        go.RemoveAt(go.Count - 1);
+        (forward ? BackHistory : ForwardHistory).Add(current);
+        NavigationGeneration++;
+        Listing.Load(location);
+        return true;
     }
 
     public void Dispose() => Listing.Dispose();

@@ -34,6 +34,10 @@ public sealed partial class MainWindow
         RegisterOperationCommands();
         RegisterFileCommands();
         RegisterToolCommands();
+        RegisterNavigationCommands();
+        RegisterMarkCommands();
+        RegisterPanelCommands();
+        RegisterAppCommands();
     }
 
     /// <summary>The marked folders of the active panel, else the folder it shows.</summary>
@@ -64,6 +68,7 @@ public sealed partial class MainWindow
     private async Task ViewFocusedAsync(bool hex, bool browse)
     {
         if (Focused() is not { } item || Model.ActiveTab is not { } tab) return;
+        RememberFile(item);
         var services = Model.Services;
         var provider = services.Providers.For(item.Parent);
         string device = provider.GetDeviceKey(item.Parent);

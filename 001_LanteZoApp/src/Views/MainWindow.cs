@@ -11,6 +11,7 @@ using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Platform;
 using LanteZo.Core.Resources;
+using LanteZo.Core.State;
 using Location = LanteZo.Core.Resources.Location;
 
 namespace LanteZo.App.Views;
@@ -22,11 +23,11 @@ namespace LanteZo.App.Views;
 /// </summary>
 public sealed partial class MainWindow : Window
 {
-    private readonly Grid _panels = new() { ColumnDefinitions = new ColumnDefinitions("*,4,*") };
+    private readonly Grid _panels = new();
     private readonly List<PanelView> _panelViews = [];
     private readonly List<(Control Control, string Id)> _commandControls = [];
     private readonly TextBlock _status = new() { Margin = new Thickness(8, 3), TextTrimming = TextTrimming.CharacterEllipsis };
-    private PanelSplitter? _splitter;
+    private readonly List<PanelSplitter> _splitters = [];
 
     internal MainWindow(AppServices services, IPlatform platform, Func<ListingModel> newListing, string left, string right)
     {
@@ -92,30 +93,72 @@ public sealed partial class MainWindow : Window
 
     /// <summary>The splitter of an earlier layout no longer resizes anything: its focus request is dropped.</summary>
     internal bool ShouldRejectRetiredResizeAccessibilityFocus(PanelSplitter splitter) =>
-        !ReferenceEquals(splitter, _splitter) || !splitter.IsEffectivelyVisible;
+        !_splitters.Contains(splitter) || !splitter.IsEffectivelyVisible;
 
-    /// <summary>Shows the workspace's first two panels side by side, with the splitter between them.</summary>
+    /// <summary>
+    /// Shows the workspace's panels as its layout tree arranges them (only the maximized one while
+    /// a panel is maximized), with a splitter between neighbours.
+    /// </summary>
     private void ShowPanels()
     {
         _panels.Children.Clear();
+        _panels.ColumnDefinitions.Clear();
         _panelViews.Clear();
+        _splitters.Clear();
         var panels = Model.Workspace.Panels;
-        for (int i = 0; i < Math.Min(2, panels.Count); i++)
-        {
-            var view = new PanelView(Model, panels[i], i == 0 ? "Left panel" : "Right panel");
-            Grid.SetColumn(view, i * 2);
-            _panels.Children.Add(view);
-            _panelViews.Add(view);
-        }
-        _splitter = new PanelSplitter { ResizeDirection = GridResizeDirection.Columns, Background = Brushes.Gray, Focusable = true };
-        Grid.SetColumn(_splitter, 1);
-        _panels.Children.Add(_splitter);
-        _splitter.DragCompleted += (_, _) =>
-        {
-            double left = _panels.ColumnDefinitions[0].ActualWidth, right = _panels.ColumnDefinitions[2].ActualWidth;
-            if (left + right > 0) _splitter.Share = (int)Math.Round(100 * left / (left + right));
-        };
+        var byId = panels.ToDictionary(p => p.Id);
+        var tree = Model.Workspace.LayoutTree;
+        if (_maximized is { } maximized && byId.ContainsKey(maximized)) tree = PanelLayoutNode.Panel(maximized);
+        else _maximized = null;
+        if (Build(tree) is { } root) _panels.Children.Add(root);
         RefreshCommands();
+
+        Control? Build(PanelLayoutNode node)
+        {
+            if (node.PanelId is { } id)
+            {
+                if (!byId.TryGetValue(id, out var panel)) return null;
+                int index = panels.IndexOf(panel);
+                var view = new PanelView(Model, panel, index switch { 0 => "Left panel", 1 => "Right panel", _ => $"Panel {index + 1}" });
+                _panelViews.Add(view);
+                return view;
+            }
+            var grid = new Grid();
+            var shown = new List<(PanelLayoutNode Node, int Slot)>();
+            foreach (var child in node.Children)
+            {
+                if (Build(child) is not { } control) continue;
+                if (shown.Count > 0)
+                {
+                    var splitter = new PanelSplitter
+                    {
+                        ResizeDirection = node.Stacked ? GridResizeDirection.Rows : GridResizeDirection.Columns,
+                        Background = Brushes.Gray, Focusable = true,
+                    };
+                    Place(splitter, new GridLength(4));
+                    _splitters.Add(splitter);
+                    splitter.DragCompleted += (_, _) =>
+                    {
+                        // The new sizes are kept as the weights of the split's children.
+                        foreach (var (shownNode, slot) in shown)
+                            shownNode.Size = Math.Max(1, node.Stacked ? grid.RowDefinitions[slot].ActualHeight : grid.ColumnDefinitions[slot].ActualWidth);
+                        double first = shown[0].Node.Size, total = shown.Sum(s => s.Node.Size);
+                        splitter.Share = (int)Math.Round(100 * first / total);
+                    };
+                }
+                shown.Add((child, Place(control, new GridLength(Math.Max(0.01, child.Size), GridUnitType.Star))));
+            }
+            return grid;
+
+            int Place(Control control, GridLength length)
+            {
+                int slot;
+                if (node.Stacked) { slot = grid.RowDefinitions.Count; grid.RowDefinitions.Add(new RowDefinition(length)); Grid.SetRow(control, slot); }
+                else { slot = grid.ColumnDefinitions.Count; grid.ColumnDefinitions.Add(new ColumnDefinition(length)); Grid.SetColumn(control, slot); }
+                grid.Children.Add(control);
+                return slot;
+            }
+        }
     }
 
     private Menu BuildMenu()

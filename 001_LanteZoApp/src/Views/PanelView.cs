@@ -25,8 +25,10 @@ internal sealed class PanelView : DockPanel
         Panel = panel;
         AutomationProperties.SetName(Address, name + " address");
         AutomationProperties.SetName(List, name);
+        SetDock(_tabs, Dock.Top);
         SetDock(Address, Dock.Top);
         SetDock(_state, Dock.Bottom);
+        Children.Add(_tabs);
         Children.Add(Address);
         Children.Add(_state);
         Children.Add(List);
@@ -34,8 +36,36 @@ internal sealed class PanelView : DockPanel
         List.RowInvoked += Open;
         List.GotFocus += (_, _) => _main.Workspace.ActivePanel = Panel;
         Address.GotFocus += (_, _) => _main.Workspace.ActivePanel = Panel;
-        panel.ActiveTabChanged += ShowTab;
+        // A view replaced by a new layout stops following its panel.
+        AttachedToVisualTree += (_, _) => { panel.ActiveTabChanged += ShowTab; panel.Tabs.CollectionChanged += OnTabsChanged; ShowTab(); };
+        DetachedFromVisualTree += (_, _) => { panel.ActiveTabChanged -= ShowTab; panel.Tabs.CollectionChanged -= OnTabsChanged; };
         ShowTab();
+    }
+
+    /// <summary>The tabs of the panel, shown once it has more than one; a click shows a tab.</summary>
+    private readonly WrapPanel _tabs = new() { Margin = new Avalonia.Thickness(2, 2, 2, 0) };
+
+    private void OnTabsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) => ShowTabs();
+
+    internal void ShowTabs()
+    {
+        _tabs.Children.Clear();
+        _tabs.IsVisible = Panel.Tabs.Count > 1;
+        foreach (var tab in Panel.Tabs)
+        {
+            var button = new Avalonia.Controls.Primitives.ToggleButton
+            {
+                Content = (tab.Locked ? "🔒 " : "") + Services.Formatters.SafeName(tab.Title),
+                IsChecked = ReferenceEquals(tab, Panel.ActiveTab), Padding = new Avalonia.Thickness(8, 2), Focusable = false,
+            };
+            button.Click += (_, _) =>
+            {
+                if (Panel.Tabs.Contains(tab)) Panel.ActiveTab = tab;
+                _main.Workspace.ActivePanel = Panel;
+                List.Focus();
+            };
+            _tabs.Children.Add(button);
+        }
     }
 
     internal PanelViewModel Panel { get; }
@@ -53,9 +83,14 @@ internal sealed class PanelView : DockPanel
         List.Tab = _shown;
         if (_shown is not null) _shown.Listing.Changed += OnListingChanged;
         UpdateAddress();
+        ShowTabs();
     }
 
-    private void OnListingChanged(object? sender, ListingChange change) => UpdateAddress();
+    private void OnListingChanged(object? sender, ListingChange change)
+    {
+        UpdateAddress();
+        if (Panel.Tabs.Count > 1 && (change & ListingChange.State) != 0) ShowTabs();
+    }
 
     private void UpdateAddress()
     {

@@ -1,0 +1,15 @@
+using LanteZo.App.Services;
+using LanteZo.App.ViewModels;
+
+namespace LanteZo.App.Views;
+
+// The application's own commands: quitting, help and about, the command palette and the
+// shortcuts, themes, workspaces, notifications, viewer windows and diagnostics.
+public sealed partial class MainWindow
+{
+    private void RegisterAppCommands()
+    {
+        var vm = Model;
+        vm.Register("app.exit", () => { Close(); return Task.CompletedTask; });
+    }
+}
