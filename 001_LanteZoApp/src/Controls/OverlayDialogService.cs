@@ -379,8 +379,9 @@ internal sealed class OverlayDialogService : IDialogService
                 _card.Opacity = 1;
                 _card.AnnounceOpened();
                 if (DialogCard.KeepsKeyboard(_card)) return;
+                // A disabled button takes no focus: the first enabled one does, so Escape still reaches the dialog.
                 Control? target = _initialFocus ?? _views.FirstOrDefault(v => v.Model.IsDefault && v.View.IsEnabled).View
-                    ?? _views.FirstOrDefault().View;
+                    ?? _views.FirstOrDefault(v => v.View.IsEnabled).View ?? _views.FirstOrDefault().View;
                 target?.Focus(NavigationMethod.Tab);
             }, suspendCaller ? DispatcherPriority.Send : DispatcherPriority.Loaded);
         }

@@ -46,11 +46,20 @@ internal sealed class CompareView : Window
         var previous = new Button { Content = "Previous difference" };
         var next = new Button { Content = "Next difference" };
         var findNext = new Button { Content = "Find next" };
+        var close = new Button { Content = "Close" };
+        close.Click += (_, _) => Close();
+        // Escape closes the window, as its Close button does.
+        KeyDown += (_, e) =>
+        {
+            if (e.Key != Avalonia.Input.Key.Escape || e.Handled) return;
+            e.Handled = true;
+            Close();
+        };
         AutomationProperties.SetName(_find, "Text to find in the compared files");
         AutomationProperties.SetName(_side, "Side to search");
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
         var toolbar = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 6) };
-        foreach (Control control in new Control[] { previous, next, _wrap, _find, _side, _changedOnly, findNext })
+        foreach (Control control in new Control[] { previous, next, _wrap, _find, _side, _changedOnly, findNext, close })
         {
             control.Margin = new Thickness(0, 0, 8, 4);
             control.VerticalAlignment = VerticalAlignment.Center;

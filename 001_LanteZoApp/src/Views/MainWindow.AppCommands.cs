@@ -11,5 +11,11 @@ public sealed partial class MainWindow
     {
         var vm = Model;
         vm.Register("app.exit", () => { Close(); return Task.CompletedTask; });
+
+        // The toolbar follows what can run now (Back after a navigation, say) while the window is in use.
+        var refresh = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        refresh.Tick += (_, _) => { if (IsActive) RefreshCommands(); };
+        Opened += (_, _) => refresh.Start();
+        Closed += (_, _) => refresh.Stop();
     }
 }

@@ -92,7 +92,9 @@ public sealed partial class MainWindow
     private (string? Left, string? Right, string? Refusal) CompareTargets()
     {
         if (Model.ActiveTab is not { } tab) return (null, null, "Open a folder first.");
-        var marked = tab.Listing.HasMarks ? tab.Listing.GetSelection().Where(i => !i.IsContainer).ToList() : [];
+        // The marked files go left to right in the order the panel lists them.
+        var marked = tab.Listing.HasMarks ? tab.Listing.GetSelection().Where(i => !i.IsContainer)
+            .OrderBy(i => tab.Listing.GetVisibleIndex(tab.Listing.FindStoreIndex(i.Name))).ToList() : [];
         if (marked.Count == 2)
             return marked[0].FileSystemPath is { } a && marked[1].FileSystemPath is { } b ? (a, b, null) : (null, null, "Only local files can be compared.");
         var other = Model.Workspace.Panels.FirstOrDefault(p => !ReferenceEquals(p, Model.Workspace.ActivePanel))?.ActiveTab;

@@ -156,7 +156,7 @@ public sealed partial class MainWindow
         Avalonia.Automation.AutomationProperties.SetName(list, "Operations");
         var content = new StackPanel { Spacing = 8, Children = { new TextBlock { Text = jobs.Count == 0 ? "No operation ran in this session." : "Choose an operation with problems to review them." }, list } };
         var buttons = new DialogButtonList(new DialogButton("Review problems", true, IsDefault: true), new DialogButton("Close", false, IsCancel: true));
-        if (await Model.Dialogs.ShowCustomAsync("Operations", content, buttons, initialFocus: list,
+        if (await Model.Dialogs.ShowCustomAsync("Operations", content, buttons, initialFocus: jobs.Count > 0 ? list : null,
                 canPrimary: () => list.SelectedIndex >= 0 && jobs[list.SelectedIndex].Issues.Count > 0) is not true) return;
         var job = jobs[list.SelectedIndex];
         await OperationIssueDialog.ShowAsync(Model, job, job.Issues[0]);

@@ -225,7 +225,12 @@ public sealed partial class MainWindow : Window
         {
             var availability = Model.GetAvailability(id);
             control.IsEnabled = availability.Enabled;
-            if (control is Button) ToolTip.SetTip(control, availability.Enabled ? CommandTitle(id) : CommandTitle(id) + " — " + availability.Reason);
+            // A disabled entry or button tells why when pointed at, and to a screen reader.
+            string? reason = availability.Enabled ? null : availability.Reason;
+            if (control is Button) ToolTip.SetTip(control, reason is null ? CommandTitle(id) : CommandTitle(id) + " — " + reason);
+            else ToolTip.SetTip(control, reason);
+            ToolTip.SetShowOnDisabled(control, true);
+            Avalonia.Automation.AutomationProperties.SetHelpText(control, reason);
         }
     }
 

@@ -34,6 +34,7 @@ internal sealed class PanelView : DockPanel
         Children.Add(List);
         Address.KeyDown += OnAddressKey;
         List.RowInvoked += Open;
+        List.MenuRequested += OpenMenu;
         List.GotFocus += (_, _) => _main.Workspace.ActivePanel = Panel;
         Address.GotFocus += (_, _) => _main.Workspace.ActivePanel = Panel;
         // A view replaced by a new layout stops following its panel.
@@ -134,6 +135,27 @@ internal sealed class PanelView : DockPanel
         }
         tab.Navigate(Location.FileSystem(path));
         List.Focus();
+    }
+
+    /// <summary>
+    /// Opens the context menu of a row (its item's commands) or, for the parent row or empty
+    /// space, of the folder the panel shows.
+    /// </summary>
+    private void OpenMenu(int row)
+    {
+        _main.Workspace.ActivePanel = Panel;
+        if (_shown is not { Listing: { IsDisposed: false } listing } tab || listing.Location is not { } location) return;
+        ContextMenu menu;
+        if (row < 0 || listing.GetVisible(row).Kind == EntryKind.Parent) menu = ContextMenuFactory.BuildBackground(_main, Panel, tab, location);
+        else
+        {
+            var entry = listing.GetVisible(row);
+            string? folder = location.IsFileSystem && entry.Kind == EntryKind.Directory ? Path.Join(location.Path, entry.Name) : null;
+            var marked = listing.HasMarks && location.IsFileSystem
+                ? listing.GetSelection().Where(i => i.IsContainer && i.FileSystemPath is not null).Select(i => i.FileSystemPath!).ToList() : null;
+            menu = ContextMenuFactory.Build(_main, folder, marked);
+        }
+        menu.Open(List);
     }
 
     /// <summary>Opens a row: a folder (or the parent row) is shown in this tab; a file is viewed.</summary>
