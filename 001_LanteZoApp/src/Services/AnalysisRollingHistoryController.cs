@@ -168,7 +168,7 @@ internal sealed partial class AnalysisRollingHistoryController
         if (!Policy.Enabled || _services.SettingsReadOnly)
             return null;
         if (!session.Completion.IsCompletedSuccessfully
-            || session.Snapshot().Phase != AnalysisPhase.Ready
+            || session.Snapshot().Phase != AnalysisPhase.Finished
             || session.SourceCloseFailures != 0)
             return Refused("History was not captured because the live scan did not finish successfully with confirmed source cleanup.");
         // Unlike the other history work, a full queue gives a Refused outcome instead of throwing.

@@ -69,7 +69,8 @@ public sealed partial class DiskSpaceWindow : Window
                 new ActionChoice(AnalysisVerb.Move, "Move to a new destination", "Move included entries",
                     "Moving within a filesystem usually keeps the data there. Moving across filesystems needs destination space, and source space depends on the outcome.")
             };
-            int initialChoice = Array.FindIndex(choices, choice => choice.Verb == verb);
+            // A basket review names no single verb and starts at the first choice.
+            int initialChoice = Math.Max(0, Array.FindIndex(choices, choice => choice.Verb == verb));
             // Outside the basket, Recycle also offers permanent deletion and any other verb is
             // offered alone. In both of those cases the intended choice is first, so index 0
             // selects it. The box is hidden when only one choice remains.

@@ -111,14 +111,8 @@ public sealed partial class DiskSpaceWindow
                 bar.Children.Add(control);
             AddRuntimeRescanControls(bar);
             AddIndexedPersistenceControls(bar, actions);
-            var history = new Button { Content = "History…" };
-            history.Click += History;
-            Tip(history, "Open the rolling history of completed analyses.");
-            foreach (var control in new Control[] { _importExternal, _exportExternal, _exportReport, history, _bindIndexedSource, _volumeCapacityRibbon })
+            foreach (var control in new Control[] { _bindIndexedSource, _volumeCapacityRibbon })
                 actions.Children.Add(control);
-            _importExternal.Click += Import;
-            _exportExternal.Click += Export;
-            _exportReport.Click += Report;
             _bindIndexedSource.Click += async (_, _) => await BindIndexedSourceAsync();
             _volumeCapacityRibbon.Click += async (_, _) => await _window.ShowVolumeCapacityAsync(CurrentCapacity,
                 _source.Descriptor.Roots, FullVolumeAllocation(), CurrentAnalysisCapacityContext());

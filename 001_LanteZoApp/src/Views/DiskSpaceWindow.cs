@@ -440,7 +440,7 @@ public sealed partial class DiskSpaceWindow : Window
         }
         // The session id, epoch and revision travel with the marks, so a later stage can tell the
         // selection belongs to this state of the session.
-        return new(identity.SessionId, identity.Epoch, identity.Revision, [.. marks]);
+        return new(identity.SessionId, identity.Epoch, identity.Revision, [.. marks]) { Kind = AnalysisSelectionKind.Marked };
     }
 
     private bool HandleTabKeys(IAnalysisSessionView view, KeyEventArgs e)

@@ -82,6 +82,9 @@ internal static partial class SettingsDialog
         commands.TryGet(out var userCommands, out _, out _);
         associations.TryGet(out var savedAssociations, out _, out _);
         history.TryGet(out var policy, out _, out _);
+        // The reviewed history policy goes into the settings before they are written.
+        if (!Equals(policy, services.AnalysisHistory.Policy))
+            await services.AnalysisHistory.ReviewAndApplyAsync(vm.Dialogs, policy);
         try
         {
             services.Settings.Filters = savedFilters;
@@ -94,7 +97,5 @@ internal static partial class SettingsDialog
             vm.Notify("The settings were not saved: " + Formatters.SafeName(error.Message), true);
             return;
         }
-        if (!Equals(policy, services.AnalysisHistory.Policy))
-            await services.AnalysisHistory.ReviewAndApplyAsync(vm.Dialogs, policy);
     }
 }

@@ -1,23 +1,24 @@
 namespace LanteZo.Core.Analysis;
 
-/// <summary>How current a shown result is against the file system.</summary>
+/// <summary>How current a shown result is against the file system. A finished scan with no change
+/// seen while it read is Observed, which is also read as Current, Fresh or Verified.</summary>
 public enum AnalysisFreshness
 {
     Unknown,
-    Current,
     Observed,
     PossiblyStale,
     SourceUnavailable,
-    Verified,
-    Fresh = Current,
-    Live = Current,
-    Unchanged = Current,
-    Complete = Verified,
-    ReportMatchesFilesystem = Verified,
+    Changed,
+    Current = Observed,
+    Verified = Observed,
+    Fresh = Observed,
+    Live = Observed,
+    Unchanged = Observed,
+    Complete = Observed,
+    ReportMatchesFilesystem = Observed,
     ObservedDuringScan = Observed,
     MayBeStale = PossiblyStale,
     NeedsCheck = PossiblyStale,
-    Changed = Verified + 1,
     SourceChanged = Changed,
     Different = Changed,
     Unavailable = SourceUnavailable,

@@ -27,12 +27,12 @@ public enum AnalysisMetadataRecipe
     CapturedIssues,
     LanteZoMonitoredGrowthV1,
     Largest = LargestFiles,
-    LargeFiles = LargestFiles,
+    LargeFiles = OldLargeFiles,
     LargeFolders = LargestFolders,
     Folders = LargestFolders,
-    LargestDirectories = LargestFolders,
+    LargestDirectories = LargestFiles,
     SmallFileFolders = ManySmallFiles,
     ExtraAllocation = LargeExtraData,
     Differences = AllocationDifference,
-    NodeModules = GeneratedBuildOutput
+    NodeModules = DownloadsInstallers
 }

@@ -93,10 +93,10 @@ internal sealed class PosixAccessDraft
             var group0 = Rows.First(row => row.Tag == PosixAclTag.OwningGroup).Rights;
             added = added.Add(new(PosixAclTag.Mask, (byte)(group0 | rights), null));
         }
-        // Rows stay sorted by tag, then principal, so the index is found after sorting.
+        // Rows stay sorted by tag, then numeric ID, so the index is found after sorting.
         Rows = ImmutableArray.ToImmutableArray(added
             .OrderBy(row => row.Tag)
-            .ThenBy(row => row.Principal));
+            .ThenBy(row => row.Principal is { } named ? uint.Parse(named.Id, CultureInfo.InvariantCulture) : 0u));
         index = Rows.IndexOf(entry);
         return true;
     }
