@@ -198,17 +198,17 @@ internal sealed partial class AnalysisRollingHistoryController
             live = await session.AcquireDatasetAsync(cancellation).ConfigureAwait(false);
             bool ready;
             // With no dataset lease the capture falls back to the session's snapshot. Both paths
-            // require origin Offline and phase Ready.
+            // require origin Live and phase Finished.
             if (live is null)
             {
                 snapshot = session.AcquireSnapshot();
-                ready = snapshot.Snapshot.Origin == AnalysisOrigin.Offline
-                    && snapshot.Snapshot.Phase == AnalysisPhase.Ready;
+                ready = snapshot.Snapshot.Origin == AnalysisOrigin.Live
+                    && snapshot.Snapshot.Phase == AnalysisPhase.Finished;
             }
             else
             {
-                ready = live.Descriptor.Origin == AnalysisOrigin.Offline
-                    && live.Descriptor.Phase == AnalysisPhase.Ready;
+                ready = live.Descriptor.Origin == AnalysisOrigin.Live
+                    && live.Descriptor.Phase == AnalysisPhase.Finished;
             }
             if (!ready)
             {

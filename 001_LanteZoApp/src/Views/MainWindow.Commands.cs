@@ -40,10 +40,12 @@ public sealed partial class MainWindow
     private IReadOnlyList<string> AnalysisRoots()
     {
         if (Model.ActiveTab is not { Location: { IsFileSystem: true } location } tab) return [];
-        var marked = tab.Listing.GetSelection().Where(item => item.IsContainer && item.FileSystemPath is not null)
-            .Select(item => item.FileSystemPath!).ToList();
+        var marked = MarkedFolders(tab);
         return marked.Count > 0 && tab.Listing.HasMarks ? marked : [location.Path];
     }
+
+    private static List<string> MarkedFolders(TabViewModel tab) => tab.Listing.GetSelection()
+        .Where(item => item.IsContainer && item.FileSystemPath is not null).Select(item => item.FileSystemPath!).ToList();
 
     /// <summary>The focused entry of the active panel, unless it is the parent row.</summary>
     private ItemRef? Focused()
@@ -76,7 +78,10 @@ public sealed partial class MainWindow
     {
         var view = _panelViews.FirstOrDefault(p => ReferenceEquals(p.Panel, Model.Workspace.ActivePanel)) ?? _panelViews.FirstOrDefault();
         if (view is null) return;
-        var menu = ContextMenuFactory.Build(Model);
+        // A focused local folder and the marked local folders are offered for disk-usage analysis.
+        var folder = Focused() is { IsContainer: true, FileSystemPath: { } path } ? path : null;
+        var marked = Model.ActiveTab is { Listing.HasMarks: true } tab ? MarkedFolders(tab) : null;
+        var menu = ContextMenuFactory.Build(Model, folder, marked);
         menu.Open(view.List);
     }
 
