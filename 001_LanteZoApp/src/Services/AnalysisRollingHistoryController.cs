@@ -168,7 +168,7 @@ internal sealed partial class AnalysisRollingHistoryController
         if (!Policy.Enabled || _services.SettingsReadOnly)
             return null;
         if (!session.Completion.IsCompletedSuccessfully
-            || session.Snapshot().Phase != AnalysisPhase.Ready
+            || session.Snapshot().Phase != AnalysisPhase.Finished
             || session.SourceCloseFailures != 0)
             return Refused("History was not captured because the live scan did not finish successfully with confirmed source cleanup.");
         // Unlike the other history work, a full queue gives a Refused outcome instead of throwing.
@@ -198,17 +198,17 @@ internal sealed partial class AnalysisRollingHistoryController
             live = await session.AcquireDatasetAsync(cancellation).ConfigureAwait(false);
             bool ready;
             // With no dataset lease the capture falls back to the session's snapshot. Both paths
-            // require origin Offline and phase Ready.
+            // require origin Live and phase Finished.
             if (live is null)
             {
                 snapshot = session.AcquireSnapshot();
-                ready = snapshot.Snapshot.Origin == AnalysisOrigin.Offline
-                    && snapshot.Snapshot.Phase == AnalysisPhase.Ready;
+                ready = snapshot.Snapshot.Origin == AnalysisOrigin.Live
+                    && snapshot.Snapshot.Phase == AnalysisPhase.Finished;
             }
             else
             {
-                ready = live.Descriptor.Origin == AnalysisOrigin.Offline
-                    && live.Descriptor.Phase == AnalysisPhase.Ready;
+                ready = live.Descriptor.Origin == AnalysisOrigin.Live
+                    && live.Descriptor.Phase == AnalysisPhase.Finished;
             }
             if (!ready)
             {
