@@ -1,9 +1,14 @@
 namespace LanteZo.Core.Archives;
 
 /// <summary>
-/// Both values are constructor-required here, unlike ZipMemberTag's optional init-only
-/// counterparts.
+/// Both revision values are constructor-required here, unlike ZipMemberTag's optional init-only
+/// counterparts; the source evidence is set as ZipMemberTag's is.
 /// </summary>
 public sealed record ZipDirectoryRevision(
     string ArchiveRevision,
-    string ArchiveMutationProblem) : IArchiveMemberRevision;
+    string ArchiveMutationProblem) : IArchiveMemberRevision, IArchiveSourceEvidence
+{
+    public string ArchiveSourceToken { get; init; }
+
+    public string ArchiveSourceIdentity { get; init; }
+}

@@ -183,6 +183,10 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
                         entries.Add(new EntryData(folder, EntryKind.Directory)
                         {
                             Tag = new ZipDirectoryRevision(token, (problem ?? Unsafe(prefix + folder))!)
+                            {
+                                ArchiveSourceToken = token,
+                                ArchiveSourceIdentity = identity!,
+                            },
                         });
                     continue;
                 }
