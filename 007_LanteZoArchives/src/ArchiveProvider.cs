@@ -92,11 +92,12 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
     public override string GetDeviceKey(Location location) =>
         location.Container is { IsFileSystem: true } container ? PathUtil.GetDeviceKey(container.Path) : base.GetDeviceKey(location);
 
-    /// <summary>Whether the archive may need a password before it is browsed: RAR and 7z can carry one.</summary>
+    /// <summary>Whether the archive may need a password before it is browsed: RAR, 7z and ZIP can carry one.</summary>
     public bool HasPasswordPreparation(Location location)
     {
         ArgumentNullException.ThrowIfNull(location);
-        return location.Container is { IsFileSystem: true } container && KindOf(container.Path) is ArchiveKind.Rar or ArchiveKind.SevenZip;
+        return location.Container is { IsFileSystem: true } container
+            && KindOf(container.Path) is ArchiveKind.Rar or ArchiveKind.SevenZip or ArchiveKind.Zip;
     }
 
     /// <summary>
@@ -573,20 +574,18 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
                         session?.Dispose();
                         throw;
                     }
-                case ArchiveKind.SevenZip:
+                case ArchiveKind.SevenZip or ArchiveKind.Zip:
                     string? text = null;
                     if (password is not null)
                     {
                         using var grant = password.CreateGrant();
                         text = grant.UseOnce(value => new string(value));
                     }
-                    return SevenZipMemberReader.Open(path, text, ct);
+                    return kind == ArchiveKind.Zip ? new ZipMemberReader(path, text) : SevenZipMemberReader.Open(path, text, ct);
                 case ArchiveKind.Cab:
                     return CabReader.Open(path, null, ct, allowCabSiblings: true);
                 case ArchiveKind.Iso:
                     return new IsoMemberReader(path);
-                case ArchiveKind.Zip:
-                    return new ZipMemberReader(path);
                 case ArchiveKind.Unknown:
                     throw new InvalidDataException("The file is not an archive LanteZo can read.");
                 default:
@@ -676,7 +675,6 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         /// <summary>Copies the member to a private temporary file deleted on close, so it can be read at any offset.</summary>
         internal IContentSource Copy(MemberInfo member, string name, CancellationToken ct)
         {
-            if (member.Encrypted && Reader is ZipMemberReader) throw new ArchiveReadPasswordRequiredException();
             var temporary = System.IO.Path.Combine(System.IO.Path.GetTempPath(), ".lantezo-arc-member-" + Guid.NewGuid().ToString("N") + ".tmp");
             var copy = new FileStream(temporary, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 64 * 1024,
                 FileOptions.DeleteOnClose);

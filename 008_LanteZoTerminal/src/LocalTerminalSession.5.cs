@@ -187,7 +187,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         _status = "Archive unlock canceled. The source archive was not changed.";
         if (goBack && !_disposed)
         {
-            StepHistory(forward: true);
+            StepHistory(forward: false);
         }
     }
 

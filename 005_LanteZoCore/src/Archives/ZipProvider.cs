@@ -77,6 +77,21 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
         return Copy(entry, item.Name, CancellationToken.None);
     }
 
+    /// <summary>
+    /// True when a member of the ZIP at a path is encrypted: such a ZIP is read through the archive
+    /// reader, which asks for its password; a file that does not read as a ZIP is left to the listing.
+    /// </summary>
+    public static bool NeedsPassword(string path)
+    {
+        try
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            using var zip = ArchiveLegacyNames.OpenZip(stream, leaveOpen: true);
+            return zip.Entries.Any(entry => entry.IsEncrypted);
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException) { return false; }
+    }
+
     /// <summary>True when the ZIP a listing shows sits in a local folder the archive worker writes in.</summary>
     internal bool UsesWorkerRoute(Location folder)
     {
@@ -210,9 +225,13 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
         }
     }
 
-    /// <summary>Copies the member to a private temporary file deleted on close, so it can be read at any offset.</summary>
+    /// <summary>
+    /// Copies the member to a private temporary file deleted on close, so it can be read at any offset.
+    /// An encrypted member is not read here: its password is asked for by the archive reader.
+    /// </summary>
     private static IContentSource Copy(ZipArchiveEntry entry, string name, CancellationToken ct)
     {
+        if (entry.IsEncrypted) throw new ArchiveReadPasswordRequiredException();
         var temporary = Path.Combine(Path.GetTempPath(), ".lantezo-zip-member-" + Guid.NewGuid().ToString("N") + ".tmp");
         var copy = new FileStream(temporary, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 64 * 1024,
             FileOptions.DeleteOnClose);

@@ -111,7 +111,7 @@ internal sealed class SevenZipMemberReader : IMemberReader
     }
 
     /// <summary>A member's content whose CRC-32 is checked at its end: SharpCompress's entry stream checks none.</summary>
-    private sealed class CrcChecked(Stream inner, uint expected, string name) : Stream
+    internal sealed class CrcChecked(Stream inner, uint expected, string name) : Stream
     {
         private LanteZo.Archives.Writing.ArchiveCrc32 _crc;
 

@@ -9,7 +9,7 @@ namespace LanteZo.Tests.Terminal;
 /// Drives the keys of the F1 atlas that TerminalSessionTests does not, through <c>OnKey</c> on a session
 /// over two temp folders, and checks what they did to the files.
 /// </summary>
-public sealed class TerminalKeyTests : IDisposable
+public sealed partial class TerminalKeyTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("lantezo-keys-").FullName;
     private readonly Queue<Action> _posted = new();
