@@ -39,6 +39,9 @@ internal sealed partial class LocalTerminalSession : IDisposable
             return ((ResourceProvider)_remote.Provider).GetNameInParent(location);
         if (location.Scheme is "mtp" or "reg")
             return _providers.For(location).GetNameInParent(location);
+        // A volume's root is named as its row in the volume list, and the volume list after its image.
+        if (location is { Scheme: "recovery", Path: "" })
+            return location.Session is null ? Path.GetFileName(location.Container?.Path) : _recovery.GetDisplayParts(location).Volume;
         if (location.Scheme == "recovery")
             return ((ResourceProvider)_recovery).GetNameInParent(location);
         if (location is { IsFileSystem: false, Path: "", Container: { IsFileSystem: true } archive })

@@ -568,8 +568,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     session._status = volumes == 0
                         ? session.FitKeys(session._width,
                         [
-                            $"No volume was found in {scan.shown}: it may be no disk image. Press {session.DeeperSearchKey} to search it for lost partitions.",
-                            $"No volume found; it may be no disk image. Press {session.DeeperSearchKey} to search it.",
+                            $"No volume was found in {scan.shown}: it may be no disk image. Backspace closes this tab.",
+                            "No volume found; it may be no disk image. Backspace closes this tab.",
                             "No volume found; it may be no disk image.",
                         ])
                         : volumes == 1

@@ -96,8 +96,9 @@ internal sealed partial class LocalTerminalSession
     private string TabText(int side, int index, int cells)
     {
         var location = _tabs[side][index].Listing.Location;
+        // The root of an image or an archive is named after its file.
         var name = location is null ? "?" : Path.GetFileName(Path.TrimEndingDirectorySeparator(location.Path)) is { Length: > 0 } leaf
-            ? leaf : location.Path;
+            ? leaf : location is { Path: "", Container: { } file } ? Path.GetFileName(file.Path) : location.Path;
         var text = (index + 1) + ":" + TerminalText.Cell(TerminalText.NameEvidence(name), cells).TrimEnd();
         return index == _tabIndex[side] ? " [" + text + "]" : "  " + text + " ";
     }

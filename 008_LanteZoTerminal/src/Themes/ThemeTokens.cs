@@ -109,8 +109,24 @@ internal sealed record ThemeTokens(
         MenuBackground = "#000000",
     };
 
+    /// <summary>The desktop's psychedelic theme, painted still: pink and violet on deep purple.</summary>
+    internal static readonly ThemeTokens Psychedelic = new(
+        "Psychedelic", true,
+        Window: "#140A24", Panel: "#1E1033", PanelInactive: "#1A0E2C", StatusBackground: "#2B1748", KeyBarBackground: "#100820",
+        KeyBarKey: "#FF7AD9", KeyBarLabel: "#D9CCF0",
+        Text: "#F5EFFF", TextMuted: "#B9A8D6", TextDim: "#A08CC4", TextMarked: "#FF7AD9", MarkedBackground: "#4A1640",
+        TextDirectory: "#C9A0FF", FolderIcon: "#FFC857", TextLink: "#5EE6E6", TextArchive: "#FF9CF0", TextExecutable: "#8CF5A0",
+        HeaderText: "#C9A0FF", FocusBackground: "#6A2FB8", FocusText: "#FFFFFF", FocusBorder: "#FF7AD9", FocusInactiveBorder: "#7A6A99",
+        ActiveAccent: "#B06CFF", TargetAccent: "#B9A8D6", Warning: "#FFC857", Error: "#FF6B8B", Success: "#8CF5A0",
+        Progress: "#B06CFF", SearchHit: "#FFC857", ChangedByte: "#FF9E64", GridLine: "#3E2A5C")
+    {
+        DisplayName = "Psychedelic",
+        Description = "Pink and violet on deep purple, as the desktop's, without its animation.",
+        MenuBackground = "#241340",
+    };
+
     /// <summary>The built-in themes in picker order.</summary>
-    internal static IReadOnlyList<ThemeTokens> All { get; } = [Classic, ClassicDark, HighContrast];
+    internal static IReadOnlyList<ThemeTokens> All { get; } = [Classic, ClassicDark, HighContrast, Psychedelic];
 
     /// <summary>The built-in theme a name or display name calls, in any case, or null.</summary>
     internal static ThemeTokens? Find(string name)
