@@ -121,9 +121,10 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
         if (existing is not null)
         {
             // The item as it would arrive stands beside the existing one, so an Ask policy puts the two to the user.
-            var incoming = new FileSystemItemInfo(item.ToString(), item.Name, false, false, Math.Max(0, item.Size),
+            var shown = provider.GetDisplayPath(item.Parent).TrimEnd('/') + "/" + item.Name;
+            var incoming = new FileSystemItemInfo(shown, item.Name, false, false, Math.Max(0, item.Size),
                 new DateTime(Math.Max(0, item.Modified), DateTimeKind.Utc), default, FileAttributes.Normal);
-            var conflict = Conflict(incoming, existing, item.ToString(), target);
+            var conflict = Conflict(incoming, existing, shown, target);
             if (Job.Request.Options.Conflicts == ConflictPolicy.Ask) atQuestion = ReviewAtQuestion(conflict, target);
             switch (Resolve(conflict))
             {
