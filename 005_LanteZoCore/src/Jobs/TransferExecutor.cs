@@ -403,7 +403,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
             int read;
             while ((read = input.Read(buffer)) > 0)
             {
-                Job.Token.ThrowIfCancellationRequested();
+                Job.Checkpoint();
                 output.Write(buffer, 0, read);
                 progress(copied += read);
             }
