@@ -24,8 +24,8 @@ public sealed partial class TerminalKeyTests
     [Fact]
     public void APasswordedZipAsksAgainAfterAWrongPasswordAndExtractsTheRealBytes()
     {
-        // ZipCrypto, words.txt deflated and random.bin stored (zip stores what does not shrink), and WinZip AES-256.
-        Pack("zip -r -q -P right", "crypto.zip");
+        // ZipCrypto, words.txt deflated and random.bin stored (-n .bin), and WinZip AES-256.
+        Pack("zip -r -q -n .bin -P right", "crypto.zip");
         Pack("7z a -tzip -mem=AES256 -pright", "aes.zip");
         foreach (var name in new[] { "crypto.zip", "aes.zip" })
         {
