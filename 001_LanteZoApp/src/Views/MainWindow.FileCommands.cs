@@ -28,6 +28,7 @@ public sealed partial class MainWindow
         vm.Register("file.editNew", () => CreateItemAsync(JobKind.CreateFile), () => LocalFolderRefusal());
         RegisterOpenCommands();
         RegisterSearchAndArchiveCommands();
+        Opened += (_, _) => _ = OfferInterruptedWorkAsync(always: false);
     }
 
     /// <summary>The active tab of the panel that is not active: the target of a copy or move.</summary>

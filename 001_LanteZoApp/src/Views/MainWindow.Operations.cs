@@ -155,9 +155,14 @@ public sealed partial class MainWindow
         };
         Avalonia.Automation.AutomationProperties.SetName(list, "Operations");
         var content = new StackPanel { Spacing = 8, Children = { new TextBlock { Text = jobs.Count == 0 ? "No operation ran in this session." : "Choose an operation with problems to review them." }, list } };
-        var buttons = new DialogButtonList(new DialogButton("Review problems", true, IsDefault: true), new DialogButton("Close", false, IsCancel: true));
-        if (await Model.Dialogs.ShowCustomAsync("Operations", content, buttons, initialFocus: list,
-                canPrimary: () => list.SelectedIndex >= 0 && jobs[list.SelectedIndex].Issues.Count > 0) is not true) return;
+        var buttons = new DialogButtonList(
+            new DialogButton("Review problems", true, IsDefault: true) { IsAvailable = () => list.SelectedIndex >= 0 && jobs[list.SelectedIndex].Issues.Count > 0 },
+            new DialogButton("Interrupted work…", "interrupted"), new DialogButton("Close", false, IsCancel: true));
+        var closer = new DialogCloser();
+        list.SelectionChanged += (_, _) => closer.Requery();
+        var answer = await Model.Dialogs.ShowCustomAsync("Operations", content, buttons, initialFocus: list, closer: closer);
+        if (answer is "interrupted") await OfferInterruptedWorkAsync(always: true);
+        if (answer is not true) return;
         var job = jobs[list.SelectedIndex];
         await OperationIssueDialog.ShowAsync(Model, job, job.Issues[0]);
     }

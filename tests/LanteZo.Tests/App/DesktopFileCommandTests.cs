@@ -143,6 +143,32 @@ public sealed class DesktopFileCommandTests : IDisposable
         finally { window.Close(); }
     }
 
+    [AvaloniaFact]
+    public async Task InterruptedCopyIsOfferedAtStartAndContinues()
+    {
+        Directory.CreateDirectory(Left);
+        Directory.CreateDirectory(Right);
+        File.WriteAllText(Path.Join(Left, "big.bin"), "whole contents");
+        var app = (LanteZo.App.App)Avalonia.Application.Current!;
+        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: Left, Right: Right));
+        // A copy whose run stopped after its journal began, as when the app was killed.
+        var request = new LanteZo.Core.Jobs.JobRequest
+        {
+            Kind = LanteZo.Core.Jobs.JobKind.Copy, Destination = LanteZo.Core.Resources.Location.FileSystem(Right),
+            Sources = [LanteZo.Core.Resources.ItemRef.ForFileSystemPath(Path.Join(Left, "big.bin"), LanteZo.Core.Resources.EntryKind.File)],
+        };
+        LanteZo.Core.Jobs.JobJournal.Create(window.Model.Services.Paths.JournalDirectory, new LanteZo.Core.Jobs.Job(null, request, "Copy big.bin")).Dispose();
+        window.Show();
+        try
+        {
+            await Find<ListBox>(window, list => Avalonia.Automation.AutomationProperties.GetName(list) == "Interrupted work");
+            (await Find<Button>(window, button => Equals(button.Content, "Continue") && button.IsEffectivelyEnabled)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => File.Exists(Path.Join(Right, "big.bin")), () => window.Model.LastNotification?.Message ?? "");
+            await Until(() => File.ReadAllText(Path.Join(Right, "big.bin")) == "whole contents");
+        }
+        finally { window.Close(); }
+    }
+
     internal static async Task<T> Find<T>(Window window, Func<T, bool> match, LanteZo.App.ViewModels.MainViewModel? model = null) where T : Control
     {
         T? found = null;
