@@ -28,6 +28,7 @@ public sealed partial class MainWindow
         vm.Register("file.editNew", () => CreateItemAsync(JobKind.CreateFile), () => LocalFolderRefusal());
         RegisterOpenCommands();
         RegisterSearchAndArchiveCommands();
+        RegisterInspectCommands();
         Opened += (_, _) => _ = OfferInterruptedWorkAsync(always: false);
     }
 

@@ -57,12 +57,16 @@ internal static class TransferReviewDialog
         destination.TextChanged += (_, _) => { suggested = false; Prepare(); };
         hidden.IsCheckedChanged += (_, _) => Prepare();
         verify.IsCheckedChanged += (_, _) => Prepare();
+        // Once focused, only the name's stem is selected, so typing replaces the stem and keeps the extension.
+        bool selected = false;
         if (select is { } range)
-            destination.AttachedToVisualTree += (_, _) =>
+            destination.GotFocus += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
+                if (selected) return;
+                selected = true;
                 destination.SelectionStart = range.Offset;
                 destination.SelectionEnd = range.Offset + range.Length;
-            };
+            });
         Prepare();
 
         string verb = rename ? "Rename" : input.Kind == JobKind.Move ? "Move" : exact ? "Duplicate" : "Copy";
@@ -131,11 +135,12 @@ internal static class TransferReviewDialog
 
         string title = input.Permanent ? "Delete permanently" : "Delete";
         string where = input.Permanent ? "Delete " + input.Summary + " permanently? This cannot be undone." : $"Move {input.Summary} to {RecycleText.Destination}?";
-        var content = new StackPanel { Spacing = 6, Children = { new TextBlock { Text = where, TextWrapping = TextWrapping.Wrap }, hidden, state } };
+        // The review itself holds the keyboard, so Enter answers the dialog, not the panel behind it.
+        var content = new StackPanel { Spacing = 6, Focusable = true, Children = { new TextBlock { Text = where, TextWrapping = TextWrapping.Wrap }, hidden, state } };
         var buttons = new DialogButtonList(
             new DialogButton(title, true, IsDefault: true, IsDanger: input.Permanent),
             new DialogButton("Cancel", false, IsCancel: true));
-        var answer = await dialogs.ShowCustomAsync(title, content, buttons, closer: closer,
+        var answer = await dialogs.ShowCustomAsync(title, content, buttons, initialFocus: content, closer: closer,
             canPrimary: () => review is { IsPrepared: true } r && draft.IsCurrent(r), behavior: new() { DismissOnBackdrop = false });
         generation++;
         return answer is true && review is { IsPrepared: true } chosen && draft.IsCurrent(chosen) ? chosen : null;
