@@ -41,8 +41,9 @@ public sealed partial class MainWindow
 
     private string? TransferRefusal(JobKind kind)
     {
-        if (Model.ActiveTab?.Location is not { } source || !(source.IsFileSystem || ResultSetProvider.IsResultSet(source)))
-            return "Open a local folder or a result set first.";
+        if (Model.ActiveTab?.Location is not { } source || !(source.IsFileSystem || ResultSetProvider.IsResultSet(source)
+                || (kind == JobKind.Copy && source.Container is { IsFileSystem: true })))
+            return kind == JobKind.Copy ? "Open a local folder, an archive or a result set first." : "Open a local folder or a result set first.";
         if (Selection().Count == 0) return "Mark or focus the items first.";
         if (OtherTab()?.Location is not { IsFileSystem: true }) return "Open a local folder in the other panel to " + (kind == JobKind.Copy ? "copy" : "move") + " into.";
         return null;
@@ -73,6 +74,13 @@ public sealed partial class MainWindow
         var target = inPlace ? tab : OtherTab();
         if (target?.Location is not { } suggestion) return;
         var items = Selection();
+        if (!inPlace && sourceLocation.Container is { IsFileSystem: true })
+        {
+            string archive = Path.GetFileName(sourceLocation.Container.Path);
+            if (await vm.Dialogs.ShowInputAsync("Copy", "Copy " + SelectionSummary(items) + " out of “" + Formatters.SafeName(archive) + "” into:", suggestion.Path) is { Length: > 0 } typed)
+                await ExtractAsync(items, Path.GetFullPath(typed, suggestion.Path), "Copy " + SelectionSummary(items) + " out of " + archive);
+            return;
+        }
         string? exactPath = null;
         (int, int)? select = null;
         if (inPlace && Focused() is { } focused)

@@ -90,7 +90,7 @@ public sealed partial class MainWindow
     private static IHiddenData HiddenStore() =>
         OperatingSystem.IsWindows() ? new LanteZo.Platform.Windows.WindowsHiddenData() : new UnixHiddenData();
 
-    /// <summary>Sets or clears the attributes (on Windows) or the permission bits and the modified time of the selection, as a job.</summary>
+    /// <summary>Sets or clears the attributes (on Windows) and the modified time of the selection, as a job; permission bits have their own review.</summary>
     private async Task AttributesAsync()
     {
         var vm = Model;
@@ -98,16 +98,13 @@ public sealed partial class MainWindow
         if (items.Count == 0 || items[0].FileSystemPath is not { } first) return;
         bool windows = OperatingSystem.IsWindows();
         var flags = windows
-            ? new[] { ("Read-only", FileAttributes.ReadOnly, UnixFileMode.None), ("Hidden", FileAttributes.Hidden, UnixFileMode.None),
-                      ("System", FileAttributes.System, UnixFileMode.None), ("Archive", FileAttributes.Archive, UnixFileMode.None) }
-            : Enum.GetValues<UnixFileMode>().Where(m => m is not UnixFileMode.None && ((int)m & ((int)m - 1)) == 0 && (int)m <= 0x1FF)
-                .OrderByDescending(m => (int)m).Select(m => (m.ToString(), (FileAttributes)0, m)).ToArray();
+            ? new[] { ("Read-only", FileAttributes.ReadOnly), ("Hidden", FileAttributes.Hidden), ("System", FileAttributes.System), ("Archive", FileAttributes.Archive) }
+            : [];
         var current = File.GetAttributes(first);
-        var mode = windows ? UnixFileMode.None : File.GetUnixFileMode(first);
         var boxes = flags.Select(flag => new CheckBox
         {
             Content = flag.Item1,
-            IsChecked = windows ? current.HasFlag(flag.Item2) : mode.HasFlag(flag.Item3),
+            IsChecked = current.HasFlag(flag.Item2),
         }).ToList();
         var modified = new TextBox { Text = File.GetLastWriteTime(first).ToString("yyyy-MM-dd HH:mm:ss"), MinWidth = 200 };
         var recursive = new CheckBox { Content = "Also everything inside the selected folders", IsVisible = items.Any(i => i.IsContainer) };
@@ -117,25 +114,24 @@ public sealed partial class MainWindow
         {
             Spacing = 6,
             Children = { new TextBlock { Text = "Attributes of " + SelectionSummary(items) + " (as the first one has them now):" }, grid,
+                new TextBlock { Text = "Permission bits are changed in Permissions and ownership.", IsVisible = !windows },
                 new TextBlock { Text = "Modified (local time)" }, modified, recursive },
         };
         if (await vm.Dialogs.ShowCustomAsync("Attributes", content,
                 new DialogButtonList(new DialogButton("Apply", true, IsDefault: true), new DialogButton("Cancel", false, IsCancel: true))) is not true) return;
         FileAttributes set = 0, clear = 0;
-        UnixFileMode modeSet = UnixFileMode.None, modeClear = UnixFileMode.None;
         for (int i = 0; i < flags.Length; i++)
         {
             bool on = boxes[i].IsChecked == true;
-            if (windows) { if (on) set |= flags[i].Item2; else clear |= flags[i].Item2; }
-            else if (on) modeSet |= flags[i].Item3;
-            else modeClear |= flags[i].Item3;
+            if (on) set |= flags[i].Item2;
+            else clear |= flags[i].Item2;
         }
         DateTime? modifiedUtc = null;
         if (DateTime.TryParse(modified.Text, out var typed) && typed != File.GetLastWriteTime(first)) modifiedUtc = typed.ToUniversalTime();
         var job = vm.Services.Jobs.Submit(new JobRequest
         {
             Kind = JobKind.Attributes, Sources = items,
-            Attributes = new AttributeChangeSet(set, clear, modifiedUtc, null, recursive.IsChecked == true, modeSet, modeClear),
+            Attributes = new AttributeChangeSet(set, clear, modifiedUtc, null, recursive.IsChecked == true),
             Description = "Change attributes of " + SelectionSummary(items),
         });
         vm.Notify(job.Title + " started.");

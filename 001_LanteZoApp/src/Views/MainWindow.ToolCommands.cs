@@ -90,11 +90,6 @@ public sealed partial class MainWindow
             || OtherTab()?.Path is not { } suggestion) return;
         string? typed = await vm.Dialogs.ShowInputAsync("Unpack", $"Unpack every member of “{Formatters.SafeName(archive.Name)}” into:", suggestion);
         if (string.IsNullOrWhiteSpace(typed)) return;
-        string target = Path.GetFullPath(typed, vm.ActiveTab?.Path ?? suggestion);
-        Directory.CreateDirectory(target);
-        var destination = Location.FileSystem(target);
-        var evidence = await services.Io.RunOwned(PathUtil.GetDeviceKey(target), IoPriority.Foreground,
-            ct => DestinationPathReview.Capture(target, services.Jobs.FileOperations, ct.ThrowIfCancellationRequested));
         // The archive is listed as a panel lists it, and its top-level members are copied out.
         using var listing = (vm.NewListing ?? throw new InvalidOperationException("No listing can be made now."))();
         var listed = new TaskCompletionSource();
@@ -115,13 +110,22 @@ public sealed partial class MainWindow
         var members = Enumerable.Range(0, listing.Store.Count).Where(i => listing.Store[i].Kind != EntryKind.Parent)
             .Select(listing.GetItemRef).ToList();
         if (members.Count == 0) { vm.Notify($"“{Formatters.SafeName(archive.Name)}” holds nothing to unpack."); return; }
+        await ExtractAsync(members, Path.GetFullPath(typed, vm.ActiveTab?.Path ?? suggestion), $"Extract {members.Count:N0} member(s) of {archive.Name}");
+    }
+
+    /// <summary>Copies archive members out into a local folder (made when missing), as a job whose conflicts are asked.</summary>
+    private async Task ExtractAsync(IReadOnlyList<ItemRef> members, string target, string description)
+    {
+        var services = Model.Services;
+        Directory.CreateDirectory(target);
+        var evidence = await services.Io.RunOwned(PathUtil.GetDeviceKey(target), IoPriority.Foreground,
+            ct => DestinationPathReview.Capture(target, services.Jobs.FileOperations, ct.ThrowIfCancellationRequested));
         var job = services.Jobs.Submit(new JobRequest
         {
-            Kind = JobKind.Copy, Sources = members, Destination = destination, ExpectedDestinationPath = evidence,
-            Options = new TransferOptions { Conflicts = ConflictPolicy.Ask },
-            Description = $"Extract {members.Count:N0} member(s) of {archive.Name}",
+            Kind = JobKind.Copy, Sources = members, Destination = Location.FileSystem(target), ExpectedDestinationPath = evidence,
+            Options = new TransferOptions { Conflicts = ConflictPolicy.Ask }, Description = description,
         });
-        vm.Notify(job.Title + " started.");
+        Model.Notify(job.Title + " started.");
     }
 
     /// <summary>Tests the selected archives: each member is decoded and checked; Operations and the status line tell the outcome.</summary>

@@ -152,7 +152,8 @@ internal static class TransferReviewDialog
         if (review.Problem is { } problem) return Formatters.SafeName(problem);
         var lines = new List<string>
         {
-            $"{review.Files:N0} file(s), {review.Folders:N0} folder(s)" + (review.Links > 0 ? $", {review.Links:N0} link(s)" : "")
+            $"{review.RootCount:N0} item(s)" + (review.Files + review.Folders + review.Links > 0
+                ? $" holding {review.Files:N0} file(s), {review.Folders:N0} folder(s)" + (review.Links > 0 ? $", {review.Links:N0} link(s)" : "") : "")
                 + $", {Formatters.SizeWithUnit(review.Bytes)}" + (review.Partial ? " at least (the count stopped early)." : "."),
         };
         if (review.Mounts > 0) lines.Add($"{review.Mounts:N0} mounted volume(s) inside are left alone.");

@@ -63,7 +63,7 @@ public sealed class DesktopFileCommandTests : IDisposable
         try
         {
             window.Model.Execute("file.deletePermanent");
-            await Find<TextBlock>(window, text => text.Text?.StartsWith("1 file(s)") == true, window.Model);
+            await Find<TextBlock>(window, text => text.Text?.StartsWith("1 item(s) holding 1 file(s)") == true, window.Model);
             var delete = await Find<Button>(window, button => Equals(button.Content, "Delete permanently") && button.IsEffectivelyEnabled);
             delete.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Until(() => !Directory.Exists(Path.Join(Left, "old")));
