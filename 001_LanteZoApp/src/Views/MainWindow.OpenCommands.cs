@@ -48,7 +48,7 @@ public sealed partial class MainWindow
         return Task.CompletedTask;
     }
 
-    /// <summary>A folder or an archive opens in the panel; a file opens in the program its "open" association names, else in the system's.</summary>
+    /// <summary>A folder or an archive opens in the panel; a file opens in the program its "open" association names, else in the viewer.</summary>
     private async Task OpenFocusedAsync()
     {
         if (Focused() is not { } item || Model.ActiveTab is not { } tab) return;
@@ -57,8 +57,7 @@ public sealed partial class MainWindow
             tab.Navigate(child);
             return;
         }
-        if (item.FileSystemPath is not { } path) { Model.Execute("file.view"); return; }
-        if (!await RunAssociationAsync("open", path)) await Task.Run(() => Model.Services.Shell.Open(path));
+        if (item.FileSystemPath is not { } path || !await RunAssociationAsync("open", path)) Model.Execute("file.view");
     }
 
     /// <summary>Edits a local file in the program its "edit" association names, else in the system's editor.</summary>

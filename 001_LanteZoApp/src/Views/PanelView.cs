@@ -101,7 +101,7 @@ internal sealed class PanelView : DockPanel
         List.Focus();
     }
 
-    /// <summary>Opens a row: a folder (or the parent row) is shown in this tab; a file is viewed.</summary>
+    /// <summary>Opens a row: a folder (or the parent row) is shown in this tab; a file is opened as Open opens it (an archive as a folder, else viewed).</summary>
     private void Open(int row)
     {
         if (_shown is not { Listing: { IsDisposed: false } listing } tab || listing.Location is not { } location) return;
@@ -118,6 +118,6 @@ internal sealed class PanelView : DockPanel
             tab.Navigate(child);
             return;
         }
-        if (entry.Kind == EntryKind.File) _main.Execute("file.view");
+        if (entry.Kind == EntryKind.File) _main.Execute("file.open");
     }
 }
