@@ -10,6 +10,7 @@ using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
 using LanteZo.Core.Search;
 using LanteZo.Recovery;
+using Location = LanteZo.Core.Resources.Location;
 
 namespace LanteZo.App.Views;
 
@@ -26,7 +27,10 @@ public sealed partial class MainWindow
         vm.Register("file.properties", PropertiesAsync, () => Focused() is { FileSystemPath: not null } ? null : "Focus a local file or folder first.");
         vm.Register("file.attributes", AttributesAsync, () => LocalSelectionRefusal());
         vm.Register("file.hiddenData", HiddenDataAsync, () => Focused() is { FileSystemPath: not null } ? null : "Focus a local file or folder first.");
-        vm.Register("file.fileRecord", () => Task.CompletedTask, () => "The file record is an NTFS structure that only Windows reads.");
+        if (OperatingSystem.IsWindows())
+            vm.Register("file.fileRecord", FileRecordAsync, () => Focused() is { FileSystemPath: not null } ? null : "Focus a local file or folder first.");
+        else
+            vm.Register("file.fileRecord", () => Task.CompletedTask, () => "LanteZo reads file-system records on Windows only.");
         vm.Register("hex.edit", () => ViewFocusedAsync(hex: true, browse: false), () => FocusedFileRefusal());
         vm.Register("hex.recovery", HexRecoveryAsync, () => Directory.Exists(vm.Services.Paths.HexRecoveryDirectory)
             && Directory.EnumerateFileSystemEntries(vm.Services.Paths.HexRecoveryDirectory).Any() ? null : "No hex edit was left unsaved.");
@@ -40,8 +44,16 @@ public sealed partial class MainWindow
             ? "Open a working set first." : Selection().Count == 0 ? "Mark or focus the items first." : null);
         vm.Register("navigate.workingSets", OpenWorkingSetAsync, () => WorkingSetStore().All.Count == 0 ? "No working set is saved yet. Add items with Add to working set." : null);
         vm.Register("file.editsessions", EditSessionsAsync);
-        foreach (var id in new[] { "registry.export", "registry.import", "registry.savedata", "registry.loaddata", "registry.writable", "registry.view" })
-            vm.Register(id, () => Task.CompletedTask, () => RegistryWindowsOnly);
+        if (!OperatingSystem.IsWindows())
+            foreach (var id in new[] { "registry.export", "registry.import", "registry.savedata", "registry.loaddata", "registry.writable", "registry.view" })
+                vm.Register(id, () => Task.CompletedTask, () => RegistryWindowsOnly);
+        else
+            vm.Register("registry.view", () =>
+            {
+                if (!vm.Services.Providers.IsRegistered("reg")) vm.Services.Providers.Register(new LanteZo.Platform.Windows.WindowsRegistryProvider());
+                if (vm.Workspace.ActivePanel is { } panel) panel.ActiveTab = vm.OpenTab(panel, new Location("reg", ""));
+                return Task.CompletedTask;
+            });
         Closed += (_, _) => _workingSets?.Dispose();
     }
 
@@ -209,6 +221,18 @@ public sealed partial class MainWindow
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return null; }
         }
+    }
+
+    /// <summary>Shows what the file system records of the focused item (its NTFS file record), as Windows reads it.</summary>
+    private async Task FileRecordAsync()
+    {
+        if (Focused() is not { FileSystemPath: { } path } item) return;
+        var report = await Model.Services.Io.RunOwned(PathUtil.GetDeviceKey(path), LanteZo.Core.Threading.IoPriority.Foreground,
+            ct => new LanteZo.Platform.Windows.WindowsFileRecords().ReadMetadata(path, ct));
+        var text = new TextBox { Text = report.Technical.ToText(), IsReadOnly = true, AcceptsReturn = true, MaxHeight = 420, MinWidth = 560,
+            FontFamily = new FontFamily("monospace") };
+        await Model.Dialogs.ShowCustomAsync("File record of " + Formatters.SafeName(item.Name), text,
+            new DialogButtonList(new DialogButton("Close", null, IsDefault: true, IsCancel: true)), resizable: true);
     }
 
     /// <summary>Opens the focused disk image in a new tab as its volumes, where deleted items are listed.</summary>
