@@ -158,7 +158,7 @@ internal sealed class PanelView : DockPanel
         menu.Open(List);
     }
 
-    /// <summary>Opens a row: a folder (or the parent row) is shown in this tab; a file is viewed.</summary>
+    /// <summary>Opens a row: a folder (or the parent row) is shown in this tab; a file is opened as Open opens it (an archive as a folder, else viewed).</summary>
     private void Open(int row)
     {
         if (_shown is not { Listing: { IsDisposed: false } listing } tab || listing.Location is not { } location) return;
@@ -175,6 +175,6 @@ internal sealed class PanelView : DockPanel
             tab.Navigate(child);
             return;
         }
-        if (entry.Kind == EntryKind.File) _main.Execute("file.view");
+        if (entry.Kind == EntryKind.File) _main.Execute("file.open");
     }
 }
