@@ -111,6 +111,9 @@ public sealed partial class AppServices
     /// <summary>The Disk usage window of this process.</summary>
     internal DiskSpaceWindowManager Windows { get; }
 
+    /// <summary>The account's file-change lock, which remote trust files are written under.</summary>
+    internal AccountMutationCoordinator? MutationOwner { get; init; }
+
     /// <summary>Where administrator launches remember their transfers; none outside Windows.</summary>
     internal AdministratorTransferPreferences? AdministratorTransfers { get; init; }
 

@@ -103,7 +103,7 @@ internal sealed class DesktopStart : IDisposable
                 mutationOwner: owner);
         }
         ArchiveMutationHost.BindProviders(jobs, zip, archives);
-        var services = new AppServices(paths, settings, readOnly ? null : settingsFile, io, providers, commands, keymap, jobs, ui, readOnly);
+        var services = new AppServices(paths, settings, readOnly ? null : settingsFile, io, providers, commands, keymap, jobs, ui, readOnly) { MutationOwner = owner };
         return new DesktopStart(services, platform, new IndexMemoryBudget(256L * 1024 * 1024), held, owner);
     }
 

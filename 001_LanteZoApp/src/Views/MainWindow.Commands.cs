@@ -38,6 +38,8 @@ public sealed partial class MainWindow
         RegisterMarkCommands();
         RegisterPanelCommands();
         RegisterAppCommands();
+        RegisterViewCommands();
+        RegisterNetworkCommands();
     }
 
     /// <summary>The marked folders of the active panel, else the folder it shows.</summary>

@@ -41,11 +41,11 @@ public sealed partial class MainWindow : Window
         RegisterCommands();
 
         var menu = BuildMenu();
-        var toolbar = BuildToolbar();
+        var toolbar = _toolbar = BuildToolbar();
         DockPanel.SetDock(menu, Dock.Top);
         DockPanel.SetDock(toolbar, Dock.Top);
         DockPanel.SetDock(_status, Dock.Bottom);
-        var shell = new DockPanel { Children = { menu, toolbar, _status, _panels } };
+        var shell = new DockPanel { Children = { menu, toolbar, _places, _status, _commandRow, _panels } };
         Content = new Grid { Children = { shell, dialogLayer } };
 
         foreach (var (id, folder) in new[] { ("left", left), ("right", right) })

@@ -27,9 +27,14 @@ internal sealed class PanelView : DockPanel
         AutomationProperties.SetName(List, name);
         SetDock(_tabs, Dock.Top);
         SetDock(Address, Dock.Top);
+        SetDock(_filter, Dock.Top);
         SetDock(_state, Dock.Bottom);
         Children.Add(_tabs);
         Children.Add(Address);
+        Children.Add(_filter);
+        AutomationProperties.SetName(_filter, name + " filter");
+        _filter.TextChanged += (_, _) => ApplyFilter();
+        _filter.KeyDown += OnFilterKey;
         Children.Add(_state);
         Children.Add(List);
         Address.KeyDown += OnAddressKey;
@@ -41,6 +46,45 @@ internal sealed class PanelView : DockPanel
         AttachedToVisualTree += (_, _) => { panel.ActiveTabChanged += ShowTab; panel.Tabs.CollectionChanged += OnTabsChanged; ShowTab(); };
         DetachedFromVisualTree += (_, _) => { panel.ActiveTabChanged -= ShowTab; panel.Tabs.CollectionChanged -= OnTabsChanged; };
         ShowTab();
+    }
+
+    /// <summary>The filter of the shown tab, as typed; hidden while the tab shows everything.</summary>
+    private readonly TextBox _filter = new() { Margin = new Avalonia.Thickness(2, 0, 2, 2), IsVisible = false, Watermark = "Filter: *.txt;*.md, a part of the name, or >saved filter" };
+
+    /// <summary>Shows the filter box with the focus in it, with a new text when one is given.</summary>
+    internal void ShowFilter(string? text)
+    {
+        if (text is not null) _filter.Text = text;
+        _filter.IsVisible = true;
+        _filter.Focus();
+        _filter.CaretIndex = _filter.Text?.Length ?? 0;
+        if (text is not null && text.Trim().Length == 0) HideFilter();
+    }
+
+    private void HideFilter()
+    {
+        _filter.Text = "";
+        _filter.IsVisible = false;
+        List.Focus();
+    }
+
+    /// <summary>Filters the tab's listing by the typed mask; a mask that cannot be read leaves the listing as it was.</summary>
+    private void ApplyFilter()
+    {
+        if (_shown is not { Listing: { IsDisposed: false } listing }) return;
+        string text = _filter.Text ?? "";
+        if (text == (listing.Filter?.Text ?? "")) return;
+        var mask = MainWindow.ParseFilter(_main.Services, text, out var problem);
+        if (problem is null) listing.Filter = mask;
+        else _main.Notify(problem, true);
+    }
+
+    private void OnFilterKey(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape) HideFilter();
+        else if (e.Key == Key.Enter) List.Focus();
+        else return;
+        e.Handled = true;
     }
 
     /// <summary>The tabs of the panel, shown once it has more than one; a click shows a tab.</summary>
@@ -85,6 +129,8 @@ internal sealed class PanelView : DockPanel
         if (_shown is not null) _shown.Listing.Changed += OnListingChanged;
         UpdateAddress();
         ShowTabs();
+        _filter.Text = _shown?.Listing.Filter?.Text ?? "";
+        _filter.IsVisible = _filter.Text.Length > 0;
     }
 
     private void OnListingChanged(object? sender, ListingChange change)
