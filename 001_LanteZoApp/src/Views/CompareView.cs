@@ -49,12 +49,12 @@ internal sealed class CompareView : Window
         var close = new Button { Content = "Close" };
         close.Click += (_, _) => Close();
         // Escape closes the window, as its Close button does.
-        KeyDown += (_, e) =>
+        AddHandler(KeyDownEvent, (_, e) =>
         {
-            if (e.Key != Avalonia.Input.Key.Escape || e.Handled) return;
+            if (e.Key != Avalonia.Input.Key.Escape) return;
             e.Handled = true;
             Close();
-        };
+        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         AutomationProperties.SetName(_find, "Text to find in the compared files");
         AutomationProperties.SetName(_side, "Side to search");
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
@@ -99,6 +99,12 @@ internal sealed class CompareView : Window
             if (focus) _details.FocusText();
         };
         _text.CopyRequested += async (_, side) => await CopyAsync(side);
+        // The window takes the keyboard at once, so Escape works before anything is clicked.
+        Opened += (_, _) =>
+        {
+            Activate();
+            next.Focus();
+        };
         Opened += async (_, _) => await LoadAsync();
         Closed += (_, _) =>
         {

@@ -43,6 +43,8 @@ public sealed partial class MainWindow
             FocusActive();
         }, () => _maximized is null ? TwoPanels() : null);
         Do("panel.rotate", Rotate, TwoPanels);
+        Do("panel.quickView", ToggleQuickView, () => _quickView is null ? TwoPanels() : null);
+        workspace.ActivePanelChanged += () => { if (_quickView is not null) FollowQuickView(); };
         Do("panel.resize", () =>
         {
             var view = ActiveView();
@@ -115,6 +117,100 @@ public sealed partial class MainWindow
 
         foreach (var (id, field) in new[] { ("sort.name", SortField.Name), ("sort.ext", SortField.Extension), ("sort.time", SortField.Modified), ("sort.size", SortField.Size), ("sort.none", SortField.Unsorted) })
             Do(id, () => ApplySort(vm.ActiveTab!.Listing, field), TabShown);
+    }
+
+    /// <summary>The panel showing the quick view, while one does.</summary>
+    private PanelViewModel? _quickView;
+    private ListingModel? _quickSource;
+    private CancellationTokenSource? _quickRead;
+
+    /// <summary>Shows what the focused item holds in the other panel, following the focus; again, the panel's list comes back.</summary>
+    private void ToggleQuickView()
+    {
+        if (_quickView is not null)
+        {
+            StopQuickView();
+            return;
+        }
+        _quickView = Target();
+        FollowQuickView();
+    }
+
+    private void StopQuickView()
+    {
+        if (_quickSource is not null) _quickSource.Changed -= OnQuickSourceChanged;
+        _quickSource = null;
+        _quickRead?.Cancel();
+        _panelViews.FirstOrDefault(v => ReferenceEquals(v.Panel, _quickView))?.ShowPreview(null);
+        _quickView = null;
+    }
+
+    /// <summary>Follows the active panel's listing; making the quick view panel active ends the quick view.</summary>
+    private void FollowQuickView()
+    {
+        if (ReferenceEquals(Model.Workspace.ActivePanel, _quickView) || !Model.Workspace.Panels.Contains(_quickView!))
+        {
+            StopQuickView();
+            return;
+        }
+        if (_quickSource is not null) _quickSource.Changed -= OnQuickSourceChanged;
+        _quickSource = Model.ActiveTab?.Listing;
+        if (_quickSource is not null) _quickSource.Changed += OnQuickSourceChanged;
+        UpdateQuickView();
+    }
+
+    private void OnQuickSourceChanged(object? sender, ListingChange change)
+    {
+        if ((change & (ListingChange.Focus | ListingChange.Contents | ListingChange.State)) != 0) UpdateQuickView();
+    }
+
+    private async void UpdateQuickView()
+    {
+        if (_panelViews.FirstOrDefault(v => ReferenceEquals(v.Panel, _quickView)) is not { } view) return;
+        _quickRead?.Cancel();
+        var read = _quickRead = new CancellationTokenSource();
+        var item = Focused();
+        string text = item is null ? "Quick view shows the focused item of the other panel."
+            : item.FileSystemPath is not { } path ? "Quick view shows local files and folders; " + Formatters.SafeName(item.Name) + " is not one."
+            : await Task.Run(() => QuickViewText(path, item.IsContainer, read.Token));
+        if (!read.IsCancellationRequested) view.ShowPreview(text);
+    }
+
+    /// <summary>The start of a text file, a hex dump of the start of another file, or what a folder holds.</summary>
+    private static string QuickViewText(string path, bool folder, CancellationToken ct)
+    {
+        try
+        {
+            if (folder)
+            {
+                var options = new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0 };
+                var names = Directory.EnumerateFileSystemEntries(path, "*", options).Take(10_001).Select(Path.GetFileName).ToList();
+                return $"Folder {path}\n{(names.Count > 10_000 ? "more than 10,000" : names.Count.ToString("N0"))} item(s)\n\n" + string.Join("\n", names.Take(200));
+            }
+            var buffer = new byte[64 * 1024];
+            int length;
+            long size;
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                size = stream.Length;
+                length = stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false);
+            }
+            ct.ThrowIfCancellationRequested();
+            var head = $"{path}\n{Formatters.SizeWithUnit(size)}\n\n";
+            if (Array.IndexOf(buffer, (byte)0, 0, length) < 0) return head + System.Text.Encoding.UTF8.GetString(buffer, 0, length) + (size > length ? "\n…" : "");
+            var hex = new System.Text.StringBuilder(head);
+            for (int offset = 0; offset < Math.Min(length, 1024); offset += 16)
+            {
+                var row = buffer.AsSpan(offset, Math.Min(16, length - offset));
+                hex.Append(offset.ToString("X8")).Append("  ").Append(Convert.ToHexString(row).PadRight(32)).Append("  ")
+                    .Append(string.Concat(row.ToArray().Select(b => b is >= 32 and < 127 ? (char)b : '.'))).Append('\n');
+            }
+            return hex.ToString();
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            return "Quick view could not read " + path + ": " + error.Message;
+        }
     }
 
     /// <summary>The panel copy and move of the active panel go to: its chosen target, else the next panel.</summary>

@@ -75,6 +75,13 @@ public sealed partial class MainWindow
         _commandRow.Children.Add(_commandLine);
         Avalonia.Automation.AutomationProperties.SetName(_commandLine, "Command line");
         _commandLine.KeyDown += OnCommandLineKey;
+        // A space typed into a text box (the address, the filter, the command line) is text, not the key of Mark.
+        AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Source is not TextBox { IsReadOnly: false } box || e.Key != Key.Space || (e.KeyModifiers & ~KeyModifiers.Shift) != KeyModifiers.None) return;
+            box.SelectedText = " ";
+            e.Handled = true;
+        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         Opened += (_, _) => ShowViewRows();
         vm.Workspace.ActivePanelChanged += () => _commandFolder.Text = vm.ActiveTab?.Path is { } path ? Formatters.SafeName(path) + ">" : "";
     }

@@ -36,7 +36,7 @@ internal sealed class PanelView : DockPanel
         _filter.TextChanged += (_, _) => ApplyFilter();
         _filter.KeyDown += OnFilterKey;
         Children.Add(_state);
-        Children.Add(List);
+        Children.Add(new Grid { Children = { List, _preview } });
         Address.KeyDown += OnAddressKey;
         List.RowInvoked += Open;
         List.MenuRequested += OpenMenu;
@@ -47,6 +47,23 @@ internal sealed class PanelView : DockPanel
         DetachedFromVisualTree += (_, _) => { panel.ActiveTabChanged -= ShowTab; panel.Tabs.CollectionChanged -= OnTabsChanged; };
         ShowTab();
     }
+
+    /// <summary>Quick view: what the other panel's focused item holds, in place of this panel's list.</summary>
+    private readonly TextBox _preview = new()
+    {
+        IsReadOnly = true, IsVisible = false, AcceptsReturn = true, FontFamily = new Avalonia.Media.FontFamily("monospace"),
+        TextWrapping = Avalonia.Media.TextWrapping.NoWrap,
+    };
+
+    /// <summary>Shows a quick view text in place of the list; null shows the list again.</summary>
+    internal void ShowPreview(string? text)
+    {
+        _preview.IsVisible = text is not null;
+        List.IsVisible = text is null;
+        _preview.Text = text ?? "";
+    }
+
+    internal bool ShowsPreview => _preview.IsVisible;
 
     /// <summary>The filter of the shown tab, as typed; hidden while the tab shows everything.</summary>
     private readonly TextBox _filter = new() { Margin = new Avalonia.Thickness(2, 0, 2, 2), IsVisible = false, Watermark = "Filter: *.txt;*.md, a part of the name, or >saved filter" };
