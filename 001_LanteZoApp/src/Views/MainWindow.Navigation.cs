@@ -146,7 +146,11 @@ public sealed partial class MainWindow
         };
         suggestions.SelectionChanged += (_, _) =>
         {
-            if (suggestions.SelectedItem is string chosen) box.Text = chosen + Path.DirectorySeparatorChar;
+            if (suggestions.SelectedItem is not string chosen) return;
+            // The chosen folder goes into the box, which keeps the keyboard: Enter opens it, typing goes deeper.
+            box.Text = chosen + Path.DirectorySeparatorChar;
+            box.Focus();
+            box.CaretIndex = box.Text.Length;
         };
         box.AttachedToVisualTree += (_, _) => { box.CaretIndex = box.Text?.Length ?? 0; };
         var content = new StackPanel { Spacing = 6, Children = { new TextBlock { Text = "Folder to open:" }, box, suggestions } };
@@ -156,7 +160,7 @@ public sealed partial class MainWindow
         typing?.Cancel();
         string text = (box.Text ?? "").Trim();
         string path;
-        try { path = Path.GetFullPath(Environment.ExpandEnvironmentVariables(text), tab.Path ?? Environment.CurrentDirectory); }
+        try { path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Environment.ExpandEnvironmentVariables(text), tab.Path ?? Environment.CurrentDirectory)); }
         catch (Exception error) when (error is ArgumentException or NotSupportedException or PathTooLongException)
         {
             Model.Notify("That is not a folder path: " + Formatters.SafeName(error.Message), true);
@@ -218,10 +222,13 @@ public sealed partial class MainWindow
             e.Handled = true;
             closer.Close(true);
         };
+        // The chosen row takes the keyboard (a list box itself takes none), so the arrows and Enter work at once.
+        list.Loaded += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => list.ContainerFromIndex(Math.Max(0, list.SelectedIndex))?.Focus(),
+            Avalonia.Threading.DispatcherPriority.Background);
         Control content = message is null ? list : new StackPanel { Spacing = 6, Children = { new TextBlock { Text = message }, list } };
         object? answer = await Model.Dialogs.ShowCustomAsync(title, content,
             new DialogButtonList(new DialogButton("Open", true, IsDefault: true), new DialogButton("Cancel", false, IsCancel: true)),
-            initialFocus: list, closer: closer, canPrimary: () => list.SelectedIndex >= 0);
+            closer: closer, canPrimary: () => list.SelectedIndex >= 0);
         return answer is true && list.SelectedIndex >= 0 ? choices[list.SelectedIndex].Value : null;
     }
 
