@@ -218,11 +218,14 @@ public sealed partial class MainWindow : Window
 
     private string CommandTitle(string id) => Model.Services.Commands.Get(id)?.Title ?? id;
 
-    /// <summary>Enables the entries and buttons of the commands that can run now.</summary>
-    private void RefreshCommands()
+    /// <summary>Enables the entries and buttons (or only the buttons) of the commands that can run now.</summary>
+    private void RefreshCommands() => RefreshCommands(toolbarOnly: false);
+
+    private void RefreshCommands(bool toolbarOnly)
     {
         foreach (var (control, id) in _commandControls)
         {
+            if (toolbarOnly && control is not Button) continue;
             var availability = Model.GetAvailability(id);
             control.IsEnabled = availability.Enabled;
             // A disabled entry or button tells why when pointed at, and to a screen reader.
