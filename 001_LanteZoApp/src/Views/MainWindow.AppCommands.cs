@@ -59,7 +59,7 @@ public sealed partial class MainWindow
 
         // The toolbar follows what can run now (Back after a navigation, say) while the window is in use.
         var refresh = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        refresh.Tick += (_, _) => { if (IsActive) RefreshCommands(toolbarOnly: true); };
+        refresh.Tick += (_, _) => { if (IsVisible) RefreshCommands(toolbarOnly: true); };
         Opened += (_, _) => refresh.Start();
         Closed += (_, _) => refresh.Stop();
     }
