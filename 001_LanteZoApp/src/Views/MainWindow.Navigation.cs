@@ -216,12 +216,12 @@ public sealed partial class MainWindow
         Avalonia.Automation.AutomationProperties.SetName(list, title);
         var closer = new DialogCloser();
         list.DoubleTapped += (_, _) => closer.Close(true);
-        list.KeyDown += (_, e) =>
+        list.AddHandler(KeyDownEvent, (_, e) =>
         {
             if (e.Key != Key.Enter) return;
             e.Handled = true;
             closer.Close(true);
-        };
+        }, Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: true);
         // The chosen row takes the keyboard (a list box itself takes none), so the arrows and Enter work at once.
         list.Loaded += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => list.ContainerFromIndex(Math.Max(0, list.SelectedIndex))?.Focus(),
             Avalonia.Threading.DispatcherPriority.Background);
