@@ -27,11 +27,16 @@ internal sealed class PanelView : DockPanel
         AutomationProperties.SetName(List, name);
         SetDock(_tabs, Dock.Top);
         SetDock(Address, Dock.Top);
+        SetDock(_filter, Dock.Top);
         SetDock(_state, Dock.Bottom);
         Children.Add(_tabs);
         Children.Add(Address);
+        Children.Add(_filter);
+        AutomationProperties.SetName(_filter, name + " filter");
+        _filter.TextChanged += (_, _) => ApplyFilter();
+        _filter.KeyDown += OnFilterKey;
         Children.Add(_state);
-        Children.Add(List);
+        Children.Add(new Grid { Children = { List, _preview } });
         Address.KeyDown += OnAddressKey;
         List.RowInvoked += Open;
         List.MenuRequested += OpenMenu;
@@ -41,6 +46,62 @@ internal sealed class PanelView : DockPanel
         AttachedToVisualTree += (_, _) => { panel.ActiveTabChanged += ShowTab; panel.Tabs.CollectionChanged += OnTabsChanged; ShowTab(); };
         DetachedFromVisualTree += (_, _) => { panel.ActiveTabChanged -= ShowTab; panel.Tabs.CollectionChanged -= OnTabsChanged; };
         ShowTab();
+    }
+
+    /// <summary>Quick view: what the other panel's focused item holds, in place of this panel's list.</summary>
+    private readonly TextBox _preview = new()
+    {
+        IsReadOnly = true, IsVisible = false, AcceptsReturn = true, FontFamily = new Avalonia.Media.FontFamily("monospace"),
+        TextWrapping = Avalonia.Media.TextWrapping.NoWrap,
+    };
+
+    /// <summary>Shows a quick view text in place of the list; null shows the list again.</summary>
+    internal void ShowPreview(string? text)
+    {
+        _preview.IsVisible = text is not null;
+        List.IsVisible = text is null;
+        _preview.Text = text ?? "";
+    }
+
+    internal bool ShowsPreview => _preview.IsVisible;
+
+    /// <summary>The filter of the shown tab, as typed; hidden while the tab shows everything.</summary>
+    private readonly TextBox _filter = new() { Margin = new Avalonia.Thickness(2, 0, 2, 2), IsVisible = false, Watermark = "Filter: *.txt;*.md, a part of the name, or >saved filter" };
+
+    /// <summary>Shows the filter box with the focus in it, with a new text when one is given.</summary>
+    internal void ShowFilter(string? text)
+    {
+        if (text is not null) _filter.Text = text;
+        _filter.IsVisible = true;
+        _filter.Focus();
+        _filter.CaretIndex = _filter.Text?.Length ?? 0;
+        if (text is not null && text.Trim().Length == 0) HideFilter();
+    }
+
+    private void HideFilter()
+    {
+        _filter.Text = "";
+        _filter.IsVisible = false;
+        List.Focus();
+    }
+
+    /// <summary>Filters the tab's listing by the typed mask; a mask that cannot be read leaves the listing as it was.</summary>
+    private void ApplyFilter()
+    {
+        if (_shown is not { Listing: { IsDisposed: false } listing }) return;
+        string text = _filter.Text ?? "";
+        if (text == (listing.Filter?.Text ?? "")) return;
+        var mask = MainWindow.ParseFilter(_main.Services, text, out var problem);
+        if (problem is null) listing.Filter = mask;
+        else _main.Notify(problem, true);
+    }
+
+    private void OnFilterKey(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape) HideFilter();
+        else if (e.Key == Key.Enter) List.Focus();
+        else return;
+        e.Handled = true;
     }
 
     /// <summary>The tabs of the panel, shown once it has more than one; a click shows a tab.</summary>
@@ -85,6 +146,8 @@ internal sealed class PanelView : DockPanel
         if (_shown is not null) _shown.Listing.Changed += OnListingChanged;
         UpdateAddress();
         ShowTabs();
+        _filter.Text = _shown?.Listing.Filter?.Text ?? "";
+        _filter.IsVisible = _filter.Text.Length > 0;
     }
 
     private void OnListingChanged(object? sender, ListingChange change)
