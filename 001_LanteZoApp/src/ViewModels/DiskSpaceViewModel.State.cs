@@ -203,6 +203,8 @@ public sealed partial class DiskSpaceViewModel
         _comparisonPrevious?.Dispose();
         _comparisonCurrent?.Dispose();
         _restoredComparisonQuery?.Dispose();
+        // The result holds the process-wide comparison memory lease until its last reader goes.
+        Comparison?.Dispose();
         _buildIdle?.TrySetResult();
         Task actual = _actualWork.CloseAsync();
         CloseCompletion = Task.WhenAll(CloseAcquisitionAsync(actual), CloseSelectionWorkAsync(actual));

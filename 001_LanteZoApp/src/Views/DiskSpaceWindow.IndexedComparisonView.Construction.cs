@@ -48,8 +48,8 @@ public sealed partial class DiskSpaceWindow
             _queryText = new TextBox { Watermark = "Query both captured sides…", MinWidth = 220, MaxLength = 8192 };
             AutomationProperties.SetName(_queryText, "Comparison query");
             _querySide = Choice("Query side", ["Current side", "Previous side", "Either side", "Both sides"], (int)AnalysisComparisonSide.Either);
-            _cohort = Choice("Comparison cohort", ["All changes", "Unknown", "Added", "Removed", "Moved", "Replaced", "Growing", "Shrinking", "Metadata changed", "No observed metadata change", "Attribution"], 0);
-            _order = Choice("Comparison order", ["Current amount", "Relative change", "Path", "Attribution"], 0);
+            _cohort = Choice("Comparison cohort", ["All changes", "Growing", "Shrinking", "Added", "Removed", "Moved", "Attribution", "Replaced", "Metadata changed", "No observed metadata change", "Unknown / previously unknown"], 0);
+            _order = Choice("Comparison order", ["Absolute difference", "Relative change", "Current amount", "Path"], 0);
             _appliedDescription = Text("");
             _summary = Text("", heading: true);
             _compatibility = Text("");

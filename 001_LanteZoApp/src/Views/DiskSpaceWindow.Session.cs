@@ -200,6 +200,8 @@ public sealed partial class DiskSpaceWindow
          AutomationProperties.SetName(list, "Comparison rows");
          list.ItemTemplate = new FuncDataTemplate<AnalysisComparisonRow>((row, _) =>
          {
+            // A recycled container is built again with no row.
+            if (row is null) return null;
             var stack = new StackPanel { Spacing = 1 };
             var path = new TextBlock { Text = (row.Current ?? row.Previous)!.Paths[0], TextTrimming = TextTrimming.CharacterEllipsis };
             // Rows are formatted with the metric captured from this comparison result.

@@ -4,14 +4,14 @@ namespace LanteZo.Core.Analysis;
 public enum AnalysisComparisonCohort
 {
     All,
-    Unknown,
+    Growing,
+    Shrinking,
     Added,
     Removed,
     Moved,
+    Attribution,
     Replaced,
-    Growing,
-    Shrinking,
     MetadataChanged,
     NoObservedMetadataChange,
-    Attribution
+    Unknown
 }

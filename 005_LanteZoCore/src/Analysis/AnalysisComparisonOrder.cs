@@ -3,9 +3,9 @@ namespace LanteZo.Core.Analysis;
 /// <summary>Order of comparison rows.</summary>
 public enum AnalysisComparisonOrder
 {
-    CurrentAmount,
+    MetricImpact,
     RelativeChange,
+    CurrentAmount,
     Path,
-    Attribution,
-    MetricImpact = CurrentAmount
+    Attribution = MetricImpact
 }

@@ -1,12 +1,13 @@
 namespace LanteZo.Core.Analysis;
 
-/// <summary>Whether a scan saw a whole namespace.</summary>
+/// <summary>Whether a scan saw a whole namespace. Complete (the default, also read as None: nothing
+/// missing) is complete under the scan policy.</summary>
 public enum NamespaceCoverage
 {
-    None,
-    Partial,
     Complete,
-    CompleteUnderPolicy,
+    Partial,
+    None = Complete,
+    CompleteUnderPolicy = Complete,
     Full = Complete,
     Completed = Complete,
     Exact = Complete
