@@ -250,7 +250,7 @@ public static class AnalysisHumanReport
     /// <summary>
     /// Every scope other than the two named ones is reported as the entire unfiltered result.
     /// </summary>
-    private static string ScopeName(AnalysisReportScope scope) => scope switch { AnalysisReportScope.FilteredView => "Captured filtered view", AnalysisReportScope.SelectedRows => "Captured selected rows", _ => "Entire unfiltered result" };
+    private static string ScopeName(AnalysisReportScope scope) => scope switch { AnalysisReportScope.FilteredView => "Captured filtered view", AnalysisReportScope.SelectedRows => "Captured selected rows", AnalysisReportScope.Scope => "Captured folder", _ => "Entire unfiltered result" };
     /// <summary>
     /// Values other than the three named metrics fall through to Files. Undefined values were
     /// already rejected by the header check.

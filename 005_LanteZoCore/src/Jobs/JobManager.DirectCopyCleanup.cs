@@ -98,7 +98,7 @@ public sealed partial class JobManager
                     return new DirectCopyCleanupResult(false, "This session cannot retire copy outputs by their identity; remove it yourself.", receipt.Artifact);
                 var result = retirement.RetireIncomplete(receipt, review.ObservedLength,
                     () => Append("copy-cleanup-pending", receipt.Artifact, receipt.Artifact, receipt.Identity, receipt.BirthStamp), CancellationToken.None);
-                if (result.Removed) Append("copy-cleanup-done", receipt.Artifact, null, receipt.Identity, null);
+                if (result.Removed) Removed(receipt.Artifact, receipt.Identity);
                 return result;
             }
             // Elsewhere the artifact first takes a private name beside it, so it is removed by name only
@@ -122,7 +122,7 @@ public sealed partial class JobManager
                 return new DirectCopyCleanupResult(false, "Something else lies at the set-aside name; nothing was removed.", review.Pending.Quarantine);
             if (!File.Exists(review.Pending.Quarantine))
             {
-                Append("copy-cleanup-done", review.Pending.Artifact, null, review.Pending.Identity, null);
+                Removed(review.Pending.Artifact, review.Pending.Identity);
                 return new DirectCopyCleanupResult(true, "The partial copy was already gone.");
             }
             return RemoveQuarantined(review.Receipt, review.Pending);
@@ -139,8 +139,25 @@ public sealed partial class JobManager
             {
                 return new DirectCopyCleanupResult(false, "The partial copy could not be removed: " + ErrorText.Describe(ex), pending.Quarantine);
             }
-            Append("copy-cleanup-done", pending.Artifact, null, pending.Identity, null);
+            Removed(pending.Artifact, pending.Identity);
             return new DirectCopyCleanupResult(true, "The partial copy of " + Path.GetFileName(receipt.Destination) + " was removed.");
+        }
+
+        /// <summary>Records the removal. The step that wrote the artifact is closed with it, and a journal that has
+        /// nothing left open then ends, so its job leaves the interrupted list.</summary>
+        private void Removed(string artifact, string identity)
+        {
+            Append("copy-cleanup-done", artifact, null, identity, null);
+            var records = JobJournal.ReadAll(_journal);
+            foreach (var step in records.Where(r => r.Type == "intent" && r.Get("tmp") == artifact))
+                Write(new JsonObject { ["t"] = "done", ["n"] = step.Step, ["outcome"] = nameof(StepOutcome.CanceledBeforeChange) });
+            if (!records.Any(r => r.Type == "end")
+                && JournalRecovery.Read(_journal, JobJournal.ReadAll(_journal)) is { OpenIntents.Count: 0, CopyCleanupPending.Count: 0 })
+                Write(new JsonObject
+                {
+                    ["t"] = "end", ["time"] = DateTime.UtcNow.ToString("O"), ["state"] = nameof(JobState.Interrupted),
+                    ["summary"] = "Its partial copy was removed.",
+                });
         }
 
         private void Append(string type, string artifact, string? quarantine, string identity, string? birth)
@@ -148,6 +165,11 @@ public sealed partial class JobManager
             var node = new JsonObject { ["t"] = type, ["path"] = artifact, ["identity"] = identity };
             if (quarantine is not null) node["quarantine"] = quarantine;
             if (birth is not null) node["birth"] = birth;
+            Write(node);
+        }
+
+        private void Write(JsonObject node)
+        {
             var bytes = Encoding.UTF8.GetBytes(node.ToJsonString() + "\n");
             _stream.Seek(0, SeekOrigin.End);
             _stream.Write(bytes);

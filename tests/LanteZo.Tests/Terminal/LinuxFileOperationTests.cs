@@ -165,6 +165,9 @@ public sealed class LinuxFileOperationTests : IDisposable
         Screen(_ => !File.Exists(staging));
         Assert.False(File.Exists(staging));
         Assert.Equal(["notes.txt"], Directory.GetFileSystemEntries(Right).Select(Path.GetFileName));
+        // Cleaned up, the killed job leaves the interrupted list and ends in its journal.
+        Assert.Contains("No interrupted jobs found.", Screen(text => text.Contains("No interrupted jobs found.")));
+        Assert.Empty(JournalRecovery.Scan(_paths.Journals));
     }
 
     /// <summary>F12 opens Operations on the job that waits for a decision, Enter opens its question and

@@ -78,6 +78,9 @@ public sealed class TerminalAnalysisTests : IDisposable
             Assert.Contains(row, report);
             Assert.Contains("sub", report);
             Assert.Contains("notes", report);
+            // The title (and the CSV's export_scope column) names the shown folder's scope.
+            Assert.Contains("Captured folder", report);
+            Assert.DoesNotContain("Entire unfiltered result", report);
         }
     }
 
