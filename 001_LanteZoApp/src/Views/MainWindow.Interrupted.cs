@@ -52,6 +52,7 @@ public sealed partial class MainWindow
             new DialogButton("Continue", "continue", IsDefault: true) { IsAvailable = () => Chosen()?.CanRunAgain == true },
             new DialogButton("Clean up partial files", "cleanup") { IsAvailable = () => Chosen() is { CanCleanup: true } row && row.Job.CopyArtifacts.Count > 0 },
             new DialogButton("Review report", "report") { IsAvailable = () => Chosen() is not null },
+            new DialogButton("Mark reviewed…", "reviewed") { IsAvailable = () => Chosen()?.CanMarkReviewed == true },
             new DialogButton("Close", null, IsCancel: true));
         var answer = await Model.Dialogs.ShowCustomAsync("Interrupted work", content, buttons, initialFocus: list, closer: closer);
         if (Chosen() is not { } chosen) return;
@@ -63,7 +64,32 @@ public sealed partial class MainWindow
                 await Model.Dialogs.ShowInformationAsync(chosen.Title,
                     InterruptedRecoveryReport.Format(chosen.Job, "Review", [], [], new CopyReview([], [], false), false));
                 break;
+            case "reviewed": await MarkReviewedAsync(chosen); break;
         }
+    }
+
+    /// <summary>
+    /// Stops tracking interrupted work the user has reviewed: its recovery report is kept in the
+    /// profile's reviewed reports and its journal is closed, so it is no longer offered. No file is
+    /// deleted or repaired.
+    /// </summary>
+    private async Task MarkReviewedAsync(InterruptedJobViewModel row)
+    {
+        var job = row.Job;
+        if (!await Model.Dialogs.ConfirmAsync(row.MarkReviewedLabel,
+                "Stop offering this interrupted work? Its recovery report is kept with the profile. No file is deleted or repaired: what it left in "
+                + Formatters.SafeName(Location.Deserialize(job.Destination)?.Path ?? "its destination") + " stays as it is.", "Mark reviewed"))
+            return;
+        string journals = Model.Services.Paths.JournalDirectory;
+        string report = InterruptedRecoveryReport.Format(job, "Mark reviewed", [], [], new CopyReview([], [], false), false);
+        var record = new RecoveryReviewRecord(job.Journal, job.Title, job.Kind, DateTime.UtcNow, "Mark reviewed", report, false);
+        await Task.Run(() =>
+        {
+            RecoveryReviewStore.Save(journals, record);
+            File.Delete(job.Journal);
+            RecoveryReviewStore.Save(journals, record with { ClosureConfirmed = true });
+        });
+        Model.Notify("Marked “" + Formatters.SafeName(job.Title) + "” reviewed; its report is kept in " + Formatters.SafeName(RecoveryReviewStore.DirectoryOf(journals)) + ".");
     }
 
     /// <summary>Runs the recorded transfer again over its recorded roots, skipping what is already there.</summary>
