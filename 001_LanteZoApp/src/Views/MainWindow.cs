@@ -147,7 +147,8 @@ public sealed partial class MainWindow : Window
                     break;
                 case string id when MainMenuModel.IsPlatformApplicable(id):
                     var entry = new MenuItem { Header = CommandTitle(id), Icon = MenuIconFactory.Create(id) };
-                    if (Model.Services.Keymap.GetChords(id) is [var chord, ..] && KeyMapper.ToGesture(chord) is { } gesture)
+                    // The menu shows the first key that runs this entry (F2 runs the user menu, so Rename shows Shift+F6).
+                    if (Model.Services.Keymap.GetChords(id).FirstOrDefault(c => RunsOnKey(c) == id) is { } chord && KeyMapper.ToGesture(chord) is { } gesture)
                         entry.InputGesture = gesture;
                     entry.Click += (_, _) => Model.Execute(id);
                     _commandControls.Add((entry, id));
@@ -186,14 +187,16 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    private string? RunsOnKey(LanteZo.Core.Commands.KeyChord chord) =>
+        Model.Services.Keymap.Resolve(chord, [LanteZo.Core.Commands.CommandContext.Global, LanteZo.Core.Commands.CommandContext.Panel]);
+
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
         if (e.Handled || Model.Dialogs.IsOpen) return;
         // A key chord of the key map runs its command, as the menu entry would: a key the
         // window's global commands bind (F2, the user menu) before the panels' own.
-        if (KeyMapper.ToChord(e.Key, e.KeyModifiers) is { } pressed
-            && Model.Services.Keymap.Resolve(pressed, [LanteZo.Core.Commands.CommandContext.Global, LanteZo.Core.Commands.CommandContext.Panel]) is { } id
+        if (KeyMapper.ToChord(e.Key, e.KeyModifiers) is { } pressed && RunsOnKey(pressed) is { } id
             && _commandControls.Any(control => control.Id == id))
         {
             e.Handled = true;

@@ -80,7 +80,7 @@ public sealed class DesktopFileCommandTests : IDisposable
         try
         {
             window.Model.Execute("file.mkdir");
-            (await Find<TextBox>(window, box => box.IsEffectivelyEnabled && box.Text == "")).Text = "made";
+            (await Find<TextBox>(window, box => box.IsEffectivelyVisible && box.IsEffectivelyEnabled && box.Text == "")).Text = "made";
             (await Find<Button>(window, button => Equals(button.Content, "OK"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             var listing = window.Model.ActiveTab!.Listing;
             await Until(() => Directory.Exists(Path.Join(Left, "made")) && listing.State == ListingState.Ready && listing.FindStoreIndex("made") >= 0);
