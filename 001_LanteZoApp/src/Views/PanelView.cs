@@ -228,6 +228,12 @@ internal sealed class PanelView : DockPanel
         if (row < 0 || row >= listing.VisibleCount) return;
         var entry = listing.GetVisible(row);
         var provider = _main.Services.Providers.For(location);
+        // A locked tab keeps its folder: the commands open the other one in a new tab.
+        if (tab.Locked && row == listing.FocusedIndex && (entry.Kind == EntryKind.Parent || provider.GetChildLocation(location, entry) is not null))
+        {
+            _main.Execute(entry.Kind == EntryKind.Parent ? "nav.parent" : "nav.enter");
+            return;
+        }
         if (entry.Kind == EntryKind.Parent)
         {
             if (provider.GetParent(location) is { } parent) tab.Navigate(parent, provider.GetNameInParent(location));

@@ -117,6 +117,24 @@ public sealed class DesktopNavigationTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task ALockedTabOpensAFolderInANewTabAndKeepsItsOwn()
+    {
+        var window = await OpenAsync();
+        try
+        {
+            var vm = window.Model;
+            var panel = vm.Workspace.ActivePanel!;
+            vm.Execute("tab.lock");
+            Assert.True(vm.ActiveTab!.Listing.FocusName("sub"));
+            vm.Execute("nav.enter");
+            Assert.Equal(2, panel.Tabs.Count);
+            Assert.Equal(_left, panel.Tabs[0].Path);
+            Assert.Equal(Path.Join(_left, "sub"), vm.ActiveTab!.Path);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task SortBySizeTwiceTurnsTheOrderAround()
     {
         var window = await OpenAsync();
