@@ -397,7 +397,6 @@ public sealed partial class MainWindow
     private TabViewModel NewTab(PanelViewModel panel, Location location)
     {
         var tab = Model.OpenTab(panel, location);
-        tab.Listing.ShowHidden = Model.Services.Settings.ShowHidden;
         if (panel.ActiveTab is { } from) tab.Listing.Sort = from.Listing.Sort;
         int at = panel.ActiveTab is { } shown ? panel.Tabs.IndexOf(shown) + 1 : panel.Tabs.Count - 1;
         panel.Tabs.Move(panel.Tabs.IndexOf(tab), Math.Min(at, panel.Tabs.Count - 1));
