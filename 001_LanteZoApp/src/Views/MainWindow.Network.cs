@@ -21,8 +21,8 @@ public sealed partial class MainWindow
     private void RegisterNetworkCommands()
     {
         var vm = Model;
-        vm.Register("net.connect", () => ConnectAsync("sftp://"), () => vm.ActiveTab is null ? NoFolder : null);
-        vm.Register("net.sftpConnect", () => ConnectAsync("sftp://" + Environment.UserName + "@"), () => vm.ActiveTab is null ? NoFolder : null);
+        vm.Register("net.connect", () => ConnectAsync("Connect to server", "sftp://"), () => vm.ActiveTab is null ? NoFolder : null);
+        vm.Register("net.sftpConnect", () => ConnectAsync("Connect to SFTP server", "sftp://" + Environment.UserName + "@"), () => vm.ActiveTab is null ? NoFolder : null);
         vm.Register("net.disconnect", () =>
         {
             Disconnect(vm.ActiveTab!.Location!.Session!);
@@ -69,11 +69,11 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Asks for a server address and opens it in the active panel.</summary>
-    private async Task ConnectAsync(string start)
+    private async Task ConnectAsync(string title, string start)
     {
         var vm = Model;
         if (vm.ActiveTab is not { } tab) return;
-        string? address = await vm.Dialogs.ShowInputAsync("Connect to server",
+        string? address = await vm.Dialogs.ShowInputAsync(title,
             "Address: sftp://user@host[:port]/path (sftp+agent:// signs in with the SSH agent), ftpes://, ftps:// or ftp://. LanteZo asks for the password itself.", start);
         if (address is null) return;
         string text = address.Trim();
