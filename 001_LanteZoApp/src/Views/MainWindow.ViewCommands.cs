@@ -172,7 +172,9 @@ public sealed partial class MainWindow
     {
         var profile = Model.Services.Columns.Profiles[index];
         Model.ActiveTab!.ColumnProfile = index;
-        var columns = profile.Columns.Where(c => c.Visible).Select(c => c.Field + " (" + ColumnDescriptions.For(c.Field) + ")");
+        // A column the descriptions know is told with what it shows; the others by their field alone.
+        string generic = ColumnDescriptions.For("");
+        var columns = profile.Columns.Where(c => c.Visible).Select(c => ColumnDescriptions.For(c.Field) is var text && text != generic ? c.Field + " (" + text + ")" : c.Field);
         Model.Notify($"Column profile {index} “{Formatters.SafeName(profile.Name)}”: " + string.Join("; ", columns) + ".");
     }
 
