@@ -57,12 +57,36 @@ public sealed partial class MainWindow
         vm.Register("app.themeCycle", () => { StepTheme(1); return Task.CompletedTask; });
         vm.Register("app.themePrevious", () => { StepTheme(-1); return Task.CompletedTask; });
 
+        // The entries that switch something on and off show whether it is on when their menu opens.
+        Opened += (_, _) =>
+        {
+            foreach (var (control, id) in _commandControls)
+                if (control is MenuItem item && IsOn(id) is not null) item.ToggleType = MenuItemToggleType.CheckBox;
+        };
+        AddHandler(MenuItem.SubmenuOpenedEvent, (_, _) =>
+        {
+            foreach (var (control, id) in _commandControls)
+                if (control is MenuItem item && IsOn(id) is { } on) item.IsChecked = on;
+        }, Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: true);
+
         // The toolbar follows what can run now (Back after a navigation, say) while the window is in use.
         var refresh = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
         refresh.Tick += (_, _) => { if (IsVisible) RefreshCommands(toolbarOnly: true); };
         Opened += (_, _) => refresh.Start();
         Closed += (_, _) => refresh.Stop();
     }
+
+    /// <summary>Whether the setting an entry switches is on; null for an entry that switches nothing.</summary>
+    private bool? IsOn(string id) => id switch
+    {
+        "view.toolbar" => Model.Services.Settings.ShowToolbar,
+        "view.driveButtons" => Model.Services.Settings.ShowDriveButtons,
+        "nav.toggleHidden" => Model.Services.Settings.ShowHidden,
+        "tab.lock" => Model.ActiveTab?.Locked == true,
+        "panel.maximize" => _maximized is not null,
+        "panel.quickView" => _quickView is not null,
+        _ => null,
+    };
 
     private static string Version() =>
         typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "(unknown version)";
