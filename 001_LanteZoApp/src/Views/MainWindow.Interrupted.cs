@@ -92,7 +92,8 @@ public sealed partial class MainWindow
         Model.Notify("Marked “" + Formatters.SafeName(job.Title) + "” reviewed; its report is kept in " + Formatters.SafeName(RecoveryReviewStore.DirectoryOf(journals)) + ".");
     }
 
-    /// <summary>Runs the recorded transfer again over its recorded roots, skipping what is already there.</summary>
+    /// <summary>Runs the recorded transfer again over its recorded roots, skipping what is already there; once it
+    /// succeeds, the interrupted work is finished.</summary>
     private void ContinueInterrupted(InterruptedJob interrupted)
     {
         if (interrupted.TransferIntent is not { } intent) return;
@@ -105,7 +106,7 @@ public sealed partial class MainWindow
         var job = Model.Services.Jobs.Submit(new JobRequest
         {
             Kind = intent.Kind, Sources = sources, Destination = intent.Destination, NewName = intent.NewName,
-            Options = intent.RecoveryOptions(), Description = "Continue " + interrupted.Title,
+            Options = intent.RecoveryOptions(), Description = "Continue " + interrupted.Title, ContinuationOf = interrupted,
         });
         Model.Notify(job.Title + " started.");
     }

@@ -77,6 +77,7 @@ public sealed class JobJournal : IDisposable
                 .Select(s => (JsonNode?)JsonValue.Create(s.FileSystemPath ?? s.ToString())).ToArray()),
         };
         if (job.Request.NewName is { } name) begin["name"] = name;
+        if (job.Request.ContinuationOf?.JournalId is { } parent) begin["parent"] = parent;
         // A copy or move records how to continue it, so an interrupted one can be offered again as it was asked.
         if (RecoverableTransferIntent.Capture(job.Request, out var problem) is { } transfer) begin["transfer"] = transfer;
         else if (problem is not null) begin["transferProblem"] = problem;

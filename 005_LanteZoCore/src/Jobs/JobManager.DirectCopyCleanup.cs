@@ -38,21 +38,7 @@ public sealed partial class JobManager
                 };
             }
             else
-            {
-                foreach (var receipt in job.CopyArtifacts)
-                {
-                    if (receipt.ExpectedLength is not { } expected
-                        || CopyArtifactObservation.Observe(receipt) != CopyArtifactPresence.RecordedObject)
-                        continue;
-                    var info = new FileInfo(receipt.Artifact);
-                    if (!info.Exists || info.Length >= expected) continue;
-                    review = new DirectCopyCleanupReview(receipt, info.Length)
-                    {
-                        Exact = new DirectCopyCleanupObservation(receipt.Identity, info.Length, Directory.Exists(receipt.Artifact)),
-                    };
-                    break;
-                }
-            }
+                review = job.CopyArtifacts.Select(PartialCopy).FirstOrDefault(r => r is not null);
             if (review is null && pending is null)
                 throw new InvalidOperationException("No recorded partial copy of this job is left as recorded.");
             return new DirectCopyCleanupAdmission(this, full, stream, lease);
@@ -62,6 +48,55 @@ public sealed partial class JobManager
             stream?.Dispose();
             lease?.Dispose();
             throw;
+        }
+    }
+
+    /// <summary>The review of a recorded partial copy still standing as recorded and shorter than its source, else null.</summary>
+    private static DirectCopyCleanupReview? PartialCopy(CopyArtifactReceipt receipt)
+    {
+        if (receipt.ExpectedLength is not { } expected || CopyArtifactObservation.Observe(receipt) != CopyArtifactPresence.RecordedObject)
+            return null;
+        var info = new FileInfo(receipt.Artifact);
+        return !info.Exists || info.Length >= expected ? null : new DirectCopyCleanupReview(receipt, info.Length)
+        {
+            Exact = new DirectCopyCleanupObservation(receipt.Identity, info.Length, Directory.Exists(receipt.Artifact)),
+        };
+    }
+
+    /// <summary>
+    /// Keeps the journal of the interrupted job that <paramref name="job"/> continues in step with it: while the
+    /// continuation runs (<paramref name="state"/> null) the old journal names it as its child; once it succeeded, the
+    /// partial copies the old run left are removed as a cleanup removes them and the old journal ends, with the one
+    /// that it continued in turn, so they leave the interrupted list. A continuation that did not succeed releases it.
+    /// </summary>
+    private void Continued(Job job, JobState? state)
+    {
+        for (var parent = job.Request.ContinuationOf; parent is not null;)
+        {
+            try
+            {
+                using var admission = new DirectCopyCleanupAdmission(this, parent.Journal,
+                    new FileStream(parent.Journal, FileMode.Open, FileAccess.ReadWrite, FileShare.Read), null);
+                if (state is not JobState.Succeeded)
+                {
+                    admission.Write(state is null ? new JsonObject { ["t"] = "continuation", ["child"] = job.Id.ToString("N") } : new JsonObject { ["t"] = "continuation-released" });
+                    return;
+                }
+                foreach (var review in (JournalRecovery.Read(parent.Journal, JobJournal.ReadAll(parent.Journal))?.CopyArtifacts ?? []).Select(PartialCopy))
+                    if (review is not null && admission.Delete(review) is { Removed: false } kept)
+                        job.AddIssue(new JobIssue(IssueSeverity.Warning, kept.RetainedPath ?? review.Receipt.Artifact, kept.Message, StepOutcome.Uncertain));
+                admission.Write(new JsonObject
+                {
+                    ["t"] = "end", ["time"] = DateTime.UtcNow.ToString("O"), ["state"] = state.ToString(), ["continued"] = job.Id.ToString("N"),
+                    ["summary"] = "It was continued to its end by " + job.Title + ".",
+                });
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+            {
+                job.AddIssue(new JobIssue(IssueSeverity.Warning, parent.Journal, "The journal of the continued work could not be updated: " + ErrorText.Describe(ex), StepOutcome.Uncertain));
+                return;
+            }
+            parent = parent.ContinuationParentId is { } older ? JournalRecovery.Scan(_journals).FirstOrDefault(j => j.JournalId == older) : null;
         }
     }
 
@@ -168,7 +203,7 @@ public sealed partial class JobManager
             Write(node);
         }
 
-        private void Write(JsonObject node)
+        internal void Write(JsonObject node)
         {
             var bytes = Encoding.UTF8.GetBytes(node.ToJsonString() + "\n");
             _stream.Seek(0, SeekOrigin.End);

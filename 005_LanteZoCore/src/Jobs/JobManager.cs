@@ -387,6 +387,7 @@ public sealed partial class JobManager
             Schedule();
             return;
         }
+        Continued(job, null);
         AccountMutationCoordinator.Lease? lease = null;
         var state = JobState.Failed;
         try
@@ -425,6 +426,7 @@ public sealed partial class JobManager
                 job.AddIssue(new JobIssue(IssueSeverity.Warning, journal.Path, "The job journal could not be finished: " + ex.Message, StepOutcome.Uncertain));
             }
             journal.Dispose();
+            Continued(job, state);
             storageJournal?.Dispose();
             archiveOperation?.Dispose();
             storageOwner?.Dispose();

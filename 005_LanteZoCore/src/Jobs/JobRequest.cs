@@ -83,6 +83,9 @@ public sealed class JobRequest
     /// <summary>Exact reviewed target or archive-member contents, by the same refs.</summary>
     public IReadOnlyDictionary<ItemRef, SourcePathReview>? ExpectedSources { get; init; }
 
+    /// <summary>The interrupted job this transfer continues; its journal is ended once this one succeeds.</summary>
+    internal InterruptedJob? ContinuationOf { get; init; }
+
     /// <summary>The destination leaf to create, when its absence was reviewed; otherwise its expected state.</summary>
     public DestinationPathReview? ExpectedDestinationPath { get; init; }
 

@@ -68,6 +68,8 @@ public static partial class JournalRecovery
         var begin = records.FirstOrDefault(r => r.Type == "begin");
         if (begin is null) throw new InvalidDataException("The journal has no begin record.");
         var end = records.LastOrDefault(r => r.Type == "end");
+        // A job whose continuation succeeded is finished.
+        if (records.Any(r => r.Type == "end" && r.Get("continued") is not null)) return null;
         bool recovery = records.Any(r => r.Type is "recovery" or "preparation-review")
             || end?.Node["recovery"] is System.Text.Json.Nodes.JsonValue flag && flag.TryGetValue<bool>(out var needed) && needed;
         var intents = new Dictionary<int, PendingIntent>();
@@ -79,6 +81,7 @@ public static partial class JournalRecovery
         var cleanups = new List<CopyCleanupPending>();
         var cleaned = new HashSet<string>(StringComparer.Ordinal);
         int completed = 0;
+        string? child = null;
         foreach (var record in records)
         {
             switch (record.Type)
@@ -113,6 +116,12 @@ public static partial class JournalRecovery
                     cleanups.Add(new CopyCleanupPending(record.Get("path") ?? "", record.Get("quarantine") ?? "",
                         record.Get("identity") ?? "", record.Get("birth") ?? ""));
                     break;
+                case "continuation":
+                    child = record.Get("child") ?? "";
+                    break;
+                case "continuation-released":
+                    child = null;
+                    break;
                 case "copy-cleanup-done":
                     cleanups.RemoveAll(c => c.Artifact == record.Get("path"));
                     cleaned.Add(record.Get("path") ?? "");
@@ -135,6 +144,9 @@ public static partial class JournalRecovery
             intents.Values.OrderBy(i => i.Step).ToArray(), staging, completed, count)
         {
             JournalId = begin.Get("id"),
+            ContinuationReserved = child is not null,
+            ContinuationChildId = child is { Length: > 0 } ? child : null,
+            ContinuationParentId = begin.Get("parent"),
             NewName = begin.Get("name"),
             CopyArtifacts = artifacts.Take(ReceiptLimit).ToArray(),
             CopyArtifactsCut = artifacts.Count > ReceiptLimit,

@@ -38,6 +38,9 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
             for (int index = 0; index < sources.Count; index++) { Job.ItemFailed(); Job.RootFailed(index); }
             return;
         }
+        // A copy the user did not review (a paste, a continued transfer) is written under the destination as the job finds it.
+        _artifactDestination = Job.Request.ExpectedDestinationPath
+            ?? (OperatingSystem.IsLinux() ? DestinationPathReview.Capture(destination, Fs, Job.Checkpoint) : null);
         for (int index = 0; index < sources.Count; index++)
         {
             Job.Checkpoint();
@@ -68,6 +71,9 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
     private string Target(string destination, ItemRef source) =>
         Path.Join(KeepsRelativeFolder(source) ? RelativeFolders.Resolve(destination, source.RelativeFolder!) : destination,
             Job.Request.Sources.Count == 1 && Job.Request.NewName is { } name ? name : source.Name);
+
+    /// <summary>The destination folder every Linux copy's artifact is created under.</summary>
+    private DestinationPathReview? _artifactDestination;
 
     private bool KeepsRelativeFolder(ItemRef source) => !Options.Flatten && !string.IsNullOrEmpty(source.RelativeFolder);
 
@@ -302,7 +308,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
             copied = TryIo(path, "copy", () =>
             {
                 reported = 0;
-                if (OperatingSystem.IsLinux() && Job.Request.ExpectedDestinationPath is { Identity: not null } review)
+                if (OperatingSystem.IsLinux() && _artifactDestination is { Identity: not null } review)
                     CopyAsArtifact(review, path, target, staging, Progress);
                 else
                     Fs.CopyFile(path, staging, new FileCopyOptions { PreserveMetadata = Options.PreserveTimestamps, AllowDecryptedDestination = false },
@@ -384,7 +390,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
     }
 
     /// <summary>
-    /// On Linux under a reviewed destination the private copy is a journaled copy artifact: it is created through
+    /// On Linux the private copy is a journaled copy artifact: it is created through
     /// the pinned destination folder and recorded with its identity and its source's length before a byte is
     /// written, so the partial file a killed copy leaves is the one cleanup finds and removes. A copy that fails
     /// here removes its own artifact.

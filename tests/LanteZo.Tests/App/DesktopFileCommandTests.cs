@@ -5,6 +5,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LanteZo.App.Services;
 using LanteZo.App.Views;
+using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using Xunit;
 
@@ -165,6 +166,57 @@ public sealed class DesktopFileCommandTests : IDisposable
             (await Find<Button>(window, button => Equals(button.Content, "Continue") && button.IsEffectivelyEnabled)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Until(() => File.Exists(Path.Join(Right, "big.bin")), () => window.Model.LastNotification?.Message ?? "");
             await Until(() => File.ReadAllText(Path.Join(Right, "big.bin")) == "whole contents");
+            // Continued to its end, the interrupted copy is finished and no longer offered.
+            await Until(() => window.Model.Services.Jobs.Jobs.All(job => job.State.IsFinished()));
+            Assert.Empty(LanteZo.Core.Jobs.JournalRecovery.Scan(window.Model.Services.Paths.JournalDirectory));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task APasteKilledMidwayLeavesItsPartialFileForCleanup()
+    {
+        Directory.CreateDirectory(Left);
+        Directory.CreateDirectory(Right);
+        var bytes = new byte[4 << 20];
+        Random.Shared.NextBytes(bytes);
+        File.WriteAllBytes(Path.Join(Left, "big.bin"), bytes);
+        var app = (LanteZo.App.App)Avalonia.Application.Current!;
+        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: Left, Right: Right));
+        var journals = window.Model.Services.Paths.JournalDirectory;
+        string staging, kept = Path.Join(_root, "kept");
+        byte[] written;
+        try
+        {
+            // The request a paste submits, paced so that it is still writing when a kill is taken: the journal as it
+            // stands and the partial file it records, which a hard link keeps through the cancel below.
+            var job = window.Model.Services.Jobs.Submit(new LanteZo.Core.Jobs.JobRequest
+            {
+                Kind = LanteZo.Core.Jobs.JobKind.Copy, Destination = LanteZo.Core.Resources.Location.FileSystem(Right),
+                Sources = [LanteZo.Core.Resources.ItemRef.ForFileSystemPath(Path.Join(Left, "big.bin"), LanteZo.Core.Resources.EntryKind.File)],
+                Options = new LanteZo.Core.Jobs.TransferOptions { RateLimit = 1 << 20 },
+            });
+            await Until(() => Directory.GetFiles(journals, "job-*.fcj") is [var open] && File.ReadAllText(open).Contains("copy-artifact"));
+            written = File.ReadAllBytes(Directory.GetFiles(journals, "job-*.fcj").Single());
+            staging = Directory.GetFiles(Right, ".lantezo-*.tmp").Single();
+            System.Diagnostics.Process.Start("ln", [staging, kept]).WaitForExit();
+            job.Cancel();
+            await Until(() => job.State.IsFinished());
+        }
+        finally { window.Close(); }
+        File.Move(kept, staging);
+        window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "restarted"), Left: Left, Right: Right));
+        journals = window.Model.Services.Paths.JournalDirectory;
+        Directory.CreateDirectory(journals);
+        File.WriteAllBytes(Path.Join(journals, "job-restored.fcj"), written);
+        window.Show();
+        try
+        {
+            (await Find<Button>(window, button => Equals(button.Content, "Clean up partial files") && button.IsEffectivelyEnabled)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            (await Find<Button>(window, button => Equals(button.Content, "Delete") && button.IsEffectivelyEnabled)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => !File.Exists(staging), () => window.Model.LastNotification?.Message ?? "");
+            Assert.Empty(Directory.GetFileSystemEntries(Right));
+            Assert.Empty(LanteZo.Core.Jobs.JournalRecovery.Scan(journals));
         }
         finally { window.Close(); }
     }
