@@ -12,7 +12,7 @@ public sealed class AnalysisTree : IAnalysisChartData
     public AnalysisProjection Projection { get; }
     public AnalysisMetric Metric => Projection.Metric;
     public bool FilterApplied { get; }
-    public AnalysisGroupingDimension GroupingDimension { get; private init; }
+    public AnalysisGroupingDimension GroupingDimension { get; private set; }
     public ImmutableDictionary<string, AnalysisGroupSummary> Groups { get; private init; } = ImmutableDictionary<string, AnalysisGroupSummary>.Empty;
     public string ComponentCoverageDescription { get; }
     public ulong BoundaryCount { get; }
@@ -485,6 +485,13 @@ public sealed class AnalysisTree : IAnalysisChartData
         AnalysisGroupingDimension dimension, bool filterApplied, CancellationToken cancellation = default,
         Func<AnalysisNode, bool>? namespaceVisible = null, bool retainReportStatistics = false)
     {
+        // Folders are the captured namespace itself, so that grouping is the namespace tree.
+        if (dimension == AnalysisGroupingDimension.FolderHierarchy)
+        {
+            var folders = Build(snapshot, projection, filterApplied, cancellation, namespaceVisible, retainReportStatistics);
+            folders.GroupingDimension = dimension;
+            return folders;
+        }
         var grouping = AnalysisGrouping.Project(snapshot, projection, dimension, cancellation);
         var nodes = snapshot.Nodes.ToDictionary(n => n.Id);
         var objects = snapshot.Objects.ToDictionary(o => o.Id, StringComparer.Ordinal);

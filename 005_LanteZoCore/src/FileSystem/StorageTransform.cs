@@ -95,7 +95,9 @@ public sealed class NoStorageTransforms : IStorageTransforms
             ? new StorageProblem(StorageReasonKind.LanteZoBoundary, "build-unqualified",
                 "NTFS storage changes are not enabled in this build while qualification is unfinished.", false)
             : new StorageProblem(StorageReasonKind.WindowsLimitation, "platform",
-                "NTFS compression requires a qualified Windows NTFS volume.", false));
+                action is StorageAction.EncryptEfs or StorageAction.DecryptEfs
+                    ? "EFS encryption and its key backup require Windows and a qualified NTFS volume."
+                    : "NTFS compression requires a qualified Windows NTFS volume.", false));
 
     /// <summary>
     /// Throws for every target, whatever reason was supplied.

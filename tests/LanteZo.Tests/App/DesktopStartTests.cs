@@ -118,7 +118,7 @@ public sealed class DesktopStartTests : IDisposable
         finally { window.Close(); }
     }
 
-    private static async Task<T> Find<T>(Window window, Func<T, bool> match) where T : Control
+    internal static async Task<T> Find<T>(Window window, Func<T, bool> match) where T : Control
     {
         T? found = null;
         await Until(() => (found = window.GetVisualDescendants().OfType<T>().FirstOrDefault(match)) is not null);
@@ -126,7 +126,7 @@ public sealed class DesktopStartTests : IDisposable
     }
 
     /// <summary>Runs the UI thread's work until the condition holds; fails after 20 seconds.</summary>
-    private static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(20);
         while (!condition())

@@ -1,0 +1,187 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using LanteZo.App.Controls.DiskSpace;
+using LanteZo.App.Services;
+using LanteZo.App.Views;
+using Xunit;
+
+namespace LanteZo.Tests.App;
+
+/// <summary>
+/// The disk-usage window as Tools > Disk usage opens it from the desktop app, headless, on a tree
+/// of known sizes: its buttons and dialogs are pressed as a user presses them.
+/// </summary>
+public sealed class DiskUsageWindowTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-usage-app-").FullName;
+
+    [AvaloniaFact]
+    public async Task ACompareAfterAChangeShowsTheGrowthAndClosingItFreesTheComparison()
+    {
+        var tree = Tree();
+        var (main, disk) = await OpenAndScanAsync(tree, "File paths: 4");
+        try
+        {
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save…") && b.IsEffectivelyEnabled));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save new inventory")));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("Saved", StringComparison.Ordinal) == true && t.Text.Contains(".fcdsa", StringComparison.Ordinal));
+            File.WriteAllBytes(Path.Join(tree, "a", "added.bin"), new byte[40960]);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Rescan all") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("File paths: 5", StringComparison.Ordinal) == true);
+
+            await CompareWithSavedAsync(disk);
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("\nObserved net change: +40 KB", StringComparison.Ordinal) == true);
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Added · observed change");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "NoObservedMetadataChange · observed change");
+            // File size counts the added bytes exactly.
+            (await DesktopStartTests.Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Comparison metric" && c.IsEffectivelyEnabled)).SelectedIndex = 0;
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Compare observations · File size");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("\nObserved net change: +40 KB", StringComparison.Ordinal) == true);
+
+            // The comparison's memory is given back when its tab closes, so another comparison starts.
+            Click(await DesktopStartTests.Find<Button>(disk, b => AutomationProperties.GetName(b)?.StartsWith("Close tree (comparison)", StringComparison.Ordinal) == true));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Discard comparison")));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("File paths: 5", StringComparison.Ordinal) == true);
+            await CompareWithSavedAsync(disk);
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("\nObserved net change: +40 KB", StringComparison.Ordinal) == true);
+        }
+        finally { disk.Close(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task HistoryTurnedOnInSettingsIsKeptAndListsEachFinishedScan()
+    {
+        var tree = Tree();
+        string data = Path.Join(_root, "data");
+        var app = (LanteZo.App.App)Application.Current!;
+        var main = app.CreateMainWindow(new DesktopStartOptions(DataRoot: data, Left: tree, Right: tree));
+        main.Show();
+        try
+        {
+            main.Model.Execute("app.settings");
+            (await DesktopStartTests.Find<TabItem>(main, t => Equals(t.Header, "Disk usage history"))).IsSelected = true;
+            var keep = await DesktopStartTests.Find<CheckBox>(main, c => Equals(c.Content, "Keep rolling disk-space analysis history"));
+            keep.IsChecked = true;
+            (await DesktopStartTests.Find<NumericUpDown>(main, n => n.Value == 10)).Value = 2;
+            Dispatcher.UIThread.RunJobs();
+            Click(await DesktopStartTests.Find<Button>(main, b => Equals(b.Content, "Save")));
+            Click(await DesktopStartTests.Find<Button>(main, b => Equals(b.Content, "Enable history and pruning")));
+            string settings = Path.Join(data, "Default", "settings", "settings.json");
+            await DesktopStartTests.Until(() => File.ReadAllText(settings).Contains("\"MaximumEntries\": 2", StringComparison.Ordinal));
+            Assert.Contains("\"Enabled\": true", File.ReadAllText(settings));
+        }
+        finally { main.Close(); }
+
+        var (again, disk) = await OpenAndScanAsync(tree, "File paths: 4", data);
+        try
+        {
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Rescan all") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Until(() => Directory.GetFiles(Path.Join(data, "Default", "data", "analysis", "history"), "history-*").Length == 2);
+            var actions = await DesktopStartTests.Find<AnalysisActions>(disk, m => m.IsEffectivelyVisible);
+            Click(actions.Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "History…")));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Rows 1-2 of 2.", StringComparison.Ordinal) == true);
+        }
+        finally { disk.Close(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task MarkedSameSizeFilesAreReviewedAsDuplicateCandidates()
+    {
+        var tree = Tree();
+        var (main, disk) = await OpenAndScanAsync(tree, "File paths: 4");
+        try
+        {
+            await MarkAsync(disk, "ext:dat", 3);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review duplicate candidates…") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Marked entries · 3 across 1 captured locations");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Estimated primary-content reads · 24,576 B for 3 distinct candidate objects.");
+        }
+        finally { disk.Close(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task BasketActionsOpenTheCleanupReviewOfTheBasket()
+    {
+        var tree = Tree();
+        var (main, disk) = await OpenAndScanAsync(tree, "File paths: 4");
+        try
+        {
+            await MarkAsync(disk, "ext:dat", 3);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Add to review basket") && b.IsEffectivelyEnabled));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review basket actions…") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Review cleanup");
+            var action = await DesktopStartTests.Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Cleanup action");
+            Assert.Equal(4, action.ItemCount);
+            Assert.Equal(0, action.SelectedIndex);
+        }
+        finally { disk.Close(); main.Close(); }
+    }
+
+    /// <summary>Three same-size .dat files (two of them identical) and a larger file, in two folders.</summary>
+    private string Tree()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        Directory.CreateDirectory(Path.Join(tree, "a"));
+        var same = new byte[8192];
+        new Random(7).NextBytes(same);
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), same);
+        File.WriteAllBytes(Path.Join(tree, "a", "two.dat"), same);
+        File.WriteAllBytes(Path.Join(tree, "a", "other.dat"), new byte[8192]);
+        File.WriteAllBytes(Path.Join(tree, "big.bin"), new byte[65536]);
+        return tree;
+    }
+
+    /// <summary>As Tools > Disk usage with the scan started at once; waits for the finished result.</summary>
+    private async Task<(MainWindow Main, DiskSpaceWindow Disk)> OpenAndScanAsync(string tree, string finished, string? data = null)
+    {
+        var app = (LanteZo.App.App)Application.Current!;
+        var main = app.CreateMainWindow(new DesktopStartOptions(DataRoot: data ?? Path.Join(_root, "data"), Left: tree, Right: tree));
+        main.Show();
+        main.Model.Services.Windows.Open([tree], null, startAtOnce: true);
+        var disk = main.Model.Services.Windows.Window!;
+        await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains(finished, StringComparison.Ordinal) == true);
+        await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Finished.");
+        return (main, disk);
+    }
+
+    private static async Task MarkAsync(DiskSpaceWindow disk, string query, int matches)
+    {
+        var search = await DesktopStartTests.Find<TextBox>(disk, t => t.Watermark?.ToString()?.StartsWith("Search within observations", StringComparison.Ordinal) == true);
+        search.Text = query;
+        search.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
+        await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.EndsWith("File paths: " + matches, StringComparison.Ordinal) == true);
+        var mark = await DesktopStartTests.Find<AnalysisCommandMenu>(disk, m => Equals(m.Content, "Mark…"));
+        await DesktopStartTests.Until(() => mark.Commands.Children.OfType<Button>().Any(b => Equals(b.Content, "Mark matching files in this scope") && b.IsEnabled));
+        Click(mark.Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "Mark matching files in this scope")));
+        await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Marked ", StringComparison.Ordinal) == true);
+    }
+
+    /// <summary>Compare… with the saved analysis as Previous, its one root mapped to the current root.</summary>
+    private static async Task CompareWithSavedAsync(DiskSpaceWindow disk)
+    {
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Compare…") && b.IsEffectivelyEnabled));
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Browse saved analyses")));
+        (await DesktopStartTests.Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved analyses" && c.ItemCount > 0)).SelectedIndex = 0;
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Compare observations") && b.IsEffectivelyEnabled));
+        var map = await DesktopStartTests.Find<ComboBox>(disk, c => c.Items.OfType<object>().FirstOrDefault()?.ToString() == "Leave unmapped");
+        map.SelectedIndex = 1;
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Compare mapped observations") && b.IsEffectivelyEnabled));
+    }
+
+    private static void Click(Button button)
+    {
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); }
+        catch (IOException) { }
+    }
+}
