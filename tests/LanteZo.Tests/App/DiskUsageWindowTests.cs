@@ -90,6 +90,20 @@ public sealed class DiskUsageWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task FolderHierarchyGroupingShowsTheCapturedFolders()
+    {
+        var tree = Tree();
+        var (main, disk) = await OpenAndScanAsync(tree, "File paths: 4");
+        try
+        {
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.Items.OfType<object>().Any(item => item.ToString() == "Folder hierarchy"));
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Folder hierarchy");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "All locations");
+        }
+        finally { disk.Close(); main.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task MarkedSameSizeFilesAreReviewedAsDuplicateCandidates()
     {
         var tree = Tree();
