@@ -17,8 +17,9 @@ internal sealed class ColumnProfileSet
     internal ColumnProfileSet(IEnumerable<ColumnProfile> profiles, string[]? omitted = null)
     {
         _profiles = profiles.Select(Copy).ToList();
-        // A list never stands without a profile: the plain details profile stands in.
-        if (_profiles.Count == 0) _profiles.Add(new ColumnProfile { Columns = [new ColumnSetting()] });
+        // A list never stands without a profile: the plain details profile (name, size, modified) stands in.
+        if (_profiles.Count == 0)
+            _profiles.Add(new ColumnProfile { Columns = [new ColumnSetting { Width = 200 }, new ColumnSetting { Field = "size", Width = 110 }, new ColumnSetting { Field = "modified", Width = 150 }] });
         Omitted = omitted;
     }
 

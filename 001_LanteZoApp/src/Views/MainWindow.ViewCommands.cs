@@ -167,15 +167,20 @@ public sealed partial class MainWindow
         Model.Notify($"Flat view: {Math.Min(files.Count, Limit):N0} file(s) under {Formatters.SafeName(root)}" + (files.Count > Limit ? $"; only the first {Limit:N0} are listed." : ". Flat view again goes back."));
     }
 
-    /// <summary>Gives the active tab a column profile and says which columns it holds.</summary>
+    /// <summary>Gives the active tab a column profile, draws its list with it and says which columns it holds.</summary>
     private void UseColumnProfile(int index)
     {
         var profile = Model.Services.Columns.Profiles[index];
         Model.ActiveTab!.ColumnProfile = index;
-        // A column the descriptions know is told with what it shows; the others by their field alone.
+        var list = ActiveView()!.List;
+        list.InvalidateVisual();
+        var drawn = list.Columns().Select(c => c.Choice).ToList();
+        // A column the list has no values for is told apart: with what it shows where the descriptions know it, else by its field.
         string generic = ColumnDescriptions.For("");
-        var columns = profile.Columns.Where(c => c.Visible).Select(c => ColumnDescriptions.For(c.Field) is var text && text != generic ? c.Field + " (" + text + ")" : c.Field);
-        Model.Notify($"Column profile {index} “{Formatters.SafeName(profile.Name)}”: " + string.Join("; ", columns) + ".");
+        var missing = profile.Columns.Where(c => c.Visible && drawn.All(d => d.Key != c.Field))
+            .Select(c => ColumnDescriptions.For(c.Field) is var text && text != generic ? c.Field + " (" + text + ")" : c.Field).ToList();
+        Model.Notify($"Column profile {index} “{Formatters.SafeName(profile.Name)}”: " + string.Join(", ", drawn.Select(c => c.Title))
+            + (missing.Count == 0 ? "." : "; not shown in the list: " + string.Join("; ", missing) + "."));
     }
 
     private void FocusCommandLine()
