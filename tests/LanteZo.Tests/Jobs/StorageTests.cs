@@ -185,7 +185,7 @@ public sealed class StorageTests : IDisposable
 
 /// <summary>
 /// The desktop commands of storage attributes, EFS protection and EFS key backup, headless, on a system
-/// without qualified storage transforms: each ends in NoStorageTransforms' own refusal, and nothing changes.
+/// without qualified storage transforms: each ends in NoStorageTransforms' own refusal for its action, and nothing changes.
 /// </summary>
 public sealed class StorageCommandTests : IDisposable
 {
@@ -206,9 +206,9 @@ public sealed class StorageCommandTests : IDisposable
             var tab = window.Model.ActiveTab!;
             await Until(() => tab.Listing.State == LanteZo.Core.Listing.ListingState.Ready && tab.Listing.FindStoreIndex("notes.txt") >= 0);
             Assert.True(tab.Listing.FocusName("notes.txt"));
-            var refusal = new NoStorageTransforms().Unavailable(StorageAction.Compress).Message;
-            foreach (var id in new[] { "file.storageAttributes", "file.efsProtection", "file.efsFileBackup" })
+            foreach (var (id, action) in new[] { ("file.storageAttributes", StorageAction.Compress), ("file.efsProtection", StorageAction.EncryptEfs), ("file.efsFileBackup", StorageAction.EncryptEfs) })
             {
+                var refusal = new NoStorageTransforms().Unavailable(action).Message;
                 window.Model.Execute(id);
                 await Find<Avalonia.Controls.TextBlock>(window, text => text.Text == refusal);
                 var ok = await Find<Avalonia.Controls.Button>(window, button => Equals(button.Content, "_OK"));
