@@ -58,7 +58,11 @@ public sealed class LinuxFileOperationTests : IDisposable
             Screen(text => text.Contains("Enter/F8 Start"));
             Press("Enter");
             AnswerTheQuestion("R");
-            Screen(_ => File.Exists(Path.Join(Right, "notes.txt")) && File.ReadAllText(Path.Join(Right, "notes.txt")) == "new words\n");
+            Screen(_ =>
+            {
+                try { return File.ReadAllText(Path.Join(Right, "notes.txt")) == "new words\n"; }
+                catch (FileNotFoundException) { return false; }
+            });
             Assert.Equal("new words\n", File.ReadAllText(Path.Join(Right, "notes.txt")));
             JobsTakenIn();
 

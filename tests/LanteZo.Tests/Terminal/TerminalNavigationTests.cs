@@ -45,7 +45,7 @@ public sealed partial class TerminalKeyTests
         Press("U", KeyMods.Ctrl);
         Type("target.md");
         Press("Enter");
-        var results = Screen(text => text.Contains("P Panel") && text.Contains("target.md"));
+        var results = Screen(text => text.Contains("P Panel") && text.Contains("/target.md"));
         Assert.DoesNotContain("target.md/target.md", results);
         Assert.Contains("d/target.md", results);
         Press("F3");
