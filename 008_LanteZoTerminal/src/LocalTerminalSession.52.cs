@@ -73,7 +73,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // The stored path ends in the item's own name; its folder is shown from the search's root,
             // or whole when the root does not hold it (a search within results).
             var relative=Path.GetRelativePath(run.Root,folder);
-            var name=ShownRelativeName(Path.GetDirectoryName(relative.StartsWith("..")?folder:relative)??"",item.Name,false)+(item.Kind==EntryKind.Folder?"/":"");
+            var name=ShownRelativeName(Path.GetDirectoryName(relative==".."||relative.StartsWith("../",StringComparison.Ordinal)||Path.IsPathRooted(relative)?folder:relative)??"",item.Name,false)+(item.Kind==EntryKind.Folder?"/":"");
             var size=item.Kind==EntryKind.Folder?"<DIR>":item.Size>=0?TerminalText.Bytes(item.Size):"?";
             var modified=item.Modified<=0?"":new DateTime(item.Modified,DateTimeKind.Utc).ToLocalTime().ToString("yyyy-MM-dd HH:mm",CultureInfo.InvariantCulture);
             var details=wide?$"{size,12}  {modified,-16}":$"{size,10}";

@@ -184,7 +184,7 @@ public sealed partial class JobManager
         {
             Append("copy-cleanup-done", artifact, null, identity, null);
             var records = JobJournal.ReadAll(_journal);
-            foreach (var step in records.Where(r => r.Type == "intent" && r.Get("tmp") == artifact))
+            foreach (var step in records.Where(r => r.Type == "intent" && r.Get("tmp") == artifact && !records.Any(d => d.Type == "done" && d.Step == r.Step)))
                 Write(new JsonObject { ["t"] = "done", ["n"] = step.Step, ["outcome"] = nameof(StepOutcome.CanceledBeforeChange) });
             if (!records.Any(r => r.Type == "end")
                 && JournalRecovery.Read(_journal, JobJournal.ReadAll(_journal)) is { OpenIntents.Count: 0, CopyCleanupPending.Count: 0 })

@@ -141,6 +141,9 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
                     break;
                 case DecisionAction.Cancel:
                     throw CancelledByAnswer();
+                case DecisionAction.Skip:
+                    Job.ItemSkipped();
+                    return true;
                 default:
                     Issue(IssueSeverity.Warning, target, "An item of the same name is already there; it was kept and this one skipped.", StepOutcome.Skipped);
                     Job.ItemSkipped();

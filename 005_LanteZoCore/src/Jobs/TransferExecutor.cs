@@ -308,7 +308,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
             copied = TryIo(path, "copy", () =>
             {
                 reported = 0;
-                if (OperatingSystem.IsLinux() && _artifactDestination is { Identity: not null } review)
+                if (OperatingSystem.IsLinux() && _artifactDestination is { Identity: not null } review && review.FinalPath == review.ExistingAncestor)
                     CopyAsArtifact(review, path, target, staging, Progress);
                 else
                     Fs.CopyFile(path, staging, new FileCopyOptions { PreserveMetadata = Options.PreserveTimestamps, AllowDecryptedDestination = false },
@@ -414,7 +414,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
                 progress(copied += read);
             }
             output.Flush(flushToDisk: true);
-            LinuxPosixAcl.CopyFile(input, output, Job.Token);
+            if (Options.PreserveTimestamps) LinuxPosixAcl.CopyFile(input, output, Job.Token);
             if (Options.PreserveTimestamps) File.SetLastWriteTimeUtc(output.SafeFileHandle, File.GetLastWriteTimeUtc(input.SafeFileHandle));
         }
         catch

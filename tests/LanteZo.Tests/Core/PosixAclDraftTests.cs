@@ -16,7 +16,11 @@ public class PosixAclDraftTests
         {
             var file = Path.Combine(root, "a.txt");
             File.WriteAllText(file, "alpha");
-            Process.Start("setfacl", ["-m", "u:1234:r", file])!.WaitForExit();
+            using (var setfacl = Process.Start("setfacl", ["-m", "u:1234:r", file])!)
+            {
+                setfacl.WaitForExit();
+                Assert.Equal(0, setfacl.ExitCode);
+            }
             var item = new ItemRef(Location.FileSystem(root), "a.txt", EntryKind.File, 5, 0);
             // As the ACL editor opens: a draft of the captured access rows.
             using var review = LinuxAclGrantReview.Capture(item, UnixFiles.Stat(file, followLinks: false)!.Value.Identity, CancellationToken.None);

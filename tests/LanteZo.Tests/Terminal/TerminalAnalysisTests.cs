@@ -73,7 +73,7 @@ public sealed class TerminalAnalysisTests : IDisposable
             Screen(text => text.Contains("Write the report?"));
             Press("Y");
             // The page returns to the table by itself and says what it wrote.
-            Assert.Contains("Wrote", Screen(text => text.Contains("Wrote")));
+            Assert.Contains("Wrote", Screen(text => text.Contains("Wrote") && File.Exists(Path.Join(Right, name))));
             var report = File.ReadAllText(Path.Join(Right, name));
             Assert.Contains(row, report);
             Assert.Contains("sub", report);
