@@ -69,9 +69,10 @@ public sealed partial class MainWindow
                 if (control is MenuItem item && IsOn(id) is { } on) item.IsChecked = on;
         }, Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: true);
 
-        // The toolbar follows what can run now (Back after a navigation, say) while the window is in use.
+        // The toolbar follows what can run now (Back after a navigation, say), and the command line the
+        // folder it runs in, while the window is in use.
         var refresh = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        refresh.Tick += (_, _) => { if (IsVisible) RefreshCommands(toolbarOnly: true); };
+        refresh.Tick += (_, _) => { if (IsVisible) { RefreshCommands(toolbarOnly: true); ShowCommandFolder(); } };
         Opened += (_, _) => refresh.Start();
         Closed += (_, _) => refresh.Stop();
     }
@@ -113,7 +114,7 @@ public sealed partial class MainWindow
         return text.ToString();
     }
 
-    private string? KeyText(string id) => Model.Services.Keymap.GetGestureText(id);
+    private string? KeyText(string id) => MenuChord(id)?.ToDisplayString();
 
     private static IEnumerable<string> MenuIds(IEnumerable<object> items) => items.SelectMany(item => item switch
     {
@@ -181,7 +182,7 @@ public sealed partial class MainWindow
         services.Keymap = new Keymap(services.Commands, bindings.Count > 0 ? bindings : null);
         foreach (var (control, command) in _commandControls)
             if (control is MenuItem entry)
-                entry.InputGesture = services.Keymap.GetChords(command) is [var chord, ..] ? KeyMapper.ToGesture(chord) : null;
+                entry.InputGesture = MenuChord(command) is { } chord ? KeyMapper.ToGesture(chord) : null;
         SaveSettingsQuietly();
         string? clash = services.Keymap.Conflicts.FirstOrDefault(c => c.Contains(id, StringComparison.Ordinal));
         Model.Notify($"“{CommandTitle(id)}” now runs with " + (KeyText(id) ?? "no key") + "." + (clash is null ? "" : " " + clash), clash is not null);

@@ -29,7 +29,15 @@ public sealed partial class MainWindow
         RegisterOpenCommands();
         RegisterSearchAndArchiveCommands();
         RegisterInspectCommands();
-        Opened += (_, _) => _ = OfferInterruptedWorkAsync(always: false);
+        // At start, as when run from Operations, a failure is reported, not lost.
+        Opened += async (_, _) =>
+        {
+            try { await OfferInterruptedWorkAsync(always: false); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
+            {
+                Model.Notify("Interrupted work: " + Formatters.SafeName(error.Message), true);
+            }
+        };
     }
 
     /// <summary>The active tab of the panel that is not active: the target of a copy or move.</summary>

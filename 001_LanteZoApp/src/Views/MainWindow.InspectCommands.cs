@@ -118,7 +118,8 @@ public sealed partial class MainWindow
             Content = flag.Item1,
             IsChecked = current.HasFlag(flag.Item2),
         }).ToList();
-        var modified = new TextBox { Text = File.GetLastWriteTime(first).ToString("yyyy-MM-dd HH:mm:ss"), MinWidth = 200 };
+        string shownTime = File.GetLastWriteTime(first).ToString("yyyy-MM-dd HH:mm:ss");
+        var modified = new TextBox { Text = shownTime, MinWidth = 200 };
         var recursive = new CheckBox { Content = "Also everything inside the selected folders", IsVisible = items.Any(i => i.IsContainer) };
         var grid = new WrapPanel { MaxWidth = 520 };
         foreach (var box in boxes) grid.Children.Add(box);
@@ -139,7 +140,8 @@ public sealed partial class MainWindow
             else clear |= flags[i].Item2;
         }
         DateTime? modifiedUtc = null;
-        if (DateTime.TryParse(modified.Text, out var typed) && typed != File.GetLastWriteTime(first)) modifiedUtc = typed.ToUniversalTime();
+        // Only a time the user edited is applied: the box shows whole seconds.
+        if (modified.Text != shownTime && DateTime.TryParse(modified.Text, out var typed)) modifiedUtc = typed.ToUniversalTime();
         var job = vm.Services.Jobs.Submit(new JobRequest
         {
             Kind = JobKind.Attributes, Sources = items,

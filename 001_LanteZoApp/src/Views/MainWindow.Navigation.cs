@@ -75,8 +75,7 @@ public sealed partial class MainWindow
     {
         if (tab.Locked && !Equals(tab.Location, location) && Model.Workspace.Panels.FirstOrDefault(p => p.Tabs.Contains(tab)) is { } panel)
         {
-            var opened = Model.OpenTab(panel, location);
-            panel.ActiveTab = opened;
+            var opened = NewTab(panel, location);
             if (focus is not null) opened.Listing.Load(location, focus);
             return;
         }

@@ -43,9 +43,7 @@ public sealed partial class MainWindow
         switch (result)
         {
             case { Outcome: SearchDialogOutcome.ShowResults, Set: { } set }:
-                if (vm.Services.Providers.Get(ResultSetProvider.ResultScheme) is not ResultSetProvider results)
-                    vm.Services.Providers.Register(results = new ResultSetProvider());
-                results.Adopt(set);
+                Results().Adopt(set);
                 panel.ActiveTab = vm.OpenTab(panel, ResultSetProvider.LocationOf(set));
                 break;
             case { Outcome: SearchDialogOutcome.GoToItem, Item: { } item }:
@@ -110,7 +108,7 @@ public sealed partial class MainWindow
         var members = Enumerable.Range(0, listing.Store.Count).Where(i => listing.Store[i].Kind != EntryKind.Parent)
             .Select(listing.GetItemRef).ToList();
         if (members.Count == 0) { vm.Notify($"“{Formatters.SafeName(archive.Name)}” holds nothing to unpack."); return; }
-        await ExtractAsync(members, Path.GetFullPath(typed, vm.ActiveTab?.Path ?? suggestion), $"Extract {members.Count:N0} member(s) of {archive.Name}");
+        await ExtractAsync(members, Path.GetFullPath(typed, suggestion), $"Extract {members.Count:N0} member(s) of {archive.Name}");
     }
 
     /// <summary>Copies archive members out into a local folder (made when missing), as a job whose conflicts are asked.</summary>

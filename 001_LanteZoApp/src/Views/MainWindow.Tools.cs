@@ -10,7 +10,7 @@ using Location = LanteZo.Core.Resources.Location;
 
 namespace LanteZo.App.Views;
 
-// Settings, the user menu, checksum verification, folder analysis, and the Windows-only commands
+// Settings, checksum verification, folder analysis, and the Windows-only commands
 // that hand their work to NTFS, EFS or an administrator window.
 public sealed partial class MainWindow
 {
@@ -22,7 +22,6 @@ public sealed partial class MainWindow
         var vm = Model;
         var services = vm.Services;
         vm.Register("app.settings", () => SettingsDialog.ShowAsync(vm));
-        vm.Register("app.userMenu", () => SettingsDialog.ShowAsync(vm, SettingsDialog.UserCommandsPage));
         vm.Register("file.verifyChecksums", VerifyChecksumsAsync, () => VerifyRequest() is null ? "Focus a checksum file (SHA256SUMS, *.sha256, *.md5, *.sfv…), or mark files that have checksum files beside them." : null);
         vm.Register("view.analyze", () =>
         {

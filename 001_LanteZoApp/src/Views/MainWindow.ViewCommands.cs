@@ -83,8 +83,11 @@ public sealed partial class MainWindow
             e.Handled = true;
         }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         Opened += (_, _) => ShowViewRows();
-        vm.Workspace.ActivePanelChanged += () => _commandFolder.Text = vm.ActiveTab?.Path is { } path ? Formatters.SafeName(path) + ">" : "";
+        vm.Workspace.ActivePanelChanged += ShowCommandFolder;
     }
+
+    /// <summary>Names the folder the command line runs in: the active tab's.</summary>
+    private void ShowCommandFolder() => _commandFolder.Text = Model.ActiveTab?.Path is { } path ? Formatters.SafeName(path) + ">" : "";
 
     /// <summary>Shows the toolbar, the places row and the command line as the settings say.</summary>
     private void ShowViewRows()
@@ -93,7 +96,7 @@ public sealed partial class MainWindow
         if (_toolbar is not null) _toolbar.IsVisible = settings.ShowToolbar;
         _places.IsVisible = settings.ShowDriveButtons;
         _commandRow.IsVisible = settings.ShowCommandLine || _commandLine.IsKeyboardFocusWithin;
-        _commandFolder.Text = Model.ActiveTab?.Path is { } path ? Formatters.SafeName(path) + ">" : "";
+        ShowCommandFolder();
         _places.Children.Clear();
         if (!settings.ShowDriveButtons) return;
         foreach (var (label, location) in Places())
@@ -156,8 +159,7 @@ public sealed partial class MainWindow
             var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = hidden ? 0 : FileAttributes.Hidden | FileAttributes.System };
             return Directory.EnumerateFiles(root, "*", options).Take(Limit + 1).ToList();
         });
-        if (services.Providers.Get(ResultSetProvider.ResultScheme) is not ResultSetProvider results)
-            services.Providers.Register(results = new ResultSetProvider());
+        var results = Results();
         var set = new ResultSet(Guid.NewGuid().ToString("N"), "Flat view of " + Path.GetFileName(Path.TrimEndingDirectorySeparator(root)), "Every file under " + root);
         foreach (var path in files.Take(Limit)) set.Add(ItemRef.ForFileSystemPath(path, EntryKind.File), path);
         set.Complete();

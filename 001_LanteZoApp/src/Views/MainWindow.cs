@@ -191,7 +191,7 @@ public sealed partial class MainWindow : Window
                 case string id when MainMenuModel.IsPlatformApplicable(id):
                     var entry = new MenuItem { Header = CommandTitle(id), Icon = MenuIconFactory.Create(id) };
                     // The menu shows the first key that runs this entry (F2 runs the user menu, so Rename shows Shift+F6).
-                    if (Model.Services.Keymap.GetChords(id).FirstOrDefault(c => RunsOnKey(c) == id) is { } chord && KeyMapper.ToGesture(chord) is { } gesture)
+                    if (MenuChord(id) is { } chord && KeyMapper.ToGesture(chord) is { } gesture)
                         entry.InputGesture = gesture;
                     entry.Click += (_, _) => Model.Execute(id);
                     _commandControls.Add((entry, id));
@@ -240,6 +240,10 @@ public sealed partial class MainWindow : Window
 
     private string? RunsOnKey(LanteZo.Core.Commands.KeyChord chord) =>
         Model.Services.Keymap.Resolve(chord, [LanteZo.Core.Commands.CommandContext.Global, LanteZo.Core.Commands.CommandContext.Panel]);
+
+    /// <summary>The first key of a command that runs it here (a global binding of the same key runs first).</summary>
+    private LanteZo.Core.Commands.KeyChord? MenuChord(string id) => Model.Services.Keymap.GetChords(id)
+        .Where(c => RunsOnKey(c) == id).Select(c => (LanteZo.Core.Commands.KeyChord?)c).FirstOrDefault();
 
     protected override void OnKeyDown(KeyEventArgs e)
     {

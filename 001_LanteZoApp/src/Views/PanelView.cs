@@ -44,7 +44,11 @@ internal sealed class PanelView : DockPanel
         Address.GotFocus += (_, _) => _main.Workspace.ActivePanel = Panel;
         // A view replaced by a new layout stops following its panel.
         AttachedToVisualTree += (_, _) => { panel.ActiveTabChanged += ShowTab; panel.Tabs.CollectionChanged += OnTabsChanged; ShowTab(); };
-        DetachedFromVisualTree += (_, _) => { panel.ActiveTabChanged -= ShowTab; panel.Tabs.CollectionChanged -= OnTabsChanged; };
+        DetachedFromVisualTree += (_, _) =>
+        {
+            panel.ActiveTabChanged -= ShowTab; panel.Tabs.CollectionChanged -= OnTabsChanged;
+            if (_shown is not null) _shown.Listing.Changed -= OnListingChanged;
+        };
         ShowTab();
     }
 
