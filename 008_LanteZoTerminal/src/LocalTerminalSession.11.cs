@@ -556,13 +556,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
             return;
         }
         // A local file that reads as an archive opens as its folder: a ZIP through the ZIP provider,
-        // which can change it, any other archive, and a ZIP with encrypted members, through the
-        // read-only archive reader, which asks for the password.
+        // which can change it, any other archive through the read-only archive reader (a ZIP too,
+        // once its listing finds an encrypted member: see PanelChanged).
         if (Active.TryGetFocused(out row) && row.Kind == EntryKind.File && Active.Location is { IsFileSystem: true } here
             && !InArchive(Active) && Archives.ArchiveRegistry.IsArchive(Path.Join(here.Path, row.Name)))
         {
             var archive = Path.Join(here.Path, row.Name);
-            var root = new Location(StartsAsZip(archive) && !Core.Archives.ZipProvider.NeedsPassword(archive) ? "zip" : "arc", "", Location.FileSystem(archive));
+            var root = new Location(StartsAsZip(archive) ? "zip" : "arc", "", Location.FileSystem(archive));
             WhenLocationAllowed(root, PanelAsNow(), () => NavigateActive(root, null), null, null, null);
             return;
         }

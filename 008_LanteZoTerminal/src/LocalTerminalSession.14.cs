@@ -113,6 +113,17 @@ internal sealed partial class LocalTerminalSession : IDisposable
     private void PanelChanged(int panel, ListingModel source, ListingChange change)
     {
         if (_disposed || !ReferenceEquals(_panels[panel], source)) return;
+        // A ZIP listing that found an encrypted member is read instead, in place, through the
+        // archive reader, which asks for the password; Esc there goes back out as before.
+        if (panel == _active && source.State == ListingState.Failed && source.Location is { Scheme: "zip" } zip
+            && source.Error == new Core.Archives.ArchiveReadPasswordRequiredException().Message)
+        {
+            var root = new Location("arc", zip.Path, zip.Container);
+            source.Load(root);
+            PruneArchiveViews(root);
+            BeginArchiveRead(root);
+            return;
+        }
         // A refresh asked for while this listing was still busy is made now that it has settled.
         if (source.State != ListingState.Loading && !source.IsRefreshing && _deferredRefresh.Contains(source)) _owner.Post(FlushDeferredRefreshes);
 

@@ -77,21 +77,6 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
         return Copy(entry, item.Name, CancellationToken.None);
     }
 
-    /// <summary>
-    /// True when a member of the ZIP at a path is encrypted: such a ZIP is read through the archive
-    /// reader, which asks for its password; a file that does not read as a ZIP is left to the listing.
-    /// </summary>
-    public static bool NeedsPassword(string path)
-    {
-        try
-        {
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            using var zip = ArchiveLegacyNames.OpenZip(stream, leaveOpen: true);
-            return zip.Entries.Any(entry => entry.IsEncrypted);
-        }
-        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException) { return false; }
-    }
-
     /// <summary>True when the ZIP a listing shows sits in a local folder the archive worker writes in.</summary>
     internal bool UsesWorkerRoute(Location folder)
     {
@@ -186,6 +171,8 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
             {
                 index++;
                 ct.ThrowIfCancellationRequested();
+                // A ZIP with an encrypted member is read through the archive reader, which asks for the password.
+                if (entry.IsEncrypted) throw new ArchiveReadPasswordRequiredException();
                 var name = entry.FullName.Replace('\\', '/');
                 if (!name.StartsWith(prefix, StringComparison.Ordinal) || name.Length == prefix.Length) continue;
                 var rest = name[prefix.Length..];
