@@ -140,7 +140,7 @@ public sealed class LinuxFileOperationTests : IDisposable
         var staging = Directory.GetFiles(Right, ".lantezo-*.tmp").Single();
         var written = File.ReadAllBytes(journal);
         var kept = Path.Join(_root, "kept");
-        Run("ln", staging, kept);
+        TerminalKeyTests.Tool("ln", staging, kept);
         Assert.True(new FileInfo(staging).Length < bytes.Length);
 
         // C in Operations cancels the copy: its private file goes, and nothing is left as interrupted.
@@ -200,13 +200,6 @@ public sealed class LinuxFileOperationTests : IDisposable
         Screen(_ => _session.Jobs.All(job => job.State.IsFinished()));
         Thread.Sleep(200);
         Screen(_ => true);
-    }
-
-    private static void Run(string name, params string[] args)
-    {
-        using var process = System.Diagnostics.Process.Start(name, args);
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
     }
 
     private void Type(string word)

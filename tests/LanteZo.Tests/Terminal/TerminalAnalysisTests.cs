@@ -1,49 +1,19 @@
 using System.Text.RegularExpressions;
 using LanteZo.Core.Commands;
-using LanteZo.Terminal;
 using Xunit;
 
 namespace LanteZo.Tests.Terminal;
 
 /// <summary>
-/// Disk usage (D) grouping and export, and the checksum page's kinds, through <c>OnKey</c> on a session over
-/// two temp folders, as <see cref="TerminalSessionTests"/> drives it.
+/// Disk usage (D) grouping and export, and the checksum page's kinds, driven through the keys as
+/// TerminalKeyTests does.
 /// </summary>
-public sealed class TerminalAnalysisTests : IDisposable
+public sealed partial class TerminalKeyTests
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-usage-").FullName;
-    private readonly Queue<Action> _posted = new();
-    private readonly PrototypePaths _paths;
-    private readonly LocalTerminalSession _session;
-
-    public TerminalAnalysisTests()
-    {
-        Directory.CreateDirectory(Path.Join(Left, "sub"));
-        Directory.CreateDirectory(Right);
-        File.WriteAllText(Path.Join(Left, "notes.txt"), "hello from the left panel\n");
-        File.WriteAllBytes(Path.Join(Left, "a.txt"), new byte[1000]);
-        File.WriteAllBytes(Path.Join(Left, "pic.jpg"), new byte[20000]);
-        File.WriteAllBytes(Path.Join(Left, "sub", "c.txt"), new byte[5000]);
-        File.WriteAllBytes(Path.Join(Left, "sub", "d.log"), new byte[7000]);
-        _paths = new PrototypePaths(Path.Join(_root, "fixture"), Left, Right);
-        _session = new LocalTerminalSession(_paths, new OwnerDispatcher(_posted.Enqueue), null, null);
-        _paths.CompleteStartup();
-        Screen(text => text.Contains("notes.txt"));
-    }
-
-    private string Left => Path.Join(_root, "A");
-    private string Right => Path.Join(_root, "B");
-
-    public void Dispose()
-    {
-        _session.Dispose();
-        _paths.Dispose();
-        Directory.Delete(_root, true);
-    }
-
     [Fact]
     public void PGroupsTheFolderByExtensionWithCountsAndTimes()
     {
+        MakeUsageFiles();
         Press("D");
         Screen(text => text.Contains("DISK USAGE") && text.Contains("pic.jpg"));
         Press("P");
@@ -57,13 +27,14 @@ public sealed class TerminalAnalysisTests : IDisposable
     [Fact]
     public void EExportsTheShownFoldersChildrenAsMarkdownHtmlAndCsv()
     {
+        MakeUsageFiles();
         Press("D");
         Screen(text => text.Contains("DISK USAGE") && text.Contains("pic.jpg"));
         foreach (var (name, row) in new[] { ("usage.md", "| pic\\.jpg |"), ("usage.html", "<td>pic.jpg</td>"), ("usage.csv", "\"pic.jpg\"") })
         {
             Press("E");
             Screen(text => text.Contains("Output >"));
-            _session.OnKey(new KeyChord("U", KeyMods.Ctrl), "");
+            Press("U", KeyMods.Ctrl);
             Type(Path.Join(Right, name));
             Press("Enter");
             Screen(text => text.Contains("Enter Export"));
@@ -87,10 +58,7 @@ public sealed class TerminalAnalysisTests : IDisposable
     [Fact]
     public void TabHashesTheFileWithEveryKind()
     {
-        Press("Down");
-        Press("Down");
-        Press("Down");
-        Screen(text => text.Contains(">  notes.txt"));
+        Focus("notes.txt");
         Press("H");
         Screen(text => text.Contains("SHA-256"));
         Press("Tab");
@@ -105,24 +73,15 @@ public sealed class TerminalAnalysisTests : IDisposable
             Assert.Contains(digest, screen);
     }
 
-    private void Type(string word)
+    /// <summary>Two files of other kinds and sizes beside notes.txt and a subfolder of two more, listed in the left panel.</summary>
+    private void MakeUsageFiles()
     {
-        foreach (var letter in word) _session.OnKey(new KeyChord(char.ToUpperInvariant(letter).ToString()), letter.ToString());
-    }
-
-    private void Press(string key) => _session.OnKey(new KeyChord(key), "");
-
-    /// <summary>Runs the posted work until the frame satisfies <paramref name="until"/> (or 10 s pass)
-    /// and returns the last frame as text.</summary>
-    private string Screen(Func<string, bool> until, int width = 120)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (true)
-        {
-            while (_posted.TryDequeue(out var work)) work();
-            var text = _session.Render(width, 40).AsMonospaceText();
-            if (until(text) || DateTime.UtcNow > deadline) return text;
-            Thread.Sleep(20);
-        }
+        Directory.CreateDirectory(Path.Join(Left, "sub"));
+        File.WriteAllBytes(Path.Join(Left, "a.txt"), new byte[1000]);
+        File.WriteAllBytes(Path.Join(Left, "pic.jpg"), new byte[20000]);
+        File.WriteAllBytes(Path.Join(Left, "sub", "c.txt"), new byte[5000]);
+        File.WriteAllBytes(Path.Join(Left, "sub", "d.log"), new byte[7000]);
+        Press("R", KeyMods.Ctrl);
+        Screen(text => text.Contains("pic.jpg"));
     }
 }

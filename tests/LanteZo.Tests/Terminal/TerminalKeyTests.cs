@@ -326,7 +326,7 @@ public sealed partial class TerminalKeyTests : IDisposable
         foreach (var letter in word) _session.OnKey(new KeyChord(char.ToUpperInvariant(letter).ToString()), letter.ToString());
     }
 
-    private static void Tool(string name, params string[] args)
+    internal static void Tool(string name, params string[] args)
     {
         var start = new System.Diagnostics.ProcessStartInfo(name) { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) start.ArgumentList.Add(arg);
@@ -454,13 +454,13 @@ public sealed partial class TerminalKeyTests : IDisposable
 
     private void Press(string key, KeyMods mods = KeyMods.None) => _session.OnKey(new KeyChord(key, mods), "");
 
-    private string Screen(Func<string, bool> until)
+    private string Screen(Func<string, bool> until, int width = 120)
     {
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (true)
         {
             while (_posted.TryDequeue(out var work)) work();
-            var text = _session.Render(120, 40).AsMonospaceText();
+            var text = _session.Render(width, 40).AsMonospaceText();
             if (until(text) || DateTime.UtcNow > deadline) return text;
             Thread.Sleep(20);
         }
