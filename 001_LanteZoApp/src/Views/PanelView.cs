@@ -212,17 +212,14 @@ internal sealed class PanelView : DockPanel
     {
         _main.Workspace.ActivePanel = Panel;
         if (_shown is not { Listing: { IsDisposed: false } listing } tab || listing.Location is not { } location) return;
-        ContextMenu menu;
-        if (row < 0 || listing.GetVisible(row).Kind == EntryKind.Parent) menu = ContextMenuFactory.BuildBackground(_main, Panel, tab, location);
-        else
+        if (row < 0 || listing.GetVisible(row).Kind == EntryKind.Parent)
         {
-            var entry = listing.GetVisible(row);
-            string? folder = location.IsFileSystem && entry.Kind == EntryKind.Directory ? Path.Join(location.Path, entry.Name) : null;
-            var marked = listing.HasMarks && location.IsFileSystem
-                ? listing.GetSelection().Where(i => i.IsContainer && i.FileSystemPath is not null).Select(i => i.FileSystemPath!).ToList() : null;
-            menu = ContextMenuFactory.Build(_main, folder, marked);
+            ContextMenuFactory.BuildBackground(_main, Panel, tab, location).Open(List);
+            return;
         }
-        menu.Open(List);
+        // A row's menu is the focused item's, as the context-menu command opens it at this list.
+        listing.SetFocus(row);
+        _main.Execute("file.contextMenu");
     }
 
     /// <summary>Opens a row: a folder (or the parent row) is shown in this tab; a file is opened as Open opens it (an archive as a folder, else viewed).</summary>

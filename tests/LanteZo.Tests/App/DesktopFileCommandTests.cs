@@ -8,6 +8,7 @@ using LanteZo.App.Views;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using Xunit;
+using static LanteZo.Tests.App.DesktopStartTests;
 
 namespace LanteZo.Tests.App;
 
@@ -219,26 +220,6 @@ public sealed class DesktopFileCommandTests : IDisposable
             Assert.Empty(LanteZo.Core.Jobs.JournalRecovery.Scan(journals));
         }
         finally { window.Close(); }
-    }
-
-    internal static async Task<T> Find<T>(Window window, Func<T, bool> match, LanteZo.App.ViewModels.MainViewModel? model = null) where T : Control
-    {
-        T? found = null;
-        await Until(() => (found = window.GetVisualDescendants().OfType<T>().FirstOrDefault(match)) is not null,
-            () => model?.LastNotification?.Message + " | " + string.Join(" / ", window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t?.Length > 0).TakeLast(8)));
-        return found!;
-    }
-
-    /// <summary>Runs the UI thread's work until the condition holds; fails after 20 seconds.</summary>
-    internal static async Task Until(Func<bool> condition, Func<string>? shown = null)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "The window did not get there in 20 seconds. " + shown?.Invoke());
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
     }
 
     public void Dispose()

@@ -118,20 +118,21 @@ public sealed class DesktopStartTests : IDisposable
         finally { window.Close(); }
     }
 
-    internal static async Task<T> Find<T>(Window window, Func<T, bool> match) where T : Control
+    internal static async Task<T> Find<T>(Window window, Func<T, bool> match, LanteZo.App.ViewModels.MainViewModel? model = null) where T : Control
     {
         T? found = null;
-        await Until(() => (found = window.GetVisualDescendants().OfType<T>().FirstOrDefault(match)) is not null);
+        await Until(() => (found = window.GetVisualDescendants().OfType<T>().FirstOrDefault(match)) is not null,
+            () => model?.LastNotification?.Message + " | " + string.Join(" / ", window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t?.Length > 0).TakeLast(8)));
         return found!;
     }
 
     /// <summary>Runs the UI thread's work until the condition holds; fails after 20 seconds.</summary>
-    internal static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition, Func<string>? shown = null)
     {
         var deadline = DateTime.UtcNow.AddSeconds(20);
         while (!condition())
         {
-            Assert.True(DateTime.UtcNow < deadline, "The window did not get there in 20 seconds.");
+            Assert.True(DateTime.UtcNow < deadline, "The window did not get there in 20 seconds. " + shown?.Invoke());
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
         }
