@@ -168,12 +168,15 @@ public sealed partial class MainWindow
         public void Inform(RemoteProfile profile, string message) =>
             Dispatcher.UIThread.Post(() => vm.Notify(profile.Display + ": " + message));
 
-        private async Task<string?> Secret(string title, string message)
-        {
-            var box = new TextBox { PasswordChar = '•', MinWidth = 320 };
-            Avalonia.Automation.AutomationProperties.SetName(box, message);
-            return await vm.Dialogs.ShowCustomAsync(title, new StackPanel { Spacing = 8, Children = { new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap }, box } },
-                new DialogButtonList(new DialogButton("Sign in", true, IsDefault: true), new DialogButton("Cancel", false, IsCancel: true)), initialFocus: box) is true ? box.Text ?? "" : null;
-        }
+        private Task<string?> Secret(string title, string message) => AskSecretAsync(vm.Dialogs, title, message, "Sign in");
+    }
+
+    /// <summary>Asks for a secret in a masked box; null when the dialog is cancelled.</summary>
+    private static async Task<string?> AskSecretAsync(IDialogService dialogs, string title, string message, string confirm)
+    {
+        var box = new TextBox { PasswordChar = '•', MinWidth = 320 };
+        Avalonia.Automation.AutomationProperties.SetName(box, message);
+        return await dialogs.ShowCustomAsync(title, new StackPanel { Spacing = 8, Children = { new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap }, box } },
+            new DialogButtonList(new DialogButton(confirm, true, IsDefault: true), new DialogButton("Cancel", false, IsCancel: true)), initialFocus: box) is true ? box.Text ?? "" : null;
     }
 }

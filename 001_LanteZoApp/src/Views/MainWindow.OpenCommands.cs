@@ -52,9 +52,14 @@ public sealed partial class MainWindow
     private async Task OpenFocusedAsync()
     {
         if (Focused() is not { } item || Model.ActiveTab is not { } tab) return;
-        if ((Model.Services.Providers.For(item.Parent).GetChildLocation(item) ?? ArchiveRoot(item)) is { } child)
+        if (Model.Services.Providers.For(item.Parent).GetChildLocation(item) is { } child)
         {
             tab.Navigate(child);
+            return;
+        }
+        if (ArchiveRoot(item) is { } root)
+        {
+            await OpenArchiveAsync(tab, root);
             return;
         }
         if (item.FileSystemPath is not { } path || !await RunAssociationAsync("open", path)) Model.Execute("file.view");

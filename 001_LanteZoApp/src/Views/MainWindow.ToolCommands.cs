@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
+using LanteZo.Core.Archives;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
@@ -77,6 +78,61 @@ public sealed partial class MainWindow
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return null; }
         return new Location(zip ? "zip" : "arc", "", Location.FileSystem(path));
+    }
+
+    /// <summary>
+    /// Opens a local archive file in a tab. One that can carry a password (ZIP, 7z, RAR) is first opened through the
+    /// archive reader's read view, as the terminal opens it: an encrypted one asks for its password, again after a
+    /// wrong one, and the tab lists it through that view, which keeps the password until the tab leaves the archive;
+    /// Cancel keeps the current folder. An unprotected ZIP, and any other archive, opens through its provider as before.
+    /// </summary>
+    private async Task OpenArchiveAsync(TabViewModel tab, Location root)
+    {
+        var reader = new Location("arc", "", root.Container!);
+        if (Model.Services.Providers.For(reader) is not LanteZo.Archives.ArchiveProvider archives || !archives.HasPasswordPreparation(reader))
+        {
+            tab.Navigate(root);
+            return;
+        }
+        string name = "“" + Formatters.SafeName(archives.GetDisplayName(reader)) + "”";
+        ArchiveJobPassword? password = null;
+        string? problem = null;
+        while (true)
+        {
+            try
+            {
+                var view = await Model.Services.Io.RunOwned(archives.GetDeviceKey(reader), IoPriority.Interactive,
+                    ct => archives.OpenReadView(reader, password, ct, false));
+                if (password is null && root.Scheme == "zip") { view.Dispose(); tab.Navigate(root); return; }
+                tab.Navigate(reader);
+                void Leave(object? sender, ListingChange change)
+                {
+                    for (var at = tab.Listing.Location; at is not null && !tab.Listing.IsDisposed; at = at.Container)
+                        if (at.WithPath("") == reader) return;
+                    tab.Listing.Changed -= Leave;
+                    view.Dispose();
+                }
+                tab.Listing.Changed += Leave;
+                return;
+            }
+            catch (ArchiveReadPasswordRequiredException) when (password is null) { }
+            catch (InvalidDataException) when (password is not null)
+            {
+                password.Dispose();
+                problem = "That password is wrong. ";
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                // Without a password the archive is listed as before, which shows why it cannot be read.
+                if (password is null) tab.Navigate(root);
+                else { password.Dispose(); Model.Notify(name + " could not be read: " + Formatters.SafeName(error.Message), true); }
+                return;
+            }
+            password = null;
+            if (await AskSecretAsync(Model.Dialogs, "Archive password", problem + "Password of " + name + ":", "Open") is not { } typed) return;
+            try { password = new ArchiveJobPassword(typed); problem = null; }
+            catch (ArchiveWriteException error) { problem = "That password cannot be used: " + error.Message + " "; }
+        }
     }
 
     /// <summary>Unpacks every member of the focused archive into a folder (the other panel's at first), as a copy out of the archive.</summary>

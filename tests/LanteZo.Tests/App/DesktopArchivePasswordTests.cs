@@ -1,0 +1,65 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using LanteZo.App.Services;
+using LanteZo.Core.Listing;
+using Xunit;
+using static LanteZo.Tests.App.DesktopStartTests;
+
+namespace LanteZo.Tests.App;
+
+/// <summary>
+/// A passworded archive opened in the desktop window as Open opens it: the window asks for the
+/// password, refuses a wrong one and asks again, lists it with the right one, and copies the real
+/// bytes out of it.
+/// </summary>
+public sealed class DesktopArchivePasswordTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-app-password-").FullName;
+
+    [AvaloniaFact]
+    public async Task APasswordedZipAsksAgainAfterAWrongPasswordThenListsAndCopiesOutTheRealBytes()
+    {
+        string left = Directory.CreateDirectory(Path.Join(_root, "left")).FullName;
+        string right = Directory.CreateDirectory(Path.Join(_root, "right")).FullName;
+        var bytes = new byte[30_000];
+        new Random(3).NextBytes(bytes);
+        File.WriteAllBytes(Path.Join(_root, "secret.bin"), bytes);
+        Terminal.TerminalKeyTests.Tool("sh", "-c", $"cd '{_root}' && 7z a -tzip -mem=AES256 -pright '{Path.Join(left, "locked.zip")}' secret.bin");
+        var app = (LanteZo.App.App)Avalonia.Application.Current!;
+        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: left, Right: right));
+        window.Show();
+        try
+        {
+            var tab = window.Model.ActiveTab!;
+            await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FocusName("locked.zip"));
+            window.Model.Execute("file.open");
+            await Answer(window, "wrong", "Password of");
+            await Answer(window, "right", "That password is wrong.");
+            await Until(() => tab.Location?.Scheme == "arc" && tab.Listing.State == ListingState.Ready && tab.Listing.FocusName("secret.bin"),
+                () => tab.Listing.Error ?? "");
+
+            window.Model.Execute("file.copy");
+            await Find<TextBox>(window, box => box.Text == right);
+            (await Find<Button>(window, button => Equals(button.Content, "OK"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => window.Model.Services.Jobs.Jobs.Any() && window.Model.Services.Jobs.Jobs.All(job => job.FinishedUtc is not null));
+            Assert.Equal(bytes, File.ReadAllBytes(Path.Join(right, "secret.bin")));
+        }
+        finally { window.Close(); }
+    }
+
+    /// <summary>Types the password into the dialog whose question holds the text, and presses Open.</summary>
+    private static async Task Answer(Window window, string password, string question)
+    {
+        var box = await Find<TextBox>(window, box => box.PasswordChar == '•'
+            && Avalonia.Automation.AutomationProperties.GetName(box).StartsWith(question, StringComparison.Ordinal));
+        box.Text = password;
+        (await Find<Button>(window, button => Equals(button.Content, "Open"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); }
+        catch (IOException) { }
+    }
+}
