@@ -16,6 +16,27 @@ public sealed class TabViewModel : IDisposable
     public TabViewModel(ListingModel listing)
     {
         Listing = listing;
+        // Leaving an archive releases the read view the tab held of it, and with it the archive's password.
+        Listing.Changed += (_, _) =>
+        {
+            foreach (var archive in ArchiveViews.Keys.Where(archive => !Inside(archive)).ToList())
+                if (ArchiveViews.Remove(archive, out var view)) view?.Dispose();
+        };
+    }
+
+    /// <summary>
+    /// The archive read views the tab lists through, by archive file; each keeps its archive's password until the tab
+    /// leaves the archive or closes, as a terminal tab keeps them. Null stands for an archive the tab needs no view of
+    /// (or none could be opened) while it stays inside.
+    /// </summary>
+    internal Dictionary<Location, IDisposable?> ArchiveViews { get; } = [];
+
+    /// <summary>Whether the tab shows a location inside the archive file.</summary>
+    internal bool Inside(Location archive)
+    {
+        for (var at = Location; at is not null; at = at.Container)
+            if (at.Container == archive) return true;
+        return false;
     }
 
     public ListingModel Listing { get; }
@@ -95,5 +116,10 @@ public sealed class TabViewModel : IDisposable
         return true;
     }
 
-    public void Dispose() => Listing.Dispose();
+    public void Dispose()
+    {
+        Listing.Dispose();
+        foreach (var view in ArchiveViews.Values) view?.Dispose();
+        ArchiveViews.Clear();
+    }
 }

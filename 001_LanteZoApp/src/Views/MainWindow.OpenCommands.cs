@@ -59,7 +59,9 @@ public sealed partial class MainWindow
         }
         if (ArchiveRoot(item) is { } root)
         {
-            await OpenArchiveAsync(tab, root);
+            if (await OpenArchiveViewAsync(root) is not (var at, var view)) return;
+            if (view is not null) tab.ArchiveViews[root.Container!] = view;
+            tab.Navigate(at);
             return;
         }
         if (item.FileSystemPath is not { } path || !await RunAssociationAsync("open", path)) Model.Execute("file.view");

@@ -81,21 +81,19 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Opens a local archive file in a tab. One that can carry a password (ZIP, 7z, RAR) is first opened through the
-    /// archive reader's read view, as the terminal opens it: an encrypted one asks for its password, again after a
-    /// wrong one, and the tab lists it through that view, which keeps the password until the tab leaves the archive;
-    /// Cancel keeps the current folder. An unprotected ZIP, and any other archive, opens through its provider as before.
+    /// Opens a local archive file as Open, Unpack and every step of a tab into it reach it. One that can carry a password
+    /// (ZIP, 7z, RAR) is first opened through the archive reader's read view, as the terminal opens it: an encrypted one asks
+    /// for its password (the one an open view of it holds is tried first), again after a wrong one. Returns where to list
+    /// it (inside the reader when a view opened) and the view, which keeps the password while it is held; null when the
+    /// question was cancelled or the password opened nothing. An unprotected ZIP, and any other archive, keeps its provider.
     /// </summary>
-    private async Task OpenArchiveAsync(TabViewModel tab, Location root)
+    private async Task<(Location At, IDisposable? View)?> OpenArchiveViewAsync(Location at)
     {
-        var reader = new Location("arc", "", root.Container!);
+        var reader = new Location("arc", "", at.Container!);
         if (Model.Services.Providers.For(reader) is not LanteZo.Archives.ArchiveProvider archives || !archives.HasPasswordPreparation(reader))
-        {
-            tab.Navigate(root);
-            return;
-        }
+            return (at, null);
         string name = "“" + Formatters.SafeName(archives.GetDisplayName(reader)) + "”";
-        ArchiveJobPassword? password = null;
+        ArchiveJobPassword? password = archives.CopyViewPassword(reader);
         string? problem = null;
         while (true)
         {
@@ -103,17 +101,8 @@ public sealed partial class MainWindow
             {
                 var view = await Model.Services.Io.RunOwned(archives.GetDeviceKey(reader), IoPriority.Interactive,
                     ct => archives.OpenReadView(reader, password, ct, false));
-                if (password is null && root.Scheme == "zip") { view.Dispose(); tab.Navigate(root); return; }
-                tab.Navigate(reader);
-                void Leave(object? sender, ListingChange change)
-                {
-                    for (var at = tab.Listing.Location; at is not null && !tab.Listing.IsDisposed; at = at.Container)
-                        if (at.WithPath("") == reader) return;
-                    tab.Listing.Changed -= Leave;
-                    view.Dispose();
-                }
-                tab.Listing.Changed += Leave;
-                return;
+                if (password is null && at.Scheme == "zip") { view.Dispose(); return (at, null); }
+                return (new Location("arc", at.Path, at.Container), view);
             }
             catch (ArchiveReadPasswordRequiredException) when (password is null) { }
             catch (InvalidDataException) when (password is not null)
@@ -124,15 +113,47 @@ public sealed partial class MainWindow
             catch (Exception error) when (error is not OperationCanceledException)
             {
                 // Without a password the archive is listed as before, which shows why it cannot be read.
-                if (password is null) tab.Navigate(root);
-                else { password.Dispose(); Model.Notify(name + " could not be read: " + Formatters.SafeName(error.Message), true); }
-                return;
+                if (password is null) return (at, null);
+                password.Dispose();
+                Model.Notify(name + " could not be read: " + Formatters.SafeName(error.Message), true);
+                return null;
             }
             password = null;
-            if (await AskSecretAsync(Model.Dialogs, "Archive password", problem + "Password of " + name + ":", "Open") is not { } typed) return;
+            if (await AskSecretAsync(Model.Dialogs, "Archive password", problem + "Password of " + name + ":", "Open") is not { } typed) return null;
             try { password = new ArchiveJobPassword(typed); problem = null; }
             catch (ArchiveWriteException error) { problem = "That password cannot be used: " + error.Message + " "; }
         }
+    }
+
+    /// <summary>
+    /// Follows a shown tab into a local archive however it got there (Back, Forward, folder history, a bookmark, a new or
+    /// restored tab), as the terminal follows each step: an archive location the tab holds no read view of, or a ZIP that
+    /// cannot be listed without its password, goes the way Open goes, and is listed again through the view that opens;
+    /// Cancel takes the tab back where it came from.
+    /// </summary>
+    internal async void FollowArchive(TabViewModel tab)
+    {
+        var listing = tab.Listing;
+        if (listing is not { IsDisposed: false, Location: { Container: { IsFileSystem: true } archive } at }) return;
+        // Refused for want of the password while the tab holds a view: another view of the archive replaced it and was closed.
+        bool locked = !listing.IsRefreshing && listing.Error == new ArchiveReadPasswordRequiredException().Message;
+        if (at.Scheme != "arc" && !(at.Scheme == "zip" && locked) || tab.ArchiveViews.TryGetValue(archive, out var held) && (held is null || !locked))
+            return;
+        held?.Dispose();
+        tab.ArchiveViews[archive] = null;
+        try
+        {
+            var opened = await OpenArchiveViewAsync(at);
+            if (listing.IsDisposed || !tab.Inside(archive) || !tab.ArchiveViews.TryGetValue(archive, out var placed) || placed is not null)
+                opened?.View?.Dispose();
+            else if (opened is (var inside, var view))
+            {
+                tab.ArchiveViews[archive] = view;
+                if (view is not null || inside != at) listing.Load(inside);
+            }
+            else if (listing.Location == at && !tab.Step(false)) tab.Navigate(Location.FileSystem(Path.GetDirectoryName(archive.Path)!), Path.GetFileName(archive.Path));
+        }
+        catch (OperationCanceledException) { }
     }
 
     /// <summary>Unpacks every member of the focused archive into a folder (the other panel's at first), as a copy out of the archive.</summary>
@@ -140,10 +161,10 @@ public sealed partial class MainWindow
     {
         var vm = Model;
         var services = vm.Services;
-        if (Focused() is not { } archive || ArchiveRoot(archive) is not { } inside
+        if (Focused() is not { } archive || ArchiveRoot(archive) is not { } root
             || OtherTab()?.Path is not { } suggestion) return;
         string? typed = await vm.Dialogs.ShowInputAsync("Unpack", $"Unpack every member of “{Formatters.SafeName(archive.Name)}” into:", suggestion);
-        if (string.IsNullOrWhiteSpace(typed)) return;
+        if (string.IsNullOrWhiteSpace(typed) || await OpenArchiveViewAsync(root) is not (var inside, var view)) return;
         // The archive is listed as a panel lists it, and its top-level members are copied out.
         using var listing = (vm.NewListing ?? throw new InvalidOperationException("No listing can be made now."))();
         var listed = new TaskCompletionSource();
@@ -158,17 +179,30 @@ public sealed partial class MainWindow
         listing.Changed -= Changed;
         if (listing.State is ListingState.Failed)
         {
+            view?.Dispose();
             vm.Notify($"“{Formatters.SafeName(archive.Name)}” could not be read: " + Formatters.SafeName(listing.Error ?? "unknown error"), true);
             return;
         }
         var members = Enumerable.Range(0, listing.Store.Count).Where(i => listing.Store[i].Kind != EntryKind.Parent)
             .Select(listing.GetItemRef).ToList();
-        if (members.Count == 0) { vm.Notify($"“{Formatters.SafeName(archive.Name)}” holds nothing to unpack."); return; }
-        await ExtractAsync(members, Path.GetFullPath(typed, suggestion), $"Extract {members.Count:N0} member(s) of {archive.Name}");
+        if (members.Count == 0) { view?.Dispose(); vm.Notify($"“{Formatters.SafeName(archive.Name)}” holds nothing to unpack."); return; }
+        Job job;
+        try { job = await ExtractAsync(members, Path.GetFullPath(typed, suggestion), $"Extract {members.Count:N0} member(s) of {archive.Name}"); }
+        catch { view?.Dispose(); throw; }
+        // The job reads the members through the read view, which is held until it ends.
+        if (view is null) return;
+        services.Jobs.JobFinished += Release;
+        if (job.FinishedUtc is not null) Release(job);
+        void Release(Job finished)
+        {
+            if (finished != job) return;
+            services.Jobs.JobFinished -= Release;
+            view.Dispose();
+        }
     }
 
     /// <summary>Copies archive members out into a local folder (made when missing), as a job whose conflicts are asked.</summary>
-    private async Task ExtractAsync(IReadOnlyList<ItemRef> members, string target, string description)
+    private async Task<Job> ExtractAsync(IReadOnlyList<ItemRef> members, string target, string description)
     {
         var services = Model.Services;
         Directory.CreateDirectory(target);
@@ -180,6 +214,7 @@ public sealed partial class MainWindow
             Options = new TransferOptions { Conflicts = ConflictPolicy.Ask }, Description = description,
         });
         Model.Notify(job.Title + " started.");
+        return job;
     }
 
     /// <summary>Tests the selected archives: each member is decoded and checked; Operations and the status line tell the outcome.</summary>

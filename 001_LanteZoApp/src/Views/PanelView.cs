@@ -152,11 +152,19 @@ internal sealed class PanelView : DockPanel
         ShowTabs();
         _filter.Text = _shown?.Listing.Filter?.Text ?? "";
         _filter.IsVisible = _filter.Text.Length > 0;
+        FollowArchive();
+    }
+
+    /// <summary>However the shown tab got into an archive, it goes on the way Open goes in, asking for a password that is needed.</summary>
+    private void FollowArchive()
+    {
+        if (_shown is not null && TopLevel.GetTopLevel(this) is MainWindow window) window.FollowArchive(_shown);
     }
 
     private void OnListingChanged(object? sender, ListingChange change)
     {
         UpdateAddress();
+        FollowArchive();
         if (Panel.Tabs.Count > 1 && (change & ListingChange.State) != 0) ShowTabs();
     }
 

@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using LanteZo.App.Services;
 using LanteZo.Core.Listing;
+using Location = LanteZo.Core.Resources.Location;
 using Xunit;
 using static LanteZo.Tests.App.DesktopStartTests;
 
@@ -11,7 +12,7 @@ namespace LanteZo.Tests.App;
 /// <summary>
 /// A passworded archive opened in the desktop window as Open opens it: the window asks for the
 /// password, refuses a wrong one and asks again, lists it with the right one, and copies the real
-/// bytes out of it.
+/// bytes out of it; Back into it asks again, and the tab keeps its read view only while it is inside.
 /// </summary>
 public sealed class DesktopArchivePasswordTests : IDisposable
 {
@@ -44,6 +45,38 @@ public sealed class DesktopArchivePasswordTests : IDisposable
             (await Find<Button>(window, button => Equals(button.Content, "OK"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Until(() => window.Model.Services.Jobs.Jobs.Any() && window.Model.Services.Jobs.Jobs.All(job => job.FinishedUtc is not null));
             Assert.Equal(bytes, File.ReadAllBytes(Path.Join(right, "secret.bin")));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task BackIntoAnEncryptedArchiveAsksAgainAndClosingItsTabReleasesTheView()
+    {
+        string left = Directory.CreateDirectory(Path.Join(_root, "left")).FullName;
+        File.WriteAllText(Path.Join(_root, "secret.bin"), "kept");
+        Terminal.TerminalKeyTests.Tool("sh", "-c", $"cd '{_root}' && 7z a -pright -mhe=on '{Path.Join(left, "locked.7z")}' secret.bin");
+        var app = (LanteZo.App.App)Avalonia.Application.Current!;
+        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: left, Right: left));
+        window.Show();
+        try
+        {
+            var archives = (LanteZo.Archives.ArchiveProvider)window.Model.Services.Providers.For(new Location("arc", "", Location.FileSystem(left)));
+            window.Model.Execute("tab.new");
+            var tab = window.Model.ActiveTab!;
+            await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FocusName("locked.7z"));
+            window.Model.Execute("file.open");
+            await Answer(window, "right", "Password of");
+            await Until(() => tab.Location?.Scheme == "arc" && tab.Listing.FocusName("secret.bin"));
+            window.Model.Execute("nav.parent");
+            await Until(() => tab.Location?.IsFileSystem == true && archives.RetainedIndexes == 0);
+
+            window.Model.Execute("nav.back");
+            await Answer(window, "right", "Password of");
+            await Until(() => tab.Location?.Scheme == "arc" && tab.Listing.State == ListingState.Ready && tab.Listing.FocusName("secret.bin"),
+                () => tab.Listing.Error ?? "");
+            Assert.Equal(1, archives.RetainedIndexes);
+            window.Model.Execute("tab.close");
+            await Until(() => archives.RetainedIndexes == 0);
         }
         finally { window.Close(); }
     }
