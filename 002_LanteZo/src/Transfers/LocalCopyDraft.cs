@@ -14,46 +14,19 @@ namespace LanteZo.Transfers;
 /// destination against the file system, reviews every root's identity and mapping, and the reviewed
 /// answer alone can be submitted as a job.
 /// </summary>
-public sealed class LocalCopyDraft : IDisposable
+public sealed class LocalCopyDraft : LocalSelectionDraft
 {
-    private readonly ListingModel _source;
-    private readonly Location _sourceLocation;
-    private readonly SelectionSnapshot _roots;
-    private readonly int _visibleCount;
-    private readonly int _generation;
-    private readonly int _view;
-    private readonly int _focus;
-    private readonly long _markRevision;
     private readonly Location? _suggestion;
     private readonly Func<bool> _current;
-    private readonly IUiDispatcher _owner;
-    private readonly DeviceIoScheduler _io;
-    private readonly IFileSystemOperations _files;
-    private readonly Func<string, string?>? _pathRefusal;
-    private CancellationTokenSource? _probe;
-    private int _revision;
-    private long _preparationState;   // Worker progress: [63:32] revision, [31:0] prepared roots.
-    private bool _submitted;
-    private bool _disposed;
 
     private LocalCopyDraft(ListingModel source, Location sourceLocation, SelectionSnapshot roots, int visibleCount,
         Location? suggestion, Func<bool> current, IUiDispatcher owner, DeviceIoScheduler io, IFileSystemOperations files,
         Func<string, string?>? pathRefusal, int generation, long markRevision, int appliedView, int focusedStore)
+        : base(source, sourceLocation, roots, visibleCount, owner, io, files, pathRefusal, generation, markRevision,
+            appliedView, focusedStore, "transfer")
     {
-        _source = source;
-        _sourceLocation = sourceLocation;
-        _roots = roots;
-        _visibleCount = visibleCount;
         _suggestion = suggestion;
         _current = current;
-        _owner = owner;
-        _io = io;
-        _files = files;
-        _pathRefusal = pathRefusal;
-        _generation = generation;
-        _markRevision = markRevision;
-        _view = appliedView;
-        _focus = focusedStore;
     }
 
     /// <summary>A folder on disk, or a result set whose references name local items.</summary>
@@ -121,107 +94,15 @@ public sealed class LocalCopyDraft : IDisposable
         // Small marked sets take the synchronous path; only a large accumulated mark set is deferred.
         if (source.MarkedCount <= 64)
             return Capture(source, suggestion, current, owner, io, files, pathRefusal);
-        if (!CanCapture(source.Location)) return null;
-
-        using var captured = await source.CaptureTransferRootsAsync(ct).ConfigureAwait(false);
-        ct.ThrowIfCancellationRequested();
-        if (captured is null) return null;
-        if (!captured.IsCurrent || !CanCapture(captured.Location)) return null;
-
-        var completion = new TaskCompletionSource<LocalCopyDraft?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        // On cancellation the capture is released and the task is completed as cancelled, even if
-        // the posted callback has not run yet.
-        using var registration = ct.Register(() => { captured.Dispose(); completion.TrySetCanceled(ct); });
-        owner.Post(() =>
-        {
-            using (captured)
-            {
-                try
-                {
-                    if (ct.IsCancellationRequested)
-                    {
-                        completion.TrySetCanceled(ct);
-                        return;
-                    }
-                    // Re-checked on the owning loop: a model change since the capture voids it.
-                    if (!captured.IsCurrent || !CanCapture(captured.Location))
-                    {
-                        completion.TrySetResult(null);
-                        return;
-                    }
-                    // The roots are taken out of the capture, so from here this method must
-                    // release them until a draft owns them.
-                    var roots = captured.TakeRoots();
-                    if (roots is null)
-                    {
-                        completion.TrySetResult(null);
-                        return;
-                    }
-                    try
-                    {
-                        var draft = new LocalCopyDraft(source, captured.Location, roots, captured.VisibleRoots,
-                            suggestion, current, owner, io, files, pathRefusal, captured.Generation,
-                            captured.MarkRevision, captured.AppliedView, captured.FocusedStore);
-                        // If cancellation already completed the task, the new draft is disposed at
-                        // once so its retained roots are not leaked.
-                        if (!completion.TrySetResult(draft)) draft.Dispose();
-                    }
-                    catch
-                    {
-                        roots.Release();
-                        throw;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    completion.TrySetException(ex);
-                }
-            }
-        });
-        return await completion.Task.ConfigureAwait(false);
-    }
-
-    /// <summary>The draft's owner-side preparation/probe completion is advisory state, not freshness authority.</summary>
-    public event Action? PreparationChanged;
-
-    public int HiddenRootCount => _roots.Count - _visibleCount;
-    public long MarkRevision => _markRevision;
-    public Location SourceLocation => _sourceLocation;
-
-    /// <summary>The count a review shows for a boundary choice made with <paramref name="includeHidden"/>.</summary>
-    public int EffectiveCount(bool includeHidden) => includeHidden ? _roots.Count : _visibleCount;
-
-    public int PreparedRootCount
-    {
-        get
-        {
-            var state = Interlocked.Read(ref _preparationState);
-            // A value left by an older revision reads as 0 prepared.
-            return (int)(state >> 32) == _revision ? (int)state : 0;
-        }
-    }
-
-    private void Invalidate()
-    {
-        RequireOwner();
-        // Bumping the revision makes earlier reviews fail IsCurrent and makes already posted
-        // repaints drop themselves.
-        _revision++;
-        var probe = _probe;
-        if (probe is null) return;
-        _probe = null;
-        probe.Cancel();
-        probe.Dispose();
+        return await CaptureDeferredAsync(source, owner, CanCapture,
+            (captured, roots) => new LocalCopyDraft(source, captured.Location, roots, captured.VisibleRoots,
+                suggestion, current, owner, io, files, pathRefusal, captured.Generation,
+                captured.MarkRevision, captured.AppliedView, captured.FocusedStore), ct).ConfigureAwait(false);
     }
 
     public Task<LocalCopyReview> PrepareAsync(LocalCopyInput input)
     {
-        RequireOwner();
-        ObjectDisposedException.ThrowIf(_disposed, this);
-        // A new preparation first cancels any probe still running for the previous one.
-        Invalidate();
-        var revision = _revision;
-        Interlocked.Exchange(ref _preparationState, (long)revision << 32);
+        var revision = BeginPreparation();
         var count = EffectiveCount(input.IncludeHidden);
         if (_submitted || !SelectionIsCurrent())
             return Task.FromResult(new LocalCopyReview(this, revision, input, count,
@@ -304,10 +185,7 @@ public sealed class LocalCopyDraft : IDisposable
                         unreadable++;
                         firstUnreadable ??= source;
                     }
-                    var prepared = m + 1;
-                    ReportPrepared(revision, prepared);
-                    if (prepared == items.Count || prepared % batch == 0)
-                        _owner.Post(() => { if (!_disposed && !_submitted && _revision == revision) PreparationChanged?.Invoke(); });
+                    ReportPrepared(revision, m + 1, items.Count, batch);
                 }
                 ct.ThrowIfCancellationRequested();
                 var existingFolders = folders.Count(level => _files.TryGetInfo(level) is { IsDirectory: true });
@@ -365,26 +243,10 @@ public sealed class LocalCopyDraft : IDisposable
         return review.Mappings[Math.Clamp(index, 0, review.Mappings.Count - 1)];
     }
 
-    private void ReportPrepared(int revision, int count)
-    {
-        long observed, desired;
-        do
-        {
-            observed = Interlocked.Read(ref _preparationState);
-            // A late report from an older worker is dropped instead of overwriting new progress.
-            if ((int)(observed >> 32) != revision) return;
-            desired = ((long)revision << 32) | (uint)count;
-        }
-        while (Interlocked.CompareExchange(ref _preparationState, desired, observed) != observed);
-    }
-
     public bool IsCurrent(LocalCopyReview review)
     {
-        RequireOwner();
         // A review of the target panel's folder also needs that panel to still show it.
-        return !_disposed && !_submitted && ReferenceEquals(review.Draft, this)
-               && review.Revision == _revision && SelectionIsCurrent()
-               && (!review.Input.UsePanelSuggestion || _current());
+        return ReviewIsCurrent(review.Draft, review.Revision) && (!review.Input.UsePanelSuggestion || _current());
     }
 
     /// <summary>Submits the reviewed copy or move; <paramref name="register"/> sees the job before it can start.</summary>
@@ -421,33 +283,5 @@ public sealed class LocalCopyDraft : IDisposable
             }, register);
         }
         catch { roots.Release(); throw; }
-    }
-
-    private bool SelectionIsCurrent()
-    {
-        // The requested and the applied view versions must both equal the captured one, so a view
-        // change still waiting to be applied also voids the selection.
-        return !_source.IsDisposed && _source.Location == _sourceLocation &&
-               ReferenceEquals(_source.Store, _roots.Store) && _source.Generation == _generation &&
-               _source.MarkRevision == _markRevision &&
-               _source.ViewSpecVersion == _view && _source.AppliedViewSpecVersion == _view &&
-               (_focus < 0 || _source.FocusedStoreIndex == _focus);
-    }
-
-    /// <summary>The item's own parent; falls back to the item when it has none.</summary>
-    private static string ParentOf(string path) => Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(path)) ?? path;
-
-    private void RequireOwner()
-    {
-        if (!_owner.CheckAccess()) throw new InvalidOperationException("Use the transfer draft on its owning loop.");
-    }
-
-    public void Dispose()
-    {
-        if (_disposed) return;
-        // Invalidate runs before the roots are released, so a running probe is cancelled first.
-        Invalidate();
-        _disposed = true;
-        _roots.Release();
     }
 }

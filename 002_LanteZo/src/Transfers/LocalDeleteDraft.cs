@@ -13,7 +13,7 @@ namespace LanteZo.Transfers;
 /// the visible count separates the complete marked set from the part that is effective when hidden marks
 /// are excluded.
 /// </summary>
-public sealed class LocalDeleteDraft : IDisposable
+public sealed class LocalDeleteDraft : LocalSelectionDraft
 {
     /// <summary>
     /// This cap applies to the total number of entries across all roots of one preparation.
@@ -21,23 +21,6 @@ public sealed class LocalDeleteDraft : IDisposable
     internal const long ScanEntryLimit = 2_000_000;
     internal static readonly TimeSpan ScanTimeLimit = TimeSpan.FromSeconds(4);
 
-    private readonly ListingModel _source;
-    private readonly Location _sourceLocation;
-    private readonly SelectionSnapshot _roots;
-    private readonly int _visibleCount;
-    private readonly int _generation;
-    private readonly int _view;
-    private readonly int _focus;
-    private readonly long _markRevision;
-    private readonly IUiDispatcher _owner;
-    private readonly DeviceIoScheduler _io;
-    private readonly IFileSystemOperations _files;
-    private readonly Func<string, string?>? _pathRefusal;
-    private CancellationTokenSource? _probe;
-    private int _revision;
-    private long _preparationState;   // Worker progress: [63:32] revision, [31:0] prepared roots.
-    private bool _submitted;
-    private bool _disposed;
     private long _scanEntries;        // Monotonic, per revision, and deliberately never cleared.
     private string? _scanFolder;
     private long _scanToldAt;
@@ -73,7 +56,7 @@ public sealed class LocalDeleteDraft : IDisposable
         if (now - prior < 100 || Interlocked.CompareExchange(ref _scanToldAt, now, prior) != prior) return;
         // The state is re-checked on the owner loop because the draft may have been disposed,
         // submitted or re-prepared after the post.
-        _owner.Post(() => { if (!_disposed && !_submitted && _revision == revision) PreparationChanged?.Invoke(); });
+        PostPreparationChanged(revision);
     }
 
     /// <summary>The revision the last scan report belongs to; -1 until one arrives.</summary>
@@ -83,19 +66,9 @@ public sealed class LocalDeleteDraft : IDisposable
     private LocalDeleteDraft(ListingModel source, Location sourceLocation, SelectionSnapshot roots, int visibleCount,
         IUiDispatcher owner, DeviceIoScheduler io, IFileSystemOperations files, Func<string, string?>? pathRefusal,
         int generation, long markRevision, int appliedView, int focusedStore)
+        : base(source, sourceLocation, roots, visibleCount, owner, io, files, pathRefusal, generation, markRevision,
+            appliedView, focusedStore, "deletion")
     {
-        _source = source;
-        _sourceLocation = sourceLocation;
-        _roots = roots;
-        _visibleCount = visibleCount;
-        _owner = owner;
-        _io = io;
-        _files = files;
-        _pathRefusal = pathRefusal;
-        _generation = generation;
-        _markRevision = markRevision;
-        _view = appliedView;
-        _focus = focusedStore;
     }
 
     /// <summary>Captures the marked roots, or the focused one, synchronously. A large marked set goes
@@ -126,109 +99,15 @@ public sealed class LocalDeleteDraft : IDisposable
         if (source.MarkedCount <= 64)
             return Capture(source, owner, io, files, pathRefusal);
 
-        var loc = source.Location;
-        if (loc is not { IsFileSystem: true }) return null;
-
-        using var captured = await source.CaptureTransferRootsAsync(ct).ConfigureAwait(false);
-        ct.ThrowIfCancellationRequested();
-        if (captured is null) return null;
-        if (!captured.IsCurrent || !captured.Location.IsFileSystem) return null;
-
-        var completion = new TaskCompletionSource<LocalDeleteDraft?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        // On cancellation the capture is released and the task is completed as cancelled, even if
-        // the posted callback has not run yet.
-        using var registration = ct.Register(() => { captured.Dispose(); completion.TrySetCanceled(ct); });
-        owner.Post(() =>
-        {
-            using (captured)
-            {
-                try
-                {
-                    if (ct.IsCancellationRequested)
-                    {
-                        completion.TrySetCanceled(ct);
-                        return;
-                    }
-                    // Re-checked on the owning loop: a model change since the capture voids it.
-                    if (!captured.IsCurrent || !captured.Location.IsFileSystem)
-                    {
-                        completion.TrySetResult(null);
-                        return;
-                    }
-                    // The roots are taken out of the capture, so from here this method must
-                    // release them until a draft owns them.
-                    var roots = captured.TakeRoots();
-                    try
-                    {
-                        var draft = new LocalDeleteDraft(source, captured.Location, roots, captured.VisibleRoots,
-                            owner, io, files, pathRefusal, captured.Generation, captured.MarkRevision,
-                            captured.AppliedView, captured.FocusedStore);
-                        // If cancellation already completed the task, the new draft is disposed at
-                        // once so its retained roots are not leaked.
-                        if (!completion.TrySetResult(draft)) draft.Dispose();
-                    }
-                    catch
-                    {
-                        roots.Release();
-                        throw;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    // Any failure on the owner loop is delivered through the task rather than
-                    // escaping the posted callback.
-                    completion.TrySetException(ex);
-                }
-            }
-        });
-        return await completion.Task.ConfigureAwait(false);
-    }
-
-    /// <summary>The draft's owner-side preparation/probe completion is advisory state, not freshness authority.</summary>
-    public event Action? PreparationChanged;
-
-    public int RootCount => _roots.Count;
-    public int HiddenRootCount => _roots.Count - _visibleCount;
-    public long MarkRevision => _markRevision;
-    public Location SourceLocation => _sourceLocation;
-
-    /// <summary>The count a review shows for a boundary choice made with <paramref name="includeHidden"/>.</summary>
-    public int EffectiveCount(bool includeHidden) => includeHidden ? RootCount : _visibleCount;
-
-    public int PreparedRootCount
-    {
-        get
-        {
-            var state = Interlocked.Read(ref _preparationState);
-            // Progress is packed as revision in the high 32 bits and prepared roots in the low 32;
-            // revision 3 with 5 roots is (3 << 32) | 5 = 12884901893. A value left by an older
-            // revision reads as 0 prepared.
-            return (int)(state >> 32) == _revision ? (int)state : 0;
-        }
-    }
-
-    public void Invalidate()
-    {
-        RequireOwner();
-        // Bumping the revision makes earlier reviews fail IsCurrent and makes already posted
-        // repaints drop themselves.
-        _revision++;
-        var probe = _probe;
-        if (probe is null) return;
-        _probe = null;
-        probe.Cancel();
-        probe.Dispose();
+        return await CaptureDeferredAsync(source, owner, location => location is { IsFileSystem: true },
+            (captured, roots) => new LocalDeleteDraft(source, captured.Location, roots, captured.VisibleRoots,
+                owner, io, files, pathRefusal, captured.Generation, captured.MarkRevision,
+                captured.AppliedView, captured.FocusedStore), ct).ConfigureAwait(false);
     }
 
     public Task<LocalDeleteReview> PrepareAsync(LocalDeleteInput input)
     {
-        RequireOwner();
-        ObjectDisposedException.ThrowIf(_disposed, this);
-        // A new preparation first cancels any probe still running for the previous one.
-        Invalidate();
-        var revision = _revision;
-        // Publish the revision before any worker can report progress for it.
-        Interlocked.Exchange(ref _preparationState, (long)revision << 32);
+        var revision = BeginPreparation();
         var current = EffectiveCount(input.IncludeHidden);
         if (_submitted || !SelectionIsCurrent())
         {
@@ -288,10 +167,7 @@ public sealed class LocalDeleteDraft : IDisposable
                         {
                             roots.Add(PrepareWindowsRoot(path, input, walk, ref scanned, scan, ct));
                             sources.Add(item, review);
-                            ReportPrepared(revision, m + 1);
-                            var preparedCount = m + 1;
-                            if (preparedCount == items.Count || preparedCount % batch == 0)
-                                _owner.Post(() => { if (!_disposed && !_submitted && _revision == revision) PreparationChanged?.Invoke(); });
+                            ReportPrepared(revision, m + 1, items.Count, batch);
                             continue;
                         }
                         var stat = UnixFiles.Stat(path, followLinks: false)
@@ -336,10 +212,7 @@ public sealed class LocalDeleteDraft : IDisposable
                             counts.Other, counts.Partial, counts.Mounts, counts.Unreadable, trashProblem)
                         { Unaddressable = counts.Unaddressable });
                         sources.Add(item, review);
-                        var prepared = m + 1;
-                        ReportPrepared(revision, prepared);
-                        if (prepared == items.Count || prepared % batch == 0)
-                            _owner.Post(() => { if (!_disposed && !_submitted && _revision == revision) PreparationChanged?.Invoke(); });
+                        ReportPrepared(revision, m + 1, items.Count, batch);
                     }
                     ct.ThrowIfCancellationRequested();
                     // A selection none of which can go to the Trash is refused as a whole. A mixed selection
@@ -478,28 +351,7 @@ public sealed class LocalDeleteDraft : IDisposable
         }
     }
 
-    private void ReportPrepared(int revision, int count)
-    {
-        long observed, desired;
-        do
-        {
-            observed = Interlocked.Read(ref _preparationState);
-            // Once Invalidate and PrepareAsync have published a newer revision, a late report from
-            // an older worker is dropped here instead of overwriting the new progress.
-            if ((int)(observed >> 32) != revision) return;
-            // The uint cast keeps the count from sign-extending into the revision half of the
-            // packed value.
-            desired = ((long)revision << 32) | (uint)count;
-        }
-        while (Interlocked.CompareExchange(ref _preparationState, desired, observed) != observed);
-    }
-
-    public bool IsCurrent(LocalDeleteReview review)
-    {
-        RequireOwner();
-        return !_disposed && !_submitted && ReferenceEquals(review.Draft, this)
-               && review.Revision == _revision && SelectionIsCurrent();
-    }
+    public bool IsCurrent(LocalDeleteReview review) => ReviewIsCurrent(review.Draft, review.Revision);
 
     public Job Submit(LocalDeleteReview review, JobManager jobs, Action<Job> register)
     {
@@ -526,38 +378,11 @@ public sealed class LocalDeleteDraft : IDisposable
         catch { roots.Release(); throw; }
     }
 
-    private bool SelectionIsCurrent()
-    {
-        // The requested and the applied view versions must both equal the captured one, so a view
-        // change still waiting to be applied also voids the selection.
-        return !_source.IsDisposed && _source.Location == _sourceLocation &&
-               ReferenceEquals(_source.Store, _roots.Store) && _source.Generation == _generation &&
-               _source.MarkRevision == _markRevision &&
-               _source.ViewSpecVersion == _view && _source.AppliedViewSpecVersion == _view &&
-               (_focus < 0 || _source.FocusedStoreIndex == _focus);
-    }
-
-    /// <summary>The item's own parent; falls back to the item when it has none.</summary>
-    private static string ParentOf(string path) => Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(path)) ?? path;
     /// <summary>
     /// Control characters become '?', so "a\nb" is shown as "a?b" in quotes.
     /// </summary>
     private static string TerminalSafeName(string name) => "\"" + new string(name.Select(c => char.IsControl(c) ? '?' : c).ToArray()) + "\"";
 
-    private void RequireOwner()
-    {
-        if (!_owner.CheckAccess()) throw new InvalidOperationException("Use the deletion draft on its owning loop.");
-    }
-
-    public void Dispose()
-    {
-        if (_disposed) return;
-        // Invalidate runs before the roots are released, so a running probe is cancelled first. It
-        // also requires the owning loop, so Dispose throws anywhere else.
-        Invalidate();
-        _disposed = true;
-        _roots.Release();
-    }
     /// <summary>
     /// A class, so the scans add into the caller's instance.
     /// </summary>
