@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using LanteZo.Archives.Cab;
@@ -30,12 +29,12 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
     private readonly object _gate = new();
     private readonly Dictionary<string, ArchiveIndex> _indexes = new(StringComparer.Ordinal);
     private readonly Dictionary<Location, ArchiveIndex> _views = [];
-    private readonly ConcurrentDictionary<string, Listed> _listings = new(StringComparer.Ordinal);
+    private readonly ArchiveListings _listings = new();
 
     public override string Scheme => "arc";
 
     /// <summary>The identity of the archive file at a path, or null when it cannot be told.</summary>
-    public Func<string, string?> GetSourceIdentity { get; set; } = DefaultSourceIdentity;
+    public Func<string, string?> GetSourceIdentity { get; set; } = ArchiveListings.DefaultSourceIdentity;
 
     /// <summary>Whether a change to a plan's archive is available now; null while no writer is bound.</summary>
     internal Func<ArchivePlan, ArchiveJobAvailability>? MutationAvailability { get; set; }
@@ -64,30 +63,16 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
     }
 
     /// <summary>Every item was listed from this archive as it still is: the same object, length and time.</summary>
-    public bool MatchesSelectedSources(IReadOnlyList<ItemRef> items, CancellationToken ct)
-    {
-        foreach (var item in items)
-        {
-            ct.ThrowIfCancellationRequested();
-            if (item.Parent.Scheme != Scheme || item.ArchiveSourceToken is not { } token
-                || !_listings.TryGetValue(token, out var listed) || listed.Identity != item.ArchiveSourceIdentity
-                || !StillAsListed(listed))
-                return false;
-        }
-        return true;
-    }
+    public bool MatchesSelectedSources(IReadOnlyList<ItemRef> items, CancellationToken ct) =>
+        _listings.MatchesSelectedSources(Scheme, items, GetSourceIdentity, ct);
 
     /// <summary>Inside the archive the folder one up; at its root, the local folder that holds the archive.</summary>
     public override Location? GetParent(Location location) =>
-        location.Path.Trim('/').Length == 0 && location.Container is { IsFileSystem: true } container
-            ? Location.FileSystem(Path.GetDirectoryName(Path.GetFullPath(container.Path)) ?? "/")
-            : base.GetParent(location);
+        ArchiveListings.RootParent(location, fullPath: true) ?? base.GetParent(location);
 
     /// <summary>At the archive's root, the archive file's name in its folder.</summary>
     public override string? GetNameInParent(Location location) =>
-        location.Path.Trim('/').Length == 0 && location.Container is { IsFileSystem: true } container
-            ? Path.GetFileName(container.Path)
-            : base.GetNameInParent(location);
+        ArchiveListings.RootName(location) ?? base.GetNameInParent(location);
 
     public override string GetDeviceKey(Location location) =>
         location.Container is { IsFileSystem: true } container ? PathUtil.GetDeviceKey(container.Path) : base.GetDeviceKey(location);
@@ -196,11 +181,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
     /// </summary>
     internal string ResolveListingRevision(string token, CancellationToken ct)
     {
-        if (!_listings.TryGetValue(token, out var listed) || !StillAsListed(listed)) throw Changed();
-        using var stream = new FileStream(listed.Path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024);
-        var digest = Sha256(stream, ct);
-        if (stream.Length != listed.Length) throw Changed();
-        return digest;
+        return _listings.Revision(token, GetSourceIdentity, ct) ?? throw Changed();
     }
 
     /// <summary>
@@ -228,7 +209,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         ArgumentNullException.ThrowIfNull(member);
         using (var stream = new FileStream(target.Path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024))
         {
-            if (stream.Length != target.Native.Version.Length || Sha256(stream, ct) != target.Native.Version.Sha256) throw Changed();
+            if (!ArchiveListings.IsReviewed(stream, target, ct)) throw Changed();
         }
         using var index = ArchiveIndex.Build(this, target.Path, password, ct);
         var found = index.Members.Where(candidate => candidate.Kind == MemberKind.File && Normalize(candidate.Name) == member).ToArray();
@@ -314,8 +295,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         var folder = location.Path.Trim('/');
         if (!index.Children.TryGetValue(folder, out var children))
             throw new DirectoryNotFoundException($"\"{folder}\" is not a folder of this archive.");
-        var token = ArchiveListingRevision.NewToken();
-        _listings[token] = new Listed(index.Path, index.Identity, index.Length, index.Modified);
+        var token = _listings.Add(index.Path, index.Identity, index.Length, index.Modified);
         var problem = index.WriteProblem;
         var entries = new EntryData[children.Count];
         for (int i = 0; i < children.Count; i++)
@@ -452,34 +432,8 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         return result.Trim('/');
     }
 
-    private static string Sha256(Stream stream, CancellationToken ct)
-    {
-        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var buffer = new byte[1024 * 1024];
-        int read;
-        while ((read = stream.Read(buffer)) != 0)
-        {
-            ct.ThrowIfCancellationRequested();
-            hash.AppendData(buffer, 0, read);
-        }
-        return Convert.ToHexString(hash.GetHashAndReset());
-    }
-
-    private static string? DefaultSourceIdentity(string path) =>
-        OperatingSystem.IsLinux() || OperatingSystem.IsMacOS() ? UnixFiles.Stat(path)?.Identity.ToString() : null;
-
     private static ArchiveWriteException Changed() => new(ArchiveWriteReason.SourceChanged,
         "The archive changed since it was listed. Refresh the listing and try again.");
-
-    private sealed record Listed(string Path, string? Identity, long Length, long Modified);
-
-    /// <summary>Whether the archive is still the object, length and time its listing read.</summary>
-    private bool StillAsListed(Listed listed)
-    {
-        var info = new FileInfo(listed.Path);
-        return info.Exists && info.Length == listed.Length && info.LastWriteTimeUtc.Ticks == listed.Modified
-            && GetSourceIdentity(listed.Path) == listed.Identity;
-    }
 
     /// <summary>One listed child of a folder: a member, or a folder (Member null) that member names imply.</summary>
     private sealed record Child(string Name, MemberInfo? Member, int Ordinal, long Modified);

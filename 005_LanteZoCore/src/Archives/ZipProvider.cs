@@ -1,6 +1,4 @@
-using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Resources;
 
@@ -17,12 +15,12 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
     /// <summary>The profile the archive worker rewrites ZIPs with.</summary>
     public static ArchiveWriteProfile WorkerProfile { get; } = new(ArchiveWriteFormat.Zip);
 
-    private readonly ConcurrentDictionary<string, Listed> listings = new(StringComparer.Ordinal);
+    private readonly ArchiveListings listings = new();
 
     public override string Scheme => "zip";
 
     /// <summary>The identity of the archive file at a path, or null when it cannot be told.</summary>
-    public Func<string, string?> GetSourceIdentity { get; set; } = DefaultSourceIdentity;
+    public Func<string, string?> GetSourceIdentity { get; set; } = ArchiveListings.DefaultSourceIdentity;
 
     /// <summary>Whether the jobs compose a qualified writer for a plan; null while no writer is bound.</summary>
     internal Func<ArchivePlan, bool>? RouteComposed { get; set; }
@@ -39,30 +37,16 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
     }
 
     /// <summary>Every item was listed from this archive as it still is: the same object, length and time.</summary>
-    public bool MatchesSelectedSources(IReadOnlyList<ItemRef> items, CancellationToken ct)
-    {
-        foreach (var item in items)
-        {
-            ct.ThrowIfCancellationRequested();
-            if (item.Parent.Scheme != Scheme || item.ArchiveSourceToken is not { } token
-                || !listings.TryGetValue(token, out var listed) || listed.Identity != item.ArchiveSourceIdentity
-                || !StillAsListed(listed))
-                return false;
-        }
-        return true;
-    }
+    public bool MatchesSelectedSources(IReadOnlyList<ItemRef> items, CancellationToken ct) =>
+        listings.MatchesSelectedSources(Scheme, items, GetSourceIdentity, ct);
 
     /// <summary>Inside the archive the folder one up; at its root, the local folder that holds the archive.</summary>
     public override Location? GetParent(Location location) =>
-        location.Path.Trim('/').Length == 0 && location.Container is { IsFileSystem: true } container
-            ? Location.FileSystem(Path.GetDirectoryName(container.Path) ?? "/")
-            : base.GetParent(location);
+        ArchiveListings.RootParent(location, fullPath: false) ?? base.GetParent(location);
 
     /// <summary>At the archive's root, the archive file's name in its folder.</summary>
     public override string? GetNameInParent(Location location) =>
-        location.Path.Trim('/').Length == 0 && location.Container is { IsFileSystem: true } container
-            ? Path.GetFileName(container.Path)
-            : base.GetNameInParent(location);
+        ArchiveListings.RootName(location) ?? base.GetNameInParent(location);
 
     public override IContentSource? OpenContent(ItemRef item)
     {
@@ -91,18 +75,7 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
     /// </summary>
     internal string ResolveListingRevision(string token, CancellationToken ct)
     {
-        if (!listings.TryGetValue(token, out var listed) || !StillAsListed(listed)) throw Changed();
-        using var stream = new FileStream(listed.Path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024);
-        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var buffer = new byte[1024 * 1024];
-        int read;
-        while ((read = stream.Read(buffer)) != 0)
-        {
-            ct.ThrowIfCancellationRequested();
-            hash.AppendData(buffer, 0, read);
-        }
-        if (stream.Length != listed.Length) throw Changed();
-        return Convert.ToHexString(hash.GetHashAndReset());
+        return listings.Revision(token, GetSourceIdentity, ct) ?? throw Changed();
     }
 
     /// <summary>The path of a listed member within a reviewed archive; the member must be one file there.</summary>
@@ -125,18 +98,7 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
         ArgumentNullException.ThrowIfNull(target);
         ArgumentNullException.ThrowIfNull(member);
         using var stream = new FileStream(target.Path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024);
-        if (stream.Length != target.Native.Version.Length) throw Changed();
-        using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
-        {
-            var buffer = new byte[1024 * 1024];
-            int read;
-            while ((read = stream.Read(buffer)) != 0)
-            {
-                ct.ThrowIfCancellationRequested();
-                hash.AppendData(buffer, 0, read);
-            }
-            if (Convert.ToHexString(hash.GetHashAndReset()) != target.Native.Version.Sha256) throw Changed();
-        }
+        if (!ArchiveListings.IsReviewed(stream, target, ct)) throw Changed();
         stream.Position = 0;
         using var zip = ArchiveLegacyNames.OpenZip(stream, leaveOpen: true);
         var entries = zip.Entries.Where(candidate => candidate.FullName == member).ToArray();
@@ -149,8 +111,7 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
         var info = new FileInfo(archive);
         if (!info.Exists) throw new FileNotFoundException("The archive no longer exists.", archive);
         var identity = GetSourceIdentity(archive);
-        var token = ArchiveListingRevision.NewToken();
-        listings[token] = new Listed(archive, identity, info.Length, info.LastWriteTimeUtc.Ticks);
+        var token = listings.Add(archive, identity, info.Length, info.LastWriteTimeUtc.Ticks);
         var plan = new ArchivePlan(archive, null, [], CompressionLevel.Optimal, false, WorkerProfile);
         string? problem = MutationAvailability is { } availability
             ? availability(plan) is { Available: false } refused ? refused.Reason ?? ArchiveJobAvailability.Unqualified.Reason : null
@@ -243,19 +204,6 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
     /// <summary>Why a member name cannot be written back exactly, or null when it can.</summary>
     private static string? Unsafe(string name) => ArchivePaths.Problem(name.TrimEnd('/'));
 
-    private static string? DefaultSourceIdentity(string path) =>
-        OperatingSystem.IsLinux() || OperatingSystem.IsMacOS() ? UnixFiles.Stat(path)?.Identity.ToString() : null;
-
     private static ArchiveWriteException Changed() => new(ArchiveWriteReason.SourceChanged,
         "The ZIP archive changed since it was listed. Refresh the listing and try again.");
-
-    private sealed record Listed(string Path, string? Identity, long Length, long Modified);
-
-    /// <summary>Whether the archive is still the object, length and time its listing read.</summary>
-    private bool StillAsListed(Listed listed)
-    {
-        var info = new FileInfo(listed.Path);
-        return info.Exists && info.Length == listed.Length && info.LastWriteTimeUtc.Ticks == listed.Modified
-            && GetSourceIdentity(listed.Path) == listed.Identity;
-    }
 }
