@@ -12,7 +12,7 @@ namespace LanteZo.Platform.Windows.Archives;
 /// identity through the handles instead of resolving a path again. Length, SetLength, reads and
 /// writes use the held handle; names change only by a no-replace rename of the held object.
 /// </summary>
-internal sealed class WindowsArchiveFile : Stream, IArchiveCreatePublicationStage, IArchiveRetainedStage,
+internal sealed class WindowsArchiveFile : HeldArchiveStream, IArchiveCreatePublicationStage, IArchiveRetainedStage,
     IArchiveRetainedArtifact, IArchiveRetainedFile, IArchiveContentUpdateStage, IArchiveContentUpdateSource,
     IArchiveOwnedCleanupFile, LanteZo.Core.Edit.IEditSaveCopyPublicationStage, LanteZo.Core.Edit.IEditSaveCopyStage,
     LanteZo.Core.Edit.IEditSaveCopyReceiptStage, LanteZo.Core.Edit.IEditSaveCopyInspection
@@ -23,13 +23,10 @@ internal sealed class WindowsArchiveFile : Stream, IArchiveCreatePublicationStag
         "LanteZo cannot pack this EFS-protected input because this archive route cannot preserve its EFS protection.";
     private const int StatusObjectNameNotFound = unchecked((int)0xC0000034);
     private readonly WindowsArchiveDirectory parent;
-    private SafeFileHandle held;
-    private readonly long maximum;
     private readonly bool artifact;
     private readonly bool createdWritable;
     private readonly bool mayRename;
     private readonly WindowsArchiveArtifactKind? createdKind;
-    private bool writable;
     private bool rebuildClaimed;
     private bool evidenceClaimed;
     private bool verificationSealed;
@@ -41,19 +38,16 @@ internal sealed class WindowsArchiveFile : Stream, IArchiveCreatePublicationStag
     private bool saveCopyClaimAttempted;
     private SaveCopyReview? saveCopyReview;
     private bool disposed;
-    private long position;
 
     internal WindowsArchiveFile(WindowsArchiveDirectory parent, SafeFileHandle held, string leaf,
         FileIdentity identity, long maximum, bool artifact, bool writable, bool mayRename,
         WindowsArchiveArtifactKind? createdKind = null)
+        : base(parent.Gate, held, maximum, writable, "Windows")
     {
         this.parent = parent;
-        this.held = held;
         KnownName = leaf;
         Identity = identity;
-        this.maximum = maximum;
         this.artifact = artifact;
-        this.writable = writable;
         // Sealing clears writable but not this flag, which marks the object as created by this
         // transaction.
         createdWritable = writable;
@@ -995,83 +989,7 @@ internal sealed class WindowsArchiveFile : Stream, IArchiveCreatePublicationStag
     // ----- stream -----
 
     public override bool CanRead { get { lock (parent.Gate) return !disposed && !removed; } }
-    public override bool CanSeek => CanRead;
     public override bool CanWrite { get { lock (parent.Gate) return !disposed && writable; } }
-    public override long Length { get { lock (parent.Gate) { Live(); return Validate().Length; } } }
-
-    public override long Position
-    {
-        get { lock (parent.Gate) { Live(); return position; } }
-        set { lock (parent.Gate) { Live(); Range(value, 0); position = value; } }
-    }
-
-    public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
-
-    public override int Read(Span<byte> buffer)
-    {
-        lock (parent.Gate)
-        {
-            Live(); Validate();
-            // Reads are clipped at the maximum.
-            int count = (int)Math.Min(buffer.Length, maximum - position);
-            int read = RandomAccess.Read(held, buffer[..count], position);
-            position += read;
-            return read;
-        }
-    }
-
-    public override void Write(byte[] buffer, int offset, int count) => Write((ReadOnlySpan<byte>)buffer.AsSpan(offset, count));
-
-    public override void Write(ReadOnlySpan<byte> buffer)
-    {
-        lock (parent.Gate)
-        {
-            Writeable();
-            Range(position, buffer.Length);
-            Validate(); parent.CheckPrivate(held);
-            RandomAccess.Write(held, buffer, position);
-            position += buffer.Length;
-        }
-    }
-
-    public override long Seek(long offset, SeekOrigin origin)
-    {
-        lock (parent.Gate)
-        {
-            Live();
-            long start = origin switch
-            {
-                SeekOrigin.Begin => 0,
-                SeekOrigin.Current => position,
-                SeekOrigin.End => Validate().Length,
-                _ => throw new ArgumentOutOfRangeException(nameof(origin)),
-            };
-            long next;
-            try { next = checked(start + offset); }
-            catch (OverflowException) { throw Budget(); }
-            Range(next, 0);
-            return position = next;
-        }
-    }
-
-    public override void SetLength(long value)
-    {
-        lock (parent.Gate)
-        {
-            Writeable(); Range(value, 0);
-            Validate(); parent.CheckPrivate(held);
-            RandomAccess.SetLength(held, value);
-        }
-    }
-
-    public override void Flush()
-    {
-        lock (parent.Gate)
-        {
-            Live();
-            if (writable) WindowsArchiveNative.Flush(held);
-        }
-    }
 
     protected override void Dispose(bool disposing)
     {
@@ -1097,26 +1015,24 @@ internal sealed class WindowsArchiveFile : Stream, IArchiveCreatePublicationStag
         return (length, links);
     }
 
-    private void Live()
+    protected override long ValidatedLength() => Validate().Length;
+
+    protected override void CheckPrivate() => parent.CheckPrivate(held);
+
+    protected override void SyncHeld() => WindowsArchiveNative.Flush(held);
+
+    protected override void Live()
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         if (removed) throw new ArchiveWriteException(ArchiveWriteReason.NeedsReview,
             "This transaction object's name was removed; it cannot be used again.");
     }
 
-    private void Writeable()
+    protected override void Writeable()
     {
         Live();
         if (!writable) throw new NotSupportedException("The held Windows archive file is read-only.");
     }
-
-    private void Range(long offset, int count)
-    {
-        if (offset < 0 || offset > maximum || count < 0 || count > maximum - offset) throw Budget();
-    }
-
-    private static ArchiveWriteException Budget()
-        => new(ArchiveWriteReason.BudgetExceeded, "The Windows archive request exceeds its physical byte bound.");
 
     private static ArchiveWriteException Changed()
         => new(ArchiveWriteReason.SourceChanged, "The held Windows archive content or metadata changed; retain it for review.");

@@ -14,7 +14,7 @@ namespace LanteZo.Core.Archives.Unix;
 /// management paths. <see cref="Length"/>, <see cref="SetLength"/> and reads use
 /// the held descriptor.
 /// </summary>
-internal sealed partial class UnixArchiveFile : Stream, IArchiveCreatePublicationStage,
+internal sealed partial class UnixArchiveFile : HeldArchiveStream, IArchiveCreatePublicationStage,
     IArchiveRetainedStage, IArchiveRetainedArtifact, IArchiveRetainedFile, IUnixArchiveExchangeStage,
     LanteZo.Core.Edit.IEditSaveCopyPublicationStage, LanteZo.Core.Edit.IEditSaveCopyStage,
     LanteZo.Core.Edit.IEditSaveCopyReceiptStage, LanteZo.Core.Edit.IEditSaveCopyInspection,
@@ -23,19 +23,15 @@ internal sealed partial class UnixArchiveFile : Stream, IArchiveCreatePublicatio
     private bool cleanupOwned;
     private bool removed;
     private readonly UnixArchiveDirectory parent;
-    private readonly SafeFileHandle held;
-    private readonly long maximum;
     private readonly bool artifact;
     private readonly bool createdWritable;
     private readonly UnixArchiveArtifactKind? createdKind;
     private bool rebuildClaimed;
     private bool evidenceClaimed;
     private bool verificationSealed;
-    private bool writable;
     private bool disposed;
     private bool namespaceChanged;
     private bool crossParentTerminal;
-    private long position;
     private SaveCopyReview? saveCopyReview;
     private bool saveCopyClaimAttempted;
     private UnixArchiveFile? createdPublic;
@@ -1613,14 +1609,12 @@ internal sealed partial class UnixArchiveFile : Stream, IArchiveCreatePublicatio
     internal UnixArchiveFile(UnixArchiveDirectory parent, SafeFileHandle held, string leaf,
         FileIdentity identity, long maximum, bool artifact,
         bool writable, UnixArchiveArtifactKind? createdKind = null)
+        : base(parent.Gate, held, maximum, writable, "Unix")
     {
         this.parent = parent;
-        this.held = held;
         KnownName = leaf;
         Identity = identity;
-        this.maximum = maximum;
         this.artifact = artifact;
-        this.writable = writable;
         // Records the state at construction. Sealing clears writable but not this flag, which
         // later marks the object as created by this transaction.
         createdWritable = writable;
@@ -1632,98 +1626,7 @@ internal sealed partial class UnixArchiveFile : Stream, IArchiveCreatePublicatio
     internal string DisplayPath => System.IO.Path.Combine(parent.DisplayPath, KnownName);
 
     public override bool CanRead { get { lock (parent.Gate) return !disposed && !crossParentTerminal && !removed; } }
-    public override bool CanSeek => CanRead;
     public override bool CanWrite { get { lock (parent.Gate) return !disposed && !crossParentTerminal && writable; } }
-    /// <summary>
-    /// Length goes through Validate, so it throws if the file was replaced, is not regular or
-    /// exceeds the maximum.
-    /// </summary>
-    public override long Length { get { lock (parent.Gate) { Live(); var stat = Validate(); return stat.Size; } } }
-
-    public override long Position
-    {
-        get { lock (parent.Gate) { Live(); return position; } }
-        // Position may equal the maximum but never go past it or below 0.
-        set { lock (parent.Gate) { Live(); Range(value, 0); position = value; } }
-    }
-
-    public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
-
-    public override int Read(Span<byte> buffer)
-    {
-        lock (parent.Gate)
-        {
-            Live();
-            Validate();
-            // Reads are clipped at the maximum. Example: maximum 100, position 90 and a 64-byte
-            // buffer read at most 10 bytes, and at position 100 a read returns 0.
-            int count = (int)Math.Min(buffer.Length, maximum - position);
-            int read = RandomAccess.Read(held, buffer[..count], position);
-            position += read;
-            return read;
-        }
-    }
-
-    public override void Write(byte[] buffer, int offset, int count)
-        => Write((ReadOnlySpan<byte>)buffer.AsSpan(offset, count));
-
-    public override void Write(ReadOnlySpan<byte> buffer)
-    {
-        lock (parent.Gate)
-        {
-            Writeable();
-            // Writes must end at or before the maximum. Example: maximum 100, position 90 and 20
-            // bytes exceed the budget, and nothing is written.
-            Range(position, buffer.Length);
-            Validate();
-            parent.CheckPrivate(held);
-            RandomAccess.Write(held, buffer, position);
-            position += buffer.Length;
-        }
-    }
-
-    public override long Seek(long offset, SeekOrigin origin)
-    {
-        lock (parent.Gate)
-        {
-            Live();
-            long start = origin switch
-            {
-                SeekOrigin.Begin => 0,
-                SeekOrigin.Current => position,
-                SeekOrigin.End => Length,
-                _ => throw new ArgumentOutOfRangeException(nameof(origin)),
-            };
-            long next;
-            // Overflow of the sum is reported as a budget error, like any other out-of-range
-            // position.
-            try { next = checked(start + offset); }
-            catch (OverflowException) { throw Budget(); }
-            Range(next, 0);
-            return position = next;
-        }
-    }
-
-    public override void SetLength(long value)
-    {
-        lock (parent.Gate)
-        {
-            Writeable();
-            Range(value, 0);
-            Validate();
-            parent.CheckPrivate(held);
-            RandomAccess.SetLength(held, value);
-        }
-    }
-
-    public override void Flush()
-    {
-        lock (parent.Gate)
-        {
-            Live();
-            if (writable) UnixArchiveNative.SyncFile(held);
-        }
-    }
 
     /// <summary>
     /// Captures only after the caller has sealed the transaction-private object.
@@ -1776,7 +1679,13 @@ internal sealed partial class UnixArchiveFile : Stream, IArchiveCreatePublicatio
         return stat;
     }
 
-    private void Live()
+    protected override long ValidatedLength() => Validate().Size;
+
+    protected override void CheckPrivate() => parent.CheckPrivate(held);
+
+    protected override void SyncHeld() => UnixArchiveNative.SyncFile(held);
+
+    protected override void Live()
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         if (crossParentTerminal) throw new ArchiveWriteException(ArchiveWriteReason.NeedsReview,
@@ -1785,21 +1694,11 @@ internal sealed partial class UnixArchiveFile : Stream, IArchiveCreatePublicatio
             "This transaction object's name was removed; it cannot be used again.");
     }
 
-    private void Writeable()
+    protected override void Writeable()
     {
         Live();
         if (!writable) throw new NotSupportedException("The held Unix archive is read-only.");
     }
-
-    private void Range(long offset, int count)
-    {
-        // The check is written as count > maximum - offset so that no sum can overflow. With
-        // maximum 100, offset 100 and count 0 pass, while offset 100 and count 1 fail.
-        if (offset < 0 || offset > maximum || count < 0 || count > maximum - offset) throw Budget();
-    }
-
-    private static ArchiveWriteException Budget()
-        => new(ArchiveWriteReason.BudgetExceeded, "The Unix archive request exceeds its physical byte bound.");
 
     private static ArchiveWriteException Changed()
         => new(ArchiveWriteReason.SourceChanged, "The held Unix archive content or metadata changed; retain it for review.");
