@@ -499,7 +499,7 @@ internal sealed class WindowsArchiveRecoveryJournal : IDisposable
                         // Review is passed along so the journal can recheck the name and the
                         // object later.
                         Journal = JobJournal.ReopenArchiveRecovery(full, stream,
-                            expectedSha256 ?? HashCurrent(stream, ct), Review, ct);
+                            expectedSha256 ?? JobJournal.HashArchiveRecovery(stream, MaxJournalBytes, ct), Review, ct);
                     }
                     catch { stream.Dispose(); throw; }
                 }
@@ -514,38 +514,6 @@ internal sealed class WindowsArchiveRecoveryJournal : IDisposable
 
     internal static WindowsArchiveRecoveryJournal OpenCurrent(string path, CancellationToken ct)
         => new(path, null, ct);
-
-    private static string HashCurrent(Stream stream, CancellationToken ct)
-    {
-        var length = stream.Length;
-        // An empty journal and one over 128 MiB (134217728 bytes) are both rejected before
-        // hashing.
-        if (length is <= 0 or > MaxJournalBytes)
-        {
-            throw new IOException("The archive journal exceeds its review bound.");
-        }
-        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var buffer = new byte[65536];
-        long read = 0;
-        int count;
-        while ((count = stream.Read(buffer)) != 0)
-        {
-            ct.ThrowIfCancellationRequested();
-            // Reading more bytes than the starting length means the file grew, and checked
-            // arithmetic turns an overflow into an exception.
-            read = checked(read + count);
-            if (read > length) { throw new IOException("The retained archive journal changed during review."); }
-            hash.AppendData(buffer, 0, count);
-        }
-        // A short read or a changed length means the file was modified while being hashed.
-        if (read != length || stream.Length != length)
-        {
-            throw new IOException("The retained archive journal changed during review.");
-        }
-        // The result is 64 uppercase hex digits, the same spelling as an expected SHA-256 passed
-        // to Open.
-        return Convert.ToHexString(hash.GetHashAndReset());
-    }
 
     private void Review()
     {

@@ -85,6 +85,41 @@ public sealed class JobJournal : IDisposable
         return journal;
     }
 
+    /// <summary>The SHA-256 of a retained archive recovery journal as it stands; one that is empty, over
+    /// <paramref name="maximum"/> bytes or changes while it is read is refused.</summary>
+    internal static string HashArchiveRecovery(Stream stream, long maximum, CancellationToken ct)
+    {
+        var length = stream.Length;
+        // An empty journal and one over 128 MiB (134217728 bytes) are both rejected before
+        // hashing.
+        if (length <= 0 || length > maximum)
+        {
+            throw new IOException("The archive journal exceeds its review bound.");
+        }
+        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        var buffer = new byte[65536];
+        long read = 0;
+        int count;
+        stream.Position = 0;
+        while ((count = stream.Read(buffer)) != 0)
+        {
+            ct.ThrowIfCancellationRequested();
+            // Reading more bytes than the starting length means the file grew, and checked
+            // arithmetic turns an overflow into an exception.
+            read = checked(read + count);
+            if (read > length) { throw new IOException("The retained archive journal changed during review."); }
+            hash.AppendData(buffer, 0, count);
+        }
+        // A short read or a changed length means the file was modified while being hashed.
+        if (read != length || stream.Length != length)
+        {
+            throw new IOException("The retained archive journal changed during review.");
+        }
+        // The result is 64 uppercase hex digits, the same spelling as an expected SHA-256 passed
+        // to Open.
+        return Convert.ToHexString(hash.GetHashAndReset());
+    }
+
     /// <summary>Reopens a retained archive recovery journal whose contents must hash to
     /// <paramref name="expectedSha256"/>; <paramref name="review"/> rechecks its name before each write.</summary>
     internal static JobJournal ReopenArchiveRecovery(string path, FileStream stream, string expectedSha256, Action review, CancellationToken ct)

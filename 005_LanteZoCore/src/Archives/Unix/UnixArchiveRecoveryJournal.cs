@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
 using Microsoft.Win32.SafeHandles;
@@ -47,7 +46,7 @@ internal sealed class UnixArchiveRecoveryJournal : IDisposable
                     {
                         // With no expected hash, the current contents are hashed and accepted.
                         Journal = JobJournal.ReopenArchiveRecovery(full, stream,
-                            expectedSha256 ?? HashCurrent(stream, ct), Review, ct);
+                            expectedSha256 ?? JobJournal.HashArchiveRecovery(stream, MaxJournalBytes, ct), Review, ct);
                     }
                     catch { stream.Dispose(); throw; }
                 }
@@ -62,27 +61,6 @@ internal sealed class UnixArchiveRecoveryJournal : IDisposable
 
     internal static UnixArchiveRecoveryJournal OpenCurrent(string path, CancellationToken ct)
         => new(path, null, ct);
-
-    private static string HashCurrent(Stream stream, CancellationToken ct)
-    {
-        var length = stream.Length;
-        // An empty journal and one over 128 MiB are both rejected before hashing.
-        if (length is <= 0 or > MaxJournalBytes) throw new IOException("The archive journal exceeds its review bound.");
-        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var buffer = new byte[65536];
-        long read = 0;
-        int count;
-        stream.Position = 0;
-        while ((count = stream.Read(buffer)) != 0)
-        {
-            ct.ThrowIfCancellationRequested();
-            read = checked(read + count);
-            if (read > length) throw new IOException("The retained archive journal changed during review.");
-            hash.AppendData(buffer, 0, count);
-        }
-        if (read != length || stream.Length != length) throw new IOException("The retained archive journal changed during review.");
-        return Convert.ToHexString(hash.GetHashAndReset());
-    }
 
     private void Review()
     {
