@@ -107,41 +107,11 @@ internal sealed class LinuxArchiveProcess : IArchiveWorkerProcess, IAsyncDisposa
             AnonymousPipeServerStream? cancellation = null;
             try
             {
-                var info = new ProcessStartInfo(executable)
-                {
-                    WorkingDirectory = assets.Root,
-                    UseShellExecute = false,
-                    CreateNoWindow = true,
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true
-                };
-                // The environment starts empty and gets only these fixed entries; PATH names a
-                // nonexistent directory, so no command is found by search.
-                info.Environment.Clear();
-                foreach (var (name, value) in new[]
-                         {
-                             ("DOTNET_EnableDiagnostics", "0"),
-                             ("DOTNET_SYSTEM_GLOBALIZATION_INVARIANT", "1"),
-                             ("DOTNET_GCHeapHardLimit", "18000000"),
-                             ("TZ", "UTC"), ("LANG", "C"), ("LC_ALL", "C"), ("PATH", "/nonexistent")
-                         })
-                {
-                    info.Environment[name] = value;
-                }
+                var info = ArchiveWorkerStart.Info(executable, assets.Root, "--archive-linux-launch", nonce, cpuLimit,
+                    workerArguments);
                 if (qualificationDiagnostics)
                 {
                     info.Environment["LANTEZO_ARCHIVE_LINUX_QUAL_DIAGNOSTICS"] = "1";
-                }
-                info.ArgumentList.Add("--archive-linux-launch");
-                info.ArgumentList.Add(nonce.ToString("D"));
-                info.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
-                // The CPU limit is passed in whole seconds, rounded up: 1.2 s becomes "2".
-                info.ArgumentList.Add(((int)Math.Ceiling(cpuLimit.TotalSeconds))
-                    .ToString(CultureInfo.InvariantCulture));
-                foreach (var argument in workerArguments)
-                {
-                    info.ArgumentList.Add(argument);
                 }
                 // The child inherits the read end; disposing this write end shows up there as end
                 // of file, which RequestCancellation relies on.

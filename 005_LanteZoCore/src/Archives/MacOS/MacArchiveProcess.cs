@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Globalization;
 using System.IO.Pipes;
 using System.Text;
 
@@ -85,34 +84,8 @@ internal sealed class MacArchiveProcess : IArchiveWorkerProcess
         }
         if (BundleProblem(executable) is { } problem) throw MacArchiveIsolation.Unavailable(problem);
         var launcher = LauncherPath(executable);
-        var info = new ProcessStartInfo(launcher)
-        {
-            WorkingDirectory = Path.GetDirectoryName(launcher)!,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        };
-        // The environment starts empty: the worker refuses any loader variable, and the sandbox
-        // gives it its own container home.
-        info.Environment.Clear();
-        foreach (var (name, value) in new[]
-                 {
-                     ("DOTNET_EnableDiagnostics", "0"),
-                     ("DOTNET_SYSTEM_GLOBALIZATION_INVARIANT", "1"),
-                     ("DOTNET_GCHeapHardLimit", "18000000"),
-                     ("TZ", "UTC"), ("LANG", "C"), ("LC_ALL", "C"), ("PATH", "/nonexistent")
-                 })
-        {
-            info.Environment[name] = value;
-        }
-        info.ArgumentList.Add(MacArchiveIsolation.LauncherArgument);
-        info.ArgumentList.Add(nonce.ToString("D"));
-        info.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
-        // Whole seconds, rounded up: 1.2 s becomes "2".
-        info.ArgumentList.Add(((int)Math.Ceiling(cpuLimit.TotalSeconds)).ToString(CultureInfo.InvariantCulture));
-        foreach (var argument in workerArguments) info.ArgumentList.Add(argument);
+        var info = ArchiveWorkerStart.Info(launcher, Path.GetDirectoryName(launcher)!, MacArchiveIsolation.LauncherArgument,
+            nonce, cpuLimit, workerArguments);
         // The worker holds the read end only; closing this write end is its cancellation.
         var cancellation = new AnonymousPipeServerStream(PipeDirection.Out, HandleInheritability.Inheritable);
         Process? child = null;
