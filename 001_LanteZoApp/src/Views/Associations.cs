@@ -44,60 +44,33 @@ internal static class Associations
     }
 
     /// <summary>The associations of the text; on the first problem, an error naming its line and what was read before it.</summary>
-    internal static List<ToolDefinition> Parse(string? text, Func<string, string?> resolve, out string? error)
-    {
-        error = null;
-        var associations = new List<ToolDefinition>();
-        string source = text ?? "";
-        try
+    internal static List<ToolDefinition> Parse(string? text, Func<string, string?> resolve, out string? error) =>
+        ToolTextGrammar.ParseLines(text, (line, associations) =>
         {
-            ToolTextGrammar.CheckLength(source);
-            if (ToolTextGrammar.TryParseDefinitions(source, out var definitions)) return definitions;
-        }
-        catch (FormatException problem)
-        {
-            error = problem.Message;
-            return associations;
-        }
-        string[] lines = source.Split('\n');
-        for (int index = 0; index < lines.Length; index++)
-        {
-            string line = lines[index].Trim();
-            if (line.Length == 0) continue;
-            try
+            var fields = ToolTextGrammar.SplitFields(line, '|');
+            if (fields.Count is < 3 or > 5) throw new FormatException("expected mask | action | program | arguments | options.");
+            string mask = ToolTextGrammar.Field(fields[0]);
+            if (string.IsNullOrWhiteSpace(mask)) throw new FormatException("enter a mask.");
+            if (!Mask.TryParse(mask, resolve, out _, out string? maskProblem)) throw new FormatException("mask: " + maskProblem);
+            string intent = fields[1].Trim();
+            if (!IsIntent(intent)) throw new FormatException("action: choose view, edit or open.");
+            string program = ToolTextGrammar.Field(fields[2]);
+            if (string.IsNullOrWhiteSpace(program)) throw new FormatException("enter a program.");
+            List<string> arguments = [];
+            if (fields.Count > 3 && !ToolTextGrammar.TryParseArguments(fields[3], out arguments, out string? argumentError))
+                throw new FormatException("arguments: " + argumentError);
+            var tool = new ToolDefinition { Name = mask, Mask = mask, Intent = intent, Executable = program, Arguments = arguments };
+            if (fields.Count > 4)
             {
-                var fields = ToolTextGrammar.SplitFields(line, '|');
-                if (fields.Count is < 3 or > 5) throw new FormatException("expected mask | action | program | arguments | options.");
-                string mask = ToolTextGrammar.Field(fields[0]);
-                if (string.IsNullOrWhiteSpace(mask)) throw new FormatException("enter a mask.");
-                if (!Mask.TryParse(mask, resolve, out _, out string? maskProblem)) throw new FormatException("mask: " + maskProblem);
-                string intent = fields[1].Trim();
-                if (!IsIntent(intent)) throw new FormatException("action: choose view, edit or open.");
-                string program = ToolTextGrammar.Field(fields[2]);
-                if (string.IsNullOrWhiteSpace(program)) throw new FormatException("enter a program.");
-                List<string> arguments = [];
-                if (fields.Count > 3 && !ToolTextGrammar.TryParseArguments(fields[3], out arguments, out string? argumentError))
-                    throw new FormatException("arguments: " + argumentError);
-                var tool = new ToolDefinition { Name = mask, Mask = mask, Intent = intent, Executable = program, Arguments = arguments };
-                if (fields.Count > 4)
+                foreach (string option in ToolTextGrammar.SplitFields(fields[4].Trim(), ' ').Where(part => part.Length > 0))
                 {
-                    foreach (string option in ToolTextGrammar.SplitFields(fields[4].Trim(), ' ').Where(part => part.Length > 0))
-                    {
-                        if (option == "shell") tool.ShellMode = true;
-                        else if (option.StartsWith("name=", StringComparison.Ordinal)) tool.Name = ToolTextGrammar.Field(option[5..]);
-                        else if (option.StartsWith("key=", StringComparison.Ordinal)) tool.Hotkey = ToolTextGrammar.Field(option[4..]);
-                        else if (option.StartsWith("dir=", StringComparison.Ordinal)) tool.WorkingDirectory = ToolTextGrammar.Field(option[4..]);
-                        else throw new FormatException($"unknown option '{option}'; use name=, key=, dir= or shell.");
-                    }
+                    if (option == "shell") tool.ShellMode = true;
+                    else if (option.StartsWith("name=", StringComparison.Ordinal)) tool.Name = ToolTextGrammar.Field(option[5..]);
+                    else if (option.StartsWith("key=", StringComparison.Ordinal)) tool.Hotkey = ToolTextGrammar.Field(option[4..]);
+                    else if (option.StartsWith("dir=", StringComparison.Ordinal)) tool.WorkingDirectory = ToolTextGrammar.Field(option[4..]);
+                    else throw new FormatException($"unknown option '{option}'; use name=, key=, dir= or shell.");
                 }
-                associations.Add(tool);
             }
-            catch (FormatException problem)
-            {
-                error = $"Line {index + 1}: {problem.Message}";
-                return associations;
-            }
-        }
-        return associations;
-    }
+            associations.Add(tool);
+        }, out error);
 }

@@ -42,50 +42,23 @@ internal static class UserCommandsText
     }
 
     /// <summary>The commands of the text; on the first problem, an error naming its line and what was read before it.</summary>
-    internal static List<ToolDefinition> Parse(string? text, out string? error)
-    {
-        error = null;
-        var tools = new List<ToolDefinition>();
-        string source = text ?? "";
-        try
+    internal static List<ToolDefinition> Parse(string? text, out string? error) =>
+        ToolTextGrammar.ParseLines(text, (line, tools) =>
         {
-            ToolTextGrammar.CheckLength(source);
-            if (ToolTextGrammar.TryParseDefinitions(source, out var definitions)) return definitions;
-        }
-        catch (FormatException problem)
-        {
-            error = problem.Message;
-            return tools;
-        }
-        string[] lines = source.Split('\n');
-        for (int index = 0; index < lines.Length; index++)
-        {
-            string line = lines[index].Trim();
-            if (line.Length == 0) continue;
-            try
-            {
-                var fields = ToolTextGrammar.SplitFields(line, '|');
-                if (fields.Count is < 2 or > 4) throw new FormatException("expected Name | program | arguments | options.");
-                var path = ToolTextGrammar.SplitFields(fields[0], '>').Select(ToolTextGrammar.Field).ToList();
-                if (path.Any(string.IsNullOrWhiteSpace)) throw new FormatException("enter a name for the command and each submenu.");
-                if (path.Count > 32) throw new FormatException("use at most 31 submenu levels.");
-                string program = ToolTextGrammar.Field(fields[1]);
-                if (string.IsNullOrWhiteSpace(program)) throw new FormatException("enter a program.");
-                List<string> arguments = [];
-                if (fields.Count > 2 && !ToolTextGrammar.TryParseArguments(fields[2], out arguments, out string? argumentError))
-                    throw new FormatException("arguments: " + argumentError);
-                var tool = new ToolDefinition { Name = path[^1], Executable = program, Arguments = arguments };
-                if (fields.Count > 3) ReadOptions(fields[3], tool);
-                Place(tools, path, tool);
-            }
-            catch (FormatException problem)
-            {
-                error = $"Line {index + 1}: {problem.Message}";
-                return tools;
-            }
-        }
-        return tools;
-    }
+            var fields = ToolTextGrammar.SplitFields(line, '|');
+            if (fields.Count is < 2 or > 4) throw new FormatException("expected Name | program | arguments | options.");
+            var path = ToolTextGrammar.SplitFields(fields[0], '>').Select(ToolTextGrammar.Field).ToList();
+            if (path.Any(string.IsNullOrWhiteSpace)) throw new FormatException("enter a name for the command and each submenu.");
+            if (path.Count > 32) throw new FormatException("use at most 31 submenu levels.");
+            string program = ToolTextGrammar.Field(fields[1]);
+            if (string.IsNullOrWhiteSpace(program)) throw new FormatException("enter a program.");
+            List<string> arguments = [];
+            if (fields.Count > 2 && !ToolTextGrammar.TryParseArguments(fields[2], out arguments, out string? argumentError))
+                throw new FormatException("arguments: " + argumentError);
+            var tool = new ToolDefinition { Name = path[^1], Executable = program, Arguments = arguments };
+            if (fields.Count > 3) ReadOptions(fields[3], tool);
+            Place(tools, path, tool);
+        }, out error);
 
     private static void ReadOptions(string text, ToolDefinition tool)
     {

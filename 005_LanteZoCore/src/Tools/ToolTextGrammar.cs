@@ -128,6 +128,45 @@ public static class ToolTextGrammar
             throw new FormatException($"The field exceeds its {MaximumTextLength:N0}-character editing limit.");
     }
 
+    /// <summary>
+    /// The tools of an editor's text: its exact definitions when it holds them, else one line at a time through
+    /// <paramref name="readLine"/>, which adds what the line defines or throws a FormatException. On the first
+    /// problem, an error naming its line, and what was read before it.
+    /// </summary>
+    internal static List<ToolDefinition> ParseLines(string? text, Action<string, List<ToolDefinition>> readLine,
+        out string? error)
+    {
+        error = null;
+        var tools = new List<ToolDefinition>();
+        string source = text ?? "";
+        try
+        {
+            CheckLength(source);
+            if (TryParseDefinitions(source, out var definitions)) return definitions;
+        }
+        catch (FormatException problem)
+        {
+            error = problem.Message;
+            return tools;
+        }
+        string[] lines = source.Split('\n');
+        for (int index = 0; index < lines.Length; index++)
+        {
+            string line = lines[index].Trim();
+            if (line.Length == 0) continue;
+            try
+            {
+                readLine(line, tools);
+            }
+            catch (FormatException problem)
+            {
+                error = $"Line {index + 1}: {problem.Message}";
+                return tools;
+            }
+        }
+        return tools;
+    }
+
     internal static List<string> SplitFields(string text, char separator)
     {
         CheckLength(text);
