@@ -11,39 +11,14 @@ namespace LanteZo.Tests.Terminal;
 /// sets XDG_DATA_HOME, so these run in the collection that runs alone.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
-public sealed class LinuxFileOperationTests : IDisposable
+public sealed class LinuxFileOperationTests : TerminalSessionFixture
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-linux-").FullName;
-    private readonly Queue<Action> _posted = new();
-    private PrototypePaths _paths;
-    private LocalTerminalSession _session;
-
-    public LinuxFileOperationTests()
+    public LinuxFileOperationTests() : base("lantezo-linux-")
     {
-        Directory.CreateDirectory(Left);
-        Directory.CreateDirectory(Right);
         File.WriteAllText(Path.Join(Left, "notes.txt"), "new words\n");
         File.WriteAllText(Path.Join(Right, "notes.txt"), "old words\n");
         (_paths, _session) = Start("fixture");
         Screen(text => text.Split("notes.txt").Length == 3);
-    }
-
-    private string Left => Path.Join(_root, "A");
-    private string Right => Path.Join(_root, "B");
-
-    public void Dispose()
-    {
-        _session.Dispose();
-        _paths.Dispose();
-        Directory.Delete(_root, true);
-    }
-
-    private (PrototypePaths, LocalTerminalSession) Start(string fixture)
-    {
-        var paths = new PrototypePaths(Path.Join(_root, fixture), Left, Right);
-        var session = new LocalTerminalSession(paths, new OwnerDispatcher(_posted.Enqueue), null, null);
-        paths.CompleteStartup();
-        return (paths, session);
     }
 
     [Fact]
@@ -186,38 +161,5 @@ public sealed class LinuxFileOperationTests : IDisposable
         Press(key);
         Screen(text => !text.Contains("C Cancel job"));
         Press("Escape");
-    }
-
-    private void Approve()
-    {
-        Thread.Sleep(300);
-        Press("Enter");
-        if (Screen(_ => true) is var asked && (asked.Contains("Y then confirms") || asked.Contains("? Y "))) Press("Y");
-    }
-
-    private void JobsTakenIn()
-    {
-        Screen(_ => _session.Jobs.All(job => job.State.IsFinished()));
-        Thread.Sleep(200);
-        Screen(_ => true);
-    }
-
-    private void Type(string word)
-    {
-        foreach (var letter in word) _session.OnKey(new KeyChord(char.ToUpperInvariant(letter).ToString()), letter.ToString());
-    }
-
-    private void Press(string key, KeyMods mods = KeyMods.None) => _session.OnKey(new KeyChord(key, mods), "");
-
-    private string Screen(Func<string, bool> until)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (true)
-        {
-            while (_posted.TryDequeue(out var work)) work();
-            var text = _session.Render(120, 40).AsMonospaceText();
-            if (until(text) || DateTime.UtcNow > deadline) return text;
-            Thread.Sleep(20);
-        }
     }
 }

@@ -9,32 +9,13 @@ namespace LanteZo.Tests.Terminal;
 /// Drives the keys of the F1 atlas that TerminalSessionTests does not, through <c>OnKey</c> on a session
 /// over two temp folders, and checks what they did to the files.
 /// </summary>
-public sealed partial class TerminalKeyTests : IDisposable
+public sealed partial class TerminalKeyTests : TerminalSessionFixture
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-keys-").FullName;
-    private readonly Queue<Action> _posted = new();
-    private readonly PrototypePaths _paths;
-    private readonly LocalTerminalSession _session;
-
-    public TerminalKeyTests()
+    public TerminalKeyTests() : base("lantezo-keys-")
     {
-        Directory.CreateDirectory(Left);
-        Directory.CreateDirectory(Right);
         File.WriteAllText(Path.Join(Left, "notes.txt"), "hello from the left panel\n");
-        _paths = new PrototypePaths(Path.Join(_root, "fixture"), Left, Right);
-        _session = new LocalTerminalSession(_paths, new OwnerDispatcher(_posted.Enqueue), null, null);
-        _paths.CompleteStartup();
+        (_paths, _session) = Start("fixture");
         Screen(text => text.Contains("notes.txt"));
-    }
-
-    private string Left => Path.Join(_root, "A");
-    private string Right => Path.Join(_root, "B");
-
-    public void Dispose()
-    {
-        _session.Dispose();
-        _paths.Dispose();
-        Directory.Delete(_root, true);
     }
 
     [Fact]
@@ -321,11 +302,6 @@ public sealed partial class TerminalKeyTests : IDisposable
         Press("Down");
         return (image, original);
     }
-    private void Type(string word)
-    {
-        foreach (var letter in word) _session.OnKey(new KeyChord(char.ToUpperInvariant(letter).ToString()), letter.ToString());
-    }
-
     internal static void Tool(string name, params string[] args)
     {
         var start = new System.Diagnostics.ProcessStartInfo(name) { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -430,39 +406,5 @@ public sealed partial class TerminalKeyTests : IDisposable
         File.WriteAllText(Path.Join(Right, "extra.txt"), "extra\n");
         Press("R", KeyMods.Ctrl);
         Screen(text => text.Contains("bundle.zip") && !text.Contains("notes.txt"));
-    }
-
-    /// <summary>Enter on a ready review; a review that asks first (its panels moved meanwhile, or it opened
-    /// on a compare's key) is answered Y once its guard time has passed.</summary>
-    private void Approve()
-    {
-        Thread.Sleep(300);
-        Press("Enter");
-        var asked = Screen(_ => true);
-        if (asked.Contains("Y then confirms") || asked.Contains("? Y ")) Press("Y");
-    }
-
-    /// <summary>Waits for every job to finish and for the session to take the finished ones in.</summary>
-    private void JobsTakenIn()
-    {
-        Screen(_ => _session.Jobs.All(job => job.State.IsFinished()));
-        Thread.Sleep(200);
-        Screen(_ => true);
-    }
-
-    private void Text(string typed) => _session.OnKey(new KeyChord(typed), typed);
-
-    private void Press(string key, KeyMods mods = KeyMods.None) => _session.OnKey(new KeyChord(key, mods), "");
-
-    private string Screen(Func<string, bool> until, int width = 120)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (true)
-        {
-            while (_posted.TryDequeue(out var work)) work();
-            var text = _session.Render(width, 40).AsMonospaceText();
-            if (until(text) || DateTime.UtcNow > deadline) return text;
-            Thread.Sleep(20);
-        }
     }
 }

@@ -8,34 +8,16 @@ namespace LanteZo.Tests.Terminal;
 /// Drives a session as the private test host builds it: over <see cref="PrototypePaths"/> on two
 /// temp folders, keys through <c>OnKey</c>, reading the composed frame.
 /// </summary>
-public sealed class TerminalSessionTests : IDisposable
+public sealed class TerminalSessionTests : TerminalSessionFixture
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-tui-").FullName;
-    private readonly Queue<Action> _posted = new();
-    private readonly PrototypePaths _paths;
-    private readonly LocalTerminalSession _session;
     private bool _stopped;
 
-    public TerminalSessionTests()
+    public TerminalSessionTests() : base("lantezo-tui-")
     {
-        Directory.CreateDirectory(Left);
-        Directory.CreateDirectory(Right);
         File.WriteAllText(Path.Join(Left, "notes.txt"), "hello from the left panel\n");
-        _paths = new PrototypePaths(Path.Join(_root, "fixture"), Left, Right);
-        _session = new LocalTerminalSession(_paths, new OwnerDispatcher(_posted.Enqueue), null, null);
+        (_paths, _session) = Start("fixture");
         _session.StopRequested += () => _stopped = true;
-        _paths.CompleteStartup();
         Screen(text => text.Contains("notes.txt"));
-    }
-
-    private string Left => Path.Join(_root, "A");
-    private string Right => Path.Join(_root, "B");
-
-    public void Dispose()
-    {
-        _session.Dispose();
-        _paths.Dispose();
-        Directory.Delete(_root, true);
     }
 
     [Fact]
@@ -178,26 +160,5 @@ public sealed class TerminalSessionTests : IDisposable
         // The job runs after the review closes: the left panel is settled and empty when both show 0 items.
         Screen(text => !text.Contains("kept.txt") && text.Split("0 items").Length == 3);
         Assert.False(File.Exists(Path.Join(Left, "kept.txt")));
-    }
-
-    private void Type(string word)
-    {
-        foreach (var letter in word) _session.OnKey(new KeyChord(char.ToUpperInvariant(letter).ToString()), letter.ToString());
-    }
-
-    private void Press(string key) => _session.OnKey(new KeyChord(key), "");
-
-    /// <summary>Runs the posted work until the frame satisfies <paramref name="until"/> (or 10 s pass)
-    /// and returns the last frame as text.</summary>
-    private string Screen(Func<string, bool> until)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (true)
-        {
-            while (_posted.TryDequeue(out var work)) work();
-            var text = _session.Render(120, 40).AsMonospaceText();
-            if (until(text) || DateTime.UtcNow > deadline) return text;
-            Thread.Sleep(20);
-        }
     }
 }

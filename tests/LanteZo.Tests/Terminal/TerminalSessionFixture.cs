@@ -1,0 +1,85 @@
+using LanteZo.Core.Commands;
+using LanteZo.Core.Jobs;
+using LanteZo.Terminal;
+
+namespace LanteZo.Tests.Terminal;
+
+/// <summary>
+/// A session as the private test host builds it: over <see cref="PrototypePaths"/> on two temp folders,
+/// keys through <c>OnKey</c>, reading the composed frame once the posted work has run.
+/// </summary>
+public abstract class TerminalSessionFixture : IDisposable
+{
+    private protected readonly string _root;
+    private protected readonly Queue<Action> _posted = new();
+    private protected PrototypePaths _paths = null!;
+    private protected LocalTerminalSession _session = null!;
+
+    /// <param name="prefix">The name the temp folder starts with.</param>
+    private protected TerminalSessionFixture(string prefix)
+    {
+        _root = Directory.CreateTempSubdirectory(prefix).FullName;
+        Directory.CreateDirectory(Left);
+        Directory.CreateDirectory(Right);
+    }
+
+    private protected string Left => Path.Join(_root, "A");
+    private protected string Right => Path.Join(_root, "B");
+
+    public void Dispose()
+    {
+        _session.Dispose();
+        _paths.Dispose();
+        Directory.Delete(_root, true);
+    }
+
+    /// <summary>A started session whose own files lie in <paramref name="fixture"/> under the root.</summary>
+    private protected (PrototypePaths, LocalTerminalSession) Start(string fixture)
+    {
+        var paths = new PrototypePaths(Path.Join(_root, fixture), Left, Right);
+        var session = new LocalTerminalSession(paths, new OwnerDispatcher(_posted.Enqueue), null, null);
+        paths.CompleteStartup();
+        return (paths, session);
+    }
+
+    /// <summary>Enter on a ready review; a review that asks first (its panels moved meanwhile, or it opened
+    /// on a compare's key) is answered Y once its guard time has passed.</summary>
+    private protected void Approve()
+    {
+        Thread.Sleep(300);
+        Press("Enter");
+        var asked = Screen(_ => true);
+        if (asked.Contains("Y then confirms") || asked.Contains("? Y ")) Press("Y");
+    }
+
+    /// <summary>Waits for every job to finish and for the session to take the finished ones in.</summary>
+    private protected void JobsTakenIn()
+    {
+        Screen(_ => _session.Jobs.All(job => job.State.IsFinished()));
+        Thread.Sleep(200);
+        Screen(_ => true);
+    }
+
+    private protected void Type(string word)
+    {
+        foreach (var letter in word) _session.OnKey(new KeyChord(char.ToUpperInvariant(letter).ToString()), letter.ToString());
+    }
+
+    private protected void Text(string typed) => _session.OnKey(new KeyChord(typed), typed);
+
+    private protected void Press(string key, KeyMods mods = KeyMods.None) => _session.OnKey(new KeyChord(key, mods), "");
+
+    /// <summary>Runs the posted work until the frame satisfies <paramref name="until"/> (or 10 s pass)
+    /// and returns the last frame as text.</summary>
+    private protected string Screen(Func<string, bool> until, int width = 120)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (true)
+        {
+            while (_posted.TryDequeue(out var work)) work();
+            var text = _session.Render(width, 40).AsMonospaceText();
+            if (until(text) || DateTime.UtcNow > deadline) return text;
+            Thread.Sleep(20);
+        }
+    }
+}
