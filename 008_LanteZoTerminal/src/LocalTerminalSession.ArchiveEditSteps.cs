@@ -20,25 +20,8 @@ internal sealed partial class LocalTerminalSession
         var working = Location.FileSystem(Path.GetDirectoryName(record.WorkingPath) ?? record.WorkingPath);
         try
         {
-            var lost = await _io.RunOwned(PathUtil.GetDeviceKey(parent), IoPriority.UserInitiated, ct =>
-            {
-                var review = CaptureSaveCopyTarget(ct, destination, parent);
-                var sealedCopy = CaptureRemoteEditSaveCopy(record, working, ct);
-                try
-                {
-                    using var ownership = _jobs.BeginDirectMutation();
-                    PublishRemoteEditSaveCopy(sealedCopy, destination, review, ownership!, ct);
-                }
-                catch
-                {
-                    sealedCopy.Dispose();
-                    throw;
-                }
-                // The published copy stands; a sealed temporary that cannot be removed is told.
-                try { sealedCopy.Dispose(); return (string?)null; }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                { return "The private sealed copy could not be removed: " + ex.Message; }
-            }, screen.Stop.Token).ConfigureAwait(false);
+            var lost = await _io.RunOwned(PathUtil.GetDeviceKey(parent), IoPriority.UserInitiated,
+                ct => PublishEditSaveCopy(record, working, destination, parent, ct), screen.Stop.Token).ConfigureAwait(false);
             _owner.TryPost(() =>
             {
                 if (_disposed) return;

@@ -157,25 +157,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var working = Location.FileSystem(Path.GetDirectoryName(record.WorkingPath) ?? record.WorkingPath);
         try
         {
-            var lost = await _io.RunOwned(_providers.For(target).GetDeviceKey(target), IoPriority.UserInitiated, ct =>
-            {
-                var review = CaptureSaveCopyTarget(ct, destination, folder);
-                var sealedCopy = CaptureRemoteEditSaveCopy(record, working, ct);
-                try
-                {
-                    using var ownership = _jobs.BeginDirectMutation();
-                    PublishRemoteEditSaveCopy(sealedCopy, destination, review, ownership!, ct);
-                }
-                catch
-                {
-                    sealedCopy.Dispose();
-                    throw;
-                }
-                // The published copy stands; a sealed temporary that cannot be removed is told.
-                try { sealedCopy.Dispose(); return (string?)null; }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                { return "The private sealed copy could not be removed: " + ex.Message; }
-            }, screen.Stop.Token).ConfigureAwait(false);
+            var lost = await _io.RunOwned(_providers.For(target).GetDeviceKey(target), IoPriority.UserInitiated,
+                ct => PublishEditSaveCopy(record, working, destination, folder, ct), screen.Stop.Token).ConfigureAwait(false);
             _owner.TryPost(() => RemoteEditSaveCopyDone(screen, record, lost!, destination));
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException
@@ -183,5 +166,31 @@ internal sealed partial class LocalTerminalSession : IDisposable
         {
             _owner.TryPost(() => RemoteEditSaveCopyFailed(screen, error));
         }
+    }
+
+    /// <summary>
+    /// Seals the private working copy of an edit and publishes it at <paramref name="destination"/>, never over an
+    /// existing name, with <paramref name="folder"/> reviewed again; returns why the sealed temporary could not
+    /// be removed, or null.
+    /// </summary>
+    private string? PublishEditSaveCopy(EditSessionRecord record, Location working, string destination, string folder,
+        CancellationToken ct)
+    {
+        var review = CaptureSaveCopyTarget(ct, destination, folder);
+        var sealedCopy = CaptureRemoteEditSaveCopy(record, working, ct);
+        try
+        {
+            using var ownership = _jobs.BeginDirectMutation();
+            PublishRemoteEditSaveCopy(sealedCopy, destination, review, ownership!, ct);
+        }
+        catch
+        {
+            sealedCopy.Dispose();
+            throw;
+        }
+        // The published copy stands; a sealed temporary that cannot be removed is told.
+        try { sealedCopy.Dispose(); return null; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        { return "The private sealed copy could not be removed: " + ex.Message; }
     }
 }
