@@ -51,12 +51,12 @@ public class ArchiveReadingTests : IDisposable
             Assert.True(ArchiveRegistry.IsArchive(path));
             var root = Root(path);
             Assert.Equal(LocationCapabilities.List | LocationCapabilities.Read, _archives.GetCapabilities(root));
-            var top = List(root);
+            var top = List(_archives, root);
             Assert.Equal(["b.txt", "docs"], top.Select(e => e.Name).Order());
             Assert.Equal(EntryKind.Directory, Named(top, "docs").Kind);
             var docs = root.WithPath("docs");
-            Assert.Equal("alpha", Encoding.ASCII.GetString(Read(docs, Named(List(docs), "a.txt"))));
-            Assert.Equal("beta", Encoding.ASCII.GetString(Read(root, Named(top, "b.txt"))));
+            Assert.Equal("alpha", Encoding.ASCII.GetString(Read(_archives, docs, Named(List(_archives, docs), "a.txt"))));
+            Assert.Equal("beta", Encoding.ASCII.GetString(Read(_archives, root, Named(top, "b.txt"))));
         }
     }
 
@@ -68,9 +68,9 @@ public class ArchiveReadingTests : IDisposable
         SevenZip("a", archive, "in/data.bin");
 
         var root = Root(archive);
-        var entry = Named(List(root.WithPath("in")), "data.bin");
+        var entry = Named(List(_archives, root.WithPath("in")), "data.bin");
         Assert.Equal(data.Length, entry.Size);
-        Assert.Equal(data, Read(root.WithPath("in"), entry));
+        Assert.Equal(data, Read(_archives, root.WithPath("in"), entry));
     }
 
     [Fact]
@@ -90,7 +90,7 @@ public class ArchiveReadingTests : IDisposable
                 Assert.Throws<InvalidDataException>(() => _archives.OpenReadView(root, wrong, default, false));
             using var right = new ArchiveJobPassword("right");
             using var view = _archives.OpenReadView(root, right, default, false);
-            Assert.Equal(data, Read(root, Named(List(root), "secret.bin")));
+            Assert.Equal(data, Read(_archives, root, Named(List(_archives, root), "secret.bin")));
         }
     }
 
@@ -109,11 +109,11 @@ public class ArchiveReadingTests : IDisposable
         var good = Rar4(Path.Combine(_dir, "old.rar"), packed, content.Length, Crc(content));
         Assert.True(ArchiveRegistry.IsArchive(good));
         var root = Root(good);
-        var entry = Named(List(root), "digits.txt");
-        Assert.Equal(content, Read(root, entry));
+        var entry = Named(List(_archives, root), "digits.txt");
+        Assert.Equal(content, Read(_archives, root, entry));
 
         var bad = Rar4(Path.Combine(_dir, "bad.rar"), packed, content.Length, Crc(content) ^ 1);
-        Assert.Contains("CRC", Assert.Throws<InvalidDataException>(() => Read(Root(bad), Named(List(Root(bad)), "digits.txt"))).Message);
+        Assert.Contains("CRC", Assert.Throws<InvalidDataException>(() => Read(_archives, Root(bad), Named(List(_archives, Root(bad)), "digits.txt"))).Message);
     }
 
     [Fact]
@@ -153,7 +153,7 @@ public class ArchiveReadingTests : IDisposable
                 tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, name) { DataStream = new MemoryStream(Encoding.ASCII.GetBytes(text)) });
         }
         var root = Root(tgz);
-        var marked = List(root).Select(entry => _archives.GetItemRef(root, entry)).ToArray();
+        var marked = List(_archives, root).Select(entry => _archives.GetItemRef(root, entry)).ToArray();
         var target = Directory.CreateDirectory(Path.Combine(_dir, "out")).FullName;
         var jobs = Jobs();
 
@@ -217,7 +217,7 @@ public class ArchiveReadingTests : IDisposable
         return job;
     }
 
-    private static Location Root(string archive) => new("arc", "", Location.FileSystem(archive));
+    internal static Location Root(string archive) => new("arc", "", Location.FileSystem(archive));
 
     private byte[] Write(string name, int length)
     {
@@ -229,16 +229,18 @@ public class ArchiveReadingTests : IDisposable
         return bytes;
     }
 
-    private List<EntryData> List(Location location)
+    /// <summary>The entries a provider lists at a location.</summary>
+    internal static List<EntryData> List(ArchiveProvider archives, Location location)
     {
         var sink = new Sink();
-        _archives.EnumerateAsync(location, sink, default).GetAwaiter().GetResult();
+        archives.EnumerateAsync(location, sink, default).GetAwaiter().GetResult();
         return sink.Entries;
     }
 
-    private byte[] Read(Location listing, EntryData entry)
+    /// <summary>The whole content of a listed entry, read through the provider.</summary>
+    internal static byte[] Read(ArchiveProvider archives, Location listing, EntryData entry)
     {
-        using var content = _archives.OpenContent(_archives.GetItemRef(listing, entry)) ?? throw new IOException(entry.Name + " has no content.");
+        using var content = archives.OpenContent(archives.GetItemRef(listing, entry)) ?? throw new IOException(entry.Name + " has no content.");
         var bytes = new byte[content.Length];
         var done = 0;
         while (done < bytes.Length && content.Read(done, bytes.AsSpan(done)) is var read and > 0) done += read;
@@ -260,7 +262,7 @@ public class ArchiveReadingTests : IDisposable
         Assert.True(process.ExitCode == 0, $"{name} failed: {error}{output.Result}");
     }
 
-    private static EntryData Named(List<EntryData> entries, string name) =>
+    internal static EntryData Named(List<EntryData> entries, string name) =>
         entries.SingleOrDefault(e => e.Name == name) is { Name: not null } entry ? entry
             : throw new Xunit.Sdk.XunitException(name + " is not among: " + string.Join(", ", entries.Select(e => e.Name)));
 

@@ -10,6 +10,7 @@ using LanteZo.Core.Jobs;
 using LanteZo.Core.Resources;
 using LanteZo.Core.State;
 using Xunit;
+using static LanteZo.Tests.Archives.ArchiveReadingTests;
 
 namespace LanteZo.Tests.Archives;
 
@@ -77,8 +78,8 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
                 ["create", format, archive, member, Src("a.txt")],
                 ["replace", archive, member, Src("c.txt")]));
             Assert.Equal("charlie\n", Tool(_dir, tool, "-dc", archive));
-            var entry = Assert.Single(List(Root(archive)));
-            Assert.Equal("charlie\n", Encoding.ASCII.GetString(Read(Root(archive), entry)));
+            var entry = Assert.Single(List(_archives, Root(archive)));
+            Assert.Equal("charlie\n", Encoding.ASCII.GetString(Read(_archives, Root(archive), entry)));
         }
     }
 
@@ -99,7 +100,7 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         using var password = new ArchiveJobPassword("right");
         using var view = _archives.OpenReadView(Root(archive), password, default, false);
         var dir = Root(archive).WithPath("dir");
-        Assert.Equal("bravo bravo\n", Encoding.ASCII.GetString(Read(dir, Named(List(dir), "b.txt"))));
+        Assert.Equal("bravo bravo\n", Encoding.ASCII.GetString(Read(_archives, dir, Named(List(_archives, dir), "b.txt"))));
         // The view holds its password until it is disposed.
         using (var copy = _archives.CopyViewPassword(dir)) Assert.NotNull(copy);
         view.Dispose();
@@ -131,7 +132,7 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
             Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead, File.GetUnixFileMode(archive));
             Assert.Equal("charlie\n", Tool(_dir, "7z", "x", "-so", archive, "dir/c.txt"));
             var dir = Root(archive).WithPath("dir");
-            Assert.Equal(["b.txt", "c.txt"], List(dir).Select(e => e.Name).Order());
+            Assert.Equal(["b.txt", "c.txt"], List(_archives, dir).Select(e => e.Name).Order());
         }
     }
 
@@ -205,12 +206,12 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
     private void ReadsBackEdited(string archive)
     {
         var root = Root(archive);
-        Assert.Equal(EntryKind.Directory, Assert.Single(List(root)).Kind);
+        Assert.Equal(EntryKind.Directory, Assert.Single(List(_archives, root)).Kind);
         var dir = root.WithPath("dir");
-        var members = List(dir);
+        var members = List(_archives, dir);
         Assert.Equal(["bb.txt", "c.txt"], members.Select(e => e.Name).Order());
-        Assert.Equal("bravo bravo\n", Encoding.ASCII.GetString(Read(dir, Named(members, "bb.txt"))));
-        Assert.Equal("delta delta delta\n", Encoding.ASCII.GetString(Read(dir, Named(members, "c.txt"))));
+        Assert.Equal("bravo bravo\n", Encoding.ASCII.GetString(Read(_archives, dir, Named(members, "bb.txt"))));
+        Assert.Equal("delta delta delta\n", Encoding.ASCII.GetString(Read(_archives, dir, Named(members, "c.txt"))));
     }
 
     /// <summary>A fresh src/ of a.txt, dir/b.txt, c.txt and d.txt (b.txt and c.txt with nanosecond times), all of the test
@@ -266,29 +267,6 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         return results;
     }
 
-    private static Location Root(string archive) => new("arc", "", Location.FileSystem(archive));
-
-    private List<EntryData> List(Location location)
-    {
-        var sink = new Sink();
-        _archives.EnumerateAsync(location, sink, default).GetAwaiter().GetResult();
-        return sink.Entries;
-    }
-
-    private byte[] Read(Location listing, EntryData entry)
-    {
-        using var content = _archives.OpenContent(_archives.GetItemRef(listing, entry)) ?? throw new IOException(entry.Name + " has no content.");
-        var bytes = new byte[content.Length];
-        var done = 0;
-        while (done < bytes.Length && content.Read(done, bytes.AsSpan(done)) is var read and > 0) done += read;
-        Assert.Equal(bytes.Length, done);
-        return bytes;
-    }
-
-    private static EntryData Named(List<EntryData> entries, string name) =>
-        entries.SingleOrDefault(e => e.Name == name) is { Name: not null } entry ? entry
-            : throw new Xunit.Sdk.XunitException(name + " is not among: " + string.Join(", ", entries.Select(e => e.Name)));
-
     /// <summary>Runs a tool that must succeed and returns its output.</summary>
     private static string Tool(string folder, string name, params string[] args)
     {
@@ -308,13 +286,6 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return (process.ExitCode, output, error.Result);
-    }
-
-    private sealed class Sink : IEnumerationSink
-    {
-        public List<EntryData> Entries { get; } = [];
-        public void AddBatch(ReadOnlySpan<EntryData> entries) => Entries.AddRange(entries.ToArray());
-        public void ReportIssue(string message) => throw new IOException(message);
     }
 
     /// <summary>The test binaries where uid 65534 can read them: in place, or else a copy (wherever the checkout lies).</summary>
