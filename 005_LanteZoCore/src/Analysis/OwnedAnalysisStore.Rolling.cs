@@ -58,18 +58,7 @@ public sealed partial class OwnedAnalysisStore
                         reviewed.Add(await PrepareDeleteAsync(candidate.InventoryId, cancellation).ConfigureAwait(false));
                     foreach (OwnedAnalysisDeleteReview review in reviewed)
                     {
-                        try
-                        {
-                            if ((await DeleteUnderHistoryLockAsync(review, work.Writer!, cancellation).ConfigureAwait(false)).State
-                                != OwnedAnalysisDeletionState.Deleted)
-                                throw new IOException("A history retention removal was not confirmed.");
-                            removed.Add(review.Entry.InventoryId);
-                        }
-                        catch (OwnedAnalysisDeletionException deletion) when (deletion.Outcome.PayloadAbsentConfirmed)
-                        {
-                            removed.Add(review.Entry.InventoryId);
-                            throw;
-                        }
+                        await EvictUnderHistoryLockAsync(review, work.Writer!, removed, cancellation).ConfigureAwait(false);
                     }
                     await AnalysisIo.Run(_io, _device, _ => { work.Writer!.Verify(); return true; }, cancellation).ConfigureAwait(false);
                 }
@@ -206,18 +195,7 @@ public sealed partial class OwnedAnalysisStore
                         // Set before the first eviction, so a failure from here on is never
                         // reported as NotSaved.
                         payloadPublished = true;
-                        try
-                        {
-                            if ((await DeleteUnderHistoryLockAsync(review, work.Writer!, cancellation).ConfigureAwait(false)).State
-                                != OwnedAnalysisDeletionState.Deleted)
-                                throw new IOException("A history retention removal was not confirmed.");
-                            removed.Add(review.Entry.InventoryId);
-                        }
-                        catch (OwnedAnalysisDeletionException deletion) when (deletion.Outcome.PayloadAbsentConfirmed)
-                        {
-                            removed.Add(review.Entry.InventoryId);
-                            throw;
-                        }
+                        await EvictUnderHistoryLockAsync(review, work.Writer!, removed, cancellation).ConfigureAwait(false);
                     }
                     // Confirms the lock survived all evictions.
                     await AnalysisIo.Run(_io, devices, _ => { work.Writer!.Verify(); return true; }, cancellation).ConfigureAwait(false);
@@ -248,5 +226,24 @@ public sealed partial class OwnedAnalysisStore
                     ? "The complete history payload was published, but retention or private cleanup was not confirmed. Keep remaining files and review history before another capture."
                     : "History capture was not confirmed. Existing history and any remaining private files were kept; review them before retrying."), captureFailure);
         }).ConfigureAwait(false);
+    }
+
+    /// <summary>Evicts one reviewed history entry under the held history lock and records it in <paramref name="removed"/>;
+    /// an entry whose payload is confirmed absent is recorded even when its removal then fails.</summary>
+    private async Task EvictUnderHistoryLockAsync(OwnedAnalysisDeleteReview review, AnalysisPrivateFile held,
+        ImmutableArray<Guid>.Builder removed, CancellationToken cancellation)
+    {
+        try
+        {
+            if ((await DeleteUnderHistoryLockAsync(review, held, cancellation).ConfigureAwait(false)).State
+                != OwnedAnalysisDeletionState.Deleted)
+                throw new IOException("A history retention removal was not confirmed.");
+            removed.Add(review.Entry.InventoryId);
+        }
+        catch (OwnedAnalysisDeletionException deletion) when (deletion.Outcome.PayloadAbsentConfirmed)
+        {
+            removed.Add(review.Entry.InventoryId);
+            throw;
+        }
     }
 }
