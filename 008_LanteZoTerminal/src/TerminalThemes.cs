@@ -25,6 +25,6 @@ internal sealed class TerminalThemeState : LanteZo.Core.State.IVersionedState
     public bool FollowDesktop { get; set; }
 }
 
-[System.Text.Json.Serialization.JsonSourceGenerationOptions(WriteIndented = true)]
+[System.Text.Json.Serialization.JsonSourceGenerationOptions(WriteIndented = true, PropertyNameCaseInsensitive = true)]
 [System.Text.Json.Serialization.JsonSerializable(typeof(TerminalThemeState))]
 internal sealed partial class TerminalThemeJsonContext : System.Text.Json.Serialization.JsonSerializerContext;

@@ -179,20 +179,27 @@ public sealed partial class JobManager
         }
 
         /// <summary>Records the removal. The step that wrote the artifact is closed with it, and a journal that has
-        /// nothing left open then ends, so its job leaves the interrupted list.</summary>
+        /// nothing left open then ends, so its job leaves the interrupted list; a run that ended asking for recovery
+        /// ends again, recovery settled, once none of its partial copies is left.</summary>
         private void Removed(string artifact, string identity)
         {
             Append("copy-cleanup-done", artifact, null, identity, null);
             var records = JobJournal.ReadAll(_journal);
             foreach (var step in records.Where(r => r.Type == "intent" && r.Get("tmp") == artifact && !records.Any(d => d.Type == "done" && d.Step == r.Step)))
                 Write(new JsonObject { ["t"] = "done", ["n"] = step.Step, ["outcome"] = nameof(StepOutcome.CanceledBeforeChange) });
-            if (!records.Any(r => r.Type == "end")
-                && JournalRecovery.Read(_journal, JobJournal.ReadAll(_journal)) is { OpenIntents.Count: 0, CopyCleanupPending.Count: 0 })
-                Write(new JsonObject
+            var ended = records.LastOrDefault(r => r.Type == "end");
+            if ((ended is null || ended.Node["recovery"] is not null)
+                && JournalRecovery.Read(_journal, JobJournal.ReadAll(_journal)) is { OpenIntents.Count: 0, CopyCleanupPending.Count: 0 } job
+                && (ended is null || job.CopyArtifacts.All(a => PartialCopy(a) is null)))
+            {
+                var end = new JsonObject
                 {
-                    ["t"] = "end", ["time"] = DateTime.UtcNow.ToString("O"), ["state"] = nameof(JobState.Interrupted),
+                    ["t"] = "end", ["time"] = DateTime.UtcNow.ToString("O"), ["state"] = ended?.Get("state") ?? nameof(JobState.Interrupted),
                     ["summary"] = "Its partial copy was removed.",
-                });
+                };
+                if (ended is not null) end["recovery"] = false;
+                Write(end);
+            }
         }
 
         private void Append(string type, string artifact, string? quarantine, string identity, string? birth)

@@ -70,8 +70,9 @@ public static partial class JournalRecovery
         var end = records.LastOrDefault(r => r.Type == "end");
         // A job whose continuation succeeded is finished.
         if (records.Any(r => r.Type == "end" && r.Get("continued") is not null)) return null;
-        bool recovery = records.Any(r => r.Type is "recovery" or "preparation-review")
-            || end?.Node["recovery"] is System.Text.Json.Nodes.JsonValue flag && flag.TryGetValue<bool>(out var needed) && needed;
+        // An end that says false is a cleanup's: it removed the partial copies the ended run left for recovery.
+        bool recovery = end?.Node["recovery"] is System.Text.Json.Nodes.JsonValue flag && flag.TryGetValue<bool>(out var needed)
+            ? needed : records.Any(r => r.Type is "recovery" or "preparation-review");
         var intents = new Dictionary<int, PendingIntent>();
         var artifacts = new List<CopyArtifactReceipt>();
         var anonymous = new List<CopyAnonymousReceipt>();

@@ -54,6 +54,9 @@ internal sealed record ThemeTokens(
 
     public string MenuBackground { get; init; } = Panel;
 
+    /// <summary>The name the desktop's settings call this theme by, where it differs (Light, Dark).</summary>
+    public string? OldName { get; init; }
+
     /// <summary>Dark ink on white panels.</summary>
     internal static readonly ThemeTokens Classic = new(
         "Classic", false,
@@ -66,6 +69,7 @@ internal sealed record ThemeTokens(
         Progress: "#0B5CAD", SearchHit: "#FFD54A", ChangedByte: "#C2410C", GridLine: "#C8CCD4")
     {
         DisplayName = "Classic",
+        OldName = "Light",
         Description = "Dark text on white panels.",
         TextCompressed = "#7A4A00",
         TextEncrypted = "#A0173C",
@@ -84,6 +88,7 @@ internal sealed record ThemeTokens(
         Progress: "#5FA8FF", SearchHit: "#FFD866", ChangedByte: "#FF9E64", GridLine: "#3A4150")
     {
         DisplayName = "Classic dark",
+        OldName = "Dark",
         Description = "Light text on dark blue-grey panels.",
         TextCompressed = "#E6B450",
         TextEncrypted = "#FF8FA3",
@@ -128,11 +133,12 @@ internal sealed record ThemeTokens(
     /// <summary>The built-in themes in picker order.</summary>
     internal static IReadOnlyList<ThemeTokens> All { get; } = [Classic, ClassicDark, HighContrast, Psychedelic];
 
-    /// <summary>The built-in theme a name or display name calls, in any case, or null.</summary>
+    /// <summary>The built-in theme a name, display name or old name calls, in any case, or null.</summary>
     internal static ThemeTokens? Find(string name)
     {
         var key = name.Trim();
         return All.FirstOrDefault(t => t.Name.Equals(key, StringComparison.OrdinalIgnoreCase))
-            ?? All.FirstOrDefault(t => t.DisplayName.Equals(key, StringComparison.OrdinalIgnoreCase));
+            ?? All.FirstOrDefault(t => t.DisplayName.Equals(key, StringComparison.OrdinalIgnoreCase))
+            ?? All.FirstOrDefault(t => string.Equals(t.OldName, key, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -1,0 +1,72 @@
+using LanteZo.Core.Commands;
+using LanteZo.Core.Jobs;
+using LanteZo.Core.State;
+using LanteZo.Terminal;
+using Xunit;
+
+namespace LanteZo.Tests.Terminal;
+
+/// <summary>Jobs of the terminal found wrong by running it by hand, in TerminalKeyTests' fixture.</summary>
+public sealed partial class TerminalKeyTests
+{
+    /// <summary>followDesktop, written as the help names it, paints the desktop's Light and Dark themes as Classic
+    /// and Classic dark rather than falling back to ANSI.</summary>
+    [Fact]
+    public void FollowDesktopPaintsTheDesktopsLightAndDarkThemes()
+    {
+        var folder = Path.Join(_root, "settings");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Join(folder, TerminalThemes.FileName), "{ \"followDesktop\": true }");
+        var file = JsonFileStore.Load(Path.Join(folder, TerminalThemes.FileName), TerminalThemeJsonContext.Default.TerminalThemeState,
+            TerminalThemes.Schema, () => new TerminalThemeState(), out _);
+        foreach (var (desktop, painted) in new[] { ("Light", "Classic"), ("Dark", "ClassicDark") })
+        {
+            File.WriteAllText(Path.Join(folder, "settings.json"), "{ \"Theme\": \"" + desktop + "\" }");
+            var choice = TerminalThemes.Choose(null, _ => null, file, () => TerminalThemes.DesktopTheme(folder));
+            Assert.Equal((painted, (string?)null), (choice.Id, choice.Warning));
+        }
+    }
+
+    /// <summary>A copy that failed and left its partial file (its end asks for recovery) is offered for cleanup,
+    /// and once the partial file is removed it leaves the interrupted list, as a killed one does.</summary>
+    [Fact]
+    public void AFailedCopysPartialFileIsCleanedUpAndTheJobLeavesTheInterruptedList()
+    {
+        File.WriteAllBytes(Path.Join(Left, "big.bin"), new byte[4 << 20]);
+        Press("R", KeyMods.Ctrl);
+        Screen(text => text.Contains("big.bin"));
+        Press("Down");
+        Screen(text => text.Contains(">  big.bin"));
+        Press("F5");
+        Screen(text => text.Contains("Enter/F8 Start"));
+        Press("F7");
+        Screen(text => text.Contains("Enter/F8 Start"));
+        Press("Enter");
+        Screen(_ => Directory.GetFiles(_paths.Journals, "job-*.fcj") is [var open] && File.ReadAllText(open).Contains("copy-artifact"));
+        var written = File.ReadAllLines(Directory.GetFiles(_paths.Journals, "job-*.fcj").Single());
+        var staging = Directory.GetFiles(Right, ".lantezo-*.tmp").Single();
+        var kept = Path.Join(_root, "kept");
+        Tool("ln", staging, kept);
+        Press("F12");
+        Screen(text => text.Contains("Operations"));
+        Press("C");
+        JobsTakenIn();
+        Press("Escape");
+        // What a run that failed on this file writes after it: the artifact's recovery, the step, and an end asking for recovery.
+        File.Move(kept, staging);
+        File.WriteAllLines(Path.Join(_paths.Journals, "job-20000101000000-0badc0de.fcj"), written.Concat([
+            "{\"t\":\"recovery\"}", "{\"t\":\"done\",\"n\":1,\"outcome\":\"Failed\"}",
+            "{\"t\":\"end\",\"time\":\"2000-01-01T00:00:00Z\",\"state\":\"Failed\",\"recovery\":true}"]));
+        Press("F12");
+        Press("I");
+        Assert.Contains(Path.GetFileName(staging), Screen(text => text.Contains(Path.GetFileName(staging))));
+        Press("C");
+        Screen(text => text.Contains("Delete incomplete copy artifact?"));
+        Type("delete");
+        Press("Enter");
+        Screen(_ => !File.Exists(staging));
+        Assert.Empty(Directory.GetFileSystemEntries(Right));
+        Assert.Contains("No interrupted jobs found.", Screen(text => text.Contains("No interrupted jobs found.")));
+        Assert.Empty(JournalRecovery.Scan(_paths.Journals));
+    }
+}
