@@ -427,7 +427,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 pairs.Add(("Enter Decide", 1));
             if (job.State == JobState.Running)
                 pairs.Add(("P Pause", 4));
-            else if (job.State is JobState.Paused)
+            else if (job.State is JobState.Paused || job.IsPaused)
                 pairs.Add(("P Resume", 4));
             // Cancel is offered for unfinished jobs; Undo only for finished ones.
             if (!job.State.IsFinished())

@@ -565,7 +565,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 if (jobs.Count <= 0) break;
                 // A job paused over size resumes through the same key as an ordinary pause.
                 if (jobs[_jobIndex].State == JobState.Running) { jobs[_jobIndex].Pause(); _status = "Pausing " + jobs[_jobIndex].ShortId + "."; }
-                else if (jobs[_jobIndex].State is JobState.Paused or JobState.PausedOverSize) { jobs[_jobIndex].Resume(); _status = "Resuming " + jobs[_jobIndex].ShortId + "."; }
+                else if (jobs[_jobIndex].State is JobState.Paused or JobState.PausedOverSize || jobs[_jobIndex].IsPaused) { jobs[_jobIndex].Resume(); _status = "Resuming " + jobs[_jobIndex].ShortId + "."; }
                 else _status = "Only a running job can pause.";
                 break;
             case "C":

@@ -69,4 +69,24 @@ public sealed partial class TerminalKeyTests
         Assert.Contains("No interrupted jobs found.", Screen(text => text.Contains("No interrupted jobs found.")));
         Assert.Empty(JournalRecovery.Scan(_paths.Journals));
     }
+
+    /// <summary>F9 queues a reviewed copy, held until the user starts it: Operations offers P for it and P starts it.</summary>
+    [Fact]
+    public void F9QueuesACopyThatPInOperationsStarts()
+    {
+        Press("Down");
+        Screen(text => text.Contains(">  notes.txt"));
+        Press("F5");
+        Screen(text => text.Contains("Enter/F8 Start"));
+        Press("F9");
+        Screen(_ => _session.Jobs.Count == 1);
+        Thread.Sleep(300);
+        Assert.Equal(JobState.Waiting, _session.Jobs.Single().State);
+        Assert.False(File.Exists(Path.Join(Right, "notes.txt")));
+        Press("F12");
+        Screen(text => text.Contains("P Resume"));
+        Press("P");
+        JobsTakenIn();
+        Assert.Equal("hello from the left panel\n", File.ReadAllText(Path.Join(Right, "notes.txt")));
+    }
 }
