@@ -116,8 +116,9 @@ public sealed class ItemRef : IEquatable<ItemRef>
     /// Each cast yields null when the entry's Tag does not implement that interface, and the
     /// property is then left null.
     /// </summary>
-    public static ItemRef FromEntry(Location parent, in EntryData e) => new(parent, e.Name, e.Kind, e.Size, e.Modified)
+    public static ItemRef FromEntry(Location parent, in EntryData e, string? relativeFolder = null) => new(parent, e.Name, e.Kind, e.Size, e.Modified)
     {
+        RelativeFolder = relativeFolder,
         Flags = e.Flags,
         NativeReparseTag = e.NativeReparseTag,
         NativeAttributes = e.Attributes,

@@ -192,7 +192,7 @@ public sealed class SearchSession
     {
         var directory = entry.IsContainer;
         if (!directory) Interlocked.Increment(ref FilesExamined);
-        if (IsMatch(entry, path, ct)) Match(ItemRef.FromEntry(parent, entry), path);
+        if (IsMatch(entry, path, ct)) Match(ItemRef.FromEntry(parent, entry, RelativeFolder(parent.Path)), path);
         if (!directory && _query.Archives is not null && _text is null)
             SearchArchive(ItemRef.FromEntry(parent, entry), null, ct);
     }
@@ -281,6 +281,10 @@ public sealed class SearchSession
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { Note(SearchLogKind.Unreadable, path, error.Message); }
         return false;
     }
+
+    /// <summary>A found item's folder relative to the searched root it lies under, as a result records it; null in a root.</summary>
+    private string? RelativeFolder(string folder) => _query.Roots.Select(root => Path.GetRelativePath(root, folder))
+        .FirstOrDefault(relative => relative != "." && relative != ".." && !relative.StartsWith("../", StringComparison.Ordinal) && !Path.IsPathRooted(relative));
 
     private void Match(ItemRef item, string path)
     {

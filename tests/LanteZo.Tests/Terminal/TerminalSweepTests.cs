@@ -89,4 +89,28 @@ public sealed partial class TerminalKeyTests
         JobsTakenIn();
         Assert.Equal("hello from the left panel\n", File.ReadAllText(Path.Join(Right, "notes.txt")));
     }
+
+    /// <summary>Find results opened in the panel keep each item's folder under the searched root: the panel names it,
+    /// and F5 in the copy review keeps it under TARGET.</summary>
+    [Fact]
+    public void FindResultsInThePanelKeepTheirRelativeFoldersForACopy()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "d"));
+        File.WriteAllText(Path.Join(Left, "d", "target.md"), "found words\n");
+        Screen(text => text.Contains("d/"));
+        Press("F");
+        Press("U", KeyMods.Ctrl);
+        Type("target.md");
+        Press("Enter");
+        Screen(text => text.Contains("P Panel") && text.Contains("/target.md"));
+        Press("P");
+        Assert.Contains(">  d/target.md", Screen(text => text.Contains(">  d/target.md")));
+        Press("F5");
+        Screen(text => text.Contains("Enter/F8 Start"));
+        Press("F5");
+        Assert.Contains("Keep relative paths", Screen(text => text.Contains("Enter/F8 Start") && text.Contains("Keep relative paths")));
+        Approve();
+        Screen(_ => File.Exists(Path.Join(Right, "d", "target.md")));
+        Assert.Equal("found words\n", File.ReadAllText(Path.Join(Right, "d", "target.md")));
+    }
 }
