@@ -1,5 +1,8 @@
 using LanteZo.Core.Commands;
+using LanteZo.Core.Edit;
+using LanteZo.Core.FileSystem;
 using LanteZo.Core.Jobs;
+using LanteZo.Core.Resources;
 using LanteZo.Core.State;
 using LanteZo.Terminal;
 using Xunit;
@@ -112,5 +115,18 @@ public sealed partial class TerminalKeyTests
         Approve();
         Screen(_ => File.Exists(Path.Join(Right, "d", "target.md")));
         Assert.Equal("found words\n", File.ReadAllText(Path.Join(Right, "d", "target.md")));
+    }
+
+    /// <summary>Discarding a retained server edit, as its review does, removes the private working copy and its
+    /// session folder; the working copy's identity is recorded when it is made, so the copy is not kept.</summary>
+    [Fact]
+    public void DiscardingARetainedServerEditRemovesItsWorkingCopy()
+    {
+        var store = new EditSessionStore(Path.Join(_root, "edits"), new PortableFileOperations());
+        var record = store.CreateRemoteFrom("profile", "server", "/srv/notes.txt", new LocalFileSystemProvider(),
+            ItemRef.ForFileSystemPath(Path.Join(Left, "notes.txt"), EntryKind.File), null, CancellationToken.None);
+        Assert.True(File.Exists(record.WorkingPath));
+        Assert.True(store.Discard(record, () => { }, CancellationToken.None).Complete);
+        Assert.False(Directory.Exists(Path.GetDirectoryName(Path.GetDirectoryName(record.WorkingPath))));
     }
 }
