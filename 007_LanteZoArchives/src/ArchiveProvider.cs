@@ -28,7 +28,8 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
 
     private readonly object _gate = new();
     private readonly Dictionary<string, ArchiveIndex> _indexes = new(StringComparer.Ordinal);
-    private readonly Dictionary<Location, ArchiveIndex> _views = [];
+    /// <summary>The open password views by archive root, oldest first; each stays until its own holder disposes it.</summary>
+    private readonly List<(Location Root, ArchiveIndex Index)> _views = [];
     private readonly ArchiveListings _listings = new();
 
     public override string Scheme => "arc";
@@ -111,9 +112,8 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         }
         lock (_gate)
         {
-            if (_views.Remove(root, out var old)) old.Dispose();
             index.Password = password;
-            _views[root] = index;
+            _views.Add((root, index));
         }
         return new PreparedLocation(location, new ViewLease(this, root, index));
     }
@@ -124,7 +124,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         ArgumentNullException.ThrowIfNull(location);
         lock (_gate)
         {
-            if (!_views.TryGetValue(location.WithPath(""), out var view) || view.Password is not { } held) return null;
+            if (View(location.WithPath("")) is not { Password: { } held }) return null;
             using var grant = held.CreateGrant();
             return grant.UseOnce(value => new ArchiveJobPassword(value));
         }
@@ -336,7 +336,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
     }
 
     /// <summary>
-    /// The index of the archive a location is in: the open view's, else a held unprotected index
+    /// The index of the archive a location is in: the newest open view's, else a held unprotected index
     /// that still matches the file, else a new one. An archive that needs a password to be listed
     /// throws <see cref="ArchiveReadPasswordRequiredException"/>.
     /// </summary>
@@ -346,7 +346,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         var root = location.WithPath("");
         lock (_gate)
         {
-            if (_views.TryGetValue(root, out var view))
+            if (View(root) is { } view)
             {
                 if (!view.StillMatches())
                     throw new IOException("The archive changed since it was opened. Go back and open it again.");
@@ -374,11 +374,14 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         if (indexes.Remove(archive, out var index)) index.Dispose();
     }
 
+    /// <summary>The newest open view of an archive root; null when none is open. Called under the gate.</summary>
+    private ArchiveIndex? View(Location root) => _views.FindLast(view => view.Root == root).Index;
+
     private void CloseView(Location root, ArchiveIndex index)
     {
         lock (_gate)
         {
-            if (_views.TryGetValue(root, out var current) && ReferenceEquals(current, index)) _views.Remove(root);
+            _views.Remove((root, index));
         }
         index.Dispose();
     }

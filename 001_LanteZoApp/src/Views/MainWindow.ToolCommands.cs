@@ -135,11 +135,9 @@ public sealed partial class MainWindow
     {
         var listing = tab.Listing;
         if (listing is not { IsDisposed: false, Location: { Container: { IsFileSystem: true } archive } at }) return;
-        // Refused for want of the password while the tab holds a view: another view of the archive replaced it and was closed.
         bool locked = !listing.IsRefreshing && listing.Error == new ArchiveReadPasswordRequiredException().Message;
-        if (at.Scheme != "arc" && !(at.Scheme == "zip" && locked) || tab.ArchiveViews.TryGetValue(archive, out var held) && (held is null || !locked))
+        if (at.Scheme != "arc" && !(at.Scheme == "zip" && locked) || tab.ArchiveViews.ContainsKey(archive))
             return;
-        held?.Dispose();
         tab.ArchiveViews[archive] = null;
         try
         {
