@@ -45,11 +45,12 @@ sealed class AnalysisRecipePreviews
     internal AnalysisMetric Metric { get; }
     internal AnalysisMetadataRecipe Recipe => _definition.Recipe;
     internal bool NeedsAllocation => Metric == AnalysisMetric.OnDisk
-        || Recipe is AnalysisMetadataRecipe.LargeFiles or AnalysisMetadataRecipe.SmallFiles
+        || Recipe is AnalysisMetadataRecipe.LargeFiles or AnalysisMetadataRecipe.SmallFiles or AnalysisMetadataRecipe.ManySmallFiles or AnalysisMetadataRecipe.AllocationDifference
             or AnalysisMetadataRecipe.LargeExtraData
         || _saved is not null && (_saved.Needs & AnalysisFilterNeeds.Allocation) != 0;
 
-    internal bool NeedsContextMarkers => Recipe is AnalysisMetadataRecipe.Duplicates or AnalysisMetadataRecipe.Hardlinks;
+    internal bool NeedsContextMarkers => Recipe is AnalysisMetadataRecipe.GeneratedBuildOutput or AnalysisMetadataRecipe.ApplicationCache
+        or AnalysisMetadataRecipe.Duplicates or AnalysisMetadataRecipe.Hardlinks;
     internal bool NeedsRelativePath => _saved?.Needs.HasFlag(AnalysisFilterNeeds.Path) == true;
 
     internal bool IncludesRoot(string id) => _rules?.IncludesRoot(id) ?? _saved!.Includes(id);

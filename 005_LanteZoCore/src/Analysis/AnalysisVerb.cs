@@ -15,7 +15,7 @@ public enum AnalysisVerb
     Delete = PermanentDelete,
     Remove = Recycle,
     PrimaryPreview = Preview,
-    ExamineContent = Preview,
+    ExamineContent = StableHash,
     FastNtfsReadOnlyMetadata = FastNtfs,
     Review,
     Cleanup,

@@ -13,6 +13,8 @@ public sealed class AnalysisTree : IAnalysisChartData
     public AnalysisMetric Metric => Projection.Metric;
     public bool FilterApplied { get; }
     public AnalysisGroupingDimension GroupingDimension { get; private set; }
+    /// <summary>Groups files by a dimension; the Folder hierarchy tree is the captured folder tree itself.</summary>
+    private bool Grouped => GroupingDimension is not (AnalysisGroupingDimension.None or AnalysisGroupingDimension.FolderHierarchy);
     public ImmutableDictionary<string, AnalysisGroupSummary> Groups { get; private init; } = ImmutableDictionary<string, AnalysisGroupSummary>.Empty;
     public string ComponentCoverageDescription { get; }
     public ulong BoundaryCount { get; }
@@ -73,7 +75,7 @@ public sealed class AnalysisTree : IAnalysisChartData
         // In folder mode an item with members, a shared or directory-allocation bucket, lists them
         // in ascending id order. Otherwise children sort unknown-and-zero last, then by value
         // descending, then by key. This gives the deterministic order that Other paging relies on.
-        var built = GroupingDimension == AnalysisGroupingDimension.None && item.Members.Length > 0
+        var built = !Grouped && item.Members.Length > 0
             ? item.Members.Select(id => Items[Key(id)]).Where(n => n.Visible).ToImmutableArray()
             : item.Children.Select(k => Items[k]).Where(n => n.Visible).OrderBy(n => n.Unknown && n.Value == 0).ThenByDescending(n => n.Value)
                 .ThenBy(n => n.Key, StringComparer.Ordinal).ToImmutableArray();
@@ -102,7 +104,7 @@ public sealed class AnalysisTree : IAnalysisChartData
         if (!Items.TryGetValue(key, out var item)) return false;
         // Grouped trees only drill into group items. Folder trees drill into directories and
         // member buckets.
-        return GroupingDimension != AnalysisGroupingDimension.None
+        return Grouped
             ? item.GroupDefinition is not null
             : item.Kind == AnalysisKind.Directory || item.Members.Length > 0;
     }
@@ -130,20 +132,20 @@ public sealed class AnalysisTree : IAnalysisChartData
             }
             if (!Items.TryGetValue(current, out var item)) continue;
             // A group whose member list alone exceeds the limit is rejected before any walking.
-            if (GroupingDimension != AnalysisGroupingDimension.None && item.Members.Length > 100000)
+            if (Grouped && item.Members.Length > 100000)
                 throw new InvalidOperationException("Refine this selection to at most 100,000 real paths.");
             // With matchingOnly the item must be visible. In grouped mode that is enough. In
             // folder mode with a filter the node itself must match. Without a filter directories
             // always count, while files count only if matching.
             if (item.NodeId is ulong id
-                && (!matchingOnly || item.Visible && (GroupingDimension != AnalysisGroupingDimension.None
+                && (!matchingOnly || item.Visible && (Grouped
                     || (FilterApplied ? Projection.MatchingNodes.Contains(id) : item.Kind != AnalysisKind.File || Projection.MatchingNodes.Contains(id)))))
                 Capture(id);
             foreach (ulong member in item.Members)
             {
                 // Folder-mode members must match the projection. Grouped members count when their
                 // own item is visible.
-                if (matchingOnly && !(GroupingDimension == AnalysisGroupingDimension.None
+                if (matchingOnly && !(!Grouped
                     ? Projection.MatchingNodes.Contains(member)
                     : Items.GetValueOrDefault(Key(member))?.Visible == true)) continue;
                 Capture(member);
@@ -413,7 +415,7 @@ public sealed class AnalysisTree : IAnalysisChartData
             // filter, or in the current scope, or retained elsewhere. Grouped trees judge the
             // filter by the captured filter set, folder trees by item visibility.
             if (!Items.TryGetValue(Key(id), out var item)) counter.Count(AnalysisMarkPlace.Missing);
-            else if (FilterApplied && (GroupingDimension != AnalysisGroupingDimension.None ? FilterVisible?.Contains(id) != true : !item.Visible))
+            else if (FilterApplied && (Grouped ? FilterVisible?.Contains(id) != true : !item.Visible))
                 counter.Count(AnalysisMarkPlace.HiddenByFilter);
             else counter.Count(current.Contains(id) ? AnalysisMarkPlace.Current : AnalysisMarkPlace.RetainedElsewhere);
         }

@@ -50,7 +50,7 @@ public sealed class DiskUsageWindowTests : IDisposable
             await CompareWithSavedAsync(disk);
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("\nObserved net change: +40 KB", StringComparison.Ordinal) == true);
         }
-        finally { disk.Close(); main.Close(); }
+        finally { disk.ForceClose(); main.Close(); }
     }
 
     [AvaloniaFact]
@@ -86,7 +86,7 @@ public sealed class DiskUsageWindowTests : IDisposable
             Click(actions.Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "History…")));
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Rows 1-2 of 2.", StringComparison.Ordinal) == true);
         }
-        finally { disk.Close(); again.Close(); }
+        finally { disk.ForceClose(); again.Close(); }
     }
 
     [AvaloniaFact]
@@ -100,7 +100,7 @@ public sealed class DiskUsageWindowTests : IDisposable
             grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Folder hierarchy");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "All locations");
         }
-        finally { disk.Close(); main.Close(); }
+        finally { disk.ForceClose(); main.Close(); }
     }
 
     [AvaloniaFact]
@@ -115,7 +115,7 @@ public sealed class DiskUsageWindowTests : IDisposable
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Marked entries · 3 across 1 captured locations");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Estimated primary-content reads · 24,576 B for 3 distinct candidate objects.");
         }
-        finally { disk.Close(); main.Close(); }
+        finally { disk.ForceClose(); main.Close(); }
     }
 
     [AvaloniaFact]
@@ -133,7 +133,7 @@ public sealed class DiskUsageWindowTests : IDisposable
             Assert.Equal(4, action.ItemCount);
             Assert.Equal(0, action.SelectedIndex);
         }
-        finally { disk.Close(); main.Close(); }
+        finally { disk.ForceClose(); main.Close(); }
     }
 
     /// <summary>Three same-size .dat files (two of them identical) and a larger file, in two folders.</summary>
@@ -151,7 +151,7 @@ public sealed class DiskUsageWindowTests : IDisposable
     }
 
     /// <summary>As Tools > Disk usage with the scan started at once; waits for the finished result.</summary>
-    private async Task<(MainWindow Main, DiskSpaceWindow Disk)> OpenAndScanAsync(string tree, string finished, string? data = null)
+    internal async Task<(MainWindow Main, DiskSpaceWindow Disk)> OpenAndScanAsync(string tree, string finished, string? data = null)
     {
         var app = (LanteZo.App.App)Application.Current!;
         var main = app.CreateMainWindow(new DesktopStartOptions(DataRoot: data ?? Path.Join(_root, "data"), Left: tree, Right: tree));
@@ -163,7 +163,7 @@ public sealed class DiskUsageWindowTests : IDisposable
         return (main, disk);
     }
 
-    private static async Task MarkAsync(DiskSpaceWindow disk, string query, int matches)
+    internal static async Task MarkAsync(DiskSpaceWindow disk, string query, int matches)
     {
         var search = await DesktopStartTests.Find<TextBox>(disk, t => t.Watermark?.ToString()?.StartsWith("Search within observations", StringComparison.Ordinal) == true);
         search.Text = query;
@@ -187,7 +187,7 @@ public sealed class DiskUsageWindowTests : IDisposable
         Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Compare mapped observations") && b.IsEffectivelyEnabled));
     }
 
-    private static void Click(Button button)
+    internal static void Click(Button button)
     {
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();

@@ -1,0 +1,98 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using LanteZo.App.Controls.DiskSpace;
+using LanteZo.App.Views;
+using LanteZo.Core.Analysis;
+using Xunit;
+using static LanteZo.Tests.App.DiskUsageWindowTests;
+
+namespace LanteZo.Tests.App;
+
+/// <summary>
+/// Issue 23 as a user meets it in the disk-usage window, headless: marks under Folder hierarchy,
+/// the recipes that read markers or allocation, and the reasons shown for refused file actions.
+/// </summary>
+public sealed class DiskUsageIssue23Tests : IDisposable
+{
+    private readonly DiskUsageWindowTests _usage = new();
+    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-usage-23-").FullName;
+
+    [AvaloniaFact]
+    public async Task FolderHierarchyCountsFilteredMarksInTheirScope()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        File.WriteAllBytes(Path.Join(tree, "a", "two.dat"), new byte[8192]);
+        File.WriteAllBytes(Path.Join(tree, "big.bin"), new byte[65536]);
+        var (main, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 3");
+        try
+        {
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.Items.OfType<object>().Any(item => item.ToString() == "Folder hierarchy"));
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Folder hierarchy");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "All locations");
+            await MarkAsync(disk, "ext:dat", 2);
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("2 marked", StringComparison.Ordinal) == true
+                && t.Text.Contains("2 in this scope", StringComparison.Ordinal) && t.Text.Contains("0 marked items hidden by filters", StringComparison.Ordinal));
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task RecipesThatReadMarkersOrAllocationFindTheirCandidates()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "proj", "obj")).Parent!.Parent!.FullName;
+        File.WriteAllText(Path.Join(tree, "proj", "proj.csproj"), "<Project/>");
+        File.WriteAllText(Path.Join(tree, "proj", "obj", "project.assets.json"), "{}");
+        File.WriteAllText(Path.Join(tree, "proj", "obj", "project.nuget.cache"), "{}");
+        var (main, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 3");
+        try
+        {
+            await PreviewRecipeAsync(disk, ".NET restore output");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("2 candidates · 0 uncertain", StringComparison.Ordinal) == true);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Close preview")));
+            await PreviewRecipeAsync(disk, "Logical and allocated size differences");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("file paths with measured differences · 0 uncertain", StringComparison.Ordinal) == true);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Close preview")));
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task RefusedContentReadsAndCleanupShowTheirCapabilityReasons()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        File.WriteAllBytes(Path.Join(tree, "two.dat"), new byte[8192]);
+        var (main, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 2");
+        try
+        {
+            await MarkAsync(disk, "ext:dat", 2);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review duplicate candidates…") && b.IsEffectivelyEnabled));
+            var capabilities = new AnalysisCapabilities();
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == capabilities.For(AnalysisVerb.StableHash).Reason);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Close review")));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review cleanup") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == capabilities.For(AnalysisVerb.Recycle).Reason);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Cancel / Keep files")));
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    /// <summary>Actions > Candidate recipes…, the named recipe over every captured location, then View candidates.</summary>
+    private static async Task PreviewRecipeAsync(DiskSpaceWindow disk, string title)
+    {
+        var actions = await DesktopStartTests.Find<AnalysisActions>(disk, m => m.IsEffectivelyVisible);
+        Click(actions.Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "Candidate recipes…")));
+        (await DesktopStartTests.Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Candidate recipe")).SelectedItem = title;
+        (await DesktopStartTests.Find<ListBox>(disk, l => AutomationProperties.GetName(l) == "Locations for candidate preview")).SelectAll();
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "View candidates") && b.IsEffectivelyEnabled));
+    }
+
+    public void Dispose()
+    {
+        _usage.Dispose();
+        try { Directory.Delete(_root, recursive: true); }
+        catch (IOException) { }
+    }
+}
