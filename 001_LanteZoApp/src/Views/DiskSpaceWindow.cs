@@ -239,8 +239,11 @@ public sealed partial class DiskSpaceWindow : Window
         int index = _sessions.IndexOf(view);
         if (index < 0 || index >= _items.Count || _items[index] is not AnalysisTabItem tab) return;
         string name = TabName(view, tab.Role);
-        // A header that already starts with this name keeps its suffix.
-        if (tab.Header is string current && (current == name || current.StartsWith(name + " · ", StringComparison.Ordinal)))
+        // A header that already starts with this name keeps its suffix, and one that wears this
+        // name with the number UniqueTabName gave it keeps that number.
+        if (tab.Header is string current && (current == name || current.StartsWith(name + " · ", StringComparison.Ordinal)
+            || current.Length > name.Length + 3 && current.StartsWith(name + " (", StringComparison.Ordinal) && current[^1] == ')'
+                && int.TryParse(current.AsSpan(name.Length + 2, current.Length - name.Length - 3), out _)))
             return;
         string unique = UniqueTabName(name, tab);
         tab.Header = unique;

@@ -17,7 +17,7 @@ public enum AnalysisDuplicateCandidateState
     Excluded = ExcludedByPolicy,
     Ineligible = NotRegularFile,
     CloudOrOffline = Cloud,
-    HardlinkAmbiguous = HardLinkAlias,
-    ContainedByDuplicate,
-    NotAGroundTruthDuplicate
+    HardlinkAmbiguous = UnverifiedObject,
+    ContainedByDuplicate = HardLinkAlias,
+    NotAGroundTruthDuplicate = NoSizePeer
 }

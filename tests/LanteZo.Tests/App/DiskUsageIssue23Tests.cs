@@ -1,6 +1,7 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using LanteZo.App.Controls.DiskSpace;
 using LanteZo.App.Views;
 using LanteZo.Core.Analysis;
@@ -64,17 +65,41 @@ public sealed class DiskUsageIssue23Tests : IDisposable
         string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
         File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
         File.WriteAllBytes(Path.Join(tree, "two.dat"), new byte[8192]);
-        var (main, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 2");
+        File.WriteAllBytes(Path.Join(tree, "lone.dat"), new byte[100]);
+        var (main, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 3");
         try
         {
-            await MarkAsync(disk, "ext:dat", 2);
+            await MarkAsync(disk, "ext:dat", 3);
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review duplicate candidates…") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("lone.dat · No separate marked object with this size", StringComparison.Ordinal) == true);
             var capabilities = new AnalysisCapabilities();
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == capabilities.For(AnalysisVerb.StableHash).Reason);
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Close review")));
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review cleanup") && b.IsEffectivelyEnabled));
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == capabilities.For(AnalysisVerb.Recycle).Reason);
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Cancel / Keep files")));
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ARescanTabKeepsItsNumberWhileItsViewChanges()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (main, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 1");
+        try
+        {
+            for (int rescan = 0; rescan < 2; rescan++)
+            {
+                Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Rescan all") && b.IsEffectivelyEnabled));
+                await DesktopStartTests.Find<TabItem>(disk, t => Equals(t.Header, rescan == 0 ? "tree (rescan)" : "tree (rescan) (2)") && t.IsSelected);
+                await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Finished." && t.IsEffectivelyVisible);
+            }
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.Items.OfType<object>().Any(item => item.ToString() == "Folder hierarchy"));
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Folder hierarchy");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "All locations" && t.IsEffectivelyVisible);
+            Assert.Contains(disk.GetVisualDescendants().OfType<TabItem>(), t => Equals(t.Header, "tree (rescan) (2)"));
         }
         finally { disk.ForceClose(); main.Close(); }
     }
