@@ -120,7 +120,7 @@ public sealed partial class DiskSpaceWindow
         private readonly Button _runtimeStop = new() { Content = "Stop", IsVisible = false };
         private readonly Button _runtimeBranch = new() { Content = "Refresh branch" };
         private readonly Button _runtimeStopBranch = new() { Content = "Stop branch refresh", IsVisible = false };
-        private readonly Button _volumeCapacityRibbon = new() { Content = "Volume capacity", IsVisible = false };
+        private readonly Button _volumeCapacityRibbon = new() { Content = new TextBlock { Text = "Volume capacity" }, IsVisible = false };
         private readonly List<(AnalysisHierarchySort Order, Button Button, TextBlock Label, string Text)> _indexedSortHeaders = [];
         private readonly CancellationTokenSource _lifetime = new();
         // The buttons whose action reads the selected entry's recorded evidence.

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using LanteZo.App.Controls.DiskSpace;
+using LanteZo.App.Services;
 using LanteZo.App.Views;
 using LanteZo.Core.Analysis;
 using Xunit;
@@ -100,6 +101,28 @@ public sealed class DiskUsageIssue23Tests : IDisposable
             grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Folder hierarchy");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "All locations" && t.IsEffectivelyVisible);
             Assert.Contains(disk.GetVisualDescendants().OfType<TabItem>(), t => Equals(t.Header, "tree (rescan) (2)"));
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task APrivateIndexScanOpensItsRecordedResult()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var app = (LanteZo.App.App)Avalonia.Application.Current!;
+        var main = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: tree, Right: tree));
+        main.Show();
+        main.Model.Services.Windows.Open([tree], null);
+        var disk = main.Model.Services.Windows.Window!;
+        try
+        {
+            (await DesktopStartTests.Find<Expander>(disk, e => Equals(e.Header, "Options"))).IsExpanded = true;
+            (await DesktopStartTests.Find<CheckBox>(disk, c => AutomationProperties.GetName(c) == "Use a private index for standard analysis")).IsChecked = true;
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Start analysis") && b.IsEffectivelyEnabled));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Open recorded result") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+            await DesktopStartTests.Find<TabItem>(disk, t => Equals(t.Header, "tree (recorded)") && t.IsSelected);
+            await DesktopStartTests.Find<Button>(disk, b => b.IsEffectivelyVisible && (b.Content as TextBlock)?.Text?.StartsWith("Volume capacity · ", StringComparison.Ordinal) == true);
         }
         finally { disk.ForceClose(); main.Close(); }
     }
