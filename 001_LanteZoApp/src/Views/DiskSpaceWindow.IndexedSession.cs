@@ -151,13 +151,19 @@ public sealed partial class DiskSpaceWindow
                 _selection.ClearMarks();
                 RefreshSelection();
             };
-            _stageBasket.Click += (_, _) => ToggleMark(_focus);
+            // As its help says: the marks, or the focused entry when nothing is marked, join the basket.
+            _stageBasket.Click += (_, _) =>
+            {
+                try { _selection.StageCaptured(_selection.Marks.Count != 0 ? _selection.Marks : [_focus]); }
+                catch (InvalidOperationException ex) { _status.Text = ex.Message; }
+                RefreshSelection();
+            };
             _reviewBasket.Click += async (_, _) => await ReviewCapturedAsync(true);
             _reviewCleanup.Click += async (_, _) => await ReviewCleanupAsync(AnalysisVerb.Review);
             AutomationProperties.SetHelpText(_reviewCleanup, "Review marked entries, or the focused real entry when there are no marks.");
-            _reviewBasketActions.Click += async (_, _) => await ReviewCapturedAsync(true);
+            _reviewBasketActions.Click += async (_, _) => await ReviewCleanupAsync(AnalysisVerb.ReviewBasket, basket: true);
             _reviewMarked.Click += async (_, _) => await ReviewCapturedAsync(false);
-            _reviewDuplicates.Click += async (_, _) => await ReviewCapturedAsync(false);
+            _reviewDuplicates.Click += async (_, _) => await ReviewDuplicatesAsync();
             _recountMarks.Click += async (_, _) => await RecountMarksAsync();
             _clearBasket.Click += (_, _) => { CancelTableRange(); _selection.ClearBasket(); _reviewingBasket = false; RefreshSelection(); };
             // Tunnel routing sees Space and Escape before the ListBox does. Handling them keeps

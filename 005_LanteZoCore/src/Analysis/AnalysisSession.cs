@@ -1045,7 +1045,7 @@ public sealed partial class AnalysisSession : IDisposable
                 {
                 }
                 SessionIdentity identity;
-                AnalysisPhase phase;
+                AnalysisPhase phase, ended;
                 NamespaceCoverage coverage;
                 AnalysisFreshness freshness;
                 lock (_sync)
@@ -1053,7 +1053,9 @@ public sealed partial class AnalysisSession : IDisposable
                     if (_disposed) return;
                     _indexing = true;
                     _activeDevice = _storage!.Devices;
-                    // The phase moves to Finalizing unless the run already stopped or failed.
+                    // The phase moves to Finalizing unless the run already stopped or failed; the
+                    // recorded dataset keeps the phase the walk ended in.
+                    ended = _phase;
                     phase = _phase is AnalysisPhase.Stopped or AnalysisPhase.Failed ? _phase : AnalysisPhase.Finalizing;
                     coverage = !_partial && _phase == AnalysisPhase.Finished && _ntfs is null ? NamespaceCoverage.Full : NamespaceCoverage.Partial;
                     freshness = _freshness;
@@ -1063,7 +1065,7 @@ public sealed partial class AnalysisSession : IDisposable
                     _final ??= Capture();
                     identity = _identity with { Revision = ++_revision, ObservedUtc = DateTimeOffset.UtcNow };
                 }
-                var publish = await _writer!.CompleteAsync(identity, phase, coverage, _finalizeCancel.Token, freshness).ConfigureAwait(false);
+                var publish = await _writer!.CompleteAsync(identity, ended, coverage, _finalizeCancel.Token, freshness).ConfigureAwait(false);
                 var retain = false;
                 lock (_sync)
                 {

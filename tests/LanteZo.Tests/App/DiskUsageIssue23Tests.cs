@@ -106,7 +106,7 @@ public sealed class DiskUsageIssue23Tests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task APrivateIndexScanOpensItsRecordedResult()
+    public async Task APrivateIndexScanOpensItsFinishedRecordedResult()
     {
         string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
         File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
@@ -120,9 +120,26 @@ public sealed class DiskUsageIssue23Tests : IDisposable
             (await DesktopStartTests.Find<Expander>(disk, e => Equals(e.Header, "Options"))).IsExpanded = true;
             (await DesktopStartTests.Find<CheckBox>(disk, c => AutomationProperties.GetName(c) == "Use a private index for standard analysis")).IsChecked = true;
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Start analysis") && b.IsEffectivelyEnabled));
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.Items.OfType<object>().Any(item => item.ToString() == "No grouping"));
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "No grouping");
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Open recorded result") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
             await DesktopStartTests.Find<TabItem>(disk, t => Equals(t.Header, "tree (recorded)") && t.IsSelected);
             await DesktopStartTests.Find<Button>(disk, b => b.IsEffectivelyVisible && (b.Content as TextBlock)?.Text?.StartsWith("Volume capacity · ", StringComparison.Ordinal) == true);
+            // The recorded result of a finished scan is finished too: its cleanup review gives the capability's reason.
+            var mark = await DesktopStartTests.Find<CheckBox>(disk, c => AutomationProperties.GetName(c) is "Mark tree" or "Mark one.dat" && c.IsEffectivelyVisible);
+            mark.IsChecked = true;
+            Click(mark);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review cleanup") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == new AnalysisCapabilities().For(AnalysisVerb.Recycle).Reason);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Cancel / Keep files")));
+            // Its duplicate and basket-action buttons open their own reviews.
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review duplicate candidates") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == new AnalysisCapabilities().For(AnalysisVerb.StableHash).Reason);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Close review")));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Add to review basket") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review basket actions…") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+            Assert.Equal(4, (await DesktopStartTests.Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Cleanup action")).ItemCount);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Cancel / Keep files")));
         }
         finally { disk.ForceClose(); main.Close(); }
     }
