@@ -100,9 +100,9 @@ public static class TreeCompare
 
     private static readonly LocalFileSystemProvider Local = new();
 
-    /// <summary>The item's reviewed tree as compared; null without an item or when it cannot be captured whole.</summary>
+    /// <summary>The item's reviewed tree as compared, links as entries; null without an item or when it cannot be captured whole.</summary>
     private static Jobs.ReviewedSourceTree? TreeOf(FileSystem.IFileSystemOperations files, string path, EntryData? item, CancellationToken ct) =>
-        item is not null && Jobs.FileTreeReview.Capture(path, files, Local, ct.ThrowIfCancellationRequested) is { } tree
+        item is not null && Jobs.FileTreeReview.Capture(path, files, Local, ct.ThrowIfCancellationRequested, allowLinks: true) is { } tree
             ? new Jobs.ReviewedSourceTree(tree, Local) : null;
 
     /// <summary>All a (real) folder holds as compared.</summary>

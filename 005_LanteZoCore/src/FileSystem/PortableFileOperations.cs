@@ -23,7 +23,7 @@ public partial class PortableFileOperations : IFileSystemOperations
         var link = entry.LinkTarget is not null;
         var directory = (attributes & FileAttributes.Directory) != 0;
         return new FileSystemItemInfo(entry.FullName, entry.Name, directory, link,
-            !directory && !link && entry is FileInfo file ? file.Length : 0,
+            !directory && entry is FileInfo file ? file.Length : 0,
             entry.LastWriteTimeUtc, entry.CreationTimeUtc, attributes)
         {
             LinkTarget = entry.LinkTarget,

@@ -234,17 +234,7 @@ public sealed partial class TerminalKeyTests : TerminalSessionFixture
         Press("R", KeyMods.Ctrl);
         Screen(text => text.Contains("only.txt"));
         Press("Tab");
-        Text("=");
-        Press("Down");
-        Press("Down");
-        Press("Down");
-        Press("Space");
-        Press("Enter");
-        Screen(text => text.Contains("SYNCHRONIZE"));
-        Thread.Sleep(300);
-        Press("M");
-        Press("P");
-        Assert.Contains("DELETE  only.txt", Screen(text => text.Contains("MIRROR PERMANENT")));
+        Assert.Contains("DELETE  only.txt", PermanentMirrorReview());
         Press("Enter");
         Type("delete");
         Approve();
