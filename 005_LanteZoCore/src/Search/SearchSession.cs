@@ -176,7 +176,7 @@ public sealed class SearchSession
                 {
                     FileSystemInfo info = item.IsContainer ? new DirectoryInfo(path) : new FileInfo(path);
                     if (!info.Exists) { Note(SearchLogKind.Vanished, path, "No longer there."); return true; }
-                    Test(item.Parent, LocalFileSystemProvider.ToEntry(info), path, token);
+                    Test(item.Parent, LocalFileSystemProvider.ToEntry(info), path, token, item.RelativeFolder);
                 }
                 catch (Exception error) when (error is UnauthorizedAccessException or IOException)
                 {
@@ -187,12 +187,12 @@ public sealed class SearchSession
         }
     }
 
-    /// <summary>Tests one entry and, for an archive with archive reading on, its members.</summary>
-    private void Test(Location parent, EntryData entry, string path, CancellationToken ct)
+    /// <summary>Tests one entry and, for an archive with archive reading on, its members; a result searched within keeps its folder.</summary>
+    private void Test(Location parent, EntryData entry, string path, CancellationToken ct, string? relativeFolder = null)
     {
         var directory = entry.IsContainer;
         if (!directory) Interlocked.Increment(ref FilesExamined);
-        if (IsMatch(entry, path, ct)) Match(ItemRef.FromEntry(parent, entry, RelativeFolder(parent.Path)), path);
+        if (IsMatch(entry, path, ct)) Match(ItemRef.FromEntry(parent, entry, relativeFolder ?? RelativeFolder(parent.Path)), path);
         if (!directory && _query.Archives is not null && _text is null)
             SearchArchive(ItemRef.FromEntry(parent, entry), null, ct);
     }

@@ -1,8 +1,11 @@
+using LanteZo.Core.Resources;
+using LanteZo.Core.Search;
+using LanteZo.Core.Threading;
 using Xunit;
 
 namespace LanteZo.Tests.Terminal;
 
-/// <summary>Follow-up faults of the terminal's synchronize.</summary>
+/// <summary>Follow-up faults of the terminal's synchronize and Find.</summary>
 public sealed partial class TerminalKeyTests
 {
     /// <summary>A link only in the target is read as compared (its own length, its reviewed entry), so a mirror
@@ -22,6 +25,20 @@ public sealed partial class TerminalKeyTests
         Screen(_ => Directory.GetFileSystemEntries(Right).Length == 1);
         Assert.Equal([Path.Join(Right, "notes.txt")], Directory.GetFileSystemEntries(Right));
         Assert.Equal("kept\n", File.ReadAllText(outside));
+    }
+
+    /// <summary>A search within results keeps each result's folder under the root first searched.</summary>
+    [Fact]
+    public void ASearchWithinResultsKeepsTheResultsRelativeFolders()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "d"));
+        File.WriteAllText(Path.Join(Left, "d", "target.md"), "found words\n");
+        var found = new ItemRef(Location.FileSystem(Path.Join(Left, "d")), "target.md", EntryKind.File) { RelativeFolder = "d" };
+        var results = new ResultSet("within", "Find", "within");
+        using var io = new DeviceIoScheduler();
+        var query = new SearchQuery { WithinResults = [(found, Path.Join(Left, "d", "target.md"))] };
+        new SearchSession(query, results, io).Run(CancellationToken.None);
+        Assert.Equal("d", Assert.Single(results.Snapshot()).Item1.RelativeFolder);
     }
 
     /// <summary>Compares the panels with subfolders and opens the synchronize review as a permanent mirror; returns its screen.</summary>
