@@ -25,6 +25,7 @@ internal static class TransferReviewDialog
         Avalonia.Automation.AutomationProperties.SetName(destination, input.TargetLabel);
         var hidden = new CheckBox { Content = $"Include {input.HiddenMarked:N0} hidden marked item(s)", IsChecked = true, IsVisible = input.HiddenMarked > 0 };
         var verify = new CheckBox { Content = "Verify the copy by reading it back", IsVisible = input.Kind == JobKind.Copy };
+        var placement = new ComboBox { ItemsSource = new[] { "Choose when ambiguous", "Into folder", "Use exact name" }, SelectedIndex = 0, IsVisible = !exact };
         var state = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 560 };
         var closer = new DialogCloser();
         LocalCopyReview? review = null;
@@ -43,7 +44,12 @@ internal static class TransferReviewDialog
             try
             {
                 prepared = await draft.PrepareAsync(new LocalCopyInput(destination.Text ?? "",
-                    exact ? LocalCopyDestinationMode.ParentAndName : LocalCopyDestinationMode.Automatic,
+                    exact ? LocalCopyDestinationMode.ParentAndName : placement.SelectedIndex switch
+                    {
+                        1 => LocalCopyDestinationMode.IntoFolder,
+                        2 => LocalCopyDestinationMode.ExactName,
+                        _ => LocalCopyDestinationMode.Automatic,
+                    },
                     hidden.IsChecked == true, Options(), suggested, false, input.Kind, rename));
             }
             catch (OperationCanceledException) { return; }
@@ -57,6 +63,7 @@ internal static class TransferReviewDialog
         destination.TextChanged += (_, _) => { suggested = false; Prepare(); };
         hidden.IsCheckedChanged += (_, _) => Prepare();
         verify.IsCheckedChanged += (_, _) => Prepare();
+        placement.SelectionChanged += (_, _) => Prepare();
         // Once focused, only the name's stem is selected, so typing replaces the stem and keeps the extension.
         bool selected = false;
         if (select is { } range)
@@ -73,7 +80,7 @@ internal static class TransferReviewDialog
         var content = new StackPanel
         {
             Spacing = 6,
-            Children = { new TextBlock { Text = verb + " " + input.Summary + (rename ? " to:" : " to:"), TextWrapping = TextWrapping.Wrap }, destination, hidden, verify, state },
+            Children = { new TextBlock { Text = verb + " " + input.Summary + (rename ? " to:" : " to:"), TextWrapping = TextWrapping.Wrap }, destination, placement, hidden, verify, state },
         };
         var buttons = new DialogButtonList(
             new DialogButton(verb, QueueMode.Automatic, IsDefault: true),

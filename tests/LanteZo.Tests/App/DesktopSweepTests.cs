@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using LanteZo.App.Services;
 using LanteZo.App.Views;
@@ -33,6 +34,8 @@ public sealed class DesktopSweepTests : IDisposable
         window.Show();
         var tab = window.Model.ActiveTab!;
         await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FindStoreIndex(ready) >= 0);
+        foreach (var panel in window.Model.Workspace.Panels)
+            await Until(() => panel.ActiveTab!.Listing.State == ListingState.Ready);
         return window;
     }
 
@@ -47,6 +50,28 @@ public sealed class DesktopSweepTests : IDisposable
             await Find<TextBlock>(window, text => text.Text == "0 items" && panel.IsVisualAncestorOf(text));
             window.Model.Execute("nav.toggleHidden");
             await Find<TextBlock>(window, text => text.Text == "1 items" && panel.IsVisualAncestorOf(text));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AMoveToANewNameRunsOnceUseExactNameIsChosen()
+    {
+        File.WriteAllText(Path.Join(_left, "draft.txt"), "text");
+        var window = await OpenAsync("draft.txt");
+        try
+        {
+            Assert.True(window.Model.ActiveTab!.Listing.FocusName("draft.txt"));
+            window.Model.Execute("file.move");
+            var destination = await Find<TextBox>(window, box => Avalonia.Automation.AutomationProperties.GetName(box) == "Destination");
+            destination.Text = Path.Join(_right, "final.txt");
+            await Find<TextBlock>(window, text => text.Text == "Choose Into folder or Use exact name for this new path.");
+            (await Find<ComboBox>(window, box => box.ItemCount == 3)).SelectedIndex = 2;
+            var move = await Find<Button>(window, button => Equals(button.Content, "Move") && button.IsEffectivelyEnabled);
+            move.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => File.Exists(Path.Join(_right, "final.txt")));
+            Assert.Equal("text", File.ReadAllText(Path.Join(_right, "final.txt")));
+            Assert.False(File.Exists(Path.Join(_left, "draft.txt")));
         }
         finally { window.Close(); }
     }
