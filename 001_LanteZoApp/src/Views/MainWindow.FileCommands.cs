@@ -50,10 +50,11 @@ public sealed partial class MainWindow
     private string? TransferRefusal(JobKind kind)
     {
         if (Model.ActiveTab?.Location is not { } source || !(source.IsFileSystem || ResultSetProvider.IsResultSet(source)
-                || (kind == JobKind.Copy && source.Container is { IsFileSystem: true })))
+                || (kind == JobKind.Copy && (source.Container is { IsFileSystem: true } || source.Scheme == "sftp"))))
             return kind == JobKind.Copy ? "Open a local folder, an archive or a result set first." : "Open a local folder or a result set first.";
         if (Selection().Count == 0) return "Mark or focus the items first.";
-        if (OtherTab()?.Location is not { IsFileSystem: true }) return "Open a local folder in the other panel to " + (kind == JobKind.Copy ? "copy" : "move") + " into.";
+        bool upload = kind == JobKind.Copy && OtherTab()?.Location is { Scheme: "sftp" } && (source.IsFileSystem || source.Scheme == "sftp");
+        if (OtherTab()?.Location is not { IsFileSystem: true } && !upload) return "Open a local folder in the other panel to " + (kind == JobKind.Copy ? "copy" : "move") + " into.";
         return null;
     }
 
@@ -82,9 +83,22 @@ public sealed partial class MainWindow
         var target = inPlace ? tab : OtherTab();
         if (target?.Location is not { } suggestion) return;
         var items = Selection();
-        if (!inPlace && sourceLocation.Container is { IsFileSystem: true })
+        // A copy to a server folder runs as the server's copy job, which checks the target folder itself.
+        if (!inPlace && suggestion.Scheme == "sftp")
         {
-            string archive = Path.GetFileName(sourceLocation.Container.Path);
+            string server = services.Providers.Display(suggestion);
+            if (!await vm.Dialogs.ConfirmAsync("Copy", "Copy " + SelectionSummary(items) + " to " + Formatters.SafeName(server) + "?", "Copy")) return;
+            var upload = services.Jobs.Submit(new JobRequest
+            {
+                Kind = JobKind.Copy, Sources = items, Destination = suggestion,
+                Options = new TransferOptions { Conflicts = ConflictPolicy.Ask }, Description = "Copy " + SelectionSummary(items) + " to " + server,
+            });
+            vm.Notify(upload.Title + " started.");
+            return;
+        }
+        if (!inPlace && (sourceLocation.Container is { IsFileSystem: true } || sourceLocation.Scheme == "sftp"))
+        {
+            string archive = sourceLocation.Container is { } container ? Path.GetFileName(container.Path) : services.Providers.Display(sourceLocation);
             if (await vm.Dialogs.ShowInputAsync("Copy", "Copy " + SelectionSummary(items) + " out of “" + Formatters.SafeName(archive) + "” into:", suggestion.Path) is { Length: > 0 } typed)
                 await ExtractAsync(items, Path.GetFullPath(typed, suggestion.Path), "Copy " + SelectionSummary(items) + " out of " + archive);
             return;

@@ -76,6 +76,52 @@ public sealed class DesktopSweepTests : IDisposable
         finally { window.Close(); }
     }
 
+    /// <summary>The test servers' settings; a missing one fails the test (eval "$(bash .ci/servers.sh)" first).</summary>
+    private static string Env(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value
+        ? value : throw new InvalidOperationException(name + " is not set: eval \"$(bash .ci/servers.sh)\" first.");
+
+    [AvaloniaFact]
+    public async Task F5CopiesALocalFileToTheConnectedSftpFolderAndBack()
+    {
+        string name = "desktop-" + Guid.NewGuid().ToString("N")[..8] + ".txt";
+        string onServer = Path.Join(Env("LANTEZO_TEST_HOME"), "files", name);
+        File.WriteAllText(Path.Join(_right, name), "up and down");
+        File.WriteAllText(Path.Join(_left, "local.txt"), "");
+        var window = await OpenAsync("local.txt");
+        try
+        {
+            var vm = window.Model;
+            var remote = vm.ActiveTab!;
+            vm.Execute("net.sftpConnect");
+            (await Find<TextBox>(window, box => box.Text?.StartsWith("sftp://") == true)).Text =
+                $"sftp://{Env("LANTEZO_TEST_USER")}@{Env("LANTEZO_TEST_HOST")}:{Env("LANTEZO_SFTP_PORT")}/~/files";
+            (await Find<Button>(window, button => Equals(button.Content, "OK"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            (await Find<Button>(window, button => Equals(button.Content, "Trust until exit"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            (await Find<TextBox>(window, box => box.PasswordChar != default)).Text = Env("LANTEZO_TEST_PASSWORD");
+            (await Find<Button>(window, button => Equals(button.Content, "Sign in"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => remote.Listing.State == ListingState.Ready && remote.Location?.Scheme == "sftp");
+
+            vm.Execute("panel.switch");
+            Assert.True(vm.ActiveTab!.Listing.FocusName(name));
+            vm.Execute("file.copy");
+            (await Find<Button>(window, button => Equals(button.Content, "Copy"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => File.Exists(onServer) && File.ReadAllText(onServer) == "up and down");
+
+            File.Delete(Path.Join(_right, name));
+            vm.Execute("panel.switch");
+            await Until(() => remote.Listing.FocusName(name));
+            vm.Execute("file.copy");
+            (await Find<Button>(window, button => Equals(button.Content, "OK"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => File.Exists(Path.Join(_right, name)));
+            Assert.Equal("up and down", File.ReadAllText(Path.Join(_right, name)));
+        }
+        finally
+        {
+            window.Close();
+            File.Delete(onServer);
+        }
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(_root, recursive: true); }
