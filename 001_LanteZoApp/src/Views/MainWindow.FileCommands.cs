@@ -20,11 +20,11 @@ public sealed partial class MainWindow
         var vm = Model;
         vm.Register("file.copy", () => TransferAsync(JobKind.Copy), () => TransferRefusal(JobKind.Copy));
         vm.Register("file.move", () => TransferAsync(JobKind.Move), () => TransferRefusal(JobKind.Move));
-        vm.Register("file.rename", () => TransferAsync(JobKind.Move, rename: true), () => OneItemRefusal());
+        vm.Register("file.rename", () => TransferAsync(JobKind.Move, rename: true), () => OneItemRefusal(server: true));
         vm.Register("file.duplicate", () => TransferAsync(JobKind.Copy, duplicate: true), () => OneItemRefusal());
         vm.Register("file.delete", () => DeleteAsync(permanent: false), () => DeleteRefusal());
         vm.Register("file.deletePermanent", () => DeleteAsync(permanent: true), () => DeleteRefusal());
-        vm.Register("file.mkdir", () => CreateItemAsync(JobKind.CreateDirectory), () => LocalFolderRefusal());
+        vm.Register("file.mkdir", () => CreateItemAsync(JobKind.CreateDirectory), () => LocalFolderRefusal(server: true));
         vm.Register("file.editNew", () => CreateItemAsync(JobKind.CreateFile), () => LocalFolderRefusal());
         RegisterOpenCommands();
         RegisterSearchAndArchiveCommands();
@@ -44,8 +44,9 @@ public sealed partial class MainWindow
     private TabViewModel? OtherTab() =>
         Model.Workspace.Panels.FirstOrDefault(p => !ReferenceEquals(p, Model.Workspace.ActivePanel))?.ActiveTab;
 
-    private string? LocalFolderRefusal() =>
-        Model.ActiveTab?.Location is { IsFileSystem: true } ? null : "Open a local folder first.";
+    /// <param name="server">Whether a connected server folder takes the command too, as the server's own job.</param>
+    private string? LocalFolderRefusal(bool server = false) =>
+        Model.ActiveTab?.Location is { IsFileSystem: true } || server && Model.ActiveTab?.Location is { Scheme: "sftp" } ? null : "Open a local folder first.";
 
     private string? TransferRefusal(JobKind kind)
     {
@@ -58,14 +59,14 @@ public sealed partial class MainWindow
         return null;
     }
 
-    private string? OneItemRefusal()
+    private string? OneItemRefusal(bool server = false)
     {
-        if (LocalFolderRefusal() is { } refusal) return refusal;
+        if (LocalFolderRefusal(server) is { } refusal) return refusal;
         if (Model.ActiveTab!.Listing.HasMarks) return "Clear the marks, and focus the one item.";
         return Focused() is null ? "Focus a file or folder first." : null;
     }
 
-    private string? DeleteRefusal() => LocalFolderRefusal() ?? (Selection().Count == 0 ? "Mark or focus the items first." : null);
+    private string? DeleteRefusal() => LocalFolderRefusal(server: true) ?? (Selection().Count == 0 ? "Mark or focus the items first." : null);
 
     private string SelectionSummary(IReadOnlyList<ItemRef> items) =>
         items.Count == 1 ? "“" + Formatters.SafeName(items[0].Name) + "”" : $"{items.Count:N0} items";
@@ -83,6 +84,12 @@ public sealed partial class MainWindow
         var target = inPlace ? tab : OtherTab();
         if (target?.Location is not { } suggestion) return;
         var items = Selection();
+        if (rename && sourceLocation.Scheme == "sftp")
+        {
+            if (Focused() is { } item && await vm.Dialogs.ShowInputAsync("Rename", "Rename “" + Formatters.SafeName(item.Name) + "” on the server to:", item.Name) is { Length: > 0 } newName && newName != item.Name)
+                vm.Notify(services.Jobs.Submit(new JobRequest { Kind = JobKind.RemoteRename, Sources = [item], NewName = newName, Description = "Rename " + item.Name + " to " + newName }).Title + " started.");
+            return;
+        }
         // A copy to a server folder runs as the server's copy job, which checks the target folder itself.
         if (!inPlace && suggestion.Scheme == "sftp")
         {
@@ -134,8 +141,15 @@ public sealed partial class MainWindow
     {
         var vm = Model;
         var services = vm.Services;
-        if (vm.ActiveTab is not { Location.IsFileSystem: true } tab) return;
+        if (vm.ActiveTab is not { Location: { IsFileSystem: true } or { Scheme: "sftp" } } tab) return;
         var items = Selection();
+        if (tab.Location.Scheme == "sftp")
+        {
+            string server = services.Providers.Display(tab.Location);
+            if (await vm.Dialogs.ConfirmAsync("Delete permanently", "Delete " + SelectionSummary(items) + " from " + Formatters.SafeName(server) + " permanently? This cannot be undone.", "Delete permanently", destructive: true))
+                vm.Notify(services.Jobs.Submit(new JobRequest { Kind = JobKind.RemoteDelete, Sources = items, Description = "Delete " + SelectionSummary(items) + " from " + server }).Title + " started.");
+            return;
+        }
         using var draft = await LocalDeleteDraft.CaptureAsync(tab.Listing, services.Ui, services.Io, services.Jobs.FileOperations);
         if (draft is null) { vm.Notify("Focus or mark an item to delete.", true); return; }
         var input = new DeleteDialogInput(items, SelectionSummary(items), permanent, draft.HiddenRootCount, [], false);
@@ -152,6 +166,12 @@ public sealed partial class MainWindow
     {
         var vm = Model;
         var services = vm.Services;
+        if (kind == JobKind.CreateDirectory && vm.ActiveTab?.Location is { Scheme: "sftp" } server)
+        {
+            if (await vm.Dialogs.ShowInputAsync("New folder", "Name of the new folder in " + Formatters.SafeName(services.Providers.Display(server)) + ":") is { Length: > 0 } typed)
+                vm.Notify(services.Jobs.Submit(new JobRequest { Kind = JobKind.RemoteCreateDirectory, Destination = server, NewName = typed, Description = "Create folder " + typed }).Title + " started.");
+            return;
+        }
         if (vm.ActiveTab is not { Location: { IsFileSystem: true } parent } tab) return;
         bool folder = kind == JobKind.CreateDirectory;
         var evidence = await services.Io.RunOwned(PathUtil.GetDeviceKey(parent.Path), IoPriority.Foreground,

@@ -80,6 +80,57 @@ public sealed class DesktopSweepTests : IDisposable
     private static string Env(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value
         ? value : throw new InvalidOperationException(name + " is not set: eval \"$(bash .ci/servers.sh)\" first.");
 
+    /// <summary>Connects the active panel to the test server's files folder, as a user answers the connect, trust and password dialogs.</summary>
+    private static async Task<LanteZo.App.ViewModels.TabViewModel> ConnectAsync(MainWindow window)
+    {
+        var remote = window.Model.ActiveTab!;
+        window.Model.Execute("net.sftpConnect");
+        (await Find<TextBox>(window, box => box.Text?.StartsWith("sftp://") == true)).Text =
+            $"sftp://{Env("LANTEZO_TEST_USER")}@{Env("LANTEZO_TEST_HOST")}:{Env("LANTEZO_SFTP_PORT")}/~/files";
+        await Click(window, "OK");
+        await Click(window, "Trust until exit");
+        (await Find<TextBox>(window, box => box.PasswordChar != default)).Text = Env("LANTEZO_TEST_PASSWORD");
+        await Click(window, "Sign in");
+        await Until(() => remote.Listing.State == ListingState.Ready && remote.Location?.Scheme == "sftp");
+        return remote;
+    }
+
+    private static async Task Click(MainWindow window, string label) =>
+        (await Find<Button>(window, button => Equals(button.Content, label))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public async Task F7ShiftF6AndF8CreateRenameAndDeleteOnTheConnectedSftpFolder()
+    {
+        string name = "desktop-" + Guid.NewGuid().ToString("N")[..8];
+        string files = Path.Join(Env("LANTEZO_TEST_HOME"), "files");
+        File.WriteAllText(Path.Join(_left, "local.txt"), "");
+        var window = await OpenAsync("local.txt");
+        try
+        {
+            var vm = window.Model;
+            var remote = await ConnectAsync(window);
+            vm.Execute("file.mkdir");
+            (await Find<TextBox>(window, box => Avalonia.Automation.AutomationProperties.GetName(box)?.StartsWith("Name of the new folder") == true)).Text = name;
+            await Click(window, "OK");
+            await Until(() => Directory.Exists(Path.Join(files, name)) && remote.Listing.FocusName(name));
+
+            vm.Execute("file.rename");
+            (await Find<TextBox>(window, box => box.Text == name)).Text = name + "-renamed";
+            await Click(window, "OK");
+            await Until(() => Directory.Exists(Path.Join(files, name + "-renamed")) && remote.Listing.FocusName(name + "-renamed"));
+            Assert.False(Directory.Exists(Path.Join(files, name)));
+
+            vm.Execute("file.delete");
+            await Click(window, "Delete permanently");
+            await Until(() => !Directory.Exists(Path.Join(files, name + "-renamed")));
+        }
+        finally
+        {
+            window.Close();
+            foreach (var left in Directory.EnumerateDirectories(files, name + "*")) Directory.Delete(left, recursive: true);
+        }
+    }
+
     [AvaloniaFact]
     public async Task F5CopiesALocalFileToTheConnectedSftpFolderAndBack()
     {
@@ -91,27 +142,19 @@ public sealed class DesktopSweepTests : IDisposable
         try
         {
             var vm = window.Model;
-            var remote = vm.ActiveTab!;
-            vm.Execute("net.sftpConnect");
-            (await Find<TextBox>(window, box => box.Text?.StartsWith("sftp://") == true)).Text =
-                $"sftp://{Env("LANTEZO_TEST_USER")}@{Env("LANTEZO_TEST_HOST")}:{Env("LANTEZO_SFTP_PORT")}/~/files";
-            (await Find<Button>(window, button => Equals(button.Content, "OK"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            (await Find<Button>(window, button => Equals(button.Content, "Trust until exit"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            (await Find<TextBox>(window, box => box.PasswordChar != default)).Text = Env("LANTEZO_TEST_PASSWORD");
-            (await Find<Button>(window, button => Equals(button.Content, "Sign in"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => remote.Listing.State == ListingState.Ready && remote.Location?.Scheme == "sftp");
+            var remote = await ConnectAsync(window);
 
             vm.Execute("panel.switch");
             Assert.True(vm.ActiveTab!.Listing.FocusName(name));
             vm.Execute("file.copy");
-            (await Find<Button>(window, button => Equals(button.Content, "Copy"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Click(window, "Copy");
             await Until(() => File.Exists(onServer) && File.ReadAllText(onServer) == "up and down");
 
             File.Delete(Path.Join(_right, name));
             vm.Execute("panel.switch");
             await Until(() => remote.Listing.FocusName(name));
             vm.Execute("file.copy");
-            (await Find<Button>(window, button => Equals(button.Content, "OK"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Click(window, "OK");
             await Until(() => File.Exists(Path.Join(_right, name)));
             Assert.Equal("up and down", File.ReadAllText(Path.Join(_right, name)));
         }
