@@ -157,11 +157,12 @@ public sealed partial class MainWindow
         var files = await Model.Dialogs.RunAsync("Listing the files under " + Formatters.SafeName(root) + "…", () =>
         {
             var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = hidden ? 0 : FileAttributes.Hidden | FileAttributes.System };
-            return Directory.EnumerateFiles(root, "*", options).Take(Limit + 1).ToList();
+            return new DirectoryInfo(root).EnumerateFiles("*", options).Take(Limit + 1).ToList();
         });
         var results = Results();
         var set = new ResultSet(Guid.NewGuid().ToString("N"), "Flat view of " + Path.GetFileName(Path.TrimEndingDirectorySeparator(root)), "Every file under " + root);
-        foreach (var path in files.Take(Limit)) set.Add(ItemRef.ForFileSystemPath(path, EntryKind.File), path);
+        foreach (var file in files.Take(Limit))
+            set.Add(ItemRef.FromEntry(Location.FileSystem(file.DirectoryName!), LocalFileSystemProvider.ToEntry(file)), file.FullName);
         set.Complete();
         results.Adopt(set);
         _flatSets.Add(set.Id);

@@ -76,6 +76,26 @@ public sealed class DesktopSweepTests : IDisposable
         finally { window.Close(); }
     }
 
+    [AvaloniaFact]
+    public async Task FlatViewListsEveryFileUnderTheFolderWithItsSize()
+    {
+        Directory.CreateDirectory(Path.Join(_left, "sub", "deep"));
+        File.WriteAllText(Path.Join(_left, "top.txt"), "1");
+        File.WriteAllText(Path.Join(_left, "sub", "deep", "low.txt"), "12345");
+        var window = await OpenAsync("top.txt");
+        try
+        {
+            var listing = window.Model.ActiveTab!.Listing;
+            window.Model.Execute("view.flat");
+            await Until(() => listing.State == ListingState.Ready && listing.FindStoreIndex("low.txt") >= 0);
+            Assert.Equal(2, listing.TotalCount);
+            Assert.Equal(5, listing.Store[listing.FindStoreIndex("low.txt")].Size);
+            window.Model.Execute("view.flat");
+            await Until(() => listing.State == ListingState.Ready && listing.FindStoreIndex("sub") >= 0);
+        }
+        finally { window.Close(); }
+    }
+
     /// <summary>The test servers' settings; a missing one fails the test (eval "$(bash .ci/servers.sh)" first).</summary>
     private static string Env(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value
         ? value : throw new InvalidOperationException(name + " is not set: eval \"$(bash .ci/servers.sh)\" first.");
