@@ -60,7 +60,8 @@ public sealed class TabViewModel : IDisposable
     }
 
     public string Title => CustomName ?? (Location is { } location
-        ? System.IO.Path.GetFileName(location.Path.TrimEnd('/', '\\')) is { Length: > 0 } name ? name : location.Path
+        ? Listing.Provider?.GetDisplayName(location)
+          ?? (System.IO.Path.GetFileName(location.Path.TrimEnd('/', '\\')) is { Length: > 0 } name ? name : location.Path)
         : "");
 
     /// <summary>The locations Back returns to, the last first.</summary>

@@ -96,6 +96,28 @@ public sealed class DesktopSweepTests : IDisposable
         finally { window.Close(); }
     }
 
+    [AvaloniaFact]
+    public async Task AWorkingSetOpensInANewTabNamedAfterTheSet()
+    {
+        File.WriteAllText(Path.Join(_left, "keep.txt"), "k");
+        var window = await OpenAsync("keep.txt");
+        try
+        {
+            var vm = window.Model;
+            Assert.True(vm.ActiveTab!.Listing.FocusName("keep.txt"));
+            vm.Execute("file.addToWorkingSet");
+            (await Find<TextBox>(window, box => box.Text == "Set")).Text = "Reading";
+            await Click(window, "OK");
+            await Until(() => vm.LastNotification?.Message.Contains("Reading") == true);
+            vm.Execute("navigate.workingSets");
+            await Click(window, "Reading");
+            await Until(() => vm.ActiveTab!.Location is { IsFileSystem: false } && vm.ActiveTab.Listing.FindStoreIndex("keep.txt") >= 0);
+            Assert.Equal(2, vm.Workspace.ActivePanel!.Tabs.Count);
+            Assert.Equal("Reading", vm.ActiveTab!.Title);
+        }
+        finally { window.Close(); }
+    }
+
     /// <summary>The test servers' settings; a missing one fails the test (eval "$(bash .ci/servers.sh)" first).</summary>
     private static string Env(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value
         ? value : throw new InvalidOperationException(name + " is not set: eval \"$(bash .ci/servers.sh)\" first.");
