@@ -112,6 +112,7 @@ internal sealed class DesktopStart : IDisposable
         new(Services.Providers, Services.Io, Services.Ui, Services.Paths.ListingScratchDirectory, 96L * 1024 * 1024, IndexBudget)
         {
             ShowHidden = Services.Settings.ShowHidden,
+            Sort = new SortSpec(MixDirectories: !Services.Settings.DirectoriesFirst, Ordinal: !Services.Settings.NaturalSort),
         };
 
     private static void CreatePrivate(string folder)

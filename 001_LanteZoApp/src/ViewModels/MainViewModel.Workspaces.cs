@@ -40,7 +40,8 @@ public sealed partial class MainViewModel
             var saved = new PanelState { Id = panel.Id, TargetPanelId = panel.TargetPanelId, ActiveTab = Math.Max(0, panel.ActiveTab is { } a ? panel.Tabs.IndexOf(a) : 0) };
             foreach (var tab in panel.Tabs)
                 if (tab.Location is { } location)
-                    saved.Tabs.Add(new TabState { Location = location, CustomName = tab.CustomName, Locked = tab.Locked, ReturnToRoot = tab.ReturnToRoot, ColumnProfile = tab.ColumnProfile });
+                    saved.Tabs.Add(new TabState { Location = location, CustomName = tab.CustomName, Locked = tab.Locked, ReturnToRoot = tab.ReturnToRoot, ColumnProfile = tab.ColumnProfile,
+                        SortField = tab.Listing.Sort.Field, SortDescending = tab.Listing.Sort.Descending });
             state.Panels.Add(saved);
         }
         return state;
@@ -69,6 +70,7 @@ public sealed partial class MainViewModel
                 tab.Locked = tabState.Locked;
                 tab.ReturnToRoot = tabState.ReturnToRoot;
                 tab.ColumnProfile = Math.Clamp(tabState.ColumnProfile, 0, Services.Columns.Profiles.Count - 1);
+                tab.Listing.Sort = tab.Listing.Sort with { Field = tabState.SortField, Descending = tabState.SortDescending };
             }
             if (panel.Tabs.Count > 0) panel.ActiveTab = panel.Tabs[Math.Clamp(saved.ActiveTab, 0, panel.Tabs.Count - 1)];
         }

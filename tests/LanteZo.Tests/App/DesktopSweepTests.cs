@@ -118,6 +118,47 @@ public sealed class DesktopSweepTests : IDisposable
         finally { window.Close(); }
     }
 
+    private static string[] Shown(ListingModel listing) =>
+        Enumerable.Range(1, listing.VisibleCount - 1).Select(row => listing.GetVisible(row).Name).ToArray();
+
+    [AvaloniaFact]
+    public async Task TheNaturalSortAndFoldersFirstSettingsOrderTheList()
+    {
+        Directory.CreateDirectory(Path.Join(_left, "zdir"));
+        File.WriteAllText(Path.Join(_left, "file10.txt"), "");
+        File.WriteAllText(Path.Join(_left, "file2.txt"), "");
+        string settings = Directory.CreateDirectory(Path.Join(_root, "data", "Default", "settings")).FullName;
+        File.WriteAllText(Path.Join(settings, "settings.json"), """{ "NaturalSort": false, "DirectoriesFirst": false }""");
+        var window = await OpenAsync("zdir");
+        try { Assert.Equal(["file10.txt", "file2.txt", "zdir"], Shown(window.Model.ActiveTab!.Listing)); }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ASavedWorkspaceKeepsEachTabsSortOrder()
+    {
+        File.WriteAllText(Path.Join(_left, "big.txt"), "0123456789");
+        File.WriteAllText(Path.Join(_left, "small.txt"), "0");
+        var window = await OpenAsync("small.txt");
+        try
+        {
+            var vm = window.Model;
+            vm.Execute("sort.size");
+            Assert.Equal(["big.txt", "small.txt"], Shown(vm.ActiveTab!.Listing));
+            vm.Execute("app.saveWorkspace");
+            (await Find<TextBox>(window, box => Avalonia.Automation.AutomationProperties.GetName(box) == "Name of the workspace:")).Text = "sized";
+            await Click(window, "OK");
+            await Until(() => vm.NamedWorkspaces().Contains("sized"));
+            vm.Execute("sort.name");
+            vm.Execute("app.loadWorkspace");
+            await Find<ListBox>(window, list => list.SelectedItem as string == "sized");
+            await Click(window, "Open");
+            await Until(() => vm.ActiveTab!.Listing.State == ListingState.Ready && vm.ActiveTab.Listing.Sort.Field == SortField.Size);
+            Assert.Equal(["big.txt", "small.txt"], Shown(vm.ActiveTab!.Listing));
+        }
+        finally { window.Close(); }
+    }
+
     /// <summary>The test servers' settings; a missing one fails the test (eval "$(bash .ci/servers.sh)" first).</summary>
     private static string Env(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value
         ? value : throw new InvalidOperationException(name + " is not set: eval \"$(bash .ci/servers.sh)\" first.");
