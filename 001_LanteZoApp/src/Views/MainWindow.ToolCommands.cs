@@ -164,7 +164,7 @@ public sealed partial class MainWindow
             if (File.Exists(manifest) && !await vm.Dialogs.ConfirmAsync("Save checksums", Path.GetFileName(manifest) + " exists. Replace it?", "Replace", destructive: true)) return;
             await File.WriteAllTextAsync(manifest, text);
             vm.Notify("Saved the checksums to " + Formatters.SafeName(manifest) + ".");
-            vm.ActiveTab.Listing.Refresh();
+            foreach (var panel in vm.Workspace.Panels) panel.ActiveTab?.Listing.Refresh();
         }
     }
 }

@@ -118,6 +118,27 @@ public sealed class DesktopSweepTests : IDisposable
         finally { window.Close(); }
     }
 
+    [AvaloniaFact]
+    public async Task SavedChecksumsMatchTheFileAndShowInEveryPanelOfTheFolder()
+    {
+        File.WriteAllText(Path.Join(_left, "data.bin"), "abc");
+        var window = ((LanteZo.App.App)Application.Current!).CreateMainWindow(
+            new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: _left, Right: _left));
+        window.Show();
+        try
+        {
+            var vm = window.Model;
+            var other = vm.Workspace.Panels.First(panel => panel != vm.Workspace.ActivePanel).ActiveTab!.Listing;
+            await Until(() => vm.ActiveTab!.Listing.FocusName("data.bin") && other.State == ListingState.Ready);
+            vm.Execute("file.checksum");
+            await Click(window, "MD5");
+            await Click(window, "Save MD5SUMS");
+            await Until(() => other.State == ListingState.Ready && other.FindStoreIndex("MD5SUMS") >= 0);
+            Assert.Equal("900150983cd24fb0d6963f7d28e17f72  data.bin\n", File.ReadAllText(Path.Join(_left, "MD5SUMS")));
+        }
+        finally { window.Close(); }
+    }
+
     private static string[] Shown(ListingModel listing) =>
         Enumerable.Range(1, listing.VisibleCount - 1).Select(row => listing.GetVisible(row).Name).ToArray();
 
