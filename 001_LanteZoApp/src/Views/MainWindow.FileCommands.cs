@@ -50,12 +50,15 @@ public sealed partial class MainWindow
 
     private string? TransferRefusal(JobKind kind)
     {
+        var target = OtherTab()?.Location;
         if (Model.ActiveTab?.Location is not { } source || !(source.IsFileSystem || ResultSetProvider.IsResultSet(source)
-                || (kind == JobKind.Copy && (source.Container is { IsFileSystem: true } || source.Scheme == "sftp"))))
+                || (kind == JobKind.Copy && (source.Container is { IsFileSystem: true } || source.Scheme == "sftp"))
+                || (source.Scheme == "sftp" && target?.Session == source.Session)))
             return kind == JobKind.Copy ? "Open a local folder, an archive or a result set first." : "Open a local folder or a result set first.";
         if (Selection().Count == 0) return "Mark or focus the items first.";
-        bool upload = kind == JobKind.Copy && OtherTab()?.Location is { Scheme: "sftp" } && (source.IsFileSystem || source.Scheme == "sftp");
-        if (OtherTab()?.Location is not { IsFileSystem: true } && !upload) return "Open a local folder in the other panel to " + (kind == JobKind.Copy ? "copy" : "move") + " into.";
+        // The server's jobs copy from disk or a server into a server folder, and move within one server.
+        bool server = target is { Scheme: "sftp" } && (kind == JobKind.Copy ? source.IsFileSystem || source.Scheme == "sftp" : source.Session == target.Session);
+        if (target is not { IsFileSystem: true } && !server) return "Open a local folder in the other panel to " + (kind == JobKind.Copy ? "copy" : "move") + " into.";
         return null;
     }
 
@@ -90,15 +93,15 @@ public sealed partial class MainWindow
                 vm.Notify(services.Jobs.Submit(new JobRequest { Kind = JobKind.RemoteRename, Sources = [item], NewName = newName, Description = "Rename " + item.Name + " to " + newName }).Title + " started.");
             return;
         }
-        // A copy to a server folder runs as the server's copy job, which checks the target folder itself.
+        // A copy or move to a server folder runs as the server's job, which checks the target folder itself.
         if (!inPlace && suggestion.Scheme == "sftp")
         {
-            string server = services.Providers.Display(suggestion);
-            if (!await vm.Dialogs.ConfirmAsync("Copy", "Copy " + SelectionSummary(items) + " to " + Formatters.SafeName(server) + "?", "Copy")) return;
+            string server = services.Providers.Display(suggestion), verb = kind == JobKind.Move ? "Move" : "Copy";
+            if (!await vm.Dialogs.ConfirmAsync(verb, verb + " " + SelectionSummary(items) + " to " + Formatters.SafeName(server) + "?", verb)) return;
             var upload = services.Jobs.Submit(new JobRequest
             {
-                Kind = JobKind.Copy, Sources = items, Destination = suggestion,
-                Options = new TransferOptions { Conflicts = ConflictPolicy.Ask }, Description = "Copy " + SelectionSummary(items) + " to " + server,
+                Kind = kind, Sources = items, Destination = suggestion,
+                Options = new TransferOptions { Conflicts = ConflictPolicy.Ask }, Description = verb + " " + SelectionSummary(items) + " to " + server,
             });
             vm.Notify(upload.Title + " started.");
             return;

@@ -185,16 +185,19 @@ public sealed class DesktopSweepTests : IDisposable
         ? value : throw new InvalidOperationException(name + " is not set: eval \"$(bash .ci/servers.sh)\" first.");
 
     /// <summary>Connects the active panel to the test server's files folder, as a user answers the connect, trust and password dialogs.</summary>
-    private static async Task<LanteZo.App.ViewModels.TabViewModel> ConnectAsync(MainWindow window)
+    private static async Task<LanteZo.App.ViewModels.TabViewModel> ConnectAsync(MainWindow window, string folder = "files", bool again = false)
     {
         var remote = window.Model.ActiveTab!;
         window.Model.Execute("net.sftpConnect");
-        (await Find<TextBox>(window, box => box.Text?.StartsWith("sftp://") == true)).Text =
-            $"sftp://{Env("LANTEZO_TEST_USER")}@{Env("LANTEZO_TEST_HOST")}:{Env("LANTEZO_SFTP_PORT")}/~/files";
+        (await Find<TextBox>(window, box => Avalonia.Automation.AutomationProperties.GetName(box)?.StartsWith("Address:") == true)).Text =
+            $"sftp://{Env("LANTEZO_TEST_USER")}@{Env("LANTEZO_TEST_HOST")}:{Env("LANTEZO_SFTP_PORT")}/~/" + folder;
         await Click(window, "OK");
-        await Click(window, "Trust until exit");
-        (await Find<TextBox>(window, box => box.PasswordChar != default)).Text = Env("LANTEZO_TEST_PASSWORD");
-        await Click(window, "Sign in");
+        if (!again)
+        {
+            await Click(window, "Trust until exit");
+            (await Find<TextBox>(window, box => box.PasswordChar != default)).Text = Env("LANTEZO_TEST_PASSWORD");
+            await Click(window, "Sign in");
+        }
         await Until(() => remote.Listing.State == ListingState.Ready && remote.Location?.Scheme == "sftp");
         return remote;
     }
@@ -203,10 +206,11 @@ public sealed class DesktopSweepTests : IDisposable
         (await Find<Button>(window, button => Equals(button.Content, label))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
-    public async Task F7ShiftF6AndF8CreateRenameAndDeleteOnTheConnectedSftpFolder()
+    public async Task F7F6ShiftF6AndF8CreateMoveRenameAndDeleteOnTheConnectedSftpServer()
     {
         string name = "desktop-" + Guid.NewGuid().ToString("N")[..8];
         string files = Path.Join(Env("LANTEZO_TEST_HOME"), "files");
+        File.WriteAllText(Path.Join(files, name + ".txt"), "moved");
         File.WriteAllText(Path.Join(_left, "local.txt"), "");
         var window = await OpenAsync("local.txt");
         try
@@ -217,6 +221,17 @@ public sealed class DesktopSweepTests : IDisposable
             (await Find<TextBox>(window, box => Avalonia.Automation.AutomationProperties.GetName(box)?.StartsWith("Name of the new folder") == true)).Text = name;
             await Click(window, "OK");
             await Until(() => Directory.Exists(Path.Join(files, name)) && remote.Listing.FocusName(name));
+
+            vm.Execute("panel.switch");
+            await Until(() => vm.ActiveTab != remote);
+            await ConnectAsync(window, "files/" + name, again: true);
+            if (vm.ActiveTab != remote) vm.Execute("panel.switch");
+            await Until(() => vm.ActiveTab == remote);
+            Assert.True(remote.Listing.FocusName(name + ".txt"));
+            vm.Execute("file.move");
+            await Click(window, "Move");
+            await Until(() => File.Exists(Path.Join(files, name, name + ".txt")) && remote.Listing.FocusName(name));
+            Assert.False(File.Exists(Path.Join(files, name + ".txt")));
 
             vm.Execute("file.rename");
             (await Find<TextBox>(window, box => box.Text == name)).Text = name + "-renamed";
@@ -232,6 +247,7 @@ public sealed class DesktopSweepTests : IDisposable
         {
             window.Close();
             foreach (var left in Directory.EnumerateDirectories(files, name + "*")) Directory.Delete(left, recursive: true);
+            File.Delete(Path.Join(files, name + ".txt"));
         }
     }
 
