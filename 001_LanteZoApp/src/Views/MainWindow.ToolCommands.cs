@@ -85,7 +85,7 @@ public sealed partial class MainWindow
     /// (ZIP, 7z, RAR) is first opened through the archive reader's read view, as the terminal opens it: an encrypted one asks
     /// for its password (the one an open view of it holds is tried first), again after a wrong one. Returns where to list
     /// it (inside the reader when a view opened) and the view, which keeps the password while it is held; null when the
-    /// question was cancelled or the password opened nothing. An unprotected ZIP, and any other archive, keeps its provider.
+    /// question was cancelled or the password opened nothing. An unprotected archive holds no view, so it lists again as it changes.
     /// </summary>
     private async Task<(Location At, IDisposable? View)?> OpenArchiveViewAsync(Location at)
     {
@@ -101,7 +101,7 @@ public sealed partial class MainWindow
             {
                 var view = await Model.Services.Io.RunOwned(archives.GetDeviceKey(reader), IoPriority.Interactive,
                     ct => archives.OpenReadView(reader, password, ct, false));
-                if (password is null && at.Scheme == "zip") { view.Dispose(); return (at, null); }
+                if (password is null) { view.Dispose(); return (at, null); }
                 return (new Location("arc", at.Path, at.Container), view);
             }
             catch (ArchiveReadPasswordRequiredException) when (password is null) { }
