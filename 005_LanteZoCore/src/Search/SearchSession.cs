@@ -284,7 +284,7 @@ public sealed class SearchSession
 
     /// <summary>A found item's folder relative to the searched root it lies under, as a result records it; null in a root.</summary>
     private string? RelativeFolder(string folder) => _query.Roots.Select(root => Path.GetRelativePath(root, folder))
-        .FirstOrDefault(relative => relative != "." && relative != ".." && !relative.StartsWith("../", StringComparison.Ordinal) && !Path.IsPathRooted(relative));
+        .FirstOrDefault(relative => relative != "." && relative != ".." && !relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal) && !Path.IsPathRooted(relative));
 
     private void Match(ItemRef item, string path)
     {
