@@ -110,7 +110,8 @@ public sealed partial class MainWindow
                 password.Dispose();
                 problem = "That password is wrong. ";
             }
-            catch (Exception error) when (error is not OperationCanceledException)
+            catch (OperationCanceledException) { password?.Dispose(); throw; }
+            catch (Exception error)
             {
                 // Without a password the archive is listed as before, which shows why it cannot be read.
                 if (password is null) return (at, null);
