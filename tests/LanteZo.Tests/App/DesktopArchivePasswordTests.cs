@@ -81,6 +81,31 @@ public sealed class DesktopArchivePasswordTests : IDisposable
         finally { window.Close(); }
     }
 
+    /// <summary>An unprotected 7z holds no read view, so after it changed a refresh lists it as it now is.</summary>
+    [AvaloniaFact]
+    public async Task AnUnprotectedSevenZipOpenedAndChangedListsItsNewMemberOnRefresh()
+    {
+        string left = Directory.CreateDirectory(Path.Join(_root, "left")).FullName;
+        File.WriteAllText(Path.Join(_root, "first.txt"), "one");
+        File.WriteAllText(Path.Join(_root, "second.txt"), "two");
+        string archive = Path.Join(left, "plain.7z");
+        Terminal.TerminalKeyTests.Tool("sh", "-c", $"cd '{_root}' && 7z a '{archive}' first.txt");
+        var app = (LanteZo.App.App)Avalonia.Application.Current!;
+        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: left, Right: left));
+        window.Show();
+        try
+        {
+            var tab = window.Model.ActiveTab!;
+            await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FocusName("plain.7z"));
+            window.Model.Execute("file.open");
+            await Until(() => tab.Location?.Scheme == "arc" && tab.Listing.State == ListingState.Ready && tab.Listing.FindStoreIndex("first.txt") >= 0);
+            Terminal.TerminalKeyTests.Tool("sh", "-c", $"cd '{_root}' && 7z a '{archive}' second.txt");
+            window.Model.Execute("nav.refresh");
+            await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FindStoreIndex("second.txt") >= 0, () => tab.Listing.Error ?? "");
+        }
+        finally { window.Close(); }
+    }
+
     /// <summary>Types the password into the dialog whose question holds the text, and presses Open.</summary>
     private static async Task Answer(Window window, string password, string question)
     {

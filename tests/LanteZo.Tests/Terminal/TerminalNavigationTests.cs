@@ -38,14 +38,7 @@ public sealed partial class TerminalKeyTests
     [Fact]
     public void F3ReadsAFindResultAndEnterShowsItFocusedInItsFolder()
     {
-        Directory.CreateDirectory(Path.Join(Left, "d"));
-        File.WriteAllText(Path.Join(Left, "d", "target.md"), "found words\n");
-        Screen(text => text.Contains("d/"));
-        Press("F");
-        Press("U", KeyMods.Ctrl);
-        Type("target.md");
-        Press("Enter");
-        var results = Screen(text => text.Contains("P Panel") && text.Contains("/target.md"));
+        var results = FindTargetInAFolder();
         Assert.DoesNotContain("target.md/target.md", results);
         Assert.Contains("d/target.md", results);
         Press("F3");

@@ -98,14 +98,7 @@ public sealed partial class TerminalKeyTests
     [Fact]
     public void FindResultsInThePanelKeepTheirRelativeFoldersForACopy()
     {
-        Directory.CreateDirectory(Path.Join(Left, "d"));
-        File.WriteAllText(Path.Join(Left, "d", "target.md"), "found words\n");
-        Screen(text => text.Contains("d/"));
-        Press("F");
-        Press("U", KeyMods.Ctrl);
-        Type("target.md");
-        Press("Enter");
-        Screen(text => text.Contains("P Panel") && text.Contains("/target.md"));
+        FindTargetInAFolder();
         Press("P");
         Assert.Contains(">  d/target.md", Screen(text => text.Contains(">  d/target.md")));
         Press("F5");
@@ -115,6 +108,19 @@ public sealed partial class TerminalKeyTests
         Approve();
         Screen(_ => File.Exists(Path.Join(Right, "d", "target.md")));
         Assert.Equal("found words\n", File.ReadAllText(Path.Join(Right, "d", "target.md")));
+    }
+
+    /// <summary>Finds d/target.md ("found words") from the left panel and returns the results' screen.</summary>
+    private string FindTargetInAFolder()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "d"));
+        File.WriteAllText(Path.Join(Left, "d", "target.md"), "found words\n");
+        Screen(text => text.Contains("d/"));
+        Press("F");
+        Press("U", KeyMods.Ctrl);
+        Type("target.md");
+        Press("Enter");
+        return Screen(text => text.Contains("P Panel") && text.Contains("/target.md"));
     }
 
     /// <summary>Discarding a retained server edit, as its review does, removes the private working copy and its
