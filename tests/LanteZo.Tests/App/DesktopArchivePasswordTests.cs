@@ -27,9 +27,7 @@ public sealed class DesktopArchivePasswordTests : IDisposable
         new Random(3).NextBytes(bytes);
         File.WriteAllBytes(Path.Join(_root, "secret.bin"), bytes);
         Terminal.TerminalKeyTests.Tool("sh", "-c", $"cd '{_root}' && 7z a -tzip -mem=AES256 -pright '{Path.Join(left, "locked.zip")}' secret.bin");
-        var app = (LanteZo.App.App)Avalonia.Application.Current!;
-        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: left, Right: right));
-        window.Show();
+        var window = Start(left, right);
         try
         {
             var tab = window.Model.ActiveTab!;
@@ -55,9 +53,7 @@ public sealed class DesktopArchivePasswordTests : IDisposable
         string left = Directory.CreateDirectory(Path.Join(_root, "left")).FullName;
         File.WriteAllText(Path.Join(_root, "secret.bin"), "kept");
         Terminal.TerminalKeyTests.Tool("sh", "-c", $"cd '{_root}' && 7z a -pright -mhe=on '{Path.Join(left, "locked.7z")}' secret.bin");
-        var app = (LanteZo.App.App)Avalonia.Application.Current!;
-        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: left, Right: left));
-        window.Show();
+        var window = Start(left, left);
         try
         {
             var archives = (LanteZo.Archives.ArchiveProvider)window.Model.Services.Providers.For(new Location("arc", "", Location.FileSystem(left)));
@@ -90,9 +86,7 @@ public sealed class DesktopArchivePasswordTests : IDisposable
         File.WriteAllText(Path.Join(_root, "second.txt"), "two");
         string archive = Path.Join(left, "plain.7z");
         Terminal.TerminalKeyTests.Tool("sh", "-c", $"cd '{_root}' && 7z a '{archive}' first.txt");
-        var app = (LanteZo.App.App)Avalonia.Application.Current!;
-        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: left, Right: left));
-        window.Show();
+        var window = Start(left, left);
         try
         {
             var tab = window.Model.ActiveTab!;
@@ -104,6 +98,15 @@ public sealed class DesktopArchivePasswordTests : IDisposable
             await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FindStoreIndex("second.txt") >= 0, () => tab.Listing.Error ?? "");
         }
         finally { window.Close(); }
+    }
+
+    /// <summary>The desktop window over the two folders, shown.</summary>
+    private LanteZo.App.Views.MainWindow Start(string left, string right)
+    {
+        var window = ((LanteZo.App.App)Avalonia.Application.Current!).CreateMainWindow(
+            new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: left, Right: right));
+        window.Show();
+        return window;
     }
 
     /// <summary>Types the password into the dialog whose question holds the text, and presses Open.</summary>
