@@ -12,12 +12,12 @@ public enum AnalysisVerb
     FastNtfs,
     ArchiveContents,
     StableHash,
+    Review,
+    Cleanup,
+    ReviewBasket,
     Delete = PermanentDelete,
     Remove = Recycle,
     PrimaryPreview = Preview,
     ExamineContent = StableHash,
-    FastNtfsReadOnlyMetadata = FastNtfs,
-    Review,
-    Cleanup,
-    ReviewBasket
+    FastNtfsReadOnlyMetadata = FastNtfs
 }
