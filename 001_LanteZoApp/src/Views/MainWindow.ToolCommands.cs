@@ -242,7 +242,9 @@ public sealed partial class MainWindow
             using var stream = new FileStream(file.FileSystemPath!, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 1 << 16);
             return Checksums.Compute(kind, stream, null, CancellationToken.None) + "  " + file.Name;
         })) + "\n");
-        string manifest = Path.Join(folder, Checksums.Name(kind).Replace("-", "") + "SUMS");
+        // A kind no checksum file is named after (CRC32) goes into CHECKSUMS, which Verify reads by each line's length.
+        string named = Checksums.Name(kind).Replace("-", "") + "SUMS";
+        string manifest = Path.Join(folder, ChecksumManifests.IsManifestName(named) ? named : "CHECKSUMS");
         var shown = new TextBox { Text = text, IsReadOnly = true, AcceptsReturn = true, FontFamily = new Avalonia.Media.FontFamily("monospace"), MaxHeight = 320, MinWidth = 520 };
         var answer = await vm.Dialogs.ShowCustomAsync("Checksums (" + Checksums.Name(kind) + ")", shown,
             new DialogButtonList(new DialogButton("Copy", "copy", IsDefault: true), new DialogButton("Save " + Path.GetFileName(manifest), "save"),

@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
         Width = 1200;
         Height = 760;
         var dialogLayer = new Panel();
-        Model = new MainViewModel(services, new OverlayDialogService(dialogLayer), platform) { NewListing = newListing };
+        Model = new MainViewModel(services, new OverlayDialogService(dialogLayer, new DialogSizeStore(services.Settings, services.SaveSettings)), platform) { NewListing = newListing };
         Model.View.TopLevel = this;
         services.ActivePanelFolder = () => Model.ActiveTab?.Path;
         RegisterCommands();

@@ -1,0 +1,90 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using LanteZo.App.Services;
+using LanteZo.App.Views;
+using LanteZo.Core.Listing;
+using LanteZo.Core.Verification;
+using Xunit;
+using static LanteZo.Tests.App.DesktopStartTests;
+
+namespace LanteZo.Tests.App;
+
+/// <summary>
+/// The desktop's viewers, settings and tools as their menu entries run them (MainViewModel.Execute),
+/// answered in the window's own dialogs, and checked on disk.
+/// </summary>
+public sealed class DesktopViewerSettingsTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-app-tools-").FullName;
+    private string Left => Path.Join(_root, "left");
+    private string Data => Path.Join(_root, "data");
+
+    private async Task<MainWindow> OpenAsync(string focus)
+    {
+        var app = (LanteZo.App.App)Avalonia.Application.Current!;
+        var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Data, Left: Left, Right: Left));
+        window.Show();
+        var tab = window.Model.ActiveTab!;
+        await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FindStoreIndex(focus) >= 0);
+        Assert.True(tab.Listing.FocusName(focus));
+        return window;
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public async Task ACrc32ChecksumFileSavedByCalculateChecksumsIsVerified()
+    {
+        Directory.CreateDirectory(Left);
+        File.WriteAllText(Path.Join(Left, "data.txt"), "checked contents");
+        var window = await OpenAsync("data.txt");
+        try
+        {
+            window.Model.Execute("file.checksum");
+            Click(await Find<Button>(window, button => Equals(button.Content, "CRC32")));
+            Click(await Find<Button>(window, button => button.Content is string text && text.StartsWith("Save ")));
+            string saved = Path.Join(Left, "CHECKSUMS");
+            await Until(() => File.Exists(saved));
+            var tab = window.Model.ActiveTab!;
+            await Until(() => tab.Listing.FindStoreIndex("CHECKSUMS") >= 0);
+            Assert.True(tab.Listing.FocusName("CHECKSUMS"));
+
+            window.Model.Execute("file.verifyChecksums");
+            await Until(() => window.Model.Services.Jobs.Jobs.Any(job => job.VerificationReport is not null && job.FinishedUtc is not null));
+            var report = window.Model.Services.Jobs.Jobs.Single(job => job.VerificationReport is not null).VerificationReport!;
+            Assert.Equal(Path.Join(Left, "data.txt"), Assert.Single(report.Files).Path);
+            Assert.Equal(VerifiedOutcome.Good, report.Files[0].Outcome);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task TheSettingsDialogKeepsTheSizeItWasGiven()
+    {
+        Directory.CreateDirectory(Left);
+        File.WriteAllText(Path.Join(Left, "a.txt"), "a");
+        var window = await OpenAsync("a.txt");
+        try
+        {
+            window.Model.Execute("app.settings");
+            var grip = await Find<Thumb>(window, thumb => thumb.Name == "DialogResizeGrip");
+            var card = grip.FindAncestorOfType<LanteZo.App.Controls.DialogCard>()!;
+            await Until(() => card.Width > 400);
+            grip.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Left });
+            Click(await Find<Button>(window, button => Equals(button.Content, "Cancel")));
+            string settings = Path.Join(Data, "Default", "settings", "settings.json");
+            await Until(() => File.Exists(settings) && File.ReadAllText(settings).Contains("\"Key\": \"settings\""));
+        }
+        finally { window.Close(); }
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); }
+        catch (IOException) { }
+    }
+}
