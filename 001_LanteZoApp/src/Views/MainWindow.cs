@@ -67,8 +67,25 @@ public sealed partial class MainWindow : Window
                 job.State is not JobState.Completed);
         });
         Opened += (_, _) => _panelViews.FirstOrDefault()?.List.Focus();
+        // The theme's window and text colours; the psychedelic one turns its hue with the theme clock,
+        // which runs while the window is active.
+        void Paint()
+        {
+            var palette = ThemeManager.Current;
+            var window = Color.Parse(palette.Window).ToHsv();
+            double hue = palette.Effect == ThemeEffect.Psychedelic ? (window.H + ThemeAnimation.Seconds * 20) % 360 : window.H;
+            Background = new SolidColorBrush(HsvColor.ToRgb(hue, window.S, window.V));
+            Foreground = new SolidColorBrush(Color.Parse(palette.Text));
+        }
+        Paint();
+        ThemeManager.ThemeChanged += Paint;
+        ThemeAnimation.Frame += Paint;
+        Activated += (_, _) => ThemeAnimation.SetWindowActive(this, true);
+        Deactivated += (_, _) => ThemeAnimation.SetWindowActive(this, false);
         Closed += (_, _) =>
         {
+            ThemeManager.ThemeChanged -= Paint;
+            ThemeAnimation.Frame -= Paint;
             foreach (var panel in Model.Workspace.Panels)
                 foreach (var tab in panel.Tabs) tab.Dispose();
             try { services.History.Save(); }

@@ -23,8 +23,11 @@ public sealed class DesktopViewerSettingsTests : IDisposable
     private string Left => Path.Join(_root, "left");
     private string Data => Path.Join(_root, "data");
 
+    /// <summary>The window on the left folder, with the named file there and focused.</summary>
     private async Task<MainWindow> OpenAsync(string focus)
     {
+        Directory.CreateDirectory(Left);
+        if (!File.Exists(Path.Join(Left, focus))) File.WriteAllText(Path.Join(Left, focus), focus);
         var app = (LanteZo.App.App)Avalonia.Application.Current!;
         var window = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Data, Left: Left, Right: Left));
         window.Show();
@@ -65,8 +68,6 @@ public sealed class DesktopViewerSettingsTests : IDisposable
     [AvaloniaFact]
     public async Task TheSettingsDialogKeepsTheSizeItWasGiven()
     {
-        Directory.CreateDirectory(Left);
-        File.WriteAllText(Path.Join(Left, "a.txt"), "a");
         var window = await OpenAsync("a.txt");
         try
         {
@@ -80,6 +81,25 @@ public sealed class DesktopViewerSettingsTests : IDisposable
             await Until(() => File.Exists(settings) && File.ReadAllText(settings).Contains("\"Key\": \"settings\""));
         }
         finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task TheNextThemePaintsTheWindowInItsColours()
+    {
+        var window = await OpenAsync("a.txt");
+        try
+        {
+            // System is the first theme, Light the next.
+            window.Model.Execute("app.themeCycle");
+            Assert.Equal("Light", window.Model.Services.Settings.Theme);
+            Assert.Equal(Avalonia.Media.Color.Parse("#F3F4F6"), Assert.IsType<Avalonia.Media.SolidColorBrush>(window.Background).Color);
+            Assert.Equal(Avalonia.Media.Color.Parse("#1F2328"), Assert.IsType<Avalonia.Media.SolidColorBrush>(window.Foreground).Color);
+        }
+        finally
+        {
+            window.Model.Execute("app.themePrevious");
+            window.Close();
+        }
     }
 
     public void Dispose()
