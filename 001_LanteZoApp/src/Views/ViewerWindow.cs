@@ -46,6 +46,8 @@ public sealed class ViewerWindow : Window
     private int _shown;
     private bool _firstShown;
     private PictureBrowseContext? _browse;
+    // What Reload found, told with the next page shown (which may first have to be read again).
+    private string _notice = "";
 
     internal ViewerWindow(AppServices services, IContentSource source, string name, bool hex, string deviceKey,
         PagedReader reader, Func<CancellationToken, Task<IContentSource>> reopen)
@@ -154,7 +156,8 @@ public sealed class ViewerWindow : Window
             _firstShown = true;
             position += $" Opened in {Math.Max(0, Environment.TickCount64 - AskedAt):N0} ms.";
         }
-        _status.Text = position;
+        _status.Text = _notice + position;
+        _notice = "";
     }
 
     /// <summary>
@@ -231,8 +234,8 @@ public sealed class ViewerWindow : Window
                 _status.Text = $"The item can be read again ({reopened.Length:N0} bytes). Close and open it to view its current content.";
                 return;
             }
+            _notice = changed ? "The content changed and was read again. " : "The content is unchanged. ";
             Show(_offset);
-            _status.Text = (changed ? "The content changed and was read again. " : "The content is unchanged. ") + _status.Text;
         }
         catch (OperationCanceledException) { }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or ObjectDisposedException)

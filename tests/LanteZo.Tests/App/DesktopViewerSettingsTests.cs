@@ -102,6 +102,29 @@ public sealed class DesktopViewerSettingsTests : IDisposable
         }
     }
 
+    [AvaloniaFact]
+    public async Task ViewShowsTheFileAndReloadTellsItChanged()
+    {
+        var window = await OpenAsync("notes.txt");
+        ViewerWindow? viewer = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<ViewerWindow>((shown, _) => viewer = shown);
+        try
+        {
+            window.Model.Execute("file.view");
+            await Until(() => viewer is not null);
+            var page = await Find<TextBox>(viewer!, box => box.Text == "notes.txt");
+            File.AppendAllText(Path.Join(Left, "notes.txt"), " and more");
+            Click(await Find<Button>(viewer!, button => Equals(button.Content, "Reload")));
+            await Find<TextBlock>(viewer!, text => text.Text?.StartsWith("The content changed and was read again. Bytes 1–18 of 18.") == true);
+            Assert.Equal("notes.txt and more", page.Text);
+        }
+        finally
+        {
+            viewer?.Close();
+            window.Close();
+        }
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(_root, recursive: true); }
