@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
         Width = 1200;
         Height = 760;
         var dialogLayer = new Panel();
-        Model = new MainViewModel(services, new OverlayDialogService(dialogLayer), platform) { NewListing = newListing };
+        Model = new MainViewModel(services, new OverlayDialogService(dialogLayer, new DialogSizeStore(services.Settings, services.SaveSettings)), platform) { NewListing = newListing };
         Model.View.TopLevel = this;
         services.ActivePanelFolder = () => Model.ActiveTab?.Path;
         RegisterCommands();
@@ -67,8 +67,25 @@ public sealed partial class MainWindow : Window
                 job.State is not JobState.Completed);
         });
         Opened += (_, _) => _panelViews.FirstOrDefault()?.List.Focus();
+        // The theme's window and text colours; the psychedelic one turns its hue with the theme clock,
+        // which runs while the window is active.
+        void Paint()
+        {
+            var palette = ThemeManager.Current;
+            var window = Color.Parse(palette.Window).ToHsv();
+            double hue = palette.Effect == ThemeEffect.Psychedelic ? (window.H + ThemeAnimation.Seconds * 20) % 360 : window.H;
+            Background = new SolidColorBrush(HsvColor.ToRgb(hue, window.S, window.V));
+            Foreground = new SolidColorBrush(Color.Parse(palette.Text));
+        }
+        Paint();
+        ThemeManager.ThemeChanged += Paint;
+        ThemeAnimation.Frame += Paint;
+        Activated += (_, _) => ThemeAnimation.SetWindowActive(this, true);
+        Deactivated += (_, _) => ThemeAnimation.SetWindowActive(this, false);
         Closed += (_, _) =>
         {
+            ThemeManager.ThemeChanged -= Paint;
+            ThemeAnimation.Frame -= Paint;
             foreach (var panel in Model.Workspace.Panels)
                 foreach (var tab in panel.Tabs) tab.Dispose();
             try { services.History.Save(); }
