@@ -62,7 +62,6 @@ internal sealed partial class ArchiveCreationDialog
             legacy = stored ? CompressionLevel.NoCompression : levelValue == 1 ? CompressionLevel.Fastest : CompressionLevel.Optimal;
             profile = item.Format switch
             {
-                ArchiveWriteFormat.Zip => null,
                 ArchiveWriteFormat.SevenZip => ArchiveWriteProfile.ForSevenZip(
                     new ArchiveSevenZipOptions(codecValue, filterValue,
                         deltaDistance: filterValue == ArchiveSevenZipFilter.Delta ? (int)(delta.Value ?? 1) : 1,
