@@ -465,7 +465,7 @@ internal sealed partial class AnalysisIndexedAcquisition
         }
         // The leaf name is checked only under a directory root; a file root's leaf is matched by
         // identity alone.
-        if (root.Kind != AnalysisKind.Directory || !Utf16NameMatches(leaf))
+        if (root.Kind != AnalysisKind.Directory || !OnDiskNameMatches(leaf))
         {
             return null;
         }
@@ -501,7 +501,7 @@ internal sealed partial class AnalysisIndexedAcquisition
                 intermediates.Reverse();
                 return new CandidateBinding(root, leaf, component, [.. intermediates]);
             }
-            if (!Utf16NameMatches(parent))
+            if (!OnDiskNameMatches(parent))
             {
                 return null;
             }

@@ -107,7 +107,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
 	internal static bool PanelTargetIsExactHit(AnalysisPathMetadata path, string rootId) =>
 		path.RootId == rootId && path is
 		{
-			Cloud: false,
+			Cloud: not true,
 			IncludedByPolicy: true,
 			MetadataState: MeasurementState.Ok,
 			ObservedIdentity.Length: > 0,

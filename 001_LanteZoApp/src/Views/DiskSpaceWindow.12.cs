@@ -164,10 +164,14 @@ public sealed partial class DiskSpaceWindow : Window
                 try
                 {
                     // The recipes read the displayed revision in memory; the lease holds it until
-                    // the dialogs close. A memory session has no live runtime, so nothing is staged.
+                    // the dialogs close. Included candidates are staged through the finished scan's
+                    // live runtime, which rechecks them against the source.
                     using var lease=Model.CaptureDisplayedRevision();
                     var source=new RecipeMemorySource{Tree=tree,Source=lease,Snapshot=lease.Snapshot};
-                    await _window.ShowCandidateRecipesAsync(lease.Snapshot.Identity,lease.Snapshot.Roots,tree.Metric,Model.Query,Model.HistoryServices!,null,source.PreviewAsync,source.PreviewSavedAsync,source.ReadPathAsync,view);
+                    var staging=await _window.ShowCandidateRecipesAsync(lease.Snapshot.Identity,lease.Snapshot.Roots,tree.Metric,Model.Query,Model.HistoryServices!,Model.BranchRuntime,source.PreviewAsync,source.PreviewSavedAsync,source.ReadPathAsync,view);
+                    if(staging is null||_disposed)return;
+                    var before=Model.Selection.Basket.Count;Model.Selection.StageCaptured(staging.Paths);
+                    Model.SetStatus(staging.Describe(Model.Selection.Basket.Count-before));
                 }
                 catch(OperationCanceledException){}
                 catch(Exception ex) when(IndexedExpectedError(ex))

@@ -116,38 +116,9 @@ public sealed partial class AnalysisDatasetGrouping:IAsyncDisposable
         if(maximumPaths<1||maximumPaths>100000)throw new ArgumentOutOfRangeException(nameof(maximumPaths));
         cancellation.ThrowIfCancellationRequested();
         using var _=AnalysisExplorerAdmission.Acquire();
-        return await _owned.UseAsync(async state=>{
-            AnalysisSortedIndexReader order=null!;AnalysisScratchVectorCheckpoint placements=default!;byte[] prefix=[];bool reference=false;
-            // Group prefixes are the SHA-256 of the UTF-8 key (32 bytes) followed by 2. The
-            // whole-dataset prefix is [1]. A group whose Kind is not default reads the reference
-            // order and placements.
-            await AnalysisIo.Run(_io,_device,token=>{if(groupKey==null){order=state.Order!;placements=state.Summaries;prefix=[1];reference=false;}else{var group=state.Group(groupKey,token);reference=group.Kind!=default;order=reference?state.ReferenceOrder!:state.MemberOrder!;placements=reference?state.ReferencePlacements:state.MemberPlacements;prefix=Join(AnalysisSchemaHash.Sha256Raw(Utf8.GetBytes(groupKey)),new byte[]{2});}return true;},cancellation).ConfigureAwait(false);
-            List<ulong> ids=[];
-            ulong row=0;
-            while(ids.Count<maximumPaths)
-            {
-                bool done=await AnalysisIo.Run(_io,_device,token=>{
-                    var range=order.PrefixRange(prefix,token);
-                    // Each I/O call reads at most 512 rows. The row counter carries over, so the
-                    // next call resumes where this one stopped.
-                    for(int rows=0;rows<512&&ids.Count<maximumPaths;rows++)
-                    {
-                        token.ThrowIfCancellationRequested();
-                        if(row>=range.Count)return true;
-                        var placement=AnalysisDatasetGrouping.DecodePlacement(placements.Read(order.Read(range.First+row++,token).Value,token));
-                        // Every placement must name a path and match the reference flag and group
-                        // hash of the index it came from. Any mismatch rejects the whole capture.
-                        if(placement.Path==0||placement.Reference!=reference||groupKey!=null&&!placement.GroupHash.AsSpan().SequenceEqual(prefix.AsSpan(0,32)))throw AnalysisDatasetGrouping.Invalid();
-                        ids.Add(placement.Path);
-                    }
-                    return false;
-                },cancellation).ConfigureAwait(false);
-                if(done)break;
-            }
-            cancellation.ThrowIfCancellationRequested();
-            var identity=Descriptor.Identity;
-            return new AnalysisSelection(identity.SessionId,identity.Epoch,identity.Revision,ids.ToImmutableArray()){ScopeSummary=groupKey==null?"Captured distinct file and directory paths; group members not expanded":"Captured group member paths"};
-        }).ConfigureAwait(false);
+        // The capture reads each group's placements through its own order and hash (every group
+        // at All groups) and, for matching files, keeps regular files included by policy.
+        return await _owned.UseAsync(new MemberSelectionScope{owner=this,groupKey=groupKey!,maximumPaths=maximumPaths,filesOnly=filesOnly,cancellation=cancellation}.SelectAsync).ConfigureAwait(false);
     }
     public Task<Subset> CreateSubsetAsync(string groupKey,int skipped,CancellationToken cancellation=default)=>Subset.CreateAsync(this,groupKey,skipped,cancellation);
     public async Task<AnalysisSelectionVisibility> ClassifyMarksAsync(System.Collections.Immutable.ImmutableHashSet<ulong> marks,string? scope=null,CancellationToken cancellation=default){

@@ -12,5 +12,5 @@ public enum AnalysisTaint
     Privileged = PrivilegedDerived,
     Elevated = PrivilegedDerived,
     Imported = ImportedUnverified,
-    Clean = None
+    Clean = OrdinarySensitive
 }

@@ -110,20 +110,9 @@ public sealed class DiskUsageIssue23Tests : IDisposable
     {
         string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
         File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
-        var app = (LanteZo.App.App)Avalonia.Application.Current!;
-        var main = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: tree, Right: tree));
-        main.Show();
-        main.Model.Services.Windows.Open([tree], null);
-        var disk = main.Model.Services.Windows.Window!;
+        var (main, disk) = await OpenRecordedResultAsync(tree);
         try
         {
-            (await DesktopStartTests.Find<Expander>(disk, e => Equals(e.Header, "Options"))).IsExpanded = true;
-            (await DesktopStartTests.Find<CheckBox>(disk, c => AutomationProperties.GetName(c) == "Use a private index for standard analysis")).IsChecked = true;
-            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Start analysis") && b.IsEffectivelyEnabled));
-            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.Items.OfType<object>().Any(item => item.ToString() == "No grouping"));
-            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "No grouping");
-            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Open recorded result") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
-            await DesktopStartTests.Find<TabItem>(disk, t => Equals(t.Header, "tree (recorded)") && t.IsSelected);
             await DesktopStartTests.Find<Button>(disk, b => b.IsEffectivelyVisible && (b.Content as TextBlock)?.Text?.StartsWith("Volume capacity · ", StringComparison.Ordinal) == true);
             // The recorded result of a finished scan is finished too: its cleanup review gives the capability's reason.
             var mark = await DesktopStartTests.Find<CheckBox>(disk, c => AutomationProperties.GetName(c) is "Mark tree" or "Mark one.dat" && c.IsEffectivelyVisible);
@@ -142,6 +131,67 @@ public sealed class DiskUsageIssue23Tests : IDisposable
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Cancel / Keep files")));
         }
         finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ALiveScansRecipeCandidateIsAddedToTheReviewBasket()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "small.dat"), new byte[100]);
+        var (main, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 1");
+        try
+        {
+            await PreviewRecipeAsync(disk, "Logical and allocated size differences");
+            (await DesktopStartTests.Find<ListBox>(disk, l => AutomationProperties.GetName(l) == "Captured recipe candidates")).SelectedIndex = 0;
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Include selected candidate") && b.IsEffectivelyEnabled));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Add included to review basket") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Added 1 captured reference to the review basket.");
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ARecordedResultGroupedByExtensionMarksItsMatchingFiles()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        File.WriteAllBytes(Path.Join(tree, "a", "two.dat"), new byte[8192]);
+        File.WriteAllBytes(Path.Join(tree, "big.bin"), new byte[65536]);
+        var (main, disk) = await OpenRecordedResultAsync(tree);
+        try
+        {
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.Items.OfType<object>().Any(item => item.ToString() == "Filename extension"));
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Filename extension");
+            var list = await DesktopStartTests.Find<ListBox>(disk, l => l.IsEffectivelyVisible && l.Items.OfType<AnalysisDatasetGroup>().Any(g => g.Definition.Label.Contains("dat", StringComparison.Ordinal)));
+            // At All groups every captured file matches; inside the .dat group only its two files.
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Mark matching files in this scope") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Marked 3 matching file paths", StringComparison.Ordinal) == true);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Clear marks") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+            list.SelectedItem = list.Items.OfType<AnalysisDatasetGroup>().First(g => g.Definition.Label.Contains("dat", StringComparison.Ordinal));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Explore group") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+            await DesktopStartTests.Until(() => list.Items.OfType<AnalysisDatasetGroupRow>().Count() == 2);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Mark matching files in this scope") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Marked 2 matching file paths", StringComparison.Ordinal) == true);
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    /// <summary>A private-index scan of the tree, then Open recorded result with No grouping; the recorded tab is selected.</summary>
+    private async Task<(MainWindow Main, DiskSpaceWindow Disk)> OpenRecordedResultAsync(string tree)
+    {
+        var app = (LanteZo.App.App)Avalonia.Application.Current!;
+        var main = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: tree, Right: tree));
+        main.Show();
+        main.Model.Services.Windows.Open([tree], null);
+        var disk = main.Model.Services.Windows.Window!;
+        (await DesktopStartTests.Find<Expander>(disk, e => Equals(e.Header, "Options"))).IsExpanded = true;
+        (await DesktopStartTests.Find<CheckBox>(disk, c => AutomationProperties.GetName(c) == "Use a private index for standard analysis")).IsChecked = true;
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Start analysis") && b.IsEffectivelyEnabled));
+        var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.Items.OfType<object>().Any(item => item.ToString() == "No grouping"));
+        grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "No grouping");
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Open recorded result") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+        await DesktopStartTests.Find<TabItem>(disk, t => Equals(t.Header, "tree (recorded)") && t.IsSelected);
+        return (main, disk);
     }
 
     /// <summary>Actions > Candidate recipes…, the named recipe over every captured location, then View candidates.</summary>
