@@ -208,7 +208,7 @@ public sealed partial class DiskSpaceWindow
             var ranked = new RankedRow { owner = this, id = item.NodeId ?? 0, grid = new RankedColumns(false) { Margin = new Thickness(4, 1) } };
             if (item.NodeId is not null)
             {
-                var check = new CheckBox { IsChecked = Selected(item.NodeId), MinWidth = 0, MinHeight = 0, Padding = default, VerticalAlignment = VerticalAlignment.Center };
+                var check = new CheckBox { IsChecked = Selected(item.NodeId), Tag = item.NodeId, MinWidth = 0, MinHeight = 0, Padding = default, VerticalAlignment = VerticalAlignment.Center };
                 check.Click += new RankedRowCheck { row = ranked, check = check }.Check_Click;
                 AutomationProperties.SetName(check, "Mark " + item.Name);
                 ranked.grid.Children.Add(check);

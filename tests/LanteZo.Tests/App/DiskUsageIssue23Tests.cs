@@ -172,6 +172,8 @@ public sealed class DiskUsageIssue23Tests : IDisposable
             await DesktopStartTests.Until(() => list.Items.OfType<AnalysisDatasetGroupRow>().Count() == 2);
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Mark matching files in this scope") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Marked 2 matching file paths", StringComparison.Ordinal) == true);
+            // The rows' mark boxes show the captured marks.
+            Assert.True((await DesktopStartTests.Find<CheckBox>(disk, c => AutomationProperties.GetName(c) == "Mark two.dat")).IsChecked);
         }
         finally { disk.ForceClose(); main.Close(); }
     }
