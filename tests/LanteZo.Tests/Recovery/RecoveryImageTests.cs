@@ -11,8 +11,10 @@ namespace LanteZo.Tests.Recovery;
 /// <summary>
 /// Disk images made at test time by dosfstools, mtools and ntfs-3g's tools, and, for files deleted
 /// from NTFS and exFAT, mounted through a loop device by ntfs-3g and exfat-fuse (root and /dev/fuse);
-/// read as the terminal's R does.
+/// read as the terminal's R does. A mount can't be unmounted while another test lists the volumes, so
+/// these run in the collection that runs alone.
 /// </summary>
+[Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public class RecoveryImageTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("lantezo-recovery-").FullName;
