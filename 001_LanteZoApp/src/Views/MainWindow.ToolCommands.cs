@@ -217,15 +217,20 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Tests the selected archives: each member is decoded and checked; Operations and the status line tell the outcome.</summary>
-    private Task TestArchivesAsync()
+    private async Task TestArchivesAsync()
     {
         var items = Selection();
+        // Marked files that are not archives are not tested: the ZIP tester would report each as a damaged ZIP.
+        if (await Task.Run(() => items.FirstOrDefault(i => !LanteZo.Archives.ArchiveRegistry.IsArchive(i.FileSystemPath!))) is { } other)
+        {
+            Model.Notify($"“{Formatters.SafeName(other.Name)}” is not an archive LanteZo can test. Only local archive files can be tested.", true);
+            return;
+        }
         var job = Model.Services.Jobs.Submit(new JobRequest
         {
             Kind = JobKind.ArchiveTest, Sources = items, Description = "Test " + SelectionSummary(items),
         });
         Model.Notify(job.Title + " started.");
-        return Task.CompletedTask;
     }
 
     /// <summary>Calculates a checksum of each selected file and shows them, to copy or save as a checksum file beside them.</summary>
