@@ -206,8 +206,9 @@ public sealed partial class MainWindow
         var tolerance = new[] { TimeSpan.FromSeconds(1), files.GetVolumeInfo(leftPath).TimestampPrecision, files.GetVolumeInfo(rightPath).TimestampPrecision }.Max();
         var result = await vm.Dialogs.RunAsync("Comparing the folders…", () => DirectoryCompare.CompareAsync(leftEntries, rightEntries, criteria, tolerance,
             (l, r) => Task.FromResult<bool?>(ContentEqual(Path.Join(leftPath, l), Path.Join(rightPath, r))), CancellationToken.None).GetAwaiter().GetResult());
-        left.Listing.MarkAll(false, true);
-        right.Listing.MarkAll(false, true);
+        // Every entry read was compared, hidden ones too, so the previous marks are all cleared, hidden ones too, as the terminal clears them.
+        left.Listing.UnmarkEverything();
+        right.Listing.UnmarkEverything();
         left.Listing.MarkNames(result.LeftMarks, true);
         right.Listing.MarkNames(result.RightMarks, true);
         vm.Notify($"{result.Same:N0} the same, {result.Different:N0} different, {result.LeftOnly:N0} only left, {result.RightOnly:N0} only right"

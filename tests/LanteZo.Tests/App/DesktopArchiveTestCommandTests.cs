@@ -53,6 +53,34 @@ public sealed class DesktopArchiveTestCommandTests : IDisposable
         finally { window.Close(); }
     }
 
+    [AvaloniaFact]
+    public async Task CompareFoldersClearsAnEarlierMarkOfAHiddenItemThatMatches()
+    {
+        var time = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        foreach (var folder in new[] { Left, Right })
+        {
+            Directory.CreateDirectory(folder);
+            foreach (var name in new[] { "a.txt", ".hidden" })
+            {
+                File.WriteAllText(Path.Join(folder, name), "same");
+                File.SetLastWriteTimeUtc(Path.Join(folder, name), time);
+            }
+        }
+        var window = await OpenAsync();
+        try
+        {
+            var listing = window.Model.ActiveTab!.Listing;
+            listing.ShowHidden = false;
+            Assert.True(listing.SetStoreMark(listing.FindStoreIndex(".hidden"), true));
+            window.Model.Execute("compare.dirs");
+            var quick = await Find<Button>(window, button => Equals(button.Content, "Size and time"));
+            quick.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => window.Model.LastNotification?.Message.Contains("What differs is marked") == true);
+            Assert.Equal(0, listing.MarkedCount);
+        }
+        finally { window.Close(); }
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(_root, recursive: true); }
