@@ -82,7 +82,15 @@ internal sealed class SystemShell
             start = new ProcessStartInfo(program) { UseShellExecute = false };
             foreach (var argument in arguments) start.ArgumentList.Add(argument);
         }
-        try { using var process = Process.Start(start); }
+        try
+        {
+            using var process = Process.Start(start);
+            // The launcher hands the file on and ends, or stays while the program runs; one that ends at once
+            // with an error (xdg-open finding no program for the file) opened nothing.
+            if (!OperatingSystem.IsWindows() && process is not null && process.WaitForExit(3000) && process.ExitCode != 0)
+                throw new IOException(Path.GetFileName(program) + " could not open “" + Formatters.SafeName(Path.GetFileName(arguments[^1]))
+                    + "”" + (process.ExitCode == 3 ? ": no program to open it with was found." : $" (it ended with code {process.ExitCode})."));
+        }
         catch (System.ComponentModel.Win32Exception error)
         {
             throw new IOException(Path.GetFileName(program) + " could not be started: " + error.Message, error);
