@@ -10,7 +10,6 @@ namespace LanteZo.Core.Resources;
 public sealed class FileContentSource : IHeldContentSource
 {
     private readonly SafeFileHandle _file;
-    private readonly ContentRevision _revision;
 
     public FileContentSource(string path)
     {
@@ -19,7 +18,6 @@ public sealed class FileContentSource : IHeldContentSource
         try
         {
             LocalPath = Path.GetFullPath(path);
-            _revision = new ContentRevision(RandomAccess.GetLength(_file), File.GetLastWriteTimeUtc(_file).Ticks, null);
         }
         catch
         {
@@ -42,10 +40,9 @@ public sealed class FileContentSource : IHeldContentSource
         return RandomAccess.Read(_file, buffer, offset);
     }
 
-    /// <summary>The revision as opened; null once the held file's length or time has changed.</summary>
+    /// <summary>The held file's revision now: its length and last write time.</summary>
     public ContentRevision? GetRevision() =>
-        RandomAccess.GetLength(_file) == _revision.Length && File.GetLastWriteTimeUtc(_file).Ticks == _revision.ModifiedTicks
-            ? _revision : null;
+        new ContentRevision(RandomAccess.GetLength(_file), File.GetLastWriteTimeUtc(_file).Ticks, null);
 
     /// <summary>True while the path names a file with the opened file's length and time.</summary>
     public bool IsStillNamed()

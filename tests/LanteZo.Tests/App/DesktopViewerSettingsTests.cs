@@ -103,7 +103,7 @@ public sealed class DesktopViewerSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task ViewShowsTheFileAndReloadTellsItChanged()
+    public async Task ViewShowsTheFileAndReloadTellsWhetherItChanged()
     {
         var window = await OpenAsync("notes.txt");
         ViewerWindow? viewer = null;
@@ -113,10 +113,15 @@ public sealed class DesktopViewerSettingsTests : IDisposable
             window.Model.Execute("file.view");
             await Until(() => viewer is not null);
             var page = await Find<TextBox>(viewer!, box => box.Text == "notes.txt");
+            var reload = await Find<Button>(viewer!, button => Equals(button.Content, "Reload"));
+            Click(reload);
+            await Find<TextBlock>(viewer!, text => text.Text?.StartsWith("The content is unchanged. Bytes 1–9 of 9.") == true);
             File.AppendAllText(Path.Join(Left, "notes.txt"), " and more");
-            Click(await Find<Button>(viewer!, button => Equals(button.Content, "Reload")));
+            Click(reload);
             await Find<TextBlock>(viewer!, text => text.Text?.StartsWith("The content changed and was read again. Bytes 1–18 of 18.") == true);
             Assert.Equal("notes.txt and more", page.Text);
+            Click(reload);
+            await Find<TextBlock>(viewer!, text => text.Text?.StartsWith("The content is unchanged. Bytes 1–18 of 18.") == true);
         }
         finally
         {
