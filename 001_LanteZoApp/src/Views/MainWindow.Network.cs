@@ -100,7 +100,10 @@ public sealed partial class MainWindow
             profile.Auth = agent ? "agent" : "password";
         }
         Go(tab, location);
-        vm.Notify("Connecting to " + Formatters.SafeName(remote.GetDisplayPath(location)) + "…");
+        string connecting = "Connecting to " + Formatters.SafeName(remote.GetDisplayPath(location)) + "…";
+        vm.Notify(connecting);
+        // The connection has ended once the listing has loaded or failed.
+        ClearStatusWhen(tab, connecting, () => tab.Listing.State != LanteZo.Core.Listing.ListingState.Loading);
     }
 
     /// <summary>Closes a server's connection; its tabs go back to the home folder.</summary>

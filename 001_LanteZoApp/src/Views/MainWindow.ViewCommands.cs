@@ -167,7 +167,9 @@ public sealed partial class MainWindow
         results.Adopt(set);
         _flatSets.Add(set.Id);
         Go(tab, ResultSetProvider.LocationOf(set));
-        Model.Notify($"Flat view: {Math.Min(files.Count, Limit):N0} file(s) under {Formatters.SafeName(root)}" + (files.Count > Limit ? $"; only the first {Limit:N0} are listed." : ". Flat view again goes back."));
+        string told = $"Flat view: {Math.Min(files.Count, Limit):N0} file(s) under {Formatters.SafeName(root)}" + (files.Count > Limit ? $"; only the first {Limit:N0} are listed." : ". Flat view again goes back.");
+        Model.Notify(told);
+        ClearStatusWhen(tab, told, () => !IsFlat(tab));
     }
 
     /// <summary>Gives the active tab a column profile, draws its list with it and says which columns it holds.</summary>

@@ -237,6 +237,21 @@ public sealed partial class MainWindow : Window
     private string CommandTitle(string id) => Model.Services.Commands.Get(id)?.Title ?? id;
 
     /// <summary>Enables the entries and buttons (or only the buttons) of the commands that can run now.</summary>
+    /// <summary>
+    /// Takes <paramref name="message"/> off the status line once <paramref name="ended"/> holds after a change of the
+    /// tab's listing, unless another message came since.
+    /// </summary>
+    private void ClearStatusWhen(TabViewModel tab, string message, Func<bool> ended)
+    {
+        void Check(object? sender, ListingChange change)
+        {
+            if (!ended()) return;
+            tab.Listing.Changed -= Check;
+            if (Model.LastNotification?.Message == message) _status.Text = "";
+        }
+        tab.Listing.Changed += Check;
+    }
+
     private void RefreshCommands() => RefreshCommands(toolbarOnly: false);
 
     private void RefreshCommands(bool toolbarOnly)

@@ -130,6 +130,20 @@ public sealed class DesktopViewerSettingsTests : IDisposable
         }
     }
 
+    [AvaloniaFact]
+    public async Task TheFlatViewMessageLeavesTheStatusLineWhenTheFlatViewEnds()
+    {
+        var window = await OpenAsync("a.txt");
+        try
+        {
+            window.Model.Execute("view.flat");
+            var status = await Find<TextBlock>(window, text => text.Text?.EndsWith("Flat view again goes back.") == true);
+            window.Model.Execute("view.flat");
+            await Until(() => status.Text == "" && window.Model.ActiveTab!.Path == Left);
+        }
+        finally { window.Close(); }
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(_root, recursive: true); }
