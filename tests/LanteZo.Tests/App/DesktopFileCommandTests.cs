@@ -49,7 +49,7 @@ public sealed class DesktopFileCommandTests : IDisposable
             var copy = await Find<Button>(window, button => Equals(button.Content, "Copy") && button.IsEffectivelyEnabled);
             await Find<TextBox>(window, box => box.Text == Right);
             copy.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => File.Exists(Path.Join(Right, "report.txt")));
+            await Until(() => File.Exists(Path.Join(Right, "report.txt")), () => window.Model.LastNotification?.Message ?? "");
             Assert.Equal("contents", File.ReadAllText(Path.Join(Right, "report.txt")));
             Assert.True(File.Exists(Path.Join(Left, "report.txt")));
         }
@@ -215,7 +215,9 @@ public sealed class DesktopFileCommandTests : IDisposable
         {
             (await Find<Button>(window, button => Equals(button.Content, "Clean up partial files") && button.IsEffectivelyEnabled)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             (await Find<Button>(window, button => Equals(button.Content, "Delete") && button.IsEffectivelyEnabled)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => !File.Exists(staging), () => window.Model.LastNotification?.Message ?? "");
+            // The cleanup sets the file aside before it removes it: its notification tells it is done.
+            await Until(() => window.Model.LastNotification?.Message.Contains("was removed.") == true, () => window.Model.LastNotification?.Message ?? "");
+            Assert.False(File.Exists(staging));
             Assert.Empty(Directory.GetFileSystemEntries(Right));
             Assert.Empty(LanteZo.Core.Jobs.JournalRecovery.Scan(journals));
         }

@@ -141,7 +141,8 @@ public sealed class LinuxFileOperationTests : TerminalSessionFixture
         Assert.Contains("Delete incomplete copy artifact?", Screen(text => text.Contains("Delete incomplete copy artifact?")));
         Type("delete");
         Press("Enter");
-        Screen(_ => !File.Exists(staging));
+        // The cleanup sets the file aside before it removes it: its outcome on the screen tells it is done.
+        Screen(text => text.Contains("was removed."));
         Assert.False(File.Exists(staging));
         Assert.Equal(["notes.txt"], Directory.GetFileSystemEntries(Right).Select(Path.GetFileName));
         // Cleaned up, the killed job leaves the interrupted list and ends in its journal.
