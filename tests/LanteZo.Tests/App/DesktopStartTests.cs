@@ -10,6 +10,10 @@ using LanteZo.Core.Listing;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(LanteZo.Tests.App.DesktopStartTests))]
+// One application and UI dispatcher for the whole run, as the program has one for its life: a per-test reset
+// raced the worker threads of earlier tests' windows (listing loads, job-finished handlers) that still post to
+// Dispatcher.UIThread, and a post during the next test's setup left that test a dispatcher without a loop.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace LanteZo.Tests.App;
 
