@@ -60,7 +60,15 @@ internal static class TransferReviewDialog
             closer.Requery();
         }
 
-        destination.TextChanged += (_, _) => { suggested = false; Prepare(); };
+        // Avalonia also raises TextChanged once the box is shown, with the text unchanged: only an edit prepares again.
+        string? shownText = destination.Text;
+        destination.TextChanged += (_, _) =>
+        {
+            if (destination.Text == shownText) return;
+            shownText = destination.Text;
+            suggested = false;
+            Prepare();
+        };
         hidden.IsCheckedChanged += (_, _) => Prepare();
         verify.IsCheckedChanged += (_, _) => Prepare();
         placement.SelectionChanged += (_, _) => Prepare();
