@@ -22,13 +22,14 @@ public class PermissionBrokerBusTests
               <policy context="default"><allow send_destination="*"/><allow receive_sender="*"/><allow own="*"/></policy>
             </busconfig>
             """);
-        using var daemon = Process.Start(new ProcessStartInfo("dbus-daemon", ["--config-file=" + config, "--nofork", "--nopidfile"])
+        using var daemon = Process.Start(new ProcessStartInfo("dbus-daemon", ["--config-file=" + config, "--nofork", "--nopidfile", "--print-address"])
             { RedirectStandardOutput = true, RedirectStandardError = true })!;
         // A bus that never answers must not hang the run: the client's calls end with this token.
         using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         try
         {
-            for (var i = 0; i < 200 && !File.Exists(socket); i++) Thread.Sleep(10);
+            // The socket file stands before the daemon listens on it; its printed address tells it listens.
+            daemon.StandardOutput.ReadLine();
 
             // What the broker's Begin checks of its peer: the bus names a connection's owner uid.
             using (var bus = DBusConnection.Connect(socket, 1 << 16, limit.Token))
