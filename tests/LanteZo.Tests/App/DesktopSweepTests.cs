@@ -236,7 +236,8 @@ public sealed class DesktopSweepTests : IDisposable
             vm.Execute("file.rename");
             (await Find<TextBox>(window, box => box.Text == name)).Text = name + "-renamed";
             await Click(window, "OK");
-            await Until(() => Directory.Exists(Path.Join(files, name + "-renamed")) && remote.Listing.FocusName(name + "-renamed"));
+            await Until(() => Directory.Exists(Path.Join(files, name + "-renamed")) && remote.Listing.FocusName(name + "-renamed"),
+                () => vm.LastNotification?.Message ?? "");
             Assert.False(Directory.Exists(Path.Join(files, name)));
 
             vm.Execute("file.delete");
