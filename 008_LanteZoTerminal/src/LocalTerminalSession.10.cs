@@ -188,6 +188,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
             or Page.Interrupted or Page.Quit or Page.DiskUsage or Page.Hotlist
             or Page.Help or Page.Sort or Page.WorkingSets or Page.HiddenData or Page.SyncReview or Page.SearchResults => true,
         Page.Decision => !_decisionAsking,
+        Page.HexRecoveryList or Page.DiskUsageExportReview => true,
+        Page.HexRecoveryDetail => _hexRecovery is { Word: null },
         _ => SubmitsWithLetter(page),
     };
 

@@ -582,7 +582,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
     }
 
-    private static bool StartsAsZip(string path)
+    internal static bool StartsAsZip(string path)
     {
         Span<byte> head = stackalloc byte[4];
         try

@@ -218,6 +218,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
             if (!ordinary)
             {
+                // The row is highlighted, so the D the line offers removes this bookmark.
+                _hotlistIndex = index;
                 _hotlistMessage = $"Not an ordinary local folder now: {TerminalText.PathEvidence(folder)}. D removes it.";
                 return;
             }

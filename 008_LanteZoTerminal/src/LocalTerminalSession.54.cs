@@ -197,15 +197,8 @@ internal sealed partial class LocalTerminalSession
         // LanteZo's once this one is off.
         return _viKeys && ViOwnKey(page, acts, ref key, ref text);
 
-        // A move is allowed only when the page's acts include its group.
-        bool Allows(TerminalMove candidate) => candidate switch
-        {
-            TerminalMove.Up or TerminalMove.Down => (acts & ViActs.Lines) != 0,
-            TerminalMove.Left or TerminalMove.Right => (acts & ViActs.Sides) != 0,
-            TerminalMove.Top or TerminalMove.Bottom or TerminalMove.PageUp or TerminalMove.PageDown => (acts & ViActs.Ends) != 0,
-            TerminalMove.HalfPageUp or TerminalMove.HalfPageDown => (acts & ViActs.HalfPages) != 0,
-            _ => false,
-        };
+        // A move is allowed only when the page's acts include its group; Left and Right also where it lists folders.
+        bool Allows(TerminalMove candidate) => new ViMoveFilter { acts = acts }.Allows(candidate);
     }
 
     /// <summary>The key a vi move stands for, and how many times: the

@@ -47,12 +47,12 @@ internal sealed partial class LocalTerminalSession
     private string? LocationRefusalShown(Location location) => LocationRefusal(location, shown: true);
 
     /// <summary>
-    /// Null means the location may be browsed. Remote-owned locations always pass. Registry needs
+    /// Null means the location may be browsed. Remote-owned locations and result panels always pass. Registry needs
     /// Windows, and "mtp" needs a registered provider.
     /// </summary>
     private string? LocationRefusal(Location location, bool shown)
     {
-        if (_remote?.Owns(location) == true) return null;
+        if (_remote?.Owns(location) == true || LanteZo.Core.Search.ResultSetProvider.IsResultSet(location)) return null;
         if (location.Scheme != "reg")
         {
             if (location.Scheme != "mtp")
