@@ -31,7 +31,8 @@ public sealed partial class MainWindow
             vm.Register("file.fileRecord", FileRecordAsync, () => Focused() is { FileSystemPath: not null } ? null : "Focus a local file or folder first.");
         else
             vm.Register("file.fileRecord", () => Task.CompletedTask, () => "LanteZo reads file-system records on Windows only.");
-        vm.Register("hex.edit", () => ViewFocusedAsync(hex: true, browse: false), () => FocusedFileRefusal());
+        vm.Register("hex.edit", () => Focused() is { FileSystemPath: { } path } item ? HexEditDialog.EditAsync(vm, item, path) : Task.CompletedTask,
+            () => FocusedFileRefusal() ?? (Focused() is { FileSystemPath: null } ? "Only a local file's bytes can be edited." : null));
         vm.Register("hex.recovery", HexRecoveryAsync, () => Directory.Exists(vm.Services.Paths.HexRecoveryDirectory)
             && Directory.EnumerateFileSystemEntries(vm.Services.Paths.HexRecoveryDirectory).Any() ? null : "No hex edit was left unsaved.");
         vm.Register("compare.dirs", CompareFoldersAsync, () => vm.ActiveTab?.Location is { IsFileSystem: true } && OtherTab()?.Location is { IsFileSystem: true }
@@ -291,16 +292,8 @@ public sealed partial class MainWindow
         panel.ActiveTab = vm.OpenTab(panel, ResultSetProvider.LocationOf(set));
     }
 
-    /// <summary>Lists the hex edits an earlier run left unsaved, which stay in the profile for the user to take or remove.</summary>
-    private async Task HexRecoveryAsync()
-    {
-        string folder = Model.Services.Paths.HexRecoveryDirectory;
-        var kept = Directory.EnumerateFileSystemEntries(folder).Select(Path.GetFileName).OfType<string>().Take(50).ToList();
-        var answer = await Model.Dialogs.ShowCustomAsync("Hex recovery",
-            new TextBlock { Text = "Unsaved hex edits kept in " + Formatters.SafeName(folder) + ":\n" + string.Join("\n", kept), TextWrapping = TextWrapping.Wrap, MaxWidth = 560 },
-            new DialogButtonList(new DialogButton("Open the folder", "open", IsDefault: true), new DialogButton("Close", null, IsCancel: true)));
-        if (answer is "open") await Task.Run(() => Model.Services.Shell.Reveal(folder));
-    }
+    /// <summary>Offers the interrupted hex saves an earlier run left, to finish or roll back through their journals.</summary>
+    private Task HexRecoveryAsync() => HexEditDialog.RecoveryAsync(Model);
 
     /// <summary>Lists the edit sessions (archive members and remote files being edited) that are kept in the profile.</summary>
     private async Task EditSessionsAsync()
