@@ -207,6 +207,13 @@ internal static class HexEditDialog
             Render();
         }
 
+        // The buttons are disabled while an action runs, which drops the focus of the one pressed: it goes
+        // back to the bytes box, so Enter and Escape still reach the dialog.
+        Func<Task> Refocus(Func<Task> action) => async () =>
+        {
+            await action();
+            Dispatcher.UIThread.Post(() => value.Focus());
+        };
         bool Editing() => interrupted is null;
         bool Recoverable() => interrupted is not null && inspection is { Blocker: null };
         var form = new StackPanel
@@ -222,12 +229,12 @@ internal static class HexEditDialog
             },
         };
         var buttons = new DialogButtonList(
-            new DialogButton("Stage", null, IsDefault: true) { InvokeAsync = StageAsync, IsAvailable = Editing },
-            new DialogButton("Undo", null) { InvokeAsync = () => StepAsync(undo: true), IsAvailable = () => Editing() && editor.CanUndo },
-            new DialogButton("Redo", null) { InvokeAsync = () => StepAsync(undo: false), IsAvailable = () => Editing() && editor.CanRedo },
-            new DialogButton("Save", null) { InvokeAsync = SaveAsync, IsAvailable = () => Editing() && editor.DirtyBytes > 0 },
-            new DialogButton("Finish save", null) { InvokeAsync = () => RecoverAsync(rollback: false), IsAvailable = Recoverable },
-            new DialogButton("Roll back", null) { InvokeAsync = () => RecoverAsync(rollback: true), IsAvailable = Recoverable },
+            new DialogButton("Stage", null, IsDefault: true) { InvokeAsync = Refocus(StageAsync), IsAvailable = Editing },
+            new DialogButton("Undo", null) { InvokeAsync = Refocus(() => StepAsync(undo: true)), IsAvailable = () => Editing() && editor.CanUndo },
+            new DialogButton("Redo", null) { InvokeAsync = Refocus(() => StepAsync(undo: false)), IsAvailable = () => Editing() && editor.CanRedo },
+            new DialogButton("Save", null) { InvokeAsync = Refocus(SaveAsync), IsAvailable = () => Editing() && editor.DirtyBytes > 0 },
+            new DialogButton("Finish save", null) { InvokeAsync = Refocus(() => RecoverAsync(rollback: false)), IsAvailable = Recoverable },
+            new DialogButton("Roll back", null) { InvokeAsync = Refocus(() => RecoverAsync(rollback: true)), IsAvailable = Recoverable },
             new DialogButton("Close", null, IsCancel: true));
         Render();
         try
