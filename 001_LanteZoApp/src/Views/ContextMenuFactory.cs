@@ -74,7 +74,7 @@ public static class ContextMenuFactory
                 IsEnabled = enabled
             };
             // Only the first chord is shown. A chord without a key shows no gesture.
-            var chord = vm.Services.Keymap.GetChords(id).FirstOrDefault();
+            var chord = ShownChord(vm, id);
             if (chord.Key is not null && KeyMapper.ToGesture(chord) is { } gesture)
                 item.InputGesture = gesture;
             // Unlike the item menu, the background menu keeps unavailable commands visible with a
@@ -224,6 +224,13 @@ public static class ContextMenuFactory
         return item;
     }
 
+    /// <summary>The first chord that runs <paramref name="id"/>, as the main menu shows it: F2 runs the user menu, so Rename shows Shift+F6.</summary>
+    private static KeyChord ShownChord(MainViewModel vm, string id)
+    {
+        var keymap = vm.Services.Keymap;
+        return keymap.GetChords(id).FirstOrDefault(c => keymap.Resolve(c, [CommandContext.Global, CommandContext.Panel]) == id);
+    }
+
     internal static MenuItem? OpenWithItem(MainViewModel vm, ItemRef? target,
         CommandScope? scope = null)
     {
@@ -235,7 +242,7 @@ public static class ContextMenuFactory
             Header = vm.Services.Commands.Get(id).Title,
             Icon = MenuIconFactory.Create(id)
         };
-        var chord = vm.Services.Keymap.GetChords(id).FirstOrDefault();
+        var chord = ShownChord(vm, id);
         if (chord.Key is not null && KeyMapper.ToGesture(chord) is { } gesture)
             item.InputGesture = gesture;
         // A scope routes the request through the scoped variant. Otherwise it uses the plain one.
@@ -322,7 +329,7 @@ public static class ContextMenuFactory
                 Icon = MenuIconFactory.Create(id)
             };
             // Every listed command shows its bound gesture, when it has one.
-            var chord = vm.Services.Keymap.GetChords(id).FirstOrDefault();
+            var chord = ShownChord(vm, id);
             if (chord.Key is not null && KeyMapper.ToGesture(chord) is { } gesture)
                 control.InputGesture = gesture;
             control.Click += (_, _) => vm.Execute(id);

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
@@ -184,9 +185,15 @@ public sealed partial class MainWindow
             if (control is MenuItem entry)
                 entry.InputGesture = MenuChord(command) is { } chord ? KeyMapper.ToGesture(chord) : null;
         SaveSettingsQuietly();
-        string? clash = services.Keymap.Conflicts.FirstOrDefault(c => c.Contains(id, StringComparison.Ordinal));
+        // The key map names the clashing commands by id (file.editsessions); the message names them by their titles.
+        string? clash = services.Keymap.Conflicts.FirstOrDefault(c => CommandIds().Matches(c).Any(command => command.Value == id)) is { } found
+            ? CommandIds().Replace(found, command => services.Commands.Get(command.Value) is { } known ? "“" + known.Title + "”" : command.Value) : null;
         Model.Notify($"“{CommandTitle(id)}” now runs with " + (KeyText(id) ?? "no key") + "." + (clash is null ? "" : " " + clash), clash is not null);
     }
+
+    /// <summary>A command id as the key map's conflicts write it: lower-case words joined by dots.</summary>
+    [GeneratedRegex(@"\b[a-z][A-Za-z0-9]*(\.[a-z][A-Za-z0-9]*)+\b")]
+    private static partial Regex CommandIds();
 
     private string DiagnosticsText()
     {

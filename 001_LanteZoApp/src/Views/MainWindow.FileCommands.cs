@@ -40,9 +40,8 @@ public sealed partial class MainWindow
         };
     }
 
-    /// <summary>The active tab of the panel that is not active: the target of a copy or move.</summary>
-    private TabViewModel? OtherTab() =>
-        Model.Workspace.Panels.FirstOrDefault(p => !ReferenceEquals(p, Model.Workspace.ActivePanel))?.ActiveTab;
+    /// <summary>The active tab of the active panel's target panel (the one chosen, else the next): the target of a copy or move.</summary>
+    private TabViewModel? OtherTab() => Target()?.ActiveTab;
 
     /// <param name="server">Whether a connected server folder takes the command too, as the server's own job.</param>
     private string? LocalFolderRefusal(bool server = false) =>
@@ -171,7 +170,9 @@ public sealed partial class MainWindow
         var services = vm.Services;
         if (kind == JobKind.CreateDirectory && vm.ActiveTab?.Location is { Scheme: "sftp" } server)
         {
-            if (await vm.Dialogs.ShowInputAsync("New folder", "Name of the new folder in " + Formatters.SafeName(services.Providers.Display(server)) + ":") is { Length: > 0 } typed)
+            // The dialog stays open with the server's name rule, as the terminal's review does.
+            if (await vm.Dialogs.PromptAsync(new PromptOptions("New folder", "Name of the new folder in " + Formatters.SafeName(services.Providers.Display(server)) + ":")
+                    { Validate = LanteZo.Remote.Sftp.RemotePath.ProblemWithName }) is { Text: var typed })
                 vm.Notify(services.Jobs.Submit(new JobRequest { Kind = JobKind.RemoteCreateDirectory, Destination = server, NewName = typed, Description = "Create folder " + typed }).Title + " started.");
             return;
         }
@@ -179,12 +180,15 @@ public sealed partial class MainWindow
         bool folder = kind == JobKind.CreateDirectory;
         var evidence = await services.Io.RunOwned(PathUtil.GetDeviceKey(parent.Path), IoPriority.Foreground,
             ct => DestinationPathReview.Capture(parent.Path, services.Jobs.FileOperations, ct.ThrowIfCancellationRequested));
-        string? name = await vm.Dialogs.ShowInputAsync(folder ? "New folder" : "New text file",
-            (folder ? "Name of the new folder in " : "Name of the new text file in ") + Formatters.SafeName(parent.Path) + ":", folder ? "" : "new.txt");
-        if (string.IsNullOrEmpty(name)) return;
-        string? problem = PathUtil.ValidateNewName(name);
-        if (problem is null && Encoding.UTF8.GetByteCount(name) > 255) problem = "A name holds at most 255 UTF-8 bytes.";
-        if (problem is not null) { vm.Notify(problem, true); return; }
+        // A name the rules refuse keeps the dialog open and says why, as the terminal's field does.
+        string? name = (await vm.Dialogs.PromptAsync(new PromptOptions(folder ? "New folder" : "New text file",
+            (folder ? "Name of the new folder in " : "Name of the new text file in ") + Formatters.SafeName(parent.Path) + ":")
+            {
+                Text = folder ? "" : "new.txt",
+                Validate = typed => PathUtil.ValidateNewName(typed)
+                    ?? (Encoding.UTF8.GetByteCount(typed) > 255 ? "A name holds at most 255 UTF-8 bytes." : null),
+            }))?.Text;
+        if (name is null) return;
         if (tab.Location != parent) { vm.Notify("The panel now shows another folder. Try again.", true); return; }
         var job = services.Jobs.Submit(new JobRequest
         {

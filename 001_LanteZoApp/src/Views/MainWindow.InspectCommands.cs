@@ -130,8 +130,19 @@ public sealed partial class MainWindow
                 new TextBlock { Text = "Permission bits are changed in Permissions and ownership.", IsVisible = !windows },
                 new TextBlock { Text = "Modified (local time)" }, modified, recursive },
         };
+        // Only a time the user edited is applied: the box shows whole seconds. One that does not read as a time keeps the dialog open.
+        DateTime? modifiedUtc = null;
+        var problem = new TextBlock { Text = "“Modified” is not a date and time: type it as yyyy-MM-dd HH:mm:ss.", IsVisible = false, TextWrapping = TextWrapping.Wrap };
+        problem.Classes.Add("error");
+        content.Children.Add(problem);
+        bool TimeRead()
+        {
+            modifiedUtc = modified.Text != shownTime && DateTime.TryParse(modified.Text, out var typed) ? typed.ToUniversalTime() : null;
+            problem.IsVisible = modified.Text != shownTime && modifiedUtc is null;
+            return !problem.IsVisible;
+        }
         if (await vm.Dialogs.ShowCustomAsync("Attributes", content,
-                new DialogButtonList(new DialogButton("Apply", true, IsDefault: true), new DialogButton("Cancel", false, IsCancel: true))) is not true) return;
+                new DialogButtonList(new DialogButton("Apply", true, IsDefault: true) { Validate = TimeRead }, new DialogButton("Cancel", false, IsCancel: true))) is not true) return;
         FileAttributes set = 0, clear = 0;
         for (int i = 0; i < flags.Length; i++)
         {
@@ -139,9 +150,6 @@ public sealed partial class MainWindow
             if (on) set |= flags[i].Item2;
             else clear |= flags[i].Item2;
         }
-        DateTime? modifiedUtc = null;
-        // Only a time the user edited is applied: the box shows whole seconds.
-        if (modified.Text != shownTime && DateTime.TryParse(modified.Text, out var typed)) modifiedUtc = typed.ToUniversalTime();
         var job = vm.Services.Jobs.Submit(new JobRequest
         {
             Kind = JobKind.Attributes, Sources = items,

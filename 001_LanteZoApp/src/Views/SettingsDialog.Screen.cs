@@ -19,7 +19,7 @@ internal static partial class SettingsDialog
         bool readOnly = services.SettingsReadOnly;
         var tools = services.Tools;
         var filters = new SavedFiltersEditor(services.Settings.Filters, readOnly, services.Jobs);
-        var commands = new UserCommandsEditor(tools.State.UserCommands, sample, readOnly || tools.IsReadOnly, services.Jobs);
+        var commands = new UserCommandsEditor(tools.State.UserCommands, sample, readOnly || tools.IsReadOnly, services.Jobs, services.Keymap.GetGestureText("app.userMenu"));
         var associations = new AssociationsEditor(tools.State.Associations, () => services.Settings.Filters, sample, readOnly || tools.IsReadOnly, services.Jobs);
         var history = new AnalysisHistorySettingsEditor(services.AnalysisHistory.Policy, services.Paths.AnalysisHistoryDirectory);
         var status = new TextBlock { Classes = { "error" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap };

@@ -49,7 +49,8 @@ internal sealed class UserCommandsEditor
     private readonly bool _readOnly;
     public Control View { get; }
 
-    public UserCommandsEditor(IEnumerable<ToolDefinition> commands, string sampleFolder, bool readOnly = false, LanteZo.Core.Jobs.JobManager? jobs = null)
+    /// <param name="menuKey">The key that opens the user menu, as the key map binds it; null names none.</param>
+    public UserCommandsEditor(IEnumerable<ToolDefinition> commands, string sampleFolder, bool readOnly = false, LanteZo.Core.Jobs.JobManager? jobs = null, string? menuKey = null)
     {
         _readOnly = readOnly;
         // Edits go to a deep copy, so the caller's commands stay untouched until TryGet hands back
@@ -89,7 +90,7 @@ internal sealed class UserCommandsEditor
     _rawPanel.Children.Add(new TextBlock { Text = "Advanced text supports nested Group > Name entries and the lossless @tools: JSON form.", TextWrapping = TextWrapping.Wrap });
     _rawPanel.Children.Add(new TextBlock { Text = "One command per line: Name | program | arguments | options. Group > Name adds a command to a submenu. Quote arguments containing spaces. Options: key=HOTKEY, dir=FOLDER, shell. Tokens: {file} {files} {listfile} {dir} {target} {name} {prompt}. Programs must be executables; batch files with shell metacharacters require the shell option.", TextWrapping = TextWrapping.Wrap, Classes = { "muted", "small" } });
     _rawPanel.Children.Add(_raw); AdvancedTextFileExchange.AddTo(_rawPanel, _raw, "command", jobs); _advanced.IsCheckedChanged += (_, _) => SwitchMode();
-        View = new StackPanel { Margin = new Thickness(0, 6, 0, 10), Spacing = 6, Children = { new TextBlock { Text = "User commands (F9)", FontWeight = FontWeight.SemiBold }, _advanced, _structured, _rawPanel, _error } };
+        View = new StackPanel { Margin = new Thickness(0, 6, 0, 10), Spacing = 6, Children = { new TextBlock { Text = "User commands" + (menuKey is null ? "" : " (" + menuKey + ")"), FontWeight = FontWeight.SemiBold }, _advanced, _structured, _rawPanel, _error } };
         Refresh(_draft.FirstOrDefault());
     }
 
