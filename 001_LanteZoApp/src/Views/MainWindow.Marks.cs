@@ -24,14 +24,12 @@ public sealed partial class MainWindow
             vm.Register(id, () => { action(vm.ActiveTab!.Listing); return Task.CompletedTask; }, refusal);
 
         Run("mark.toggle", listing => listing.ToggleMark(listing.FocusedIndex), FocusedEntry);
-        void ToggleDown(ListingModel listing)
+        Run("mark.toggleDown", listing =>
         {
             listing.ToggleMark(listing.FocusedIndex);
             listing.SetFocus(Math.Min(listing.VisibleCount - 1, listing.FocusedIndex + 1));
-        }
-        Run("mark.toggleDown", ToggleDown, FocusedEntry);
-        // "Mark" is the key map's Insert (and Space): it marks the focused item and moves on, as those keys do in the list.
-        Run("mark.select", ToggleDown, FocusedEntry);
+        }, FocusedEntry);
+        vm.Register("mark.select", () => MarkByMaskAsync(true), Listed);
         vm.Register("mark.unselect", () => MarkByMaskAsync(false), () => Listed() ?? (vm.ActiveTab!.Listing.HasMarks ? null : "No item is marked in this panel."));
         Run("mark.all", listing => listing.MarkAll(true, false), Listed);
         Run("mark.allComplete", listing => listing.MarkAll(true, true), Listed);

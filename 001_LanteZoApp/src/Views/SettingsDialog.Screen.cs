@@ -75,7 +75,9 @@ internal static partial class SettingsDialog
             if (!history.TryGet(out _, out error, out var invalid)) return Fail(error, invalid, 3);
             return true;
         }
-        if (await vm.Dialogs.ShowCustomAsync("Settings", body, buttons, initialFocus: tabs, closer: closer, resizable: true,
+        // The tab control itself takes no focus: its shown page's header does, so the keys (Escape) reach the dialog.
+        var shown = tabs.SelectedItem as TabItem ?? tabs.Items.OfType<TabItem>().First();
+        if (await vm.Dialogs.ShowCustomAsync("Settings", body, buttons, initialFocus: shown, closer: closer, resizable: true,
                 behavior: new() { DismissOnBackdrop = false, PreferredSize = new(820, 620), SizeKey = "settings" }) is not true || readOnly)
             return;
         filters.TryGet(out var savedFilters, out _, out _);
