@@ -60,7 +60,8 @@ public sealed class DesktopTargetPanelTests : IDisposable
             await Until(() => vm.LastNotification?.Message.StartsWith("Copy and move now go to Panel 3") == true);
 
             vm.Execute("file.copy");
-            await Find<TextBox>(window, box => box.Text == third);
+            // The review's own box (the panels' address boxes are of their own class).
+            await Find<TextBox>(window, box => box.GetType() == typeof(TextBox) && box.Text == third);
             await Press(window, "Copy");
             await Until(() => File.Exists(Path.Join(third, "report.txt")), () => vm.LastNotification?.Message ?? "");
             Assert.Equal("contents", File.ReadAllText(Path.Join(third, "report.txt")));
