@@ -19,7 +19,7 @@ internal static partial class SettingsDialog
         bool readOnly = services.SettingsReadOnly;
         var tools = services.Tools;
         var filters = new SavedFiltersEditor(services.Settings.Filters, readOnly, services.Jobs);
-        var commands = new UserCommandsEditor(tools.State.UserCommands, sample, readOnly || tools.IsReadOnly, services.Jobs);
+        var commands = new UserCommandsEditor(tools.State.UserCommands, sample, readOnly || tools.IsReadOnly, services.Jobs, services.Keymap.GetGestureText("app.userMenu"));
         var associations = new AssociationsEditor(tools.State.Associations, () => services.Settings.Filters, sample, readOnly || tools.IsReadOnly, services.Jobs);
         var history = new AnalysisHistorySettingsEditor(services.AnalysisHistory.Policy, services.Paths.AnalysisHistoryDirectory);
         var status = new TextBlock { Classes = { "error" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
@@ -75,7 +75,9 @@ internal static partial class SettingsDialog
             if (!history.TryGet(out _, out error, out var invalid)) return Fail(error, invalid, 3);
             return true;
         }
-        if (await vm.Dialogs.ShowCustomAsync("Settings", body, buttons, initialFocus: tabs, closer: closer, resizable: true,
+        // The tab control itself takes no focus: its shown page's header does, so the keys (Escape) reach the dialog.
+        var shown = tabs.SelectedItem as TabItem ?? tabs.Items.OfType<TabItem>().First();
+        if (await vm.Dialogs.ShowCustomAsync("Settings", body, buttons, initialFocus: shown, closer: closer, resizable: true,
                 behavior: new() { DismissOnBackdrop = false, PreferredSize = new(820, 620), SizeKey = "settings" }) is not true || readOnly)
             return;
         filters.TryGet(out var savedFilters, out _, out _);
