@@ -234,7 +234,8 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
     /// <summary>
     /// Reads every member to its end. A member whose format carries a checksum that the read
     /// verified counts as checked, one without as decoded only; a failing member is damaged, and an
-    /// encrypted one not checked. A CAB goes to the cabinet tester.
+    /// encrypted one not checked unless a read view of the archive holds its password. A CAB goes to
+    /// the cabinet tester.
     /// </summary>
     public ArchiveTestReport Test(string path, IProgress<long>? progress, CancellationToken ct)
     {
@@ -244,7 +245,9 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
             using var cabinets = new CabDiskFiles(null, true, ct, false);
             return CabTester.Run(path, cabinets, progress, ct);
         }
-        using var index = ArchiveIndex.Build(this, path, null, ct);
+        // An open read view of the archive lends its password, so its encrypted members are read and checked too.
+        using var password = CopyViewPassword(new Location(Scheme, "", Location.FileSystem(path)));
+        using var index = ArchiveIndex.Build(this, path, password, ct);
         var lines = new List<ArchiveTestLine>();
         foreach (var warning in index.Warnings) lines.Add(new ArchiveTestLine(IssueSeverity.Warning, "", warning));
         int files = 0, verified = 0, decodedOnly = 0, damaged = 0, notChecked = 0;
@@ -256,7 +259,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
             if (member.Kind != MemberKind.File) continue;
             files++;
             var name = Normalize(member.Name);
-            if (member.Encrypted)
+            if (member.Encrypted && password is null)
             {
                 notChecked++;
                 lines.Add(new ArchiveTestLine(IssueSeverity.Warning, name, "Encrypted; not checked without its password."));

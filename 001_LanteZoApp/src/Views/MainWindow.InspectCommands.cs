@@ -301,21 +301,4 @@ public sealed partial class MainWindow
             new DialogButtonList(new DialogButton("Open the folder", "open", IsDefault: true), new DialogButton("Close", null, IsCancel: true)));
         if (answer is "open") await Task.Run(() => Model.Services.Shell.Reveal(folder));
     }
-
-    /// <summary>Lists the edit sessions (archive members and remote files being edited) that are kept in the profile.</summary>
-    private async Task EditSessionsAsync()
-    {
-        var paths = Model.Services.Paths;
-        var sessions = new[] { paths.EditSessionsDirectory, paths.NativeEditSessionsDirectory }.Where(Directory.Exists)
-            .SelectMany(Directory.EnumerateDirectories).ToList();
-        if (sessions.Count == 0)
-        {
-            await Model.Dialogs.ShowInformationAsync("Edit sessions", "No edit session is kept: nothing edited from an archive or a server waits to be saved back.");
-            return;
-        }
-        var answer = await Model.Dialogs.ShowCustomAsync("Edit sessions",
-            new TextBlock { Text = $"{sessions.Count:N0} edit session(s) are kept:\n" + string.Join("\n", sessions.Select(s => Formatters.SafeName(Path.GetFileName(s)))), TextWrapping = TextWrapping.Wrap, MaxWidth = 560 },
-            new DialogButtonList(new DialogButton("Open the folder", "open", IsDefault: true), new DialogButton("Close", null, IsCancel: true)));
-        if (answer is "open") await Task.Run(() => Model.Services.Shell.Reveal(Path.GetDirectoryName(sessions[0])!));
-    }
 }

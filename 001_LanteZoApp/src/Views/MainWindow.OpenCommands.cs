@@ -16,7 +16,7 @@ public sealed partial class MainWindow
     {
         var vm = Model;
         vm.Register("file.open", OpenFocusedAsync, () => Focused() is null ? "Focus a file or folder first." : null);
-        vm.Register("file.edit", () => Focused() is { } item ? EditAsync(item) : Task.CompletedTask, () => LocalFileRefusal());
+        vm.Register("file.edit", () => Focused() is { } item ? EditAsync(item) : Task.CompletedTask, () => EditRefusal());
         vm.Register("file.openWithSystem", () => Task.Run(() => vm.Services.Shell.Open(Focused()!.FileSystemPath!)), () => LocalFileRefusal());
         vm.Register("file.reveal", () => Task.Run(() => vm.Services.Shell.Reveal(Focused()!.FileSystemPath!)),
             () => Focused() is { FileSystemPath: not null } ? null : "Focus a local file or folder first.");
@@ -67,10 +67,15 @@ public sealed partial class MainWindow
         if (item.FileSystemPath is not { } path || !await RunAssociationAsync("open", path)) Model.Execute("file.view");
     }
 
-    /// <summary>Edits a local file in the program its "edit" association names, else in the system's editor.</summary>
+    /// <summary>Edits a local file in the program its "edit" association names, else in the system's editor; a server file through an edit session.</summary>
     private async Task EditAsync(ItemRef item)
     {
-        if (item.FileSystemPath is not { } path) { Model.Notify("Only local files can be edited here.", true); return; }
+        if (item.FileSystemPath is not { } path)
+        {
+            if (item.Parent.Scheme == "sftp" && _remote is not null) await EditServerFileAsync(item);
+            else Model.Notify("Only local and server files can be edited here.", true);
+            return;
+        }
         if (!await RunAssociationAsync("edit", path)) await Task.Run(() => Model.Services.Shell.Edit(path));
     }
 

@@ -226,11 +226,36 @@ public sealed partial class MainWindow
             Model.Notify($"“{Formatters.SafeName(other.Name)}” is not an archive LanteZo can test. Only local archive files can be tested.", true);
             return;
         }
-        var job = Model.Services.Jobs.Submit(new JobRequest
+        // An archive that carries a password is opened first as Unpack opens it, asking for the password (again after a
+        // wrong one); the archive reader then tests it, reading its encrypted members with the password its view holds.
+        var views = new List<IDisposable>();
+        foreach (var item in items)
         {
-            Kind = JobKind.ArchiveTest, Sources = items, Description = "Test " + SelectionSummary(items),
-        });
+            if (ArchiveRoot(item) is not { } root) continue;
+            if (await OpenArchiveViewAsync(root) is not (_, var view)) { views.ForEach(held => held.Dispose()); return; }
+            if (view is not null) views.Add(view);
+        }
+        Job job;
+        try
+        {
+            job = Model.Services.Jobs.Submit(new JobRequest
+            {
+                Kind = JobKind.ArchiveTest, Sources = items, Description = "Test " + SelectionSummary(items),
+                ArchiveTestProviderScheme = views.Count > 0 ? "arc" : null,
+            });
+        }
+        catch { views.ForEach(held => held.Dispose()); throw; }
         Model.Notify(job.Title + " started.");
+        // The views are held until the job ends.
+        if (views.Count == 0) return;
+        Model.Services.Jobs.JobFinished += Release;
+        if (job.FinishedUtc is not null) Release(job);
+        void Release(Job finished)
+        {
+            if (finished != job) return;
+            Model.Services.Jobs.JobFinished -= Release;
+            views.ForEach(held => held.Dispose());
+        }
     }
 
     /// <summary>Calculates a checksum of each selected file and shows them, to copy or save as a checksum file beside them.</summary>
