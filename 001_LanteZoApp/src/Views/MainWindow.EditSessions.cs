@@ -34,7 +34,7 @@ public sealed partial class MainWindow
 
     /// <summary>F4 edits a local file, or an ordinary file of a connected server through an edit session.</summary>
     private string? EditRefusal() => Focused() is { FileSystemPath: null, Parent.Scheme: "sftp" } item && _remote is not null
-        ? item.Kind == EntryKind.File && (item.Flags & (EntryFlags.Broken | EntryFlags.SpecialFile | EntryFlags.Link)) == 0
+        ? item.Kind == EntryKind.File && (item.Flags & (EntryFlags.Broken | EntryFlags.SpecialFile)) == 0
             ? null : "Focus an ordinary server file to edit it."
         : LocalFileRefusal();
 
@@ -249,9 +249,13 @@ public sealed partial class MainWindow
         }
         var list = new ListBox
         {
-            ItemsSource = records.Select(record => (record.IsRemote ? "Server: " : "Archive: ") + Formatters.SafeName(record.DisplayName)
-                + " — " + Formatters.SafeName(record.DisplayContainer) + ", since " + record.CreatedUtc.ToLocalTime().ToString("g")).ToList(),
-            SelectedIndex = 0, MinWidth = 520, MaxHeight = 300,
+            ItemsSource = records.Select(record => new TextBlock
+            {
+                Text = (record.IsRemote ? "Server: " : "Archive: ") + Formatters.SafeName(record.DisplayName) + " — "
+                    + Formatters.SafeName(record.DisplayContainer) + ", since " + record.CreatedUtc.ToLocalTime().ToString("g"),
+                TextWrapping = TextWrapping.Wrap,
+            }).ToList(),
+            SelectedIndex = 0, MinWidth = 520, MaxWidth = 560, MaxHeight = 300,
         };
         Avalonia.Automation.AutomationProperties.SetName(list, "Kept edit sessions");
         var closer = new DialogCloser();
