@@ -34,6 +34,32 @@ public sealed class DesktopEditSessionTests : IDisposable
     private static async Task Click(Window window, string label) =>
         (await Find<Button>(window, button => Equals(button.Content, label))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+    /// <summary>Connects the active panel to the test server's files folder and presses F4 on the file; returns its private copy once the editor saved it.</summary>
+    private async Task<string> EditOnServerAsync(MainWindow window, string name)
+    {
+        var vm = window.Model;
+        // The editor of this profile writes its file as a user's editor would save it.
+        vm.Services.Tools.State.Associations.Add(new ToolDefinition
+        {
+            Mask = "*.txt", Intent = "edit", Executable = "sh", Arguments = ["-c", "printf after > \"$0\"", "{file}"],
+        });
+        var tab = vm.ActiveTab!;
+        await Until(() => tab.Listing.State == ListingState.Ready);
+        vm.Execute("net.sftpConnect");
+        (await Find<TextBox>(window, box => Avalonia.Automation.AutomationProperties.GetName(box)?.StartsWith("Address:") == true)).Text =
+            $"sftp://{Env("LANTEZO_TEST_USER")}@{Env("LANTEZO_TEST_HOST")}:{Env("LANTEZO_SFTP_PORT")}/~/files";
+        await Click(window, "OK");
+        await Click(window, "Trust until exit");
+        (await Find<TextBox>(window, box => box.PasswordChar != default)).Text = Env("LANTEZO_TEST_PASSWORD");
+        await Click(window, "Sign in");
+        await Until(() => tab.Listing.State == ListingState.Ready && tab.Location?.Scheme == "sftp" && tab.Listing.FocusName(name));
+        vm.Execute("file.edit");
+        await Find<TextBlock>(window, text => text.Text?.StartsWith("Your editor changes a private copy") == true, vm);
+        string working = Directory.EnumerateFiles(Path.Join(_root, "data"), name, SearchOption.AllDirectories).Single();
+        await Until(() => File.ReadAllText(working) == "after");
+        return working;
+    }
+
     [AvaloniaFact]
     public async Task F4EditsAServerFileInAPrivateCopySavesItBackAndEditSessionsDiscardsIt()
     {
@@ -44,26 +70,7 @@ public sealed class DesktopEditSessionTests : IDisposable
         try
         {
             var vm = window.Model;
-            // The editor of this profile writes its file as a user's editor would save it.
-            vm.Services.Tools.State.Associations.Add(new ToolDefinition
-            {
-                Mask = "*.txt", Intent = "edit", Executable = "sh", Arguments = ["-c", "printf after > \"$0\"", "{file}"],
-            });
-            var tab = vm.ActiveTab!;
-            await Until(() => tab.Listing.State == ListingState.Ready);
-            vm.Execute("net.sftpConnect");
-            (await Find<TextBox>(window, box => Avalonia.Automation.AutomationProperties.GetName(box)?.StartsWith("Address:") == true)).Text =
-                $"sftp://{Env("LANTEZO_TEST_USER")}@{Env("LANTEZO_TEST_HOST")}:{Env("LANTEZO_SFTP_PORT")}/~/files";
-            await Click(window, "OK");
-            await Click(window, "Trust until exit");
-            (await Find<TextBox>(window, box => box.PasswordChar != default)).Text = Env("LANTEZO_TEST_PASSWORD");
-            await Click(window, "Sign in");
-            await Until(() => tab.Listing.State == ListingState.Ready && tab.Location?.Scheme == "sftp" && tab.Listing.FocusName(name));
-
-            vm.Execute("file.edit");
-            await Find<TextBlock>(window, text => text.Text?.StartsWith("Your editor changes a private copy") == true, vm);
-            string working = Directory.EnumerateFiles(Path.Join(_root, "data"), name, SearchOption.AllDirectories).Single();
-            await Until(() => File.ReadAllText(working) == "after");
+            string working = await EditOnServerAsync(window, name);
             Assert.Equal("before", File.ReadAllText(onServer));
             await Click(window, "Save back");
             await Until(() => vm.LastNotification?.Message.StartsWith("Saved “" + name + "” back") == true, () => vm.LastNotification?.Message ?? "");
@@ -75,6 +82,34 @@ public sealed class DesktopEditSessionTests : IDisposable
             await Click(window, "Discard");
             await Until(() => !File.Exists(working), () => vm.LastNotification?.Message ?? "");
             Assert.Equal("after", File.ReadAllText(onServer));
+        }
+        finally
+        {
+            window.Close();
+            File.Delete(onServer);
+        }
+    }
+
+    /// <summary>A server file that changed after it was copied for editing is replaced only when the user says so.</summary>
+    [AvaloniaFact]
+    public async Task SaveBackAsksBeforeReplacingAServerFileThatChangedSinceItWasCopied()
+    {
+        string name = "edit-" + Guid.NewGuid().ToString("N")[..8] + ".txt";
+        string onServer = Path.Join(Env("LANTEZO_TEST_HOME"), "files", name);
+        File.WriteAllText(onServer, "before");
+        var window = Start();
+        try
+        {
+            await EditOnServerAsync(window, name);
+            File.WriteAllText(onServer, "someone else's change");
+            await Click(window, "Save back");
+            await Find<TextBlock>(window, text => text.Text?.Contains("changed on the server since it was copied") == true);
+            await Click(window, "Cancel");
+            await Find<TextBlock>(window, text => text.Text?.StartsWith("Your editor changes a private copy") == true);
+            Assert.Equal("someone else's change", File.ReadAllText(onServer));
+            await Click(window, "Save back");
+            await Click(window, "Replace");
+            await Until(() => File.ReadAllText(onServer) == "after", () => window.Model.LastNotification?.Message ?? "");
         }
         finally
         {
