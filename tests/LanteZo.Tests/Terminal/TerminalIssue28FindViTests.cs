@@ -37,7 +37,7 @@ public sealed class TerminalIssue28FindViTests : TerminalSessionFixture
         Assert.Contains("box/pack.zip/docs/member.txt", found);
         Assert.Contains("box/pack.tar/mtar.txt", found);
         Type("p");
-        Screen(text => text.Contains("Find results opened"));
+        Screen(text => text.Contains("Find results opened") && text.Contains(">  member.txt"));
         Press("Enter");
         Screen(text => text.Contains("Found \"") && text.Contains("docs/member.txt"));
         Text("[");
