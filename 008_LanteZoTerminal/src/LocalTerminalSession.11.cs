@@ -534,7 +534,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // A result panel's file row opens the folder where its original lives, focused there.
         if (Active.Provider is ResultSetProvider && Active.TryGetFocused(out row) && row.Tag is ResultTag result)
         {
-            GoToResultChecked(result.Item, PanelAsNow(), new ProblemLine(() => _status, line => _status = line));
+            GoToResultChecked(result.Item, PanelAsNow(), new ProblemLine(() => _status, line => _status = line ?? ""));
             return;
         }
         if (Active.Location?.Scheme == "recovery" && Active.TryGetFocused(out row)

@@ -211,10 +211,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
         _checkingShownBy = generation;
         bool answeredInline = true;
         if (raw) problem!.Set(checking); else StatusEvidence(checking);
+        // The checking line goes once the check settles, unless something replaced it meanwhile.
+        var line = new PathCheck { session = this, raw = raw, problem = problem!, checking = checking, generation = generation, settled = settled };
         // The folder and the config directory are checked in one probe on the folder's lane. A
         // refusal from either stops the action, and the folder's words win.
         CheckOffLoop(path, () => (Check(path), Check(_paths.FullConfigDirectory)), current, answer =>
         {
+            line.ClearChecking();
             var (refusal, home) = answer;
             string? answerWords = refusal ?? home;
             if (answerWords is not null)
@@ -234,10 +237,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
             action();
         }, late =>
         {
+            line.ClearChecking();
             if (raw) problem!.Set(refused ?? late.Shown);
             else if (refused is not null) _status = refused;
             else StatusEvidence(late.Shown);
-        }, () => settled?.Invoke());
+        }, line.Dropped);
         answeredInline = false;
     }
 

@@ -207,7 +207,7 @@ public sealed class SearchSession
             {
                 ct.ThrowIfCancellationRequested();
                 if (!item.IsContainer) Interlocked.Increment(ref FilesExamined);
-                if (NameMatches(item.Name, item.IsContainer) && (item.IsContainer ? _query.IncludeDirectories : true)) Match(item, path);
+                if (NameMatches(item.Name, item.IsContainer) && (item.IsContainer ? _query.IncludeDirectories : true)) Match(Member(item, path), path);
             }
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException)
@@ -285,6 +285,19 @@ public sealed class SearchSession
     /// <summary>A found item's folder relative to the searched root it lies under, as a result records it; null in a root.</summary>
     private string? RelativeFolder(string folder) => _query.Roots.Select(root => Path.GetRelativePath(root, folder))
         .FirstOrDefault(relative => relative != "." && relative != ".." && !relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal) && !Path.IsPathRooted(relative));
+
+    /// <summary>A member recorded, as a local match is, with its folder relative to the root it lies under, through its archive.</summary>
+    private ItemRef Member(ItemRef item, string path) =>
+        item.RelativeFolder is not null || RelativeFolder(Path.GetDirectoryName(path) ?? path) is not { } folder ? item
+        : new(item.Parent, item.Name, item.Kind, item.Size, item.Modified)
+        {
+            RelativeFolder = folder, Flags = item.Flags, Ordinal = item.Ordinal, NativeReparseTag = item.NativeReparseTag,
+            NativeAttributes = item.NativeAttributes, SupplementarySourceIdentity = item.SupplementarySourceIdentity,
+            ArchiveRevision = item.ArchiveRevision, ArchiveMutationProblem = item.ArchiveMutationProblem,
+            ArchiveSourceToken = item.ArchiveSourceToken, ArchiveSourceIdentity = item.ArchiveSourceIdentity,
+            RecoverySourceToken = item.RecoverySourceToken, RecoverySourceIdentity = item.RecoverySourceIdentity,
+            RecoveryEvidence = item.RecoveryEvidence, RecoveryDetails = item.RecoveryDetails, ProviderSourceIdentity = item.ProviderSourceIdentity,
+        };
 
     private void Match(ItemRef item, string path)
     {

@@ -37,7 +37,7 @@ public sealed class TerminalIssue28FindViTests : TerminalSessionFixture
         Assert.Contains("box/pack.zip/docs/member.txt", found);
         Assert.Contains("box/pack.tar/mtar.txt", found);
         Type("p");
-        Screen(text => text.Contains("Find results opened"));
+        Assert.Contains("box/pack.zip/docs/member.txt", Screen(text => text.Contains("Find results opened") && text.Contains("mtar.txt")));
         Press("Enter");
         Screen(text => text.Contains("Found \"") && text.Contains("docs/member.txt"));
         Text("[");
@@ -46,6 +46,7 @@ public sealed class TerminalIssue28FindViTests : TerminalSessionFixture
         Text("[");
         Screen(text => text.Contains("box/"));
         Type("jl");
+        Screen(text => text.Contains("pack.zip"));
         Type("jjl");
         Screen(text => text.Contains("docs/"));
         Type("f");
@@ -55,12 +56,12 @@ public sealed class TerminalIssue28FindViTests : TerminalSessionFixture
         Assert.Contains("docs/member.txt", Screen(text => text.Contains("P Panel") && text.Contains("member.txt")));
     }
 
-    /// <summary>With the vi setting on, l opens the focused folder and h goes back up, on the panels.</summary>
+    /// <summary>With the vi setting on, l opens the focused folder (its Checking line gone) and h goes back up, on the panels.</summary>
     [Fact]
     public void ViLOpensAFolderAndHGoesUp()
     {
         Type("jl");
-        Assert.Contains("pack.tar", Screen(text => text.Contains("pack.tar")));
+        Assert.DoesNotContain("Checking", Screen(text => text.Contains("pack.tar")));
         Type("h");
         var up = Screen(text => text.Contains("box/") && !text.Contains("pack.tar"));
         Assert.Contains("box/", up);
