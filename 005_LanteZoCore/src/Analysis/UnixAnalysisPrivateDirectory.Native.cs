@@ -7,7 +7,8 @@ public sealed partial class UnixAnalysisPrivateDirectory
 {
     /// <summary>
     /// Opens one existing private entry for reading under a shared lock. The entry must have
-    /// exactly one name; a missing entry throws FileNotFoundException.
+    /// exactly one name; a missing entry throws FileNotFoundException. A capacity token is opened
+    /// unlocked: its only lock is TryLockCapacity's, which another owner's hold of the slot refuses.
     /// </summary>
     internal override AnalysisPrivateFile OpenRead(string name)
     {
@@ -18,7 +19,7 @@ public sealed partial class UnixAnalysisPrivateDirectory
         try { owned = OpenOwned(Root, name, FileFlags, 0); }
         catch (IOException error) when (error.InnerException is Win32Exception { NativeErrorCode: 2 })
         { throw new FileNotFoundException("The private analysis entry does not exist.", name, error); }
-        try { Private(owned.Handle, false, 1); LockInventoryRead(owned.Handle); return new PrivateFile(this, owned, false); }
+        try { Private(owned.Handle, false, 1); if (!AnalysisPrivateNames.IsCapacityToken(name)) LockInventoryRead(owned.Handle); return new PrivateFile(this, owned, false); }
         catch { owned.Dispose(); throw; }
     }
 
