@@ -372,6 +372,10 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
   private static string ProjectionScope(
       AnalysisTree tree, string requested,
       AnalysisGroupingDimension? previous, HierarchyTarget? target) {
+    // A scope key names a folder or group of the previous grouping's tree, so a changed grouping
+    // starts at its top, or in the folder of the entry shown in the hierarchy.
+    if (previous is { } before && before != tree.GroupingDimension)
+      requested = HierarchyFocus(tree, target) is { } focus ? tree.ParentOf(focus) : "scope";
     if (requested != "scope") return requested;
     return SingleRootFolder(tree) is { } root ? root : requested;
   }

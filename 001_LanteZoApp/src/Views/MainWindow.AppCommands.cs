@@ -20,7 +20,7 @@ public sealed partial class MainWindow
     {
         var vm = Model;
         var services = vm.Services;
-        vm.Register("app.exit", () => { Close(); return Task.CompletedTask; });
+        vm.Register("app.exit", () => { if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime life) life.Shutdown(); else Close(); return Task.CompletedTask; });
         vm.Register("app.about", () => vm.Dialogs.ShowInformationAsync("About LanteZo",
             $"LanteZo {Version()}\nA file manager of two (or more) panels, with tabs, archives, remote folders and disk-usage analysis.\n\n"
             + $"{RuntimeInformation.FrameworkDescription} on {RuntimeInformation.OSDescription}\nProfile “{services.Paths.ProfileName}”: {services.Paths.SettingsFile}"));

@@ -28,15 +28,17 @@ public sealed class AnalysisCapturedMemoryReport : AnalysisCapturedReport {
         // Reference equality is required: an equal but separate snapshot is rejected.
         if (!ReferenceEquals(source.Snapshot,published.Snapshot)) throw new InvalidOperationException("The displayed tree and report owner must share the exact captured snapshot.");
         if (selected.IsDefault) selected=ImmutableArray<ulong>.Empty;
+        // The current filtered view is the displayed folder or group, captured as Scope is.
+        bool folderScope=scope is AnalysisReportScope.Scope or AnalysisReportScope.CurrentFilteredView;
         // Ids must be nonzero and unique, and there can be at most 100000 of them. An empty or
         // default array is allowed.
         if (selected.Length>100000||selected.Any(id=>id==0)||selected.Distinct().Count()!=selected.Length) throw new InvalidDataException("Choose at most 100,000 distinct captured real paths.");
         // Human-format marked-path reports are limited to 5000 rows; CSV is not.
         if (scope==AnalysisReportScope.SelectedRows&&format!=AnalysisReportFormat.Csv&&selected.Length>5000) throw new InvalidOperationException("Choose CSV for all marked paths or at most 5,000 human-report rows.");
-        if (scope==AnalysisReportScope.Scope&&!published.CanExplore(folder)) throw new InvalidOperationException("Choose a captured view that can be explored.");
-        (string key,int requestedPage)=AnalysisSavedCatalog.SplitAggregationScope(scope==AnalysisReportScope.Scope?folder:"scope");
+        if (folderScope&&!published.CanExplore(folder)) throw new InvalidOperationException("Choose a captured view that can be explored.");
+        (string key,int requestedPage)=AnalysisSavedCatalog.SplitAggregationScope(folderScope?folder:"scope");
         // A nonzero page must be an index below the child count of the requested group.
-        if (scope==AnalysisReportScope.Scope&&(!published.Items.TryGetValue(key,out AnalysisTreeItem? requestedGroup) || !requestedGroup.Visible||(requestedPage!=0&&requestedPage>=published.ChildrenOf(key).Length))) throw new InvalidOperationException("That captured display scope is absent from this revision.");
+        if (folderScope&&(!published.Items.TryGetValue(key,out AnalysisTreeItem? requestedGroup) || !requestedGroup.Visible||(requestedPage!=0&&requestedPage>=published.ChildrenOf(key).Length))) throw new InvalidOperationException("That captured display scope is absent from this revision.");
         // The extra retain keeps the snapshot alive after the caller's lease is released.
         AnalysisSnapshotLease retained=source.Retain(); long reservation=0; AnalysisOrderedRows? capturedOrder=null; Exception? captureFailure=null;
         try { // A canceled or failed capture cannot leak the retained revision or its report-budget reservation.
@@ -59,18 +61,18 @@ public sealed class AnalysisCapturedMemoryReport : AnalysisCapturedReport {
             } while (Interlocked.CompareExchange(ref s_reserved,observed+next,observed)!=observed); reservation=next;
             Task<AnalysisCapturedMemoryReport> captureTask=Task.Run(()=> {
             cancellation.ThrowIfCancellationRequested();
-            AnalysisProjection projection=scope==AnalysisReportScope.Scope?published.Projection:AnalysisAggregate.Project(snapshot,published.Metric,null,cancellation,null);
+            AnalysisProjection projection=folderScope?published.Projection:AnalysisAggregate.Project(snapshot,published.Metric,null,cancellation,null);
             Func<AnalysisNode,bool>? allVisible=scope!=AnalysisReportScope.Scope?null:node=>published.Items.GetValueOrDefault(AnalysisTree.Key(node.Id))?.Visible==true;
             // Scope exports rebuild the tree against the items visible in the displayed publication.
-            bool groupedScope=scope==AnalysisReportScope.Scope&&published.GroupingDimension!=AnalysisGroupingDimension.None;
+            bool groupedScope=folderScope&&published.GroupingDimension!=AnalysisGroupingDimension.None;
             AnalysisTree tree=groupedScope
                 ? AnalysisTree.BuildGrouped(snapshot,projection,published.GroupingDimension,published.FilterApplied,cancellation,allVisible,true)
                 : AnalysisTree.Build(snapshot,projection,
-                scope==AnalysisReportScope.Scope&&published.FilterApplied,cancellation,allVisible,true);
+                folderScope&&published.FilterApplied,cancellation,allVisible,true);
             // ToDictionary throws if two nodes share an id.
             Dictionary<ulong,AnalysisNode> nodes=snapshot.Nodes.ToDictionary(node=>node.Id);
             foreach(ulong id in selected) { cancellation.ThrowIfCancellationRequested(); if (!nodes.ContainsKey(id)) throw new InvalidDataException("A marked report path is absent from this captured revision."); }
-            (string navigationKey,int navigationPage)=(key,requestedPage); string navigationScope=scope==AnalysisReportScope.Scope?folder:"scope";
+            (string navigationKey,int navigationPage)=(key,requestedPage); string navigationScope=folderScope?folder:"scope";
             AnalysisTreeItem displayRoot = tree.Items[navigationKey]; bool pageScope=navigationPage!=0; IReadOnlyList<AnalysisTreeItem> rows=tree.ChildrenOf(navigationScope);
             bool referenceScope=displayRoot.ReferenceLogical!=null;
             AnalysisTotals headerTotals=pageScope?AnalysisReportStatistics.Active(rows):displayRoot.ReportTotals;
@@ -103,7 +105,7 @@ public sealed class AnalysisCapturedMemoryReport : AnalysisCapturedReport {
                 navigationTruncatedLocal = coveredRows<(ulong)capturedOrder.Rows.Length||scope==AnalysisReportScope.EntireResult;
             }
             AnalysisReportHeader header=new(tree.Metric,scope,snapshot.Identity.StartedUtc,snapshot.Identity.ObservedUtc,
-                snapshot.Coverage,snapshot.Freshness,snapshot.Taint,headerTotals,headerLogical,scope==AnalysisReportScope.Scope?
+                snapshot.Coverage,snapshot.Freshness,snapshot.Taint,headerTotals,headerLogical,folderScope?
                 (pageScope?"Other small items in ":"")+tree.NameOf(navigationKey):"All captured locations",
                 coveredRows,navigationTruncatedLocal)
             { SummaryDescribesSourceScope=scope==AnalysisReportScope.SelectedRows };
@@ -119,7 +121,7 @@ public sealed class AnalysisCapturedMemoryReport : AnalysisCapturedReport {
             header.HasUnmeasuredLogicalEvidence=headerLogical.UnknownFiles!=0||(pageScope?rows.Any(item=>item.LogicalUnknown):displayRoot.LogicalUnknown);
             header.MeasurementBases=projection.MeasurementBases; header.DetailedAllocation=snapshot.Policy.ComponentPreset=="detailed";
             // Filter context is copied only for a filtered display-scope export.
-            header.FilterContext=scope==AnalysisReportScope.Scope&&published.FilterApplied
+            header.FilterContext=folderScope&&published.FilterApplied
                 ?new AnalysisReportFilterContext(context?.Text??projection.FilterText,context?.CaseSensitive,projection.IncludesUnknownFilterResults,context is null?null:context.RootId!=null)
                 {UsesPanelFilter=context?.PanelFilter!=null}:null;
             // capturedOrder stays null for selected-row and entire-result CSV scopes. RowsAsync

@@ -1,6 +1,10 @@
+using System.Reflection;
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LanteZo.App.Controls.DiskSpace;
@@ -60,6 +64,90 @@ public sealed class DiskUsageIssue30Tests : IDisposable
             }
         }
         finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task EachExportScopeWritesTheRowsItNames()
+    {
+        // Six rows at the top, two in docs; three .bin files are marked.
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "docs")).Parent!.FullName;
+        Directory.CreateDirectory(Path.Join(tree, "src"));
+        foreach (var (name, size) in new[] { ("docs/manual.pdf", 20000), ("docs/extra.bin", 12000), ("src/main.c", 4000), ("big.bin", 10000), ("small.bin", 3000), ("notes.txt", 500), ("readme.md", 700) })
+            File.WriteAllBytes(Path.Join(tree, name), new byte[size]);
+        string output = Directory.CreateDirectory(Path.Join(_root, "out")).FullName;
+        var (main, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 7");
+        try
+        {
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.Items.OfType<object>().Any(item => item.ToString() == "No grouping"));
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "No grouping");
+            await MarkAsync(disk, "ext:bin", 3);
+            Assert.Equal(["big.bin", "extra.bin", "small.bin"], Names(await ExportAsync(disk, output, "Marked real paths (3)")));
+            var search = await DesktopStartTests.Find<TextBox>(disk, t => t.Watermark?.ToString()?.StartsWith("Search within observations", StringComparison.Ordinal) == true);
+            search.Text = "";
+            search.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.EndsWith("File paths: 7", StringComparison.Ordinal) == true);
+            Assert.Equal(6, Names(await ExportAsync(disk, output, "Captured filtered folder")).Length);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Go to…") && b.IsEffectivelyVisible));
+            var location = await DesktopStartTests.Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Captured location to go to" && t.IsEffectivelyVisible);
+            location.Text = Path.Join(tree, "docs");
+            location.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "manual.pdf");
+            Assert.Equal(["extra.bin", "manual.pdf"], Names(await ExportAsync(disk, output, "Captured filtered folder")));
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    /// <summary>Export report… as CSV with names, into the output folder; returns the written file's lines.</summary>
+    private static async Task<string[]> ExportAsync(DiskSpaceWindow disk, string output, string scope)
+    {
+        FolderPicker.Answer(disk, output);
+        var actions = await DesktopStartTests.Find<AnalysisActions>(disk, m => m.IsEffectivelyVisible);
+        Click(actions.Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "Export report…")));
+        (await DesktopStartTests.Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Report format")).SelectedIndex = 2;
+        var scopes = await DesktopStartTests.Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Report scope");
+        scopes.SelectedItem = scopes.Items.OfType<string>().Single(label => label == scope);
+        (await DesktopStartTests.Find<CheckBox>(disk, c => Equals(c.Content, "Omit names, locations and source identifiers"))).IsChecked = false;
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Choose destination…")));
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "OK") && b.IsEffectivelyVisible));
+        string[] written = [];
+        await DesktopStartTests.Until(() => (written = Directory.GetFiles(output)).Length == 1);
+        await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains(Path.GetFileName(written[0]), StringComparison.Ordinal) == true);
+        string[] lines = File.ReadAllLines(written[0]);
+        File.Delete(written[0]);
+        return lines;
+    }
+
+    /// <summary>The item column of the CSV's item rows, sorted.</summary>
+    private static string[] Names(string[] lines) =>
+        lines.Where(line => line.StartsWith("\"item\",", StringComparison.Ordinal)).Select(line => line.Split(',')[4].Trim('"')).Order(StringComparer.Ordinal).ToArray();
+
+    /// <summary>The folder picker the disk-usage window asks, answered with the chosen folder.</summary>
+    private class FolderPicker : DispatchProxy
+    {
+        private string _folder = "";
+
+        internal static void Answer(TopLevel window, string folder)
+        {
+            var picker = DispatchProxy.Create<IStorageProvider, FolderPicker>();
+            ((FolderPicker)(object)picker)._folder = folder;
+            typeof(TopLevel).GetField("_storageProvider", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, picker);
+        }
+
+        private static IStorageFolder Item(string folder)
+        {
+            var item = Create<IStorageFolder, FolderPicker>();
+            ((FolderPicker)(object)item)._folder = folder;
+            return item;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>([Item(_folder)]),
+            "get_Path" => new Uri(_folder),
+            "get_Name" => Path.GetFileName(_folder),
+            "Dispose" => null,
+            _ => throw new NotSupportedException(method.Name)
+        };
     }
 
     public void Dispose()
