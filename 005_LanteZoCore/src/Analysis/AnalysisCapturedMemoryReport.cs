@@ -178,8 +178,8 @@ public sealed class AnalysisCapturedMemoryReport : AnalysisCapturedReport {
             if (item.GroupDefinition is not null) { AnalysisGroupSummary group=tree.Groups[item.Key]; yield return AnalysisReportGroupRows.Group(new AnalysisDatasetGroup(group.Definition,group.Kind,
                     item.ReportTotals,item.ReportLogical,(ulong)group.Members.Length,(ulong)group.Charges.Length){ReferenceLogical=item.ReferenceLogical??new AnalysisLogicalTotals(0,0,ImmutableDictionary<MeasurementState,ulong>.Empty)}); continue; }
             AnalysisPathMetadata path=AnalysisPathMetadata.From(_nodes![item.NodeId!.Value]);
-            // In a grouped tree, only file items carry applicable logical sizes.
-            yield return new AnalysisReportRow(path,locations?DisplayLocation(path,snapshot):null,item.ReportTotals,item.ReportLogical,item.NamespaceIncomplete,item.SharedElsewhere,item.IsFilterContext){HasUnmeasuredEvidence=item.Unknown,HasUnmeasuredLogicalEvidence=item.LogicalUnknown,IsAccountingReference=_referenceScope||item.ReportAccountingReference,LogicalNotApplicable=tree.GroupingDimension!=AnalysisGroupingDimension.None&&item.Kind!=AnalysisKind.File};
+            // In a grouped tree, only file items carry applicable logical sizes; the Folder hierarchy tree is the folder tree itself.
+            yield return new AnalysisReportRow(path,locations?DisplayLocation(path,snapshot):null,item.ReportTotals,item.ReportLogical,item.NamespaceIncomplete,item.SharedElsewhere,item.IsFilterContext){HasUnmeasuredEvidence=item.Unknown,HasUnmeasuredLogicalEvidence=item.LogicalUnknown,IsAccountingReference=_referenceScope||item.ReportAccountingReference,LogicalNotApplicable=tree.GroupingDimension is not (AnalysisGroupingDimension.None or AnalysisGroupingDimension.FolderHierarchy)&&item.Kind!=AnalysisKind.File};
         }
     }
 }
