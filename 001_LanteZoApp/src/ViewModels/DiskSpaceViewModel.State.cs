@@ -160,12 +160,15 @@ public sealed partial class DiskSpaceViewModel
             _lease = lease;
             previousLease?.Dispose();
         }
+        // A grouping change drops the focus: the same key in a grouped tree is a folder without
+        // measurements.
+        bool regrouped = Tree is { } before && before.GroupingDimension != tree.GroupingDimension;
         Tree = tree;
         _observation = tree.Snapshot;
         _publishedView = view;
         if (scope != Selection.Scope) Selection.ReplaceScope(scope);
         if (focus is not null) Selection.SetFocus(focus);
-        else if (Selection.Focus is { } shown && !tree.Items.ContainsKey(shown)) Selection.SetFocus(null);
+        else if (Selection.Focus is { } shown && (regrouped || !tree.Items.ContainsKey(shown))) Selection.SetFocus(null);
         ShowTable(order);
         AfterTablePublished();
     }

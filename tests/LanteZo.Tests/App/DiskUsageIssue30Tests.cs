@@ -87,14 +87,39 @@ public sealed class DiskUsageIssue30Tests : IDisposable
             search.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.EndsWith("File paths: 7", StringComparison.Ordinal) == true);
             Assert.Equal(6, Names(await ExportAsync(disk, output, "Captured filtered folder")).Length);
-            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Go to…") && b.IsEffectivelyVisible));
-            var location = await DesktopStartTests.Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Captured location to go to" && t.IsEffectivelyVisible);
-            location.Text = Path.Join(tree, "docs");
-            location.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
-            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "manual.pdf");
+            await GoToDocsAsync(disk, tree);
             Assert.Equal(["extra.bin", "manual.pdf"], Names(await ExportAsync(disk, output, "Captured filtered folder")));
         }
         finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AGroupingPickedInsideAFolderStartsAtItsGroups()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "docs")).Parent!.FullName;
+        File.WriteAllBytes(Path.Join(tree, "docs", "manual.pdf"), new byte[20000]);
+        File.WriteAllBytes(Path.Join(tree, "big.bin"), new byte[10000]);
+        var (main, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 2");
+        try
+        {
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.Items.OfType<object>().Any(item => item.ToString() == "No grouping"));
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "No grouping");
+            await GoToDocsAsync(disk, tree);
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Filename extension");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == ".pdf");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("File size: 29.3 KB", StringComparison.Ordinal) == true);
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    /// <summary>Go to… the tree's docs folder; waits for its manual.pdf row.</summary>
+    private static async Task GoToDocsAsync(DiskSpaceWindow disk, string tree)
+    {
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Go to…") && b.IsEffectivelyVisible));
+        var location = await DesktopStartTests.Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Captured location to go to" && t.IsEffectivelyVisible);
+        location.Text = Path.Join(tree, "docs");
+        location.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "manual.pdf");
     }
 
     /// <summary>Export report… as CSV with names, into the output folder; returns the written file's lines.</summary>
