@@ -62,7 +62,7 @@ public sealed class AnalysisCapturedMemoryReport : AnalysisCapturedReport {
             Task<AnalysisCapturedMemoryReport> captureTask=Task.Run(()=> {
             cancellation.ThrowIfCancellationRequested();
             AnalysisProjection projection=folderScope?published.Projection:AnalysisAggregate.Project(snapshot,published.Metric,null,cancellation,null);
-            Func<AnalysisNode,bool>? allVisible=scope!=AnalysisReportScope.Scope?null:node=>published.Items.GetValueOrDefault(AnalysisTree.Key(node.Id))?.Visible==true;
+            Func<AnalysisNode,bool>? allVisible=!folderScope?null:node=>published.Items.GetValueOrDefault(AnalysisTree.Key(node.Id))?.Visible==true;
             // Scope exports rebuild the tree against the items visible in the displayed publication.
             bool groupedScope=folderScope&&published.GroupingDimension!=AnalysisGroupingDimension.None;
             AnalysisTree tree=groupedScope
