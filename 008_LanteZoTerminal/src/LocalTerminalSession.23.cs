@@ -346,10 +346,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
             if (job.Request.Destination is { } retainedDestination &&
                 job.Request.Sources.Count == 1 && retainedDestination.IsFileSystem &&
                 job.Kind is JobKind.Move or JobKind.Copy
-                && job.SourceEvidenceAt(0) is { } selectedSource)
+                && job.SourceEvidenceAt(0) is { })
             {
                 // A requested new name overrides the source file name.
-                string targetName = job.Request.NewName ?? Path.GetFileName(selectedSource);
+                string targetName = job.Request.NewName ?? job.Request.Sources[0].Name;
                 evidence.Add(("Requested target " + TerminalText.PathEvidence(
                     Path.Join(retainedDestination.Path, targetName)),
                     FrameTone.Target));

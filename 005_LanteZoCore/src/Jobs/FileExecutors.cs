@@ -55,7 +55,7 @@ internal sealed class DeleteExecutor(Job job, IFileSystemOperations fs, JobJourn
             else
             {
                 // A link to a folder is removed as the link it is, never through to its target.
-                ok = TryIo(path, "delete", () => { if (info.IsDirectory) Fs.DeleteDirectory(path); else Fs.DeleteFile(path); });
+                ok = TryIo(path, "delete", () => { if (info.IsDirectory) Fs.DeleteDirectory(path); else Fs.DeleteFile(path); }, step);
             }
             Journal.Done(step, ok ? StepOutcome.Committed : StepOutcome.Failed);
             if (ok)
@@ -108,7 +108,7 @@ internal sealed class RecycleExecutor(Job job, IFileSystemOperations fs, JobJour
             }
             int step = Journal.Intent("recycle", path, null);
             IReadOnlyList<RecycleResult>? results = null;
-            bool ran = TryIo(path, "move to " + RecycleText.Destination, () => results = Fs.Recycle([path], null, Job.Token));
+            bool ran = TryIo(path, "move to " + RecycleText.Destination, () => results = Fs.Recycle([path], null, Job.Token), step);
             var result = ran && results is { Count: 1 } ? results[0] : null;
             if (result is { Outcome: RecycleOutcome.Recycled })
             {
@@ -158,7 +158,7 @@ internal sealed class CreateExecutor(Job job, IFileSystemOperations fs, JobJourn
             if (Fs.TryGetInfo(path) is not null) throw new IOException($"\"{name}\" is already there.");
             if (directory) Fs.CreateDirectory(path);
             else using (new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { }
-        });
+        }, step);
         Journal.Done(step, ok ? StepOutcome.Committed : StepOutcome.Skipped);
         if (!ok) { Job.ItemSkipped(); Job.RootFailed(0); return; }
         Job.RecordUndo(new UndoStep(directory ? UndoKind.RemoveEmptyDirectory : UndoKind.RemoveFile, path, path, 0,
@@ -203,7 +203,7 @@ internal sealed class RenameExecutor(Job job, IFileSystemOperations fs, JobJourn
             return;
         }
         int step = Journal.Intent("rename", path, target);
-        bool ok = TryIo(path, "rename", () => Fs.Move(path, target, false, true));
+        bool ok = TryIo(path, "rename", () => Fs.Move(path, target, false, true), step);
         Journal.Done(step, ok ? StepOutcome.Committed : StepOutcome.Skipped);
         if (!ok) { Job.ItemSkipped(); Job.RootFailed(0); return; }
         Job.RecordUndo(new UndoStep(UndoKind.RenameBack, target, path, info.IsDirectory ? -1 : info.Size, info.ModifiedUtc.Ticks));
@@ -260,7 +260,7 @@ internal sealed class BulkRenameExecutor(Job job, IFileSystemOperations fs, JobJ
             Job.Checkpoint();
             Job.SetCurrent(move.From);
             int step = Journal.Intent("rename-park", move.From, move.To, move.Temp);
-            bool ok = TryIo(move.From, "rename", () => Fs.Move(move.From, move.Temp, false, true));
+            bool ok = TryIo(move.From, "rename", () => Fs.Move(move.From, move.Temp, false, true), step);
             Journal.Done(step, ok ? StepOutcome.Committed : StepOutcome.Skipped);
             if (ok) parked.Add(move);
             else { Job.ItemSkipped(); Job.RootFailed(move.Index); }
@@ -327,7 +327,7 @@ internal sealed class LinkExecutor(Job job, IFileSystemOperations fs, JobJournal
             }
             var stored = options.Relative && options.Kind == LinkKind.Symbolic ? Path.GetRelativePath(folder, target) : target;
             int step = Journal.Intent("link", target, link);
-            bool ok = TryIo(link, "create the link", () => Fs.CreateLink(link, stored, options.Kind, info.IsDirectory));
+            bool ok = TryIo(link, "create the link", () => Fs.CreateLink(link, stored, options.Kind, info.IsDirectory), step);
             Journal.Done(step, ok ? StepOutcome.Committed : StepOutcome.Skipped);
             if (!ok) { Job.ItemSkipped(); Job.RootFailed(index); continue; }
             Job.RecordUndo(new UndoStep(options.Kind == LinkKind.HardLink ? UndoKind.RemoveCreatedHardLink : UndoKind.RemoveCreatedLink,
@@ -491,7 +491,7 @@ internal sealed class UndoRunner(UndoPlan plan, IFileSystemOperations fs, Action
                     var now = fs.TryGetInfo(step.From);
                     if (now is null) return Result(UndoOutcomeKind.Failed, "It is no longer where the job put it.");
                     if (!Unchanged(step, now)) return Result(UndoOutcomeKind.Kept, "It changed after the job, so it was left where it is.");
-                    bool caseOnly = string.Equals(step.From, step.To, StringComparison.OrdinalIgnoreCase);
+                    bool caseOnly = string.Equals(step.From, step.To, PathUtil.SafetyComparison);
                     if (!caseOnly && fs.TryGetInfo(step.To) is not null)
                         return Result(UndoOutcomeKind.Kept, "Something else now has its old name, so it was left where it is.");
                     fs.Move(step.From, step.To, false, true);

@@ -575,8 +575,9 @@ internal abstract class ExecutorBase : IJobExecutor
     }
 
     /// <summary>Retries transient sharing violations briefly, then falls back to a per-item question.
-    /// Returns false when the item is skipped and the job continues.</summary>
-    protected bool TryIo(string path, string what, Action action)
+    /// Returns false when the item is skipped and the job continues. A cancel at the question closes the
+    /// open journal <paramref name="step"/> of the failed action, so the job does not read as interrupted.</summary>
+    protected bool TryIo(string path, string what, Action action, int step = 0)
     {
         int sharingRetries = 0;
         while (true)
@@ -602,8 +603,9 @@ internal abstract class ExecutorBase : IJobExecutor
                     Job.Token.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(250 * sharingRetries));
                     continue;
                 }
-                DecisionAction decision = Job.Ask(new ErrorRequest(
-                    $"Could not {what}", ErrorText.Describe(ex), path, true, kind)).Action;
+                DecisionAction decision = DecisionAction.Cancel;
+                try { decision = Job.Ask(new ErrorRequest($"Could not {what}", ErrorText.Describe(ex), path, true, kind)).Action; }
+                finally { if (step > 0 && decision is not (DecisionAction.Skip or DecisionAction.Retry)) Journal.Done(step, StepOutcome.CanceledBeforeChange); }
                 switch (decision)
                 {
                     case DecisionAction.Skip:

@@ -75,7 +75,7 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
         if (existing is null)
         {
             int step = Journal.Intent("create-folder", provider.GetDisplayPath(location), target);
-            if (!TryIo(target, "create the folder", () => Fs.CreateDirectory(target))) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
+            if (!TryIo(target, "create the folder", () => Fs.CreateDirectory(target), step)) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
             Journal.Done(step, StepOutcome.Committed);
             Job.RecordUndo(new UndoStep(UndoKind.RemoveEmptyDirectory, target, provider.GetDisplayPath(location), -1, 0));
         }
@@ -143,7 +143,7 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
                     throw CancelledByAnswer();
                 case DecisionAction.Skip:
                     Job.ItemSkipped();
-                    return true;
+                    return false;
                 default:
                     Issue(IssueSeverity.Warning, target, "An item of the same name is already there; it was kept and this one skipped.", StepOutcome.Skipped);
                     Job.ItemSkipped();
@@ -153,24 +153,35 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
         var staging = Path.Join(Path.GetDirectoryName(target), ".lantezo-" + Guid.NewGuid().ToString("N")[..12] + ".tmp");
         int step = Journal.Intent("extract", item.ToString(), target, staging);
         long written = 0;
-        bool ok = TryIo(item.Name, "copy", () =>
+        bool ok;
+        try
         {
-            written = 0;
-            using var content = provider.OpenContent(item) ?? throw new IOException("This item cannot be read here.");
-            using var output = new FileStream(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 16);
-            var buffer = new byte[1 << 20];
-            int read;
-            while ((read = content.Read(written, buffer)) > 0)
+            ok = TryIo(item.Name, "copy", () =>
             {
-                Job.Checkpoint();
-                output.Write(buffer, 0, read);
-                written += read;
-                Job.AddBytes(read);
-            }
-            output.Flush(flushToDisk: true);
-            if (content.Length >= 0 && written != content.Length)
-                throw new IOException("The item ended early; it was not copied.");
-        });
+                written = 0;
+                using var content = provider.OpenContent(item) ?? throw new IOException("This item cannot be read here.");
+                using var output = new FileStream(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 16);
+                var buffer = new byte[1 << 20];
+                int read;
+                while ((read = content.Read(written, buffer)) > 0)
+                {
+                    Job.Checkpoint();
+                    output.Write(buffer, 0, read);
+                    written += read;
+                    Job.AddBytes(read);
+                }
+                output.Flush(flushToDisk: true);
+                if (content.Length >= 0 && written != content.Length)
+                    throw new IOException("The item ended early; it was not copied.");
+            });
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled copy leaves no private file behind and closes its step, so its job ends as cancelled.
+            if (File.Exists(staging)) Fs.DeleteFile(staging);
+            Journal.Done(step, StepOutcome.CanceledBeforeChange);
+            throw;
+        }
         if (ok && replace && Fs.TryGetInfo(target) is not null)
         {
             // A replacement binds to the destination as it was found; one that changed since stays.

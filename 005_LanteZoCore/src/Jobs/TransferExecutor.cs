@@ -115,7 +115,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
                 if (top && (proof.Identity != review.Identity || proof.FinalPath != review.FinalPath || proof.MountId != review.MountId))
                     throw new IOException("The destination changed after it was reviewed.");
                 Fs.CreateReviewedLeaf(proof, parent, Path.GetFileName(level), true, Job.Checkpoint, Journal);
-            });
+            }, step);
             top = false;
             if (!created) { Journal.Done(step, StepOutcome.Skipped); return false; }
             Journal.Done(step, StepOutcome.Committed);
@@ -173,7 +173,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
         {
             // One rename moves the whole folder.
             int step = Journal.Intent("move", path, target);
-            if (!TryIo(path, "move", () => Fs.Move(path, target, false, true))) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
+            if (!TryIo(path, "move", () => Fs.Move(path, target, false, true), step)) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
             Journal.Done(step, StepOutcome.Committed);
             Job.RecordUndo(new UndoStep(UndoKind.MoveBack, target, path, -1, info.ModifiedUtc.Ticks));
             Job.ItemDone();
@@ -194,7 +194,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
         if (existing is null)
         {
             int step = Journal.Intent("create-folder", path, target);
-            if (!TryIo(target, "create the folder", () => Fs.CreateDirectory(target))) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
+            if (!TryIo(target, "create the folder", () => Fs.CreateDirectory(target), step)) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
             Journal.Done(step, StepOutcome.Committed);
             Job.RecordUndo(new UndoStep(UndoKind.RemoveEmptyDirectory, target, path, -1, 0));
         }
@@ -207,7 +207,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
             // Only an emptied folder is removed; what the filter left stays where it was.
             if (Children(path).Any()) { Job.ItemDone(); return true; }
             int step = Journal.Intent("remove-moved-folder", path, target);
-            ok = TryIo(path, "remove the moved folder", () => Fs.DeleteDirectory(path));
+            ok = TryIo(path, "remove the moved folder", () => Fs.DeleteDirectory(path), step);
             Journal.Done(step, ok ? StepOutcome.Committed : StepOutcome.Skipped);
         }
         if (ok) Job.ItemDone(); else Job.ItemSkipped();
@@ -225,7 +225,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
         int step = Journal.Intent(Move ? "move-link" : "copy-link", path, target);
         if (Move && SameVolume(path, target))
         {
-            if (!TryIo(path, "move the link", () => Fs.Move(path, target, false, true))) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
+            if (!TryIo(path, "move the link", () => Fs.Move(path, target, false, true), step)) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
             Journal.Done(step, StepOutcome.Committed);
             Job.RecordUndo(new UndoStep(UndoKind.MoveBack, target, path, -1, info.ModifiedUtc.Ticks));
             Job.ItemDone();
@@ -289,7 +289,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
         if (Move && SameVolume(path, target) && !replace)
         {
             int step = Journal.Intent("move", path, target);
-            if (!TryIo(path, "move", () => Fs.Move(path, target, false, true))) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
+            if (!TryIo(path, "move", () => Fs.Move(path, target, false, true), step)) { Journal.Done(step, StepOutcome.Skipped); Job.ItemSkipped(); return false; }
             Journal.Done(step, StepOutcome.Committed);
             Job.AddBytes(info.Size);
             Job.RecordUndo(new UndoStep(UndoKind.MoveBack, target, path, info.Size, info.ModifiedUtc.Ticks));

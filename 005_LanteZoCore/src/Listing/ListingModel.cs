@@ -643,7 +643,8 @@ public sealed class ListingModel : IDisposable
             if (entry.IsContainer)
             {
                 folders++;
-                if (entry.Size < 0) unsized++;
+                // A link to a folder is not followed, so it is never counted and not waiting for a count.
+                if (entry.Size < 0) unsized += entry.Has(EntryFlags.SymbolicLink) ? 0 : 1;
                 else if (entry.Has(EntryFlags.Unavailable)) lowerBound++;
             }
             else files++;
@@ -652,9 +653,9 @@ public sealed class ListingModel : IDisposable
         return new MarkStats(_marks.Count, files, folders, bytes, hidden, unsized > 0 || lowerBound > 0, unsized, lowerBound);
     }
 
-    /// <summary>The store indices of marked folders whose size is not known yet.</summary>
+    /// <summary>The store indices of marked folders whose size is not known yet; links are not followed.</summary>
     public List<int> MarkedUnsizedFolders() =>
-        MarkedIndices().Where(index => Store[index].IsContainer && Store[index].Size < 0).ToList();
+        MarkedIndices().Where(index => Store[index].IsContainer && !Store[index].Has(EntryFlags.SymbolicLink) && Store[index].Size < 0).ToList();
 
     /// <summary>
     /// Records a folder size counted after the listing. <paramref name="complete"/> false leaves the
