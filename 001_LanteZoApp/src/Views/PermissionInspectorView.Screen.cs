@@ -3,6 +3,8 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Media;
 using LanteZo.App.Services;
+using LanteZo.Core.FileSystem;
+using LanteZo.Core.Metadata;
 using LanteZo.Core.Permissions;
 
 namespace LanteZo.App.Views;
@@ -27,8 +29,8 @@ internal sealed partial class PermissionInspectorView
         Spacing = 8;
         MinWidth = 420;
         Children.Add(Line("Location", Formatters.SafeName(snapshot.Subject.DisplayPath)));
-        Children.Add(Line("Owner", Observed(snapshot.Owner, owner => owner.DisplayId)));
-        Children.Add(Line("Group", Observed(snapshot.Group, group => group.DisplayId)));
+        Children.Add(Account("Owner", snapshot.Subject.Authority, snapshot.Owner));
+        Children.Add(Account("Group", snapshot.Subject.Authority, snapshot.Group));
         string authority = snapshot.Subject.Authority.Id;
         if (snapshot.Access.Value?.Acl is WindowsDacl dacl)
             Children.Add(_windows = new WindowsAccessEditor(dacl, authority, Copy, snapshot.Binding?.Identity.Kind is PermissionObjectKind.Directory));
@@ -43,8 +45,8 @@ internal sealed partial class PermissionInspectorView
         MinWidth = 420;
         var snapshot = review.Snapshot;
         Children.Add(Line("Location", Formatters.SafeName(snapshot.Subject.DisplayPath)));
-        Children.Add(Line("Owner", Observed(snapshot.Owner, owner => owner.DisplayId)));
-        Children.Add(Line("Group", Observed(snapshot.Group, group => group.DisplayId)));
+        Children.Add(Account("Owner", snapshot.Subject.Authority, snapshot.Owner));
+        Children.Add(Account("Group", snapshot.Subject.Authority, snapshot.Group));
         Children.Add(Line("Mode", review.CurrentMode is { } mode ? Octal(mode) : Observed(snapshot.Mode, value => Octal(value))));
         if (review.Refusal is { } refusal)
         {
@@ -112,6 +114,23 @@ internal sealed partial class PermissionInspectorView
     private static string Observed<T>(PermissionObservation<T> observation, Func<T, string> describe) where T : struct =>
         observation.Value is { } value ? describe(value)
         : observation.Reason ?? observation.Status.ToString().ToLower(CultureInfo.CurrentCulture);
+
+    /// <summary>An owner or group line: its ID at once, its account name once this machine has looked it up.</summary>
+    private static Control Account(string label, PermissionAuthority authority, PermissionObservation<Principal> observation)
+    {
+        var line = Line(label, Observed(observation, principal => principal.DisplayId));
+        if (observation.Value is { } principal) _ = NameAsync((SelectableTextBlock)((Grid)line).Children[1], authority, principal);
+        return line;
+    }
+
+    private static async Task NameAsync(SelectableTextBlock text, PermissionAuthority authority, Principal principal)
+    {
+        var name = await Names.ResolveAsync(authority, principal, CancellationToken.None);
+        text.Text = OwnershipFields.Format(principal, name);
+    }
+
+    private static readonly PermissionPrincipalNames Names = PermissionPrincipalNames.ForLocal(
+        OperatingSystem.IsWindows() ? new LanteZo.Platform.Windows.WindowsOwnership() : new UnixOwnership());
 
     private static Control Line(string label, string value)
     {

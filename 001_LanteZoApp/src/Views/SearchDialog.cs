@@ -24,7 +24,7 @@ internal static class SearchDialog
         var hidden = new CheckBox { Content = "Hidden items" };
         var matchCase = new CheckBox { Content = "Match case" };
         var regex = new CheckBox { Content = "Regular expression" };
-        var state = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 560 };
+        var state = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 560, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
         var found = new ListBox { MinHeight = 120, MaxHeight = 300, MinWidth = 520 };
         Avalonia.Automation.AutomationProperties.SetName(found, "Found items");
         var closer = new DialogCloser();
@@ -80,7 +80,7 @@ internal static class SearchDialog
                 new TextBlock { Text = "Look in " + Formatters.SafeName(folder), TextWrapping = TextWrapping.Wrap },
                 new TextBlock { Text = "Names (masks such as *.txt;*.md)" }, names,
                 new TextBlock { Text = "Containing text" }, text,
-                new WrapPanel { Children = { subfolders, hidden, matchCase, regex } },
+                new WrapPanel { ItemSpacing = 8, LineSpacing = 8, Children = { subfolders, hidden, matchCase, regex } },
                 state, found,
             },
         };

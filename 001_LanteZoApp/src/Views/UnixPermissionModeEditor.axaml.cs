@@ -51,7 +51,7 @@ internal sealed class UnixPermissionModeEditor : StackPanel {
 			for (int c = 0; c < row.Modes.Length; c++) Add(grid, Box(name + " " + headings[c].ToLowerInvariant(), row.Modes[c]), r + 1, c + 1);
 		}
 		Children.Add(grid);
-		var specialRow = new WrapPanel { Orientation = Orientation.Horizontal };
+		var specialRow = new WrapPanel { Orientation = Orientation.Horizontal, ItemSpacing = 8, LineSpacing = 8 };
 		specialRow.Children.Add(Box("Set user ID", UnixFileMode.SetUser, "Set user ID"));
 		specialRow.Children.Add(Box("Set group ID", UnixFileMode.SetGroup, "Set group ID"));
 		specialRow.Children.Add(Box("Sticky", UnixFileMode.StickyBit, "Sticky"));

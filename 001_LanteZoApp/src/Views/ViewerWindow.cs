@@ -46,6 +46,8 @@ public sealed class ViewerWindow : Window
     private int _shown;
     private bool _firstShown;
     private PictureBrowseContext? _browse;
+    // The encoding the first page suggests (a signature, UTF-8 or else Latin-1); every page is decoded with it.
+    private EncodingGuess? _guess;
     // What Reload found, told with the next page shown (which may first have to be read again).
     private string _notice = "";
 
@@ -142,7 +144,9 @@ public sealed class ViewerWindow : Window
         // A decoded picture stands in for the text; Hex shows its bytes.
         _picture.IsVisible = _decoded is not null && _hex.IsChecked != true;
         _page.IsVisible = !_picture.IsVisible;
-        _page.Text = _hex.IsChecked == true ? HexDump(buffer.AsSpan(0, read), offset) : Encoding.UTF8.GetString(buffer, 0, read);
+        var guess = _guess ??= TextDecoding.Detect(buffer.AsSpan(0, Math.Min(read, 4096)));
+        int skip = offset == 0 ? Math.Min(guess.PreambleLength, read) : 0;
+        _page.Text = _hex.IsChecked == true ? HexDump(buffer.AsSpan(0, read), offset) : guess.Encoding.GetString(buffer, skip, read - skip);
         _previousPage.IsEnabled = offset > 0;
         _nextPage.IsEnabled = offset + read < length;
         string position = length == 0 ? "Empty file." : $"Bytes {offset + 1:N0}–{offset + read:N0} of {length:N0}.";
