@@ -62,9 +62,10 @@ public static class TextDecoding
         }
         if (controls > bytes.Length / 10 + 1) return new(Utf8, 0, true, "control bytes");
         if (System.Text.Ascii.IsValid(bytes)) return new(Utf8, 0, false, "plain ASCII");
-        // A multi-byte sequence cut at the end of the sample still counts as UTF-8.
-        for (var cut = 0; cut <= 3 && cut < bytes.Length; cut++)
-            if (System.Text.Unicode.Utf8.IsValid(bytes[..^cut])) return new(Utf8, 0, false, "valid UTF-8");
+        // A multi-byte sequence cut at the end of the sample still counts as UTF-8 (NeedMoreData), but no other byte there does.
+        if (System.Text.Unicode.Utf8.ToUtf16(bytes, new char[bytes.Length], out _, out _, false, false)
+            is System.Buffers.OperationStatus.Done or System.Buffers.OperationStatus.NeedMoreData)
+            return new(Utf8, 0, false, "valid UTF-8");
         return new(Encoding.Latin1, 0, false, "not valid UTF-8");
     }
 }
