@@ -80,6 +80,7 @@ public sealed class DiskUsageIssue30Tests : IDisposable
         {
             var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.Items.OfType<object>().Any(item => item.ToString() == "No grouping"));
             grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "No grouping");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "docs");
             await MarkAsync(disk, "ext:bin", 3);
             Assert.Equal(["big.bin", "extra.bin", "small.bin"], Names(await ExportAsync(disk, output, "Marked real paths (3)")));
             var search = await DesktopStartTests.Find<TextBox>(disk, t => t.Watermark?.ToString()?.StartsWith("Search within observations", StringComparison.Ordinal) == true);
@@ -104,6 +105,7 @@ public sealed class DiskUsageIssue30Tests : IDisposable
         {
             var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.Items.OfType<object>().Any(item => item.ToString() == "No grouping"));
             grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "No grouping");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "docs");
             await GoToDocsAsync(disk, tree);
             grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Filename extension");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == ".pdf");
