@@ -209,9 +209,10 @@ internal static class HexEditDialog
 
         // The buttons are disabled while an action runs, which drops the focus of the one pressed: it goes
         // back to the bytes box, so Enter and Escape still reach the dialog.
+        Task running = Task.CompletedTask;
         Func<Task> Refocus(Func<Task> action) => async () =>
         {
-            await action();
+            await (running = action());
             Dispatcher.UIThread.Post(() => value.Focus());
         };
         bool Editing() => interrupted is null;
@@ -246,6 +247,8 @@ internal static class HexEditDialog
                 await vm.Dialogs.ShowCustomAsync("Edit as hex", holder, buttons, initialFocus: value, closer: closer, resizable: true,
                     behavior: new() { DismissOnBackdrop = false });
                 holder.Content = null;
+                // ✕ closes the dialog even while a save or recovery runs: it ends before the staged bytes are counted and the editor is left.
+                await running;
                 if (editor.DirtyBytes == 0 || await vm.Dialogs.ConfirmAsync("Edit as hex",
                         $"Discard {editor.DirtyBytes:N0} unsaved staged byte(s)? The file stays as it is.", "Discard", destructive: true, cancelLabel: "Keep editing"))
                     break;
