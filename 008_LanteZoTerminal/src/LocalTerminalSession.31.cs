@@ -218,8 +218,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
             if (!ordinary)
             {
-                // The row is highlighted, so the D the line offers removes this bookmark.
-                _hotlistIndex = index;
+                // The row is highlighted, so the D the line offers removes this bookmark; one D already removed
+                // while it was checked leaves its line, and no other row is offered.
+                if (Bookmarks.Folders.ToList().IndexOf(folder) is not (>= 0 and var at)) return;
+                _hotlistIndex = at;
                 _hotlistMessage = $"Not an ordinary local folder now: {TerminalText.PathEvidence(folder)}. D removes it.";
                 return;
             }
