@@ -22,7 +22,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         if (pending.Request is ConflictRequest conflict)
         {
             rows.Add(("", FrameTone.Default));
-            rows.Add(("Incoming " + TerminalText.PathEvidence(conflict.SourcePath), FrameTone.Target));
+            rows.Add(("Incoming " + IncomingEvidence(pending.Job.Request.Sources.FirstOrDefault()?.Parent, conflict.SourcePath), FrameTone.Target));
             rows.Add(("  " + Many(conflict.Incoming.Size, "byte") + "  " + LocalTime(conflict.Incoming.ModifiedUtc), FrameTone.Muted));
             rows.Add(("Existing " + TerminalText.PathEvidence(conflict.DestinationPath), FrameTone.Mark));
             rows.Add(("  " + Many(conflict.Existing.Size, "byte") + "  " + LocalTime(conflict.Existing.ModifiedUtc), FrameTone.Muted));

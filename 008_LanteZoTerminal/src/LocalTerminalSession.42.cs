@@ -77,6 +77,21 @@ internal sealed partial class LocalTerminalSession : IDisposable
         + (volume is null ? "" : " › " + volume)
         + (folders.Count == 0 ? "" : " › " + string.Join("/", folders.Select(TerminalText.Evidence)));
 
+    /// <summary>
+    /// A conflict's incoming path as the recovery provider shows it, "image › volume › a/b/name" or
+    /// "image › volume/name": the image path, the volume and the names escaped, the " › " and "/" between them kept.
+    /// </summary>
+    private string IncomingEvidence(Location? root, string shown)
+    {
+        if (root is not { Scheme: "recovery" }) return TerminalText.PathEvidence(shown);
+        (string source, string? volume, _) = _recovery.GetDisplayParts(root);
+        string head = source + (volume is null ? "" : " › " + volume);
+        if (!shown.StartsWith(head, StringComparison.Ordinal)) return TerminalText.PathEvidence(shown);
+        string lead = shown[head.Length..].StartsWith(" › ", StringComparison.Ordinal) ? " › " : "";
+        return TerminalText.PathEvidence(source) + (volume is null ? "" : " › " + TerminalText.Evidence(volume)) + lead
+            + string.Join("/", shown[(head.Length + lead.Length)..].Split('/').Select(TerminalText.Evidence));
+    }
+
     /// Where a recovered item came from, fitted to a width: the source's tail and as
     /// much of the recovery path as leaves the source some room.
     private string RecoveryFrom(Location origin, int cells)
