@@ -20,6 +20,8 @@ namespace LanteZo.App.Views;
 public sealed partial class MainWindow
 {
     private EditSessionStore? _editStore;
+    /// <summary>The sessions a save back (until its job ended and was read back) or a discard runs for.</summary>
+    private readonly HashSet<string> _editsBusy = [];
 
     /// <summary>The profile's edit sessions, opened once (native storage where its route is qualified, as in the terminal).</summary>
     private EditSessionStore EditStore()
@@ -28,7 +30,9 @@ public sealed partial class MainWindow
         var paths = Model.Services.Paths;
         var files = Model.Services.Jobs.FileOperations;
         return _editStore = OperatingSystem.IsWindows()
-            ? new EditSessionStore(paths.EditSessionsDirectory, files)
+            ? NativeEditStorage.Compose(NativeEditStorage.Qualified, LanteZo.Core.Archives.ArchiveHostRouteFacts.RuntimeIdentifier(),
+                paths.EditSessionsDirectory, paths.NativeEditSessionsDirectory, files, LanteZo.Core.Archives.ArchiveHostRouteFacts.FileSystemOf,
+                LanteZo.Platform.Windows.Archives.WindowsEditDirectoryLease.OpenRoot, LanteZo.Platform.Windows.Archives.WindowsEditSaveCopyDestination.Open)
             : EditSessionStore.OpenProductionUnix(paths.EditSessionsDirectory, paths.NativeEditSessionsDirectory, files);
     }
 
@@ -101,10 +105,10 @@ public sealed partial class MainWindow
                     await OpenEditorAsync(record);
                     break;
                 case "save":
-                    if (await SaveBackAsync(record)) return;
+                    if (await OneAtATimeAsync(record, () => SaveBackAsync(record))) return;
                     break;
                 case "discard":
-                    if (await DiscardEditAsync(record)) return;
+                    if (await OneAtATimeAsync(record, () => DiscardEditAsync(record))) return;
                     break;
                 default:
                     vm.Notify("Kept the private edit of " + name + "; Edit sessions lists it.");
@@ -202,6 +206,18 @@ public sealed partial class MainWindow
         return true;
     }
 
+    /// <summary>Refuses a save back or discard of a session while another one of it still runs, as the terminal does.</summary>
+    private async Task<bool> OneAtATimeAsync(EditSessionRecord record, Func<Task<bool>> work)
+    {
+        if (!_editsBusy.Add(record.Id))
+        {
+            Model.Notify("The edit of “" + Formatters.SafeName(record.DisplayName) + "” is still being saved back or discarded; Operations shows its job. Try again once it ended.", true);
+            return false;
+        }
+        try { return await work(); }
+        finally { _editsBusy.Remove(record.Id); }
+    }
+
     /// <summary>
     /// Discards a kept edit as the terminal does: the private copy is read completely first and removed, with its
     /// session, only while it still reads the same. The server file is not touched. True when it is gone.
@@ -270,7 +286,7 @@ public sealed partial class MainWindow
         if (list.SelectedIndex < 0) return;
         var chosen = records[list.SelectedIndex];
         if (answer is "reveal") await Task.Run(() => vm.Services.Shell.Reveal(chosen.WorkingPath));
-        else if (answer is "discard") await DiscardEditAsync(chosen);
+        else if (answer is "discard") await OneAtATimeAsync(chosen, () => DiscardEditAsync(chosen));
         else if (answer is "open" && chosen.IsRemote) await ServerEditAsync(chosen);
         else if (answer is "open")
             await vm.Dialogs.ShowInformationAsync("Edit sessions", "An edit of an archive member is saved back into its archive by archive writing, which this window does not run. Show the private copy to take it, or discard it.");

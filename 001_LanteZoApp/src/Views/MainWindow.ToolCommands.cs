@@ -229,15 +229,15 @@ public sealed partial class MainWindow
         // An archive that carries a password is opened first as Unpack opens it, asking for the password (again after a
         // wrong one); the archive reader then tests it, reading its encrypted members with the password its view holds.
         var views = new List<IDisposable>();
-        foreach (var item in items)
-        {
-            if (ArchiveRoot(item) is not { } root) continue;
-            if (await OpenArchiveViewAsync(root) is not (_, var view)) { views.ForEach(held => held.Dispose()); return; }
-            if (view is not null) views.Add(view);
-        }
         Job job;
         try
         {
+            foreach (var item in items)
+            {
+                if (ArchiveRoot(item) is not { } root) continue;
+                if (await OpenArchiveViewAsync(root) is not (_, var view)) { views.ForEach(held => held.Dispose()); return; }
+                if (view is not null) views.Add(view);
+            }
             job = Model.Services.Jobs.Submit(new JobRequest
             {
                 Kind = JobKind.ArchiveTest, Sources = items, Description = "Test " + SelectionSummary(items),
