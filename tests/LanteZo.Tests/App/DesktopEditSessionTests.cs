@@ -104,6 +104,11 @@ public sealed class DesktopEditSessionTests : IDisposable
             File.WriteAllText(onServer, "someone else's change");
             await Click(window, "Save back");
             await Find<TextBlock>(window, text => text.Text?.Contains("changed on the server since it was copied") == true);
+            // While that save back runs, Edit sessions does not discard the same edit under it.
+            window.Model.Execute("file.editsessions");
+            await Find<ListBox>(window, list => list.SelectedIndex == 0);
+            await Click(window, "Discard…");
+            await Until(() => window.Model.LastNotification?.Message.Contains("still being saved back") == true, () => window.Model.LastNotification?.Message ?? "");
             await Click(window, "Cancel");
             await Find<TextBlock>(window, text => text.Text?.StartsWith("Your editor changes a private copy") == true);
             Assert.Equal("someone else's change", File.ReadAllText(onServer));
