@@ -73,12 +73,20 @@ public sealed partial class MainViewModel
     /// <summary>The native handle of the window, for platform dialogs and the clipboard; 0 without one.</summary>
     internal nint NativeOwner() => View.TopLevel?.TryGetPlatformHandle()?.Handle ?? 0;
 
-    /// <summary>Applies the appearance settings: the theme and whether it may animate.</summary>
+    /// <summary>
+    /// Applies the appearance settings: the theme and whether it may animate, the density, and
+    /// (through <see cref="AppearanceRefreshed"/>) what the window shows of them.
+    /// </summary>
     internal void RefreshAppearance()
     {
         ThemeManager.Apply(Services.Settings.Theme);
         ThemeAnimation.SetAllowed(Services.Settings.ThemeAnimations);
+        ReadabilityPolicy.ApplyDensity(Services.Settings.RowDensity);
+        AppearanceRefreshed?.Invoke();
     }
+
+    /// <summary>Raised after the appearance settings were applied, so the window shows them.</summary>
+    internal event Action? AppearanceRefreshed;
 
     /// <summary>
     /// Makes a command runnable: the window registers a handler for each command it serves, with

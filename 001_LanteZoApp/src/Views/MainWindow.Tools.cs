@@ -14,7 +14,6 @@ namespace LanteZo.App.Views;
 // that hand their work to NTFS, EFS or an administrator window.
 public sealed partial class MainWindow
 {
-    private const string WindowsOnly = "This command works with NTFS and the Windows administrator window, which only Windows has.";
     private readonly List<IDisposable> _analysisFolders = [];
 
     private void RegisterToolCommands()
@@ -67,11 +66,7 @@ public sealed partial class MainWindow
             }, () => vm.ActiveTab?.Path is { } path && AdministratorWindow.LocalVolume(path) is not null ? null : "Open a folder on a local drive first.");
             vm.Register("file.createLink", CreateLinkInAdministratorWindowAsync, () => LocalSelectionRefusal());
         }
-        else
-        {
-            foreach (var id in new[] { "file.createLink" })
-                vm.Register(id, () => Task.CompletedTask, () => WindowsOnly);
-        }
+        else vm.Register("file.createLink", CreateLinkAsync, () => LocalSelectionRefusal());
         // On every system: without qualified storage transforms these end in the platform's own refusal.
         vm.Register("file.storageAttributes", () => ChangeStorageAsync(efs: false), () => LocalSelectionRefusal());
         vm.Register("file.efsProtection", () => ChangeStorageAsync(efs: true), () => LocalSelectionRefusal());
@@ -140,6 +135,21 @@ public sealed partial class MainWindow
         var hidden = sources.Select(item => item.FileSystemPath is { } path && File.GetAttributes(path).HasFlag(FileAttributes.Hidden)).ToList();
         if (!await StorageRejectedSelectionDialog.ShowIfRejectedAsync(Model.Dialogs, sources, hidden, efs))
             Model.Notify((efs ? "EFS protection" : "NTFS compression") + " accepts every selected item.");
+    }
+
+    /// <summary>
+    /// Where no administrator window is needed for them, creates symbolic links to the selected
+    /// items in the other panel's folder (as the administrator window's review does), once confirmed.
+    /// </summary>
+    private async Task CreateLinkAsync()
+    {
+        var items = Selection();
+        var destination = Location.FileSystem(Model.Workspace.Panels.FirstOrDefault(p => !ReferenceEquals(p, Model.Workspace.ActivePanel))?.ActiveTab?.Path
+            ?? Model.ActiveTab?.Path ?? throw new InvalidOperationException("Open a local folder first."));
+        if (!await Model.Dialogs.ConfirmAsync("Create link", $"Create symbolic links to {SelectionSummary(items)} in {Display(destination)}?", "Create"))
+            return;
+        Model.Notify(Model.Services.Jobs.Submit(new JobRequest { Kind = JobKind.CreateLink, Sources = items, Destination = destination, Link = new LinkOptions(LinkKind.Symbolic, false),
+            Description = "Create links to " + SelectionSummary(items) }).Title + " started.");
     }
 
     /// <summary>Hands the selected items to an administrator window, which reviews and creates their symbolic links.</summary>

@@ -17,7 +17,8 @@ namespace LanteZo.App.Views;
 // toolbar and the places row) and the command line under the panels.
 public sealed partial class MainWindow
 {
-    private Control? _toolbar;
+    private readonly Border _toolbar;
+    private bool _classicToolbar;
     private readonly WrapPanel _places = new() { Margin = new Thickness(4, 0, 4, 2) };
     private readonly TextBox _commandLine = new() { Watermark = "Command to run in the active folder (cd FOLDER opens a folder)", VerticalContentAlignment = VerticalAlignment.Center };
     private readonly TextBlock _commandFolder = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0), MaxWidth = 420, TextTrimming = Avalonia.Media.TextTrimming.PathSegmentEllipsis };

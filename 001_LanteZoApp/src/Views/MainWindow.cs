@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
         RegisterCommands();
 
         var menu = BuildMenu();
-        var toolbar = _toolbar = BuildToolbar();
+        var toolbar = _toolbar = new Border { Child = BuildToolbar() };
         DockPanel.SetDock(menu, Dock.Top);
         DockPanel.SetDock(toolbar, Dock.Top);
         DockPanel.SetDock(_status, Dock.Bottom);
@@ -55,6 +55,7 @@ public sealed partial class MainWindow : Window
         }
         ShowPanels();
         Model.WorkspaceReplaced += ShowPanels;
+        Model.AppearanceRefreshed += ApplyAppearance;
         Model.Workspace.ActivePanelChanged += RefreshCommands;
         Model.Notified += () => _status.Text = Model.LastNotification is { } last
             ? (last.IsError ? "⚠ " : "") + last.Message + (last.Occurrences > 1 ? $" (×{last.Occurrences})" : "")
@@ -218,12 +219,16 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    /// <summary>The toolbar: the default buttons, or the classic one row (with its separators) when the settings ask for it.</summary>
     private Control BuildToolbar()
     {
+        _commandControls.RemoveAll(control => control.Control is Button);
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, Margin = new Thickness(4, 2) };
-        foreach (var id in MainMenuModel.PrimaryToolbar)
+        _classicToolbar = Model.Services.Settings.ClassicToolbar;
+        foreach (var id in _classicToolbar ? MainMenuModel.Toolbar : MainMenuModel.PrimaryToolbar)
         {
-            if (!MainMenuModel.IsPlatformApplicable(id)) continue;
+            if (id == "-") bar.Children.Add(new Border { Width = 1, Margin = new Thickness(4, 2), Background = Brushes.Gray });
+            if (id == "-" || !MainMenuModel.IsPlatformApplicable(id)) continue;
             var button = new Button { Content = MenuIconFactory.Create(id), Padding = new Thickness(6, 4) };
             ToolTip.SetTip(button, CommandTitle(id));
             Avalonia.Automation.AutomationProperties.SetName(button, CommandTitle(id));
@@ -232,6 +237,15 @@ public sealed partial class MainWindow : Window
             bar.Children.Add(button);
         }
         return bar;
+    }
+
+    /// <summary>Shows the appearance settings of the panels' lists and of the toolbar.</summary>
+    private void ApplyAppearance()
+    {
+        foreach (var view in _panelViews) view.ApplyAppearance();
+        if (_classicToolbar == Model.Services.Settings.ClassicToolbar) return;
+        _toolbar.Child = BuildToolbar();
+        RefreshCommands();
     }
 
     private string CommandTitle(string id) => Model.Services.Commands.Get(id)?.Title ?? id;

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using LanteZo.App.Controls;
+using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
 using LanteZo.Core.Listing;
 using LanteZo.Core.Resources;
@@ -50,6 +51,21 @@ internal sealed class PanelView : DockPanel
             if (_shown is not null) _shown.Listing.Changed -= OnListingChanged;
         };
         ShowTab();
+        ApplyAppearance();
+    }
+
+    /// <summary>
+    /// Shows the list in the list font size and row density of the settings, and quick view in
+    /// the content font size.
+    /// </summary>
+    internal void ApplyAppearance()
+    {
+        var settings = _main.Services.Settings;
+        List.SetValue(Avalonia.Controls.Documents.TextElement.FontSizeProperty, Math.Min(24, ReadabilityPolicy.ContentSize(settings.FontSize)));
+        List.Compact = !ReadabilityPolicy.Comfortable(settings.RowDensity);
+        _preview.FontSize = ReadabilityPolicy.ContentSize(settings.ContentFontSize);
+        List.InvalidateMeasure();
+        List.InvalidateVisual();
     }
 
     /// <summary>Quick view: what the other panel's focused item holds, in place of this panel's list.</summary>

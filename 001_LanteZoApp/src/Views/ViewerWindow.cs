@@ -62,6 +62,7 @@ public sealed class ViewerWindow : Window
         Width = 900;
         Height = 700;
         _hex.IsChecked = hex;
+        _page.FontSize = ReadabilityPolicy.ContentSize(services.Settings.ContentFontSize);
         AutomationProperties.SetName(_page, "Content of " + name);
         AutomationProperties.SetName(_picture, "Picture " + name);
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
