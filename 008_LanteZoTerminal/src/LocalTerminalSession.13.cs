@@ -157,7 +157,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     // sees only the n bytes actually read.
                     var prefix = new byte[(int)Math.Min(4096, held.Length)];
                     var n = held.Read(0, prefix);
-                    viewer = new(held, TextDecoding.Detect(prefix.AsSpan(0, n)), hex);
+                    viewer = new(held, TextDecoding.Detect(prefix.AsSpan(0, n), n == held.Length), hex);
                     // Ownership passes to the viewer here; nulling the local stops the finally
                     // from disposing the source the viewer now reads.
                     held = null;

@@ -498,7 +498,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var filled = bytes.Length == 0 ? 0 : source.Read(0L, bytes);
         ct.ThrowIfCancellationRequested();
         var span = bytes.AsSpan(0, filled);
-        var guess = LanteZo.Core.Content.TextDecoding.Detect(span);
+        var guess = LanteZo.Core.Content.TextDecoding.Detect(span, filled == length);
         var size = TerminalText.Bytes(length);
         var problem = new List<(string Text, FrameTone Tone)>();
         if (guess.LooksBinary)

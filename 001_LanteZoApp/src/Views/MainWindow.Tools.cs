@@ -144,8 +144,12 @@ public sealed partial class MainWindow
     private async Task CreateLinkAsync()
     {
         var items = Selection();
-        var destination = Location.FileSystem(Model.Workspace.Panels.FirstOrDefault(p => !ReferenceEquals(p, Model.Workspace.ActivePanel))?.ActiveTab?.Path
-            ?? Model.ActiveTab?.Path ?? throw new InvalidOperationException("Open a local folder first."));
+        if (Model.Workspace.Panels.FirstOrDefault(p => !ReferenceEquals(p, Model.Workspace.ActivePanel))?.ActiveTab?.Path is not { } folder)
+        {
+            Model.Notify("Open the local folder the links go in in the other panel first.", true);
+            return;
+        }
+        var destination = Location.FileSystem(folder);
         if (!await Model.Dialogs.ConfirmAsync("Create link", $"Create symbolic links to {SelectionSummary(items)} in {Display(destination)}?", "Create"))
             return;
         Model.Notify(Model.Services.Jobs.Submit(new JobRequest { Kind = JobKind.CreateLink, Sources = items, Destination = destination, Link = new LinkOptions(LinkKind.Symbolic, false),

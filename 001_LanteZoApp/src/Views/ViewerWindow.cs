@@ -145,9 +145,23 @@ public sealed class ViewerWindow : Window
         // A decoded picture stands in for the text; Hex shows its bytes.
         _picture.IsVisible = _decoded is not null && _hex.IsChecked != true;
         _page.IsVisible = !_picture.IsVisible;
-        var guess = _guess ??= TextDecoding.Detect(buffer.AsSpan(0, Math.Min(read, 4096)));
-        int skip = offset == 0 ? Math.Min(guess.PreambleLength, read) : 0;
-        _page.Text = _hex.IsChecked == true ? HexDump(buffer.AsSpan(0, read), offset) : guess.Encoding.GetString(buffer, skip, read - skip);
+        var guess = _guess ??= TextDecoding.Detect(buffer.AsSpan(0, Math.Min(read, 4096)), length <= 4096);
+        int skip = offset == 0 ? Math.Min(guess.PreambleLength, read) : 0, end = read;
+        if (guess.Encoding.CodePage == 65001 && _hex.IsChecked != true && read > 0)
+        {
+            // A UTF-8 character cut by the page's end is shown whole by this page (reading on into the next), not by the next.
+            if (offset > 0) while (skip < Math.Min(3, read) && (buffer[skip] & 0xC0) == 0x80) skip++;
+            int lead = read - 1;
+            while (lead > read - 4 && lead > skip && (buffer[lead] & 0xC0) == 0x80) lead--;
+            int need = buffer[lead] >= 0xF0 ? 4 : buffer[lead] >= 0xE0 ? 3 : buffer[lead] >= 0xC0 ? 2 : 1;
+            if (lead + need > read)
+            {
+                Array.Resize(ref buffer, lead + need);
+                _reader.TryRead(offset + read, buffer.AsSpan(read), out int more);
+                end = read + more;
+            }
+        }
+        _page.Text = _hex.IsChecked == true ? HexDump(buffer.AsSpan(0, read), offset) : guess.Encoding.GetString(buffer, skip, end - skip);
         _previousPage.IsEnabled = offset > 0;
         _nextPage.IsEnabled = offset + read < length;
         string position = length == 0 ? "Empty file." : $"Bytes {offset + 1:N0}–{offset + read:N0} of {length:N0}.";

@@ -34,9 +34,10 @@ public static class TextDecoding
     /// <summary>
     /// A byte-order signature decides first. Without one, UTF-16 is guessed from the zero bytes of
     /// ASCII text; then bytes that are valid UTF-8 read as UTF-8 (or plain ASCII); NUL bytes or many
-    /// control bytes mean binary; anything else reads as Latin-1.
+    /// control bytes mean binary; anything else reads as Latin-1. <paramref name="whole"/> says the bytes are
+    /// the whole content, so none of them was cut off at the end.
     /// </summary>
-    public static EncodingGuess Detect(ReadOnlySpan<byte> bytes)
+    public static EncodingGuess Detect(ReadOnlySpan<byte> bytes, bool whole = false)
     {
         if (bytes.StartsWith((ReadOnlySpan<byte>)[0xEF, 0xBB, 0xBF])) return new(Utf8, 3, false, "UTF-8 signature");
         if (bytes.StartsWith((ReadOnlySpan<byte>)[0xFF, 0xFE])) return new(Encoding.Unicode, 2, false, "UTF-16 LE signature");
@@ -62,8 +63,8 @@ public static class TextDecoding
         }
         if (controls > bytes.Length / 10 + 1) return new(Utf8, 0, true, "control bytes");
         if (System.Text.Ascii.IsValid(bytes)) return new(Utf8, 0, false, "plain ASCII");
-        // A multi-byte sequence cut at the end of the sample still counts as UTF-8 (NeedMoreData), but no other byte there does.
-        if (System.Text.Unicode.Utf8.ToUtf16(bytes, new char[bytes.Length], out _, out _, false, false)
+        // A multi-byte sequence cut at the end of a sample still counts as UTF-8 (NeedMoreData), but no other byte there does.
+        if (System.Text.Unicode.Utf8.ToUtf16(bytes, new char[bytes.Length], out _, out _, false, whole)
             is System.Buffers.OperationStatus.Done or System.Buffers.OperationStatus.NeedMoreData)
             return new(Utf8, 0, false, "valid UTF-8");
         return new(Encoding.Latin1, 0, false, "not valid UTF-8");
