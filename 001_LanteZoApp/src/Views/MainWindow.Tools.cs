@@ -139,14 +139,14 @@ public sealed partial class MainWindow
 
     /// <summary>
     /// Where no administrator window is needed for them, creates symbolic links to the selected
-    /// items in the other panel's folder (as the administrator window's review does), once confirmed.
+    /// items in the target panel's folder (where a copy goes), once confirmed.
     /// </summary>
     private async Task CreateLinkAsync()
     {
         var items = Selection();
-        if (Model.Workspace.Panels.FirstOrDefault(p => !ReferenceEquals(p, Model.Workspace.ActivePanel))?.ActiveTab?.Path is not { } folder)
+        if (OtherTab()?.Path is not { } folder)
         {
-            Model.Notify("Open the local folder the links go in in the other panel first.", true);
+            Model.Notify("Open the local folder the links go in in the target panel first.", true);
             return;
         }
         var destination = Location.FileSystem(folder);

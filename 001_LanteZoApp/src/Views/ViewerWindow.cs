@@ -46,7 +46,7 @@ public sealed class ViewerWindow : Window
     private int _shown;
     private bool _firstShown;
     private PictureBrowseContext? _browse;
-    // The encoding the first page suggests (a signature, UTF-8 or else Latin-1); every page is decoded with it.
+    // The encoding the first page suggests (a signature, UTF-16 by its zero bytes, UTF-8 or else Latin-1); every page is decoded with it.
     private EncodingGuess? _guess;
     // What Reload found, told with the next page shown (which may first have to be read again).
     private string _notice = "";

@@ -51,17 +51,26 @@ public sealed class DesktopAppearanceTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task CreateLinkMakesASymbolicLinkInTheOtherPanel()
+    public async Task CreateLinkMakesASymbolicLinkInTheTargetPanel()
     {
         if (OperatingSystem.IsWindows()) return;
         var window = await OpenAsync("{}");
         try
         {
-            window.Model.Execute("file.createLink");
+            // A third panel is the chosen target, as a copy's; the right panel is not.
+            string third = Directory.CreateDirectory(Path.Join(_root, "third")).FullName;
+            var vm = window.Model;
+            var left = vm.Workspace.ActivePanel!;
+            vm.Execute("panel.add");
+            vm.ActiveTab!.Navigate(LanteZo.Core.Resources.Location.FileSystem(third));
+            left.TargetPanelId = vm.Workspace.ActivePanel!.Id;
+            vm.Workspace.ActivePanel = left;
+            vm.Execute("file.createLink");
             (await Find<Button>(window, button => Equals(button.Content, "Create"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            string link = Path.Join(Right, "report.txt");
+            string link = Path.Join(third, "report.txt");
             await Until(() => File.Exists(link), () => window.Model.LastNotification?.Message ?? "");
             Assert.Equal(Path.Join(Left, "report.txt"), new FileInfo(link).LinkTarget);
+            Assert.Empty(Directory.GetFileSystemEntries(Right));
         }
         finally { window.Close(); }
     }
