@@ -1,5 +1,6 @@
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
+using LanteZo.Core.Content;
 using LanteZo.Core.Listing;
 using LanteZo.Core.State;
 using Location = LanteZo.Core.Resources.Location;
@@ -197,7 +198,13 @@ public sealed partial class MainWindow
             }
             ct.ThrowIfCancellationRequested();
             var head = $"{path}\n{Formatters.SizeWithUnit(size)}\n\n";
-            if (Array.IndexOf(buffer, (byte)0, 0, length) < 0) return head + System.Text.Encoding.UTF8.GetString(buffer, 0, length) + (size > length ? "\n…" : "");
+            if (Array.IndexOf(buffer, (byte)0, 0, length) < 0)
+            {
+                // Decoded as the viewer decodes: with the encoding TextDecoding finds in the first 4 KiB.
+                var guess = TextDecoding.Detect(buffer.AsSpan(0, Math.Min(length, 4096)), size <= 4096);
+                int skip = Math.Min(guess.PreambleLength, length);
+                return head + guess.Encoding.GetString(buffer, skip, length - skip) + (size > length ? "\n…" : "");
+            }
             var hex = new System.Text.StringBuilder(head);
             for (int offset = 0; offset < Math.Min(length, 1024); offset += 16)
             {
