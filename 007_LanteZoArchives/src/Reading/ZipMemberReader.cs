@@ -58,14 +58,15 @@ internal sealed class ZipMemberReader : IMemberReader
     }
 
     /// <summary>
-    /// An encrypted member is decrypted with the password, its CRC-32 checked where the member
-    /// carries one (WinZip's AE-2 carries none); without a password it asks for one.
+    /// A plain member's CRC-32 is checked at its end (the ZIP reader checks none); an encrypted member is decrypted
+    /// with the password, its CRC-32 checked where the member carries one (WinZip's AE-2 carries none); without a
+    /// password it asks for one.
     /// </summary>
     public Stream Open(int index, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
         var entry = _entries[index];
-        if (!entry.IsEncrypted) return entry.Open();
+        if (!entry.IsEncrypted) return new SevenZipMemberReader.CrcChecked(entry.Open(), entry.Crc32, entry.FullName);
         if (_secured is null) throw new ArchiveReadPasswordRequiredException();
         if (index >= _securedEntries.Length || _securedEntries[index] is not { IsEncrypted: true } secured
             || secured.Size != entry.Length)
