@@ -34,7 +34,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             :"Searching "+TerminalText.TailCell(TerminalText.PathEvidence(session.CurrentFolder??run.Root),
                 Math.Max(10,_width-TerminalText.Width(stats)-HashLabelWidth)))+"  "+stats,
             tone:run.Done?(run.Stop.IsCancellationRequested||session.StoppedEarly?FrameTone.Warning:FrameTone.Success):FrameTone.Accent);
-        var missing=session.Log.Where(entry=>entry.Kind is SearchLogKind.Inaccessible or SearchLogKind.Unreadable).Select(entry=>entry.Path).ToList();
+        var missing=session.Log.Where(entry=>entry.Kind is SearchLogKind.Inaccessible or SearchLogKind.Unreadable or SearchLogKind.ArchiveIssue).Select(entry=>entry.Path).ToList();
         if(missing.Count>0)
         {
             var problem=UiCount(missing.Count)+" not searched (unreadable)"+(run.ShowLog?
@@ -42,7 +42,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             frame.Put(2,0,problem+TerminalText.TailCell(TerminalText.PathEvidence(missing[0]),
                 Math.Max(8,_width-1-problem.Length)),limit:_width,tone:FrameTone.Warning);
         }
-        else if(run.Done&&run.Results.IsComplete)frame.Put(2,0,
+        else if(run.Done&&run.Results.IsComplete&&session.Log.All(entry=>entry.Kind!=SearchLogKind.Skipped))frame.Put(2,0,
             "Every folder under the root was read.",tone:FrameTone.Muted);
         var top=3;var rows=Math.Max(1,_height-6);
         if(run.ShowLog)

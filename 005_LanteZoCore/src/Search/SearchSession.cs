@@ -128,6 +128,7 @@ public sealed class SearchSession
                 IEnumerable<FileSystemInfo> entries;
                 try { entries = new DirectoryInfo(folder).EnumerateFileSystemInfos("*", new EnumerationOptions { IgnoreInaccessible = false, AttributesToSkip = 0 }); }
                 catch (DirectoryNotFoundException error) { Note(SearchLogKind.Vanished, folder, error.Message); return subfolders; }
+                catch (Exception error) when (error is UnauthorizedAccessException or IOException) { Note(SearchLogKind.Inaccessible, folder, error.Message); return subfolders; }
                 try
                 {
                     foreach (var info in entries)
