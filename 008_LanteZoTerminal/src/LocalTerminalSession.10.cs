@@ -190,6 +190,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         Page.Decision => !_decisionAsking,
         Page.HexRecoveryList or Page.DiskUsageExportReview => true,
         Page.HexRecoveryDetail => _hexRecovery is { Word: null },
+        Page.HexInterrupted => _hex is { RecoveryWord: null },
         _ => SubmitsWithLetter(page),
     };
 
