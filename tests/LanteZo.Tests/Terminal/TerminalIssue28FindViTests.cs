@@ -56,6 +56,22 @@ public sealed class TerminalIssue28FindViTests : TerminalSessionFixture
         Assert.Contains("docs/member.txt", Screen(text => text.Contains("P Panel") && text.Contains("member.txt")));
     }
 
+    /// <summary>An archive Find could not read is named as not searched, not covered by "Every folder ... was read".</summary>
+    [Fact]
+    public void FindNamesAnArchiveItCouldNotRead()
+    {
+        File.WriteAllText(Path.Join(Left, "box", "broken.zip"), "PK\u0003\u0004garbage");
+        Type("f");
+        Press("U", LanteZo.Core.Commands.KeyMods.Control);
+        Type("m*.txt");
+        Press("Up");
+        Text(" ");
+        Press("Enter");
+        var done = Screen(text => text.Contains("Done") && text.Contains("mtar.txt"));
+        Assert.Contains("1 not searched", done);
+        Assert.DoesNotContain("Every folder", done);
+    }
+
     /// <summary>With the vi setting on, l opens the focused folder (its Checking line gone) and h goes back up, on the panels.</summary>
     [Fact]
     public void ViLOpensAFolderAndHGoesUp()

@@ -113,6 +113,26 @@ public sealed class TerminalIssue28JobTests : TerminalSessionFixture
         Assert.Contains("Requested target \"" + Path.Join(Right, "gone-report.txt") + "\"", Screen(text => text.Contains("Requested target")));
     }
 
+    /// <summary>Shift+F on the hex editor's interrupted-save page asks for the word, as f does.</summary>
+    [Fact]
+    public void ShiftFOnTheInterruptedHexSaveAsksToFinish()
+    {
+        var file = Path.Join(Left, "hexme.bin");
+        File.WriteAllBytes(file, "AAAA"u8.ToArray());
+        var stat = LanteZo.Core.FileSystem.UnixFiles.Stat(file)!.Value;
+        Begin("hexme.bin");
+        Directory.CreateDirectory(_paths.HexRecoveryDirectory);
+        File.WriteAllText(Path.Join(_paths.HexRecoveryDirectory, "hex-1.journal"), $$"""
+            {"version":1,"target":"{{file}}","volume":"{{stat.Device}}","object":"{{stat.Inode}}","length":4,"checked":true,"written":0,
+             "ranges":[{"offset":0,"original":"41","replacement":"42"}]}
+            """);
+        Focus(">  hexme.bin");
+        Press("X");
+        Screen(text => text.Contains("F Finish"));
+        Press("F", KeyMods.Shift);
+        Assert.Contains("Type finish", Screen(text => text.Contains("Type finish")));
+    }
+
     /// <summary>Down until the row <paramref name="row"/> is focused; a listing that reloads meanwhile puts the cursor back.</summary>
     private void Focus(string row)
     {
