@@ -33,8 +33,8 @@ public sealed partial class MainWindow
             vm.Register("file.fileRecord", () => Task.CompletedTask, () => "LanteZo reads file-system records on Windows only.");
         vm.Register("hex.edit", () => Focused() is { FileSystemPath: { } path } item ? HexEditDialog.EditAsync(vm, item, path) : Task.CompletedTask,
             () => FocusedFileRefusal() ?? (Focused() is { FileSystemPath: null } ? "Only a local file's bytes can be edited." : null));
-        vm.Register("hex.recovery", HexRecoveryAsync, () => Directory.Exists(vm.Services.Paths.HexRecoveryDirectory)
-            && Directory.EnumerateFileSystemEntries(vm.Services.Paths.HexRecoveryDirectory).Any() ? null : "No hex edit was left unsaved.");
+        vm.Register("hex.recovery", HexRecoveryAsync, () => LanteZo.Platform.Windows.HexSaveJournal.Pending(vm.Services.Paths.HexRecoveryDirectory).Count > 0
+            ? null : "No hex edit was left unsaved.");
         vm.Register("compare.dirs", CompareFoldersAsync, () => vm.ActiveTab?.Location is { IsFileSystem: true } && OtherTab()?.Location is { IsFileSystem: true }
             ? null : "Open a local folder in each panel.");
         vm.Register("tools.findDeleted", FindDeletedAsync, () => Focused() is { IsContainer: false, FileSystemPath: not null }
