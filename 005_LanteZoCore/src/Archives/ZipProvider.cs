@@ -185,7 +185,17 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
             FileOptions.DeleteOnClose);
         try
         {
-            using (var content = entry.Open()) content.CopyToAsync(copy, ct).GetAwaiter().GetResult();
+            // The ZIP reader checks no CRC-32: a member whose content does not match its length and checksum is not served.
+            uint crc = 0;
+            var buffer = new byte[64 * 1024];
+            using (var content = entry.Open())
+                for (int read; (read = content.Read(buffer)) != 0; crc = ZipTestExecutor.ZipTester.Crc32(crc, buffer.AsSpan(0, read)))
+                {
+                    ct.ThrowIfCancellationRequested();
+                    copy.Write(buffer, 0, read);
+                }
+            if (copy.Length != entry.Length || crc != entry.Crc32)
+                throw new IOException("“" + entry.Name + "” is damaged: its content does not match its checksum.");
             copy.Position = 0;
             return new StreamContentSource(name, copy);
         }

@@ -14,7 +14,7 @@ internal sealed class ZipTestExecutor(Job job, IFileSystemOperations files, JobJ
 
     public void Execute() => inner.Execute();
 
-    private sealed class ZipTester : IArchiveTester
+    internal sealed class ZipTester : IArchiveTester
     {
         public bool CanTest(string path)
         {
@@ -100,7 +100,7 @@ internal sealed class ZipTestExecutor(Job job, IFileSystemOperations files, JobJ
         }
 
         /// <summary>Continues the ZIP CRC-32 (reflected, polynomial 0xEDB88320) over the bytes.</summary>
-        private static uint Crc32(uint crc, ReadOnlySpan<byte> bytes)
+        internal static uint Crc32(uint crc, ReadOnlySpan<byte> bytes)
         {
             uint c = ~crc;
             foreach (var b in bytes) c = Table[(c ^ b) & 0xFF] ^ (c >> 8);
