@@ -652,6 +652,12 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
                 copy.Dispose();
                 throw new ArchiveReadPasswordRequiredException();
             }
+            catch (Exception e) when (e is InvalidDataException or SharpCompress.Common.SharpCompressException)
+            {
+                // A damaged member fails as a read of this item does, so a copy out asks about it and goes on.
+                copy.Dispose();
+                throw new IOException(e.Message, e);
+            }
             catch
             {
                 copy.Dispose();

@@ -6,13 +6,29 @@ using Xunit;
 
 namespace LanteZo.Tests.Archives;
 
-/// <summary>Unpack and copy out of a ZIP read a member through the ZIP provider, which checks its CRC-32.</summary>
+/// <summary>Unpack and copy out of an archive read a member checked against its CRC-32.</summary>
 public class ZipExtractCrcTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("lantezo-zipextract-").FullName;
 
     [Fact]
     public void AMemberWhoseBytesNoLongerMatchItsCrcIsNotServed()
+    {
+        var member = new ItemRef(new Location("zip", "", Location.FileSystem(Damaged())), "plain.txt", EntryKind.File);
+
+        Assert.Contains("damaged", Assert.Throws<IOException>(() => new ZipProvider().OpenContent(member)).Message);
+    }
+
+    /// <summary>The archive reader's damaged member fails as a read error, which a copy job asks about and skips (it failed the whole job).</summary>
+    [Fact]
+    public void TheArchiveReaderServesADamagedMemberAsAReadError()
+    {
+        var member = new ItemRef(new Location("arc", "", Location.FileSystem(Damaged())), "plain.txt", EntryKind.File);
+
+        Assert.Contains("CRC", Assert.Throws<IOException>(() => new LanteZo.Archives.ArchiveProvider().OpenContent(member)).Message);
+    }
+
+    private string Damaged()
     {
         string path = Path.Join(_root, "damaged.zip");
         using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
@@ -21,10 +37,7 @@ public class ZipExtractCrcTests : IDisposable
         var bytes = File.ReadAllBytes(path);
         bytes[bytes.AsSpan().IndexOf(Encoding.ASCII.GetBytes("plain member"))] ^= 1;
         File.WriteAllBytes(path, bytes);
-
-        var member = new ItemRef(new Location("zip", "", Location.FileSystem(path)), "plain.txt", EntryKind.File);
-
-        Assert.Contains("damaged", Assert.Throws<IOException>(() => new ZipProvider().OpenContent(member)).Message);
+        return path;
     }
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
