@@ -113,7 +113,7 @@ public class ArchiveReadingTests : IDisposable
         Assert.Equal(content, Read(_archives, root, entry));
 
         var bad = Rar4(Path.Combine(_dir, "bad.rar"), packed, content.Length, Crc(content) ^ 1);
-        Assert.Contains("CRC", Assert.Throws<InvalidDataException>(() => Read(_archives, Root(bad), Named(List(_archives, Root(bad)), "digits.txt"))).Message);
+        Assert.Contains("CRC", Assert.Throws<IOException>(() => Read(_archives, Root(bad), Named(List(_archives, Root(bad)), "digits.txt"))).Message);
     }
 
     [Fact]
