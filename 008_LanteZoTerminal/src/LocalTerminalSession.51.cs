@@ -310,9 +310,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // The previous run is cancelled and its timer is ended before _search is replaced. Its
         // late FinishSearch then sees a different run and does nothing.
         StopSearch();
-        ResultSet results = new($"terminal-find-{Guid.NewGuid():N}", "Find", query.Describe());
+        // Inside an archive the query is named by the path the panel header shows.
+        var described = query.Describe(insideArchive ? ShownLocationPath(here) : null);
+        ResultSet results = new($"terminal-find-{Guid.NewGuid():N}", "Find", described);
         CancellationTokenSource stop = new();
-        SearchRun run = new(DisplayPath(Active), query.Describe(), new SearchSession(query, results, _io), results, stop)
+        SearchRun run = new(DisplayPath(Active), described, new SearchSession(query, results, _io), results, stop)
         {
             TextSearch = query.Text is not null
         };

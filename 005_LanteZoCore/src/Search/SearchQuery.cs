@@ -61,8 +61,11 @@ public sealed class SearchQuery
         return new System.Text.RegularExpressions.Regex(pattern, options, TimeSpan.FromSeconds(1));
     }
 
-    /// <summary>A one-line description, such as: *.txt containing "draft" in /home/u/docs and subfolders.</summary>
-    public string Describe()
+    /// <summary>
+    /// A one-line description, such as: *.txt containing "draft" in /home/u/docs and subfolders.
+    /// <paramref name="shownArchive"/>, when given, names <see cref="ArchiveRoot"/> as the caller shows it.
+    /// </summary>
+    public string Describe(string? shownArchive = null)
     {
         var text = new StringBuilder(Names?.Text ?? "*");
         if (Text is not null)
@@ -71,7 +74,7 @@ public sealed class SearchQuery
         if (WithinResults.Count > 0) text.Append(" within ").Append(WithinResults.Count).Append(" results");
         else
         {
-            text.Append(" in ").Append(ArchiveRoot is { } archive ? archive.ToString() : string.Join(", ", Roots));
+            text.Append(" in ").Append(ArchiveRoot is { } archive ? shownArchive ?? archive.ToString() : string.Join(", ", Roots));
             if (Recursive) text.Append(" and subfolders");
         }
         if (Archives is not null) text.Append(", inside archives");

@@ -53,7 +53,9 @@ public sealed class TerminalIssue28FindViTests : TerminalSessionFixture
         Press("U", LanteZo.Core.Commands.KeyMods.Control);
         Type("*");
         Press("Enter");
-        Assert.Contains("docs/member.txt", Screen(text => text.Contains("P Panel") && text.Contains("member.txt")));
+        var inZip = Screen(text => text.Contains("P Panel") && text.Contains("member.txt"));
+        Assert.Contains("docs/member.txt", inZip);
+        Assert.DoesNotContain("!zip:", inZip);
     }
 
     /// <summary>An archive Find could not read is named as not searched, not covered by "Every folder ... was read".</summary>
