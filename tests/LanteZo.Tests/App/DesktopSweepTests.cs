@@ -15,6 +15,7 @@ namespace LanteZo.Tests.App;
 /// Desktop jobs run as a user runs them (MainViewModel.Execute, the window's own dialogs) on real
 /// folders, each checked on disk or on the screen it changes.
 /// </summary>
+[Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DesktopSweepTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("lantezo-sweep-").FullName;

@@ -19,6 +19,7 @@ namespace LanteZo.Tests.App;
 /// Issue 30 in the disk-usage window, headless: a rolling-history entry opens read-only, and each
 /// export scope writes the rows it names.
 /// </summary>
+[Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageIssue30Tests : IDisposable
 {
     private readonly DiskUsageWindowTests _usage = new();
