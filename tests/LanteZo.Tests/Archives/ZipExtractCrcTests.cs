@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LanteZo.Tests.Archives;
 
-/// <summary>Unpack and copy out of an archive read a member checked against its CRC-32.</summary>
+/// <summary>Test archive, unpack and copy out of an archive read a member checked against its CRC-32.</summary>
 public class ZipExtractCrcTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("lantezo-zipextract-").FullName;
@@ -26,6 +26,15 @@ public class ZipExtractCrcTests : IDisposable
         var member = new ItemRef(new Location("arc", "", Location.FileSystem(Damaged())), "plain.txt", EntryKind.File);
 
         Assert.Contains("CRC", Assert.Throws<IOException>(() => new LanteZo.Archives.ArchiveProvider().OpenContent(member)).Message);
+    }
+
+    [Fact]
+    public void TestReportsAPlainMemberWhoseBytesNoLongerMatchItsCrc()
+    {
+        var report = new LanteZo.Archives.ArchiveProvider().Test(Damaged(), null, default);
+
+        Assert.Equal(1, report.Damaged);
+        Assert.Contains(report.Lines, line => line.Text.Contains("CRC", StringComparison.Ordinal));
     }
 
     private string Damaged()
