@@ -32,26 +32,9 @@ public sealed class DiskUsageIssue30Tests : IDisposable
         File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
         File.WriteAllBytes(Path.Join(tree, "a", "two.dat"), new byte[8192]);
         string data = Path.Join(_root, "data");
-        var app = (LanteZo.App.App)Application.Current!;
-        var main = app.CreateMainWindow(new DesktopStartOptions(DataRoot: data, Left: tree, Right: tree));
-        main.Show();
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, data, "File paths: 2");
         try
         {
-            main.Model.Execute("app.settings");
-            (await DesktopStartTests.Find<TabItem>(main, t => Equals(t.Header, "Disk usage history"))).IsSelected = true;
-            (await DesktopStartTests.Find<CheckBox>(main, c => Equals(c.Content, "Keep rolling disk-space analysis history"))).IsChecked = true;
-            Dispatcher.UIThread.RunJobs();
-            Click(await DesktopStartTests.Find<Button>(main, b => Equals(b.Content, "Save")));
-            Click(await DesktopStartTests.Find<Button>(main, b => Equals(b.Content, "Enable history and pruning")));
-            await DesktopStartTests.Until(() => File.ReadAllText(Path.Join(data, "Default", "settings", "settings.json")).Contains("\"Enabled\": true", StringComparison.Ordinal));
-        }
-        finally { main.Close(); }
-
-        var (again, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 2", data);
-        try
-        {
-            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Rescan all") && b.IsEffectivelyEnabled));
-            await DesktopStartTests.Until(() => Directory.GetFiles(Path.Join(data, "Default", "data", "analysis", "history"), "history-*").Length == 2);
             // Each open view holds one unit of the profile's capacity: the second view takes the next one.
             for (int row = 0; row < 2; row++)
             {

@@ -58,30 +58,10 @@ public sealed class DiskUsageWindowTests : IDisposable
     {
         var tree = Tree();
         string data = Path.Join(_root, "data");
-        var app = (LanteZo.App.App)Application.Current!;
-        var main = app.CreateMainWindow(new DesktopStartOptions(DataRoot: data, Left: tree, Right: tree));
-        main.Show();
+        var (again, disk) = await KeepHistoryAndScanTwiceAsync(tree, data, "File paths: 4", 2);
         try
         {
-            main.Model.Execute("app.settings");
-            (await DesktopStartTests.Find<TabItem>(main, t => Equals(t.Header, "Disk usage history"))).IsSelected = true;
-            var keep = await DesktopStartTests.Find<CheckBox>(main, c => Equals(c.Content, "Keep rolling disk-space analysis history"));
-            keep.IsChecked = true;
-            (await DesktopStartTests.Find<NumericUpDown>(main, n => n.Value == 10)).Value = 2;
-            Dispatcher.UIThread.RunJobs();
-            Click(await DesktopStartTests.Find<Button>(main, b => Equals(b.Content, "Save")));
-            Click(await DesktopStartTests.Find<Button>(main, b => Equals(b.Content, "Enable history and pruning")));
-            string settings = Path.Join(data, "Default", "settings", "settings.json");
-            await DesktopStartTests.Until(() => File.ReadAllText(settings).Contains("\"MaximumEntries\": 2", StringComparison.Ordinal));
-            Assert.Contains("\"Enabled\": true", File.ReadAllText(settings));
-        }
-        finally { main.Close(); }
-
-        var (again, disk) = await OpenAndScanAsync(tree, "File paths: 4", data);
-        try
-        {
-            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Rescan all") && b.IsEffectivelyEnabled));
-            await DesktopStartTests.Until(() => Directory.GetFiles(Path.Join(data, "Default", "data", "analysis", "history"), "history-*").Length == 2);
+            Assert.Contains("\"MaximumEntries\": 2", File.ReadAllText(Path.Join(data, "Default", "settings", "settings.json")));
             var actions = await DesktopStartTests.Find<AnalysisActions>(disk, m => m.IsEffectivelyVisible);
             Click(actions.Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "History…")));
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Rows 1-2 of 2.", StringComparison.Ordinal) == true);
@@ -148,6 +128,31 @@ public sealed class DiskUsageWindowTests : IDisposable
         File.WriteAllBytes(Path.Join(tree, "a", "other.dat"), new byte[8192]);
         File.WriteAllBytes(Path.Join(tree, "big.bin"), new byte[65536]);
         return tree;
+    }
+
+    /// <summary>Turns rolling history on in Settings (keeping <paramref name="maximum"/> entries, if given), then
+    /// opens the tree's analysis and rescans it, so that two history entries are kept.</summary>
+    internal async Task<(MainWindow Main, DiskSpaceWindow Disk)> KeepHistoryAndScanTwiceAsync(string tree, string data, string finished, int? maximum = null)
+    {
+        var app = (LanteZo.App.App)Application.Current!;
+        var main = app.CreateMainWindow(new DesktopStartOptions(DataRoot: data, Left: tree, Right: tree));
+        main.Show();
+        try
+        {
+            main.Model.Execute("app.settings");
+            (await DesktopStartTests.Find<TabItem>(main, t => Equals(t.Header, "Disk usage history"))).IsSelected = true;
+            (await DesktopStartTests.Find<CheckBox>(main, c => Equals(c.Content, "Keep rolling disk-space analysis history"))).IsChecked = true;
+            if (maximum is { } entries) (await DesktopStartTests.Find<NumericUpDown>(main, n => n.Value == 10)).Value = entries;
+            Dispatcher.UIThread.RunJobs();
+            Click(await DesktopStartTests.Find<Button>(main, b => Equals(b.Content, "Save")));
+            Click(await DesktopStartTests.Find<Button>(main, b => Equals(b.Content, "Enable history and pruning")));
+            await DesktopStartTests.Until(() => File.ReadAllText(Path.Join(data, "Default", "settings", "settings.json")).Contains("\"Enabled\": true", StringComparison.Ordinal));
+        }
+        finally { main.Close(); }
+        var (again, disk) = await OpenAndScanAsync(tree, finished, data);
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Rescan all") && b.IsEffectivelyEnabled));
+        await DesktopStartTests.Until(() => Directory.GetFiles(Path.Join(data, "Default", "data", "analysis", "history"), "history-*").Length == 2);
+        return (again, disk);
     }
 
     /// <summary>As Tools > Disk usage with the scan started at once; waits for the finished result.</summary>
