@@ -163,8 +163,9 @@ internal sealed class AnalysisIndexedImportedCoverage
         {
             // With enumeration unknown, all enumeration counts must be zero. A finished,
             // complete-under-policy claim needs every eligible directory requested and completed
-            // with none failed. Stale evidence contradicts Unknown freshness. Known freshness with
-            // no stale evidence of any kind is rejected.
+            // with none failed. Stale evidence contradicts Unknown freshness. Freshness other than
+            // Unchanged with no stale evidence of any kind is rejected, as AnalysisIndexedCoverage
+            // marks such a graph's stale scopes unlocated.
             if (own.EligibleDirectories != eligible
                 || declared.EnumerationRequested > eligible
                 || !own.EnumerationKnown && (
@@ -179,7 +180,7 @@ internal sealed class AnalysisIndexedImportedCoverage
                 || _remaining.Count != 0
                 || _knownStale && _header.Freshness == AnalysisFreshness.Unknown
                 || _unlocated && !own.HasUnlocatedStaleScopes
-                || _header.Freshness != AnalysisFreshness.Unknown
+                || _header.Freshness != AnalysisFreshness.Unchanged
                     && !_knownStale
                     && declared.StaleScopeNodes.IsEmpty
                     && declared.StaleRootIds.IsEmpty

@@ -38,10 +38,7 @@ public sealed class DiskUsageIssue30Tests : IDisposable
             // Each open view holds one unit of the profile's capacity: the second view takes the next one.
             for (int row = 0; row < 2; row++)
             {
-                // The history view shows History… among its buttons; a live scan keeps it under Actions.
-                Click(disk.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => Equals(b.Content, "History…") && b.IsEffectivelyVisible)
-                    ?? (await DesktopStartTests.Find<AnalysisActions>(disk, m => m.IsEffectivelyVisible)).Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "History…")));
-                (await DesktopStartTests.Find<ListBox>(disk, l => l.Items.OfType<AnalysisHistoryRow>().Count() == 2)).SelectedIndex = row;
+                await OpenHistoryRowAsync(disk, row);
                 Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Open selected read-only") && b.IsVisible));
                 await DesktopStartTests.Until(() => disk.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text?.StartsWith("tree (history)", StringComparison.Ordinal) == true) == row + 1,
                     () => string.Join(" / ", disk.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t?.Length > 0).TakeLast(40)));
@@ -96,6 +93,15 @@ public sealed class DiskUsageIssue30Tests : IDisposable
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("File size: 29.3 KB", StringComparison.Ordinal) == true);
         }
         finally { disk.ForceClose(); main.Close(); }
+    }
+
+    /// <summary>History… with the row of the two kept entries selected.</summary>
+    internal static async Task OpenHistoryRowAsync(DiskSpaceWindow disk, int row)
+    {
+        // The history view shows History… among its buttons; a live scan keeps it under Actions.
+        Click(disk.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => Equals(b.Content, "History…") && b.IsEffectivelyVisible)
+            ?? (await DesktopStartTests.Find<AnalysisActions>(disk, m => m.IsEffectivelyVisible)).Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "History…")));
+        (await DesktopStartTests.Find<ListBox>(disk, l => l.Items.OfType<AnalysisHistoryRow>().Count() == 2)).SelectedIndex = row;
     }
 
     /// <summary>Go to… the tree's docs folder; waits for its manual.pdf row.</summary>
