@@ -612,22 +612,28 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
 
         /// <summary>
         /// Reads the smallest encrypted member to its end, so a wrong password fails here and not
-        /// at the first read of a member.
+        /// at the first read of a member. A ZIP member carries a check value of its password (the last
+        /// byte of ZipCrypto's header, WinZip AES's verifier) that opening it tests, so its content is
+        /// not read: a damaged member is not taken for a wrong password, and is reported where it is read.
         /// </summary>
         internal void ProvePassword(CancellationToken ct)
         {
             if (Members.Where(member => member.Encrypted && member.Kind == MemberKind.File).MinBy(member => member.Size) is not { } probe)
                 return;
+            bool proved = false;
             try
             {
                 lock (_read)
                 {
                     using var content = Reader.Open(probe.Index, ct);
-                    content.CopyTo(Stream.Null);
+                    proved = Reader is ZipMemberReader;
+                    if (!proved) content.CopyTo(Stream.Null);
                 }
             }
             catch (Exception e) when (e is InvalidDataException or CryptographicException or SharpCompress.Common.SharpCompressException)
             {
+                // Past the check value a failure is the member's damage (WinZip AES checks its code as the unread member closes).
+                if (proved) return;
                 throw new InvalidDataException("The supplied archive password is incorrect.", e);
             }
         }

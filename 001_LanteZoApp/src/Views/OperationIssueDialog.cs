@@ -178,6 +178,9 @@ internal static class OperationIssueDialog
         // With no source or target path, the issue path is the only location shown.
         if (issue.SourcePath is null && issue.TargetPath is null && issue.Path.Length > 0)
             exact("Issue path", issue.Path, false, isPath: true);
+        // The member of the archive at the issue path that the issue is about (a damaged member a test found).
+        if (issue.ArchiveMemberPath is { Length: > 0 } member)
+            exact("Archive member", member, false, isPath: true);
         exact("Reason", issue.Message, false, isPath: false);
         if (issue.Cause is not null)
             raw("Error class", issue.Cause);

@@ -52,12 +52,14 @@ internal sealed class ZipTestExecutor(Job job, IFileSystemOperations files, JobJ
                         lines.Add(new(IssueSeverity.Warning, entry.FullName, "“" + entry.Name + "” is encrypted and was not checked."));
                         continue;
                     }
+                    bool opened = false;
                     try
                     {
                         uint crc = 0;
                         long length = 0;
                         using (var content = entry.Open())
                         {
+                            opened = true;
                             int read;
                             while ((read = content.Read(buffer)) != 0)
                             {
@@ -78,7 +80,11 @@ internal sealed class ZipTestExecutor(Job job, IFileSystemOperations files, JobJ
                     catch (InvalidDataException error)
                     {
                         damaged++;
-                        lines.Add(new(IssueSeverity.Error, entry.FullName, "“" + entry.Name + "”: " + ArchiveTestTexts.Detail(error.Message)));
+                        // Opening the member refuses its method or header; past that, the decoder calls damaged data an
+                        // "unsupported compression method", which it is not.
+                        lines.Add(new(IssueSeverity.Error, entry.FullName, "“" + entry.Name + "”" + (opened
+                            ? " is damaged: its content could not be decompressed."
+                            : ": " + ArchiveTestTexts.Detail(error.Message))));
                     }
                 }
                 return new ArchiveTestReport(files, passed, 0, damaged, notChecked, null!, lines);

@@ -110,7 +110,7 @@ public sealed class DesktopArchivePasswordTests : IDisposable
     }
 
     /// <summary>Types the password into the dialog whose question holds the text, and presses Open.</summary>
-    private static async Task Answer(Window window, string password, string question)
+    internal static async Task Answer(Window window, string password, string question)
     {
         var box = await Find<TextBox>(window, box => box.PasswordChar == '•'
             && Avalonia.Automation.AutomationProperties.GetName(box).StartsWith(question, StringComparison.Ordinal));

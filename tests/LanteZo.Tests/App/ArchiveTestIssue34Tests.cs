@@ -1,0 +1,79 @@
+using System.IO.Compression;
+using System.Text;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using LanteZo.App.Services;
+using LanteZo.Core.Archives;
+using LanteZo.Core.Listing;
+using Xunit;
+using static LanteZo.Tests.App.DesktopStartTests;
+
+namespace LanteZo.Tests.App;
+
+/// <summary>Test archive on damaged members: the right password of a damaged encrypted ZIP member, and a damaged deflate member.</summary>
+[Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
+public sealed class ArchiveTestIssue34Tests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-app-issue34-").FullName;
+
+    /// <summary>The password is proved by the member's check value, not by decoding it, so the damaged member is tested and named.</summary>
+    [AvaloniaFact]
+    public async Task TheRightPasswordOfAZipWhoseEncryptedMemberIsDamagedTestsItAndNamesTheMember()
+    {
+        string left = Directory.CreateDirectory(Path.Join(_root, "left")).FullName;
+        File.WriteAllText(Path.Join(_root, "small.txt"), "small member content");
+        File.WriteAllBytes(Path.Join(_root, "large.bin"), new byte[30_000]);
+        string archive = Path.Join(left, "locked.zip");
+        Terminal.TerminalKeyTests.Tool("sh", "-c", $"cd '{_root}' && 7z a -tzip -mem=AES256 -mx0 -pright '{archive}' small.txt large.bin");
+        var bytes = File.ReadAllBytes(archive);
+        int name = bytes.AsSpan().IndexOf("small.txt"u8);
+        // Past the local header's name and extra field, the AES salt (16 bytes) and the password verifier (2).
+        bytes[name + "small.txt".Length + BitConverter.ToUInt16(bytes, name - 2) + 20] ^= 1;
+        File.WriteAllBytes(archive, bytes);
+        var window = ((LanteZo.App.App)Avalonia.Application.Current!).CreateMainWindow(
+            new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: left, Right: left));
+        window.Show();
+        try
+        {
+            var tab = window.Model.ActiveTab!;
+            await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FocusName("locked.zip"));
+            window.Model.Execute("file.testarchive");
+            await DesktopArchivePasswordTests.Answer(window, "right", "Password of");
+            var jobs = window.Model.Services.Jobs;
+            await Until(() => jobs.Jobs.Count == 1 && jobs.Jobs[0].FinishedUtc is not null, () => window.Model.LastNotification?.Message ?? "");
+            Assert.Equal((1, 1), (jobs.Jobs[0].ItemsDone, jobs.Jobs[0].ItemsFailed));
+
+            window.Model.Execute("app.operations");
+            (await Find<ListBox>(window, list => AutomationProperties.GetName(list) == "Operations")).SelectedIndex = 0;
+            (await Find<Button>(window, button => Equals(button.Content, "Review problems"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Find<TextBox>(window, box => AutomationProperties.GetName(box) == "Archive member with hidden characters escaped" && box.Text == "small.txt");
+        }
+        finally { window.Close(); }
+    }
+
+    [Fact]
+    public void ADamagedDeflateMemberIsReportedDamaged()
+    {
+        string path = Path.Join(_root, "damaged.zip");
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("text.txt", CompressionLevel.Optimal).Open()))
+            writer.Write(string.Concat(Enumerable.Repeat("deflated text ", 100)));
+        var bytes = File.ReadAllBytes(path);
+        // The first byte of the deflate stream: a block of the reserved type 3.
+        bytes[30 + "text.txt".Length + BitConverter.ToUInt16(bytes, 28)] = 0xFF;
+        File.WriteAllBytes(path, bytes);
+
+        var report = new ZipTestExecutor.ZipTester().Test(path, null, default);
+
+        Assert.Equal(1, report.Damaged);
+        Assert.Equal("“text.txt” is damaged: its content could not be decompressed.", Assert.Single(report.Lines).Text);
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); }
+        catch (IOException) { }
+    }
+}
