@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Sockets;
 using Renci.SshNet;
 using Renci.SshNet.Common;
@@ -58,11 +59,15 @@ public sealed class SshNetConnector : ISftpConnector
         var info = new ConnectionInfo(profile.Host, profile.Port, profile.User, methods) { Timeout = ConnectTimeout };
         var client = new SftpClient(info);
         bool? trusted = null;
+        var answering = TimeSpan.Zero;
         client.HostKeyReceived += (_, e) =>
         {
+            var asked = Stopwatch.GetTimestamp();
             trusted = signIn.TrustHostKey(e.HostKeyName, e.HostKey);
+            answering = Stopwatch.GetElapsedTime(asked);
             e.CanTrust = trusted.Value;
         };
+        var started = Stopwatch.GetTimestamp();
         try
         {
             client.ConnectAsync(ct).GetAwaiter().GetResult();
@@ -72,6 +77,11 @@ public sealed class SshNetConnector : ISftpConnector
         {
             client.Dispose();
             if (ex is OperationCanceledException || ex is RemoteSignInException) throw;
+            // SSH.NET raises HostKeyReceived within the key exchange, which it waits for within ConnectionInfo.Timeout
+            // as it stood when the wait began, so the host-key question used up the time-out while it waited for the
+            // user. A connection that timed out only through that wait is made again; the trusted key is not asked again.
+            if (ex is SshOperationTimeoutException && trusted == true && Stopwatch.GetElapsedTime(started) - answering < ConnectTimeout)
+                return Open(profile, signIn, ct, methods);
             if (trusted == false)
                 throw new RemoteSignInException("The server's host key was not trusted; nothing was sent to it.", false, ex);
             if (ex is SshAuthenticationException)
