@@ -119,7 +119,10 @@ internal sealed class SevenZipMemberReader : IMemberReader
 
         public override int Read(Span<byte> buffer)
         {
-            int read = inner.Read(buffer);
+            int read;
+            // The ZIP reader calls damaged deflate data "compressed using an unsupported compression method".
+            try { read = inner.Read(buffer); }
+            catch (InvalidDataException e) { throw new InvalidDataException($"\"{name}\" is damaged: its content could not be decompressed.", e); }
             _crc.Append(buffer[..read]);
             if (read == 0 && !buffer.IsEmpty && _crc.Value != expected)
                 throw new InvalidDataException($"The CRC of \"{name}\" does not match its content.");

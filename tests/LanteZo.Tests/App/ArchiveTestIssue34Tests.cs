@@ -53,6 +53,7 @@ public sealed class ArchiveTestIssue34Tests : IDisposable
         finally { window.Close(); }
     }
 
+    /// <summary>The decoder calls damaged deflate data "compressed using an unsupported compression method".</summary>
     [Fact]
     public void ADamagedDeflateMemberIsReportedDamaged()
     {
@@ -69,6 +70,9 @@ public sealed class ArchiveTestIssue34Tests : IDisposable
 
         Assert.Equal(1, report.Damaged);
         Assert.Equal("“text.txt” is damaged: its content could not be decompressed.", Assert.Single(report.Lines).Text);
+        // The archive reader, which tests an encrypted ZIP, reads its plain members as damaged too.
+        Assert.Equal("\"text.txt\" is damaged: its content could not be decompressed.",
+            Assert.Single(new LanteZo.Archives.ArchiveProvider().Test(path, null, default).Lines).Text);
     }
 
     public void Dispose()
