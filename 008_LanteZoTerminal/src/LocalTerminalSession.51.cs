@@ -327,7 +327,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         {
             // Ended is stamped on the worker, so it does not include the wait for the UI post.
             // FinishSearch stamps it only if it is still unset.
-            run.Session.Start().Wait(stop.Token);
+            run.Session.Start(stop.Token).Wait();
             run.Ended = Environment.TickCount64;
             _owner.TryPost(() => FinishSearch(run), null);
         }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);

@@ -211,7 +211,9 @@ public sealed class SearchSession
                 if (NameMatches(item.Name, item.IsContainer) && (item.IsContainer ? _query.IncludeDirectories : true)) Match(Member(item, path), path);
             }
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException)
+        // An archive's reader may throw its library's own errors for a damaged archive (a truncated 7z), so any
+        // failure but a stop leaves that archive not searched, as a panel shows the failure of its listing.
+        catch (Exception error) when (error is not OperationCanceledException)
         {
             Note(SearchLogKind.ArchiveIssue, archive.FileSystemPath ?? archive.ToString(), error.Message);
         }

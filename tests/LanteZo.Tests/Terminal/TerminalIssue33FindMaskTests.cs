@@ -1,0 +1,54 @@
+using LanteZo.Core.Commands;
+using Xunit;
+
+namespace LanteZo.Tests.Terminal;
+
+/// <summary>Stopping Find and a damaged 7z in Find, as a new user met them (issue 33).</summary>
+public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
+{
+    public TerminalIssue33FindMaskTests() : base("lantezo-find-mask-")
+    {
+        foreach (var name in new[] { "a.log", "b.log", "c.log", "ab.log", "a1.txt" }) File.WriteAllText(Path.Join(Left, name), name + "\n");
+        (_paths, _session) = Start("fixture");
+        Screen(text => text.Contains("a1.txt"));
+    }
+
+    /// <summary>C on a running text Find ends it: the page says "Stopped by C" and the walk reads no more folders.</summary>
+    [Fact]
+    public void CStopsARunningFind()
+    {
+        var lines = string.Concat(Enumerable.Repeat("x\n", 60000));
+        for (var folder = 0; folder < 100; folder++)
+        {
+            Directory.CreateDirectory(Path.Join(Left, "tree", $"d{folder}"));
+            File.WriteAllText(Path.Join(Left, "tree", $"d{folder}", "lines.txt"), lines);
+        }
+        Type("f");
+        Press("Down");
+        Type("needle");
+        Press("Enter");
+        Screen(_ => _session.SearchRunningForTests);
+        Press("C");
+        var stopped = Screen(text => text.Contains("Stopped by C"));
+        Assert.Contains("Stopped by C", stopped);
+        Thread.Sleep(300);
+        Assert.Equal(stopped, Screen(_ => true));
+    }
+
+    /// <summary>A truncated 7z beside other files is named as not searched, and Find with Inside archives ends.</summary>
+    [Fact]
+    public void FindInsideArchivesEndsBesideATruncated7z()
+    {
+        TerminalKeyTests.Tool("7z", "a", "-ms=off", Path.Join(Left, "pack.7z"), Path.Join(Left, "a.log"), Path.Join(Left, "a1.txt"));
+        var whole = File.ReadAllBytes(Path.Join(Left, "pack.7z"));
+        File.WriteAllBytes(Path.Join(Left, "pack.7z"), whole[..^1]);
+        Type("f");
+        Press("Up");
+        Text(" ");
+        Press("Enter");
+        var done = Screen(text => text.Contains("Done"));
+        Assert.Contains("1 not searched", done);
+        Assert.Contains("a1.txt", done);
+    }
+
+}
