@@ -127,12 +127,14 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // so the same page serves both marking and unmarking.
                 PutField(frame, _height - 2, _markMaskSelect ? "Mark files > " : "Unmark files > ", FrameTone.Target, null);
                 var action = _markMaskSelect ? "Mark" : "Unmark";
-                frame.Put(_height - 1, 0, TerminalText.PadCell(FitKeys(_width, new[]
+                // The field covers the status row, so why a mask was refused replaces the key hints.
+                var refused = _status.Length > 0 ? StatusShown : null;
+                frame.Put(_height - 1, 0, TerminalText.PadCell(FitKeys(_width, refused is not null ? new[] { refused + "   Esc Cancel", refused } : new[]
                 {
                     "Enter " + action + " the files this mask matches (*.txt;*.md, /regex/)   Up/Down History   Esc Cancel",
                     "Enter " + action + " matches (*.txt;*.md, /regex/)   Up/Down History   Esc Cancel",
                     "Enter " + action + " matches (*.txt;*.md, /regex/)   Esc Cancel",
-                }), _width), false, null, FrameTone.Accent);
+                }), _width), false, null, refused is null ? FrameTone.Accent : FrameTone.Warning);
                 return;
             }
             case Page.PanelFind:

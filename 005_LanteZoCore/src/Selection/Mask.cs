@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace LanteZo.Core.Selection;
 
@@ -8,7 +9,9 @@ namespace LanteZo.Core.Selection;
 /// '|' excluding. '*' matches any run of characters and '?' one character; case is ignored. A
 /// pattern ending in '/' or '\' applies to folders; a mask without folder patterns shows every
 /// folder. "&gt;name" stands for a saved filter, which the resolver turns into its own mask text.
-/// In a contains mask a pattern without wildcards matches names that contain it.
+/// In a contains mask a pattern without wildcards matches names that contain it. A whole mask
+/// written "/regex/" is a regular expression found anywhere in a file's name, case ignored, and
+/// shows every folder.
 /// </summary>
 public sealed class Mask
 {
@@ -17,9 +20,11 @@ public sealed class Mask
 
     private readonly Pattern[] _include;
     private readonly Pattern[] _exclude;
+    private readonly Regex? _regex;
 
-    private Mask(string text, string resolved, bool contains, Pattern[] include, Pattern[] exclude)
+    private Mask(string text, string resolved, bool contains, Pattern[] include, Pattern[] exclude, Regex? regex = null)
     {
+        _regex = regex;
         Text = text;
         ResolvedText = resolved;
         Contains = contains;
@@ -53,6 +58,13 @@ public sealed class Mask
         mask = null;
         if (string.IsNullOrWhiteSpace(text)) { problem = "Enter a mask, such as *.txt."; return false; }
         if (text.Length > MaxLength) { problem = $"A mask has at most {MaxLength} characters."; return false; }
+        if (text.Trim() is { Length: > 2 } slashed && slashed[0] == '/' && slashed[^1] == '/')
+        {
+            try { mask = new Mask(text, text, contains, [], [], new Regex(slashed[1..^1], RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1))); }
+            catch (ArgumentException error) { problem = "The regular expression is not valid: " + error.Message; return false; }
+            problem = null;
+            return true;
+        }
         if (Resolve(text, resolve, 0, out var resolved, out problem) is false) return false;
         var bar = resolved.IndexOf('|');
         var include = Split(bar < 0 ? resolved : resolved[..bar], contains);
@@ -106,6 +118,7 @@ public sealed class Mask
     /// <summary>Whether a listing that uses this mask shows the entry.</summary>
     public bool Shows(ReadOnlySpan<char> name, bool isDirectory)
     {
+        if (_regex is not null) return isDirectory || RegexMatches(name);
         // Folders are shown unless folder patterns ("src/") choose among them.
         var included = isDirectory && !_include.Any(pattern => pattern.Folder && pattern.Explicit);
         foreach (var pattern in _include)
@@ -121,6 +134,13 @@ public sealed class Mask
     /// <summary>Whether a pattern names the folder: a search, unlike a listing, takes no folder that no pattern names.</summary>
     public bool NamesFolder(string name) =>
         Shows(name, true) && _include.Any(pattern => (pattern.Folder || !pattern.Explicit) && Matches(pattern.Text, name));
+
+    /// <summary>Whether the regular expression is found in the name; a name it takes too long on is not matched.</summary>
+    private bool RegexMatches(ReadOnlySpan<char> name)
+    {
+        try { return _regex!.IsMatch(name); }
+        catch (RegexMatchTimeoutException) { return false; }
+    }
 
     /// <summary>Glob match with '*' and '?', ignoring case.</summary>
     internal static bool Matches(ReadOnlySpan<char> pattern, ReadOnlySpan<char> name)
@@ -159,7 +179,7 @@ public sealed class Mask
         var contains = node["contains"] is JsonValue flag && flag.TryGetValue<bool>(out var value) && value;
         if (!TryParse(text, contains, null, out var parsed, out _)) return false;
         var typed = withText && node["text"] is JsonValue shown && shown.TryGetValue<string>(out var given) ? given : text;
-        mask = new Mask(typed, parsed.ResolvedText, contains, parsed._include, parsed._exclude);
+        mask = new Mask(typed, parsed.ResolvedText, contains, parsed._include, parsed._exclude, parsed._regex);
         return true;
     }
 

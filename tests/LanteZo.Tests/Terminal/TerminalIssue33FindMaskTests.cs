@@ -3,7 +3,7 @@ using Xunit;
 
 namespace LanteZo.Tests.Terminal;
 
-/// <summary>Stopping Find and a damaged 7z in Find, as a new user met them (issue 33).</summary>
+/// <summary>Stopping Find, a damaged 7z in Find and /regex/ masks, as a new user met them (issue 33).</summary>
 public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
 {
     public TerminalIssue33FindMaskTests() : base("lantezo-find-mask-")
@@ -51,4 +51,19 @@ public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
         Assert.Contains("a1.txt", done);
     }
 
+    /// <summary>A /regex/ mask marks the files whose names it matches, and an invalid one is reported as a mask is.</summary>
+    [Fact]
+    public void RegexMaskMarksMatchingNamesAndAnInvalidOneIsReported()
+    {
+        Text("+");
+        Press("U", KeyMods.Control);
+        Type("/^[ab].log$/");
+        Press("Enter");
+        Assert.Contains("Marked 2 files", Screen(text => text.Contains("Marked")));
+        Text("+");
+        Press("U", KeyMods.Control);
+        Type("/[/");
+        Press("Enter");
+        Assert.Contains("The regular expression is not valid", Screen(text => text.Contains("regular expression")));
+    }
 }
