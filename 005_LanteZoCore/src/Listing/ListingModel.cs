@@ -26,6 +26,7 @@ public sealed class ListingModel : IDisposable
     private MarkSet _marks = new();
     private DiskView? _view;
     private CancellationTokenSource? _loading;
+    private string? _loadingFocus;
     private long _loadSequence;
     private SortSpec _sort;
     private Mask? _filter;
@@ -175,7 +176,10 @@ public sealed class ListingModel : IDisposable
             Commit(sequence, location, null, null, [], [], $"No provider serves \"{location.Scheme}\" locations.", refresh, preferFileName, TimeSpan.Zero);
             return;
         }
-        var focusName = preferFileName ?? (refresh && TryGetFocused(out var focused) ? focused.Name : null);
+        // A listing still on its first load has no focus to keep: a refresh then starts that load again,
+        // with the name it was to focus (an archive reader that became ready refreshes it so).
+        if (refresh && State == ListingState.Loading) { refresh = false; preferFileName ??= _loadingFocus; }
+        var focusName = _loadingFocus = preferFileName ?? (refresh && TryGetFocused(out var focused) ? focused.Name : null);
         if (refresh) IsRefreshing = true;
         else
         {
