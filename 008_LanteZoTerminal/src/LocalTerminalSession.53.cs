@@ -315,7 +315,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
             report($"Sent the {what}{form} to your terminal's clipboard (OSC 52){why}.");
             return;
         }
-        var writer = SystemClipboardWriter;
+        // A session given no writer of its own uses the shared default, read at each copy.
+        var writer = SystemClipboardWriter ?? DefaultSystemClipboardWriter;
         // The clipboard program may block, so it runs on its own long-running task. The result is
         // posted back to the owner.
         report("Copying the " + what + "…");
