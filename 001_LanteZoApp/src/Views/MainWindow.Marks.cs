@@ -24,13 +24,13 @@ public sealed partial class MainWindow
             vm.Register(id, () => { action(vm.ActiveTab!.Listing); return Task.CompletedTask; }, refusal);
 
         Run("mark.toggle", listing => listing.ToggleMark(listing.FocusedIndex), FocusedEntry);
-        // "Mark" is the registry's Insert: it toggles the focused entry's mark and moves down, as Insert does in the list.
-        foreach (var id in new[] { "mark.toggleDown", "mark.select" })
-            Run(id, listing =>
-            {
-                listing.ToggleMark(listing.FocusedIndex);
-                listing.SetFocus(Math.Min(listing.VisibleCount - 1, listing.FocusedIndex + 1));
-            }, FocusedEntry);
+        // The registry's Insert: it toggles the focused entry's mark and moves down, as Insert does in the list.
+        Run("mark.toggleDown", listing =>
+        {
+            listing.ToggleMark(listing.FocusedIndex);
+            listing.SetFocus(Math.Min(listing.VisibleCount - 1, listing.FocusedIndex + 1));
+        }, FocusedEntry);
+        vm.Register("mark.select", () => MarkByMaskAsync(true), Listed);
         vm.Register("mark.unselect", () => MarkByMaskAsync(false), () => Listed() ?? (vm.ActiveTab!.Listing.HasMarks ? null : "No item is marked in this panel."));
         Run("mark.all", listing => listing.MarkAll(true, false), Listed);
         Run("mark.allComplete", listing => listing.MarkAll(true, true), Listed);

@@ -13,7 +13,7 @@ public static class CommandIds
     public const string FileEdit = "file.edit";
     public const string FileView = "file.view";
     public const string FileUndo = "file.undo";
-    public const string PanelMark = "mark.select";
+    public const string PanelMark = "mark.toggleDown";
     public const string PanelMarkAll = "mark.all";
     public const string PanelMarkNone = "mark.none";
     public const string PanelEqualize = "panel.equalize";
