@@ -114,7 +114,7 @@ public sealed partial class MainViewModel
         _ = RunAsync(id, _handlers[id].Run);
     }
 
-    private async Task RunAsync(string id, Func<Task> run)
+    internal async Task RunAsync(string id, Func<Task> run)
     {
         try { await run(); }
         catch (OperationCanceledException) { }

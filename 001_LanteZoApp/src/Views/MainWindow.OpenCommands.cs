@@ -138,11 +138,38 @@ public sealed partial class MainWindow
             await SettingsDialog.ShowAsync(vm, SettingsDialog.UserCommandsPage);
             return;
         }
-        var files = Selection().Select(item => item.FileSystemPath).OfType<string>().ToList();
-        await RunToolAsync(commands[index], files, vm.ActiveTab?.Path ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+        await RunUserCommandAsync(commands[index]);
+    }
 
-        static IEnumerable<ToolDefinition> Flatten(IEnumerable<ToolDefinition> tools) =>
-            tools.SelectMany(tool => tool.Children is { Count: > 0 } children ? Flatten(children) : [tool]);
+    private Task RunUserCommandAsync(ToolDefinition tool) => RunToolAsync(tool, Selection().Select(item => item.FileSystemPath).OfType<string>().ToList(),
+        Model.ActiveTab?.Path ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+
+    private static IEnumerable<ToolDefinition> Flatten(IEnumerable<ToolDefinition> tools) =>
+        tools.SelectMany(tool => tool.Children is { Count: > 0 } children ? Flatten(children) : [tool]);
+
+    /// <summary>
+    /// Runs the user command whose saved shortcut is the key on the selection, as the user menu does, or else the
+    /// association with that shortcut whose mask shows the focused local file on it, as Enter does; false when no
+    /// saved shortcut is the key.
+    /// </summary>
+    private bool RunSavedShortcut(LanteZo.Core.Commands.KeyChord pressed)
+    {
+        var tools = Model.Services.Tools.State;
+        bool Bound(ToolDefinition tool) => LanteZo.Core.Commands.KeyChord.TryParse(tool.Hotkey, out var chord) && chord == pressed;
+        if (Flatten(tools.UserCommands).FirstOrDefault(Bound) is { } command)
+            _ = Model.RunAsync("app.userMenu", () => RunUserCommandAsync(command));
+        else if (tools.Associations.Any(Bound))
+            _ = Model.RunAsync("file.open", () =>
+            {
+                if (LocalFileRefusal() is { } refusal) { Model.Notify(refusal); return Task.CompletedTask; }
+                string path = Focused()!.FileSystemPath!;
+                if (tools.Associations.Where(Bound).FirstOrDefault(tool => Associations.Find([tool], tool.Intent ?? "", Path.GetFileName(path), _ => null) is not null) is { } association)
+                    return RunToolAsync(association, [path], Path.GetDirectoryName(path) ?? path);
+                Model.Notify($"No association of {pressed.ToDisplayString()} is for “{Formatters.SafeName(Path.GetFileName(path))}”.");
+                return Task.CompletedTask;
+            });
+        else return false;
+        return true;
     }
 
     /// <summary>Runs a typed command line once for each selected local item, as a job that Operations lists.</summary>

@@ -295,10 +295,12 @@ public sealed partial class MainWindow : Window
     {
         base.OnKeyDown(e);
         if (e.Handled || Model.Dialogs.IsOpen) return;
-        // A key chord of the key map runs its command, as the menu entry would: a key the
-        // window's global commands bind (F2, the user menu) before the panels' own.
-        if (KeyMapper.ToChord(e.Key, e.KeyModifiers) is { } pressed && RunsOnKey(pressed) is { } id
-            && _commandControls.Any(control => control.Id == id))
+        // A saved shortcut of a user command or an association runs it; a key chord of the key
+        // map runs its command, as the menu entry would: a key the window's global commands bind
+        // (F2, the user menu) before the panels' own.
+        if (KeyMapper.ToChord(e.Key, e.KeyModifiers) is not { } pressed) return;
+        if (RunSavedShortcut(pressed)) e.Handled = true;
+        else if (RunsOnKey(pressed) is { } id && _commandControls.Any(control => control.Id == id))
         {
             e.Handled = true;
             Model.Execute(id);

@@ -7,12 +7,13 @@ using Avalonia.Interactivity;
 using LanteZo.App.Services;
 using LanteZo.App.Views;
 using LanteZo.Core.Listing;
+using LanteZo.Core.State;
 using Xunit;
 using static LanteZo.Tests.App.DesktopStartTests;
 
 namespace LanteZo.Tests.App;
 
-/// <summary>Issue 34 in the desktop window: Mark by mask.</summary>
+/// <summary>Issue 34 in the desktop window: Mark by mask, and a user command run by its saved shortcut.</summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DesktopIssue34Tests : IDisposable
 {
@@ -46,6 +47,21 @@ public sealed class DesktopIssue34Tests : IDisposable
             await Until(() => listing.HasMarks, () => window.Model.LastNotification?.Message ?? "");
             Assert.Equal(1, listing.MarkedCount);
             Assert.True(listing.IsMarked(listing.FindStoreIndex("notes.md")));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ASavedShortcutRunsItsUserCommandOnTheSelection()
+    {
+        var window = await OpenAsync();
+        try
+        {
+            window.Model.Services.Tools.State.UserCommands =
+                [new ToolDefinition { Name = "Copy aside", Executable = "/bin/cp", Arguments = ["{file}", "{file}.copy"], Hotkey = "Ctrl+Alt+J" }];
+            window.KeyPress(Key.J, RawInputModifiers.Control | RawInputModifiers.Alt, PhysicalKey.J, "j");
+            string copy = Path.Join(Left, "report.txt.copy");
+            await Until(() => File.Exists(copy) && File.ReadAllText(copy) == "contents", () => window.Model.LastNotification?.Message ?? "");
         }
         finally { window.Close(); }
     }
