@@ -382,7 +382,8 @@ internal sealed class OverlayDialogService : IDialogService
                 // A disabled button takes no focus: the first enabled one does, so Escape still reaches the dialog.
                 Control? target = _initialFocus ?? _views.FirstOrDefault(v => v.Model.IsDefault && v.View.IsEnabled).View
                     ?? _views.FirstOrDefault(v => v.View.IsEnabled).View ?? _views.FirstOrDefault().View;
-                target?.Focus(NavigationMethod.Tab);
+                // One that takes no focus (a list still empty) leaves it to the close button, so the keys stay in the dialog.
+                if (target?.Focus(NavigationMethod.Tab) != true) _card.CloseButton.Focus(NavigationMethod.Tab);
             }, suspendCaller ? DispatcherPriority.Send : DispatcherPriority.Loaded);
         }
 
@@ -428,7 +429,11 @@ internal sealed class OverlayDialogService : IDialogService
                 || !_closers.All(closer => closer.CanClose))) return;
             if (model.InvokeAsync is { } action)
             {
-                // An action button runs its work and keeps the dialog open.
+                // An action button runs its work and keeps the dialog open. It is disabled meanwhile: the close
+                // button holds the keyboard (Escape still closes the dialog) and hands it back after.
+                Button view = _views.First(v => ReferenceEquals(v.Model, model)).View;
+                bool held = view.IsFocused;
+                if (held) _card.CloseButton.Focus();
                 _busy = true;
                 Requery();
                 try { await action(); }
@@ -436,6 +441,7 @@ internal sealed class OverlayDialogService : IDialogService
                 {
                     _busy = false;
                     Requery();
+                    if (held && _card.CloseButton.IsFocused) view.Focus();
                 }
                 return;
             }

@@ -211,7 +211,8 @@ public sealed partial class MainWindow : Window
                     // The menu shows the first key that runs this entry (F2 runs the user menu, so Rename shows Shift+F6).
                     if (MenuChord(id) is { } chord && KeyMapper.ToGesture(chord) is { } gesture)
                         entry.InputGesture = gesture;
-                    entry.Click += (_, _) => Model.Execute(id);
+                    // The keyboard goes back to the file list first, so a dialog the entry opens hands it back there, not to the menu bar.
+                    entry.Click += (_, _) => { ActiveView()?.List.Focus(); Model.Execute(id); };
                     _commandControls.Add((entry, id));
                     parent.Items.Add(entry);
                     break;

@@ -151,6 +151,9 @@ internal static class OpenWithDialog
                 // list is also populated explicitly.
                 showOther.IsChecked = loaded.Recommended.Count == 0 && loaded.Other.Count != 0;
                 Populate();
+                // The dialog opened with nothing listed to focus: the chosen app takes the keyboard once it is listed.
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => apps.ContainerFromIndex(apps.SelectedIndex)?.Focus(NavigationMethod.Tab),
+                    Avalonia.Threading.DispatcherPriority.Loaded);
             }
             catch (Exception error)
             {
