@@ -36,7 +36,11 @@ internal sealed class SystemShell
             start = new ProcessStartInfo("xdg-open") { UseShellExecute = false };
             start.ArgumentList.Add(Directory.Exists(path) ? path : Path.GetDirectoryName(path) ?? path);
         }
-        using var process = Process.Start(start) ?? throw new IOException("The file manager could not be started.");
+        try { using var process = Process.Start(start) ?? throw new IOException("The file manager could not be started."); }
+        catch (System.ComponentModel.Win32Exception error)
+        {
+            throw new IOException(Path.GetFileName(start.FileName) + " could not be started: " + error.Message, error);
+        }
     }
 
     /// <summary>Opens a local file in the program the system opens it with.</summary>

@@ -268,9 +268,10 @@ public sealed partial class MainWindow
         var set = store.All.FirstOrDefault(s => s.Title == chosen);
         if (chosen == create)
         {
-            string? name = await vm.Dialogs.ShowInputAsync("New working set", "Name of the new working set:", store.SuggestName("Set"));
-            if (string.IsNullOrWhiteSpace(name)) return;
-            if (store.ValidateName(name, null) is { } problem) { vm.Notify(problem, true); return; }
+            // A name the store refuses keeps the dialog open and says why.
+            string? name = (await vm.Dialogs.PromptAsync(new PromptOptions("New working set", "Name of the new working set:")
+                { Text = store.SuggestName("Set"), Validate = typed => store.ValidateName(typed, null) }))?.Text;
+            if (name is null) return;
             set = store.Create(name);
         }
         if (set is null) return;

@@ -178,9 +178,10 @@ public sealed partial class MainWindow
         var vm = Model;
         var items = Selection();
         if (vm.ActiveTab?.Path is not { } folder || items.Count == 0) return;
-        string? line = await vm.Dialogs.ShowInputAsync("Apply command",
-            "Command to run for each of " + SelectionSummary(items) + " ({file} the item, {name} its name, {dir} the folder):", "");
-        if (string.IsNullOrWhiteSpace(line)) return;
+        string? line = (await vm.Dialogs.PromptAsync(new PromptOptions("Apply command",
+            "Command to run for each of " + SelectionSummary(items) + " ({file} the item, {name} its name, {dir} the folder):")
+            { Validate = typed => string.IsNullOrWhiteSpace(typed) ? "Enter a command." : null }))?.Text;
+        if (line is null) return;
         if (!ToolTextGrammar.TryParseArguments(line, out var words, out string? error) || words.Count == 0)
         {
             vm.Notify("The command could not be read: " + (error ?? "it is empty."), true);

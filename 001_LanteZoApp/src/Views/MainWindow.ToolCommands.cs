@@ -162,8 +162,9 @@ public sealed partial class MainWindow
         var services = vm.Services;
         if (Focused() is not { } archive || ArchiveRoot(archive) is not { } root
             || OtherTab()?.Path is not { } suggestion) return;
-        string? typed = await vm.Dialogs.ShowInputAsync("Unpack", $"Unpack every member of “{Formatters.SafeName(archive.Name)}” into:", suggestion);
-        if (string.IsNullOrWhiteSpace(typed) || await OpenArchiveViewAsync(root) is not (var inside, var view)) return;
+        string? typed = (await vm.Dialogs.PromptAsync(new PromptOptions("Unpack", $"Unpack every member of “{Formatters.SafeName(archive.Name)}” into:")
+            { Text = suggestion, Validate = folder => string.IsNullOrWhiteSpace(folder) ? "Enter the folder to unpack into." : null }))?.Text;
+        if (typed is null || await OpenArchiveViewAsync(root) is not (var inside, var view)) return;
         // The archive is listed as a panel lists it, and its top-level members are copied out.
         using var listing = (vm.NewListing ?? throw new InvalidOperationException("No listing can be made now."))();
         var listed = new TaskCompletionSource();
