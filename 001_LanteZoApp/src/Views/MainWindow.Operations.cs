@@ -150,7 +150,9 @@ public sealed partial class MainWindow
         var jobs = ShownOperations().ToList();
         var list = new ListBox
         {
-            ItemsSource = jobs.Select(j => $"{Formatters.SafeName(j.Title)} — {j.State}" + (j.Issues.Count > 0 ? $" — {j.Issues.Count:N0} problem(s)" : "")).ToList(),
+            // An info line (a save back's read-back SHA-256, say) tells what was done; warnings and errors are the problems.
+            ItemsSource = jobs.Select(j => $"{Formatters.SafeName(j.Title)} — {j.State}"
+                + (j.IssueTotals is { Warning: var warnings, Error: var errors } && warnings + errors > 0 ? $" — {warnings + errors:N0} problem(s)" : "")).ToList(),
             MinWidth = 520, MinHeight = 120, MaxHeight = 360,
         };
         Avalonia.Automation.AutomationProperties.SetName(list, "Operations");
