@@ -41,6 +41,14 @@ internal static partial class SettingsDialog
             };
             import.Children.Add(button);
         }
+        // On Windows the appearance and workspace go between the normal and the administrator window here too. No page
+        // here edits the appearance, so their draft never holds back a replaced one.
+        if (OperatingSystem.IsWindows())
+        {
+            var transfer = new Button { Content = AppearanceTransferDialog.ActionLabel };
+            transfer.Click += async (_, _) => { if (OperatingSystem.IsWindows()) await AppearanceTransferDialog.ShowAsync(vm, false); };
+            import.Children.Add(transfer);
+        }
         var tabs = new TabControl();
         foreach (var (header, content) in new (string, Control)[]
                  {
