@@ -211,7 +211,8 @@ public sealed partial class MainWindow : Window
                     // The menu shows the first key that runs this entry (F2 runs the user menu, so Rename shows Shift+F6).
                     if (MenuChord(id) is { } chord && KeyMapper.ToGesture(chord) is { } gesture)
                         entry.InputGesture = gesture;
-                    entry.Click += (_, _) => Model.Execute(id);
+                    // The keyboard goes back to the file list first, so a dialog the entry opens hands it back there, not to the menu bar.
+                    entry.Click += (_, _) => { ActiveView()?.List.Focus(); Model.Execute(id); };
                     _commandControls.Add((entry, id));
                     parent.Items.Add(entry);
                     break;
@@ -295,10 +296,12 @@ public sealed partial class MainWindow : Window
     {
         base.OnKeyDown(e);
         if (e.Handled || Model.Dialogs.IsOpen) return;
-        // A key chord of the key map runs its command, as the menu entry would: a key the
-        // window's global commands bind (F2, the user menu) before the panels' own.
-        if (KeyMapper.ToChord(e.Key, e.KeyModifiers) is { } pressed && RunsOnKey(pressed) is { } id
-            && _commandControls.Any(control => control.Id == id))
+        // A saved shortcut of a user command or an association runs it; a key chord of the key
+        // map runs its command, as the menu entry would: a key the window's global commands bind
+        // (F2, the user menu) before the panels' own.
+        if (KeyMapper.ToChord(e.Key, e.KeyModifiers) is not { } pressed) return;
+        if (RunSavedShortcut(pressed)) e.Handled = true;
+        else if (RunsOnKey(pressed) is { } id && _commandControls.Any(control => control.Id == id))
         {
             e.Handled = true;
             Model.Execute(id);
