@@ -51,13 +51,14 @@ public sealed class ResultSetProvider : ResourceProvider
         foreach (var (item, path) in set.Snapshot())
         {
             ct.ThrowIfCancellationRequested();
-            entries.Add(new EntryData(item.Name, item.Kind, item.Size, item.Modified)
+            var found = new EntryData(item.Name, item.Kind, item.Size, item.Modified)
             {
                 Flags = item.Flags,
                 NativeReparseTag = item.NativeReparseTag,
                 Attributes = item.NativeAttributes,
                 Tag = new ResultTag(item, path),
-            });
+            };
+            entries.Add(item.FileSystemPath is { } local ? AsNow(local, found) : found);
         }
         sink.AddBatch(System.Runtime.InteropServices.CollectionsMarshal.AsSpan(entries));
         return Task.CompletedTask;
@@ -76,8 +77,26 @@ public sealed class ResultSetProvider : ResourceProvider
             ? item.FileSystemPath is { } path ? Location.FileSystem(path) : item.Parent.WithPath(item.Parent.Path.TrimEnd('/') + "/" + item.Name)
             : null;
 
+    /// <summary>A row read again since it was found stands for its item as listed now, so a copy of it is not refused as changed.</summary>
     public override ItemRef GetItemRef(Location listing, in EntryData entry) =>
-        entry.Tag is ResultTag tag ? tag.Item : base.GetItemRef(listing, entry);
+        entry.Tag is not ResultTag tag ? base.GetItemRef(listing, entry)
+        : tag.Item.Size == entry.Size && tag.Item.Modified == entry.Modified ? tag.Item
+        : ItemRef.FromEntry(tag.Item.Parent, entry, tag.Item.RelativeFolder);
+
+    /// <summary>
+    /// A local reference as its item is now: its size and time read again (the row tells "[changed]"
+    /// against the tag's found ones), or marked missing once it is gone.
+    /// </summary>
+    private static EntryData AsNow(string path, in EntryData found)
+    {
+        try
+        {
+            FileSystemInfo info = Directory.Exists(path) ? new DirectoryInfo(path) : new FileInfo(path);
+            if (!info.Exists && info.LinkTarget is null) return found with { Flags = found.Flags | EntryFlags.Missing };
+            return LocalFileSystemProvider.ToEntry(info) with { Tag = found.Tag };
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return found; }
+    }
 
     /// <summary>References can be listed and removed; the items they name change only through their own folders.</summary>
     public override LocationCapabilities GetCapabilities(Location location) => LocationCapabilities.List | LocationCapabilities.Read;

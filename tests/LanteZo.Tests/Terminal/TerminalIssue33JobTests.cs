@@ -1,0 +1,115 @@
+using LanteZo.Core.Commands;
+using LanteZo.Core.Jobs;
+using Xunit;
+
+namespace LanteZo.Tests.Terminal;
+
+/// <summary>Jobs of issue 33, found by trying the terminal as a new user: a working set whose file changed,
+/// a case-only bulk rename's Undo, a root skipped at its conflict and the panels an Undo changed.</summary>
+public sealed class TerminalIssue33JobTests : TerminalSessionFixture
+{
+    public TerminalIssue33JobTests() : base("lantezo-i33-") { }
+
+    /// <summary>Starts the session over the files the test made, once <paramref name="row"/> is listed.</summary>
+    private void Begin(string row)
+    {
+        (_paths, _session) = Start("fixture");
+        Screen(text => text.Contains(row));
+    }
+
+    /// <summary>The right panel's half of each row of the screen.</summary>
+    private static string RightPanel(string screen) =>
+        string.Join("\n", screen.Split('\n').Select(row => row.Split('│').ElementAtOrDefault(1)));
+
+    /// <summary>A working set's panel reads its file again on Ctrl+R: the new size shows, marked changed, and F5 copies it.</summary>
+    [Fact]
+    public void AWorkingSetPanelReadsItsChangedFileAgain()
+    {
+        var file = Path.Join(Left, "a.txt");
+        File.WriteAllText(file, "hello\n");
+        Begin("a.txt");
+        Press("Down");
+        Press("W", KeyMods.Alt);
+        Press("F7");
+        Screen(text => text.Contains("Working set"));
+        Press("Enter");
+        Press("P");
+        Screen(text => text.Contains("Working set opened") && text.Contains(">  a.txt"));
+        File.AppendAllText(file, "more text here\n");
+        File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(-5));
+        Press("R", KeyMods.Ctrl);
+        Assert.Contains("a.txt [changed]", Screen(text => text.Contains("[changed]") && text.Contains(" 21 ")));
+        Press("F5");
+        Screen(text => text.Contains("Enter/F8 Start"));
+        Approve();
+        Screen(_ => File.Exists(Path.Join(Right, "a.txt")));
+        Assert.Equal("hello\nmore text here\n", File.ReadAllText(Path.Join(Right, "a.txt")));
+    }
+
+    /// <summary>Undo of a bulk rename that changed only the case keeps DELTA.TXT, with its reason, once a new delta.txt stands.</summary>
+    [Fact]
+    public void UndoOfACaseOnlyBulkRenameKeepsTheItemWhenItsOldNameIsTaken()
+    {
+        File.WriteAllText(Path.Join(Left, "delta.txt"), "delta\n");
+        Begin("delta.txt");
+        Press("Down");
+        Press("M");
+        Screen(text => text.Contains("Name mask"));
+        for (int field = 0; field < 6; field++) Press("Down");
+        Press("Space");
+        Screen(text => text.Contains("\"DELTA.TXT\""));
+        Press("Enter");
+        Screen(_ => Directory.GetFiles(Left).Contains(Path.Join(Left, "DELTA.TXT")));
+        JobsTakenIn();
+        File.WriteAllText(Path.Join(Left, "delta.txt"), "newer\n");
+        Press("Z", KeyMods.Ctrl);
+        Screen(text => text.Contains("Enter Undo"));
+        Press("Enter");
+        JobsTakenIn();
+        var undo = _session.Jobs.Last();
+        Assert.Contains(undo.Issues, issue => issue.Message.Contains("Something else now has its old name"));
+        Assert.Equal(("delta\n", "newer\n"), (File.ReadAllText(Path.Join(Left, "DELTA.TXT")), File.ReadAllText(Path.Join(Left, "delta.txt"))));
+    }
+
+    /// <summary>A copied file skipped at its conflict question is a skipped root, not a committed one.</summary>
+    [Fact]
+    public void ACopiedFileSkippedAtTheQuestionIsNotCommitted()
+    {
+        File.WriteAllText(Path.Join(Left, "a.txt"), "new\n");
+        File.WriteAllText(Path.Join(Right, "a.txt"), "kept\n");
+        Begin("a.txt");
+        Press("Down");
+        Press("F5");
+        Screen(text => text.Contains("Enter/F8 Start"));
+        Approve();
+        Screen(_ => _session.Jobs.Any(job => job.Decision is not null));
+        Press("F12");
+        Press("Enter");
+        Screen(text => text.Contains("Enter Skip"));
+        Press("Enter");
+        JobsTakenIn();
+        var job = _session.Jobs.Single();
+        Assert.Equal((0, 1), (job.CompletedRootCount, job.FailedRootCount));
+        Assert.Equal("kept\n", File.ReadAllText(Path.Join(Right, "a.txt")));
+    }
+
+    /// <summary>Undo of a copy removes the copy from the other panel, which shows its folder, without Ctrl+R.</summary>
+    [Fact]
+    public void UndoOfACopyReadsThePanelShowingItsFolderAgain()
+    {
+        File.WriteAllText(Path.Join(Left, "a.txt"), "copied\n");
+        Begin("a.txt");
+        Press("Down");
+        Press("F5");
+        Screen(text => text.Contains("Enter/F8 Start"));
+        Approve();
+        Screen(text => RightPanel(text).Contains("a.txt"));
+        JobsTakenIn();
+        Press("Z", KeyMods.Ctrl);
+        Screen(text => text.Contains("Enter Undo"));
+        Press("Enter");
+        JobsTakenIn();
+        Assert.False(File.Exists(Path.Join(Right, "a.txt")));
+        Assert.DoesNotContain("a.txt", RightPanel(Screen(text => !RightPanel(text).Contains("a.txt"))));
+    }
+}
