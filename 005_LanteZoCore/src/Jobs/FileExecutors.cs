@@ -431,7 +431,7 @@ internal sealed class UndoRunner(UndoPlan plan, IFileSystemOperations fs, Action
                 var now = fs.TryGetInfo(step.From);
                 if (now is null) { results[i] = Result(UndoOutcomeKind.Failed, "It is no longer where the job put it."); continue; }
                 if (!Unchanged(step, now)) { results[i] = Result(UndoOutcomeKind.Kept, "It changed after the job, so it was left where it is."); continue; }
-                if (!leaving.Contains(step.To) && !string.Equals(step.From, step.To, StringComparison.OrdinalIgnoreCase) && fs.TryGetInfo(step.To) is not null)
+                if (!leaving.Contains(step.To) && !string.Equals(step.From, step.To, PathUtil.SafetyComparison) && fs.TryGetInfo(step.To) is not null)
                 {
                     results[i] = Result(UndoOutcomeKind.Kept, "Something else now has its old name, so it was left where it is.");
                     continue;
