@@ -163,7 +163,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
         if (info.IsLink) return TransferLink(info, path, target);
         if (info.IsDirectory) return TransferFolder(root, info, path, target, depth);
         if (Options.Filter is { } filter && !filter.Shows(info.Name, false)) return true;
-        return TransferFile(info, path, target);
+        return TransferFile(info, path, target, depth);
     }
 
     private bool TransferFolder(ItemRef root, FileSystemItemInfo info, string path, string target, int depth)
@@ -250,7 +250,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
         return true;
     }
 
-    private bool TransferFile(FileSystemItemInfo info, string path, string target)
+    private bool TransferFile(FileSystemItemInfo info, string path, string target, int depth)
     {
         var existing = Fs.TryGetInfo(target);
         bool replace = false;
@@ -270,7 +270,8 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
                 case DecisionAction.Skip:
                     Job.ItemSkipped();
                     Job.AddBytes(0);
-                    return true;
+                    // A skipped item leaves its folder whole, as its policy asked; a skipped root is not committed.
+                    return depth > 0;
                 case DecisionAction.KeepBoth:
                     target = FreeName(target);
                     break;
