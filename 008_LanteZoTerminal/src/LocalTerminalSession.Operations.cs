@@ -575,6 +575,7 @@ internal sealed partial class LocalTerminalSession
         var review = _cleanupReview;
         var pendingReview = _pendingCleanupReview;
         var admission = _cleanupAdmission;
+        var artifact = (review?.Receipt ?? pendingReview!.Receipt).FullPath;
         // Ownership of the admission passes to the task, which disposes it through using. Clearing
         // the field keeps Escape or a rescan from disposing it while the delete runs.
         _cleanupAdmission = null;
@@ -600,9 +601,15 @@ internal sealed partial class LocalTerminalSession
             }
             _owner.TryPost(() =>
             {
+                if (_disposed)
+                    return;
+                // The panels listing the artifact's folder are read again, whichever page is shown.
+                foreach (var panel in _panels)
+                    if (ShowsFolderOf(panel, artifact))
+                        RefreshWhenShown(panel);
                 // Become moves a still-visible confirm page back to Interrupted. If the user has
                 // left both pages, the outcome is dropped and nothing reopens.
-                if (_disposed || (!Become(Page.CleanupConfirm, Page.Interrupted) && !IsLive(Page.Interrupted)))
+                if (!Become(Page.CleanupConfirm, Page.Interrupted) && !IsLive(Page.Interrupted))
                     return;
                 ShowCleanupOutcome(result);
                 Changed?.Invoke();

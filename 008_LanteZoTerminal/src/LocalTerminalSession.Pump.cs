@@ -30,10 +30,12 @@ internal sealed partial class LocalTerminalSession
             ReopenArchiveViews(job.Request.Archive);
             if (_origins.TryRemove(job, out var origin)) RefreshWhenShown(origin.Panel);
             _referenceMoveOrigins.TryRemove(job, out _);
-            // The folders a job wrote to may be on show in either panel.
+            // The folders a job wrote to may be on show in either panel, and so may those an Undo
+            // removed items from or put them back in.
             foreach (var panel in _panels)
                 if (!ReferenceEquals(panel, origin.Panel) && panel.Location is { } shown
-                    && job.Request.Destination is { } destination && shown.Equals(destination))
+                    && (job.Request.Destination is { } destination && shown.Equals(destination)
+                        || job.Request.UndoPlan?.Steps.Any(step => ShowsFolderOf(panel, step.From) || ShowsFolderOf(panel, step.To)) == true))
                     RefreshWhenShown(panel);
         }
 
@@ -51,6 +53,11 @@ internal sealed partial class LocalTerminalSession
         }
         Changed?.Invoke();
     }
+
+    /// <summary>Whether the panel lists the local folder that holds <paramref name="path"/>.</summary>
+    private static bool ShowsFolderOf(ListingModel panel, string path) =>
+        panel.Location is { IsFileSystem: true } shown && Path.GetDirectoryName(path) is { } folder
+        && LanteZo.Core.FileSystem.PathUtil.SafetyComparer.Equals(Path.TrimEndingDirectorySeparator(shown.Path), folder);
 
     /// <summary>Whether the top page's submitting key asks first right now.</summary>
     private bool WouldAsk(PageEntry top) =>
