@@ -382,6 +382,8 @@ internal sealed class OverlayDialogService : IDialogService
                 // A disabled button takes no focus: the first enabled one does, so Escape still reaches the dialog.
                 Control? target = _initialFocus ?? _views.FirstOrDefault(v => v.Model.IsDefault && v.View.IsEnabled).View
                     ?? _views.FirstOrDefault(v => v.View.IsEnabled).View ?? _views.FirstOrDefault().View;
+                // A list takes none itself: its chosen row (else its first) does, so Up and Down move in it.
+                if (target is ListBox list && list.ContainerFromIndex(Math.Max(list.SelectedIndex, 0)) is { } row) target = row;
                 // One that takes no focus (a list still empty) leaves it to the close button, so the keys stay in the dialog.
                 if (target?.Focus(NavigationMethod.Tab) != true) _card.CloseButton.Focus(NavigationMethod.Tab);
             }, suspendCaller ? DispatcherPriority.Send : DispatcherPriority.Loaded);

@@ -153,7 +153,7 @@ public sealed partial class MainWindow
             // An info line (a save back's read-back SHA-256, say) tells what was done; warnings and errors are the problems.
             ItemsSource = jobs.Select(j => $"{Formatters.SafeName(j.Title)} — {j.State}"
                 + (j.IssueTotals is { Warning: var warnings, Error: var errors } && warnings + errors > 0 ? $" — {warnings + errors:N0} problem(s)" : "")).ToList(),
-            MinWidth = 520, MinHeight = 120, MaxHeight = 360,
+            SelectedIndex = 0, MinWidth = 520, MinHeight = 120, MaxHeight = 360,
         };
         Avalonia.Automation.AutomationProperties.SetName(list, "Operations");
         var content = new StackPanel { Spacing = 8, Children = { new TextBlock { Text = jobs.Count == 0 ? "No operation ran in this session." : "Choose an operation with problems to review them." }, list } };

@@ -2,8 +2,9 @@ using System.IO.Compression;
 using System.Text;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
+using Avalonia.Input;
 using LanteZo.App.Services;
 using LanteZo.Core.Archives;
 using LanteZo.Core.Listing;
@@ -46,8 +47,10 @@ public sealed class ArchiveTestIssue34Tests : IDisposable
             Assert.Equal((1, 1), (jobs.Jobs[0].ItemsDone, jobs.Jobs[0].ItemsFailed));
 
             window.Model.Execute("app.operations");
-            (await Find<ListBox>(window, list => AutomationProperties.GetName(list) == "Operations")).SelectedIndex = 0;
-            (await Find<Button>(window, button => Equals(button.Content, "Review problems"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            // The keys reach the Operations list, whose first row is chosen at open: Review problems is ready, as Return is.
+            await Until(() => window.FocusManager?.GetFocusedElement() is ListBoxItem);
+            Assert.True((await Find<Button>(window, button => Equals(button.Content, "Review problems"))).IsEnabled);
+            window.KeyPress(Key.Return, RawInputModifiers.None, PhysicalKey.Enter, null);
             await Find<TextBox>(window, box => AutomationProperties.GetName(box) == "Archive member with hidden characters escaped" && box.Text == "small.txt");
         }
         finally { window.Close(); }
