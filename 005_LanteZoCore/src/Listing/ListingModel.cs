@@ -1,5 +1,6 @@
 using System.Globalization;
 using LanteZo.Core.Resources;
+using LanteZo.Core.Search;
 using LanteZo.Core.Selection;
 using LanteZo.Core.Threading;
 
@@ -179,7 +180,7 @@ public sealed class ListingModel : IDisposable
         // A listing still on its first load has no focus to keep: a refresh then starts that load again,
         // with the name it was to focus (an archive reader that became ready refreshes it so).
         if (refresh && State == ListingState.Loading) { refresh = false; preferFileName ??= _loadingFocus; }
-        var focusName = _loadingFocus = preferFileName ?? (refresh && TryGetFocused(out var focused) ? focused.Name : null);
+        var focusName = _loadingFocus = preferFileName ?? (refresh && TryGetFocused(out var focused) ? Key(focused) : null);
         if (refresh) IsRefreshing = true;
         else
         {
@@ -239,21 +240,21 @@ public sealed class ListingModel : IDisposable
         }
         else
         {
-            // A refresh keeps the marks of entries whose names are still listed.
+            // A refresh keeps the marks of entries whose names (a reference's path) are still listed.
             var marked = refresh ? MarkedNames() : [];
             Replace(location, entries, marked);
             State = error is null && _issues.Count == 0 ? ListingState.Ready : ListingState.Partial;
             if (error is not null) _issues.Add(error);
             change |= ListingChange.Contents | ListingChange.Structure | (refresh ? ListingChange.Reloaded : ListingChange.None);
         }
-        if (focusName is null || !FocusName(focusName)) _focused = VisibleCount > 0 ? (refresh ? Math.Min(_focused, VisibleCount - 1) : 0) : -1;
+        if (focusName is null || !FocusKey(focusName)) _focused = VisibleCount > 0 ? (refresh ? Math.Min(_focused, VisibleCount - 1) : 0) : -1;
         Raise(change);
     }
 
     private HashSet<string> MarkedNames()
     {
         var names = new HashSet<string>(StringComparer.Ordinal);
-        for (var i = 0; i < Store.Count; i++) if (_marks.Get(i)) names.Add(Store[i].Name);
+        for (var i = 0; i < Store.Count; i++) if (_marks.Get(i)) names.Add(Key(Store[i]));
         return names;
     }
 
@@ -263,7 +264,7 @@ public sealed class ListingModel : IDisposable
         Store = new EntryStore(location, entries);
         Generation++;
         _marks = new MarkSet();
-        for (var i = 0; i < entries.Length; i++) if (marked.Contains(entries[i].Name)) _marks.Set(i, true);
+        for (var i = 0; i < entries.Length; i++) if (marked.Contains(Key(entries[i]))) _marks.Set(i, true);
         if (hadMarks) MarkRevision++;
         HasParentRow = Provider?.GetParent(location) is not null;
         RebuildView();
@@ -272,9 +273,9 @@ public sealed class ListingModel : IDisposable
     private void ViewChanged()
     {
         ViewSpecVersion++;
-        var focus = TryGetFocused(out var focused) ? focused.Name : null;
+        var focus = TryGetFocused(out var focused) ? Key(focused) : null;
         RebuildView();
-        if (focus is null || !FocusName(focus)) _focused = Math.Min(_focused, VisibleCount - 1);
+        if (focus is null || !FocusKey(focus)) _focused = Math.Min(_focused, VisibleCount - 1);
         Raise(ListingChange.Structure);
     }
 
@@ -417,6 +418,20 @@ public sealed class ListingModel : IDisposable
         if (row < 0) return false;
         SetFocus(row);
         return true;
+    }
+
+    /// <summary>
+    /// What a refresh keeps a row's focus and mark by: its name, or for a result-set reference, whose names
+    /// repeat (a.txt of two folders), the path it stands for.
+    /// </summary>
+    private static string Key(in EntryData entry) => entry.Tag is ResultTag tag ? tag.Path : entry.Name;
+
+    /// <summary>Focuses the shown reference whose path is <paramref name="key"/>, else the entry so named.</summary>
+    private bool FocusKey(string key)
+    {
+        for (var i = 0; i < Store.Count; i++)
+            if (Store[i].Tag is ResultTag tag && tag.Path == key && GetVisibleIndex(i) is var row and >= 0) { SetFocus(row); return true; }
+        return FocusName(key);
     }
 
     /// <summary>Focuses the entry <paramref name="item"/> names when it is listed here and shown.</summary>

@@ -46,6 +46,32 @@ public sealed class TerminalIssue33JobTests : TerminalSessionFixture
         Assert.Equal("hello\nmore text here\n", File.ReadAllText(Path.Join(Right, "a.txt")));
     }
 
+    /// <summary>Ctrl+R on Find's results panel reads both a.txt again and keeps the mark and the focus on the one that had them.</summary>
+    [Fact]
+    public void ReadingResultsAgainKeepsTheMarkOnTheOneOfTwoSameNamedRows()
+    {
+        foreach (var folder in new[] { "one", "two" })
+        {
+            Directory.CreateDirectory(Path.Join(Left, folder));
+            File.WriteAllText(Path.Join(Left, folder, "a.txt"), folder + "\n");
+        }
+        Begin("one/");
+        Type("f");
+        Type("a.txt");
+        Press("Enter");
+        Screen(text => text.Contains("Done"));
+        Type("p");
+        Screen(text => text.Contains("two/a.txt"));
+        Press("Down");
+        Press("Insert");
+        var marked = Screen(text => text.Contains("Left 1 marked")).Split('\n').Single(row => row.StartsWith(">*"));
+        foreach (var folder in new[] { "one", "two" }) File.AppendAllText(Path.Join(Left, folder, "a.txt"), "more\n");
+        Press("R", KeyMods.Ctrl);
+        var again = Screen(text => text.Split("[changed]").Length == 3);
+        Assert.Contains("Left 1 marked", again);
+        Assert.Contains(marked[..12], again.Split('\n').Single(row => row.StartsWith('>')));
+    }
+
     /// <summary>Undo of a bulk rename that changed only the case keeps DELTA.TXT, with its reason, once a new delta.txt stands.</summary>
     [Fact]
     public void UndoOfACaseOnlyBulkRenameKeepsTheItemWhenItsOldNameIsTaken()
@@ -112,4 +138,5 @@ public sealed class TerminalIssue33JobTests : TerminalSessionFixture
         Assert.False(File.Exists(Path.Join(Right, "a.txt")));
         Assert.DoesNotContain("a.txt", RightPanel(Screen(text => !RightPanel(text).Contains("a.txt"))));
     }
+
 }
