@@ -30,11 +30,11 @@ internal sealed partial class LocalTerminalSession
             ReopenArchiveViews(job.Request.Archive);
             if (_origins.TryRemove(job, out var origin)) RefreshWhenShown(origin.Panel);
             _referenceMoveOrigins.TryRemove(job, out _);
-            // The folders a job wrote to may be on show in either panel, and so may those an Undo
-            // removed items from or put them back in.
+            // The folders a job took from or wrote to may be on show in either panel, and so may those
+            // an Undo removed items from or put them back in.
             foreach (var panel in _panels)
                 if (!ReferenceEquals(panel, origin.Panel) && panel.Location is { } shown
-                    && (job.Request.Destination is { } destination && shown.Equals(destination)
+                    && (shown.Equals(origin.Parent) || job.Request.Destination is { } destination && shown.Equals(destination)
                         || job.Request.UndoPlan?.Steps.Any(step => ShowsFolderOf(panel, step.From) || ShowsFolderOf(panel, step.To)) == true))
                     RefreshWhenShown(panel);
         }

@@ -139,4 +139,26 @@ public sealed class TerminalIssue33JobTests : TerminalSessionFixture
         Assert.DoesNotContain("a.txt", RightPanel(Screen(text => !RightPanel(text).Contains("a.txt"))));
     }
 
+    /// <summary>A file deleted in one panel leaves the other panel, on the same folder, without Ctrl+R.</summary>
+    [Fact]
+    public void ADeleteReadsTheOtherPanelOnTheSameFolderAgain()
+    {
+        File.WriteAllText(Path.Join(Left, "a.txt"), "deleted\n");
+        Begin("a.txt");
+        Press("Tab");
+        Press("L", KeyMods.Ctrl);
+        Press("U", KeyMods.Ctrl);
+        Type(Left);
+        Press("Enter");
+        Screen(text => RightPanel(text).Contains("a.txt"));
+        Press("Tab");
+        Press("Down");
+        Press("F8", KeyMods.Shift);
+        Screen(text => text.Contains("Waiting for the typed confirmation."));
+        Type("delete");
+        Press("Enter");
+        JobsTakenIn();
+        Assert.False(File.Exists(Path.Join(Left, "a.txt")));
+        Assert.DoesNotContain("a.txt", RightPanel(Screen(text => !RightPanel(text).Contains("a.txt"))));
+    }
 }
