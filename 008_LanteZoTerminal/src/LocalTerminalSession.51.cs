@@ -320,9 +320,9 @@ internal sealed partial class LocalTerminalSession : IDisposable
         };
         _search = run;
         _page = Page.SearchResults;
-        // Rows are polled every 150 ms on a timer thread while the search runs, and the first poll
-        // comes after 150 ms.
-        run.Refresh = new Timer(_ => RefreshSearch(run), null, 150, 150);
+        // Rows are polled every 150 ms while the search runs, and the first poll comes after 150 ms.
+        // The timer posts each poll to the owner: the rows and the redraw it raises belong to it.
+        run.Refresh = new Timer(_ => _owner.TryPost(() => RefreshSearch(run), null), null, 150, 150);
         _ = Task.Factory.StartNew(() =>
         {
             // Ended is stamped on the worker, so it does not include the wait for the UI post.

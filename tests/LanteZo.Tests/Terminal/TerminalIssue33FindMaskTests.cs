@@ -35,6 +35,21 @@ public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
         Assert.Equal(stopped, Screen(_ => true));
     }
 
+    /// <summary>A running Find redraws on the owner's thread only: its row poll redrew on a timer thread, racing the
+    /// owner's redraw, and an exception there ended the program.</summary>
+    [Fact]
+    public void FindRedrawsOnTheOwnersThreadOnly()
+    {
+        var owner = Environment.CurrentManagedThreadId;
+        var elsewhere = 0;
+        _session.Changed += () => { if (Environment.CurrentManagedThreadId != owner) Interlocked.Increment(ref elsewhere); };
+        Type("f");
+        Press("Enter");
+        Thread.Sleep(400);
+        Assert.Contains("Done", Screen(text => text.Contains("Done")));
+        Assert.Equal(0, elsewhere);
+    }
+
     /// <summary>A truncated 7z beside other files is named as not searched, and Find with Inside archives ends.</summary>
     [Fact]
     public void FindInsideArchivesEndsBesideATruncated7z()
