@@ -114,11 +114,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 PutField(frame, _height - 2, "Filter > ", FrameTone.Target, null);
                 // Each key-line array runs from the longest wording to the shortest, so narrower
                 // terminals get a shorter variant. Keep new alternatives in that order.
-                frame.Put(_height - 1, 0, TerminalText.PadCell(FitKeys(_width, new[]
+                PutMaskPromptKeys(frame, new[]
                 {
                     "Enter Apply filter   Up/Down History   Ctrl+U Clear text   Esc Cancel",
                     "Enter Apply  Up/Down History  Ctrl+U Clear  Esc Cancel",
-                }), _width), false, null, FrameTone.Default);
+                }, FrameTone.Default);
                 return;
             case Page.MarkMask:
             {
@@ -127,14 +127,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // so the same page serves both marking and unmarking.
                 PutField(frame, _height - 2, _markMaskSelect ? "Mark files > " : "Unmark files > ", FrameTone.Target, null);
                 var action = _markMaskSelect ? "Mark" : "Unmark";
-                // The field covers the status row, so why a mask was refused replaces the key hints.
-                var refused = _status.Length > 0 ? StatusShown : null;
-                frame.Put(_height - 1, 0, TerminalText.PadCell(FitKeys(_width, refused is not null ? new[] { refused + "   Esc Cancel", refused } : new[]
+                PutMaskPromptKeys(frame, new[]
                 {
                     "Enter " + action + " the files this mask matches (*.txt;*.md, /regex/)   Up/Down History   Esc Cancel",
                     "Enter " + action + " matches (*.txt;*.md, /regex/)   Up/Down History   Esc Cancel",
                     "Enter " + action + " matches (*.txt;*.md, /regex/)   Esc Cancel",
-                }), _width), false, null, refused is null ? FrameTone.Accent : FrameTone.Warning);
+                }, FrameTone.Accent);
                 return;
             }
             case Page.PanelFind:
@@ -431,5 +429,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
             default:
                 return;
         }
+    }
+
+    /// <summary>The key line of a prompt that takes a mask. Its field covers the status row, so why a mask was refused replaces the hints.</summary>
+    private void PutMaskPromptKeys(TerminalFrame frame, string[] hints, FrameTone tone)
+    {
+        var refused = _status.Length > 0 ? StatusShown : null;
+        frame.Put(_height - 1, 0, TerminalText.PadCell(FitKeys(_width, refused is not null ? new[] { refused + "   Esc Cancel", refused } : hints), _width),
+            false, null, refused is null ? tone : FrameTone.Warning);
     }
 }

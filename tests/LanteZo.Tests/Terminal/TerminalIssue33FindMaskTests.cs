@@ -66,7 +66,8 @@ public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
         Assert.Contains("a1.txt", done);
     }
 
-    /// <summary>A /regex/ mask marks the files whose names it matches, and an invalid one is reported as a mask is.</summary>
+    /// <summary>A /regex/ mask marks the files whose names it matches, and an invalid one is reported as a mask is, on the mark
+    /// prompt and on the filter prompt.</summary>
     [Fact]
     public void RegexMaskMarksMatchingNamesAndAnInvalidOneIsReported()
     {
@@ -80,5 +81,10 @@ public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
         Type("/[/");
         Press("Enter");
         Assert.Contains("The regular expression is not valid", Screen(text => text.Contains("regular expression")));
+        Press("Escape");
+        Text("/");
+        Type("a|b|c");
+        Press("Enter");
+        Assert.Contains("at most one '|'", Screen(text => text.Contains("'|'")));
     }
 }
