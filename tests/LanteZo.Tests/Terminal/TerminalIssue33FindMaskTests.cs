@@ -35,6 +35,21 @@ public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
         Assert.Equal(stopped, Screen(_ => true));
     }
 
+    /// <summary>A running Find redraws on the owner's thread only: its row poll redrew on a timer thread, racing the
+    /// owner's redraw, and an exception there ended the program.</summary>
+    [Fact]
+    public void FindRedrawsOnTheOwnersThreadOnly()
+    {
+        var owner = Environment.CurrentManagedThreadId;
+        var elsewhere = 0;
+        _session.Changed += () => { if (Environment.CurrentManagedThreadId != owner) Interlocked.Increment(ref elsewhere); };
+        Type("f");
+        Press("Enter");
+        Thread.Sleep(400);
+        Assert.Contains("Done", Screen(text => text.Contains("Done")));
+        Assert.Equal(0, elsewhere);
+    }
+
     /// <summary>A truncated 7z beside other files is named as not searched, and Find with Inside archives ends.</summary>
     [Fact]
     public void FindInsideArchivesEndsBesideATruncated7z()
@@ -51,7 +66,8 @@ public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
         Assert.Contains("a1.txt", done);
     }
 
-    /// <summary>A /regex/ mask marks the files whose names it matches, and an invalid one is reported as a mask is.</summary>
+    /// <summary>A /regex/ mask marks the files whose names it matches, and an invalid one is reported as a mask is, on the mark
+    /// prompt and on the filter prompt.</summary>
     [Fact]
     public void RegexMaskMarksMatchingNamesAndAnInvalidOneIsReported()
     {
@@ -65,5 +81,10 @@ public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
         Type("/[/");
         Press("Enter");
         Assert.Contains("The regular expression is not valid", Screen(text => text.Contains("regular expression")));
+        Press("Escape");
+        Text("/");
+        Type("a|b|c");
+        Press("Enter");
+        Assert.Contains("at most one '|'", Screen(text => text.Contains("'|'")));
     }
 }
