@@ -218,6 +218,14 @@ public sealed partial class DiskSpaceWindow : Window
                                 }
                             }
                             RefreshDraftMarker();
+                            // The grouping box goes back to the grouping on display, unless a newer
+                            // change is queued behind this pass.
+                            if (!_again)
+                            {
+                                _publishing = true;
+                                try { _group.SelectedIndex = (int)(_grouping?.Dimension ?? AnalysisGroupingDimension.None); }
+                                finally { _publishing = false; }
+                            }
                         }
                     }
                 }

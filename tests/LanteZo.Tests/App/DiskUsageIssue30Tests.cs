@@ -36,18 +36,21 @@ public sealed class DiskUsageIssue30Tests : IDisposable
         try
         {
             // Each open view holds one unit of the profile's capacity: the second view takes the next one.
-            for (int row = 0; row < 2; row++)
-            {
-                // The history view shows History… among its buttons; a live scan keeps it under Actions.
-                Click(disk.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => Equals(b.Content, "History…") && b.IsEffectivelyVisible)
-                    ?? (await DesktopStartTests.Find<AnalysisActions>(disk, m => m.IsEffectivelyVisible)).Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "History…")));
-                (await DesktopStartTests.Find<ListBox>(disk, l => l.Items.OfType<AnalysisHistoryRow>().Count() == 2)).SelectedIndex = row;
-                Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Open selected read-only") && b.IsVisible));
-                await DesktopStartTests.Until(() => disk.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text?.StartsWith("tree (history)", StringComparison.Ordinal) == true) == row + 1,
-                    () => string.Join(" / ", disk.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t?.Length > 0).TakeLast(40)));
-            }
+            for (int row = 0; row < 2; row++) await OpenHistoryAsync(disk, row);
         }
         finally { disk.ForceClose(); again.Close(); }
+    }
+
+    /// <summary>History…, then the row's entry opened read-only; waits for its (row + 1)th history tab.</summary>
+    internal static async Task OpenHistoryAsync(DiskSpaceWindow disk, int row)
+    {
+        // The history view shows History… among its buttons; a live scan keeps it under Actions.
+        Click(disk.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => Equals(b.Content, "History…") && b.IsEffectivelyVisible)
+            ?? (await DesktopStartTests.Find<AnalysisActions>(disk, m => m.IsEffectivelyVisible)).Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "History…")));
+        (await DesktopStartTests.Find<ListBox>(disk, l => l.Items.OfType<AnalysisHistoryRow>().Count() == 2)).SelectedIndex = row;
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Open selected read-only") && b.IsVisible));
+        await DesktopStartTests.Until(() => disk.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text?.StartsWith("tree (history)", StringComparison.Ordinal) == true) == row + 1,
+            () => string.Join(" / ", disk.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t?.Length > 0).TakeLast(40)));
     }
 
     [AvaloniaFact]

@@ -1,0 +1,50 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using LanteZo.Core.Analysis;
+using Xunit;
+
+namespace LanteZo.Tests.App;
+
+/// <summary>
+/// Issue 35 in the disk-usage window, headless: a grouping change that fails in an offline tab
+/// leaves its grouping box on the grouping still shown.
+/// </summary>
+[Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
+public sealed class DiskUsageIssue35HandleTests : IDisposable
+{
+    private readonly DiskUsageWindowTests _usage = new();
+    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-usage-35-").FullName;
+
+    [AvaloniaFact]
+    public async Task AFailedGroupingKeepsTheBoxOnTheShownGrouping()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        File.WriteAllBytes(Path.Join(tree, "a", "two.dat"), new byte[8192]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 2");
+        var held = new List<IDisposable>();
+        try
+        {
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "No grouping");
+            // Other analysis tabs hold the whole native-handle budget, so the grouping cannot be built.
+            try { while (true) held.Add(AnalysisNativeHandles.Acquire()); }
+            catch (IOException) { }
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Filename extension");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("The previous view remains displayed. Analysis already holds its limit", StringComparison.Ordinal) == true);
+            Assert.Equal("No grouping", grouping.SelectedItem?.ToString());
+            held.ForEach(handle => handle.Dispose());
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Filename extension");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == ".dat" && t.IsEffectivelyVisible);
+        }
+        finally { held.ForEach(handle => handle.Dispose()); disk.ForceClose(); again.Close(); }
+    }
+
+    public void Dispose()
+    {
+        _usage.Dispose();
+        try { Directory.Delete(_root, recursive: true); }
+        catch (IOException) { }
+    }
+}
