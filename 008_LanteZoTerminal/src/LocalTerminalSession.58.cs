@@ -110,8 +110,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         GoToResult(reference, freshExactFocus: true);
         // This forwards the message GoToResult left in _status.
         if (_page != Page.Panel) { refuse(_status); return; }
-        if (!WaitForListing(() => OpenPreparedTransfer([reference], kind)))
-            OpenPreparedTransfer([reference], kind);
+        if (!WaitForListing(() => OpenPreparedTransfer([reference], kind, resultOrigin)))
+            OpenPreparedTransfer([reference], kind, resultOrigin);
     }
 
     private void RemoveResultPanelReferences()

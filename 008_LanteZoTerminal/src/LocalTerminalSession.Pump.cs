@@ -28,8 +28,9 @@ internal sealed partial class LocalTerminalSession
         {
             ClipboardJobFinished(job);
             ReopenArchiveViews(job.Request.Archive);
+            // A move out of a set points the set's references at the moved items before its panel is read again.
+            if (_referenceMoveOrigins.TryRemove(job, out var moved)) FollowMovedResultReferences(job, moved);
             if (_origins.TryRemove(job, out var origin)) RefreshWhenShown(origin.Panel);
-            _referenceMoveOrigins.TryRemove(job, out _);
             // The folders a job took from or wrote to may be on show in either panel, and so may those
             // an Undo removed items from or put them back in.
             foreach (var panel in _panels)

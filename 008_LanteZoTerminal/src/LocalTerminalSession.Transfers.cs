@@ -409,8 +409,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 var job = draft.Submit(review, mode, _jobs, job =>
                 {
                     // TryAdd records each job once with its origin panel, source location and mark
-                    // revision.
+                    // revision; a move out of a result or working set also with the set, whose
+                    // references follow the moved items when the job ends.
                     _origins.TryAdd(job, (origin, draft.SourceLocation, draft.MarkRevision));
+                    if (job.Kind == JobKind.Move && ResultSetProvider.IsResultSet(draft.SourceLocation)) _referenceMoveOrigins.TryAdd(job, draft.SourceLocation);
                     origin.RememberOperation(job.Request.Sources);
                 });
                 _status = job.ShortId + " accepted - F12 opens Operations";

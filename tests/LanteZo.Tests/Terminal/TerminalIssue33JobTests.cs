@@ -4,7 +4,7 @@ using Xunit;
 
 namespace LanteZo.Tests.Terminal;
 
-/// <summary>Jobs of issue 33, found by trying the terminal as a new user: a working set whose file changed,
+/// <summary>Jobs of issue 33, found by trying the terminal as a new user: a working set whose file changed or moved,
 /// a case-only bulk rename's Undo, a root skipped at its conflict and the panels an Undo changed.</summary>
 public sealed class TerminalIssue33JobTests : TerminalSessionFixture
 {
@@ -44,6 +44,29 @@ public sealed class TerminalIssue33JobTests : TerminalSessionFixture
         Approve();
         Screen(_ => File.Exists(Path.Join(Right, "a.txt")));
         Assert.Equal("hello\nmore text here\n", File.ReadAllText(Path.Join(Right, "a.txt")));
+    }
+
+    /// <summary>A file moved (F6) out of a working set's panel stays in the set at its new place, not "[gone]".</summary>
+    [Fact]
+    public void AFileMovedOutOfAWorkingSetIsFollowedToItsNewPlace()
+    {
+        File.WriteAllText(Path.Join(Left, "a.txt"), "moved\n");
+        Begin("a.txt");
+        Press("Down");
+        Press("W", KeyMods.Alt);
+        Press("F7");
+        Screen(text => text.Contains("Working set"));
+        Press("Enter");
+        Press("P");
+        Screen(text => text.Contains("Working set opened") && text.Contains(">  a.txt"));
+        Press("F6");
+        Screen(text => text.Contains("Enter/F8 Start"));
+        Approve();
+        JobsTakenIn();
+        Assert.True(File.Exists(Path.Join(Right, "a.txt")));
+        Press("Up");
+        var moved = "Original: \"" + Path.Join(Right, "a.txt");
+        Assert.Contains(moved, Screen(text => text.Contains(moved)));
     }
 
     /// <summary>Ctrl+R on Find's results panel reads both a.txt again and keeps the mark and the focus on the one that had them.</summary>
