@@ -322,12 +322,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
         _page = Page.SearchResults;
         // Rows are polled every 150 ms while the search runs, and the first poll comes after 150 ms.
         // The timer posts each poll to the owner: the rows and the redraw it raises belong to it.
-        run.Refresh = new Timer(_ => _owner.TryPost(() => RefreshSearch(run), null), null, 150, 150);
+        run.Refresh = new Timer(_ => SearchTimerElapsed(run), null, 150, 150);
         _ = Task.Factory.StartNew(() =>
         {
             // Ended is stamped on the worker, so it does not include the wait for the UI post.
             // FinishSearch stamps it only if it is still unset.
-            run.Session.Start(stop.Token).Wait();
+            run.Session.Run(stop.Token);
             run.Ended = Environment.TickCount64;
             _owner.TryPost(() => FinishSearch(run), null);
         }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
