@@ -10,13 +10,6 @@ public sealed class TerminalIssue28JobTests : TerminalSessionFixture
 {
     public TerminalIssue28JobTests() : base("lantezo-i28-") { }
 
-    /// <summary>Starts the session over the files the test made, once <paramref name="row"/> is listed.</summary>
-    private void Begin(string row)
-    {
-        (_paths, _session) = Start("fixture");
-        Screen(text => text.Contains(row));
-    }
-
     /// <summary>F7 onto a name that is taken asks in Operations; C there cancels the job, whose journal then
     /// ends closed, so no interrupted job is offered at the next start.</summary>
     [Fact]

@@ -9,8 +9,7 @@ public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
     public TerminalIssue33FindMaskTests() : base("lantezo-find-mask-")
     {
         foreach (var name in new[] { "a.log", "b.log", "c.log", "ab.log", "a1.txt" }) File.WriteAllText(Path.Join(Left, name), name + "\n");
-        (_paths, _session) = Start("fixture");
-        Screen(text => text.Contains("a1.txt"));
+        Begin("a1.txt");
     }
 
     /// <summary>C on a running text Find ends it: the page says "Stopped by C" and the walk reads no more folders.</summary>

@@ -10,11 +10,17 @@ public sealed class TerminalIssue33JobTests : TerminalSessionFixture
 {
     public TerminalIssue33JobTests() : base("lantezo-i33-") { }
 
-    /// <summary>Starts the session over the files the test made, once <paramref name="row"/> is listed.</summary>
-    private void Begin(string row)
+    /// <summary>Starts the session, collects a.txt into a new working set (Alt+W, F7) and opens the set in the panel (P).</summary>
+    private void OpenInANewWorkingSet()
     {
-        (_paths, _session) = Start("fixture");
-        Screen(text => text.Contains(row));
+        Begin("a.txt");
+        Press("Down");
+        Press("W", KeyMods.Alt);
+        Press("F7");
+        Screen(text => text.Contains("Working set"));
+        Press("Enter");
+        Press("P");
+        Screen(text => text.Contains("Working set opened") && text.Contains(">  a.txt"));
     }
 
     /// <summary>The right panel's half of each row of the screen.</summary>
@@ -27,14 +33,7 @@ public sealed class TerminalIssue33JobTests : TerminalSessionFixture
     {
         var file = Path.Join(Left, "a.txt");
         File.WriteAllText(file, "hello\n");
-        Begin("a.txt");
-        Press("Down");
-        Press("W", KeyMods.Alt);
-        Press("F7");
-        Screen(text => text.Contains("Working set"));
-        Press("Enter");
-        Press("P");
-        Screen(text => text.Contains("Working set opened") && text.Contains(">  a.txt"));
+        OpenInANewWorkingSet();
         File.AppendAllText(file, "more text here\n");
         File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(-5));
         Press("R", KeyMods.Ctrl);
@@ -51,14 +50,7 @@ public sealed class TerminalIssue33JobTests : TerminalSessionFixture
     public void AFileMovedOutOfAWorkingSetIsFollowedToItsNewPlace()
     {
         File.WriteAllText(Path.Join(Left, "a.txt"), "moved\n");
-        Begin("a.txt");
-        Press("Down");
-        Press("W", KeyMods.Alt);
-        Press("F7");
-        Screen(text => text.Contains("Working set"));
-        Press("Enter");
-        Press("P");
-        Screen(text => text.Contains("Working set opened") && text.Contains(">  a.txt"));
+        OpenInANewWorkingSet();
         Press("F6");
         Screen(text => text.Contains("Enter/F8 Start"));
         Approve();

@@ -42,6 +42,13 @@ public abstract class TerminalSessionFixture : IDisposable
         return (paths, session);
     }
 
+    /// <summary>Starts the session over the files the test made, once <paramref name="row"/> is listed.</summary>
+    private protected void Begin(string row)
+    {
+        (_paths, _session) = Start("fixture");
+        Screen(text => text.Contains(row));
+    }
+
     /// <summary>Enter on a ready review; a review that asks first (its panels moved meanwhile, or it opened
     /// on a compare's key) is answered Y once its guard time has passed.</summary>
     private protected void Approve()
