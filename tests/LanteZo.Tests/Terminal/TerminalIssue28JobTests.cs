@@ -92,13 +92,7 @@ public sealed class TerminalIssue28JobTests : TerminalSessionFixture
         Focus(">  gone-report.txt");
         Press("F5");
         Screen(text => text.Contains("Existing names: ASK") && text.Contains("Ready."));
-        Approve();
-        Screen(_ => _session.Jobs.Any(job => job.Decision is not null));
-        Press("F12");
-        Press("Enter");
-        Screen(text => text.Contains("Enter Skip"));
-        Press("Enter");
-        JobsTakenIn();
+        SkipAtTheQuestion();
         var job = _session.Jobs.Single();
         Assert.Equal((0, 1), (job.CompletedRootCount, job.FailedRootCount));
         Assert.Equal("kept\n", File.ReadAllText(Path.Join(Right, "gone-report.txt")));

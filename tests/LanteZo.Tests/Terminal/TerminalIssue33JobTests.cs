@@ -122,13 +122,7 @@ public sealed class TerminalIssue33JobTests : TerminalSessionFixture
         Press("Down");
         Press("F5");
         Screen(text => text.Contains("Enter/F8 Start"));
-        Approve();
-        Screen(_ => _session.Jobs.Any(job => job.Decision is not null));
-        Press("F12");
-        Press("Enter");
-        Screen(text => text.Contains("Enter Skip"));
-        Press("Enter");
-        JobsTakenIn();
+        SkipAtTheQuestion();
         var job = _session.Jobs.Single();
         Assert.Equal((0, 1), (job.CompletedRootCount, job.FailedRootCount));
         Assert.Equal("kept\n", File.ReadAllText(Path.Join(Right, "a.txt")));

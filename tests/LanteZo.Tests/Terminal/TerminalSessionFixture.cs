@@ -59,6 +59,19 @@ public abstract class TerminalSessionFixture : IDisposable
         if (asked.Contains("Y then confirms") || asked.Contains("? Y ")) Press("Y");
     }
 
+    /// <summary>Starts the ready review, answers Skip to the job's conflict question in Operations (F12) and
+    /// waits for the job to be taken in.</summary>
+    private protected void SkipAtTheQuestion()
+    {
+        Approve();
+        Screen(_ => _session.Jobs.Any(job => job.Decision is not null));
+        Press("F12");
+        Press("Enter");
+        Screen(text => text.Contains("Enter Skip"));
+        Press("Enter");
+        JobsTakenIn();
+    }
+
     /// <summary>Waits for every job to finish and for the session to take the finished ones in.</summary>
     private protected void JobsTakenIn()
     {
