@@ -10,13 +10,6 @@ public sealed class TerminalIssue28JobTests : TerminalSessionFixture
 {
     public TerminalIssue28JobTests() : base("lantezo-i28-") { }
 
-    /// <summary>Starts the session over the files the test made, once <paramref name="row"/> is listed.</summary>
-    private void Begin(string row)
-    {
-        (_paths, _session) = Start("fixture");
-        Screen(text => text.Contains(row));
-    }
-
     /// <summary>F7 onto a name that is taken asks in Operations; C there cancels the job, whose journal then
     /// ends closed, so no interrupted job is offered at the next start.</summary>
     [Fact]
@@ -99,13 +92,7 @@ public sealed class TerminalIssue28JobTests : TerminalSessionFixture
         Focus(">  gone-report.txt");
         Press("F5");
         Screen(text => text.Contains("Existing names: ASK") && text.Contains("Ready."));
-        Approve();
-        Screen(_ => _session.Jobs.Any(job => job.Decision is not null));
-        Press("F12");
-        Press("Enter");
-        Screen(text => text.Contains("Enter Skip"));
-        Press("Enter");
-        JobsTakenIn();
+        SkipAtTheQuestion();
         var job = _session.Jobs.Single();
         Assert.Equal((0, 1), (job.CompletedRootCount, job.FailedRootCount));
         Assert.Equal("kept\n", File.ReadAllText(Path.Join(Right, "gone-report.txt")));

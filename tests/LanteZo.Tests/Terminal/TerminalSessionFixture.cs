@@ -42,6 +42,13 @@ public abstract class TerminalSessionFixture : IDisposable
         return (paths, session);
     }
 
+    /// <summary>Starts the session over the files the test made, once <paramref name="row"/> is listed.</summary>
+    private protected void Begin(string row)
+    {
+        (_paths, _session) = Start("fixture");
+        Screen(text => text.Contains(row));
+    }
+
     /// <summary>Enter on a ready review; a review that asks first (its panels moved meanwhile, or it opened
     /// on a compare's key) is answered Y once its guard time has passed.</summary>
     private protected void Approve()
@@ -50,6 +57,19 @@ public abstract class TerminalSessionFixture : IDisposable
         Press("Enter");
         var asked = Screen(_ => true);
         if (asked.Contains("Y then confirms") || asked.Contains("? Y ")) Press("Y");
+    }
+
+    /// <summary>Starts the ready review, answers Skip to the job's conflict question in Operations (F12) and
+    /// waits for the job to be taken in.</summary>
+    private protected void SkipAtTheQuestion()
+    {
+        Approve();
+        Screen(_ => _session.Jobs.Any(job => job.Decision is not null));
+        Press("F12");
+        Press("Enter");
+        Screen(text => text.Contains("Enter Skip"));
+        Press("Enter");
+        JobsTakenIn();
     }
 
     /// <summary>Waits for every job to finish and for the session to take the finished ones in.</summary>
