@@ -613,28 +613,31 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
         /// <summary>
         /// Reads the smallest encrypted member to its end, so a wrong password fails here and not
         /// at the first read of a member. A ZIP member carries a check value of its password (the last
-        /// byte of ZipCrypto's header, WinZip AES's verifier) that opening it tests, so its content is
-        /// not read: a damaged member is not taken for a wrong password, and is reported where it is read.
+        /// byte of ZipCrypto's header, WinZip AES's verifier) that opening it tests: a ZIP member that
+        /// passes it but cannot be read is taken as damaged, and the next one is read, so the password
+        /// is wrong when a check value refuses it; a damaged member is reported where it is read.
         /// </summary>
         internal void ProvePassword(CancellationToken ct)
         {
-            if (Members.Where(member => member.Encrypted && member.Kind == MemberKind.File).MinBy(member => member.Size) is not { } probe)
-                return;
-            bool proved = false;
-            try
+            var probes = Members.Where(member => member.Encrypted && member.Kind == MemberKind.File).OrderBy(member => member.Size);
+            foreach (var probe in Reader is ZipMemberReader ? probes : probes.Take(1))
             {
-                lock (_read)
+                bool opened = false;
+                try
                 {
-                    using var content = Reader.Open(probe.Index, ct);
-                    proved = Reader is ZipMemberReader;
-                    if (!proved) content.CopyTo(Stream.Null);
+                    lock (_read)
+                    {
+                        using var content = Reader.Open(probe.Index, ct);
+                        opened = Reader is ZipMemberReader;
+                        content.CopyTo(Stream.Null);
+                    }
+                    return;
                 }
-            }
-            catch (Exception e) when (e is InvalidDataException or CryptographicException or SharpCompress.Common.SharpCompressException)
-            {
-                // Past the check value a failure is the member's damage (WinZip AES checks its code as the unread member closes).
-                if (proved) return;
-                throw new InvalidDataException("The supplied archive password is incorrect.", e);
+                catch (Exception e) when (e is InvalidDataException or CryptographicException or SharpCompress.Common.SharpCompressException)
+                {
+                    // Past the check value a failure is the member's damage (WinZip AES checks its code as the member closes).
+                    if (!opened) throw new InvalidDataException("The supplied archive password is incorrect.", e);
+                }
             }
         }
 
