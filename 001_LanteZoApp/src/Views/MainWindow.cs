@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window
         services.Jobs.JobFinished += job => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
             foreach (var view in _panelViews) view.Panel.ActiveTab?.Listing.Refresh();
-            Model.Notify(job.Title + ": " + job.State.Describe() + (job.Issues.Count > 0 ? " — " + job.Issues[0].Message : "."),
+            Model.Notify(job.Title + ": " + job.State.Describe() + (job.ItemsSkipped > 0 ? $", {job.ItemsSkipped:N0} skipped" : "") + (job.Issues.Count > 0 ? " — " + job.Issues[0].Message : "."),
                 job.State is not JobState.Completed);
         });
         Opened += (_, _) => _panelViews.FirstOrDefault()?.List.Focus();
