@@ -185,7 +185,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
                 { RequiresDisjointSource = _ancestorGuard[index] }));
             // Scratch ownership moves to the storage at most once. A repeated request throws
             // instead of sharing the directory.
-            var options = new AnalysisStorageOptions(PathUtil.GetDeviceKey(_privatePaths[1]), () => Interlocked.Exchange(ref _scratch, null) ?? throw new IOException("Private scratch ownership has already transferred."), protection, 4096)
+            var options = new AnalysisStorageOptions(PathUtil.GetDeviceKey(_privatePaths[1]), () => Share(1, Interlocked.Exchange(ref _scratch, null) ?? throw new IOException("Private scratch ownership has already transferred.")), protection, 4096)
             {
                 CreateProfileQuota = _indexedStorage && MemoryPreparationNotice is null ? OpenProfileQuota : null,
                 ProfileDeviceKey = PathUtil.GetDeviceKey(_privatePaths[0]),
@@ -222,9 +222,32 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
     {
         // The quota directory is taken once. If opening the quota fails it is disposed here,
         // because the field no longer owns it.
-        var directory = Interlocked.Exchange(ref _quotaDirectory, null) ?? throw new IOException("Private profile capacity ownership has already transferred.");
+        var directory = Share(0, Interlocked.Exchange(ref _quotaDirectory, null) ?? throw new IOException("Private profile capacity ownership has already transferred."));
         try { return AnalysisProfileQuota.Open(_profile, directory); }
         catch { DisposePreparedOnWorker(directory); throw; }
+    }
+
+    /// <summary>
+    /// Each analysis borrows the profile's private directory at this index (0 snapshots, 1 scratch)
+    /// while another still holds it, and the one this preparation opened is closed; otherwise this
+    /// one becomes the shared directory. So the directories are held once, not once per tab.
+    /// </summary>
+    private AnalysisPrivateDirectory Share(int index, AnalysisPrivateDirectory own)
+    {
+        var kept = _services.AnalysisProtection.SharedDirectories;
+        lock (kept)
+        {
+            if (kept[index] is { } held && PathUtil.SafetyComparer.Equals(held.Path, _privatePaths[index])
+                && held.Directory.BorrowRetained() is { } borrowed)
+            {
+                try { DisposePreparedOnWorker(own); }
+                catch { borrowed.Dispose(); throw; }
+                return borrowed;
+            }
+            var shared = new AnalysisSharedPrivateDirectory(own);
+            kept[index] = (_privatePaths[index], shared);
+            return shared;
+        }
     }
 
     private IAnalysisBackend TakeProtection(int index) =>

@@ -76,7 +76,7 @@ AnalysisIndexedAcquisition : IAsyncDisposable{
                         // Interlocked.Exchange hands the scratch object to exactly one caller. Any
                         // later call finds null and throws, so scratch ownership moves out of this
                         // object at most once.
-                        return Interlocked.Exchange(ref _scratch,null)??throw new IOException("Private scratch ownership has already transferred.");},
+                        return Share(1,Interlocked.Exchange(ref _scratch,null)??throw new IOException("Private scratch ownership has already transferred."));},
                     OpenProfileQuota,
                     ()=>OperatingSystem.IsWindows()?WindowsAnalysisPrivateDirectory.OpenChosenInventory(path)
                         :UnixAnalysisPrivateDirectory.OpenChosenInventory(path),
@@ -157,7 +157,7 @@ AnalysisIndexedAcquisition : IAsyncDisposable{
                         // Same single handoff of scratch as the external load. A second request
                         // within one preparation fails with IOException instead of sharing
                         // scratch.
-                        return Interlocked.Exchange(ref _scratch,null)??throw new IOException("Private scratch ownership has already transferred.");},
+                        return Share(1,Interlocked.Exchange(ref _scratch,null)??throw new IOException("Private scratch ownership has already transferred."));},
                     OpenProfileQuota,()=>{CheckPreparation(input,cancellation);var directory=OpenDirectory(_privatePaths[input]);
                         try{RequireSamePrivateRoot(directory,_protection[input]??throw new IOException("The prepared private inventory boundary is unavailable."));return directory;}
                         catch{DisposePreparedOnWorker(directory);throw;}},reviewedEntry,cancellation).ConfigureAwait(false);

@@ -455,8 +455,8 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
         CheckPreparation(0, cancellation);
         CheckPreparation(1, cancellation);
         // Scratch ownership moves out exactly once. A second take finds null and throws.
-        return Interlocked.Exchange(ref _scratch, null)
-            ?? throw new IOException("Private scratch ownership has already transferred.");
+        return Share(1, Interlocked.Exchange(ref _scratch, null)
+            ?? throw new IOException("Private scratch ownership has already transferred."));
     }
 
     internal async Task<AnalysisComparisonReceipt> SaveComparisonAsync(

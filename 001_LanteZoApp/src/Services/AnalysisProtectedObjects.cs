@@ -11,6 +11,12 @@ internal sealed class AnalysisProtectedObjects(Core.State.AppPaths paths, Device
     private const int MaximumDirectories = 64;
 
     /// <summary>
+    /// The profile's private snapshots (0) and scratch (1) directories with their paths, each opened
+    /// once and lent to every analysis that takes it while any of them still holds it open.
+    /// </summary>
+    internal readonly (string Path, AnalysisSharedPrivateDirectory Directory)?[] SharedDirectories = new (string, AnalysisSharedPrivateDirectory)?[2];
+
+    /// <summary>
     /// On Windows, the Windows folder is checked only when it resolves. Recycle Bin and System
     /// Volume Information are checked on the location's own root. On macOS, /System counts except
     /// the Data volume below it.

@@ -90,6 +90,14 @@ internal sealed class AnalysisSharedPrivateDirectory : AnalysisPrivateDirectory
      { if (_shared.References >= 257) throw new IOException("The private scratch directory lease limit was reached.");
         var borrowed = new AnalysisSharedPrivateDirectory(_shared); _shared.References++; return borrowed; } } }
    /// <summary>
+   /// Another handle while any handle, this one or a borrowed one, still holds the directory open;
+   /// null once the last has closed it.
+   /// </summary>
+   internal AnalysisSharedPrivateDirectory? BorrowRetained()
+   { lock (_shared.Lifetime) { if (_shared.References == 0) return null;
+        if (_shared.References >= 257) throw new IOException("The private scratch directory lease limit was reached.");
+        var borrowed = new AnalysisSharedPrivateDirectory(_shared); _shared.References++; return borrowed; } }
+   /// <summary>
    /// All handles share one Io lock, so work on the underlying directory runs one call at a time.
    /// </summary>
    private T Use<T>(Func<AnalysisPrivateDirectory, T> work)

@@ -8,7 +8,8 @@ namespace LanteZo.Tests.App;
 
 /// <summary>
 /// Issue 35 in the disk-usage window, headless: a grouping change that fails in an offline tab
-/// leaves its grouping box on the grouping still shown.
+/// leaves its grouping box on the grouping still shown, and offline tabs share the profile's
+/// private directories.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageIssue35HandleTests : IDisposable
@@ -40,6 +41,31 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
         }
         finally { held.ForEach(handle => handle.Dispose()); disk.ForceClose(); again.Close(); }
     }
+
+    [AvaloniaFact]
+    public async Task TwoOfflineTabsHoldTheProfileDirectoriesOnce()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        string data = Path.Join(_root, "data");
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, data, "File paths: 1");
+        try
+        {
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 1);
+            string profile = Path.Join(data, "Default", "data");
+            await DesktopStartTests.Until(() => Descriptors(Path.Join(profile, "analysis", "snapshots")) == 1 && Descriptors(Path.Join(profile, "scratch", "analysis")) == 1,
+                () => Descriptors(Path.Join(profile, "analysis", "snapshots")) + " snapshots, " + Descriptors(Path.Join(profile, "scratch", "analysis")) + " scratch");
+        }
+        finally { disk.ForceClose(); again.Close(); }
+    }
+
+    /// <summary>How many open descriptors of this process name the folder.</summary>
+    private static int Descriptors(string folder) => Directory.GetFileSystemEntries("/proc/self/fd").Count(fd =>
+    {
+        try { return new FileInfo(fd).LinkTarget == folder; }
+        catch (IOException) { return false; }
+    });
 
     public void Dispose()
     {
