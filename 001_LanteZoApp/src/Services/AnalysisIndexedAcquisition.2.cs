@@ -33,7 +33,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
                 var customUsable = await AnalysisIo.Run(_services.Io, customDevice, token =>
                 {
                     CheckPreparation(1, token);
-                    try { _scratch = OpenDirectory(_privatePaths[1]); }
+                    try { _scratch = OpenShared(1); }
                     catch (Exception exception) when (StorageUnavailable(exception))
                     {
                         UseMemoryPreparation("The selected private scratch folder is unavailable.");
@@ -81,7 +81,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
             CheckPreparation(1, token);
             if (MemoryPreparationNotice is null)
             {
-                try { _scratch = OpenDirectory(defaultPath); }
+                try { _scratch = OpenShared(1); }
                 catch (Exception exception) when (StorageUnavailable(exception)) { UseMemoryPreparation("Secure private storage is unavailable."); }
             }
             CheckPreparation(1, token);
@@ -234,11 +234,11 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
     /// </summary>
     private AnalysisPrivateDirectory Share(int index, AnalysisPrivateDirectory own)
     {
+        if (own is AnalysisSharedPrivateDirectory) return own;
         var kept = _services.AnalysisProtection.SharedDirectories;
         lock (kept)
         {
-            if (kept[index] is { } held && PathUtil.SafetyComparer.Equals(held.Path, _privatePaths[index])
-                && held.Directory.BorrowRetained() is { } borrowed)
+            if (Borrow(index) is { } borrowed)
             {
                 try { DisposePreparedOnWorker(own); }
                 catch { borrowed.Dispose(); throw; }
@@ -248,6 +248,17 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
             kept[index] = (_privatePaths[index], shared);
             return shared;
         }
+    }
+
+    /// <summary>The profile's shared directory at this index while an analysis holds it, else a newly opened one.</summary>
+    private AnalysisPrivateDirectory OpenShared(int index) => Borrow(index) ?? OpenDirectory(_privatePaths[index]);
+
+    private AnalysisSharedPrivateDirectory? Borrow(int index)
+    {
+        var kept = _services.AnalysisProtection.SharedDirectories;
+        lock (kept)
+            return index < kept.Length && kept[index] is { } held && PathUtil.SafetyComparer.Equals(held.Path, _privatePaths[index])
+                ? held.Directory.BorrowRetained() : null;
     }
 
     private IAnalysisBackend TakeProtection(int index) =>

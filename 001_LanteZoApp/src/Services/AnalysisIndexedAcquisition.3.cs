@@ -96,7 +96,7 @@ AnalysisIndexedAcquisition : IAsyncDisposable{
                     throw new NotSupportedException("Secure private profile storage is required to read saved analyses.");
                 return await AnalysisIo.Run(_services.Io,PathUtil.GetDeviceKey(_privatePaths[0]),token=>
                 {CheckPreparation(0,token);
-                    var directory=OpenDirectory(_privatePaths[0]);
+                    var directory=OpenShared(0);
                     // If the root check fails, the directory is disposed on the worker before
                     // rethrowing. On success it passes to the store.
                     try{RequireSamePrivateRoot(directory,_protection[0]??throw new IOException("The prepared private profile is unavailable."));}catch{DisposePreparedOnWorker(directory);throw;}
@@ -158,7 +158,7 @@ AnalysisIndexedAcquisition : IAsyncDisposable{
                         // within one preparation fails with IOException instead of sharing
                         // scratch.
                         return Share(1,Interlocked.Exchange(ref _scratch,null)??throw new IOException("Private scratch ownership has already transferred."));},
-                    OpenProfileQuota,()=>{CheckPreparation(input,cancellation);var directory=OpenDirectory(_privatePaths[input]);
+                    OpenProfileQuota,()=>{CheckPreparation(input,cancellation);var directory=OpenShared(input);
                         try{RequireSamePrivateRoot(directory,_protection[input]??throw new IOException("The prepared private inventory boundary is unavailable."));return directory;}
                         catch{DisposePreparedOnWorker(directory);throw;}},reviewedEntry,cancellation).ConfigureAwait(false);
             }

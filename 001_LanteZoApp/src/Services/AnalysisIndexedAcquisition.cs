@@ -88,7 +88,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
                     // Failing to open the profile store or load the profile falls back to memory
                     // preparation instead of failing. Close-unconfirmed errors are excluded by
                     // StorageUnavailable and still propagate.
-                    owner._quotaDirectory = OpenDirectory(owner._privatePaths[0]);
+                    owner._quotaDirectory = owner.OpenShared(0);
                     using var store = new AnalysisPrivateInventoryStore(owner._quotaDirectory, true);
                     owner._profile = new AnalysisPrivateProfileState(store).LoadOrCreate(token);
                 }
@@ -439,7 +439,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
     private AnalysisPrivateDirectory OpenComparisonDirectory(CancellationToken cancellation)
     {
         CheckPreparation(0, cancellation);
-        var directory = OpenDirectory(_privatePaths[0]);
+        var directory = OpenShared(0);
         try
         {
             RequireSamePrivateRoot(directory,

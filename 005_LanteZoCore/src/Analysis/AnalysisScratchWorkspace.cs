@@ -103,6 +103,7 @@ internal sealed class AnalysisSharedPrivateDirectory : AnalysisPrivateDirectory
    private T Use<T>(Func<AnalysisPrivateDirectory, T> work)
    { lock (_gate) { ObjectDisposedException.ThrowIf(_disposed, this); lock (_shared.Io) return work(_shared.Directory); } }
    internal override void Verify() => Use(d => { d.Verify(); return true; });
+   public override bool MatchesRoot(IAnalysisBackend root) => Use(d => d.MatchesRoot(root));
    internal override (UInt128 BudgetBytes, UInt128 AvailableBytes) Space() => Use(d => d.Space());
    internal override AnalysisPrivateScratchFile CreateScratch() => Use(d => d.CreateScratch());
    internal override AnalysisPrivateFile CreateStaging() => Use(d => d.CreateStaging());
