@@ -94,8 +94,10 @@ public sealed partial class DiskSpaceWindow : Window
         {
             if (_disposed || Model.HistoryServices is not { } services) return;
             using var work = _actualWork.Enter();
-            await AnalysisHistoryBrowser.ShowAsync(services, _window._dialogs,
-                Model.HistoryLifetime);
+            // The first history page's failure reaches the caller; it is shown, not left to end the program.
+            try { await AnalysisHistoryBrowser.ShowAsync(services, _window._dialogs, Model.HistoryLifetime); }
+            catch (Exception error) when (IndexedExpectedError(error))
+            { if (error is not OperationCanceledException) await _window._dialogs.ShowMessageAsync("History unavailable", AnalysisNames.Display(error.Message), cancellation: Model.HistoryLifetime); }
         }
 
         private async Task OpenIndexedDeferredResultAsync(AnalysisDeferredIndexedReview review,

@@ -150,7 +150,10 @@ public sealed partial class DiskSpaceWindow
         {
             if (_disposed || _services == null) return;
             using var actualWork = _actualWork.Enter();
-            await AnalysisHistoryBrowser.ShowAsync(_services, _window._dialogs, _selectionLifetime.Token);
+            // The first history page's failure reaches the caller; it is shown, not left to end the program.
+            try { await AnalysisHistoryBrowser.ShowAsync(_services, _window._dialogs, _selectionLifetime.Token); }
+            catch (Exception error) when (IndexedExpectedError(error))
+            { if (error is not OperationCanceledException) await _window._dialogs.ShowMessageAsync("History unavailable", AnalysisNames.Display(error.Message), cancellation: _selectionLifetime.Token); }
         }
 
         internal void SetHistoryNotice(string? notice)

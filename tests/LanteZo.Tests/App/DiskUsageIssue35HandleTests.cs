@@ -9,7 +9,7 @@ namespace LanteZo.Tests.App;
 /// <summary>
 /// Issue 35 in the disk-usage window, headless: a grouping change that fails in an offline tab
 /// leaves its grouping box on the grouping still shown, and offline tabs share the profile's
-/// private directories.
+/// private directories; History… with no handles left says why.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageIssue35HandleTests : IDisposable
@@ -58,6 +58,24 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
                 () => Descriptors(Path.Join(profile, "analysis", "snapshots")) + " snapshots, " + Descriptors(Path.Join(profile, "scratch", "analysis")) + " scratch");
         }
         finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task HistoryWithNoHandlesLeftSaysSo()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        var held = new List<IDisposable>();
+        try
+        {
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            try { while (true) held.Add(AnalysisNativeHandles.Acquire()); }
+            catch (IOException) { }
+            DiskUsageWindowTests.Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "History…") && b.IsEffectivelyVisible));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "History unavailable");
+        }
+        finally { held.ForEach(handle => handle.Dispose()); disk.ForceClose(); again.Close(); }
     }
 
     /// <summary>How many open descriptors of this process name the folder.</summary>
