@@ -86,9 +86,7 @@ internal sealed class AnalysisSharedPrivateDirectory : AnalysisPrivateDirectory
    /// Locks are always taken as this handle's gate, then Lifetime.
    /// </summary>
    internal AnalysisSharedPrivateDirectory Borrow()
-   { lock (_gate) { ObjectDisposedException.ThrowIf(_disposed, this); lock (_shared.Lifetime)
-     { if (_shared.References >= 257) throw new IOException("The private scratch directory lease limit was reached.");
-        var borrowed = new AnalysisSharedPrivateDirectory(_shared); _shared.References++; return borrowed; } } }
+   { lock (_gate) { ObjectDisposedException.ThrowIf(_disposed, this); return BorrowRetained()!; } }
    /// <summary>
    /// Another handle while any handle, this one or a borrowed one, still holds the directory open;
    /// null once the last has closed it.
