@@ -342,10 +342,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
             return;
         }
 
-        if (UpdateRows(run))
-        {
-            Changed?.Invoke();
-        }
+        // Every tick asks for a redraw, rows or not: the stats line and the clock move while no match comes,
+        // and the host's own timer redraws only for counted work, which a Find is not.
+        UpdateRows(run);
+        Changed?.Invoke();
     }
 
     private static bool UpdateRows(SearchRun run) => UpdateRows(run.Results, ref run.Rows, ref run.RowsRewrites);
