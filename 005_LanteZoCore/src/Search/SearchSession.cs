@@ -109,8 +109,13 @@ public sealed class SearchSession
     /// <summary>Runs the search on the calling thread.</summary>
     public void Run(CancellationToken ct) => Start(ct).GetAwaiter().GetResult();
 
-    /// <summary>Leaves the folder being read; its rest is logged as skipped.</summary>
-    public void SkipCurrentFolder() => Volatile.Read(ref _skip)?.Cancel();
+    /// <summary>Leaves the folder being read; its rest is logged as skipped. A folder that ended meanwhile has
+    /// disposed its source, and there is nothing left to skip.</summary>
+    public void SkipCurrentFolder()
+    {
+        try { Volatile.Read(ref _skip)?.Cancel(); }
+        catch (ObjectDisposedException) { }
+    }
 
     /// <summary>Tests one folder's entries on its device queue; returns the subfolders still to read.</summary>
     private async Task<List<string>> ReadFolderAsync(string folder, CancellationToken ct)

@@ -31,4 +31,18 @@ public sealed class TerminalFindRunTests : TerminalSessionFixture
         Assert.Contains("Nothing yet.", Screen(_ => changes >= 3 || !_session.SearchRunningForTests));
         Assert.True(_session.SearchRunningForTests);
     }
+
+    /// <summary>S pressed over and over while Find goes from folder to folder throws nothing: a folder that ended
+    /// between S's read of its skip and the cancel had disposed it (ObjectDisposedException restarted the screen).</summary>
+    [Fact]
+    public void SkipAsFoldersEndThrowsNothing()
+    {
+        Type("f");
+        Press("Enter");
+        for (var until = DateTime.UtcNow.AddSeconds(3); DateTime.UtcNow < until; Press("F"), Press("Enter"))
+        {
+            while (_session.SearchRunningForTests) Press("S");
+            Screen(text => text.Contains("Done"));
+        }
+    }
 }
