@@ -86,12 +86,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             {
                 // The bookkeeping runs in the registration callback, so origins are recorded for
                 // an accepted job. TryAdd keeps the first entry if the job is already known.
-                Job job = _jobs.SubmitWithRegistration(request, accepted =>
-                {
-                    _origins.TryAdd(accepted, (review.Source, review.SourceLocation, review.MarkRevision));
-                    if (review.Kind == JobKind.Move && review.ResultOrigin != null) _referenceMoveOrigins.TryAdd(accepted, review.ResultOrigin);
-                    review.Source.RememberOperation(selected);
-                });
+                Job job = _jobs.SubmitWithRegistration(request, accepted => RegisterRemoteTransfer(review, selected, accepted));
                 CloseRemoteTransfer();
                 _status = $"{job.ShortId} accepted - F12 shows conflicts, progress and journal outcomes.";
             }

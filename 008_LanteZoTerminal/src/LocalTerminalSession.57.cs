@@ -261,7 +261,9 @@ internal sealed partial class LocalTerminalSession : System.IDisposable
         {
             if (store.IsReadOnly) { _workingSetProblem = "This working set state is read-only."; return; }
             _workingSetRenameTarget = null;
-            _field.Set(store.SuggestName("Working set"), 80);
+            // The suggested name starts selected, so typing replaces it, as other suggested names do.
+            var suggested = store.SuggestName("Working set");
+            _field.Set(suggested, 80, 0, suggested.Length);
             _workingSetMode = WorkingSetMode.Name;
             _workingSetProblem = null;
             return;

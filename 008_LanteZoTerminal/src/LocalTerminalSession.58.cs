@@ -84,9 +84,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // with whatever status that left.
         if (_page != Page.Panel || Active.Location != parent) return true;
         // Reveal and selection are asynchronous, so entry data must not be captured until the
-        // active provider has actually produced the parent folder and marked its root references.
-        if (!WaitForListing(() => OpenReferencedTransfer(references[0], kind, originList, message => _status = message)))
-            OpenReferencedTransfer(references[0], kind, originList, message => _status = message);
+        // active provider has actually produced the parent folder; then every reference is checked
+        // against it and reviewed as one transfer.
+        var check = new RemoteSetCheck { session = this, parent = parent, differentFolders = differentFolders, references = references, kind = kind, resultOrigin = originList, visible = visible };
+        if (!WaitForListing(check.Review)) check.Review();
         return true;
     }
 

@@ -1,0 +1,86 @@
+using LanteZo.Core.Commands;
+using Xunit;
+
+namespace LanteZo.Tests.Terminal;
+
+/// <summary>Working sets as a user makes and uses them: the new set's name prompt, and a batch of server
+/// references copied out of a set (against the SFTP test server of .ci/servers.sh).</summary>
+public sealed class TerminalWorkingSetTests : TerminalSessionFixture
+{
+    public TerminalWorkingSetTests() : base("lantezo-sets-") { }
+
+    private static string Env(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value
+        ? value : throw new InvalidOperationException(name + " is not set: eval \"$(bash .ci/servers.sh)\" first.");
+
+    /// <summary>Marks the active panel's rows that match <paramref name="mask"/> (+), two of them.</summary>
+    private void MarkAll(string mask)
+    {
+        Type("+");
+        Type(mask);
+        Press("Enter");
+        Screen(text => text.Contains("Left 2 marked"));
+    }
+
+    /// <summary>The new set's suggested name is replaced by what is typed, not added to ("Working setmine").</summary>
+    [Fact]
+    public void TypingANewSetNameReplacesTheSuggestedOne()
+    {
+        File.WriteAllText(Path.Join(Left, "a.txt"), "a\n");
+        Begin("a.txt");
+        Press("Down");
+        Press("W", KeyMods.Alt);
+        Press("F7");
+        Screen(text => text.Contains("New set > Working set"));
+        Type("mine");
+        Press("Enter");
+        var created = Screen(text => text.Contains("Created the set"));
+        Assert.Contains("mine", created.Split('\n')[2]);
+        Assert.DoesNotContain("Working set", created.Split('\n')[2]);
+    }
+
+    /// <summary>F5 on two marked server references of a working set reviews and copies both, not only the first.</summary>
+    [Fact]
+    public void F5CopiesEveryMarkedServerReferenceOfAWorkingSet()
+    {
+        var name = "sets-" + Guid.NewGuid().ToString("N")[..8];
+        var files = Path.Join(Env("LANTEZO_TEST_HOME"), "files");
+        File.WriteAllText(Path.Join(files, name + "-1.txt"), "one\n");
+        File.WriteAllText(Path.Join(files, name + "-2.txt"), "two\n");
+        File.WriteAllText(Path.Join(Left, "a.txt"), "a\n");
+        try
+        {
+            Begin("a.txt");
+            _session.RegisterRemoteForTests(new LanteZo.Remote.Sftp.SshNetConnector());
+            Press("L", KeyMods.Ctrl);
+            Press("U", KeyMods.Ctrl);
+            Type($"sftp://{Env("LANTEZO_TEST_USER")}@{Env("LANTEZO_TEST_HOST")}:{Env("LANTEZO_SFTP_PORT")}/~/files");
+            Press("Enter");
+            Screen(text => text.Contains("Type trust >"));
+            Thread.Sleep(300);
+            Type("trust");
+            Type("o");
+            Screen(text => text.Contains("Secret >"));
+            Thread.Sleep(300);
+            Type(Env("LANTEZO_TEST_PASSWORD"));
+            Press("Enter");
+            Screen(text => text.Contains(name + "-2.txt"));
+            MarkAll(name + "-*");
+            Press("W", KeyMods.Alt);
+            Press("F7");
+            Screen(text => text.Contains("New set >"));
+            Press("Enter");
+            Press("P");
+            Screen(text => text.Contains("Working set opened") && text.Contains("2 items"));
+            MarkAll("*");
+            Press("F5");
+            Assert.Contains("2 roots", Screen(text => text.Contains("Enter/F8 Start")));
+            Approve();
+            JobsTakenIn();
+            Assert.Equal(("one\n", "two\n"), (File.ReadAllText(Path.Join(Right, name + "-1.txt")), File.ReadAllText(Path.Join(Right, name + "-2.txt"))));
+        }
+        finally
+        {
+            foreach (var file in Directory.EnumerateFiles(files, name + "-*")) File.Delete(file);
+        }
+    }
+}
