@@ -423,6 +423,13 @@ internal abstract class AnalysisPrivateScratchFile : IDisposable
     public abstract int ReadAt(Span<byte> buffer, long offset);
     public abstract void WriteAt(ReadOnlySpan<byte> buffer, long offset);
     public abstract void Dispose();
+    protected static void CheckExtent(long offset, int count)
+    {
+        // Each access must stay within the first 4 GiB. Writing the check as count > limit -
+        // offset avoids overflow. For example, offset 4 GiB - 10 with count 16 is rejected.
+        if (offset < 0 || offset > 4L * 1024 * 1024 * 1024 || count > 4L * 1024 * 1024 * 1024 - offset)
+            throw new ArgumentOutOfRangeException(nameof(offset));
+    }
 }
 
 internal sealed class AnalysisHandleScratchFile(
@@ -449,11 +456,8 @@ internal sealed class AnalysisHandleScratchFile(
     }
     private void Extent(long offset, int count)
     {
-        // Each access must stay within the first 4 GiB. Writing the check as count > limit -
-        // offset avoids overflow. For example, offset 4 GiB - 10 with count 16 is rejected. The
-        // range is checked before disposal.
-        if (offset < 0 || offset > 4L * 1024 * 1024 * 1024 || count > 4L * 1024 * 1024 * 1024 - offset)
-            throw new ArgumentOutOfRangeException(nameof(offset));
+        // The range is checked before disposal.
+        CheckExtent(offset, count);
         Verify();
     }
     public override int ReadAt(Span<byte> buffer, long offset)
@@ -467,6 +471,17 @@ internal sealed class AnalysisHandleScratchFile(
     {
         Extent(offset, buffer.Length); using var pin = _handle.BorrowFile();
         RandomAccess.Write(pin.View, buffer, offset);
+    }
+    /// <summary>
+    /// Gives a range's disk space back where the filesystem can (a punched hole on Linux reads as
+    /// zeros); the length stays. Where it cannot, the range keeps its bytes.
+    /// </summary>
+    internal void Punch(long offset, int count)
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        CheckExtent(offset, count); using var pin = _handle.BorrowFile();
+        // 3 is FALLOC_FL_PUNCH_HOLE | FALLOC_FL_KEEP_SIZE.
+        _ = AnalysisScratchPool.Fallocate(pin.View, 3, offset, count);
     }
     public override void Dispose()
     {

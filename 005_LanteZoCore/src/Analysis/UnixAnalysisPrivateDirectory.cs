@@ -55,8 +55,10 @@ public sealed partial class UnixAnalysisPrivateDirectory : AnalysisPrivateDirect
     private readonly bool _mac = OperatingSystem.IsMacOS();
     private readonly List<(string Path, OwnedHandle Handle, LanteZo.Core.FileSystem.UnixStat Stat)> _chain =
         new List<(string, OwnedHandle, LanteZo.Core.FileSystem.UnixStat)>();
+    private readonly AnalysisScratchPool _scratch;
     private UnixAnalysisPrivateDirectory(string parent, string name, bool permissionJournal)
     {
+        _scratch = new(CreateScratchFile);
         if (!(OperatingSystem.IsLinux() || _mac))
             throw new PlatformNotSupportedException();
         string? refusal = AnalysisAdmission.Refusal(); if (refusal is not null) throw new InvalidOperationException(refusal);
@@ -169,7 +171,9 @@ public sealed partial class UnixAnalysisPrivateDirectory : AnalysisPrivateDirect
     {
         OwnedHandle owned = CreateAnonymous(); try { return new PrivateFile(this, owned, true); } catch { owned.Dispose(); throw; }
     }
-    internal override AnalysisPrivateScratchFile CreateScratch()
+    /// <summary>A window of this directory's scratch pool, which holds no native handle of its own.</summary>
+    internal override AnalysisPrivateScratchFile CreateScratch() { Verify(); return _scratch.Open(); }
+    private AnalysisHandleScratchFile CreateScratchFile()
     {
         // Scratch verification always demands zero links, so the scratch file never gains a name.
         OwnedHandle owned = CreateAnonymous(unpublishable: true); try { return new AnalysisHandleScratchFile(owned.Handle, () => Private(owned.Handle, false, 0), owned.Dispose); } catch { owned.Dispose(); throw; }

@@ -1,15 +1,19 @@
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
+using LanteZo.App.Views;
 using LanteZo.Core.Analysis;
 using Xunit;
+using static LanteZo.Tests.App.DiskUsageWindowTests;
 
 namespace LanteZo.Tests.App;
 
 /// <summary>
 /// Issue 35 in the disk-usage window, headless: a grouping change that fails in an offline tab
 /// leaves its grouping box on the grouping still shown, and offline tabs share the profile's
-/// private directories; History… with no handles left says why.
+/// private directories; History… with no handles left says why; eight analysis tabs (the limit of
+/// open analyses) fit in the native-handle budget.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageIssue35HandleTests : IDisposable
@@ -76,6 +80,48 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "History unavailable");
         }
         finally { held.ForEach(handle => handle.Dispose()); disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task EightAnalysisTabsOpenTogetherAndStillGroupAndOpenSaved()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[20000]);
+        File.WriteAllBytes(Path.Join(tree, "a", "two.dat"), new byte[10000]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 2");
+        try
+        {
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save…") && b.IsEffectivelyEnabled));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save new inventory")));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Saved", StringComparison.Ordinal) == true);
+            // Two live tabs (the scan and its rescan), two history tabs and three saved ones.
+            for (int row = 0; row < 2; row++) await DiskUsageIssue30Tests.OpenHistoryAsync(disk, row);
+            for (int saved = 1; saved <= 3; saved++) await OpenSavedAsync(disk, saved);
+            await RegroupAsync(disk);
+            await OpenSavedAsync(disk, 4);
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "2 files · 29.3 KB of file size" && t.IsEffectivelyVisible);
+            await RegroupAsync(disk);
+        }
+        finally { disk.ForceClose(); again.Close(); }
+    }
+
+    /// <summary>Open saved… with the saved analysis; waits for the <paramref name="count"/>th saved tab.</summary>
+    private static async Task OpenSavedAsync(DiskSpaceWindow disk, int count)
+    {
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Open saved…") && b.IsEffectivelyVisible));
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Browse saved analyses")));
+        (await DesktopStartTests.Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved analyses" && c.ItemCount > 0)).SelectedIndex = 0;
+        Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Open observations") && b.IsEffectivelyEnabled));
+        await DesktopStartTests.Until(() => disk.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text?.StartsWith("tree (saved)", StringComparison.Ordinal) == true) == count,
+            () => string.Join(" / ", disk.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t?.Length > 0).TakeLast(40)));
+    }
+
+    /// <summary>The shown saved tab, grouped by file-type family, regrouped by filename extension.</summary>
+    private static async Task RegroupAsync(DiskSpaceWindow disk)
+    {
+        var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "File-type family");
+        grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Filename extension");
+        await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == ".dat" && t.IsEffectivelyVisible);
     }
 
     /// <summary>How many open descriptors of this process name the folder.</summary>
