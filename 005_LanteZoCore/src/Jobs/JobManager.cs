@@ -408,8 +408,7 @@ public sealed partial class JobManager
         {
             state = JobState.Cancelled;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException
-            or NotSupportedException or ArgumentException or OperationCanceledException or ArchiveWriteException)
+        catch (Exception ex)
         {
             job.AddIssue(new JobIssue(IssueSeverity.Error, job.CurrentItem ?? string.Empty, ErrorText.Describe(ex), StepOutcome.Failed)
             {

@@ -212,6 +212,40 @@ public class JobRulesTests
         }
     }
 
+    /// <summary>An error outside the file errors (a member whose deflate data is damaged throws InvalidDataException) ends
+    /// the job Failed with its reason, as a file error does (it was Failed with no issue at all).</summary>
+    [Fact]
+    public void AnExtractStoppedByADamagedMemberFailsWithItsReason()
+    {
+        var root = Directory.CreateTempSubdirectory("lantezo-jobs-").FullName;
+        try
+        {
+            var zip = Path.Combine(root, "bad.zip");
+            using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(archive.CreateEntry("damaged.txt").Open()))
+                writer.Write(string.Concat(Enumerable.Repeat("compressible line\n", 500)));
+            var bytes = File.ReadAllBytes(zip);
+            bytes[30 + "damaged.txt".Length] = 0x07; // the first deflate block now has the reserved (invalid) type
+            File.WriteAllBytes(zip, bytes);
+            var jobs = new JobManager(new PortableFileOperations(), new ProviderRegistry(new LocalFileSystemProvider(), new ZipProvider()),
+                Path.Combine(root, "journals"), ArchiveJobBackends.Empty, new NoStorageTransforms());
+
+            var extract = Run(jobs, jobs.Submit(new JobRequest
+            {
+                Kind = JobKind.Copy,
+                Sources = [new ItemRef(new Location("zip", "", Location.FileSystem(zip)), "damaged.txt", EntryKind.File, 9000, 0)],
+                Destination = Location.FileSystem(Directory.CreateDirectory(Path.Combine(root, "to")).FullName),
+            }));
+
+            Assert.Equal(JobState.Failed, extract.State);
+            Assert.NotEmpty(Assert.Single(extract.Issues, issue => issue.Severity == IssueSeverity.Error).Message);
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
     private static Job Run(JobManager jobs, Job job)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
