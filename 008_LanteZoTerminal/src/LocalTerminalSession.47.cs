@@ -291,6 +291,9 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     if (acknowledged) { screen.Session = updated!; ReadRemoteEditWorking(screen); }
                 }
             }
+            // A retained-edits list open meanwhile resumes the edit from its new baseline too.
+            if (acknowledged && _retainedEditList is { Rows: { } rows } list)
+                list.Rows = rows.Select(row => row.Id == updated!.Id ? updated! : row).ToArray();
             Changed?.Invoke();
         }, null);
     }

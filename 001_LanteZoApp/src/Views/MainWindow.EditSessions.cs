@@ -226,6 +226,8 @@ public sealed partial class MainWindow
     {
         var vm = Model;
         var store = EditStore();
+        // The record as it is now: a save back that ended since the record was read gave the edit a new base.
+        record = await Task.Run(() => store.LoadAll().FirstOrDefault(current => current.Id == record.Id)) ?? record;
         string name = "“" + Formatters.SafeName(record.DisplayName) + "”";
         var working = Location.FileSystem(Path.GetDirectoryName(record.WorkingPath) ?? record.WorkingPath);
         var local = vm.Services.Providers.For(working);

@@ -90,6 +90,34 @@ public sealed class DesktopEditSessionTests : IDisposable
         }
     }
 
+    /// <summary>A save back that ends while Edit sessions is open: Discard asks from the saved record (it said the copy held unsaved changes).</summary>
+    [AvaloniaFact]
+    public async Task DiscardFromEditSessionsOpenedBeforeASaveBackEndedKnowsTheEditWasSaved()
+    {
+        string name = "edit-" + Guid.NewGuid().ToString("N")[..8] + ".txt";
+        string onServer = Path.Join(Env("LANTEZO_TEST_HOME"), "files", name);
+        File.WriteAllText(onServer, "before");
+        var window = Start();
+        try
+        {
+            var vm = window.Model;
+            string working = await EditOnServerAsync(window, name);
+            vm.Execute("file.editsessions");
+            await Find<ListBox>(window, list => list.SelectedIndex == 0);
+            await Click(window, "Save back");
+            await Until(() => vm.LastNotification?.Message.StartsWith("Saved “" + name + "” back") == true, () => vm.LastNotification?.Message ?? "");
+            await Click(window, "Discard…");
+            await Find<TextBlock>(window, text => text.Text?.StartsWith("Delete the private copy of “" + name + "”?") == true);
+            await Click(window, "Discard");
+            await Until(() => !File.Exists(working), () => vm.LastNotification?.Message ?? "");
+        }
+        finally
+        {
+            window.Close();
+            File.Delete(onServer);
+        }
+    }
+
     /// <summary>A server file that changed after it was copied for editing is replaced only when the user says so.</summary>
     [AvaloniaFact]
     public async Task SaveBackAsksBeforeReplacingAServerFileThatChangedSinceItWasCopied()
