@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
-using Avalonia.Layout;
 using Avalonia.Threading;
 using LanteZo.App.Controls;
 using LanteZo.App.Services;
@@ -119,10 +118,12 @@ internal static class AnalysisHistoryBrowser
             // Disposed at the end of each pass, so only the dialog currently shown is tied to the
             // token.
             using var registration = cancellation.Register(cancelDialog);
-            var buttons = new StackPanel
+            // The row wraps: wider than the dialog, it scrolled sideways to bring a pressed button
+            // into view, and the release then fell on another button.
+            var buttons = new WrapPanel
             {
-                Orientation = Orientation.Horizontal,
-                Spacing = 8,
+                ItemSpacing = 8,
+                LineSpacing = 8,
                 Children =
                 {
                     inspect, open, pinCommand, remove, restoreCommand, recover, opaque, refresh, previous, next, close

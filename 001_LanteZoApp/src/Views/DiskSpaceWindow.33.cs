@@ -218,12 +218,18 @@ public sealed partial class DiskSpaceWindow : Window
                                 }
                             }
                             RefreshDraftMarker();
-                            // The grouping box goes back to the grouping on display, unless a newer
-                            // change is queued behind this pass.
+                            // The grouping, measure and location boxes go back to those on display,
+                            // unless a newer change is queued behind this pass.
                             if (!_again)
                             {
                                 _publishing = true;
-                                try { _group.SelectedIndex = (int)(_grouping?.Dimension ?? AnalysisGroupingDimension.None); }
+                                try
+                                {
+                                    _group.SelectedIndex = (int)(_grouping?.Dimension ?? AnalysisGroupingDimension.None);
+                                    _metric.SelectedIndex = (int)(_grouping?.Metric ?? _explorer.Metric);
+                                    _rootId = (_grouping?.Filter?.Request ?? _explorer.Filter?.Request)?.RootId;
+                                    _roots.SelectedIndex = _rootId == null ? 0 : 1 + Array.FindIndex(_source.Descriptor.Roots.ToArray(), root => root.Id == _rootId);
+                                }
                                 finally { _publishing = false; }
                             }
                         }

@@ -304,7 +304,7 @@ public sealed partial class DiskSpaceWindow : Window
             AnalysisChange.Grew => "↑ Growing", AnalysisChange.Shrank => "↓ Shrinking",
             AnalysisChange.IdentityMoved => "Moved / renamed", AnalysisChange.AttributionMoved => "Attribution movement",
             AnalysisChange.ObjectReplaced => "Different observed object", AnalysisChange.MetadataChanged => "Metadata changed",
-            AnalysisChange.Unchanged => "No observed metadata change", AnalysisChange.Unknown => "Previously unknown", _ => "Unknown"
+            AnalysisChange.Unchanged or AnalysisChange.NoObservedMetadataChange => "No observed metadata change", AnalysisChange.Unknown => "Previously unknown", _ => "Unknown"
         };
         /// <summary>
         /// A known measurement is assumed to carry a value; unknown ones show their state label

@@ -213,7 +213,7 @@ public sealed partial class DiskSpaceWindow
                (row.Current == null ? "Unknown" : Number(row.Current, true)) + "\nδ: " +
                ComparisonDelta(row.Delta, comparison.Metric, true) + "\nChange is not reclaimed space."));
             stack.Children.Add(path);
-            stack.Children.Add(SessionText(row.Change + " · observed change"));
+            stack.Children.Add(SessionText(ChangeLabel(row.Change) + " · observed change"));
             stack.Children.Add(delta);
             return stack;
          }, false);

@@ -86,8 +86,9 @@ public sealed partial class MainWindow
     /// for its password (the one an open view of it holds is tried first), again after a wrong one. Returns where to list
     /// it (inside the reader when a view opened) and the view, which keeps the password while it is held; null when the
     /// question was cancelled or the password opened nothing. An unprotected archive holds no view, so it lists again as it changes.
+    /// The question's button names the command that asks (Open, or Test for Test archive).
     /// </summary>
-    private async Task<(Location At, IDisposable? View)?> OpenArchiveViewAsync(Location at)
+    private async Task<(Location At, IDisposable? View)?> OpenArchiveViewAsync(Location at, string confirm = "Open")
     {
         var reader = new Location("arc", "", at.Container!);
         if (Model.Services.Providers.For(reader) is not LanteZo.Archives.ArchiveProvider archives || !archives.HasPasswordPreparation(reader))
@@ -120,7 +121,7 @@ public sealed partial class MainWindow
                 return null;
             }
             password = null;
-            if (await AskSecretAsync(Model.Dialogs, "Archive password", problem + "Password of " + name + ":", "Open") is not { } typed) return null;
+            if (await AskSecretAsync(Model.Dialogs, "Archive password", problem + "Password of " + name + ":", confirm) is not { } typed) return null;
             try { password = new ArchiveJobPassword(typed); problem = null; }
             catch (ArchiveWriteException error) { problem = "That password cannot be used: " + error.Message + " "; }
         }
@@ -236,7 +237,7 @@ public sealed partial class MainWindow
             foreach (var item in items)
             {
                 if (ArchiveRoot(item) is not { } root) continue;
-                if (await OpenArchiveViewAsync(root) is not (_, var view)) { views.ForEach(held => held.Dispose()); return; }
+                if (await OpenArchiveViewAsync(root, "Test") is not (_, var view)) { views.ForEach(held => held.Dispose()); return; }
                 if (view is not null) views.Add(view);
             }
             job = Model.Services.Jobs.Submit(new JobRequest

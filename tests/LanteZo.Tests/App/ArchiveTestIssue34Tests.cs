@@ -41,7 +41,8 @@ public sealed class ArchiveTestIssue34Tests : IDisposable
             var tab = window.Model.ActiveTab!;
             await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FocusName("locked.zip"));
             window.Model.Execute("file.testarchive");
-            await DesktopArchivePasswordTests.Answer(window, "right", "Password of");
+            // The password question of Test archive is answered by its Test button.
+            await DesktopArchivePasswordTests.Answer(window, "right", "Password of", "Test");
             var jobs = window.Model.Services.Jobs;
             await Until(() => jobs.Jobs.Count == 1 && jobs.Jobs[0].FinishedUtc is not null, () => window.Model.LastNotification?.Message ?? "");
             Assert.Equal((1, 1), (jobs.Jobs[0].ItemsDone, jobs.Jobs[0].ItemsFailed));

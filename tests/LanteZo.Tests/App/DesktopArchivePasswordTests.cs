@@ -110,12 +110,12 @@ public sealed class DesktopArchivePasswordTests : IDisposable
     }
 
     /// <summary>Types the password into the dialog whose question holds the text, and presses Open.</summary>
-    internal static async Task Answer(Window window, string password, string question)
+    internal static async Task Answer(Window window, string password, string question, string confirm = "Open")
     {
         var box = await Find<TextBox>(window, box => box.PasswordChar == '•'
             && Avalonia.Automation.AutomationProperties.GetName(box).StartsWith(question, StringComparison.Ordinal));
         box.Text = password;
-        (await Find<Button>(window, button => Equals(button.Content, "Open"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        (await Find<Button>(window, button => Equals(button.Content, confirm))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
 
     public void Dispose()

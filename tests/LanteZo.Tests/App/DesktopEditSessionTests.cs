@@ -145,12 +145,13 @@ public sealed class DesktopEditSessionTests : IDisposable
         finally { window.Close(); }
     }
 
+    /// <summary>Answers Test archive's password question by its Test button.</summary>
     private static async Task Answer(Window window, string password, string question)
     {
         var box = await Find<TextBox>(window, box => box.PasswordChar == '•'
             && Avalonia.Automation.AutomationProperties.GetName(box).StartsWith(question, StringComparison.Ordinal));
         box.Text = password;
-        await Click(window, "Open");
+        await Click(window, "Test");
     }
 
     public void Dispose()

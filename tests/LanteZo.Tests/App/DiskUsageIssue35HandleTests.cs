@@ -1,3 +1,4 @@
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -8,7 +9,7 @@ namespace LanteZo.Tests.App;
 
 /// <summary>
 /// Issue 35 in the disk-usage window, headless: a grouping change that fails in an offline tab
-/// leaves its grouping box on the grouping still shown, and offline tabs share the profile's
+/// leaves its grouping, measure and location boxes on those still shown, and offline tabs share the profile's
 /// private directories; History… with no handles left says why.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
@@ -74,6 +75,30 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
             catch (IOException) { }
             DiskUsageWindowTests.Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "History…") && b.IsEffectivelyVisible));
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "History unavailable");
+        }
+        finally { held.ForEach(handle => handle.Dispose()); disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AFailedMeasureOrLocationKeepsItsBoxOnTheShownView()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        var held = new List<IDisposable>();
+        try
+        {
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            var measure = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && AutomationProperties.GetName(c) == "Measure");
+            var location = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && AutomationProperties.GetName(c) == "Captured location");
+            try { while (true) held.Add(AnalysisNativeHandles.Acquire()); }
+            catch (IOException) { }
+            foreach (var (box, shown) in new[] { (measure, "On disk — reported"), (location, "All locations") })
+            {
+                box.SelectedIndex = 1;
+                await DesktopStartTests.Until(() => box.SelectedItem?.ToString() == shown, () => "The box shows " + box.SelectedItem);
+            }
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("The previous view remains displayed. Analysis already holds its limit", StringComparison.Ordinal) == true);
         }
         finally { held.ForEach(handle => handle.Dispose()); disk.ForceClose(); again.Close(); }
     }

@@ -36,8 +36,8 @@ public sealed class DiskUsageWindowTests : IDisposable
 
             await CompareWithSavedAsync(disk);
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("\nObserved net change: +40 KB", StringComparison.Ordinal) == true);
-            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Added · observed change");
-            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "NoObservedMetadataChange · observed change");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "+ Added · observed change");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "No observed metadata change · observed change");
             // File size counts the added bytes exactly.
             (await DesktopStartTests.Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Comparison metric" && c.IsEffectivelyEnabled)).SelectedIndex = 0;
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Compare observations · File size");

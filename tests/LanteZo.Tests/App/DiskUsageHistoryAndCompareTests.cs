@@ -1,0 +1,74 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using LanteZo.App.Views;
+using Xunit;
+using static LanteZo.Tests.App.DesktopStartTests;
+
+namespace LanteZo.Tests.App;
+
+/// <summary>
+/// The disk-usage window, headless: a button of the history browser pressed and released in place
+/// does its action, and an offline tab's comparison names each change in words.
+/// </summary>
+[Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
+public sealed class DiskUsageHistoryAndCompareTests : IDisposable
+{
+    private readonly DiskUsageWindowTests _usage = new();
+    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-usage-hc-").FullName;
+
+    [AvaloniaFact]
+    public async Task AHistoryButtonPressedAndReleasedInPlaceDoesItsAction()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        try
+        {
+            await DiskUsageIssue30Tests.OpenHistoryRowAsync(disk, 0);
+            var first = await Find<Button>(disk, b => Equals(b.Content, "Adopt selected into saved analyses…") && b.IsVisible);
+            // Refreshed, the browser opens with the row chosen and every action of a saved copy shown.
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Refresh")));
+            var adopt = await Find<Button>(disk, b => Equals(b.Content, "Adopt selected into saved analyses…") && b.IsVisible && b != first);
+            await Task.Delay(200);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var point = adopt.TranslatePoint(new Point(10, 10), disk)!.Value;
+            disk.MouseDown(point, MouseButton.Left);
+            disk.MouseUp(point, MouseButton.Left);
+            await Find<TextBlock>(disk, t => t.Text == "Save private history copy as a named analysis");
+        }
+        finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AnOfflineComparisonNamesAnUnchangedFileInWords()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        try
+        {
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save…") && b.IsEffectivelyEnabled));
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save new inventory")));
+            await Find<TextBlock>(disk, t => t.Text?.Contains("Saved", StringComparison.Ordinal) == true && t.Text.Contains(".fcdsa", StringComparison.Ordinal));
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            // The offline tab compares itself with the saved analysis at once: both record the same root.
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Compare…") && b.IsEffectivelyVisible));
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Browse saved analyses")));
+            (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved analyses" && c.ItemCount > 0)).SelectedIndex = 0;
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Compare observations") && b.IsEffectivelyEnabled));
+            await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · ", StringComparison.Ordinal) == true);
+        }
+        finally { disk.ForceClose(); again.Close(); }
+    }
+
+    public void Dispose()
+    {
+        _usage.Dispose();
+        try { Directory.Delete(_root, recursive: true); }
+        catch (IOException) { }
+    }
+}
