@@ -394,6 +394,8 @@ public sealed partial class DiskSpaceWindow : Window
             if (_disposed) return;
             RefreshVolumeCapacityRibbon(_volumeCapacityRibbon, CurrentCapacity);
             RefreshBranchAvailability();
+            // Compare… also waits for a free analysis place, which an admission change can give back.
+            RefreshIndexedPersistence();
             // Reasons are checked in precedence order, and the first match disables rescan with
             // that text. Null enables it.
             string? reason = _runtimeAcquisition is null

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.VisualTree;
 using LanteZo.App.Views;
 using Xunit;
 using static LanteZo.Tests.App.DesktopStartTests;
@@ -12,7 +13,8 @@ namespace LanteZo.Tests.App;
 
 /// <summary>
 /// The disk-usage window, headless: a button of the history browser pressed and released in place
-/// does its action, and an offline tab's comparison names each change in words.
+/// does its action, an offline tab's comparison names each change in words, and its Compare… comes
+/// back when one of eight analyses closes.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageHistoryAndCompareTests : IDisposable
@@ -61,6 +63,28 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved analyses" && c.ItemCount > 0)).SelectedIndex = 0;
             DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Compare observations") && b.IsEffectivelyEnabled));
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · ", StringComparison.Ordinal) == true);
+        }
+        finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task CompareComesBackInAnOfflineTabWhenOneOfEightAnalysesCloses()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        try
+        {
+            // Two scans and six history views: the window holds its eight analyses.
+            for (int open = 3; open <= 8; open++)
+            {
+                await DiskUsageIssue30Tests.OpenHistoryRowAsync(disk, 0);
+                DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open selected read-only") && b.IsVisible));
+                await Until(() => disk.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text?.StartsWith("tree (history)", StringComparison.Ordinal) == true) == open - 2);
+            }
+            var compare = await Find<Button>(disk, b => Equals(b.Content, "Compare…") && b.IsEffectivelyVisible && !b.IsEnabled);
+            DiskUsageWindowTests.Click(disk.GetVisualDescendants().OfType<Button>().First(b => AutomationProperties.GetName(b) == "Close tree (history)"));
+            await Until(() => compare.IsEnabled, () => disk.SessionCount + " analyses");
         }
         finally { disk.ForceClose(); again.Close(); }
     }
