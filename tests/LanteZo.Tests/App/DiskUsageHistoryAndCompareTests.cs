@@ -75,15 +75,12 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
         var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
         try
         {
-            // Two scans and six history views: the window holds its eight analyses.
-            for (int open = 3; open <= 8; open++)
-            {
-                await DiskUsageIssue30Tests.OpenHistoryRowAsync(disk, 0);
-                DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open selected read-only") && b.IsVisible));
-                await Until(() => disk.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text?.StartsWith("tree (history)", StringComparison.Ordinal) == true) == open - 2);
-            }
-            var compare = await Find<Button>(disk, b => Equals(b.Content, "Compare…") && b.IsEffectivelyVisible && !b.IsEnabled);
-            DiskUsageWindowTests.Click(disk.GetVisualDescendants().OfType<Button>().First(b => AutomationProperties.GetName(b) == "Close tree (history)"));
+            // Two scans, a history view and unstarted analyses up to the eight that LanteZo holds.
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            var compare = await Find<Button>(disk, b => Equals(b.Content, "Compare…") && b.IsEffectivelyVisible && b.IsEnabled);
+            while (disk.CanAddSession) again.Model.Services.Windows.Open([]);
+            await Until(() => !compare.IsEnabled);
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => AutomationProperties.GetName(b) == "Close New analysis"));
             await Until(() => compare.IsEnabled, () => disk.SessionCount + " analyses");
         }
         finally { disk.ForceClose(); again.Close(); }
