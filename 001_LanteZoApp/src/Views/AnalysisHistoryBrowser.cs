@@ -136,12 +136,12 @@ internal static class AnalysisHistoryBrowser
                 {
                     new TextBlock
                     {
-                        // One-based range, e.g. offset 20 with 10 rows of 57 reads "Rows 21-30 of
-                        // 57". An empty page reads "Rows 0-0" at offset 0, or "Rows 21-20" at
-                        // offset 20.
+                        // One-based range from the page's offset, e.g. offset 20 with 10 rows of 57
+                        // reads "Rows 21-30 of 57". An empty page reads "Rows 0-0 of 0", or past the
+                        // end, where the offset is clamped to the row count, "Rows 57-57 of 57".
                         Text =
-                            $"Rows {offset + (page.Rows.Length == 0 ? 0 : 1):N0}-"
-                            + $"{offset + page.Rows.Length:N0} of {page.Total:N0}. "
+                            $"Rows {page.Offset + (page.Rows.Length == 0 ? 0 : 1):N0}-"
+                            + $"{page.Offset + page.Rows.Length:N0} of {page.Total:N0}. "
                             + "Catalog and bounded inventory markers are combined with separate private source receipts; rows can still disappear before an action. "
                             + "External privacy and file cleanup remain separate.",
                         TextWrapping = Avalonia.Media.TextWrapping.Wrap

@@ -105,10 +105,10 @@ public sealed partial class MainWindow
                     await OpenEditorAsync(record);
                     break;
                 case "save":
-                    if (await OneAtATimeAsync(record, () => SaveBackAsync(record))) return;
+                    if (await OneAtATimeAsync(record, SaveBackAsync)) return;
                     break;
                 case "discard":
-                    if (await OneAtATimeAsync(record, () => DiscardEditAsync(record))) return;
+                    if (await OneAtATimeAsync(record, DiscardEditAsync)) return;
                     break;
                 default:
                     vm.Notify("Kept the private edit of " + name + "; Edit sessions lists it.");
@@ -206,15 +206,22 @@ public sealed partial class MainWindow
         return true;
     }
 
-    /// <summary>Refuses a save back or discard of a session while another one of it still runs, as the terminal does.</summary>
-    private async Task<bool> OneAtATimeAsync(EditSessionRecord record, Func<Task<bool>> work)
+    /// <summary>
+    /// Refuses a save back or discard of a session while another one of it still runs, as the terminal does; the work
+    /// gets the record as it is now (a save back that ended since the record was read gave the edit a new base).
+    /// </summary>
+    private async Task<bool> OneAtATimeAsync(EditSessionRecord record, Func<EditSessionRecord, Task<bool>> work)
     {
         if (!_editsBusy.Add(record.Id))
         {
             Model.Notify("The edit of “" + Formatters.SafeName(record.DisplayName) + "” is still being saved back or discarded; Operations shows its job. Try again once it ended.", true);
             return false;
         }
-        try { return await work(); }
+        try
+        {
+            var store = EditStore();
+            return await work(await Task.Run(() => store.LoadAll().FirstOrDefault(current => current.Id == record.Id)) ?? record);
+        }
         finally { _editsBusy.Remove(record.Id); }
     }
 
@@ -226,8 +233,6 @@ public sealed partial class MainWindow
     {
         var vm = Model;
         var store = EditStore();
-        // The record as it is now: a save back that ended since the record was read gave the edit a new base.
-        record = await Task.Run(() => store.LoadAll().FirstOrDefault(current => current.Id == record.Id)) ?? record;
         string name = "“" + Formatters.SafeName(record.DisplayName) + "”";
         var working = Location.FileSystem(Path.GetDirectoryName(record.WorkingPath) ?? record.WorkingPath);
         var local = vm.Services.Providers.For(working);
@@ -288,7 +293,7 @@ public sealed partial class MainWindow
         if (list.SelectedIndex < 0) return;
         var chosen = records[list.SelectedIndex];
         if (answer is "reveal") await Task.Run(() => vm.Services.Shell.Reveal(chosen.WorkingPath));
-        else if (answer is "discard") await OneAtATimeAsync(chosen, () => DiscardEditAsync(chosen));
+        else if (answer is "discard") await OneAtATimeAsync(chosen, DiscardEditAsync);
         else if (answer is "open" && chosen.IsRemote) await ServerEditAsync(chosen);
         else if (answer is "open")
             await vm.Dialogs.ShowInformationAsync("Edit sessions", "An edit of an archive member is saved back into its archive by archive writing, which this window does not run. Show the private copy to take it, or discard it.");

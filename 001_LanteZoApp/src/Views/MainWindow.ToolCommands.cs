@@ -93,7 +93,7 @@ public sealed partial class MainWindow
         var reader = new Location("arc", "", at.Container!);
         if (Model.Services.Providers.For(reader) is not LanteZo.Archives.ArchiveProvider archives || !archives.HasPasswordPreparation(reader))
             return (at, null);
-        string name = "“" + Formatters.SafeName(archives.GetDisplayName(reader)) + "”";
+        string name = "“" + Formatters.SafeName(Model.Services.Providers.For(at.Container!).GetDisplayPath(at.Container!)) + "”";
         ArchiveJobPassword? password = archives.CopyViewPassword(reader);
         string? problem = null;
         while (true)

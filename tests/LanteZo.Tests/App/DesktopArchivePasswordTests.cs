@@ -33,7 +33,7 @@ public sealed class DesktopArchivePasswordTests : IDisposable
             var tab = window.Model.ActiveTab!;
             await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FocusName("locked.zip"));
             window.Model.Execute("file.open");
-            await Answer(window, "wrong", "Password of");
+            await Answer(window, "wrong", $"Password of “{Path.Join(left, "locked.zip")}”:");
             await Answer(window, "right", "That password is wrong.");
             await Until(() => tab.Location?.Scheme == "arc" && tab.Listing.State == ListingState.Ready && tab.Listing.FocusName("secret.bin"),
                 () => tab.Listing.Error ?? "");

@@ -118,6 +118,34 @@ public sealed class DesktopEditSessionTests : IDisposable
         }
     }
 
+    /// <summary>The same, with Open: the edit resumes from the saved base, so its copy holds nothing more to save back (it said the server file changed).</summary>
+    [AvaloniaFact]
+    public async Task OpenFromEditSessionsOpenedBeforeASaveBackEndedResumesFromTheSavedBase()
+    {
+        string name = "edit-" + Guid.NewGuid().ToString("N")[..8] + ".txt";
+        string onServer = Path.Join(Env("LANTEZO_TEST_HOME"), "files", name);
+        File.WriteAllText(onServer, "before");
+        var window = Start();
+        try
+        {
+            var vm = window.Model;
+            await EditOnServerAsync(window, name);
+            vm.Execute("file.editsessions");
+            await Find<ListBox>(window, list => list.SelectedIndex == 0);
+            await Click(window, "Save back");
+            await Until(() => vm.LastNotification?.Message.StartsWith("Saved “" + name + "” back") == true, () => vm.LastNotification?.Message ?? "");
+            await Click(window, "Open");
+            await Click(window, "Save back");
+            await Until(() => vm.LastNotification?.Message.Contains("holds no change to save back") == true, () => vm.LastNotification?.Message ?? "");
+            Assert.Equal("after", File.ReadAllText(onServer));
+        }
+        finally
+        {
+            window.Close();
+            File.Delete(onServer);
+        }
+    }
+
     /// <summary>A server file that changed after it was copied for editing is replaced only when the user says so.</summary>
     [AvaloniaFact]
     public async Task SaveBackAsksBeforeReplacingAServerFileThatChangedSinceItWasCopied()

@@ -65,6 +65,9 @@ public sealed class DiskUsageWindowTests : IDisposable
             var actions = await DesktopStartTests.Find<AnalysisActions>(disk, m => m.IsEffectivelyVisible);
             Click(actions.Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "History…")));
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Rows 1-2 of 2.", StringComparison.Ordinal) == true);
+            // The empty page past the end is counted from the page's offset, clamped to the row count.
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Next page")));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Rows 2-2 of 2.", StringComparison.Ordinal) == true);
         }
         finally { disk.ForceClose(); again.Close(); }
     }
