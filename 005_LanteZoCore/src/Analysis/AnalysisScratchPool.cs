@@ -123,14 +123,17 @@ internal sealed partial class AnalysisScratchPool(Func<AnalysisHandleScratchFile
         /// </summary>
         public override void Dispose()
         {
-            List<PoolFile> closing = new();
+            List<PoolFile> closing = new(); (PoolFile? File, long Offset)[] punched;
+            lock (pool._gate) { if (_disposed) return; _disposed = true; punched = [.. _chunks.Where(chunk => chunk.File?.Windows > 1)]; }
+            // Chunks of a pool file that stays open are punched outside the gate that every window's
+            // access takes: they are still this window's, and it still counts in their pool files.
+            foreach (var (file, at) in punched) file!.File.Punch(at, ChunkBytes);
             lock (pool._gate)
             {
-                if (_disposed) return; _disposed = true;
                 foreach (var file in _files)
                     if (--file.Windows == 0) { pool._files.Remove(file); closing.Add(file); }
                 foreach (var (file, at) in _chunks)
-                    if (file is not null && !closing.Contains(file)) { file.File.Punch(at, ChunkBytes); file.Free.Push((int)(at / ChunkBytes)); }
+                    if (file is not null && !closing.Contains(file)) file.Free.Push((int)(at / ChunkBytes));
                 _chunks.Clear(); _files.Clear();
             }
             AnalysisNativeHandle.CloseAll(closing.Select(file => file.File));
