@@ -84,8 +84,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // with whatever status that left.
         if (_page != Page.Panel || Active.Location != parent) return true;
         // Reveal and selection are asynchronous, so entry data must not be captured until the
-        // active provider has actually produced the parent folder; then every reference is checked
-        // against it and reviewed as one transfer.
+        // active provider has actually produced the parent folder; then the references (those of one
+        // folder checked against it) are reviewed as one transfer.
         var check = new RemoteSetCheck { session = this, parent = parent, differentFolders = differentFolders, references = references, kind = kind, resultOrigin = originList, visible = visible };
         if (!WaitForListing(check.Review)) check.Review();
         return true;

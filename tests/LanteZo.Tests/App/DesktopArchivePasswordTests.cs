@@ -109,7 +109,7 @@ public sealed class DesktopArchivePasswordTests : IDisposable
         return window;
     }
 
-    /// <summary>Types the password into the dialog whose question holds the text, and presses Open.</summary>
+    /// <summary>Types the password into the dialog whose question holds the text, and presses its button (Open unless named).</summary>
     internal static async Task Answer(Window window, string password, string question, string confirm = "Open")
     {
         var box = await Find<TextBox>(window, box => box.PasswordChar == '•'
