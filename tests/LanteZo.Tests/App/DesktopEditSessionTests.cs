@@ -162,8 +162,8 @@ public sealed class DesktopEditSessionTests : IDisposable
             var tab = window.Model.ActiveTab!;
             await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.FocusName("locked.zip"));
             window.Model.Execute("file.testarchive");
-            await Answer(window, "wrong", "Password of");
-            await Answer(window, "right", "That password is wrong.");
+            await DesktopArchivePasswordTests.Answer(window, "wrong", "Password of", "Test");
+            await DesktopArchivePasswordTests.Answer(window, "right", "That password is wrong.", "Test");
             await Until(() => window.Model.Services.Jobs.Jobs is [{ FinishedUtc: not null }], () => window.Model.LastNotification?.Message ?? "");
             var job = window.Model.Services.Jobs.Jobs[0];
             Assert.Equal(JobState.Succeeded, job.State);
@@ -171,15 +171,6 @@ public sealed class DesktopEditSessionTests : IDisposable
             Assert.DoesNotContain(job.Issues, issue => issue.Message.Contains("encrypted", StringComparison.OrdinalIgnoreCase));
         }
         finally { window.Close(); }
-    }
-
-    /// <summary>Answers Test archive's password question by its Test button.</summary>
-    private static async Task Answer(Window window, string password, string question)
-    {
-        var box = await Find<TextBox>(window, box => box.PasswordChar == '•'
-            && Avalonia.Automation.AutomationProperties.GetName(box).StartsWith(question, StringComparison.Ordinal));
-        box.Text = password;
-        await Click(window, "Test");
     }
 
     public void Dispose()

@@ -10,8 +10,8 @@ using static LanteZo.Tests.App.DiskUsageWindowTests;
 namespace LanteZo.Tests.App;
 
 /// <summary>
-/// Issue 35 in the disk-usage window, headless: a grouping change that fails in an offline tab
-/// leaves its grouping, measure and location boxes on those still shown, and offline tabs share the profile's
+/// Issue 35 in the disk-usage window, headless: a grouping, measure or location change that fails in
+/// an offline tab leaves its box on the view still shown, and offline tabs share the profile's
 /// private directories; History… with no handles left says why; eight analysis tabs (the limit of
 /// open analyses) fit in the native-handle budget.
 /// </summary>
@@ -22,7 +22,7 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("lantezo-usage-35-").FullName;
 
     [AvaloniaFact]
-    public async Task AFailedGroupingKeepsTheBoxOnTheShownGrouping()
+    public async Task AFailedGroupingMeasureOrLocationKeepsItsBoxOnTheShownView()
     {
         string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
         File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
@@ -39,6 +39,12 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
             grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Filename extension");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("The previous view remains displayed. Analysis already holds its limit", StringComparison.Ordinal) == true);
             Assert.Equal("No grouping", grouping.SelectedItem?.ToString());
+            foreach (var (name, shown) in new[] { ("Measure", "On disk — reported"), ("Captured location", "All locations") })
+            {
+                var box = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && AutomationProperties.GetName(c) == name);
+                box.SelectedIndex = 1;
+                await DesktopStartTests.Until(() => box.SelectedItem?.ToString() == shown, () => "The box shows " + box.SelectedItem);
+            }
             held.ForEach(handle => handle.Dispose());
             grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Filename extension");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == ".dat" && t.IsEffectivelyVisible);
@@ -78,30 +84,6 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
             catch (IOException) { }
             DiskUsageWindowTests.Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "History…") && b.IsEffectivelyVisible));
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "History unavailable");
-        }
-        finally { held.ForEach(handle => handle.Dispose()); disk.ForceClose(); again.Close(); }
-    }
-
-    [AvaloniaFact]
-    public async Task AFailedMeasureOrLocationKeepsItsBoxOnTheShownView()
-    {
-        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
-        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
-        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
-        var held = new List<IDisposable>();
-        try
-        {
-            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
-            var measure = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && AutomationProperties.GetName(c) == "Measure");
-            var location = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && AutomationProperties.GetName(c) == "Captured location");
-            try { while (true) held.Add(AnalysisNativeHandles.Acquire()); }
-            catch (IOException) { }
-            foreach (var (box, shown) in new[] { (measure, "On disk — reported"), (location, "All locations") })
-            {
-                box.SelectedIndex = 1;
-                await DesktopStartTests.Until(() => box.SelectedItem?.ToString() == shown, () => "The box shows " + box.SelectedItem);
-            }
-            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("The previous view remains displayed. Analysis already holds its limit", StringComparison.Ordinal) == true);
         }
         finally { held.ForEach(handle => handle.Dispose()); disk.ForceClose(); again.Close(); }
     }

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using LanteZo.Core.Commands;
 using Xunit;
 
 namespace LanteZo.Tests.Terminal;
@@ -13,24 +12,11 @@ public sealed partial class TerminalKeyTests
     [Fact]
     public void RetainedEditsOpenedBeforeACommitEndedResumesFromTheNewBaseline()
     {
-        string Env(string name) => Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException(name + " is not set.");
         string name = "edit-" + Guid.NewGuid().ToString("N")[..8] + ".txt", onServer = Path.Join(Env("LANTEZO_TEST_HOME"), "files", name);
         File.WriteAllText(onServer, "before");
         try
         {
-            _session.RegisterRemoteForTests(new LanteZo.Remote.Sftp.SshNetConnector());
-            Press("L", KeyMods.Ctrl);
-            Press("U", KeyMods.Ctrl);
-            Type($"sftp://{Env("LANTEZO_TEST_USER")}@{Env("LANTEZO_TEST_HOST")}:{Env("LANTEZO_SFTP_PORT")}/~/files");
-            Press("Enter");
-            Assert.Contains("Type trust", Screen(text => text.Contains("Type trust")));
-            Thread.Sleep(300); // a server question drops keys for its first 250 ms
-            Type("trust");
-            Type("o");
-            Assert.Contains("Secret >", Screen(text => text.Contains("Secret >")));
-            Thread.Sleep(300);
-            Type(Env("LANTEZO_TEST_PASSWORD"));
-            Press("Enter");
+            ConnectToTestServer();
             Focus(name);
             Press("F4");
             Screen(text => text.Contains("Working copy: Unchanged"));

@@ -80,6 +80,28 @@ public abstract class TerminalSessionFixture : IDisposable
         Screen(_ => true);
     }
 
+    /// <summary>A setting of the CI test servers of .ci/servers.sh.</summary>
+    private protected static string Env(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value
+        ? value : throw new InvalidOperationException(name + " is not set: eval \"$(bash .ci/servers.sh)\" first.");
+
+    /// <summary>Opens ~/files of the SFTP test server in the active panel: trusts its key and signs in.</summary>
+    private protected void ConnectToTestServer()
+    {
+        _session.RegisterRemoteForTests(new LanteZo.Remote.Sftp.SshNetConnector());
+        Press("L", KeyMods.Ctrl);
+        Press("U", KeyMods.Ctrl);
+        Type($"sftp://{Env("LANTEZO_TEST_USER")}@{Env("LANTEZO_TEST_HOST")}:{Env("LANTEZO_SFTP_PORT")}/~/files");
+        Press("Enter");
+        Screen(text => text.Contains("Type trust >"));
+        Thread.Sleep(300); // a server question drops keys for its first 250 ms
+        Type("trust");
+        Type("o");
+        Screen(text => text.Contains("Secret >"));
+        Thread.Sleep(300);
+        Type(Env("LANTEZO_TEST_PASSWORD"));
+        Press("Enter");
+    }
+
     private protected void Type(string word)
     {
         foreach (var letter in word) _session.OnKey(new KeyChord(char.ToUpperInvariant(letter).ToString()), letter.ToString());

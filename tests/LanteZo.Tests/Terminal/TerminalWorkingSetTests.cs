@@ -9,9 +9,6 @@ public sealed class TerminalWorkingSetTests : TerminalSessionFixture
 {
     public TerminalWorkingSetTests() : base("lantezo-sets-") { }
 
-    private static string Env(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value
-        ? value : throw new InvalidOperationException(name + " is not set: eval \"$(bash .ci/servers.sh)\" first.");
-
     /// <summary>Marks the active panel's rows that match <paramref name="mask"/> (+), two of them.</summary>
     private void MarkAll(string mask)
     {
@@ -50,19 +47,7 @@ public sealed class TerminalWorkingSetTests : TerminalSessionFixture
         try
         {
             Begin("a.txt");
-            _session.RegisterRemoteForTests(new LanteZo.Remote.Sftp.SshNetConnector());
-            Press("L", KeyMods.Ctrl);
-            Press("U", KeyMods.Ctrl);
-            Type($"sftp://{Env("LANTEZO_TEST_USER")}@{Env("LANTEZO_TEST_HOST")}:{Env("LANTEZO_SFTP_PORT")}/~/files");
-            Press("Enter");
-            Screen(text => text.Contains("Type trust >"));
-            Thread.Sleep(300);
-            Type("trust");
-            Type("o");
-            Screen(text => text.Contains("Secret >"));
-            Thread.Sleep(300);
-            Type(Env("LANTEZO_TEST_PASSWORD"));
-            Press("Enter");
+            ConnectToTestServer();
             Screen(text => text.Contains(name + "-2.txt"));
             MarkAll(name + "-*");
             Press("W", KeyMods.Alt);
