@@ -160,13 +160,14 @@ public sealed class AnalysisIndexedChart : IAnalysisChartData
         var remaining = new Queue<(ulong ParentId, string ParentKey, int Level, int Skipped)>();
         var limited = false;
         long bytes = 0;
-        bool Add(AnalysisTreeItem item)
+        bool Add(AnalysisTreeItem item, long reserve = 0)
         {
             // Fixed 640 bytes per item plus two bytes per UTF-16 character. For example, a 10-char
-            // key, 5-char parent and 20-char name give 640 + 20 + 10 + 40 = 710.
+            // key, 5-char parent and 20-char name give 640 + 20 + 10 + 40 = 710. The reserve is
+            // kept free for a row that must follow this one.
             var estimate = 640L + item.Key.Length * 2L + item.ParentKey.Length * 2L + item.Name.Length * 2L
                 + (item.NameEvidence?.Length ?? 0) * 2L;
-            if (items.Count >= 5000 || bytes + estimate > 2L * 1024 * 1024)
+            if (items.Count >= 5000 || bytes + estimate + reserve > 2L * 1024 * 1024)
                 return false;
             // A duplicate key keeps the first item, is not charged again and still reports
             // success.
@@ -219,7 +220,12 @@ public sealed class AnalysisIndexedChart : IAnalysisChartData
                 // shown and the remainder.
                 if (normalized.Value == 0)
                     break;
-                if (!Add(normalized))
+                // While the parent's value is not yet shown, a row leaves room for the remainder row
+                // that would follow it, so a page cut short by the budget still ends in that row.
+                var reserve = shown + normalized.Value < parent.Value
+                    ? 640L + (AnalysisTree.OtherKey(request.ParentKey, visible + 1).Length + request.ParentKey.Length + "Other small items".Length) * 2L
+                    : 0;
+                if (!Add(normalized, reserve))
                 {
                     limited = true;
                     break;

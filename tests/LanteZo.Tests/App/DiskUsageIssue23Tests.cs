@@ -179,7 +179,7 @@ public sealed class DiskUsageIssue23Tests : IDisposable
     }
 
     /// <summary>A private-index scan of the tree, then Open recorded result with No grouping; the recorded tab is selected.</summary>
-    private async Task<(MainWindow Main, DiskSpaceWindow Disk)> OpenRecordedResultAsync(string tree)
+    internal async Task<(MainWindow Main, DiskSpaceWindow Disk)> OpenRecordedResultAsync(string tree)
     {
         var app = (LanteZo.App.App)Avalonia.Application.Current!;
         var main = app.CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: tree, Right: tree));
