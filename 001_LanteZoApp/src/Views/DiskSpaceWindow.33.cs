@@ -61,7 +61,7 @@ public sealed partial class DiskSpaceWindow : Window
                         ulong scope = 0, offset = 0, absent = 0;
                         string absentMessage = null;
                         GroupPage groupPage = null;
-                        if (dimension == AnalysisGroupingDimension.None)
+                        if (dimension is AnalysisGroupingDimension.None or AnalysisGroupingDimension.FolderHierarchy)
                         {
                             successorExplorer = await AnalysisDatasetExplorer.CreateAsync(
                                 _source, metric, filter, cancellation.Token);

@@ -13,7 +13,8 @@ namespace LanteZo.Tests.App;
 /// Issue 35 in the disk-usage window, headless: a grouping, measure or location change that fails in
 /// an offline tab leaves its box on the view still shown, and offline tabs share the profile's
 /// private directories; History… with no handles left says why; eight analysis tabs (the limit of
-/// open analyses) fit in the native-handle budget.
+/// open analyses) fit in the native-handle budget; Folder hierarchy in an offline tab shows its
+/// captured folders.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageIssue35HandleTests : IDisposable
@@ -50,6 +51,26 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == ".dat" && t.IsEffectivelyVisible);
         }
         finally { held.ForEach(handle => handle.Dispose()); disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task FolderHierarchyInAnOfflineTabShowsTheCapturedFolders()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
+        File.WriteAllBytes(Path.Join(tree, "a", "two.dat"), new byte[8192]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        try
+        {
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "No grouping");
+            foreach (var (choice, row) in new[] { ("Filename extension", ".dat"), ("Folder hierarchy", "Explore folder"), ("Filename extension", ".dat"), ("Folder hierarchy", "Explore folder") })
+            {
+                grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == choice);
+                await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == row && t.IsEffectivelyVisible);
+                Assert.Equal(choice, grouping.SelectedItem?.ToString());
+            }
+        }
+        finally { disk.ForceClose(); again.Close(); }
     }
 
     [AvaloniaFact]
