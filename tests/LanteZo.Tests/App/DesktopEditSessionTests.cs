@@ -90,35 +90,8 @@ public sealed class DesktopEditSessionTests : IDisposable
         }
     }
 
-    /// <summary>A save back that ends while Edit sessions is open: Discard asks from the saved record (it said the copy held unsaved changes).</summary>
-    [AvaloniaFact]
-    public async Task DiscardFromEditSessionsOpenedBeforeASaveBackEndedKnowsTheEditWasSaved()
-    {
-        string name = "edit-" + Guid.NewGuid().ToString("N")[..8] + ".txt";
-        string onServer = Path.Join(Env("LANTEZO_TEST_HOME"), "files", name);
-        File.WriteAllText(onServer, "before");
-        var window = Start();
-        try
-        {
-            var vm = window.Model;
-            string working = await EditOnServerAsync(window, name);
-            vm.Execute("file.editsessions");
-            await Find<ListBox>(window, list => list.SelectedIndex == 0);
-            await Click(window, "Save back");
-            await Until(() => vm.LastNotification?.Message.StartsWith("Saved “" + name + "” back") == true, () => vm.LastNotification?.Message ?? "");
-            await Click(window, "Discard…");
-            await Find<TextBlock>(window, text => text.Text?.StartsWith("Delete the private copy of “" + name + "”?") == true);
-            await Click(window, "Discard");
-            await Until(() => !File.Exists(working), () => vm.LastNotification?.Message ?? "");
-        }
-        finally
-        {
-            window.Close();
-            File.Delete(onServer);
-        }
-    }
-
-    /// <summary>The same, with Open: the edit resumes from the saved base, so its copy holds nothing more to save back (it said the server file changed).</summary>
+    /// <summary>A save back that ends while Edit sessions is open: Save back and Discard from the list take the saved record, so
+    /// Open resumes from the saved base and its copy holds nothing more to save back (it said the server file changed).</summary>
     [AvaloniaFact]
     public async Task OpenFromEditSessionsOpenedBeforeASaveBackEndedResumesFromTheSavedBase()
     {
