@@ -1,5 +1,8 @@
 using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using LanteZo.App.Controls;
 using LanteZo.App.Services;
 using LanteZo.App.Views;
 using LanteZo.Core.Listing;
@@ -80,6 +83,22 @@ public sealed class DesktopNavigationTests : IDisposable
             vm.Execute("mark.none");
             Assert.False(listing.HasMarks);
             Assert.Equal("No item is marked in this panel.", vm.GetAvailability("mark.none").Reason);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task SpaceInTheListTogglesTheMarkAndMovesDown()
+    {
+        var window = await OpenAsync();
+        try
+        {
+            var listing = window.Model.ActiveTab!.Listing;
+            (await Find<FileListControl>(window, l => l.Tab == window.Model.ActiveTab)).Focus();
+            Assert.True(listing.FocusName("a.txt"));
+            window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+            Assert.Equal(["a.txt"], listing.GetSelection().Select(i => i.Name));
+            Assert.True(listing.TryGetFocused(out var focused) && focused.Name == "b.txt");
         }
         finally { window.Close(); }
     }
