@@ -24,7 +24,7 @@ public sealed partial class MainWindow
             vm.Register(id, () => { action(vm.ActiveTab!.Listing); return Task.CompletedTask; }, refusal);
 
         Run("mark.toggle", listing => listing.ToggleMark(listing.FocusedIndex), FocusedEntry);
-        // The registry's Insert: it toggles the focused entry's mark and moves down, as Insert does in the list.
+        // The registry's Insert and Space: it toggles the focused entry's mark and moves down, as both keys do in the list.
         Run("mark.toggleDown", listing =>
         {
             listing.ToggleMark(listing.FocusedIndex);
