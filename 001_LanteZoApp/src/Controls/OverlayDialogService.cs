@@ -332,6 +332,8 @@ internal sealed class OverlayDialogService : IDialogService
                 Margin = new Thickness(24),
             };
             if (motion) _card.Opacity = 0;
+            // Tab and Shift+Tab go round the card's own controls, never out to the window behind the backdrop.
+            KeyboardNavigation.SetTabNavigation(_card, KeyboardNavigationMode.Cycle);
             _card.CloseRequested += Dismiss;
             if (resizable)
             {

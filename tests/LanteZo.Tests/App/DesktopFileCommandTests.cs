@@ -1,8 +1,11 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using LanteZo.App.Controls;
 using LanteZo.App.Services;
 using LanteZo.App.Views;
 using LanteZo.Core.Jobs;
@@ -97,6 +100,27 @@ public sealed class DesktopFileCommandTests : IDisposable
             await Until(() => File.Exists(Path.Join(Left, "final.txt")));
             Assert.False(File.Exists(Path.Join(Left, "draft.txt")));
             Assert.Equal("text", File.ReadAllText(Path.Join(Left, "final.txt")));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task TabGoesRoundTheNewFolderDialogAndEscapeStillClosesIt()
+    {
+        Directory.CreateDirectory(Left);
+        File.WriteAllText(Path.Join(Left, "draft.txt"), "text");
+        var window = await OpenAsync("draft.txt");
+        try
+        {
+            window.Model.Execute("file.mkdir");
+            await Until(() => window.FocusManager?.GetFocusedElement() is TextBox);
+            for (int i = 0; i < 10; i++)
+            {
+                window.KeyPress(Key.Tab, i < 5 ? RawInputModifiers.None : RawInputModifiers.Shift, PhysicalKey.Tab, null);
+                Assert.NotNull((window.FocusManager?.GetFocusedElement() as Avalonia.Visual)?.FindAncestorOfType<DialogCard>());
+            }
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            await Until(() => !window.Model.Dialogs.IsOpen);
         }
         finally { window.Close(); }
     }
