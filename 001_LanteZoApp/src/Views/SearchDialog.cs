@@ -90,6 +90,13 @@ internal static class SearchDialog
             new DialogButton("Go to item", SearchDialogOutcome.GoToItem) { IsAvailable = () => results is { IsComplete: true } && found.SelectedIndex >= 0 },
             new DialogButton("Close", SearchDialogOutcome.Cancelled, IsCancel: true));
         found.SelectionChanged += (_, _) => closer.Requery();
+        // Return on a found row goes to it, as Go to item does, rather than finding again.
+        found.KeyDown += (_, e) =>
+        {
+            if (e.Key != Avalonia.Input.Key.Enter || found.SelectedIndex < 0) return;
+            e.Handled = true;
+            closer.Close(SearchDialogOutcome.GoToItem);
+        };
         object? answer;
         try { answer = await dialogs.ShowCustomAsync("Find files", form, buttons, initialFocus: names, closer: closer, resizable: true); }
         finally { running?.Cancel(); }

@@ -148,6 +148,29 @@ public sealed class DesktopFileCommandTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task ReturnOnAFoundItemGoesToItAsGoToItemDoes()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "deep"));
+        File.WriteAllText(Path.Join(Left, "deep", "wanted.md"), "x");
+        var window = await OpenAsync("deep");
+        try
+        {
+            window.Model.Execute("search.find");
+            (await Find<TextBox>(window, box => box.Text == "*")).Text = "*.md";
+            (await Find<Button>(window, button => Equals(button.Content, "Find"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Find<TextBlock>(window, text => text.Text == "1 found.", window.Model);
+            var found = await Find<ListBox>(window, list => list.ItemCount == 1);
+            found.SelectedIndex = 0;
+            found.ContainerFromIndex(0)!.Focus();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            var tab = window.Model.ActiveTab!;
+            await Until(() => tab.Path == Path.Join(Left, "deep") && tab.Listing.TryGetFocused(out var row) && row.Name == "wanted.md");
+            Assert.IsType<FileListControl>(window.FocusManager?.GetFocusedElement());
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task UnpackCopiesEveryMemberIntoTheOtherPanelsFolder()
     {
         Directory.CreateDirectory(Left);
