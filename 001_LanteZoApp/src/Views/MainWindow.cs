@@ -54,7 +54,8 @@ public sealed partial class MainWindow : Window
             Model.OpenTab(panel, Location.FileSystem(folder));
         }
         ShowPanels();
-        Model.WorkspaceReplaced += ShowPanels;
+        // The new panels' active list takes the keyboard: the one that held it is gone.
+        Model.WorkspaceReplaced += () => { ShowPanels(); FocusActive(); };
         Model.AppearanceRefreshed += ApplyAppearance;
         Model.Workspace.ActivePanelChanged += RefreshCommands;
         Model.Notified += () => _status.Text = Model.LastNotification is { } last
