@@ -1,8 +1,11 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using LanteZo.App.Controls;
 using LanteZo.App.Services;
 using LanteZo.App.Views;
 using LanteZo.Core.Jobs;
@@ -102,6 +105,27 @@ public sealed class DesktopFileCommandTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task TabGoesRoundTheNewFolderDialogAndEscapeStillClosesIt()
+    {
+        Directory.CreateDirectory(Left);
+        File.WriteAllText(Path.Join(Left, "draft.txt"), "text");
+        var window = await OpenAsync("draft.txt");
+        try
+        {
+            window.Model.Execute("file.mkdir");
+            await Until(() => window.FocusManager?.GetFocusedElement() is TextBox);
+            for (int i = 0; i < 10; i++)
+            {
+                window.KeyPress(Key.Tab, i < 5 ? RawInputModifiers.None : RawInputModifiers.Shift, PhysicalKey.Tab, null);
+                Assert.NotNull((window.FocusManager?.GetFocusedElement() as Avalonia.Visual)?.FindAncestorOfType<DialogCard>());
+            }
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            await Until(() => !window.Model.Dialogs.IsOpen);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task FindListsMatchesUnderTheFolderAndShowsThemInATab()
     {
         Directory.CreateDirectory(Path.Join(Left, "deep"));
@@ -119,6 +143,29 @@ public sealed class DesktopFileCommandTests : IDisposable
                 && shown.Location?.Scheme == LanteZo.Core.Search.ResultSetProvider.ResultScheme);
             var results = window.Model.ActiveTab!.Listing;
             Assert.Equal("wanted.md", results.GetItemRef(0).Name);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ReturnOnAFoundItemGoesToItAsGoToItemDoes()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "deep"));
+        File.WriteAllText(Path.Join(Left, "deep", "wanted.md"), "x");
+        var window = await OpenAsync("deep");
+        try
+        {
+            window.Model.Execute("search.find");
+            (await Find<TextBox>(window, box => box.Text == "*")).Text = "*.md";
+            (await Find<Button>(window, button => Equals(button.Content, "Find"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Find<TextBlock>(window, text => text.Text == "1 found.", window.Model);
+            var found = await Find<ListBox>(window, list => list.ItemCount == 1);
+            found.SelectedIndex = 0;
+            found.ContainerFromIndex(0)!.Focus();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            var tab = window.Model.ActiveTab!;
+            await Until(() => tab.Path == Path.Join(Left, "deep") && tab.Listing.TryGetFocused(out var row) && row.Name == "wanted.md");
+            Assert.IsType<FileListControl>(window.FocusManager?.GetFocusedElement());
         }
         finally { window.Close(); }
     }
