@@ -90,10 +90,10 @@ internal static class SearchDialog
             new DialogButton("Go to item", SearchDialogOutcome.GoToItem) { IsAvailable = () => results is { IsComplete: true } && found.SelectedIndex >= 0 },
             new DialogButton("Close", SearchDialogOutcome.Cancelled, IsCancel: true));
         found.SelectionChanged += (_, _) => closer.Requery();
-        // Return on a found row goes to it, as Go to item does, rather than finding again.
+        // Return on a found row goes to it, as Go to item does (once the search is complete), rather than finding again.
         found.KeyDown += (_, e) =>
         {
-            if (e.Key != Avalonia.Input.Key.Enter || found.SelectedIndex < 0) return;
+            if (e.Key != Avalonia.Input.Key.Enter || results is not { IsComplete: true } || found.SelectedIndex < 0) return;
             e.Handled = true;
             closer.Close(SearchDialogOutcome.GoToItem);
         };
