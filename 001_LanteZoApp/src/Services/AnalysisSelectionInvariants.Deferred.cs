@@ -43,7 +43,7 @@ internal static class AnalysisDeferredIndexedMatches
         };
         (string owner, int depth) = AnalysisSavedCatalog.SplitAggregationScope(view.Scope);
         AnalysisSelection selection;
-        if (view.Grouping == AnalysisGroupingDimension.None)
+        if (AnalysisGroupingRules.UsesNamespaceProjection(view.Grouping))
         {
             // This stays 0 when the owner is "scope". Parsed node keys exclude zero, so 0 never
             // names a parsed folder here.

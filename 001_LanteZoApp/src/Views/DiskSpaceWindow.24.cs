@@ -357,6 +357,8 @@ public sealed partial class DiskSpaceWindow : Window
         private readonly ComboBox _group;
         private readonly WrapPanel _groupEvidence;
         private AnalysisDatasetGroupExplorer? _grouping;
+        // The dimension on display; No grouping and Folder hierarchy both leave _grouping null.
+        private AnalysisGroupingDimension _shownGrouping;
         private GroupPage _groupPage;
         private string? _groupKey;
         private string? _groupFocus;

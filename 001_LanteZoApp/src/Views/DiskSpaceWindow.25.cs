@@ -369,7 +369,7 @@ public sealed partial class DiskSpaceWindow
         private (string Progress, string Ready) RebuildMessages(RebuildChange change) => change switch
         {
             RebuildChange.Measure => ("Measuring by " + (_metric.SelectionBoxItem as string ?? "the chosen measure") + "…", "Measure ready. Finish the current interaction to display it."),
-            RebuildChange.Grouping => (_group.SelectedIndex <= 0 ? "Showing the captured folders…" : "Grouping by " + (_group.SelectionBoxItem as string ?? "the chosen grouping").ToLowerInvariant() + "…", "Grouping ready. Finish the current interaction to display it."),
+            RebuildChange.Grouping => (AnalysisGroupingRules.UsesNamespaceProjection((AnalysisGroupingDimension)Math.Max(0, _group.SelectedIndex)) ? "Showing the captured folders…" : "Grouping by " + (_group.SelectionBoxItem as string ?? "the chosen grouping").ToLowerInvariant() + "…", "Grouping ready. Finish the current interaction to display it."),
             RebuildChange.Location => (_roots.SelectedIndex <= 0 ? "Showing all captured locations…" : "Showing " + (_roots.SelectionBoxItem as string ?? "the chosen location") + "…", "Location ready. Finish the current interaction to display it."),
             RebuildChange.Order => ("Ordering the table…", "Order ready. Finish the current interaction to display it."),
             RebuildChange.Folder => ("Opening the entry in its captured folder…", "Captured folder ready. Finish the current interaction to display it."),

@@ -424,9 +424,9 @@ public sealed partial class DiskSpaceWindow : Window
             try
             {
                 GroupPage? groupPage = null;
-                // Without a saved view, or with Unassigned grouping, the view opens ungrouped and
-                // has no group explorer.
-                if (saved is { Grouping: not AnalysisGroupingDimension.None })
+                // Without a saved view, or with No grouping or Folder hierarchy, the view opens on
+                // the captured folders and has no group explorer.
+                if (saved is not null && !AnalysisGroupingRules.UsesNamespaceProjection(saved.Grouping))
                 {
                     groups = await AnalysisDatasetGroupExplorer.CreateAsync(source, saved.Metric,
                         saved.Grouping, filter, cancellation);

@@ -61,7 +61,7 @@ public sealed partial class DiskSpaceWindow : Window
                         ulong scope = 0, offset = 0, absent = 0;
                         string absentMessage = null;
                         GroupPage groupPage = null;
-                        if (dimension is AnalysisGroupingDimension.None or AnalysisGroupingDimension.FolderHierarchy)
+                        if (AnalysisGroupingRules.UsesNamespaceProjection(dimension))
                         {
                             successorExplorer = await AnalysisDatasetExplorer.CreateAsync(
                                 _source, metric, filter, cancellation.Token);
@@ -158,6 +158,7 @@ public sealed partial class DiskSpaceWindow : Window
                                 successorExplorer = null; // ownership transferred
                             }
                             _grouping = successorGrouping;
+                            _shownGrouping = dimension;
                             successorGrouping = null;
                             _groupPage = groupPage;
                             bool draft = capturedFolder is not null &&
@@ -225,7 +226,7 @@ public sealed partial class DiskSpaceWindow : Window
                                 _publishing = true;
                                 try
                                 {
-                                    _group.SelectedIndex = (int)(_grouping?.Dimension ?? AnalysisGroupingDimension.None);
+                                    _group.SelectedIndex = (int)_shownGrouping;
                                     _metric.SelectedIndex = (int)(_grouping?.Metric ?? _explorer.Metric);
                                     _rootId = (_grouping?.Filter?.Request ?? _explorer.Filter?.Request)?.RootId;
                                     _roots.SelectedIndex = _rootId == null ? 0 : 1 + Array.FindIndex(_source.Descriptor.Roots.ToArray(), root => root.Id == _rootId);

@@ -61,7 +61,7 @@ public sealed partial class DiskSpaceWindow : Window
                         notice = "The saved location is absent. Showing all captured locations.";
                     }
                     filter = new(saved.Query, saved.CaseSensitive, saved.ShowUnknown, selectedRoot) { RootDisplayIds = saved.RootDisplayIds, PanelFilter = saved.PanelFilter };
-                    if (saved.Grouping == AnalysisGroupingDimension.None)
+                    if (AnalysisGroupingRules.UsesNamespaceProjection(saved.Grouping))
                     {
                         var (restoredTarget, restoredSubset, restoredNotice) = await RestoreIndexedScopeAsync(retained, saved.Scope, cancel);
                         target = restoredTarget; otherSubset = restoredSubset;
@@ -100,9 +100,9 @@ public sealed partial class DiskSpaceWindow : Window
                 }
 
                 ulong? focusNodeId = restoredFocus?.Invoke();
-                // Focus is restored only for ungrouped views, since grouped rows do not follow the
-                // hierarchy.
-                if (focusNodeId is { } savedFocus && (saved is null || saved.Grouping == AnalysisGroupingDimension.None))
+                // Focus is restored only for views of the captured folders, since grouped rows do
+                // not follow the hierarchy.
+                if (focusNodeId is { } savedFocus && (saved is null || AnalysisGroupingRules.UsesNamespaceProjection(saved.Grouping)))
                 {
                     if (await explorer.InspectAsync(savedFocus, cancellation: cancel) && explorer.Inspection?.Row.IsVisible == true)
                     {

@@ -388,8 +388,7 @@ public sealed partial class DiskSpaceWindow
                 _explorer.Filter?.Request ??
                 new(string.Empty, false, false);
             AnalysisMetric metric = _grouping?.Metric ?? _explorer.Metric;
-            AnalysisGroupingDimension grouping = _grouping?.Dimension ??
-                AnalysisGroupingDimension.None;
+            AnalysisGroupingDimension grouping = _shownGrouping;
             // Group page settings take precedence over hierarchy page settings. With neither page,
             // the default is size order, descending.
             AnalysisTableSort sort = _groupPage?.Sort ??

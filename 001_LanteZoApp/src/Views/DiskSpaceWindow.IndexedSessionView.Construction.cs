@@ -33,6 +33,7 @@ public sealed partial class DiskSpaceWindow
             _admission = admission;
             _services = services!;
             _grouping = groups;
+            _shownGrouping = groups?.Dimension ?? saved?.Grouping ?? AnalysisGroupingDimension.None;
             _groupPage = groupPage!;
             _groupKey = groupPage?.Scope?.Definition.Key;
             _rootId = filter.RootId;
@@ -49,7 +50,7 @@ public sealed partial class DiskSpaceWindow
             // enum value.
             _metric = Choice("Measure", ["File size", "Unique file size", "On disk — reported", "Files"], (int)(groups?.Metric ?? explorer.Metric));
             _group = Choice("Group by", Enum.GetValues<AnalysisGroupingDimension>().Select(AnalysisGroupingRules.Title).ToArray(),
-                groups is null ? 0 : (int)groups.Dimension);
+                (int)_shownGrouping);
             _sort = Choice("Order", ["Measure", "Name", "File size", "Files", "State"],
                 (int)(saved is null ? AnalysisHierarchySort.Default : SavedIndexedSort(saved.Sort)));
             _descending.IsChecked = saved?.SortDescending ?? true;

@@ -19,6 +19,12 @@ public static class AnalysisGroupingRules
             AnalysisGroupingDimension.CapturedLocation => "Captured location",
             _ => throw new ArgumentOutOfRangeException(nameof(dimension)),
         };
+    /// <summary>
+    /// No grouping and Folder hierarchy both show the captured namespace tree, whose scopes are
+    /// folders; only the other dimensions classify files into groups.
+    /// </summary>
+    public static bool UsesNamespaceProjection(AnalysisGroupingDimension dimension)
+        => dimension is AnalysisGroupingDimension.None or AnalysisGroupingDimension.FolderHierarchy;
     internal static readonly AnalysisGroupDefinition Shared = Create("shared", "Shared across groups", "shared");
     internal static readonly AnalysisGroupDefinition Directory = Create("directory", "Directory allocation", "directory-allocation");
     public static AnalysisGroupDefinition Classify(AnalysisGroupingDimension dimension, AnalysisNode node,

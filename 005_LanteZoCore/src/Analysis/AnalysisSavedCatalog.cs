@@ -223,7 +223,7 @@ public sealed partial class AnalysisSavedCatalog
         // Restore is called only so that an invalid filter throws; its result is discarded.
         if (view.PanelFilter is not null) AnalysisPanelFilter.Restore(view.PanelFilter);
         // After Other wrappers are removed, a grouped view's scope must be "scope" or a group key.
-        if (view.Grouping != AnalysisGroupingDimension.None) { string retained = SplitAggregationScope(view.Scope).Key; if (retained != "scope" && !IsGroupScope(retained)) throw Invalid("Unsupported saved grouping scope."); }
+        if (!AnalysisGroupingRules.UsesNamespaceProjection(view.Grouping)) { string retained = SplitAggregationScope(view.Scope).Key; if (retained != "scope" && !IsGroupScope(retained)) throw Invalid("Unsupported saved grouping scope."); }
     }
 
     private static byte[] EncodeEntry(Guid catalog, AnalysisSavedEntry e) => Encode(w =>

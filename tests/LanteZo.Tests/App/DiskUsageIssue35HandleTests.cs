@@ -13,8 +13,8 @@ namespace LanteZo.Tests.App;
 /// Issue 35 in the disk-usage window, headless: a grouping, measure or location change that fails in
 /// an offline tab leaves its box on the view still shown, and offline tabs share the profile's
 /// private directories; History… with no handles left says why; eight analysis tabs (the limit of
-/// open analyses) fit in the native-handle budget; Folder hierarchy in an offline tab shows its
-/// captured folders.
+/// open analyses) fit in the native-handle budget; an analysis saved with Folder hierarchy opens
+/// from an offline tab on its captured folders.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageIssue35HandleTests : IDisposable
@@ -59,18 +59,34 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
         string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
         File.WriteAllBytes(Path.Join(tree, "a", "two.dat"), new byte[8192]);
         var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        var held = new List<IDisposable>();
         try
         {
+            // Saved from the live tab with Folder hierarchy shown, then opened from a history tab.
+            var live = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "File-type family");
+            live.SelectedItem = live.Items.OfType<object>().Single(item => item.ToString() == "Folder hierarchy");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "All locations" && t.IsEffectivelyVisible);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save…") && b.IsEffectivelyEnabled));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save new inventory")));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Saved", StringComparison.Ordinal) == true);
             await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
-            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "No grouping");
+            await OpenSavedAsync(disk, 1);
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "Folder hierarchy");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Explore folder" && t.IsEffectivelyVisible);
             foreach (var (choice, row) in new[] { ("Filename extension", ".dat"), ("Folder hierarchy", "Explore folder"), ("Filename extension", ".dat"), ("Folder hierarchy", "Explore folder") })
             {
                 grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == choice);
                 await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == row && t.IsEffectivelyVisible);
                 Assert.Equal(choice, grouping.SelectedItem?.ToString());
             }
+            // A grouping that cannot be built leaves the box on the folder hierarchy still shown.
+            try { while (true) held.Add(AnalysisNativeHandles.Acquire()); }
+            catch (IOException) { }
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Filename extension");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("The previous view remains displayed.", StringComparison.Ordinal) == true);
+            Assert.Equal("Folder hierarchy", grouping.SelectedItem?.ToString());
         }
-        finally { disk.ForceClose(); again.Close(); }
+        finally { held.ForEach(handle => handle.Dispose()); disk.ForceClose(); again.Close(); }
     }
 
     [AvaloniaFact]
