@@ -12,5 +12,5 @@ public enum AnalysisSelectionKind
     Marked,
     VisibleMatches,
     Items = Files,
-    Exact = Marked
+    Exact = Files
 }
