@@ -209,12 +209,14 @@ public sealed partial class DiskSpaceWindow
 
             internal async Task<AnalysisSavedView> MapSavedViewAsync(AnalysisDatasetLease current, CancellationToken token)
             {
-                // Scope and focus are mapped only for ungrouped views. A zero focus maps to
-                // nothing, and an unmapped or zero scope falls back to "scope".
-                ulong? mappedScope = captured.Grouping == AnalysisGroupingDimension.None
+                // Scope and focus are mapped only for views of the captured folders (No grouping,
+                // Folder hierarchy). A zero focus maps to nothing, and an unmapped or zero scope
+                // falls back to "scope".
+                var folders = AnalysisGroupingRules.UsesNamespaceProjection(captured.Grouping);
+                ulong? mappedScope = folders
                     ? await AnalysisRefreshNavigation.MapAsync(view._source, current, scope, token)
                     : null;
-                restored = focus == 0 || captured.Grouping != AnalysisGroupingDimension.None
+                restored = focus == 0 || !folders
                     ? null
                     : await AnalysisRefreshNavigation.MapAsync(view._source, current, focus, token);
                 return captured with { Scope = mappedScope is > 0UL ? AnalysisTree.Key(mappedScope.Value) : "scope" };

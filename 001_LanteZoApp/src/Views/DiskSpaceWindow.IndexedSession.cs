@@ -42,7 +42,8 @@ public sealed partial class DiskSpaceWindow
             var captured = CapturePublishedView();
             var originalScope = _scope;
             var originalFocus = _focus;
-            ulong? restored = null;
+            // Maps this tab's folder and focus onto the refreshed revision for the new tab.
+            var rescan = new RuntimeRescan { view = this, captured = captured, scope = originalScope, focus = originalFocus };
             string? preparingDevice = null;
             var bindingUnresponsive = false;
             // Collects device state for the progress text and for the failure message. It is
@@ -74,7 +75,7 @@ public sealed partial class DiskSpaceWindow
                 // Once the replacement prepares its locations, its scan reports are shown.
                 await _window.AddOwnedAcquisitionAsync(_services, token => original.RebuildAsync(token,
                     device => { preparingDevice = device; _runtimePhase = AnalysisPhase.Indexing; }, observationProgress),
-                    captured with { Scope = "scope" }, cancel.Token, null, () => restored, "rescan");
+                    captured with { Scope = "scope" }, cancel.Token, rescan.MapSavedViewAsync, rescan.Restored, "rescan");
                 if (!_disposed) _status.Text = "Refreshed observations opened in another tab. This result, marks and review basket were kept.";
             }
             catch (Exception ex) when (Expected(ex))

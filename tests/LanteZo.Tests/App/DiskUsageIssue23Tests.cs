@@ -13,7 +13,8 @@ namespace LanteZo.Tests.App;
 
 /// <summary>
 /// Issue 23 as a user meets it in the disk-usage window, headless: marks under Folder hierarchy,
-/// the recipes that read markers or allocation, and the reasons shown for refused file actions.
+/// the recipes that read markers or allocation, the reasons shown for refused file actions, and
+/// Rescan all from a recorded tab keeping its folder and focus.
 /// </summary>
 public sealed class DiskUsageIssue23Tests : IDisposable
 {
@@ -174,6 +175,33 @@ public sealed class DiskUsageIssue23Tests : IDisposable
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Marked 2 matching file paths", StringComparison.Ordinal) == true);
             // The rows' mark boxes show the captured marks.
             Assert.True((await DesktopStartTests.Find<CheckBox>(disk, c => AutomationProperties.GetName(c) == "Mark two.dat")).IsChecked);
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task RescanAllOpensTheRefreshedResultInTheSameFolderWithTheSameFocus()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "a")).Parent!.FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        File.WriteAllBytes(Path.Join(tree, "a", "two.dat"), new byte[8192]);
+        File.WriteAllBytes(Path.Join(tree, "a", "big.bin"), new byte[65536]);
+        var (main, disk) = await OpenRecordedResultAsync(tree);
+        try
+        {
+            var list = await DesktopStartTests.Find<ListBox>(disk, l => l.IsEffectivelyVisible && l.Items.OfType<AnalysisHierarchyRow>().Any());
+            // Into a, where two.dat, the smaller file, is focused.
+            foreach (var name in new[] { "a", "two.dat" })
+            {
+                await DesktopStartTests.Until(() => list.Items.OfType<AnalysisHierarchyRow>().Any(r => r.Path.Name == name));
+                list.SelectedItem = list.Items.OfType<AnalysisHierarchyRow>().Single(r => r.Path.Name == name);
+                if (name != "two.dat") Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Explore folder") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+            }
+            File.WriteAllBytes(Path.Join(tree, "a", "added.bin"), new byte[4096]);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Rescan all") && b.IsEffectivelyEnabled && b.IsEffectivelyVisible));
+            // The refreshed tab opens in a, with two.dat focused and the added file listed beside it.
+            var refreshed = await DesktopStartTests.Find<ListBox>(disk, l => l != list && l.IsEffectivelyVisible && l.SelectedItem is AnalysisHierarchyRow { Path.Name: "two.dat" });
+            Assert.Contains(refreshed.Items.OfType<AnalysisHierarchyRow>(), r => r.Path.Name == "added.bin");
         }
         finally { disk.ForceClose(); main.Close(); }
     }
