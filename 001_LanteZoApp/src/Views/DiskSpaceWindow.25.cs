@@ -319,7 +319,7 @@ public sealed partial class DiskSpaceWindow
             {
                 // Bumping _inspection makes any inspection still in flight stale.
                 _inspection++; _focus = 0; _shownInspection = null; SetClipboardInspection(null);
-                foreach (var button in _evidence) Offer(button, "The selected entry's details are being read.");
+                foreach (var button in _evidence) Offer(button, "Select an entry in the chart or the list first.");
                 _inspectorStatus.Text = "Captured accounting bucket.";
                 _details.Text = "This accounting group is not a filesystem entry. Explore its parent in the table to inspect the captured file paths.";
                 RefreshSelection(); UpdateCharts(); return;
@@ -342,7 +342,7 @@ public sealed partial class DiskSpaceWindow
         {
             // Bumping _inspection makes any inspection still in flight stale.
             _inspection++; _focus = 0; _shownInspection = null; _groupFocus = null; SetClipboardInspection(null);
-            foreach (var button in _evidence) Offer(button, "The selected entry's details are being read.");
+            foreach (var button in _evidence) Offer(button, "Select an entry in the chart or the list first.");
             _inspectorStatus.Text = "Other small items — captured accounting subset.";
             _details.Text = "This bucket summarizes captured items and is not a file path. Press Enter or double-click to explore its exact subset.";
             RefreshSelection(); UpdateCharts();

@@ -237,16 +237,19 @@ public sealed partial class DiskSpaceWindow : Window
         }
 
         /// <summary>
-        /// The first matching reason wins. A path is offered only when the shown inspection belongs
-        /// to the focused entry.
+        /// The first matching reason wins. A path and the details are offered only when the shown
+        /// inspection belongs to the focused entry.
         /// </summary>
-        private void RefreshClipboardButton() => Offer(_copyCapturedPath,
-                _disposed ? "This analysis is closed."
+        private void RefreshClipboardButton()
+        {
+            string? entry = _disposed ? "This analysis is closed."
                 : _focus == 0 ? "Select an entry in the chart or the list first."
                 : _shownInspection?.Row.Path.Id != _focus ? "The selected entry's details are being read."
-                : _clipboardPath == null ? _clipboardRefusal ?? "This entry has no recorded path to copy."
-                : null,
-            "Copy the literal path from the captured inventory.");
+                : null;
+            Offer(_copyCapturedPath, entry ?? (_clipboardPath == null ? _clipboardRefusal ?? "This entry has no recorded path to copy." : null),
+                "Copy the literal path from the captured inventory.");
+            Offer(_copyInspectorDetails, entry, "Copy the selected entry's captured details.");
+        }
 
         private static IEnumerable<AnalysisClipboardPath.Part> ClipboardAncestry(AnalysisExplorerInspection detail)
         {

@@ -123,8 +123,11 @@ public sealed partial class DiskSpaceWindow
         private readonly Button _volumeCapacityRibbon = new() { Content = new TextBlock { Text = "Volume capacity" }, IsVisible = false };
         private readonly List<(AnalysisHierarchySort Order, Button Button, TextBlock Label, string Text)> _indexedSortHeaders = [];
         private readonly CancellationTokenSource _lifetime = new();
-        // The buttons whose action reads the selected entry's recorded evidence.
-        private Button[] _evidence => [_copyCapturedPath, _copyInspectorDetails, _showCapturedFolder];
+        // The pages of the selected entry's recorded evidence, in EvidenceAsync's order: first and
+        // more aliases, storage facts and issues.
+        private readonly Button[] _evidence = [new() { Content = "First aliases" }, new() { Content = "More aliases" },
+            new() { Content = "First storage facts" }, new() { Content = "More storage facts" },
+            new() { Content = "First issues" }, new() { Content = "More issues" }];
         private const int _debounceMilliseconds = 250;
         private bool _needsContext;
         private bool _needsProgress;

@@ -232,7 +232,7 @@ public partial class DiskSpaceWindow
                 AutomationProperties.SetName(preview, "Inspect " + title);
                 _buckets.Children.Add(preview);
             }
-            foreach (var button in _evidence) Offer(button, "The selected entry's details are being read.");
+            foreach (var button in _evidence) Offer(button, _focus == 0 ? "Select an entry in the chart or the list first." : "The selected entry's details are being read.");
             UpdateCharts();
             Buttons();
             // The focused entry is re-inspected against the newly published page.

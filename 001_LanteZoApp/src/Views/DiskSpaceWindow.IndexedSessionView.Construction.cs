@@ -170,7 +170,14 @@ public sealed partial class DiskSpaceWindow
             _revealInPanel.Click += async (_, _) => await RevealFocusedAsync();
             _copyCapturedPath.Click += async (_, _) => await CopyCapturedPathAsync();
             _copyInspectorDetails.Click += async (_, _) => await CopyCapturedTextAsync(_details.Text, "the details");
-            foreach (var control in new Control[] { _inspectorStatus, _inspectionReading, evidence, _details })
+            var pages = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
+            for (var action = 0; action < _evidence.Length; action++)
+            {
+                var page = action;
+                _evidence[page].Click += async (_, _) => await EvidenceAsync(page);
+                pages.Children.Add(_evidence[page]);
+            }
+            foreach (var control in new Control[] { _inspectorStatus, _inspectionReading, evidence, _details, pages })
                 _inspector.Children.Add(control);
             AddGroupEvidence();
 

@@ -14,7 +14,7 @@ namespace LanteZo.Tests.App;
 /// <summary>
 /// Issue 23 as a user meets it in the disk-usage window, headless: marks under Folder hierarchy,
 /// the recipes that read markers or allocation, the reasons shown for refused file actions, and
-/// Rescan all from a recorded tab keeping its folder and focus.
+/// Rescan all from a recorded tab keeping its folder and focus, and the inspector paging a file's aliases.
 /// </summary>
 public sealed class DiskUsageIssue23Tests : IDisposable
 {
@@ -202,6 +202,29 @@ public sealed class DiskUsageIssue23Tests : IDisposable
             // The refreshed tab opens in a, with two.dat focused and the added file listed beside it.
             var refreshed = await DesktopStartTests.Find<ListBox>(disk, l => l != list && l.IsEffectivelyVisible && l.SelectedItem is AnalysisHierarchyRow { Path.Name: "two.dat" });
             Assert.Contains(refreshed.Items.OfType<AnalysisHierarchyRow>(), r => r.Path.Name == "added.bin");
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task TheInspectorReadsASelectedFileAndPagesItsAliases()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "a"), new byte[8192]);
+        for (var link = 0; link < 33; link++)
+            System.Diagnostics.Process.Start("ln", [Path.Join(tree, "a"), Path.Join(tree, "l" + link)])!.WaitForExit();
+        var (main, disk) = await OpenRecordedResultAsync(tree);
+        try
+        {
+            var list = await DesktopStartTests.Find<ListBox>(disk, l => l.IsEffectivelyVisible && l.Items.OfType<AnalysisHierarchyRow>().Any(r => r.Path.Name == "a"));
+            list.SelectedItem = list.Items.OfType<AnalysisHierarchyRow>().Single(r => r.Path.Name == "a");
+            // Its details are read with the first 32 of its 34 aliases, and its evidence actions are offered.
+            var details = await DesktopStartTests.Find<TextBox>(disk, t => t.Text?.Contains("Aliases 0–32 of 34:") == true);
+            foreach (var action in new[] { "Copy path", "Copy details", "Show in captured folder", "More aliases" })
+                await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, action) && b.IsEffectivelyEnabled);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "More aliases")));
+            await DesktopStartTests.Until(() => details.Text?.Contains("Aliases 32–34 of 34:") == true);
+            await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "First aliases") && b.IsEffectivelyEnabled);
         }
         finally { disk.ForceClose(); main.Close(); }
     }
