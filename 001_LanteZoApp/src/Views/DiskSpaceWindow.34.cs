@@ -42,6 +42,7 @@ public sealed partial class DiskSpaceWindow : Window
                 // The charge page replaces the inspection details. Clearing the shown inspection
                 // also stops the path copy, which requires it.
                 _shownInspection = null;
+                RefreshClipboardButton();
                 foreach (var button in _evidence) button.IsEnabled = false;
                 var text = new StringBuilder("Captured accounting charges · "
                     + (owner == 0 ? "shared subtotal" : owner is null
