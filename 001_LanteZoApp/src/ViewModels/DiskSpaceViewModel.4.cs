@@ -285,7 +285,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
                 (string scopeKey, int scopePage) = AnalysisSavedCatalog.SplitAggregationScope(entry.View.Scope);
                 // Grouped scopes and the "scope" key are navigated directly; a folder scope is
                 // navigated only when a folder with that key was captured.
-                if (entry.View.Grouping is not AnalysisGroupingDimension.None
+                if (!AnalysisGroupingRules.UsesNamespaceProjection(entry.View.Grouping)
                     || scopeKey == "scope"
                     || inventory.Snapshot.Nodes.Any(n => n.Kind == AnalysisKind.Folder && AnalysisTree.Key(n.Id) == scopeKey))
                     model.Selection.Navigate(entry.View.Scope);
@@ -304,7 +304,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
         if (entry is not null)
         {
             if (model.Selection.Scope != entry.View.Scope
-                && entry.View.Grouping != AnalysisGroupingDimension.None)
+                && !AnalysisGroupingRules.UsesNamespaceProjection(entry.View.Grouping))
                 // An empty group has no bucket and therefore no retained scope.
                 notice = "The saved group is absent from these matching observations. Showing all groups.";
             (string _restoredScope, int restoredPage) = AnalysisSavedCatalog.SplitAggregationScope(model.Selection.Scope);
