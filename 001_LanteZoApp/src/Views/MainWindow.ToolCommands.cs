@@ -49,6 +49,8 @@ public sealed partial class MainWindow
                 break;
             case { Outcome: SearchDialogOutcome.GoToItem, Item: { } item }:
                 vm.ActiveTab?.Navigate(item.Parent, item.Name);
+                // The list takes the keyboard, whatever held it when Find files opened (a toolbar button).
+                FocusActive();
                 break;
         }
     }

@@ -155,7 +155,10 @@ public sealed class DesktopFileCommandTests : IDisposable
         var window = await OpenAsync("deep");
         try
         {
-            window.Model.Execute("search.find");
+            // Opened from the toolbar, the dialog hands the keyboard back to that button when it closes.
+            var toolbarFind = await Find<Button>(window, button => Avalonia.Automation.AutomationProperties.GetName(button) == "Find files");
+            toolbarFind.Focus();
+            toolbarFind.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             (await Find<TextBox>(window, box => box.Text == "*")).Text = "*.md";
             (await Find<Button>(window, button => Equals(button.Content, "Find"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Find<TextBlock>(window, text => text.Text == "1 found.", window.Model);
