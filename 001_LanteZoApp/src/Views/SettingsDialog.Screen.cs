@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Input;
 using LanteZo.App.Services;
 using LanteZo.App.ViewModels;
 using LanteZo.Core.State;
@@ -49,7 +51,9 @@ internal static partial class SettingsDialog
             transfer.Click += async (_, _) => { if (OperatingSystem.IsWindows()) await AppearanceTransferDialog.ShowAsync(vm, false); };
             import.Children.Add(transfer);
         }
-        var tabs = new TabControl();
+        // Each page header is a tab stop: in the theme's strip (taken once) Shift+Tab stuck on a page's first control
+        // and a round from the dialog's last button skipped the headers and that control.
+        var tabs = new TabControl { ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel { [KeyboardNavigation.TabNavigationProperty] = KeyboardNavigationMode.Continue }) };
         foreach (var (header, content) in new (string, Control)[]
                  {
                      ("Saved filters", filters.View), (UserCommandsPage, commands.View), ("File associations", associations.View),

@@ -126,6 +126,35 @@ public sealed class DesktopFileCommandTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task ShiftTabGoesRoundTheSettingsDialogThroughItsPageHeaders()
+    {
+        Directory.CreateDirectory(Left);
+        File.WriteAllText(Path.Join(Left, "draft.txt"), "text");
+        var window = await OpenAsync("draft.txt");
+        try
+        {
+            window.Model.Execute("app.settings");
+            await Until(() => window.FocusManager?.GetFocusedElement() is TabItem);
+            for (int i = 0; i < 6 && window.FocusManager?.GetFocusedElement() is not CheckBox; i++)
+                window.KeyPress(Key.Tab, RawInputModifiers.None, PhysicalKey.Tab, null);
+            Assert.IsType<CheckBox>(window.FocusManager?.GetFocusedElement());
+            var visited = new List<object?>();
+            for (int i = 0; i < 12; i++)
+            {
+                window.KeyPress(Key.Tab, RawInputModifiers.Shift, PhysicalKey.Tab, null);
+                visited.Add(window.FocusManager?.GetFocusedElement());
+                Assert.NotNull((visited[^1] as Avalonia.Visual)?.FindAncestorOfType<DialogCard>());
+            }
+            // From the page's first control to a page header (it stayed on the control), and round the card back to it.
+            Assert.IsType<TabItem>(visited[0]);
+            Assert.Contains(visited, focused => focused is CheckBox);
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            await Until(() => !window.Model.Dialogs.IsOpen);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task FindListsMatchesUnderTheFolderAndShowsThemInATab()
     {
         Directory.CreateDirectory(Path.Join(Left, "deep"));
