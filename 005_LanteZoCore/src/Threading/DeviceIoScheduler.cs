@@ -14,6 +14,9 @@ public sealed class DeviceIoScheduler : IDisposable
     /// <summary>A call that runs this long without progress makes its device not responding.</summary>
     internal static readonly TimeSpan HangLimit = TimeSpan.FromSeconds(5);
 
+    /// <summary>How long an idle worker waits for its device's next call before it ends.</summary>
+    private static readonly TimeSpan IdleLimit = TimeSpan.FromSeconds(1);
+
     [ThreadStatic] private static Job? _current;
     [ThreadStatic] private static bool _retire;
 
@@ -217,6 +220,7 @@ public sealed class DeviceIoScheduler : IDisposable
             if (!_lanes.TryGetValue(device, out var lane)) _lanes.Add(device, lane = new Lane(device));
             lane.Queue.Enqueue(job, ((int)priority, lane.Sequence++));
             StartWorkers();
+            Monitor.PulseAll(_gate);
         }
         // Queued work whose token is cancelled leaves at once; the worker skips it.
         if (ct.CanBeCanceled)
@@ -250,6 +254,10 @@ public sealed class DeviceIoScheduler : IDisposable
                 Job? job;
                 lock (_gate)
                 {
+                    // An idle worker takes its device's next call if it comes soon, so calls made one
+                    // after another (one per record) do not each start a thread. It waits only while
+                    // the worker limit leaves room, so another device's work never waits for it.
+                    while (!_stopped && !_retire && lane.Queue.Count == 0 && _workers < _maxWorkers && Monitor.Wait(_gate, IdleLimit)) { }
                     if (_stopped || _retire || !lane.Queue.TryDequeue(out job, out _))
                     {
                         lane.Workers--;
@@ -331,6 +339,7 @@ public sealed class DeviceIoScheduler : IDisposable
         {
             if (_stopped) return;
             _stopped = true;
+            Monitor.PulseAll(_gate);
             foreach (var lane in _lanes.Values)
                 while (lane.Queue.TryDequeue(out var job, out _)) dropped.Add(job);
         }

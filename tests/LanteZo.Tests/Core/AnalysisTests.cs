@@ -9,6 +9,16 @@ namespace LanteZo.Tests.Core;
 public class AnalysisTests
 {
     [Fact]
+    public async Task AnalysisCallsMadeOneAfterAnotherRunOnOneWorker()
+    {
+        // Opening a saved analysis makes several device calls a record; each one started a thread.
+        using var io = new DeviceIoScheduler();
+        var devices = new AnalysisIoDevices("test-device");
+        var first = await AnalysisIo.Run(io, devices, _ => Thread.CurrentThread);
+        Assert.Same(first, await AnalysisIo.Run(io, devices, _ => Thread.CurrentThread));
+    }
+
+    [Fact]
     public async Task ALocalScanCountsEveryFileAndItsBytes()
     {
         var root = Directory.CreateTempSubdirectory("lantezo-usage-").FullName;
