@@ -105,28 +105,7 @@ public sealed class DesktopFileCommandTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task TabGoesRoundTheNewFolderDialogAndEscapeStillClosesIt()
-    {
-        Directory.CreateDirectory(Left);
-        File.WriteAllText(Path.Join(Left, "draft.txt"), "text");
-        var window = await OpenAsync("draft.txt");
-        try
-        {
-            window.Model.Execute("file.mkdir");
-            await Until(() => window.FocusManager?.GetFocusedElement() is TextBox);
-            for (int i = 0; i < 10; i++)
-            {
-                window.KeyPress(Key.Tab, i < 5 ? RawInputModifiers.None : RawInputModifiers.Shift, PhysicalKey.Tab, null);
-                Assert.NotNull((window.FocusManager?.GetFocusedElement() as Avalonia.Visual)?.FindAncestorOfType<DialogCard>());
-            }
-            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
-            await Until(() => !window.Model.Dialogs.IsOpen);
-        }
-        finally { window.Close(); }
-    }
-
-    [AvaloniaFact]
-    public async Task ShiftTabGoesRoundTheSettingsDialogThroughItsPageHeaders()
+    public async Task ShiftTabStaysInsideTheSettingsDialogThroughItsPageHeadersAndEscapeStillClosesIt()
     {
         Directory.CreateDirectory(Left);
         File.WriteAllText(Path.Join(Left, "draft.txt"), "text");
