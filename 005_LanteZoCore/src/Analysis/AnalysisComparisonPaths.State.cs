@@ -37,7 +37,8 @@ internal sealed partial class AnalysisComparisonPaths
                 if (located)
                 {
                     var key = AnalysisGraphKeys.Child(current with { RootIndex = previousRoot, Node = node with { ParentId = previousParent } });
-                    var range = _previous!.Find(AnalysisIndexedGraphRevision.Children, key, false, token);
+                    // A root path is found by its root alone, as a mapped root may carry another name.
+                    var range = node.ParentId == 0 ? _previous!.Children(previousRoot, 0, token) : _previous!.Find(AnalysisIndexedGraphRevision.Children, key, false, token);
                     // Two previous entries under one name cannot be told apart, so neither is paired.
                     if (range.Count == 1) match = _previous.ReadIndex(AnalysisIndexedGraphRevision.Children, range.First, token).Value;
                 }
