@@ -324,6 +324,8 @@ public sealed partial class DiskSpaceWindow
                     if (!await _window.AddIndexedComparisonSessionAsync(previous, _source, CapturePublishedView().Metric, mapping,
                             filename, cancel.Token, ConfirmLimitedComparisonAsync, null, services) && !_disposed)
                         PersistenceStatus = "The comparison was not opened. Both captured results are kept.";
+                    // A shown comparison drops an earlier attempt's failure line.
+                    else if (!_disposed) PersistenceStatus = null;
                 }
             }
             catch (OperationCanceledException)

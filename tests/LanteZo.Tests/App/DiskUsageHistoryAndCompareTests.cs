@@ -13,8 +13,8 @@ namespace LanteZo.Tests.App;
 
 /// <summary>
 /// The disk-usage window, headless: a button of the history browser pressed and released in place
-/// does its action, an offline tab's comparison names each change in words, and its Compare… comes
-/// back when one of eight analyses closes.
+/// does its action, an offline tab's comparison names each change in words and pairs the files of a
+/// root mapped under another name, and its Compare… comes back when one of eight analyses closes.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageHistoryAndCompareTests : IDisposable
@@ -53,16 +53,37 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
         var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
         try
         {
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save…") && b.IsEffectivelyEnabled));
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save new inventory")));
-            await Find<TextBlock>(disk, t => t.Text?.Contains("Saved", StringComparison.Ordinal) == true && t.Text.Contains(".fcdsa", StringComparison.Ordinal));
+            (await Find<TabItem>(disk, t => Equals(t.Header, "tree"))).IsSelected = true;
+            await SaveAsync(disk);
             await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
-            // The offline tab compares itself with the saved analysis at once: both record the same root.
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Compare…") && b.IsEffectivelyVisible));
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Browse saved analyses")));
-            (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved analyses" && c.ItemCount > 0)).SelectedIndex = 0;
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Compare observations") && b.IsEffectivelyEnabled));
+            // The rescan's root does not match the saved first scan's at once; mapped, the comparison
+            // is shown and the failure line leaves the offline tab.
+            await CompareWithSavedAsync(disk, false);
+            await Find<TextBlock>(disk, t => t.Text?.StartsWith("Comparison unavailable: ", StringComparison.Ordinal) == true);
+            await CompareWithSavedAsync(disk, true);
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · ", StringComparison.Ordinal) == true);
+            (await Find<TabItem>(disk, t => Equals(t.Header, "tree (history)"))).IsSelected = true;
+            await Until(() => !disk.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("Comparison unavailable", StringComparison.Ordinal) == true));
+        }
+        finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AMappedComparisonPairsTheFilesOfARootThatMoved()
+    {
+        string old = Directory.CreateDirectory(Path.Join(_root, "old")).FullName, data = Path.Join(_root, "data");
+        File.WriteAllBytes(Path.Join(old, "a.bin"), new byte[8192]);
+        var (main, live) = await _usage.OpenAndScanAsync(old, "File paths: 1", data);
+        try { await SaveAsync(live); }
+        finally { live.ForceClose(); main.Close(); }
+        // Moved, the folder's root is named tree in the history and old in the saved analysis.
+        Directory.Move(old, Path.Join(_root, "tree"));
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(Path.Join(_root, "tree"), data, "File paths: 1");
+        try
+        {
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            await CompareWithSavedAsync(disk, true);
+            await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · a.bin", StringComparison.Ordinal) == true);
         }
         finally { disk.ForceClose(); again.Close(); }
     }
@@ -84,6 +105,26 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             await Until(() => compare.IsEnabled, () => disk.SessionCount + " analyses");
         }
         finally { disk.ForceClose(); again.Close(); }
+    }
+
+    private static async Task SaveAsync(DiskSpaceWindow disk)
+    {
+        DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save…") && b.IsEffectivelyEnabled));
+        DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save new inventory")));
+        await Find<TextBlock>(disk, t => t.Text?.Contains("Saved", StringComparison.Ordinal) == true && t.Text.Contains(".fcdsa", StringComparison.Ordinal));
+    }
+
+    /// <summary>Compare… in the offline tab with the saved analysis as Previous, its root mapped to the current root when asked.</summary>
+    private static async Task CompareWithSavedAsync(DiskSpaceWindow disk, bool map)
+    {
+        DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Compare…") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
+        DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Browse saved analyses")));
+        (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved analyses" && c.ItemCount > 0)).SelectedIndex = 0;
+        (await Find<CheckBox>(disk, c => Equals(c.Content, "Map recorded roots explicitly"))).IsChecked = map;
+        DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Compare observations") && b.IsEffectivelyEnabled));
+        if (!map) return;
+        (await Find<ComboBox>(disk, c => c.Items.OfType<object>().FirstOrDefault()?.ToString() == "Leave unmapped")).SelectedIndex = 1;
+        DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Compare mapped observations") && b.IsEffectivelyEnabled));
     }
 
     public void Dispose()
