@@ -26,7 +26,7 @@ public static class AnalysisComparisonProjection
     internal static bool InCohort(AnalysisChange change,AnalysisComparisonCohort cohort)=>cohort switch
     {
         AnalysisComparisonCohort.All=>true,
-        AnalysisComparisonCohort.Unknown=>change is AnalysisChange.Added or AnalysisChange.Removed,
+        AnalysisComparisonCohort.Unknown=>change is AnalysisChange.Unknown or AnalysisChange.PreviouslyUnknown or AnalysisChange.UnverifiedAdded or AnalysisChange.UnverifiedDeleted,
         AnalysisComparisonCohort.Growing=>change==AnalysisChange.Growing,
         AnalysisComparisonCohort.Shrinking=>change==AnalysisChange.Shrinking,
         AnalysisComparisonCohort.Added=>change==AnalysisChange.Added,

@@ -19,6 +19,15 @@ public class AnalysisTests
     }
 
     [Fact]
+    public void TheUnknownCohortHoldsTheUnknownRowsAndNoAddedOrRemovedOne()
+    {
+        AnalysisComparisonRow Row(AnalysisChange change) => new(null, null, change, AnalysisComparisonEvidence.InsufficientCompatibility, null, "");
+        var rows = AnalysisComparisonProjection.Apply([Row(AnalysisChange.Added), Row(AnalysisChange.Unknown), Row(AnalysisChange.Removed)],
+            AnalysisComparisonCohort.Unknown, AnalysisComparisonOrder.MetricImpact);
+        Assert.Equal([AnalysisChange.Unknown], rows.Select(r => r.Change));
+    }
+
+    [Fact]
     public async Task ALocalScanCountsEveryFileAndItsBytes()
     {
         var root = Directory.CreateTempSubdirectory("lantezo-usage-").FullName;
