@@ -15,6 +15,8 @@ public enum AnalysisChange
     Attribution,
     PreviouslyUnknown,
     Unchanged,
+    UnverifiedDeleted,
+    UnverifiedAdded,
     Deleted = Removed,
     New = Added,
     Grew = Growing,
@@ -26,7 +28,5 @@ public enum AnalysisChange
     ObjectReplaced = Replaced,
     IdentityMoved = Moved,
     AttributionMoved = Attribution,
-    TypeChanged = Replaced,
-    UnverifiedDeleted,
-    UnverifiedAdded
+    TypeChanged = Replaced
 }

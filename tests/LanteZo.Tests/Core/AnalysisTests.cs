@@ -19,10 +19,10 @@ public class AnalysisTests
     }
 
     [Fact]
-    public void TheUnknownCohortHoldsTheUnknownRowsAndNoAddedOrRemovedOne()
+    public void TheUnknownCohortHoldsTheUnknownRowsAndNoAddedRemovedOrGrowingOne()
     {
         AnalysisComparisonRow Row(AnalysisChange change) => new(null, null, change, AnalysisComparisonEvidence.InsufficientCompatibility, null, "");
-        var rows = AnalysisComparisonProjection.Apply([Row(AnalysisChange.Added), Row(AnalysisChange.Unknown), Row(AnalysisChange.Removed)],
+        var rows = AnalysisComparisonProjection.Apply([Row(AnalysisChange.Added), Row(AnalysisChange.Unknown), Row(AnalysisChange.Removed), Row(AnalysisChange.Growing)],
             AnalysisComparisonCohort.Unknown, AnalysisComparisonOrder.MetricImpact);
         Assert.Equal([AnalysisChange.Unknown], rows.Select(r => r.Change));
     }
