@@ -67,6 +67,7 @@ internal static class SearchDialog
             set.Complete();
             var items = set.Snapshot();
             found.ItemsSource = items.Select(entry => entry.Item2).ToList();
+            if (items.Count > 0) found.SelectedIndex = 0;
             state.Text = $"{items.Count:N0} found" + (stop.IsCancellationRequested || session.StoppedEarly ? " (the search stopped early)." : ".")
                 + (session.Inaccessible > 0 ? $" {session.Inaccessible:N0} folder(s) could not be read." : "");
             closer.Requery();
