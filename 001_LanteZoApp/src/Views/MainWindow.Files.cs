@@ -139,7 +139,7 @@ public sealed partial class MainWindow
                 problem, review,
             },
         };
-        if (await vm.Dialogs.ShowCustomAsync("Rename " + items.Count.ToString("N0") + " items", form,
+        if (await vm.Dialogs.ShowCustomAsync("Rename " + Formatters.Plural(items.Count, "item", "items"), form,
                 new DialogButtonList(new DialogButton("Rename", true, IsDefault: true), new DialogButton("Cancel", false, IsCancel: true)),
                 initialFocus: nameMask, canPrimary: () => rows.Count > 0 && rows.All(r => r.Problem is null) && rows.Any(r => r.Changes),
                 behavior: new() { DismissOnBackdrop = false }) is not true)

@@ -193,7 +193,7 @@ internal sealed class PanelView : DockPanel
         {
             ListingState.Loading or ListingState.Idle => "Reading…",
             ListingState.Failed => "Not readable: " + Services.Formatters.SafeName(listing.Error ?? "unknown error"),
-            _ => $"{listing.VisibleCount - (listing.HasParentRow ? 1 : 0):N0} items" + (listing.HasMarks ? $", {listing.MarkedCount:N0} marked" : ""),
+            _ => Services.Formatters.Plural(listing.VisibleCount - (listing.HasParentRow ? 1 : 0), "item", "items") + (listing.HasMarks ? $", {listing.MarkedCount:N0} marked" : ""),
         };
         if (listing?.Location is { } shown && listing.State is ListingState.Complete) _main.Services.History.Visit(shown);
     }

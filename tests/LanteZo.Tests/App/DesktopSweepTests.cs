@@ -50,7 +50,7 @@ public sealed class DesktopSweepTests : IDisposable
             var panel = window.PanelViews[0];
             await Find<TextBlock>(window, text => text.Text == "0 items" && panel.IsVisualAncestorOf(text));
             window.Model.Execute("nav.toggleHidden");
-            await Find<TextBlock>(window, text => text.Text == "1 items" && panel.IsVisualAncestorOf(text));
+            await Find<TextBlock>(window, text => text.Text == "1 item" && panel.IsVisualAncestorOf(text));
         }
         finally { window.Close(); }
     }
