@@ -92,7 +92,7 @@ public sealed partial class MainWindow
             lines.Add("Created: " + Formatters.Date(info.CreationTime));
             lines.Add("Accessed: " + Formatters.Date(info.LastAccessTime));
             lines.Add("Attributes: " + info.Attributes);
-            if (!OperatingSystem.IsWindows()) lines.Add("Mode: " + info.UnixFileMode);
+            if (!OperatingSystem.IsWindows()) lines.Add("Mode: " + UnixPermissions.Format(info.UnixFileMode));
             var hidden = HiddenStore();
             if (hidden.IsSupported) lines.Add($"Hidden data: {hidden.List(path).Count:N0} item(s)");
             return string.Join(Environment.NewLine, lines);

@@ -9,7 +9,7 @@ using static LanteZo.Tests.App.DesktopStartTests;
 
 namespace LanteZo.Tests.App;
 
-/// <summary>The viewer's text encoding and the Permissions dialog's account names, as the menu entries open them.</summary>
+/// <summary>The viewer's text encoding, the Permissions dialog's account names and the Properties mode, as the menu entries open them.</summary>
 public sealed class DesktopViewerPermissionNamesTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("lantezo-app-names-").FullName;
@@ -56,6 +56,20 @@ public sealed class DesktopViewerPermissionNamesTests : IDisposable
         {
             window.Model.Execute("file.permissionsOwnership");
             await Find<SelectableTextBlock>(window, text => AutomationProperties.GetName(text) == "Owner" && text.Text == Environment.UserName, window.Model);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task PropertiesShowTheModeAsPermissionText()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var window = await OpenAsync("mode.txt", [1]);
+        try
+        {
+            File.SetUnixFileMode(Path.Join(_root, "left", "mode.txt"), (UnixFileMode)0b110_100_000);
+            window.Model.Execute("file.properties");
+            await Find<TextBlock>(window, text => text.Text?.Contains("\nMode: rw-r----- (640)") == true, window.Model);
         }
         finally { window.Close(); }
     }
