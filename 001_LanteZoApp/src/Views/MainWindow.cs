@@ -234,7 +234,8 @@ public sealed partial class MainWindow : Window
             var button = new Button { Content = MenuIconFactory.Create(id), Padding = new Thickness(6, 4) };
             ToolTip.SetTip(button, CommandTitle(id));
             Avalonia.Automation.AutomationProperties.SetName(button, CommandTitle(id));
-            button.Click += (_, _) => Model.Execute(id);
+            // As a menu entry does: the keyboard goes back to the file list first, so a dialog the button opens hands it back there.
+            button.Click += (_, _) => { ActiveView()?.List.Focus(); Model.Execute(id); };
             _commandControls.Add((button, id));
             bar.Children.Add(button);
         }

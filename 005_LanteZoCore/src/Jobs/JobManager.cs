@@ -297,7 +297,8 @@ public sealed partial class JobManager
             1 => request.Sources[0].Name,
             var n => $"{n:N0} items",
         };
-        var kind = request.Kind.ToString();
+        // The kind in words, as the terminal shows a kind: "MoveToTrash" reads "Move to trash".
+        var kind = System.Text.RegularExpressions.Regex.Replace(request.Kind.ToString(), "(?<=.)[A-Z]", m => " " + m.Value.ToLowerInvariant());
         return (what.Length == 0 ? kind : kind + " " + what)
             + (request.Destination is { } destination && request.Kind is JobKind.Copy or JobKind.Move or JobKind.Extract
                 ? " to " + destination.Path : "");

@@ -72,6 +72,7 @@ public sealed class DesktopFileCommandTests : IDisposable
             var delete = await Find<Button>(window, button => Equals(button.Content, "Delete permanently") && button.IsEffectivelyEnabled);
             delete.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Until(() => !Directory.Exists(Path.Join(Left, "old")));
+            await Until(() => window.Model.LastNotification?.Message == "Delete permanent old: Completed.", () => window.Model.LastNotification?.Message ?? "");
         }
         finally { window.Close(); }
     }
@@ -84,11 +85,16 @@ public sealed class DesktopFileCommandTests : IDisposable
         var window = await OpenAsync("draft.txt");
         try
         {
-            window.Model.Execute("file.mkdir");
+            // Opened from the toolbar, the dialog hands the keyboard back to the file list when it closes.
+            string title = window.Model.Services.Commands.Get("file.mkdir")!.Title;
+            var toolbarNew = await Find<Button>(window, button => Avalonia.Automation.AutomationProperties.GetName(button) == title);
+            toolbarNew.Focus();
+            toolbarNew.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             (await Find<TextBox>(window, box => box.IsEffectivelyVisible && box.IsEffectivelyEnabled && box.Text == "")).Text = "made";
             (await Find<Button>(window, button => Equals(button.Content, "OK"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             var listing = window.Model.ActiveTab!.Listing;
             await Until(() => Directory.Exists(Path.Join(Left, "made")) && listing.State == ListingState.Ready && listing.FindStoreIndex("made") >= 0);
+            Assert.IsType<FileListControl>(window.FocusManager?.GetFocusedElement());
             Assert.True(listing.FocusName("draft.txt"));
 
             // Rename offers the focused item's own path, its stem selected, and renames in place.
@@ -163,16 +169,16 @@ public sealed class DesktopFileCommandTests : IDisposable
         var window = await OpenAsync("deep");
         try
         {
-            // Opened from the toolbar, the dialog hands the keyboard back to that button when it closes.
+            // Opened from the toolbar; the search selects the first found row, so Go to item (or Tab to the list and Return) goes to it.
             var toolbarFind = await Find<Button>(window, button => Avalonia.Automation.AutomationProperties.GetName(button) == "Find files");
             toolbarFind.Focus();
             toolbarFind.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             (await Find<TextBox>(window, box => box.Text == "*")).Text = "*.md";
             (await Find<Button>(window, button => Equals(button.Content, "Find"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Find<TextBlock>(window, text => text.Text == "1 found.", window.Model);
-            var found = await Find<ListBox>(window, list => list.ItemCount == 1);
-            found.SelectedIndex = 0;
-            found.ContainerFromIndex(0)!.Focus();
+            await Find<Button>(window, button => Equals(button.Content, "Go to item") && button.IsEffectivelyEnabled);
+            (await Find<CheckBox>(window, box => Equals(box.Content, "Regular expression"))).Focus();
+            window.KeyPress(Key.Tab, RawInputModifiers.None, PhysicalKey.Tab, null);
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
             var tab = window.Model.ActiveTab!;
             await Until(() => tab.Path == Path.Join(Left, "deep") && tab.Listing.TryGetFocused(out var row) && row.Name == "wanted.md");
