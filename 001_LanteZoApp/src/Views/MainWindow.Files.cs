@@ -93,7 +93,9 @@ public sealed partial class MainWindow
     {
         var vm = Model;
         var items = Selection();
-        if (vm.ActiveTab?.Location is not { IsFileSystem: true } folder || items.Count == 0) return;
+        if (vm.ActiveTab is not { Location: { IsFileSystem: true } folder, Listing: var listing } || items.Count == 0) return;
+        // In the panel's order, as the terminal's bulk rename, so the counter and the preview follow what is shown.
+        items = items.OrderBy(item => (uint)listing.GetVisibleIndex(listing.FindStoreIndex(item.Name))).ToList();
         var nameMask = new TextBox { Text = "[N]", MinWidth = 200 };
         var extensionMask = new TextBox { Text = "[E]", MinWidth = 80 };
         var search = new TextBox { MinWidth = 160 };

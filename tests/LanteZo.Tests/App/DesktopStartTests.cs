@@ -61,6 +61,31 @@ public sealed class DesktopStartTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task BulkRenameNumbersTheMarkedItemsInThePanelsOrder()
+    {
+        string left = Directory.CreateDirectory(Path.Join(_root, "left")).FullName;
+        File.WriteAllText(Path.Join(left, "a.txt"), "a");
+        File.WriteAllText(Path.Join(left, "b.txt"), "b");
+        var window = ((LanteZo.App.App)Application.Current!).CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data"), Left: left, Right: left));
+        window.Show();
+        try
+        {
+            var listing = window.Model.ActiveTab!.Listing;
+            await Until(() => listing.State == ListingState.Ready && listing.TotalCount == 2);
+            // The panel shows the one read first last.
+            string read = listing.GetItemRef(0).Name;
+            listing.Sort = new SortSpec(Descending: read == "a.txt");
+            window.Model.Execute("mark.all");
+            window.Model.Execute("file.bulkRename");
+            (await Find<TextBox>(window, box => box.Text == "[N]")).Text = "[C]";
+            (await Find<Button>(window, button => Equals(button.Content, "Rename") && button.IsEffectivelyEnabled)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => File.Exists(Path.Join(left, "1.txt")) && File.Exists(Path.Join(left, "2.txt")));
+            Assert.Equal(read[..1], File.ReadAllText(Path.Join(left, "2.txt")));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task UserCommandTypedInSettingsIsSavedWhenSavePressed()
     {
         string left = Directory.CreateDirectory(Path.Join(_root, "left")).FullName;
