@@ -301,7 +301,7 @@ public sealed partial class JobManager
         var kind = System.Text.RegularExpressions.Regex.Replace(request.Kind.ToString(), "(?<=.)[A-Z]", m => " " + m.Value.ToLowerInvariant());
         return (what.Length == 0 ? kind : kind + " " + what)
             + (request.Destination is { } destination && request.Kind is JobKind.Copy or JobKind.Move or JobKind.Extract
-                ? " to " + destination.Path : "");
+                ? " to " + (request.NewName is { } name ? Path.Join(destination.Path, name) : destination.Path) : "");
     }
 
     /// <summary>Withdraws a job that changed nothing yet.</summary>

@@ -104,6 +104,8 @@ public sealed class DesktopFileCommandTests : IDisposable
             var rename = await Find<Button>(window, button => Equals(button.Content, "Rename") && button.IsEffectivelyEnabled);
             rename.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Until(() => File.Exists(Path.Join(Left, "final.txt")));
+            await Until(() => window.Model.LastNotification?.Message == "Move draft.txt to " + Path.Join(Left, "final.txt") + ": Completed.",
+                () => window.Model.LastNotification?.Message ?? "");
             Assert.False(File.Exists(Path.Join(Left, "draft.txt")));
             Assert.Equal("text", File.ReadAllText(Path.Join(Left, "final.txt")));
         }
