@@ -151,7 +151,7 @@ public sealed partial class MainWindow
         var list = new ListBox
         {
             // An info line (a save back's read-back SHA-256, say) tells what was done; warnings and errors are the problems.
-            ItemsSource = jobs.Select(j => $"{Formatters.SafeName(j.Title)} — {j.State}"
+            ItemsSource = jobs.Select(j => $"{Formatters.SafeName(j.Title)} — {j.State.Describe()}"
                 + (j.IssueTotals is { Warning: var warnings, Error: var errors } && warnings + errors > 0 ? $" — {warnings + errors:N0} problem(s)" : "")).ToList(),
             SelectedIndex = 0, MinWidth = 520, MinHeight = 120, MaxHeight = 360,
         };

@@ -50,6 +50,8 @@ public sealed class ArchiveTestIssue34Tests : IDisposable
             window.Model.Execute("app.operations");
             // The keys reach the Operations list, whose first row is chosen at open: Review problems is ready, as Return is.
             await Until(() => window.FocusManager?.GetFocusedElement() is ListBoxItem);
+            var operations = await Find<ListBox>(window, list => AutomationProperties.GetName(list) == "Operations");
+            Assert.Contains(" — Completed with issues", (string)operations.Items[0]!);
             Assert.True((await Find<Button>(window, button => Equals(button.Content, "Review problems"))).IsEnabled);
             window.KeyPress(Key.Return, RawInputModifiers.None, PhysicalKey.Enter, null);
             await Find<TextBox>(window, box => AutomationProperties.GetName(box) == "Archive member with hidden characters escaped" && box.Text == "small.txt");
