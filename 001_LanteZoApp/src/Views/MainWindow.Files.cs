@@ -93,7 +93,9 @@ public sealed partial class MainWindow
     {
         var vm = Model;
         var items = Selection();
-        if (vm.ActiveTab?.Location is not { IsFileSystem: true } folder || items.Count == 0) return;
+        if (vm.ActiveTab is not { Location: { IsFileSystem: true } folder, Listing: var listing } || items.Count == 0) return;
+        // In the panel's order, as the terminal's bulk rename, so the counter and the preview follow what is shown.
+        items = items.OrderBy(item => (uint)listing.GetVisibleIndex(listing.FindStoreIndex(item.Name))).ToList();
         var nameMask = new TextBox { Text = "[N]", MinWidth = 200 };
         var extensionMask = new TextBox { Text = "[E]", MinWidth = 80 };
         var search = new TextBox { MinWidth = 160 };
@@ -139,7 +141,7 @@ public sealed partial class MainWindow
                 problem, review,
             },
         };
-        if (await vm.Dialogs.ShowCustomAsync("Rename " + items.Count.ToString("N0") + " items", form,
+        if (await vm.Dialogs.ShowCustomAsync("Rename " + Formatters.Plural(items.Count, "item", "items"), form,
                 new DialogButtonList(new DialogButton("Rename", true, IsDefault: true), new DialogButton("Cancel", false, IsCancel: true)),
                 initialFocus: nameMask, canPrimary: () => rows.Count > 0 && rows.All(r => r.Problem is null) && rows.Any(r => r.Changes),
                 behavior: new() { DismissOnBackdrop = false }) is not true)
