@@ -155,8 +155,8 @@ public sealed partial class DiskSpaceWindow : Window
                 : "Preparing panel filter";
             _group.SelectedIndex = (int)Model.Grouping;
             var showHierarchy = _showHierarchy;
-            showHierarchy.IsVisible = tree?.GroupingDimension is not null and
-                not AnalysisGroupingDimension.None;
+            showHierarchy.IsVisible = tree is not null
+                && !AnalysisGroupingRules.UsesNamespaceProjection(tree.GroupingDimension);
             // A null focus is looked up as "". Groups and missing entries have no NodeId, so the
             // action is refused with a reason.
             Offer(showHierarchy, tree?.Items.GetValueOrDefault(Model.Selection.Focus ?? "")?.NodeId is null
@@ -393,7 +393,7 @@ public sealed partial class DiskSpaceWindow : Window
                             ? $"Identity-unverified path bytes: {focus.IdentityUnverified}. Aliases may be counted more than once."
                             : null,
                         focus.SharedElsewhere ? (focus.ChargeLocation ?? "Shared objects are charged once at their common parent.") + " Removing one alias does not promise free space." : null,
-                        tree.GroupingDimension is not AnalysisGroupingDimension.None && focus.Synthetic
+                        !AnalysisGroupingRules.UsesNamespaceProjection(tree.GroupingDimension) && focus.Synthetic
                             ? $"Current captured members: {focus.Members.Length:N0}. Mark current members captures these paths; future observations are not selected."
                             : null,
                         focus.Unknown ? "Some requested measurements or namespace entries are unknown." : null

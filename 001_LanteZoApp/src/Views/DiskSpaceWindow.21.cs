@@ -39,7 +39,7 @@ public sealed partial class DiskSpaceWindow : Window
 			// A null focus becomes an empty key, so the button is offered only when a focused item
 			// is in the tree.
 			if (Model.Tree?.Items.ContainsKey(Model.Selection.Focus ?? "") ?? false) body.Children.Add(ActionButton("Copy details", () => _ = _window.Clipboard?.SetTextAsync($"{displayedDetails}{Environment.NewLine}{exactDetails}"), "Copy the selection explanation and exact captured measurements."));
-			if (Model.Tree?.GroupingDimension != AnalysisGroupingDimension.None && Model.Tree?.Items.GetValueOrDefault(Model.Selection.Focus ?? "")?.NodeId is not null) body.Children.Add(ActionButton("Show in captured folder", () => { closer.Close(); _ = Model.ShowFocusedInHierarchyAsync(); }, "Navigate within these captured observations; the live source is not opened."));
+			if (!AnalysisGroupingRules.UsesNamespaceProjection(Model.Tree?.GroupingDimension ?? AnalysisGroupingDimension.None) && Model.Tree?.Items.GetValueOrDefault(Model.Selection.Focus ?? "")?.NodeId is not null) body.Children.Add(ActionButton("Show in captured folder", () => { closer.Close(); _ = Model.ShowFocusedInHierarchyAsync(); }, "Navigate within these captured observations; the live source is not opened."));
 			body.Children.Add(ActionButton("Mark current members", Model.MarkCurrentMembers, "Capture current real members; future observations are not selected."));
 			body.Children.Add(ActionButton("Add to review basket", Model.StageSelection, AddToBasketHelp));
 			var previewTarget = FocusedPreviewPath;

@@ -101,7 +101,7 @@ public sealed partial class DiskSpaceWindow : Window
     /// </summary>
     private static string ResultScopeName(AnalysisTree tree, string scope) =>
         scope == "scope" && tree.Snapshot.Roots.Length == 1
-            && tree.GroupingDimension == AnalysisGroupingDimension.None
+            && AnalysisGroupingRules.UsesNamespaceProjection(tree.GroupingDimension)
             ? tree.Snapshot.Roots[0].Label
             : tree.NameOf(scope);
 
@@ -311,7 +311,7 @@ public sealed partial class DiskSpaceWindow : Window
         bool hasFolder, string capacity) => refreshing
             ? "A branch refresh is already running."
         : !live ? "Available from a finished live result after its sources finish closing."
-        : grouping != AnalysisGroupingDimension.None ? "Group the results by folders, or use Rescan all."
+        : grouping is not { } shown || !AnalysisGroupingRules.UsesNamespaceProjection(shown) ? "Group the results by folders, or use Rescan all."
         : hasFolder ? capacity : RootFileRescanRefusal;
 
     internal static string UnreadIssueTip(AnalysisIssue issue) =>

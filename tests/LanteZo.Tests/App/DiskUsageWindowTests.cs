@@ -82,6 +82,10 @@ public sealed class DiskUsageWindowTests : IDisposable
             var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.Items.OfType<object>().Any(item => item.ToString() == "Folder hierarchy"));
             grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Folder hierarchy");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "All locations");
+            // The folder tree is no grouped view: at its top, the one location's row, no "Show in
+            // captured folder" leads out of it.
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "100.0 %" && t.IsEffectivelyVisible);
+            Assert.DoesNotContain(disk.GetVisualDescendants().OfType<Button>(), b => Equals(b.Content, "Show in captured folder") && b.IsEffectivelyVisible);
         }
         finally { disk.ForceClose(); main.Close(); }
     }
