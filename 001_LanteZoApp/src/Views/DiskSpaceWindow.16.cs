@@ -307,9 +307,9 @@ public sealed partial class DiskSpaceWindow : Window {
                 if (aggregated != 0) {
                     ScopeNotice = "The preview's Other subset was cleared because the complete recorded ranking can differ. Showing its captured parent.";
                 }
-                // Only folder grouping verifies its scope; other groupings keep the parent scope
-                // unchecked.
-                if (Saved.Grouping == AnalysisGroupingDimension.FolderHierarchy) {
+                // Only the captured folder tree verifies its scope; other groupings keep the
+                // parent scope unchecked.
+                if (AnalysisGroupingRules.UsesNamespaceProjection(Saved.Grouping)) {
                     ulong? scopeId = await VerifyAsync(current, parentScope, true, token);
                     // An unverified folder falls back to the whole capture.
                     nextScope = scopeId.HasValue ? AnalysisTree.Key(scopeId.GetValueOrDefault()) : "scope";
@@ -318,8 +318,8 @@ public sealed partial class DiskSpaceWindow : Window {
                         ScopeNotice = "The preview's folder could not be verified in the recorded result. Showing all captured locations; no selection was transferred.";
                     }
                 }
-                // Focus is restored only for folder grouping and only when it verifies.
-                RestoredFocus = Saved.Grouping == AnalysisGroupingDimension.FolderHierarchy
+                // Focus is restored only in the folder tree and only when it verifies.
+                RestoredFocus = AnalysisGroupingRules.UsesNamespaceProjection(Saved.Grouping)
                     ? await VerifyAsync(current, Focus, false, token)
                     : null;
                 // The with-expression returns a copy; Saved itself keeps its original scope.

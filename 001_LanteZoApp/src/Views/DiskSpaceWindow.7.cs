@@ -184,9 +184,9 @@ public sealed partial class DiskSpaceWindow : Window
             get
             {
                 var tree = Model.Tree;
-                // A branch exists only under folder grouping, and never for scopes prefixed with
-                // "other:".
-                if (tree is not { GroupingDimension: AnalysisGroupingDimension.FolderHierarchy } ||
+                // A branch exists only in the captured folder tree (no grouping or Folder
+                // hierarchy), and never for scopes prefixed with "other:".
+                if (tree is null || !AnalysisGroupingRules.UsesNamespaceProjection(tree.GroupingDimension) ||
                     Model.Selection.Scope.StartsWith("other:", StringComparison.Ordinal)) return null;
                 // Breadcrumb is the selected parent; otherwise a chart-selected child is already the branch.
                 var scope = Model.Selection.Focus is { } parent

@@ -86,6 +86,10 @@ public sealed class DiskUsageWindowTests : IDisposable
             // captured folder" leads out of it.
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "100.0 %" && t.IsEffectivelyVisible);
             Assert.DoesNotContain(disk.GetVisualDescendants().OfType<Button>(), b => Equals(b.Content, "Show in captured folder") && b.IsEffectivelyVisible);
+            // Without grouping the table is that folder tree too, so the folder shown refreshes as a branch.
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "No grouping");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "big.bin" && t.IsEffectivelyVisible);
+            await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Refresh branch") && b.IsEffectivelyEnabled);
         }
         finally { disk.ForceClose(); main.Close(); }
     }
