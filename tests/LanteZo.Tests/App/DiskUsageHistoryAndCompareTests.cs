@@ -14,7 +14,8 @@ namespace LanteZo.Tests.App;
 /// <summary>
 /// The disk-usage window, headless: a button of the history browser pressed and released in place
 /// does its action, an offline tab's comparison names each change in words and pairs the files of a
-/// root mapped under another name, and its Compare… comes back when one of eight analyses closes.
+/// root mapped under another name, still lists a removed file after its metric changes, and its
+/// Compare… comes back when one of eight analyses closes.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageHistoryAndCompareTests : IDisposable
@@ -84,6 +85,30 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
             await CompareWithSavedAsync(disk, true);
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · a.bin", StringComparison.Ordinal) == true);
+        }
+        finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AComparisonSwitchedToFileSizeStillListsARemovedFile()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        File.WriteAllBytes(Path.Join(tree, "gone.txt"), new byte[4096]);
+        var (main, live) = await _usage.OpenAndScanAsync(tree, "File paths: 2", Path.Join(_root, "data"));
+        try { await SaveAsync(live); }
+        finally { live.ForceClose(); main.Close(); }
+        File.Delete(Path.Join(tree, "gone.txt"));
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        try
+        {
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            await CompareWithSavedAsync(disk, true);
+            await Find<TextBlock>(disk, t => t.Text?.StartsWith("− Removed · gone.txt", StringComparison.Ordinal) == true);
+            // The metric's view keeps the side that reads a removed row's previous side.
+            (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Comparison metric" && c.IsEffectivelyEnabled)).SelectedIndex = 0;
+            await Find<TextBlock>(disk, t => t.Text?.Contains("\n3 definite accounting rows · 0 uncertain", StringComparison.Ordinal) == true);
+            await Find<TextBlock>(disk, t => t.Text?.StartsWith("− Removed · gone.txt", StringComparison.Ordinal) == true);
         }
         finally { disk.ForceClose(); again.Close(); }
     }
