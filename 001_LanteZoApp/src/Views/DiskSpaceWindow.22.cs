@@ -239,6 +239,8 @@ public sealed partial class DiskSpaceWindow : Window
                             loaded.Dispose();
                             throw;
                         }
+                        // A shown comparison drops an earlier attempt's failure line.
+                        if (comparing && Model.Status.StartsWith("Comparison ", StringComparison.Ordinal)) Model.SetStatus("");
                     }
                     catch (OperationCanceledException) { Model.SetStatus(comparing ?
                         "Comparison canceled. No partial comparison was published." :

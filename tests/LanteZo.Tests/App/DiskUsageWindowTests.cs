@@ -43,12 +43,19 @@ public sealed class DiskUsageWindowTests : IDisposable
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Compare observations · File size");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("\nObserved net change: +40 KB", StringComparison.Ordinal) == true);
 
+            // While it is open the rescan's tab refuses another comparison; the line goes once one is shown.
+            (await DesktopStartTests.Find<TabItem>(disk, t => Equals(t.Header, "tree (rescan)"))).IsSelected = true;
+            await CompareWithSavedAsync(disk);
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Comparison unavailable: The bounded comparison memory budget", StringComparison.Ordinal) == true);
             // The comparison's memory is given back when its tab closes, so another comparison starts.
             Click(await DesktopStartTests.Find<Button>(disk, b => AutomationProperties.GetName(b)?.StartsWith("Close tree (comparison)", StringComparison.Ordinal) == true));
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Discard comparison")));
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("File paths: 5", StringComparison.Ordinal) == true);
             await CompareWithSavedAsync(disk);
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("\nObserved net change: +40 KB", StringComparison.Ordinal) == true);
+            (await DesktopStartTests.Find<TabItem>(disk, t => Equals(t.Header, "tree (rescan)"))).IsSelected = true;
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("File paths: 5", StringComparison.Ordinal) == true && t.IsEffectivelyVisible);
+            Assert.DoesNotContain(disk.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Comparison unavailable", StringComparison.Ordinal) == true);
         }
         finally { disk.ForceClose(); main.Close(); }
     }
