@@ -575,7 +575,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
     {
         // When pathChecked is set, WhenLocationAllowed has already run both checks, including
         // ResultParentProblem.
-        if (!pathChecked && LocationRefusalShown(item.Parent) is { } refusal)
+        if (!pathChecked && (Mounted(item.Parent) ? Check(OuterPath(item.Parent)) : LocationRefusalShown(item.Parent)) is { } refusal)
         {
             StatusEvidence(refusal);
             return;

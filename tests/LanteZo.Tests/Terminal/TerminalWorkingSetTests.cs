@@ -35,6 +35,25 @@ public sealed class TerminalWorkingSetTests : TerminalSessionFixture
         Assert.DoesNotContain("Working set", created.Split('\n')[2]);
     }
 
+    /// <summary>F5 on the W page copies one local reference to TARGET: it was refused as "local-only", the words
+    /// for a place no path check had passed.</summary>
+    [Fact]
+    public void F5CopiesOneLocalReferenceOfAWorkingSet()
+    {
+        File.WriteAllText(Path.Join(Left, "a.txt"), "a\n");
+        Begin("a.txt");
+        Press("Down");
+        Press("W", KeyMods.Alt);
+        Press("F7");
+        Press("Enter");
+        Screen(text => text.Contains("Created the set"));
+        Press("F5");
+        Screen(text => text.Contains("Enter/F8 Start"));
+        Approve();
+        JobsTakenIn();
+        Assert.Equal("a\n", File.ReadAllText(Path.Join(Right, "a.txt")));
+    }
+
     /// <summary>F5 on two marked server references of a working set reviews and copies both, not only the first.</summary>
     [Fact]
     public void F5CopiesEveryMarkedServerReferenceOfAWorkingSet()
