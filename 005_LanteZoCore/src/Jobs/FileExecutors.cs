@@ -494,6 +494,8 @@ internal sealed class UndoRunner(UndoPlan plan, IFileSystemOperations fs, Action
                     bool caseOnly = string.Equals(step.From, step.To, PathUtil.SafetyComparison);
                     if (!caseOnly && fs.TryGetInfo(step.To) is not null)
                         return Result(UndoOutcomeKind.Kept, "Something else now has its old name, so it was left where it is.");
+                    // A move to another mount removed the emptied source folders; they are made again.
+                    fs.CreateDirectory(Path.GetDirectoryName(step.To)!);
                     fs.Move(step.From, step.To, false, true);
                     return Result(UndoOutcomeKind.Restored, "Put back.");
                 }

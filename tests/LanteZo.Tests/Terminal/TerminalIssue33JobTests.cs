@@ -148,6 +148,38 @@ public sealed class TerminalIssue33JobTests : TerminalSessionFixture
         Assert.DoesNotContain("a.txt", RightPanel(Screen(text => !RightPanel(text).Contains("a.txt"))));
     }
 
+    /// <summary>Undo of a folder moved (F6) to another mount puts its files back: the move had removed the emptied
+    /// source folders, and each move back failed ("Could not find a part of the path").</summary>
+    [Fact]
+    public void UndoOfAFolderMovedToAnotherMountPutsItBack()
+    {
+        var other = Directory.CreateDirectory(Path.Join("/dev/shm", "lantezo-i33-" + Guid.NewGuid().ToString("N")));
+        Directory.CreateDirectory(Path.Join(Left, "d", "e"));
+        File.WriteAllText(Path.Join(Left, "d", "e", "a.txt"), "moved\n");
+        try
+        {
+            Begin("d/");
+            Press("Tab");
+            Press("L", KeyMods.Ctrl);
+            Press("U", KeyMods.Ctrl);
+            Type(other.FullName);
+            Press("Enter");
+            Press("Tab");
+            Press("Down");
+            Press("F6");
+            Screen(text => text.Contains("Enter/F8 Start"));
+            Approve();
+            JobsTakenIn();
+            Assert.False(Directory.Exists(Path.Join(Left, "d")));
+            Press("Z", KeyMods.Ctrl);
+            Screen(text => text.Contains("Enter Undo"));
+            Press("Enter");
+            JobsTakenIn();
+            Assert.Equal("moved\n", File.ReadAllText(Path.Join(Left, "d", "e", "a.txt")));
+        }
+        finally { other.Delete(true); }
+    }
+
     /// <summary>A file deleted in one panel leaves the other panel, on the same folder, without Ctrl+R.</summary>
     [Fact]
     public void ADeleteReadsTheOtherPanelOnTheSameFolderAgain()
