@@ -102,7 +102,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
     private bool WaitForListing(Action open)
     {
-        if (Active.State != ListingState.Loading && !Active.IsRefreshing) return false;
+        if (Active.State != ListingState.Loading && !Active.IsRefreshing && _archiveRead is null) return false;
         // A later call replaces any action still waiting. A false return means the listing is
         // already settled and the caller should act now.
         _openWhenListed = open;
@@ -138,9 +138,9 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     RecoverySearchDone(listing));
             }
             // Only one deferred action is kept, and it runs only once the active listing has
-            // settled while the plain list page is showing and uncovered.
+            // settled while the plain list page is showing and uncovered, and no archive reader is opening.
             if (listing.State != ListingState.Loading && !listing.IsRefreshing &&
-                _openWhenListed is { } open && _page == Page.List && !Covered)
+                _openWhenListed is { } open && _page == Page.List && !Covered && _archiveRead is null)
             {
                 _openWhenListed = null;
                 _status = string.Empty;

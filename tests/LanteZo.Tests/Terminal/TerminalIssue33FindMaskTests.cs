@@ -65,6 +65,25 @@ public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
         Assert.Contains("a1.txt", done);
     }
 
+    /// <summary>F5 Copy one on a found 7z member opens its extract review: the archive's reader, opened for the
+    /// jump, came ready after the review had opened, and closed it.</summary>
+    [Fact]
+    public void CopyOneOfAFound7zMemberOpensItsExtractReview()
+    {
+        File.WriteAllText(Path.Join(_root, "m7.txt"), "member\n");
+        TerminalKeyTests.Tool("7z", "a", Path.Join(Left, "pack.7z"), Path.Join(_root, "m7.txt"));
+        Type("f");
+        Press("Up");
+        Text(" ");
+        Press("Down");
+        Press("U", KeyMods.Control);
+        Type("m7.txt");
+        Press("Enter");
+        Screen(text => text.Contains("pack.7z/m7.txt"));
+        Press("F5");
+        Assert.Contains("Enter Extract", Screen(text => text.Contains("Enter Extract") && text.Contains("Ready.")));
+    }
+
     /// <summary>A /regex/ mask marks the files whose names it matches, and an invalid one is reported as a mask is, on the mark
     /// prompt and on the filter prompt.</summary>
     [Fact]
