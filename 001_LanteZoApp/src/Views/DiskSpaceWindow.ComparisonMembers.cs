@@ -315,7 +315,11 @@ public sealed partial class DiskSpaceWindow
                 await using (previous)
                 {
                     ImmutableDictionary<string, string>? mapping = null;
-                    if (mapStructure.IsChecked == true)
+                    // When no recorded root pairs automatically, the mapping review opens unasked.
+                    bool maps;
+                    try { maps = AnalysisComparison.MapRoots(previous.Descriptor.Roots, previous.Descriptor.Identity, _source.Descriptor.Roots, _source.Descriptor.Identity, null).Count > 0; }
+                    catch (InvalidOperationException) { maps = false; }
+                    if (mapStructure.IsChecked == true || !maps)
                     {
                         mapping = await _window.ReviewRootMappingAsync(previous.Descriptor.Roots, _source.Descriptor.Roots);
                         // A declined mapping review abandons the comparison.

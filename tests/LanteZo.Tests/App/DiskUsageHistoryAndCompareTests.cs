@@ -57,14 +57,10 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             (await Find<TabItem>(disk, t => Equals(t.Header, "tree"))).IsSelected = true;
             await SaveAsync(disk);
             await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
-            // The rescan's root does not match the saved first scan's at once; mapped, the comparison
-            // is shown and the failure line leaves the offline tab.
-            await CompareWithSavedAsync(disk, false);
-            await Find<TextBlock>(disk, t => t.Text?.StartsWith("Comparison unavailable: ", StringComparison.Ordinal) == true);
-            await CompareWithSavedAsync(disk, true);
+            // The rescan's root does not match the saved first scan's at once, so the mapping review
+            // opens unasked; mapped, the comparison is shown.
+            await CompareWithSavedAsync(disk);
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · ", StringComparison.Ordinal) == true);
-            (await Find<TabItem>(disk, t => Equals(t.Header, "tree (history)"))).IsSelected = true;
-            await Until(() => !disk.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("Comparison unavailable", StringComparison.Ordinal) == true));
         }
         finally { disk.ForceClose(); again.Close(); }
     }
@@ -83,7 +79,7 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
         try
         {
             await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
-            await CompareWithSavedAsync(disk, true);
+            await CompareWithSavedAsync(disk);
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · a.bin", StringComparison.Ordinal) == true);
         }
         finally { disk.ForceClose(); again.Close(); }
@@ -103,7 +99,7 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
         try
         {
             await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
-            await CompareWithSavedAsync(disk, true);
+            await CompareWithSavedAsync(disk);
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("− Removed · gone.txt", StringComparison.Ordinal) == true);
             // The metric's view keeps the side that reads a removed row's previous side.
             (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Comparison metric" && c.IsEffectivelyEnabled)).SelectedIndex = 0;
@@ -139,15 +135,13 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
         await Find<TextBlock>(disk, t => t.Text?.Contains("Saved", StringComparison.Ordinal) == true && t.Text.Contains(".fcdsa", StringComparison.Ordinal));
     }
 
-    /// <summary>Compare… in the offline tab with the saved analysis as Previous, its root mapped to the current root when asked.</summary>
-    private static async Task CompareWithSavedAsync(DiskSpaceWindow disk, bool map)
+    /// <summary>Compare… in the offline tab with the saved analysis as Previous, its root mapped to the current root in the review.</summary>
+    private static async Task CompareWithSavedAsync(DiskSpaceWindow disk)
     {
         DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Compare…") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
         DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Browse saved analyses")));
         (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved analyses" && c.ItemCount > 0)).SelectedIndex = 0;
-        (await Find<CheckBox>(disk, c => Equals(c.Content, "Map recorded roots explicitly"))).IsChecked = map;
         DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Compare observations") && b.IsEffectivelyEnabled));
-        if (!map) return;
         (await Find<ComboBox>(disk, c => c.Items.OfType<object>().FirstOrDefault()?.ToString() == "Leave unmapped")).SelectedIndex = 1;
         DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Compare mapped observations") && b.IsEffectivelyEnabled));
     }
