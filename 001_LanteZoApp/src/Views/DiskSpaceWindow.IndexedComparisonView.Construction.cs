@@ -47,7 +47,7 @@ public sealed partial class DiskSpaceWindow
             _metric = Choice("Comparison metric", ["File size", "Unique file size", "On disk — reported", "Files"], (int)result.Metric);
             _queryText = new TextBox { Watermark = "Query both captured sides…", MinWidth = 220, MaxLength = 8192 };
             AutomationProperties.SetName(_queryText, "Comparison query");
-            _querySide = Choice("Query side", ["Current; Previous for removed rows", "Current side", "Previous side", "Either side"], (int)AnalysisComparisonSide.Either);
+            _querySide = Choice("Query side", ["Current; Previous for removed rows", "Current side", "Previous side", "Either side"], (int)_applied.QuerySide);
             _cohort = Choice("Comparison cohort", ["All changes", "Growing", "Shrinking", "Added", "Removed", "Moved", "Attribution", "Replaced", "Metadata changed", "No observed metadata change", "Unknown / previously unknown"], 0);
             _order = Choice("Comparison order", ["Absolute difference", "Relative change", "Current amount", "Path"], 0);
             _appliedDescription = Text("");

@@ -101,6 +101,8 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
             await CompareWithSavedAsync(disk);
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("− Removed · gone.txt", StringComparison.Ordinal) == true);
+            // The side box shows the side the applied view reads.
+            Assert.Equal("Current; Previous for removed rows", (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Query side")).SelectedItem);
             // The metric's view keeps the side that reads a removed row's previous side.
             (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Comparison metric" && c.IsEffectivelyEnabled)).SelectedIndex = 0;
             await Find<TextBlock>(disk, t => t.Text?.Contains("\n3 definite accounting rows · 0 uncertain", StringComparison.Ordinal) == true);
