@@ -239,8 +239,9 @@ public sealed partial class DiskSpaceWindow : Window
                             loaded.Dispose();
                             throw;
                         }
-                        // A shown comparison drops an earlier attempt's failure line.
-                        if (comparing && Model.Status.StartsWith("Comparison ", StringComparison.Ordinal)) Model.SetStatus("");
+                        // A shown comparison or inventory drops an earlier attempt's failure or cancel line.
+                        if (Model.Status.StartsWith(comparing ? "Comparison " : "Inventory was not opened: ", StringComparison.Ordinal) ||
+                            !comparing && Model.Status == "Opening the inventory was canceled.") Model.SetStatus("");
                     }
                     catch (OperationCanceledException) { Model.SetStatus(comparing ?
                         "Comparison canceled. No partial comparison was published." :

@@ -61,6 +61,31 @@ public sealed class DiskUsageWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task AFailedOpenLineGoesOnceASavedAnalysisOpens()
+    {
+        var (main, disk) = await OpenAndScanAsync(Tree(), "File paths: 4");
+        try
+        {
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save…") && b.IsEffectivelyEnabled));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save new inventory")));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains(".fcdsa", StringComparison.Ordinal) == true);
+            // A missing name fails; the saved name, prefilled next time, opens.
+            var open = (await DesktopStartTests.Find<AnalysisActions>(disk, m => m.IsEffectivelyVisible)).Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "Open saved…"));
+            Click(open);
+            (await DesktopStartTests.Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Saved inventory filename")).Text = "missing.fcdsa";
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Open observations") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Inventory was not opened: ", StringComparison.Ordinal) == true);
+            Click(open);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Open observations") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TabItem>(disk, t => Equals(t.Header, "tree (imported)"));
+            (await DesktopStartTests.Find<TabItem>(disk, t => Equals(t.Header, "tree"))).IsSelected = true;
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.Contains("File paths: 4", StringComparison.Ordinal) == true && t.IsEffectivelyVisible);
+            Assert.DoesNotContain(disk.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Inventory was not opened", StringComparison.Ordinal) == true);
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task HistoryTurnedOnInSettingsIsKeptAndListsEachFinishedScan()
     {
         var tree = Tree();
