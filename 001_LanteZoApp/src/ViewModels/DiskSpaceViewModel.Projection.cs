@@ -8,11 +8,11 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
 {
     /// <summary>
     /// The snapshot a rebuild draws from: the live session's (its final result once finished),
-    /// else the captured owner, else the lease already shown. Null when only a plain observation
-    /// is held.
+    /// else the captured owner, else the lease already shown, else the opened inventory. Null when
+    /// only a plain observation is held.
     /// </summary>
     private AnalysisSnapshotLease? AcquireProjectionLease()
-        => _session is { } session ? session.AcquireSnapshot() : (_capturedOwner ?? _lease)?.Retain();
+        => _session is { } session ? session.AcquireSnapshot() : (_capturedOwner ?? _lease)?.Retain() ?? _inventory?.Retain();
 
     /// <summary>
     /// Builds the tree for the query, root, panel filter and grouping, then the table of the

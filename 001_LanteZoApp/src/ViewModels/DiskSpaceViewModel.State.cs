@@ -203,6 +203,8 @@ public sealed partial class DiskSpaceViewModel
         _lease = null;
         _capturedOwner?.Dispose();
         _capturedOwner = null;
+        _inventory?.Dispose();
+        _inventory = null;
         _comparisonPrevious?.Dispose();
         _comparisonCurrent?.Dispose();
         _restoredComparisonQuery?.Dispose();

@@ -5,7 +5,9 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
+using LanteZo.App.ViewModels;
 using LanteZo.App.Views;
+using LanteZo.Core.Analysis;
 using Xunit;
 using static LanteZo.Tests.App.DesktopStartTests;
 
@@ -15,7 +17,8 @@ namespace LanteZo.Tests.App;
 /// The disk-usage window, headless: a button of the history browser pressed and released in place
 /// does its action, an offline tab's comparison names each change in words and pairs the files of a
 /// root mapped under another name, still lists a removed file after its metric changes, and its
-/// Compare… comes back when one of eight analyses closes.
+/// Compare… comes back when one of eight analyses closes; a tab opened from a saved analysis
+/// compares with another.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageHistoryAndCompareTests : IDisposable
@@ -128,6 +131,35 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             await Until(() => compare.IsEnabled, () => disk.SessionCount + " analyses");
         }
         finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ATabOpenedFromASavedAnalysisComparesWithAnother()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName, data = Path.Join(_root, "data");
+        foreach (var (name, size) in new[] { ("before.fcdsa", 8192), ("after.fcdsa", 16384) })
+        {
+            File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[size]);
+            var (main, live) = await _usage.OpenAndScanAsync(tree, "File paths: 1", data);
+            try
+            {
+                DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Save…") && b.IsEffectivelyEnabled));
+                (await Find<TextBox>(live, t => AutomationProperties.GetName(t) == "Inventory filename")).Text = name;
+                DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Save new inventory")));
+                await Find<TextBlock>(live, t => t.Text?.StartsWith("Saved " + name, StringComparison.Ordinal) == true);
+                if (size == 8192) continue;
+                // Opened as Open saved… opens it, the tab's model compares with the earlier analysis.
+                using var shell = new DiskSpaceViewModel(main.Model.Services);
+                using var opened = await shell.OpenSavedAsync(name);
+                Assert.True(opened.CanCompare);
+                using var revision = opened.CaptureDisplayedRevision();
+                using var inputs = await opened.PrepareComparisonAsync("before.fcdsa", null, revision, opened.Metric, default);
+                // The two scans' roots do not pair by themselves: mapped as the review maps them.
+                using var compared = await inputs.BuildAsync(new Dictionary<string, string> { [inputs.PreviousRoots[0].Id] = inputs.CurrentRoots[0].Id }, default);
+                Assert.Contains(compared.Comparison!.Rows, row => row.Change == AnalysisChange.Growing && row.Current!.Paths.Single().EndsWith("one.dat", StringComparison.Ordinal));
+            }
+            finally { live.ForceClose(); main.Close(); }
+        }
     }
 
     private static async Task SaveAsync(DiskSpaceWindow disk)
