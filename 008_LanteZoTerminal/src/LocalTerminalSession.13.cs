@@ -506,7 +506,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _page = Page.Panels;
         }
         else if (PromptKey("filter", key) != PromptOutcome.Unhandled) return;
-        else Edit(key, text);
+        else if (Edit(key, text)) _status = "";
     }
 
     private void MarkMaskKey(KeyChord key, string text)
@@ -531,7 +531,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _page = Page.Panels;
         }
         else if (PromptKey("mask", key) != PromptOutcome.Unhandled) return;
-        else Edit(key, text);
+        else if (Edit(key, text)) _status = "";
     }
 
     private void OpenDuplicateReview()

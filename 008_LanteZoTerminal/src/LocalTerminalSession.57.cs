@@ -290,6 +290,7 @@ internal sealed partial class LocalTerminalSession : System.IDisposable
                 {
                     if (store.IsReadOnly) { _workingSetProblem = "This working set state is read-only."; return; }
                     var added = store.Add(target, pending);
+                    foreach (var panel in _panels) if (ResultSetProvider.LocationOf(target).Equals(panel.Location)) RefreshWhenShown(panel);
                     // Worked example: 10 pending with 7 added reports "Added 7 references; 3
                     // already present or beyond the set limit."
                     _workingSetProblem = $"Added {UiCount(added)} {(added == 1 ? "reference" : "references")}; {UiCount(pending.Length - added)} already present or beyond the set limit. Originals stay.";

@@ -85,7 +85,7 @@ public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
     }
 
     /// <summary>A /regex/ mask marks the files whose names it matches, and an invalid one is reported as a mask is, on the mark
-    /// prompt and on the filter prompt.</summary>
+    /// prompt and on the filter prompt, until the field is edited.</summary>
     [Fact]
     public void RegexMaskMarksMatchingNamesAndAnInvalidOneIsReported()
     {
@@ -99,10 +99,14 @@ public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
         Type("/[/");
         Press("Enter");
         Assert.Contains("The regular expression is not valid", Screen(text => text.Contains("regular expression")));
+        Press("U", KeyMods.Control);
+        Assert.DoesNotContain("regular expression", Screen(_ => true));
         Press("Escape");
         Text("/");
         Type("a|b|c");
         Press("Enter");
         Assert.Contains("at most one '|'", Screen(text => text.Contains("'|'")));
+        Press("Back");
+        Assert.DoesNotContain("'|'", Screen(_ => true));
     }
 }

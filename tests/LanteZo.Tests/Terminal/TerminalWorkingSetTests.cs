@@ -54,6 +54,30 @@ public sealed class TerminalWorkingSetTests : TerminalSessionFixture
         Assert.Equal("a\n", File.ReadAllText(Path.Join(Right, "a.txt")));
     }
 
+    /// <summary>References added from the other panel (Alt+W, Enter on the set) show in the panel that lists the set:
+    /// the set's panel was not read again.</summary>
+    [Fact]
+    public void ReferencesAddedFromTheOtherPanelShowInTheSetsPanel()
+    {
+        File.WriteAllText(Path.Join(Left, "a.txt"), "a\n");
+        File.WriteAllText(Path.Join(Right, "c.txt"), "c\n");
+        Begin("a.txt");
+        Press("Down");
+        Press("W", KeyMods.Alt);
+        Press("F7");
+        Press("Enter");
+        Press("P");
+        Screen(text => text.Contains("Working set opened"));
+        Press("Tab");
+        Press("Down");
+        Press("W", KeyMods.Alt);
+        Press("Enter");
+        Press("Escape");
+        Press("Escape");
+        bool setPanelListsC(string text) => text.Split('\n').Any(line => line.Contains('│') && line.Split('│')[0].Contains("c.txt"));
+        Assert.True(setPanelListsC(Screen(setPanelListsC)));
+    }
+
     /// <summary>F5 on two marked server references of a working set reviews and copies both, not only the first.</summary>
     [Fact]
     public void F5CopiesEveryMarkedServerReferenceOfAWorkingSet()
