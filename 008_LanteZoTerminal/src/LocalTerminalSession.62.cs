@@ -73,6 +73,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         {
             if (Stop.IsCancellationRequested) return;
             Data = data;
+            // A pair with no text view opens on its hex runs, as the viewer opens a binary file.
+            Hex |= data.LeftText is null;
             Problem = null;
             Settled?.Invoke();
         }

@@ -137,6 +137,27 @@ public sealed class TerminalSessionTests : TerminalSessionFixture
         }));
     }
 
+    /// <summary>I on a text file and a binary namesake shows the hex runs and why there is no text view: it showed
+    /// "Text lines match" in a text view the pair does not have.</summary>
+    [Fact]
+    public void ICompareWithABinaryFileOpensOnItsHexRuns()
+    {
+        File.WriteAllBytes(Path.Join(Right, "notes.txt"), [0, 1, 2, 0, 104, 105, 10]);
+        Press("Tab");
+        _session.OnKey(new KeyChord("R", KeyMods.Ctrl), "");
+        Screen(text => text.Split("notes.txt").Length == 3);
+        Press("Tab");
+        Press("Down");
+        Press("I");
+        var shown = Screen(text =>
+        {
+            if (text.Contains("Wait for the other")) Press("I");
+            return text.Contains("hex run");
+        });
+        Assert.Contains("looks binary", shown);
+        Assert.DoesNotContain("Text lines match", shown);
+    }
+
     [Fact]
     public void F2RenamesAndShiftF8DeletesForGood()
     {
