@@ -379,6 +379,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     {
                         _viewerSearchMatch = found;
                         viewer.JumpToHit(found, HitLength(viewer, pattern), _width);
+                        EnsureViewerLine();
                         // n repeats the direction of the original search, so the hint swaps after
                         // a backward search.
                         _viewerMessage = $"Found at 0x{found:X}{(_viewerSearchBackward ? "   n previous   N next" : "   n next   N previous")}";

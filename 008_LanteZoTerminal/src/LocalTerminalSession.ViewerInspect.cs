@@ -40,6 +40,7 @@ internal sealed partial class LocalTerminalSession
                 return;
             }
             viewer.Jump(target.Value, null);
+            EnsureViewerLine();
             _viewerMessage = $"Byte offset 0x{target.Value:X}";
             return;
         }

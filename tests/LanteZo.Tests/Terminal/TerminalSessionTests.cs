@@ -73,6 +73,27 @@ public sealed class TerminalSessionTests : TerminalSessionFixture
         Assert.Contains("hello from the left panel", Screen(text => text.Contains("hello")));
     }
 
+    /// <summary>A viewer search hit and a byte go-to show the line they land on: the line number stayed "…" until
+    /// the next scroll key.</summary>
+    [Fact]
+    public void AViewerSearchHitAndAByteGoToShowTheirLineNumbers()
+    {
+        File.WriteAllText(Path.Join(Left, "lines.txt"), "one\ntwo\nthree\nfour\n");
+        Press("R", KeyMods.Ctrl);
+        Screen(text => text.Contains("lines.txt"));
+        Press("Down");
+        Press("F3");
+        Screen(text => text.Contains("three"));
+        Text("/");
+        Type("four");
+        Press("Enter");
+        Assert.Contains("line 4 at", Screen(text => text.Contains("line 4 at")));
+        Text(":");
+        Type("0x4");
+        Press("Enter");
+        Assert.Contains("line 2 at", Screen(text => text.Contains("line 2 at")));
+    }
+
     [Fact]
     public void F7EnterWhileCheckingWaitsForReadyThenCreates()
     {
