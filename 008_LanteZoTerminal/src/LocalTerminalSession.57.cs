@@ -327,6 +327,7 @@ internal sealed partial class LocalTerminalSession : System.IDisposable
         {
             if (store.IsReadOnly) { _workingSetProblem = "This working set state is read-only."; return; }
             var removed = current.Remove(new[] { item });
+            foreach (var panel in _panels) if (ResultSetProvider.LocationOf(current).Equals(panel.Location)) RefreshWhenShown(panel);
             // The index is clamped after removal so it stays in range. When the set becomes empty
             // it rests at 0, and the Count check above returns before indexing.
             _workingSetItemIndex = Math.Clamp(_workingSetItemIndex, 0, Math.Max(0, current.Count - 1));

@@ -54,10 +54,10 @@ public sealed class TerminalWorkingSetTests : TerminalSessionFixture
         Assert.Equal("a\n", File.ReadAllText(Path.Join(Right, "a.txt")));
     }
 
-    /// <summary>References added from the other panel (Alt+W, Enter on the set) show in the panel that lists the set:
-    /// the set's panel was not read again.</summary>
+    /// <summary>References added from the other panel (Alt+W, Enter on the set) and removed on the W page (F8) show in
+    /// the panel that lists the set: the set's panel was not read again.</summary>
     [Fact]
-    public void ReferencesAddedFromTheOtherPanelShowInTheSetsPanel()
+    public void ReferencesAddedOrRemovedElsewhereShowInTheSetsPanel()
     {
         File.WriteAllText(Path.Join(Left, "a.txt"), "a\n");
         File.WriteAllText(Path.Join(Right, "c.txt"), "c\n");
@@ -74,8 +74,14 @@ public sealed class TerminalWorkingSetTests : TerminalSessionFixture
         Press("Enter");
         Press("Escape");
         Press("Escape");
-        bool setPanelListsC(string text) => text.Split('\n').Any(line => line.Contains('│') && line.Split('│')[0].Contains("c.txt"));
-        Assert.True(setPanelListsC(Screen(setPanelListsC)));
+        int setPanelRows(string text) => text.Split('\n').Count(line => line.Contains('│') && line.Split('│')[0].Contains(".txt"));
+        Assert.Equal(2, setPanelRows(Screen(text => setPanelRows(text) == 2)));
+        Press("W");
+        Press("Enter");
+        Press("F8");
+        Press("Escape");
+        Press("Escape");
+        Assert.Equal(1, setPanelRows(Screen(text => setPanelRows(text) == 1)));
     }
 
     /// <summary>F5 on two marked server references of a working set reviews and copies both, not only the first.</summary>
