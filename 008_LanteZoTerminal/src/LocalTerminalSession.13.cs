@@ -379,6 +379,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     {
                         _viewerSearchMatch = found;
                         viewer.JumpToHit(found, HitLength(viewer, pattern), _width);
+                        EnsureViewerLine();
                         // n repeats the direction of the original search, so the hint swaps after
                         // a backward search.
                         _viewerMessage = $"Found at 0x{found:X}{(_viewerSearchBackward ? "   n previous   N next" : "   n next   N previous")}";
@@ -506,7 +507,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _page = Page.Panels;
         }
         else if (PromptKey("filter", key) != PromptOutcome.Unhandled) return;
-        else Edit(key, text);
+        else if (Edit(key, text)) _status = "";
     }
 
     private void MarkMaskKey(KeyChord key, string text)
@@ -531,7 +532,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
             _page = Page.Panels;
         }
         else if (PromptKey("mask", key) != PromptOutcome.Unhandled) return;
-        else Edit(key, text);
+        else if (Edit(key, text)) _status = "";
     }
 
     private void OpenDuplicateReview()

@@ -290,6 +290,7 @@ internal sealed partial class LocalTerminalSession : System.IDisposable
                 {
                     if (store.IsReadOnly) { _workingSetProblem = "This working set state is read-only."; return; }
                     var added = store.Add(target, pending);
+                    foreach (var panel in _panels) if (ResultSetProvider.LocationOf(target).Equals(panel.Location)) RefreshWhenShown(panel);
                     // Worked example: 10 pending with 7 added reports "Added 7 references; 3
                     // already present or beyond the set limit."
                     _workingSetProblem = $"Added {UiCount(added)} {(added == 1 ? "reference" : "references")}; {UiCount(pending.Length - added)} already present or beyond the set limit. Originals stay.";
@@ -326,6 +327,7 @@ internal sealed partial class LocalTerminalSession : System.IDisposable
         {
             if (store.IsReadOnly) { _workingSetProblem = "This working set state is read-only."; return; }
             var removed = current.Remove(new[] { item });
+            foreach (var panel in _panels) if (ResultSetProvider.LocationOf(current).Equals(panel.Location)) RefreshWhenShown(panel);
             // The index is clamped after removal so it stays in range. When the set becomes empty
             // it rests at 0, and the Count check above returns before indexing.
             _workingSetItemIndex = Math.Clamp(_workingSetItemIndex, 0, Math.Max(0, current.Count - 1));

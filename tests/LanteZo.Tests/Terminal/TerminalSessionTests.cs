@@ -73,6 +73,27 @@ public sealed class TerminalSessionTests : TerminalSessionFixture
         Assert.Contains("hello from the left panel", Screen(text => text.Contains("hello")));
     }
 
+    /// <summary>A viewer search hit and a byte go-to show the line they land on: the line number stayed "…" until
+    /// the next scroll key.</summary>
+    [Fact]
+    public void AViewerSearchHitAndAByteGoToShowTheirLineNumbers()
+    {
+        File.WriteAllText(Path.Join(Left, "lines.txt"), "one\ntwo\nthree\nfour\n");
+        Press("R", KeyMods.Ctrl);
+        Screen(text => text.Contains("lines.txt"));
+        Press("Down");
+        Press("F3");
+        Screen(text => text.Contains("three"));
+        Text("/");
+        Type("four");
+        Press("Enter");
+        Assert.Contains("line 4 at", Screen(text => text.Contains("line 4 at")));
+        Text(":");
+        Type("0x4");
+        Press("Enter");
+        Assert.Contains("line 2 at", Screen(text => text.Contains("line 2 at")));
+    }
+
     [Fact]
     public void F7EnterWhileCheckingWaitsForReadyThenCreates()
     {
@@ -135,6 +156,27 @@ public sealed class TerminalSessionTests : TerminalSessionFixture
             if (text.Contains("Wait for the other")) Press("I");
             return text.Contains("right panel");
         }));
+    }
+
+    /// <summary>I on a text file and a binary namesake shows the hex runs and why there is no text view: it showed
+    /// "Text lines match" in a text view the pair does not have.</summary>
+    [Fact]
+    public void ICompareWithABinaryFileOpensOnItsHexRuns()
+    {
+        File.WriteAllBytes(Path.Join(Right, "notes.txt"), [0, 1, 2, 0, 104, 105, 10]);
+        Press("Tab");
+        _session.OnKey(new KeyChord("R", KeyMods.Ctrl), "");
+        Screen(text => text.Split("notes.txt").Length == 3);
+        Press("Tab");
+        Press("Down");
+        Press("I");
+        var shown = Screen(text =>
+        {
+            if (text.Contains("Wait for the other")) Press("I");
+            return text.Contains("hex run");
+        });
+        Assert.Contains("looks binary", shown);
+        Assert.DoesNotContain("Text lines match", shown);
     }
 
     [Fact]
