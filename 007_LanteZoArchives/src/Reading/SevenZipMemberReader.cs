@@ -87,11 +87,12 @@ internal sealed class SevenZipMemberReader : IMemberReader
         }
     }
 
-    /// <summary>The member's compression method; SharpCompress names none for a coder it does not know, 7zAES among them.</summary>
+    /// <summary>The member's compression method; SharpCompress names none for a coder it does not know, 7zAES among them, nor for an empty file, which has no folder.</summary>
     private static string? Method(IArchiveEntry entry)
     {
         try { return entry.CompressionType.ToString(); }
         catch (SharpCompress.Common.InvalidFormatException) { return entry.IsEncrypted ? "7zAES" : null; }
+        catch (ArgumentNullException) { return null; }
     }
 
     public Stream Open(int index, CancellationToken ct)

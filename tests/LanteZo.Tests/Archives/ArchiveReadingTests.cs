@@ -74,6 +74,16 @@ public class ArchiveReadingTests : IDisposable
     }
 
     [Fact]
+    public void ASevenZipWithAnEmptyFileListsIt()
+    {
+        Write("in/data.bin", 1000);
+        File.WriteAllBytes(Path.Combine(_dir, "in", "empty.txt"), []);
+        SevenZip("a", "e.7z", "in");
+
+        Assert.Equal(0, Named(List(_archives, Root(Path.Combine(_dir, "e.7z")).WithPath("in")), "empty.txt").Size);
+    }
+
+    [Fact]
     public void APasswordedSevenZipNeedsItsPasswordRefusesAWrongOneAndReadsWithTheRightOne()
     {
         var data = Write("secret.bin", 5000);
