@@ -124,21 +124,26 @@ internal abstract class StrictDecoderStream : Stream
         public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 
-    /// <summary>Hands back bytes already read from the input before the rest of it.</summary>
+    /// <summary>
+    /// Hands back bytes already read from the input before the rest of it, which it reads in gathered
+    /// chunks: the BZip2 decoder asks for one byte at a time, and a job's input exchanges each read with the host.
+    /// </summary>
     private protected sealed class Replayed(byte[] head, Stream rest) : Stream
     {
-        private int offset;
+        private readonly byte[] gathered = new byte[ArchiveFormats.ByteCopyBuffer];
+        private byte[] held = head;
+        private int offset, count = head.Length;
+
+        /// <summary>The bytes read from the input and not yet handed back.</summary>
+        internal int Left => count - offset;
 
         public override int Read(Span<byte> buffer)
         {
-            if (offset < head.Length)
-            {
-                int take = Math.Min(buffer.Length, head.Length - offset);
-                head.AsSpan(offset, take).CopyTo(buffer);
-                offset += take;
-                return take;
-            }
-            return rest.Read(buffer);
+            if (offset == count && !buffer.IsEmpty) (held, offset, count) = (gathered, 0, rest.Read(gathered));
+            int take = Math.Min(buffer.Length, count - offset);
+            held.AsSpan(offset, take).CopyTo(buffer);
+            offset += take;
+            return take;
         }
 
         public override int Read(byte[] buffer, int start, int count) => Read(buffer.AsSpan(start, count));
@@ -160,6 +165,8 @@ internal abstract class StrictDecoderStream : Stream
 /// </summary>
 internal sealed class StrictBzip2ReadStream : StrictDecoderStream
 {
+    private readonly Replayed replayed;
+
     internal StrictBzip2ReadStream(Stream source, CancellationToken ct)
         : this(source, WholeLength(source), ct)
     {
@@ -173,8 +180,16 @@ internal sealed class StrictBzip2ReadStream : StrictDecoderStream
             head[0] != (byte)'B' || head[1] != (byte)'Z' || head[2] != (byte)'h' || head[3] is < (byte)'1' or > (byte)'9')
             throw Malformed(null);
         BlockSize = (byte)(head[3] - '0');
-        Start(BZip2Stream.Create(new Replayed(head, Input), SharpCompress.Compressors.CompressionMode.Decompress,
+        Start(BZip2Stream.Create(replayed = new Replayed(head, Input), SharpCompress.Compressors.CompressionMode.Decompress,
             decompressConcatenated: false, leaveOpen: true, tolerateTruncatedStream: false));
+    }
+
+    /// <summary>Bytes gathered from the input past the stream's end are trailing data, as bytes never read are.</summary>
+    public override int Read(Span<byte> buffer)
+    {
+        int read = base.Read(buffer);
+        if (read == 0 && !buffer.IsEmpty && replayed.Left != 0) throw Malformed(null);
+        return read;
     }
 
     internal byte BlockSize { get; }
@@ -269,11 +284,13 @@ internal sealed class StrictPpmdReadStream : StrictDecoderStream
 /// <summary>
 /// Writes one BZip2 stream. The encoder packs 900 kB blocks, so only block size 9 can be written;
 /// any other is refused rather than silently changed. Dispose ends the stream; after Abort it is
-/// left unfinished.
+/// left unfinished. The encoder writes a few bytes at a time, so its output is gathered before it
+/// reaches the stage (a stage proxy exchanges each write with the host).
 /// </summary>
 internal sealed class StrictBzip2WriteStream : Stream
 {
     private readonly BZip2Stream encoder;
+    private readonly BufferedStream gathered;
     private readonly CancellationToken ct;
     private long consumed;
     private bool aborted, disposed;
@@ -284,7 +301,8 @@ internal sealed class StrictBzip2WriteStream : Stream
         if (blockSize != 9)
             throw new ArchiveWriteException(ArchiveWriteReason.UnsupportedFeature, "Only BZip2 block size 9 can be written.");
         this.ct = ct;
-        encoder = BZip2Stream.Create(output, SharpCompress.Compressors.CompressionMode.Compress, decompressConcatenated: false, leaveOpen: true, tolerateTruncatedStream: false);
+        gathered = new BufferedStream(output, ArchiveFormats.ByteCopyBuffer);
+        encoder = BZip2Stream.Create(gathered, SharpCompress.Compressors.CompressionMode.Compress, decompressConcatenated: false, leaveOpen: true, tolerateTruncatedStream: false);
     }
 
     public override void Write(ReadOnlySpan<byte> buffer)
@@ -306,7 +324,7 @@ internal sealed class StrictBzip2WriteStream : Stream
         if (disposing && !disposed)
         {
             disposed = true;
-            if (!aborted) encoder.Dispose();
+            if (!aborted) { encoder.Dispose(); gathered.Flush(); }
         }
         base.Dispose(disposing);
     }

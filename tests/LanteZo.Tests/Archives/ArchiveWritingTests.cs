@@ -136,6 +136,34 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         }
     }
 
+    /// <summary>A job's stage and inputs exchange each write and read with the host, so a bzip2 file (its coder writes and
+    /// reads a byte or two at a time) is written and read back in gathered chunks, and whole: a 5 MB file took minutes.</summary>
+    [Fact]
+    public void ABzip2FileIsWrittenAndReadInGatheredChunks()
+    {
+        var data = new byte[1_000_000];
+        new Random(1).NextBytes(data);
+        var stage = new CountedStage();
+        using (var bzip2 = new StrictBzip2WriteStream(stage, 9, default)) bzip2.Write(data);
+        Assert.InRange(stage.Writes, 1, 100);
+        stage.Position = 0;
+        using var read = new MemoryStream();
+        using (var decoded = new StrictBzip2ReadStream(stage, default)) decoded.CopyTo(read);
+        Assert.Equal(data, read.ToArray());
+        Assert.InRange(stage.Reads, 1, 100);
+    }
+
+    private sealed class CountedStage : MemoryStream
+    {
+        internal int Writes { get; private set; }
+        internal int Reads { get; private set; }
+        public override int Read(byte[] buffer, int offset, int count) { Reads++; return base.Read(buffer, offset, count); }
+        public override int Read(Span<byte> buffer) { Reads++; return base.Read(buffer); }
+        public override void Write(byte[] buffer, int offset, int count) { Writes++; base.Write(buffer, offset, count); }
+        public override void Write(ReadOnlySpan<byte> buffer) { Writes++; base.Write(buffer); }
+        public override void WriteByte(byte value) { Writes++; base.WriteByte(value); }
+    }
+
     /// <summary>
     /// A terminal panel inside a 7z lists it through the tab's read view; once an archive job of that archive finishes,
     /// the view is opened anew, with the password the old view held, and the panel lists the archive as it is now. Here
