@@ -130,14 +130,14 @@ public sealed partial class DiskSpaceWindow : Window
                 // If the run was cancelled while the dialog was open, it stops here before
                 // anything is saved.
                 token.ThrowIfCancellationRequested();
-                if (accepted is not true) return;
+                if (accepted is not true || name.Text is not { } chosen) return;
                 var saved = await _window.IndexedComparisonProgressAsync("Saving comparison", async stop =>
                 {
                     AnalysisComparisonReceipt? completed = null;
                     try
                     {
                         await using var prepared = await AnalysisIndexedAcquisition.PrepareAsync(services, stop);
-                        return completed = await prepared.SaveComparisonAsync(captured, name.Text, stop);
+                        return completed = await prepared.SaveComparisonAsync(captured, chosen, stop);
                     }
                     catch (Exception failure) when (completed is not null)
                     {

@@ -40,7 +40,7 @@ public sealed partial class DiskSpaceWindow
             _previousRootIds = null!;
             _currentRootIds = null!;
             _work = new AnalysisViewWork();
-            _publishedMetric = result.Metric;
+            _applied = _applied with { Metric = _publishedMetric = result.Metric };
             Spacing = 8;
             Margin = new Thickness(10);
 

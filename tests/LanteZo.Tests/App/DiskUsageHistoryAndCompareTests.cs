@@ -14,8 +14,8 @@ namespace LanteZo.Tests.App;
 /// <summary>
 /// The disk-usage window, headless: a button of the history browser pressed and released in place
 /// does its action, an offline tab's comparison names each change in words and pairs the files of a
-/// root mapped under another name, still lists a removed file after its metric changes, and its
-/// Compare… comes back when one of eight analyses closes.
+/// root mapped under another name, still lists a removed file after its metric changes, saved by name
+/// opens again, and its Compare… comes back when one of eight analyses closes.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageHistoryAndCompareTests : IDisposable
@@ -81,6 +81,36 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
             await CompareWithSavedAsync(disk);
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · a.bin", StringComparison.Ordinal) == true);
+        }
+        finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AComparisonSavedByNameOpensAgain()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        try
+        {
+            (await Find<TabItem>(disk, t => Equals(t.Header, "tree"))).IsSelected = true;
+            await SaveAsync(disk);
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            int open = disk.SessionCount;
+            await CompareWithSavedAsync(disk);
+            // The fresh comparison's applied view has its metric, and the typed name is read before the save leaves the UI thread.
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save named comparison…") && b.IsEffectivelyEnabled));
+            (await Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Comparison filename")).Text = "kept.fcdsc";
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save new comparison") && b.IsEffectivelyEnabled));
+            await Find<TextBlock>(disk, t => t.Text?.StartsWith("Saved kept.fcdsc", StringComparison.Ordinal) == true);
+            // Closed, the saved comparison opens again by its name.
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => AutomationProperties.GetName(b) == "Close tree (comparison)"));
+            await Until(() => disk.SessionCount == open, () => disk.SessionCount + " analyses");
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open comparison…") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Browse saved comparisons")));
+            (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved comparisons" && c.ItemCount > 0)).SelectedIndex = 0;
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open comparison observations") && b.IsEffectivelyEnabled));
+            await Until(() => disk.SessionCount == open + 1, () => disk.SessionCount + " analyses");
         }
         finally { disk.ForceClose(); again.Close(); }
     }
