@@ -447,7 +447,7 @@ public sealed partial class DiskSpaceWindow : Window
             }
             finally
             {
-                _persistenceBusy = false; if (!_disposed) RefreshComparisonPersistence();
+                _persistenceBusy = false; if (!_disposed) Refresh();
             }
         }
 

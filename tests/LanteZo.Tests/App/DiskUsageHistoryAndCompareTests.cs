@@ -15,7 +15,7 @@ namespace LanteZo.Tests.App;
 /// The disk-usage window, headless: a button of the history browser pressed and released in place
 /// does its action, an offline tab's comparison names each change in words and pairs the files of a
 /// root mapped under another name, still lists a removed file after its metric changes, saved by name
-/// opens again, and its Compare… comes back when one of eight analyses closes.
+/// opens again, a scan's tab saves again after a saved comparison was refused, and its Compare… comes back when one of eight analyses closes.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageHistoryAndCompareTests : IDisposable
@@ -113,6 +113,34 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             await Until(() => disk.SessionCount == open + 1, () => disk.SessionCount + " analyses");
         }
         finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ALiveTabSavesAgainAfterASavedComparisonWasNotOpened()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (main, live) = await _usage.OpenAndScanAsync(tree, "File paths: 1", Path.Join(_root, "data"));
+        try
+        {
+            await SaveAsync(live);
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Compare…") && b.IsEffectivelyEnabled));
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Browse saved analyses")));
+            (await Find<ComboBox>(live, c => AutomationProperties.GetName(c) == "Saved analyses" && c.ItemCount > 0)).SelectedIndex = 0;
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Compare observations") && b.IsEffectivelyEnabled));
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Save comparison…") && b.IsEffectivelyEnabled));
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Save") && b.IsEffectivelyEnabled));
+            await Find<TextBlock>(live, t => t.Text?.Contains("comparison.fcdsc", StringComparison.Ordinal) == true && t.Text.Contains("Saved", StringComparison.Ordinal));
+            // The open comparison holds the comparison budget, so opening the saved one from the scan's tab is refused.
+            (await Find<TabItem>(live, t => Equals(t.Header, "tree"))).IsSelected = true;
+            DiskUsageWindowTests.Click((await Find<LanteZo.App.Controls.DiskSpace.AnalysisActions>(live, m => m.IsEffectivelyVisible)).Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "Open comparison…")));
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Browse saved comparisons")));
+            (await Find<ComboBox>(live, c => AutomationProperties.GetName(c) == "Saved comparisons" && c.ItemCount > 0)).SelectedIndex = 0;
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Open comparison") && b.IsEffectivelyEnabled));
+            await Find<TextBlock>(live, t => t.Text?.StartsWith("Could not open this comparison privately", StringComparison.Ordinal) == true);
+            await Find<Button>(live, b => Equals(b.Content, "Save…") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled);
+        }
+        finally { live.ForceClose(); main.Close(); }
     }
 
     [AvaloniaFact]
