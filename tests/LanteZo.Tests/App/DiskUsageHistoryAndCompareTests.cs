@@ -16,9 +16,9 @@ namespace LanteZo.Tests.App;
 /// <summary>
 /// The disk-usage window, headless: a button of the history browser pressed and released in place
 /// does its action, an offline tab's comparison names each change in words and pairs the files of a
-/// root mapped under another name, still lists a removed file after its metric changes, and its
-/// Compare… comes back when one of eight analyses closes; a tab opened from a saved analysis
-/// compares with another.
+/// root mapped under another name, still lists a removed file after its metric changes, saved by name
+/// opens again, a scan's tab saves again after a saved comparison was refused, and its Compare… comes
+/// back when one of eight analyses closes; a tab opened from a saved analysis compares with another.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageHistoryAndCompareTests : IDisposable
@@ -86,6 +86,64 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · a.bin", StringComparison.Ordinal) == true);
         }
         finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AComparisonSavedByNameOpensAgain()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        try
+        {
+            (await Find<TabItem>(disk, t => Equals(t.Header, "tree"))).IsSelected = true;
+            await SaveAsync(disk);
+            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            int open = disk.SessionCount;
+            await CompareWithSavedAsync(disk);
+            // The fresh comparison's applied view has its metric, and the typed name is read before the save leaves the UI thread.
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save named comparison…") && b.IsEffectivelyEnabled));
+            (await Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Comparison filename")).Text = "kept.fcdsc";
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save new comparison") && b.IsEffectivelyEnabled));
+            await Find<TextBlock>(disk, t => t.Text?.StartsWith("Saved kept.fcdsc", StringComparison.Ordinal) == true);
+            // Closed, the saved comparison opens again by its name.
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => AutomationProperties.GetName(b) == "Close tree (comparison)"));
+            await Until(() => disk.SessionCount == open, () => disk.SessionCount + " analyses");
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open comparison…") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Browse saved comparisons")));
+            (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved comparisons" && c.ItemCount > 0)).SelectedIndex = 0;
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open comparison observations") && b.IsEffectivelyEnabled));
+            await Until(() => disk.SessionCount == open + 1, () => disk.SessionCount + " analyses");
+        }
+        finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ALiveTabSavesAgainAfterASavedComparisonWasNotOpened()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (main, live) = await _usage.OpenAndScanAsync(tree, "File paths: 1", Path.Join(_root, "data"));
+        try
+        {
+            await SaveAsync(live);
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Compare…") && b.IsEffectivelyEnabled));
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Browse saved analyses")));
+            (await Find<ComboBox>(live, c => AutomationProperties.GetName(c) == "Saved analyses" && c.ItemCount > 0)).SelectedIndex = 0;
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Compare observations") && b.IsEffectivelyEnabled));
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Save comparison…") && b.IsEffectivelyEnabled));
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Save") && b.IsEffectivelyEnabled));
+            await Find<TextBlock>(live, t => t.Text?.Contains("comparison.fcdsc", StringComparison.Ordinal) == true && t.Text.Contains("Saved", StringComparison.Ordinal));
+            // The open comparison holds the comparison budget, so opening the saved one from the scan's tab is refused.
+            (await Find<TabItem>(live, t => Equals(t.Header, "tree"))).IsSelected = true;
+            DiskUsageWindowTests.Click((await Find<LanteZo.App.Controls.DiskSpace.AnalysisActions>(live, m => m.IsEffectivelyVisible)).Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "Open comparison…")));
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Browse saved comparisons")));
+            (await Find<ComboBox>(live, c => AutomationProperties.GetName(c) == "Saved comparisons" && c.ItemCount > 0)).SelectedIndex = 0;
+            DiskUsageWindowTests.Click(await Find<Button>(live, b => Equals(b.Content, "Open comparison") && b.IsEffectivelyEnabled));
+            await Find<TextBlock>(live, t => t.Text?.StartsWith("Could not open this comparison privately", StringComparison.Ordinal) == true);
+            await Find<Button>(live, b => Equals(b.Content, "Save…") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled);
+        }
+        finally { live.ForceClose(); main.Close(); }
     }
 
     [AvaloniaFact]
