@@ -158,7 +158,8 @@ public sealed class ZipProvider : ResourceProvider, Jobs.ISelectedSourceReview
                 var unsafeReason = Unsafe(name);
                 entries.Add(new EntryData(rest, EntryKind.File, entry.Length, entry.LastWriteTime.UtcTicks)
                 {
-                    Flags = entry.IsEncrypted ? EntryFlags.Encrypted : EntryFlags.None,
+                    Flags = (entry.IsEncrypted ? EntryFlags.Encrypted : EntryFlags.None)
+                        | (((uint)entry.ExternalAttributes >> 16 & 0xF000) == UnixStatKind.Symlink ? EntryFlags.Link : EntryFlags.None),
                     Tag = new ZipMemberTag(entry.FullName, index, entry.CompressedLength, entry.Crc32, entry.IsEncrypted,
                         ordinal, unsafeReason!)
                     {

@@ -114,6 +114,12 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
             Job.ItemSkipped();
             return true;
         }
+        if ((item.Flags & EntryFlags.Link) != 0)
+        {
+            Issue(IssueSeverity.Warning, item.Name, "Not copied: links are skipped.", StepOutcome.Skipped);
+            Job.ItemSkipped();
+            return true;
+        }
         Job.SetCurrent(item.Name);
         var existing = Fs.TryGetInfo(target);
         QuestionReview? atQuestion = null;

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using LanteZo.Core.FileSystem;
 using SharpCompress.Archives;
 using SharpCompress.Archives.SevenZip;
 using SharpCompress.Readers;
@@ -81,7 +82,7 @@ internal sealed class SevenZipMemberReader : IMemberReader
             ct.ThrowIfCancellationRequested();
             var entry = _entries[i];
             yield return new MemberInfo(i, entry.Key ?? "", entry.IsDirectory ? MemberKind.Directory
-                : entry.LinkTarget is { Length: > 0 } ? MemberKind.SymbolicLink : MemberKind.File,
+                : entry.LinkTarget is { Length: > 0 } || entry is SevenZipArchiveEntry { ExtendedAttrib: int mode } && (mode & 0x8000) != 0 && (mode >> 16 & 0xF000) == UnixStatKind.Symlink ? MemberKind.SymbolicLink : MemberKind.File,
                 entry.Size, entry.CompressedSize, entry.LastModifiedTime?.ToUniversalTime(), entry.IsEncrypted,
                 entry.LinkTarget is { Length: > 0 } link ? link : null, Method(entry));
         }

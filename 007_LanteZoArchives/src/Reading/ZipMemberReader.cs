@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using LanteZo.Core.Archives;
+using LanteZo.Core.FileSystem;
 using SharpCompress.Archives;
 using SharpCompress.Readers;
 
@@ -52,7 +53,8 @@ internal sealed class ZipMemberReader : IMemberReader
             ct.ThrowIfCancellationRequested();
             var entry = _entries[i];
             bool folder = entry.FullName.EndsWith('/') || entry.FullName.EndsWith('\\');
-            yield return new MemberInfo(i, entry.FullName, folder ? MemberKind.Directory : MemberKind.File, entry.Length,
+            yield return new MemberInfo(i, entry.FullName, folder ? MemberKind.Directory
+                : ((uint)entry.ExternalAttributes >> 16 & 0xF000) == UnixStatKind.Symlink ? MemberKind.SymbolicLink : MemberKind.File, entry.Length,
                 entry.CompressedLength, entry.LastWriteTime.UtcDateTime, entry.IsEncrypted, null, null);
         }
     }

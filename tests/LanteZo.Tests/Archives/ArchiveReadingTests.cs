@@ -175,6 +175,33 @@ public class ArchiveReadingTests : IDisposable
         Assert.Equal("gamma", File.ReadAllText(Path.Combine(target, "c.txt")));
     }
 
+    /// <summary>A link in a ZIP (its Unix mode in the external attributes) or a 7z (made with -snl) is skipped and reported, as the extract review says.</summary>
+    [Fact]
+    public void ExtractingAFolderSkipsTheLinksOfAZipAndA7zAndReportsThem()
+    {
+        var tree = Directory.CreateDirectory(Path.Combine(_dir, "tree")).FullName;
+        File.WriteAllText(Path.Combine(tree, "a.txt"), "alpha");
+        File.CreateSymbolicLink(Path.Combine(tree, "link"), "a.txt");
+        SevenZip("a", "-snl", "s.7z", "tree");
+        var zip = Path.Combine(_dir, "z.zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            using (var writer = new StreamWriter(archive.CreateEntry("tree/a.txt").Open())) writer.Write("alpha");
+            var link = archive.CreateEntry("tree/link");
+            link.ExternalAttributes = unchecked((int)0xA1FF_0000);
+            using (var writer = new StreamWriter(link.Open())) writer.Write("a.txt");
+        }
+        var jobs = Jobs();
+        foreach (var root in new[] { new Location("zip", "", Location.FileSystem(zip)), Root(Path.Combine(_dir, "s.7z")) })
+        {
+            var target = Directory.CreateDirectory(Path.Combine(_dir, "out-" + root.Scheme)).FullName;
+            var extract = Run(jobs, jobs.Submit(new JobRequest { Kind = JobKind.Extract, Sources = [new ItemRef(root, "tree", EntryKind.Directory)], Destination = Location.FileSystem(target) }));
+
+            Assert.Equal(["a.txt"], Directory.GetFileSystemEntries(Path.Combine(target, "tree")).Select(Path.GetFileName));
+            Assert.Equal("link", Assert.Single(extract.Issues, issue => issue.Outcome == StepOutcome.Skipped).Path);
+        }
+    }
+
     /// <summary>A RAR 4 archive: marker, archive header and one file header (unpack version 15, method 0x33) before the packed data.</summary>
     private static string Rar4(string path, byte[] packed, int size, uint crc)
     {
