@@ -320,7 +320,7 @@ public sealed class ArchiveProvider : ResourceProvider, IArchiveTester, ISelecte
                 continue;
             }
             var flags = member.Encrypted ? EntryFlags.Encrypted : EntryFlags.None;
-            if (member.Kind is MemberKind.SymbolicLink) flags |= EntryFlags.Link;
+            if (member.Kind is MemberKind.SymbolicLink or MemberKind.HardLink) flags |= EntryFlags.Link;
             if (member.Kind is MemberKind.Special) flags |= EntryFlags.SpecialFile;
             entries[i] = new EntryData(child.Name, EntryKind.File, member.Size,
                 member.Modified is { } modified ? modified.ToUniversalTime().Ticks : 0)

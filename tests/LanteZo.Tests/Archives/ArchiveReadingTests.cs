@@ -175,9 +175,9 @@ public class ArchiveReadingTests : IDisposable
         Assert.Equal("gamma", File.ReadAllText(Path.Combine(target, "c.txt")));
     }
 
-    /// <summary>A link in a ZIP (its Unix mode in the external attributes) or a 7z (made with -snl) is skipped and reported, as the extract review says.</summary>
+    /// <summary>A link in a ZIP (its Unix mode in the external attributes) a 7z (made with -snl) or a hard link in a tar is skipped and reported, as the extract review says.</summary>
     [Fact]
-    public void ExtractingAFolderSkipsTheLinksOfAZipAndA7zAndReportsThem()
+    public void ExtractingAFolderSkipsTheLinksOfAZipA7zAndTarAndReportsThem()
     {
         var tree = Directory.CreateDirectory(Path.Combine(_dir, "tree")).FullName;
         File.WriteAllText(Path.Combine(tree, "a.txt"), "alpha");
@@ -191,10 +191,15 @@ public class ArchiveReadingTests : IDisposable
             link.ExternalAttributes = unchecked((int)0xA1FF_0000);
             using (var writer = new StreamWriter(link.Open())) writer.Write("a.txt");
         }
-        var jobs = Jobs();
-        foreach (var root in new[] { new Location("zip", "", Location.FileSystem(zip)), Root(Path.Combine(_dir, "s.7z")) })
+        using (var tar = new TarWriter(File.Create(Path.Combine(_dir, "h.tar"))))
         {
-            var target = Directory.CreateDirectory(Path.Combine(_dir, "out-" + root.Scheme)).FullName;
+            tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "tree/a.txt") { DataStream = new MemoryStream("alpha"u8.ToArray()) });
+            tar.WriteEntry(new PaxTarEntry(TarEntryType.HardLink, "tree/link") { LinkName = "tree/a.txt" });
+        }
+        var (jobs, round) = (Jobs(), 0);
+        foreach (var root in new[] { new Location("zip", "", Location.FileSystem(zip)), Root(Path.Combine(_dir, "s.7z")), Root(Path.Combine(_dir, "h.tar")) })
+        {
+            var target = Directory.CreateDirectory(Path.Combine(_dir, "out-" + round++)).FullName;
             var extract = Run(jobs, jobs.Submit(new JobRequest { Kind = JobKind.Extract, Sources = [new ItemRef(root, "tree", EntryKind.Directory)], Destination = Location.FileSystem(target) }));
 
             Assert.Equal(["a.txt"], Directory.GetFileSystemEntries(Path.Combine(target, "tree")).Select(Path.GetFileName));
