@@ -159,11 +159,14 @@ public sealed partial class MainWindow
         var content = new StackPanel { Spacing = 8, Children = { new TextBlock { Text = jobs.Count == 0 ? "No operation ran in this session." : "Choose an operation with problems to review them." }, list } };
         var buttons = new DialogButtonList(
             new DialogButton("Review problems", true, IsDefault: true) { IsAvailable = () => list.SelectedIndex >= 0 && jobs[list.SelectedIndex].Issues.Count > 0 },
+            // A job queued by a review's Queue waits, paused, until it is started here.
+            new DialogButton("Start", "start") { IsAvailable = () => list.SelectedIndex >= 0 && jobs[list.SelectedIndex] is { IsPaused: true, State: JobState.Waiting } },
             new DialogButton("Interrupted work…", "interrupted"), new DialogButton("Close", false, IsCancel: true));
         var closer = new DialogCloser();
         list.SelectionChanged += (_, _) => closer.Requery();
         var answer = await Model.Dialogs.ShowCustomAsync("Operations", content, buttons, initialFocus: jobs.Count > 0 ? list : null, closer: closer);
         if (answer is "interrupted") await OfferInterruptedWorkAsync(always: true);
+        if (answer is "start") { jobs[list.SelectedIndex].Resume(); Model.Notify(jobs[list.SelectedIndex].Title + " started."); }
         if (answer is not true) return;
         var job = jobs[list.SelectedIndex];
         await OperationIssueDialog.ShowAsync(Model, job, job.Issues[0]);

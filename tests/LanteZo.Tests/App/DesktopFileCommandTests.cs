@@ -60,6 +60,26 @@ public sealed class DesktopFileCommandTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task AQueuedCopyWaitsUntilOperationsStartsIt()
+    {
+        Directory.CreateDirectory(Left);
+        File.WriteAllText(Path.Join(Left, "report.txt"), "contents");
+        var window = await OpenAsync("report.txt");
+        try
+        {
+            window.Model.Execute("file.copy");
+            (await Find<Button>(window, button => Equals(button.Content, "Queue") && button.IsEffectivelyEnabled)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => window.Model.LastNotification?.Message?.EndsWith(" queued.") == true, () => window.Model.LastNotification?.Message ?? "");
+            Assert.Equal(JobState.Waiting, window.Model.Services.Jobs.Jobs.Single().State);
+            window.Model.Execute("app.operations");
+            (await Find<Button>(window, button => Equals(button.Content, "Start") && button.IsEffectivelyEnabled)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => File.Exists(Path.Join(Right, "report.txt")), () => window.Model.LastNotification?.Message ?? "");
+            Assert.Equal("contents", File.ReadAllText(Path.Join(Right, "report.txt")));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task DeletePermanentlyRemovesTheFocusedFolderAfterItsReview()
     {
         Directory.CreateDirectory(Path.Join(Left, "old", "inner"));
