@@ -53,7 +53,7 @@ public sealed partial class MainWindow
     private string Display(Location location) => Formatters.SafeName(Model.Services.Providers.Display(location));
 
     private Location? ParentOf(TabViewModel? tab) =>
-        tab?.Location is { } location ? Model.Services.Providers.For(location).GetParent(location) : null;
+        tab?.Location is { } location ? Model.Services.Providers.Get(location.Scheme)?.GetParent(location) : null;
 
     private Location RootOf(TabViewModel tab)
     {

@@ -181,6 +181,31 @@ public sealed class DesktopSweepTests : IDisposable
         finally { window.Close(); }
     }
 
+    [AvaloniaFact]
+    public async Task AWorkspaceSavedWithAServerTabOpensAfterARestart()
+    {
+        File.WriteAllText(Path.Join(_left, "kept.txt"), "k");
+        var window = await OpenAsync("kept.txt");
+        try
+        {
+            // Saved while a server folder was open; this run has connected to no server.
+            var vm = window.Model;
+            var state = vm.CaptureWorkspace("remote");
+            state.ActivePanelId = state.Panels[1].Id;
+            state.Panels[1].Tabs[0].Location = new LanteZo.Core.Resources.Location("sftp", "/home/lztest", session: "desktop-gone");
+            Directory.CreateDirectory(vm.Services.Paths.WorkspacesDirectory);
+            LanteZo.Core.State.JsonFileStore.Save(Path.Join(vm.Services.Paths.WorkspacesDirectory, "remote.json"), state, LanteZo.App.ViewModels.AppWorkspaceJsonContext.Default.WorkspaceState);
+            vm.Execute("app.loadWorkspace");
+            await Find<ListBox>(window, list => list.SelectedItem as string == "remote");
+            await Click(window, "Open");
+            await Until(() => vm.LastNotification?.Message == "Opened the workspace “remote”.", () => vm.LastNotification?.Message ?? "");
+            Assert.All(window.PanelViews, view => Assert.Contains(view.Panel, vm.Workspace.Panels));
+            Assert.Equal([_left, "/home/lztest"], vm.Workspace.Panels.SelectMany(panel => panel.Tabs).Select(tab => tab.Location!.Path));
+            Assert.Equal("Already at the top of this location.", vm.GetAvailability("nav.parent").Reason);
+        }
+        finally { window.Close(); }
+    }
+
     /// <summary>The test servers' settings; a missing one fails the test (eval "$(bash .ci/servers.sh)" first).</summary>
     private static string Env(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value
         ? value : throw new InvalidOperationException(name + " is not set: eval \"$(bash .ci/servers.sh)\" first.");
