@@ -152,7 +152,7 @@ namespace LanteZo.App.Views
                     await browsing.CloseAsync();
                     await DeleteIndexedComparisonAsync(services, chosen, owner, cancel.Token);
                 }
-                else if (action is true && name.Text is { } open) await AddPreparedIndexedComparisonSessionAsync(services, token => IndexedComparisonProgressAsync("Opening comparison", async stop => { await using var indexed = await AnalysisIndexedAcquisition.PrepareAsync(services, stop); return await indexed.LoadSavedComparisonAsync(open, stop); }, token, "Working with captured observations. Cancel requests a stop and waits for outstanding work to finish."), cancel.Token, null);
+                else if (action is true && name.Text is { } open) await AddPreparedIndexedComparisonSessionAsync(services, token => IndexedComparisonProgressAsync("Opening comparison", async stop => { await using var indexed = await AnalysisIndexedAcquisition.PrepareAsync(services, stop); return await indexed.LoadSavedComparisonAsync(open, stop); }, token, "Working with captured observations. Cancel requests a stop and waits for outstanding work to finish."), cancel.Token, null, open);
             }
             finally
             {

@@ -63,11 +63,12 @@ public sealed partial class DiskSpaceWindow
     /// Opens a saved or imported indexed comparison in a new tab: both captured inventories are
     /// acquired and compared again by the saved metric and root mapping, and the saved view
     /// (query, ranking, chart and focus) is restored. A null prepared comparison (a canceled
-    /// read) opens nothing. reviewLimited is asked before non-comparable totals are shown.
+    /// read) opens nothing. reviewLimited is asked before non-comparable totals are shown. A copy
+    /// opened by its savedName is remembered as that saved copy once its view is restored.
     /// </summary>
     private async Task AddPreparedIndexedComparisonSessionAsync(AppServices services,
         Func<CancellationToken, Task<AnalysisSavedIndexedComparison?>> prepare, CancellationToken cancellation,
-        Func<AnalysisComparisonCompatibility, Task<bool>>? reviewLimited)
+        Func<AnalysisComparisonCompatibility, Task<bool>>? reviewLimited, string? savedName = null)
     {
         if (await prepare(cancellation) is not { } saved) return;
         await using (saved)
@@ -79,7 +80,7 @@ public sealed partial class DiskSpaceWindow
                     reviewLimited!, null!, services, cancellation)) return;
             if (_sessions.Count > before && _sessions[^1] is IndexedComparisonView view)
             {
-                try { await view.RestoreAsync(saved.View, cancellation); }
+                try { await view.RestoreAsync(saved.View, cancellation); if (savedName is not null) view.RememberSavedComparison(saved.ComparisonId, savedName, saved.View); }
                 catch (Exception error) when (IndexedExpectedError(error))
                 {
                     await _dialogs.ShowMessageAsync("Saved comparison view unavailable",

@@ -17,7 +17,7 @@ namespace LanteZo.Tests.App;
 /// The disk-usage window, headless: a button of the history browser pressed and released in place
 /// does its action, an offline tab's comparison names each change in words and pairs the files of a
 /// root mapped under another name, still lists a removed file after its metric changes, saved by name
-/// opens again, a scan's tab saves again after a saved comparison was refused, and its Compare… comes
+/// opens again as the saved copy, a scan's tab saves again after a saved comparison was refused, and its Compare… comes
 /// back when one of eight analyses closes; a tab opened from a saved analysis compares with another.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
@@ -114,6 +114,9 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved comparisons" && c.ItemCount > 0)).SelectedIndex = 0;
             DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open comparison observations") && b.IsEffectivelyEnabled));
             await Until(() => disk.SessionCount == open + 1, () => disk.SessionCount + " analyses");
+            // Opened again, it is still the saved copy: its tab closes without asking to discard it.
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => AutomationProperties.GetName(b) == "Close tree (comparison)"));
+            await Until(() => disk.SessionCount == open, () => disk.SessionCount + " analyses");
         }
         finally { disk.ForceClose(); again.Close(); }
     }
