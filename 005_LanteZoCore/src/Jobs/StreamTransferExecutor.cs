@@ -149,7 +149,8 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
                     throw CancelledByAnswer();
                 case DecisionAction.Skip:
                     Job.ItemSkipped();
-                    return false;
+                    // A skipped file leaves its folder whole, as in a copy between local folders; a skipped root is not committed.
+                    return !counted;
                 default:
                     Issue(IssueSeverity.Warning, target, "An item of the same name is already there; it was kept and this one skipped.", StepOutcome.Skipped);
                     Job.ItemSkipped();

@@ -64,11 +64,11 @@ public sealed class RemoteFolderTests : IDisposable
 
     private string RemotePathOf(Location folder, string name) => _host.Provider.Resolve(folder) + "/" + name;
 
-    private ItemRef Listed(Location folder)
+    private ItemRef Listed(Location folder, string? name = null)
     {
         var sink = new Sink();
         _host.Provider.EnumerateAsync(folder, sink, CancellationToken.None).GetAwaiter().GetResult();
-        return _host.Provider.GetItemRef(folder, sink.Entries.Single(entry => entry.Name == _name));
+        return _host.Provider.GetItemRef(folder, sink.Entries.Single(entry => entry.Name == (name ?? _name)));
     }
 
     private string Read(ItemRef item)
@@ -170,6 +170,24 @@ public sealed class RemoteFolderTests : IDisposable
         ftpSession.DeleteFile(RemotePathOf(into, _name), CancellationToken.None);
         ftpSession.DeleteDirectory(sub, CancellationToken.None);
         _host.Provider.SessionOf(sftp, CancellationToken.None).DeleteFile(RemotePathOf(sftp, _name), CancellationToken.None);
+    });
+
+    [Fact]
+    public void F5OutOfAnFtpFolderCountsOnlyTheSkippedFileAsSkipped() => Off(() =>
+    {
+        var ftp = Open("ftpes", "LANTEZO_FTP_PORT");
+        var session = _host.Provider.SessionOf(ftp, CancellationToken.None);
+        var sub = RemotePathOf(ftp, _name + ".d");
+        session.CreateDirectory(sub, CancellationToken.None);
+        Put(ftp.WithPath(sub), "incoming");
+        var local = Directory.CreateDirectory(Path.Join(_root, "local", _name + ".d")).FullName;
+        File.WriteAllText(Path.Join(local, _name), "kept");
+        var copy = Run(Jobs().Submit(new JobRequest { Kind = JobKind.Copy, Destination = Location.FileSystem(Path.GetDirectoryName(local)!),
+            Options = new TransferOptions { Conflicts = ConflictPolicy.Skip }, Sources = [Listed(ftp, _name + ".d")] }));
+        Assert.Equal(1, copy.ItemsSkipped); // the file, not the folder it merged into
+        Assert.Equal("kept", File.ReadAllText(Path.Join(local, _name)));
+        session.DeleteFile(sub + "/" + _name, CancellationToken.None);
+        session.DeleteDirectory(sub, CancellationToken.None);
     });
 
     /// <summary>F4 as the session does it: a private copy is prepared (or resumed), changed, sealed and
