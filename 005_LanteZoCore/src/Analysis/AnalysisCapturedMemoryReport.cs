@@ -64,7 +64,7 @@ public sealed class AnalysisCapturedMemoryReport : AnalysisCapturedReport {
             AnalysisProjection projection=folderScope?published.Projection:AnalysisAggregate.Project(snapshot,published.Metric,null,cancellation,null);
             Func<AnalysisNode,bool>? allVisible=!folderScope?null:node=>published.Items.GetValueOrDefault(AnalysisTree.Key(node.Id))?.Visible==true;
             // Scope exports rebuild the tree against the items visible in the displayed publication.
-            bool groupedScope=folderScope&&published.GroupingDimension!=AnalysisGroupingDimension.None;
+            bool groupedScope=folderScope&&!AnalysisGroupingRules.UsesNamespaceProjection(published.GroupingDimension);
             AnalysisTree tree=groupedScope
                 ? AnalysisTree.BuildGrouped(snapshot,projection,published.GroupingDimension,published.FilterApplied,cancellation,allVisible,true)
                 : AnalysisTree.Build(snapshot,projection,
@@ -113,7 +113,7 @@ public sealed class AnalysisCapturedMemoryReport : AnalysisCapturedReport {
             header.IncludesAccountingReferences=groupedScope||referenceScope;
             header.ViewKind=(groupedScope?(navigationKey=="scope"?
                 (pageScope?AnalysisReportViewKind.TopLevelTruncatedPage:AnalysisReportViewKind.TopLevelPage):(pageScope?AnalysisReportViewKind.FolderChildTruncatedPage:AnalysisReportViewKind.FolderChildPage)):
-                (pageScope?AnalysisReportViewKind.GroupTruncatedPage:AnalysisReportViewKind.Group));
+                (pageScope?AnalysisReportViewKind.GroupTruncatedPage:AnalysisReportViewKind.Current));
             header.TableOrder=scope==AnalysisReportScope.SelectedRows||(scope==AnalysisReportScope.EntireResult&&format==AnalysisReportFormat.Csv)?
                 null:new AnalysisReportOrder(sort,descending);
             header.FilterTimeZone=snapshot.Identity.TimeZoneId;

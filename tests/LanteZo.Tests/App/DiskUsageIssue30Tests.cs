@@ -79,6 +79,26 @@ public sealed class DiskUsageIssue30Tests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task AReportNamesTheViewItsRowsComeFrom()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "notes.txt"), new byte[500]);
+        string output = Directory.CreateDirectory(Path.Join(_root, "out")).FullName;
+        var (main, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 1");
+        try
+        {
+            // The file-type groups, then the folder tree: the metadata row names each view.
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Text");
+            Assert.Contains("Captured view: Accounting groups.", (await ExportAsync(disk, output, "Captured filtered folder"))[1]);
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "File-type family");
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Folder hierarchy");
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "All locations");
+            Assert.Contains("Captured view: Folder hierarchy.", (await ExportAsync(disk, output, "Captured filtered folder"))[1]);
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task AGroupingPickedInsideAFolderStartsAtItsGroups()
     {
         string tree = Directory.CreateDirectory(Path.Join(_root, "tree", "docs")).Parent!.FullName;
