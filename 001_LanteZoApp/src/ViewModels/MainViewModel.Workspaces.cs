@@ -22,11 +22,11 @@ public sealed partial class MainViewModel
     internal event Action? WorkspaceReplaced;
 
     /// <summary>A new tab of a panel showing a location.</summary>
-    internal TabViewModel OpenTab(PanelViewModel panel, Location location)
+    internal TabViewModel OpenTab(PanelViewModel panel, Location location, string? focus = null)
     {
         var listing = (NewListing ?? throw new InvalidOperationException("No listing can be made before the window opens."))();
         var tab = new TabViewModel(listing);
-        try { tab.Navigate(location); }
+        try { tab.Navigate(location, focus); }
         catch { tab.Dispose(); throw; }
         return panel.Add(tab);
     }
@@ -41,7 +41,8 @@ public sealed partial class MainViewModel
             foreach (var tab in panel.Tabs)
                 if (tab.Location is { } location)
                     saved.Tabs.Add(new TabState { Location = location, CustomName = tab.CustomName, Locked = tab.Locked, ReturnToRoot = tab.ReturnToRoot, ColumnProfile = tab.ColumnProfile,
-                        SortField = tab.Listing.Sort.Field, SortDescending = tab.Listing.Sort.Descending });
+                        SortField = tab.Listing.Sort.Field, SortDescending = tab.Listing.Sort.Descending, Filter = tab.Listing.Filter?.Text,
+                        FocusName = tab.Listing.TryGetFocused(out var focused) ? focused.Name : null, BackHistory = [.. tab.BackHistory], ForwardHistory = [.. tab.ForwardHistory] });
             state.Panels.Add(saved);
         }
         return state;
@@ -65,12 +66,15 @@ public sealed partial class MainViewModel
             Workspace.Add(panel);
             foreach (var tabState in saved.Tabs)
             {
-                var tab = OpenTab(panel, tabState.Location);
+                var tab = OpenTab(panel, tabState.Location, tabState.FocusName);
                 tab.CustomName = tabState.CustomName;
                 tab.Locked = tabState.Locked;
                 tab.ReturnToRoot = tabState.ReturnToRoot;
                 tab.ColumnProfile = Math.Clamp(tabState.ColumnProfile, 0, Services.Columns.Profiles.Count - 1);
                 tab.Listing.Sort = tab.Listing.Sort with { Field = tabState.SortField, Descending = tabState.SortDescending };
+                tab.Listing.Filter = Views.MainWindow.ParseFilter(Services, tabState.Filter ?? "", out _);
+                tab.BackHistory.AddRange(tabState.BackHistory);
+                tab.ForwardHistory.AddRange(tabState.ForwardHistory);
             }
             if (panel.Tabs.Count > 0) panel.ActiveTab = panel.Tabs[Math.Clamp(saved.ActiveTab, 0, panel.Tabs.Count - 1)];
         }

@@ -182,6 +182,27 @@ public sealed class DesktopSweepTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task AWorkspaceKeepsEachTabsHistoryFilterAndFocus()
+    {
+        var sub = Directory.CreateDirectory(Path.Join(_left, "sub")).FullName;
+        foreach (var name in new[] { "a.txt", "b.txt", "c.md" }) File.WriteAllText(Path.Join(sub, name), name);
+        var window = await OpenAsync("sub");
+        try
+        {
+            var vm = window.Model;
+            vm.ActiveTab!.Navigate(LanteZo.Core.Resources.Location.FileSystem(sub));
+            await Until(() => vm.ActiveTab.Listing.State == ListingState.Ready && vm.ActiveTab.Listing.FocusName("b.txt"));
+            vm.ActiveTab.Listing.Filter = MainWindow.ParseFilter(vm.Services, "*.txt", out _);
+            vm.ApplyWorkspace(vm.CaptureWorkspace());
+            var tab = vm.ActiveTab!;
+            await Until(() => tab.Listing.State == ListingState.Ready && tab.Listing.TryGetFocused(out var focused) && focused.Name == "b.txt");
+            Assert.Equal(["a.txt", "b.txt"], Shown(tab.Listing));
+            Assert.Equal([_left], tab.BackHistory.Select(location => location.Path));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task AWorkspaceSavedWithAServerTabOpensAfterARestart()
     {
         File.WriteAllText(Path.Join(_left, "kept.txt"), "k");
