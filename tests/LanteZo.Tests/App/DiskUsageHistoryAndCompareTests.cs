@@ -50,25 +50,6 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task AnOfflineComparisonNamesAnUnchangedFileInWords()
-    {
-        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
-        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
-        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
-        try
-        {
-            (await Find<TabItem>(disk, t => Equals(t.Header, "tree"))).IsSelected = true;
-            await SaveAsync(disk);
-            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
-            // The rescan's root does not match the saved first scan's at once, so the mapping review
-            // opens unasked; mapped, the comparison is shown.
-            await CompareWithSavedAsync(disk);
-            await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · ", StringComparison.Ordinal) == true);
-        }
-        finally { disk.ForceClose(); again.Close(); }
-    }
-
-    [AvaloniaFact]
     public async Task AMappedComparisonPairsTheFilesOfARootThatMoved()
     {
         string old = Directory.CreateDirectory(Path.Join(_root, "old")).FullName, data = Path.Join(_root, "data");
@@ -100,7 +81,10 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             await SaveAsync(disk);
             await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
             int open = disk.SessionCount;
+            // The rescan's root does not match the saved first scan's at once, so the mapping review
+            // opens unasked; mapped, the comparison is shown.
             await CompareWithSavedAsync(disk);
+            await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · ", StringComparison.Ordinal) == true);
             // The fresh comparison's applied view has its metric, and the typed name is read before the save leaves the UI thread.
             DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save named comparison…") && b.IsEffectivelyEnabled));
             (await Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Comparison filename")).Text = "kept.fcdsc";

@@ -197,7 +197,7 @@ public class ArchiveReadingTests : IDisposable
             tar.WriteEntry(new PaxTarEntry(TarEntryType.HardLink, "tree/link") { LinkName = "tree/a.txt" });
         }
         var (jobs, round) = (Jobs(), 0);
-        foreach (var root in new[] { new Location("zip", "", Location.FileSystem(zip)), Root(Path.Combine(_dir, "s.7z")), Root(Path.Combine(_dir, "h.tar")) })
+        foreach (var root in new[] { new Location("zip", "", Location.FileSystem(zip)), Root(zip), Root(Path.Combine(_dir, "s.7z")), Root(Path.Combine(_dir, "h.tar")) })
         {
             var target = Directory.CreateDirectory(Path.Combine(_dir, "out-" + round++)).FullName;
             var extract = Run(jobs, jobs.Submit(new JobRequest { Kind = JobKind.Extract, Sources = [new ItemRef(root, "tree", EntryKind.Directory)], Destination = Location.FileSystem(target) }));
