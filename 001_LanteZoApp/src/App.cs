@@ -6,7 +6,9 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
 using LanteZo.App.Services;
+using LanteZo.App.ViewModels;
 using LanteZo.App.Views;
+using LanteZo.Core.State;
 
 namespace LanteZo.App;
 
@@ -65,7 +67,10 @@ public sealed class App : Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    /// <summary>Builds the services and the main window on them, with the panels on the asked folders (else the home folder).</summary>
+    /// <summary>
+    /// Builds the services and the main window on them, with the panels on the asked folders, else as this
+    /// session's autosave slot kept them at the last close, else on the home folder.
+    /// </summary>
     internal MainWindow CreateMainWindow(DesktopStartOptions options)
     {
         _start = DesktopStart.Create(options);
@@ -73,6 +78,33 @@ public sealed class App : Application
         string left = options.Left ?? (Directory.Exists(home) ? home : Environment.CurrentDirectory);
         var window = new MainWindow(_start.Services, _start.Platform, _start.NewListing, left, options.Right ?? left);
         window.Model.RefreshAppearance();
+        KeepWorkspace(window, restore: options.Left is null && options.Right is null);
         return window;
+    }
+
+    /// <summary>
+    /// Claims the workspace autosave slot (the profile's workspace file, or a session file of its own while
+    /// another session holds that), opens what it kept when <paramref name="restore"/>, and saves the panels
+    /// in it when the window closes. A slot the state folder refuses leaves the panels unkept.
+    /// </summary>
+    private static void KeepWorkspace(MainWindow window, bool restore)
+    {
+        WorkspaceAutosaveSlot slot;
+        try { slot = WorkspaceAutosaveSlot.Open(window.Model.Services.Paths); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            window.Model.Notify("The panels are not kept for the next start: " + Formatters.SafeName(error.Message), true);
+            return;
+        }
+        if (restore && JsonFileStore.Load(slot.WorkspacePath, AppWorkspaceJsonContext.Default.WorkspaceState, 0, () => new WorkspaceState(),
+            out var status) is { Panels.Count: > 0 } kept && status is StateLoadStatus.Loaded or StateLoadStatus.RecoveredFromBackup)
+            window.Model.ApplyWorkspace(kept);
+        // Saved before the window's own Closed handler disposes the tabs.
+        window.Closing += (_, _) =>
+        {
+            try { slot.Verify(); JsonFileStore.Save(slot.WorkspacePath, window.Model.CaptureWorkspace(), AppWorkspaceJsonContext.Default.WorkspaceState); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+        };
+        window.Closed += (_, _) => slot.Dispose();
     }
 }

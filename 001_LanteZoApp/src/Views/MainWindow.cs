@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
             Model.Notify(job.Title + ": " + job.State.Describe() + (job.ItemsSkipped > 0 ? $", {job.ItemsSkipped:N0} skipped" : "") + (job.Issues.Count > 0 ? " — " + job.Issues[0].Message : "."),
                 job.State is not JobState.Completed);
         });
-        Opened += (_, _) => _panelViews.FirstOrDefault()?.List.Focus();
+        Opened += (_, _) => ActiveView()?.List.Focus();
         // The theme's window and text colours; the psychedelic one turns its hue with the theme clock,
         // which runs while the window is active.
         void Paint()

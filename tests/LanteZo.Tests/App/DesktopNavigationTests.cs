@@ -182,6 +182,18 @@ public sealed class DesktopNavigationTests : IDisposable
         await Until(() => closed);
     }
 
+    [AvaloniaFact]
+    public async Task PanelsLeftAtCloseOpenAtTheNextStartWithoutFolders()
+    {
+        var window = await OpenAsync();
+        Assert.True(window.Model.ActiveTab!.Listing.FocusName("sub"));
+        window.Model.Execute("nav.enter");
+        window.Close();
+        window = ((LanteZo.App.App)Application.Current!).CreateMainWindow(new DesktopStartOptions(DataRoot: Path.Join(_root, "data")));
+        try { Assert.Equal([Path.Join(_left, "sub"), _right], window.Model.Workspace.Panels.Select(panel => panel.ActiveTab!.Path)); }
+        finally { window.Close(); }
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(_root, recursive: true); }
