@@ -284,11 +284,11 @@ public sealed partial class DiskSpaceWindow : Window
                 var folder=Model.Selection.Scope;
                 // Marks are sorted, so the same selection always produces the same report order.
                 var marks=Model.Selection.Marks.Order().ToImmutableArray();
-                // Directory grouping gives DirectoryPage at depth 0 and DirectoryHierarchy
+                // No grouping and Folder hierarchy give DirectoryPage at depth 0 and DirectoryHierarchy
                 // otherwise. For other grouping, a "scope" address gives ExtensionPage or
                 // ScopedExtension, and anything else gives ScopedDirectoryPage or
                 // ScopedDirectoryHierarchy, each split the same way by depth.
-                var address=AnalysisSavedCatalog.SplitAggregationScope(folder);var type=tree.GroupingDimension==AnalysisGroupingDimension.FolderHierarchy?address.Depth==0?AnalysisReportViewKind.DirectoryPage:AnalysisReportViewKind.DirectoryHierarchy:address.Key=="scope"?address.Depth==0?AnalysisReportViewKind.ExtensionPage:AnalysisReportViewKind.ScopedExtension:address.Depth==0?AnalysisReportViewKind.ScopedDirectoryPage:AnalysisReportViewKind.ScopedDirectoryHierarchy;
+                var address=AnalysisSavedCatalog.SplitAggregationScope(folder);var type=AnalysisGroupingRules.UsesNamespaceProjection(tree.GroupingDimension)?address.Depth==0?AnalysisReportViewKind.DirectoryPage:AnalysisReportViewKind.DirectoryHierarchy:address.Key=="scope"?address.Depth==0?AnalysisReportViewKind.ExtensionPage:AnalysisReportViewKind.ScopedExtension:address.Depth==0?AnalysisReportViewKind.ScopedDirectoryPage:AnalysisReportViewKind.ScopedDirectoryHierarchy;
                 var options = await ChooseReportOptionsAsync(_window._dialogs, type, true, marks.Length, cancel.Token);
                 if (options is null) return;
                 cancel.Token.ThrowIfCancellationRequested();

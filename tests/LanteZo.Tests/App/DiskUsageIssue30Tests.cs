@@ -89,7 +89,7 @@ public sealed class DiskUsageIssue30Tests : IDisposable
         {
             // The file-type groups, then the folder tree: the metadata row names each view.
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Text");
-            Assert.Contains("Captured view: Accounting groups.", (await ExportAsync(disk, output, "Captured filtered folder"))[1]);
+            Assert.Contains("Captured view: Accounting groups.", (await ExportAsync(disk, output, "Captured accounting groups"))[1]);
             var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "File-type family");
             grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Folder hierarchy");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "All locations");
