@@ -42,10 +42,10 @@ public static class PartitionSearch
         return Search(source, slots, candidates, false, null, ct);
     }
 
-    /// <summary>Every megabyte boundary and old cylinder boundary in the gaps, reporting (bytes searched, bytes to search).</summary>
+    /// <summary>Every megabyte boundary and old cylinder boundary in the gaps, and the disk's start and end (a volume imaged alone), reporting (bytes searched, bytes to search).</summary>
     public static IReadOnlyList<VolumeSlot> Full(IBlockSource source, IReadOnlyList<VolumeSlot> slots, Action<long, long>? progress, CancellationToken ct)
     {
-        var candidates = new SortedSet<long>();
+        var candidates = new SortedSet<long> { 0, source.Length };
         foreach (var (offset, length) in Gaps(source.Length, slots))
         {
             for (var at = (offset + Megabyte - 1) / Megabyte * Megabyte; at < offset + length; at += Megabyte) candidates.Add(at);
@@ -62,7 +62,7 @@ public static class PartitionSearch
         bool backups, Action<long, long>? progress, CancellationToken ct)
     {
         var found = new List<VolumeSlot>();
-        bool Free(long offset) => offset >= 0 && offset + Sector <= source.Length &&
+        bool Free(long offset) => offset >= 0 && offset <= source.Length &&
             !slots.Concat(found).Any(s => offset >= s.Offset && offset < s.Offset + s.Length);
         var total = candidates.Count;
         var done = 0;

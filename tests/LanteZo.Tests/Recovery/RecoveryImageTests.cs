@@ -168,6 +168,31 @@ public class RecoveryImageTests : IDisposable
     }
 
     [Fact]
+    public void TheDiskSearchFindsAVolumeImagedAloneWhoseBootSectorIsGone()
+    {
+        // No table and a zeroed first sector: exFAT keeps its backup 12 sectors in, NTFS in the image's last sector.
+        var small = Write("small.txt", 100);
+        var ntfs = Path.Combine(_dir, "ntfs.img");
+        var exfat = Path.Combine(_dir, "exfat.img");
+        Tool("truncate", "-s", "8M", ntfs, exfat);
+        Tool("mkntfs", "-F", "-Q", ntfs);
+        Tool("ntfscp", "-f", ntfs, Path.Combine(_dir, "small.txt"), "small.txt");
+        Tool("mkfs.exfat", exfat);
+        var provider = new RecoveryProvider();
+        foreach (var image in new[] { exfat, ntfs })
+        {
+            using (var file = new FileStream(image, FileMode.Open)) file.Write(new byte[512]);
+            var root = RecoveryProvider.ForImage(image, null);
+            Assert.Empty(List(provider, root));
+            provider.SearchDisk(root);
+            var found = Assert.Single(List(provider, root));
+            Assert.True(((RecoveryVolumeTag)found.Tag!).Facts!.DamagedStart);
+            var volume = provider.GetChildLocation(root, found)!;
+            if (image == ntfs) Assert.Equal(small, Read(provider, volume, Named(List(provider, volume), "small.txt")));
+        }
+    }
+
+    [Fact]
     public void DeletedNtfsFilesAndAFolderAreListedWithTheirEvidenceAndRecoveredToAFolder()
     {
         // "notes.txt" stays resident in its MFT record; "gone-report.bin" lies in clusters, and so
