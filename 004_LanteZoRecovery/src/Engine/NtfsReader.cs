@@ -95,10 +95,13 @@ internal sealed class NtfsReader : VolumeReader
                 else records[number] = record;
             }
         }
-        // Data attributes moved to extension records (through an attribute list) join their base record.
+        // Names and data attributes moved to extension records (through an attribute list) join their base record.
         foreach (var extension in extensions)
         {
-            if (extension.Data is null || !records.TryGetValue(extension.BaseRecord, out var owner)) continue;
+            if (!records.TryGetValue(extension.BaseRecord, out var owner)) continue;
+            if (extension.Name is not null && (owner.Name is null || (owner.NameSpace == 2 && extension.NameSpace != 2)))
+                (owner.Name, owner.NameSpace, owner.Parent, owner.ParentSequence) = (extension.Name, extension.NameSpace, extension.Parent, extension.ParentSequence);
+            if (extension.Data is null) continue;
             if (owner.Data is null) owner.Data = extension.Data;
             else owner.Data.Pieces.AddRange(extension.Data.Pieces);
         }

@@ -241,6 +241,27 @@ public class RecoveryImageTests : IDisposable
     }
 
     [Fact]
+    public void AnNtfsFolderWhoseNameMovedToAnExtensionRecordKeepsItsNameAndFiles()
+    {
+        // Filling the volume through a folder grows its index runs until ntfs-3g moves its $FILE_NAME to an extension record.
+        var image = Path.Combine(_dir, "ntfs.img");
+        Tool("truncate", "-s", "16M", image);
+        Tool("mkntfs", "-F", "-Q", image);
+        var written = 0;
+        Mounted(image, "ntfs-3g", mount =>
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(mount, "d")).FullName;
+            try { for (; ; written++) File.WriteAllBytes(Path.Combine(folder, $"s{written:D5}.bin"), new byte[4096]); }
+            catch (IOException) { }
+        });
+
+        var provider = new RecoveryProvider();
+        var volume = RecoveryProvider.ForImage(image, 1);
+        var folder = Named(List(provider, volume), "d");
+        Assert.True(List(provider, provider.GetChildLocation(volume, folder)!).Count >= written);
+    }
+
+    [Fact]
     public void ADeletedNtfsCompressedFileIsDecompressedFromItsFreeClusters()
     {
         // Files written into a folder marked compressed are stored LZNT1-compressed in 64 KB units.
