@@ -82,17 +82,22 @@ internal sealed class NtfsReader : VolumeReader
         long number = 0;
         var buffer = new byte[_recordSize];
         var total = mftData.RealSize / _recordSize;
+        var filled = 0;
         foreach (var (lcn, count) in mftRuns)
         {
-            if (lcn < 0) { number += count * _cluster / _recordSize; continue; }
-            var start = ClusterOffset(lcn);
-            for (var at = 0L; at < count * _cluster && number < total; at += _recordSize, number++)
+            // Where clusters are smaller than records, a record may begin in one run and end in the next.
+            for (var at = 0L; at < count * _cluster && number < total; )
             {
+                var take = (int)Math.Min(_recordSize - filled, count * _cluster - at);
+                if (lcn < 0) buffer.AsSpan(filled, take).Clear();
+                else Source.ReadPadded(ClusterOffset(lcn) + at, buffer.AsSpan(filled, take));
+                at += take;
+                if ((filled += take) < _recordSize) continue;
+                filled = 0;
                 ct.ThrowIfCancellationRequested();
-                Source.ReadPadded(start + at, buffer);
-                if (Parse(buffer, number) is not { } record) continue;
+                if (Parse(buffer, number++) is not { } record) continue;
                 if (record.BaseRecord != 0) extensions.Add(record);
-                else records[number] = record;
+                else records[record.Number] = record;
             }
         }
         // Names and data attributes moved to extension records (through an attribute list) join their base record.

@@ -262,6 +262,23 @@ public class RecoveryImageTests : IDisposable
     }
 
     [Fact]
+    public void AnNtfsVolumeWithClustersSmallerThanItsRecordsReadsRecordsThatSpanTwoMftRuns()
+    {
+        // With 512-byte clusters the MFT grows in pieces between the files, and a 1 KB record may start at a piece's end.
+        var image = Path.Combine(_dir, "ntfs.img");
+        Tool("truncate", "-s", "16M", image);
+        Tool("mkntfs", "-F", "-Q", "-c", "512", image);
+        var written = 0;
+        Mounted(image, "ntfs-3g", mount =>
+        {
+            try { for (; ; written++) File.WriteAllBytes(Path.Combine(mount, $"s{written:D5}.bin"), new byte[4096]); }
+            catch (IOException) { }
+        });
+
+        Assert.True(List(new RecoveryProvider(), RecoveryProvider.ForImage(image, 1)).Count >= written);
+    }
+
+    [Fact]
     public void ADeletedNtfsCompressedFileIsDecompressedFromItsFreeClusters()
     {
         // Files written into a folder marked compressed are stored LZNT1-compressed in 64 KB units.
