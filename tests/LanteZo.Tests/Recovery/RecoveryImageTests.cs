@@ -168,6 +168,31 @@ public class RecoveryImageTests : IDisposable
     }
 
     [Fact]
+    public void TheDiskSearchFindsAVolumeImagedAloneWhoseBootSectorIsGone()
+    {
+        // No table and a zeroed first sector: exFAT keeps its backup 12 sectors in, NTFS in the image's last sector.
+        var small = Write("small.txt", 100);
+        var ntfs = Path.Combine(_dir, "ntfs.img");
+        var exfat = Path.Combine(_dir, "exfat.img");
+        Tool("truncate", "-s", "8M", ntfs, exfat);
+        Tool("mkntfs", "-F", "-Q", ntfs);
+        Tool("ntfscp", "-f", ntfs, Path.Combine(_dir, "small.txt"), "small.txt");
+        Tool("mkfs.exfat", exfat);
+        var provider = new RecoveryProvider();
+        foreach (var image in new[] { exfat, ntfs })
+        {
+            using (var file = new FileStream(image, FileMode.Open)) file.Write(new byte[512]);
+            var root = RecoveryProvider.ForImage(image, null);
+            Assert.Empty(List(provider, root));
+            provider.SearchDisk(root);
+            var found = Assert.Single(List(provider, root));
+            Assert.True(((RecoveryVolumeTag)found.Tag!).Facts!.DamagedStart);
+            var volume = provider.GetChildLocation(root, found)!;
+            if (image == ntfs) Assert.Equal(small, Read(provider, volume, Named(List(provider, volume), "small.txt")));
+        }
+    }
+
+    [Fact]
     public void DeletedNtfsFilesAndAFolderAreListedWithTheirEvidenceAndRecoveredToAFolder()
     {
         // "notes.txt" stays resident in its MFT record; "gone-report.bin" lies in clusters, and so
@@ -213,6 +238,44 @@ public class RecoveryImageTests : IDisposable
         Assert.Equal(gone, File.ReadAllBytes(Path.Combine(target, "gone-report.bin")));
         Assert.Equal(notes, File.ReadAllBytes(Path.Combine(target, "notes.txt")));
         Assert.Equal(inner, File.ReadAllBytes(Path.Combine(target, "dir", "inner.bin")));
+    }
+
+    [Fact]
+    public void AnNtfsFolderWhoseNameMovedToAnExtensionRecordKeepsItsNameAndFiles()
+    {
+        // Filling the volume through a folder grows its index runs until ntfs-3g moves its $FILE_NAME to an extension record.
+        var image = Path.Combine(_dir, "ntfs.img");
+        Tool("truncate", "-s", "16M", image);
+        Tool("mkntfs", "-F", "-Q", image);
+        var written = 0;
+        Mounted(image, "ntfs-3g", mount =>
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(mount, "d")).FullName;
+            try { for (; ; written++) File.WriteAllBytes(Path.Combine(folder, $"s{written:D5}.bin"), new byte[4096]); }
+            catch (IOException) { }
+        });
+
+        var provider = new RecoveryProvider();
+        var volume = RecoveryProvider.ForImage(image, 1);
+        var folder = Named(List(provider, volume), "d");
+        Assert.True(List(provider, provider.GetChildLocation(volume, folder)!).Count >= written);
+    }
+
+    [Fact]
+    public void AnNtfsVolumeWithClustersSmallerThanItsRecordsReadsRecordsThatSpanTwoMftRuns()
+    {
+        // With 512-byte clusters the MFT grows in pieces between the files, and a 1 KB record may start at a piece's end.
+        var image = Path.Combine(_dir, "ntfs.img");
+        Tool("truncate", "-s", "16M", image);
+        Tool("mkntfs", "-F", "-Q", "-c", "512", image);
+        var written = 0;
+        Mounted(image, "ntfs-3g", mount =>
+        {
+            try { for (; ; written++) File.WriteAllBytes(Path.Combine(mount, $"s{written:D5}.bin"), new byte[4096]); }
+            catch (IOException) { }
+        });
+
+        Assert.True(List(new RecoveryProvider(), RecoveryProvider.ForImage(image, 1)).Count >= written);
     }
 
     [Fact]
