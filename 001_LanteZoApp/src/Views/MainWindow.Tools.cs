@@ -74,13 +74,13 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// The verification the panel asks for: the files a focused checksum file lists, else the
-    /// marked (or focused) files against the checksum files beside them.
+    /// The verification the panel asks for: the files a checksum file lists when it alone is marked
+    /// (or, with no mark, focused), else the marked (or focused) files against the checksum files beside them.
     /// </summary>
     private JobRequest? VerifyRequest()
     {
         if (Model.ActiveTab is not { Location: { IsFileSystem: true } } tab) return null;
-        if (Focused() is { IsContainer: false } focused && ChecksumManifests.IsManifestName(focused.Name))
+        if (Selection() is [{ IsContainer: false } focused] && ChecksumManifests.IsManifestName(focused.Name))
             return new JobRequest { Kind = JobKind.Verify, Sources = [focused], Description = "Verify the files listed in " + focused.Name };
         if (!tab.HasSidecars) return null;
         var files = Selection().Where(i => !i.IsContainer).ToList();

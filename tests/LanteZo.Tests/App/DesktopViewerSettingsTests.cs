@@ -66,6 +66,27 @@ public sealed class DesktopViewerSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task VerifyChecksumsVerifiesTheMarkedFilesThoughAChecksumFileIsFocused()
+    {
+        Directory.CreateDirectory(Left);
+        File.WriteAllText(Path.Join(Left, "x.txt"), "x");
+        File.WriteAllText(Path.Join(Left, "y.txt"), "y");
+        File.WriteAllText(Path.Join(Left, "SHA256SUMS"), "2d711642b726b04401627ca9fbac32f5c8530fb1903cc4db02258717921a4881  x.txt\n");
+        var window = await OpenAsync("SHA256SUMS");
+        try
+        {
+            var listing = window.Model.ActiveTab!.Listing;
+            Assert.True(listing.SetStoreMark(listing.FindStoreIndex("x.txt"), true));
+            Assert.True(listing.SetStoreMark(listing.FindStoreIndex("y.txt"), true));
+            window.Model.Execute("file.verifyChecksums");
+            await Until(() => window.Model.Services.Jobs.Jobs.Any(job => job.VerificationReport is not null && job.FinishedUtc is not null));
+            var report = window.Model.Services.Jobs.Jobs.Single(job => job.VerificationReport is not null).VerificationReport!;
+            Assert.Equal([Path.Join(Left, "x.txt"), Path.Join(Left, "y.txt")], report.Files.Select(file => file.Path).Order());
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task TheSettingsDialogKeepsTheSizeItWasGiven()
     {
         var window = await OpenAsync("a.txt");
