@@ -257,7 +257,10 @@ public sealed partial class AnalysisSession
                     }
                     if (records.Count < entries.Count)
                     {
-                        Issue("memory-or-observation-limit", folder.Record, MeasurementState.Unsupported, root.Id);
+                        // The folder and each one recorded but not yet listed stay unread. The budget is
+                        // full by now, so these issues take none.
+                        foreach (var unread in branches.Prepend(folder).Concat(pending))
+                            Issue("memory-or-observation-limit", unread.Record, MeasurementState.Unsupported, root.Id, atLimit: true);
                         return false;
                     }
                     if (batch.Limited) Issue("entry-size-limit", folder.Record, MeasurementState.Unsupported, root.Id);

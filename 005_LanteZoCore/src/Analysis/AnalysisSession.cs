@@ -619,7 +619,7 @@ public sealed partial class AnalysisSession : IDisposable
 
     private readonly record struct NtfsDirectory(UInt128 Id, ulong Path, int LocatorBytes, ulong Record, bool CanMeasure);
 
-    private void Issue(string code, ulong? node = null, MeasurementState state = MeasurementState.Failed, string? rootId = null)
+    private void Issue(string code, ulong? node = null, MeasurementState state = MeasurementState.Failed, string? rootId = null, bool atLimit = false)
     {
         lock (_sync)
         {
@@ -628,7 +628,7 @@ public sealed partial class AnalysisSession : IDisposable
             if (state == MeasurementState.Changed || code == "source-changed-or-boundary") if (_freshness == AnalysisFreshness.Verified) _freshness = AnalysisFreshness.PossiblyStale;
             // Node ids beyond the preview store are recorded there without a node, but the capture
             // queue keeps the original id. Excluded issues do not make the result partial.
-            _store.Issue(code, node <= (ulong)_store.Count ? node : null, state, rootId);
+            _store.Issue(code, node <= (ulong)_store.Count ? node : null, state, rootId, atLimit);
             QueueCaptureIssue(code, node, state, rootId);
         }
     }

@@ -52,10 +52,11 @@ public sealed class AnalysisStore:IDisposable
  }
  /// <summary>
  /// Counts and totals are always updated. Only the stored list is capped at 10,000 entries and by
- /// the memory budget. After Seal or Dispose, calls are ignored.
+ /// the memory budget; an issue at the limit, where the walk stops and drops its unread folders,
+ /// takes no budget. After Seal or Dispose, calls are ignored.
  /// </summary>
- public void Issue(string code,ulong? node=null,MeasurementState state=MeasurementState.Failed,string? rootId=null)
- {lock(_sync){if(_sealed||_disposed)return;IssueCount=checked(IssueCount+1);_issueTotals[state]=checked(_issueTotals.GetValueOrDefault(state)+1);if(AnalysisCoverage.BoundaryKind(code) is{} boundary)_boundaryTotals[boundary]=checked(_boundaryTotals.GetValueOrDefault(boundary)+1);if(_issues.Count<10_000&&Reserve(512))_issues.Add(new AnalysisIssue(code,node,state){RootId=rootId});}}
+ public void Issue(string code,ulong? node=null,MeasurementState state=MeasurementState.Failed,string? rootId=null,bool atLimit=false)
+ {lock(_sync){if(_sealed||_disposed)return;IssueCount=checked(IssueCount+1);_issueTotals[state]=checked(_issueTotals.GetValueOrDefault(state)+1);if(AnalysisCoverage.BoundaryKind(code) is{} boundary)_boundaryTotals[boundary]=checked(_boundaryTotals.GetValueOrDefault(boundary)+1);if(_issues.Count<10_000&&(atLimit||Reserve(512)))_issues.Add(new AnalysisIssue(code,node,state){RootId=rootId});}}
  public AnalysisSnapshot Snapshot(SessionIdentity session,ImmutableArray<RootBinding> roots,ScanPolicy policy,AnalysisPhase phase,NamespaceCoverage coverage){lock(_sync){
   // Issues with no node appear only in the issue list, not on nodes. Aliases list every node that
   // shares an object.

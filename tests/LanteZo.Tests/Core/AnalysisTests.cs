@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Diagnostics;
 using LanteZo.Core.Analysis;
 using LanteZo.Core.FileSystem;
@@ -58,5 +59,45 @@ public class AnalysisTests
             Assert.Equal((UInt128)5, AnalysisAggregate.Project(snapshot, AnalysisMetric.Files).Totals.Known);
         }
         finally { Directory.Delete(root, recursive: true); }
+    }
+}
+
+/// <summary>The memory budget every analysis store shares is filled here: nothing runs beside it.</summary>
+[Collection(nameof(FileSystemTests))]
+public class AnalysisBudgetTests
+{
+    [Fact]
+    public async Task FoldersTheWalkLeavesUnreadWhenTheMemoryBudgetIsFullAreUnknown()
+    {
+        var scan = Directory.CreateTempSubdirectory("lantezo-budget-").FullName;
+        using var filler = new AnalysisStore();
+        try
+        {
+            foreach (var folder in "abcdef")
+                for (var i = 0; i < 20; i++) File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(scan, folder.ToString())).FullName, i + ".bin"), "x");
+            AnalysisEntry Named(int bytes)
+            {
+                var raw = Enumerable.Repeat((byte)'n', bytes).ToImmutableArray();
+                return AnalysisEntry.Unavailable(raw, raw, "utf8", AnalysisKind.File, MeasurementState.Failed, "test");
+            }
+            // The shared budget is filled but for room for about eleven paths: the walk stops in the first folder it lists,
+            // and the unread folders' issues need more than what is left.
+            var room = new AnalysisStore();
+            room.Append(Named(2048), 0, "r", "b");
+            foreach (var entry in new[] { Named(65536), Named(4096), Named(256), Named(1) }) while (filler.Append(entry, 0, "r", "b") is not null) { }
+            room.Dispose();
+            using var io = new DeviceIoScheduler();
+            var source = await AnalysisIo.Run(io, new AnalysisIoDevices(PathUtil.GetDeviceKey(scan)), _ => new UnixAnalysisBackend(scan));
+            using var session = new AnalysisCoordinator(io).Start([source]);
+            await session.Completion.WaitAsync(TimeSpan.FromSeconds(60));
+
+            var snapshot = session.Snapshot();
+            var tree = AnalysisTree.Build(snapshot, AnalysisAggregate.Project(snapshot, AnalysisMetric.FileSize), false);
+            // The folder the walk stopped in and the five it never listed are unknown, not observed empty folders.
+            var folders = tree.Items.Values.Where(i => i.Kind == AnalysisKind.Directory && i.NodeId > 1).ToList();
+            Assert.Equal(6, folders.Count);
+            Assert.All(folders, folder => Assert.True(folder.Unknown, folder.Name + " " + folder.Files));
+        }
+        finally { Directory.Delete(scan, recursive: true); }
     }
 }
