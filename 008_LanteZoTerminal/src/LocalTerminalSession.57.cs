@@ -335,7 +335,11 @@ internal sealed partial class LocalTerminalSession : System.IDisposable
             return;
         }
         if (key == new KeyChord("F5", KeyMods.None) || key == new KeyChord("F6", KeyMods.None))
+        {
+            // The review and a move's follow-up find the set where P lists it.
+            if (_providers.Get(ResultSetProvider.ResultScheme) is ResultSetProvider results) results.Adopt(current);
             OpenReferencedTransfer(item, key == new KeyChord("F5", KeyMods.None) ? JobKind.Copy : JobKind.Move, ResultSetProvider.LocationOf(current), message => _workingSetProblem = message);
+        }
         else if (key == new KeyChord("Enter", KeyMods.None)) GoToResultChecked(item, PageAsNow(),
             new ProblemLine(() => _workingSetProblem, value => _workingSetProblem = value));
     }

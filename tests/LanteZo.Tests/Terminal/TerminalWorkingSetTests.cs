@@ -117,4 +117,38 @@ public sealed class TerminalWorkingSetTests : TerminalSessionFixture
             foreach (var file in Directory.EnumerateFiles(files, name + "-*")) File.Delete(file);
         }
     }
+    /// <summary>F5 on the W page copies one server reference: the review refused it as "changed or read-only", for
+    /// the set was looked up where only P had listed it.</summary>
+    [Fact]
+    public void F5CopiesOneServerReferenceOfAWorkingSet()
+    {
+        var name = "sets-" + Guid.NewGuid().ToString("N")[..8] + ".txt";
+        var file = Path.Join(Env("LANTEZO_TEST_HOME"), "files", name);
+        File.WriteAllText(file, "one\n");
+        File.WriteAllText(Path.Join(Left, "a.txt"), "a\n");
+        try
+        {
+            Begin("a.txt");
+            ConnectToTestServer();
+            Screen(text => text.Contains(name));
+            Type("+");
+            Type(name);
+            Press("Enter");
+            Press("W", KeyMods.Alt);
+            Press("F7");
+            Press("Enter");
+            Screen(text => text.Contains("Created the set"));
+            Press("Escape");
+            Press("Escape");
+            Press("U");
+            Press("W");
+            Press("Enter");
+            Press("F5");
+            Screen(text => text.Contains("Enter/F8 Start"));
+            Approve();
+            JobsTakenIn();
+            Assert.Equal("one\n", File.ReadAllText(Path.Join(Right, name)));
+        }
+        finally { File.Delete(file); }
+    }
 }
