@@ -172,6 +172,19 @@ public sealed class RemoteFolderTests : IDisposable
         _host.Provider.SessionOf(sftp, CancellationToken.None).DeleteFile(RemotePathOf(sftp, _name), CancellationToken.None);
     });
 
+    /// <summary>A dot file onto an FTP server: its hidden temporary name began "..", refused by the FTP library as path traversal.</summary>
+    [Fact]
+    public void F5CopiesADotFileOntoAnFtpServer() => Off(() =>
+    {
+        var ftp = Open("ftpes", "LANTEZO_FTP_PORT");
+        var (local, name) = (Directory.CreateDirectory(Path.Join(_root, "local")).FullName, "." + _name);
+        File.WriteAllText(Path.Join(local, name), "hidden");
+        Run(Jobs().Submit(new JobRequest { Kind = JobKind.Copy, Destination = ftp, RequireRemoteDestinationDirectory = true,
+            Sources = [new ItemRef(Location.FileSystem(local), name, EntryKind.File, 6, File.GetLastWriteTimeUtc(Path.Join(local, name)).Ticks)] }));
+        Assert.Equal("hidden", Read(Listed(ftp, name)));
+        _host.Provider.SessionOf(ftp, CancellationToken.None).DeleteFile(RemotePathOf(ftp, name), CancellationToken.None);
+    });
+
     [Fact]
     public void F5OutOfAnFtpFolderCountsOnlyTheSkippedFileAsSkipped() => Off(() =>
     {

@@ -400,7 +400,7 @@ internal sealed class RemoteTransferExecutor(Job job, IFileSystemOperations fs, 
                 default: throw new OperationCanceledException(ct);
             }
         }
-        var temporary = RemotePath.Combine(folder, "." + RemotePath.Name(target) + "." + Convert.ToHexString(RandomNumberGenerator.GetBytes(4)) + ".lantezo-part");
+        var temporary = RemotePath.Combine(folder, "." + RemotePath.Name(target).TrimStart('.') + "." + Convert.ToHexString(RandomNumberGenerator.GetBytes(4)) + ".lantezo-part");
         string sent;
         long written = 0;
         try
