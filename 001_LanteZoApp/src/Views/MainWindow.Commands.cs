@@ -154,6 +154,7 @@ public sealed partial class MainWindow
                 await using (var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false)))
                     await writer.WriteAsync(text);
                 vm.Notify("Saved the file list to " + Formatters.SafeName(file.TryGetLocalPath() ?? file.Name) + ".");
+                foreach (var panel in vm.Workspace.Panels) panel.ActiveTab?.Listing.Refresh();
                 break;
             default:
                 // The list is viewed from a private copy that goes when the viewer closes.

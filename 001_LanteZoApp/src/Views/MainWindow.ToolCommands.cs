@@ -27,7 +27,7 @@ public sealed partial class MainWindow
             var items when items.Any(i => i.IsContainer || i.FileSystemPath is null) => "Only local archive files can be tested.",
             _ => null,
         });
-        vm.Register("file.checksum", ChecksumsAsync, () => Selection() switch
+        vm.Register("file.checksum", ChecksumsAsync, () => LocalFolderRefusal() ?? Selection() switch
         {
             [] => "Mark or focus the files first.",
             var items when items.Any(i => i.IsContainer || i.FileSystemPath is null) => "Checksums are calculated for local files only.",

@@ -2,10 +2,12 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using LanteZo.App.Services;
 using LanteZo.App.Views;
 using LanteZo.Core.Listing;
+using System.Reflection;
 using Xunit;
 using static LanteZo.Tests.App.DesktopStartTests;
 
@@ -138,6 +140,62 @@ public sealed class DesktopSweepTests : IDisposable
             Assert.Equal("900150983cd24fb0d6963f7d28e17f72  data.bin\n", File.ReadAllText(Path.Join(_left, "MD5SUMS")));
         }
         finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ChecksumsOfAFlatViewAreRefusedWithTheReason()
+    {
+        Directory.CreateDirectory(Path.Join(_left, "sub"));
+        File.WriteAllText(Path.Join(_left, "sub", "low.txt"), "1");
+        var window = await OpenAsync("sub");
+        try
+        {
+            var vm = window.Model;
+            vm.Execute("view.flat");
+            await Until(() => vm.ActiveTab!.Listing.FocusName("low.txt"));
+            Assert.Equal("Open a local folder first.", vm.GetAvailability("file.checksum").Reason);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AFileListSavedIntoTheFolderShowsInItsPanel()
+    {
+        File.WriteAllText(Path.Join(_left, "a.txt"), "a");
+        var window = await OpenAsync("a.txt");
+        try
+        {
+            typeof(TopLevel).GetField("_storageProvider", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, SavePicker.Answering<IStorageProvider>(Path.Join(_left, "list.txt")));
+            window.Model.Execute("file.createList");
+            (await Find<ComboBox>(window, box => box.ItemCount == 3 && box.Items.Contains("Save as text file…"))).SelectedIndex = 2;
+            await Click(window, "Create list");
+            await Until(() => window.Model.ActiveTab!.Listing.FindStoreIndex("list.txt") >= 0);
+            Assert.Contains("a.txt", File.ReadAllText(Path.Join(_left, "list.txt")));
+        }
+        finally { window.Close(); }
+    }
+
+    /// <summary>The save picker and the file it answers with, a file at Path.</summary>
+    private class SavePicker : DispatchProxy
+    {
+        private string Path = "";
+
+        internal static T Answering<T>(string path) where T : class
+        {
+            var proxy = Create<T, SavePicker>();
+            ((SavePicker)(object)proxy).Path = path;
+            return proxy;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(Answering<IStorageFile>(Path)),
+            "TryGetFolderFromPathAsync" => Task.FromResult<IStorageFolder?>(null),
+            "OpenWriteAsync" => Task.FromResult<Stream>(File.Create(Path)),
+            "get_Path" => new Uri(Path),
+            "get_Name" => System.IO.Path.GetFileName(Path),
+            _ => throw new NotSupportedException(method.Name),
+        };
     }
 
     private static string[] Shown(ListingModel listing) =>
