@@ -202,7 +202,11 @@ internal sealed class StreamTransferExecutor(Job job, IFileSystemOperations fs, 
             if (bound is not null) ReportRetained(bound, "The previous version was kept.", target);
         }
         else if (ok)
-            ok = TryIo(target, "publish the copy", () => Fs.Move(staging, target, false, true));
+        {
+            // A cancel that comes before the copy takes its name leaves no private file either.
+            try { ok = TryIo(target, "publish the copy", () => Fs.Move(staging, target, false, true)); }
+            catch (OperationCanceledException) { if (File.Exists(staging)) Fs.DeleteFile(staging); Journal.Done(step, StepOutcome.CanceledBeforeChange); throw; }
+        }
         if (!ok)
         {
             try { if (File.Exists(staging)) Fs.DeleteFile(staging); }

@@ -331,7 +331,9 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
             return false;
         }
         Job.AddBytes(info.Size - reported);
-        if (Options.Verify is VerifyMode.ReadBack or VerifyMode.ContentHash && !ReadBack(path, staging, info.Size))
+        // A cancel that comes before the copy takes its name removes it too, as a cancelled copy does.
+        bool UnlessCancelled(Func<bool> step) { try { return step(); } catch (OperationCanceledException) { TryDelete(staging); Journal.Done(copyStep, StepOutcome.CanceledBeforeChange); throw; } }
+        if (Options.Verify is VerifyMode.ReadBack or VerifyMode.ContentHash && !UnlessCancelled(() => ReadBack(path, staging, info.Size)))
         {
             TryDelete(staging);
             Journal.Done(copyStep, StepOutcome.Failed, "The copy read back differently from its source.");
@@ -362,7 +364,7 @@ internal sealed class TransferExecutor(Job job, IFileSystemOperations fs, JobJou
             }
             ReportRetained(bound, "The previous version was kept.", target);
         }
-        else if (!TryIo(target, "publish the copy", () => Fs.Move(staging, target, false, true)))
+        else if (!UnlessCancelled(() => TryIo(target, "publish the copy", () => Fs.Move(staging, target, false, true))))
         {
             TryDelete(staging);
             Journal.Done(copyStep, StepOutcome.Skipped);

@@ -246,6 +246,44 @@ public class JobRulesTests
         }
     }
 
+    /// <summary>A cancel that comes once every byte is written, as the copy is to take its name, leaves no private file,
+    /// in a copy out of a ZIP as in one between local folders.</summary>
+    [Fact]
+    public void ACopyCancelledAsItTakesItsNameLeavesNoPrivateFile()
+    {
+        var root = Directory.CreateTempSubdirectory("lantezo-jobs-").FullName;
+        try
+        {
+            var zip = Path.Combine(root, "a.zip");
+            using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(archive.CreateEntry("a.txt").Open())) writer.Write("alpha");
+            Job? job = null;
+            var jobs = new JobManager(new CancelAtPublish(() => job!), new ProviderRegistry(new LocalFileSystemProvider(), new ZipProvider()),
+                Path.Combine(root, "journals"), ArchiveJobBackends.Empty, new NoStorageTransforms());
+            foreach (var source in new[] { new ItemRef(new Location("zip", "", Location.FileSystem(zip)), "a.txt", EntryKind.File, 5, 0), new ItemRef(Location.FileSystem(root), "a.zip", EntryKind.File) })
+            {
+                var to = Directory.CreateDirectory(Path.Combine(root, "to-" + source.Parent.Scheme)).FullName;
+                Run(jobs, jobs.SubmitWithRegistration(new JobRequest { Kind = JobKind.Copy, Sources = [source], Destination = Location.FileSystem(to) }, submitted => job = submitted));
+                Assert.Equal(JobState.Cancelled, job!.State);
+                Assert.Empty(Directory.GetFileSystemEntries(to));
+            }
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    /// <summary>Cancels the job as its private copy is moved to its name.</summary>
+    private sealed class CancelAtPublish(Func<Job> job) : PortableFileOperations
+    {
+        public override void Move(string source, string destination, bool replaceExisting, bool writeThrough = false)
+        {
+            if (source.EndsWith(".tmp")) { job().Cancel(); job().Token.ThrowIfCancellationRequested(); }
+            base.Move(source, destination, replaceExisting, writeThrough);
+        }
+    }
+
     private static Job Run(JobManager jobs, Job job)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
