@@ -86,15 +86,24 @@ internal sealed class AnalysisRootChangeHints : IDisposable
     internal void Record(string label, State state)
     {
         // Recorded entries have no watcher and take no budget slot, so Dispose skips them.
+        RootHint[] superseded;
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
+            string display = AnalysisNames.Display(label);
+            superseded = _roots
+                .Where(root => root.Watcher is not null && root.Label == display)
+                .ToArray();
+            _roots.RemoveAll(root => root.Watcher is not null && root.Label == display);
             _roots.Add(new RootHint(
                 label,
                 state,
                 InvalidateDescription));
             InvalidateDescription();
         }
+
+        foreach (var root in superseded)
+            Release(root);
     }
 
     internal bool Watch(string directory, string label)
