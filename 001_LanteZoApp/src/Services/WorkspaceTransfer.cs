@@ -187,6 +187,7 @@ internal sealed partial record WorkspaceTransfer(WorkspaceTransfer.Panel[] Panel
                     var home = IsFolderPath(fallback.Path) && CanOpen(fallback.Path) ? fallback : new Location("computer", "", null, null);
                     next.Tabs.Add(new TabState { Location = home });
                 }
+                next.ActiveTab = Math.Min(next.ActiveTab, next.Tabs.Count - 1);
                 prepared.State.Panels.Add(next);
             }
             prepared.State.ActivePanelId = ids[ActivePanel];
