@@ -96,6 +96,7 @@ public sealed partial class DiskSpaceViewModel : IDisposable, IAnalysisSavedRefe
                     rootDisplayIds,
                     token),
                 token).ConfigureAwait(true);
+            nextOrder = built?.Order;
 
             if (_disposed || token.IsCancellationRequested || generation != _generation || built is null)
             {
