@@ -311,7 +311,9 @@ internal sealed class AssociationsEditor
         }
         // The raw text must parse before the draft is replaced. On error the box is re-checked, so
         // the panel stays in text mode and the draft stays as it was.
-        var parsed = Associations.Parse(_raw.Text, CurrentResolver(), out var error);
+        List<ToolDefinition>? parsed; string? error;
+        try { parsed = Associations.Parse(_raw.Text, CurrentResolver(), out error); }
+        catch (InvalidOperationException rejected) { parsed = null; error = "Saved filters: " + rejected.Message; }
         if (error is not null)
         { _updating = true; _advanced.IsChecked = true; _updating = false; _rawError.Text = error; _rawError.IsVisible = true; _raw.Focus(); return; }
         _draft.Clear(); _draft.AddRange(parsed!.Select(t => new Entry(t)));
