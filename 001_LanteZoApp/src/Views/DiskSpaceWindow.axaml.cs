@@ -355,9 +355,12 @@ public sealed partial class DiskSpaceWindow : Window
         _indexedClosures.Add(close);
         close.ContinueWith(task =>
         {
-            _indexedClosures.Remove(close);
-            if (task.IsFaulted) RecordIndexedCloseFailure(task.Exception?.GetBaseException() ?? new IOException("Close failed."));
-            RefreshIndexedCloseNotice();
+            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            {
+                _indexedClosures.Remove(close);
+                if (task.IsFaulted) RecordIndexedCloseFailure(task.Exception?.GetBaseException() ?? new IOException("Close failed."));
+                RefreshIndexedCloseNotice();
+            });
             return task;
         }, CancellationToken.None,
             TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default)
