@@ -66,7 +66,7 @@ internal sealed class UserCommandsEditor
         var addMenu = new Button { Content = "Add menu" }; addMenu.Click += (_, _) => Add(new ToolDefinition { Name = string.Empty, Children = [] });
         // The clone is a deep copy, so its children are new objects and need their own argument
         // text. It is inserted right after the original.
-        _duplicate.Click += (_, _) => { if (Selected is { } r) { var copy = Clone([r.Tool])[0]; copy.Name += " copy"; r.Parent.Insert(r.Index + 1, copy); RememberArguments([copy]); Refresh(copy); _name.Focus(); _name.SelectAll(); } };
+        _duplicate.Click += (_, _) => { if (Selected is { } r) { var copy = Clone([r.Tool])[0]; copy.Name += " copy"; r.Parent.Insert(r.Index + 1, copy); CopyArgumentText(r.Tool, copy); Refresh(copy); _name.Focus(); _name.SelectAll(); } };
         // Selects whatever moved into the removed slot, or the new last sibling. With no siblings
         // left, the index is -1 and nothing is selected; for example, removing index 2 of 3
         // selects index Min(2, 1) = 1.
@@ -185,6 +185,7 @@ internal sealed class UserCommandsEditor
     /// Menus hold no argument text; only their nested commands get an entry.
     /// </summary>
     private void RememberArguments(IEnumerable<ToolDefinition> tools) { foreach (var tool in tools) { if (tool.Children is { } children) RememberArguments(children); else _argumentText[tool] = ToolTextGrammar.FormatArguments(tool.Arguments); } }
+    private void CopyArgumentText(ToolDefinition from, ToolDefinition to) { if (from.Children is { } children) { for (var i = 0; i < children.Count; i++) CopyArgumentText(children[i], to.Children![i]); } else _argumentText[to] = _argumentText[from]; }
     private static Control Field(string title, Control control) => new StackPanel { Spacing = 3, Children = { new TextBlock { Text = title, FontWeight = FontWeight.SemiBold }, control } };
     /// <summary>
     /// A JSON round trip gives a deep copy; a null result becomes an empty list.
