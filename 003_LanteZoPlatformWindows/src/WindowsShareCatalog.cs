@@ -32,4 +32,11 @@ public sealed record NetworkHostTag(NetworkHost Host) : IDisplayDetails
 public sealed class NetworkAuthenticationRequiredException : UnauthorizedAccessException
 {
     public string Server { get; }
+
+    public NetworkAuthenticationRequiredException() { }
+
+    public NetworkAuthenticationRequiredException(string server, string message) : base(message)
+    {
+        Server = server;
+    }
 }
