@@ -47,6 +47,7 @@ internal sealed partial class WindowsStorageTransforms :
         private bool _disposed;
         private readonly HashSet<EfsPathBinding> _children = new();
         private WindowsStorageDirectoryCursor? _cursor;
+        private readonly Queue<WindowsStorageDirectoryCursor.Entry> _pendingEntries = new();
         private bool _enumerating;
         internal ImmutableArray<WindowsEfsStream> PreparedStreams { get; private set; } =
             ImmutableArray<WindowsEfsStream>.Empty;
@@ -546,13 +547,20 @@ internal sealed partial class WindowsStorageTransforms :
             _enumerating = true;
             try
             {
-                while (!_cursor.IsComplete)
+                while (_pendingEntries.Count > 0 || !_cursor.IsComplete)
                 {
-                    // The directory is re-observed before each batch, so a change stops the walk
-                    // between batches.
-                    RequireDirectory(ct);
-                    foreach (var entry in _cursor.ReadBatch(ct))
-                        yield return OpenChildEntry(entry, ct);
+                    if (_pendingEntries.Count == 0)
+                    {
+                        // The directory is re-observed before each batch, so a change stops the walk
+                        // between batches.
+                        RequireDirectory(ct);
+                        foreach (var entry in _cursor.ReadBatch(ct))
+                            _pendingEntries.Enqueue(entry);
+                        continue;
+                    }
+                    var next = OpenChildEntry(_pendingEntries.Peek(), ct);
+                    _pendingEntries.Dequeue();
+                    yield return next;
                 }
             }
             finally { _enumerating = false; }
