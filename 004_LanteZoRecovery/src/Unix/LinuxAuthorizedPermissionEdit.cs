@@ -14,6 +14,7 @@ internal sealed class LinuxAuthorizedPermissionEdit : IDisposable
 {
     private const string Source = "Authorized Linux security observation";
     private const int RegularFileType = 0x8000;
+    private const int DirectoryFileType = 0x4000;
     private readonly LinuxPermissionBroker _broker;
     private readonly LinuxBrokerSnapshot _reviewed;
     private LinuxBrokerTarget? _target;
@@ -39,11 +40,14 @@ internal sealed class LinuxAuthorizedPermissionEdit : IDisposable
         var target = LinuxPermissionService.TakeBrokerTarget(inspection, cancellation);
         try
         {
-            // Regular files read protection flags; every other kind reads the default ACL instead.
+            // Regular files read protection flags, directories read protection flags and the
+            // default ACL, and every other kind reads the default ACL instead.
             var sections = LinuxBrokerSections.Mode | LinuxBrokerSections.ExtendedAttributes |
                 (target.Identity.Kind == RegularFileType
                     ? LinuxBrokerSections.Flags
-                    : LinuxBrokerSections.Defaults);
+                    : target.Identity.Kind == DirectoryFileType
+                        ? LinuxBrokerSections.Flags | LinuxBrokerSections.Defaults
+                        : LinuxBrokerSections.Defaults);
             var reviewed = broker.Inspect(target, sections, cancellation);
             // Fails if the item changed between opening the target and the broker read.
             CheckStamp(target, reviewed);
