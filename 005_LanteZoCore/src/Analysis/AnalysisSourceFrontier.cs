@@ -58,7 +58,7 @@ internal sealed partial class AnalysisSourceFrontier : IAsyncDisposable
             // overhead per child plus name lengths, with UTF-16 strings counted at 2 bytes per
             // char.
             queued = checked(queued + QueuedBytes + entry.RelativeName.Length + entry.RawName.Length + (entry.Identity?.Length ?? 0) * 2L + entry.Version.Length * 2L);
-            if (queued > MaximumQueuedBytes) { throw new IOException("The queued traversal batch exceeds its payload bound."); }
+            if (queued > MaximumQueuedBytes + MaximumDescendantsPerDirectory * QueuedBytes) { throw new IOException("The queued traversal batch exceeds its payload bound."); }
         }
         return _owned.RunAsync((state, token) => { state.Push(parent, children, token); return true; }, cancellation);
     }
