@@ -31,7 +31,7 @@ public sealed class AnalysisStore:IDisposable
     if(e.ExtraAllocation is{} extra)_facts.Add(extra.Fact("e"+id.ToString(),oid,times.ObservedUtc));
    }
    else
-   {var existing=_objects[oi];oid=existing.Id;var indices=_objectFactIndices[oi];var changed=existing.VersionEvidence!=e.Version||existing.LogicalLength!=e.LogicalLength;
+   {var existing=_objects[oi];oid=existing.Id;var indices=_objectFactIndices[oi];var changed=existing.VersionEvidence!=(e.Version.Length==0?null:e.Version)||existing.LogicalLength!=e.LogicalLength;
     // On a repeat path, a different version or logical length marks both the object and its file
     // fact as Changed. Otherwise only a different allocation marks the fact.
     if(changed){_objects[oi]=existing with{LogicalLength=AnalysisMeasurement.Missing(MeasurementState.Changed)};_facts[indices.File]=_facts[indices.File] with{Measurement=AnalysisMeasurement.Missing(MeasurementState.Changed)};Issue("changed-during-observation",id,MeasurementState.Changed);}
