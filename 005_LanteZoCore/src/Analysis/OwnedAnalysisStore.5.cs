@@ -63,7 +63,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             // The container must match this capture's id, byte count, coverage and taint before
             // any retention is planned.
             if (prepared.Id != incoming || prepared.Bytes != work.Output.Bytes ||
-                prepared.Coverage != coverage || prepared.Taint != taint)
+                prepared.Coverage != coverage || !prepared.Taint.SequenceEqual(taint))
                 throw new InvalidDataException("The complete prepared history inventory does not match its captured revision.");
 
             var now = DateTimeOffset.UtcNow;
