@@ -138,10 +138,10 @@ public sealed partial class OwnedAnalysisStore :
                     true,
                     "The saved comparison, its two captured inputs and its saved view were deleted. Source files and independent open observations were not changed.");
 
-            // Uncertain means removal began but was never confirmed, or a close could not be
-            // confirmed anywhere in the failure chain. Either case needs recovery instead of a
-            // plain retry.
-            var uncertain = attempted && !removed ||
+            // Uncertain means removal began but was never confirmed, removal completed but a later
+            // step failed, or a close could not be confirmed anywhere in the failure chain. Each
+            // case needs recovery instead of a plain retry.
+            var uncertain = attempted && !removed || removed ||
                 AnalysisCloseUnconfirmedException.IsPresent(failure);
 
             // Without a reached native-removal boundary, a pre-removal
@@ -159,7 +159,9 @@ public sealed partial class OwnedAnalysisStore :
                     review.Name,
                     removed,
                     uncertain
-                        ? "The comparison removal outcome could not be confirmed. Keep remaining files and inspect this private profile before retrying."
+                        ? removed
+                            ? "The saved comparison was removed, but cleanup afterwards could not be confirmed. Inspect this private profile before retrying."
+                            : "The comparison removal outcome could not be confirmed. Keep remaining files and inspect this private profile before retrying."
                         : "The saved comparison was kept; removal was not completed. " + AnalysisNames.Display(failure.Message, 400, false)),
                 failure);
         });
