@@ -394,7 +394,9 @@ public sealed partial class OwnedAnalysisStore :
                         pin.NativeBytes != inspection.Bytes ||
                         pin.Sha256 != inspection.Sha256 ||
                         !row.Limits.SequenceEqual(expectedLimits) ||
-                        !row.InventoryIds.SequenceEqual(expectedInventory) ||
+                        !row.InventoryIds
+                            .Select(inventory => inventory.Length > 0 ? inventory[1..] : inventory)
+                            .SequenceEqual(expectedInventory) ||
                         !string.Equals(
                             row.LogicalKey,
                             data.SavedComparisons.LogicalKey(name, names),
