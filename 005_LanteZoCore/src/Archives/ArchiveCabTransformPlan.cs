@@ -519,8 +519,8 @@ public sealed class ArchiveCabTransformPlan : ArchiveContainerTransformPlan {
                 if (named.Contains(directory[..slash])) return true;
             return false;
         }
-        using var sourceSide = AncestorsNotAlreadyListed(sourceFileNames).GetEnumerator();
-        using var outputSide = AncestorsNotAlreadyListed(outputFileNames).GetEnumerator();
+        using var sourceSide = AncestorsNotAlreadyListed(sourceFileNames).Order(StringComparer.Ordinal).GetEnumerator();
+        using var outputSide = AncestorsNotAlreadyListed(outputFileNames).Order(StringComparer.Ordinal).GetEnumerator();
         var outputAvailable = outputSide.MoveNext();
         var count = 0;
         // The preallocation is capped at 128, even though up to 100000 samples may be kept.
