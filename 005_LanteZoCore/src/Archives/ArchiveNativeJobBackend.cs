@@ -248,7 +248,7 @@ internal sealed partial class ArchiveNativeJobBackend<T> : IArchiveJobBackend wh
                 + ArchiveJobReviewText.Samples(review.ReplacementSamples.Concat(review.MandatorySkipSamples)),
                 request.ArchivePath, "archive-add-conflicts-" + (source?.CatalogRevision ?? job.Id.ToString("N")), actions)
             { InitialAction = DecisionAction.Skip, ProceedLabel = ReplacementActionLabel(replacementNames), OffersApplyToAll = false });
-            if (decision.Action == DecisionAction.CancelJob) return false;
+            if (decision.Action == DecisionAction.Skip) return false;
             if (decision.Action == DecisionAction.Proceed && replacementNames != 0) return true;
             job.Cancel();
             job.Checkpoint();
