@@ -49,9 +49,12 @@ internal static class NativeEditStorage
 		string legacy = trim(legacyRoot);
 		string native = trim(nativeRoot);
 		// Roots are compared after full-path normalization, ignoring case only on Windows.
-		if (string.Equals(legacy, native,
-			OperatingSystem.IsWindows()
-				? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
+		StringComparison rootComparison = OperatingSystem.IsWindows()
+			? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+		string legacyPrefix = Path.EndsInDirectorySeparator(legacy)
+			? legacy : legacy + Path.DirectorySeparatorChar;
+		if (string.Equals(legacy, native, rootComparison) ||
+			native.StartsWith(legacyPrefix, rootComparison))
 		{
 			throw new ArgumentException(
 				"Native edit storage needs a root of its own, beside the legacy edit folder.",
