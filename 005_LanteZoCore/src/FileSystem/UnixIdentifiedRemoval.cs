@@ -626,7 +626,7 @@ internal static partial class UnixIdentifiedRemoval
             foreach (var (name, _) in names)
             {
                 // The checkpoint runs once per entry, before the cancellation check.
-                checkpoint!();
+                checkpoint?.Invoke();
                 ct.ThrowIfCancellationRequested();
                 if (name == null)
                 {
