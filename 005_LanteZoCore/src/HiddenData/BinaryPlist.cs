@@ -63,7 +63,7 @@ internal static class BinaryPlist
             count is < 1 or > 4096 ||
             top >= count ||
             table < 8 ||
-            table + (count * offsetSize) > v.Length - 32)
+            table > v.Length - 32 - (count * offsetSize))
         {
             return;
         }
@@ -113,10 +113,19 @@ internal static class BinaryPlist
 
             // A low nibble of 15 means the length follows as an integer object whose low nibble is
             // the log2 of its byte width. For example, 0x11 gives two bytes.
-            if ((type is 5 or 6 or 10) && small == 15)
+            if ((type is 5 or 6 or 10 or 13) && small == 15)
             {
                 int size = 1 << (bytes[position + 1] & 15);
-                length = (int)Read(position + 2, size);
+                if (size > 8 || position + 2 + size > table)
+                {
+                    return;
+                }
+                long extended = Read(position + 2, size);
+                if (extended < 0 || extended > table)
+                {
+                    return;
+                }
+                length = (int)extended;
                 body = position + 2 + size;
             }
 
@@ -133,7 +142,8 @@ internal static class BinaryPlist
                     double seconds = BitConverter.Int64BitsToDouble(
                         BinaryPrimitives.ReadInt64BigEndian(bytes.AsSpan(position + 1)));
 
-                    if (double.IsFinite(seconds) && Math.Abs(seconds) < 1e11)
+                    if (double.IsFinite(seconds) && Math.Abs(seconds) < 1e11 &&
+                        seconds > (DateTime.MinValue - new DateTime(2001, 1, 1)).TotalSeconds)
                     {
                         found('d', new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds));
                     }
@@ -145,6 +155,16 @@ internal static class BinaryPlist
                     for (int i = 0; i < children; i++)
                     {
                         Visit(Read(body + i * refSize, refSize), depth + 1);
+                    }
+                    break;
+                // Key references come first, then value references; at most 256 pairs are read.
+                case 13 when body + (length * 2 * refSize) <= table:
+                    int pairs = Math.Min(length, 256);
+
+                    for (int i = 0; i < pairs; i++)
+                    {
+                        Visit(Read(body + i * refSize, refSize), depth + 1);
+                        Visit(Read(body + (length + i) * refSize, refSize), depth + 1);
                     }
                     break;
             }
