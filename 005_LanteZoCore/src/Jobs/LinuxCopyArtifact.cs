@@ -53,7 +53,7 @@ internal sealed partial class LinuxCopyArtifact : IDisposable
         var leaf = _anonymous ? "." : Path.GetFileName(_path);
         var flags = _anonymous
             ? 0x400000 | LinuxOpenFlags.Current.Item1 | 2 | 0x80000
-            : 64 | 1 | 128 | LinuxOpenFlags.Current.Item2 | 0x80000;
+            : 64 | 2 | 128 | LinuxOpenFlags.Current.Item2 | 0x80000;
         var handle = OpenAt(checked((int)_parent.DangerousGetHandle()), leaf, flags, 384);
         if (handle < 0) {
             var error = Marshal.GetLastPInvokeError();
