@@ -272,7 +272,7 @@ internal sealed unsafe partial class DarwinPermissionService : IPermissionServic
     private static Entry ReadEntry(SafeFileHandle parent, string? leaf)
     {
         var list = new AttrList { Count = 5,
-            Common = 0x8207_A00E,
+            Common = 0x8207_8E0E,
             Directory = 0x0000_0001,
             File = 0x0000_0201
         };
