@@ -123,8 +123,8 @@ public sealed record CloudSyncRootInfo(long FileId, ushort Hydration, ushort Hyd
 	public string StatusText => ProviderStatus switch
 	{
 		0 => "not connected",
-		0xFFFFFFFE => "terminated",
-		0xFFFFFFFF => "in error",
+		0xC0000001 => "terminated",
+		0xC0000002 => "in error",
 		_ => string.Join(", ", new[] { (1u, "idle"), (2u, "listing folders"), (4u, "fetching metadata"), (8u, "fetching content"),
 				(0x10u, "syncing changes"), (0x20u, "syncing everything"), (0x40u, "offline (connectivity lost)") }
 				.Where(s => (ProviderStatus & s.Item1) != 0).Select(s => s.Item2)
