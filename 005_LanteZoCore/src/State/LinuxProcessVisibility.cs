@@ -137,7 +137,7 @@ public static class LinuxProcessVisibility
             var separator = line.IndexOf(':');
             if (separator < 0) { continue; }
 
-            var fields = line[(separator + 1)..].Split(' ', '\t', StringSplitOptions.RemoveEmptyEntries);
+            var fields = line[(separator + 1)..].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             switch (line[..separator])
             {
                 // CapEff is a hex mask. For example, 0000000000080000 sets only bit 19 and gives
