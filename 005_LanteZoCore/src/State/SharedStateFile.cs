@@ -85,18 +85,19 @@ public sealed class SharedStateFile<T> where T : class, IVersionedState
         // disk copy.
         bool unchanged = revision == _revision
             && _status is StateLoadStatus.Loaded or StateLoadStatus.RecoveredFromBackup;
-        var saved = saveBytes == null
+        // A primary still as damaged as at load is replaced by the copy recovered from backup.
+        var saved = saveBytes == null || unchanged && _status == StateLoadStatus.RecoveredFromBackup
             ? _status == StateLoadStatus.RecoveredFromBackup
                 ? (JsonObject)_lastLocal!.DeepClone()
                 : Model(_defaults()) // First save of a missing profile establishes its initial defaults.
-            : unchanged
-                ? (JsonObject)_lastLocal!.DeepClone()
-                : Parse(saveBytes);
+            : Parse(saveBytes);
         // saved keeps the raw tree, so fields outside the model survive. theirs is round-tripped
         // through T, so its defaults and shape compare evenly with baseline and mine.
-        JsonObject theirs = saveBytes == null || unchanged
+        JsonObject theirs = saveBytes == null
             ? (JsonObject)saved.DeepClone()
-            : Model(JsonSerializer.Deserialize(saved, _typeInfo)
+            : unchanged
+                ? (JsonObject)_lastLocal!.DeepClone()
+                : Model(JsonSerializer.Deserialize(saved, _typeInfo)
                 ?? throw new IOException("The saved " + _label + " is empty."));
 
         foreach (var path in changed)
