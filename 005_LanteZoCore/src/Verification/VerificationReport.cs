@@ -138,9 +138,11 @@ public sealed class VerificationReport
                 // Good.
                 merged._counts[(int)gone.Outcome]--;
                 if (gone.Outcome == VerifiedOutcome.Good && gone.Authentic) merged._authentic--;
+                if (gone.Outcome == VerifiedOutcome.NotChecked && gone.IsLine) merged._lines--;
             }
             merged._counts[(int)both.Outcome]++;
             if (both.Outcome == VerifiedOutcome.Good && both.Authentic) merged._authentic++;
+            if (both.Outcome == VerifiedOutcome.NotChecked && both.IsLine) merged._lines++;
             unique[at] = both;
         }
         // Placed most serious first, so the cap fills with failures before unchecked rows, and
