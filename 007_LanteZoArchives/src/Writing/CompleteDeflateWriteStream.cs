@@ -46,7 +46,7 @@ internal sealed class CompleteDeflateWriteStream(Stream output, CompressionLevel
         {
             disposed = true;
             // Disposing the codec finishes the deflate data; the output stream stays open.
-            if (codec is not null) codec.Dispose();
+            if (codec is not null && !failed) codec.Dispose();
             // With nothing written, emit a single empty final block.
             else if (!failed) { ct.ThrowIfCancellationRequested(); lower.Write([0x03, 0x00]); }
         }
