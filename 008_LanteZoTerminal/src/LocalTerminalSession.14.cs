@@ -561,7 +561,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         string[] names =
         [
             "", directory ? "list" : "read", directory ? "add file" : "write", directory ? "search" : "execute",
-            PermanentConfirmation, directory ? "add folder" : "append", "delete child", "read attrs", "write attrs",
+            "delete", directory ? "add folder" : "append", "delete child", "read attrs", "write attrs",
             "read xattrs", "write xattrs", "read security", "write security", "change owner",
         ];
         List<string> named = [];
