@@ -196,24 +196,40 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var hold = HoldFollowForTests;
         RunLaneCheck(
             path,
-            () => ReadLinkHop(path), (hop, problem) =>
+            () => FollowHop(ReadLinkHop(path), paths), (hop, problem) =>
             {
                 // The answer is dropped if the panel was replaced, renavigated since the
                 // generation was taken, or the width is zero.
                 if (!SamePanel(origin) || origin.Generation != generation || _width == 0)
                     return;
-                if (hop.Refusal is { } refusal)
+                if ((hop.Refusal ?? hop.Problem) is { } refusal)
                 {
                     _status = "The link is unavailable: " + refusal;
                     return;
                 }
-                JumpTo(hop.Requested, hop.RequestedName);
+                JumpTo(hop.Folder, hop.Directory ? null : Path.GetFileName(hop.Real));
             },
             null
         );
     }
 
     internal Action<string> HoldFollowForTests { get; set; }
+
+    /// <summary>Walk a read link through every linked ancestor to its final request.</summary>
+    private static LinkHop FollowHop(LinkHop hop, ITerminalSessionPaths paths)
+    {
+        var seen = new HashSet<string>();
+        while (hop.Refusal == null)
+        {
+            var (next, _, _, _, _, _) = hop;
+            if (next == null)
+                return hop;
+            if (!seen.Add(next))
+                return new LinkHop(null, "", false, "", null, "The link loops back to itself.");
+            hop = ResolveHop(next, paths);
+        }
+        return hop;
+    }
 
     private static string FollowingLink(string name) =>
         "Following the link " + TerminalText.NameEvidence(name, false, false) + "…";
