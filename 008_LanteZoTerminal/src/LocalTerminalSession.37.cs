@@ -79,11 +79,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // token find a mismatch and do nothing, so a late answer from a replaced check cannot free
         // or mark a lane that another check now holds.
         int token = ++state.Token;
-        // Each flag lets its post go out at most once for this check.
+        // The flags record whether the probe began and whether it has ended, so each post goes
+        // out at most once for this check.
         int started = 0, finished = 0;
+        CancellationToken hungAt = deadline.Token;
         var task = _io.Run(lane, IoPriority.OperationProbe, _ =>
         {
-            if (Interlocked.Exchange(ref started, 1) == 0) _owner.TryPost(() => LaneHung(lane, token, path));
+            Interlocked.Exchange(ref started, 1);
             try { return check(); }
             finally
             {
@@ -113,6 +115,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
             LaneFree(lane, token);
             answered(outcome.Result, Classify(outcome.Error, path));
         }, deadline.Token);
+        // A probe that began and is still running when the deadline passes marks the lane hung.
+        hungAt.Register(() =>
+        {
+            if (Volatile.Read(ref started) == 1 && Volatile.Read(ref finished) == 0)
+                _owner.TryPost(() => LaneHung(lane, token, path));
+        });
     }
 
     /// <summary>A checking lane's device has not returned an answer for one of its questions inside the deadline: the questions queued behind it are refused rather than left waiting on a disk nobody will hear from, and the path is remembered — until the lane answers, a further question about the same lane names the same limit and starts no probe.</summary>
