@@ -187,7 +187,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // The fraction is printed as three digits with trailing zeros trimmed: 120 prints ".12", 5
         // prints ".005", and 0 prints no fraction.
         long fraction = local.Ticks % TimeSpan.TicksPerSecond
-            / PanelSpaceKeepMilliseconds;
+            / TimeSpan.TicksPerMillisecond;
         return fraction == 0 ? text
             : text + "." + fraction.ToString("D3", CultureInfo.InvariantCulture).TrimEnd('0');
     }
