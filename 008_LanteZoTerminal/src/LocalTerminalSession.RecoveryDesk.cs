@@ -44,6 +44,8 @@ internal sealed partial class LocalTerminalSession
             catch (Exception error) when (error is not OutOfMemoryException)
             {
                 refusal = TerminalText.Reason(error);
+                prepared?.Dispose();
+                prepared = null;
             }
             if (prepared is not null)
             {
