@@ -135,6 +135,8 @@ sealed class TerminalHandoff(string executable, IReadOnlyList<string> arguments,
                 if (!OperatingSystem.IsWindows() && value.IndexOfAny(ShellSyntax.ToCharArray()) >= 0)
                 { problem = (i == 0 ? "VISUAL" : "EDITOR") + " contains shell syntax. Set it to a program and plain arguments, for example nano or vim -p."; return null; }
                 var words = OperatingSystem.IsWindows() ? null : value.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (words is { Length: 0 })
+                { problem = (i == 0 ? "VISUAL" : "EDITOR") + " needs a program name, for example nano or vim -p."; return null; }
                 if (OperatingSystem.IsWindows())
                 {
                     if (!TryParseWindowsEditor(value, out var windowsProgram, out var windowsArguments))
