@@ -21,6 +21,7 @@ internal sealed class TerminalThemeState : LanteZo.Core.State.IVersionedState
     /// <summary>
     /// Saved theme names match regardless of case.
     /// </summary>
+    [System.Text.Json.Serialization.JsonObjectCreationHandling(System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
     public Dictionary<string, Dictionary<string, JsonElement>> Themes { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public bool FollowDesktop { get; set; }
 }
