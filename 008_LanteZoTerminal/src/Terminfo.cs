@@ -137,13 +137,16 @@ internal sealed class Terminfo
         // Each string offset is 2 bytes; stringTable is the byte size of the built-in string
         // values.
         at += (long)numberCount * numberSize + stringCount * 2L + stringTable;
+        var builtInEnd = at;
         // The extended header also starts on an even offset.
         if (at % 2 != 0) at++;
 
         var present = new HashSet<string>(StringComparer.Ordinal);
         // An extension block entirely absent from a file truncated exactly after the
         // built-in string table is not an error; truncation inside its offsets is.
-        if (at + 10 > data.Length) return new Terminfo(present);
+        if (builtInEnd > data.Length) return null;
+        if (at >= data.Length) return new Terminfo(present);
+        if (at + 10 > data.Length) return null;
 
         // ncurses' extended header.
         var extBool = Short(data, (int)at);
