@@ -125,13 +125,14 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             if (failure is null)
                 return new OwnedAnalysisComparisonDeletionOutcome(OwnedAnalysisDeletionState.Deleted, review.ComparisonId, review.Name, true,
                     "The saved comparison was deleted. Source files and saved analyses were not changed.");
-            // Uncertain means removal began but was never confirmed, or a close could not be
-            // confirmed anywhere in the failure chain.
-            var uncertain = attempted && !removed || AnalysisCloseUnconfirmedException.IsPresent(failure);
+            // Uncertain means removal began but was never confirmed, removal completed but a later
+            // step failed, or a close could not be confirmed anywhere in the failure chain.
+            var uncertain = attempted && !removed || removed || AnalysisCloseUnconfirmedException.IsPresent(failure);
             if (!uncertain && failure is OperationCanceledException) ExceptionDispatchInfo.Capture(failure).Throw();
             throw new OwnedAnalysisComparisonDeletionException(new OwnedAnalysisComparisonDeletionOutcome(
                 uncertain ? OwnedAnalysisDeletionState.RecoveryRequired : OwnedAnalysisDeletionState.Unchanged, review.ComparisonId, review.Name, removed,
-                uncertain ? "The comparison removal outcome could not be confirmed. Keep remaining files and inspect this private profile before retrying."
+                uncertain ? removed ? "The saved comparison was removed, but cleanup afterwards could not be confirmed. Inspect this private profile before retrying."
+                    : "The comparison removal outcome could not be confirmed. Keep remaining files and inspect this private profile before retrying."
                     : "The saved comparison was kept; removal was not completed. " + AnalysisNames.Display(failure.Message, 400, false)), failure);
         });
     }
