@@ -29,6 +29,21 @@ public class AnalysisTests
     }
 
     [Fact]
+    public void ASecondNameOfAFileWithNoVersionIsNotMarkedChanged()
+    {
+        using var store = new AnalysisStore();
+        AnalysisEntry Named(string name)
+        {
+            var raw = System.Text.Encoding.UTF8.GetBytes(name).ToImmutableArray();
+            return new(raw, name, raw, AnalysisKind.File, "inode-7", AnalysisMeasurement.Known(100), AnalysisMeasurement.Known(4096),
+                AnalysisMeasurement.Known(2), null, "", null, null, "utf8", null, null, 1);
+        }
+        store.Append(Named("one"), 0, "r", "b");
+        store.Append(Named("two"), 0, "r", "b");
+        Assert.Equal(0UL, store.IssueCount);
+    }
+
+    [Fact]
     public async Task ALocalScanCountsEveryFileAndItsBytes()
     {
         var root = Directory.CreateTempSubdirectory("lantezo-usage-").FullName;
