@@ -181,10 +181,10 @@ public sealed partial class DiskSpaceWindow : Window
                 Children.Clear(); var panel = new StackPanel { Spacing = 10, Margin = new Thickness(10) };
                 panel.Children.Add(SessionText("Comparison metric was not applied. " + AnalysisNames.Display(ex.Message)));
                 panel.Children.Add(DiskSpaceWindow.ActionButton("Retry comparison metric", () => _ = ApplyComparisonMetricAsync(metric), "Retry with the same captured inputs. No filesystem source is opened."));
-                // Whatever comparison the model still holds after the failure is offered as the
-                // restore target.
+                // The comparison the model still holds was released by the change, so restoring
+                // rebuilds its metric.
                 var restore = Model.Comparison;
-                if (restore is not null) panel.Children.Add(DiskSpaceWindow.ActionButton("Restore previous comparison metric", () => ShowComparison(restore), "Rebuild the previous metric from the retained captured inputs."));
+                if (restore is not null) panel.Children.Add(DiskSpaceWindow.ActionButton("Restore previous comparison metric", () => _ = ApplyComparisonMetricAsync(restore.Metric), "Rebuild the previous metric from the retained captured inputs."));
                 Children.Add(panel); SetRowSpan(panel, 5);
             }
             finally { if (_comparisonMetricCancel == cancel) _comparisonMetricCancel = null; }
