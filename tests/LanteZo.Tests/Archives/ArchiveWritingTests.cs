@@ -136,6 +136,17 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         }
     }
 
+    /// <summary>Skip at the prompt about names already in the archive keeps every existing member, and the job finishes.</summary>
+    [Fact]
+    public void SkippingNamesAlreadyInATarKeepsItsMembers()
+    {
+        var archive = Sources("skip.tar");
+        Assert.Equal(["a.txt:6", "a.txt:6"], Jobs(
+            ["create", "Tar", archive, "a.txt", Src("a.txt")],
+            ["answer", "Skip"],
+            ["add", archive, "a.txt", Src("c.txt")]));
+    }
+
     /// <summary>A job's stage and inputs exchange each write and read with the host, so a bzip2 file (its coder writes and
     /// reads a byte or two at a time) is written and read back in gathered chunks, and whole: a 5 MB file took minutes.</summary>
     [Fact]
@@ -291,7 +302,7 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
         var output = read.Result;
         Assert.True(finished, "The archive jobs did not finish: " + output);
         var results = output.Split('\n').Where(line => line.StartsWith("members\t", StringComparison.Ordinal)).Select(line => line[8..]).ToArray();
-        Assert.True(process.ExitCode == 0 && results.Length == steps.Count(step => step[0] != "password"), $"The archive jobs failed:\n{output}{error.Result}");
+        Assert.True(process.ExitCode == 0 && results.Length == steps.Count(step => step[0] is not ("password" or "answer")), $"The archive jobs failed:\n{output}{error.Result}");
         return results;
     }
 
@@ -369,6 +380,7 @@ internal static class ArchiveJobChild
             new NoStorageTransforms(), mutationOwner: new AccountMutationCoordinator(state), heldJournals: LinuxHeldJournalDirectory.Open(journals));
         string? password = null;
         var names = false;
+        DecisionAction? answer = null;
         ArchiveJobPassword? Password() => password is null ? null : new ArchiveJobPassword(password);
         foreach (var step in File.ReadAllLines(script).Select(line => line.Split('\t')))
         {
@@ -376,6 +388,11 @@ internal static class ArchiveJobChild
             {
                 password = step[1];
                 names = step.Length > 2 && step[2] == "names";
+                continue;
+            }
+            if (step[0] == "answer")
+            {
+                answer = Enum.Parse<DecisionAction>(step[1]);
                 continue;
             }
             if (step[0] == "locked")
@@ -413,9 +430,10 @@ internal static class ArchiveJobChild
                     _ => review.ReviewMemberChanges([new ArchiveChange(ArchiveChangeKind.Rename, step[2], null, step[3], 0)], default),
                 };
             }
-            var job = Submit(jobs, plan, password, string.Join(' ', step.Take(3)));
+            var job = Submit(jobs, plan, password, string.Join(' ', step.Take(3)), answer ?? DecisionAction.Proceed);
             Console.WriteLine($"job\t{step[0]}\t{job.State}\t" + string.Join("; ", job.Issues.Select(issue => issue.Message)));
-            if (job.State != JobState.Completed)
+            // A job that skips every name reports that nothing was added.
+            if (job.State != JobState.Completed && (answer is null || job.State != JobState.CompletedWithIssues))
                 return 1;
             var after = Review(jobs, zip, archives, archive, Password());
             Console.WriteLine("members\t" + string.Join(' ', after.Assessment.Manifest.Members
@@ -440,7 +458,7 @@ internal static class ArchiveJobChild
     private static Dictionary<string, SourcePathReview> Captured(IFileSystemOperations files, IEnumerable<string> paths) =>
         paths.ToDictionary(path => path, path => SourcePathReview.Capture(path, files, () => { })!, StringComparer.Ordinal);
 
-    private static Job Submit(JobManager jobs, ArchivePlan plan, string? password, string title)
+    private static Job Submit(JobManager jobs, ArchivePlan plan, string? password, string title, DecisionAction answer)
     {
         var finished = new TaskCompletionSource<Job>();
         Job? job = null;
@@ -449,7 +467,7 @@ internal static class ArchiveJobChild
             : jobs.SubmitArchive(plan, new ArchiveJobPassword(password), QueueMode.Background, title, null);
         if (job.State.IsFinished()) return job;
         for (var waited = 0; !finished.Task.Wait(100) && waited < 1200; waited++)
-            job.Decision?.Resolve(new Decision(DecisionAction.Proceed));
+            job.Decision?.Resolve(new Decision(answer));
         return job;
     }
 
