@@ -147,6 +147,16 @@ public class ArchiveWritingTests : IClassFixture<ArchiveWritingTests.Binaries>, 
             ["add", archive, "a.txt", Src("c.txt")]));
     }
 
+    /// <summary>A CAB edit's review names the folders that no remaining file keeps: "a-b" only, though the file names
+    /// sort "a-b/" before "a/" and the folder names "a" before "a-b".</summary>
+    [Fact]
+    public void ACabEditNamesOnlyTheFoldersThatNoRemainingFileKeeps()
+    {
+        var (count, samples) = ArchiveCabTransformPlan.VanishedDirectories(["a-b/y.txt", "a/x.txt"], ["a/x.txt"], [], 10);
+        Assert.Equal(1, count);
+        Assert.Equal(["a-b"], samples);
+    }
+
     /// <summary>A job's stage and inputs exchange each write and read with the host, so a bzip2 file (its coder writes and
     /// reads a byte or two at a time) is written and read back in gathered chunks, and whole: a 5 MB file took minutes.</summary>
     [Fact]
