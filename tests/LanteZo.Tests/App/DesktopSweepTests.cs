@@ -215,6 +215,43 @@ public sealed class DesktopSweepTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task ASettingsSaveKeepsFieldsThisVersionDoesNotKnow()
+    {
+        string settings = Path.Join(Directory.CreateDirectory(Path.Join(_root, "data", "Default", "settings"),
+            UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute).FullName, "settings.json");
+        File.WriteAllText(settings, """{ "NaturalSort": false, "FromANewerVersion": 7 }""");
+        File.WriteAllText(Path.Join(_left, "a.txt"), "");
+        var window = await OpenAsync("a.txt");
+        try
+        {
+            window.Model.Execute("nav.toggleHidden");
+            var saved = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(settings))!;
+            Assert.True((bool)saved["ShowHidden"]!);
+            Assert.Equal(7, (int)saved["FromANewerVersion"]!);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ASettingsSaveAfterARecoveryFromTheBackupReplacesTheDamagedFile()
+    {
+        string settings = Path.Join(Directory.CreateDirectory(Path.Join(_root, "data", "Default", "settings"),
+            UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute).FullName, "settings.json");
+        File.WriteAllText(settings, "{ damaged");
+        File.WriteAllText(settings + ".bak", """{ "NaturalSort": false }""");
+        File.WriteAllText(Path.Join(_left, "a.txt"), "");
+        var window = await OpenAsync("a.txt");
+        try
+        {
+            window.Model.Execute("nav.toggleHidden");
+            var saved = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(settings))!;
+            Assert.True((bool)saved["ShowHidden"]!);
+            Assert.False((bool)saved["NaturalSort"]!);
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task ASavedWorkspaceKeepsEachTabsSortOrder()
     {
         File.WriteAllText(Path.Join(_left, "big.txt"), "0123456789");
