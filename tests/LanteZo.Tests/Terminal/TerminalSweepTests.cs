@@ -30,6 +30,18 @@ public sealed partial class TerminalKeyTests
         }
     }
 
+    /// <summary>A user theme read back from terminal-theme.json is found by its name in any case.</summary>
+    [Fact]
+    public void ASavedUserThemeIsFoundByItsNameInAnyCase()
+    {
+        var path = Path.Join(_root, TerminalThemes.FileName);
+        File.WriteAllText(path, "{ \"theme\": \"harbor\", \"themes\": { \"Harbor\": { \"base\": \"Classic\" } } }");
+        var file = JsonFileStore.Load(path, TerminalThemeJsonContext.Default.TerminalThemeState, TerminalThemes.Schema,
+            () => new TerminalThemeState(), out _);
+        var choice = TerminalThemes.Choose(null, _ => null, file, () => null);
+        Assert.Equal(("harbor", (string?)null), (choice.Id, choice.Warning));
+    }
+
     /// <summary>A copy that failed and left its partial file (its end asks for recovery) is offered for cleanup,
     /// and once the partial file is removed it leaves the interrupted list, as a killed one does.</summary>
     [Fact]
