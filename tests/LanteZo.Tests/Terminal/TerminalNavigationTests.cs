@@ -23,6 +23,26 @@ public sealed partial class TerminalKeyTests
         Assert.Contains(">  sub/", Screen(text => text.Contains("notes.txt") && text.Contains(">  sub/")));
     }
 
+    /// <summary>Enter on a link to a link opens the real folder at the end of the chain; on a dangling link it says so.</summary>
+    [Fact]
+    public void EnterOnALinkChainOpensItsRealFolderAndOnADanglingLinkSaysSo()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "real"));
+        File.WriteAllText(Path.Join(Left, "real", "inner.txt"), "inner\n");
+        Directory.CreateSymbolicLink(Path.Join(Left, "b-link"), "real");
+        Directory.CreateSymbolicLink(Path.Join(Left, "a-link"), "b-link");
+        File.CreateSymbolicLink(Path.Join(Left, "c-gone"), "missing");
+        Screen(text => text.Contains("c-gone"));
+        for (int i = 0; i < 4; i++) Press("Down");
+        Screen(text => text.Contains(">  c-gone"));
+        Press("Enter");
+        Screen(text => text.Contains("points to nothing that exists"));
+        Press("Home");
+        Press("Down");
+        Press("Enter");
+        Assert.Contains(Path.Join(Left, "real"), Screen(text => text.Contains("inner.txt")));
+    }
+
     [Fact]
     public void BackspaceInADiskImageReachesItsVolumeListAndEnterOnTheParentRowClosesItsTab()
     {
