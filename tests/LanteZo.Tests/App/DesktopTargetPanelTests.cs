@@ -15,7 +15,7 @@ using Location = LanteZo.Core.Resources.Location;
 namespace LanteZo.Tests.App;
 
 /// <summary>
-/// Issue 29 in the desktop window: copy to the chosen target panel, the dialogs that say why they
+/// In the desktop window: copy to the chosen target panel, the dialogs that say why they
 /// refuse a name or a time, the key shown beside Rename, and Escape in Settings.
 /// </summary>
 public sealed class DesktopTargetPanelTests : IDisposable

@@ -34,7 +34,7 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
         var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
         try
         {
-            await DiskUsageIssue30Tests.OpenHistoryRowAsync(disk, 0);
+            await DiskUsageHistoryExportTests.OpenHistoryRowAsync(disk, 0);
             var first = await Find<Button>(disk, b => Equals(b.Content, "Adopt selected into saved analyses…") && b.IsVisible);
             // Refreshed, the browser opens with the row chosen and every action of a saved copy shown.
             DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Refresh")));
@@ -62,7 +62,7 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
         var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(Path.Join(_root, "tree"), data, "File paths: 1");
         try
         {
-            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
             await CompareWithSavedAsync(disk);
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · a.bin", StringComparison.Ordinal) == true);
         }
@@ -79,7 +79,7 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
         {
             (await Find<TabItem>(disk, t => Equals(t.Header, "tree"))).IsSelected = true;
             await SaveAsync(disk);
-            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
             int open = disk.SessionCount;
             // The rescan's root does not match the saved first scan's at once, so the mapping review
             // opens unasked; mapped, the comparison is shown.
@@ -146,7 +146,7 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
         var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
         try
         {
-            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
             await CompareWithSavedAsync(disk);
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("− Removed · gone.txt", StringComparison.Ordinal) == true);
             // The side box shows the side the applied view reads.
@@ -168,7 +168,7 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
         try
         {
             // Two scans, a history view and unstarted analyses up to the eight that LanteZo holds.
-            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
             var compare = await Find<Button>(disk, b => Equals(b.Content, "Compare…") && b.IsEffectivelyVisible && b.IsEnabled);
             while (disk.CanAddSession) again.Model.Services.Windows.Open([]);
             await Until(() => !compare.IsEnabled);

@@ -10,7 +10,7 @@ namespace LanteZo.Tests.App;
 /// </summary>
 public sealed class DiskUsageRecordedChartTests : IDisposable
 {
-    private readonly DiskUsageIssue23Tests _recorded = new();
+    private readonly DiskUsageRecordedResultTests _recorded = new();
     private readonly string _root = Directory.CreateTempSubdirectory("lantezo-usage-chart-").FullName;
 
     [AvaloniaFact]

@@ -4,10 +4,10 @@ using Xunit;
 
 namespace LanteZo.Tests.Terminal;
 
-/// <summary>Find inside archives and the vi letters on the panels, as a new user met them (issue 28).</summary>
-public sealed class TerminalIssue28FindViTests : TerminalSessionFixture
+/// <summary>Find inside archives and the vi letters on the panels, as a new user met them.</summary>
+public sealed class TerminalFindArchivesViTests : TerminalSessionFixture
 {
-    public TerminalIssue28FindViTests() : base("lantezo-find-vi-")
+    public TerminalFindArchivesViTests() : base("lantezo-find-vi-")
     {
         var box = Path.Join(Left, "box");
         Directory.CreateDirectory(Path.Join(box, "staging"));

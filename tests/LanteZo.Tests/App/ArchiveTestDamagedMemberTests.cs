@@ -15,9 +15,9 @@ namespace LanteZo.Tests.App;
 
 /// <summary>Test archive on damaged members: the right password of a damaged encrypted ZIP member, and a damaged deflate member.</summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
-public sealed class ArchiveTestIssue34Tests : IDisposable
+public sealed class ArchiveTestDamagedMemberTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-app-issue34-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-app-archive-test-").FullName;
 
     /// <summary>The password is proved by the member's check value, not by decoding it, so the damaged member is tested and named.</summary>
     [AvaloniaFact]

@@ -10,14 +10,14 @@ using static LanteZo.Tests.App.DiskUsageWindowTests;
 namespace LanteZo.Tests.App;
 
 /// <summary>
-/// Issue 35 in the disk-usage window, headless: a grouping, measure or location change that fails in
+/// In the disk-usage window, headless: a grouping, measure or location change that fails in
 /// an offline tab leaves its box on the view still shown, and offline tabs share the profile's
 /// private directories; History… with no handles left says why; eight analysis tabs (the limit of
 /// open analyses) fit in the native-handle budget; an analysis saved with Folder hierarchy opens
 /// from an offline tab on its captured folders.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
-public sealed class DiskUsageIssue35HandleTests : IDisposable
+public sealed class DiskUsageOfflineTabTests : IDisposable
 {
     private readonly DiskUsageWindowTests _usage = new();
     private readonly string _root = Directory.CreateTempSubdirectory("lantezo-usage-35-").FullName;
@@ -32,7 +32,7 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
         var held = new List<IDisposable>();
         try
         {
-            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
             var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "No grouping");
             // Other analysis tabs hold the whole native-handle budget, so the grouping cannot be built.
             try { while (true) held.Add(AnalysisNativeHandles.Acquire()); }
@@ -69,7 +69,7 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save…") && b.IsEffectivelyEnabled));
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save new inventory")));
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Saved", StringComparison.Ordinal) == true);
-            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
             await OpenSavedAsync(disk, 1);
             var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "Folder hierarchy");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Explore folder" && t.IsEffectivelyVisible);
@@ -98,8 +98,8 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
         var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, data, "File paths: 1");
         try
         {
-            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
-            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 1);
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 1);
             string profile = Path.Join(data, "Default", "data");
             await DesktopStartTests.Until(() => Descriptors(Path.Join(profile, "analysis", "snapshots")) == 1 && Descriptors(Path.Join(profile, "scratch", "analysis")) == 1,
                 () => Descriptors(Path.Join(profile, "analysis", "snapshots")) + " snapshots, " + Descriptors(Path.Join(profile, "scratch", "analysis")) + " scratch");
@@ -116,7 +116,7 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
         var held = new List<IDisposable>();
         try
         {
-            await DiskUsageIssue30Tests.OpenHistoryAsync(disk, 0);
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
             try { while (true) held.Add(AnalysisNativeHandles.Acquire()); }
             catch (IOException) { }
             DiskUsageWindowTests.Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "History…") && b.IsEffectivelyVisible));
@@ -138,7 +138,7 @@ public sealed class DiskUsageIssue35HandleTests : IDisposable
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save new inventory")));
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Saved", StringComparison.Ordinal) == true);
             // Two live tabs (the scan and its rescan), two history tabs and three saved ones.
-            for (int row = 0; row < 2; row++) await DiskUsageIssue30Tests.OpenHistoryAsync(disk, row);
+            for (int row = 0; row < 2; row++) await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, row);
             for (int saved = 1; saved <= 3; saved++) await OpenSavedAsync(disk, saved);
             await RegroupAsync(disk);
             await OpenSavedAsync(disk, 4);

@@ -16,11 +16,11 @@ using static LanteZo.Tests.App.DiskUsageWindowTests;
 namespace LanteZo.Tests.App;
 
 /// <summary>
-/// Issue 30 in the disk-usage window, headless: a rolling-history entry opens read-only, and each
+/// In the disk-usage window, headless: a rolling-history entry opens read-only, and each
 /// export scope writes the rows it names.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
-public sealed class DiskUsageIssue30Tests : IDisposable
+public sealed class DiskUsageHistoryExportTests : IDisposable
 {
     private readonly DiskUsageWindowTests _usage = new();
     private readonly string _root = Directory.CreateTempSubdirectory("lantezo-usage-30-").FullName;

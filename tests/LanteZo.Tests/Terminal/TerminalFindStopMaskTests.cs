@@ -3,10 +3,10 @@ using Xunit;
 
 namespace LanteZo.Tests.Terminal;
 
-/// <summary>Stopping Find, a damaged 7z in Find and /regex/ masks, as a new user met them (issue 33).</summary>
-public sealed class TerminalIssue33FindMaskTests : TerminalSessionFixture
+/// <summary>Stopping Find, a damaged 7z in Find and /regex/ masks, as a new user met them.</summary>
+public sealed class TerminalFindStopMaskTests : TerminalSessionFixture
 {
-    public TerminalIssue33FindMaskTests() : base("lantezo-find-mask-")
+    public TerminalFindStopMaskTests() : base("lantezo-find-mask-")
     {
         foreach (var name in new[] { "a.log", "b.log", "c.log", "ab.log", "a1.txt" }) File.WriteAllText(Path.Join(Left, name), name + "\n");
         Begin("a1.txt");

@@ -13,11 +13,11 @@ using static LanteZo.Tests.App.DesktopStartTests;
 
 namespace LanteZo.Tests.App;
 
-/// <summary>Issue 34 in the desktop window: Mark by mask, and a user command run by its saved shortcut.</summary>
+/// <summary>In the desktop window: Mark by mask, and a user command run by its saved shortcut.</summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
-public sealed class DesktopIssue34Tests : IDisposable
+public sealed class DesktopMaskAndShortcutTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-issue34-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("lantezo-mask-shortcut-").FullName;
     private string Left => Path.Join(_root, "left");
 
     private async Task<MainWindow> OpenAsync()

@@ -7,11 +7,11 @@ using static LanteZo.Tests.App.DiskUsageWindowTests;
 namespace LanteZo.Tests.App;
 
 /// <summary>
-/// Issue 35 in the disk-usage window, headless: a history entry adopted into saved analyses opens
+/// In the disk-usage window, headless: a history entry adopted into saved analyses opens
 /// from an offline tab with its sizes.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
-public sealed class DiskUsageIssue35AdoptTests : IDisposable
+public sealed class DiskUsageAdoptedHistoryTests : IDisposable
 {
     private readonly DiskUsageWindowTests _usage = new();
     private readonly string _root = Directory.CreateTempSubdirectory("lantezo-usage-35-").FullName;
@@ -25,7 +25,7 @@ public sealed class DiskUsageIssue35AdoptTests : IDisposable
         var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 2");
         try
         {
-            await DiskUsageIssue30Tests.OpenHistoryRowAsync(disk, 0);
+            await DiskUsageHistoryExportTests.OpenHistoryRowAsync(disk, 0);
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Adopt selected into saved analyses…") && b.IsVisible));
             Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save new named copy")));
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Named copy saved");

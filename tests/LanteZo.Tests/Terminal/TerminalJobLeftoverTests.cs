@@ -4,11 +4,11 @@ using Xunit;
 
 namespace LanteZo.Tests.Terminal;
 
-/// <summary>Jobs of issue 28, found by trying the terminal as a new user: what a decision, a marked link,
+/// <summary>Jobs found by trying the terminal as a new user: what a decision, a marked link,
 /// a case-only rename's Undo and a skipped recovery leave behind.</summary>
-public sealed class TerminalIssue28JobTests : TerminalSessionFixture
+public sealed class TerminalJobLeftoverTests : TerminalSessionFixture
 {
-    public TerminalIssue28JobTests() : base("lantezo-i28-") { }
+    public TerminalJobLeftoverTests() : base("lantezo-job-leftover-") { }
 
     /// <summary>F7 onto a name that is taken asks in Operations; C there cancels the job, whose journal then
     /// ends closed, so no interrupted job is offered at the next start.</summary>

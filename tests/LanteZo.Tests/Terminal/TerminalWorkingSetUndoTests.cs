@@ -4,11 +4,11 @@ using Xunit;
 
 namespace LanteZo.Tests.Terminal;
 
-/// <summary>Jobs of issue 33, found by trying the terminal as a new user: a working set whose file changed or moved,
+/// <summary>Jobs found by trying the terminal as a new user: a working set whose file changed or moved,
 /// a case-only bulk rename's Undo, a root skipped at its conflict and the panels an Undo changed.</summary>
-public sealed class TerminalIssue33JobTests : TerminalSessionFixture
+public sealed class TerminalWorkingSetUndoTests : TerminalSessionFixture
 {
-    public TerminalIssue33JobTests() : base("lantezo-i33-") { }
+    public TerminalWorkingSetUndoTests() : base("lantezo-set-undo-") { }
 
     /// <summary>Starts the session, collects a.txt into a new working set (Alt+W, F7) and opens the set in the panel (P).</summary>
     private void OpenInANewWorkingSet()
@@ -153,7 +153,7 @@ public sealed class TerminalIssue33JobTests : TerminalSessionFixture
     [Fact]
     public void UndoOfAFolderMovedToAnotherMountPutsItBack()
     {
-        var other = Directory.CreateDirectory(Path.Join("/dev/shm", "lantezo-i33-" + Guid.NewGuid().ToString("N")));
+        var other = Directory.CreateDirectory(Path.Join("/dev/shm", "lantezo-set-undo-" + Guid.NewGuid().ToString("N")));
         Directory.CreateDirectory(Path.Join(Left, "d", "e"));
         File.WriteAllText(Path.Join(Left, "d", "e", "a.txt"), "moved\n");
         try

@@ -12,11 +12,11 @@ using static LanteZo.Tests.App.DiskUsageWindowTests;
 namespace LanteZo.Tests.App;
 
 /// <summary>
-/// Issue 23 as a user meets it in the disk-usage window, headless: marks under Folder hierarchy,
+/// In the disk-usage window, headless, as a user meets them: marks under Folder hierarchy,
 /// the recipes that read markers or allocation, the reasons shown for refused file actions, and
 /// Rescan all from a recorded tab keeping its folder and focus, and the inspector paging a file's aliases.
 /// </summary>
-public sealed class DiskUsageIssue23Tests : IDisposable
+public sealed class DiskUsageRecordedResultTests : IDisposable
 {
     private readonly DiskUsageWindowTests _usage = new();
     private readonly string _root = Directory.CreateTempSubdirectory("lantezo-usage-23-").FullName;
