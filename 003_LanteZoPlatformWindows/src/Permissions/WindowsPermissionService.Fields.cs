@@ -8,7 +8,7 @@ internal sealed partial class WindowsPermissionService
     private sealed partial class ResetMutation
     {
         // The target mutation and the inheritance sources reviewed with it.
-        private readonly IBoundPermissionMutation bob = target;
-        private readonly ImmutableArray<ReviewedPermissionTreeSource> boc = sources;
+        private readonly IBoundPermissionMutation _target = target;
+        private readonly ImmutableArray<ReviewedPermissionTreeSource> _sources = sources;
     }
 }

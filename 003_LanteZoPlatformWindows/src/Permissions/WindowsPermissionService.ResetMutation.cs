@@ -24,7 +24,7 @@ unsafe internal sealed partial class WindowsPermissionService : IPermissionServi
             PermissionDelta change,
             CancellationToken cancellation)
         {
-            // Every inheritance source is checked before bob.Apply runs, so a conflict,
+            // Every inheritance source is checked before _target.Apply runs, so a conflict,
             // cancellation or I/O fault here returns before any change is applied.
             try { RequireCurrentSources(cancellation); }
             catch (PermissionBindingConflictException conflict)
@@ -51,20 +51,20 @@ unsafe internal sealed partial class WindowsPermissionService : IPermissionServi
                     true);
             }
 
-            return bob.Apply(change, cancellation);
+            return _target.Apply(change, cancellation);
         }
 
         public PermissionReadBack Observe(PermissionSections sections) =>
-            bob.Observe(sections);
+            _target.Observe(sections);
 
-        public void Dispose() => bob.Dispose();
+        public void Dispose() => _target.Dispose();
         /// <summary>
         /// A source passes only if both its binding and its revision, re-read for the reviewed
         /// sections, are unchanged. The first mismatch throws, and an empty source list passes.
         /// </summary>
         private void RequireCurrentSources(CancellationToken cancellation)
         {
-            foreach (var source in boc)
+            foreach (var source in _sources)
             {
                 var check = source.Mutation
                     .CheckCurrent(source.Revision.Sections, cancellation);
