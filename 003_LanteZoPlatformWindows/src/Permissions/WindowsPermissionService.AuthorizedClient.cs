@@ -112,15 +112,15 @@ internal sealed partial class WindowsPermissionService
             WindowsPermissionToken.Stamp? ownerToken, bool portable,
             string exchangeRoot, nint owner)
         {
-            blo = original;
-            blp = pin;
-            blq = delta;
-            blr = sections;
-            bls = change;
-            blt = ownerToken;
-            blu = portable;
-            blv = exchangeRoot;
-            blw = owner;
+            _original = original;
+            _pin = pin;
+            _delta = delta;
+            _sections = sections;
+            _change = change;
+            _ownerToken = ownerToken;
+            _portable = portable;
+            _exchangeRoot = exchangeRoot;
+            _owner = owner;
         }
 
         public PermissionSnapshot CheckCurrent(
@@ -133,18 +133,18 @@ internal sealed partial class WindowsPermissionService
             // The authorization is single-use and only covers the exact sections that were
             // reviewed.
             if (_used
-                || requested != AuthorizedRevisionSections(blr))
+                || requested != AuthorizedRevisionSections(_sections))
                 throw new InvalidOperationException(
                     "The reviewed authorization already ran or has different security sections.");
             // The token is compared only when an owner token was stamped at review time; without
             // one, this check is skipped.
-            if (blt is { } token
+            if (_ownerToken is { } token
                 && WindowsPermissionToken.CurrentStamp() != token)
                 throw new PermissionBindingConflictException(
                     "The requesting Windows token changed after the owner was reviewed.");
-            CheckPinnedSecurityTarget(blo, blp, true, cancellation);
+            CheckPinnedSecurityTarget(_original, _pin, true, cancellation);
             _ready = true;
-            return blo;
+            return _original;
         }
 
         public PermissionMutationReturn Apply(
@@ -157,15 +157,15 @@ internal sealed partial class WindowsPermissionService
             // No read-back revision can be claimed without a helper result that carries an
             // observed revision. An Uncertain result whose observed revision equals the expected
             // one is also reported as possibly changed.
-            if (requested != AuthorizedRevisionSections(blr)
+            if (requested != AuthorizedRevisionSections(_sections)
                 || _result is not
                 { } result
                 || result.ObservedRevision is null
                 || (result.Status ==
                         FileSecurityChangeStatus.Uncertain
                     && result.ObservedRevision ==
-                        bls.Expected))
-                return new(blo,
+                        _change.Expected))
+                return new(_original,
                     PermissionVerification.PossiblyChanged,
                     false,
                     _detail,
@@ -176,7 +176,7 @@ internal sealed partial class WindowsPermissionService
             try
             {
                 CheckPinnedSecurityTarget(
-                    blo, blp, false, CancellationToken.None);
+                    _original, _pin, false, CancellationToken.None);
             }
             catch (PermissionBindingConflictException)
                 when (result.Status ==
@@ -192,7 +192,7 @@ internal sealed partial class WindowsPermissionService
             }
             // The helper's observed revision is still reported as verified when the namespace
             // moved or could not be confirmed. The refusal text carries that caveat instead.
-            return new(blo,
+            return new(_original,
                 PermissionVerification.Verified,
                 moved,
                 refusal,
@@ -205,7 +205,7 @@ internal sealed partial class WindowsPermissionService
         /// <summary>
         /// Releases the pinned file handle held since inspection.
         /// </summary>
-        public void Dispose() => blp.Dispose();
+        public void Dispose() => _pin.Dispose();
     }
 
     private sealed partial class AuthorizedFileMutation : IBoundPermissionMutation, IDisposable
@@ -229,14 +229,14 @@ internal sealed partial class WindowsPermissionService
         // The reviewed state the constructor binds: the snapshot, its pin, the delta and sections,
         // the elevated change, the owner token stamp, and the helper's portable flag, exchange
         // root and owner window.
-        private readonly PermissionSnapshot blo;
-        private readonly WindowsInspectionPin blp;
-        private readonly PermissionDelta blq;
-        private readonly PermissionSections blr;
-        private readonly ElevatedFileSecurityChange bls;
-        private readonly WindowsPermissionToken.Stamp? blt;
-        private readonly bool blu;
-        private readonly string blv;
-        private readonly nint blw;
+        private readonly PermissionSnapshot _original;
+        private readonly WindowsInspectionPin _pin;
+        private readonly PermissionDelta _delta;
+        private readonly PermissionSections _sections;
+        private readonly ElevatedFileSecurityChange _change;
+        private readonly WindowsPermissionToken.Stamp? _ownerToken;
+        private readonly bool _portable;
+        private readonly string _exchangeRoot;
+        private readonly nint _owner;
     }
 }
