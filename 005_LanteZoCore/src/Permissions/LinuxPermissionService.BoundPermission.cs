@@ -8,14 +8,14 @@ internal sealed partial class LinuxPermissionService : IPermissionService
 {
     private sealed partial record Mount
     {
-        private readonly ulong mxd, mxe; private readonly string mxf = "", mxg = ""; private readonly bool mxh, mxi; private readonly PermissionMountObservation mxj = null!;
-        public ulong Id { get => mxd; init => mxd = value; }
-        public ulong Device { get => mxe; init => mxe = value; }
-        public string Path { get => mxf; init => mxf = value; }
-        public string FileSystem { get => mxg; init => mxg = value; }
-        public bool ReadOnly { get => mxh; init => mxh = value; }
-        public bool PosixAclDisabled { get => mxi; init => mxi = value; }
-        public PermissionMountObservation Projection { get => mxj; init => mxj = value; }
+        private readonly ulong _id, _device; private readonly string _path = "", _fileSystem = ""; private readonly bool _readOnly, _posixAclDisabled; private readonly PermissionMountObservation _projection = null!;
+        public ulong Id { get => _id; init => _id = value; }
+        public ulong Device { get => _device; init => _device = value; }
+        public string Path { get => _path; init => _path = value; }
+        public string FileSystem { get => _fileSystem; init => _fileSystem = value; }
+        public bool ReadOnly { get => _readOnly; init => _readOnly = value; }
+        public bool PosixAclDisabled { get => _posixAclDisabled; init => _posixAclDisabled = value; }
+        public PermissionMountObservation Projection { get => _projection; init => _projection = value; }
     }
     private readonly record struct Stamp(uint Valid, ushort Mode, uint LinkCount, uint User, uint Group, ulong Device, ulong Inode, ulong Mount, long ChangeSeconds, uint ChangeNanos, long? Size, long? ModifiedUtcTicks, uint Protection, uint KnownProtection)
     {
