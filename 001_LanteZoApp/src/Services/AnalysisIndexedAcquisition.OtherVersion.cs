@@ -1,13 +1,13 @@
 // Another version of the indexed acquisition, moved unchanged out of AnalysisIndexedAcquisition.cs,
-// .2.cs and .4.cs and left out of the build (see the LeftOut group of LanteZo.App.csproj). Each
+// .Preparation.cs and .PrimaryReadsAndCandidates.cs and left out of the build (see the LeftOut group of LanteZo.App.csproj). Each
 // member here has a current-version twin in the build that its callers now use:
-//   CaptureBranchAsync/ReadBranchSelectionAsync -> ResolveBranchAsync (.8) and GetBranchSelectionAsync (.11);
-//   StartRuntimeChangeHintsAsync (observation leases) -> StartRuntimeChangeHintsAsync over VerifyRoot (.7);
-//   PrepareDuplicateReadPlanAsync (session topology readers) -> PrepareDuplicateReadPlanAsync (.9);
-//   ExecuteDuplicateReadAsync/ReadPrimaryAsync (capture sources, copied proofs) -> ExecuteDuplicateReadAsync (.7);
-//   PrepareRescanAsync (rescan factory tokens, durability) -> RefreshAsync (.9);
-//   PrepareReviewedCopyAsync (copy plans and provider hand-off) -> PrepareReviewedCopyAsync (.10);
-//   QualifyRecipeStagingAsync (single staged candidate) -> QualifyRecipeStagingAsync (.10).
+//   CaptureBranchAsync/ReadBranchSelectionAsync -> ResolveBranchAsync (.Rebuild) and GetBranchSelectionAsync (.BranchSelection);
+//   StartRuntimeChangeHintsAsync (observation leases) -> StartRuntimeChangeHintsAsync over VerifyRoot (.WorkerReads);
+//   PrepareDuplicateReadPlanAsync (session topology readers) -> PrepareDuplicateReadPlanAsync (.ReadPlansAndRefresh);
+//   ExecuteDuplicateReadAsync/ReadPrimaryAsync (capture sources, copied proofs) -> ExecuteDuplicateReadAsync (.WorkerReads);
+//   PrepareRescanAsync (rescan factory tokens, durability) -> RefreshAsync (.ReadPlansAndRefresh);
+//   PrepareReviewedCopyAsync (copy plans and provider hand-off) -> PrepareReviewedCopyAsync (.CopyAndRecipeStaging);
+//   QualifyRecipeStagingAsync (single staged candidate) -> QualifyRecipeStagingAsync (.CopyAndRecipeStaging).
 // They are built on members no part has (AnalysisSession.Topology, CaptureAsync, AcquireRescanFactory,
 // PersistenceCombined, AnalysisScanDurability, ReviewedCopyPlan, AnalysisPathMetadata.Segment ...).
 using System.Collections.Immutable;
@@ -144,7 +144,7 @@ internal sealed partial class AnalysisIndexedAcquisition
         }
     }
 
-    // From AnalysisIndexedAcquisition.2.cs.
+    // From AnalysisIndexedAcquisition.Preparation.cs.
     internal async Task<AnalysisDuplicateReadPlan> PrepareDuplicateReadPlanAsync(AnalysisSelection marks, CancellationToken cancellation)
     {
         AnalysisSession session;
@@ -163,7 +163,7 @@ internal sealed partial class AnalysisIndexedAcquisition
         catch { await readPath.DisposeAsync().ConfigureAwait(false); await readObject.DisposeAsync().ConfigureAwait(false); throw; }
     }
 
-    // From AnalysisIndexedAcquisition.2.cs.
+    // From AnalysisIndexedAcquisition.Preparation.cs.
     /// <summary>
     /// Always returns a result, even on failure, with the proofs gathered so far. The count is
     /// incremented before each read, so the item that throws counts as opened. The capture and the
@@ -221,7 +221,7 @@ internal sealed partial class AnalysisIndexedAcquisition
         return new AnalysisPrimaryContentProof(target, content, leaf, await hash.ConfigureAwait(false), result.FingerprintOrigin);
     }
 
-    // From AnalysisIndexedAcquisition.4.cs.
+    // From AnalysisIndexedAcquisition.PrimaryReadsAndCandidates.cs.
     internal static async Task<AnalysisIndexedAcquisition> PrepareRescanAsync(
         AnalysisIndexedAcquisition previous,
         CancellationToken cancellation = default,
@@ -318,7 +318,7 @@ internal sealed partial class AnalysisIndexedAcquisition
         }
     }
 
-    // From AnalysisIndexedAcquisition.4.cs.
+    // From AnalysisIndexedAcquisition.PrimaryReadsAndCandidates.cs.
     internal async Task<ReviewedCopy> PrepareReviewedCopyAsync(
         SessionIdentity identity,
         ImmutableHashSet<ulong> paths,
@@ -455,7 +455,7 @@ internal sealed partial class AnalysisIndexedAcquisition
         }
     }
 
-    // From AnalysisIndexedAcquisition.4.cs.
+    // From AnalysisIndexedAcquisition.PrimaryReadsAndCandidates.cs.
     /// <summary>Reopens file roots, validates both immutable samples, and binds the current <see cref="SessionIdentity"/>.</summary>
     internal async Task<AnalysisRecipeStaging> QualifyRecipeStagingAsync(
         AnalysisRecipePreview preview,
