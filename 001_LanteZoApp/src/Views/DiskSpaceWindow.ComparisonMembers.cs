@@ -8,8 +8,10 @@ using LanteZo.Core.Analysis;
 
 namespace LanteZo.App.Views;
 
-// Members of the window and its views that the comparison pieces (.SessionView.ComparisonPersistence, .2, .IndexedSessionView.InventoryReplace, .44-.48, .View,
-// .IndexedComparisonView) use and that no other piece holds.
+// Members of the window and its views that the comparison pieces (.SessionView.ComparisonPersistence,
+// .SessionOpening, .IndexedSessionView.InventoryReplace, .SavedComparisonOpen, .Confirmations,
+// .ReportAndPrimaryReads, .DuplicateReadResults, .FilePreview, .View, .IndexedComparisonView) use
+// and that no other piece holds.
 public sealed partial class DiskSpaceWindow
 {
     /// <summary>
