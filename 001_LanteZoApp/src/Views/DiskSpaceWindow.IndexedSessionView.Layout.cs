@@ -282,8 +282,8 @@ public sealed partial class DiskSpaceWindow
             // changing sizes every pass. Treemap and sunburst share one height.
             if (Math.Abs(_treemap.Height - chartTarget) >= 1) _treemap.Height = _sunburst.Height = chartTarget;
             if (Math.Abs(_list.MaxHeight - listTarget) >= 1) _list.MaxHeight = listTarget;
-            var listHeight2 = two ? listTarget : double.NaN;
-            if ((!double.IsNaN(listHeight2) || !double.IsNaN(_list.Height)) && !(Math.Abs(_list.Height - listHeight2) < 1)) _list.Height = listHeight2;
+            var newListHeight = two ? listTarget : double.NaN;
+            if ((!double.IsNaN(newListHeight) || !double.IsNaN(_list.Height)) && !(Math.Abs(_list.Height - newListHeight) < 1)) _list.Height = newListHeight;
         }
 
         private void ActivateChart(string key, bool mark, bool enter)

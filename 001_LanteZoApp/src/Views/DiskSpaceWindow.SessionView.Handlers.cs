@@ -124,9 +124,9 @@ public sealed partial class DiskSpaceWindow : Window
             var requiredControls = Children
                 .Where(c => c.IsVisible && c != _explorer)
                 .Sum(c => c.DesiredSize.Height) + (_explorer.IsVisible ? _explorer.MinHeight : 0);
-            var target2 = Math.Max(_viewport.Bounds.Height, requiredControls);
-            if (double.IsFinite(target2) && Math.Abs(Height - target2) > .5)
-                Height = target2;
+            var controlsTarget = Math.Max(_viewport.Bounds.Height, requiredControls);
+            if (double.IsFinite(controlsTarget) && Math.Abs(Height - controlsTarget) > .5)
+                Height = controlsTarget;
         }
 
         private bool IsLayoutVisible(Control c) => c.IsVisible && c != _setupViewport;

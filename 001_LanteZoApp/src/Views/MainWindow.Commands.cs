@@ -162,9 +162,9 @@ public sealed partial class MainWindow
                 Directory.CreateDirectory(folder);
                 string path = Path.Join(folder, "File list " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".txt");
                 await File.WriteAllTextAsync(path, text, new System.Text.UTF8Encoding(false));
-                var stream2 = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 4096, FileOptions.DeleteOnClose);
-                var item = new ItemRef(Location.FileSystem(folder), Path.GetFileName(path), EntryKind.File, stream2.Length);
-                await ViewerLauncher.Open(vm.Services, item, new StreamContentSource(Path.GetFileName(path), stream2), false);
+                var listStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 4096, FileOptions.DeleteOnClose);
+                var item = new ItemRef(Location.FileSystem(folder), Path.GetFileName(path), EntryKind.File, listStream.Length);
+                await ViewerLauncher.Open(vm.Services, item, new StreamContentSource(Path.GetFileName(path), listStream), false);
                 break;
         }
     }
