@@ -5,7 +5,7 @@ namespace LanteZo.Terminal;
 
 internal sealed partial class LocalTerminalSession
 {
-    // The state the page-drawing helpers of LocalTerminalSession.59.cs share with the page that
+    // The state the page-drawing helpers of LocalTerminalSession.DetailLines.cs share with the page that
     // calls them: the lines being built, and what the page read before it started.
 
     /// <summary>The lines of a paths and hashes page.</summary>
