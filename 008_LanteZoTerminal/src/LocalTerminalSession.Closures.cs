@@ -17,85 +17,85 @@ namespace LanteZo.Terminal;
 internal sealed partial class LocalTerminalSession : IDisposable
 {
 
-        private sealed partial class al
+        private sealed partial class Selectors
         {
-            internal Principal? bkk(WindowsAce entry) => entry.Principal;
+            internal Principal? PrincipalOf(WindowsAce entry) => entry.Principal;
             /// <summary>
             /// Only an Allow entry with no flags counts; null gives false.
             /// </summary>
-            internal bool bko(WindowsAce entry) => entry != null && entry.Kind == WindowsAceKind.Allow && entry.Flags == 0;
-            internal string bkx(ItemRef item) => item.Name;
+            internal bool IsPlainAllow(WindowsAce entry) => entry != null && entry.Kind == WindowsAceKind.Allow && entry.Flags == 0;
+            internal string NameOf(ItemRef item) => item.Name;
         }
 
-        private sealed class aq
+        private sealed class ArchiveCommitReview
         {
-            public LocalTerminalSession blh;
+            public LocalTerminalSession session;
             public EditSessionRecord record;
             public ArchiveJobPassword? password;
             public ArchiveEditScreen screen;
             public bool triedPassword;
-            internal (CommitCheck, string) bli(CancellationToken ct)
+            internal (CommitCheck, string) Review(CancellationToken ct)
             {
-                using ArchiveEditHost.Review review = blh.ArchiveEdits().ReviewRetainedAsync(
+                using ArchiveEditHost.Review review = session.ArchiveEdits().ReviewRetainedAsync(
                     record, password, ct).GetAwaiter().GetResult();
                 // The hash is returned with the check so both can be stored on the screen and
                 // compared again at submit time.
-                return (blh.ArchiveEdits().Check(record, review), review.SourceSha256);
+                return (session.ArchiveEdits().Check(record, review), review.SourceSha256);
             }
 
-            internal void blj() => blh.ShowArchiveEditPassword(screen, forCommit: true, retry: triedPassword);
+            internal void AskPassword() => session.ShowArchiveEditPassword(screen, forCommit: true, retry: triedPassword);
         }
 
-        private sealed class ar
+        private sealed class ArchiveCommitReviewed
         {
             public (CommitCheck Check, string Sha256) result;
 
-            public aq blk;
-            internal void bll()
+            public ArchiveCommitReview review;
+            internal void Show()
             {
                 // The review finishes asynchronously, so its result is dropped if this screen is
                 // no longer the current archive edit.
-                if (!blk.blh.ArchiveEditCurrent(blk.screen))
+                if (!review.session.ArchiveEditCurrent(review.screen))
                     return;
-                blk.screen.ArchiveCheck = result.Check;
-                blk.screen.ReviewedSha256 = result.Sha256;
+                review.screen.ArchiveCheck = result.Check;
+                review.screen.ReviewedSha256 = result.Sha256;
                 // A stale member cannot be committed in place. The screen goes back to Ready and
                 // points the user to a separate copy, and the confirmation prompt is skipped.
                 if (result.Check == CommitCheck.Stale)
                 {
-                    blk.screen.Stage = ArchiveEditStage.Ready;
-                    blk.screen.Problem = "The original member changed, vanished or became ambiguous. Save a separate copy with F5.";
+                    review.screen.Stage = ArchiveEditStage.Ready;
+                    review.screen.Problem = "The original member changed, vanished or became ambiguous. Save a separate copy with F5.";
                 }
                 else
                 {
-                    blk.screen.Stage = ArchiveEditStage.ConfirmCommit;
-                    blk.screen.Problem = null;
-                    blk.blh.FieldOf(Page.ArchiveEdit)?.Set("", 16, 0, 0);
-                    blk.blh.AskFirst(Page.ArchiveEdit);
+                    review.screen.Stage = ArchiveEditStage.ConfirmCommit;
+                    review.screen.Problem = null;
+                    review.session.FieldOf(Page.ArchiveEdit)?.Set("", 16, 0, 0);
+                    review.session.AskFirst(Page.ArchiveEdit);
                 }
 
-                blk.blh.Changed?.Invoke();
+                review.session.Changed?.Invoke();
             }
 
         }
 
-        private sealed class au
+        private sealed class ArchiveCommitReviewFailed
         {
             public Exception error;
 
-            public aq blm;
-            internal void bln()
+            public ArchiveCommitReview review;
+            internal void Show()
             {
-                if (blm.blh.ArchiveEditCurrent(blm.screen))
+                if (review.session.ArchiveEditCurrent(review.screen))
                 {
-                    blm.screen.Stage = ArchiveEditStage.Ready;
-                    blm.screen.Problem = "Cannot review this archive for Commit: " + ArchiveEditError(error) + " The private edit is kept.";
-                    blm.blh.Changed?.Invoke();
+                    review.screen.Stage = ArchiveEditStage.Ready;
+                    review.screen.Problem = "Cannot review this archive for Commit: " + ArchiveEditError(error) + " The private edit is kept.";
+                    review.session.Changed?.Invoke();
                 }
             }
         }
 
-        private sealed class av
+        private sealed class HelpParagraphSearch
         {
             public (int Start, string Text)[] paragraphs;
 
@@ -103,20 +103,20 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
             public bool inclusive;
 
-            public LocalTerminalSession blo;
-            internal bool blp(int index) => paragraphs[index].Text.Contains(pattern, StringComparison.OrdinalIgnoreCase);
+            public LocalTerminalSession session;
+            internal bool Matches(int index) => paragraphs[index].Text.Contains(pattern, StringComparison.OrdinalIgnoreCase);
 
             /// <summary>
             /// The inclusive flag decides whether a paragraph starting exactly at the current help
             /// offset counts. For example, at offset 120 an inclusive search matches a paragraph
             /// starting at 120, otherwise only a later one.
             /// </summary>
-            internal bool blq((int Start, string Text) paragraph) => inclusive ? paragraph.Start >= blo._helpOffset : paragraph.Start > blo._helpOffset;
+            internal bool IsAhead((int Start, string Text) paragraph) => inclusive ? paragraph.Start >= session._helpOffset : paragraph.Start > session._helpOffset;
 
-            internal bool blr((int Start, string Text) paragraph) => paragraph.Start < blo._helpOffset;
+            internal bool IsBehind((int Start, string Text) paragraph) => paragraph.Start < session._helpOffset;
         }
 
-        private sealed class ax
+        private sealed class ArchiveCommitPlan
         {
             public EditSessionRecord record;
             public ArchiveJobPassword? password;
@@ -126,10 +126,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
             public EditCommitCopy copy;
 
             public ArchiveJobPassword? readback;
-            public LocalTerminalSession blu;
-            internal (ArchiveEditHost Host, ArchivePlan Plan) blv(CancellationToken ct)
+            public LocalTerminalSession session;
+            internal (ArchiveEditHost Host, ArchivePlan Plan) Plan(CancellationToken ct)
             {
-                ArchiveEditHost host = blu.ArchiveEdits();
+                ArchiveEditHost host = session.ArchiveEdits();
                 ArchiveJobPassword? clone = CloneArchivePassword(password);
                 // The review gets its own clone of the password. If the review throws, the clone
                 // is disposed here; on success it is left with the review.
@@ -140,7 +140,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // keeps the plan from being built against an archive the user never reviewed.
                 if (reviewForSubmit.SourceSha256 != screen.ReviewedSha256 || host.Check(record, reviewForSubmit) != screen.ArchiveCheck)
                     throw new IOException("The archive changed after review. Return to F4 and review Commit again.");
-                copy = blu.EditStore().PrepareCommit(record, blu._paths.Scratch, ct, ct.ThrowIfCancellationRequested);
+                copy = session.EditStore().PrepareCommit(record, session._paths.Scratch, ct, ct.ThrowIfCancellationRequested);
                 // The final argument is true only when the confirmed check was Unchanged.
                 ArchivePlan plan = host.Plan(record, reviewForSubmit, copy, screen.ArchiveCheck == CommitCheck.Unchanged);
                 readback = reviewForSubmit.CopyPassword();
@@ -149,9 +149,9 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
         }
 
-        private sealed class ay
+        private sealed class ArchiveCommitQueued
         {
-            public ax blw;
+            public ArchiveCommitPlan plan;
 
             public Job registered;
 
@@ -160,51 +160,51 @@ internal sealed partial class LocalTerminalSession : IDisposable
             public ArchiveJobPassword? retainedPassword;
 
             public Job job;
-            internal void blx(Job accepted)
+            internal void Register(Job accepted)
             {
                 registered = accepted;
                 // Registration happens under the commit gate, so the job, its sealed copy and its
                 // retained password are recorded together.
-                lock (blw.blu._archiveCommitGate) blw.blu._archiveCommits.Register(accepted, blw.record, sealedCopy, retainedPassword);
+                lock (plan.session._archiveCommitGate) plan.session._archiveCommits.Register(accepted, plan.record, sealedCopy, retainedPassword);
             }
 
-            internal void bly()
+            internal void Show()
             {
                 // Only a screen still in Capturing moves to Committing. A job accepted after the
                 // user left that stage does not overwrite the newer stage.
-                if (!blw.blu.ArchiveEditCurrent(blw.screen) || blw.screen.Stage != ArchiveEditStage.Capturing)
+                if (!plan.session.ArchiveEditCurrent(plan.screen) || plan.screen.Stage != ArchiveEditStage.Capturing)
                     return;
-                blw.screen.Stage = ArchiveEditStage.Committing;
-                blw.screen.Problem = job.ShortId + " accepted. F12 opens its operation and journal.";
-                blw.blu.Changed?.Invoke();
+                plan.screen.Stage = ArchiveEditStage.Committing;
+                plan.screen.Problem = job.ShortId + " accepted. F12 opens its operation and journal.";
+                plan.session.Changed?.Invoke();
             }
         }
 
-        private sealed class az
+        private sealed class ArchiveCommitNotAdmitted
         {
             public Exception error;
 
-            public ax blz;
-            internal void bma()
+            public ArchiveCommitPlan plan;
+            internal void Show()
             {
-                if (blz.blu.ArchiveEditCurrent(blz.screen))
+                if (plan.session.ArchiveEditCurrent(plan.screen))
                 {
-                    blz.screen.Stage = ArchiveEditStage.Ready;
-                    blz.screen.Problem = "Commit was not admitted: " + ArchiveEditError(error) + " The private edit is kept.";
-                    blz.blu.Changed?.Invoke();
+                    plan.screen.Stage = ArchiveEditStage.Ready;
+                    plan.screen.Problem = "Commit was not admitted: " + ArchiveEditError(error) + " The private edit is kept.";
+                    plan.session.Changed?.Invoke();
                 }
             }
         }
 
-        private sealed class bc
+        private sealed class HotlistFolderCheck
         {
             public bool refuse;
             public ITerminalSessionPaths paths;
             public string folder;
-            public LocalTerminalSession bmf;
+            public LocalTerminalSession session;
             public int check;
             public Action<string, bool> then;
-            internal (string Refused, bool Ordinary) bmg()
+            internal (string Refused, bool Ordinary) Check()
             {
                 // A refusal returns with Ordinary false and skips the directory check.
                 if (refuse)
@@ -216,43 +216,43 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 return (null, TerminalLocalFacts.IsOrdinaryDirectory(folder));
             }
 
-            internal void bmh((string Refused, bool Ordinary) answer, LaneProblem problem)
+            internal void Answer((string Refused, bool Ordinary) answer, LaneProblem problem)
             {
-                var shown = new bd { bmi = this, problem = problem, answer = answer };
+                var shown = new HotlistFolderAnswer { check = this, problem = problem, answer = answer };
                 // A late answer is ignored if the session is gone, a newer check was started, or
                 // the hotlist page is no longer live.
-                if (bmf._disposed || check != bmf._hotlistCheck || !bmf.IsLive(Page.Hotlist))
+                if (session._disposed || check != session._hotlistCheck || !session.IsLive(Page.Hotlist))
                     return;
                 // When the hotlist is hidden, the answer is kept until the page becomes visible
                 // instead of being shown now.
-                if (bmf.VisiblePage == Page.Hotlist)
-                    shown.bmj();
+                if (session.VisiblePage == Page.Hotlist)
+                    shown.Show();
                 else
-                    bmf._hotlistAnswer = shown.bmj;
-                bmf.Changed?.Invoke();
+                    session._hotlistAnswer = shown.Show;
+                session.Changed?.Invoke();
             }
         }
 
-        private sealed class bd
+        private sealed class HotlistFolderAnswer
         {
             public LaneProblem problem;
             public (string Refused, bool Ordinary) answer;
-            public bc bmi;
-            internal void bmj()
+            public HotlistFolderCheck check;
+            internal void Show()
             {
-                bmi.bmf._hotlistChecking = null;
-                bmi.bmf._hotlistMessage = null;
+                check.session._hotlistChecking = null;
+                check.session._hotlistMessage = null;
                 // A problem replaces the answer; the continuation is not called.
                 if (problem != null)
                 {
-                    bmi.bmf._hotlistMessage = problem.Shown;
+                    check.session._hotlistMessage = problem.Shown;
                     return;
                 }
-                bmi.then(answer.Refused, answer.Ordinary);
+                check.then(answer.Refused, answer.Ordinary);
             }
         }
 
-        private sealed class bh
+        private sealed class LinkPreviewRun
         {
             public bool typed;
             public CancellationToken token;
@@ -261,61 +261,61 @@ internal sealed partial class LocalTerminalSession : IDisposable
             public LinkReview review;
             public LinkOptions options;
             public IFileSystemOperations files;
-            public LocalTerminalSession bms;
+            public LocalTerminalSession session;
             public int generation;
-            public Func<string, bool> bmt;
-            internal bool bmv(string path) => files.TryGetInfo(path) != null;
+            public Func<string, bool> exists;
+            internal bool Exists(string path) => files.TryGetInfo(path) != null;
         }
 
-        private sealed class bi
+        private sealed class LinkPreviewDone
         {
             public IReadOnlyList<LinkPreview> rows;
             public string problem;
-            public bh bmw;
-            internal void bmx()
+            public LinkPreviewRun run;
+            internal void Publish()
             {
                 // Rows are published only for the same link review and generation that started the
                 // computation.
-                if (bmw.bms._disposed || bmw.bms._link != bmw.review || bmw.generation != bmw.review.Generation)
+                if (run.session._disposed || run.session._link != run.review || run.generation != run.review.Generation)
                     return;
-                bmw.review.Rows = rows;
-                bmw.review.Problem = problem;
-                bmw.review.Computing = false;
-                bmw.bms.Changed?.Invoke();
+                run.review.Rows = rows;
+                run.review.Problem = problem;
+                run.review.Computing = false;
+                run.session.Changed?.Invoke();
             }
         }
 
-        private sealed class bj
+        private sealed class LinkVolumeLookup
         {
             public Dictionary<string, VolumeInfo> volumes;
-            public bi bmy;
-            internal VolumeInfo bmz(string path)
+            public LinkPreviewDone done;
+            internal VolumeInfo VolumeOf(string path)
             {
-                bmy.bmw.token.ThrowIfCancellationRequested();
+                done.run.token.ThrowIfCancellationRequested();
                 // Volume info is cached per path, so each path is looked up once. Cancellation is
                 // checked before every lookup.
                 if (!volumes.TryGetValue(path, out VolumeInfo volume))
-                    volumes[path] = volume = bmy.bmw.files.GetVolumeInfo(path);
+                    volumes[path] = volume = done.run.files.GetVolumeInfo(path);
                 return volume;
             }
         }
 
-        private sealed class bt
+        private sealed class FolderSizeRun
         {
-            public LocalTerminalSession bnu;
+            public LocalTerminalSession session;
             public FolderSizing sizing;
             public IFileSystemOperations files;
-            internal void bnv() => bnu.CountFolderSizes(true);
+            internal void CountAgain() => session.CountFolderSizes(true);
         }
 
-        private sealed class bu
+        private sealed class FolderSizeCount
         {
             public string path;
             public string name;
-            public bt bnw;
-            internal (SizeProgress, long?, bool) bnx(CancellationToken ct)
+            public FolderSizeRun run;
+            internal (SizeProgress, long?, bool) Count(CancellationToken ct)
             {
-                using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(ct, bnw.sizing.Stop.Token);
+                using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(ct, run.sizing.Stop.Token);
                 long? written = null;
                 // The last write time is optional. If it cannot be read, it stays null and sizing
                 // still runs.
@@ -324,60 +324,60 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // Identity is read before and after sizing. The flag is true only when an identity
                 // was known and then changed, which means the folder was replaced while it was
                 // being counted. A null first identity never reports a change.
-                string identity = bnw.files.GetFileIdentity(path);
+                string identity = run.files.GetFileIdentity(path);
                 return (DirectorySizer.Compute(path, null, linked.Token), written,
-                    identity != null && bnw.files.GetFileIdentity(path) != identity);
+                    identity != null && run.files.GetFileIdentity(path) != identity);
             }
 
-            internal bool bny(Task<(SizeProgress, long?, bool)> task)
+            internal bool PostFinish(Task<(SizeProgress, long?, bool)> task)
             {
-                var finished = new bv { bnz = this, task = task };
+                var finished = new FolderSizeFinish { count = this, task = task };
                 // Finishing runs on the owner's loop. False means the result could not be posted
                 // there.
-                return bnw.bnu._owner.TryPost(finished.boa);
+                return run.session._owner.TryPost(finished.Finish);
             }
         }
 
-        private sealed class bv
+        private sealed class FolderSizeFinish
         {
             public Task<(SizeProgress, long?, bool)> task;
-            public bu bnz;
-            internal void boa() => bnz.bnw.bnu.FinishFolderSize(bnz.bnw.sizing, bnz.name, task);
+            public FolderSizeCount count;
+            internal void Finish() => count.run.session.FinishFolderSize(count.run.sizing, count.name, task);
         }
 
-        private sealed class bz
+        private sealed class DeviceMemberContent
         {
             public ResourceProvider provider;
             public ItemRef item;
-            internal IHeldContentSource boi() =>
+            internal IHeldContentSource Open() =>
                 new ArchiveMemberContent(provider.OpenContent(item) ?? throw new IOException("The device did not open this file."));
         }
 
-        private sealed class cc
+        private sealed class ArchiveSaveCopyTarget
         {
-            public LocalTerminalSession bos;
+            public LocalTerminalSession session;
             public EditSessionRecord record;
             public string destination;
             public string parent;
             public Core.State.AccountMutationCoordinator.Lease ownership;
 
             public ArchiveEditScreen screen;
-            internal DestinationPathReview bot(CancellationToken ct)
+            internal DestinationPathReview ReviewDestination(CancellationToken ct)
             {
                 // The parent must still be an ordinary folder and the destination name still
                 // unused. The folder review captured here is matched again during publication.
                 ct.ThrowIfCancellationRequested();
-                string refused = bos._paths.Refusal(destination);
+                string refused = session._paths.Refusal(destination);
                 if (refused != null) throw new IOException(refused);
                 if (!TerminalLocalFacts.IsOrdinaryDirectory(parent) ||
-                    bos._jobs.FileOperations.TryGetInfo(destination) != null)
+                    session._jobs.FileOperations.TryGetInfo(destination) != null)
                     throw new IOException("The destination folder or new name changed; no copy was published.");
-                return DestinationPathReview.Capture(parent, bos._jobs.FileOperations, ct.ThrowIfCancellationRequested);
+                return DestinationPathReview.Capture(parent, session._jobs.FileOperations, ct.ThrowIfCancellationRequested);
             }
 
         }
 
-        private sealed class cd
+        private sealed class ArchiveSaveCopy
         {
             public Location local;
 
@@ -386,139 +386,139 @@ internal sealed partial class LocalTerminalSession : IDisposable
             public EditCommitCopy sealedCopy;
 
             public string lost;
-            public cc bou;
-            internal EditCommitCopy bov(CancellationToken ct)
+            public ArchiveSaveCopyTarget target;
+            internal EditCommitCopy Capture(CancellationToken ct)
             {
-                return bou.bos.EditStore().CaptureSaveCopy(
-                    bou.record,
-                    bou.bos._paths.Scratch,
-                    bou.bos._providers.For(local),
+                return target.session.EditStore().CaptureSaveCopy(
+                    target.record,
+                    target.session._paths.Scratch,
+                    target.session._providers.For(local),
                     ct.ThrowIfCancellationRequested);
             }
 
-            internal string bow(CancellationToken ct)
+            internal string Publish(CancellationToken ct)
             {
                 // The same checks run once before publishing and are also passed in, so they can
                 // repeat while the copy is written. A null ownership lease is skipped.
                 CheckPublication();
                 return EditSessionStore.PublishSaveCopy(
                     sealedCopy,
-                    bou.destination,
-                    bou.bos._jobs.FileOperations,
+                    target.destination,
+                    target.session._jobs.FileOperations,
                     CheckPublication,
                     false);
 
                 void CheckPublication()
                 {
                     ct.ThrowIfCancellationRequested();
-                    bou.ownership?.Verify();
-                    string refused = bou.bos._paths.Refusal(bou.destination);
+                    target.ownership?.Verify();
+                    string refused = target.session._paths.Refusal(target.destination);
                     if (refused != null) throw new IOException(refused);
                     if (!folder.Matches(
-                        bou.bos._jobs.FileOperations,
+                        target.session._jobs.FileOperations,
                         ct.ThrowIfCancellationRequested))
                         throw new IOException("The destination folder changed during Save copy.");
                 }
             }
 
-            internal void box()
+            internal void Show()
             {
-                if (bou.bos._disposed)
+                if (target.session._disposed)
                     return;
 
-                bou.bos.StatusEvidence("Saved a separate copy to " +
-                    TerminalText.PathEvidence(bou.destination) +
+                target.session.StatusEvidence("Saved a separate copy to " +
+                    TerminalText.PathEvidence(target.destination) +
                     ". The private edit stays open." +
                     (lost == null ? "" : " " + TerminalText.Evidence(lost)));
-                if (bou.bos.ArchiveEditCurrent(bou.screen))
+                if (target.session.ArchiveEditCurrent(target.screen))
                 {
-                    bou.screen.Stage = ArchiveEditStage.Ready;
-                    bou.screen.Message.SetEvidence(bou.bos.StatusShown);
+                    target.screen.Stage = ArchiveEditStage.Ready;
+                    target.screen.Message.SetEvidence(target.session.StatusShown);
                 }
-                bou.bos.Changed?.Invoke();
+                target.session.Changed?.Invoke();
             }
         }
 
-        private sealed class cf
+        private sealed class ArchiveSaveCopyFailed
         {
             public Exception error;
 
-            public cc bpa;
-            internal void bpb()
+            public ArchiveSaveCopyTarget target;
+            internal void Show()
             {
-                if (bpa.bos.ArchiveEditCurrent(bpa.screen))
+                if (target.session.ArchiveEditCurrent(target.screen))
                 {
-                    bpa.screen.Stage = ArchiveEditStage.Ready;
-                    bpa.screen.Problem = "Save copy was not confirmed: " + error.Message +
+                    target.screen.Stage = ArchiveEditStage.Ready;
+                    target.screen.Problem = "Save copy was not confirmed: " + error.Message +
                         " The private edit is kept.";
-                    bpa.bos.Changed?.Invoke();
+                    target.session.Changed?.Invoke();
                 }
             }
         }
 
-        private sealed class ck
+        private sealed class ArchiveDiscard
         {
             public EditDiscardReview review;
-            public LocalTerminalSession bpk;
+            public LocalTerminalSession session;
             public ArchiveEditScreen screen;
         }
 
-        private sealed class cl
+        private sealed class ArchiveDiscardRun
         {
             public Location local;
 
             public EditDiscardResult result;
-            public ck bpl;
-            internal EditDiscardResult bpm(CancellationToken ct)
+            public ArchiveDiscard discard;
+            internal EditDiscardResult Execute(CancellationToken ct)
             {
-                return bpl.review.Execute(
-                    bpl.bpk.EditStore(),
-                    bpl.bpk._providers.For(local),
+                return discard.review.Execute(
+                    discard.session.EditStore(),
+                    discard.session._providers.For(local),
                     ct.ThrowIfCancellationRequested,
                     ct);
             }
 
-            internal void bpn()
+            internal void Show()
             {
-                if (!bpl.bpk.ArchiveEditCurrent(bpl.screen))
+                if (!discard.session.ArchiveEditCurrent(discard.screen))
                     return;
                 // A null result means the working copy changed after review and nothing was
                 // deleted. An incomplete result keeps the remaining files.
                 if (result?.Complete == true)
                 {
-                    bpl.bpk.CloseArchiveEdit();
-                    bpl.bpk._status = "Discarded the private edit. The archive was not changed.";
+                    discard.session.CloseArchiveEdit();
+                    discard.session._status = "Discarded the private edit. The archive was not changed.";
                 }
                 else
                 {
-                    bpl.screen.Stage = ArchiveEditStage.Ready;
-                    bpl.screen.Problem = result != null
+                    discard.screen.Stage = ArchiveEditStage.Ready;
+                    discard.screen.Problem = result != null
                         ? result.Issue ?? "Discard did not finish. The remaining files are kept for recovery."
                         : "The working copy changed after review. F4 again before discarding; nothing was deleted.";
                 }
-                bpl.bpk.Changed?.Invoke();
+                discard.session.Changed?.Invoke();
             }
         }
 
-        private sealed class cm
+        private sealed class ArchiveDiscardFailed
         {
             public Exception error;
 
-            public ck bpo;
-            internal void bpp()
+            public ArchiveDiscard discard;
+            internal void Show()
             {
-                if (bpo.bpk.ArchiveEditCurrent(bpo.screen))
+                if (discard.session.ArchiveEditCurrent(discard.screen))
                 {
-                    bpo.screen.Stage = ArchiveEditStage.Ready;
-                    bpo.screen.Problem = "Discard did not finish: " + error.Message + " The private edit is kept.";
-                    bpo.bpk.Changed?.Invoke();
+                    discard.screen.Stage = ArchiveEditStage.Ready;
+                    discard.screen.Problem = "Discard did not finish: " + error.Message + " The private edit is kept.";
+                    discard.session.Changed?.Invoke();
                 }
             }
         }
 
-        private sealed class cn
+        private sealed class MtpUploadCapture
         {
-            public LocalTerminalSession bpq;
+            public LocalTerminalSession session;
             public MtpUploadDraft draft;
 
             public ItemRef[] selected;
@@ -540,12 +540,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
             public string identity;
 
             public string problem;
-            internal (Dictionary<ItemRef, SourcePathReview> reviewed, Dictionary<ItemRef, ReviewedSourceTree> trees, MtpUploadMapping[] mappings, string identity) bpr()
+            internal (Dictionary<ItemRef, SourcePathReview> reviewed, Dictionary<ItemRef, ReviewedSourceTree> trees, MtpUploadMapping[] mappings, string identity) Capture()
             {
                 var capturedReviews = new Dictionary<ItemRef, SourcePathReview>();
                 var capturedTrees = new Dictionary<ItemRef, ReviewedSourceTree>();
                 var rows = new List<MtpUploadMapping>();
-                ResourceProvider provider = bpq._providers.For(draft.Source);
+                ResourceProvider provider = session._providers.For(draft.Source);
                 // One budget of 1,000 items and 64 MiB covers the whole selection, not each
                 // source. For example, a first folder of 400 items and 10 MiB leaves 600 items and
                 // 54 MiB for the rest.
@@ -563,12 +563,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
                         (source.Flags & (EntryFlags.Unavailable | EntryFlags.Link | EntryFlags.ReparsePoint)) != 0)
                         throw new IOException("Only ordinary local files and folders can be uploaded. F4 can exclude a hidden mark.");
                     string path = source.FileSystemPath ?? throw new IOException("A selected local item has no path.");
-                    string refused = bpq._paths.Refusal(path);
+                    string refused = session._paths.Refusal(path);
                     if (refused != null) throw new IOException(refused);
                     // The listing's metadata must still match disk before an identity is captured.
-                    if (!SourcePathReview.MatchesSelectionMetadata(source, bpq._jobs.FileOperations))
+                    if (!SourcePathReview.MatchesSelectionMetadata(source, session._jobs.FileOperations))
                         throw new IOException("The selected local row changed since listing. Refresh and review it again.");
-                    var review = SourcePathReview.Capture(path, bpq._jobs.FileOperations, token.ThrowIfCancellationRequested) ??
+                    var review = SourcePathReview.Capture(path, session._jobs.FileOperations, token.ThrowIfCancellationRequested) ??
                         throw new IOException("The selected local item disappeared while its identity was checked.");
                     // The captured identity must exist, agree with the listed kind and not be a
                     // link. Otherwise the upload could send something other than the row the user
@@ -579,7 +579,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
                     capturedReviews.Add(source, review);
                     if (source.IsContainer)
                     {
-                        FileTreeReview tree = FileTreeReview.Capture(path, bpq._jobs.FileOperations,
+                        FileTreeReview tree = FileTreeReview.Capture(path, session._jobs.FileOperations,
                             provider,
                             token.ThrowIfCancellationRequested,
                             remainingBytes, remaining, false);
@@ -622,51 +622,51 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 return new MtpUploadMapping(path, relative.Replace(Path.DirectorySeparatorChar, '/'), folder, size);
             }
 
-            internal void bpt()
+            internal void Publish()
             {
                 // The result is applied only if this review is still the live draft of the same
                 // generation. Otherwise a slower earlier review could overwrite a newer one.
-                if (bpq._disposed || !bpq.IsLive(Page.MtpUploadReview) ||
-                    generation != bpq._mtpUploadGeneration || bpq._mtpUpload != draft)
+                if (session._disposed || !session.IsLive(Page.MtpUploadReview) ||
+                    generation != session._mtpUploadGeneration || session._mtpUpload != draft)
                     return;
                 draft.ReviewedSources = reviewed;
                 draft.ReviewedTrees = trees;
                 draft.Mappings = mappings;
                 draft.TargetIdentity = identity;
                 draft.Problem = problem;
-                bpq.Changed?.Invoke();
+                session.Changed?.Invoke();
             }
         }
 
-        private sealed class cu
+        private sealed class PackQueued
         {
-            public LocalTerminalSession bqc;
+            public LocalTerminalSession session;
 
             public PackReview review;
-            internal void bqd(Job queued)
+            internal void RecordOrigin(Job queued)
             {
                 // TryAdd keeps the first origin if this job was already recorded.
-                bqc._origins.TryAdd(queued, (review.Origin, review.Source, review.MarkRevision));
+                session._origins.TryAdd(queued, (review.Origin, review.Source, review.MarkRevision));
             }
         }
 
-        private sealed class cv
+        private sealed class ArchiveAddChange
         {
 
             public bool standalone;
-            internal ArchiveChange bqe(ItemRef item) => new ArchiveChange(
+            internal ArchiveChange For(ItemRef item) => new ArchiveChange(
                 item.Kind == EntryKind.Folder ? ArchiveChangeKind.AddDirectory : ArchiveChangeKind.ReplaceFile,
                 standalone ? "content" : item.Name,
                 item.FileSystemPath);
         }
-        private sealed partial class da<T>
+        private sealed partial class LaneCheck<T>
         {
             public int started;
 
             public Func<T> check;
 
             public int finished;
-            public LocalTerminalSession bqo;
+            public LocalTerminalSession session;
             public string lane;
             public int token;
 
@@ -677,8 +677,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
             public string path;
 
             public Action<T, LocalTerminalSession.LaneProblem> answered;
-            public Action bqp;
-            internal T bqq(CancellationToken _)
+            public Action freeLane;
+            internal T Run(CancellationToken _)
             {
                 // Started and finished are written with Volatile so other threads can read them.
                 // The finally block frees the lane even when the check throws.
@@ -688,10 +688,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 {
                     Volatile.Write(ref finished, 1);
                     // The lane-free delegate is created once and reused on later posts.
-                    bqo._owner.TryPost(bqp ??= bqr);
+                    session._owner.TryPost(freeLane ??= FreeLane);
                 }
             }
 
-            internal void bqr() => bqo.LaneFree(lane, token);
+            internal void FreeLane() => session.LaneFree(lane, token);
         }
 }

@@ -398,11 +398,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
         {
             // Every root is reviewed off the owner's loop against one budget for the whole
             // selection; the destination identity is captured last.
-            var captured = await Task.Run(new cn
+            var captured = await Task.Run(new MtpUploadCapture
             {
-                bpq = this, draft = draft, selected = selected, token = token,
+                session = this, draft = draft, selected = selected, token = token,
                 targetProvider = targetProvider, folders = folders, generation = generation,
-            }.bpr, token).ConfigureAwait(false);
+            }.Capture, token).ConfigureAwait(false);
             (reviewed, trees, mappings, identity) = captured;
         }
         catch (OperationCanceledException) { }

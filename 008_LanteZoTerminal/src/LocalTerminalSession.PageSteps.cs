@@ -813,14 +813,14 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
     }
 
-    private sealed partial class ki
+    private sealed partial class ArchiveAddSubmit
     {
         public LocalTerminalSession.ArchiveAddScreen screen;
         public ArchiveMemberHost.Review review;
         public int count;
-        public LocalTerminalSession ciq;
+        public LocalTerminalSession session;
         public ArchiveAddConflictPolicy conflicts;
-        public ki()
+        public ArchiveAddSubmit()
         {
         }
     }

@@ -16,7 +16,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 {
     /// <summary>Waits out one lane's answer and hands it, or its problem,
     /// to the window's thread.</summary>
-    private sealed partial class da<T>
+    private sealed partial class LaneCheck<T>
     {
         internal async Task AwaitAnswerAsync()
         {
@@ -33,15 +33,15 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // reported as hung. One that never started is freed when the post runs. One that
                 // already finished is left alone.
                 bool holding = Volatile.Read(ref started) == 1 && Volatile.Read(ref finished) == 0;
-                bqo._owner.TryPost(() =>
+                session._owner.TryPost(() =>
                 {
                     if (holding)
                     {
-                        bqo.LaneHung(lane, token, path);
+                        session.LaneHung(lane, token, path);
                         return;
                     }
                     if (Volatile.Read(ref started) == 0)
-                        bqo.LaneFree(lane, token);
+                        session.LaneFree(lane, token);
                 }, null);
             }
             catch (Exception e) when (e is not OutOfMemoryException)
@@ -60,9 +60,9 @@ internal sealed partial class LocalTerminalSession : IDisposable
             // Posted after a timeout as well, so the caller always receives either an answer or a
             // problem. Here the answer is still default. The post is skipped once the session is
             // disposed.
-            bqo._owner.TryPost(() =>
+            session._owner.TryPost(() =>
             {
-                if (!bqo._disposed)
+                if (!session._disposed)
                     answered(answer, problem);
             }, null);
         }
@@ -833,7 +833,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         }
     }
 
-    private sealed partial class ft
+    private sealed partial class RemoteEditPrepareFailure
     {
         public Exception error;
         public string retained;

@@ -53,7 +53,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException
             or InvalidOperationException or OperationCanceledException)
         {
-            var failed = new ft { error = error, retained = edit.kept, edit = edit };
+            var failed = new RemoteEditPrepareFailure { error = error, retained = edit.kept, edit = edit };
             _owner.TryPost(() => ApplyRemoteEditFailure(screen, failed.error, failed.retained),
                 failed.retained is null ? null : failed.edit.ShowKept);
         }
