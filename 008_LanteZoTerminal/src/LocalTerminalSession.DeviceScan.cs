@@ -500,13 +500,13 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var span = bytes.AsSpan(0, filled);
         var guess = LanteZo.Core.Content.TextDecoding.Detect(span, filled == length);
         var size = TerminalText.Bytes(length);
-        var problem = new List<(string Text, FrameTone Tone)>();
+        var lines = new List<(string Text, FrameTone Tone)>();
         if (guess.LooksBinary)
         {
             // A row is the offset, the hex and the text. With 16 bytes that is 6 + 1 + 47 + 1 + 16
             // = 71 columns. With 8 it is 39.
             var per = width >= 75 ? 16 : 8;
-            for (var at = 0; at < filled && problem.Count < rows; at += per)
+            for (var at = 0; at < filled && lines.Count < rows; at += per)
             {
                 // The hex column and the text column both read this window.
                 var window = span.Slice(at, Math.Min(per, filled - at)).ToArray();
@@ -514,28 +514,28 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // Only printable ASCII, 32 to 126, is shown as itself. Every other byte shows as a
                 // dot.
                 var text = new string(window.Select(b => b is >= 32 and <= 126 ? (char)b : '.').ToArray());
-                problem.Add(($"{at:X6} {hex.PadRight(per * 3 - 1)} {text}", FrameTone.Default));
+                lines.Add(($"{at:X6} {hex.PadRight(per * 3 - 1)} {text}", FrameTone.Default));
             }
-            return new(key, title, size + ", binary: the first bytes in hex", problem);
+            return new(key, title, size + ", binary: the first bytes in hex", lines);
         }
         // The preamble is skipped. Min keeps the slice valid when fewer bytes were read than the
         // preamble's length.
-        var text2 = guess.Encoding.GetString(span[Math.Min(guess.PreambleLength, filled)..]);
+        var decoded = guess.Encoding.GetString(span[Math.Min(guess.PreambleLength, filled)..]);
         if (filled < length)
         {
             // A line cut by the byte limit drops away.
-            var cut = text2.LastIndexOf('\n');
+            var cut = decoded.LastIndexOf('\n');
             // With no newline, or only one at the start, the whole text is kept.
             if (cut > 0)
-                text2 = text2[..cut];
+                decoded = decoded[..cut];
         }
-        foreach (var raw in text2.Split('\n'))
+        foreach (var raw in decoded.Split('\n'))
         {
-            if (problem.Count >= rows)
+            if (lines.Count >= rows)
                 break;
             // Trimming the carriage return shows CRLF lines like LF ones.
-            problem.Add((TerminalText.ContentEvidence(raw.TrimEnd('\r'), null, tabStop), FrameTone.Default));
+            lines.Add((TerminalText.ContentEvidence(raw.TrimEnd('\r'), null, tabStop), FrameTone.Default));
         }
-        return new(key, title, size + ", text", problem);
+        return new(key, title, size + ", text", lines);
     }
 }

@@ -90,12 +90,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
             frame.Put(3, 0, caution, limit: _width, tone: FrameTone.Warning);
         else
             frame.PutRule(3, 0, _width - 1);
-        var line4 = 4;
-        frame.Focus = (0, line4);
-        foreach (var @shown in lines)
+        var row = 4;
+        frame.Focus = (0, row);
+        foreach (var shown in lines)
         {
-            if (line4 >= _height - 2) break;
-            PutViewerLine(frame, line4++, shown);
+            if (row >= _height - 2) break;
+            PutViewerLine(frame, row++, shown);
         }
         var navigation = viewer.Wrap ? "-S Pan" : "Left/Right Pan";
         var keys = viewer.Hex ? FitKeys(_width,

@@ -222,10 +222,10 @@ internal sealed partial class LocalTerminalSession : IDisposable
             ValueTuple<KeyChord, string>[] array = this.keys;
             for (int i = 0; i < array.Length; i++)
             {
-                ValueTuple<KeyChord, string> valueTuple = array[i];
-                KeyChord item = valueTuple.Item1;
-                string item2 = valueTuple.Item2;
-                owner.session.DispatchPageKey(item, item2);
+                ValueTuple<KeyChord, string> entry = array[i];
+                KeyChord key = entry.Item1;
+                string text = entry.Item2;
+                owner.session.DispatchPageKey(key, text);
             }
         }
     }

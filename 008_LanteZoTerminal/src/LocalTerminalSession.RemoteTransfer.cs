@@ -253,12 +253,12 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // If the left side fits in half, it keeps its full width. Otherwise, if the right
                 // side fits in the other part, the left takes whatever the right leaves (24 of 34
                 // above). Otherwise both sides split evenly.
-                int leftWidth2 = leftWidth <= half ? leftWidth : rightWidth <= paths - half ? paths - rightWidth : half;
-                int rightWidth2 = paths - leftWidth2;
-                cut |= leftWidth2 < leftWidth || rightWidth2 < rightWidth;
+                int leftShown = leftWidth <= half ? leftWidth : rightWidth <= paths - half ? paths - rightWidth : half;
+                int rightShown = paths - leftShown;
+                cut |= leftShown < leftWidth || rightShown < rightWidth;
                 // Each side keeps at least one cell, even when the width left over is zero or
                 // negative.
-                body = TerminalText.ReviewCell(left, Math.Max(1, leftWidth2)) + item.Arrow + TerminalText.ReviewCell(right, Math.Max(1, rightWidth2));
+                body = TerminalText.ReviewCell(left, Math.Max(1, leftShown)) + item.Arrow + TerminalText.ReviewCell(right, Math.Max(1, rightShown));
             }
             else
             {
