@@ -543,7 +543,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         internal void Prepare()
         {
             LocalTerminalSession.RenameSubmit submit = new LocalTerminalSession.RenameSubmit();
-            submit.prep = this;
+            submit.prepare = this;
             submit.reviews = null;
             submit.latest = null;
             submit.error = null;
@@ -590,7 +590,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         public string error;
         public IReadOnlyList<RenamePreview> latest;
         public Dictionary<ItemRef, SourcePathReview> reviews;
-        public LocalTerminalSession.RenamePrepare prep;
+        public LocalTerminalSession.RenamePrepare prepare;
         public RenameSubmit()
         {
         }
@@ -599,49 +599,49 @@ internal sealed partial class LocalTerminalSession : IDisposable
         {
             // Results for a disposed session, or for a rename form that has since been replaced,
             // are dropped.
-            if (prep.session._disposed || prep.session._rename != prep.form) return;
-            prep.form.Submitting = false;
-            if (error != null) { prep.form.Problem = error; return; }
+            if (prepare.session._disposed || prepare.session._rename != prepare.form) return;
+            prepare.form.Submitting = false;
+            if (error != null) { prepare.form.Problem = error; return; }
 
             // The fresh plan must match the preview row by row. A different count, any new problem
             // or any changed target name shows the fresh rows instead of submitting.
-            if (latest.Count != prep.rows.Count || latest.Any(static row => row.Problem != null)
-                || latest.Where((row, i) => row.NewName != prep.rows[i].NewName).Any())
+            if (latest.Count != prepare.rows.Count || latest.Any(static row => row.Problem != null)
+                || latest.Where((row, i) => row.NewName != prepare.rows[i].NewName).Any())
             {
-                prep.form.Rows = latest;
-                prep.form.Problem = "The names changed on disk since the preview; review the current preview.";
-                prep.session.Changed?.Invoke();
+                prepare.form.Rows = latest;
+                prepare.form.Problem = "The names changed on disk since the preview; review the current preview.";
+                prepare.session.Changed?.Invoke();
                 return;
             }
 
             // Under the admission lock, no job is submitted once the session is exiting or has
             // lost the foreground. The form then stays open with no problem message.
-            lock (prep.session._admission)
+            lock (prepare.session._admission)
             {
-                if (prep.session._exitWhenIdle || prep.session._foregroundLost) return;
+                if (prepare.session._exitWhenIdle || prepare.session._foregroundLost) return;
                 try
                 {
-                    Job job = prep.session._jobs.SubmitWithRegistration(
+                    Job job = prepare.session._jobs.SubmitWithRegistration(
                         new JobRequest
                         {
                             Kind = JobKind.BulkRename,
-                            Sources = prep.form.Items,
+                            Sources = prepare.form.Items,
                             NewNames = latest.Select(static row => row.NewName).ToList(),
                             ExpectedSources = reviews,
-                            Description = "Rename " + LocalTerminalSession.Many(prep.changes, "item") + " in " + Path.GetFileName(Path.TrimEndingDirectorySeparator(prep.form.Location.Path))
+                            Description = "Rename " + LocalTerminalSession.Many(prepare.changes, "item") + " in " + Path.GetFileName(Path.TrimEndingDirectorySeparator(prepare.form.Location.Path))
                         },
-                        job => prep.session._origins.TryAdd(job, (prep.form.Listing, prep.form.Location, prep.form.MarkRevision)));
-                    prep.session._status = job.ShortId + " renames " + LocalTerminalSession.Many(prep.changes, "item") + " - F12 shows it; Ctrl+Z reviews an Undo.";
-                    prep.session._rename = null;
-                    prep.session.ClosePage(LocalTerminalSession.Page.BulkRename, LocalTerminalSession.Page.Panels);
+                        job => prepare.session._origins.TryAdd(job, (prepare.form.Listing, prepare.form.Location, prepare.form.MarkRevision)));
+                    prepare.session._status = job.ShortId + " renames " + LocalTerminalSession.Many(prepare.changes, "item") + " - F12 shows it; Ctrl+Z reviews an Undo.";
+                    prepare.session._rename = null;
+                    prepare.session.ClosePage(LocalTerminalSession.Page.BulkRename, LocalTerminalSession.Page.Panels);
                 }
                 catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
                 {
-                    prep.form.Problem = ex.Message;
+                    prepare.form.Problem = ex.Message;
                 }
             }
 
-            prep.session.Changed?.Invoke();
+            prepare.session.Changed?.Invoke();
         }
     }
 
@@ -684,7 +684,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
 
     private sealed class ChecksumRow
     {
-        public int i;
+        public int row;
         public LocalTerminalSession.ChecksumRows layout;
         public ChecksumRow()
         {
@@ -693,7 +693,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         /// <summary>
         /// Throws KeyNotFoundException when the row has no sum of that kind.
         /// </summary>
-        internal int RowsForKind(ChecksumKind kind) => layout.RowsFor(layout.states[i].Item1[kind]);
+        internal int RowsForKind(ChecksumKind kind) => layout.RowsFor(layout.states[row].Item1[kind]);
     }
 
     private sealed class ManifestVerify
