@@ -202,6 +202,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 // generation was taken, or the width is zero.
                 if (!SamePanel(origin) || origin.Generation != generation || _width == 0)
                     return;
+                if (problem is not null)
+                {
+                    StatusEvidence(problem.Shown);
+                    return;
+                }
                 if ((hop.Refusal ?? hop.Problem) is { } refusal)
                 {
                     _status = "The link is unavailable: " + refusal;
