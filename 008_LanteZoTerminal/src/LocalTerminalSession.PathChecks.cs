@@ -112,7 +112,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         _io.Then(task, outcome =>
         {
             deadline.Dispose();
-            LaneFree(lane, token);
+            // A probe still running past the deadline keeps the lane hung until its own finally frees it.
+            if (Volatile.Read(ref started) == 0 || Volatile.Read(ref finished) == 1) LaneFree(lane, token);
             answered(outcome.Result, Classify(outcome.Error, path));
         }, deadline.Token);
         // A probe that began and is still running when the deadline passes marks the lane hung.

@@ -82,7 +82,7 @@ public sealed class SharedStateFile<T> where T : class, IVersionedState
                 + " was removed by another session. Reopen this profile to review it.");
 
         // The same hash as at load means nobody wrote since, so the baseline can stand in for the
-        // disk copy.
+        // disk copy's model; the raw disk copy is still what is saved.
         bool unchanged = revision == _revision
             && _status is StateLoadStatus.Loaded or StateLoadStatus.RecoveredFromBackup;
         // A primary still as damaged as at load is replaced by the copy recovered from backup.
