@@ -10,7 +10,7 @@ namespace LanteZo.Core.Permissions;
 
 internal sealed unsafe partial class DarwinPermissionService : IPermissionService
 {
-    private readonly bool dbf, dbg, dbh, dbi, dbj, dbk, dbl, dbm;
+    private readonly bool _qualifyParentWrites, _qualifyDescriptorWrites, _qualifyProtectionWrites, _qualifyAclWrites, _qualifyGroupWrites, _qualifyAccessChecks, _qualifyModeTrees, _qualifyAclTrees;
 
     public DarwinPermissionService(
         bool qualifyParentWrites = false,
@@ -22,20 +22,20 @@ internal sealed unsafe partial class DarwinPermissionService : IPermissionServic
         bool qualifyModeTrees = false,
         bool qualifyAclTrees = false)
     {
-        dbf = qualifyParentWrites;
-        dbg = qualifyDescriptorWrites;
-        dbh = qualifyProtectionWrites;
-        dbi = qualifyAclWrites;
-        dbj = qualifyGroupWrites;
-        dbk = qualifyAccessChecks;
-        dbl = qualifyModeTrees;
-        dbm = qualifyAclTrees;
+        _qualifyParentWrites = qualifyParentWrites;
+        _qualifyDescriptorWrites = qualifyDescriptorWrites;
+        _qualifyProtectionWrites = qualifyProtectionWrites;
+        _qualifyAclWrites = qualifyAclWrites;
+        _qualifyGroupWrites = qualifyGroupWrites;
+        _qualifyAccessChecks = qualifyAccessChecks;
+        _qualifyModeTrees = qualifyModeTrees;
+        _qualifyAclTrees = qualifyAclTrees;
     }
 
     /// <summary>
     /// Writes count as enabled when either parent writes or descriptor writes were qualified.
     /// </summary>
-    internal bool WritesEnabled => dbf || dbg;
+    internal bool WritesEnabled => _qualifyParentWrites || _qualifyDescriptorWrites;
 
     private static PermissionSnapshot ProjectAclPayload(
         PermissionSnapshot snapshot,

@@ -27,7 +27,7 @@ internal sealed unsafe partial class DarwinPermissionService : IPermissionServic
         DarwinBindingRoute route = DarwinBindingRoute.None;
         string? commonRefusal = CommonWriteRefusal(snapshot, mount, entry);
         string? refusal = commonRefusal;
-        bool routable = refusal is null && dbf && snapshot.Binding?.Identity.Kind != PermissionObjectKind.VolumeRoot;
+        bool routable = refusal is null && _qualifyParentWrites && snapshot.Binding?.Identity.Kind != PermissionObjectKind.VolumeRoot;
         // HFS+ files try the parent-relative route before the descriptor. Every other routable
         // kind tries the descriptor first and falls back to parent-relative. Volume roots never
         // take the parent-relative route.
@@ -37,7 +37,7 @@ internal sealed unsafe partial class DarwinPermissionService : IPermissionServic
             BindParentRelative();
         }
 
-        if (route == DarwinBindingRoute.None && commonRefusal is null && dbg &&
+        if (route == DarwinBindingRoute.None && commonRefusal is null && _qualifyDescriptorWrites &&
             CanOpenMetadataDescriptor(entry, snapshot.Access))
         {
             // Remember whether this call opened the descriptor. A descriptor passed in by the
@@ -106,7 +106,7 @@ internal sealed unsafe partial class DarwinPermissionService : IPermissionServic
         // Writable flag bits are narrowed only when a route was bound.
         if (refusal is null && snapshot.Flags.Value is { } flags)
         {
-            ulong writable = (uint)(dbh ? 0x8006 : 0x8000);
+            ulong writable = (uint)(_qualifyProtectionWrites ? 0x8006 : 0x8000);
             snapshot = snapshot with
             {
                 Flags = snapshot.Flags with { Value = flags with { WritableBits = writable } },

@@ -126,9 +126,9 @@ internal sealed partial class DarwinPermissionService : IPermissionService
     [LibraryImport("libc", EntryPoint = "fchflags", SetLastError = true)]
     private static partial int SetProtectedFlags(SafeFileHandle handle, uint flags);
 
-    internal bool CanEditModeTree(PermissionSnapshot snapshot) => dbl && IsTreeFolder(snapshot);
+    internal bool CanEditModeTree(PermissionSnapshot snapshot) => _qualifyModeTrees && IsTreeFolder(snapshot);
 
-    internal bool CanEditAclTree(PermissionSnapshot snapshot) => dbm && IsTreeFolder(snapshot) && CanEditAcl(snapshot);
+    internal bool CanEditAclTree(PermissionSnapshot snapshot) => _qualifyAclTrees && IsTreeFolder(snapshot) && CanEditAcl(snapshot);
 
     /// <summary>
     /// A tree root must be a directory carrying none of the flags in 0x408E0006.
@@ -151,7 +151,7 @@ internal sealed partial class DarwinPermissionService : IPermissionService
         // A reset reaches only what lies below the folder; otherwise the selected items themselves
         // are included.
         var scope = reset ? PermissionScope.DescendantsAndTheirChildren : PermissionScope.SelectedAndDescendants;
-        if (!OperatingSystem.IsMacOS() || RuntimeInformation.ProcessArchitecture is not Architecture.Arm64 || (inheritance ? !dbm : !dbl)) throw new NotSupportedException("The Darwin tree writer is unavailable on this system.");
+        if (!OperatingSystem.IsMacOS() || RuntimeInformation.ProcessArchitecture is not Architecture.Arm64 || (inheritance ? !_qualifyAclTrees : !_qualifyModeTrees)) throw new NotSupportedException("The Darwin tree writer is unavailable on this system.");
         if (ReviewedPermissionOperation.ProcessRefusal() is { } processRefusal) throw new UnauthorizedAccessException(processRefusal);
         ArgumentOutOfRangeException.ThrowIfNegative(retainedInspections);
         // Retained inspections share a budget of 24; for example, 20 retained leaves 4. Taking one

@@ -398,12 +398,12 @@ internal sealed partial class DarwinPermissionService : IPermissionService
             // and are limited to ACLs with at most 128 entries. Otherwise the capability stays
             // unqualified.
             if (capability.Section == PermissionSections.Access &&
-                this.service.dbg && refusal == null &&
-                ((entry.Flags & 6u) == 0 || this.service.dbh) &&
+                this.service._qualifyDescriptorWrites && refusal == null &&
+                ((entry.Flags & 6u) == 0 || this.service._qualifyProtectionWrites) &&
                 snapshot.Access.Value?.Acl is not DarwinAcl { Entries.Length: > 128 })
                 return capability with { Availability = PermissionAvailability.Available, Reason = null };
             if (capability.Section == PermissionSections.Group &&
-                this.service.dbj && refusal == null)
+                this.service._qualifyGroupWrites && refusal == null)
                 return capability with { Availability = PermissionAvailability.Available, Reason = null };
             return capability;
         }

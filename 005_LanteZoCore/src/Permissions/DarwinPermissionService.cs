@@ -38,7 +38,7 @@ internal sealed partial class DarwinPermissionService : IPermissionService
     // because its arrays are read before enforcement. AT_EACCESS is also not a
     // qualified Admitted policy. It does not follow magiclinks.
     internal bool CanCheckAccess(PermissionSnapshot snapshot) =>
-        dbk && snapshot.Subject.LinkPolicy == PermissionLinkPolicy.NoFollow &&
+        _qualifyAccessChecks && snapshot.Subject.LinkPolicy == PermissionLinkPolicy.NoFollow &&
         snapshot.Binding?.Identity?.Kind is PermissionObjectKind.Regular or PermissionObjectKind.Directory &&
         snapshot.Flags.Value is { } flags && (flags.Bits & 0x40000000UL) == 0;
 
