@@ -407,8 +407,8 @@ public sealed partial class UnixAnalysisBackend : IAnalysisBackend, IDisposable,
     internal static int LinuxRootOpenFlags(Architecture architecture)
         => 0x280000 | LinuxOpenFlags.ForArchitecture(architecture).Item2;
     internal static int LinuxEntryOpenFlags(bool directory,Architecture architecture)
-    { var arch=LinuxOpenFlags.ForArchitecture(architecture); int o=arch.Item1,cloexec=arch.Item2;
-        return directory ? 0x80000|o|cloexec : 0x280000|cloexec; }
+    { var arch=LinuxOpenFlags.ForArchitecture(architecture); int directoryFlag=arch.Item1,noFollow=arch.Item2;
+        return directory ? 0x80000|directoryFlag|noFollow : 0x280000|noFollow; }
 
     [LibraryImport("libc",EntryPoint="syscall",SetLastError=true)]
     private static unsafe partial long OpenAt2(long number,int fd,byte* path,OpenHow* how,nuint size);

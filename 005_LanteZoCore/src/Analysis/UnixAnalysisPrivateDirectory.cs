@@ -37,8 +37,8 @@ public sealed partial class UnixAnalysisPrivateDirectory : AnalysisPrivateDirect
             : LinuxFileFlags(RuntimeInformation.ProcessArchitecture);
     internal static int LinuxDirectoryFlags(Architecture architecture)
     {
-        var (access, large) = LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture);
-        return access | 0x80000 | large;
+        var (directory, noFollow) = LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture);
+        return directory | 0x80000 | noFollow;
     }
     internal static int LinuxFileFlags(Architecture architecture) =>
         0x80000 | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).Item2

@@ -162,8 +162,8 @@ internal sealed partial class LinuxPermissionService : IPermissionService
             // returns text.
             if (!mounts.TryGetValue(to.Mount, out var claimed))
                 return null;
-            var (accessMode, truncate) = LinuxOpenFlags.Current;
-            int root = Open(claimed.Path, accessMode | truncate | 0x80000);
+            var (directory, noFollow) = LinuxOpenFlags.Current;
+            int root = Open(claimed.Path, directory | noFollow | 0x80000);
             if (root < 0)
                 return null;
 
