@@ -405,9 +405,9 @@ public sealed partial class UnixAnalysisBackend : IAnalysisBackend, IDisposable,
     // Linux open-how has a defined flag layout; the generic bits are not a
     // forward-compatible subset for every architecture.
     internal static int LinuxRootOpenFlags(Architecture architecture)
-        => 0x280000 | LinuxOpenFlags.ForArchitecture(architecture).Item2;
+        => 0x280000 | LinuxOpenFlags.ForArchitecture(architecture).NoFollow;
     internal static int LinuxEntryOpenFlags(bool directory,Architecture architecture)
-    { var arch=LinuxOpenFlags.ForArchitecture(architecture); int directoryFlag=arch.Item1,noFollow=arch.Item2;
+    { var arch=LinuxOpenFlags.ForArchitecture(architecture); int directoryFlag=arch.Directory,noFollow=arch.NoFollow;
         return directory ? 0x80000|directoryFlag|noFollow : 0x280000|noFollow; }
 
     [LibraryImport("libc",EntryPoint="syscall",SetLastError=true)]

@@ -41,10 +41,10 @@ public sealed partial class UnixAnalysisPrivateDirectory : AnalysisPrivateDirect
         return directory | 0x80000 | noFollow;
     }
     internal static int LinuxFileFlags(Architecture architecture) =>
-        0x80000 | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).Item2
+        0x80000 | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).NoFollow
         | 0x800;
     internal static int LinuxTemporaryFileFlags(Architecture architecture) =>
-        0x400000 | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).Item1
+        0x400000 | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).Directory
         | 0x80000 | 2;
 
     public UnixAnalysisPrivateDirectory(string parent, string name)

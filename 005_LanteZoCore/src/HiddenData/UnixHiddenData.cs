@@ -289,7 +289,7 @@ public sealed partial class UnixHiddenData : IHiddenData, IHiddenValueOutput, IH
     private static SafeFileHandle PinInventoryFile(
         string path, CancellationToken ct, out UnixStat original) {
         ct.ThrowIfCancellationRequested();
-        var descriptor = InventoryOpen(path, 0x280000 | LinuxOpenFlags.Current.Item2);
+        var descriptor = InventoryOpen(path, 0x280000 | LinuxOpenFlags.Current.NoFollow);
         if (descriptor < 0) throw Error(path);
         var file = new SafeFileHandle(descriptor, true);
         try {

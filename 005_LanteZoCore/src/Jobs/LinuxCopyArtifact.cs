@@ -52,8 +52,8 @@ internal sealed partial class LinuxCopyArtifact : IDisposable
         // entry until PublishNoReplace links it.
         var leaf = _anonymous ? "." : Path.GetFileName(_path);
         var flags = _anonymous
-            ? 0x400000 | LinuxOpenFlags.Current.Item1 | 2 | 0x80000
-            : 64 | 2 | 128 | LinuxOpenFlags.Current.Item2 | 0x80000;
+            ? 0x400000 | LinuxOpenFlags.Current.Directory | 2 | 0x80000
+            : 64 | 2 | 128 | LinuxOpenFlags.Current.NoFollow | 0x80000;
         var handle = OpenAt(checked((int)_parent.DangerousGetHandle()), leaf, flags, 384);
         if (handle < 0) {
             var error = Marshal.GetLastPInvokeError();
@@ -201,7 +201,7 @@ internal sealed partial class LinuxCopyArtifact : IDisposable
         _published = true;
         if (!IsNamedAt(target)) { _journal.RequireRecovery();
             throw new IOException("The published copy cannot be identified at its reviewed destination."); }
-        var directory = OpenAt(parent, ".", LinuxOpenFlags.Current.Item1 | LinuxOpenFlags.Current.Item2
+        var directory = OpenAt(parent, ".", LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow
             | 0x80000, 0);
         if (directory < 0) throw new IOException("The published copy directory cannot be opened for sync.",
             Marshal.GetLastPInvokeError());
@@ -268,7 +268,7 @@ internal sealed partial class LinuxCopyArtifact : IDisposable
         // Pinning the folder's own path returns the folder itself, not its parent.
         using var parent = PinParent(review, path, knownFolders);
         var opened = OpenAt(checked((int)parent.DangerousGetHandle()), ".",
-            LinuxOpenFlags.Current.Item1 | LinuxOpenFlags.Current.Item2 | 0x80000, 0);
+            LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow | 0x80000, 0);
         if (opened < 0) throw new IOException("The reviewed copy folder cannot be opened for metadata.",
             Marshal.GetLastPInvokeError());
         using var handle = new SafeFileHandle(opened, true);
@@ -373,7 +373,7 @@ internal sealed partial class LinuxCopyArtifact : IDisposable
             return current;
         } catch { current.Dispose(); throw; }
     }
-    private static int DirectoryFlags => 0x200000 | LinuxOpenFlags.Current.Item1 | LinuxOpenFlags.Current.Item2
+    private static int DirectoryFlags => 0x200000 | LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow
         | 0x80000;
     private static SafeFileHandle OpenDirectory(string leaf, int flags, SafeFileHandle? parent = null)
     {
@@ -478,7 +478,7 @@ internal sealed partial class LinuxCopyArtifact : IDisposable
     private void SyncParent()
     {
         var fd = OpenAt(checked((int)_parent.DangerousGetHandle()), ".",
-            LinuxOpenFlags.Current.Item1 | LinuxOpenFlags.Current.Item2 | 0x80000, 0);
+            LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow | 0x80000, 0);
         if (fd < 0) throw new IOException("The copy's destination directory cannot be opened for sync.",
             Marshal.GetLastPInvokeError());
         using var handle = new SafeFileHandle(fd, true);

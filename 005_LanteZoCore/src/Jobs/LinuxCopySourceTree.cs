@@ -85,7 +85,7 @@ internal sealed partial class LinuxCopySourceTree : IDisposable
         if (!RootStillNamed()) throw new IOException("The reviewed source folder changed before opening a child.");
         // O_NONBLOCK and O_NOCTTY keep a FIFO or terminal that replaced the file from blocking or
         // becoming the controlling terminal. The regular-file check below then rejects it.
-        var flags = OpenCloseOnExec | LinuxOpenFlags.Current.Item2 | OpenNonBlocking | OpenNoControllingTerminal;
+        var flags = OpenCloseOnExec | LinuxOpenFlags.Current.NoFollow | OpenNonBlocking | OpenNoControllingTerminal;
         var descriptor = OpenAt((int)parent.DangerousGetHandle(), Path.GetFileName(path), flags, 0);
         if (descriptor < 0) throw new IOException("The observed source child cannot be opened without following a link.", Marshal.GetLastPInvokeError());
         var file = new SafeFileHandle(descriptor, true);
@@ -118,7 +118,7 @@ internal sealed partial class LinuxCopySourceTree : IDisposable
                 {
                     if (item is "." or "..") throw new IOException("The source directory has an ambiguous component.");
                     PathUtil.RefuseAmbiguousUnixName(item);
-                    var flags = OpenPath | LinuxOpenFlags.Current.Item1 | LinuxOpenFlags.Current.Item2 | OpenCloseOnExec;
+                    var flags = OpenPath | LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow | OpenCloseOnExec;
                     var descriptor = OpenAt((int)current.DangerousGetHandle(), item, flags, 0);
                     if (descriptor < 0) throw new IOException("The source directory child cannot be opened without following a link.", Marshal.GetLastPInvokeError());
                     var next = new SafeFileHandle(descriptor, true);
@@ -211,7 +211,7 @@ public sealed partial class LinuxHeldJournalDirectory : IDisposable
     public FileStream OpenExisting(string leaf, out string identity)
     {
         VerifyNamed(); UnixArchiveNative.Leaf(leaf);
-        var flags = OpenReadWrite | LinuxOpenFlags.Current.Item2 | OpenCloseOnExec;
+        var flags = OpenReadWrite | LinuxOpenFlags.Current.NoFollow | OpenCloseOnExec;
         var descriptor = OpenAt((int)_directory.DangerousGetHandle(), leaf, flags, 0);
         if (descriptor < 0) throw new IOException("The recovery journal could not be opened without following a link.", Marshal.GetLastPInvokeError());
         var seed = new SafeFileHandle(descriptor, true);

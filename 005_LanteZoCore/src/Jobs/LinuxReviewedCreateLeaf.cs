@@ -5,7 +5,7 @@ internal static partial class LinuxReviewedCreateLeaf
  /// <summary>
  /// Flag values differ between macOS and Linux.
  /// </summary>
- const int WriteOnly=1;static bool Mac=>OperatingSystem.IsMacOS();static int CreateNew=>Mac?0x00000a00:0xc0;static int NoFollow=>Mac?0x00000100:LinuxOpenFlags.Current.Item2;static int CloseOnExec=>Mac?0x01000000:0x80000;static int DirectoryOnly=>Mac?0x00100000:LinuxOpenFlags.Current.Item1;
+ const int WriteOnly=1;static bool Mac=>OperatingSystem.IsMacOS();static int CreateNew=>Mac?0x00000a00:0xc0;static int NoFollow=>Mac?0x00000100:LinuxOpenFlags.Current.NoFollow;static int CloseOnExec=>Mac?0x01000000:0x80000;static int DirectoryOnly=>Mac?0x00100000:LinuxOpenFlags.Current.Directory;
  internal static void CreateDirectory(DestinationPathReview review,string parentPath,string name,Action checkpoint,JobJournal journal)=>Create(review,parentPath,name,true,checkpoint,journal);
  internal static void CreateEmptyFile(DestinationPathReview review,string parentPath,string name,Action checkpoint,JobJournal journal)=>Create(review,parentPath,name,false,checkpoint,journal);
  static void Create(DestinationPathReview review,string parentPath,string name,bool directory,Action checkpoint,JobJournal journal)

@@ -95,7 +95,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
 		// Linux keeps credentials per thread, so the calling thread's status is read rather than
 		// the process-wide one.
 		using var thread = OpenProcChild(tasks, GetTid().ToString(System.Globalization.CultureInfo.InvariantCulture), DirectoryPinFlags);
-		using var status = OpenProcChild(thread, "status", 0x80000 | LinuxOpenFlags.Current.Item2);
+		using var status = OpenProcChild(thread, "status", 0x80000 | LinuxOpenFlags.Current.NoFollow);
 		using var reader = new StreamReader(new FileStream(status, FileAccess.Read));
 		string[]? uid = null, gid = null;
 		string? groups = null, cap = null;
@@ -268,8 +268,8 @@ internal sealed partial class LinuxPermissionService : IPermissionService
 	/// <summary>
 	/// 0x80000 is O_CLOEXEC, so pins are not inherited across exec.
 	/// </summary>
-	private static int PinFlags => OPath | 0x80000 | LinuxOpenFlags.Current.Item2;
-	private static int DirectoryPinFlags => PinFlags | LinuxOpenFlags.Current.Item1;
+	private static int PinFlags => OPath | 0x80000 | LinuxOpenFlags.Current.NoFollow;
+	private static int DirectoryPinFlags => PinFlags | LinuxOpenFlags.Current.Directory;
 	private const uint Type = 0x1, Mode = 0x2, Links = 0x4, Uid = 0x8, Gid = 0x10, ModifyTime = 0x40,
 		ChangeTime = 0x80, Inode = 0x100, Size = 0x200, MountId = 0x1000, IdentityFields =
 			Type | Inode | MountId, Fields = IdentityFields | Mode | Links | Uid | Gid | ModifyTime | ChangeTime | Size;

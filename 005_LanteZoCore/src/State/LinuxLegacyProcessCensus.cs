@@ -44,7 +44,7 @@ public static partial class LinuxLegacyProcessCensus
     private static SafeFileHandle OpenProcess(int pid)
     {
         // 0x80000 is O_CLOEXEC, so the descriptor is not inherited by child processes.
-        int descriptor = OpenNative($"/proc/{pid.ToString(CultureInfo.InvariantCulture)}", 0x80000 | LinuxOpenFlags.Current.Item1);
+        int descriptor = OpenNative($"/proc/{pid.ToString(CultureInfo.InvariantCulture)}", 0x80000 | LinuxOpenFlags.Current.Directory);
         if (descriptor < 0)
         {
             throw ProcessError("directory", Marshal.GetLastPInvokeError());
