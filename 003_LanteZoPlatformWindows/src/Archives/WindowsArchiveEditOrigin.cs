@@ -70,16 +70,16 @@ internal static class WindowsArchiveEditOrigin
             throw new IOException("The private edit name no longer identifies its held file.");
         // Kept so the file's last-write time can be put back after the stream write.
         var before = NtFile.GetBasic(stream);
-        using (var stream2 = NtFile.OpenOrThrow(parent, leaf + ":Zone.Identifier",
+        using (var alternateStream = NtFile.OpenOrThrow(parent, leaf + ":Zone.Identifier",
             GenericRead | GenericWrite | Synchronize,
             5, 2, FileOpenReparsePoint | FileNonDirectoryFile, "Create private edit origin", 0, default))
         {
             // The alternate stream must belong to the same file identity as the working handle.
-            if (ProtectedHexFile.Identity(stream2) != identity)
+            if (ProtectedHexFile.Identity(alternateStream) != identity)
                 throw new IOException("The private edit origin belongs to a different file.");
-            CheckProtection(stream2);
-            RandomAccess.Write(stream2, origin.Bytes, 0);
-            WindowsArchiveNative.Flush(stream2);
+            CheckProtection(alternateStream);
+            RandomAccess.Write(alternateStream, origin.Bytes, 0);
+            WindowsArchiveNative.Flush(alternateStream);
             var encoded = origin.Bytes;
             var actual = new byte[encoded.Length];
             var offset = 0;
@@ -88,15 +88,15 @@ internal static class WindowsArchiveEditOrigin
             while (offset < actual.Length)
             {
                 ct.ThrowIfCancellationRequested();
-                CheckProtection(stream2);
-                var read = RandomAccess.Read(stream2, actual.AsSpan(offset), offset);
-                CheckProtection(stream2);
+                CheckProtection(alternateStream);
+                var read = RandomAccess.Read(alternateStream, actual.AsSpan(offset), offset);
+                CheckProtection(alternateStream);
                 if (read <= 0) throw new IOException("The private edit origin ended before complete readback.");
                 offset += read;
             }
             // The length check catches leftover bytes past the written mark, which the content
             // comparison alone would miss.
-            if (RandomAccess.GetLength(stream2) != actual.Length || !actual.AsSpan().SequenceEqual(origin.Bytes))
+            if (RandomAccess.GetLength(alternateStream) != actual.Length || !actual.AsSpan().SequenceEqual(origin.Bytes))
                 throw new IOException("The private edit origin changed during exact readback.");
         }
         NtFile.SetBasic(stream, new NtFile.BasicInfo { LastWriteTime = before.LastWriteTime });

@@ -41,18 +41,18 @@ internal sealed class MacFileApplications : UnixFileApplications
             var apps = new List<FileApplication>();
             for (nuint i = 0; i < count; i++)
             {
-                var url0 = SendIndex(urls, objectAtIndex, i);
-                var pathString = Send(url0, sel_registerName("path"));
-                var path0 = StringValue(pathString);
+                var applicationUrl = SendIndex(urls, objectAtIndex, i);
+                var pathString = Send(applicationUrl, sel_registerName("path"));
+                var applicationPath = StringValue(pathString);
                 // Only absolute, unambiguous .app paths are kept, and duplicates are compared
                 // ordinally so the first occurrence wins.
-                if (path0 is not null && IsApplicationPath(path0) && seen.Add(path0))
+                if (applicationPath is not null && IsApplicationPath(applicationPath) && seen.Add(applicationPath))
                 {
                     var name = StringValue(SendObject(manager, sel_registerName("displayNameAtPath:"), pathString));
-                    var isDefault = string.Equals(path0, defaultPath, StringComparison.Ordinal);
+                    var isDefault = string.Equals(applicationPath, defaultPath, StringComparison.Ordinal);
                     // Without a display name, the bundle's file name is used, so
                     // "/Applications/Preview.app" becomes "Preview".
-                    var app = new FileApplication(path0, name ?? Path.GetFileNameWithoutExtension(path0), isDefault);
+                    var app = new FileApplication(applicationPath, name ?? Path.GetFileNameWithoutExtension(applicationPath), isDefault);
                     // Duplicates are skipped, so at most one entry matches the default and it
                     // always ends up first.
                     if (isDefault) apps.Insert(0, app);

@@ -304,17 +304,17 @@ internal sealed class RarWindow : IDisposable
 
             // The ring's committed-but-unconsumed region is [_read, limit), possibly
             // wrapping the ring's end once, so one or two contiguous-run copies suffice.
-            var count64 = (int)Math.Min(available64, destination.Length - count);
+            var ringCount = (int)Math.Min(available64, destination.Length - count);
             var physical = (int)(_read & _mask);
-            var first = Math.Min(count64, _buffer.Length - physical);
+            var first = Math.Min(ringCount, _buffer.Length - physical);
             _buffer.AsSpan(physical, first).CopyTo(destination[count..]);
-            if (count64 > first)
+            if (ringCount > first)
             {
-                _buffer.AsSpan(0, count64 - first).CopyTo(destination[(count + first)..]);
+                _buffer.AsSpan(0, ringCount - first).CopyTo(destination[(count + first)..]);
             }
 
-            _read += count64;
-            count += count64;
+            _read += ringCount;
+            count += ringCount;
         }
 
         return count;
