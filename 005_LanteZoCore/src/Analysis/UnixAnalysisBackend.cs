@@ -408,7 +408,7 @@ public sealed partial class UnixAnalysisBackend : IAnalysisBackend, IDisposable,
         => 0x280000 | LinuxOpenFlags.ForArchitecture(architecture).NoFollow;
     internal static int LinuxEntryOpenFlags(bool directory,Architecture architecture)
     { var arch=LinuxOpenFlags.ForArchitecture(architecture); int directoryFlag=arch.Directory,noFollow=arch.NoFollow;
-        return directory ? 0x80000|directoryFlag|noFollow : 0x280000|noFollow; }
+        return directory ? LinuxOpenFlags.CloseOnExec|directoryFlag|noFollow : 0x280000|noFollow; }
 
     [LibraryImport("libc",EntryPoint="syscall",SetLastError=true)]
     private static unsafe partial long OpenAt2(long number,int fd,byte* path,OpenHow* how,nuint size);

@@ -38,14 +38,14 @@ public sealed partial class UnixAnalysisPrivateDirectory : AnalysisPrivateDirect
     internal static int LinuxDirectoryFlags(Architecture architecture)
     {
         var (directory, noFollow) = LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture);
-        return directory | 0x80000 | noFollow;
+        return directory | LanteZo.Core.FileSystem.LinuxOpenFlags.CloseOnExec | noFollow;
     }
     internal static int LinuxFileFlags(Architecture architecture) =>
-        0x80000 | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).NoFollow
+        LanteZo.Core.FileSystem.LinuxOpenFlags.CloseOnExec | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).NoFollow
         | 0x800;
     internal static int LinuxTemporaryFileFlags(Architecture architecture) =>
         0x400000 | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).Directory
-        | 0x80000 | 2;
+        | LanteZo.Core.FileSystem.LinuxOpenFlags.CloseOnExec | 2;
 
     public UnixAnalysisPrivateDirectory(string parent, string name)
         : this(parent, name, permissionJournal: false)

@@ -23,7 +23,7 @@ internal static partial class LinuxPosixAcl
     private const int MaxAclBytes = 1 << 20;
     private static int OpenDirectoryFlags =>
         LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow |
-        0x80000;
+        LinuxOpenFlags.CloseOnExec;
 
     /// <summary>
     /// A snapshot taken by ProbeDirectory. CopyDirectory compares the source against it, so any

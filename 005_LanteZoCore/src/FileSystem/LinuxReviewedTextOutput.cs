@@ -132,7 +132,7 @@ namespace LanteZo.Core.FileSystem
             // Publishing through the verified descriptor prevents replacing a reviewed
             // writable directory with a different path object. The stage remains
             // unnamed until content is durable, so a crash cannot expose a truncated file.
-            stageFd = OpenAt(directoryFd, ".", 0x00400000 | LinuxOpenFlags.Current.Directory | 0x00000002 | 0x00080000, 384);
+            stageFd = OpenAt(directoryFd, ".", 0x00400000 | LinuxOpenFlags.Current.Directory | 0x00000002 | LinuxOpenFlags.CloseOnExec, 384);
             if (stageFd < 0) throw new IOException("This directory cannot hold an unnamed output stage.", Marshal.GetLastPInvokeError());
             using var stage = new SafeFileHandle(stageFd, true);
             var staged = UnixFiles.Stat(stage);

@@ -233,7 +233,7 @@ internal static partial class UnixIdentifiedRemoval
         // macOS keeps no .trashinfo records.
         if (Mac) { taken = false; error = "This trash keeps no records on macOS."; return false; }
         // write-only, created exclusively, close-on-exec
-        var record_ = OpenAt(UnixArchiveNative.Fd(info), record, 193 | LinuxOpenFlags.Current.NoFollow | 524288, 384);
+        var record_ = OpenAt(UnixArchiveNative.Fd(info), record, 193 | LinuxOpenFlags.Current.NoFollow | LinuxOpenFlags.CloseOnExec, 384);
         if (record_ < 0)
         {
             var errno = Marshal.GetLastPInvokeError();

@@ -18,7 +18,7 @@ internal sealed partial class LinuxCopyArtifact
             if (!named.IsRegular || named.Identity.ToString() != identity) return CopyArtifactPresence.Occupied;
             if (birthStamp is null) return CopyArtifactPresence.RecordedObject;
             // O_PATH | O_NOFOLLOW | O_CLOEXEC: the entry itself, never what a link names.
-            int fd = OpenAt(checked((int)parent.DangerousGetHandle()), leaf, 0x200000 | LinuxOpenFlags.Current.NoFollow | 0x80000, 0);
+            int fd = OpenAt(checked((int)parent.DangerousGetHandle()), leaf, 0x200000 | LinuxOpenFlags.Current.NoFollow | LinuxOpenFlags.CloseOnExec, 0);
             if (fd < 0) return CopyArtifactPresence.Unavailable;
             using var held = new SafeFileHandle(fd, true);
             if (UnixFiles.Stat(held)?.Identity != named.Identity) return CopyArtifactPresence.Unavailable;

@@ -52,8 +52,8 @@ internal sealed partial class LinuxCopyArtifact : IDisposable
         // entry until PublishNoReplace links it.
         var leaf = _anonymous ? "." : Path.GetFileName(_path);
         var flags = _anonymous
-            ? 0x400000 | LinuxOpenFlags.Current.Directory | 2 | 0x80000
-            : 64 | 2 | 128 | LinuxOpenFlags.Current.NoFollow | 0x80000;
+            ? 0x400000 | LinuxOpenFlags.Current.Directory | 2 | LinuxOpenFlags.CloseOnExec
+            : 64 | 2 | 128 | LinuxOpenFlags.Current.NoFollow | LinuxOpenFlags.CloseOnExec;
         var handle = OpenAt(checked((int)_parent.DangerousGetHandle()), leaf, flags, 384);
         if (handle < 0) {
             var error = Marshal.GetLastPInvokeError();
@@ -202,7 +202,7 @@ internal sealed partial class LinuxCopyArtifact : IDisposable
         if (!IsNamedAt(target)) { _journal.RequireRecovery();
             throw new IOException("The published copy cannot be identified at its reviewed destination."); }
         var directory = OpenAt(parent, ".", LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow
-            | 0x80000, 0);
+            | LinuxOpenFlags.CloseOnExec, 0);
         if (directory < 0) throw new IOException("The published copy directory cannot be opened for sync.",
             Marshal.GetLastPInvokeError());
         using var handle = new SafeFileHandle(directory, true);
@@ -268,7 +268,7 @@ internal sealed partial class LinuxCopyArtifact : IDisposable
         // Pinning the folder's own path returns the folder itself, not its parent.
         using var parent = PinParent(review, path, knownFolders);
         var opened = OpenAt(checked((int)parent.DangerousGetHandle()), ".",
-            LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow | 0x80000, 0);
+            LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow | LinuxOpenFlags.CloseOnExec, 0);
         if (opened < 0) throw new IOException("The reviewed copy folder cannot be opened for metadata.",
             Marshal.GetLastPInvokeError());
         using var handle = new SafeFileHandle(opened, true);
@@ -374,7 +374,7 @@ internal sealed partial class LinuxCopyArtifact : IDisposable
         } catch { current.Dispose(); throw; }
     }
     private static int DirectoryFlags => 0x200000 | LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow
-        | 0x80000;
+        | LinuxOpenFlags.CloseOnExec;
     private static SafeFileHandle OpenDirectory(string leaf, int flags, SafeFileHandle? parent = null)
     {
         // With no parent, only "/" is accepted.
@@ -478,7 +478,7 @@ internal sealed partial class LinuxCopyArtifact : IDisposable
     private void SyncParent()
     {
         var fd = OpenAt(checked((int)_parent.DangerousGetHandle()), ".",
-            LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow | 0x80000, 0);
+            LinuxOpenFlags.Current.Directory | LinuxOpenFlags.Current.NoFollow | LinuxOpenFlags.CloseOnExec, 0);
         if (fd < 0) throw new IOException("The copy's destination directory cannot be opened for sync.",
             Marshal.GetLastPInvokeError());
         using var handle = new SafeFileHandle(fd, true);

@@ -163,7 +163,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
             if (!mounts.TryGetValue(to.Mount, out var claimed))
                 return null;
             var (directory, noFollow) = LinuxOpenFlags.Current;
-            int root = Open(claimed.Path, directory | noFollow | 0x80000);
+            int root = Open(claimed.Path, directory | noFollow | LinuxOpenFlags.CloseOnExec);
             if (root < 0)
                 return null;
 

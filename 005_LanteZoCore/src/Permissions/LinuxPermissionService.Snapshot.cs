@@ -228,7 +228,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
         String DecodeMountField(String value) => value.Replace("\\040", " ").Replace("\\011", "\t").Replace("\\012", "\n").Replace("\\134", "\\");
 
         using var directory = LinuxPermissionService.OpenProcChild(proc, pid, LinuxPermissionService.DirectoryPinFlags);
-        using var entry = LinuxPermissionService.OpenProcChild(directory, "mountinfo", unchecked((Int32)0x80000 | LanteZo.Core.FileSystem.LinuxOpenFlags.Current.NoFollow));
+        using var entry = LinuxPermissionService.OpenProcChild(directory, "mountinfo", unchecked((Int32)LanteZo.Core.FileSystem.LinuxOpenFlags.CloseOnExec | LanteZo.Core.FileSystem.LinuxOpenFlags.Current.NoFollow));
         var buffer = new Byte[64 * 1024];
         var used = 0;
         while (true)

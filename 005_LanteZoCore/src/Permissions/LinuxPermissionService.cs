@@ -95,7 +95,7 @@ internal sealed partial class LinuxPermissionService : IPermissionService
 		// Linux keeps credentials per thread, so the calling thread's status is read rather than
 		// the process-wide one.
 		using var thread = OpenProcChild(tasks, GetTid().ToString(System.Globalization.CultureInfo.InvariantCulture), DirectoryPinFlags);
-		using var status = OpenProcChild(thread, "status", 0x80000 | LinuxOpenFlags.Current.NoFollow);
+		using var status = OpenProcChild(thread, "status", LinuxOpenFlags.CloseOnExec | LinuxOpenFlags.Current.NoFollow);
 		using var reader = new StreamReader(new FileStream(status, FileAccess.Read));
 		string[]? uid = null, gid = null;
 		string? groups = null, cap = null;

@@ -205,7 +205,7 @@ public sealed partial class AccountMutationCoordinator : IDisposable
         // NoFollow makes a symbolic link at the leaf fail here instead of being opened as the
         // root.
         var rootFd = OpenAt(parentFd, leaf,
-            PathFlag | DirectoryFlag | LinuxOpenFlags.Current.NoFollow | 0x80000, 0);
+            PathFlag | DirectoryFlag | LinuxOpenFlags.Current.NoFollow | LinuxOpenFlags.CloseOnExec, 0);
         if (rootFd < 0)
             throw new IOException("The account mutation root is not an ordinary directory.",
                                   Marshal.GetLastPInvokeError());

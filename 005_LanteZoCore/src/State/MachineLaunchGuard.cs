@@ -293,7 +293,7 @@ public sealed partial class MachineLaunchGuard : IDisposable, ILaunchPermit
 
     private static SafeFileHandle OpenEndpoint(SafeFileHandle directory, string leaf, uint owner)
     {
-        var flags = 0x80000 | LinuxNonBlocking | LinuxOpenFlags.Current.NoFollow;
+        var flags = LinuxOpenFlags.CloseOnExec | LinuxNonBlocking | LinuxOpenFlags.Current.NoFollow;
         var descriptor = OpenAt((int)directory.DangerousGetHandle(), leaf, flags, 0);
         if (descriptor < 0) throw new IOException("The pre-provisioned machine guard endpoint is missing or inaccessible.", Marshal.GetLastPInvokeError());
         var handle = new SafeFileHandle(descriptor, true);

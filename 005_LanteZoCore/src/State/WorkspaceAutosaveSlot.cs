@@ -242,7 +242,7 @@ public sealed partial class WorkspaceAutosaveSlot : IDisposable, IAccountOwnerHo
         else
         {
             var flags = OperatingSystem.IsLinux()
-                ? 0x0000_0042|LinuxOpenFlags.Current.NoFollow|0x0008_0000
+                ? 0x0000_0042|LinuxOpenFlags.Current.NoFollow|LinuxOpenFlags.CloseOnExec
                 : 0x0100_0202;
             var fd = OperatingSystem.IsMacOS() &&
                 RuntimeInformation.ProcessArchitecture == Architecture.Arm64

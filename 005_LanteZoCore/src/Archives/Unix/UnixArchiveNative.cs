@@ -141,7 +141,7 @@ internal static partial class UnixArchiveNative
     internal static bool Mac => OperatingSystem.IsMacOS();
     internal static int SafeOpen => Mac
         ? 0x1000000 | 0x100 | 0x0004
-        : 0x80000
+        : LinuxOpenFlags.CloseOnExec
             | LinuxOpenFlags.Current.NoFollow | 0x800;
     internal static int DirectoryFlag => Mac ? 0x00100000 : LinuxOpenFlags.Current.Directory;
     internal static void RequirePlatform()
