@@ -197,8 +197,8 @@ public sealed record ArchiveMemberKey
     public ArchiveMemberKey(string catalogRevision, string rawPath, ArchiveMemberType type, int occurrence)
     {
         ArchiveWritePolicy.ValidateDigest(catalogRevision);
-        // The unsigned cast rejects negative occurrences. The bound matches MaxMembers.
-        if (!Enum.IsDefined(type) || (uint)occurrence >= 100_000)
+        // The unsigned cast rejects negative occurrences.
+        if (!Enum.IsDefined(type) || (uint)occurrence >= ArchiveWritePolicy.MaxMembers)
             throw new ArchiveWriteException(ArchiveWriteReason.InvalidRequest, "The archive member identity is invalid.");
         ArchiveWritePolicy.ValidateName(rawPath, type);
         CatalogRevision = catalogRevision;
