@@ -405,10 +405,10 @@ public sealed partial class UnixAnalysisBackend : IAnalysisBackend, IDisposable,
     // Linux open-how has a defined flag layout; the generic bits are not a
     // forward-compatible subset for every architecture.
     internal static int LinuxRootOpenFlags(Architecture architecture)
-        => 0x280000 | LinuxOpenFlags.ForArchitecture(architecture).Item2;
+        => 0x280000 | LinuxOpenFlags.ForArchitecture(architecture).NoFollow;
     internal static int LinuxEntryOpenFlags(bool directory,Architecture architecture)
-    { var arch=LinuxOpenFlags.ForArchitecture(architecture); int o=arch.Item1,cloexec=arch.Item2;
-        return directory ? 0x80000|o|cloexec : 0x280000|cloexec; }
+    { var arch=LinuxOpenFlags.ForArchitecture(architecture); int directoryFlag=arch.Directory,noFollow=arch.NoFollow;
+        return directory ? LinuxOpenFlags.CloseOnExec|directoryFlag|noFollow : 0x280000|noFollow; }
 
     [LibraryImport("libc",EntryPoint="syscall",SetLastError=true)]
     private static unsafe partial long OpenAt2(long number,int fd,byte* path,OpenHow* how,nuint size);

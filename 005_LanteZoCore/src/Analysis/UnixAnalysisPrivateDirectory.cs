@@ -37,15 +37,15 @@ public sealed partial class UnixAnalysisPrivateDirectory : AnalysisPrivateDirect
             : LinuxFileFlags(RuntimeInformation.ProcessArchitecture);
     internal static int LinuxDirectoryFlags(Architecture architecture)
     {
-        var (access, large) = LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture);
-        return access | 0x80000 | large;
+        var (directory, noFollow) = LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture);
+        return directory | LanteZo.Core.FileSystem.LinuxOpenFlags.CloseOnExec | noFollow;
     }
     internal static int LinuxFileFlags(Architecture architecture) =>
-        0x80000 | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).Item2
+        LanteZo.Core.FileSystem.LinuxOpenFlags.CloseOnExec | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).NoFollow
         | 0x800;
     internal static int LinuxTemporaryFileFlags(Architecture architecture) =>
-        0x400000 | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).Item1
-        | 0x80000 | 2;
+        0x400000 | LanteZo.Core.FileSystem.LinuxOpenFlags.ForArchitecture(architecture).Directory
+        | LanteZo.Core.FileSystem.LinuxOpenFlags.CloseOnExec | 2;
 
     public UnixAnalysisPrivateDirectory(string parent, string name)
         : this(parent, name, permissionJournal: false)

@@ -1,188 +1,207 @@
-using LanteZo.Core.Jobs;
-
 namespace LanteZo.Core.Archives;
 
-/// <summary>
-/// Publishes a freshly prepared archive over the reviewed current target. The restoration intent
-/// is journaled just before the commit, and the committed phase is journaled after it.
-/// </summary>
-internal static class ArchiveContentRestoration
+internal static class ArchiveContentUpdate
 {
-    /// <summary>
-    /// Forwards every member to the native source except BeginContentTransaction, which wraps the
-    /// transaction so the callback runs in front of its commit.
-    /// </summary>
-    private sealed class RecordingSource(
-        IArchiveContentUpdateSource native, Action<ArchiveContentUpdateReview, CancellationToken> beforeCommit)
-        : IArchiveContentUpdateSource
+    internal static ArchiveContentUpdateResult<T> Publish<T>(Jobs.JobJournal journal, ArchivePreparedContainer<T> prepared
+        , IArchiveContentUpdateSource original
+        , IReadOnlyDictionary<int, ArchiveRetainedBinding> captured
+        , Func<ArchiveArtifactReservation, T> create, TimeSpan nativeTimeout, CancellationToken ct)
+        where T : class, IArchiveContentUpdateStage
     {
-        public ArchiveContentUpdateRecipe Recipe => native.Recipe;
-        public string ObjectIdentity => native.ObjectIdentity;
-
-        public ArchiveFileObservation Observe(CancellationToken ct) => native.Observe(ct);
-        public void Review(ArchiveFileObservation expected, CancellationToken ct) =>
-            native.Review(expected, ct);
-        public Stream OpenReadView(ArchiveFileObservation expected, CancellationToken ct) =>
-            native.OpenReadView(expected, ct);
-        public ArchiveArtifactReservation ReserveContentSnapshot(
-            Guid nonce, ArchiveSpaceEstimate prepared, CancellationToken ct)
-            => native.ReserveContentSnapshot(nonce, prepared, ct);
-
-        public IArchiveContentTransaction BeginContentTransaction(
-            ArchiveFileObservation reviewed, Guid nonce, TimeSpan timeout, CancellationToken ct)
-            => new RecordingTransaction(native.BeginContentTransaction(reviewed, nonce,
-                timeout, ct), beforeCommit);
-    }
-
-    private sealed class RecordingTransaction(
-        IArchiveContentTransaction native,
-        Action<ArchiveContentUpdateReview, CancellationToken> beforeCommit) : IArchiveContentTransaction
-    {
-        public Guid TransactionId => native.TransactionId;
-        public ArchiveFileObservation RetainOriginal(
-            IArchiveContentUpdateStage snapshot, CancellationToken ct) => native.RetainOriginal(
-            snapshot, ct);
-        public ArchiveContentUpdateReview PrepareOutput(IArchiveContentUpdateStage output,
-            ArchiveVerifiedNativeStage verified, ArchiveOriginSnapshot requiredOrigin,
-            CancellationToken ct) => native.PrepareOutput(output, verified, requiredOrigin, ct);
-        public ArchiveFileObservation Commit(
-            ArchiveContentUpdateReview review, CancellationToken ct)
-        {
-            // The callback runs first. If it throws, the native Commit is never reached and the
-            // exception propagates to the publisher.
-            beforeCommit(review, ct);
-            return native.Commit(review, ct);
-        }
-        public ArchiveFileObservation ReviewPublished(ArchiveContentUpdateReview review,
-            CancellationToken ct) => native.ReviewPublished(review, ct);
-        public void Rollback() => native.Rollback();
-        public void Dispose() => native.Dispose();
-    }
-
-    internal static async Task<ArchiveContentRestorationResult> RestoreAsync(
-        IArchiveContentRestorationLease lease,
-        JobJournal freshJournal,
-        ArchiveAssessmentClient assessor,
-        ArchiveVerificationClient verifier,
-        TimeSpan nativeTimeout,
-        CancellationToken ct,
-        ArchiveJobPassword? password = null)
-    {
-        ArgumentNullException.ThrowIfNull(lease);
-        ArgumentNullException.ThrowIfNull(freshJournal);
-        // Checked before the lease is claimed.
-        ArchiveJobPassword.Require(lease.Preparation.Profile, password);
-        lease.Claim(ct);
-        ArchivePreparedContainer<IArchiveContentUpdateStage>? prepared = null;
-        ArchiveContentUpdateResult<IArchiveContentUpdateStage>? update = null;
-        ArchiveContentRestorationFacts? facts = null;
-        bool ownershipTransferred = false;
+        ArgumentNullException.ThrowIfNull(journal);
+        ArgumentNullException.ThrowIfNull(prepared);
+        ArgumentNullException.ThrowIfNull(original);
+        ArgumentNullException.ThrowIfNull(captured);
+        ArgumentNullException.ThrowIfNull(create);
+        if (!OperatingSystem.IsWindows() || original.Recipe != ArchiveContentUpdateRecipe.WindowsNtfsTransactionalData)
+            throw Invalid();
+        var preparation = prepared.Facts;
+        var baseline = prepared.Verified.Original;
+        if (baseline is null || preparation.Original != baseline.Version || preparation.VerifiedStage != prepared.Verified.Stage.Version
+            || preparation.Phase != ArchiveTransactionPhase.Verifying || preparation.OriginEvidence is null || preparation.RecordVersion != 5)
+            throw Invalid();
+        journal.RequireCurrentArchiveTransaction(preparation);
+        // This works on a copy, so later changes to the caller's dictionary do not affect the
+        // checks.
+        var inputs = captured.ToDictionary();
+        ArchiveContentUpdateFacts? facts = null;
+        T? snapshot = null;
+        IArchiveContentTransaction? transaction = null;
+        var committed = false;
+        var disposed = false;
         try
         {
-            prepared = await ArchiveJournaledSnapshotPreparation.PrepareAsync(freshJournal,
-                lease.Preparation.ArchivePath, lease.Preparation.Profile, lease.Target,
-                lease.Snapshot, lease.Reserve, lease.Create, assessor, verifier, ct, password)
-                    .ConfigureAwait(false);
-            // Publish is synchronous and runs off the calling thread. The token also keeps it from
-            // starting if cancellation is already requested.
-            update = await Task.Run(() =>
-                ArchiveContentUpdate.Publish(
-                    freshJournal, prepared,
-                    new RecordingSource(lease.TargetSource, (reviewed, cancellation) =>
-                    {
-                        lease.ReviewSnapshot(cancellation);
-                        ArchiveTransactionRecovery fresh = lease.Journal.RetainedArchiveRecovery();
-                        ArchiveContentUpdateFacts intent = freshJournal.CurrentArchiveContentUpdate(
-                            prepared.Facts.Nonce);
-                        // Only the declared zone of the reviewed origin is expected to survive.
-                        // Without one, the expected origin is an absent Windows zone identifier.
-                        ArchiveOriginSnapshot originalOrigin =
-                            ArchiveWindowsOriginZone.Parse(lease.Target.Reviewed.Origin)
-                                .DeclaredZone is { } declared
-                                ? ArchiveWindowsOriginZone.ZoneOnly(declared)
-                                : ArchiveOriginSnapshot.Absent(
-                                    ArchiveOriginFormat.WindowsZoneIdentifier);
-                        // The retained original must be the version the journaled intent recorded.
-                        // Its length, SHA-256 and origin digest must also match the reviewed
-                        // target. Any mismatch stops the commit as NeedsReview.
-                        if (intent.Snapshot != reviewed.RetainedOriginal.Version
-                            || reviewed.RetainedOriginal.Version.Length != lease.Target.Reviewed.Version.Length
-                            || reviewed.RetainedOriginal.Version.Sha256
-                                != lease.Target.Reviewed.Version.Sha256
-                            || reviewed.RetainedOriginal.Origin.Digest
-                                != originalOrigin.Digest)
-                        {
-                            throw new ArchiveWriteException(ArchiveWriteReason.NeedsReview,
-                                "The fresh restore transaction did not retain the reviewed current archive.");
-                        }
-                        // The facts are assigned before the journal write, so the catch still sees
-                        // them if that write throws.
-                        facts = ArchiveContentRestorationFacts.Begin(
-                            lease.Preparation, lease.Content, lease.Catalog, fresh
-                                .ContentRestorations.SingleOrDefault(f =>
-                                    f.Nonce == lease.Content.Nonce), intent,
-                            freshJournal.Path, lease.Target.Reviewed,
-                            lease.Snapshot.Reviewed, reviewed.PrivateOutput);
-                        lease.Journal.ArchiveContentRestoration(facts);
-                        // Checked after the intent is journaled but before the commit, so a
-                        // cancellation here leaves an intent that the catch marks for review.
-                        cancellation.ThrowIfCancellationRequested();
-                    }),
-                    new Dictionary<int, ArchiveRetainedBinding> { [0] = lease.Snapshot },
-                    lease.Create, nativeTimeout, ct), ct).ConfigureAwait(false);
-            // Null means Publish returned without committing through the wrapper. Success is not
-            // reported without a journaled intent.
-            if (facts is null)
+            ct.ThrowIfCancellationRequested();
+            ReviewMetadata(ct, false);
+            ReviewPayloads(ct);
+            original.Review(baseline, ct);
+            var origin = ReviewOrigin(ct);
+            var reservation = original.ReserveContentSnapshot(preparation.Nonce, prepared.Space.Estimate, ct);
+            advance(ArchiveContentUpdateFacts.Reserve(preparation, reservation, baseline, origin));
+            requireCurrent();
+            ct.ThrowIfCancellationRequested();
+            snapshot = create(reservation);
+            var creationObservation = snapshot.ReviewContentSnapshotCreation(reservation, ct);
+            advance(facts!.Advance(ArchiveContentUpdatePhase.SnapshotCreated, snapshotIdentity: snapshot.ObjectIdentity,
+                creationPolicy: creationObservation));
+            requireCurrent();
+            ReviewMetadata(ct, false);
+            ReviewPayloads(ct);
+            transaction = original.BeginContentTransaction(baseline, preparation.Nonce, nativeTimeout, ct);
+            advance(facts!.Advance(ArchiveContentUpdatePhase.TransactionOpened, transactionId: transaction.TransactionId));
+            requireCurrent();
+            var retainedOriginal = transaction.RetainOriginal(snapshot, ct);
+            advance(facts!.Advance(ArchiveContentUpdatePhase.OriginalRetained, snapshot: retainedOriginal.Version));
+            var stages = new List<IArchiveContentUpdateStage> { prepared.Stage };
+            var cleanupArtifacts = new List<ArchiveContentCleanupArtifact>
             {
-                throw new InvalidOperationException(
-                    "The restore commit has no durable source-journal intent.");
+                ArchiveContentCleanupArtifact.Capture(preparation.StagePath, ArchiveArtifactKind.Stage, prepared.Verified.Stage)
+            };
+            foreach (var evidence in preparation.Sidecars)
+            {
+                // Single throws unless exactly one prepared sidecar has this journaled version.
+                var sidecar = prepared.Sidecars.Single(s => s.Observation.Version == evidence.Version);
+                stages.Add(sidecar.File);
+                cleanupArtifacts.Add(ArchiveContentCleanupArtifact.Capture(evidence.Path, evidence.Role == ArchiveSidecarRole.OriginEvidence
+                    ? ArchiveArtifactKind.OriginEvidence : ArchiveArtifactKind.Sidecar, sidecar.Observation));
             }
-            lease.Journal.ArchiveContentRestoration(
-                facts = facts.Advance(ArchiveContentRestorationPhase.Committed,
-                    update.Published));
-            // From here on, the returned result owns and disposes both the update and the prepared
-            // container.
-            ownershipTransferred = true;
-            return new ArchiveContentRestorationResult(prepared, update, facts);
+            stages.Add(snapshot);
+            cleanupArtifacts.Add(ArchiveContentCleanupArtifact.Capture(facts!.SnapshotPath, ArchiveArtifactKind.Stage, retainedOriginal));
+            var cleanup = ArchiveContentCleanupFacts.Reserve(preparation, facts!, cleanupArtifacts);
+            // The cleanup list is journaled before output is prepared, so recovery can find every
+            // stage, sidecar and snapshot artifact.
+            journal.ArchiveContentCleanup(cleanup);
+            requireCurrent();
+            ReviewMetadata(ct, false);
+            ReviewPayloads(ct);
+            // The origin must still match the digest journaled in the Reserve step.
+            if (ReviewOrigin(ct).Digest != origin.Digest)
+                throw Invalid();
+            var output = transaction.PrepareOutput(prepared.Stage, prepared.Verified, origin, ct);
+            advance(facts!.Advance(ArchiveContentUpdatePhase.OutputPrepared, privateOutput: output.PrivateOutput));
+            requireCurrent();
+            // Only this last pre-commit check reopens the files' metadata and the directories. The
+            // earlier checks only compare the captured reviews.
+            ReviewMetadata(ct, true);
+            ReviewPayloads(ct);
+            ct.ThrowIfCancellationRequested();
+            // Commit intent is journaled before Commit, so recovery can tell that a commit may
+            // have started.
+            advance(facts!.Advance(ArchiveContentUpdatePhase.CommitIntent));
+            requireCurrent();
+            ct.ThrowIfCancellationRequested();
+            // This flag is set before Commit so that a Commit that throws is never rolled back
+            // here. Its outcome is uncertain, so the catch records NeedsReview instead.
+            committed = true;
+            transaction.Commit(output, ct);
+            // After Commit, the checks ignore cancellation so that a cancelled token cannot leave
+            // a committed update without its final journal record.
+            ReviewMetadata(CancellationToken.None, false);
+            ReviewPayloads(CancellationToken.None);
+            var published = transaction.ReviewPublished(output, CancellationToken.None);
+            advance(facts!.Advance(ArchiveContentUpdatePhase.RollbackUnavailableCommitted, published: published.Version));
+            // From here the returned result owns the transaction and snapshot, so the finally
+            // block must not dispose them.
+            disposed = true;
+            return new ArchiveContentUpdateResult<T>(transaction, snapshot, published, facts!, output, cleanup, Array.AsReadOnly(stages.ToArray()));
         }
         catch
         {
-            // Only a record still at RestoreIntent is moved to NeedsReview. Once Committed has
-            // been journaled, later failures leave it alone. A failing journal write here is
-            // swallowed so the original exception is rethrown.
-            if (facts?.Phase is ArchiveContentRestorationPhase.RestoreIntent)
+            // Recovery is required before any rollback attempt, so it still happens if the
+            // rollback or journaling below throws.
+            journal.RequireRecovery();
+            // A null facts means no update record was written, so there is no phase to advance.
+            if (facts is not null)
             {
-                try { lease.Journal.ArchiveContentRestoration(facts.Advance(ArchiveContentRestorationPhase.NeedsReview, null)); } catch { }
+                var rolledBack = false;
+                if (transaction is not null && !committed)
+                {
+                    try
+                    {
+                        transaction.Rollback();
+                        advance(facts!.Advance(ArchiveContentUpdatePhase.RolledBackWithRetainedArtifacts));
+                        rolledBack = true;
+                    }
+                    catch
+                    {
+                        // Preserve the original operation failure and leave rollback uncertainty to recovery.
+                    }
+                }
+                // This is reached when no rollback was attempted or the rollback failed. Failures
+                // here are swallowed so that the rethrow below keeps the original exception.
+                if (!rolledBack)
+                    try
+                    {
+                        advance(facts!.Advance(ArchiveContentUpdatePhase.NeedsReview));
+                    }
+                    catch
+                    {
+                    }
             }
             throw;
         }
         finally
         {
-            if (!ownershipTransferred)
+            if (!disposed)
             {
-                // The nested finally disposes the prepared container even if disposing the update
-                // throws.
-                try { update?.Dispose(); } finally { prepared?.Dispose(); }
+                try
+                {
+                    transaction?.Dispose();
+                }
+                finally
+                {
+                    // The snapshot is disposed even if disposing the transaction throws.
+                    snapshot?.Dispose();
+                }
             }
         }
-    }
-}
 
-/// <summary>
-/// A committed restoration; disposing it releases the published update and the prepared container.
-/// </summary>
-internal sealed class ArchiveContentRestorationResult(
-    ArchivePreparedContainer<IArchiveContentUpdateStage> prepared,
-    ArchiveContentUpdateResult<IArchiveContentUpdateStage> update,
-    ArchiveContentRestorationFacts facts) : IDisposable
-{
-    internal ArchiveContentRestorationFacts Facts { get; } = facts;
-    internal ArchiveContentUpdateResult<IArchiveContentUpdateStage> Update { get; } = update;
-    public void Dispose()
-    {
-        // The update is released before the container, and the container is released even if that
-        // throws.
-        try { Update.Dispose(); }
-        finally { prepared.Dispose(); }
+        void advance(ArchiveContentUpdateFacts next)
+        {
+            journal.ArchiveContentUpdate(next);
+            // facts changes only after the journal write succeeds, so it always equals the last
+            // journaled state.
+            facts = next;
+        }
+        void requireCurrent() => journal.RequireCurrentArchiveContentUpdate(facts!);
+        void ReviewMetadata(CancellationToken cancellation, bool reopen)
+        {
+            // The count check combined with the per-key lookup rejects both missing and extra
+            // inputs.
+            if (inputs.Count != prepared.Verified.Inputs.Count)
+                throw Invalid();
+            foreach (var (index, retained) in inputs)
+            {
+                cancellation.ThrowIfCancellationRequested();
+                if (retained is null || !prepared.Verified.Inputs.TryGetValue(index, out var expected) || !retained.Reviewed.Matches(expected))
+                    throw Invalid();
+                if (reopen)
+                    retained.File.ReviewMetadata(expected, cancellation);
+            }
+            if (reopen)
+                foreach (var d in prepared.Verified.Directories.Values)
+                    d.Review(cancellation);
+        }
+        void ReviewPayloads(CancellationToken cancellation)
+        {
+            prepared.Stage.Review(prepared.Verified.Stage, cancellation);
+            foreach (var sidecar in prepared.Sidecars)
+                sidecar.File.Review(sidecar.Observation, cancellation);
+        }
+        ArchiveOriginSnapshot ReviewOrigin(CancellationToken cancellation)
+        {
+            // Exactly one sidecar must carry the origin evidence identity.
+            var evidence = prepared.Sidecars.Single(s => s.Observation.Version.Identity == preparation.OriginEvidenceIdentity);
+            var version = evidence.Observation.Version;
+            if (version != preparation.OriginEvidence)
+                throw Invalid();
+            return ArchiveUpdateOrigin.ReviewWindows(evidence.File.OpenReadView(evidence.Observation, cancellation),
+                new ArchiveOriginEvidenceInfo(version.Length, version.Sha256), new ArchiveOriginEvidenceScope(preparation.Nonce, preparation.Profile, ArchiveOriginOperation.ContentUpdate,
+                    checked(inputs.Count + prepared.Verified.Directories.Count + 1)),
+                    baseline, inputs.OrderBy(pair => pair.Key).Select(pair => pair.Value.Reviewed),
+                    cancellation, prepared.Verified.Directories.OrderBy(p => p.Key).Select(p => p.Value.Reviewed));
+        }
     }
+
+    private static ArchiveWriteException Invalid() => new(ArchiveWriteReason.NeedsReview, "The native content update differs from its current preparation or complete captured evidence; retain all artifacts.");
 }
