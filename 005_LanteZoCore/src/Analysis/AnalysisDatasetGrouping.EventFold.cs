@@ -197,12 +197,12 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable {
 				if (_allKnown != Totals.Known || _allUnverified != Totals.IdentityUnverified || _allFiles != Totals.MatchingPaths || _allMissing.Count != Totals.Missing.Count || _allMissing.Any(pair => Totals.Missing.GetValueOrDefault(pair.Key) != pair.Value)) throw Invalid();
 				Folded = true; return 1;
 			}
-			var head2 = _heads[source]!.Value; _heads[source] = null;
-			var event2 = (source == 0 ? Members : source == 1 ? Charges : References).Read(head2.Value, token);
-			var item = AnalysisDatasetGrouping.DecodeEvent(event2);
+			var taken = _heads[source]!.Value; _heads[source] = null;
+			var eventBytes = (source == 0 ? Members : source == 1 ? Charges : References).Read(taken.Value, token);
+			var item = AnalysisDatasetGrouping.DecodeEvent(eventBytes);
 			// The key must match the decoded event: a 32-byte group hash, then a big-endian path,
 			// plus a charge id for charges. That makes 48 bytes for charges and 40 for the others.
-			if (head2.Key.Length != (source == 1 ? 48 : 40) || !((ReadOnlySpan<byte>)head2.Key)[..32].SequenceEqual(AnalysisDatasetGrouping.Hash(item.Definition.Key)) || BinaryPrimitives.ReadUInt64BigEndian(((ReadOnlySpan<byte>)head2.Key)[32..]) != item.Path || item.EventKind != (source == 0 ? AnalysisDatasetGrouping.EventKind.Member : source == 1 ? AnalysisDatasetGrouping.EventKind.Charge : AnalysisDatasetGrouping.EventKind.Reference)) throw Invalid();
+			if (taken.Key.Length != (source == 1 ? 48 : 40) || !((ReadOnlySpan<byte>)taken.Key)[..32].SequenceEqual(AnalysisDatasetGrouping.Hash(item.Definition.Key)) || BinaryPrimitives.ReadUInt64BigEndian(((ReadOnlySpan<byte>)taken.Key)[32..]) != item.Path || item.EventKind != (source == 0 ? AnalysisDatasetGrouping.EventKind.Member : source == 1 ? AnalysisDatasetGrouping.EventKind.Charge : AnalysisDatasetGrouping.EventKind.Reference)) throw Invalid();
 			if (_foldDefinition is not null && _foldDefinition.Key != item.Definition.Key) FinishGroup(token);
 			if (_foldDefinition is null) { _foldDefinition = item.Definition; _foldKind = item.Kind; Array.Clear(_lastPath); }
 			else if (_foldDefinition != item.Definition || _foldKind != item.Kind) throw Invalid();
@@ -215,16 +215,16 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable {
 				if (_lastPath[source] == item.Path) throw Invalid(); _lastPath[source] = item.Path;
 				_files++; _memberCount++;
 				if (item.Logical.IsKnown) _logical = checked(_logical + item.Logical.Value!.Value); else Add(_logicalMissing, item.Logical.State);
-				_placementEvent = head2.Value; _placementReference = false; _placementShared = item.SharedElsewhere;
+				_placementEvent = taken.Value; _placementReference = false; _placementShared = item.SharedElsewhere;
 			} else if (source == 2) {
 				if (_lastPath[source] == item.Path) throw Invalid(); _lastPath[source] = item.Path;
 				// Every reference counts as a member. Only references shared across groups add to
 				// the reference file and logical totals.
-				_memberCount++; _placementEvent = head2.Value; _placementReference = true; _placementShared = item.Kind == AnalysisGroupKind.SharedAcrossGroups;
+				_memberCount++; _placementEvent = taken.Value; _placementReference = true; _placementShared = item.Kind == AnalysisGroupKind.SharedAcrossGroups;
 				if (item.Kind == AnalysisGroupKind.SharedAcrossGroups) { _referenceFiles++; if (item.Logical.IsKnown) _referenceLogical = checked(_referenceLogical + item.Logical.Value!.Value); else Add(_referenceMissing, item.Logical.State); }
 			} else {
 				var charge = item.Charge ?? throw Invalid();
-				if (BinaryPrimitives.ReadUInt64BigEndian(((ReadOnlySpan<byte>)head2.Key)[40..]) != charge.Id) throw Invalid();
+				if (BinaryPrimitives.ReadUInt64BigEndian(((ReadOnlySpan<byte>)taken.Key)[40..]) != charge.Id) throw Invalid();
 				_chargeCount++;
 				if (!charge.Measurement.IsKnown) Add(_missing, charge.Measurement.State);
 				else if (charge.IdentityUnverified) _unverified = checked(_unverified + charge.Measurement.Value!.Value);
@@ -242,7 +242,7 @@ public sealed partial class AnalysisDatasetGrouping : IAsyncDisposable {
 					else _sharedKnown = checked(_sharedKnown + charge.Measurement.Value!.Value);
 				}
 			}
-			return event2.Length * 3 + 1024;
+			return eventBytes.Length * 3 + 1024;
 		}
 		/// <summary>
 		/// None and undefined states are rejected, and counts are checked for overflow.

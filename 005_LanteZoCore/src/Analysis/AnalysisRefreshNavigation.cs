@@ -18,11 +18,11 @@ public static class AnalysisRefreshNavigation
         // The "scope" key has no node behind it and passes through unchanged.
         if (key == "scope") return key;
         if (previous.Items.GetValueOrDefault(key)?.NodeId is not { } oldId) return null;
-        var old0 = previous.Snapshot; var oldNodes = old0.Nodes.ToDictionary(n => n.Id); var newNodes = current.Nodes.ToDictionary(n => n.Id);
+        var oldSnapshot = previous.Snapshot; var oldNodes = oldSnapshot.Nodes.ToDictionary(n => n.Id); var newNodes = current.Nodes.ToDictionary(n => n.Id);
         // Without an observed identity and a creation time with its precision, a node can't be
         // told apart from a look-alike, so no mapping is attempted.
         if (!oldNodes.TryGetValue(oldId, out var old) || old.ObservedIdentity is null || old.Times?.CreatedUtc is null || old.Times.CreatedPrecisionTicks is null) return null;
-        var oldRoot = old0.Roots.FirstOrDefault(r => r.Id == old.RootId); if (oldRoot?.SourceIdentity is null || oldRoot.ObservedObjectIdentity is null) return null;
+        var oldRoot = oldSnapshot.Roots.FirstOrDefault(r => r.Id == old.RootId); if (oldRoot?.SourceIdentity is null || oldRoot.ObservedObjectIdentity is null) return null;
         var candidates = current.Roots.Where(r => r.Scheme == oldRoot.Scheme && r.SourceIdentity == oldRoot.SourceIdentity && r.CanonicalLocator == oldRoot.CanonicalLocator && r.ObservedObjectIdentity == oldRoot.ObservedObjectIdentity && r.NameRules == oldRoot.NameRules).ToArray();
         // Zero or several matching roots are ambiguous, so mapping gives up.
         if (candidates.Length != 1) return null; AnalysisNode? found = null;
@@ -71,16 +71,16 @@ public static class AnalysisRefreshNavigation
         if (candidateIndex == -1) return null;
         var chain = new List<AnalysisPathMetadata>();
         long bytes = 0;
-        for (var current0 = selected;;)
+        for (var level = selected;;)
         {
             cancellation.ThrowIfCancellationRequested();
             // Each level costs 256 plus two bytes per name char plus its raw bytes. For example, a
             // 10-char name with 10 raw bytes adds 286. checked throws on overflow.
-            bytes = checked(bytes + 256 + current0.Name.Length * 2L + current0.RawName.Length);
-            if (current0.RootId != selected.RootId || chain.Count > 256 || bytes > 256 * 1024) return null;
-            chain.Add(current0);
-            if (current0.ParentId == 0) break;
-            current0 = await retainedOld.ReadPathAsync(current0.ParentId, cancellation).ConfigureAwait(false);
+            bytes = checked(bytes + 256 + level.Name.Length * 2L + level.RawName.Length);
+            if (level.RootId != selected.RootId || chain.Count > 256 || bytes > 256 * 1024) return null;
+            chain.Add(level);
+            if (level.ParentId == 0) break;
+            level = await retainedOld.ReadPathAsync(level.ParentId, cancellation).ConfigureAwait(false);
         }
         ulong parent = 0; AnalysisPathMetadata? candidate = null;
         // Resolves from the root down, looking each name up under the parent just found.

@@ -418,18 +418,18 @@ public sealed class ArchiveCabTransformPlan : ArchiveContainerTransformPlan {
         ArchiveNamespaceReview.Validate(sourceMembers, fileViews, budget, ct);
         var names = fileViews.Select(item => item.Member).ToArray();
         // An existing cabinet keeps its set identifier and cabinet index.
-        var set0 = source is null ? (ushort)0 : BinaryPrimitives.ReadUInt16LittleEndian(features[4..]);
+        var setId = source is null ? (ushort)0 : BinaryPrimitives.ReadUInt16LittleEndian(features[4..]);
         var cabinetIndex = source is null ? (ushort)0 : BinaryPrimitives.ReadUInt16LittleEndian(features[6..]);
         // A created cabinet takes its set identifier from the digest of its content.
         if (source is null) {
             var contentManifest = new ArchiveWriteManifest(profile, names, ReadOnlySpan<byte>.Empty);
             // The set identifier is the first two bytes, read little-endian, of the SHA-256 of the
             // content digest. It changes only when the content manifest does.
-            set0 = BinaryPrimitives.ReadUInt16LittleEndian(SHA256.HashData(Convert.FromHexString(contentManifest.ContentDigest)));
+            setId = BinaryPrimitives.ReadUInt16LittleEndian(SHA256.HashData(Convert.FromHexString(contentManifest.ContentDigest)));
         }
-        var header = new CabOutputHeader(reserveFlags, set0, cabinetIndex, sourceReserveLength, perFolderReserve,
+        var header = new CabOutputHeader(reserveFlags, setId, cabinetIndex, sourceReserveLength, perFolderReserve,
             perDataBlockReserve, sourceReserveDigest);
-        var expectedFeatures = ArchiveCabFeatures.EncodeWithReserveDigest(false, reserveFlags, set0, cabinetIndex,
+        var expectedFeatures = ArchiveCabFeatures.EncodeWithReserveDigest(false, reserveFlags, setId, cabinetIndex,
             sourceReserveLength, perFolderReserve, perDataBlockReserve, Convert.FromHexString(sourceReserveDigest), reserveData);
         var expected = new ArchiveWriteManifest(profile, names, expectedFeatures);
         // Stage mirrors the stream that saving writes, floored at the stage minimum.

@@ -47,9 +47,9 @@ public static class PermissionJournalRecovery
         var current = inspection.Snapshot;
         var access = current.Access;
         var posixAccess = access.Value?.Acl as PosixAcl;
-        var access0 = posixAccess?.Entries ?? ImmutableArray<PosixAclEntry>.Empty;
+        var accessEntries = posixAccess?.Entries ?? ImmutableArray<PosixAclEntry>.Empty;
         var defaults = current.Defaults.Value?.Acl as PosixAcl;
-        var defaults0 = defaults?.Entries ?? ImmutableArray<PosixAclEntry>.Empty;
+        var defaultEntries = defaults?.Entries ?? ImmutableArray<PosixAclEntry>.Empty;
         PermissionBinding? binding = current.Binding;
         // When the path cannot be bound, the result has no identity and no comparison, only the
         // best available reason.
@@ -58,9 +58,9 @@ public static class PermissionJournalRecovery
                 current.BindingProblem ?? current.Mode.Reason ?? "The current path could not be bound.")
             {
                 AccessStatus = access.Status,
-                AccessEntries = access0,
+                AccessEntries = accessEntries,
                 DefaultStatus = current.Defaults.Status,
-                DefaultEntries = defaults0
+                DefaultEntries = defaultEntries
             };
         var calls = review.Calls.Where(call => call.Target == sourceIndex).OrderBy(call => call.Step).ToArray();
         var identities = calls.Select(call => call.IdentityDigest).Distinct(StringComparer.Ordinal).ToArray();
@@ -81,22 +81,22 @@ public static class PermissionJournalRecovery
             if (!binding.PosixAclDisabled) fullSections |= PermissionSections.Access;
             if (!binding.PosixAclDisabled && binding.Identity.Kind == PermissionObjectKind.Directory)
                 fullSections |= PermissionSections.Defaults;
-            string? current0 = PermissionRevision.Read(current, fullSections)?.Digest;
+            string? currentDigest = PermissionRevision.Read(current, fullSections)?.Digest;
             // Expected is compared first, so a call whose expected and before digests are equal is
             // reported as matching expected.
-            relation = current0 is null ? "Current security revision is unavailable"
-                : current0 == lastTouch.Expected ? "Matches the last retained expected security revision"
-                : current0 == lastTouch.Observed ? "Matches the last retained observed security revision"
-                : current0 == lastTouch.Before ? "Matches the last retained before security revision"
+            relation = currentDigest is null ? "Current security revision is unavailable"
+                : currentDigest == lastTouch.Expected ? "Matches the last retained expected security revision"
+                : currentDigest == lastTouch.Observed ? "Matches the last retained observed security revision"
+                : currentDigest == lastTouch.Before ? "Matches the last retained before security revision"
                 : "Differs from the last retained before and expected security revisions";
         }
         return new(path, current.Mode.Value, binding.Identity, same,
             identities.Length > 1 ? "The retained calls disagree on the original identity." : null)
         {
             AccessStatus = access.Status,
-            AccessEntries = access0,
+            AccessEntries = accessEntries,
             DefaultStatus = current.Defaults.Status,
-            DefaultEntries = defaults0,
+            DefaultEntries = defaultEntries,
             SecurityRevisionRelation = relation
         };
     }
@@ -118,12 +118,12 @@ public static class PermissionJournalRecovery
         var current = inspection.Snapshot;
         var access = current.Access;
         var darwinAccess = access.Value?.Acl as DarwinAcl;
-        var access0 = darwinAccess?.Entries ?? ImmutableArray<DarwinAce>.Empty;
+        var accessEntries = darwinAccess?.Entries ?? ImmutableArray<DarwinAce>.Empty;
         PermissionBinding? binding = current.Binding;
         if (binding is null)
             return new(path, current.Mode.Value, null, null,
                 current.BindingProblem ?? current.Mode.Reason ?? "The current path could not be bound.")
-            { AccessStatus = access.Status, DarwinAccessEntries = access0,
+            { AccessStatus = access.Status, DarwinAccessEntries = accessEntries,
               OwnerId = current.Owner.Value?.Id };
         var calls = review.Calls.Where(call => call.Target == sourceIndex).OrderBy(call => call.Step).ToArray();
         var identities = calls.Select(call => call.IdentityDigest).Distinct(StringComparer.Ordinal).ToArray();
@@ -136,16 +136,16 @@ public static class PermissionJournalRecovery
             // On macOS the digest also covers Flags and never covers Defaults.
             const PermissionSections fullSections = PermissionSections.Owner | PermissionSections.Group
                 | PermissionSections.Mode | PermissionSections.Access | PermissionSections.Flags;
-            string? current0 = PermissionRevision.Read(current, fullSections)?.Digest;
-            relation = current0 is null ? "Current security revision is unavailable"
-                : current0 == lastTouch.Expected ? "Matches the last retained expected security revision"
-                : current0 == lastTouch.Observed ? "Matches the last retained observed security revision"
-                : current0 == lastTouch.Before ? "Matches the last retained before security revision"
+            string? currentDigest = PermissionRevision.Read(current, fullSections)?.Digest;
+            relation = currentDigest is null ? "Current security revision is unavailable"
+                : currentDigest == lastTouch.Expected ? "Matches the last retained expected security revision"
+                : currentDigest == lastTouch.Observed ? "Matches the last retained observed security revision"
+                : currentDigest == lastTouch.Before ? "Matches the last retained before security revision"
                 : "Differs from the last retained before and expected security revisions";
         }
         return new(path, current.Mode.Value, binding.Identity, same,
             identities.Length > 1 ? "The retained calls disagree on the original identity." : null)
-        { AccessStatus = access.Status, DarwinAccessEntries = access0,
+        { AccessStatus = access.Status, DarwinAccessEntries = accessEntries,
           OwnerId = current.Owner.Value?.Id, SecurityRevisionRelation = relation };
     }
 

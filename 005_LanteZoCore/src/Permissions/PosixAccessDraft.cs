@@ -90,8 +90,8 @@ internal sealed class PosixAccessDraft
         {
             // The new mask covers the owning group's rights and the new rights, so neither is cut:
             // 4 and 2 give 6.
-            var group0 = Rows.First(row => row.Tag == PosixAclTag.OwningGroup).Rights;
-            added = added.Add(new(PosixAclTag.Mask, (byte)(group0 | rights), null));
+            var groupRights = Rows.First(row => row.Tag == PosixAclTag.OwningGroup).Rights;
+            added = added.Add(new(PosixAclTag.Mask, (byte)(groupRights | rights), null));
         }
         // Rows stay sorted by tag, then numeric ID, so the index is found after sorting.
         Rows = ImmutableArray.ToImmutableArray(added

@@ -899,16 +899,16 @@ internal static class CommandReaders
                 found.Add(new(called, Kind.CommandLine, new[] { argument }, Escapes: true, "Pass names as arguments of their own, after the -S string."));
 
                 // The string's words, then the words after it, are read again; their readings point at the -S argument.
-                var words2 = new List<string>(SplitWords(scanned[0]));
+                var rereadWords = new List<string>(SplitWords(scanned[0]));
                 // Each split word maps back to the -S argument and each later word to its own
-                // index. For env -S 'python3 -c x' f, words2 is python3, -c, x, f and map is 2, 2,
+                // index. For env -S 'python3 -c x' f, rereadWords is python3, -c, x, f and map is 2, 2,
                 // 2, 3.
-                var map = Enumerable.Repeat(argument, words2.Count).ToList();
-                for (int j = argument + 1; j < end; j++) { words2.Add(words[j]); map.Add(j); }
+                var map = Enumerable.Repeat(argument, rereadWords.Count).ToList();
+                for (int j = argument + 1; j < end; j++) { rereadWords.Add(words[j]); map.Add(j); }
                 var nested = new List<Reading>();
                 // ReadEnv rather than Read, so options and assignments at the start of the split
                 // string are read as env's own.
-                ReadEnv(nested, called, words2, 0, words2.Count, shellMode, depth + 1);
+                ReadEnv(nested, called, rereadWords, 0, rereadWords.Count, shellMode, depth + 1);
                 foreach (var reading in nested)
                 {
                     found.Add(reading with { Words = reading.Words.Select(w => map[w]).Distinct().ToArray() });

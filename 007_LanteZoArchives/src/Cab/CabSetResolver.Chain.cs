@@ -97,10 +97,10 @@ internal static partial class CabSetResolver
             }
         }
 
-        var header2 = volume.Header;
-        var back = forward ? header2.CabinetPrev : header2.CabinetNext;
-        bool adjacent = header2.SetId == from.Header.SetId &&
-            (forward ? header2.ICabinet == from.Header.ICabinet + 1 : header2.ICabinet + 1 == from.Header.ICabinet);
+        var volumeHeader = volume.Header;
+        var back = forward ? volumeHeader.CabinetPrev : volumeHeader.CabinetNext;
+        bool adjacent = volumeHeader.SetId == from.Header.SetId &&
+            (forward ? volumeHeader.ICabinet == from.Header.ICabinet + 1 : volumeHeader.ICabinet + 1 == from.Header.ICabinet);
         if (!adjacent || back is not { } backBytes ||
             !string.Equals(CabNames.Decode(backBytes.Span, 0, out _, out _), from.Name, StringComparison.OrdinalIgnoreCase))
         {
