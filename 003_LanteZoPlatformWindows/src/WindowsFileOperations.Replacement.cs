@@ -45,15 +45,15 @@ public partial class WindowsFileOperations : PortableFileOperations, IWindowsCop
             if (requireClearEfs && WindowsFileTransaction.CanEncrypt(parent.LastHandle))
                 return DeleteClearOwnedFileInTransaction(parent.LastHandle, leaf, expectedIdentity);
             // SYNCHRONIZE | DELETE | FILE_READ_ATTRIBUTES, FILE_SHARE_READ, FILE_OPEN
-            using var @file = NtFile.OpenOrThrow(parent.LastHandle, leaf,
+            using var file = NtFile.OpenOrThrow(parent.LastHandle, leaf,
                 0x00110080u,
                 1u, 1u, ZipLinkFileOptions,
                 "Open owned file for deletion");
             try
             {
-                var refusal = ReviewOwnedRemoval(@file, expectedIdentity, requireClearEfs);
+                var refusal = ReviewOwnedRemoval(file, expectedIdentity, requireClearEfs);
                 if (refusal != null) return refusal;
-                NtFile.DeleteOpen(@file);
+                NtFile.DeleteOpen(file);
                 return new(true, false, null);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception)
@@ -76,14 +76,14 @@ public partial class WindowsFileOperations : PortableFileOperations, IWindowsCop
         var early = ReviewOwnedRemoval(current, identity, true);
         if (early != null) return early;
         using var transaction = new WindowsFileTransaction("LanteZo clear owned-file removal");
-        using var @file = transaction.OpenHeldChild(directory, leaf,
+        using var file = transaction.OpenHeldChild(directory, leaf,
             0x00110080u);
-        var refusal = ReviewOwnedRemoval(@file, identity, true);
+        var refusal = ReviewOwnedRemoval(file, identity, true);
         if (refusal != null) return refusal;
-        WindowsFileTransaction.RemoveOnClose(@file, false);
+        WindowsFileTransaction.RemoveOnClose(file, false);
         // Both handles are closed before the commit so that the removal requested on close is part
         // of the committed transaction.
-        @file.Dispose(); current.Dispose();
+        file.Dispose(); current.Dispose();
         transaction.Commit("Windows could not confirm removal of the owned file.");
         return new(true, false, null);
     }
