@@ -16,7 +16,7 @@ public sealed partial class DiskSpaceWindow
 {
     private sealed partial class IndexedSessionView
     {
-        internal sealed partial class jw
+        internal sealed partial class OpenInventoryState
         {
             /// <summary>
             /// Adding needs a valid filename, no catalog read in progress, a selected choice that
@@ -24,40 +24,40 @@ public sealed partial class DiskSpaceWindow
             /// index capacity refusal.
             /// </summary>
             internal bool CanAdd() =>
-                InventoryFilenameError(name.Text) is null && !fbl.loading &&
-                fbq()?.Replacement is null && fbl.fbf.fbd._window.CanAddSession &&
-                (!fbl.fbf.comparing || AnalysisIndexedComparison.IndexCapacityRefusal is null);
+                InventoryFilenameError(name.Text) is null && !opening.loading &&
+                SelectedChoice()?.Replacement is null && opening.request.view._window.CanAddSession &&
+                (!opening.request.comparing || AnalysisIndexedComparison.IndexCapacityRefusal is null);
 
-            internal bool HasSavedEntry() => !fbl.loading && fbq()?.Entry is not null;
+            internal bool HasSavedEntry() => !opening.loading && SelectedChoice()?.Entry is not null;
 
-            internal bool HasPendingPayload() => !fbl.loading && (fbq()?.Pending?.PayloadPresent ?? false);
+            internal bool HasPendingPayload() => !opening.loading && (SelectedChoice()?.Pending?.PayloadPresent ?? false);
 
-            internal bool HasReplacement() => !fbl.loading && fbq()?.Replacement is not null;
+            internal bool HasReplacement() => !opening.loading && SelectedChoice()?.Replacement is not null;
 
             internal Task<AnalysisDatasetExplorer> AddSavedAsync(CancellationToken token) =>
-                fbl.fbf.fbd._window.AddSavedIndexedSessionAsync(fbl.fbf.fbd._services, filename, entry, token);
+                opening.request.view._window.AddSavedIndexedSessionAsync(opening.request.view._services, filename, entry, token);
 
             internal Task<AnalysisDatasetLease> LoadComparisonInputAsync(CancellationToken token) =>
-                LoadIndexedComparisonInputAsync(fbl.fbf.fbd._services, filename, entry, token);
+                LoadIndexedComparisonInputAsync(opening.request.view._services, filename, entry, token);
 
             internal async void LoadInventoryCatalogAsync()
             {
                 // Re-entry is refused while a read is in flight, and nothing starts once the view
                 // is closed or the owner is disposed.
-                if (fbl.loading || fbl.closed || fbl.fbf.fbd._disposed) return;
+                if (opening.loading || opening.closed || opening.request.view._disposed) return;
                 // The work scope is held across the await, so it stays entered until the catalog
                 // read finishes or fails.
-                using var _ = fbl.fbf.fbd._actualWork.Enter();
-                fbl.loading = true; browse.IsEnabled = false;
+                using var _ = opening.request.view._actualWork.Enter();
+                opening.loading = true; browse.IsEnabled = false;
                 try
                 {
-                    var data = await fbl.fbf.fbd.ReadInventoryCatalogAsync(fbl.cancel.Token);
+                    var data = await opening.request.view.ReadInventoryCatalogAsync(opening.cancel.Token);
                     // The view may have closed during the read; the fresh catalog is then disposed
                     // here because nothing else will take it.
-                    if (fbl.closed || fbl.fbf.fbd._disposed) { data.Dispose(); return; }
+                    if (opening.closed || opening.request.view._disposed) { data.Dispose(); return; }
                     // The previous catalog is disposed only after a newer one has arrived, so a
                     // failed or cancelled read keeps the old one.
-                    fbl.catalog?.Dispose(); fbl.catalog = data;
+                    opening.catalog?.Dispose(); opening.catalog = data;
                     // An entry that is the incoming side of a pending replacement is hidden. The
                     // replacement is listed under its previous name with no entry. Pending
                     // removals keep their entry, and unindexed names carry neither.
@@ -75,11 +75,11 @@ public sealed partial class DiskSpaceWindow
                 {
                     // The failure is remembered even after close, but the message is written only
                     // while the view is still open.
-                    fbl.fbf.fbd.RememberViewCloseFailure(error);
-                    if (!fbl.closed && !fbl.fbf.fbd._disposed)
+                    opening.request.view.RememberViewCloseFailure(error);
+                    if (!opening.closed && !opening.request.view._disposed)
                         message.Text = "Catalog unavailable: " + AnalysisNames.Display(error.Message, 400, false);
                 }
-                finally { fbl.loading = false; if (!fbl.closed && !fbl.fbf.fbd._disposed) browse.IsEnabled = true; }
+                finally { opening.loading = false; if (!opening.closed && !opening.request.view._disposed) browse.IsEnabled = true; }
             }
         }
 
@@ -87,12 +87,12 @@ public sealed partial class DiskSpaceWindow
         {
             public AnalysisDatasetLease previous = null!;
             public ImmutableDictionary<string, string> mapping = null!;
-            public jw dialog = null!;
+            public OpenInventoryState dialog = null!;
 
             internal Task<bool> AddAsync(CancellationToken token) =>
-                dialog.fbl.fbf.fbd._window.AddIndexedComparisonSessionAsync(previous, dialog.fbl.fbf.fbd._source,
+                dialog.opening.request.view._window.AddIndexedComparisonSessionAsync(previous, dialog.opening.request.view._source,
                     dialog.comparisonMetric, mapping, dialog.filename, token,
-                    dialog.fbl.fbg, null, dialog.fbl.fbf.fbd._services);
+                    dialog.opening.confirmLimited, null, dialog.opening.request.view._services);
         }
     }
 }

@@ -24,25 +24,25 @@ public sealed partial class DiskSpaceWindow
 {
     private sealed partial class IndexedSessionView
     {
-        internal sealed partial class kk
+        internal sealed partial class TableHandlers
         {
-            public IndexedSessionView fdl = null!;
+            public IndexedSessionView view = null!;
             public bool pressed;
             public IPointer? pointer;
             public bool wired;
 
             internal void OpenResults(object? sender, RoutedEventArgs e)
             {
-                fdl.OpenPanelResultsAsync(null);
+                view.OpenPanelResultsAsync(null);
             }
 
             internal void ShowCapturedFolder(object? sender, RoutedEventArgs e)
             {
-                fdl.ShowCapturedFolderAsync(null, false);
+                view.ShowCapturedFolderAsync(null, false);
             }
         }
 
-        internal sealed partial class kk
+        internal sealed partial class TableHandlers
         {
             /// <summary>
             /// Toggles the mark on the focused row. A focus of zero means no row has focus, so
@@ -50,17 +50,17 @@ public sealed partial class DiskSpaceWindow
             /// </summary>
             internal void ToggleFocusedMark_Click(object? sender, RoutedEventArgs e)
             {
-                if (fdl._focus != 0) fdl.ToggleMark(fdl._focus);
+                if (view._focus != 0) view.ToggleMark(view._focus);
             }
 
             internal void MarkMembers_Click(object? sender, RoutedEventArgs e)
             {
-                fdl.MarkMembersAsync();
+                view.MarkMembersAsync();
             }
 
             internal void MarkMatchingFiles_Click(object? sender, RoutedEventArgs e)
             {
-                fdl.MarkMatchingFilesAsync();
+                view.MarkMatchingFilesAsync();
             }
 
             /// <summary>
@@ -69,10 +69,10 @@ public sealed partial class DiskSpaceWindow
             /// </summary>
             internal void ClearMarks_Click(object? sender, RoutedEventArgs e)
             {
-                fdl.CancelTableRange();
-                fdl._memberCaptureCancel?.Cancel();
-                fdl._selection.ClearMarks();
-                fdl.RefreshSelection();
+                view.CancelTableRange();
+                view._memberCaptureCancel?.Cancel();
+                view._selection.ClearMarks();
+                view.RefreshSelection();
             }
 
             internal void StageCaptured_Click(object? sender, RoutedEventArgs e)
@@ -82,78 +82,78 @@ public sealed partial class DiskSpaceWindow
                     // Stages the marks if there are any, otherwise only the focused row, otherwise
                     // an empty set. If StageCaptured refuses with InvalidOperationException, its
                     // message goes to the status line.
-                    fdl._selection.StageCaptured(fdl._selection.Marks.Count == 0
-                        ? fdl._focus != 0
-                            ? ImmutableHashSet.Create(fdl._focus)
+                    view._selection.StageCaptured(view._selection.Marks.Count == 0
+                        ? view._focus != 0
+                            ? ImmutableHashSet.Create(view._focus)
                             : ImmutableHashSet<ulong>.Empty
-                        : fdl._selection.Marks);
-                    fdl.RefreshSelection();
+                        : view._selection.Marks);
+                    view.RefreshSelection();
                 }
                 catch (InvalidOperationException ex)
                 {
-                    fdl._status.Text = ex.Message;
+                    view._status.Text = ex.Message;
                 }
             }
 
             internal void ReviewCapturedAll_Click(object? sender, RoutedEventArgs e)
             {
-                fdl.ReviewCapturedAsync(true);
+                view.ReviewCapturedAsync(true);
             }
 
             internal void ReviewCleanup_Click(object? sender, RoutedEventArgs e)
             {
-                fdl.ReviewCleanupAsync(AnalysisVerb.Delete, false);
+                view.ReviewCleanupAsync(AnalysisVerb.Delete, false);
             }
 
             internal void ReviewCleanupExpanded_Click(object? sender, RoutedEventArgs e)
             {
-                fdl.ReviewCleanupAsync(AnalysisVerb.Delete, true);
+                view.ReviewCleanupAsync(AnalysisVerb.Delete, true);
             }
 
             internal void ReviewCaptured_Click(object? sender, RoutedEventArgs e)
             {
-                fdl.ReviewCapturedAsync(false);
+                view.ReviewCapturedAsync(false);
             }
 
             internal void ReviewDuplicates_Click(object? sender, RoutedEventArgs e)
             {
-                fdl.ReviewDuplicatesAsync();
+                view.ReviewDuplicatesAsync();
             }
 
             internal void ShowAll_Click(object? sender, RoutedEventArgs e)
             {
                 // A null visibility owner means no owner narrows the rows, so all of them are
                 // shown.
-                fdl._visibilityOwner = null;
-                fdl.RefreshSelection();
+                view._visibilityOwner = null;
+                view.RefreshSelection();
             }
 
             internal void ClearBasket_Click(object? sender, RoutedEventArgs e)
             {
-                fdl._selection.ClearBasket();
-                fdl.RefreshSelection();
+                view._selection.ClearBasket();
+                view.RefreshSelection();
             }
 
             internal void List_KeyDown(object? sender, KeyEventArgs args)
             {
                 // Space on a row check box belongs to the check box itself.
-                if (args.Key == Key.Space && fdl._window.FocusManager?.GetFocusedElement() is CheckBox) return;
+                if (args.Key == Key.Space && view._window.FocusManager?.GetFocusedElement() is CheckBox) return;
                 // Enter and Space are always handled. Any other key is handled only if it resolves
                 // to a command in the indexed-table context.
                 if (args.Key is Key.Enter or Key.Space
-                    || fdl._window.ResolveAnalysisKey(args, CommandContext.IndexedTable) is not null)
-                    fdl.HandleKeys(args);
+                    || view._window.ResolveAnalysisKey(args, CommandContext.IndexedTable) is not null)
+                    view.HandleKeys(args);
             }
 
             internal void List_PointerPressed(object? sender, PointerPressedEventArgs args)
             {
                 // Only the first left press starts an interaction. The pressed flag keeps
                 // Interaction(true) and Interaction(false) paired.
-                if (!pressed && args.GetCurrentPoint(fdl._list).Properties.IsLeftButtonPressed)
+                if (!pressed && args.GetCurrentPoint(view._list).Properties.IsLeftButtonPressed)
                 {
                     pressed = true;
                     pointer = args.Pointer;
-                    fdl.Interaction(true);
+                    view.Interaction(true);
                 }
             }
 
@@ -163,7 +163,7 @@ public sealed partial class DiskSpaceWindow
                 {
                     pressed = false;
                     pointer = null;
-                    fdl.Interaction(false);
+                    view.Interaction(false);
                 }
             }
 
@@ -191,9 +191,9 @@ public sealed partial class DiskSpaceWindow
                 wired = true;
                 // This is registered on the window with handledEventsToo, so a release outside the
                 // list, or one another control already handled, still ends the press.
-                fdl._window.AddHandler<PointerReleasedEventArgs>(InputElement.PointerReleasedEvent,
+                view._window.AddHandler<PointerReleasedEventArgs>(InputElement.PointerReleasedEvent,
                     PointerReleased, RoutingStrategies.Bubble, true);
-                fdl._window.Deactivated += Window_Deactivated;
+                view._window.Deactivated += Window_Deactivated;
             }
 
             internal void List_DetachedFromVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
@@ -201,9 +201,9 @@ public sealed partial class DiskSpaceWindow
                 if (wired)
                 {
                     wired = false;
-                    fdl._window.RemoveHandler<PointerReleasedEventArgs>(InputElement.PointerReleasedEvent,
+                    view._window.RemoveHandler<PointerReleasedEventArgs>(InputElement.PointerReleasedEvent,
                         PointerReleased);
-                    fdl._window.Deactivated -= Window_Deactivated;
+                    view._window.Deactivated -= Window_Deactivated;
                 }
                 // Detaching always ends any open press, so the interaction is never left running.
                 EndPress();

@@ -27,13 +27,13 @@ namespace LanteZo.App.Views;
 
 public sealed partial class DiskSpaceWindow
 {
-        private sealed partial class ry
+        private sealed partial class ReportOptionsForm
         {
             /// <summary>
             /// Posting defers the close until the current handler returns. The ??= caches the
             /// delegate, so repeated requests reuse one instance.
             /// </summary>
-            internal void RequestClose ( ) { Dispatcher.UIThread.Post(this.gyx ??= this.CloseDialog); }
+            internal void RequestClose ( ) { Dispatcher.UIThread.Post(this.closeAction ??= this.CloseDialog); }
 
             internal void CloseDialog ( ) { this.closer.Close(false); }
 
@@ -42,6 +42,6 @@ public sealed partial class DiskSpaceWindow
             /// chart format blocks it. A Selection scope needs JSON or at most 5000 marked items,
             /// so 5001 marked blocks Markdown.
             /// </summary>
-            internal bool CanConfirm ( ) { return ((this.format.SelectedIndex >= 0) && (this.scope.SelectedIndex >= 0) && (this.folderView || this.gyy().ChartFormat is null)) && ((this.gyy().Scope is not (AnalysisReportScope.Selection)) || this.gyy().Format is (AnalysisReportFormat.Json) || !(this.marked > 5000)); }
+            internal bool CanConfirm ( ) { return ((this.format.SelectedIndex >= 0) && (this.scope.SelectedIndex >= 0) && (this.folderView || this.ReadOptions().ChartFormat is null)) && ((this.ReadOptions().Scope is not (AnalysisReportScope.Selection)) || this.ReadOptions().Format is (AnalysisReportFormat.Json) || !(this.marked > 5000)); }
         }
 }
