@@ -152,18 +152,18 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var raw = TerminalText.NameEvidence(entry.Name, normalizationTwin, true);
         if (normalizationTwin)
             raw += " " + TerminalText.NormalizationFormName(entry.Name);
-        var date2 = entry.ModifiedUtc is { } when ? "  " + when.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) : "";
+        var modified = entry.ModifiedUtc is { } when ? "  " + when.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) : "";
         var mode = facts == null
             ? ""
             : "  " + facts.ModeText + (facts.Owner.Length > 0 ? " " + TerminalText.Evidence(facts.Owner) : "");
         if (facts?.LinkTarget is { } linkTarget)
-            return raw + " -> " + TerminalText.PathEvidence(linkTarget) + date2 + mode
+            return raw + " -> " + TerminalText.PathEvidence(linkTarget) + modified + mode
                    + "   Enter follows the link";
         if (entry.IsContainer || entry.Has(EntryFlags.Archive))
-            return "Enter Open " + raw + date2 + mode;
+            return "Enter Open " + raw + modified + mode;
         // Sizes under 1000 show the exact count only. Larger ones show the short form with the
         // exact count after it, so 1536 bytes reads "1.5K" plus its count.
-        var size2 = entry.Size < 0
+        var sizeText = entry.Size < 0
             ? "size unknown"
             : entry.Size < 1000
                 ? UiCount(entry.Size) + " B"
@@ -171,8 +171,8 @@ internal sealed partial class LocalTerminalSession : IDisposable
         // A disk image in a local folder: the footer names the key that
         // scans it.
         if (Active.Location is { IsFileSystem: true } && ImageExtensions.Contains(Path.GetExtension(entry.Name)))
-            return raw + "  " + size2 + date2 + mode + "   R scans it for deleted items";
-        return raw + "  " + size2 + date2 + mode;
+            return raw + "  " + sizeText + modified + mode + "   R scans it for deleted items";
+        return raw + "  " + sizeText + modified + mode;
     }
 
     /// <summary>Recheck a local link's target before crossing it.</summary>
