@@ -391,11 +391,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
             IBlockSource held;
             // A missing opener leaves held null, which StartDeviceScan refuses.
             try { held = open?.Invoke(device.Device, "read-only scan", CancellationToken.None); }
-            catch (Exception error2) when (error2 is IOException or UnauthorizedAccessException or LanteZo.Recovery.DeviceHeldException)
+            catch (Exception openFailure) when (openFailure is IOException or UnauthorizedAccessException or LanteZo.Recovery.DeviceHeldException)
             {
-                var refusal = error2 is LanteZo.Recovery.DeviceHeldException
+                var refusal = openFailure is LanteZo.Recovery.DeviceHeldException
                     ? "LanteZo does not scan " + TerminalText.Evidence(view.Name)
-                        + ": " + TerminalText.Evidence(error2.Message)
+                        + ": " + TerminalText.Evidence(openFailure.Message)
                     : LocalHandoff.Message(error, view.Name);
                 _owner.TryPost(() =>
                 {

@@ -115,9 +115,9 @@ internal sealed partial class LocalTerminalSession : IDisposable
                 };
                 // On a narrow terminal the ETA range shortens to its likely
                 // value; the rate stays.
-                if (estimate.Likely is { } likely2
+                if (estimate.Likely is { } likelyOnly
                     && cell + width + 1 + TerminalText.Width(rate + when) > _width)
-                    when = "  ETA " + Duration(likely2);
+                    when = "  ETA " + Duration(likelyOnly);
                 // The text starts one column past the closing bracket.
                 frame.Put(accountedRow, cell + width + 1, rate + when, false, null,
                     FrameTone.Muted);

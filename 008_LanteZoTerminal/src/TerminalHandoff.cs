@@ -141,15 +141,15 @@ sealed class TerminalHandoff(string executable, IReadOnlyList<string> arguments,
                 {
                     if (!TryParseWindowsEditor(value, out var windowsProgram, out var windowsArguments))
                     { problem = (i == 0 ? "VISUAL" : "EDITOR") + " needs a program and arguments with balanced double quotes around any part containing spaces."; return null; }
-                    var windowsProgramPath = Resolve(windowsProgram, out string problem2);
+                    var windowsProgramPath = Resolve(windowsProgram, out string windowsProgramProblem);
                     if (windowsProgramPath == null)
-                    { problem = (i == 0 ? "VISUAL" : "EDITOR") + ": " + problem2; return null; }
+                    { problem = (i == 0 ? "VISUAL" : "EDITOR") + ": " + windowsProgramProblem; return null; }
                     problem = "";
                     return (windowsProgramPath, windowsArguments);
                 }
-                var program = Resolve(words![0], out string problem3);
+                var program = Resolve(words![0], out string programProblem);
                 if (program == null)
-                { problem = (i == 0 ? "VISUAL" : "EDITOR") + ": " + problem3; return null; }
+                { problem = (i == 0 ? "VISUAL" : "EDITOR") + ": " + programProblem; return null; }
                 problem = "";
                 return (program, words[1..]);
             }

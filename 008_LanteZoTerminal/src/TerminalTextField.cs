@@ -161,9 +161,9 @@ internal sealed class TerminalTextField
             var text = TerminalText.FieldElementEvidence(_text[boundaries[index]..boundaries[index + 1]],
                 index > 0 ? _text[boundaries[index - 1]..boundaries[index]] : null,
                 index + 2 < boundaries.Count ? _text[boundaries[index + 1]..boundaries[index + 2]] : null);
-            var width2 = TerminalText.Width(text);
-            elements.Add((boundaries[index], boundaries[index + 1], text, width2, column));
-            column += width2;
+            var elementWidth = TerminalText.Width(text);
+            elements.Add((boundaries[index], boundaries[index + 1], text, elementWidth, column));
+            column += elementWidth;
         }
 
         var cursorColumn = elements.Where(element => element.End <= _cursor).Sum(element => element.EndColumn);

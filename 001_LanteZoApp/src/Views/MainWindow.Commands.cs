@@ -112,7 +112,7 @@ public sealed partial class MainWindow
             && e.Kind == EntryKind.File ? ItemRef.FromEntry(loc, e) : null;
         if (Pick(tab) is not { } left || Pick(other) is not { } right)
             return (null, null, "Mark two files, or focus a file in each panel.");
-        return left.FileSystemPath is { } l2 && right.FileSystemPath is { } r2 ? (l2, r2, null) : (null, null, "Only local files can be compared.");
+        return left.FileSystemPath is { } leftPath && right.FileSystemPath is { } rightPath ? (leftPath, rightPath, null) : (null, null, "Only local files can be compared.");
     }
 
     private Task CompareFilesAsync()
