@@ -13,12 +13,12 @@ internal sealed class OwnerDispatcher : IUiDispatcher
     /// <summary>
     /// The schedule callback given to the constructor.
     /// </summary>
-    private Action<Action> ack;
+    private Action<Action> _schedule;
     private readonly int _owner;
     private readonly ConcurrentQueue<(Action Deliver, Action? Dropped)> _queue = new();
     private readonly object _gate = new();
     /// <summary>
-    /// 1 while a drain is scheduled or running; Schedule calls ack only on the 0 to 1 change.
+    /// 1 while a drain is scheduled or running; Schedule calls _schedule only on the 0 to 1 change.
     /// </summary>
     private int _scheduled;
     private volatile bool _stopped;
@@ -28,7 +28,7 @@ internal sealed class OwnerDispatcher : IUiDispatcher
     /// the exit tail delivers its own round.</param>
     public OwnerDispatcher(Action<Action> schedule)
     {
-        ack = schedule;
+        _schedule = schedule;
         _owner = Environment.CurrentManagedThreadId;
     }
 
@@ -54,7 +54,7 @@ internal sealed class OwnerDispatcher : IUiDispatcher
             if (_stopped) return false;
             _queue.Enqueue((action, dropped));
         }
-        // Scheduled outside the lock; ack may run Drain inline.
+        // Scheduled outside the lock; _schedule may run Drain inline.
         Schedule();
         return true;
     }
@@ -63,16 +63,16 @@ internal sealed class OwnerDispatcher : IUiDispatcher
     {
         // One scheduled drain covers everything enqueued since it began; the drain
         // re-schedules itself while the queue is non-empty (below).
-        if (Interlocked.Exchange(ref _scheduled, 1) == 0) ack(Drain);
+        if (Interlocked.Exchange(ref _scheduled, 1) == 0) _schedule(Drain);
     }
 
     /// <summary>The terminal host reattached: schedule a drain of whatever is still queued.
     /// A dropped wake callback is harmless.</summary>
     internal void HostReattached()
     {
-        // Calls ack directly, bypassing the flag: a refused round leaves _scheduled at 1, and
-        // Schedule would never call ack again.
-        if (!_stopped && !_queue.IsEmpty) ack(Drain);
+        // Calls _schedule directly, bypassing the flag: a refused round leaves _scheduled at 1, and
+        // Schedule would never call _schedule again.
+        if (!_stopped && !_queue.IsEmpty) _schedule(Drain);
     }
 
     private void Drain()
