@@ -2,9 +2,9 @@
 // .Preparation.cs and .PrimaryReadsAndCandidates.cs and left out of the build (see the LeftOut group of LanteZo.App.csproj). Each
 // member here has a current-version twin in the build that its callers now use:
 //   CaptureBranchAsync/ReadBranchSelectionAsync -> ResolveBranchAsync (.Rebuild) and GetBranchSelectionAsync (.BranchSelection);
-//   StartRuntimeChangeHintsAsync (observation leases) -> StartRuntimeChangeHintsAsync over VerifyRoot (.WorkerReads);
+//   StartRuntimeChangeHintsAsync (observation leases) -> StartRuntimeChangeHintsAsync (AnalysisIndexedAcquisition.cs) over VerifyRoot (.WorkerReads);
 //   PrepareDuplicateReadPlanAsync (session topology readers) -> PrepareDuplicateReadPlanAsync (.ReadPlansAndRefresh);
-//   ExecuteDuplicateReadAsync/ReadPrimaryAsync (capture sources, copied proofs) -> ExecuteDuplicateReadAsync (.WorkerReads);
+//   ExecuteDuplicateReadAsync/ReadPrimaryAsync (capture sources, copied proofs) -> ExecuteDuplicateReadAsync (.Preparation);
 //   PrepareRescanAsync (rescan factory tokens, durability) -> RefreshAsync (.ReadPlansAndRefresh);
 //   PrepareReviewedCopyAsync (copy plans and provider hand-off) -> PrepareReviewedCopyAsync (.CopyAndRecipeStaging);
 //   QualifyRecipeStagingAsync (single staged candidate) -> QualifyRecipeStagingAsync (.CopyAndRecipeStaging).
