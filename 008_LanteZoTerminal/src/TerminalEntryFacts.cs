@@ -57,7 +57,7 @@ internal sealed record TerminalEntryFacts(
                 UnixStatKind.Directory => 'd', UnixStatKind.Symlink => 'l', UnixStatKind.Fifo => 'p',
                 UnixStatKind.Socket => 's', UnixStatKind.Character => 'c', UnixStatKind.Block => 'b', _ => '-',
             };
-            return new(type, (uint)stat.Mode, $"{UnixPermissions.UserName(stat.Owner)}:{UnixPermissions.GroupName(stat.Group)}",
+            return new(type, stat.Mode, $"{UnixPermissions.UserName(stat.Owner)}:{UnixPermissions.GroupName(stat.Group)}",
                 type == 'l' ? new FileInfo(path).LinkTarget : null);
         } catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException) {
             // Only these exception types become null; any other exception propagates.

@@ -78,7 +78,7 @@ public sealed partial class DiskSpaceWindow : Window
         {
             if (_disposed || string.IsNullOrEmpty(text)) return;
             using var childWork = _actualWork.Enter();
-            if (((TopLevel)_window).Clipboard is not { } clipboard)
+            if (_window.Clipboard is not { } clipboard)
             {
                 _inspectorStatus.Text = "The clipboard is unavailable.";
                 return;

@@ -260,7 +260,7 @@ public sealed partial class DiskSpaceWindow : Window
                     Key.Home => 0,
                     Key.End => order.Total - 1,
                     Key.Up => position is { } upCurrent ? (upCurrent == 0 ? 0 : upCurrent - 1) : order.Total - 1,
-                    Key.Down => position is not null ? (ulong)Math.Min(order.Total - 1, position.Value + 1) : 0,
+                    Key.Down => position is not null ? Math.Min(order.Total - 1, position.Value + 1) : 0,
                     Key.PageUp => position is { } pageUpCurrent
                         ? (pageUpCurrent > pageRows ? pageUpCurrent - pageRows : 0) : order.Total - 1,
                     _ => position is not null

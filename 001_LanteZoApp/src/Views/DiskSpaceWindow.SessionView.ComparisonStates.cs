@@ -88,7 +88,7 @@ public sealed partial class DiskSpaceWindow : Window
                 // Re-entry is refused while a read is running, because this async void handler can
                 // fire again before it finishes.
                 if (this.session._disposed || this.closed || this.browsing) return;
-                using var work = this.session._actualWork.Enter(); using var attempt = this.opening.Enter(); this.browsing = true; ((InputElement)this.browse).IsEnabled = false; this.status.Text = "Reading this profile's private comparison names…";
+                using var work = this.session._actualWork.Enter(); using var attempt = this.opening.Enter(); this.browsing = true; this.browse.IsEnabled = false; this.status.Text = "Reading this profile's private comparison names…";
                 try
                 {
                     var names = await this.session.Model.ReadSavedComparisonNamesAsync(this.cancel.Token); if (this.session._disposed || this.closed) return;
@@ -97,7 +97,7 @@ public sealed partial class DiskSpaceWindow : Window
                 }
                 catch (OperationCanceledException) { if (!this.session._disposed && !this.closed) this.status.Text = "Comparison browsing canceled."; }
                 catch (Exception failure) when (InventoryError(failure)) { if (!this.session._disposed && !this.closed) this.status.Text = "Comparison names unavailable: " + AnalysisNames.Display(failure.Message); }
-                finally { this.browsing = false; if (!this.session._disposed && !this.closed) ((InputElement)this.browse).IsEnabled = true; }
+                finally { this.browsing = false; if (!this.session._disposed && !this.closed) this.browse.IsEnabled = true; }
             }
             /// <summary>
             /// An empty box shows no error while the user has not typed yet, but CanOpen still

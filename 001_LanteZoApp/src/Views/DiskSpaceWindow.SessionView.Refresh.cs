@@ -266,7 +266,7 @@ public sealed partial class DiskSpaceWindow : Window
                 // Per-kind totals win when any are recorded; otherwise the issue list length is
                 // used. The checked sum throws OverflowException instead of wrapping.
                 ulong issues = tree.Snapshot.IssueTotals.Count > 0
-                    ? (ulong)tree.Snapshot.IssueTotals.Values.Aggregate(0UL, (a, b) => checked(a + b))
+                    ? tree.Snapshot.IssueTotals.Values.Aggregate(0UL, (a, b) => checked(a + b))
                     : (ulong)tree.Snapshot.Issues.Length;
                 _coverage.Text += $" Missing measurements: {totals.Missing.Values.Aggregate(0UL, (a, b) => checked(a + b)):N0}. Traversal boundaries: {tree.BoundaryCount:N0}; issues: {issues:N0}.";
                 _coverage.Text += tree.Snapshot.Policy.ComponentPreset == "detailed"
