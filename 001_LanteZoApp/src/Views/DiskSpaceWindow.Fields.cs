@@ -71,7 +71,7 @@ public sealed partial class DiskSpaceWindow
         ListBox? _savedComparisons;
         Button? _scanPanelFolder;
         // The backing flag of _persistenceBusy.
-        bool djj;
+        bool _persistenceBusyFlag;
     }
 
     private sealed partial class IndexedSessionView

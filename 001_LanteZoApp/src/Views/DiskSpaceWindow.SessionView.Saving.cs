@@ -364,11 +364,11 @@ public sealed partial class DiskSpaceWindow : Window
         /// </summary>
         private bool _persistenceBusy
         {
-            get => djj;
+            get => _persistenceBusyFlag;
             set
             {
-                if (djj == value) return;
-                djj = value;
+                if (_persistenceBusyFlag == value) return;
+                _persistenceBusyFlag = value;
                 _commandFocus ??= new(this);
                 _commandFocus.Busy(value);
             }

@@ -282,13 +282,13 @@ internal abstract class ExecutorBase : IJobExecutor
             FolderContents compared = Job.Request.ExpectedContents?.GetValueOrDefault(source);
             // The folder is re-read only when a compared snapshot exists. Null from the read means
             // it could not be read completely.
-            FolderContents now2 = compared is null ? null : FolderContents.Read(path, Job.Token, 1000000L);
+            FolderContents contentsNow = compared is null ? null : FolderContents.Read(path, Job.Token, 1000000L);
             because = compared is null
                 ? "the comparison that planned this did not read all it holds"
-                : now2 is null
+                : contentsNow is null
                     ? "all it holds could not be read again to see that it is as compared"
-                    : now2 != compared
-                        ? $"what it holds changed after the comparison that planned this ({compared.Describe()} then, {now2.Describe()} now)"
+                    : contentsNow != compared
+                        ? $"what it holds changed after the comparison that planned this ({compared.Describe()} then, {contentsNow.Describe()} now)"
                         : null;
         }
         else

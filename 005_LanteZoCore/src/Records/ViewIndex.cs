@@ -247,9 +247,9 @@ public sealed class NtfsViewIndex
         int step = kind == ViewIndexKind.Objects ? ObjectIdKey + ObjectIdData : ReparseKey;  // What a deleted entry's key and data take at least.
         // The start is rounded up to 8: a chain that stopped at offset 0x53 has scanning begin at
         // 0x58.
-        for (int at2 = ((Math.Max(offset, at) + 7) & ~7); at2 + step <= slackEnd; at2 += 8)     // Entries are 8-aligned; scanning starts where the chain stopped.
+        for (int slackAt = ((Math.Max(offset, at) + 7) & ~7); slackAt + step <= slackEnd; slackAt += 8)     // Entries are 8-aligned; scanning starts where the chain stopped.
         {
-            ViewIndexEntry? entry = Parse(data[at2..slackEnd], inSlack: true, strict: false);
+            ViewIndexEntry? entry = Parse(data[slackAt..slackEnd], inSlack: true, strict: false);
             if (entry is not null)
             {
                 if (Plausible(entry))
@@ -259,17 +259,17 @@ public sealed class NtfsViewIndex
 
                 // The non-strict parse accepted only exact layouts, so this length is 88 or 96 for
                 // $O and 32 or 40 for $R, and the skip always moves forward past the whole entry.
-                at2 += BinaryPrimitives.ReadUInt16LittleEndian(data[(at2 + 8)..]) - 8;   // The outer loop adds the last 8.
+                slackAt += BinaryPrimitives.ReadUInt16LittleEndian(data[(slackAt + 8)..]) - 8;   // The outer loop adds the last 8.
                 continue;
             }
 
-            ViewIndexEntry? bare = Bare(data[..slackEnd], at2, header);
+            ViewIndexEntry? bare = Bare(data[..slackEnd], slackAt, header);
             if (bare is not null)
             {
                 Carved(bare);
                 // The unit is 72 bytes for $O, which is already 8-aligned, and 16 bytes for $R,
                 // whose 12-byte key rounds up to 16.
-                at2 += ((step + 7) & ~7) - 8;         // What is left of this entry's unit is not a header.
+                slackAt += ((step + 7) & ~7) - 8;         // What is left of this entry's unit is not a header.
             }
         }
     }
