@@ -196,7 +196,7 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var hold = HoldFollowForTests;
         RunLaneCheck(
             path,
-            () => FollowHop(ReadLinkHop(path), paths), (hop, problem) =>
+            () => { hold?.Invoke(path); return FollowHop(ReadLinkHop(path), paths); }, (hop, problem) =>
             {
                 // The answer is dropped if the panel was replaced, renavigated since the
                 // generation was taken, or the width is zero.

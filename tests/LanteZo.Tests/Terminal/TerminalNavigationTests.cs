@@ -43,6 +43,40 @@ public sealed partial class TerminalKeyTests
         Assert.Contains(Path.Join(Left, "real"), Screen(text => text.Contains("inner.txt")));
     }
 
+    /// <summary>A link check slower than the inline wait but inside its deadline holds the next question until it answers; one that outlasts its deadline says the folder did not answer, and while it still runs the next Enter is refused at once.</summary>
+    [Fact]
+    public void EnterOnALinkWhoseCheckIsSlowWaitsAndOneThatHangsKeepsItsLaneHung()
+    {
+        Directory.CreateDirectory(Path.Join(Left, "sub", "real"));
+        File.WriteAllText(Path.Join(Left, "sub", "real", "inner.txt"), "inner\n");
+        Directory.CreateSymbolicLink(Path.Join(Left, "sub", "a-link"), "real");
+        var slow = new ManualResetEventSlim();
+        _session.HoldFollowForTests = _ => slow.Wait();
+        Screen(text => text.Contains("sub/"));
+        Press("Down");
+        Press("Enter");
+        Screen(text => text.Contains("a-link@"));
+        Press("Down");
+        Press("Enter");
+        Screen(_ => true);
+        Press("Enter");
+        Assert.DoesNotContain("not answering", Screen(_ => true));
+        slow.Set();
+        Assert.Contains("inner.txt", Screen(text => text.Contains("inner.txt")));
+        Press("Back");
+        Screen(text => text.Contains("a-link@"));
+        Press("Home");
+        Press("Down");
+        using var hung = new ManualResetEventSlim();
+        _session.PathCheckDeadline = TimeSpan.FromMilliseconds(300);
+        _session.HoldFollowForTests = _ => hung.Wait();
+        Press("Enter");
+        Assert.Contains("did not answer", Screen(text => text.Contains("did not answer")));
+        Press("Enter");
+        Assert.Contains("still not answering", Screen(text => text.Contains("still not answering")));
+        hung.Set();
+    }
+
     [Fact]
     public void BackspaceInADiskImageReachesItsVolumeListAndEnterOnTheParentRowClosesItsTab()
     {
