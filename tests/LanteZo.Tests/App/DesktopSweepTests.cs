@@ -252,6 +252,29 @@ public sealed class DesktopSweepTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task ACommandDuplicatedBeforeSavingKeepsTheArgumentsTypedBeforeIt()
+    {
+        File.WriteAllText(Path.Join(_left, "a.txt"), "");
+        var window = await OpenAsync("a.txt");
+        try
+        {
+            var vm = window.Model;
+            vm.Services.Tools.State.UserCommands = [new LanteZo.Core.State.ToolDefinition { Name = "Show", Executable = "/bin/ls", Arguments = ["{file}"] }];
+            vm.Execute("app.userMenu");
+            await Click(window, "Edit user commands…");
+            (await Find<TextBox>(window, box => Avalonia.Automation.AutomationProperties.GetName(box) == "Selected command arguments")).Text = "-l {file}";
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            await Click(window, "Duplicate command or menu");
+            await Click(window, "Save");
+            await Until(() => vm.LastNotification?.Message == "Settings saved.", () => vm.LastNotification?.Message ?? "");
+            var saved = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Join(vm.Services.Paths.SettingsDirectory, "tools.json")))!["UserCommands"]!.AsArray();
+            Assert.Equal(["Show", "Show copy"], saved.Select(tool => (string)tool!["Name"]!));
+            Assert.All(saved, tool => Assert.Equal(["-l", "{file}"], tool!["Arguments"]!.AsArray().Select(argument => (string)argument!)));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task ASavedWorkspaceKeepsEachTabsSortOrder()
     {
         File.WriteAllText(Path.Join(_left, "big.txt"), "0123456789");
