@@ -9,7 +9,7 @@ using LanteZo.Core.Analysis;
 namespace LanteZo.App.Views;
 
 // Members of the window and its views that the comparison pieces (.SessionView.ComparisonPersistence,
-// .SessionOpening, .IndexedSessionView.InventoryReplace, .SavedComparisonOpen, .Confirmations,
+// .SessionOpening, .IndexedSessionView.InventoryReplaceAndReportExport, .SavedComparisonOpen, .Confirmations,
 // .ReportAndPrimaryReads, .DuplicateReadResults, .FilePreview, .View, .IndexedComparisonView) use
 // and that no other piece holds.
 public sealed partial class DiskSpaceWindow
