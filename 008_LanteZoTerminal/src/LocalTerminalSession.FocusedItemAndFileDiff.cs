@@ -226,12 +226,11 @@ internal sealed partial class LocalTerminalSession : IDisposable
         var seen = new HashSet<string>();
         while (hop.Refusal == null)
         {
-            var (next, _, _, _, _, _) = hop;
-            if (next == null)
+            if (hop.Next == null)
                 return hop;
-            if (!seen.Add(next))
+            if (!seen.Add(hop.Next))
                 return new LinkHop(null, "", false, "", null, "The link loops back to itself.");
-            hop = ResolveHop(next, paths);
+            hop = ResolveHop(hop.Next, paths);
         }
         return hop;
     }
