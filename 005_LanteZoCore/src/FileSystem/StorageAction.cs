@@ -134,8 +134,9 @@ public enum StorageEfsKeyProvider
 public enum StorageEfsRecoveryChoice
 {
     DeclaredArrangement,
-    ExportPrivateKey,
     WindowsReportedExport,
+    /// <summary>The name the evidence text reads for <see cref="WindowsReportedExport"/>.</summary>
+    ExportPrivateKey = WindowsReportedExport,
 }
 
 /// <summary>One reviewed storage root held open from review until the transform runs.</summary>
