@@ -153,7 +153,7 @@ public sealed class AnalysisComparisonChart : IAnalysisComparisonChartData, IAna
                 void Merge(AnalysisChange candidate) => change = change is null
                     ? candidate
                     : change == candidate ? change : AnalysisChange.Unknown;
-                if (item.Kind is AnalysisKind.File || item.Synthetic)
+                if (item.Kind is AnalysisKind.Directory || item.Synthetic)
                 {
                     // This resets the default Unknown from the lookup above. An unmapped member
                     // counts as Unknown, while an unmapped own node is left out of the merge.

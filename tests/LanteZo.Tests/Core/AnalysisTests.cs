@@ -29,6 +29,38 @@ public class AnalysisTests
     }
 
     [Fact]
+    public async Task AComparisonChartMarksAFolderWhoseFilesWereAllAddedAsAdded()
+    {
+        var scan = Directory.CreateTempSubdirectory("lantezo-chart-").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(scan, "kept.bin"), "kept");
+            using var io = new DeviceIoScheduler();
+            async Task<AnalysisSnapshot> ScanAsync()
+            {
+                var source = await AnalysisIo.Run(io, new AnalysisIoDevices(PathUtil.GetDeviceKey(scan)), _ => new UnixAnalysisBackend(scan));
+                using var session = new AnalysisCoordinator(io).Start([source]);
+                await session.Completion.WaitAsync(TimeSpan.FromSeconds(60));
+                return session.Snapshot();
+            }
+            var before = await ScanAsync();
+            var added = Directory.CreateDirectory(Path.Combine(scan, "new")).FullName;
+            File.WriteAllText(Path.Combine(added, "one.bin"), "one");
+            File.WriteAllText(Path.Combine(added, "two.bin"), "two");
+            var after = await ScanAsync();
+            using var comparison = AnalysisComparison.Build(before, after, AnalysisMetric.FileSize,
+                new Dictionary<string, string> { [before.Roots[0].Id] = after.Roots[0].Id });
+            using var rows = comparison.Retain();
+            AnalysisSnapshotLease Lease() => new(after, () => { }, Lease);
+            using var lease = Lease();
+            using var chart = AnalysisComparisonChart.Build(lease, rows, AnalysisMetric.FileSize, false);
+            // The folder has no row of its own; it takes the one change its two files share.
+            Assert.Equal(AnalysisChange.Added, chart.Items.Values.Single(i => i.Name == "new").ComparisonChange);
+        }
+        finally { Directory.Delete(scan, recursive: true); }
+    }
+
+    [Fact]
     public void ASecondNameOfAFileWithNoVersionIsNotMarkedChanged()
     {
         using var store = new AnalysisStore();
