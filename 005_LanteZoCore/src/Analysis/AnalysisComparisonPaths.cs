@@ -99,8 +99,8 @@ internal sealed partial class AnalysisComparisonPaths : IAsyncDisposable
         /// </summary>
         public void Dispose(){if(_disposed)return;_disposed=true;Exception?failure=null;foreach(IDisposable? resource in new IDisposable?[]{Reverse,_rows,_writer,_arena,Workspace,_current,_previous})
             {try{resource?.Dispose();}catch(Exception exception){failure=failure is null?exception:new AggregateException(failure,exception);}}
-            if(failure is not null)ExceptionDispatchInfo.Capture(failure).Throw();
             Interlocked.Exchange(ref s_active,0);
+            if(failure is not null)ExceptionDispatchInfo.Capture(failure).Throw();
         }
         /// <summary>
         /// Fixed 1024 plus two bytes per Name character plus RawName length. Example: 10 and 10
