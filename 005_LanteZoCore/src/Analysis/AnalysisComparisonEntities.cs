@@ -367,9 +367,9 @@ internal sealed class AnalysisComparisonEntities : IAsyncDisposable
                 try { closeable?.Dispose(); }
                 catch (Exception error) { failure = failure is null ? error : new AggregateException(failure, error); }
             }
-            if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
-            // Gives back the slot taken in BuildAsync.
+            // Gives back the slot taken in BuildAsync, also when a close failed.
             Interlocked.Decrement(ref s_active);
+            if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
         internal bool Finished => _stage is Stage.Done;
         internal long Step(AnalysisObjectChargeIndex.State charges, CancellationToken token)
