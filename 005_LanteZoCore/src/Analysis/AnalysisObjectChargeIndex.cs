@@ -660,7 +660,7 @@ public sealed class AnalysisObjectChargeIndex : IAsyncDisposable
             var missingIdentity = Metric is not (AnalysisMetric.FileSize or AnalysisMetric.Files) &&
                 (_directoryEmission ? _directory!.ObservedIdentity is null : _first!.VerifiedIdentity is null);
             var measurement = Metric is AnalysisMetric.Files ? AnalysisMeasurement.Known(1)
-                : Metric is AnalysisMetric.FileSize ? _matchObj!.LogicalLength
+                : Metric is AnalysisMetric.FileSize ? (_matchObj ?? _first)!.LogicalLength
                 : _override ?? (Metric is AnalysisMetric.OnDisk ? _selected[_emit].Fact.Measurement : _first!.LogicalLength);
             var component = _override is null && Metric is AnalysisMetric.OnDisk ? _selected[_emit].Row : 0;
             // Bit 1 marks one row standing for several verified paths. Bit 2 marks a missing
