@@ -384,12 +384,13 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
 
     private async Task<OwnedAnalysisReplacementOutcome> ReplaceReviewedAsync(Contents data,
         OwnedAnalysisDeleteReview review, Guid incomingId, AnalysisInventoryFormat.ContainerInspection incomingDetails,
-        AnalysisSavedView view, Guid operationId, CancellationToken cancellation)
+        AnalysisSavedView view, Guid operationId, AnalysisPrivateInventoryStore.DatasetWrite prepared,
+        CancellationToken cancellation)
     {
         OwnedAnalysisReplacementOutcome replacementOutcome(OwnedAnalysisReplacementState state, Guid? pendingOperation,
             AnalysisInventoryReceipt saved, string detail)
             => new(state, review.Entry.InventoryId, incomingId, review.Entry.Name, pendingOperation, saved, detail);
-        var work = new ReplacementWork();
+        var work = new ReplacementWork { Prepared = prepared };
         OwnedAnalysisReplacementOutcome? result = null;
         Exception? failure = null;
         // All private names derive from the catalog id, the entry id or the operation id. A later
