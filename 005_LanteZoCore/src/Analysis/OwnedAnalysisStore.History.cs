@@ -310,6 +310,11 @@ public sealed partial class OwnedAnalysisStore :
                 {
                     RequireProfile(data, token);
 
+                    input = AnalysisPrivateInventoryStore.BeginDatasetRead(
+                        data.Store.BorrowDirectory(),
+                        name,
+                        token);
+
                     var catalog = new AnalysisSavedCatalog(data.Store);
 
                     if (catalog.ReadRollingSafetyScope(token)
