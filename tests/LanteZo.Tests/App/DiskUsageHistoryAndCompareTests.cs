@@ -16,7 +16,8 @@ namespace LanteZo.Tests.App;
 /// <summary>
 /// The disk-usage window, headless: a button of the history browser pressed and released in place
 /// does its action, an offline tab's comparison names each change in words and pairs the files of a
-/// root mapped under another name, still lists a removed file after its metric changes, saved by name
+/// root mapped under another name, still lists a removed file after its metric changes, lists the rows
+/// a query cannot decide when uncertain rows are shown, saved by name
 /// opens again as the saved copy, a scan's tab saves again after a saved comparison was refused, and its Compare… comes
 /// back when one of eight analyses closes; a tab opened from a saved analysis compares with another.
 /// </summary>
@@ -155,6 +156,28 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Comparison metric" && c.IsEffectivelyEnabled)).SelectedIndex = 0;
             await Find<TextBlock>(disk, t => t.Text?.Contains("\n3 definite accounting rows · 0 uncertain", StringComparison.Ordinal) == true);
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("− Removed · gone.txt", StringComparison.Ordinal) == true);
+        }
+        finally { disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task ShowUncertainListsTheRowsTheQueryCannotDecide()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        try
+        {
+            (await Find<TabItem>(disk, t => Equals(t.Header, "tree"))).IsSelected = true;
+            await SaveAsync(disk);
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
+            await CompareWithSavedAsync(disk);
+            // A folder has no file size, so size>1 cannot decide its row: shown uncertain, the folder is listed, not one.dat.
+            (await Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Comparison query")).Text = "size>1";
+            (await Find<CheckBox>(disk, c => Equals(c.Content, "Show uncertain"))).IsChecked = true;
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Apply view") && b.IsEffectivelyEnabled));
+            await Find<TextBlock>(disk, t => t.Text?.EndsWith("showing uncertain rows", StringComparison.Ordinal) == true);
+            await Find<TextBlock>(disk, t => t.Text?.StartsWith("Previously unknown · tree", StringComparison.Ordinal) == true);
         }
         finally { disk.ForceClose(); again.Close(); }
     }
