@@ -16,8 +16,8 @@ using static LanteZo.Tests.App.DiskUsageWindowTests;
 namespace LanteZo.Tests.App;
 
 /// <summary>
-/// In the disk-usage window, headless: a rolling-history entry opens read-only, and each
-/// export scope writes the rows it names.
+/// In the disk-usage window, headless: a rolling-history entry opens read-only, each
+/// export scope writes the rows it names, and a comparison report is written in the chosen format.
 /// </summary>
 [Collection(nameof(LanteZo.Tests.Core.FileSystemTests))]
 public sealed class DiskUsageHistoryExportTests : IDisposable
@@ -94,6 +94,36 @@ public sealed class DiskUsageHistoryExportTests : IDisposable
             grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Folder hierarchy");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "All locations");
             Assert.Contains("Captured view: Folder hierarchy.", (await ExportAsync(disk, output, "Captured filtered folder"))[1]);
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AComparisonReportIsWrittenInTheChosenFormat()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        string output = Directory.CreateDirectory(Path.Join(_root, "out")).FullName;
+        var (main, disk) = await _usage.OpenAndScanAsync(tree, "File paths: 1");
+        try
+        {
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save…") && b.IsEffectivelyEnabled));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Save new inventory")));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Compare…") && b.IsEffectivelyEnabled));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Browse saved analyses")));
+            (await DesktopStartTests.Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved analyses" && c.ItemCount > 0)).SelectedIndex = 0;
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Compare observations") && b.IsEffectivelyEnabled));
+            // The report button asks for a format: as CSV with paths, the file holds the comparison's rows, not a bundle.
+            FolderPicker.Answer(disk, output);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Export comparison report…") && b.IsEffectivelyEnabled));
+            (await DesktopStartTests.Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Report format")).SelectedIndex = 2;
+            (await DesktopStartTests.Find<CheckBox>(disk, c => Equals(c.Content, "Omit names, paths and source identifiers"))).IsChecked = false;
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Choose destination…")));
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "OK") && b.IsEffectivelyVisible));
+            string[] written = [];
+            await DesktopStartTests.Until(() => (written = Directory.GetFiles(output)).Length == 1);
+            Assert.EndsWith(".csv", written[0], StringComparison.Ordinal);
+            Assert.Contains(File.ReadAllLines(written[0]), line => line.StartsWith("\"item\",", StringComparison.Ordinal) && line.Contains("one.dat", StringComparison.Ordinal));
         }
         finally { disk.ForceClose(); main.Close(); }
     }
