@@ -824,14 +824,15 @@ internal sealed class RarArchive
     }
 
     /// <summary>Decodes a RAR 3.x member name. Names are stored in a legacy code
-    /// page; a Unicode name may follow a zero byte, coded against that spelling.</summary>
+    /// page; a Unicode name may follow a zero byte, coded against that spelling.
+    /// A Unicode-flagged name without a zero byte is UTF-8.</summary>
     internal static string DecodeRar4Name(ReadOnlySpan<byte> bytes, bool unicode)
     {
         if (bytes.Length > 64 * 1024) throw RarData.Corrupt("name too long");
         int zero = bytes.IndexOf((byte)0);
         if (!unicode || zero < 0)
         {
-            return ArchiveLegacyNames.Decode(zero >= 0 ? bytes[..zero] : bytes);
+            return unicode ? Encoding.UTF8.GetString(bytes) : ArchiveLegacyNames.Decode(zero >= 0 ? bytes[..zero] : bytes);
         }
 
         ReadOnlySpan<byte> ascii = bytes[..zero];

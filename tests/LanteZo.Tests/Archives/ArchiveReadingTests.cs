@@ -126,6 +126,14 @@ public class ArchiveReadingTests : IDisposable
         Assert.Contains("CRC", Assert.Throws<IOException>(() => Read(_archives, Root(bad), Named(List(_archives, Root(bad)), "digits.txt"))).Message);
     }
 
+    /// <summary>A RAR 4 name with the Unicode flag (0x0200) and no zero byte before a coded part is UTF-8, as RAR 3.x writes it.</summary>
+    [Fact]
+    public void ARar4UnicodeNameWithoutACodedPartIsReadAsUtf8()
+    {
+        var archive = Rar4(Path.Combine(_dir, "names.rar"), [], 0, Crc([]), "café-ünï.txt", 0x8200);
+        Assert.Equal("café-ünï.txt", Assert.Single(List(_archives, Root(archive))).Name);
+    }
+
     [Fact]
     public void ATestJobPassesAGoodArchiveAndNamesTheDamagedMemberOfABadOne()
     {
@@ -207,16 +215,17 @@ public class ArchiveReadingTests : IDisposable
         }
     }
 
-    /// <summary>A RAR 4 archive: marker, archive header and one file header (unpack version 15, method 0x33) before the packed data.</summary>
-    private static string Rar4(string path, byte[] packed, int size, uint crc)
+    /// <summary>A RAR 4 archive: marker, archive header and one file header (unpack version 15, method 0x33) before the packed data;
+    /// the name is written in UTF-8.</summary>
+    private static string Rar4(string path, byte[] packed, int size, uint crc, string text = "digits.txt", ushort flags = 0x8000)
     {
-        var name = "digits.txt"u8;
+        var name = Encoding.UTF8.GetBytes(text);
         var main = new byte[13];
         main[2] = 0x73;
         BinaryPrimitives.WriteUInt16LittleEndian(main.AsSpan(5), 13);
         var file = new byte[32 + name.Length];
         file[2] = 0x74;
-        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(3), 0x8000);
+        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(3), flags);
         BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(5), (ushort)file.Length);
         BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(7), (uint)packed.Length);
         BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(11), (uint)size);
