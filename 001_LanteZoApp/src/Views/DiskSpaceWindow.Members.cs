@@ -177,7 +177,7 @@ public sealed partial class DiskSpaceWindow
             };
             if (target is not { } wanted) return false;
             int index = Math.Clamp(wanted, 0, rows.Length - 1);
-            if (Model.FocusTableRange(rows[index].Key)) _list.ScrollIntoView(index);
+            if (Model.FocusTableRange(rows[index].Key)) { _list.ScrollIntoView(index); _list.ContainerFromIndex(index)?.Focus(); }
             return true;
         }
 

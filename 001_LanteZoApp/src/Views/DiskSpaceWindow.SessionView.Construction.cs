@@ -484,8 +484,9 @@ public sealed partial class DiskSpaceWindow : Window
             _list.SelectionChanged += (_, _) =>
             {
                 // The _updating guard keeps selection changes made while the view updates the list
-                // from feeding back into Model.Focus.
-                if (!_updating && _list.SelectedItem is AnalysisTreeItem item) Model.Focus(item.Key, false, false);
+                // from feeding back into Model.Focus. A Ctrl or Shift press leaves the row to its
+                // release, so a Shift-click keeps the range anchor.
+                if (!_updating && !(_tablePress && _modifiedPress) && _list.SelectedItem is AnalysisTreeItem item) Model.Focus(item.Key, false, false);
             };
             _list.RowState = item => item is AnalysisTreeItem tabled ? Model.TableRow(tabled) : null;
             _list.ExpandRow = (item, open) => { if (item is AnalysisTreeItem tabled) Model.SetExpanded(tabled.Key, open); };

@@ -115,6 +115,8 @@ public sealed partial class DiskSpaceWindow : Window
         readonly Expander _measurementDetails;
         readonly StackPanel _inspectorPanel;
         readonly AnalysisTreeTable _list;
+        // Whether the last single left press on the table held Ctrl or Shift.
+        bool _modifiedPress;
         readonly TreemapControl _treemap;
         readonly SunburstControl _sunburst;
         readonly Grid _explorer;

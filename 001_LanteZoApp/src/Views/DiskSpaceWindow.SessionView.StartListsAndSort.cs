@@ -85,7 +85,6 @@ public sealed partial class DiskSpaceWindow : Window
 
         private void ConfigureTableSelection()
         {
-            bool modifiedPress = false;
             // Tunnel with handledEventsToo, so this sees the release before the list acts on it,
             // even when something below has already handled it.
             _list.AddHandler(InputElement.PointerReleasedEvent, (_, e) =>
@@ -95,30 +94,34 @@ public sealed partial class DiskSpaceWindow : Window
                 // Avalonia's threshold may still report a simple click as a
                 // frame of movement. That empty frame means "focus only", not
                 // an instruction to replace the marked set.
-                if (modifiedPress || _list.MovedDuringLastPointerInteraction)
+                if (_modifiedPress || _list.MovedDuringLastPointerInteraction)
                     e.Handled = ApplyPointerSelection(e.KeyModifiers);
             }, RoutingStrategies.Tunnel, true);
             // Cleared when capture is lost or the list detaches, so a modifier from an unfinished
             // press never applies to a later release.
-            _list.PointerCaptureLost += (_, _) => modifiedPress = false;
-            _list.DetachedFromVisualTree += (_, _) => modifiedPress = false;
+            _list.PointerCaptureLost += (_, _) => _modifiedPress = false;
+            _list.DetachedFromVisualTree += (_, _) => _modifiedPress = false;
             AutomationProperties.SetHelpText(_list, "Click focuses a row. Ctrl or Command-click toggles a real row mark. Shift-click or Shift with arrows, Home, End or Page keys marks the captured table range. Accounting groups require explicit Mark current members; the review basket stays separate.");
             _list.AddHandler(InputElement.PointerPressedEvent, (_, e) =>
             {
-                // Only a single left press sets the flag. The second press of a double-click keeps
-                // the value from the first press.
+                // Tunnel with handled events, so the flag is set before the row handles the press
+                // and the list selects it. Only a single left press sets the flag. The second
+                // press of a double-click keeps the value from the first press.
                 if (e.GetCurrentPoint(_list).Properties.IsLeftButtonPressed && e.ClickCount == 1)
-                    modifiedPress = (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Shift)) != 0;
-            }, RoutingStrategies.Bubble, false);
+                    _modifiedPress = (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Shift)) != 0;
+            }, RoutingStrategies.Tunnel, true);
             _list.AddHandler(InputElement.KeyDownEvent, (_, e) =>
             {
-                // Escape cancels session work only when nothing handled it earlier. Any other key
-                // goes to selection first, and tree keys only when selection declined it.
-                if (e.Key == Key.Escape && !e.Handled)
-                    e.Handled = CancelSessionWork();
+                // Escape cancels session work on the way up, only when nothing handled it earlier.
+                // Any other key goes to selection on the way down, before the list moves its own
+                // selection, and tree keys only when selection declined it.
+                if (e.Key == Key.Escape)
+                {
+                    if (e.Route == RoutingStrategies.Bubble && !e.Handled) e.Handled = CancelSessionWork();
+                }
                 else
                     e.Handled = SelectionKey(e) || _window.FlowRight(e.Key) is { } right && TreeKey(right);
-            }, RoutingStrategies.Bubble, false);
+            }, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, false);
         }
 
         private void AddAlwaysShowOptions()

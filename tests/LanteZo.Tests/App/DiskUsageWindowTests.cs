@@ -1,13 +1,16 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LanteZo.App.Controls.DiskSpace;
 using LanteZo.App.Services;
 using LanteZo.App.Views;
+using LanteZo.Core.Analysis;
 using Xunit;
 
 namespace LanteZo.Tests.App;
@@ -122,6 +125,46 @@ public sealed class DiskUsageWindowTests : IDisposable
             grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "No grouping");
             await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "big.bin" && t.IsEffectivelyVisible);
             await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Refresh branch") && b.IsEffectivelyEnabled);
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task CtrlAndShiftClicksAndShiftArrowsMarkTableRows()
+    {
+        var (main, disk) = await OpenAndScanAsync(Tree(), "File paths: 4");
+        try
+        {
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.Items.OfType<object>().Any(item => item.ToString() == "No grouping"));
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "No grouping");
+            var table = await DesktopStartTests.Find<AnalysisTreeTable>(disk, t => t.IsEffectivelyVisible);
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "one.dat" && t.IsEffectivelyVisible);
+            int Marked() => table.GetVisualDescendants().OfType<CheckBox>().Count(c => c.IsChecked == true);
+            void Press(string name, RawInputModifiers modifiers)
+            {
+                var point = table.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == name).TranslatePoint(new Point(2, 2), disk)!.Value;
+                disk.MouseDown(point, MouseButton.Left, modifiers);
+                disk.MouseUp(point, MouseButton.Left, modifiers);
+                Dispatcher.UIThread.RunJobs();
+            }
+            // Rows by size: big.bin, a, one.dat. A click focuses big.bin and marks nothing; a
+            // Shift-click on one.dat marks the three rows from big.bin to it.
+            Press("big.bin", RawInputModifiers.None);
+            Assert.Equal(0, Marked());
+            Press("one.dat", RawInputModifiers.Shift);
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Marked rows: 3.", StringComparison.Ordinal) == true);
+            Assert.Equal(3, Marked());
+            // Ctrl-click takes big.bin's mark away; Shift+Down from it marks big.bin and a.
+            Press("big.bin", RawInputModifiers.Control);
+            Assert.Equal(2, Marked());
+            disk.KeyPress(Key.Down, RawInputModifiers.Shift, PhysicalKey.ArrowDown, null);
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Marked rows: 2.", StringComparison.Ordinal) == true);
+            Assert.Equal(3, Marked());
+            // A plain Down goes on from a to one.dat and marks nothing.
+            disk.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("one.dat", (table.SelectedItem as AnalysisTreeItem)?.Name);
+            Assert.Equal(3, Marked());
         }
         finally { disk.ForceClose(); main.Close(); }
     }
