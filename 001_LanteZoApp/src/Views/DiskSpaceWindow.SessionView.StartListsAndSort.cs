@@ -119,7 +119,7 @@ public sealed partial class DiskSpaceWindow : Window
                 {
                     if (e.Route == RoutingStrategies.Bubble && !e.Handled) e.Handled = CancelSessionWork();
                 }
-                else
+                else if (e.Route == RoutingStrategies.Tunnel)
                     e.Handled = SelectionKey(e) || _window.FlowRight(e.Key) is { } right && TreeKey(right);
             }, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, false);
         }
