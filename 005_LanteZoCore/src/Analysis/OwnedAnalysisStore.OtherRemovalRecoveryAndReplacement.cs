@@ -194,7 +194,8 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             {
                 case OwnedAnalysisRecoveryAction.FinishIncoming:
                 {
-                    var selected = review.IncomingProof;
+                    var selected = OwnedAnalysisReplacementRecoveryReview.IsIncoming(review.OriginalProof, pending) ? review.OriginalProof
+                        : review.IncomingProof;
                     await AnalysisIo.Run(_io, _device, token =>
                     {
                         token.ThrowIfCancellationRequested();
@@ -203,9 +204,9 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                         work.MutationAttempted = true;
                         if (work.CurrentMetadata is not null) { work.CurrentMetadata.RemoveOwned(); work.CloseCurrentMetadata(); }
                         token.ThrowIfCancellationRequested();
-                        if (OwnedAnalysisReplacementRecoveryReview.IsIncoming(review.OriginalProof, pending))
-                        { work.Files[2]!.ReplaceOwned(work.Files[0]!); work.CloseFile(0); work.CloseFile(2); work.MainConfirmed = true; }
-                        else if (OwnedAnalysisReplacementRecoveryReview.IsOld(review.OriginalProof, pending))
+                        if (OwnedAnalysisReplacementRecoveryReview.IsOld(review.OriginalProof, pending))
+                        { work.Files[1]!.ReplaceOwned(work.Files[0]!); work.CloseFile(0); work.CloseFile(1); work.MainConfirmed = true; }
+                        else if (OwnedAnalysisReplacementRecoveryReview.IsIncoming(review.OriginalProof, pending))
                         { work.CloseFile(0); work.MainConfirmed = true; }
                         return true;
                     }, cancellation).ConfigureAwait(false);
@@ -244,7 +245,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                     // the reviewed inspection. The receipt comes from that match.
                     using (var privateDirectory = data.Store.BorrowDirectory())
                     {
-                        var current = privateDirectory.OpenRead(review.Incoming.Name);
+                        using var current = privateDirectory.OpenRead(review.Original.Name);
                         AnalysisInventoryReceipt.Read(current);
                         AnalysisIdentityPair.Verify(current);
                         if (!AnalysisReceiptMatcher.TryMatch(selected.Inspection, AnalysisCanonicalInventoryBytes.From(current,
@@ -261,9 +262,9 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                     {
                         token.ThrowIfCancellationRequested();
                         work.MutationAttempted = true;
-                        if (OwnedAnalysisReplacementRecoveryReview.IsOld(review.OriginalProof, pending))
-                        { work.Files[1]!.ReplaceOwned(work.Files[0]!); work.CloseFile(0); work.CloseFile(1); work.MainConfirmed = true; }
-                        else if (OwnedAnalysisReplacementRecoveryReview.IsIncoming(review.OriginalProof, pending))
+                        if (OwnedAnalysisReplacementRecoveryReview.IsIncoming(review.OriginalProof, pending))
+                        { work.Files[2]!.ReplaceOwned(work.Files[0]!); work.CloseFile(0); work.CloseFile(2); work.MainConfirmed = true; }
+                        else if (OwnedAnalysisReplacementRecoveryReview.IsOld(review.OriginalProof, pending))
                         { work.CloseFile(0); work.MainConfirmed = true; }
                         return true;
                     }, cancellation).ConfigureAwait(false);
@@ -313,57 +314,65 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
             { return AnalysisPrivateInventoryStore.BeginDatasetWrite(data.Store.BorrowDirectory(), name, token); }
             return AnalysisPrivateInventoryStore.BeginReplacementWrite(data.Store.BorrowDirectory(), name, token);
         }, cancellation).ConfigureAwait(false);
-        bool named = false;
-        AnalysisPrivateFile published = default!;
-        // The buffer is 1 << 20 = 1,048,576 bytes.
-        byte[] buffer = new byte[1 << 20];
-        // Exactly expected.Bytes are copied, with each read capped at the remainder. For 2,500,000
-        // bytes the reads are 1,048,576, then 1,048,576, then 402,848.
-        for (long copied = 0; copied < expected.Bytes;)
+        try
         {
-            copied += await AnalysisIo.Run(_io, _device, token =>
+            bool named = false;
+            AnalysisPrivateFile published = default!;
+            // The buffer is 1 << 20 = 1,048,576 bytes.
+            byte[] buffer = new byte[1 << 20];
+            // Exactly expected.Bytes are copied, with each read capped at the remainder. For 2,500,000
+            // bytes the reads are 1,048,576, then 1,048,576, then 402,848.
+            for (long copied = 0; copied < expected.Bytes;)
+            {
+                copied += await AnalysisIo.Run(_io, _device, token =>
+                {
+                    token.ThrowIfCancellationRequested();
+                    // The source is verified before every chunk, so a swapped object stops the copy
+                    // partway.
+                    source.Verify();
+                    int read = source.Stream.Read(buffer.AsSpan(0, (int)Math.Min(buffer.Length, expected.Bytes - copied)));
+                    // A zero read means the source is shorter than expected. Without this the loop
+                    // would never end.
+                    if (read == 0) { throw new InvalidDataException("The previous inventory ended during recovery copying."); }
+                    output.Stream.Write(buffer.AsSpan(0, read));
+                    output.FlushBatch();
+                    return read;
+                }, cancellation).ConfigureAwait(false);
+            }
+            await AnalysisIo.Run(_io, _device, token =>
             {
                 token.ThrowIfCancellationRequested();
-                // The source is verified before every chunk, so a swapped object stops the copy
-                // partway.
-                source.Verify();
-                int read = source.Stream.Read(buffer.AsSpan(0, (int)Math.Min(buffer.Length, expected.Bytes - copied)));
-                // A zero read means the source is shorter than expected. Without this the loop
-                // would never end.
-                if (read == 0) { throw new InvalidDataException("The previous inventory ended during recovery copying."); }
-                output.Stream.Write(buffer.AsSpan(0, read));
-                output.FlushBatch();
-                return read;
-            }, cancellation).ConfigureAwait(false);
-        }
-        await AnalysisIo.Run(_io, _device, token =>
-        {
-            token.ThrowIfCancellationRequested();
-            // Prepare and publish run as separate worker calls. The name is taken only by
-            // PublishPrepared.
-            output.Prepare();
-            return true;
-        }, cancellation).ConfigureAwait(false);
-        string identity = await AnalysisIo.Run(_io, _device, token =>
-        {
-            output.PublishPrepared(expected.Id, token);
-            named = true;
-            return output.PublishedIdentity;
-        }, cancellation).ConfigureAwait(false);
-        await AnalysisIo.Run(_io, _device, token =>
-        {
-            using (AnalysisPrivateDirectory directory = data.Store.BorrowDirectory())
-            {
-                // The name is reopened and its identity compared with what publication returned.
-                // On a mismatch the current occupant is left in place.
-                published = directory.OpenReplacementFile(name);
-                if (published.Identity != identity)
-                { throw new IOException("The published recovery name was substituted. Its current occupant was preserved."); }
+                // Prepare and publish run as separate worker calls. The name is taken only by
+                // PublishPrepared.
+                output.Prepare();
                 return true;
-            }
-        }, cancellation).ConfigureAwait(false);
-        // The caller owns the returned handle.
-        return published;
+            }, cancellation).ConfigureAwait(false);
+            string identity = await AnalysisIo.Run(_io, _device, token =>
+            {
+                output.PublishPrepared(expected.Id, token);
+                named = true;
+                return output.PublishedIdentity;
+            }, cancellation).ConfigureAwait(false);
+            await AnalysisIo.Run(_io, _device, token =>
+            {
+                using (AnalysisPrivateDirectory directory = data.Store.BorrowDirectory())
+                {
+                    // The name is reopened and its identity compared with what publication returned.
+                    // On a mismatch the current occupant is left in place.
+                    published = directory.OpenReplacementFile(name);
+                    if (published.Identity != identity)
+                    { throw new IOException("The published recovery name was substituted. Its current occupant was preserved."); }
+                    return true;
+                }
+            }, cancellation).ConfigureAwait(false);
+            // The caller owns the returned handle.
+            return published;
+        }
+        finally
+        {
+            // The write handle is released whether the copy completed or failed.
+            await AnalysisIo.ReleaseScratchAsync(_io, _device, output).ConfigureAwait(false);
+        }
     }
 
     private async Task<AnalysisPrivateInventoryStore.DatasetRead> openRecoveryReadAsync(Contents data, string name,
