@@ -83,8 +83,8 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                 secondary = secondary is null ? cleanup : new AggregateException(secondary, cleanup);
             }
         }
-        // A cleanup failure is rethrown ahead of the original failure.
-        if (secondary is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(secondary).Throw();
+        // A cleanup failure is joined with the original failure rather than replacing it.
+        if (secondary is not null) primary = primary is Exception first ? new AggregateException(first, secondary) : secondary;
         if (primary is Exception failure) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
         // Not reached, since success returns and every failure sets primary.
         throw new InvalidOperationException();
