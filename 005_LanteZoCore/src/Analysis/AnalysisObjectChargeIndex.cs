@@ -440,7 +440,7 @@ public sealed class AnalysisObjectChargeIndex : IAsyncDisposable
                     var path = _graph.ReadPathRowRecord(_graph.ReadIndex(AliasIndex, _aliases.First + _alias++, token).Value, token);
                     var node = path.Node;
                     // Non-file and policy-excluded paths add nothing to the group.
-                    if (node is null || node.Kind is not AnalysisKind.File || !node.IncludedByPolicy) return PathBytes(path.Node!);
+                    if (node is null || node.Kind is not AnalysisKind.File || !node.IncludedByPolicy) return node is null ? ItemBytes : PathBytes(node);
                     if (_first is null)
                     {
                         _first = _current!;
