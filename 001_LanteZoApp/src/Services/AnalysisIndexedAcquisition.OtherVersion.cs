@@ -1,19 +1,27 @@
 // Another version of the indexed acquisition, moved unchanged out of AnalysisIndexedAcquisition.cs,
-// .Preparation.cs and .PrimaryReadsAndCandidates.cs and left out of the build (see the LeftOut group of LanteZo.App.csproj). Each
-// member here has a current-version twin in the build that its callers now use:
+// .Preparation.cs, .PrimaryReadsAndCandidates.cs, .SourceChecks.cs, .ReviewedCopy.cs and .BranchSelection.cs and left
+// out of the build (see the LeftOut group of LanteZo.App.csproj). Each member here has a current-version twin in the
+// build that its callers now use:
 //   CaptureBranchAsync/ReadBranchSelectionAsync -> ResolveBranchAsync (.Rebuild) and GetBranchSelectionAsync (.BranchSelection);
 //   StartRuntimeChangeHintsAsync (observation leases) -> StartRuntimeChangeHintsAsync (AnalysisIndexedAcquisition.cs) over VerifyRoot (.WorkerReads);
 //   PrepareDuplicateReadPlanAsync (session topology readers) -> PrepareDuplicateReadPlanAsync (.ReadPlansAndRefresh);
 //   ExecuteDuplicateReadAsync/ReadPrimaryAsync (capture sources, copied proofs) -> ExecuteDuplicateReadAsync (.Preparation);
 //   PrepareRescanAsync (rescan factory tokens, durability) -> RefreshAsync (.ReadPlansAndRefresh);
 //   PrepareReviewedCopyAsync (copy plans and provider hand-off) -> PrepareReviewedCopyAsync (.CopyAndRecipeStaging);
-//   QualifyRecipeStagingAsync (single staged candidate) -> QualifyRecipeStagingAsync (.CopyAndRecipeStaging).
+//   ReviewedCopySource (class over a ReviewedCopyItem) -> ReviewedCopySource (.ReviewedCopy);
+//   QualifyRecipeStagingAsync (single staged candidate) -> QualifyRecipeStagingAsync (.CopyAndRecipeStaging);
+//   CandidateBinding (record) -> CandidateBinding (.PrimaryReadsAndCandidates);
+//   CandidateCheck -> the same enum in .PrimaryReadsAndCandidates;
+//   ReviewedCopy.SubmitAsync (revalidates and refreshes each source, submits by destination) -> ReviewedCopy.SubmitAsync (.ReviewedCopy).
 // They are built on members no part has (AnalysisSession.Topology, CaptureAsync, AcquireRescanFactory,
-// PersistenceCombined, AnalysisScanDurability, ReviewedCopyPlan, AnalysisPathMetadata.Segment ...).
+// PersistenceCombined, AnalysisScanDurability, ReviewedCopyPlan, AnalysisPathMetadata.Segment, ReviewedCopyItem,
+// ReviewedNtfsCopy.RevalidateAsync, ReviewedCopyResources.RefreshFile, DeviceIoStoppedException ...).
 using System.Collections.Immutable;
 using System.Globalization;
 using LanteZo.Core.Analysis;
 using LanteZo.Core.FileSystem;
+using LanteZo.Core.Jobs;
+using LanteZo.Core.Resources;
 using LanteZo.Core.Threading;
 using LanteZo.Platform.Windows;
 using LanteZo.Platform.Windows.Analysis;
@@ -456,6 +464,24 @@ internal sealed partial class AnalysisIndexedAcquisition
     }
 
     // From AnalysisIndexedAcquisition.PrimaryReadsAndCandidates.cs.
+    private sealed class ReviewedCopySource
+    {
+        public ReviewedCopySource(string device, ItemRef reference, WindowsAnalysisBackend backend,
+            ReviewedCopyItem item)
+        {
+            Device = device;
+            Reference = reference;
+            Backend = backend;
+            Item = item;
+        }
+
+        public string Device { get; }
+        public ItemRef Reference { get; }
+        public WindowsAnalysisBackend Backend { get; }
+        public ReviewedCopyItem Item { get; }
+    }
+
+    // From AnalysisIndexedAcquisition.PrimaryReadsAndCandidates.cs.
     /// <summary>Reopens file roots, validates both immutable samples, and binds the current <see cref="SessionIdentity"/>.</summary>
     internal async Task<AnalysisRecipeStaging> QualifyRecipeStagingAsync(
         AnalysisRecipePreview preview,
@@ -498,5 +524,77 @@ internal sealed partial class AnalysisIndexedAcquisition
             }
         }
         throw new InvalidOperationException("No selected candidate is safe to save against the current source.");
+    }
+
+    // From AnalysisIndexedAcquisition.ReviewedCopy.cs.
+    private sealed record CandidateBinding(
+        RootBinding Root,
+        AnalysisPathMetadata Leaf,
+        AnalysisBranchComponent RootDirectory,
+        AnalysisBranchComponent[] Parents);
+
+    // From AnalysisIndexedAcquisition.BranchSelection.cs.
+   enum CandidateCheck { Qualified, Protected, Unavailable }
+
+    // From AnalysisIndexedAcquisition.SourceChecks.cs.
+    internal sealed partial class ReviewedCopy : IAsyncDisposable
+    {
+		/// <summary>
+		/// Copies the selected staged sources to the destination as a job.
+		/// </summary>
+		internal async Task<Job> SubmitAsync(
+			ImmutableHashSet<ulong> included,
+			CancellationToken cancellation)
+		{
+			await RequireCurrentRevisionAsync(cancellation).ConfigureAwait(false);
+			var resources = _resources ?? throw new ObjectDisposedException(nameof(ReviewedCopy));
+			var eligible = included
+				.Select(id => resources.Sources[id])
+				.ToImmutableArray();
+			// Every source is revalidated before the job starts, so one stale source aborts the
+			// whole copy with nothing written.
+			foreach (var source in eligible)
+			{
+				await source.Binding.RevalidateAsync(cancellation).ConfigureAwait(false);
+				resources.RefreshFile(source.Binding.Path, source.Binding.TotalBytes, false);
+			}
+			// An empty selection still passes the revision check and produces a job with no
+			// entries.
+			if (eligible.Length == 0)
+			{
+				return _runtime._services.Jobs.CreateReviewedAnalysisCopy(
+					Destination,
+					[]);
+			}
+			var entries = eligible
+				.Select(item => new ReviewedAnalysisCopyEntry(
+					item.Reference,
+					item.Binding.TotalBytes))
+				.ToImmutableArray();
+			try
+			{
+				return await _runtime._services.Jobs.SubmitReviewedAnalysisCopyAsync(
+					entries,
+					Destination,
+					(index, token) => resources.CopyAsync(eligible[index], token),
+					cancellation).ConfigureAwait(false);
+			}
+			catch (DeviceIoStoppedException error)
+			{
+				// CancellationToken.None keeps a cancelled caller from skipping the wait for user
+				// device I/O before the rethrow.
+				await _runtime._analysis.WaitForUserDeviceIoAsync(CancellationToken.None)
+					.ConfigureAwait(false);
+				throw new InvalidOperationException(error.Decision.Message, error);
+			}
+			catch (Exception error)
+			{
+				await _runtime._analysis.WaitForUserDeviceIoAsync(CancellationToken.None)
+					.ConfigureAwait(false);
+				throw new InvalidOperationException(
+					"Selected analysis files could not be copied; the destination may contain partial output.",
+					error);
+			}
+		}
     }
 }

@@ -244,7 +244,7 @@ internal sealed partial class AnalysisIndexedAcquisition : IAsyncDisposable
 		}
 
 		/// <summary>
-		/// Exchange makes disposal run once; afterwards SubmitAsync throws ObjectDisposedException.
+		/// Exchange makes disposal run once; afterwards SubmitAsync throws InvalidOperationException.
 		/// </summary>
 		public ValueTask DisposeAsync() =>
 			Interlocked.Exchange(ref _resources, null)?.DisposeAsync() ?? ValueTask.CompletedTask;
