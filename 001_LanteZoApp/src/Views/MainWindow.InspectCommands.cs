@@ -154,7 +154,8 @@ public sealed partial class MainWindow
         var job = vm.Services.Jobs.Submit(new JobRequest
         {
             Kind = JobKind.Attributes, Sources = items,
-            Attributes = new AttributeChangeSet(set, clear, modifiedUtc, null, recursive.IsChecked == true),
+            Attributes = new AttributeChangeSet(set, clear, modifiedUtc, null, recursive.IsChecked == true)
+                { Expected = current & (FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System | FileAttributes.Archive) },
             Description = "Change attributes of " + SelectionSummary(items),
         });
         vm.Notify(job.Title + " started.");

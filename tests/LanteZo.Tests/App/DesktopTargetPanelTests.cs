@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using LanteZo.App.Controls;
 using LanteZo.App.Services;
 using LanteZo.App.Views;
+using LanteZo.Core.Jobs;
 using LanteZo.Core.Listing;
 using Xunit;
 using static LanteZo.Tests.App.DesktopStartTests;
@@ -16,7 +17,7 @@ namespace LanteZo.Tests.App;
 
 /// <summary>
 /// In the desktop window: copy to the chosen target panel, the dialogs that say why they
-/// refuse a name or a time, the key shown beside Rename, and Escape in Settings.
+/// refuse a name or a time, a time set on a read-only file, the key shown beside Rename, and Escape in Settings.
 /// </summary>
 public sealed class DesktopTargetPanelTests : IDisposable
 {
@@ -100,6 +101,26 @@ public sealed class DesktopTargetPanelTests : IDisposable
             Assert.True(window.Model.Dialogs.IsOpen);
             Assert.Empty(window.Model.Services.Jobs.Jobs);
             Assert.Equal(before, File.GetLastWriteTimeUtc(Path.Join(Left, "report.txt")));
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AModifiedTimeIsSetOnAReadOnlyFileThatKeepsItsAttributes()
+    {
+        var window = await OpenAsync("report.txt");
+        string path = Path.Join(Left, "report.txt");
+        new FileInfo(path).IsReadOnly = true;
+        try
+        {
+            window.Model.Execute("file.attributes");
+            var time = await Find<TextBox>(window, box => box.Text?.Length == 19);
+            time.Text = "2020-05-06 07:08:09";
+            await Press(window, "Apply");
+            await Until(() => window.Model.Services.Jobs.Jobs is [{ FinishedUtc: not null }], () => window.Model.LastNotification?.Message ?? "");
+            Assert.Equal(JobState.Succeeded, window.Model.Services.Jobs.Jobs[0].State);
+            Assert.Equal(new DateTime(2020, 5, 6, 7, 8, 9), File.GetLastWriteTime(path));
+            Assert.True(new FileInfo(path).IsReadOnly);
         }
         finally { window.Close(); }
     }
