@@ -176,9 +176,10 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                             : directory.OpenReplacementFile(proofs[index].Display.Name);
                         MatchRecoveryObject(work.Files[index]!, proofs[index]);
                     }
-                work.Marker = directory.OpenMaintenance(marker);
+                // The copy reads the reviewed file held above, as a second open of it is refused
+                // while that hold lasts.
                 if (action == OwnedAnalysisRecoveryAction.CopyPrevious)
-                    work.CopySource = directory.OpenRead(review.CopySource!.Name);
+                    work.CopySource = work.Files[Array.FindIndex(proofs, proof => proof.Display == review.CopySource)];
                 return true;
             }, cancellation).ConfigureAwait(false);
 
@@ -216,6 +217,10 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                     RequireCatalog(data, review.CatalogId, cancellation);
                     var selected = SelectRecovery(data, pending.OperationId, cancellation);
                     VerifyRecoveryObjects(data, selected, marker, review, proofs, false);
+                    // The marker is held only after the last catalog read, which could not read it
+                    // while held.
+                    using var directory = data.Store.BorrowDirectory();
+                    work.Marker = directory.OpenMaintenance(marker);
                     return true;
                 }, cancellation).ConfigureAwait(false);
                 if (action == OwnedAnalysisRecoveryAction.Restore)

@@ -107,6 +107,57 @@ public class AnalysisTests
         }
         finally { Directory.Delete(root, recursive: true); }
     }
+
+    [Fact]
+    public async Task AStoppedReplacementIsCopiedAndThenRestored()
+    {
+        var root = Directory.CreateTempSubdirectory("lantezo-recovery-").FullName;
+        try
+        {
+            using var io = new DeviceIoScheduler();
+            var (data, operation, kept) = await StoppedReplacementAsync(io, root);
+            await using var owned = await OwnedAnalysisStore.OpenAsync(io, PathUtil.GetDeviceKey(root), () => new UnixAnalysisPrivateDirectory(root, "data"));
+            // The copy reads the previous version the review holds; the restore holds the pending record once the catalog is read.
+            var copied = await owned.RecoverReplacementAsync(await owned.PrepareReplacementRecoveryAsync(operation), OwnedAnalysisRecoveryAction.CopyPrevious, "copy.fcdsa");
+            Assert.Equal(OwnedAnalysisRecoveryState.CopiedPrevious, copied.State);
+            Assert.Equal(kept, File.ReadAllBytes(Path.Combine(data, "copy.fcdsa")));
+            var restored = await owned.RecoverReplacementAsync(await owned.PrepareReplacementRecoveryAsync(operation), OwnedAnalysisRecoveryAction.Restore);
+            Assert.Equal(OwnedAnalysisRecoveryState.Restored, restored.State);
+            Assert.Equal(kept, File.ReadAllBytes(Path.Combine(data, "kept.fcdsa")));
+        }
+        finally { Directory.Delete(root, recursive: true); }
+    }
+
+    /// <summary>
+    /// kept.fcdsa replaced by a second save of one scan and stopped with the name empty: its entry under the pending
+    /// name, both versions under their copies' names. Returns the folder, the operation and the previous version's bytes.
+    /// </summary>
+    private static async Task<(string Data, Guid Operation, byte[] Kept)> StoppedReplacementAsync(DeviceIoScheduler io, string root)
+    {
+        var scan = Directory.CreateDirectory(Path.Combine(root, "scan")).FullName;
+        File.WriteAllText(Path.Combine(scan, "one.bin"), "one");
+        var source = await AnalysisIo.Run(io, new AnalysisIoDevices(PathUtil.GetDeviceKey(scan)), _ => new UnixAnalysisBackend(scan));
+        using var session = new AnalysisCoordinator(io).Start([source]);
+        await session.Completion.WaitAsync(TimeSpan.FromSeconds(60));
+        var snapshot = session.Snapshot();
+        Guid previous = Guid.NewGuid(), incoming = Guid.NewGuid(), operation = Guid.NewGuid(), catalog;
+        using (var store = new AnalysisPrivateInventoryStore(new UnixAnalysisPrivateDirectory(root, "data"), false))
+        {
+            new AnalysisPrivateProfileState(store).LoadOrCreate();
+            var saved = new AnalysisSavedCatalog(store);
+            var view = AnalysisSavedCatalog.ViewForInventory(snapshot, AnalysisSavedView.Default);
+            saved.SaveNew("kept.fcdsa", snapshot, previous, view);
+            saved.SaveNew("next.fcdsa", snapshot, incoming, view);
+            catalog = saved.ReadIdentity(default);
+        }
+        string data = Path.Combine(root, "data");
+        var kept = File.ReadAllBytes(Path.Combine(data, "kept.fcdsa"));
+        File.Move(Path.Combine(data, AnalysisPrivateNames.CatalogEntry(catalog, previous)), Path.Combine(data, AnalysisPrivateNames.PendingReplacement(catalog, previous, incoming, operation)));
+        File.Delete(Path.Combine(data, AnalysisPrivateNames.CatalogEntry(catalog, incoming)));
+        File.Move(Path.Combine(data, "kept.fcdsa"), Path.Combine(data, AnalysisPrivateNames.ReplacementPrevious(previous, operation)));
+        File.Move(Path.Combine(data, "next.fcdsa"), Path.Combine(data, AnalysisPrivateNames.ReplacementIncoming(incoming, operation)));
+        return (data, operation, kept);
+    }
 }
 
 /// <summary>The memory budget every analysis store shares is filled here: nothing runs beside it.</summary>
