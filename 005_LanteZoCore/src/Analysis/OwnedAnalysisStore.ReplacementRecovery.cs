@@ -299,6 +299,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                     // dataset's name before the replacement copies are retired.
                     if (!review.Original.Present)
                     {
+                        work.MutationAttempted = true;
                         work.Copied = await CopyRecoveryPayloadAsync(
                             data, work.Files[1]!, review.IncomingProof.Inspection!,
                             pending.Previous.Name, cancellation).ConfigureAwait(false);

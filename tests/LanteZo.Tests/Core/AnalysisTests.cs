@@ -128,6 +128,27 @@ public class AnalysisTests
         finally { Directory.Delete(root, recursive: true); }
     }
 
+    [Fact]
+    public async Task ACancelAfterTheIncomingCopyTakesTheEmptyNameIsReportedInterrupted()
+    {
+        var root = Directory.CreateTempSubdirectory("lantezo-recovery-").FullName;
+        try
+        {
+            using var io = new DeviceIoScheduler();
+            var (data, operation, _) = await StoppedReplacementAsync(io, root);
+            using var cancel = new CancellationTokenSource();
+            await using var owned = await OwnedAnalysisStore.OpenAsync(io, PathUtil.GetDeviceKey(root),
+                () => new CancelOnOpen(new UnixAnalysisPrivateDirectory(root, "data"), "kept.fcdsa", cancel));
+            var review = await owned.PrepareReplacementRecoveryAsync(operation);
+            // Confirmed, and cancelled once the incoming copy holds the empty name, before that copy is checked.
+            var error = await Assert.ThrowsAsync<OwnedAnalysisRecoveryException>(
+                () => owned.RecoverReplacementAsync(review, OwnedAnalysisRecoveryAction.FinishIncoming, null, cancel.Token));
+            Assert.Equal(OwnedAnalysisRecoveryState.Interrupted, error.Outcome.State);
+            Assert.True(File.Exists(Path.Combine(data, "kept.fcdsa")));
+        }
+        finally { Directory.Delete(root, recursive: true); }
+    }
+
     /// <summary>
     /// kept.fcdsa replaced by a second save of one scan and stopped with the name empty: its entry under the pending
     /// name, both versions under their copies' names. Returns the folder, the operation and the previous version's bytes.
@@ -157,6 +178,24 @@ public class AnalysisTests
         File.Move(Path.Combine(data, "kept.fcdsa"), Path.Combine(data, AnalysisPrivateNames.ReplacementPrevious(previous, operation)));
         File.Move(Path.Combine(data, "next.fcdsa"), Path.Combine(data, AnalysisPrivateNames.ReplacementIncoming(incoming, operation)));
         return (data, operation, kept);
+    }
+
+    /// <summary>The private directory, cancelled as the user would once the name is opened for maintenance.</summary>
+    private sealed class CancelOnOpen(AnalysisPrivateDirectory inner, string name, CancellationTokenSource cancel) : AnalysisPrivateDirectory
+    {
+        internal override void Verify() => inner.Verify();
+        internal override (UInt128 BudgetBytes, UInt128 AvailableBytes) Space() => inner.Space();
+        internal override AnalysisPrivateFile CreateStaging() => inner.CreateStaging();
+        internal override AnalysisPrivateScratchFile CreateScratch() => inner.CreateScratch();
+        internal override AnalysisPrivateFile OpenRead(string file) => inner.OpenRead(file);
+        internal override AnalysisPrivateFile OpenReplacementFile(string file) => inner.OpenReplacementFile(file);
+        internal override string[] Entries(CancellationToken cancellation) => inner.Entries(cancellation);
+        internal override AnalysisPrivateFile OpenMaintenance(string file)
+        {
+            if (file == name) cancel.Cancel();
+            return inner.OpenMaintenance(file);
+        }
+        public override void Dispose() => inner.Dispose();
     }
 }
 
