@@ -310,14 +310,6 @@ public sealed partial class DiskSpaceWindow
             // capture runs at a time.
             if (_disposed || _capturingMembers || _actualWork.HasUnconfirmedClose || _grouping is not { } view) return;
             CancelTableRange();
-            // With a focused entry, only that entry is marked, not the whole group.
-            if (_focus != 0)
-            {
-                try { _selection.MarkCaptured([_focus]); }
-                catch (InvalidOperationException ex) { _status.Text = ex.Message; }
-                RefreshSelection();
-                return;
-            }
             using var actualWork = _actualWork.Enter();
             using var cancel = CancellationTokenSource.CreateLinkedTokenSource(_selectionLifetime.Token);
             _memberCaptureCancel = cancel;

@@ -170,6 +170,29 @@ public sealed class DiskUsageWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task MarkCurrentMembersMarksTheWholeGroupWhileAMemberIsFocused()
+    {
+        var (main, disk) = await KeepHistoryAndScanTwiceAsync(Tree(), Path.Join(_root, "data"), "File paths: 4");
+        try
+        {
+            // A history entry opens in an indexed tab; there the .dat group is explored and one.dat focused.
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "No grouping");
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Filename extension");
+            var list = await DesktopStartTests.Find<ListBox>(disk, l => AutomationProperties.GetName(l) == "Captured entries" && l.IsEffectivelyVisible);
+            await DesktopStartTests.Until(() => list.Items.OfType<AnalysisDatasetGroup>().Any(g => g.Definition.Label == ".dat"));
+            list.SelectedItem = list.Items.OfType<AnalysisDatasetGroup>().Single(g => g.Definition.Label == ".dat");
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Explore group") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Until(() => list.Items.OfType<AnalysisDatasetGroupRow>().Count() == 3);
+            list.SelectedItem = list.Items.OfType<AnalysisDatasetGroupRow>().First();
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Mark current members") && b.IsEffectivelyEnabled));
+            // The button marks the group's three members, not just the focused one.
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Captured 3 real group members.", StringComparison.Ordinal) == true);
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task MarkedSameSizeFilesAreReviewedAsDuplicateCandidates()
     {
         var tree = Tree();
