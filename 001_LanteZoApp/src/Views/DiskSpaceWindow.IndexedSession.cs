@@ -183,7 +183,7 @@ public sealed partial class DiskSpaceWindow
                 }
             }, RoutingStrategies.Tunnel);
             var pressed = false;
-            var wired = false;
+            ListBoxItem? wired = null;
             IPointer? pointer = null;
             // Extends the range only to enabled rows that have a row model.
             void select(object? sender, PointerEventArgs e)
@@ -214,34 +214,34 @@ public sealed partial class DiskSpaceWindow
                 {
                     // Drop any earlier subscription before wiring again so only one PointerMoved
                     // handler is attached.
-                    if (wired) item.PointerMoved -= select;
+                    if (wired is not null) wired.PointerMoved -= select;
                     pointer = e.Pointer;
                     // Capturing the pointer keeps move events coming while dragging past the item.
                     // The select handler hit-tests the list, so the row under the pointer is the
                     // one selected.
                     pointer.Capture(item);
                     item.PointerMoved += select;
-                    wired = true;
+                    wired = item;
                     SelectToRow(row);
                 }
             }, RoutingStrategies.Bubble, handledEventsToo: true);
             _list.PointerCaptureLost += (_, _) =>
             {
-                if (!wired) return;
-                _list.GetVisualDescendants().OfType<ListBoxItem>().First().PointerMoved -= select;
+                if (wired is null) return;
+                wired.PointerMoved -= select;
                 pointer = null;
-                wired = false;
+                wired = null;
             };
             // Reapplied whenever the list is attached again. The call at the end covers a list
             // that is already attached.
             _list.AttachedToVisualTree += (_, _) => ConfigureIndexedRanges();
             _list.DetachedFromVisualTree += (_, _) =>
             {
-                if (wired)
+                if (wired is not null)
                 {
-                    _list.GetVisualDescendants().OfType<ListBoxItem>().First().PointerMoved -= select;
+                    wired.PointerMoved -= select;
                     pointer = null;
-                    wired = false;
+                    wired = null;
                 }
                 // Leaving the visual tree abandons any pending table range.
                 CancelTableRange();

@@ -193,6 +193,36 @@ public sealed class DiskUsageWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task AShiftDragRangeEndsWithItsPointerCapture()
+    {
+        var (main, disk) = await KeepHistoryAndScanTwiceAsync(Tree(), Path.Join(_root, "data"), "File paths: 4");
+        try
+        {
+            // A history entry opens in an indexed tab; its captured folder lists big.bin, a and one.dat.
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
+            var list = await DesktopStartTests.Find<ListBox>(disk, l => AutomationProperties.GetName(l) == "Captured entries" && l.IsEffectivelyVisible);
+            await DesktopStartTests.Until(() => list.ItemCount == 1);
+            list.SelectedIndex = 0;
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Explore folder") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Until(() => list.ItemCount == 3);
+            list.BringIntoView();
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "one.dat" && t.IsEffectivelyVisible);
+            int Marked() => list.GetVisualDescendants().OfType<CheckBox>().Count(c => c.IsChecked == true);
+            Point At(string name) => list.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == name).TranslatePoint(new Point(2, 2), disk)!.Value;
+            // A Shift press at the list's top released on one.dat marks the three rows; the release ends the capture.
+            disk.MouseDown(list.TranslatePoint(new Point(20, 5), disk)!.Value, MouseButton.Left, RawInputModifiers.Shift);
+            disk.MouseUp(At("one.dat"), MouseButton.Left, RawInputModifiers.Shift);
+            await DesktopStartTests.Until(() => Marked() == 3);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Clear marks") && b.IsEffectivelyEnabled));
+            // The range is over: the pointer passing over one.dat again marks nothing.
+            disk.MouseMove(At("one.dat"), RawInputModifiers.None);
+            for (int i = 0; i < 50; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
+            Assert.Equal(0, Marked());
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task MarkedSameSizeFilesAreReviewedAsDuplicateCandidates()
     {
         var tree = Tree();
