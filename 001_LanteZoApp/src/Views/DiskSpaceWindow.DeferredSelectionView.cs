@@ -99,6 +99,7 @@ public sealed partial class DiskSpaceWindow
                         token => AnalysisDuplicateEstimates.FromSnapshotAsync(source, marks, token),
                         lifetime,
                         "Working with captured observations. Cancel requests a stop and waits for outstanding work to finish.");
+                    if (estimate is null) return;
                     await _window.ShowDuplicateReviewAsync(
                         estimate, snapshot.Roots,
                         (id, token) => ReadRecipeMemoryPathAsync(snapshot, id, token),

@@ -118,7 +118,7 @@ public sealed partial class DiskSpaceWindow : Window
     // runtime is non-null here because openReadReview is only set by a button that exists when
     // examineContent is true, and that requires a runtime.
     var plan=await IndexedComparisonProgressAsync("Preparing content read review",cancellation=>runtime!.PrepareDuplicateReadPlanAsync(marks,cancellation),lifetime,"Working with captured observations. Cancel requests a stop and waits for outstanding work to finish.");
-    await CaptureReviewedPrimaryReadsAsync(plan,estimate.UnknownBytePaths,lifetime);
+    if(plan is not null)await CaptureReviewedPrimaryReadsAsync(plan,estimate.UnknownBytePaths,lifetime);
    }
   }
   finally{dialogLifetime.Dispose();}

@@ -39,6 +39,7 @@ public sealed partial class DiskSpaceWindow : Window
             "Reading a bounded preview from the reviewed live file. Cancel waits for the active read to finish.");
         // Stops before any dialog is built if cancellation arrived during the read.
         previewCancellation.Token.ThrowIfCancellationRequested();
+        if (preview is null) return;
         // A size of zero gets its own message. Otherwise a partial read shows, for example, "First
         // 4,096 of 10,000 bytes".
         var summary = preview.Item.Target.Bytes == 0

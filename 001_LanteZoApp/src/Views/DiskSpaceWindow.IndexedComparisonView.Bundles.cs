@@ -144,6 +144,7 @@ public sealed partial class DiskSpaceWindow : Window
                         throw new AnalysisPublicationUncertainException(completed.Name, failure);
                     }
                 }, token, "Working with captured observations. Cancel requests a stop and waits for outstanding work to finish.");
+                if (saved is null) return;
                 // After the awaits the view may have been disposed, so its controls are updated
                 // only while it is live.
                 if (!_disposed)

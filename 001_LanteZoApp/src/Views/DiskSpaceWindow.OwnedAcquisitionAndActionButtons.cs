@@ -267,6 +267,7 @@ public sealed partial class DiskSpaceWindow : Window
                 (item, itemToken) => owner.CapturePanelTargetAsync(revision, roots, item, read, itemToken)!), cancellation,
             "The results tab checks live files and folders before making file commands available.");
         cancellation.ThrowIfCancellationRequested();
+        if (result is null) return;
         // A missing handler and a handler that returns false are both reported as an unavailable
         // workspace.
         if (_closed || services.ShowAnalysisPanelFolder?.Invoke(result) != true)
@@ -306,6 +307,7 @@ public sealed partial class DiskSpaceWindow : Window
                 revision, path, token, selectFolder), cancellation,
             "LanteZo checks the selected entry before opening its current folder in the workspace.");
         cancellation.ThrowIfCancellationRequested();
+        if (target is null) return;
         // The same verified target either selects the folder itself or opens its current folder.
         Func<ItemRef, bool>? navigate = selectFolder
             ? services.SelectAnalysisPanelTarget
@@ -369,6 +371,7 @@ public sealed partial class DiskSpaceWindow : Window
         }
         else
             return null;
+        if (preview is null) return null;
         // Candidates from a different observation are never shown or staged against this one.
         if (!preview.Identity.Equals(identity))
             throw new InvalidOperationException("The preview belongs to another observation.");
@@ -399,6 +402,7 @@ public sealed partial class DiskSpaceWindow : Window
             return await prepared.ReadRecipesAsync(identity, roots, token);
         }, lifetime,
             "Working with captured observations. Cancel requests a stop and waits for outstanding work to finish.");
+        if (existing.IsDefault) return null;
         var choice = await AnalysisSavedRecipeDialog.ChooseAsync(_dialogs, existing, lifetime);
         // A null choice means cancel. An existing recipe is returned as is, without saving it
         // again.

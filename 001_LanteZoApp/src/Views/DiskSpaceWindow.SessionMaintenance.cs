@@ -279,6 +279,7 @@ public sealed partial class DiskSpaceWindow
                     "Estimating duplicate content reads",
                     comparisonToken => _source.EstimateDuplicatesAsync(marks, comparisonToken),
                     token, "Working with captured observations. Cancel requests a stop and waits for outstanding work to finish.");
+                if (estimate is null) return;
                 await _window.ShowDuplicateReviewAsync(
                     estimate, dataset.Roots, _source.ReadPathAsync,
                     dataset.Phase == AnalysisPhase.Current && !_actualWork.HasUnconfirmedClose

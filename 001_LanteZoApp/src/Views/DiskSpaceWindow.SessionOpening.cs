@@ -368,7 +368,7 @@ public sealed partial class DiskSpaceWindow : Window
                 TProgress value = await task;
                 if (value is IAsyncDisposable resource) await resource.DisposeAsync();
             }
-            catch (OperationCanceledException) when (!progress.Token.IsCancellationRequested) { }
+            catch (OperationCanceledException) when (progress.Token.IsCancellationRequested) { }
         }
     }
     private async Task DeleteIndexedComparisonAsync(AppServices services, string name, AnalysisViewWork owner, CancellationToken cancellation)
@@ -379,6 +379,7 @@ public sealed partial class DiskSpaceWindow : Window
                 "Checking saved comparison",
                 token => AnalysisOwnedStoreAccess.PrepareComparisonAsync(services, name, owner, token),
                 cancellation);
+            if (captured is null) return;
             OwnedAnalysisComparisonDeletionOutcome? outcome;
             try
             {
@@ -392,6 +393,7 @@ public sealed partial class DiskSpaceWindow : Window
             }
             finally { await captured.DisposeAsync(); }
             cancellation.ThrowIfCancellationRequested();
+            if (outcome is null) return;
             await ShowComparisonMaintenanceOutcomeAsync("Saved comparison", outcome.Detail, cancellation);
         }
         catch (OwnedAnalysisComparisonDeletionException error)

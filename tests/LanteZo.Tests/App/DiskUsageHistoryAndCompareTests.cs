@@ -107,6 +107,45 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task CancelingTheCheckOfASavedComparisonKeepsIt()
+    {
+        string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;
+        File.WriteAllBytes(Path.Join(tree, "one.dat"), new byte[8192]);
+        var (again, disk) = await _usage.KeepHistoryAndScanTwiceAsync(tree, Path.Join(_root, "data"), "File paths: 1");
+        using var busy = new ManualResetEventSlim();
+        Task? held = null;
+        try
+        {
+            (await Find<TabItem>(disk, t => Equals(t.Header, "tree"))).IsSelected = true;
+            await SaveAsync(disk);
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
+            int open = disk.SessionCount;
+            await CompareWithSavedAsync(disk);
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save named comparison…") && b.IsEffectivelyEnabled));
+            (await Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Comparison filename")).Text = "kept.fcdsc";
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save new comparison") && b.IsEffectivelyEnabled));
+            await Find<TextBlock>(disk, t => t.Text?.StartsWith("Saved kept.fcdsc", StringComparison.Ordinal) == true);
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => AutomationProperties.GetName(b) == "Close tree (comparison)"));
+            await Until(() => disk.SessionCount == open, () => disk.SessionCount + " analyses");
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open comparison…") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Browse saved comparisons")));
+            (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved comparisons" && c.ItemCount > 0)).SelectedIndex = 0;
+            // The profile's disk is busy with other analysis work, so the check waits; Cancel stops it.
+            held = await DiskUsageWindowTests.HoldProfileDiskAsync(again, busy);
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Delete selected comparison…") && b.IsEffectivelyEnabled));
+            await Find<TextBlock>(disk, t => t.Text == "Checking saved comparison");
+            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "_Cancel") && b.IsEffectivelyVisible));
+            busy.Set();
+            await held;
+            // Nothing was reviewed or deleted, and the tab takes the next command.
+            await Find<Button>(disk, b => Equals(b.Content, "Open comparison…") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled);
+            Assert.DoesNotContain(disk.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Delete saved comparison");
+            Assert.True(File.Exists(Path.Join(again.Model.Services.Paths.AnalysisSnapshotsDirectory, "kept.fcdsc")));
+        }
+        finally { busy.Set(); if (held is not null) await held; disk.ForceClose(); again.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task ALiveTabSavesAgainAfterASavedComparisonWasNotOpened()
     {
         string tree = Directory.CreateDirectory(Path.Join(_root, "tree")).FullName;

@@ -223,6 +223,31 @@ public sealed class DiskUsageWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task CancelingTheDuplicateEstimateOfAHistoryViewOpensNoReview()
+    {
+        var (main, disk) = await KeepHistoryAndScanTwiceAsync(Tree(), Path.Join(_root, "data"), "File paths: 4");
+        using var busy = new ManualResetEventSlim();
+        Task? held = null;
+        try
+        {
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Mark matching files in this scope") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Marked 4 matching file paths", StringComparison.Ordinal) == true);
+            // The profile's disk is busy with other analysis work, so the estimate waits; Cancel stops it.
+            held = await HoldProfileDiskAsync(main, busy);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review duplicate candidates") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Estimating duplicate content reads");
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "_Cancel") && b.IsEffectivelyVisible));
+            busy.Set();
+            await held;
+            // No review opens, and the view takes the next command.
+            await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review duplicate candidates") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled);
+            Assert.DoesNotContain(disk.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Duplicate review");
+        }
+        finally { busy.Set(); if (held is not null) await held; disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task MarkedSameSizeFilesAreReviewedAsDuplicateCandidates()
     {
         var tree = Tree();
@@ -317,6 +342,18 @@ public sealed class DiskUsageWindowTests : IDisposable
         await DesktopStartTests.Until(() => mark.Commands.Children.OfType<Button>().Any(b => Equals(b.Content, "Mark matching files in this scope") && b.IsEnabled));
         Click(mark.Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "Mark matching files in this scope")));
         await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Marked ", StringComparison.Ordinal) == true);
+    }
+
+    /// <summary>Takes the profile disk's turn for analysis work, as other analysis work does, and keeps it until
+    /// <paramref name="busy"/> is set; returns once the turn is held.</summary>
+    internal static async Task<Task> HoldProfileDiskAsync(MainWindow main, ManualResetEventSlim busy)
+    {
+        var services = main.Model.Services;
+        var started = new ManualResetEventSlim();
+        var held = AnalysisIo.Run(services.Io, new AnalysisIoDevices(LanteZo.Core.FileSystem.PathUtil.GetDeviceKey(services.Paths.AnalysisSnapshotsDirectory)),
+            _ => { started.Set(); return busy.Wait(30_000); });
+        await DesktopStartTests.Until(() => started.IsSet);
+        return held;
     }
 
     /// <summary>Compare… with the saved analysis as Previous, its one root mapped to the current root.</summary>
