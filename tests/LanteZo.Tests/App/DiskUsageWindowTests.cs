@@ -170,6 +170,84 @@ public sealed class DiskUsageWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task MarkCurrentMembersMarksTheWholeGroupWhileAMemberIsFocused()
+    {
+        var (main, disk) = await KeepHistoryAndScanTwiceAsync(Tree(), Path.Join(_root, "data"), "File paths: 4");
+        try
+        {
+            // A history entry opens in an indexed tab; there the .dat group is explored and one.dat focused.
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
+            var grouping = await DesktopStartTests.Find<ComboBox>(disk, c => c.IsEffectivelyVisible && c.SelectedItem?.ToString() == "No grouping");
+            grouping.SelectedItem = grouping.Items.OfType<object>().Single(item => item.ToString() == "Filename extension");
+            var list = await DesktopStartTests.Find<ListBox>(disk, l => AutomationProperties.GetName(l) == "Captured entries" && l.IsEffectivelyVisible);
+            await DesktopStartTests.Until(() => list.Items.OfType<AnalysisDatasetGroup>().Any(g => g.Definition.Label == ".dat"));
+            list.SelectedItem = list.Items.OfType<AnalysisDatasetGroup>().Single(g => g.Definition.Label == ".dat");
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Explore group") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Until(() => list.Items.OfType<AnalysisDatasetGroupRow>().Count() == 3);
+            list.SelectedItem = list.Items.OfType<AnalysisDatasetGroupRow>().First();
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Mark current members") && b.IsEffectivelyEnabled));
+            // The button marks the group's three members, not just the focused one.
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Captured 3 real group members.", StringComparison.Ordinal) == true);
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AShiftDragRangeEndsWithItsPointerCapture()
+    {
+        var (main, disk) = await KeepHistoryAndScanTwiceAsync(Tree(), Path.Join(_root, "data"), "File paths: 4");
+        try
+        {
+            // A history entry opens in an indexed tab; its captured folder lists big.bin, a and one.dat.
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
+            var list = await DesktopStartTests.Find<ListBox>(disk, l => AutomationProperties.GetName(l) == "Captured entries" && l.IsEffectivelyVisible);
+            await DesktopStartTests.Until(() => list.ItemCount == 1);
+            list.SelectedIndex = 0;
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Explore folder") && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Until(() => list.ItemCount == 3);
+            list.BringIntoView();
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "one.dat" && t.IsEffectivelyVisible);
+            int Marked() => list.GetVisualDescendants().OfType<CheckBox>().Count(c => c.IsChecked == true);
+            Point At(string name) => list.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == name).TranslatePoint(new Point(2, 2), disk)!.Value;
+            // A Shift press at the list's top released on one.dat marks the three rows; the release ends the capture.
+            disk.MouseDown(list.TranslatePoint(new Point(20, 5), disk)!.Value, MouseButton.Left, RawInputModifiers.Shift);
+            disk.MouseUp(At("one.dat"), MouseButton.Left, RawInputModifiers.Shift);
+            await DesktopStartTests.Until(() => Marked() == 3);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Clear marks") && b.IsEffectivelyEnabled));
+            // The range is over: the pointer passing over one.dat again marks nothing.
+            disk.MouseMove(At("one.dat"), RawInputModifiers.None);
+            for (int i = 0; i < 50; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
+            Assert.Equal(0, Marked());
+        }
+        finally { disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task CancelingTheDuplicateEstimateOfAHistoryViewOpensNoReview()
+    {
+        var (main, disk) = await KeepHistoryAndScanTwiceAsync(Tree(), Path.Join(_root, "data"), "File paths: 4");
+        using var busy = new ManualResetEventSlim();
+        Task? held = null;
+        try
+        {
+            await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Mark matching files in this scope") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Marked 4 matching file paths", StringComparison.Ordinal) == true);
+            // The profile's disk is busy with other analysis work, so the estimate waits; Cancel stops it.
+            held = await HoldProfileDiskAsync(main, busy);
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review duplicate candidates") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
+            await DesktopStartTests.Find<TextBlock>(disk, t => t.Text == "Estimating duplicate content reads");
+            Click(await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "_Cancel") && b.IsEffectivelyVisible));
+            busy.Set();
+            await held;
+            // No review opens, and the view takes the next command.
+            await DesktopStartTests.Find<Button>(disk, b => Equals(b.Content, "Review duplicate candidates") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled);
+            Assert.DoesNotContain(disk.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Duplicate review");
+        }
+        finally { busy.Set(); if (held is not null) await held; disk.ForceClose(); main.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task MarkedSameSizeFilesAreReviewedAsDuplicateCandidates()
     {
         var tree = Tree();
@@ -264,6 +342,18 @@ public sealed class DiskUsageWindowTests : IDisposable
         await DesktopStartTests.Until(() => mark.Commands.Children.OfType<Button>().Any(b => Equals(b.Content, "Mark matching files in this scope") && b.IsEnabled));
         Click(mark.Commands.Children.OfType<Button>().Single(b => Equals(b.Content, "Mark matching files in this scope")));
         await DesktopStartTests.Find<TextBlock>(disk, t => t.Text?.StartsWith("Marked ", StringComparison.Ordinal) == true);
+    }
+
+    /// <summary>Takes the profile disk's turn for analysis work, as other analysis work does, and keeps it until
+    /// <paramref name="busy"/> is set; returns once the turn is held.</summary>
+    internal static async Task<Task> HoldProfileDiskAsync(MainWindow main, ManualResetEventSlim busy)
+    {
+        var services = main.Model.Services;
+        var started = new ManualResetEventSlim();
+        var held = AnalysisIo.Run(services.Io, new AnalysisIoDevices(LanteZo.Core.FileSystem.PathUtil.GetDeviceKey(services.Paths.AnalysisSnapshotsDirectory)),
+            _ => { started.Set(); return busy.Wait(30_000); });
+        await DesktopStartTests.Until(() => started.IsSet);
+        return held;
     }
 
     /// <summary>Compare… with the saved analysis as Previous, its one root mapped to the current root.</summary>
