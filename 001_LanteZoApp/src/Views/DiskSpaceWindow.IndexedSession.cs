@@ -310,6 +310,14 @@ public sealed partial class DiskSpaceWindow
             // capture runs at a time.
             if (_disposed || _capturingMembers || _actualWork.HasUnconfirmedClose || _grouping is not { } view) return;
             CancelTableRange();
+            // With a focused entry and no focused or scoped group, only that entry is marked.
+            if (_focus != 0 && (_groupFocus ?? _groupKey) is null)
+            {
+                try { _selection.MarkCaptured([_focus]); }
+                catch (InvalidOperationException ex) { _status.Text = ex.Message; }
+                RefreshSelection();
+                return;
+            }
             using var actualWork = _actualWork.Enter();
             using var cancel = CancellationTokenSource.CreateLinkedTokenSource(_selectionLifetime.Token);
             _memberCaptureCancel = cancel;
