@@ -172,8 +172,7 @@ public sealed partial class OwnedAnalysisStore : IAsyncDisposable
                 for (int index = 0; index < proofs.Length; index++)
                     if (proofs[index].Display.Present)
                     {
-                        work.Files[index] = index == 0 ? directory.OpenMaintenance(proofs[index].Display.Name)
-                            : directory.OpenReplacementFile(proofs[index].Display.Name);
+                        work.Files[index] = directory.OpenReplacementFile(proofs[index].Display.Name);
                         MatchRecoveryObject(work.Files[index]!, proofs[index]);
                     }
                 // The copy reads the reviewed file held above, as a second open of it is refused

@@ -149,6 +149,24 @@ public class AnalysisTests
         finally { Directory.Delete(root, recursive: true); }
     }
 
+    [Fact]
+    public async Task AReplacementStoppedAfterItsSwitchIsRestored()
+    {
+        var root = Directory.CreateTempSubdirectory("lantezo-recovery-").FullName;
+        try
+        {
+            using var io = new DeviceIoScheduler();
+            var (data, operation, kept) = await StoppedReplacementAsync(io, root);
+            // The switch has moved the incoming version to the name; the previous version keeps its copy.
+            File.Move(Directory.GetFiles(data, "incoming-*").Single(), Path.Combine(data, "kept.fcdsa"));
+            await using var owned = await OwnedAnalysisStore.OpenAsync(io, PathUtil.GetDeviceKey(root), () => new UnixAnalysisPrivateDirectory(root, "data"));
+            var restored = await owned.RecoverReplacementAsync(await owned.PrepareReplacementRecoveryAsync(operation), OwnedAnalysisRecoveryAction.Restore);
+            Assert.Equal(OwnedAnalysisRecoveryState.Restored, restored.State);
+            Assert.Equal(kept, File.ReadAllBytes(Path.Combine(data, "kept.fcdsa")));
+        }
+        finally { Directory.Delete(root, recursive: true); }
+    }
+
     /// <summary>
     /// kept.fcdsa replaced by a second save of one scan and stopped with the name empty: its entry under the pending
     /// name, both versions under their copies' names. Returns the folder, the operation and the previous version's bytes.
