@@ -86,17 +86,7 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             // opens unasked; mapped, the comparison is shown.
             await CompareWithSavedAsync(disk);
             await Find<TextBlock>(disk, t => t.Text?.StartsWith("No observed metadata change · ", StringComparison.Ordinal) == true);
-            // The fresh comparison's applied view has its metric, and the typed name is read before the save leaves the UI thread.
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save named comparison…") && b.IsEffectivelyEnabled));
-            (await Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Comparison filename")).Text = "kept.fcdsc";
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save new comparison") && b.IsEffectivelyEnabled));
-            await Find<TextBlock>(disk, t => t.Text?.StartsWith("Saved kept.fcdsc", StringComparison.Ordinal) == true);
-            // Closed, the saved comparison opens again by its name.
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => AutomationProperties.GetName(b) == "Close tree (comparison)"));
-            await Until(() => disk.SessionCount == open, () => disk.SessionCount + " analyses");
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open comparison…") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Browse saved comparisons")));
-            (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved comparisons" && c.ItemCount > 0)).SelectedIndex = 0;
+            await SaveCloseAndBrowseComparisonAsync(disk, open);
             DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open comparison observations") && b.IsEffectivelyEnabled));
             await Until(() => disk.SessionCount == open + 1, () => disk.SessionCount + " analyses");
             // Opened again, it is still the saved copy: its tab closes without asking to discard it.
@@ -121,15 +111,7 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             await DiskUsageHistoryExportTests.OpenHistoryAsync(disk, 0);
             int open = disk.SessionCount;
             await CompareWithSavedAsync(disk);
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save named comparison…") && b.IsEffectivelyEnabled));
-            (await Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Comparison filename")).Text = "kept.fcdsc";
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save new comparison") && b.IsEffectivelyEnabled));
-            await Find<TextBlock>(disk, t => t.Text?.StartsWith("Saved kept.fcdsc", StringComparison.Ordinal) == true);
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => AutomationProperties.GetName(b) == "Close tree (comparison)"));
-            await Until(() => disk.SessionCount == open, () => disk.SessionCount + " analyses");
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open comparison…") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
-            DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Browse saved comparisons")));
-            (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved comparisons" && c.ItemCount > 0)).SelectedIndex = 0;
+            await SaveCloseAndBrowseComparisonAsync(disk, open);
             // The profile's disk is busy with other analysis work, so the check waits; Cancel stops it.
             held = await DiskUsageWindowTests.HoldProfileDiskAsync(again, busy);
             DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Delete selected comparison…") && b.IsEffectivelyEnabled));
@@ -267,6 +249,21 @@ public sealed class DiskUsageHistoryAndCompareTests : IDisposable
             }
             finally { live.ForceClose(); main.Close(); }
         }
+    }
+
+    // The fresh comparison's applied view has its metric, and the typed name is read before the save leaves the UI thread.
+    // Closed, the saved comparison is chosen again by its name in the browse list.
+    private static async Task SaveCloseAndBrowseComparisonAsync(DiskSpaceWindow disk, int open)
+    {
+        DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save named comparison…") && b.IsEffectivelyEnabled));
+        (await Find<TextBox>(disk, t => AutomationProperties.GetName(t) == "Comparison filename")).Text = "kept.fcdsc";
+        DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Save new comparison") && b.IsEffectivelyEnabled));
+        await Find<TextBlock>(disk, t => t.Text?.StartsWith("Saved kept.fcdsc", StringComparison.Ordinal) == true);
+        DiskUsageWindowTests.Click(await Find<Button>(disk, b => AutomationProperties.GetName(b) == "Close tree (comparison)"));
+        await Until(() => disk.SessionCount == open, () => disk.SessionCount + " analyses");
+        DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Open comparison…") && b.IsEffectivelyVisible && b.IsEffectivelyEnabled));
+        DiskUsageWindowTests.Click(await Find<Button>(disk, b => Equals(b.Content, "Browse saved comparisons")));
+        (await Find<ComboBox>(disk, c => AutomationProperties.GetName(c) == "Saved comparisons" && c.ItemCount > 0)).SelectedIndex = 0;
     }
 
     private static async Task SaveAsync(DiskSpaceWindow disk)
